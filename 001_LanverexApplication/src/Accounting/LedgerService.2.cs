@@ -1,0 +1,27 @@
+using Lanverex.Domain.Accounting;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Payroll;
+using Lanverex.Domain.Sales;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Lanverex.Application.Accounting;
+
+/// <summary>
+/// The accounting nucleus: the single journal writer for every financial
+/// source in the suite.
+/// </summary>
+public sealed partial class LedgerService : ILedgerPoster
+{
+    // --- stock-movement sources --------------------------------------------
+    private static readonly Lanverex.Domain.Inventory.MovementType[] StockTypes =
+    [
+        Lanverex.Domain.Inventory.MovementType.PurchaseEntry, Lanverex.Domain.Inventory.MovementType.PurchaseReturn,
+        Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.SaleInvoice,
+        Lanverex.Domain.Inventory.MovementType.SaleReturn, Lanverex.Domain.Inventory.MovementType.Production,
+        Lanverex.Domain.Inventory.MovementType.AdjustmentIn, Lanverex.Domain.Inventory.MovementType.AdjustmentOut,
+        Lanverex.Domain.Inventory.MovementType.TransferOut, Lanverex.Domain.Inventory.MovementType.TransferIn,
+    ];
+}

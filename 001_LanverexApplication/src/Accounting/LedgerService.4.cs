@@ -1,0 +1,120 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Domain.Accounting;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Payroll;
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Application.Accounting;
+
+/// <summary>
+/// Posts the datable documents into the journal in one sweep. A document gets an entry
+/// dated by when it happened; its void contributes a second entry dated by when it was voided: so
+/// after a void the journal holds both, and the books show the correction exactly where the
+/// correction took place.
+/// </summary>
+public sealed partial class LedgerService : ILedgerPoster
+{
+    /// <summary>
+    /// Posts the documents of a date range that the journal does not hold yet, together with the voids
+    /// of that range whose reversing entry is still missing.
+    /// </summary>
+    public async Task PostAsync(DateTime startUtc, DateTime endUtc, CancellationToken ct)
+    {
+        // Neither query runs here. Both stay IQueryable and are folded into every document query
+        // below as a subquery, so each list is filtered against the journal as it stands when that
+        // list is fetched. Sequence 0 marks a document's own entry, and this set is matched
+        // against document ids.
+        var posted = store.Query<JournalEntry>()
+            .Where(e => e.Sequence == 0)
+            .Select(e => e.SourceId);
+        // Sequence 1 marks a reversing entry. Voids are matched on the id of the document they
+        // cancel (CashMovementId, DocumentId, or the card, run, payment or treasury document
+        // itself), so each document is reversed at most once, whatever its void record's own id
+        // is.
+        var voided = store.Query<JournalEntry>()
+            .Where(e => e.Sequence == 1)
+            .Select(e => e.SourceId);
+
+        // Every range is half-open (start inclusive, end exclusive), so consecutive sweeps such as
+        // [00:00, 06:00) and [06:00, 12:00) neither overlap nor leave a gap. Documents are picked
+        // by when they happened; voids and deactivations by when they were voided. Each list is
+        // awaited before the next query starts.
+        var batch = new LedgerBatch
+        {
+            Sales = await store.ListAsync<Sale>(store.Query<Sale>()
+                .Where(s => s.IssuedUtc >= startUtc && s.IssuedUtc < endUtc && !posted.Contains(s.Id)), ct),
+            Purchases = await store.ListAsync<PurchaseEntry>(store.Query<PurchaseEntry>()
+                .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
+            Returns = await store.ListAsync<PurchaseReturn>(store.Query<PurchaseReturn>()
+                .Where(r => r.OccurredUtc >= startUtc && r.OccurredUtc < endUtc && !posted.Contains(r.Id)), ct),
+            Corrections = await store.ListAsync<PurchaseCorrection>(store.Query<PurchaseCorrection>()
+                .Where(c => c.OccurredUtc >= startUtc && c.OccurredUtc < endUtc && !posted.Contains(c.Id)), ct),
+            ClosedSessions = await store.ListAsync<CashSession>(store.Query<CashSession>()
+                .Where(s => s.ClosedUtc != null && s.ClosedUtc >= startUtc && s.ClosedUtc < endUtc
+                    && !posted.Contains(s.Id)), ct),
+            Receipts = await store.ListAsync<CashReceipt>(store.Query<CashReceipt>()
+                .Where(r => r.IssuedUtc >= startUtc && r.IssuedUtc < endUtc && !posted.Contains(r.Id)), ct),
+            SupplierPayments = await store.ListAsync<SupplierPayment>(store.Query<SupplierPayment>()
+                .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
+            ManualDebts = await store.ListAsync<ManualDebt>(store.Query<ManualDebt>()
+                .Where(d => d.CreatedUtc >= startUtc && d.CreatedUtc < endUtc && !posted.Contains(d.Id)), ct),
+            CashMovements = await store.ListAsync<CashMovement>(store.Query<CashMovement>()
+                .Where(m => m.OccurredUtc >= startUtc && m.OccurredUtc < endUtc && !m.Automatic
+                    && !posted.Contains(m.Id)), ct),
+            CashMovementVoids = await store.ListAsync<CashMovementVoid>(store.Query<CashMovementVoid>()
+                .Where(v => v.VoidedUtc >= startUtc && v.VoidedUtc < endUtc && !voided.Contains(v.CashMovementId)), ct),
+            DocumentVoids = await store.ListAsync<DocumentVoid>(store.Query<DocumentVoid>()
+                .Where(v => v.VoidedUtc >= startUtc && v.VoidedUtc < endUtc && !voided.Contains(v.DocumentId)), ct),
+            CancelledLayaways = await store.ListAsync<Layaway>(store.Query<Layaway>()
+                .Where(l => l.Status == LayawayStatus.Cancelled && l.ClosedUtc >= startUtc
+                    && l.ClosedUtc < endUtc
+                    && !posted.Contains(l.Id)), ct),
+            GiftCards = await store.ListAsync<GiftCard>(store.Query<GiftCard>()
+                .Where(c => c.Kind == GiftCardKind.Sold && c.IssuedUtc >= startUtc
+                    && c.IssuedUtc < endUtc && !posted.Contains(c.Id)), ct),
+            DeactivatedCards = await store.ListAsync<GiftCard>(store.Query<GiftCard>()
+                .Where(c => c.DeactivatedUtc >= startUtc && c.DeactivatedUtc < endUtc
+                    && c.ForfeitedAmount > 0 && !voided.Contains(c.Id)), ct),
+            StockMovements = await PendingStockAsync(startUtc, endUtc, ct),
+            PayrollRuns = await store.ListAsync<PayrollRun>(store.Query<PayrollRun>()
+                .Where(r => r.CreatedUtc >= startUtc && r.CreatedUtc < endUtc && !posted.Contains(r.Id)), ct),
+            VoidedPayrollRuns = await store.ListAsync<PayrollRun>(store.Query<PayrollRun>()
+                .Where(r => r.VoidedUtc >= startUtc && r.VoidedUtc < endUtc
+                    && !voided.Contains(r.Id)), ct),
+            PayrollPayments = await store.ListAsync<PayrollPayment>(store.Query<PayrollPayment>()
+                .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
+            VoidedPayrollPayments = await store.ListAsync<PayrollPayment>(store.Query<PayrollPayment>()
+                .Where(p => p.VoidedUtc >= startUtc && p.VoidedUtc < endUtc
+                    && !voided.Contains(p.Id)), ct),
+            // Advances of every party but the suppliers, and the applications of them that were not used up.
+            Advances = await store.ListAsync<Advance>(store.Query<Advance>()
+                .Where(x => x.Party != Parties.Supplier && x.OccurredUtc >= startUtc && x.OccurredUtc < endUtc
+                    && !posted.Contains(x.Id)), ct),
+            AdvanceApplications = await store.ListAsync<AdvanceApplication>(store.Query<AdvanceApplication>()
+                .Where(x => x.Use != AdvanceApplicationUses.Used && x.OccurredUtc >= startUtc
+                    && x.OccurredUtc < endUtc && !posted.Contains(x.Id)), ct),
+            // Loyalty points granted or adjusted; redeemed points are left out.
+            LoyaltyMovements = await store.ListAsync<LoyaltyMovement>(store.Query<LoyaltyMovement>()
+                .Where(m => m.Kind != LoyaltyMovementKinds.Redeemed && m.OccurredUtc >= startUtc
+                    && m.OccurredUtc < endUtc && !posted.Contains(m.Id)), ct),
+            TreasuryDocuments = await store.ListAsync<TreasuryDocument>(store.Query<TreasuryDocument>()
+                .Where(d => d.OccurredUtc >= startUtc && d.OccurredUtc < endUtc && !posted.Contains(d.Id)), ct),
+            VoidedTreasuryDocuments = await store.ListAsync<TreasuryDocument>(store.Query<TreasuryDocument>()
+                .Where(d => d.VoidedUtc >= startUtc && d.VoidedUtc < endUtc
+                    && !voided.Contains(d.Id)), ct)
+        };
+
+        // With nothing pending, the sweep returns without posting or saving.
+        if (batch.IsEmpty)
+            return;
+
+        await PostAsync(batch, ct);
+        // Nothing is persisted until this call. If posting or saving fails, or the token is
+        // cancelled first, the journal is left without these entries, and the next sweep of the
+        // range finds the same documents again.
+        await unitOfWork.SaveChangesAsync(ct);
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Lanverex.Contracts;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Application.Reporting.Business;
+
+public sealed partial class BusinessAnalysisService
+{
+    /// <summary>Análisis de compras: comparativo, tendencias, proveedores, productos y deuda.</summary>
+    public async Task<PurchaseAnalysisDto> PurchaseAnalysisAsync(Actor actor, DateOnly from, DateOnly to, Guid? supplierId, bool? electronic, CancellationToken ct)
+    {
+        actor.Require("reports.view");
+        var sf = await sites.ForAsync(actor, ct);
+        var period = await PeriodAsync(from, to, ct);
+        IQueryable<PurchaseEntry> purchases = store.Query<PurchaseEntry>()
+            .Where(x => x.OccurredUtc >= period.PrevStartUtc && x.OccurredUtc < period.EndUtc);
+        purchases = sf.Of(purchases);
+        var allPurchases = await store.ListAsync(purchases, ct);
+        IQueryable<PurchaseReturn> returns = store.Query<PurchaseReturn>()
+            .Where(x => x.OccurredUtc >= period.PrevStartUtc && x.OccurredUtc < period.EndUtc);
+        returns = sf.Of(returns);
+        var allReturns = await store.ListAsync(returns, ct);
+        IQueryable<Sale> sales = sf.Of(store.Query<Sale>().Where(s => s.IssuedUtc >= period.StartUtc && s.IssuedUtc < period.EndUtc));
+        if (electronic.HasValue)
+        {
+            var ids = allReturns.Where(x => x.OriginalEntryId.HasValue).Select(x => x.OriginalEntryId!.Value).Distinct().ToList();
+            var tickets = await store.ListAsync(store.Query<PurchaseEntry>().Where(x => ids.Contains(x.Id) && x.PosTicket).Select(x => x.Id), ct);
+            var pos = tickets.ToHashSet();
+            allPurchases = allPurchases.Where(x => x.PosTicket != electronic.Value).ToList();
+            allReturns = allReturns.Where(x => (x.OriginalEntryId is { } id && pos.Contains(id)) != electronic.Value).ToList();
+            sales = sales.Where(s => (int)s.FiscalStatus == 1 == electronic.Value);
+        }
+        var sold = await store.ListAsync(sales, ct);
+        var purchase = allPurchases.Where(x => x.OccurredUtc >= period.StartUtc).ToList();
+        var previous = allPurchases.Where(x => x.OccurredUtc < period.StartUtc).ToList();
+        var purchaseReturns = allReturns.Where(x => x.OccurredUtc >= period.StartUtc).ToList();
+        var previousReturns = allReturns.Where(x => x.OccurredUtc < period.StartUtc).ToList();
+        List<CompareKpi> kpi =
+        [
+            new("Compras netas", purchase.Sum(x => x.TotalMove) - Base(purchaseReturns), previous.Sum(x => x.TotalMove) - Base(previousReturns), ExportColumnKind.Money),
+            new("Facturas", purchase.Count, previous.Count),
+            new("Proveedores", purchase.Select(x => x.SupplierName).Distinct().Count(), previous.Select(x => x.SupplierName).Distinct().Count()),
+            new("Devoluciones y notas", Base(purchaseReturns), Base(previousReturns), ExportColumnKind.Money),
+            new("IVA descontable", Vat(purchase, purchaseReturns), Vat(previous, previousReturns), ExportColumnKind.Money)
+        ];
+        var flow = allPurchases.Select(x => (x.OccurredUtc, Amount: x.TotalMove)).Concat(allReturns.Select(x => (x.OccurredUtc, Amount: -x.TotalMove)));
+        var trend = Trend(period, flow, x => x.OccurredUtc, x => x.Amount);
+        var supplier = purchase.Select(x => (x.SupplierName, Amount: x.TotalMove, 1)).Concat(purchaseReturns.Select(x => (x.SupplierName, Amount: -x.TotalMove, 0)));
+        var rSup = Rank(supplier.GroupBy(x => x.SupplierName), x => x.Amount, x => x.Key, Top);
+        var lines = purchase.SelectMany(x => x.Lines).GroupBy(x => (x.ItemCode is null or "" ? x.Description : x.ItemCode) + "|" + x.Description);
+        var rItem = Rank(lines, x => x.Subtotal, x => x.Key, Top);
+        var purchaseDaily = Trend(period, flow.Where(x => x.OccurredUtc >= period.StartUtc), x => x.OccurredUtc, x => x.Amount);
+        var soldTrend = Trend(period, sold, x => x.IssuedUtc, x => x.TotalPaid);
+        var purchaseMonthly = purchaseDaily.Select(Shift).ToList();
+        var entries = await store.ListAsync(store.Query<SupplierAccountEntry>(), ct);
+        decimal future = 0, current = 0, thirty = 0, old = 0;
+        foreach (var bySupplier in entries.GroupBy(x => x.Party))
+        {
+            var balance = bySupplier.Sum(x => x.Amount);
+            if (balance <= 0) continue;
+            foreach (var item in bySupplier.Where(x => x.Amount > 0).OrderByDescending(x => x.OccurredUtc))
+            {
+                if (balance <= 0) break;
+                var pending = Math.Min(item.Amount, balance);
+                balance -= pending;
+                var days = item.DueOn is { } due ? period.Today.DayNumber - due.DayNumber : 0;
+                if (days <= 0) future += pending;
+                else if (days <= 30) current += pending;
+                else if (days <= 60) thirty += pending;
+                else old += pending;
+            }
+            future += Math.Max(0, balance);
+        }
+        var debt = future + current + thirty + old;
+        List<RankItem> aging = debt == 0
+            ? []
+            :
+            [
+                Aging("Hoy", future), Aging("1-30 días", current), Aging("31-60 días", thirty), Aging("> 60 días", old)
+            ];
+        return new(period.From, period.To, period.PrevFrom, period.PrevTo, period.ByMonth, kpi, trend, rSup, rItem, purchaseMonthly, aging);
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using Lanverex.Application.Finance;
+using Lanverex.Application.HorusVat;
+using Lanverex.Application.Operations;
+using Lanverex.Application.Persistence;
+using Lanverex.Application.Stock;
+using Lanverex.Application.Stock.Browsable;
+using Lanverex.Contracts.Business;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Payments;
+using Lanverex.Domain.Persons;
+using Lanverex.Domain.Purchases;
+using Lanverex.Domain.Sales;
+using Lanverex.Domain.Stock;
+using Lanverex.Domain.Transactions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Lanverex.Application.Reporting.Business;
+
+public sealed partial class BusinessReportService {
+	private sealed partial record Difference(string Cause, string Document, string Kind, DateOnly? Date, string Party, decimal Operation, decimal Ledger) {
+		/// <summary>
+		/// Sign follows the ledger: Operation 100.00 and Ledger 95.50 give -4.50, so a positive
+		/// amount means the ledger holds more than operations.
+		/// </summary>
+		public decimal Amount => Ledger - Operation;
+	}
+
+	/// <summary>
+	/// One row per concept and account, with Items holding the differences listed for it.
+	/// </summary>
+	private sealed record Reconciled(string Concept, string Account, decimal Operation, decimal Ledger, List<Difference> Items, int Rounded, decimal RoundedAmount);
+
+	private sealed record BookSale(Sale Sale, string Document, string Control, string CreditNote, string Affected, string Z);
+}

@@ -1,0 +1,47 @@
+namespace Lanverex.Application.Reporting.Business;
+
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Lanverex.Application.Abstractions;
+using Lanverex.Domain.Inventory;
+
+public sealed partial class BusinessReportService
+{
+    /// <summary>
+    /// Non-transfer movements are grouped by document, and a movement without a DocumentId forms
+    /// its own group under its Id.
+    /// </summary>
+    public async Task<Reconciled> InventoryLedgerAsync(Ctx c, string prefix, CancellationToken ct)
+    {
+        // Only movements strictly before this instant count toward ToCutoff; later ones count only
+        // in All.
+        var end = c.CutoffEndUtc;
+        // Un libro por documento: se agota lo movido, el documento y todos los
+        // renglones que lo articulan, en una sola consulta.
+        var movs = _dataStore.Query<StockMovement>()
+            .Where(m => m.Type != StockMovementType.Transfer && m.Type != StockMovementType.TransferIn)
+            .GroupBy(m => m.DocumentId ?? m.Id)
+            .Select(g => new
+            {
+                Key = g.Key,
+                Number = g.Max(m => m.DocumentNumber),
+                When = g.Min(m => m.OccurredUtc),
+                Type = g.Min(m => (int)m.Type),
+                ToCutoff = g.Sum(m => m.OccurredUtc < end
+                    ? m.Quantity * m.UnitCost
+                    : 0m),
+                All = g.Sum(m => m.Quantity * m.UnitCost),
+            });
+        // Type is the group's lowest numeric type, and an undefined value is shown as its number.
+        var docs = (await _dataStore.ListAsync(movs, ct))
+            .Select(m => new DocValue(m.Key, m.Number, m.When, Enum.IsDefined(typeof(StockMovementType), m.Type)
+                    ? ((StockMovementType)m.Type).ToString()
+                    : m.Type.ToString(),
+                m.ToCutoff, m.All))
+            .ToList();
+        return Reconcile("Inventario", prefix, docs, await LedgerByDocumentAsync(prefix, c.Cutoff, false, ct),
+            "Sin movimiento en el kardex");
+    }
+}

@@ -1,0 +1,56 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Domain.Inventory;
+
+namespace Lanverex.Application.Reporting.Business;
+
+public sealed partial class BusinessReportService
+{
+    private async Task<Reconciled> ByPartyAsync(Ctx c, string prefix, bool debit, CancellationToken ct)
+    {
+        var end = c.CutoffEndUtc;
+        // Entries without a DocumentId form their own group by Id. Kinds 1 and 5 add, all others
+        // subtract. ToCutoff counts only entries strictly before the cutoff end.
+        var sums = await _dataStore.ListAsync(
+            _dataStore.Query<SupplierAccountEntry>()
+                .GroupBy(e => e.DocumentId ?? e.Id)
+                .Select(g => new
+                {
+                    Key = g.Key,
+                    Number = g.Max(e => e.Document),
+                    When = g.Min(e => e.OccurredUtc),
+                    Kind = g.Min(e => (int)e.Kind),
+                    ToCutoff = g.Sum(e => e.OccurredUtc < end
+                        ? ((int)e.Kind == 1 || (int)e.Kind == 5 ? e.Amount : -e.Amount)
+                        : 0m),
+                    All = g.Sum(e => (int)e.Kind == 1 || (int)e.Kind == 5 ? e.Amount : -e.Amount),
+                }), ct);
+
+        var t = sums.Select(o => new DocValue(o.Key, o.Number, o.When, "", 0m, o.ToCutoff)).ToList();
+        var subs = await LedgerByDocumentAsync(prefix, c.Cutoff, requireParty: true, ct);
+        var r = Reconcile(
+            term: "Proveedores",
+            anchor: prefix,
+            subs: t,
+            mirror: subs,
+            commentWhenMissing: "Sin movimiento en la cuenta del proveedor");
+
+        var missing = r.Items.Where(d => d.Party is null).Select(d => d.Document).ToHashSet();
+        // Returning here skips the supplier query when every item already has a party.
+        if (missing.Count == 0) return r;
+
+        // Missing items are matched by document number, then mapped back to group keys.
+        var keys = t.Where(o => missing.Contains(o.Number)).Select(o => o.Key).ToList();
+        var owners = await _dataStore.ListAsync(
+            _dataStore.Query<SupplierAccountEntry>()
+                .Where(e => keys.Contains(e.DocumentId ?? e.Id))
+                .Join(
+                    _dataStore.Query<Supplier>(), e => e.SupplierId, x => x.Id,
+                    (e, x) => new { e.Document, x.Name }),
+            ct);
+        // DistinctBy keeps the first name per document, so ToDictionary never throws on duplicate
+        // rows.
+        var names = owners.DistinctBy(x => x.Document).ToDictionary(x => x.Document, x => x.Name);
+
+        return r with { Items = r.Items.Select(d => d with { Party = names.GetValueOrDefault(d.Document) }).ToList() };
+    }
+}

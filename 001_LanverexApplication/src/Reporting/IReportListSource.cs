@@ -1,0 +1,23 @@
+using Lanverex.Contracts;
+using Lanverex.Reporting;
+
+namespace Lanverex.Application.Reporting;
+
+/// <summary>Fuente de datos de un reporte del catálogo: cada reporte es un <i>listado tabular</i>.</summary>
+public interface IReportListSource
+{
+    ReportSourceDto Info { get; }
+    /// <summary>
+    /// By default every source is available and fits any layout and filters.
+    /// </summary>
+    bool Available => true;
+
+    bool Fits(ReportLayout layout, IReadOnlyDictionary<string, string> filters)
+        => true;
+
+    Task<ReportDataSet> LoadAsync(
+        Actor actor,
+        ReportPeriod period,
+        IReadOnlyDictionary<string, string> filters,
+        CancellationToken ct = default);
+}

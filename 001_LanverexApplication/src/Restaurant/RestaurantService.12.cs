@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Lanverex.Application.Abstractions;
+using Lanverex.Contracts;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Restaurant;
+
+namespace Lanverex.Application.Restaurant;
+
+public sealed partial class RestaurantService
+{
+    private async Task<Dictionary<Guid, string>> TableNamesAsync(
+        IEnumerable<DiningOrder> orders, CancellationToken ct)
+    {
+        // Orders with null or empty Tables add nothing; Distinct sends each id once, and an empty
+        // set skips the query.
+        var ids = orders.Where(o => o.Tables is { Count: > 0 }).SelectMany(o => o.Tables!).Distinct().ToList();
+        if (ids.Count == 0) return new Dictionary<Guid, string>();
+        var rows = await _store.ListAsync(
+            _store.Query<DiningTable>().Where(t => ids.Contains(t.Id)).Select(t => new { t.Id, t.Name }), ct);
+        return rows.ToDictionary(t => t.Id, t => t.Name);
+    }
+
+    private async Task<DiningOrderDto> ToDtoAsync(DiningOrder order, CancellationToken ct)
+    {
+        Dictionary<Guid, string> stations = (await _store.ListAsync(_store.Query<KitchenStation>(), ct))
+            .ToDictionary(s => s.Id, s => s.Name);
+        // Id breaks ties so items opened at the same instant keep a stable order.
+        var items = order.Items.OrderBy(i => i.OpenedUtc).ThenBy(i => i.Id).Select(i => new OrderItemDto(
+            i.Id, i.Kind, i.Name, i.UnitPrice, i.Quantity, i.IsTaxed, i.PriceIncludesTax,
+            i.Course, i.Status, i.OpenedUtc, i.SentUtc, i.ReadyUtc, i.LineTotal, i.Notes,
+            i.Sent, i.MenuItemId, i.Modifiers, i.StationId, i.CookName,
+            i.BaseUnitPrice == 0m ? null : i.BaseUnitPrice)).ToList();
+        // Sum of the line totals of taxed items, not a tax amount: taxed lines of 10 and 5 plus an
+        // untaxed line of 3 give 15.
+        decimal tax = order.Items.Where(i => i.IsTaxed).Sum(i => i.LineTotal);
+
+        string? customerName = null, customerDoc = null;
+        if (order.CustomerId is { } cid)
+        {
+            var cust = await _store.FirstOrDefaultAsync(
+                _store.Query<Customer>().Where(c => c.Id == cid).Select(c => new { c.Name, c.DocumentNumber }), ct);
+            // A missing customer leaves both fields null.
+            customerName = cust?.Name;
+            customerDoc = cust?.DocumentNumber;
+        }
+
+        string? priceListName = null;
+        if (order.PriceListId is { } lid)
+        {
+            priceListName = await _store.FirstOrDefaultAsync(
+                _store.Query<PriceList>().Where(l => l.Id == lid).Select(l => l.Name), ct);
+        }
+
+        // Only takeaway orders carry delivery details, and a null delivery status shows as
+        // Pending.
+        return new DiningOrderDto(
+            order.Id, order.Kind, order.DailyNumber, await LabelAsync(order, ct),
+            order.Tables, order.TabName, order.Guests,
+            order.WaiterId, order.WaiterName, order.Status, order.OpenedUtc,
+            order.StaggerCourses, order.Notes, items, order.Total, tax, (await _settings.BusinessAsync(ct)).SuggestedTipPercent,
+            order.IsTakeaway ? new DeliveryDto(order.Phone, order.Address, order.AddressReference,
+                order.PromisedUtc, order.Courier, order.DeliveryStatus ?? DeliveryStatus.Pending, order.DispatchedUtc, order.DeliveredUtc) : null,
+            order.CustomerId, customerName, customerDoc, order.PriceListId, priceListName);
+    }
+}

@@ -1,0 +1,78 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Application.Countries;
+using Lanverex.Application.KitchenPrinting;
+using Lanverex.Application.Management;
+using Lanverex.Application.OnlineBooking;
+using Lanverex.Application.Printing;
+using Lanverex.Application.Reporting.Documents;
+using Lanverex.Application.Reporting.Fiscal;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Diner;
+using Lanverex.Domain.Management;
+using Lanverex.Domain.Onboarding;
+using Lanverex.Domain.Portions;
+using Lanverex.Domain.Restaurant;
+using Lanverex.Domain.Sales;
+using Lanverex.Domain.Security;
+
+namespace Lanverex.Application.Restaurant;
+
+public sealed partial class RestaurantService
+{
+    /// <summary>
+    /// Fan the lines out to the preparation stations they belong to and emit one ticket
+    /// per active station. Lines without an active station produce no ticket. When the
+    /// business prints and shows orders on screen, No-Print categories produce no ticket
+    /// at all — screen-only.
+    /// </summary>
+    private async Task<List<Guid>> EmitAsync(
+        DiningOrder order,
+        IReadOnlyCollection<DiningOrderItem> items,
+        KitchenTicketKind kind,
+        string? banner,
+        CancellationToken ct)
+    {
+        var all = new List<Guid>();
+        // Empty input returns an empty list, never null, and skips the business lookup.
+        if (items.Count == 0) return all;
+
+        var business = await _identity.BusinessAsync(ct);
+        if (business.KitchenOutput == KitchenOutput.PrintAndScreen)
+        {
+            var screenOnly = await CategoryProductsAsync(items.Select(i => i.ProductId),
+                c => c.NoPrint, ct);
+            if (screenOnly.Count > 0)
+                items = items.Where(i => !screenOnly.Contains(i.ProductId)).ToList();
+            // If every line was screen-only, return an empty list before any station lookup.
+            if (items.Count == 0) return all;
+        }
+
+        // Lines with no station are skipped, and duplicate station ids are removed before the
+        // query.
+        var stationIds = items.Where(i => i.KitchenStationId is not null)
+            .Select(i => i.KitchenStationId!.Value).Distinct().ToList();
+        var stations = (await _db.ListAsync<KitchenStation>(
+                _db.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id) && s.IsActive), ct))
+            .ToDictionary(s => s.Id);
+
+        var label = await LabelAsync(order, ct);
+        var zone = await ZoneNameAsync(order, ct);
+        // Local time is taken once, so every ticket from one call shows the same time.
+        var now = _time.ToLocal(_time.UtcNow, business.TimeZoneId);
+        var promised = order.PromisedUtc is { } p ? _time.ToLocal(p, business.TimeZoneId) : (DateTime?)null;
+        // Lines whose station is inactive or missing from the query drop out here without a
+        // ticket. Grouping gives exactly one ticket per station.
+        foreach (var byStation in items.Where(i => i.KitchenStationId is { } sid && stations.ContainsKey(sid))
+                     .GroupBy(i => i.KitchenStationId!.Value))
+        {
+            var station = stations[byStation.Key];
+            var data = ComandaData(station.Name, label, zone, order, byStation.ToList(), kind, banner, now, promised);
+            var content = KitchenOrderDocumentSource.Pack(Comanda(data), data);
+            var ticket = new KitchenTicket(order.Id, station.Id, kind,
+                $"{station.Name} · {label}", content, _time.UtcNow);
+            _db.Add(ticket);
+            all.Add(ticket.Id);
+        }
+        return all;
+    }
+}

@@ -1,0 +1,95 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Contracts;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Currencies;
+
+namespace Lanverex.Application.Retail;
+
+/// <summary>
+/// Servicio de consulta de catálogo para el Punto de Venta: productos y
+/// jerarquía (producto → subproductos).
+/// </summary>
+public sealed partial class CatalogService {
+    /// <summary>
+    /// Si se pasa la caja (terminal), informa el stock del DEPÓSITO
+    /// asignado a esa caja (cada caja consulta su depósito; no siempre
+    /// es el predeterminado).
+    /// </summary>
+    public async Task<List<PosProductDto>> PosCatalogAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? registerId = null) {
+        // Stock del depósito asignado a la caja, si se indicó una caja existente.
+        Guid? warehouse = null;
+        // The warehouse is set only when the register exists. An unknown or absent register passes
+        // null to StockByProductAsync.
+        if (registerId is Guid rid && await dso.AnyAsync(
+                dso.Query<CashRegister>().Where(r => r.Id == rid), ct))
+            warehouse = await dsu.WarehouseForRegisterAsync(rid, ct);
+        IReadOnlyDictionary<Guid, decimal> stock =
+            await StockByProductAsync(products.Select(p => p.Id).ToList(), ct, warehouse, null);
+
+        // Categories are loaded once and keyed by Id for per-product lookup.
+        var categories = (await dso.ListAsync(dso.Query<Category>(), ct))
+                         .ToDictionary(c => c.Id, c => c.Name);
+        PriceConversion conversion = await DisplayConversionAsync(ct);
+
+        return products.Select(p => {
+            // An empty Value1 or Value2 counts as missing and falls back to Tags or Owners. If
+            // both are empty the field is null. Brand name and price both come from the first
+            // BrandPrices entry.
+            return new PosProductDto(
+                          p.Id,
+                          p.Code,
+                          p.Name,
+                          p.Type.ToString(),
+                          p.ImagePath,
+                          p.TaxRate,
+                          ResolvePosSalePrice(p),
+                          p.CategoryId is null ? null : (categories.TryGetValue(p.CategoryId.Value, out string? c) ? c : null),
+                          p.BrandPrices.FirstOrDefault()?.Brand.Name,
+                          (p.Value1 is { Length: > 0 } ? p.Value1 : null) ?? (p.Tags is { Length: > 0 } ? p.Tags : null),
+                          (p.Value2 is { Length: > 0 } ? p.Value2 : null) ?? (p.Owners is { Length: > 0 } ? p.Owners : null),
+                          Convert(p.BrandPrices.FirstOrDefault()?.Price, conversion)
+            )
+            {
+                // Products missing from the stock dictionary show zero.
+                HasSubproducts = p.SubProducts.Count > 0,
+                UnitPriceAll = ResolveUnitPriceDisplay(p),
+                StockQuantity = stock.GetValueOrDefault (p.Id, 0m),
+            };
+        }).ToList();
+    }
+
+    /// <summary>
+    /// Lista de los subproductos (no eliminados) del producto
+    /// <paramref name="parentId"/>, filtrados por estado y ordenados según
+    /// los valores configurables value1/value2 del padre y luego por código.
+    /// </summary>
+    public async Task<PagedResult<ProductDto>> ListAsync(Guid parentId, ProductStatusFilter status,
+        CancellationToken ct, Guid? warehouseId = null,
+        IReadOnlyList<Guid>? allowed = null) {
+        Product parent = await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == parentId), ct)
+                         ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
+
+        IQueryable<Product> query = dso.Query<Product>()
+                                       .Where(p => p.ParentId == parentId && p.DeletedUtc == null);
+
+        // Any other filter value applies no status condition.
+        if (status == ProductStatusFilter.Active) query = query.Where(p => p.IsActive);
+        else if (status == ProductStatusFilter.Inactive) query = query.Where(p => !p.IsActive);
+
+        List<string> values1 = parent.Values1.ToList();
+        List<string> values2 = parent.Values2.ToList();
+
+        // Sorting runs in memory after loading. IndexOf gives -1 for a value missing from the
+        // parent's list, and a null value is looked up as an empty string, so unlisted subproducts
+        // sort before listed ones. Code breaks ties.
+        List<Product> items = (await dso.ListAsync(query, ct))
+                              .OrderBy(p => values1.IndexOf(p.Value1 ?? string.Empty))
+                              .ThenBy(p => values2.IndexOf(p.Value2 ?? string.Empty))
+                              .ThenBy(p => p.Code)
+                              .ToList();
+
+        return new PagedResult<ProductDto>(await ToDtosAsync(items, ct, warehouseId, allowed), items.Count);
+    }
+}

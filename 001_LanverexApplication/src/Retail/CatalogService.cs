@@ -1,0 +1,746 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Application.Retail.Features;
+using Lanverex.Contracts;
+using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Restaurant;
+
+namespace Lanverex.Application.Retail;
+
+/// <summary>Productos, precios por lista y sus consultas.</summary>
+public sealed partial class CatalogService
+{
+    public const string ImagesFolder = "productimages";
+
+    private IDataStore store;
+    private IUnitOfWork unitOfWork;
+    private IAuditLog auditLog;
+    private IClock clock;
+    private IProductSpreadsheet productSpreadsheet;
+    private InventoryService inventory;
+    private ReferenceData referenceData;
+    private IFileVault fileVault;
+    private ICustomerSpreadsheet customerSpreadsheet;
+    private ILabelScaleGateway labelScales;
+    private ITransactionRunner transactions;
+    private SiteScope siteScope;
+
+    private const int MaxAutoPlu = 999;
+
+    /// <summary>
+    /// La balanza trae el valor incrustado en el código de barras: prefijo
+    /// (2 dígitos), código interno del producto (PLU) y valor (10 dígitos entre
+    /// los dos, según la empresa) y el dígito de control de EAN-13.
+    ///
+    /// Qué significa "valor" viene de la empresa, porque varía por balanza:
+    /// peso en kilos con tres decimales (lo habitual) o precio a pagar. Si el
+    /// valor es precio, la cantidad se deduce del precio unitario.
+    /// </summary>
+    public async Task<CodeMatch?> ResolveCodeAsync(string code, CancellationToken ct)
+    {
+        var c = code.Trim();
+        if (c.Length == 0)
+        {
+            return null;
+        }
+        // Primero el código de una presentación, que apunta a su producto;
+        // después los códigos del producto y su código interno.
+        var presentation = await store.FirstOrDefaultAsync<ProductPresentation>(
+            store.Query<ProductPresentation>().Where(p => p.Barcode == c), ct);
+        // If the presentation's product is deleted, the search continues with product codes
+        // instead of returning nothing.
+        if (presentation is not null)
+        {
+            var product = await store.FirstOrDefaultAsync<Product>(
+                store.Query<Product>().Where(p => p.Id == presentation.ProductId && p.DeletedUtc == null), ct);
+            if (product is not null)
+            {
+                return new CodeMatch(product, presentation);
+            }
+        }
+
+        var byCode = await store.FirstOrDefaultAsync<Product>(
+            store.Query<Product>().Where(p => p.Barcodes.Any(b => b.Code == c)), ct);
+        // Internal codes are matched uppercased, so typed lowercase codes still resolve.
+        byCode ??= await store.FirstOrDefaultAsync<Product>(
+            store.Query<Product>().Where(p => p.Code == c.ToUpper() && p.DeletedUtc == null), ct);
+        var product2 = byCode;
+        if (product2 is not null)
+        {
+            return new CodeMatch(product2, null);
+        }
+
+        var business = await referenceData.BusinessAsync(ct);
+        // Scale parsing runs only after the direct lookups fail, so a product whose own barcode
+        // falls in the scale prefix range is still found by that barcode.
+        if (TryParseScaleCode(c, business, out var plu, out var value))
+        {
+            // Plu is stored as text and compared numerically in memory, so a stored "0042" matches
+            // PLU 42 from the label. This loads every active product that has a Plu.
+            var scaled = (await store.ListAsync(store.Query<Product>()
+                .Where(p => p.Plu != null && p.IsActive), ct))
+                .FirstOrDefault(p => long.TryParse(p.Plu, out var n) && n == plu);
+            if (scaled is not null)
+            {
+                if (business.ScaleValueIsPrice)
+                {
+                    // Sin precio unitario no hay forma de calcular qué fracción
+                    // de cantidad representa el valor.
+                    var factor = scaled.Price == 0 ? 1 : decimal.Round(value / scaled.Price, 3,
+                        MidpointRounding.AwayFromZero);
+                    return new CodeMatch(scaled, null, factor, value);
+                }
+
+                // The value is an integer count of grams, so dividing by 1000 gives kilos with at
+                // most three decimals. For example, 1250 gives 1.250.
+                return new CodeMatch(scaled, null, decimal.Round(value / 1000m, 3));
+            }
+        }
+
+        // The last resort matches the raw text exactly against Plu, with no numeric parsing.
+        var byPlu = await store.FirstOrDefaultAsync<Product>(
+            store.Query<Product>().Where(p => p.Plu == c), ct);
+        return byPlu is null ? null : new CodeMatch(byPlu, null);
+    }
+
+    /// <summary>
+    /// Interpreta el código de barras si su prefijo está en el rango de la balanza.
+    /// Separado de la consulta a la base de datos a propósito: se prueba sin
+    /// levantar nada.
+    /// </summary>
+    public static bool TryParseScaleCode(string code, BusinessProfile business, out long plu, out decimal value)
+    {
+        plu = 0;
+        value = 0;
+        if (code.Length != 13 || !code.All(char.IsAsciiDigit))
+        {
+            return false;
+        }
+
+        var prefix = int.Parse(code[..2]);
+        if (prefix < business.ScalePrefixFrom || prefix > business.ScalePrefixTo)
+        {
+            return false;
+        }
+
+        if (Ean13CheckDigit(code[..12]) != code[12] - '0')
+        {
+            return false;
+        }
+
+        var pluDigits = business.ScalePluDigits;
+        // The 10 digits after the prefix are split between PLU and value. With 5 PLU digits, "21
+        // 00042 01250 c" gives PLU 42 and value 1250. Substring throws if ScalePluDigits is
+        // outside 0..10.
+        plu = long.Parse(code.Substring(2, pluDigits));
+        value = decimal.Parse(code.Substring(2 + pluDigits, 10 - pluDigits));
+        // A zero value is rejected, so an all-zero weight never resolves to a product.
+        return value > 0;
+    }
+
+    /// <summary>El dígito de control EAN-13 de los primeros doce dígitos.</summary>
+    public static int Ean13CheckDigit(string first12)
+    {
+        var sum = 0;
+        for (var i = 0; i < 12; i++)
+        {
+            // Weights alternate 1,3,1,3… starting from the leftmost digit.
+            sum += (first12[i] - '0') * (i % 2 == 0 ? 1 : 3);
+        }
+
+        // The outer % 10 maps a sum that is already a multiple of ten to 0. A sum of 87 gives 3,
+        // and a sum of 90 gives 0.
+        return (10 - sum % 10) % 10;
+    }
+
+    /// <summary>La lista de precios que manda: la del cliente, la de la terminal o la de la empresa.</summary>
+    public async Task<Guid?> EffectivePriceListAsync(Guid? customerId, Guid? registerId, CancellationToken ct)
+    {
+        // Priority is customer list, then register list, then the business default. A customer
+        // without a list falls through to the register.
+        if (customerId is not null)
+        {
+            var customer = await store.FirstOrDefaultAsync<Customer>(
+                store.Query<Customer>().Where(c => c.Id == customerId), ct);
+            if (customer?.PriceListId is not null)
+            {
+                return customer.PriceListId;
+            }
+        }
+
+        if (registerId is not null)
+        {
+            var register = await referenceData.RegisterAsync(registerId.Value, ct);
+            if (register.PriceListId is not null)
+            {
+                return register.PriceListId;
+            }
+        }
+
+        return (await referenceData.BusinessAsync(ct)).DefaultPriceListId;
+    }
+
+    /// <summary>Las listas que se ofrecen para elegir: las activas y las que aplican allí.</summary>
+    public async Task<IReadOnlyList<PriceList>> UsableListsAsync(Guid? branchId, CancellationToken ct) =>
+        (await store.ListAsync(store.Query<PriceList>()
+            .Where(l => l.IsActive)
+            .OrderBy(l => l.Name), ct))
+        .Where(l => l.AppliesIn(branchId)).ToList();
+
+    /// <summary>
+    /// Un precio por lista: primero el de la empresa y después el de cada lista
+    /// que aplica en la sucursal.
+    /// </summary>
+    public async Task<IReadOnlyList<(Guid? ListId, string Name, decimal Price, bool IsDefault, decimal? MinPrice)>>
+        ListPricesAsync(Product product, ProductPresentation? presentation, Guid? branchId, Guid? current, CancellationToken ct)
+    {
+        // The null entry stands for the business default. It is always the first row and the only
+        // one with IsDefault set.
+        var lists = new List<PriceList?> { null };
+        lists.AddRange(await UsableListsAsync(branchId, ct));
+
+        // Un solo viaje por cada tabla, no uno por lista.
+        var presentationId = presentation?.Id;
+        // At most one item per list may exist for this product. A duplicate PriceListId makes
+        // ToDictionary throw, and so does an item without a list.
+        var custom = (await store.ListAsync(store.Query<PriceListItem>()
+            .Where(i => i.ProductId == product.Id && i.VariantProductId == null), ct))
+            .ToDictionary(i => i.PriceListId!.Value);
+        // When there is no presentation this query matches the same items as the one above, but
+        // its result is only read when a presentation exists.
+        var variant = (await store.ListAsync(store.Query<PriceListItem>()
+            .Where(i => i.ProductId == product.Id && i.VariantProductId == presentationId), ct))
+            .ToDictionary(i => i.PriceListId!.Value);
+        // Products that other lists borrow their price from are loaded in one query, ahead of the
+        // loop.
+        var priceProductIds = lists.Where(l => l?.ProductPriceId is not null)
+            .Select(l => l!.ProductPriceId!.Value).ToList();
+        var products = (await store.ListAsync(store.Query<Product>()
+            .Where(p => priceProductIds.Contains(p.Id)), ct))
+            .ToDictionary(p => p.Id);
+        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
+
+        var result = new List<(Guid?, string, decimal, bool, decimal?)>();
+        foreach (var list in lists)
+        {
+            var name = list?.Name
+                       ?? (await referenceData.BusinessAsync(ct)).DefaultPriceListName;
+
+            // Rows without a presentation go through SalePriceAsync, so they are in legal currency
+            // and carry no floor.
+            if (presentation is null)
+            {
+                // El servicio central — igual que la caja, ni precio negativo.
+                var value = Math.Max(
+                    await SalePriceAsync(product, null, list?.Id, ct),
+                    0);
+                result.Add((list?.Id, name, value, list is null, null));
+                continue;
+            }
+
+            PriceListItem? item = null;
+            PriceListItem? variantItem = null;
+            var hasCustom = list is not null && custom.TryGetValue(list.Id, out item);
+            var hasVariant = list is not null && variant.TryGetValue(list.Id, out variantItem);
+            // El piso es por presentación. Con precio propio se respeta lo que
+            // se escribió; si no, se calcula con el margen de la lista.
+            decimal? price = hasVariant ? variantItem!.Price : hasCustom ? item!.Price : null;
+            decimal? floor = hasVariant ? variantItem!.MinPrice : hasCustom ? item!.MinPrice : null;
+            // Price and floor are computed from the list's margin only when no item gave a price.
+            // An item's floor is then replaced by the computed one.
+            if (list is not null && price is null)
+            {
+                // El descuento es por unidad del artículo — los packs se
+                // calculan sobre esa base y luego se pasan a la escala de la
+                // presentación.
+                var factor = presentation.Factor;
+                var priceProduct = list.ProductPriceId is { } priceProductId && products.TryGetValue(priceProductId, out var other) ? other : product;
+                // Example: a pack of 6 priced 600 gives a unit base of 100. If the list resolves
+                // that to 110, the pack price becomes 660, rounded to whole units.
+                var computed = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), priceProduct.Price / factor, priceProduct.Cost / factor);
+                if (computed is not null)
+                {
+                    price = Math.Round(computed.Value * factor, 0, MidpointRounding.AwayFromZero);
+                }
+                var chosenProduct = list.ProductPriceId is { } chosenProductId && products.TryGetValue(chosenProductId, out var otherProduct) ? otherProduct : product;
+                floor = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), chosenProduct.MinPrice / factor, chosenProduct.Cost / factor);
+                if (floor is not null)
+                {
+                    floor = Math.Round(floor.Value * factor, 0, MidpointRounding.AwayFromZero);
+                }
+            }
+
+            // With no list price, and always for the business row, the presentation costs the
+            // product price times its factor. Negative results are shown as 0.
+            var fallbackPrice = price ?? product.Price * presentation.Factor;
+            result.Add((list?.Id, name, Math.Max(fallbackPrice, 0),
+                list is null, floor));
+        }
+
+        return result;
+    }
+
+    /// <summary>La sucursal de una terminal, o la predeterminada si no hay terminal.</summary>
+    public async Task<Guid> BranchOfRegisterAsync(Guid? registerId, CancellationToken ct) =>
+        registerId is not null && registerId != Guid.Empty
+            ? (await referenceData.RegisterAsync(registerId.Value, ct)).BranchId
+            : (await referenceData.DefaultBranchAsync(ct)).Id;
+
+    public async Task<decimal> PriceForAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
+    {
+        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
+        var business = await referenceData.BusinessAsync(ct);
+        var policy = new ListResolutionPolicy(product.PriceMode(policy: business.PricePolicy));
+        // Se resuelve primero la cadena completa. El precio fijo del producto
+        // solo manda cuando la cadena no trae uno propio: las redondas de las
+        // pizzerías nacen con precio 0 y su precio vive en las presentaciones,
+        // así que probar el producto antes volvía inalcanzables las listas hijas.
+        var resolved = await PriceListService.ChainAsync(
+            store, policy, business, product, presentation, margins, priceListId, branchId, ct);
+
+        return resolved!.Value;
+    }
+
+    public async Task<decimal> SalePriceAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
+    {
+        var conversion = await referenceData.PriceConversionAsync(priceListId, ct);
+        return conversion.ToLegal(
+            await PriceForAsync(product, presentation, priceListId, ct, branchId));
+    }
+
+    public async Task<decimal> SaleQuantityPriceAsync(Product product, decimal quantity, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
+    {
+        // Quantity discounts apply to the price in the list's own currency, and conversion to
+        // legal currency comes last.
+        var priceInMoneda = await PriceForAsync(product, null, priceListId, ct, branchId);
+        var best = await QuantityPriceAsync(product.Id, quantity, priceInMoneda, ct, branchId);
+        var conversion = await referenceData.PriceConversionAsync(priceListId, ct);
+        return conversion.ToLegal(best);
+    }
+
+    public async Task<decimal> QuantityPriceAsync(Guid productId, decimal quantity, decimal price, CancellationToken ct, Guid? branchId = null)
+    {
+        // A zero or negative quantity gets no quantity discount.
+        if (quantity <= 0)
+        {
+            return price;
+        }
+
+        var best = price;
+        // Rules with no ProductId apply to every product. Branch filtering happens in memory after
+        // the query.
+        var today = (await store.ListAsync(store.Query<QuantityDiscount>()
+            .Where(q => (q.ProductId == null || q.ProductId == productId)
+                        && q.IsActive
+                        && q.MinQuantity <= quantity), ct)).Where(q => q.AppliesInBranch(branchId));
+        foreach (var rule in today)
+        {
+            // A ByQuantity rule subtracts a fixed amount. Otherwise the amount is a percentage
+            // rounded to whole units: 1990 at 15% gives 1691.5, which becomes 1692.
+            var candidate = rule.ByQuantity
+                ? price - rule.Amount
+                : Math.Round(price * (100 - rule.Amount) / 100, 0, MidpointRounding.AwayFromZero);
+            // Rules never stack. The lowest non-negative candidate wins, and a rule that would
+            // push the price below zero is ignored.
+            if (candidate < best && candidate >= 0)
+            {
+                best = candidate;
+            }
+        }
+
+        return best;
+    }
+
+    /// <summary>
+    /// La regla de happy hour vigente para un producto, con el nombre y
+    /// el precio ya calculados.
+    ///
+    /// La hora es la local del negocio — decidir el descuento con la hora del
+    /// servidor dependía de cómo estuviera configurado este.
+    /// </summary>
+    public async Task<(decimal Price, string Name)?> HappyHourAsync(Product product, CancellationToken ct,
+        IReadOnlyList<PriceRule>? rules = null, DateTime? localNow = null)
+    {
+        // Passing rules in avoids one query per product when many are priced together. Passing
+        // localNow fixes the moment used.
+        rules ??= await ActivePriceRulesAsync(ct);
+        if (rules.Count == 0)
+        {
+            return null;
+        }
+
+        var now = localNow ?? clock.ToLocal(clock.UtcNow, (await referenceData.BusinessAsync(ct)).TimeZoneId);
+
+        // Quantity rules are left to QuantityPriceAsync. Among matching rules the cheapest result
+        // wins.
+        var best = rules
+            .Where(r => !r.IsQuantityRule && r.IsActiveAt(now)
+                        && r.AppliesTo(product.Id, product.CategoryId, product.BrandId))
+            .Select(r => (Price: r.Apply(product.Price), r.Name))
+            .OrderBy(x => x.Price)
+            .FirstOrDefault();
+
+        // When no rule matches, FirstOrDefault yields a tuple with a null Name. A rule is returned
+        // only if it lowers the price strictly.
+        return best.Name is not null && best.Price < product.Price ? best : null;
+    }
+
+    public async Task<IReadOnlyList<PriceRule>> ActivePriceRulesAsync(CancellationToken ct) =>
+        await store.ListAsync(store.Query<PriceRule>().Where(r => r.IsActive), ct);
+
+    /// <summary>
+    /// Las reglas que aplican en una sucursal. Una caja de Santiago no debe
+    /// cobrar la promoción de la del aeropuerto, ni al revés.
+    /// </summary>
+    public async Task<IReadOnlyList<PriceRule>> ActivePriceRulesAsync(Guid? branchId, CancellationToken ct) =>
+        (await ActivePriceRulesAsync(ct)).Where(r => r.AppliesInBranch(branchId)).ToList();
+
+    /// <summary>
+    /// Consulta de un código — escanea código de barras, teclea en el buscador o
+    /// pide el detalle de un producto. La lista que aplica sale de la terminal.
+    /// </summary>
+    public async Task<ProductAvailabilityDto> GetAvailabilityAsync(Actor actor, string codeOrId, Guid? registerId, CancellationToken ct = default)
+    {
+        actor.Require("catalog.view");
+        var query = codeOrId.Trim();
+        Product? product = null;
+        if (!string.IsNullOrEmpty(query))
+        {
+            // Lookup order is exact barcode or code, then uppercased code, then PLU. A blank query
+            // goes straight to not found.
+            product = await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Barcode == query || p.Code == query), ct)
+                      ?? await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Code == query.ToUpper()), ct)
+                      ?? await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Plu == query), ct);
+        }
+        if (product is null)
+        {
+            throw new DomainException("product.not_found", "Producto inexistente.");
+        }
+
+        var policy = new SalePolicy(
+            ExpressMode: actor.Has("sales.express"),
+            InventoryPolicy: new InventoryPolicy(ConfigurationValue<bool>(paths.Inventory, "AllowNegative", false)),
+            MinMargin: ConfigurationValue<decimal?>(paths.Inventory, "MinMargin", null),
+            GlobalDiscountLimit: ConfigurationValue(paths.Pricing, "MaxGlobalDiscountPercent", 100m));
+        return Features.ProductMapper.ToAvailability(product, await CurrentPriceListAsync(registerId, ct), referenceData.PriceConversionAsync, cost => policy.ComputeMargin(product.Price, cost));
+    }
+
+    private static void RequireProductEdit(Actor actor)
+    {
+        // Either permission is enough. catalog.manage is demanded only when products.create is
+        // missing.
+        if (!actor.Has("products.create"))
+        {
+            actor.Require("catalog.manage");
+        }
+    }
+
+    /// <summary>Fija la receta de un producto (solo kit o compuesto).</summary>
+    public async Task<ProductDto> SetKitAsync(Actor actor, Guid productId, KitRequest request, CancellationToken ct = default)
+    {
+        RequireProductEdit(actor);
+        var product = await RequireAsync(productId, ct);
+        // A direct self-reference is rejected before any store query.
+        if (request.Components.Any(c => c.ComponentId == productId))
+        {
+            throw AppException.Conflict("kit.cycle", "Un producto no puede ser su propio componente.");
+        }
+
+        // El sobrecosto se ingresa al clásico, como todo precio; se persiste en
+        // la moneda legal.
+        var conversion = await referenceData.PriceConversionAsync(null, ct);
+        // Only Fixed amounts are money and get converted to legal currency. Other modifiers keep
+        // the amount as entered.
+        var components = request.Components
+            .Select(c => new KitComponent(c.ComponentId, c.Quantity,
+                c.Modifier == KitModifier.Fixed ? conversion.ToLegal(c.Amount) : c.Amount, c.Modifier));
+
+        // Tope de profundidad: sin acotar, un ciclo o una cadena larga hacían
+        // crecer la resolución en cada consulta o cobro.
+        var tree = await RecipeTreeAsync(request.Components.Select(c => c.ComponentId), ct);
+        // The product must not appear anywhere in the closure of its new components, or the recipe
+        // would contain itself.
+        if (tree.ContainsKey(productId))
+        {
+            throw AppException.Validation("bom.cycle", "La receta crea un ciclo: un componente no puede contenerse a sí mismo.");
+        }
+        // The check counts distinct products in the closure plus the product itself, so a recipe
+        // tree may hold at most six different products however they are nested.
+        if (tree.Keys.Append(productId).ToHashSet().Count > 6)
+        {
+            throw AppException.Validation("bom.too_deep", "La receta supera el cierre máximo de cinco niveles.");
+        }
+
+        // Nothing is changed on the product until every check has passed.
+        if (product.IsIntegratedManufacture)
+        {
+            product.MakeSaleRecipe();
+        }
+
+        product.SetKit(components);
+        await unitOfWork.SaveChangesAsync(ct);
+        return await GetProductAsync(productId, ct);
+    }
+
+    /// <summary>El cierre de la receta de un producto, por niveles.</summary>
+    internal async Task<Dictionary<Guid, Product>> RecipeTreeAsync(IEnumerable<Guid> roots, CancellationToken ct)
+    {
+        var found = new Dictionary<Guid, Product>();
+        var pending = roots.Distinct().ToList();
+        // Levels run from 0 to 6, and ids already found are filtered out of each batch. A cycle in
+        // stored recipes therefore stops instead of looping.
+        for (var level = 0; level <= 6 && pending.Count > 0; level++)
+        {
+            var batch = pending.Where(id => !found.ContainsKey(id)).ToList();
+            if (batch.Count == 0)
+            {
+                break;
+            }
+
+            foreach (var product in await store.ListAsync(store.Query<Product>().Where(p => batch.Contains(p.Id)), ct))
+            {
+                found[product.Id] = product;
+            }
+
+            // Only ids that were actually loaded are expanded. An unknown component id ends its
+            // branch without error.
+            pending = batch.Where(found.ContainsKey)
+                .SelectMany(id => found[id].Components.Select(c => c.ComponentId))
+                .ToList();
+        }
+
+        return found;
+    }
+
+    /// <summary>Quita la receta de un producto, dejándolo "estándar".</summary>
+    public async Task<ProductDto> RemoveKitAsync(Actor actor, Guid productId, CancellationToken ct = default)
+    {
+        RequireProductEdit(actor);
+        var product = await RequireAsync(productId, ct);
+        product.MakeStandard();
+        await unitOfWork.SaveChangesAsync(ct);
+        return await GetProductAsync(productId, ct);
+    }
+
+    /// <summary>Las combinaciones activas de una plantilla, con su stock.</summary>
+    public async Task<VariantMatrixDto> GetVariantsAsync(Guid templateId, CancellationToken ct = default)
+    {
+        var template = await RequireAsync(templateId, ct);
+        // Only templates have a matrix. Calling this on a variant or standard product throws.
+        if (template.Kind != ProductKind.Template)
+        {
+            throw AppException.Conflict("variant.not_template", $"{template.Name} no tiene matriz de variantes.");
+        }
+
+        var variants = await store.ListAsync(store.Query<Product>()
+            .Where(p => p.ParentId == templateId && p.DeletedUtc == null), ct);
+        var ids = variants.Select(v => v.Id).ToList();
+        var levels = await store.ListAsync(store.Query<Domain.Inventory.StockLevel>().Where(s => ids.Contains(s.ProductId)), ct);
+        // Stock is summed over every stock level of the variant, across branches. A variant with
+        // no levels shows 0.
+        var stock = levels.GroupBy(s => s.ProductId).ToDictionary(g => g.Key, g => g.Sum(s => s.Quantity));
+
+        var cells = variants.Select(v => new VariantCellDto(
+            v.Id, v.Code, v.Attribute1Value ?? "", v.Attribute2Value, v.Price, stock.GetValueOrDefault(v.Id),
+            v.Barcodes.Select(b => b.Code).ToList(), v.IsActive, v.Cost)).ToList();
+        return new VariantMatrixDto(template.Id, template.Code, template.Name,
+            template.Attribute1Name ?? "", template.Values1, template.Attribute2Name, template.Values2, cells);
+    }
+
+    /// <summary>Genera el producto con sus variantes (atributos x valores).</summary>
+    public async Task<VariantMatrixDto> SetVariantMatrixAsync(Actor actor, Guid productId, VariantMatrixRequest request,
+        CancellationToken ct = default)
+    {
+        RequireProductEdit(actor);
+        var template = await RequireAsync(productId, ct);
+        var category = await RequireAsync(template.CategoryId, ct);
+        // Values are trimmed and blank entries dropped before any check.
+        var axis1 = request.Values1.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
+        var axis2 = request.Values2.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
+        var hasAttr2 = !string.IsNullOrWhiteSpace(request.Attribute2Name);
+        // The size rule compares the trimmed name case-insensitively and runs before the
+        // empty-matrix check.
+        if (request.Attribute1Name.Trim().ToUpperInvariant() == "TALLE" && axis1.Count == 1)
+        {
+            throw AppException.Validation("variants.single_axis",
+                "Un único valor de talle se vendería como talle 1. Para productos lisos use Talle y Color, o cargue un producto de stock final.");
+        }
+        // Sin valores o sin nombre de atributo no hay combinaciones que generar.
+        if (axis1.Count == 0 || request.Attribute1Name.Trim().Length == 0)
+        {
+            throw AppException.Conflict("variant.no_matrix", "Debe indicar el atributo y al menos un valor.");
+        }
+
+        // Un atributo sin valores para el segundo eje no genera nada, y la matriz
+        // termina vacía en silencio. Se rechaza en vez de guardar una plantilla que
+        // no produce ninguna combinación.
+        if (hasAttr2 && axis2.Count == 0)
+        {
+            throw AppException.Conflict("variant.no_matrix",
+                $"El atributo \"{request.Attribute2Name!.Trim()}\" no trae valores.");
+        }
+
+        // The template takes its new axes before old children are retired. Everything is saved
+        // together at the end.
+        template.BecomeTemplate(request.Attribute1Name.Trim(), axis1,
+            hasAttr2 ? request.Attribute2Name!.Trim() : null, axis2);
+
+        // Igual que con los kits: se ingresa al clásico, se persiste en legal.
+        var conversion = await referenceData.PriceConversionAsync(null, ct);
+
+        // Reemplaza la matriz: lo anterior se retira antes de generar lo nuevo.
+        var obsolete = await store.ListAsync(store.Query<Product>().Where(p => p.ParentId == productId), ct);
+        foreach (var old in obsolete)
+        {
+            old.Delete();
+            await unitOfWork.Stock.ZeroAsync(old.Id, actor.BranchId, ct);
+        }
+
+        // Las cantidades del armado llegan por combinación, no como un stock
+        // inicial genérico. Se aplican una vez que el producto ya existe.
+        var quantities = await AppliedQuantitiesAsync(request.InitialQuantities, ct);
+
+        // The cross product runs size-major: sizes S,M with colours Red,Blue give S/Red, S/Blue,
+        // M/Red, M/Blue.
+        var axes = hasAttr2
+            ? axis1.SelectMany(v => axis2.Select(w => (A: v, B: (string?)w)))
+            : axis1.Select(v => (A: v, B: (string?)null));
+        // Segmentos de código de cada variante generada, para el GTIN propio.
+        var segments = new Dictionary<Guid, string?>();
+        // El resultado dice qué se saltó, por combinación y por código tomado.
+        var skipped = new List<VariantSkipDto>();
+        foreach (var pair in axes)
+        {
+            var label = pair.B is null ? pair.A : $"{pair.A} / {pair.B}";
+            // Dos productos con el mismo código dejan de leerse en el escáner,
+            // por lo que cada combinación lleva uno propio.
+            string code;
+            if (pair.B is null)
+            {
+                // A single-axis code is looked up in Codes by the value itself.
+                if (request.Codes.TryGetValue(pair.A, out var typed) && !string.IsNullOrWhiteSpace(typed))
+                {
+                    code = typed.Trim();
+                }
+                else
+                {
+                    code = NextCode(category.Prefix, pair.A);
+                }
+            }
+            else
+            {
+                const string Key = Backlog.MatrixCodes.CellKey;
+                var pairKey = Backlog.MatrixCodes.For(pair.A, pair.B, "");
+                // For two axes a code typed for the whole cell wins. Next comes a size code and a
+                // colour code joined by CellKey.
+                if (request.Codes.TryGetValue(pairKey, out var typedCell) && !string.IsNullOrWhiteSpace(typedCell))
+                {
+                    code = typedCell.Trim();
+                }
+                else if (request.Codes.TryGetValue(pair.A, out var typedSize) && request.Codes.TryGetValue(pair.B, out var typedColor)
+                         && !string.IsNullOrWhiteSpace(typedSize) && !string.IsNullOrWhiteSpace(typedColor))
+                {
+                    code = typedSize.Trim() + Key + typedColor.Trim();
+                }
+                else
+                {
+                    // This is reached when no full pair of typed codes exists. The code is
+                    // generated from the category prefix, with a typed cell value kept as its
+                    // first segment when present.
+                    code = typedCell is { Length: > 0 }
+                        ? typedCell.Trim() + Key + NextCode(category.Prefix, pair.B ?? "")
+                        : NextCode(category.Prefix, $"{pair.A}{Key}{pair.B}");
+                }
+            }
+
+            // Un código tomado por otro producto no se pisa: esa variante se salta
+            // y queda informada, en vez de tapar en silencio el código ajeno.
+            if (await store.AnyAsync(store.Query<Product>().Where(p => p.Code == code && p.DeletedUtc == null), ct))
+            {
+                skipped.Add(new VariantSkipDto(label, $"El código {code} ya pertenece a otro producto."));
+                continue;
+            }
+
+            // The price is entered in the classic currency and stored in legal currency, like kit
+            // surcharges.
+            var variant = Product.Create(code, template.Name, template.CategoryId, template.Unit,
+                template.SaleMode, template.TaxRateId, conversion.ToLegal(template.Price),
+                template.Cost, template.Stock, template.MinStock, template.IsActive, template.IsQuickAccess);
+            // Cada hija parte con la misma regla de precio que la plantilla, y el
+            // mismo piso de rentabilidad.
+            variant.ConfigurePricing(PricingRules.Restore(template.PriceSource, template.PriceFactor,
+                template.PriceMargin, template.PriceRounding, template.RoundingTarget,
+                template.PriceListId, template.ChildPriceFactor, template.ChildPriceMargin,
+                template.ChildPriceRounding, template.ChildRoundingTarget, template.ChildPriceSource,
+                template.MinPrice));
+            variant.BecomeVariant(template.Id, pair.A, pair.B);
+
+            // El sufijo de la combinación va aparte del código principal.
+            var suffixCode = NextCode(category.Prefix, $"{pair.A}|{pair.B}");
+            variant.ReplaceBarcodes(new[]
+            {
+                new ProductBarcode(code, true),
+                new ProductBarcode(suffixCode, false)
+            });
+            if (template.ActivityMode == ManufacturingActivityMode.Inactive)
+            {
+                variant.ConfigureManufacture(ManufacturingActivityMode.Active,
+                    template.ManufacturingBatchQuantity, template.ManufacturingRecipeSelection,
+                    template.RecipeExplosionPolicy, template.ManufacturingExtraCost,
+                    template.ConsumesMaterials, template.MaterialsConsumptionSource);
+            }
+
+            segments[variant.Id] = pair.B is null ? pair.A : $"{pair.A}{Backlog.MatrixCodes.CellKey}{pair.B}";
+            await unitOfWork.Products.AddAsync(variant, ct);
+
+            // Quantities are keyed by (first value, second value or ""). Only positive quantities
+            // touch stock, and the product's own stock figure is synced afterwards.
+            if (quantities.TryGetValue((pair.A, pair.B ?? ""), out var quantity) && quantity > 0)
+            {
+                var stock = await unitOfWork.Stock.LockAsync(variant.Id, actor.BranchId, ct);
+                stock.Adjust(quantity, actor.UserId);
+                variant.SyncStock(stock.Quantity);
+            }
+        }
+
+        // El GTIN del artículo, fijado y con su dígito generado.
+        var products = await store.ListAsync(store.Query<Product>().Where(p => p.ParentId == productId), ct);
+        Backlog.MatrixGtins.Fix(template, products, segments, () => clock.Next("gtin"));
+
+        await unitOfWork.SaveChangesAsync(ct);
+        var view = await GetVariantsAsync(productId, ct);
+        // Skipped is set only when something was actually skipped.
+        return skipped.Count == 0 ? view : view with { Skipped = skipped };
+    }
+
+    /// <summary>Edita una combinación: precio y si está activa.</summary>
+    public async Task<VariantMatrixDto> UpdateVariantAsync(Actor actor, Guid variantId, UpdateVariantRequest r,
+        CancellationToken ct = default)
+    {
+        RequireProductEdit(actor);
+        var variant = await RequireAsync(variantId, ct);
+        // Only products with a parent template can be edited here.
+        var templateId = variant.ParentId ?? throw AppException.Conflict("variant.not_variant", "El producto no es una variante.");
+
+        var barcodes = string.IsNullOrWhiteSpace(r.Barcode) ? new List<string>() : new List<string> { r.Barcode.Trim() };
+        // The new barcode must not belong to another product. This variant's own codes are
+        // excluded from the check.
+        await EnsureBarcodesFreeAsync(barcodes, variantId, ct);
+
+        // A price change is audited only when the value really differs.
+        if (variant.Price != r.Price)
+        {
+            auditLog.Add(new AuditEntry(clock.UtcNow, "catalog.price_changed", actor.UserId, null, actor.Terminal,
+                $"{variant.Code} {variant.Name}: {variant.Price:N0} → {r.Price:N0}", null));
+        }
+        variant.Update(variant.Code, variant.Name, variant.CategoryId, variant.Unit,
+            variant.SaleMode, variant.TaxRateId, r.Price, true, r.IsActive, variant.IsQuickAccess);
+        // With a typed barcode the list becomes just that code. A null Barcode keeps the current
+        // codes, but an empty or blank string clears them all, because the Where filter then drops
+        // every existing code.
+        variant.SetBarcodes(barcodes.Count > 0 ? barcodes : variant.Barcodes.Select(b => b.Code).Where(_ => r.Barcode is null).ToList());
+        await unitOfWork.SaveChangesAsync(ct);
+        return await GetVariantsAsync(templateId, ct);
+    }
+}

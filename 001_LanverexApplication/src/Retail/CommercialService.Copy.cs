@@ -1,0 +1,382 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Contracts;
+using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Application.Retail;
+
+public sealed partial class CommercialService(
+    IDataStore data, IUnitOfWork uow, ITransactionRunner tx, INumberAllocator numbers, IAuditLog audit,
+    IClock clock, AuthorizationGuard guard, ReferenceData reference, CatalogService catalog, PosService pos,
+    InventoryService inventory)
+{
+    /// <summary>Guarda una cotización o presupuesto a partir del borrador de la hoja de
+    /// productos, dentro de una sola transacción, y devuelve el documento guardado.</summary>
+    public async Task<QuoteDto> SaveQuoteFromDraftAsync(Actor actor, Guid draftId,
+        SaveQuoteRequest r, CancellationToken ct = default)
+    {
+        var id = await tx.RunAsync(async () =>
+        {
+            var session = await pos.AnyOpenSessionByBranchAsync(actor.BranchId, ct);
+            var registerId = session?.CashRegisterId ?? actor.RegisterId;
+            // Caso especial: una cotización guardada se puede abrir de nuevo
+            // (convertir a presupuesto, etc.) sin cambiar su número.
+            if (registerId is null && r.ExistingQuoteId is Guid reopenId
+                    && await data.FirstOrDefaultAsync(
+                        data.Query<Quote>().Where(q => q.Id == reopenId && q.BranchId == actor.BranchId), ct) != null)
+                registerId = Guid.Empty;
+            var created = await SaveDraftQuoteAsync(actor, draftId, r, registerId, isQuote: true, ct);
+            return created.Id;
+        }, ct);
+        return await GetQuoteAsync(id, ct);
+    }
+
+    /// <summary>Cotización rápida a partir de las líneas de la hoja, sin pasar por un
+    /// borrador: valida los descuentos, asigna el número y guarda el documento en una
+    /// sola transacción.</summary>
+    public async Task<QuoteDto> CreateQuoteAsync(Actor actor, SaveQuoteSheetRequest r,
+        CancellationToken ct = default)
+    {
+        actor.Require(QuotePermission(r.Type));
+        if (r.Lines.Count == 0)
+            throw new AppException(AppErrorKind.Validation, "quote.empty", "No hay productos para cotizar.");
+        if (r.Lines.Any(l => l.DiscountPercent is < 0 or > 100) || r.TotalDiscountPercent is < 0 or > 100)
+            throw new AppException(AppErrorKind.Validation, "quote.discount", "Los descuentos deben estar entre 0 y 100 %.");
+        if (r.Lines.Any(l => l.DiscountPercent > 0) || r.TotalDiscountPercent > 0)
+            actor.Require("sales.discount");
+
+        var id = await tx.RunAsync(async () =>
+        {
+            var session = await pos.AnyOpenSessionByBranchAsync(actor.BranchId, ct);
+            var serie = await numbers.NextForBranchAsync(QuoteSeriesFor(r.Type), actor.BranchId, ct);
+            var quote = new Quote(QuoteTypeMapper.ToKind(r.Type), serie.Number, clock.UtcNow, Guid.Empty,
+                session?.Id, actor.UserId, actor.DisplayName,
+                r.CustomerId, r.CustomerName, r.CustomerDocument, r.CustomerPhone, r.CustomerEmail, null);
+            quote.SetSite(actor.BranchId, actor.WarehouseId);
+            await ApplyNotesAsync(quote, r.Notes, ct);
+            await reference.StampCurrenciesAsync(quote, r.CurrencyId, ct);
+            await AddSheetQuoteLinesAsync(quote, r.Lines, r.TotalDiscountPercent, ct);
+            quote.SetValidityDays(r.ValidDays ?? serie.ValidityDays);
+            quote.Seal(actor.UserId, r.CreatedByName);
+            data.Add(quote);
+
+            audit.Add(new AuditEntry(clock.UtcNow, "document.saved", actor.UserId, null, actor.Terminal,
+                $"Se guardó {QuoteTypeMapper.ToKind(r.Type)} {serie.Number}.", null));
+            await uow.SaveChangesAsync(ct);
+            return quote.Id;
+        }, ct);
+        return await GetQuoteAsync(id, ct);
+    }
+
+    /// <summary>Precio de venta efectivo de un producto para un cliente (según su lista
+    /// de precios) y el porcentaje de impuesto del producto. Consulta de solo lectura.</summary>
+    public async Task<CustomerPriceDto> GetCustomerPriceAsync(Guid productId, Guid? customerId,
+        CancellationToken ct = default)
+    {
+        var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == productId), ct)
+            ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
+        var list = await catalog.EffectivePriceListAsync(customerId, null, ct);
+        var tax = await data.FirstOrDefaultAsync(data.Query<TaxRate>().Where(t => t.Id == product.TaxRateId), ct);
+        var price = await catalog.SalePriceAsync(product, null, list, ct);
+        return new CustomerPriceDto(product.Id, price, tax?.Percent ?? 0);
+    }
+
+    public async Task<IReadOnlyList<QuoteDto>> GetQuotesAsync(bool openOnly, string? search,
+        QuoteType? type = null, CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, int take = 300)
+    {
+        var q = data.Query<Quote>();
+        if (openOnly) q = q.Where(x => x.Status == QuoteStatus.Draft);
+        if (type is { } t)
+        {
+            var kind = QuoteTypeMapper.ToKind(t);
+            q = q.Where(x => x.Kind == kind);
+        }
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            search = search.Trim();
+            q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search));
+        }
+        var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
+        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Draft || x.DateUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Draft || x.DateUtc < tu);
+        var business = await reference.BusinessAsync(ct);
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.DateUtc), ct, cap: PosService.BackofficeReportCap(take));
+        var filas = new List<QuoteDto>(rows.Count);
+        foreach (var row in rows)
+        {
+            var caja = await data.FirstOrDefaultAsync(data.Query<CashSession>().Where(s => s.Id == row.CashSessionId), ct);
+            filas.Add(ToDto(row, Today(business), await SourceDocumentAsync(row, ct),
+                caja?.Number ?? row.CashSessionNumber, caja?.TerminalName ?? row.CashSessionTerminal));
+        }
+        return filas;
+    }
+
+    public async Task<QuoteDto> GetQuoteAsync(Guid id, CancellationToken ct = default)
+    {
+        var quote = await RequireQuoteAsync(id, ct);
+        var business = await reference.BusinessAsync(ct);
+        return ToDto(quote, Today(business));
+    }
+
+    /// <summary>Carga un documento guardado en su borrador: pasa a ser el trabajo actual
+    /// (cliente, líneas, totales e impuesto) para cerrar la venta o editarlo.</summary>
+    public async Task<DraftDto> LoadQuoteAsync(Actor actor, Guid draftId, Guid quoteId, CancellationToken ct = default)
+        => await LoadDocumentAsync(actor, draftId, await RequireQuoteAsync(quoteId, ct), ct);
+
+    /// <summary>Anula un presupuesto/cotización.</summary>
+    public async Task<QuoteDto> CancelQuoteAsync(Actor actor, Guid id, CancellationToken ct = default)
+    {
+        await tx.RunAsync(async () =>
+        {
+            var quote = await data.FirstOrDefaultAsync(
+                data.Query<Quote>().Where(x => x.Id == id), ct, required: true);
+            quote!.Cancel(clock.UtcNow);
+            audit.Add(new AuditEntry(clock.UtcNow, "document.cancelled", actor.UserId, null, actor.Terminal,
+                $"{quote.Number}: anulado.", null));
+            await uow.SaveChangesAsync(ct);
+            return 0;
+        }, ct);
+        return await GetQuoteAsync(id, ct);
+    }
+
+    private static string QuotePermission(QuoteType type) =>
+        type == QuoteType.Order ? "sales.orders" : "sales.quotes";
+
+    // -------------------------------------------------------------- Layaways --
+
+    /// <summary>Crea un apartado a partir del borrador: descuenta inventario sin cerrar
+    /// la venta; el cliente paga en abonos y al liquidar se convierte en una venta.</summary>
+    public async Task<LayawayDto> CreateLayawayFromDraftAsync(Actor actor, Guid draftId, CreateLayawayRequest r,
+        CancellationToken ct = default)
+    {
+        actor.Require("sales.layaways");
+        var id = await tx.RunAsync(async () =>
+            await CreateLayawayAsync(actor, draftId, r, ct), ct);
+        return await GetLayawayAsync(id, ct);
+    }
+
+    public async Task<IReadOnlyList<LayawayDto>> GetLayawaysAsync(bool openOnly, string? search,
+        CancellationToken ct = default, LayawayStage? stage = null, DateOnly? from = null, DateOnly? to = null,
+        int take = 300)
+    {
+        var q = await LayawayQueryAsync(search, from, to, ct);
+        if (openOnly) q = q.Where(x => x.Status == LayawayStatus.Active);
+        if (stage is { } s) q = q.Where(x => Stage(x) == s);
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
+        var out2 = new List<LayawayDto>(rows.Count);
+        foreach (var layaway in rows) out2.Add(await ToDtoAsync(layaway, ct));
+        return out2;
+    }
+
+    /// <summary>Cuentas del listado de apartados: cuántos hay por etapa con la misma
+    /// búsqueda/rango de fechas. Carga las filas del rango y aplica la misma
+    /// <see cref="Stage"/> que pinta la columna.</summary>
+    public async Task<LayawayCountsDto> GetLayawayCountsAsync(string? search, DateOnly? from, DateOnly? to,
+        CancellationToken ct = default)
+    {
+        var q = await LayawayQueryAsync(search, from, to, ct);
+        var layaways = await data.ListAsync(q, ct);
+        var c = new LayawayCountsDto();
+        foreach (var layaway in layaways)
+        {
+            switch (Stage(layaway))
+            {
+                case LayawayStage.Prendado: c = c with { Prendados = c.Prendados + 1 }; break;
+                case LayawayStage.ReadyToPayOff: c = c with { ReadyToPayOff = c.ReadyToPayOff + 1 }; break;
+                case LayawayStage.PendingPickup: c = c with { PendingPickup = c.PendingPickup + 1 }; break;
+                case LayawayStage.Closed: c = c with { Closed = c.Closed + 1 }; break;
+            }
+        }
+        return c;
+    }
+
+    /// <summary>Base del filtro de apartados: búsqueda por número, cliente o documento,
+    /// y rango de fechas sobre el cierre.</summary>
+    private async Task<IQueryable<Layaway>> LayawayQueryAsync(string? search, DateOnly? from, DateOnly? to,
+        CancellationToken ct)
+    {
+        var q = data.Query<Layaway>();
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            search = search.Trim();
+            q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search)
+                || x.CustomerDocument.StartsWith(search));
+        }
+        var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
+        // Los activos entran siempre; los cerrados, por su fecha de cierre.
+        if (fu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Active || x.ClosedUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Active || x.ClosedUtc < tu);
+        return q;
+    }
+
+    public async Task<LayawayDto> GetLayawayAsync(Guid id, CancellationToken ct = default)
+    {
+        var layaway = await RequireLayawayAsync(id, ct);
+        return await ToDtoAsync(layaway, ct);
+    }
+
+    public async Task<LayawayDto> PayLayawayAsync(Actor actor, Guid id, ReceivePaymentRequest r,
+        CancellationToken ct = default)
+    {
+        actor.Require("sales.layaways");
+        await tx.RunAsync(async () =>
+        {
+            var layaway = await LockLayawayAsync(id, ct);
+            if (layaway.Status != LayawayStatus.Active)
+                throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
+            var session = await OpenSessionAsync(r.RegisterId, ct);
+            await RecordPaymentAsync(layaway, actor, r, session, LayawayMovementType.Payment, ct);
+            layaway.RegisterPayment(r.Amount);
+            data.Add(new LayawayPayment(layaway.Id, r.Amount, layaway.Balance, r.Method,
+                ((Tender)r.Tender).EffectiveRounding, new DateOnly(1900, 1, 1),
+                r.Reference, r.Notes, clock.UtcNow, actor.UserId));
+            audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_payment", actor.UserId,
+                null, actor.Terminal, $"{layaway.Number}: {r.Amount:N0}", null));
+            await uow.SaveChangesAsync(ct);
+            return 0;
+        }, ct);
+        return await GetLayawayAsync(id, ct);
+    }
+
+    /// <summary>Liquida el apartado: exige saldo cero y convierte los renglones en una venta.</summary>
+    public async Task<SaleDto> CompleteLayawayAsync(Actor actor, Guid id, Guid registerId, CancellationToken ct = default)
+    {
+        actor.Require("sales.layaways");
+        var saleId = await tx.RunAsync(async () =>
+        {
+            var layaway = await LockLayawayAsync(id, ct);
+            if (layaway.Status != LayawayStatus.Active)
+                throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
+            if (layaway.Balance != 0)
+                throw AppException.Conflict("layaway.balance", $"Falta pagar {layaway.Balance:N0} para entregar el apartado.");
+
+            var session = await OpenSessionAsync(registerId, ct);
+            var number = await numbers.NextForBranchAsync(SeriesKind.Sale, session.BranchId, ct);
+            var sale = new Sale(SaleKind.Sale, number, clock.UtcNow, registerId, session.Id,
+                actor.UserId, actor.DisplayName, layaway.CustomerId, layaway.CustomerName, layaway.CustomerDocument);
+            sale.SetSite(session.BranchId, layaway.WarehouseId);
+            await reference.StampCurrenciesAsync(sale, null, ct);
+            await AddDocumentLinesAsync(sale, layaway.Lines, layaway.Id, ct);
+            sale.SetSource(layaway.Number);
+            sale.AddOtherPayment(PaymentMethod.PartialPayment, layaway.Paid,
+                "Abonos del apartado", layaway.Number, layaway.Id);
+            sale.Seal();
+            layaway.Complete(sale.Id, number, clock.UtcNow);
+            data.Add(sale);
+            await pos.QueueFiscalDeviceAsync(sale, ct);
+            audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_completed", actor.UserId, null, actor.Terminal,
+                $"{layaway.Number} → {number}", null));
+            await uow.SaveChangesAsync(ct);
+            return sale.Id;
+        }, ct);
+        return await pos.GetSaleAsync(saleId, ct);
+    }
+
+    /// <summary>Cancela el apartado y devuelve el inventario. Los abonos se reembolsan según lo declarado.</summary>
+    public async Task<LayawayDto> CancelLayawayAsync(Actor actor, Guid id, CancelLayawayRequest r,
+        CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(r.Reason))
+            throw new AppException(AppErrorKind.Validation, "layaway.reason", "Indique el motivo de la anulación.");
+        string? giftCode = null;
+        await tx.RunAsync(async () =>
+        {
+            var layaway = await LockLayawayAsync(id, ct);
+            if (layaway.Status != LayawayStatus.Active)
+                throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
+            var authorized = await guard.RequireAsync(actor, "sales.void", r.AuthorizationId,
+                "sales.return", ct);
+
+            if (layaway.Paid > 0)
+            {
+                if (r.Refund == LayawayRefund.ToGiftCard)
+                {
+                    giftCode = await NewGiftCodeAsync(ct);
+                    var card = new GiftCard(giftCode, GiftCardKind.Deposit, layaway.Paid,
+                        null, layaway.CustomerId, clock.UtcNow);
+                    data.Add(card);
+                    data.Add(new GiftCardMovement(card.Id, clock.UtcNow, layaway.Paid, layaway.Paid,
+                        layaway.Number, actor.UserId));
+                }
+                else
+                {
+                    var session = await OpenSessionAsync(r.RegisterId, ct);
+                    data.Add(new CashMovement(session.Id, CashMovementType.Withdrawal, layaway.Paid,
+                        $"Devolución de abonos {layaway.Number}: {r.Reason.Trim()}", actor.UserId,
+                        actor.DisplayName, clock.UtcNow, true));
+                }
+            }
+            layaway.Cancel(clock.UtcNow);
+            // Reingresa lo que el apartado sacó del inventario, por producto, bodega y lote.
+            var layawayIssues = (await data.ListAsync(data.Query<StockMovement>()
+                    .Where(m => m.DocumentId == layaway.Id && m.Type == MovementType.Layaway), ct))
+                .GroupBy(m => new { m.ProductId, m.WarehouseId, m.LotId })
+                .Select(g => new { g.Key.ProductId, g.Key.WarehouseId, g.Key.LotId,
+                    Quantity = -g.Sum(m => m.Quantity), Value = -g.Sum(m => m.Quantity * m.UnitCost) })
+                .Where(x => x.Quantity > 0)
+                .ToList();
+            foreach (var issue in layawayIssues)
+            {
+                var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == issue.ProductId), ct);
+                if (product is null) continue;
+                // Las series del producto vuelven con la devolución.
+                var movedSerials = await data.ListAsync(data.Query<SerialItem>()
+                    .Where(s => s.ProductId == product.Id && s.SaleId == layaway.Id)
+                    .Select(s => s.Serial), ct);
+                var unitCost = Math.Round(issue.Value / issue.Quantity, 4);
+                await inventory.RecordAsync(product, issue.WarehouseId, MovementType.LayawayReturn, issue.Quantity,
+                    unitCost,
+                    layaway.Number, layaway.Id, null, actor.UserId, ct,
+                    new StockOptions(Lot: issue.LotId,
+                        Serials: movedSerials.Count > 0 ? movedSerials : null,
+                        CostPerSerial: unitCost));
+            }
+            audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_cancelled", actor.UserId, authorized, actor.Terminal,
+                $"{layaway.Number}: {r.Reason.Trim()} (abonado {layaway.Paid:N0})", null));
+            await uow.SaveChangesAsync(ct);
+            return 0;
+        }, ct);
+        return await GetLayawayAsync(id, ct) with { RefundGiftCardCode = giftCode };
+    }
+
+    // ---------------------------------------------------- Cta. cte. clientes --
+
+    /// <summary>Estado de cuenta de un cliente: saldo y movimientos.</summary>
+    public async Task<CustomerAccountDto> GetCustomerAccountAsync(Guid customerId, CancellationToken ct = default)
+    {
+        var customer = await RequireCustomerAsync(customerId, ct);
+        var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customerId)
+            .OrderByDescending(e => e.DateUtc), ct, cap: 500);
+        var balance = await pos.CustomerBalanceAsync(customerId, ct);
+        var rows = entries.Select(e => new AccountEntryDto(e.Id, e.DateUtc, e.Kind, e.Amount, e.Number, e.DueUtc)).ToList();
+        var creditAvailable = Math.Max(0, customer.CreditLimit - balance);
+        return new CustomerAccountDto(customerId, balance, customer.CreditLimit, creditAvailable, rows,
+            await pos.CustomerLoyaltyAsync(customerId, ct));
+    }
+
+    /// <summary>Abono a la cuenta de un cliente. No puede dejar el saldo a favor.</summary>
+    public async Task<ReceiptDto> PayCustomerAccountAsync(Actor actor, Guid customerId, ReceivePaymentRequest r,
+        CancellationToken ct = default)
+    {
+        actor.Require("sales.credit");
+        var receiptId = await tx.RunAsync(async () =>
+        {
+            await data.LockIdAsync<Customer>(customerId, ct, false);
+            var customer = await RequireCustomerAsync(customerId, ct);
+            var balance = await pos.CustomerBalanceAsync(customer.Id, ct);
+            if (balance <= 0) throw AppException.Conflict("account.no_debt", $"{customer.Name} no tiene saldo pendiente.");
+            if (r.Amount > balance) throw new AppException(AppErrorKind.Validation, "account.overpaid",
+                $"El abono supera la deuda ({balance:N0}).");
+            var receipt = await ReceiveAsync(actor, r, ReceiptPurpose.OnAccount, customer.Id, customer.Id, null, ct);
+            data.Add(new AccountEntry(customer.Id, clock.UtcNow, AccountEntryKind.Payment, r.Amount, receipt.Number, receipt.Id, null, actor.UserId));
+            await uow.SaveChangesAsync(ct);
+            return receipt.Id;
+        }, ct);
+        return (await ReceiptsAsync(data.Query<CashReceipt>().Where(x => x.Id == receiptId), ct))[0];
+    }
+}

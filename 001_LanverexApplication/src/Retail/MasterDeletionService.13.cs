@@ -1,0 +1,128 @@
+using System.Linq;
+
+using System.Linq.Expressions;
+using Lanverex.Application.Abstractions;
+
+using Lanverex.Domain.Integrations;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Application.Retail;
+
+public sealed partial class MasterDeletionService
+{
+    /// <summary>
+    /// What deleting a bodega would cost — its blockers (open business it would orphan), whether its
+    /// history keeps it, and a delete delegate that re-runs the same checks.
+    /// </summary>
+    public async Task<Plan> Preview(Guid id, Actor actor, CancellationToken ct)
+    {
+        // An already retired warehouse counts as not found, so deleting it a second time fails
+        // here.
+        var warehouse = await _data.FirstOrDefaultAsync(_data.Query<Warehouse>()
+            .Where(w => w.Id == id && w.DeletedUtc == null), ct)
+            ?? throw AppException.NotFound("warehouse.not_found", "La bodega no existe.");
+
+        var blockers = new List<string>();
+        // The default warehouse blocks on its own, whatever else it holds.
+        if (warehouse.IsDefault)
+            blockers.Add("es la bodega de donde vende su sucursal; marque otra como bodega de venta primero");
+        // Any nonzero quantity blocks, negative included. The number shown is the count of stock
+        // rows.
+        var stock = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
+        if (stock > 0) blockers.Add($"tiene existencias de {stock} producto(s); trasládelas o déjelas en 0");
+        bool serials = await _data.AnyAsync(_data.Query<SerialItem>()
+            .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.Available || s.Status == SerialStatus.Reserved
+                || s.Status == SerialStatus.InRepair)), ct);
+        if (serials) blockers.Add("tiene seriales disponibles");
+        bool transfer = await _data.AnyAsync(_data.Query<StockTransfer>()
+            .Where(t => (int)t.Status == 1 && (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct);
+        if (transfer) blockers.Add("tiene un traslado en tránsito");
+        bool count = await _data.AnyAsync(_data.Query<PhysicalCount>()
+            .Where(c => c.WarehouseId == id && (int)c.Status == 1), ct);
+        if (count) blockers.Add("tiene un conteo físico abierto");
+        bool po = await _data.AnyAsync(_data.Query<PurchaseOrder>()
+            .Where(o => o.WarehouseId == id && ((int)o.Status == 1 || (int)o.Status == 2 || (int)o.Status == 3)), ct);
+        if (po) blockers.Add("tiene una orden de compra abierta");
+        bool layaway = await _data.AnyAsync(_data.Query<Layaway>()
+            .Where(l => l.WarehouseId == id && (int)l.Status == 1), ct);
+        if (layaway) blockers.Add("tiene un apartado vigente");
+        // Only unrevoked integrations with a warehouse list are loaded. Membership is tested in
+        // memory, and at most three names go into the message.
+        var integrations = await _data.ListAsync(_data.Query<Integration>()
+            .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
+        var buffer = integrations.Where(i => i.WarehouseIds!.Contains(id)).Select(i => i.Name).Take(3).ToList();
+        if (buffer.Count > 0) blockers.Add($"es la única bodega de la integración {string.Join(", ", buffer)}; asígnele otra");
+        // Stops at the first history source it finds. This only decides retire versus delete and
+        // never blocks.
+        bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id), ct)
+            || await _data.AnyAsync(_data.Query<StockTransfer>().Where(t => t.FromWarehouseId == id || t.ToWarehouseId == id), ct)
+            || await _data.AnyAsync(_data.Query<PurchaseOrder>().Where(o => o.WarehouseId == id), ct)
+            || await _data.AnyAsync(_data.Query<PhysicalCount>().Where(c => c.WarehouseId == id), ct)
+            || await _data.AnyAsync(_data.Query<Layaway>().Where(l => l.WarehouseId == id), ct)
+            || await _data.AnyAsync(_data.Query<SerialItem>().Where(s => s.WarehouseId == id), ct);
+        return new Plan(warehouse.Name, blockers, keeps, ApplyAsync, 0, null);
+
+        // Runs later than the preview, so it re-reads the warehouse and repeats every blocker
+        // check instead of trusting the preview's list. Anything opened in between becomes a
+        // conflict. It also uses the cancellation token that was given to Preview.
+        async Task ApplyAsync()
+        {
+            var target = await _data.FirstOrDefaultAsync(_data.Query<Warehouse>()
+                .Where(w => w.Id == id && w.DeletedUtc == null), ct)
+                ?? throw AppException.NotFound("warehouse.not_found", "La bodega no existe.");
+            var re = new List<string>();
+            if (target.IsDefault) re.Add("es la bodega de donde vende su sucursal; marque otra como bodega de venta primero");
+            var re1 = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
+            if (re1 > 0) re.Add($"tiene existencias de {re1} producto(s); trasládelas o déjelas en 0");
+            bool re2 = await _data.AnyAsync(_data.Query<SerialItem>()
+                .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.Available || s.Status == SerialStatus.Reserved
+                    || s.Status == SerialStatus.InRepair)), ct);
+            if (re2) re.Add("tiene seriales disponibles");
+            bool re3 = await _data.AnyAsync(_data.Query<StockTransfer>()
+                .Where(t => (int)t.Status == 1 && (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct);
+            if (re3) re.Add("tiene un traslado en tránsito");
+            bool re4 = await _data.AnyAsync(_data.Query<PhysicalCount>()
+                .Where(c => c.WarehouseId == id && (int)c.Status == 1), ct);
+            if (re4) re.Add("tiene un conteo físico abierto");
+            bool re5 = await _data.AnyAsync(_data.Query<PurchaseOrder>()
+                .Where(o => o.WarehouseId == id && ((int)o.Status == 1 || (int)o.Status == 2 || (int)o.Status == 3)), ct);
+            if (re5) re.Add("tiene una orden de compra abierta");
+            bool re6 = await _data.AnyAsync(_data.Query<Layaway>()
+                .Where(l => l.WarehouseId == id && (int)l.Status == 1), ct);
+            if (re6) re.Add("tiene un apartado vigente");
+            var re7 = await _data.ListAsync(_data.Query<Integration>()
+                .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
+            var buffer1 = re7.Where(i => i.WarehouseIds!.Contains(id)).Select(i => i.Name).Take(3).ToList();
+            if (buffer1.Count > 0) re.Add($"es la única bodega de la integración {string.Join(", ", buffer1)}; asígnele otra");
+            // All blockers are joined into one message, so two blockers A and B give "No se puede
+            // eliminar la bodega · A · B".
+            if (re.Count > 0) throw AppException.Conflict("warehouse.has_open_business", "No se puede eliminar la bodega · " + string.Join(" · ", re));
+            bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id && m.TenantId == target.TenantId), ct)
+                || await _data.AnyAsync(_data.Query<StockTransfer>().Where(t => (t.FromWarehouseId == id || t.ToWarehouseId == id) && t.TenantId == target.TenantId), ct)
+                || await _data.AnyAsync(_data.Query<PurchaseOrder>().Where(o => o.WarehouseId == id && o.TenantId == target.TenantId), ct)
+                || await _data.AnyAsync(_data.Query<PhysicalCount>().Where(c => c.WarehouseId == id), ct)
+                || await _data.AnyAsync(_data.Query<Layaway>().Where(l => l.WarehouseId == id), ct)
+                || await _data.AnyAsync(_data.Query<SerialItem>().Where(s => s.WarehouseId == id), ct);
+            // The row is physically deleted only when no history row points at the warehouse.
+            // Otherwise it is retired by stamping DeletedUtc, so the history still resolves.
+            if (!keeps)
+            {
+                // Treasury locations tied to the warehouse are deleted before the warehouse row,
+                // so none is left pointing at a removed warehouse.
+                await _data.ExecuteDeleteAsync(_data.Query<TreasuryLocation>().Where(l => l.WarehouseId == id), ct);
+                await _data.RemoveAsync(target, ct);
+            }
+            else
+            {
+                target.DeletedUtc = _clock.Now;
+            }
+            // The audit note is null for a physical delete and records the retirement when history
+            // kept the warehouse.
+            await _audit.RecordAsync(actor, new[]
+            {
+                new AuditChange("warehouse.deleted", target.Name, keeps ? "retiró (tiene movimientos de historial)" : null)
+            }, ct);
+        }
+    }
+}

@@ -1,0 +1,243 @@
+namespace Lanverex.Application.Retail;
+
+using Lanverex.Application.Abstractions;
+using Lanverex.Contracts;
+using Lanverex.Countries;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
+
+/// <summary>Reports built on the fly over the ledger: sales summaries,
+/// dashboard KPIs and Excel and PDF exports.</summary>
+public sealed partial class ReportService(
+    IDataStore data,
+    IClock clock,
+    ReferenceData reference,
+    IReportExporter exporter,
+    SiteScope sites)
+{
+    /// <summary>A finished report, ready to stream. The page exports exactly what it
+    /// drew: the engine never runs a second, differently-scoped query.</summary>
+    public async Task<(byte[] Bytes, string ContentType, string FileName)> ExportAsync(Actor actor, ExportRequest request, CancellationToken ct = default)
+    {
+        // An export must have between 1 and 40 columns and at most 100,000 rows.
+        if (request.Columns.Count == 0 || request.Columns.Count > 40)
+            throw new AppException(AppErrorKind.Validation, "export.columns", "El reporte debe tener entre 1 y 40 columnas.");
+        if (request.Rows.Count > 100_000)
+            throw new AppException(AppErrorKind.Validation, "export.rows",
+                "El reporte tiene demasiadas filas; acote las fechas o los filtros.");
+
+        var business = await reference.BusinessAsync(ct);
+        // The file-name stamp and the generation time use the business's local time.
+        var now = clock.ToLocal(clock.UtcNow, business.TimeZoneId);
+        var entityName = business.TradeName ?? business.Name;
+
+        // Characters that are not letters or digits become '-' and the ends are trimmed. A title
+        // with none left falls back to "reporte".
+        var slug = new string(request.Title.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-');
+        var file = $"{(slug.Length == 0 ? "reporte" : slug)}-{now:yyyyMMdd-HHmm}";
+        return request.Format == ExportFormat.Pdf
+            ? (exporter.Pdf(request, entityName, now, reference.BusinessLogo(business)), "application/pdf", file + ".pdf")
+            : (exporter.Excel(request, entityName, now),
+               "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", file + ".xlsx");
+    }
+    public async Task<SalesReportDto> SalesAsync(Actor actor, DateOnly from, DateOnly to, SalesGrouping grouping,
+        CancellationToken ct = default, SalesScope? scope = null)
+    {
+        actor.Require("reports.view");
+        var site = await sites.ForSalesAsync(actor, scope, ct);
+        var business = await reference.BusinessAsync(ct);
+        var tz = business.TimeZoneId;
+
+        // Grouping by payment method is built by a separate path and returns before the sale rows
+        // are loaded.
+        if (grouping == SalesGrouping.ByPaymentMethod)
+            return await ByPaymentMethodAsync(from, to, tz, site, ct, scope);
+
+        var rows = await RowsAsync(from, to, tz, site, ct, scope);
+        var categories = (await data.ListAsync(data.Query<Category>(), ct))
+            .ToDictionary(c => c.Id, c => c.Name);
+        List<IGrouping<(string Key, string Label), Row>> buckets;
+        switch (grouping)
+        {
+            case SalesGrouping.ByDay:
+                buckets = [.. rows.GroupBy(r =>
+                {
+                    var local = clock.ToLocal(r.IssuedUtc, tz).Date;
+                    return (Key: local.ToString("yyyy-MM-dd"), Label: local.ToString("ddd d MMM yyyy"));
+                })];
+                break;
+            case SalesGrouping.ByHour:
+                buckets = [.. rows.GroupBy(r =>
+                {
+                    var h = clock.ToLocal(r.IssuedUtc, tz).Hour;
+                    return (Key: h.ToString("00"), Label: $"{h:00}:00 – {h:00}:59");
+                })];
+                break;
+            case SalesGrouping.ByProduct:
+                buckets = [.. rows.GroupBy(r => (Key: r.ProductCode, Label: r.ProductCode + " · " + r.ProductName))];
+                break;
+            case SalesGrouping.ByCategory:
+                // Rows without a category share the key "-". A category id that is not in the
+                // catalog is labelled "Sin categoría" but keeps its own key.
+                buckets = [.. rows.GroupBy(r => (Key: r.CategoryId?.ToString() ?? "-", Label: r.CategoryId is { } id ? categories.GetValueOrDefault(id, "Sin categoría") : "Sin categoría"))];
+                break;
+            case SalesGrouping.ByCashier:
+                buckets = [.. rows.GroupBy(r => (Key: r.Cashier, Label: r.Cashier))];
+                break;
+            default:
+                throw new AppException(AppErrorKind.Validation, "report.grouping", "Agrupación no válida.");
+        }
+
+        var items = buckets.Select(g => ToRow(g.Key.Key, g.Key.Label, g)).ToList();
+        // Time groupings sort by key, which is chronological because the keys are zero-padded.
+        items = grouping is SalesGrouping.ByProduct or SalesGrouping.ByCategory or SalesGrouping.ByCashier
+            ? [.. items.OrderByDescending(r => r.Total)]
+            : [.. items.OrderBy(r => r.Key)];
+
+        // The total row is computed from all rows rather than by summing the buckets.
+        return new SalesReportDto(from, to, grouping, items, ToRow("total", "Total", rows));
+    }
+
+    /// <summary>IVA de ventas y de compras por tarifa, con el detalle de los
+    /// documentos de compra y de las devoluciones del período.</summary>
+    public async Task<TaxReportDto> TaxesAsync(Actor actor, DateOnly from, DateOnly to, bool? electronic = null, CancellationToken ct = default)
+    {
+        actor.Require("reports.view");
+        var business = await reference.BusinessAsync(ct);
+        var tz = business.TimeZoneId;
+        // The tax book covers every site, whatever the actor's site scope.
+        var rows = await RowsAsync(from, to, tz, SiteFilter.Unrestricted, ct);
+        var (purchases, returns) = await PurchaseDocumentsAsync(from, to, tz, electronic, ct);
+        return new TaxReportDto(from, to, business.VatCondition, ComputeTax(rows), PurchaseTaxes(purchases, returns),
+            [.. purchases.Select(p => new TaxPurchaseDocumentRow(p.DocumentType, p.Number, p.Cufe, p.ReceivedUtc, p.SupplierTaxId,
+                    p.Supplier == null ? p.Counterparty.Name : p.Supplier.Name,
+                    p.DocumentType is DocumentType.CompraElectronica or DocumentType.NotaDebito ? p.Total : -p.Total,
+                    p.TaxTotal, p.RetentionTotal,
+                    p.ReceptionStatus.ToString(), p.ReceptionRejection,
+                    p.Retentions.Select(r => new TaxRetentionRow((RetentionType)r.Kind, r.Amount)).ToList()))],
+            [.. returns.Select(x => new TaxPurchaseReturnRow(x.Ret.Id, x.Ret.PurchaseEntryId, x.P.Cufe, x.Ret.ReturnedOn, x.Ret.ElectronicNumber, x.Ret.Reason,
+                    -Math.Round(x.Ret.Subtotal + x.Ret.ChargesTotal, 2), -x.Ret.TaxTotal, -x.Ret.RetentionTotal,
+                    supplierTaxId: x.P.SupplierTaxId,
+                    supplierName: x.P.Supplier == null ? x.P.Counterparty.Name : x.P.Supplier.Name))]);
+    }
+
+    /// <summary>Compras no anuladas del rango (las electrónicas, solo si fueron
+    /// aceptadas) y las devoluciones de ese mismo período.</summary>
+    internal async Task<(List<PurchaseEntry> Purchases, List<(PurchaseReturn Ret, PurchaseEntry P)> Returns)> PurchaseDocumentsAsync(DateOnly from, DateOnly to, string tz, bool? electronic, CancellationToken ct, Guid? supplierId = null, SiteFilter? site = null)
+    {
+        var f = from.ToDateTime(TimeOnly.MinValue);
+        // The upper bound is midnight after the last local day, used exclusively, so a one-day
+        // range spans a full local day in UTC.
+        var t = to.AddDays(1).ToDateTime(TimeOnly.MinValue);
+        var fromUtc = clock.ToUtc(f, tz);
+        var toUtc = clock.ToUtc(t, tz);
+        // Electronic purchases count only after their reception is approved. The electronic flag
+        // keeps only electronic or only non-electronic documents, and null keeps both.
+        var purchases = await data.ListAsync(data.Query<PurchaseEntry>().Where(p =>
+                !p.Voided
+                && p.ReceivedUtc >= fromUtc
+                && p.ReceivedUtc < toUtc
+                && (p.DocumentType != DocumentType.CompraElectronica
+                    || p.ReceptionStatus == PurchaseReceptionStatus.Approved)
+                && (electronic == null
+                    || (p.DocumentType == DocumentType.CompraElectronica) == electronic)
+                && (supplierId == null || p.CounterpartyId == supplierId)
+                && (site == null || site.Includes(p.LocationId))), ct);
+        // Returns are filtered on their local date, with both ends inclusive. A return counts as
+        // electronic when it has an electronic number.
+        var returns = await data.ListAsync(data.Query<PurchaseReturn>().Where(r =>
+                r.ReturnedOn >= from
+                && r.ReturnedOn <= to
+                && (electronic == null
+                    || (r.ElectronicNumber != null) == electronic)
+                && (supplierId == null || r.Entry.CounterpartyId == supplierId)
+                && (site == null || site.Includes(r.Entry.LocationId))), ct);
+        return (purchases, [.. returns.Select(r => (r, r.Entry))]);
+    }
+
+    /// <summary>Desglose de compras por tarifa de IVA: base, IVA descontable e IVA
+    /// llevado al costo, y lo mismo para las devoluciones.</summary>
+    private static List<PurchaseTaxRow> PurchaseTaxes(
+        List<PurchaseEntry> purchases,
+        List<(PurchaseReturn Ret, PurchaseEntry P)> returns)
+    {
+        var docLines = purchases.SelectMany(p => p.Lines.Select(l => (Cost: p.VatAsCost, l.TaxPercent, l.Total, l.TaxAmount))
+            .Concat(p.Charges.Select(c => (Cost: p.VatAsCost, c.TaxPercent, Total: c.Amount, TaxAmount: c.Tax))));
+        // A return with no lines is treated as one line at its header rate, with subtotal plus
+        // charges as the base.
+        var retLines = returns.SelectMany(x => x.Ret.Lines.Count > 0
+            ? x.Ret.Lines.Select(l => (Cost: x.Ret.VatAsCost, l.TaxPercent, l.Base, l.Tax))
+            : [(Cost: x.Ret.VatAsCost, x.Ret.TaxPercent, x.Ret.Subtotal + x.Ret.ChargesTotal, x.Ret.TaxTotal)]);
+        // Rates are listed from highest to lowest. A rate is dropped when both its purchase base
+        // and its return base are zero, even if tax was recorded at that rate.
+        return [.. docLines.Select(d => (d.Cost, d.TaxPercent, d.Total, d.TaxAmount, IsReturn: false))
+            .Concat(retLines.Select(r => (r.Cost, r.TaxPercent, Total: r.Base, TaxAmount: r.Tax, IsReturn: true)))
+            .GroupBy(x => x.TaxPercent).OrderByDescending(g => g.Key)
+            .Select(g => new PurchaseTaxRow(g.Key,
+                g.Where(x => !x.IsReturn).Sum(x => x.Total), g.Where(x => !x.IsReturn && !x.Cost).Sum(x => x.TaxAmount), g.Where(x => !x.IsReturn && x.Cost).Sum(x => x.TaxAmount),
+                g.Where(x => x.IsReturn).Sum(x => x.Total), g.Where(x => x.IsReturn && !x.Cost).Sum(x => x.TaxAmount), g.Where(x => x.IsReturn && x.Cost).Sum(x => x.TaxAmount)))
+            .Where(r => r.Base != 0 || r.ReturnsBase != 0)];
+    }
+
+    /// <summary>La parte de la devolución que reversa una retención: proporcional
+    /// al monto del tipo sobre el total retenido en el documento original; si el
+    /// original no tiene retenciones, el monto íntegro va al tipo por defecto.</summary>
+    public static decimal Reversed(PurchaseReturn r, PurchaseEntry? purchase, RetentionType kind)
+    {
+        // Each retention kind gets the return's retained amount in proportion to that kind's share
+        // of the original document's retentions, rounded to whole units away from zero. With 300
+        // returned against 600 and 400 of two kinds, the shares are 180 and 120. Because each
+        // share is rounded separately, the shares can differ from the total by a unit: 100 split
+        // three ways gives 33 each.
+        if (r.RetentionTotal == 0) return 0;
+        var sobre = purchase?.Retentions.Sum(x => x.Amount) ?? 0;
+        // A missing original, or one with no retentions, puts the whole amount on IcaBogota and
+        // zero on every other kind.
+        if (sobre == 0)
+            return kind == RetentionType.IcaBogota ? r.RetentionTotal : 0;
+        var mismo = purchase!.Retentions.Where(x => x.Kind == (int)kind).Sum(x => x.Amount);
+        return Math.Round(r.RetentionTotal * mismo / sobre, 0, MidpointRounding.AwayFromZero);
+    }
+
+    public async Task<DashboardDto> DashboardAsync(Actor actor, CancellationToken ct = default)
+    {
+        actor.Require("reports.view");
+        var business = await reference.BusinessAsync(ct);
+        var tz = business.TimeZoneId;
+        var now = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, tz));
+
+        var today = await SummaryAsync(now, now, tz, ct);
+        // The week covers today and the six days before it, and the month runs from the 1st to
+        // today.
+        var week = await SummaryAsync(now.AddDays(-6), now, tz, ct);
+        var month = await SummaryAsync(new DateOnly(now.Year, now.Month, 1), now, tz, ct);
+        var daily = await RowsAsync(now.AddDays(-6), now, tz, ct);
+        // The trend always has seven entries, oldest first. A day without sales still gets a row
+        // built from no sales.
+        var trend = Enumerable.Range(0, 7).Select(i => now.AddDays(-6 + i))
+            .Select(d => ToRow(d.ToString("yyyy-MM-dd"), d.ToString("ddd d MMM"),
+                daily.Where(r => DateOnly.FromDateTime(clock.ToLocal(r.IssuedUtc, tz)) == d))).ToList();
+
+        return new DashboardDto(today, week, month, trend);
+    }
+
+    /// <summary>Tablero en vivo: total del día, ventas por cajero, mermas y las
+    /// últimas ventas del día.</summary>
+    public async Task<LiveDashboardDto> LiveAsync(Actor actor, CancellationToken ct = default, SalesScope? scope = null)
+    {
+        actor.Require("reports.view");
+        var site = await sites.ForSalesAsync(actor, scope, ct);
+        var business = await reference.BusinessAsync(ct);
+        var tz = business.TimeZoneId;
+        var now = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, tz));
+        var day = (await RowsAsync(now, now, tz)).Where(r => site.Includes(r.LocationId)).ToList();
+        var perCashier = day
+            .GroupBy(r => r.Cashier).Select(g => ToRow(g.Key, g.Key, g)).OrderByDescending(r => r.Total).ToList();
+        var waste = await data.ListAsync(data.Query<WasteEntry>().Where(x => !x.CancelledByIncident && !x.Voided && site.Includes(x.LocationId)), ct);
+        return new LiveDashboardDto(ToRow("today", "Hoy", day), perCashier,
+            clock.UtcNow, [.. waste.Select(w => new WasteLive(w.Quantity, w.Cost, w.Kind))],
+            [.. day.OrderByDescending(r => r.IssuedUtc).Take(8).Select(r => new FeedItem("sale", r.IssuedUtc, r.Email + " · " + r.DocumentNumber, "venta", r.Total))]);
+    }
+}

@@ -1,0 +1,56 @@
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+using Lanverex.Contracts;
+
+namespace Lanverex.UI.Pages.Admin;
+public partial class DataRequestDialog
+{
+    private DataRequestType _kind = DataRequestType.Access;
+    private DateTime? _received = DateTime.Today;
+    private string? _holder, _document, _contact, _details, _answer;
+    private DateTime? _answeredOn = DateTime.Today;
+    private string? _error;
+    private bool _busy;
+
+    [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
+    [Parameter] public DataRequestDto? Request { get; set; }
+    [Inject] private IPrivacyClient Privacy { get; set; } = null!;
+
+    protected override void OnInitialized()
+    {
+        if (Request is null) return;
+        _kind = Request.Kind;
+        // The date picker works with DateTime; midnight keeps the same day.
+        _received = Request.ReceivedOn.ToDateTime(TimeOnly.MinValue);
+        _holder = Request.HolderName;
+        _document = Request.HolderDocument;
+        _contact = Request.Contact;
+        _details = Request.Details;
+    }
+
+    private async Task SaveAsync()
+    {
+        _error = null;
+        // Contact is the only optional field.
+        if (string.IsNullOrWhiteSpace(_holder) || string.IsNullOrWhiteSpace(_document) || string.IsNullOrWhiteSpace(_details) || _received is null)
+        {
+            _error = "Complete qué pide, la fecha, el titular, su documento y lo que pide.";
+            return;
+        }
+        _busy = true;
+        try
+        {
+            var loaded = await Privacy.SaveDataRequestAsync(Request?.Id,
+                new SaveDataRequestRequest(_kind, _holder!, _document!, _contact, _details!, DateOnly.FromDateTime(_received.Value)));
+            // Only an existing request can get an answer, and only after its fields are saved, so
+            // the answer uses the saved Id. If the answer call throws, the edits are already
+            // stored but the dialog stays open with the error.
+            if (Request is not null && !string.IsNullOrWhiteSpace(_answer))
+                loaded = await Privacy.AnswerDataRequestAsync(loaded.Id,
+                    new AnswerDataRequestRequest(_answer!, DateOnly.FromDateTime(_answeredOn ?? DateTime.Today)));
+            MudDialog.Close(DialogResult.Ok(loaded));
+        }
+        catch (ApiException exception) { _error = exception.Message; }
+        finally { _busy = false; }
+    }
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261202233026_Anticipos")]
+    public partial class Anticipos : Migration
+    {
+    }
+}

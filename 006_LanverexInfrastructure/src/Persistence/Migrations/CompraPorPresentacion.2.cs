@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261205012018_CompraPorPresentacion")]
+    public partial class CompraPorPresentacion : Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261207213113_ConceptoAnticipoEmpleado")]
+    public partial class ConceptoAnticipoEmpleado : Migration
+    {
+    }
+}

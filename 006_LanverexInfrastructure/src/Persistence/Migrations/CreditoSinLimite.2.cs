@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261208011621_CreditoSinLimite")]
+    public partial class CreditoSinLimite : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    public partial class EnvioUnicoYVentasSinConexion : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

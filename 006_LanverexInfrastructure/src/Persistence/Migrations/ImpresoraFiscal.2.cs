@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261209035149_ImpresoraFiscal")]
+    public partial class ImpresoraFiscal : Migration
+    {
+    }
+}

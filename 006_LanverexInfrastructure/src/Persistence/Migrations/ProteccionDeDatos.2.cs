@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    public partial class ProteccionDeDatos : Migration
+    {
+    }
+}

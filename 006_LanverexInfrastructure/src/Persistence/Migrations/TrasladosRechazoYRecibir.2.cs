@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Lanverex.Infrastructure.Persistence;
+
+#nullable disable
+
+namespace Lanverex.Infrastructure.Persistence.Migrations
+{
+    [DbContext(typeof(LanverexDbContext))]
+    [Migration("20261205152206_TrasladosRechazoYRecibir")]
+    public partial class TrasladosRechazoYRecibir : Migration
+    {
+    }
+}

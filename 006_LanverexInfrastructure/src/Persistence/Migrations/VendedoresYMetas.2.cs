@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+namespace Lanverex.Infrastructure.Persistence.Migrations;
+
+public partial class VendedoresYMetas : Migration
+{
+}

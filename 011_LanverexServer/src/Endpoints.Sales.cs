@@ -1,0 +1,222 @@
+using System.Buffers;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.ComponentModel.DataAnnotations;
+using System.Diagnostics.CodeAnalysis;
+using System.Diagnostics.Metrics;
+using System.IO.Pipelines;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Security.Claims;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using System.Threading;
+using System.Threading.RateLimiting;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Server;
+using Lanverex.Server.Features.Sales;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Cryptography.KeyDerivation;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.ResponseCompression;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.HttpOverrides;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.AspNetCore.OpenApi;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
+using Microsoft.IdentityModel.Tokens;
+using Microsoft.JSInterop;
+using Lanverex.Client;
+using Lanverex.Application.Admin;
+using Lanverex.Application.Auth;
+using Lanverex.Application.Currency;
+using Lanverex.Application.Settings;
+using Lanverex.Application.Update;
+using Lanverex.Tunnel.Client;
+using Lanverex.Infrastructure.Update;
+using Lanverex.Server.Auth;
+using Lanverex.Server.Hubs;
+using Lanverex.Server.Security;
+using Lanverex.Countries;
+using Lanverex.Hardware;
+using Lanverex.Licensing;
+using Lanverex.Tunnel;
+using Lanverex.UI;
+using Serilog;
+using Microsoft.OpenApi;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Lanverex.Contracts;
+using Lanverex.Application.Retail;
+using static Lanverex.Contracts.Permissions;
+using Lanverex.Server;
+
+#nullable enable
+
+/// <summary>
+/// Maps the sale saga routes plus /lines and /side-effects. The routes and endpoint names shared
+/// with Endpoints_SalesSagas are identical, so mapping both classes in one app gives duplicate
+/// routes and duplicate endpoint names.
+/// </summary>
+internal static class Endpoints_Sales
+{
+    public static IEndpointRouteBuilder MapSalesEndpoints(this IEndpointRouteBuilder app)
+    {
+        // --- Sales Saga Diagnostics (Phase 0) ---
+        var sales = app.MapGroup("/api/sales");
+
+        sales.MapGet("/{id}/global-view", async (string id, ClaimsPrincipal user, ActorResolver actorResolver, ISalesSagaAuditService auditService, CancellationToken ct) =>
+        {
+            // The 32-digit form without dashes is tried first. If that fails, any format
+            // Guid.TryParse accepts is tried.
+            if (!Guid.TryParseExact(id, "N", out var saleId))
+            {
+                if (!Guid.TryParse(id, out saleId))
+                    return Results.BadRequest("Invalid GUID format.");
+            }
+
+            var actor = actorResolver.Actor(user);
+            var view = await auditService.GetGlobalViewAsync(saleId, actor, ct);
+            
+            // A null view answers 404 with no body.
+            if (view is null)
+                return Results.NotFound();
+
+            return Results.Ok(view);
+        })
+        .RequirePermission(Sale)
+        .Produces<SaleGlobalViewDto>()
+        .WithName("GetSaleGlobalView");
+
+        sales.MapGet("", async (ISalesSagaQueryService query, ClaimsPrincipal user, ActorResolver actorResolver, CancellationToken ct) =>
+        {
+            var actor = actorResolver.Actor(user);
+            var result = await query.GetAllAsync(actor, ct);
+            return Results.Ok(result);
+        })
+        .RequirePermission(Sale)
+        .Produces<IReadOnlyList<SalesSagaState>>()
+        .WithName("GetAllSagaSales");
+
+        // Every exception from the ring call, OperationCanceledException included, comes back as a
+        // 400 problem whose detail is the exception message.
+        sales.MapPost("/ring", async Task<IResult> (RingSaleRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
+        {
+            try
+            {
+                var actor = actorResolver.Actor(user);
+                var result = await service.RingSaleAsync(request, actor, ct: ct);
+                return Results.Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return Results.Problem(ex.Message, statusCode: 400);
+            }
+        })
+        .RequirePermission(Sale)
+        .Produces<SaleDto>()
+        .WithName("RingSaleSaga");
+
+        sales.MapPost("/from-layaway/{id}/ring", async Task<IResult> (string id, RingSaleFromLayawayRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
+        {
+            // Only the 32-digit form without dashes is accepted here. A dashed GUID gets 400,
+            // unlike /global-view.
+            if (!Guid.TryParseExact(id, "N", out var layawayId))
+                return Results.BadRequest("Invalid ID format.");
+
+            try
+            {
+                var actor = actorResolver.Actor(user);
+                var result = await service.RingSaleFromLayawayAsync(layawayId, request, actor, ct: ct);
+                return Results.Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return Results.Problem(ex.Message, statusCode: 400);
+            }
+        })
+        .RequirePermission(Sale)
+        .Produces<SaleSideEffectsDto>()
+        .WithName("RingSaleFromLayawaySaga");
+
+        sales.MapPost("/from-rental/{id}/ring", async Task<IResult> (string id, RingSaleFromRentalReturnRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
+        {
+            // Applies the same rule as the layaway route: only the 32-digit form without dashes is
+            // accepted.
+            if (!Guid.TryParseExact(id, "N", out var rentalId))
+                return Results.BadRequest("Invalid ID format.");
+
+            try
+            {
+                var actor = actorResolver.Actor(user);
+                var result = await service.RingSaleFromRentalReturnAsync(rentalId, request, actor, ct: ct);
+                return Results.Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return Results.Problem(ex.Message, statusCode: 400);
+            }
+        })
+        .RequirePermission(Sale)
+        .Produces<SaleSideEffectsDto>()
+        .WithName("RingSaleFromRentalSaga");
+
+        sales.MapPost("/{id:guid}/lines", async (Guid id, AddSaleLineRequest req, ClaimsPrincipal user, ActorResolver a, ITenantContext tenant, FiscalCoordinator coordinator, CancellationToken ct) =>
+        {
+            // The coordinator receives an anonymous object carrying the tenant key, actor email
+            // and application id. The endpoint answers 200 with no body.
+            var context = new { TenantKey = tenant.CurrentTenantKey, ActorEmail = a.Actor(user).Email, ApplicationId = a.Actor(user).ApplicationId };
+            await coordinator.AddLineAndNotifyAsync(id, req, context, ct);
+            return Results.Ok();
+        })
+        .RequirePermission(Sale)
+        .Produces<FiscalNotificationResult>();
+
+        // The handler is a named method rather than a lambda; its parameters bind the same way.
+        sales.MapPost("/{id:guid}/side-effects", AssociateSaleSideEffectsAsync)
+            .RequirePermission(Sale);
+
+        return app;
+    }
+
+    /// <summary>
+    /// Links a side effect of the given type and reference id to a sale under a correlation id.
+    /// Answers 400 for an unknown type or when the repository returns null.
+    /// </summary>
+    private static async Task<IResult> AssociateSaleSideEffectsAsync(
+        Guid id,
+        AssociateSaleSideEffectsRequest request,
+        ClaimsPrincipal user,
+        ActorResolver actorResolver,
+        ISagaCorrelationIdFactory correlationIdFactory,
+        ISagaCorrelationRepository correlationRepository,
+        CancellationToken ct)
+    {
+        SaleSideEffectType parsedType = default;
+        // Parsing ignores case. Enum.TryParse also accepts numeric strings, so "3" parses to value
+        // 3 even when no member has that value.
+        if (!Enum.TryParse(request.Type, true, out parsedType))
+            return Results.BadRequest("Invalid sale side effect type.");
+
+        var actor = actorResolver.Actor(user);
+        // Reuses a correlation id sent in the request header; otherwise a new one is made.
+        var correlationId = correlationIdFactory.CreateFromHeaderOrNew(SagaCorrelationSources.SaleSideEffect);
+        var sideEffectDto = await correlationRepository.AssociateSideEffectAsync(id, parsedType, request.ReferenceId, correlationId, actor, ct);
+        return sideEffectDto is not null ? Results.Ok(sideEffectDto) : Results.BadRequest("Failed to associate sale side effect.");
+    }
+}

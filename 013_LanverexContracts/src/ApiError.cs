@@ -1,0 +1,4 @@
+namespace Lanverex.Contracts;
+
+/// <summary>Error de negocio uniforme: un código y un mensaje.</summary>
+public sealed record ApiError(string Code, string Message);

@@ -1,0 +1,45 @@
+using Lanverex.Contracts;
+
+namespace Lanverex.Contracts;
+
+/// <summary>Employee service representation.</summary>
+public sealed record EmployeeDto(
+    Guid Id,
+    CustomerDocType DocType,
+    string DocumentNumber,
+    string FirstName,
+    string LastName,
+    string FullName,
+    string Position,
+    DateOnly HireDate,
+    EmployeeContract Contract,
+    DateOnly? ContractEnd,
+    PayPeriodicity Frequency,
+    decimal Salary,
+    bool IntegralSalary,
+    string? Email,
+    string? Phone,
+    string? Address,
+    string? TownCode,
+    Guid? EpsId,
+    Guid? PensionFundId,
+    Guid? SeveranceFundId,
+    int RiskClass,
+    bool HighRiskPension,
+    bool Pensioner,
+    // Dispersión y condiciones del pago.
+    EmployeePayMethod PayMethod,
+    string? Bank,
+    BankAccountKind? AccountType,
+    string? AccountNumber,
+    bool HasDependents,
+    decimal PrepaidHealth,
+    decimal HousingInterest,
+    decimal VoluntaryContribution,
+    Guid? UserId,
+    bool IsActive,
+    DateOnly? TerminationDate,
+    bool GetsTransport,
+    IReadOnlyList<RecurringItemDto> Recurring,
+    DateTime? DataConsentUtc = null,
+    DateTime? PersonalDataSuppressedUtc = null);

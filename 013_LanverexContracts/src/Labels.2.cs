@@ -1,0 +1,51 @@
+namespace Lanverex.Contracts;
+
+public enum LabelLanguage
+{
+    Zpl = 1,
+    Epl = 2,
+    Tspl = 3,
+}
+
+public enum LabelPrinterConnection
+{
+    None = 0,
+    Simulated = 1,
+    Network = 2,
+    Serial = 3,
+    WindowsPrinter = 4,
+}
+
+/// <summary>
+/// Values 0–4 match LabelPrinterConnection. ServerBridge 5 and System 6 exist only here.
+/// </summary>
+public enum PrinterConnection
+{
+    None = 0,
+    Simulated = 1,
+    Network = 2,
+    Serial = 3,
+    WindowsPrinter = 4,
+    ServerBridge = 5,
+    System = 6,
+}
+
+public enum PrintAlign
+{
+    Left = 0,
+    Center = 1,
+    Right = 2,
+}
+
+public enum PrintLineKind
+{
+    Text = 1,
+    Separator = 2,
+    Columns = 3,
+    Barcode = 4,
+    QrCode = 5,
+    Feed = 6,
+    Cut = 7,
+    Logo = 8,
+    Image = 9,
+}

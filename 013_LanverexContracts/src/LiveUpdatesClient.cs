@@ -1,0 +1,25 @@
+namespace Lanverex.Contracts;
+
+/// <summary>Lo que cambió en el restaurante. La app trata todo igual: ante cualquier cambio,
+/// recarga. El evento sólo existe para que el refresco caiga en el estado correcto.</summary>
+public sealed record RestaurantChange(string Kind, Guid? OrderId = null);
+
+/// <summary>Actualizaciones en vivo de todo el restaurante. Un solo canal: una
+/// caseta suscrita a la comanda recibe los cambios de las mesas también.</summary>
+public interface IRestaurantLive : IAsyncDisposable
+{
+    /// <summary>Hay un cambio. Suscribirse es seguro aunque la conexión caiga — la app
+    /// se sigue refrescando por su reloj de reconciliación.</summary>
+    event Func<RestaurantChange, Task>? Changed;
+
+    /// <summary>
+    /// Connected may be false while Changed stays subscribed. The app keeps refreshing through its
+    /// reconciliation timer.
+    /// </summary>
+    bool Connected { get; }
+
+    /// <summary>
+    /// Events arrive on Changed only after this call.
+    /// </summary>
+    Task StartAsync(CancellationToken ct = default);
+}

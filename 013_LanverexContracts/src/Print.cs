@@ -1,0 +1,22 @@
+namespace Lanverex.Contracts;
+
+public enum PrintAlign { Left, Center, Right }
+
+public enum PrintLineKind { Text, Rule, Image }
+
+public sealed record PrintLine(
+    PrintLineKind Kind,
+    string? Text = null,
+    PrintAlign Align = PrintAlign.Left,
+    bool Bold = false,
+    bool DoubleSize = false,
+    string? Right = null,
+    RasterImage? Image = null);
+
+/// <summary>
+/// Record equality compares Lines by reference, so equal content in different lists is unequal.
+/// </summary>
+public sealed record PrintDocumentDto(
+    string Title,
+    IReadOnlyList<PrintLine> Lines,
+    bool OpenDrawer = false);

@@ -1,0 +1,26 @@
+namespace Lanverex.Contracts;
+
+/// <summary>Original line normalized for the Purchase correction editor.</summary>
+public sealed record PurchaseSourceLineDto(
+    Guid ProductId,
+    string Code,
+    string Name,
+    string Unit,
+    bool TracksLots,
+    bool TracksSerials,
+    IReadOnlyList<PosPresentationDto>? Presentations = null);
+
+/// <summary>Immutable Purchase source and the correction editor's normalized lines.</summary>
+public sealed record PurchaseCorrectionSourceDto(
+    Guid PurchaseId,
+    string Number,
+    PurchaseRequest3 Request,
+    IReadOnlyList<PurchaseSourceLineDto> Lines,
+    string? Blocker,
+    bool FromOrder);
+
+/// <summary>Corrected Purchase plus traceability reason and resolved authorization.</summary>
+public sealed record CorrectPurchaseRequest(
+    PurchaseRequest3 Purchase,
+    string Reason,
+    Guid? AuthorizationId = null);

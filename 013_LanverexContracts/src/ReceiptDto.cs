@@ -1,0 +1,19 @@
+namespace Lanverex.Contracts;
+
+/// <summary>
+/// DTO del comprobante no fiscal imprimible (CU6 Flujo A/B).
+/// </summary>
+public sealed record ReceiptDto(
+    Guid Id,
+    string Number,
+    DateTime IssuedUtc,
+    string Purpose,
+    string Target,
+    PayMethod Method,
+    string MethodName,
+    decimal Amount,
+    decimal Change,
+    string? Reference,
+    string? User,
+    string? Customer,
+    string? Note = null);

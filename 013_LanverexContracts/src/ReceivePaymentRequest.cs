@@ -1,0 +1,15 @@
+namespace Lanverex.Contracts;
+
+/// <summary>Entrada de pago sobre una caja abierta (CU6 Flujo A).</summary>
+public sealed record ReceivePaymentRequest(
+    Guid RegisterId,
+    PayMethod Method,
+    decimal Amount,
+    decimal? Tendered = null,
+    Guid? MethodId = null,
+    string? Reference = null,
+    string? CardBrand = null,
+    string? CardLast4 = null,
+    string? ApprovalCode = null,
+    string? Note = null,
+    Guid? OperationKey = null);

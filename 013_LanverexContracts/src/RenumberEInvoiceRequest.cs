@@ -1,0 +1,4 @@
+namespace Lanverex.Contracts;
+
+// Request to renumber an electronic document.
+public sealed record RenumberEInvoiceRequest(long? Number);

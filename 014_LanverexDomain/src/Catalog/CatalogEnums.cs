@@ -1,0 +1,33 @@
+namespace Lanverex.Domain.Catalog;
+
+/// <summary>Kind of product.</summary>
+public enum ProductKind
+{
+    /// <summary>
+    /// Starts at 1, so the default value 0 is not a declared member.
+    /// </summary>
+    Standard = 1,
+    Kit = 2,
+    VariantTemplate = 3,
+}
+
+/// <summary>How a product is sold.</summary>
+public enum SaleMode
+{
+    Unit = 1,
+    Weight = 2,
+    Measure = 3,
+}
+
+/// <summary>Tax treatment of a product.</summary>
+public enum TaxKind
+{
+    /// <summary>
+    /// Also starts at 1, so 0 is not a member.
+    /// </summary>
+    Iva = 1,
+    Inc = 2,
+    Exempt = 3,
+    Excluded = 4,
+    LiquorTax = 5,
+}
