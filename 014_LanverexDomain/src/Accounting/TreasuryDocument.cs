@@ -117,6 +117,7 @@ public partial class TreasuryDocument : Entity
 
     /// <summary>When the document was annulled; null while it stands.</summary>
     public DateTime? VoidedUtc { get; private set; }
+    public bool IsVoided => VoidedUtc is not null;
 
     /// <summary>Why it was annulled.</summary>
     public string? VoidReason { get; private set; }

@@ -30,4 +30,11 @@ public enum TaxKind
     Exempt = 3,
     Excluded = 4,
     LiquorTax = 5,
+
+    // Other names of the same kinds: the general consumption tax (IVA, VAT), the consumption tax
+    // on meals (INC) and the sale not subject to the tax.
+    Vat = Iva,
+    Consumption = Iva,
+    ConsumptionMeal = Inc,
+    NotSubject = Excluded,
 }

@@ -1,3 +1,5 @@
+using Lanverex.Domain.Common;
+
 namespace Lanverex.Domain.Catalog;
 
 /// <summary>

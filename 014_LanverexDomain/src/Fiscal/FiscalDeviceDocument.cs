@@ -33,6 +33,7 @@ public partial class FiscalDeviceDocument : Entity
     public int? ZNumber { get; private set; }
     /// <summary>Null mientras el documento no haya salido por la impresora.</summary>
     public DateTime? PrintedUtc { get; private set; }
+    public bool IsPrinted => PrintedUtc is not null;
     public int Attempts { get; private set; }
     public string? LastError { get; private set; }
 

@@ -82,6 +82,7 @@ public partial class Integration : Entity
     public DateTime CreatedUtc { get; private set; }
     public DateTime? LastUsedUtc { get; private set; }
     public DateTime? RevokedUtc { get; private set; }
+    public bool IsRevoked => RevokedUtc is not null;
 
     /// <summary>
     /// With RemoveEmptyEntries, an empty Scopes string yields an empty list.

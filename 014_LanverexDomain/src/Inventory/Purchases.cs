@@ -4,8 +4,6 @@ using Lanverex.Domain.Sales;
 
 namespace Lanverex.Domain.Inventory;
 
-public sealed record PurchasePayment(PaymentMethod Method, decimal Amount);
-
 /// <summary>
 /// Tax is stored next to TaxPercent and Amount; nothing here recomputes or checks it.
 /// </summary>

@@ -134,7 +134,7 @@ namespace Lanverex.Domain.Payroll
                 // Base pay goes first. Transport is inserted at index 1, which relies on this line
                 // existing; both require workedDays > 0.
                 lines.Insert(0, new ConceptAmount(
-                    IsTrainee(e) ? PayrollConcept.StipendBase : PayrollConcept.BasePay,
+                    IsTrainee(e) ? PayrollConcept.ApprenticeSupport : PayrollConcept.Basic,
                     $"{workedDays} días × {M(daily)}", workedDays, pago));
             }
 

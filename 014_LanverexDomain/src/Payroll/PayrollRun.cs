@@ -62,7 +62,7 @@ public class PayrollRun : Entity
         // An already voided run fails first, before the payment and reason checks.
         if (Status == PayrollRunStatus.Voided) throw new DomainException("payroll.voided", "Esta nómina ya está anulada.");
         // A run with any recorded payment cannot be voided until those payments are undone.
-        if (_lines.Any(l => l.PaidAt is not null))
+        if (_lines.Any(l => l.PaidUtc is not null))
             throw new DomainException("payroll.paid", "Hay empleados con el pago registrado: anule primero sus pagos.");
         if (string.IsNullOrWhiteSpace(reason)) throw new DomainException("payroll.void_reason", "Indique por qué se anula.");
         // The reason is stored trimmed, and the run keeps its lines and totals.

@@ -1,5 +1,5 @@
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Crm;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Domain.Sales;
 

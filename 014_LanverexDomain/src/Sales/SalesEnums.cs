@@ -17,6 +17,19 @@ public enum PaymentMethod
     Points = 10,
     Other = 9,
     Advance = 11,
+    /// <summary>Cambio en garantía: no entra dinero.</summary>
+    Warranty = 12,
+    /// <summary>Lo abonado a un plan separe que se aplica a la venta.</summary>
+    Layaway = 13,
+    /// <summary>Compre ahora y pague después con un tercero que financia.</summary>
+    PayLater = 14,
+
+    // Other names of the same methods.
+    Credit = CustomerCredit,
+    CustomerBalance = StoreCredit,
+    LoyaltyPoints = Points,
+    Loyalty = Points,
+    Electronic = Transfer,
 }
 
 /// <summary>POS customer mode.</summary>

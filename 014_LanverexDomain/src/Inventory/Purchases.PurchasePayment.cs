@@ -1,0 +1,5 @@
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Domain.Inventory;
+
+public sealed record PurchasePayment(PaymentMethod Method, decimal Amount);

@@ -1,0 +1,68 @@
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Sales;
+
+namespace Lanverex.Domain.Tests;
+
+public class DomainRulesTests
+{
+    private static readonly RoundingPolicy Pesos = new(0, MidpointRounding.AwayFromZero, 50m);
+    private static readonly RoundingPolicy Cents = new(2, MidpointRounding.AwayFromZero, 0m);
+
+    [Fact]
+    public void Sale_totals_prorate_the_global_discount_then_split_tax_per_line()
+    {
+        var result = SaleCalculator.Calculate(
+        [
+            new CalcLine(2, 1190m, Discount.None, 19m),
+            new CalcLine(1, 1000m, Discount.None, 0m),
+            new CalcLine(2, 1100m, Discount.None, 0m, LiquorTaxPerUnit: 50m),
+        ], new Discount(DiscountKind.Percent, 10m), Pesos);
+
+        Assert.Equal(5580m, result.Gross);
+        Assert.Equal(558m, result.Discount);
+        Assert.Equal(5022m, result.Total);
+        Assert.Equal((238m, 2142m, 1800m, 342m), (result.Lines[0].TotalDiscountShare, result.Lines[0].Total, result.Lines[0].Base, result.Lines[0].Tax));
+        Assert.Equal((220m, 1980m, 100m, 1880m), (result.Lines[2].TotalDiscountShare, result.Lines[2].Total, result.Lines[2].LiquorTax, result.Lines[2].Base));
+        Assert.Equal(result.Total, result.Base + result.Tax + result.LiquorTax);
+    }
+
+    [Fact]
+    public void Sale_discount_rounding_residue_goes_to_the_first_largest_line()
+    {
+        var line = new CalcLine(1, 10m, Discount.None, 0m);
+        var result = SaleCalculator.Calculate([line, line, line], new Discount(DiscountKind.Amount, 10m), Cents);
+
+        Assert.Equal([3.34m, 3.33m, 3.33m], result.Lines.Select(l => l.TotalDiscountShare));
+        Assert.Equal(20m, result.Total);
+    }
+
+    [Theory]
+    [InlineData(DiscountKind.Percent, 101, "discount.percent_range")]
+    [InlineData(DiscountKind.Amount, -1, "discount.negative")]
+    public void Sale_refuses_a_bad_discount(DiscountKind kind, int value, string code)
+    {
+        var ex = Assert.Throws<DomainException>(() => SaleCalculator.Calculate(
+            [new CalcLine(1, 100m, new Discount(kind, value), 19m)], Discount.None, Pesos));
+        Assert.Equal(code, ex.Code);
+    }
+
+    [Fact]
+    public void Return_needs_the_original_sale()
+    {
+        var ex = Assert.Throws<DomainException>(() => new Sale(SaleKind.Return, "D-1", DateTime.UtcNow,
+            Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "CAJERO", Guid.NewGuid(), "CLIENTE", "123", reason: "roto"));
+        Assert.Equal("return.original_required", ex.Code);
+    }
+
+    [Theory]
+    [InlineData("900.123.456-8", "900123456", null)]
+    [InlineData("900123456-7", null, "customer.nit_dv")]
+    public void Nit_check_digit_is_verified(string typed, string? stored, string? error)
+    {
+        if (error is null)
+            Assert.Equal(stored, CustomerDocuments.Normalize(DocumentType.Nit, typed));
+        else
+            Assert.Equal(error, Assert.Throws<DomainException>(() => CustomerDocuments.Normalize(DocumentType.Nit, typed)).Code);
+    }
+}
