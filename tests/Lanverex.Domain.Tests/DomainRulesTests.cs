@@ -1,4 +1,6 @@
+using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
+using Lanverex.Domain.Currencies;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Sales;
 
@@ -48,6 +50,26 @@ public class DomainRulesTests
     }
 
     [Fact]
+    public void Sale_seals_with_its_line_totals_exactly_paid_and_is_then_immutable()
+    {
+        var tax = new TaxRate("01", "IVA 19 %", TaxKind.Iva, 19m);
+        var product = new Product("P1", "café", null, "und", SaleMode.Unit, tax.Id, 1190m, 500m, trackStock: true);
+        var calc = SaleCalculator.Calculate([new CalcLine(2, 1190m, Discount.None, 19m)], Discount.None, Pesos);
+        var sale = new Sale(SaleKind.Sale, "V-1", DateTime.UtcNow, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(),
+            "CAJERO", Guid.NewGuid(), "CLIENTE", "222222222222");
+        sale.AddLine(product, tax, 2, 1190m, calc.Lines[0]);
+        sale.SetSite(Guid.NewGuid(), null);
+
+        sale.AddCashPayment(2000m, 2000m);
+        Assert.Equal("payment.mismatch", Assert.Throws<DomainException>(() => sale.Seal(null)).Code);
+        sale.AddCashPayment(380m, 400m);
+        sale.Seal(null);
+
+        Assert.Equal((2380m, 2000m, 380m), (sale.Total, sale.BaseTotal, sale.TaxTotal));
+        Assert.Equal("document.immutable", Assert.Throws<DomainException>(() => sale.AddCashPayment(1m, 1m)).Code);
+    }
+
+    [Fact]
     public void Return_needs_the_original_sale()
     {
         var ex = Assert.Throws<DomainException>(() => new Sale(SaleKind.Return, "D-1", DateTime.UtcNow,
@@ -64,5 +86,24 @@ public class DomainRulesTests
             Assert.Equal(stored, CustomerDocuments.Normalize(DocumentType.Nit, typed));
         else
             Assert.Equal(error, Assert.Throws<DomainException>(() => CustomerDocuments.Normalize(DocumentType.Nit, typed)).Code);
+    }
+
+    [Theory]
+    [InlineData(TaxKind.Iva, 19, null)]
+    [InlineData(TaxKind.Inc, 8, null)]
+    [InlineData(TaxKind.LiquorTax, 0, "tax.kind")]
+    [InlineData(TaxKind.Exempt, 5, "tax.zero_required")]
+    public void Tax_rate_takes_vat_and_consumption_kinds_only(TaxKind kind, int percent, string? error)
+    {
+        var ex = Record.Exception(() => new TaxRate("T", "Tarifa", kind, percent));
+        Assert.Equal(error, (ex as DomainException)?.Code);
+    }
+
+    [Fact]
+    public void Foreign_currency_due_rounds_up_so_the_debt_is_never_undercharged()
+    {
+        Assert.Equal(25.35m, CurrencyMath.DueIn(100_100m, 3_950m, 2));
+        Assert.Equal(25.34m, CurrencyMath.FromLegal(100_100m, 3_950m, 2));
+        Assert.Equal("rate.value", Assert.Throws<DomainException>(() => CurrencyMath.DueIn(0m, 0m, 2)).Code);
     }
 }

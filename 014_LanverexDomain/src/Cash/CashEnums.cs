@@ -55,4 +55,8 @@ public enum SeriesKind
     PurchaseReturn = 22,
     Advance = 23,
     Treasury = 24,
+
+    // Other names of the sale and return tickets, whose series can also run per branch.
+    Sale = SaleTicket,
+    Credit = ReturnTicket,
 }
