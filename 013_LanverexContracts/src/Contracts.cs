@@ -1,5 +1,3 @@
-using Lanverex.Contracts.Dtos;
-
 namespace Lanverex.Contracts;
 
 // Contratos del hardware en la PC de la caja.

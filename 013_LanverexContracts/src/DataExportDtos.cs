@@ -9,7 +9,7 @@ public sealed record ExportDataQuery(
     string Dataset,
     DateTime? From = null,
     DateTime? To = null,
-    RouteSaleType? SaleType = null);
+    SaleType? SaleType = null);
 
 /// <summary>Datasets exportables en CSV.</summary>
 public static class ExportDatasets

@@ -14,20 +14,6 @@ public sealed record EInvoiceSettingsDto(
     bool OnlyElectronic = false,      // ¿la venta en tienda solo se factura electrónicamente, sin recurrir a la tirilla?
     EEmailSender EmailSender = EEmailSender.Provider);  // quién manda el correo con la factura: el proveedor o la plataforma.
 
-// Quién le envía el correo con la factura electrónica al cliente: el proveedor o la plataforma.
-public enum EEmailSender
-{
-    /// <summary>
-    /// The value 0 is also default(EEmailSender), the same sender the settings record uses when
-    /// none is given.
-    /// </summary>
-    Provider = 0,                     // el proveedor manda la factura al correo.
-    /// <summary>
-    /// The numbers are set explicitly, so reordering the members does not change their values.
-    /// </summary>
-    LanverexMail = 1,                  // la plataforma la manda por su cuenta.
-}
-
 // Lo que ve el dueño en la pantalla de facturación electrónica: si el módulo está encendido, si tiene todo listo para facturar,
 // con qué se emite y cuántos documentos quedaron pendientes o rechazados.
 public sealed record EInvoiceStatusDto(

@@ -1,8 +1,5 @@
 namespace Lanverex.Contracts;
 
-/// <summary>Una advertencia de salud del sistema (módulo, severidad y detalle).</summary>
-public sealed record HealthAlertDto(string Area, string Severity, string Message);
-
 /// <summary>Resultado de la última prueba de restauración.</summary>
 public sealed record RestoreTestDto(
     DateTime TestedUtc,

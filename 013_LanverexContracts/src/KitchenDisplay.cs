@@ -19,4 +19,3 @@ public enum KitchenStepKind
 
 public sealed record KitchenDisplayAdDto(Guid Id, KitchenProductAdTarget Target, string Message, string ColorToken, bool IsActive);
 public sealed record KitchenProductAdTarget(Guid ProductId, string Name);
-public sealed record SaveKitchenDisplayAdRequest(KitchenDisplayAdKind Kind, Guid? GroupId, Guid? ProductId, string? WelcomeLine, string? Note, string Message, string ColorToken, bool IsActive);

@@ -1,9 +1,5 @@
 namespace Lanverex.Contracts;
 
-/// <summary>Lo que cambió en el restaurante. La app trata todo igual: ante cualquier cambio,
-/// recarga. El evento sólo existe para que el refresco caiga en el estado correcto.</summary>
-public sealed record RestaurantChange(string Kind, Guid? OrderId = null);
-
 /// <summary>Actualizaciones en vivo de todo el restaurante. Un solo canal: una
 /// caseta suscrita a la comanda recibe los cambios de las mesas también.</summary>
 public interface IRestaurantLive : IAsyncDisposable

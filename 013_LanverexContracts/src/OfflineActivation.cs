@@ -20,6 +20,6 @@ public enum TerminalState
 
 public enum PaymentTerminalMode
 {
-    Manual = 0,
+    None = 0,
     Simulated = 1,
 }

@@ -1,9 +1,5 @@
 namespace Lanverex.Contracts;
 
-public enum PrintAlign { Left, Center, Right }
-
-public enum PrintLineKind { Text, Rule, Image }
-
 public sealed record PrintLine(
     PrintLineKind Kind,
     string? Text = null,
@@ -11,7 +7,8 @@ public sealed record PrintLine(
     bool Bold = false,
     bool DoubleSize = false,
     string? Right = null,
-    RasterImage? Image = null);
+    RasterImage? Image = null,
+    bool Separator = false);
 
 /// <summary>
 /// Record equality compares Lines by reference, so equal content in different lists is unequal.

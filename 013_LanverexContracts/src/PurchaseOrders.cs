@@ -1,7 +1,5 @@
 namespace Lanverex.Contracts;
 
-public enum PurchaseOrderState { Pending, Partial, Received, Canceled }
-
 /// <summary>
 /// Factor defaults to 1 when no packaging is given.
 /// </summary>

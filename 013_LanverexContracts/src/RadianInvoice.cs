@@ -24,6 +24,8 @@ public enum ScaleLineEnding
     None = 0,
     Cr = 1,
     CrLf = 2,
+    /// <summary>La respuesta termina en CR LF o en CR, lo que llegue.</summary>
+    AutoCrLfCr = 3,
 }
 
 /// <summary>

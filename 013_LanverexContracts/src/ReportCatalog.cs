@@ -46,7 +46,7 @@ public static class ReportCatalog
             "Las devoluciones restan.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Origin
                 | ReportFilters.Register | ReportFilters.Seller,
-            Options:
+            Groupings:
             [
                 new ReportOption("day", "Día"),
                 new ReportOption("month", "Mes"),
@@ -61,7 +61,7 @@ public static class ReportCatalog
         new("ventas-categoria", ReportSection.Sales, "Ventas por categoría y marca",
             "Venta sin impuestos, utilidad y participación.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Register | ReportFilters.Seller,
-            Options: [new ReportOption("category", "Categoría"), new ReportOption("brand", "Marca")]),
+            Groupings: [new ReportOption("category", "Categoría"), new ReportOption("brand", "Marca")]),
         new("ventas-vendedor", ReportSection.Sales, "Ventas por vendedor",
             "Vendedor o asesor elegido al cobrar; las devoluciones restan.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Register | ReportFilters.Seller),
@@ -83,7 +83,7 @@ public static class ReportCatalog
         new("inventario-existencias", ReportSection.Inventory, "Existencias y valor",
             "Hoy o a una fecha de corte: costo, precio de venta, valor y margen.",
             ReportFilters.Cutoff | ReportFilters.Warehouse | ReportFilters.Category | ReportFilters.Brand,
-            Options:
+            Groupings:
             [
                 new ReportOption("stock", "Con existencia"),
                 new ReportOption("all", "Todos"),
@@ -98,19 +98,19 @@ public static class ReportCatalog
         new("inventario-sin-movimiento", ReportSection.Inventory, "Sin movimiento",
             "Productos con existencia que no se han vendido.",
             ReportFilters.Warehouse | ReportFilters.Category | ReportFilters.Days,
-            Thresholds: StaleDays),
+            DayOptions: StaleDays),
         new("inventario-bajo-minimo", ReportSection.Inventory, "Bajo el mínimo",
             "Productos con existencia menor o igual al mínimo.",
             ReportFilters.Warehouse | ReportFilters.Category | ReportFilters.Brand),
         new("inventario-lotes", ReportSection.Inventory, "Lotes por vencer",
             "Lotes con existencia que vencen en los próximos días.",
-            ReportFilters.Warehouse | ReportFilters.Days, Thresholds: ExpiryDays),
+            ReportFilters.Warehouse | ReportFilters.Days, DayOptions: ExpiryDays),
 
         // --- Compras ---
         new("compras-periodo", ReportSection.Purchases, "Compras por periodo",
             "Facturas de compra registradas; «Por factura» muestra la bodega a la que entró cada una.",
             ReportFilters.Period | ReportFilters.Warehouse | ReportFilters.Origin,
-            Options:
+            Groupings:
             [
                 new ReportOption("day", "Día"),
                 new ReportOption("month", "Mes"),
@@ -125,7 +125,7 @@ public static class ReportCatalog
         new("compras-devoluciones", ReportSection.Purchases, "Devoluciones y notas crédito",
             "Devoluciones a proveedores y notas crédito recibidas.",
             ReportFilters.Period | ReportFilters.Supplier | ReportFilters.Origin,
-            Options:
+            Groupings:
             [
                 new ReportOption("all", "Todas"),
                 new ReportOption("return", "Devoluciones"),
@@ -137,11 +137,11 @@ public static class ReportCatalog
         new("compras-estado-cuenta", ReportSection.Purchases, "Estado de cuenta de proveedor",
             "Movimientos con saldo.",
             ReportFilters.Period | ReportFilters.Supplier,
-            RequiredFilters: ReportFilters.Supplier),
+            Required: ReportFilters.Supplier),
         new("compras-retenciones", ReportSection.Purchases, "Retenciones practicadas",
             "Retención en la fuente, de IVA e ICA de las compras.",
             ReportFilters.Period | ReportFilters.Supplier | ReportFilters.Origin,
-            Options:
+            Groupings:
             [
                 new ReportOption("detail", "Detalle"),
                 new ReportOption("supplier", "Por proveedor y concepto"),
@@ -149,15 +149,15 @@ public static class ReportCatalog
         new("ventas-libro-iva", ReportSection.Sales, "Libro de ventas",
             "Facturas y notas de crédito con su número de control, base e IVA por alícuota.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Register,
-            Options:
+            Groupings:
             [
                 new ReportOption("detail", "Detalle"),
                 new ReportOption("summary", "Resumen diario de no contribuyentes"),
-            ], RequiresCountry: "country:fiscal-printers"),
+            ], Module: "country:fiscal-printers"),
         new("compras-libro-iva", ReportSection.Purchases, "Libro de compras",
             "Facturas de proveedores con su número de control, crédito fiscal e IVA retenido.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Supplier,
-            RequiresCountry: "country:fiscal-printers"),
+            Module: "country:fiscal-printers"),
 
         // --- Cartera ---
         new("cartera-edades", ReportSection.Receivables, "Cartera por edades",
@@ -166,7 +166,7 @@ public static class ReportCatalog
         new("cartera-estado-cuenta", ReportSection.Receivables, "Estado de cuenta de cliente",
             "Movimientos con saldo.",
             ReportFilters.Period | ReportFilters.Customer,
-            RequiredFilters: ReportFilters.Customer),
+            Required: ReportFilters.Customer),
         new("cartera-abonos", ReportSection.Receivables, "Abonos recibidos",
             "Pagos de clientes a su cuenta.",
             ReportFilters.Period | ReportFilters.Customer | ReportFilters.User),
@@ -175,7 +175,7 @@ public static class ReportCatalog
         new("contabilidad-balance-prueba", ReportSection.Accounting, "Balance de prueba",
             "Saldos del libro contable por cuenta.",
             ReportFilters.Period | ReportFilters.Branch,
-            Options:
+            Groupings:
             [
                 new ReportOption("4", "Cuenta"),
                 new ReportOption("6", "Subcuenta"),
@@ -186,7 +186,7 @@ public static class ReportCatalog
         new("contabilidad-auxiliar", ReportSection.Accounting, "Libro auxiliar",
             "Movimientos de una cuenta con su saldo.",
             ReportFilters.Period | ReportFilters.Branch | ReportFilters.Account,
-            RequiredFilters: ReportFilters.Account),
+            Required: ReportFilters.Account),
         new("contabilidad-resultados", ReportSection.Accounting, "Estado de resultados",
             "Ingresos, costos y gastos del periodo.",
             ReportFilters.Period | ReportFilters.Branch),
@@ -196,7 +196,7 @@ public static class ReportCatalog
         new("contabilidad-conciliaciones", ReportSection.Accounting, "Conciliaciones",
             "Inventario, clientes y proveedores frente a su cuenta, con lo que explica la diferencia.",
             ReportFilters.Cutoff,
-            Options:
+            Groupings:
             [
                 new ReportOption("resumen", "Resumen"),
                 new ReportOption("inventario", "Inventario y 1435"),

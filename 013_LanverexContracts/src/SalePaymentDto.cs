@@ -1,4 +1,3 @@
-using Lanverex.Domain.Entities;
 namespace Lanverex.Contracts;
 /// <summary>
 /// Value-equal record; omitted foreign fields default to no currency, zero amounts and rate 1.

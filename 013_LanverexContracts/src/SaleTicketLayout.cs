@@ -73,7 +73,7 @@ public static class SaleTicketLayout
             lines.Add(new PrintLine(PrintLineKind.Columns, "Subtotal", Right: Money(sale.Gross)));
             lines.Add(new PrintLine(PrintLineKind.Columns, "Descuentos", Right: $"-{Money(sale.Discount)}"));
         }
-        lines.Add(new PrintLine(PrintLineKind.Columns, "TOTAL", Bold: true, WideText: true, Right: Money(sale.Total)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "TOTAL", Bold: true, DoubleSize: true, Right: Money(sale.Total)));
         if (sale.Tip > 0)
         {
             lines.Add(new PrintLine(PrintLineKind.Columns, "Propina voluntaria", Right: Money(sale.Tip)));

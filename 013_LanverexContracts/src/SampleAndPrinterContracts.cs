@@ -9,9 +9,6 @@ public sealed record DemoDataDto(
     [property: JsonPropertyName("tables")]   int Tables,
     [property: JsonPropertyName("restaurantEnabled")] bool RestaurantEnabled);
 
-/// <summary>Proveedores de imprenta digital.</summary>
-public enum DigitalPrinterProviderKind { CloudPrinter, QzTray }
-
 /// <summary>Imprenta digital configurada. Los secretos se escriben pero nunca se leen.</summary>
 public sealed record DigitalPrinterSettingsDto(
     [property: JsonPropertyName("provider")]   DigitalPrinterProviderKind Provider,

@@ -1,0 +1,5 @@
+namespace Lanverex.Contracts;
+
+public enum PrintAlign { Left, Center, Right }
+
+public enum PrintLineKind { Text, Rule, Image }

@@ -1,0 +1,3 @@
+namespace Lanverex.Contracts;
+
+public enum PurchaseOrderState { Pending, Partial, Received, Canceled }

@@ -1,0 +1,4 @@
+namespace Lanverex.Contracts;
+
+/// <summary>Proveedores de imprenta digital.</summary>
+public enum DigitalPrinterProviderKind { CloudPrinter, QzTray }
