@@ -16,7 +16,7 @@ public static class PurchaseMath
     /// When <paramref name="vatAsCost"/> is enabled, the VAT of the lines and of the charges that
     /// enter the cost is not recovered and is added to the cost.
     ///
-    /// <para><paramref name="costsIncludeTax"/> = the entered costs already include tax: after the
+    /// <para><paramref name="costsIncludeVat"/> = the entered costs already include tax: after the
     /// discounts, each line's value is divided by (1 + pct/100) to obtain its base and the tax is the
     /// difference. Gross and line discounts are converted the same way and the global share is the
     /// remainder, so that the Base + tax identities remain to the cent.</para>
@@ -27,7 +27,7 @@ public static class PurchaseMath
         IReadOnlyList<PurchaseMathCharge>? charges,
         IReadOnlyList<PurchaseMathRetention>? retentions,
         bool vatAsCost,
-        bool costsIncludeTax = false)
+        bool costsIncludeVat = false)
     {
         charges ??= [];
         retentions ??= [];
@@ -45,7 +45,7 @@ public static class PurchaseMath
         var globalShare = Prorate(totalDiscount, b);
         var bases = b.Select((v, i) => v - globalShare[i]).ToList();
         List<decimal> taxes;
-        if (costsIncludeTax)
+        if (costsIncludeVat)
         {
             // The entered cost includes tax: extract it per line after the discounts
             var conIVA = bases;
