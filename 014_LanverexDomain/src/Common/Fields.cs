@@ -40,13 +40,10 @@ public static class Fields
         return digits;
     }
 
-    /// <summary>Porcentaje de 0 a 100, con dos decimales.</summary>
-    public static decimal Percent(decimal value, string label)
-    {
-        if (value is < 0m or > 100m)
-            throw new DomainException("field.percent", $"{Capital(label)} va de 0 a 100 %.");
-        return Math.Round(value, 2, MidpointRounding.AwayFromZero);
-    }
+    /// <summary>Porcentaje de 0 a 100.</summary>
+    public static decimal Percent(decimal value, string label) =>
+        value is >= 0m and <= 100m ? value
+            : throw new DomainException("field.percent", $"{Capital(label)} va de 0 a 100 %.");
 
     /// <summary>Quita las tildes y diéresis: "Única" da "Unica". La Ñ también pierde la virgulilla.</summary>
     public static string WithoutAccents(this string value)

@@ -28,20 +28,14 @@ public class TaxProfile
         string? departmentCode, string? cityCode, string? postalCode,
         string? regime, string? taxScheme, IEnumerable<string> responsibilities)
     {
-        if (personType is not (1 or 2))
-            throw new DomainException("tax.person_type", "Elija si es persona natural o jurídica.");
-        var department = Clean(departmentCode);
-        var city = Clean(cityCode);
-        if (city is not null && department is not null && !city.StartsWith(department, StringComparison.Ordinal))
-            throw new DomainException("tax.city_department", "El municipio no pertenece al departamento elegido.");
         var postal = Fields.Digits(postalCode?.Trim(), "el código postal", 10, 1);
 
         PersonType = personType;
-        TradeName = Fields.Optional(tradeName, "el nombre comercial", 150) is { } t ? Names.Upper(t) : null;
+        TradeName = Fields.Optional(tradeName, "el nombre comercial", 150);
         ContactPerson = Fields.Optional(contactPerson, "la persona de contacto", 100);
         CountryCode = Clean(countryCode)?.ToUpperInvariant();
-        DepartmentCode = department;
-        CityCode = city;
+        DepartmentCode = Clean(departmentCode);
+        CityCode = Clean(cityCode);
         PostalCode = postal;
         Regime = Clean(regime) ?? "49";
         TaxScheme = Clean(taxScheme)?.ToUpperInvariant() ?? "ZZ";
