@@ -3,6 +3,8 @@ namespace Lanverex.Domain.Catalog;
 /// <summary>Kind of product.</summary>
 public enum ProductKind
 {
+    /// <summary>Not chosen yet: the database stores Standard in its place.</summary>
+    NotSet = 0,
     /// <summary>
     /// Starts at 1, so the default value 0 is not a declared member.
     /// </summary>
