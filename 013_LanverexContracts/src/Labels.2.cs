@@ -48,4 +48,6 @@ public enum PrintLineKind
     Cut = 7,
     Logo = 8,
     Image = 9,
+    /// <summary>The other copy's name for <see cref="Separator"/>.</summary>
+    Rule = Separator,
 }

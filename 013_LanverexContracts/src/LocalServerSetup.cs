@@ -16,7 +16,7 @@ public interface ILocalServerSetup
 }
 
 /// <param name="Address">La dirección ya corregida, si cambió lo que pidieron.</param>
-public sealed record LocalServerSetupResult(bool Succeeded, string? Error, Uri? Address);
+public sealed record LocalServerSetupResult(bool Succeeded, string? Error, Uri? Address = null);
 
 /// <summary>Se usa donde no se gestiona una instalación Windows.</summary>
 public sealed class NoLocalServerSetup : ILocalServerSetup

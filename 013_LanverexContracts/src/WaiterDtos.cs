@@ -44,4 +44,4 @@ public sealed record PosWaitersDto(
     WaiterModeKind Mode,
     IReadOnlyList<WaiterOptionDto> Waiters,
     Guid? MyWaiterId,
-    bool OrderTaker);
+    bool OrderTaker = false);
