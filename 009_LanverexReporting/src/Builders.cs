@@ -11,7 +11,7 @@ namespace Lanverex.Reporting;
 ///   var report = LayoutBuilder.Page(ReportPageSize.A4)
 ///       .Text("INVOICE", size: 14, bold: true)
 ///       .Space(2)
-///       .Band(ReportBandKind.Items, list: "items")
+///       .Band(ReportBandKind.Detail, list: "items")
 ///       .Pair("Item", "Total", bold: true)
 ///       .Field("name")
 ///       .Build();
@@ -51,7 +51,7 @@ public sealed class LayoutBuilder
     {
         var builder = new LayoutBuilder(new ReportLayout
         {
-            PageSize     = paperMm <= 58 ? ReportPageSize.Thermal58 : ReportPageSize.Thermal80,
+            PageSize     = paperMm <= 58 ? ReportPageSize.Roll58 : ReportPageSize.Roll80,
             MarginLeft   = 0,
             MarginRight  = 0,
             MarginTop    = 1,
@@ -79,7 +79,7 @@ public sealed class LayoutBuilder
     /// </summary>
     public static LayoutBuilder Label(double widthMm, double heightMm) => new(new ReportLayout
     {
-        PageSize = ReportPageSize.Label, CustomWidth = widthMm, CustomHeight = heightMm,
+        PageSize = ReportPageSize.Custom, CustomWidth = widthMm, CustomHeight = heightMm,
         MarginLeft = 1.5, MarginRight = 1.5, MarginTop = 1, MarginBottom = 1,
     }) { FontSize = 8 };
 
@@ -112,25 +112,25 @@ public sealed class LayoutBuilder
 
     /// <summary>A full line of text (static or with merged fields).</summary>
     public LayoutBuilder Text(string text, double? size = null, bool bold = false, ReportTextAlign align = ReportTextAlign.Left, bool grow = true, string? when = null)
-        => Cells([new Cell(0, Width, Text: text, Align: align, Bold: bold, Size: size, Grow: grow, When: when)]);
+        => Cells([new Cell(0, Width, text: text, align: align, bold: bold, size: size, grow: grow, when: when)]);
 
     /// <summary>A line that shows a data field (<c>customer.name</c>).</summary>
     public LayoutBuilder Field(string field, double? size = null, bool bold = false, ReportTextAlign align = ReportTextAlign.Left, bool grow = true, string? when = null)
-        => Cells([new Cell(0, Width, Field: field, Align: align, Bold: bold, Size: size, Grow: grow, When: when)]);
+        => Cells([new Cell(0, Width, field: field, align: align, bold: bold, size: size, grow: grow, when: when)]);
 
     /// <summary>Two texts on one line: the left one in natural flow, the right one aligned. The common "total", "balance".</summary>
     public LayoutBuilder Pair(string left, string right, bool bold = false, double? size = null, string? when = null, double rightShare = 0.42)
         => Cells(
         [
-            new Cell(0, Width * (1 - rightShare), Text: left, Bold: bold, Size: size, Grow: true, When: when),
-            new Cell(Width * (1 - rightShare), Width * rightShare, Text: right, Align: ReportTextAlign.Right, Bold: bold, Size: size, Grow: true, When: when),
+            new Cell(0, Width * (1 - rightShare), text: left, bold: bold, size: size, grow: true, when: when),
+            new Cell(Width * (1 - rightShare), Width * rightShare, text: right, align: ReportTextAlign.Right, bold: bold, size: size, grow: true, when: when),
         ]);
 
     /// <summary>
     /// Columns (<see cref="Cell"/>) positioned by absolute X coordinate within the band — ideal
     /// for row tables. X is relative to the start of the content area.
     /// </summary>
-    public LayoutBuilder Cells(IReadOnlyList<Cell> cells)
+    public LayoutBuilder Cells(params IReadOnlyList<Cell> cells)
     {
         // All cells share one Y. The row advances by the tallest cell's line height so mixed font
         // sizes never overlap the next row.
@@ -173,7 +173,7 @@ public sealed class LayoutBuilder
         // Fixed 60/40 split. For a width of 72 mm the label takes 43.2 mm and the value starts at
         // 43.2 mm, 28.8 mm wide.
         _band.Elements.Add(new ReportElement { Kind = ReportElementKind.Text, Text = label, X = 0, Y = _y, Width = Width * 0.6, Height = lineHeight, FontSize = size, Bold = bold });
-        _band.Elements.Add(new ReportElement { Kind = ReportElementKind.Aggregate, Field = field, Aggregate = aggregate, X = Width * 0.6, Y = _y, Width = Width * 0.4, Height = lineHeight, FontSize = size, Bold = bold, Align = ReportTextAlign.Right });
+        _band.Elements.Add(new ReportElement { Kind = ReportElementKind.Total, Field = field, Aggregate = aggregate, X = Width * 0.6, Y = _y, Width = Width * 0.4, Height = lineHeight, FontSize = size, Bold = bold, Align = ReportTextAlign.Right });
         Advance(lineHeight);
         return this;
     }
@@ -202,7 +202,7 @@ public sealed class LayoutBuilder
         // it at X 20.
         _band.Elements.Add(new ReportElement
         {
-            Kind = ReportElementKind.Barcode, Field = field,
+            Kind = ReportElementKind.QrCode, Field = field,
             X = Math.Round((Width - size) / 2, 2), Y = _y + 1, Width = size, Height = size,
             VisibleWhen = when,
         });
@@ -218,7 +218,7 @@ public sealed class LayoutBuilder
         var w = width ?? Math.Min(Width, 60);
         _band.Elements.Add(new ReportElement
         {
-            Kind = ReportElementKind.Barcode1D, Field = field,
+            Kind = ReportElementKind.Barcode, Field = field,
             X = Math.Round((Width - w) / 2, 2), Y = _y + 1, Width = w, Height = height, FontSize = 7,
             VisibleWhen = when,
         });
@@ -236,45 +236,62 @@ public sealed class LayoutBuilder
         return this;
     }
 
-    /// <summary>Low-level element inserted in this band; <paramref name="advance"/> moves the cursor.</summary>
-    public LayoutBuilder Element(ReportElement el, bool advance = true)
+    /// <summary>Low-level element inserted in this band at its own Y; <paramref name="newRow"/> moves the cursor.</summary>
+    public LayoutBuilder Element(ReportElement el, bool newRow = false)
     {
         // The caller's Y is treated as an offset from the cursor and is changed on the passed
         // object itself. Adding the same instance twice shifts it twice.
         el.Y += _y;
         _band.Elements.Add(el);
-        if (advance) Advance(el.Height);
+        if (newRow) Advance(el.Height);
         else _band.Height = Math.Max(_band.Height, Math.Round(el.Y + el.Height, 2));
         return this;
     }
 
     /// <summary>
     /// Finishes the layout: removes empty bands and normalizes.
-    /// <see cref="ReportBandKind.Header"/>, <see cref="ReportBandKind.Items"/> and
-    /// <see cref="ReportBandKind.Group"/> bands are kept even if they have no elements.
+    /// <see cref="ReportBandKind.PageHeader"/>, <see cref="ReportBandKind.Detail"/> and
+    /// <see cref="ReportBandKind.GroupHeader"/> bands are kept even if they have no elements.
     /// </summary>
     public ReportLayout Build()
     {
         // Bands with neither elements nor height are removed, except Header, Items and Group. A
         // band holding only Space() survives through its height.
         Layout.Bands.RemoveAll(b => b.Elements.Count == 0 && b.Height <= 0
-                                     && b.Kind is not (ReportBandKind.Header or ReportBandKind.Items
-                                                       or ReportBandKind.Group));
+                                     && b.Kind is not (ReportBandKind.PageHeader or ReportBandKind.Detail
+                                                       or ReportBandKind.GroupHeader));
         // The zeroing below runs after Normalize, so Normalize's heights for those empty bands are
         // overridden.
         Layout.Normalize();
         // Empty header and group bands keep their place but take no height.
-        foreach (var b in Layout.Bands.Where(b => b.Elements.Count == 0 && (b.Kind is ReportBandKind.Header or ReportBandKind.Group)))
+        foreach (var b in Layout.Bands.Where(b => b.Elements.Count == 0 && (b.Kind is ReportBandKind.PageHeader or ReportBandKind.GroupHeader)))
             b.Height = 0;
         // An empty items band without a list takes no height either.
-        foreach (var b in Layout.Bands.Where(b => b.Elements.Count == 0 && b.Kind == ReportBandKind.Items && b.ListKey is null))
+        foreach (var b in Layout.Bands.Where(b => b.Elements.Count == 0 && b.Kind == ReportBandKind.Detail && b.ListKey is null))
             b.Height = 0;
         return Layout;
     }
 }
 
 /// <summary>Column segment inside a <see cref="LayoutBuilder.Cells"/> row: absolute position within the band.</summary>
-public sealed record Cell(double X, double Width,
-    string? Text = null, string? Field = null, ReportTextAlign Align = ReportTextAlign.Left,
-    bool Bold = false, double? Size = null, ReportFormat Format = ReportFormat.None,
-    bool Grow = false, string? When = null);
+public sealed record Cell
+{
+    public Cell(double x, double width,
+        string? text = null, string? field = null, ReportTextAlign align = ReportTextAlign.Left,
+        bool bold = false, double? size = null, ReportFormat format = ReportFormat.Auto,
+        bool grow = false, string? when = null)
+    {
+        (X, Width, Text, Field, Align, Bold, Size, Format, Grow, When) = (x, width, text, field, align, bold, size, format, grow, when);
+    }
+
+    public double X { get; }
+    public double Width { get; }
+    public string? Text { get; }
+    public string? Field { get; }
+    public ReportTextAlign Align { get; }
+    public bool Bold { get; }
+    public double? Size { get; }
+    public ReportFormat Format { get; }
+    public bool Grow { get; }
+    public string? When { get; }
+}

@@ -57,7 +57,7 @@ public sealed class DocumentSchema<T>
         Field(name, label, ReportFieldType.DateTime, x => get(x));
 
     public DocumentSchema<T> Bool(string name, string label, Func<T, bool> get) =>
-        Field(name, label, ReportFieldType.Bool, x => get(x));
+        Field(name, label, ReportFieldType.Boolean, x => get(x));
 
     /// <summary>
     /// Campo de imagen en <c>byte[]</c>. Se declara igual que cualquier escalar.
@@ -123,7 +123,7 @@ public sealed class DocumentSchema<T>
             ReportFieldType.Number => (decimal)i,
             ReportFieldType.Date => now.Date,
             ReportFieldType.DateTime => now,
-            ReportFieldType.Bool => true,
+            ReportFieldType.Boolean => true,
             ReportFieldType.Image => null,
             _ => i > 1 ? $"{f.Label} {i}" : f.Label
         };

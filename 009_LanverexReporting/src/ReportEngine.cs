@@ -53,7 +53,7 @@ public static partial class ReportEngine
         var column = 0;
         var columnTop = 0.0;
         var columnRowHeight = 0.0;
-        var oneRowPerPage = layout.PageSize == ReportPageSize.Label && columns <= 1;
+        var oneRowPerPage = layout.PageSize == ReportPageSize.Custom && columns <= 1;
         // Space is reserved for footers visible on row 0. Footers hidden there reserve nothing.
         var bottom = h - layout.MarginBottom - Footers(Ctx(0));
         var alt = false;
@@ -247,7 +247,7 @@ public static partial class ReportEngine
 
     private static void PlaceLogo(ReportLayout layout, byte[]? logo)
     {
-        if (layout.IsRoll || layout.PageSize == ReportPageSize.Label) return;
+        if (layout.IsRoll || layout.PageSize == ReportPageSize.Custom) return;
         if (logo is not { Length: > 0 } || !LogoImage.Size(logo).HasValue) return;
         var base64 = Convert.ToBase64String(logo);
         foreach (var band in layout.Bands.Where(b => b.Kind is ReportBandKind.ReportHeader or ReportBandKind.PageHeader))
@@ -322,7 +322,7 @@ public static partial class ReportEngine
         // Multi-column detail bands paint the stripe only across one column.
         var width = band.Kind == ReportBandKind.Detail && band.ListKey is null && layout.Columns > 1 ? layout.ColumnWidth : layout.ContentWidth;
         if (alternate && !string.IsNullOrWhiteSpace(band.AlternateBackground))
-            items.Add(new(new ReportElement { Kind = ReportElementKind.Rectangle, Width = width, Height = height, Background = band.AlternateBackground }, left, top, null, null));
+            items.Add(new(new ReportElement { Kind = ReportElementKind.Box, Width = width, Height = height, Background = band.AlternateBackground }, left, top, null, null));
         foreach (var e in band.Elements)
         {
             if (!Visible(e.VisibleWhen, ctx)) continue;
@@ -361,7 +361,7 @@ public static partial class ReportEngine
             var value = Lookup(ctx, field, out var type);
             // Missing and null fields both compare as "". For example, "Nota=" is true when the
             // field is absent or empty.
-            var actual = value is not null || type.HasValue ? FormatValue(value, ReportFormat.None, type ?? ReportFieldType.Text) : "";
+            var actual = value is not null || type.HasValue ? FormatValue(value, ReportFormat.Auto, type ?? ReportFieldType.Text) : "";
             bool match;
             // Fold makes the comparison case- and accent-insensitive. Booleans format as
             // "Sí"/"No", which fold to SI/NO, and TRUE/1 and FALSE/0 are also accepted.
@@ -506,7 +506,7 @@ public static partial class ReportEngine
         // non-null values. The default format is Number.
         if (el.Aggregate == ReportAggregate.Count)
             return FormatValue(i < 0 ? scope.Count : scope.Count(r => rows[r][i] is not null),
-                el.Format == ReportFormat.None ? ReportFormat.Number : el.Format, ReportFieldType.Number);
+                el.Format == ReportFormat.Auto ? ReportFormat.Number : el.Format, ReportFieldType.Number);
         if (i < 0) return el.Field is not null ? "«" + el.Field + "?»" : "";
         var values = scope.Select(r => ToDecimal(rows[r][i])).Where(v => v.HasValue).Select(v => v!.Value).ToList();
         // Sum of nothing is 0. Average, Min and Max of nothing print "".
@@ -524,7 +524,7 @@ public static partial class ReportEngine
     public static string FormatValue(object? value, ReportFormat format, ReportFieldType type)
     {
         if (value is null) return "";
-        if (format == ReportFormat.None)
+        if (format == ReportFormat.Auto)
             format = type switch
             {
                 ReportFieldType.Money => ReportFormat.Money,
@@ -554,7 +554,7 @@ public static partial class ReportEngine
             case ReportFormat.Number when number is { } num:
                 // Whole numbers show no decimals; others show up to three, without trailing zeros.
                 return num.ToString(num == decimal.Truncate(num) ? "N0" : "#,##0.###", Co);
-            case ReportFormat.Decimal when number is { } dec:
+            case ReportFormat.Decimal2 when number is { } dec:
                 return dec.ToString("N2", Co);
             case ReportFormat.Percent when number is { } pct:
                 // The value is not scaled, so 12.5 prints as 12.5 %.
@@ -583,7 +583,7 @@ public static partial class ReportEngine
             // A {field} that doesn't exist stays as written.
             if (m.Groups[1].Success)
                 return Exists(ctx, m.Groups[1].Value)
-                    ? FormatValue(Lookup(ctx, m.Groups[1].Value, out var type), ReportFormat.None, type ?? ReportFieldType.Text)
+                    ? FormatValue(Lookup(ctx, m.Groups[1].Value, out var type), ReportFormat.Auto, type ?? ReportFieldType.Text)
                     : m.Value;
             if (vars is null)
             {

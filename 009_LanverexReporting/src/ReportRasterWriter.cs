@@ -44,7 +44,7 @@ public static class ReportRasterWriter
         return pages;
     }
 
-    public static PrintLine Line(RasterImage image) => new(PrintLineKind.Raster, null, PrintAlign.Left, false, false, null, image);
+    public static PrintLine Line(RasterImage image) => new(PrintLineKind.Image, null, PrintAlign.Left, false, false, null, image);
 
     /// <summary>Las páginas como imágenes sueltas: sin avance entre ellas (cada página es su propio corte).</summary>
     public static PrintDocumentDto ToPrint(ReportDocument document, string title, bool openDrawer)
@@ -124,11 +124,11 @@ public static class ReportRasterWriter
                 DrawBarcode(ctx, item.Value, rect, color, el);
                 break;
 
-            case ReportElementKind.Qr:
+            case ReportElementKind.QrCode:
                 DrawQr(ctx, item.Value, rect, color);
                 break;
 
-            case ReportElementKind.Rectangle:
+            case ReportElementKind.Box:
                 break; // solo el trazo de abajo
             default:
                 DrawText(ctx, item.Value ?? "", el, rect, color);

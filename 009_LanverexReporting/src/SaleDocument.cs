@@ -30,21 +30,21 @@ public static class SaleDocument
 
         DocumentHeaders.RollHeader(l);
         // Copia holds its mark only on reprints, matching the EsCopia condition.
-        l.Band(ReportBandKind.Header, when: "EsCopia")
+        l.Band(ReportBandKind.PageHeader, when: "EsCopia")
             .Text("{Copia}", bold: true, align: ReportTextAlign.Center);
-        l.Band(ReportBandKind.Header)
+        l.Band(ReportBandKind.PageHeader)
             .Text("{Titulo}", bold: true, align: ReportTextAlign.Center)
             .Text("No. {Numero}", bold: true, align: ReportTextAlign.Center);
-        l.Band(ReportBandKind.Header, when: "VentaOriginal")
+        l.Band(ReportBandKind.PageHeader, when: "VentaOriginal")
             .Field("VentaOriginal", align: ReportTextAlign.Center);
         // The two cells split the row 60/40; the second starts where the first ends.
-        l.Band(ReportBandKind.Header)
+        l.Band(ReportBandKind.PageHeader)
             .Cells([new Cell(0, w * 0.6, null, "Fecha", align: ReportTextAlign.Left),
                     new Cell(w * 0.6, w * 0.4, null, "Caja", align: ReportTextAlign.Right)])
             .Text("Cajero: {Cajero}");
-        l.Band(ReportBandKind.Header, when: "Mesero").Text("Mesero: {Mesero}");
-        l.Band(ReportBandKind.Header, when: "Vendedor").Text("Vendedor: {Vendedor}");
-        l.Band(ReportBandKind.Header)
+        l.Band(ReportBandKind.PageHeader, when: "Mesero").Text("Mesero: {Mesero}");
+        l.Band(ReportBandKind.PageHeader, when: "Vendedor").Text("Vendedor: {Vendedor}");
+        l.Band(ReportBandKind.PageHeader)
             .Cells([new Cell(0, w * 0.6, "Cliente: {Cliente}", grow: true, align: ReportTextAlign.Left),
                     new Cell(w * 0.6, w * 0.4, null, "ClienteDocumento",
                              align: ReportTextAlign.Right)])
@@ -70,52 +70,52 @@ public static class SaleDocument
         l.Band(ReportBandKind.Detail, "Lineas", "Series").Text("  {Series}");
 
         // Bloque de cierre: conteos, totales y pagos.
-        l.Band(ReportBandKind.GroupFooter, "Lineas").Separator();
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "Origen").Text("Origen: {Origen}");
+        l.Band(ReportBandKind.ListFooter, "Lineas").Separator();
+        l.Band(ReportBandKind.ListFooter, "Lineas", "Origen").Text("Origen: {Origen}");
         // The item and unit counts appear only on electronic tickets.
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "EsElectronica")
-            .Pair("Total ítems: {TotalItems}", "Unidades: {Unidades}", emphasis: 0.42);
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "Descuento")
-            .Pair("Subtotal", "{Subtotal}", emphasis: 0.42)
-            .Pair("Descuentos", "-{Descuento}", emphasis: 0.42);
-        l.Band(ReportBandKind.GroupFooter, "Lineas")
-            .Pair("TOTAL", "{Total}", bold: true, size: grande, emphasis: 0.55);
+        l.Band(ReportBandKind.ListFooter, "Lineas", "EsElectronica")
+            .Pair("Total ítems: {TotalItems}", "Unidades: {Unidades}", rightShare: 0.42);
+        l.Band(ReportBandKind.ListFooter, "Lineas", "Descuento")
+            .Pair("Subtotal", "{Subtotal}", rightShare: 0.42)
+            .Pair("Descuentos", "-{Descuento}", rightShare: 0.42);
+        l.Band(ReportBandKind.ListFooter, "Lineas")
+            .Pair("TOTAL", "{Total}", bold: true, size: grande, rightShare: 0.55);
         // TotalPagado is Total plus Propina: a Total of 50000 with a Propina of 5000 prints 55000.
         // Both rows appear only when the Propina condition holds.
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "Propina")
-            .Pair("Propina voluntaria", "{Propina}", emphasis: 0.42)
-            .Pair("TOTAL PAGADO", "{TotalPagado}", bold: true, emphasis: 0.42);
+        l.Band(ReportBandKind.ListFooter, "Lineas", "Propina")
+            .Pair("Propina voluntaria", "{Propina}", rightShare: 0.42)
+            .Pair("TOTAL PAGADO", "{TotalPagado}", bold: true, rightShare: 0.42);
         // FormaPago is "Crédito" if any single payment is on credit, even when the rest are cash;
         // otherwise it is "Contado".
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "EsElectronica")
-            .Pair("Forma de pago", "{FormaPago}", emphasis: 0.42);
+        l.Band(ReportBandKind.ListFooter, "Lineas", "EsElectronica")
+            .Pair("Forma de pago", "{FormaPago}", rightShare: 0.42);
 
         // For cash, Valor is the amount tendered rather than the amount applied. Together with the
         // Cambio footer, the ticket shows what was received and then the change. Other methods
         // show the applied amount.
         l.Band(ReportBandKind.Detail, "Pagos")
-            .Pair("{Medio}", "{Valor}", emphasis: 0.42);
+            .Pair("{Medio}", "{Valor}", rightShare: 0.42);
         // Aprobacion is "Aprobación" plus the code when there is one. Otherwise it is "Referencia"
         // plus the reference, but only for non-card payments. Otherwise it is null. The empty left
         // label puts the text on the right, under the payment value.
         l.Band(ReportBandKind.Detail, "Pagos", "Aprobacion")
-            .Pair("", "{Aprobacion}", emphasis: 0.7);
-        l.Band(ReportBandKind.GroupFooter, "Pagos", "Cambio")
-            .Pair("Cambio", "{Cambio}", bold: true, emphasis: 0.42);
+            .Pair("", "{Aprobacion}", rightShare: 0.7);
+        l.Band(ReportBandKind.ListFooter, "Pagos", "Cambio")
+            .Pair("Cambio", "{Cambio}", bold: true, rightShare: 0.42);
 
         // MostrarImpuestos is true for every electronic sale, whatever the frame's
         // ShowTaxBreakdown says.
-        l.Band(ReportBandKind.ColumnHeader, "Impuestos", "MostrarImpuestos")
+        l.Band(ReportBandKind.ListHeader, "Impuestos", "MostrarImpuestos")
             .Separator()
             .Pair("Impuesto", "Base / Valor");
         // Rows are grouped by the pair (TaxCode, TaxPercent), so one code at two rates gives two
         // rows, each summing its lines' Base and Tax. No lines means no rows. The percent uses
         // "0.##": 19 prints as "19%", 8.5 as "8.5%".
         l.Band(ReportBandKind.Detail, "Impuestos", "MostrarImpuestos")
-            .Pair("{Impuesto}", "{Base} / {Valor}", emphasis: 0.6);
+            .Pair("{Impuesto}", "{Base} / {Valor}", rightShare: 0.6);
 
         l.Band(ReportBandKind.PageFooter, when: "ICL")
-            .Pair("ICL licores", "{ICL}", emphasis: 0.42);
+            .Pair("ICL licores", "{ICL}", rightShare: 0.42);
         l.Band(ReportBandKind.PageFooter)
             .Separator();
 
@@ -168,9 +168,9 @@ public static class SaleDocument
         var w = l.Width;
 
         DocumentHeaders.PageHeader(l, "{Titulo}", "No. {Numero}");
-        l.Band(ReportBandKind.Header, when: "EsCopia")
+        l.Band(ReportBandKind.PageHeader, when: "EsCopia")
             .Text("{Copia}", bold: true, align: ReportTextAlign.Right);
-        l.Band(ReportBandKind.Header)
+        l.Band(ReportBandKind.PageHeader)
             .Space(2)
             .Cells([new Cell(0, w * 0.62, "Cliente: {Cliente}", bold: true, grow: true, align: ReportTextAlign.Left),
                     new Cell(w * 0.62, w * 0.38, "Fecha: {Fecha}", align: ReportTextAlign.Right)])
@@ -180,12 +180,12 @@ public static class SaleDocument
                     new Cell(w * 0.62, w * 0.38, "Cajero: {Cajero}", align: ReportTextAlign.Right)]);
         // VentaOriginal is "Sobre venta" plus the original number, and null when the sale has no
         // original number. On the page it is followed by the return reason.
-        l.Band(ReportBandKind.Header, when: "VentaOriginal").Text("{VentaOriginal}. {Motivo}");
-        l.Band(ReportBandKind.Header, when: "Vendedor").Text("Vendedor: {Vendedor}");
+        l.Band(ReportBandKind.PageHeader, when: "VentaOriginal").Text("{VentaOriginal}. {Motivo}");
+        l.Band(ReportBandKind.PageHeader, when: "Vendedor").Text("Vendedor: {Vendedor}");
         // Here Origen is in the header; the ticket prints it in the closing block instead.
-        l.Band(ReportBandKind.Header, when: "Origen").Text("Origen: {Origen}");
+        l.Band(ReportBandKind.PageHeader, when: "Origen").Text("Origen: {Origen}");
 
-        l.Band(ReportBandKind.ColumnHeader, "Lineas")
+        l.Band(ReportBandKind.ListHeader, "Lineas")
             .Space(2)
             .Cells(Columns(w, true))
             .Separator(1);
@@ -202,7 +202,7 @@ public static class SaleDocument
         // Labels start at 0.62 w and amounts at 0.82 w with width 0.18, ending exactly at w. The
         // item count spans 0–0.5, so it stays clear of the label column. Every footer row below
         // repeats these offsets to keep labels and amounts in two aligned columns.
-        l.Band(ReportBandKind.GroupFooter, "Lineas")
+        l.Band(ReportBandKind.ListFooter, "Lineas")
             .Separator(1.5)
             .Cells([new Cell(0, w * 0.5, "Total ítems: {TotalItems} · Unidades: {Unidades}",
                             align: ReportTextAlign.Left),
@@ -210,12 +210,12 @@ public static class SaleDocument
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "Subtotal",
                              align: ReportTextAlign.Right)]);
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "Descuento")
+        l.Band(ReportBandKind.ListFooter, "Lineas", "Descuento")
             .Cells([new Cell(w * 0.62, w * 0.2, "Descuentos",
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, "-{Descuento}",
                              align: ReportTextAlign.Right)]);
-        l.Band(ReportBandKind.GroupFooter, "Lineas")
+        l.Band(ReportBandKind.ListFooter, "Lineas")
             .Cells([new Cell(w * 0.62, w * 0.2, "Base",
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "Base",
@@ -224,17 +224,17 @@ public static class SaleDocument
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "Impuesto",
                              align: ReportTextAlign.Right)]);
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "ICL")
+        l.Band(ReportBandKind.ListFooter, "Lineas", "ICL")
             .Cells([new Cell(w * 0.62, w * 0.2, "ICL licores",
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "ICL",
                              align: ReportTextAlign.Right)]);
-        l.Band(ReportBandKind.GroupFooter, "Lineas")
+        l.Band(ReportBandKind.ListFooter, "Lineas")
             .Cells([new Cell(w * 0.62, w * 0.2, "TOTAL",
                              bold: true, size: 12, align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "Total",
                              bold: true, size: 12, align: ReportTextAlign.Right)]);
-        l.Band(ReportBandKind.GroupFooter, "Lineas", "Propina")
+        l.Band(ReportBandKind.ListFooter, "Lineas", "Propina")
             .Cells([new Cell(w * 0.62, w * 0.2, "Propina voluntaria",
                              align: ReportTextAlign.Left),
                     new Cell(w * 0.82, w * 0.18, null, "Propina",
@@ -244,7 +244,7 @@ public static class SaleDocument
                     new Cell(w * 0.82, w * 0.18, null, "TotalPagado",
                              bold: true, align: ReportTextAlign.Right)]);
 
-        l.Band(ReportBandKind.ColumnHeader, "Pagos")
+        l.Band(ReportBandKind.ListHeader, "Pagos")
             .Space(2)
             .Text("Pagos", bold: true);
         // Medio spans 0–0.4, Valor 0.4–0.6 and Aprobacion 0.62–1.0 of w.
@@ -255,7 +255,7 @@ public static class SaleDocument
 
         // The offsets match the detail band below, so titles sit over their values. Unlike the
         // ticket, this table has no MostrarImpuestos condition and always prints its rows.
-        l.Band(ReportBandKind.ColumnHeader, "Impuestos")
+        l.Band(ReportBandKind.ListHeader, "Impuestos")
             .Space(2)
             .Cells([new Cell(0, w * 0.4, "Impuesto",
                              bold: true, align: ReportTextAlign.Left),
@@ -280,7 +280,7 @@ public static class SaleDocument
         // at Y 1, 12, 21 and 26, so the last one ends at 31, level with the bottom of the QR (1 +
         // 30). Moving one row means moving the Y of every row after it.
         l.Band(ReportBandKind.PageFooter, when: "QR")
-            .Element(new ReportElement { Kind = ReportElementKind.Qr, Field = "QR",
+            .Element(new ReportElement { Kind = ReportElementKind.QrCode, Field = "QR",
                 X = 0, Y = 1, Width = 30, Height = 30 })
             .Element(new ReportElement { Kind = ReportElementKind.Text,
                 Text = "{EtiquetaCufe}: {Cufe}", X = 34, Y = 1, Width = w - 34, Height = 10,
@@ -379,7 +379,7 @@ public static class SaleDocument
         .Money("Propina", "Propina voluntaria", x => x.Sale.Tip)
         .Money("TotalPagado", "Total pagado (con propina)", x => x.Sale.Total + x.Sale.Tip)
         .Money("Cambio", "Cambio", x => x.Sale.Change)
-        .Text("FormaPago", "Forma de pago (contado o crédito)", x => x.Sale.Payments.Any(p => p.Method == PayMethod.OnCredit) ? "Crédito" : "Contado")
+        .Text("FormaPago", "Forma de pago (contado o crédito)", x => x.Sale.Payments.Any(p => p.Method == PayMethod.CustomerCredit) ? "Crédito" : "Contado")
         .Number("TotalItems", "Total de ítems", x => x.Sale.Lines.Count)
         .Number("Unidades", "Total de unidades", x => x.Sale.Lines.Sum(l => l.Quantity))
         .Money("IGTF", "IGTF", x => x.Sale.IgtfAmount)

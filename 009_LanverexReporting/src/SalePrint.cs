@@ -24,7 +24,7 @@ namespace Lanverex.Reporting
             Electronic
                 ? Fiscal!.ElectronicTitle!
                 : Fiscal?.FiscalTitle
-                  ?? (Sale.Type != SaleType.Venta
+                  ?? (Sale.Type != SaleType.Sale
                       ? CountryFormat.Term("devolucion_pos", "DEVOLUCIÓN POS")
                       : CountryFormat.Term("documento_pos", "DOCUMENTO POS"));
 

@@ -78,10 +78,10 @@ public static class TicketPdf
         {
             switch (line.Kind)
             {
-                case PrintLineKind.Divider: Write(new string('-', chars), false, fontSize); break;
-                case PrintLineKind.Space: y += lineHeight; break;
-                case PrintLineKind.Reverse: if (!string.IsNullOrEmpty(line.Text)) Centered("*" + line.Text + "*", PrintAlign.Center, false, false); break;
-                case PrintLineKind.Row:
+                case PrintLineKind.Separator: Write(new string('-', chars), false, fontSize); break;
+                case PrintLineKind.Feed: y += lineHeight; break;
+                case PrintLineKind.Barcode: if (!string.IsNullOrEmpty(line.Text)) Centered("*" + line.Text + "*", PrintAlign.Center, false, false); break;
+                case PrintLineKind.Columns:
                     var right = line.Right ?? "";
                     var left = line.Text ?? "";
                     var cut = chars - right.Length;
@@ -96,7 +96,7 @@ public static class TicketPdf
                     // exceeds chars.
                     Write(left.PadRight(Math.Max(0, cut)) + right, line.Bold, fontSize);
                     break;
-                case PrintLineKind.Qr:
+                case PrintLineKind.QrCode:
                     if (!string.IsNullOrEmpty(line.Text))
                     {
                         using var data = QRCodeGenerator.GenerateQrCode(line.Text, QRCodeGenerator.ECCLevel.M);
@@ -120,7 +120,7 @@ public static class TicketPdf
                         y += modules + lineHeight * 0.3f;
                     }
                     break;
-                case PrintLineKind.Bitmap:
+                case PrintLineKind.Image:
                     if (line.Image is { Width: > 0, Height: > 0 } image)
                     {
                         // Each bitmap pixel is taken as 1/8 mm, so 384 pixels print 48 mm wide,
