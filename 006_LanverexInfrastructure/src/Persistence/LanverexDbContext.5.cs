@@ -403,7 +403,7 @@ public sealed partial class LanverexDbContext : DbContext
             e.HasIndex(x => x.Number).IsUnique();
             // Owned lines always load and save with their quote, so no AutoInclude is needed. They
             // cannot be queried on their own.
-            e.OwnsMany(x => x.Lines, l => DefineDocumentLine<Quote>(l));
+            e.OwnsMany(x => x.Lines, l => ConfigureDocumentLine(l));
             e.Navigation(x => x.Lines).UsePropertyAccessMode(PropertyAccessMode.Field);
         });
         b.Entity<Layaway>(e =>
@@ -416,7 +416,7 @@ public sealed partial class LanverexDbContext : DbContext
             e.HasIndex(x => x.Number).IsUnique();
             // The index serves the open layaways of one customer, filtered by status.
             e.HasIndex(x => new { x.CustomerId, x.Status });
-            e.OwnsMany(x => x.Lines, l => DefineDocumentLine<Layaway>(l));
+            e.OwnsMany(x => x.Lines, l => ConfigureDocumentLine(l));
             e.Navigation(x => x.Lines).UsePropertyAccessMode(PropertyAccessMode.Field);
             // Balance is not stored, so it cannot be filtered or sorted in SQL.
             e.Ignore(x => x.Balance);

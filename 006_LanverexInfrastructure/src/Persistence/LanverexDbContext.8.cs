@@ -3,13 +3,15 @@ using System.Linq;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Infrastructure.Persistence;
 
 public sealed partial class LanverexDbContext : DbContext
 {
-    protected override void OnModelCreating(ModelBuilder mb)
+    /// <summary>Existencias por bodega y las compras con sus cargos, retenciones y pagos en JSON.</summary>
+    private static void ConfigureStock(ModelBuilder mb)
     {
         mb.Entity<StockLevel>(e =>
         {
@@ -18,24 +20,6 @@ public sealed partial class LanverexDbContext : DbContext
             // database since it was loaded throws DbUpdateConcurrencyException instead of
             // overwriting the other write.
             e.Property(x => x.Quantity).IsConcurrencyToken();
-        });
-
-        mb.Entity<StockPolicy>(e =>
-        {
-            ConfigureTenantEntity(e);
-            e.HasIndex(x => new { x.ProductId, x.WarehouseId }).IsUnique();
-            // The unique index leads with ProductId, so lookups by warehouse alone need this one.
-            e.HasIndex(x => x.WarehouseId);
-        });
-
-        mb.Entity<StockShortage>(e =>
-        {
-            ConfigureTenantEntity(e);
-            e.Property(x => x.DocumentNumber).HasMaxLength(30).IsRequired();
-            e.Property(x => x.ResolvedByName).HasMaxLength(80);
-            e.Property(x => x.Resolution).HasMaxLength(300);
-            e.HasIndex(x => new { x.Status, x.OccurredUtc });
-            e.HasIndex(x => new { x.ProductId, x.WarehouseId });
         });
 
         mb.Entity<PurchaseEntry>(e =>
@@ -80,5 +64,23 @@ public sealed partial class LanverexDbContext : DbContext
             e.Ignore(x => x.OnAccount);
             e.Ignore(x => x.PaidWithAdvances);
         });
+    }
+
+    private static void DefineStockPolicy(EntityTypeBuilder<StockPolicy> e)
+    {
+        ConfigureTenantEntity(e);
+        e.HasIndex(x => new { x.ProductId, x.WarehouseId }).IsUnique();
+        // The unique index leads with ProductId, so lookups by warehouse alone need this one.
+        e.HasIndex(x => x.WarehouseId);
+    }
+
+    private static void DefineStockShortage(EntityTypeBuilder<StockShortage> e)
+    {
+        ConfigureTenantEntity(e);
+        e.Property(x => x.DocumentNumber).HasMaxLength(30).IsRequired();
+        e.Property(x => x.ResolvedByName).HasMaxLength(80);
+        e.Property(x => x.Resolution).HasMaxLength(300);
+        e.HasIndex(x => new { x.Status, x.OccurredUtc });
+        e.HasIndex(x => new { x.ProductId, x.WarehouseId });
     }
 }

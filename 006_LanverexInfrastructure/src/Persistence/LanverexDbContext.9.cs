@@ -17,45 +17,7 @@ public sealed partial class LanverexDbContext : DbContext
 {
     protected override void OnModelCreating(ModelBuilder b)
     {
-        b.Entity<TreasuryDocument>(e =>
-        {
-            e.ToTable("tesoreria_documento");
-            e.HasKey(x => x.Id);
-            // The key must be set before Add, since neither EF nor the database assigns it.
-            e.Property(x => x.Id).HasColumnName("id").ValueGeneratedNever();
-            e.Property(x => x.Number).HasColumnName("numero").HasMaxLength(30).IsRequired();
-            e.Property(x => x.Kind).HasColumnName("tipo");
-            e.Property(x => x.OccurredUtc).HasColumnName("ocurrido_utc");
-            e.Property(x => x.PartyId).HasColumnName("tercero_id");
-            e.Property(x => x.PartyName).HasColumnName("tercero_nombre").HasMaxLength(200).IsRequired();
-            e.Property(x => x.PartyDocument).HasColumnName("tercero_documento").HasMaxLength(20);
-            e.Property(x => x.Method).HasColumnName("medio_pago");
-            e.Property(x => x.CashSessionId).HasColumnName("turno_caja_id");
-            e.Property(x => x.Reference).HasColumnName("referencia").HasMaxLength(120);
-            e.Property(x => x.Note).HasColumnName("nota").HasMaxLength(500);
-            // Líneas como JSON en una sola columna.
-            e.Property(x => x.Lines)
-                .HasColumnName("lineas")
-                .HasColumnType("jsonb")
-                .HasConversion(
-                    v => JsonSerializer.Serialize(v, DocumentJson),
-                    s => JsonSerializer.Deserialize<List<TreasuryLine>>(s, DocumentJson) ?? new List<TreasuryLine>(),
-                    new ValueComparer<IReadOnlyList<TreasuryLine>>(
-                        (a, c) => a.SequenceEqual(c),
-                        v => v.Count,
-                        v => v.ToList()));
-            e.Property(x => x.Total).HasColumnName("total");
-            e.Property(x => x.UserId).HasColumnName("usuario_id");
-            e.Property(x => x.UserName).HasColumnName("usuario_nombre").HasMaxLength(80);
-            e.Property(x => x.VoidedUtc).HasColumnName("anulado_utc");
-            e.Property(x => x.VoidReason).HasColumnName("motivo_anulacion").HasMaxLength(300);
-            e.Property(x => x.VoidedById).HasColumnName("anulado_por_id");
-            // IsVoided has no column, so queries must filter on VoidedUtc instead.
-            e.Ignore(x => x.IsVoided);
-            // A duplicate number fails at SaveChanges with a database error.
-            e.HasIndex(x => x.Number).IsUnique();
-            e.HasIndex(x => x.OccurredUtc);
-        });
+        ConfigureModel(b);
 
         // Index names built from the stored column names.
         foreach (var entityType in b.Model.GetEntityTypes())
@@ -77,6 +39,46 @@ public sealed partial class LanverexDbContext : DbContext
                     + ColumnList(ix.Properties));
             }
         }
+    }
+
+    private static void ConfigureTreasuryDocument(EntityTypeBuilder<TreasuryDocument> e)
+    {
+        e.ToTable("tesoreria_documento");
+        e.HasKey(x => x.Id);
+        // The key must be set before Add, since neither EF nor the database assigns it.
+        e.Property(x => x.Id).HasColumnName("id").ValueGeneratedNever();
+        e.Property(x => x.Number).HasColumnName("numero").HasMaxLength(30).IsRequired();
+        e.Property(x => x.Kind).HasColumnName("tipo");
+        e.Property(x => x.OccurredUtc).HasColumnName("ocurrido_utc");
+        e.Property(x => x.PartyId).HasColumnName("tercero_id");
+        e.Property(x => x.PartyName).HasColumnName("tercero_nombre").HasMaxLength(200).IsRequired();
+        e.Property(x => x.PartyDocument).HasColumnName("tercero_documento").HasMaxLength(20);
+        e.Property(x => x.Method).HasColumnName("medio_pago");
+        e.Property(x => x.CashSessionId).HasColumnName("turno_caja_id");
+        e.Property(x => x.Reference).HasColumnName("referencia").HasMaxLength(120);
+        e.Property(x => x.Note).HasColumnName("nota").HasMaxLength(500);
+        // Líneas como JSON en una sola columna.
+        e.Property(x => x.Lines)
+            .HasColumnName("lineas")
+            .HasColumnType("jsonb")
+            .HasConversion(
+                v => JsonSerializer.Serialize(v, DocumentJson),
+                s => JsonSerializer.Deserialize<List<TreasuryLine>>(s, DocumentJson) ?? new List<TreasuryLine>(),
+                new ValueComparer<IReadOnlyList<TreasuryLine>>(
+                    (a, c) => a.SequenceEqual(c),
+                    v => v.Count,
+                    v => v.ToList()));
+        e.Property(x => x.Total).HasColumnName("total");
+        e.Property(x => x.UserId).HasColumnName("usuario_id");
+        e.Property(x => x.UserName).HasColumnName("usuario_nombre").HasMaxLength(80);
+        e.Property(x => x.VoidedUtc).HasColumnName("anulado_utc");
+        e.Property(x => x.VoidReason).HasColumnName("motivo_anulacion").HasMaxLength(300);
+        e.Property(x => x.VoidedById).HasColumnName("anulado_por_id");
+        // IsVoided has no column, so queries must filter on VoidedUtc instead.
+        e.Ignore(x => x.IsVoided);
+        // A duplicate number fails at SaveChanges with a database error.
+        e.HasIndex(x => x.Number).IsUnique();
+        e.HasIndex(x => x.OccurredUtc);
     }
 }
 

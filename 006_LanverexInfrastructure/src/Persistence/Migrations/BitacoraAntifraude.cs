@@ -17,6 +17,37 @@ namespace Lanverex.Infrastructure.Persistence.Migrations
     [Migration("20261204165612_BitacoraAntifraude")]
     public partial class BitacoraAntifraude : Migration
     {
+        /// <summary>El texto sellado de cada registro con sus productos, y los productos protegidos; Inicial lo crea igual.</summary>
+        internal const string AuditRowWithProducts = @"CREATE OR REPLACE FUNCTION lanverex.bitacora_texto_fila(r lanverex.seguridad_bitacora) RETURNS text LANGUAGE sql STABLE AS $f$
+    SELECT concat_ws('|', r.sello_secuencia::text, r.id::text,
+        to_char(r.ocurrido_utc AT TIME ZONE 'UTC', 'YYYY-MM-DD""T""HH24:MI:SS.US'), r.accion,
+        coalesce(r.usuario_id::text, ''), coalesce(r.autorizado_por_id::text, ''), coalesce(r.terminal, ''),
+        coalesce(r.detalles, ''), coalesce(r.permiso_autorizado, ''))
+    || CASE WHEN r.caja_id IS NULL AND r.turno_id IS NULL AND r.sucursal_id IS NULL AND r.vendedor_id IS NULL
+                 AND r.vendedor_nombre IS NULL AND r.valor IS NULL AND r.referencia IS NULL AND r.motivo IS NULL
+                 AND NOT r.sin_conexion AND NOT r.despues_de_precuenta
+                 AND NOT EXISTS (SELECT 1 FROM lanverex.seguridad_bitacora_producto p WHERE p.bitacora_id = r.id)
+            THEN ''
+            ELSE '|' || concat_ws('|', coalesce(r.caja_id::text, ''), coalesce(r.turno_id::text, ''), coalesce(r.sucursal_id::text, ''),
+                coalesce(r.vendedor_id::text, ''), coalesce(r.vendedor_nombre, ''), coalesce(r.valor::text, ''), coalesce(r.referencia, ''),
+                coalesce(r.motivo, ''), r.sin_conexion::text, r.despues_de_precuenta::text,
+                coalesce((SELECT string_agg(concat_ws(':', p.codigo, p.nombre, p.cantidad::text, p.precio_unitario::text, p.total::text), ','
+                                            ORDER BY p.id)
+                          FROM lanverex.seguridad_bitacora_producto p WHERE p.bitacora_id = r.id), ''))
+       END
+$f$;
+
+-- Los productos de un registro tampoco se cambian ni se borran.
+CREATE FUNCTION lanverex.bitacora_producto_proteger() RETURNS trigger LANGUAGE plpgsql AS $f$
+BEGIN
+    RAISE EXCEPTION 'La bitácora no se puede modificar ni borrar.' USING ERRCODE = 'insufficient_privilege';
+END
+$f$;
+CREATE TRIGGER bitacora_producto_proteger BEFORE UPDATE OR DELETE ON lanverex.seguridad_bitacora_producto
+    FOR EACH ROW EXECUTE FUNCTION lanverex.bitacora_producto_proteger();
+CREATE TRIGGER bitacora_producto_sin_vaciar BEFORE TRUNCATE ON lanverex.seguridad_bitacora_producto
+    FOR EACH STATEMENT EXECUTE FUNCTION lanverex.bitacora_producto_proteger();";
+
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
@@ -197,35 +228,7 @@ ON CONFLICT DO NOTHING;",
             // extras ni productos, no se añade nada: así los registros antiguos
             // conservan su sello.
             migrationBuilder.Sql(
-                @"CREATE OR REPLACE FUNCTION lanverex.bitacora_texto_fila(r lanverex.seguridad_bitacora) RETURNS text LANGUAGE sql STABLE AS $f$
-    SELECT concat_ws('|', r.sello_secuencia::text, r.id::text,
-        to_char(r.ocurrido_utc AT TIME ZONE 'UTC', 'YYYY-MM-DD""T""HH24:MI:SS.US'), r.accion,
-        coalesce(r.usuario_id::text, ''), coalesce(r.autorizado_por_id::text, ''), coalesce(r.terminal, ''),
-        coalesce(r.detalles, ''), coalesce(r.permiso_autorizado, ''))
-    || CASE WHEN r.caja_id IS NULL AND r.turno_id IS NULL AND r.sucursal_id IS NULL AND r.vendedor_id IS NULL
-                 AND r.vendedor_nombre IS NULL AND r.valor IS NULL AND r.referencia IS NULL AND r.motivo IS NULL
-                 AND NOT r.sin_conexion AND NOT r.despues_de_precuenta
-                 AND NOT EXISTS (SELECT 1 FROM lanverex.seguridad_bitacora_producto p WHERE p.bitacora_id = r.id)
-            THEN ''
-            ELSE '|' || concat_ws('|', coalesce(r.caja_id::text, ''), coalesce(r.turno_id::text, ''), coalesce(r.sucursal_id::text, ''),
-                coalesce(r.vendedor_id::text, ''), coalesce(r.vendedor_nombre, ''), coalesce(r.valor::text, ''), coalesce(r.referencia, ''),
-                coalesce(r.motivo, ''), r.sin_conexion::text, r.despues_de_precuenta::text,
-                coalesce((SELECT string_agg(concat_ws(':', p.codigo, p.nombre, p.cantidad::text, p.precio_unitario::text, p.total::text), ','
-                                            ORDER BY p.id)
-                          FROM lanverex.seguridad_bitacora_producto p WHERE p.bitacora_id = r.id), ''))
-       END
-$f$;
-
--- Los productos de un registro tampoco se cambian ni se borran.
-CREATE FUNCTION lanverex.bitacora_producto_proteger() RETURNS trigger LANGUAGE plpgsql AS $f$
-BEGIN
-    RAISE EXCEPTION 'La bitácora no se puede modificar ni borrar.' USING ERRCODE = 'insufficient_privilege';
-END
-$f$;
-CREATE TRIGGER bitacora_producto_proteger BEFORE UPDATE OR DELETE ON lanverex.seguridad_bitacora_producto
-    FOR EACH ROW EXECUTE FUNCTION lanverex.bitacora_producto_proteger();
-CREATE TRIGGER bitacora_producto_sin_vaciar BEFORE TRUNCATE ON lanverex.seguridad_bitacora_producto
-    FOR EACH STATEMENT EXECUTE FUNCTION lanverex.bitacora_producto_proteger();",
+                AuditRowWithProducts,
                 suppressTransaction: false);
         }
     }

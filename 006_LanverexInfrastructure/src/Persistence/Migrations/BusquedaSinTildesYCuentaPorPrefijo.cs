@@ -23,7 +23,7 @@ namespace Lanverex.Infrastructure.Persistence.Migrations
         /// Las ramas rápidas atienden el texto ASCII y el Latin-1; el resto pasa por la
         /// normalización completa.
         /// </summary>
-        private const string SearchKeyFunction = @"create or replace function lanverex.texto_busqueda(v text) returns text language plpgsql immutable parallel safe strict as $f$
+        internal const string SearchKeyFunction = @"create or replace function lanverex.texto_busqueda(v text) returns text language plpgsql immutable parallel safe strict as $f$
 -- Byte a byte: las expresiones regulares no admiten la intercalación sin tildes que traen las columnas.
 declare t text collate ""C"" := v;
 begin
@@ -245,7 +245,7 @@ end $f$;";
         /// <summary>Índices GIN de trigramas sobre las columnas de búsqueda, para que el
         /// LIKE '%x%' pueda usar un índice en lugar de recorrer la tabla. Si la extensión
         /// pg_trgm no está disponible, la búsqueda sigue funcionando sin estos índices.</summary>
-        private const string TrigramIndexes = @"DO $$
+        internal const string TrigramIndexes = @"DO $$
 DECLARE ops text;
 BEGIN
   BEGIN

@@ -143,7 +143,10 @@ ALTER TABLE lanverex.seguridad_bitacora RENAME COLUMN sealed_seq TO sello_secuen
 ALTER TABLE lanverex.seguridad_bitacora RENAME COLUMN chain_hash TO sello_hash;
 ALTER INDEX lanverex.ix_audit_log_sealed_seq RENAME TO ix_seguridad_bitacora_sello_secuencia;
 
-CREATE FUNCTION lanverex.bitacora_texto_fila(r lanverex.seguridad_bitacora) RETURNS text LANGUAGE sql STABLE AS $f$
+" + AuditChainFunctions;
+
+        /// <summary>Las funciones y disparadores de la bitácora sellada con los nombres en español; Inicial los crea igual.</summary>
+        internal const string AuditChainFunctions = @"CREATE FUNCTION lanverex.bitacora_texto_fila(r lanverex.seguridad_bitacora) RETURNS text LANGUAGE sql STABLE AS $f$
     SELECT concat_ws('|', r.sello_secuencia::text, r.id::text,
         to_char(r.ocurrido_utc AT TIME ZONE 'UTC', 'YYYY-MM-DD""T""HH24:MI:SS.US'), r.accion,
         coalesce(r.usuario_id::text, ''), coalesce(r.autorizado_por_id::text, ''), coalesce(r.terminal, ''),
