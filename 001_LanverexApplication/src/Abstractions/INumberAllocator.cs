@@ -17,7 +17,7 @@ public interface INumberAllocator
     Task<string> NextForBranchAsync( SeriesKind kind, Guid branchId, CancellationToken ct = default );
 
     /// <summary>
-    /// Reserves a whole block of numbers. Returns the start and the stride.
+    /// Reserves a whole block of numbers. Returns the series prefix and the block's first number.
     /// </summary>
-    Task<(string Start, long Step)> ReserveBlockAsync( SeriesKind kind, int count, CancellationToken ct = default );
+    Task<(string Prefix, long First)> ReserveBlockAsync( SeriesKind kind, int count, CancellationToken ct = default );
 }
