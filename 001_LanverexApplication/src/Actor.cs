@@ -11,8 +11,8 @@ public sealed record Actor(
     IReadOnlySet<string> Permissions,
     string? Terminal,
     decimal MaxDiscountPercent,
-    Guid? TerminalId,
-    bool OrderTaker)
+    Guid? TerminalId = null,
+    bool OrderTaker = false)
 {
     public bool Has(string permission) => Permissions.Contains(permission);
 

@@ -8,7 +8,7 @@ public static class FiscalAmounts
     /// <summary>
     /// Invariant culture keeps a dot decimal separator whatever the server locale.
     /// </summary>
-    public static FiscalAmount From(decimal value) => value.ToString(CultureInfo.InvariantCulture);
+    public static string From(decimal value) => value.ToString(CultureInfo.InvariantCulture);
 }
 
 public static class FiscalMoney

@@ -70,7 +70,7 @@ public sealed class AdminService
             _data.Query<UserFingerprint>().Select(f => new { f.UserId, f.Finger }), ct))
             .ToLookup(f => f.UserId, f => f.Finger);
 
-        var users = await _users.ListAsync(includeInactive: false, ct);
+        var users = await _users.ListAsync(activeOnly: true, ct);
         // Deleted and integration users never appear in this list.
         return users.Where(u => u.DeletedUtc is null && !u.IsIntegration).OrderBy(u => u.DisplayName)
             .Select(u => ToDto(u, now,
@@ -97,7 +97,7 @@ public sealed class AdminService
         var role = await RequireRoleAsync(request.RoleId, ct);
         EnsureCanGrant(actor, role, "asignar ese rol");
 
-        var method = request.LoginMethod;
+        var method = (LoginMethod)request.LoginMethod;
 
         // Quien entra solo con huella no necesita PIN: uno que nadie conoce solo sirve para llenar la columna.
         var pin = method == LoginMethod.Fingerprint && string.IsNullOrEmpty(request.Pin)
@@ -154,7 +154,7 @@ public sealed class AdminService
     private static string MethodNote(User user, IReadOnlyList<int> fingers) => user.LoginMethod switch
     {
         LoginMethod.Fingerprint => $" · entra con huella ({fingers.Count} dedo(s))",
-        LoginMethod.Either => $" · entra con PIN o huella ({fingers.Count} dedo(s))",
+        LoginMethod.PinOrFingerprint => $" · entra con PIN o huella ({fingers.Count} dedo(s))",
         _ => "",
     };
 
@@ -397,7 +397,7 @@ public sealed class AdminService
         // At least 1 and at most 1000 entries, whatever the caller asks for.
         var entries = await _audit.RecentAsync(Math.Clamp(take, 1, 1000), ct);
         // El historial muestra el nombre de quien hizo la acción, no su identificador.
-        var users = await _users.ListAsync(includeInactive: false, ct);
+        var users = await _users.ListAsync(activeOnly: true, ct);
         var names = users.ToDictionary(u => u.Id, u => u.DisplayName);
         string? Name(Guid? id) => id is not null && names.TryGetValue(id.Value, out var n) ? n : null;
 
@@ -435,7 +435,7 @@ public sealed class AdminService
 
         // As above, only users returned with includeInactive: false are named or found by a name
         // search.
-        var everyone = (await _users.ListAsync(includeInactive: false, ct))
+        var everyone = (await _users.ListAsync(activeOnly: true, ct))
             .ToDictionary(u => u.Id, u => u.DisplayName);
 
         string? Name(Guid? id) => id is not null && everyone.TryGetValue(id.Value, out var n) ? n : null;
@@ -571,7 +571,7 @@ public sealed class AdminService
             allRoles[changedUserRole.Id] = changedUserRole;
         }
 
-        var users = (await _users.ListAsync(includeInactive: false, ct))
+        var users = (await _users.ListAsync(activeOnly: true, ct))
             .Select(u => changedUser is not null && u.Id == changedUser.Id ? changedUser : u);
         // At least one active user must hold a role with users.manage. Users whose role is missing
         // from the dictionary do not count.
@@ -588,7 +588,7 @@ public sealed class AdminService
     /// </summary>
     private static UserDto ToDto(User u, DateTime now, Role? role = null, IReadOnlyList<int>? fingers = null) =>
         new(u.Id, u.DisplayName, u.RoleId, role?.Name ?? u.Role?.Name ?? string.Empty,
-            u.IsActive, u.IsLocked(now), u.LastLoginUtc, u.LoginMethod, fingers ?? Array.Empty<int>(),
+            u.IsActive, u.IsLocked(now), u.LastLoginUtc, (UserLoginMethod)u.LoginMethod, fingers ?? Array.Empty<int>(),
             u.BiometricConsentUtc, u.AllowedBranches);
 
     /// <summary>Sin huella que registrar no se pide consentimiento: no hay nada que autorizar.</summary>

@@ -78,23 +78,23 @@ public sealed class DataResetService
             "Ventas y devoluciones con sus pagos, ventas en espera, cotizaciones, pedidos y apartados; turnos, arqueos y movimientos de caja; pedidos, comandas y reservas del restaurante; tiquetes de balanza; tarjetas regalo, puntos y usos de cupones; la cartera de los clientes (créditos, abonos, deudas y anticipos) y la factura electrónica de pruebas. Las existencias quedan como están.",
             "ventas", []),
 
-        new(DataResetGroup.Buys, "Compras",
+        new(DataResetGroup.Purchases, "Compras",
             "Compras y sus correcciones, órdenes de compra, devoluciones a proveedores, cuentas por pagar, pagos y anticipos a proveedores. Las existencias y el costo de los productos quedan como están.",
             "compras", []),
 
-        new(DataResetGroup.StockZero, "Inventario: cantidades en cero",
+        new(DataResetGroup.InventoryZero, "Inventario: cantidades en cero",
             "Deja todas las existencias en cero y borra el kardex, lotes, seriales, ajustes, conteos, traslados, ingresos, egresos y producción. Los productos, sus precios y su costo se conservan.",
             "productos con existencias", []),
 
         new(DataResetGroup.Products, "Inventario: borrar productos",
             "Borra los productos con sus códigos de barras, presentaciones, kits, recetas, precios y reglas de precio. Se conservan las categorías, marcas, unidades e impuestos. Arrastra ventas, compras y cantidades en cero, porque todo eso nombra productos.",
-            "productos", [DataResetGroup.Sales, DataResetGroup.Buys, DataResetGroup.StockZero]),
+            "productos", [DataResetGroup.Sales, DataResetGroup.Purchases, DataResetGroup.InventoryZero]),
 
         new(DataResetGroup.Customers, "Clientes",
             "Borra los clientes, menos el Consumidor final. Las solicitudes de datos personales se conservan. Arrastra ventas y caja.", "clientes", [DataResetGroup.Sales]),
 
         new(DataResetGroup.Suppliers, "Proveedores",
-            "Borra los proveedores. Arrastra las compras.", "proveedores", [DataResetGroup.Buys]),
+            "Borra los proveedores. Arrastra las compras.", "proveedores", [DataResetGroup.Purchases]),
 
         new(DataResetGroup.Payroll, "Nómina",
             "Liquidaciones, pagos de nómina, novedades, marcaciones de asistencia, anticipos a empleados y la nómina electrónica de pruebas. Los empleados se conservan.",
@@ -105,7 +105,7 @@ public sealed class DataResetService
 
         new(DataResetGroup.Accounting, "Contabilidad",
             "Borra todos los comprobantes contables y los cierres de periodo. Arrastra ventas, compras, cantidades en cero y nómina, para que ningún documento quede sin su asiento.",
-            "comprobantes", [DataResetGroup.Sales, DataResetGroup.Buys, DataResetGroup.StockZero, DataResetGroup.Payroll]),
+            "comprobantes", [DataResetGroup.Sales, DataResetGroup.Purchases, DataResetGroup.InventoryZero, DataResetGroup.Payroll]),
     ];
 
     private readonly IDataResetStore store;

@@ -41,8 +41,8 @@ public static class PermissionCatalog
         "payroll.employees" or "payroll.run" or "payroll.pay" or "payroll.settings" => ModuleKind.Payroll,
         "tables.void-sent" or "tables.operate" or "sales.courtesy" or "waiters.manage"
             or "kitchen.view" or "tables.transfer" => ModuleKind.Restaurant,
-        "einvoice.choose" or "einvoice.manage" => ModuleKind.Einvoice,
-        "integrations.manage" => ModuleKind.Analytics,
+        "einvoice.choose" or "einvoice.manage" => ModuleKind.EInvoicing,
+        "integrations.manage" => ModuleKind.Integrations,
         _ => null,
     };
 

@@ -65,7 +65,7 @@ public sealed class PrivacyService
             list.Add(new DataProcessorDto("VALTEVIK S.A.S. — respaldo en la nube", "Copia cifrada de toda la base y copia custodiada de la clave de los respaldos", "Guardar el respaldo fuera del local y recuperarlo si el equipo se daña"));
         }
         var e = await this._data.FirstOrDefaultAsync(this._data.Query<EInvoiceSettings>(), ct);
-        if (e is not null && (e.Provider == FiscalProvider.Taxxa || e.Provider == FiscalProvider.Facture))
+        if (e is not null && (e.Provider == FiscalProvider.Taxxa || e.Provider == FiscalProvider.TaxxaDemo))
         {
             list.Add(new DataProcessorDto("Taxxa (proveedor tecnológico autorizado por la DIAN)", "Clientes de las facturas: documento, nombre, correo y dirección", "Facturación electrónica"));
         }
@@ -120,7 +120,7 @@ public sealed class PrivacyService
         {
             if (id is null)
             {
-                entity = new DataRequest(r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn, this._clock.UtcNow, actor.UserId);
+                entity = new DataRequest((DataRequestKind)r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn, this._clock.UtcNow, actor.UserId);
                 this._data.Add(entity);
             }
             else
@@ -132,7 +132,7 @@ public sealed class PrivacyService
                 {
                     throw AppException.Conflict("data_request.answered", "La solicitud ya se respondió: no se modifica.");
                 }
-                entity.Update(r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn);
+                entity.Update((DataRequestKind)r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn);
             }
         }
         catch (DomainException e)
@@ -144,7 +144,7 @@ public sealed class PrivacyService
         // The text reads holder fields and the due date from the entity after it was created or
         // updated. If any check above throws, no audit entry is added.
         this._audit.Add(new AuditEntry(this._clock.UtcNow, id is null ? "privacy.request_created" : "privacy.request_updated", actor.UserId, null, actor.Terminal,
-            $"{KindLabel(r.Kind)} de {entity.HolderName} ({entity.HolderDocument}), vence {entity.DueOn:dd/MM/yyyy}"));
+            $"{KindLabel(entity.Kind)} de {entity.HolderName} ({entity.HolderDocument}), vence {entity.DueOn:dd/MM/yyyy}"));
         await this._uow.SaveChangesAsync(ct);
         return ToDto(entity, today);
     }
@@ -179,13 +179,13 @@ public sealed class PrivacyService
     /// <summary>
     /// Any value not listed here falls back to the generic label.
     /// </summary>
-    public static string KindLabel(DataRequestType kind) => kind switch
+    public static string KindLabel(DataRequestKind kind) => kind switch
     {
-        DataRequestType.Consulta => "Consulta",
-        DataRequestType.Reclamo => "Reclamo",
-        DataRequestType.Rectificacion => "Corrección",
-        DataRequestType.Supresion => "Supresión",
-        DataRequestType.RevocaAutorizacion => "Revocatoria",
+        DataRequestKind.Query => "Consulta",
+        DataRequestKind.Complaint => "Reclamo",
+        DataRequestKind.Update => "Corrección",
+        DataRequestKind.Deletion => "Supresión",
+        DataRequestKind.Revocation => "Revocatoria",
         _ => "Solicitud",
     };
 
@@ -198,7 +198,7 @@ public sealed class PrivacyService
     /// overdue, even if the answer was late.
     /// </summary>
     private static DataRequestDto ToDto(DataRequest r, DateOnly today) => new(
-        r.Id, r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn, r.DueOn,
+        r.Id, (DataRequestType)r.Kind, r.HolderName, r.HolderDocument, r.Contact, r.Details, r.ReceivedOn, r.DueOn,
         r.Answer, r.AnsweredOn, r.IsOpen && r.DueOn < today);
 
     /// <summary>

@@ -125,7 +125,7 @@ public sealed class TrainingService
     // The master group is not counted as "practiced"; every other group is.
     private async Task<Dictionary<string, long>> CountsAsync(CancellationToken ct) =>
         (await counter.CountAsync(ct))
-            .Where(c => c.Key != DataResetGroup.Master)
+            .Where(c => c.Key != DataResetGroup.Products)
             .ToDictionary(c => Label(c.Key), c => c.Value);
 
     /// <summary>

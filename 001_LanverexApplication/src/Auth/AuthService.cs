@@ -60,9 +60,9 @@ public sealed class AuthService
 
     public async Task<IReadOnlyList<LoginUserDto>> GetLoginUsersAsync(bool includeRoles, CancellationToken ct = default)
     {
-        var users = await _users.ListAsync(withLogin: true, ct);
+        var users = await _users.ListAsync(activeOnly: true, ct);
         return users.OrderBy(u => u.DisplayName)
-            .Select(u => new LoginUserDto(u.Id, u.DisplayName, includeRoles ? u.Role?.Name ?? string.Empty : string.Empty, u.LoginMethod))
+            .Select(u => new LoginUserDto(u.Id, u.DisplayName, includeRoles ? u.Role?.Name ?? string.Empty : string.Empty, (UserLoginMethod)u.LoginMethod))
             .ToList();
     }
 
@@ -85,8 +85,8 @@ public sealed class AuthService
         // kept.
         if (user is null || !user.IsActive || !user.AllowsFingerprint)
         {
-            _audit.Add(new AuditEntry(now, "auth.login_failed", UserId: null, EntityId: null,
-                Terminal: request.Terminal, Detail: "huella no reconocida"));
+            _audit.Add(new AuditEntry(now, "auth.login_failed", null, null,
+                request.Terminal, "huella no reconocida"));
             await _uow.SaveChangesAsync(ct);
             throw AppException.Unauthorized("auth.fingerprint", "Huella no reconocida. Intente de nuevo o entre con su nombre.");
         }
@@ -131,7 +131,7 @@ public sealed class AuthService
             var locked = user.RegisterFailedAttempt(now,
                 _opt.MaxFailedAttempts,
                 TimeSpan.FromMinutes(_opt.LockoutMinutes),
-                max: TimeSpan.FromMinutes(Math.Max(_opt.LockoutMinutes, _opt.MaxLockoutMinutes)));
+                maxLockout: TimeSpan.FromMinutes(Math.Max(_opt.LockoutMinutes, _opt.MaxLockoutMinutes)));
             // En el registro queda desde dónde intentaron: un PIN probado desde Internet no es uno del local.
             _audit.Add(new AuditEntry(now, "auth.login_failed", user.Id, null, request.Terminal, RemoteDetail()));
             if (locked)

@@ -121,7 +121,7 @@ public sealed class FingerprintService
         var rows = await fce.ListAsync(
             from f in fce.Query<UserFingerprint>()
             join u in fce.Query<User>() on f.UserId equals u.Id
-            where u.IsActive && u.LoginMethod != LoginMethod.Password
+            where u.IsActive && u.LoginMethod != LoginMethod.Pin
             select new { f.UserId, f.Templates }, ct);
         Guid? best = null;
         // The best score starts at 0, so only a positive score picks a user. On equal scores the

@@ -380,7 +380,7 @@ public sealed class TerminalService : ITerminalGate
                 t.Id,
                 host.Hide(t.Name),
                 t.Platform,
-                t.Status,
+                (TerminalState)t.Status,
                 t.RegisteredUtc,
                 t.LastSeenUtc,
                 t.LastUser,

@@ -17,7 +17,7 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
     /// <summary>Documento del «consumidor final» cuando la venta no identifica al comprador.</summary>
     public const string FinalConsumerDocument = "222222222222";
 
-    public bool ModuleEnabled => modules.IsEnabled(ModuleKind.ElectronicInvoicing);
+    public bool ModuleEnabled => modules.IsEnabled(ModuleKind.EInvoicing);
 
     /// <summary>¿Está activada la opción «Solo comprobante electrónico»?</summary>
     public async Task<bool> OnlyElectronicAsync(CancellationToken ct) =>
@@ -61,7 +61,7 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
 
     /// <summary>
     /// Los pendientes que harían rechazar el documento: documento y nombre del comprador (salvo
-    /// consumidor final) y, si el proveedor no es manual, los datos del negocio. Numerados y con
+    /// consumidor final) y, si el proveedor no es el simulador, los datos del negocio. Numerados y con
     /// mayúscula inicial.
     /// </summary>
     public static IReadOnlyList<string> Problems(Party buyer, BusinessProfile business, FiscalProvider provider)
@@ -77,11 +77,11 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
             catch (DomainException ex) { p.Add($"el documento de {buyer.Name} no es válido ({ex.Message.TrimEnd('.')}); corríjalo en la ficha del cliente (F3, editar)."); }
             if (string.IsNullOrWhiteSpace(buyer.Name)) p.Add("el cliente no tiene nombre o razón social.");
         }
-        if (provider != FiscalProvider.Manual)
+        if (provider != FiscalProvider.Simulator)
         {
-            // The business tax ID is only required for WinFacturas. It counts as missing when it
+            // The business tax ID is only required for Taxxa. It counts as missing when it
             // has no digits at all.
-            if (provider == FiscalProvider.WinFacturas && TaxIds.Digits(business.TaxId).Length == 0)
+            if (provider == FiscalProvider.Taxxa && TaxIds.Digits(business.TaxId).Length == 0)
                 p.Add("falta el NIT del negocio en Configuración › Datos del negocio.");
             if (string.IsNullOrWhiteSpace(business.Email))
                 p.Add("falta el correo del negocio en Configuración › Datos del negocio.");
@@ -98,19 +98,19 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
     public async Task<Reservation?> ReserveForReturnAsync(Guid originalSaleId, Guid registerId, CancellationToken ct)
     {
         var original = await data.FirstOrDefaultAsync(data.Query<ElectronicDocument>()
-            .Where(d => d.SaleId == originalSaleId && (d.Kind == ElectronicDocumentKind.Factura || d.Kind == ElectronicDocumentKind.POSElectronico)), ct);
+            .Where(d => d.SaleId == originalSaleId && (d.Kind == ElectronicDocumentKind.Invoice || d.Kind == ElectronicDocumentKind.PosEquivalent)), ct);
         // Without an electronic original no number is reserved, and the caller gets null.
         if (original is null) return null;   // venta no electrónica: no hay número que apartar
         // An invoice is reversed with a credit note and an electronic POS document with an
         // adjustment note.
-        var kind = original.Kind == ElectronicDocumentKind.Factura ? ElectronicDocumentKind.NotaCredito : ElectronicDocumentKind.NotaAjuste;
+        var kind = original.Kind == ElectronicDocumentKind.Invoice ? ElectronicDocumentKind.CreditNote : ElectronicDocumentKind.PosAdjustmentNote;
         return await ReserveAsync(kind, registerId, ct);
     }
 
     ElectronicDocumentKind SaleKind(Customer customer, bool asInvoice)
     {
         RequireModule();
-        return asInvoice ? ElectronicDocumentKind.Factura : ElectronicDocumentKind.POSElectronico;
+        return asInvoice ? ElectronicDocumentKind.Invoice : ElectronicDocumentKind.PosEquivalent;
     }
 
     /// <summary>El número que tomaría el siguiente documento de venta, sin apartarlo; null sin
@@ -119,7 +119,7 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
     {
         if (!ModuleEnabled) return null;
         var (range, _, _) = await FindRangeAsync(
-            asInvoice ? ElectronicDocumentKind.Factura : ElectronicDocumentKind.POSElectronico, registerId, ct);
+            asInvoice ? ElectronicDocumentKind.Invoice : ElectronicDocumentKind.PosEquivalent, registerId, ct);
         // This does not lock or take the number, so a later reservation can get a different one.
         return range is null ? null : $"{range.Prefix}{range.NextNumber}";
     }
@@ -142,12 +142,12 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
         Sale returnSale, Guid originalSaleId, CancellationToken ct, Reservation? reserved = null)
     {
         var original = await data.FirstOrDefaultAsync(data.Query<ElectronicDocument>()
-            .Where(d => d.SaleId == originalSaleId && (d.Kind == ElectronicDocumentKind.Factura || d.Kind == ElectronicDocumentKind.POSElectronico)), ct);
+            .Where(d => d.SaleId == originalSaleId && (d.Kind == ElectronicDocumentKind.Invoice || d.Kind == ElectronicDocumentKind.PosEquivalent)), ct);
         if (original is null) return null;   // venta no electrónica: sin documento
         // The module is only required once an electronic original exists. Returns of
         // non-electronic sales still work when the license lacks the module.
         RequireModule();
-        var kind = original.Kind == ElectronicDocumentKind.Factura ? ElectronicDocumentKind.NotaCredito : ElectronicDocumentKind.NotaAjuste;
+        var kind = original.Kind == ElectronicDocumentKind.Invoice ? ElectronicDocumentKind.CreditNote : ElectronicDocumentKind.PosAdjustmentNote;
         var party = new Party(original.CustomerDocType, original.CustomerDocument, original.CustomerName, original.CustomerEmail);
         var doc = await CreateAsync(returnSale, kind, returnSale.RegisterId, party, original.Id, ct, reserved);
         returnSale.MarkElectronic();
@@ -161,7 +161,7 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
         // Any electronic document for the sale blocks this, including a note.
         if (await data.AnyAsync(data.Query<ElectronicDocument>().Where(d => d.SaleId == sale.Id), ct))
             throw AppException.Conflict("einvoice.already", $"La venta {sale.Number} ya tiene documento electrónico.");
-        return await CreateAsync(sale, ElectronicDocumentKind.Factura, sale.RegisterId, customer, null, ct);
+        return await CreateAsync(sale, ElectronicDocumentKind.Invoice, sale.RegisterId, customer, null, ct);
     }
 
     public static Party PartyOf(Customer c)
@@ -195,9 +195,9 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
     /// </summary>
     public static string KindLabel(ElectronicDocumentKind kind) => kind switch
     {
-        ElectronicDocumentKind.Factura => "factura electrónica",
-        ElectronicDocumentKind.POSElectronico => "documento POS electrónico",
-        ElectronicDocumentKind.NotaCredito => "nota crédito",
+        ElectronicDocumentKind.Invoice => "factura electrónica",
+        ElectronicDocumentKind.PosEquivalent => "documento POS electrónico",
+        ElectronicDocumentKind.CreditNote => "nota crédito",
         _ => "nota de ajuste POS",
     };
 
@@ -211,9 +211,9 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
     public static string NoRangeMessage(ElectronicDocumentKind kind, IReadOnlyList<ElectronicDocumentKind> others)
     {
         var msg = "No hay un rango de numeración DIAN vigente para " + KindLabel(kind) + ".";
-        if (kind is ElectronicDocumentKind.Factura or ElectronicDocumentKind.POSElectronico)
+        if (kind is ElectronicDocumentKind.Invoice or ElectronicDocumentKind.PosEquivalent)
         {
-            var other = others.FirstOrDefault(o => o is ElectronicDocumentKind.Factura or ElectronicDocumentKind.POSElectronico);
+            var other = others.FirstOrDefault(o => o is ElectronicDocumentKind.Invoice or ElectronicDocumentKind.PosEquivalent);
             if (other != default)
                 msg += $" El rango de {KindLabel(other)} no sirve para {KindLabel(kind)}: la DIAN lo rechazaría. Emita {KindLabel(other)} o registre el rango de {KindLabel(kind)}";
             else
@@ -230,7 +230,7 @@ public sealed class FiscalIssuer(IDataStore data, IClock clock, IModuleGate modu
                 $"El rango {range.Prefix} es de {KindLabel(range.Kind)} y no sirve para {KindLabel(kind)}: la DIAN lo rechazaría.");
         // An invoice range needs a technical key. Without one it is rejected as an invoice range,
         // even if its kind says invoice.
-        if (kind == ElectronicDocumentKind.Factura && string.IsNullOrWhiteSpace(range.TechnicalKey))
+        if (kind == ElectronicDocumentKind.Invoice && string.IsNullOrWhiteSpace(range.TechnicalKey))
             throw AppException.Conflict("einvoice.range_kind",
                 $"El rango {range.Prefix} no tiene clave técnica: en la DIAN es de POS electrónico, no de factura. Corrija su tipo en Configuración › Facturación electrónica.");
     }

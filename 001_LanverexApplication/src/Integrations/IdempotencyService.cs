@@ -115,7 +115,7 @@ public sealed class IdempotencyService
                 // below.
                 var record = new IdempotencyRecord(
                     integrationId, key, requestHash, statusCode: 0,
-                    responseBody: "", processedUtc: _clock.UtcNow);
+                    response: "", nowUtc: _clock.UtcNow);
                 _data.Add(record);
                 // Flush the reservation first, THEN run the business write,
                 // then fill in the outcome: EF orders inserts before updates,

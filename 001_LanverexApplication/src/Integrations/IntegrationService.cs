@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Retail;
-using Lanverex.Application.Users;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;

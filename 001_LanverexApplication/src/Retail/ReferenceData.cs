@@ -264,22 +264,22 @@ public sealed class ReferenceData
     public async Task<(Guid CustomerId, bool Required)> StartingCustomerAsync(CancellationToken ct)
     {
         var business = await BusinessAsync(ct);
-        // The configured customer is used only in Default mode and only while it is active and not
+        // The configured customer is used only in Fixed mode and only while it is active and not
         // deleted. Otherwise the sale falls back to the final consumer.
-        if (business.PosCustomer == PosCustomerMode.Default && business.DefaultCustomerId is { } id
+        if (business.PosCustomer == PosCustomerMode.Fixed && business.DefaultCustomerId is { } id
             && await data.AnyAsync(data.Query<Customer>().Where(c => c.Id == id && c.IsActive && c.DeletedUtc == null), ct))
         {
             return (id, false);
         }
 
         var consumer = await FinalConsumerAsync(ct);
-        // Required is true only in Required mode, so the cashier must replace the final consumer.
-        return (consumer.Id, business.PosCustomer == PosCustomerMode.Required);
+        // Required is true only in Ask mode, so the cashier must replace the final consumer.
+        return (consumer.Id, business.PosCustomer == PosCustomerMode.Ask);
     }
 
     /// <summary>El cliente del pedido: null para el consumidor final, salvo que el punto de venta exija cliente.</summary>
     public async Task<Guid?> OrderCustomerAsync(Guid? customerId, CancellationToken ct)
-        => customerId is null || customerId == (await FinalConsumerAsync(ct)).Id && await BusinessAsync(ct) is not { PosCustomer: PosCustomerMode.Required }
+        => customerId is null || customerId == (await FinalConsumerAsync(ct)).Id && await BusinessAsync(ct) is not { PosCustomer: PosCustomerMode.Ask }
             ? null
             : customerId;
 

@@ -89,7 +89,7 @@ public sealed class SetupService
         var admin = new User(request.AdminName, adminRole.Id, hasher.Hash(request.AdminPin), hasher.ComputeLookup(request.AdminPin));
         users.Add(admin);
 
-        audit.Add(new AuditEntry(clock.UtcNow, "setup.completed", admin.Id, detail: request.BusinessName));
+        audit.Add(new AuditEntry(clock.UtcNow, "setup.completed", admin.Id, details: request.BusinessName));
         // One save commits profile, roles, administrator and audit entry together. Country data is
         // seeded afterwards, so if that step fails, the guard above refuses a retry.
         await uow.SaveChangesAsync(ct);

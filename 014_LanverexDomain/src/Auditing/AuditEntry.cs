@@ -15,7 +15,7 @@ public class AuditEntry : Entity, IImmutableDocument
 
     private AuditEntry() { Action = string.Empty; }
 
-    public AuditEntry(DateTime occurredUtc, string action, Guid? userId, Guid? authorizedById, string terminal, string? details, string? authorizedPermission = null)
+    public AuditEntry(DateTime occurredUtc, string action, Guid? userId, Guid? authorizedById = null, string terminal = "", string? details = null, string? authorizedPermission = null)
     {
         // DateTimeKind.Local and Unspecified both throw, so a value from DateTime.Now, or one read
         // back without a kind, is refused.
