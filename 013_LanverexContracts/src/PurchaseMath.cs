@@ -16,7 +16,7 @@ public static class PurchaseMath
     /// When <paramref name="vatAsCost"/> is enabled, the VAT of the lines and of the charges that
     /// enter the cost is not recovered and is added to the cost.
     ///
-    /// <para><paramref name="costsIncludeTax"/> = the entered costs already include tax: after the
+    /// <para><paramref name="costsIncludeVat"/> = the entered costs already include tax: after the
     /// discounts, each line's value is divided by (1 + pct/100) to obtain its base and the tax is the
     /// difference. Gross and line discounts are converted the same way and the global share is the
     /// remainder, so that the Base + tax identities remain to the cent.</para>
@@ -27,7 +27,7 @@ public static class PurchaseMath
         IReadOnlyList<PurchaseMathCharge>? charges,
         IReadOnlyList<PurchaseMathRetention>? retentions,
         bool vatAsCost,
-        bool costsIncludeTax = false)
+        bool costsIncludeVat = false)
     {
         charges ??= [];
         retentions ??= [];
@@ -45,7 +45,7 @@ public static class PurchaseMath
         var globalShare = Prorate(totalDiscount, b);
         var bases = b.Select((v, i) => v - globalShare[i]).ToList();
         List<decimal> taxes;
-        if (costsIncludeTax)
+        if (costsIncludeVat)
         {
             // The entered cost includes tax: extract it per line after the discounts
             var conIVA = bases;
@@ -188,50 +188,6 @@ public static class PurchaseMath
     /// <summary>Value WITHOUT tax from a value that includes it (divides by 1 + pct/100).</summary>
     internal static decimal ExcludeTax(decimal v, decimal pct)
         => RoundMoney(v / (1m + pct / 100m));
-}
-
-/// <summary>Per-line input of the money engine; TaxPercent = the line's tax rate.</summary>
-/// <remarks>
-/// <para>LiquorTaxPerUnit and SugaryDrinkTaxPerUnit: amounts per unit that are added to the
-/// cost. UltraProcessedTaxPercent: percentage of the line's base that is added to the cost.</para>
-/// </remarks>
-public sealed record PurchaseMathLine(
-    decimal Quantity, decimal UnitCost, decimal DiscountPercent,
-    decimal TaxPercent, decimal LiquorTaxPerUnit = 0m,
-    decimal SugaryDrinkTaxPerUnit = 0m, decimal UltraProcessedTaxPercent = 0m);
-
-/// <summary>Outgoing charge to prorate among the lines (like freight). TaxPercent: its own rate (IVA).</summary>
-public sealed record PurchaseMathCharge(decimal Amount, decimal TaxPercent, bool AddToCost);
-
-/// <summary>Retention applied to the supplier by a <see cref="RetentionType"/> fiscal type.</summary>
-/// <remarks>
-/// FixedBase, if not null, overrides the base computation and the minimum base.
-/// </remarks>
-public sealed record PurchaseMathRetention(
-    RetentionType Kind, decimal RatePercent, decimal MinBase, decimal? FixedBase = null);
-
-/// <summary>Result of processing a line of the purchase.</summary>
-public sealed record PurchaseLineResult(
-    decimal Gross, decimal LineDiscount, decimal GlobalDiscountShare,
-    decimal Base, decimal Tax, decimal ChargeShare, decimal UnitCost,
-    decimal LiquorTaxAmount = 0m, decimal SugaryDrinkTaxAmount = 0m,
-    decimal UltraProcessedTaxAmount = 0m,
-    decimal AdditionalTaxes = 0m);
-
-/// <summary>Breakdown of the total tax by tax rate.</summary>
-public sealed record PurchaseTaxGroup(decimal Rate, decimal Base, decimal Tax);
-
-/// <summary>Complete result of processing a purchase.</summary>
-public sealed record PurchaseTotals(
-    IReadOnlyList<PurchaseLineResult> Lines,
-    decimal GrossTotal, decimal LineDiscountTotal, decimal GlobalDiscount,
-    decimal Base, decimal ChargesTotal, decimal ChargeTaxes, decimal Tax,
-    IReadOnlyList<PurchaseTaxGroup> TaxGroups,
-    IReadOnlyList<decimal> Retentions, decimal RetentionTotal,
-    decimal Total, decimal PayableTotal)
-{
-    /// <summary>Additional taxes of the document lines.</summary>
-    public decimal ImpuestosAdicionales => Lines.Sum(l => l.AdditionalTaxes);
 }
 
 /// <summary>Price of a product in a price list.</summary>
