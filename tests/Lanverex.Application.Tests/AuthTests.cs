@@ -1,0 +1,91 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Application.Auth;
+using Lanverex.Application.Retail;
+using Lanverex.Application.Setup;
+using Lanverex.Contracts;
+using Lanverex.Countries;
+using Lanverex.Domain.Users;
+using Microsoft.Extensions.Options;
+
+namespace Lanverex.Application.Tests;
+
+public class AuthTests
+{
+    private readonly Store _store = new();
+
+    private TerminalService Terminals(IRequestOrigin? origin = null) =>
+        new(_store, _store, _store, _store, origin ?? new LocalRequestOrigin(), new NoHostPrivacy());
+
+    private AuthService Auth(SecurityOptions options) =>
+        new(_store, _store, _store, null!, Terminals(), _store, _store, _store, new LoginAttemptThrottle(),
+            new FingerprintService(_store, null!, _store), _store, Options.Create(options),
+            new LocalRequestOrigin(), new LocalRequestOrigin(), Reference());
+
+    private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
+
+    [Fact]
+    public async Task Wrong_pins_lock_the_user_and_then_even_the_right_pin_is_refused()
+    {
+        var user = _store.AddUser("ANA", "1234", "sales.create");
+        var auth = Auth(new SecurityOptions { MaxFailedAttempts = 3, LockoutMinutes = 5 });
+
+        for (var i = 0; i < 2; i++)
+        {
+            var wrong = await Assert.ThrowsAsync<AppException>(() => auth.LoginWithPinAsync(new PinLoginRequest(user.Id, "9999", "CAJA 1")));
+            Assert.Equal("auth.invalid", wrong.Code);
+        }
+        var third = await Assert.ThrowsAsync<AppException>(() => auth.LoginWithPinAsync(new PinLoginRequest(user.Id, "9999", "CAJA 1")));
+        Assert.Equal(AppErrorKind.Locked, third.Kind);
+
+        var right = await Assert.ThrowsAsync<AppException>(() => auth.LoginWithPinAsync(new PinLoginRequest(user.Id, "1234", "CAJA 1")));
+        Assert.Equal("auth.locked", right.Code);
+        Assert.Contains(_store.Query<Domain.Auditing.AuditEntry>(), a => a.Action == "auth.user_locked" && a.UserId == user.Id);
+    }
+
+    [Fact]
+    public async Task A_new_device_waits_for_approval_until_a_manager_signs_in_on_it()
+    {
+        var cashier = _store.AddUser("ANA", "1234", "sales.create");
+        var manager = _store.AddUser("LUIS", "5678", "users.manage");
+        var terminals = Terminals();
+
+        var pending = await Assert.ThrowsAsync<AppException>(() => terminals.AdmitAsync(cashier,
+            _store.Query<Role>().Single(r => r.Id == cashier.RoleId), new PinLoginRequest(cashier.Id, "1234", "CAJA 1", DeviceId: "dev-1")));
+        Assert.Equal("terminal.pending", pending.Code);
+        Assert.False(await terminals.IsApprovedDeviceAsync("dev-1"));
+
+        var id = await terminals.AdmitAsync(manager, _store.Query<Role>().Single(r => r.Id == manager.RoleId),
+            new PinLoginRequest(manager.Id, "5678", "CAJA 1", DeviceId: "dev-1"));
+        Assert.NotNull(id);
+        Assert.True(await terminals.CanWorkAsync(id!.Value));
+        Assert.Equal(id, await terminals.AdmitAsync(cashier, _store.Query<Role>().Single(r => r.Id == cashier.RoleId),
+            new PinLoginRequest(cashier.Id, "1234", "CAJA 1", DeviceId: "dev-1")));
+    }
+
+    [Fact]
+    public async Task Managing_terminals_needs_the_users_permission()
+    {
+        var actor = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);
+        var denied = await Assert.ThrowsAsync<AppException>(() => Terminals().ListAsync(actor));
+        Assert.Equal(AppErrorKind.Forbidden, denied.Kind);
+    }
+
+    [Fact]
+    public void Remote_and_order_taker_sessions_only_lose_permissions()
+    {
+        string[] role = ["sales.create", "tables.operate", "reports.view"];
+        Assert.Equal(["reports.view"], RemoteAccessRules.Effective(role, remote: true, allowPos: false));
+        Assert.Equal(role, RemoteAccessRules.Effective(role, remote: true, allowPos: true));
+        Assert.Equal(["tables.operate"], OrderTakerRules.Effective(role, orderTaker: true));
+    }
+
+    [Fact]
+    public async Task Setup_refuses_a_second_run()
+    {
+        _store.AddUser("ADMIN", "1234", "users.manage");
+        var setup = new SetupService(_store, _store, _store, _store, _store, _store, _store, Reference());
+        var again = await Assert.ThrowsAsync<AppException>(() => setup.CompleteAsync(
+            new SetupRequest("MI TIENDA", "900123456", "CO", null, "OTRO", "4321")));
+        Assert.Equal("setup.already_done", again.Code);
+    }
+}
