@@ -8,7 +8,7 @@ namespace Lanverex.Countries.Venezuela;
 public static class VenezuelaChartOfAccounts
 {
     /// <summary>
-    /// D stands for AccountNature.Deudora, the debit nature. The alias exists only so each tuple in
+    /// D stands for AccountNature.Debit, the debit nature. The alias exists only so each tuple in
     /// Accounts fits on one short line. Nature is set on every entry and is not taken from the
     /// parent number or the first digit. Several children run against their group: 1592 is credit
     /// inside the debit group 15, 240810 is debit under the credit account 2408, 3610 and 361005
@@ -16,16 +16,16 @@ public static class VenezuelaChartOfAccounts
     /// its own nature chosen, and code reading this list should use the Nature field rather than
     /// work it out from the number.
     /// </summary>
-    private const AccountNature D = AccountNature.Deudora;
+    private const AccountNature D = AccountNature.Debit;
     /// <summary>
-    /// C stands for AccountNature.Acreedora, the credit nature. Account numbers are strings whose
+    /// C stands for AccountNature.Credit, the credit nature. Account numbers are strings whose
     /// prefix names the parent. One digit is the class, two digits the group, four the account, six
     /// the subaccount and eight a further level. For example, "13809501" sits under "138095",
     /// "1380", "13" and "1". Some groups go straight from two digits to six, such as "25" to
     /// "250505", so a parent is not always the number with its last two digits dropped. A tree
     /// built from this list should find each parent by the longest listed prefix.
     /// </summary>
-    private const AccountNature C = AccountNature.Acreedora;
+    private const AccountNature C = AccountNature.Credit;
 
     /// <summary>
     /// Todas las cuentas que el negocio siembra al activarse. Los niveles intermedios

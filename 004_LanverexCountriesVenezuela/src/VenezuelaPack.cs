@@ -78,7 +78,7 @@ public sealed class VenezuelaPack : ICountryPack, ITaxIdRules, ICountrySeeds, IB
         new("Transferencia bancaria", PaymentMethod.Electronic, true, 5, false),
         Foreign(new("Zelle", PaymentMethod.Electronic, true, 6, false), "USD"),
         Foreign(new("Binance (USDT)", PaymentMethod.Electronic, true, 7, false), "USD"),
-        new("Cashea", PaymentMethod.InstallmentDebt, true, 12, false),
+        new("Cashea", PaymentMethod.PayLater, true, 12, false),
     ];
 
     /// <summary>
@@ -105,9 +105,9 @@ public sealed class VenezuelaPack : ICountryPack, ITaxIdRules, ICountrySeeds, IB
     /// </summary>
     public IReadOnlyList<ExchangeRateType> RateTypes() =>
     [
-        new(BcvDollar, "BCV dólar", "USD", ExchangeRateSource.ListingAuto, true),
-        new("BCV-EUR", "BCV euro", "EUR", ExchangeRateSource.ListingAuto, false),
-        new("MERCADO", "Mercado (promedio)", "USD", ExchangeRateSource.ListingAverage, false),
+        new(BcvDollar, "BCV dólar", "USD", ExchangeRateSource.Bcv, true),
+        new("BCV-EUR", "BCV euro", "EUR", ExchangeRateSource.Bcv, false),
+        new("MERCADO", "Mercado (promedio)", "USD", ExchangeRateSource.Market, false),
         new("PROPIA", "Tasa propia", "USD", ExchangeRateSource.Manual, false),
         new("COP", "Peso colombiano", "COP", ExchangeRateSource.Manual, false),
     ];
@@ -118,11 +118,11 @@ public sealed class VenezuelaPack : ICountryPack, ITaxIdRules, ICountrySeeds, IB
 
     public IReadOnlyList<RetentionConcept> Retentions() =>
     [
-        new(RetentionKind.VatWithholding, "RETENCIÓN IVA 75 %", 75m, 0m),
-        new(RetentionKind.VatWithholding, "RETENCIÓN IVA 100 %", 100m, 0m),
-        new(RetentionKind.IncomeTax, "ISLR SERVICIOS PERSONA JURÍDICA 2 %", 2m, 0m),
-        new(RetentionKind.IncomeTax, "ISLR HONORARIOS PERSONA JURÍDICA 5 %", 5m, 0m),
-        new(RetentionKind.IncomeTax, "ISLR ARRENDAMIENTO 5 %", 5m, 0m),
+        new(RetentionKind.Vat, "RETENCIÓN IVA 75 %", 75m, 0m),
+        new(RetentionKind.Vat, "RETENCIÓN IVA 100 %", 100m, 0m),
+        new(RetentionKind.Source, "ISLR SERVICIOS PERSONA JURÍDICA 2 %", 2m, 0m),
+        new(RetentionKind.Source, "ISLR HONORARIOS PERSONA JURÍDICA 5 %", 5m, 0m),
+        new(RetentionKind.Source, "ISLR ARRENDAMIENTO 5 %", 5m, 0m),
     ];
     #endregion
 
@@ -138,13 +138,13 @@ public sealed class VenezuelaPack : ICountryPack, ITaxIdRules, ICountrySeeds, IB
         Culture: "es-VE",
         TimeZoneId: "America/Caracas",
         PhonePrefix: "58",
-        Currency: Bolivar,
-        ForeignCurrency: Dollar,
+        LegalCurrency: Bolivar,
+        ReferenceCurrency: Dollar,
         Rounding: new RoundingPolicy(2, MidpointRounding.AwayFromZero, 0m),
-        QuickChangeOptions: [5m, 10m, 20m, 50m, 100m, 200m, 500m],
-        ExchangeDenominations: [0.50m, 1m],
-        IncludeTaxInPrice: false,
-        TipEnabled: true);
+        Bills: [5m, 10m, 20m, 50m, 100m, 200m, 500m],
+        Coins: [0.50m, 1m],
+        HasPayroll: false,
+        FiscalPrinters: true);
 
     public IReadOnlyDictionary<string, string> Terms { get; } = new Dictionary<string, string>
     {

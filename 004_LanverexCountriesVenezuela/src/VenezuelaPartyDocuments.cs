@@ -19,9 +19,9 @@ public sealed class VenezuelaPartyDocuments : IPartyDocumentRules
 
         switch (type)
         {
-            case DocumentType.NationalId: case DocumentType.ForeignId:
+            case DocumentType.CedulaCiudadania: case DocumentType.CedulaExtranjeria:
             {
-                var prefix = type == DocumentType.NationalId ? 'V' : 'E';
+                var prefix = type == DocumentType.CedulaCiudadania ? 'V' : 'E';
                 // Strips any leading run of the prefix letter and hyphens. The nine-digit limit
                 // counts any leading zeros still present.
                 var digits = clean.TrimStart(prefix, '-').Replace("-", "");
@@ -32,7 +32,7 @@ public sealed class VenezuelaPartyDocuments : IPartyDocumentRules
                 // leaves just the letter.
                 return prefix + digits.TrimStart('0');
             }
-            case DocumentType.Rif:
+            case DocumentType.Nit:
                 return Rif.Normalize(clean);
             default: // Passport
                 var passport = clean.Replace("-", "");
@@ -46,16 +46,16 @@ public sealed class VenezuelaPartyDocuments : IPartyDocumentRules
     /// </summary>
     public string Display(DocumentType type, string number) => type switch
     {
-        DocumentType.NationalId or DocumentType.ForeignId when number.Length > 1 => $"{number[0]}-{number[1..]}",
-        DocumentType.Rif => Rif.Display(number),
+        DocumentType.CedulaCiudadania or DocumentType.CedulaExtranjeria when number.Length > 1 => $"{number[0]}-{number[1..]}",
+        DocumentType.Nit => Rif.Display(number),
         _ => number,
     };
 
-    public IReadOnlyList<(DocumentType Type, string Label, string Prefix, string Example)> Options { get; } =
+    public IReadOnlyList<(DocumentType, string, string, string)> Options { get; } =
     [
-        (DocumentType.NationalId, "Cédula venezolana (V)", "V", "12345678"),
-        (DocumentType.Rif, "RIF", "RIF", "J-12345678-9"),
-        (DocumentType.ForeignId, "Cédula de extranjero (E)", "E", "81234567"),
-        (DocumentType.Passport, "Pasaporte", "PA", "A1234567"),
+        (DocumentType.CedulaCiudadania, "Cédula venezolana (V)", "V", "12345678"),
+        (DocumentType.Nit, "RIF", "RIF", "J-12345678-9"),
+        (DocumentType.CedulaExtranjeria, "Cédula de extranjero (E)", "E", "81234567"),
+        (DocumentType.Pasaporte, "Pasaporte", "PA", "A1234567"),
     ];
 }

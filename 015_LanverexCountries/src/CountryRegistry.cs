@@ -57,6 +57,6 @@ public sealed class CountryRegistry
             p.Rounding.CashIncrement, p.Bills, p.Coins, pack.Terms,
             pack.Business.Regimes, pack.Business.Divisions1, pack.Business.Division2Catalog,
             p.FiscalPrinters,
-            pack.TaxIds.PartyDocuments?.Options.Select(o => new Lanverex.Contracts.DocumentOptionDto(o.Type, o.Code, o.Name, o.Hint)).ToList());
+            pack.TaxIds.PartyDocuments?.Options.Select(o => new Lanverex.Contracts.DocumentOptionDto((CustomerDocType)o.Item1, o.Item2, o.Item3, o.Item4)).ToList());
     }
 }
