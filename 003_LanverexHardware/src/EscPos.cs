@@ -72,12 +72,12 @@ public static class EscPos
                     B(Esc, 0x45, 0x00);
                     break;
 
-                case PrintLineKind.Rule:
+                case PrintLineKind.Separator:
                     T(new string('-', charsPerLine));
                     B(0x0A);
                     break;
 
-                case PrintLineKind.Blank:
+                case PrintLineKind.Feed:
                     B(Esc, 0x64, 0x02); // feed 2 lines
                     break;
 
@@ -161,7 +161,7 @@ public static class EscPos
         if ((offline & 0x04) != 0) return DeviceState.CoverOpen;
         if ((offline & 0x20) != 0) return DeviceState.PaperOut;
         if ((offline & 0x40) != 0) return DeviceState.Error;
-        return DeviceState.Ok;
+        return DeviceState.Ready;
     }
 
     /// <summary>Left-aligned text padded out to <paramref name="width"/> by a right-aligned value (prices).</summary>

@@ -22,7 +22,7 @@ public sealed class KitchenPrinter
             return $"Destino de impresora no válido: «{target}». Use tcp:IP:PUERTO o win:NOMBRE.";
         // Simulation writes the plain-text preview instead of sending bytes: 58 mm paper gets 32
         // columns, any other width gets 48.
-        if (settings.Connection == PrinterConnection.Simulation)
+        if (settings.Connection == PrinterConnection.Simulated)
         {
             // The files are the evidence that a kitchen ticket went out when nobody saw it paper by paper.
             Directory.CreateDirectory(_simulationFolder);
@@ -52,16 +52,16 @@ public sealed class KitchenPrinter
 
     // ── Target spellings ──
     //   ""  | "sim"          → Simulation (file only)
-    //   "tcp:HOST[:PORT]"    → RawTcp, port defaults to 9100 (also when not an integer); local hosts are rejected
+    //   "tcp:HOST[:PORT]"    → Network, port defaults to 9100 (also when not an integer); local hosts are rejected
     //   "com:DEV[:BAUD]"     → Serial, baud defaults to 9600 (also when not an integer)
     //   "win:QUEUE"          → Windows spooler; a remote name is accepted only when it is an installed "\\server\queue"
     // Anything else is rejected — a typo is never silently reprinted as a file.
 
-    public static DeviceSettings? Parse(string target, int paperWidthMm)
+    public static DeviceSettings? Parse(string target, int paperWidthMm = 80)
     {
         var t = target?.Trim() ?? "";
         if (t.Length == 0 || t.Equals("sim", StringComparison.OrdinalIgnoreCase))
-            return new DeviceSettings { Connection = PrinterConnection.Simulation, PaperWidthMm = paperWidthMm };
+            return new DeviceSettings { Connection = PrinterConnection.Simulated, PaperWidthMm = paperWidthMm };
         if (t.StartsWith("tcp:", StringComparison.OrdinalIgnoreCase))
         { // accept "tcp:IP:PORT" or "tcp:[IPv6]:PORT" or "tcp:IP" (default 9100)
             var rest = t[4..];
@@ -71,7 +71,7 @@ public sealed class KitchenPrinter
             // An empty or local host makes the whole target invalid rather than being replaced by
             // a default.
             return host.Length > 0 && !IsLocalHost(host)
-                ? new DeviceSettings { Connection = PrinterConnection.RawTcp, Host = host, Port = port, PaperWidthMm = paperWidthMm }
+                ? new DeviceSettings { Connection = PrinterConnection.Network, Host = host, Port = port, PaperWidthMm = paperWidthMm }
                 : null;
         }
         if (t.StartsWith("com:", StringComparison.OrdinalIgnoreCase) && t.Length > 4)
@@ -89,7 +89,7 @@ public sealed class KitchenPrinter
             // Plain queue names pass. A name with a slash or backslash passes only as an installed
             // "\\server\queue"; otherwise it falls through to null.
             if (!IsRemotePrinterName(name) || IsKnownNetworkPrinter(name))
-                return new DeviceSettings { Connection = PrinterConnection.WindowsSpooler, WindowsPrinterName = name, PaperWidthMm = paperWidthMm };
+                return new DeviceSettings { Connection = PrinterConnection.WindowsPrinter, WindowsPrinterName = name, PaperWidthMm = paperWidthMm };
         }
         return null;
     }

@@ -41,8 +41,8 @@ public sealed class LabelPrinter : ILabelPrinter
             Connection = current.LabelPrinter switch
             {
                 LabelPrinterConnection.Network => PrinterConnection.Network,
-                LabelPrinterConnection.Bluetooth => PrinterConnection.Bluetooth,
-                LabelPrinterConnection.Usb => PrinterConnection.Usb,
+                LabelPrinterConnection.Serial => PrinterConnection.Serial,
+                LabelPrinterConnection.WindowsPrinter => PrinterConnection.WindowsPrinter,
                 LabelPrinterConnection.Simulated => PrinterConnection.Simulated,
                 _ => PrinterConnection.None,
             },

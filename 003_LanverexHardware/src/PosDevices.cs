@@ -45,7 +45,7 @@ public sealed class PosDevices : IPosDevices, IDisposable
     private string SimulationDir => Path.Combine(_root, "simulated");
 
     public DeviceSettings Settings { get; private set; }
-    public bool IsSimulated => Settings.Connection is PrinterConnection.None or PrinterConnection.Simulated or PrinterConnection.Maui;
+    public bool IsSimulated => Settings.Connection is PrinterConnection.None or PrinterConnection.Simulated or PrinterConnection.System;
     public IReadOnlyList<PrintJobInfo> PendingJobs => _pending;
     public event Action? Changed;
 
@@ -53,7 +53,7 @@ public sealed class PosDevices : IPosDevices, IDisposable
     {
         // The preview is built first so a sale with no printer still gets its text back.
         var preview = TextPreview.Render(document, Settings.CharsPerLine);
-        if (Settings.Connection is PrinterConnection.None or PrinterConnection.Maui)
+        if (Settings.Connection is PrinterConnection.None or PrinterConnection.System)
             // Sin impresora configurada la operación continúa: el tiquete
             // queda en el recibo/texto de referencia. No es un error.
             return new(true, "Sin impresora de tiquetes configurada.", preview);
@@ -92,15 +92,15 @@ public sealed class PosDevices : IPosDevices, IDisposable
     {
         var doc = new PrintDocumentDto("Prueba", new List<PrintLine>
         {
-            new(PrintLineKind.Text, "PRUEBA DE IMPRESIÓN", PrintAlign.Center, Bold: true, Double: true),
-            new(PrintLineKind.Rule),
-            new(PrintLineKind.Pair, "Conexión", Right: Settings.Connection.ToString()),
-            new(PrintLineKind.Pair, "Papel", Right: $"{Settings.PaperWidthMm} mm ({Settings.CharsPerLine} col.)"),
-            new(PrintLineKind.Pair, "Fecha", Right: DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")),
+            new(PrintLineKind.Text, "PRUEBA DE IMPRESIÓN", PrintAlign.Center, Bold: true, DoubleSize: true),
+            new(PrintLineKind.Separator),
+            new(PrintLineKind.Columns, "Conexión", Right: Settings.Connection.ToString()),
+            new(PrintLineKind.Columns, "Papel", Right: $"{Settings.PaperWidthMm} mm ({Settings.CharsPerLine} col.)"),
+            new(PrintLineKind.Columns, "Fecha", Right: DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss")),
             new(PrintLineKind.Text, "Acentos: áéíóú ÁÉÍÓÚ ñÑ ¿¡ $"),
-            new(PrintLineKind.Pair, "TOTAL", Right: "$ 123.456", Bold: true, Double: true),
+            new(PrintLineKind.Columns, "TOTAL", Right: "$ 123.456", Bold: true, DoubleSize: true),
             new(PrintLineKind.Barcode, "NX123456"),
-            new(PrintLineKind.Qr, "https://pos.example"),
+            new(PrintLineKind.QrCode, "https://pos.example"),
             new(PrintLineKind.Cut),
         });
         return PrintAsync(doc, ct);
@@ -110,15 +110,15 @@ public sealed class PosDevices : IPosDevices, IDisposable
     {
         var pending = _pending.Count;
         if (Settings.Connection == PrinterConnection.None)
-            return new(DeviceState.Disabled, "Sin impresora", pending);
+            return new(DeviceState.NotConfigured, "Sin impresora", pending);
         if (Settings.Connection == PrinterConnection.Simulated)
             return new(DeviceState.Ready, "Simulación", pending);
-        if (Settings.Connection == PrinterConnection.Maui)
+        if (Settings.Connection == PrinterConnection.System)
             return new(DeviceState.Ready, "Impresora del equipo", pending);
 
         var transport = TransportFactory.Create(Settings, SimulationDir, _bridge);
         if (transport is null)
-            return new(DeviceState.Disabled, "Configuración incompleta", pending);
+            return new(DeviceState.NotConfigured, "Configuración incompleta", pending);
         try
         {
             // Sin respuesta a las consultas de estado se informa
@@ -130,7 +130,7 @@ public sealed class PosDevices : IPosDevices, IDisposable
             var state = EscPos.ParseStatus(offline[0], sensors[0]);
             return new(state, state switch
             {
-                DeviceState.OutOfPaper => "Sin papel",
+                DeviceState.PaperOut => "Sin papel",
                 DeviceState.CoverOpen => "Tapa abierta",
                 DeviceState.Error => "Error en la impresora",
                 _ => "Lista",
@@ -150,8 +150,8 @@ public sealed class PosDevices : IPosDevices, IDisposable
         IReadOnlyList<string> printers = OperatingSystem.IsWindows()
             ? WindowsSpoolerTransport.InstalledPrinters() : [];
         return Task.FromResult(new DeviceDiscoveryDto(ports, printers,
-            SupportsNetwork: !OperatingSystem.IsAndroid() && !OperatingSystem.IsIOS(),
-            SupportsWindowsPrinting: OperatingSystem.IsWindows()));
+            SupportsSerial: !OperatingSystem.IsAndroid() && !OperatingSystem.IsIOS(),
+            SupportsWindowsPrinters: OperatingSystem.IsWindows()));
     }
 
     public async Task SaveSettingsAsync(DeviceSettings settings, CancellationToken ct = default)

@@ -4,7 +4,7 @@ namespace Lanverex.Hardware;
 
 /// <summary>
 /// The customer-facing pole display as the classic two-line serial POS display
-/// (<see cref="CustomerDisplayConnection.SerialClear"/>): form feed (0x0C) to clear, then both lines
+/// (<see cref="CustomerDisplayConnection.Serial"/>): form feed (0x0C) to clear, then both lines
 /// padded to the configured column count.
 /// </summary>
 public sealed class SerialCustomerDisplay : ICustomerDisplay
@@ -12,7 +12,7 @@ public sealed class SerialCustomerDisplay : ICustomerDisplay
     private readonly IPeripheralSettingsStore _settings;
     public SerialCustomerDisplay(IPeripheralSettingsStore settings) => _settings = settings;
 
-    public bool IsConfigured => _settings.Current.Display == CustomerDisplayConnection.SerialClear
+    public bool IsConfigured => _settings.Current.Display == CustomerDisplayConnection.Serial
                                 && !string.IsNullOrWhiteSpace(_settings.Current.DisplayPort);
 
     public Task ShowAsync(string line1, string line2, CancellationToken ct = default)

@@ -88,7 +88,7 @@ public sealed class ServerHardwareBridge
             // Entries that don't parse or aren't TCP are skipped. Case-only duplicates were
             // already removed.
             DeviceSettings? settings = KitchenPrinter.Parse(configured);
-            if (settings is { Connection: PrinterConnection.Tcp })
+            if (settings is { Connection: PrinterConnection.Network })
                 targets.Add(new BridgeTargetDto($"tcp:{settings.Host}:{settings.Port}",
                     "Impresora de red " + settings.Host));
         }
@@ -106,15 +106,15 @@ public sealed class ServerHardwareBridge
         => settings.Connection switch
         {
             PrinterConnection.Simulated => true,
-            PrinterConnection.Windows => LocalPrinters().Contains(
+            PrinterConnection.WindowsPrinter => LocalPrinters().Contains(
                 settings.WindowsPrinterName ?? "", StringComparer.OrdinalIgnoreCase),
             PrinterConnection.Serial => SerialPorts().Contains(
                 settings.SerialPort ?? "", StringComparer.OrdinalIgnoreCase),
-            PrinterConnection.Tcp => configuredTargets.Any(t =>
+            PrinterConnection.Network => configuredTargets.Any(t =>
             {
                 // Configured entries that fail to parse never match.
                 var c = KitchenPrinter.Parse(t);
-                return c?.Connection == PrinterConnection.Tcp
+                return c?.Connection == PrinterConnection.Network
                     && string.Equals(c.Host, settings.Host, StringComparison.OrdinalIgnoreCase)
                     && c.Port == settings.Port;
             }),
@@ -498,13 +498,13 @@ internal static class TransportFactory
     public static ITransport? Create(DeviceSettings s, string simulationFolder, HardwareBridgeAccessor? bridge = null)
         => s.Connection switch
         {
-            PrinterConnection.Bridge when bridge is not null && !string.IsNullOrWhiteSpace(s.BridgeTarget)
+            PrinterConnection.ServerBridge when bridge is not null && !string.IsNullOrWhiteSpace(s.BridgeTarget)
                 => new BridgeTransport(bridge, s.BridgeTarget!),
-            PrinterConnection.Tcp when !string.IsNullOrWhiteSpace(s.Host)
+            PrinterConnection.Network when !string.IsNullOrWhiteSpace(s.Host)
                 => new TcpTransport(s.Host!, s.Port),
             PrinterConnection.Serial when !string.IsNullOrWhiteSpace(s.SerialPort)
                 => new SerialTransport(s.SerialPort!, s.BaudRate),
-            PrinterConnection.Windows when OperatingSystem.IsWindows() && !string.IsNullOrWhiteSpace(s.WindowsPrinterName)
+            PrinterConnection.WindowsPrinter when OperatingSystem.IsWindows() && !string.IsNullOrWhiteSpace(s.WindowsPrinterName)
                 => new WindowsSpoolerTransport(s.WindowsPrinterName!),
             PrinterConnection.Simulated => new SimulatedTransport(simulationFolder),
             _ => null,

@@ -25,10 +25,10 @@ public static class TextPreview
                 case PrintLineKind.Columns:
                     sb.AppendLine(EscPos.Columns(line.Text ?? "", line.Right, width));
                     break;
-                case PrintLineKind.Rule:
+                case PrintLineKind.Separator:
                     sb.AppendLine(new string('-', width));
                     break;
-                case PrintLineKind.Blank:
+                case PrintLineKind.Feed:
                     sb.AppendLine();
                     break;
                 case PrintLineKind.Barcode:

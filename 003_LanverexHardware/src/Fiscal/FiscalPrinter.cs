@@ -78,7 +78,7 @@ public sealed class FiscalPrinter : IFiscalPrinter
         return settings.FiscalPrinter switch
         {
             FiscalPrinterModel.Simulated => new SimulatedFiscalPrinter(Path.Combine(_dataDirectory, "devices")),
-            FiscalPrinterModel.Hka when !string.IsNullOrWhiteSpace(settings.FiscalPort)
+            FiscalPrinterModel.TheFactoryHka when !string.IsNullOrWhiteSpace(settings.FiscalPort)
                 => new HkaFiscalPrinter(() => new SerialFiscalLink(settings.FiscalPort!, settings.FiscalBaudRate)),
             _ => null,
         };

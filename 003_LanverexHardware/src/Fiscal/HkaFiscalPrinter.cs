@@ -18,7 +18,7 @@ public sealed class HkaFiscalPrinter : IFiscalPrinter
     public HkaFiscalPrinter(Func<IFiscalLink?> open) => _open = open;
 
     public bool IsConfigured => true;
-    public FiscalPrinterModel Model => FiscalPrinterModel.Serial;
+    public FiscalPrinterModel Model => FiscalPrinterModel.TheFactoryHka;
 
     public Task<FiscalPrintResult> PrintAsync(FiscalDocumentDto document, CancellationToken ct = default)
         => Task.Run(() =>
@@ -33,7 +33,7 @@ public sealed class HkaFiscalPrinter : IFiscalPrinter
             if (status is null)
                 return new FiscalPrintResult(false, "La impresora fiscal no responde. Revise que esté encendida y el cable.");
             // A paper warning blocks printing just as a fault does.
-            if (status.Value.State is DeviceState.Warning or DeviceState.Fault)
+            if (status.Value.State is DeviceState.PaperOut or DeviceState.Error)
                 return new FiscalPrintResult(false, status.Value.Message);
             if (status.Value.DocumentInProgress && !Send(link, "7", CommandTimeout)) // «7»: anular lo de medio hecho
                 return new FiscalPrintResult(false, "La impresora fiscal tiene un documento a medias y no se pudo anular.");
@@ -58,14 +58,14 @@ public sealed class HkaFiscalPrinter : IFiscalPrinter
             var after = Counters(link);
             var numberRaw = document.Kind switch
             {
-                FiscalDocumentKind.NotaCredito => after?.LastCreditNote,
-                FiscalDocumentKind.NotaDebito => after?.LastDebitNote,
+                FiscalDocumentKind.CreditNote => after?.LastCreditNote,
+                FiscalDocumentKind.DebitNote => after?.LastDebitNote,
                 _ => after?.LastInvoice,
             };
             // If the counters could not be read, numberRaw is null. This check is then skipped and
             // the document is reported as issued without a number.
             if (numberRaw is not null &&
-                numberRaw == (document.Kind == FiscalDocumentKind.NotaCredito
+                numberRaw == (document.Kind == FiscalDocumentKind.CreditNote
                     ? before?.LastCreditNote : before?.LastInvoice))
                 return new FiscalPrintResult(false, "La impresora fiscal no avanzó su numeración: revise si el documento salió impreso.");
 
@@ -94,7 +94,7 @@ public sealed class HkaFiscalPrinter : IFiscalPrinter
             var counters = Counters(link);
             // Here ZNext is the counter as read after the report, with no +1 added.
             return new FiscalPrintResult(true, $"Reporte {name} impreso.",
-                Serial: counters?.Serial, ZNext: counters?.ZCounter);
+                MachineSerial: counters?.Serial, ZNumber: counters?.ZCounter);
         }, ct);
 
     public Task<FiscalPrinterStatusDto> GetStatusAsync(CancellationToken ct = default)

@@ -88,11 +88,11 @@ public static class HkaProtocol
     /// what the printer receives.
     /// </summary>
     private static string TaxMark(FiscalTaxSlot tax, FiscalDocumentKind kind) =>
-        kind == FiscalDocumentKind.NotaCredito
+        kind == FiscalDocumentKind.CreditNote
             ? "d" + ((int)tax)
-            : tax == FiscalTaxSlot.Tax1 ? "!"
-            : tax == FiscalTaxSlot.Tax2 ? "\""
-            : tax == FiscalTaxSlot.Tax3 ? "#"
+            : tax == FiscalTaxSlot.Rate1 ? "!"
+            : tax == FiscalTaxSlot.Rate2 ? "\""
+            : tax == FiscalTaxSlot.Rate3 ? "#"
             : " "; // Exento
 
     /// <summary>
@@ -110,7 +110,7 @@ public static class HkaProtocol
         if (!string.IsNullOrWhiteSpace(d.CustomerAddress))
             cmds.Add("i01" + Cut("Direccion: " + d.CustomerAddress, TextWidth));
 
-        if (d.Reference is { } r && d.Kind != FiscalDocumentKind.Factura)
+        if (d.Reference is { } r && d.Kind != FiscalDocumentKind.Invoice)
         {
             // PadLeft only fills; a number longer than 11 characters goes through whole.
             cmds.Add("iF*" + r.Number.PadLeft(11, '0'));
@@ -137,7 +137,7 @@ public static class HkaProtocol
         for (var i = 0; i < pagos.Count - 1; i++)
             cmds.Add("2" + pagos[i].Code.ToString("D2") + Digits(pagos[i].Amount, 10, 2));
         // El último pago sí cierra el documento.
-        var mark = d.Kind == FiscalDocumentKind.NotaCredito ? "f" : "1";
+        var mark = d.Kind == FiscalDocumentKind.CreditNote ? "f" : "1";
         cmds.Add(mark + pagos[^1].Code.ToString("D2"));
 
         return cmds;
@@ -192,10 +192,10 @@ public static class HkaProtocol
         if (sts2 == 0x40)
             return (inProgress, DeviceState.Ready, inProgress ? "Lista, con un documento a medias" : "Lista");
         if (sts2 >= 0x60)
-            return (inProgress, DeviceState.Fault, $"Error de la memoria fiscal (código {sts2:X2}). Llame al técnico autorizado.");
+            return (inProgress, DeviceState.Error, $"Error de la memoria fiscal (código {sts2:X2}). Llame al técnico autorizado.");
         // Checked after the two fault tests, so 0x61 reports a memory fault rather than paper.
         if ((sts2 & 0b000001) != 0)
-            return (inProgress, DeviceState.Warning, "Sin papel o con poco papel");
-        return (inProgress, DeviceState.Fault, $"Falla de la impresora fiscal (código {sts2:X2}).");
+            return (inProgress, DeviceState.PaperOut, "Sin papel o con poco papel");
+        return (inProgress, DeviceState.Error, $"Falla de la impresora fiscal (código {sts2:X2}).");
     }
 }

@@ -79,7 +79,7 @@ public sealed class SimulatedFiscalPrinter : IFiscalPrinter
     {
         var state = await LoadAsync(ct);
         return new FiscalPrinterStatusDto(
-            DeviceState.Ok, "Simulación", Serial, state.LastInvoice.ToString("D8"), state.LastZ);
+            DeviceState.Ready, "Simulación", Serial, state.LastInvoice.ToString("D8"), state.LastZ);
     }
 
     private static IEnumerable<string> Render(FiscalDocumentDto d, string number, int z)

@@ -110,11 +110,11 @@ public static class ScaleTicketAssembler
         return new ScaleTicketData(
             Key: KeyOf(tail),
             Number: tail.TicketNumber,
-            Time: EffectiveTime(tail),
+            SaleTime: EffectiveTime(tail),
             Total: total,
             Items: items,
-            RawCapture: string.Join("\n", used.Select(p => p.Raw)),
+            Raw: string.Join("\n", used.Select(p => p.Raw)),
             Warnings: warnings,
-            Partial: !complete);
+            Complete: complete);
     }
 }

@@ -11,7 +11,7 @@ public sealed class SerialScaleChannel : IScaleChannel
     {
         // Data bits are clamped to 5–8, e.g. 9 becomes 8. Any stop-bits value other than 2 means
         // one.
-        _port = new SerialPort(s.ScalePort, s.ScaleBaudRate, s.ScaleParity,
+        _port = new SerialPort(s.ScalePort, s.ScaleBaudRate, (Parity)s.ScaleParity,
                                Math.Clamp(s.ScaleDataBits, 5, 8),
                                s.ScaleStopBits == 2 ? StopBits.Two : StopBits.One)
         {
