@@ -1,24 +1,14 @@
 namespace Lanverex.Hardware.Scales;
 
 /// <summary>
-/// Un artículo de un registro HV, con los campos tal como vienen. En un artículo pesado
-/// <paramref name="WeightGrams"/> es el peso en gramos y <paramref name="WeightCents"/> el importe;
-/// en uno por unidad el primero es el importe y el segundo la cantidad.
+/// Artículo de un registro HV: importe en las unidades del total del tiquete y cantidad en gramos,
+/// o en unidades cuando <paramref name="ByUnit"/>.
 /// </summary>
-public sealed record ScaleSaleItem(
-    int Item,
-    string Plu,
-    decimal UnitPrice,
-    long WeightGrams,
-    long WeightCents,
-    bool ByUnit)
+public sealed record ScaleSaleItem(int Position, string Plu, decimal UnitPrice, long Amount, long Quantity, bool ByUnit)
 {
-    /// <summary>Importe del artículo, en las mismas unidades que el total del tiquete.</summary>
-    public decimal Amount => ByUnit ? WeightGrams : WeightCents;
+    /// <summary>Kilos del artículo; por unidad, la cantidad de unidades.</summary>
+    public decimal WeightKg => ByUnit ? Quantity : Quantity / 1000m;
 
-    /// <summary>Kilos vendidos; en un artículo por unidad, las unidades.</summary>
-    public decimal WeightKg => ByUnit ? WeightCents : WeightGrams / 1000m;
-
-    /// <summary>El importe es precio × peso, con una unidad de tolerancia por redondeo.</summary>
-    public bool IsConsistent => Math.Abs(UnitPrice * WeightKg - Amount) <= 1m;
+    /// <summary>El importe es precio × peso, a la unidad del importe.</summary>
+    public bool IsConsistent => Math.Abs(UnitPrice * WeightKg - Amount) < 1m;
 }
