@@ -1,0 +1,82 @@
+using System.Text;
+using Lanverex.Contracts;
+using Lanverex.Hardware.Scales;
+
+namespace Lanverex.Hardware.Tests;
+
+public class HardwareTests
+{
+    private static readonly PrintDocumentDto Ticket = new("Venta 1",
+    [
+        new(PrintLineKind.Text, "Café", PrintAlign.Center, Bold: true),
+        new(PrintLineKind.Cut),
+    ]);
+
+    [Fact]
+    public void EscPos_renders_code_page_drawer_kick_styled_text_and_cut()
+    {
+        var bytes = EscPos.Render(Ticket, new DeviceSettings { CodePage = 16, CashDrawer = true }, includeDrawerPulse: true);
+
+        byte[] expected =
+        [
+            0x1B, (byte)'@', 0x1B, 0x74, 16,                  // reset, table WPC1252
+            0x1B, (byte)'p', 0x00, 0x19, 0xFA,                // drawer kick
+            0x1B, 0x61, 1, 0x1B, 0x45, 1, 0x1D, 0x21, 0x00,   // centred, bold, normal size
+            (byte)'C', (byte)'a', (byte)'f', 0xE9, 0x0A,      // "Café" in CP1252
+            0x1D, 0x21, 0x00, 0x1B, 0x45, 0x00, 0x1B, 0x61, 0x00,
+            0x1B, 0x64, 0x03, 0x1D, 0x56, 0x42, 0x00,         // feed and partial cut
+        ];
+        Assert.Equal(expected, bytes);
+    }
+
+    [Fact]
+    public async Task Print_queue_keeps_a_job_the_printer_refused_and_prints_it_on_retry()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using var devices = new PosDevices(dir);
+        await devices.SaveSettingsAsync(new DeviceSettings { Connection = PrinterConnection.Serial, SerialPort = "/dev/lanverex-no-port", CashDrawer = false });
+
+        var failed = await devices.PrintAsync(Ticket);
+        var job = Assert.Single(devices.PendingJobs);
+        Assert.False(failed.Success);
+        Assert.Equal((1, true), (job.Attempts, job.LastError is { Length: > 0 }));
+
+        await devices.SaveSettingsAsync(devices.Settings with { Connection = PrinterConnection.Simulated });
+        await devices.RetryPendingAsync();
+
+        Assert.Empty(devices.PendingJobs);
+        var printed = Assert.Single(Directory.GetFiles(Path.Combine(dir, "devices", "simulated"), "*.bin"));
+        Assert.Equal(EscPos.Render(Ticket, devices.Settings, false), File.ReadAllBytes(printed));
+    }
+
+    [Theory]
+    [InlineData("ST,GS,+001.250kg\r\n", 1.250, true)]
+    [InlineData("US,GS,+000.500kg\r\n", 0.500, false)]
+    [InlineData("\u000201250\r", 1.250, true)]
+    public async Task Serial_scale_reads_the_weight_from_the_frame_the_scale_answers(string frame, double kg, bool stable)
+    {
+        var store = new PeripheralSettingsStore(Directory.CreateTempSubdirectory().FullName);
+        await store.SaveAsync(new PeripheralSettings
+        {
+            Scale = ScaleConnection.Serial, ScalePort = "COM9", ScaleCommandKind = ScaleCommandKind.Text,
+            ScaleCommand = "W", ScaleLineEnding = ScaleLineEnding.Cr, ScaleDecimals = 3,
+        });
+        var channel = new AnsweringChannel("W\r", frame);
+        using var scale = new SerialScale(store, _ => channel);
+
+        var reading = await scale.ReadAsync();
+
+        Assert.Equal((true, (decimal)kg, stable), (reading.Success, reading.WeightKg, reading.Stable));
+    }
+
+    /// <summary>A scale on the wire: answers <paramref name="command"/> with <paramref name="reply"/>.</summary>
+    private sealed class AnsweringChannel(string command, string reply) : IScaleChannel
+    {
+        public event Action<byte[]>? Received;
+        public void Write(byte[] data)
+        {
+            if (Encoding.ASCII.GetString(data) == command) Received?.Invoke(Encoding.Latin1.GetBytes(reply));
+        }
+        public void Dispose() { }
+    }
+}
