@@ -6,7 +6,6 @@ namespace Lanverex.Client;
 /// <summary>Restaurante: salón, órdenes, cocina, impresoras y modificadores.</summary>
 public sealed partial class LanverexApiClient
 {
-    private const string RestaurantBase = "api/v1/restaurant";
 
     // ----- Salón (zonas, planos) -----
 
