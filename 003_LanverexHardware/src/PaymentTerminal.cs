@@ -13,7 +13,7 @@ public sealed class PaymentTerminal : IPaymentTerminal
     private readonly IPeripheralSettingsStore _settings;
     public PaymentTerminal(IPeripheralSettingsStore settings) => _settings = settings;
 
-    public bool IsIntegrated => _settings.Current.PaymentTerminal != PaymentTerminalMode.Manual;
+    public bool IsIntegrated => _settings.Current.PaymentTerminal != PaymentTerminalMode.None;
 
     public string Name => _settings.Current.PaymentTerminal switch
     {
