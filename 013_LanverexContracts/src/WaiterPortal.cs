@@ -6,6 +6,7 @@ public enum RestaurantChange
     Kitchen = 2,
     Menu = 3,
     ItemReady = 4,
+    Delivery = 5,
 }
 
 public static class RestaurantLiveHeaders
