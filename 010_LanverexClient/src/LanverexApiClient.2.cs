@@ -213,7 +213,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
                ?? throw new ApiException((int)response.StatusCode, "client.empty_response", "El servidor devolvió una respuesta vacía.");
     }
 
-    private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body, CancellationToken ct, bool longRunning = false)
+    private async Task<HttpResponseMessage> SendCoreAsync(HttpMethod method, string path, object? body, CancellationToken ct, bool longRunning = false, bool authenticated = true)
     {
         // The path is resolved against the base address as a relative URI. A path with a leading
         // slash would resolve to the host root. The request is disposed when this method returns,
@@ -270,8 +270,8 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
             catch (NotSupportedException) { /* cuerpo no interpretable como error. */ }
 
             // Una sesión inválida (token anulado o vencido) avisa al proveedor del token,
-            // salvo en el inicio de sesión por PIN y en la renovación.
-            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized
+            // salvo en el inicio de sesión por PIN, en la renovación y en las descargas (authenticated: false).
+            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && authenticated
                 && AccessTokenProvider.AccessToken is not null && path != "api/v1/auth/pin" && path != "api/v1/auth/refresh")
                 AccessTokenProvider.OnUnauthorized();
 

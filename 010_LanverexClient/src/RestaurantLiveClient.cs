@@ -82,7 +82,7 @@ public sealed class RestaurantLiveClient : IRestaurantLive, IAsyncDisposable
             // recargue lo suyo.
             if (Changed is { } subscribers)
             {
-                await subscribers(RestaurantChange.Tables);
+                await subscribers(RestaurantChange.Floor);
                 await subscribers(RestaurantChange.Kitchen);
                 await subscribers(RestaurantChange.Delivery);
             }
