@@ -47,7 +47,7 @@ public static class ReportRasterWriter
     public static PrintLine Line(RasterImage image) => new(PrintLineKind.Image, null, PrintAlign.Left, false, false, null, image);
 
     /// <summary>Las páginas como imágenes sueltas: sin avance entre ellas (cada página es su propio corte).</summary>
-    public static PrintDocumentDto ToPrint(ReportDocument document, string title, bool openDrawer)
+    public static PrintDocumentDto ToPrint(ReportDocument document, string title, bool openDrawer = false)
     {
         var lines = new List<PrintLine>();
         foreach (var page in Write(document))
