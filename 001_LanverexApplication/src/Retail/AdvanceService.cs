@@ -370,7 +370,7 @@ public sealed class AdvanceService
             // The configured payment method name wins. Otherwise a label is chosen from the
             // method.
             string dest = def?.Name ?? (r.Method == PayMethod.Cash ? "Efectivo" : r.Method == PayMethod.Transfer ? "Transferencia" : "Otro");
-            string number = await _numbers.NextAsync(SeriesKind.CustomerAdvance, ct);
+            string number = await _numbers.NextAsync(SeriesKind.Advance, ct);
 
             Advance advance = new(number, party, r.PartyId, name, document, _clock.UtcNow, r.Amount,
                 r.Method, dest, r.Reference, r.Note, cashMovementOn, null, actor.UserId, actor.DisplayName);

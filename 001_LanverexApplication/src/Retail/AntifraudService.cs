@@ -191,6 +191,34 @@ public sealed partial class AntifraudService(IDataStore data, IClock clock, Refe
             all.Count(r => r.Offline));
     }
 
+    /// <summary>The watched operations inside the query's local days (business time zone), narrowed by
+    /// each filter the query sets.</summary>
+    private async Task<IQueryable<AuditEntry>> FilterAsync(AntifraudQuery query, CancellationToken ct)
+    {
+        var timezone = (await _reference.BusinessAsync(ct)).TimeZoneId;
+        var (from, to) = query.To < query.From ? (query.To, query.From) : (query.From, query.To);
+        var start = _clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), timezone);
+        var end = _clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), timezone);
+        var actions = query.Actions is { Count: > 0 } chosen ? chosen.ToList() : Watched.ToList();
+        var q = _data.Query<AuditEntry>().Where(a => a.OccurredUtc >= start && a.OccurredUtc < end && actions.Contains(a.Action));
+        if (query.BranchId is Guid branch) q = q.Where(a => a.BranchId == branch);
+        if (query.RegisterId is Guid register) q = q.Where(a => a.RegisterId == register);
+        if (query.UserId is Guid user) q = q.Where(a => a.UserId == user);
+        if (query.SellerId is Guid seller) q = q.Where(a => a.SellerId == seller);
+        if (query.AuthorizedById is Guid by) q = q.Where(a => a.AuthorizedById == by);
+        if (query.OnlyAuthorized) q = q.Where(a => a.AuthorizedById != null);
+        if (query.MinAmount is decimal min) q = q.Where(a => a.Amount >= min);
+        if (query.OnlyAfterPreBill) q = q.Where(a => a.AfterPreBill);
+        if (query.OnlyOffline) q = q.Where(a => a.Offline);
+        if (!string.IsNullOrWhiteSpace(query.Product))
+        {
+            var product = query.Product.Trim();
+            var items = _data.Query<AuditEntryItem>();
+            q = q.Where(a => items.Any(i => i.EntryId == a.Id && (i.Code == product || i.Name.Contains(product))));
+        }
+        return q;
+    }
+
     /// <summary>Whether an operation is one person applied only because
     /// someone else authorized them. Legacy rows without an
     /// authorizer never count as cross.</summary>

@@ -39,7 +39,7 @@ public static class AuditPlaces
     {
         // Only open sessions count. With a known register, this takes the newest open session on
         // it; without one, the newest session the user opened.
-        var open = data.Query<CashSession>().Where(s => s.Status == SessionStatus.Abierta);
+        var open = data.Query<CashSession>().Where(s => s.Status == CashSessionStatus.Open);
         var session = await data.FirstOrDefaultAsync((registerId is { } id
                 ? open.Where(s => s.RegisterId == id)
                 : open.Where(s => s.OpenedById == userId))
@@ -86,7 +86,7 @@ public static class AuditPlaces
         bool afterPreBill = false, IReadOnlyList<AuditItem>? items = null)
         => new(place.RegisterId, place.CashSessionId, place.BranchId,
             sellerId, sellerName, amount, reference, reason,
-            Forced: false, AfterPreBill: afterPreBill, Items: items);
+            Offline: false, AfterPreBill: afterPreBill, Items: items);
 
     /// <summary>
     /// Null when the register does not exist.

@@ -60,7 +60,7 @@ public sealed class CampaignService
     public async Task<CampaignDto> SendAsync(Actor actor, SendCampaignRequest r, CancellationToken ct = default)
     {
         actor.Require("customers.manage");
-        var c = new Campaign(r.Name, r.Subject, r.Body, r.Channel, r.Audience, r.RecentDays, actor.UserId, clock.UtcNow);
+        var c = new Campaign(r.Name, r.Subject, r.Body, (CampaignChannel)r.Channel, (CampaignAudience)r.Audience, r.RecentDays, actor.UserId, clock.UtcNow);
 
         MessagingSettings? s = await data.FirstOrDefaultAsync(data.Query<MessagingSettings>(), ct);
         if (s == null)
@@ -152,16 +152,16 @@ public sealed class CampaignService
         q = channel == CampaignChannel.Email
             ? q.Where(c => c.Email != null && c.Email != "")
             : q.Where(c => c.Phone != null);
-        if (audience == CampaignAudience.Loyalty)
+        if (audience == CampaignAudience.WithPoints)
         {
             q = q.Where(c => c.LoyaltyPoints > 0);
         }
-        if (audience == CampaignAudience.RecentBuyer)
+        if (audience == CampaignAudience.RecentBuyers)
         {
             // The window is clamped to 1–730 days, so 0 becomes 1 day and 1000 becomes 730.
             DateTime since = clock.UtcNow.AddDays(-Math.Clamp(recentDays, 1, 730));
-            // Only sales of kind Note within the window make a customer a recent buyer.
-            IQueryable<Guid> buyers = data.Query<Sale>().Where(s => s.IssuedUtc >= since && s.Kind == ReceiptKind.Note).Select(s => s.CustomerId);
+            // Only sales of kind Sale within the window make a customer a recent buyer.
+            IQueryable<Guid> buyers = data.Query<Sale>().Where(s => s.IssuedUtc >= since && s.Kind == SaleKind.Sale).Select(s => s.CustomerId);
             q = q.Where(c => buyers.Contains(c.Id));
         }
         // Takes one row past the cap so that SendAsync can see more than MaxRecipients and reject
@@ -171,5 +171,5 @@ public sealed class CampaignService
     }
 
     private static CampaignDto ToDto(Campaign c) =>
-        new(c.Id, c.Name, c.Subject, c.Channel, c.Audience, c.RecentDays, c.CreatedUtc, c.Recipients, c.Sent, c.Failed, c.LastError);
+        new(c.Id, c.Name, c.Subject, (CampaignChannelKind)c.Channel, (CampaignAudienceKind)c.Audience, c.RecentDays, c.CreatedUtc, c.Recipients, c.Sent, c.Failed, c.LastError);
 }

@@ -1,13 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
-using Lanverex.Application.Retail.Print;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Retail;
 using Lanverex.Domain.Sales;
-using Lanverex.Reporting.Pdf;
 
 namespace Lanverex.Application.Retail;
 

@@ -4,15 +4,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Currencies;
-using Lanverex.Application.Precision;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Countries;
 using Lanverex.Domain.Currencies;
-using Lanverex.Domain.Documents;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Security;
 using Lanverex.Domain.Sales;
 using CashSessionEntity = Lanverex.Domain.Cash.CashSession;
 

@@ -1,10 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Abstractions.Persistence;
-using Lanverex.Application.Abstractions.Services;
-using Lanverex.Application.Retail.Support;
 using Lanverex.Application.Reporting;
-using Lanverex.Application.Sales;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Cash;

@@ -1,11 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Countries;
 using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Enums;
 using Lanverex.Domain.Users;
 using Lanverex.Reporting;
 

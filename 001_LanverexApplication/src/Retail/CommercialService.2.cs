@@ -3,11 +3,8 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
-using Lanverex.Application.Catalog;
-using Lanverex.Domain.Countries;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Products;
 using Lanverex.Domain.Sales;
 using Sale = Lanverex.Domain.Sales.Sale;
 

@@ -53,7 +53,7 @@ public sealed partial class CommercialService
 
         var branch = await dti.DefaultBranchAsync(ct);
         var number = await dte.NextAsync(
-            r.Type == QuoteType.Order ? SeriesKind.SalesOrder : SeriesKind.Quote, ct);
+            r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
         var business = await dti.BusinessAsync(ct);
         // An explicit date wins. A quote defaults to 15 days after the business's today, and an
         // order without a date has no expiry.

@@ -73,7 +73,7 @@ public sealed class CouponService(IDataStore data, IUnitOfWork uow)
         }
 
         // Runs for new and existing coupons alike, so both take every field from the request.
-        coupon.Update(code, r.Name, r.Kind, r.Value, r.MinPurchase,
+        coupon.Update(code, r.Name, (CouponKind)r.Kind, r.Value, r.MinPurchase,
             r.ValidFrom, r.ValidTo, r.MaxUses, r.MaxUsesPerCustomer, r.Stackable, r.IsActive);
 
         // Branches are checked before SaveChangesAsync, so a rejected branch throws before
@@ -90,6 +90,6 @@ public sealed class CouponService(IDataStore data, IUnitOfWork uow)
     }
 
     private static CouponDto ToDto(Coupon c, decimal total) => new(
-        c.Id, c.Code, c.Name, c.Kind, c.Value, c.MinPurchase, c.ValidFrom, c.ValidTo,
+        c.Id, c.Code, c.Name, (CouponType)c.Kind, c.Value, c.MinPurchase, c.ValidFrom, c.ValidTo,
         c.MaxUses, c.MaxUsesPerCustomer, c.Stackable, c.IsActive, c.Uses, total, c.Branches);
 }

@@ -26,12 +26,12 @@ public sealed class CustomerHistoryService(IDataStore data, ReferenceData refere
         var totals = await data.ListAsync(data.Query<Sale>().Where(s => s.CustomerId == customerId)
             .GroupBy(s => s.Kind)
             .Select(g => new { Kind = g.Key, Count = g.Count(), Total = g.Sum(s => s.Total), Last = g.Max(s => s.IssuedUtc) }), ct);
-        var sold = totals.Where(t => t.Kind == SaleKind.Invoice).Sum(t => t.Total);
-        var returned = totals.Where(t => t.Kind == SaleKind.Credit).Sum(t => t.Total);
-        var invoiceCount = totals.Where(t => t.Kind == SaleKind.Invoice).Sum(t => t.Count);
+        var sold = totals.Where(t => t.Kind == SaleKind.Sale).Sum(t => t.Total);
+        var returned = totals.Where(t => t.Kind == SaleKind.Return).Sum(t => t.Total);
+        var invoiceCount = totals.Where(t => t.Kind == SaleKind.Sale).Sum(t => t.Count);
         // The cast to DateTime? makes Max return null when the customer has no invoices, instead
         // of throwing on an empty sequence.
-        var last = totals.Where(t => t.Kind == SaleKind.Invoice).Select(t => (DateTime?)t.Last).Max();
+        var last = totals.Where(t => t.Kind == SaleKind.Sale).Select(t => (DateTime?)t.Last).Max();
         var ledger = await data.ListAsync(data.Query<LoyaltyMovement>().Where(m => m.CustomerId == customerId)
             .OrderByDescending(m => m.OccurredUtc).Take(30), ct);
         var profile = await reference.BusinessAsync(ct);
@@ -44,7 +44,7 @@ public sealed class CustomerHistoryService(IDataStore data, ReferenceData refere
             invoiceCount == 0 ? 0m : Math.Round((sold - returned) / invoiceCount, 0), last,
             await pos.CustomerBalanceAsync(customerId, ct),
             customer.LoyaltyPoints, Math.Round(customer.LoyaltyPoints * profile.LoyaltyPointValue, 0),
-            sales.Select(s => new CustomerSaleRow(s.Id, s.Number, s.IssuedUtc, s.Kind == SaleKind.Credit, s.Total,
+            sales.Select(s => new CustomerSaleRow(s.Id, s.Number, s.IssuedUtc, s.Kind == SaleKind.Return, s.Total,
                 string.Join(", ", s.Payments.Select(p => p.MethodName).Distinct()))).ToList(),
             ledger.Select(m => new LoyaltyRow(m.OccurredUtc,
                 m.Kind == LoyaltyMovementKind.Earned ? "Ganados" : m.Kind == LoyaltyMovementKind.Redeemed ? "Usados" : "Devolución",

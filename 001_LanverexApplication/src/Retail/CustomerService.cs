@@ -75,7 +75,7 @@ public sealed class CustomerService
         var city = rut.TownCode is { Length: 5 } t && t.All(char.IsAsciiDigit) ? t : null;
         var tax = TaxProfileDto.Empty with
         {
-            PersonType = company ? PersonType.Juridica : PersonType.Natural,
+            PersonType = company ? PersonType.Company : PersonType.Natural,
             DepartmentCode = rut.DepartmentCode is { Length: 2 } d ? d : city?[..2],
             CityCode = city,
             Regime = rut.Regime is "48" or "49" ? rut.Regime : TaxProfileDto.Empty.Regime,
@@ -250,14 +250,14 @@ public sealed class CustomerService
             return (DocumentType)n;
         return t switch
         {
-            "CC" or "CEDULA" or "CÉDULA" or "CEDULA DE CIUDADANIA" or "CÉDULA DE CIUDADANÍA" => DocumentType.CitizenCard,
+            "CC" or "CEDULA" or "CÉDULA" or "CEDULA DE CIUDADANIA" or "CÉDULA DE CIUDADANÍA" => DocumentType.CedulaCiudadania,
             "NIT" => DocumentType.Nit,
-            "CE" or "CEDULA DE EXTRANJERIA" or "CÉDULA DE EXTRANJERÍA" => DocumentType.ForeignerCard,
-            "TI" or "TARJETA DE IDENTIDAD" => DocumentType.IdentityCard,
-            "PA" or "PP" or "PASAPORTE" => DocumentType.Passport,
-            "PPT" => DocumentType.TemporaryPassport,
-            "PEP" => DocumentType.RegisteredForeigner,
-            _ => document.Contains('-') ? DocumentType.Nit : DocumentType.CitizenCard,
+            "CE" or "CEDULA DE EXTRANJERIA" or "CÉDULA DE EXTRANJERÍA" => DocumentType.CedulaExtranjeria,
+            "TI" or "TARJETA DE IDENTIDAD" => DocumentType.TarjetaIdentidad,
+            "PA" or "PP" or "PASAPORTE" => DocumentType.Pasaporte,
+            "PPT" => DocumentType.Ppt,
+            "PEP" => DocumentType.Pep,
+            _ => document.Contains('-') ? DocumentType.Nit : DocumentType.CedulaCiudadania,
         };
     }
 
@@ -270,5 +270,5 @@ public sealed class CustomerService
             ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
 
 
-    public static CustomerDto ToDto(Customer c) => new(c.Id, c.DocumentType, c.DocumentNumber, c.Name, c.Email, c.Phone, c.Address, c.IsFinalConsumer, c.DataConsent, c.DataConsentUtc, c.IsActive, TaxProfiles.ToDto(c.Tax));
+    public static CustomerDto ToDto(Customer c) => new(c.Id, (CustomerDocType)c.DocumentType, c.DocumentNumber, c.Name, c.Email, c.Phone, c.Address, c.IsFinalConsumer, c.DataConsent, c.DataConsentUtc, c.IsActive, TaxProfiles.ToDto(c.Tax));
 }

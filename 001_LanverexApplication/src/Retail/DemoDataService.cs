@@ -121,7 +121,7 @@ public sealed class DemoDataService(IDataStore data, IUnitOfWork uow, IClock clo
             for (int i = 0; i < 8; i++)
                 data.Add(new DiningTable(zone.Id, $"MESA {i + 1}", i % 4 == 3 ? 6 : 4, i % 4 == 3 ? TableShape.Rectangle : TableShape.Square,
                     10 + i % 4 * 22, 15 + i / 4 * 40));
-            data.Add(new DiningTable(zone.Id, "BARRA", 6, TableShape.Rounded, 10, 85));
+            data.Add(new DiningTable(zone.Id, "BARRA", 6, TableShape.Round, 10, 85));
         }
 
         audit.Add(new AuditEntry(clock.UtcNow, "demo.loaded", actor.UserId, null, actor.Terminal, $"{items.Length} productos"));

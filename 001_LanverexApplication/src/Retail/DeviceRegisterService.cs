@@ -95,7 +95,7 @@ public sealed class DeviceRegisterService(IDataStore data, IUnitOfWork uow, IAud
 
         var branchName = (await data.FirstOrDefaultAsync(data.Query<Branch>().Where(b => b.Id == register.BranchId).Select(b => b.Name), ct))!;
 
-        return new RegisterDto(register.Id, register.Code, register.Name, register.BranchId, branchName, register.FiscalChannel);
+        return new RegisterDto(register.Id, register.Code, register.Name, register.BranchId, branchName, (FiscalChannelKind)register.FiscalChannel);
     }
 
     /// <summary>

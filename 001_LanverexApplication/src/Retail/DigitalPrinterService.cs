@@ -51,7 +51,7 @@ public sealed class DigitalPrinterService
     {
         actor.Require("settings.manage");
         var settings = await SettingsAsync(ct);
-        settings.Update(r.Provider, r.Production ? FiscalEnvironment.Production : FiscalEnvironment.Test,
+        settings.Update((DigitalPrinterProvider)r.Provider, r.Production ? FiscalEnvironment.Production : FiscalEnvironment.Test,
             r.Username, r.Endpoint, r.Series);
         // Null keeps the stored credential, an empty string clears it, and anything else is stored
         // only in protected form.
@@ -291,7 +291,7 @@ public sealed class DigitalPrinterService
     /// <summary>
     /// Only whether a secret exists is exposed, never its value.
     /// </summary>
-    private static DigitalPrinterSettingsDto ToDto(DigitalPrinterSettings s) => new(s.Provider,
+    private static DigitalPrinterSettingsDto ToDto(DigitalPrinterSettings s) => new((DigitalPrinterProviderKind)s.Provider,
         s.Environment == FiscalEnvironment.Production, s.Username, s.HasSecret, s.EndpointOverride, s.Series);
 
     private async Task<IReadOnlyList<DigitalDocumentDto>> ToDtosAsync(IReadOnlyList<DigitalPrinterDocument> docs, CancellationToken ct)
@@ -308,7 +308,7 @@ public sealed class DigitalPrinterService
             // Totals are listed without sign, so a sale total of -25 lists as 25.
             return new DigitalDocumentDto(d.Id, d.SaleId, sale?.Number ?? "",
                 d.Kind == FiscalDeviceDocumentKind.CreditNote ? FiscalDocumentKind.CreditNote : FiscalDocumentKind.Invoice,
-                d.Status, d.DocumentNumber, d.ControlNumber, d.IssuedUtc, d.Url, d.CreatedUtc, Math.Abs(sale?.Total ?? 0),
+                (DigitalDocumentStatusKind)d.Status, d.DocumentNumber, d.ControlNumber, d.IssuedUtc, d.Url, d.CreatedUtc, Math.Abs(sale?.Total ?? 0),
                 sale?.CustomerName ?? "", d.Attempts, d.LastError, d.Environment == FiscalEnvironment.Production);
         }).ToList();
     }

@@ -125,36 +125,36 @@ public sealed class DocumentSeriesService
     /// </summary>
     private static string[] WhoCreates(SeriesKind kind) => kind switch
     {
-        SeriesKind.GoodsReceipt => ["purchases.receive"],
-        SeriesKind.GoodsReturn => ["purchases.returns"],
+        SeriesKind.PurchaseEntry => ["purchases.receive"],
+        SeriesKind.PurchaseReturn => ["purchases.returns"],
         SeriesKind.PurchaseOrder => ["purchases.orders"],
-        SeriesKind.SupplierDebit or SeriesKind.SupplierCredit => ["purchases.manage"],
-        SeriesKind.InventoryAdjustment or SeriesKind.InventoryIn or SeriesKind.InventoryOut
+        SeriesKind.ManualPayable or SeriesKind.SupplierPayment => ["purchases.manage"],
+        SeriesKind.Adjustment or SeriesKind.StockIn or SeriesKind.StockOut
             => ["inventory.manage"],
-        SeriesKind.InventoryTransfer => ["inventory.transfers"],
-        SeriesKind.InventoryCount => ["inventory.counts"],
-        SeriesKind.ProductionLot => ["inventory.production"],
+        SeriesKind.Transfer => ["inventory.transfers"],
+        SeriesKind.PhysicalCount => ["inventory.counts"],
+        SeriesKind.Production => ["inventory.production"],
         SeriesKind.Quote => ["sales.quotes"],
-        SeriesKind.WorkOrder => ["sales.orders"],
+        SeriesKind.Order => ["sales.orders"],
         SeriesKind.Layaway => ["sales.layaways"],
-        SeriesKind.CustomerDebit => ["sales.credit"],
-        SeriesKind.Receipt => ["sales.credit", "sales.layaways", "giftcards.manage",
+        SeriesKind.ManualReceivable => ["sales.credit"],
+        SeriesKind.CashReceipt => ["sales.credit", "sales.layaways", "giftcards.manage",
                                "sales.create"],
-        SeriesKind.CustomerDeposit => ["sales.credit", "purchases.manage", "payroll.pay"],
+        SeriesKind.Advance => ["sales.credit", "purchases.manage", "payroll.pay"],
         SeriesKind.PayrollRun => ["payroll.run"],
         SeriesKind.PayrollPayment => ["payroll.pay"],
-        SeriesKind.TreasuryReport => ["treasury.manage"],
+        SeriesKind.Treasury => ["treasury.manage"],
         _ => ["sales.create"],
     };
 
     /// <summary>El orden en que se leen: las ventas, las compras y la nómina por separado.</summary>
     private static int Order(SeriesKind kind) => kind switch
     {
-        SeriesKind.SaleInvoice or SeriesKind.SaleReturn or SeriesKind.OfflineTicket or SeriesKind.ClosingZ
-            or SeriesKind.Quote or SeriesKind.WorkOrder or SeriesKind.Layaway or SeriesKind.Receipt
-            or SeriesKind.CustomerDebit or SeriesKind.CustomerDeposit => 1,
-        SeriesKind.GoodsReceipt or SeriesKind.PurchaseOrder or SeriesKind.SupplierDebit
-            or SeriesKind.SupplierCredit or SeriesKind.GoodsReturn => 2,
+        SeriesKind.SaleTicket or SeriesKind.ReturnTicket or SeriesKind.OfflineTicket or SeriesKind.ZReport
+            or SeriesKind.Quote or SeriesKind.Order or SeriesKind.Layaway or SeriesKind.CashReceipt
+            or SeriesKind.ManualReceivable or SeriesKind.Advance => 1,
+        SeriesKind.PurchaseEntry or SeriesKind.PurchaseOrder or SeriesKind.ManualPayable
+            or SeriesKind.SupplierPayment or SeriesKind.PurchaseReturn => 2,
         SeriesKind.PayrollRun or SeriesKind.PayrollPayment => 4,
         _ => 3,
     };
@@ -162,30 +162,30 @@ public sealed class DocumentSeriesService
     /// <summary>El nombre que la persona reconoce: ni la clave ni «ClosingZ».</summary>
     public static string Name(SeriesKind kind) => kind switch
     {
-        SeriesKind.SaleInvoice => "Tiquete de venta",
-        SeriesKind.SaleReturn => "Devolución de venta",
+        SeriesKind.SaleTicket => "Tiquete de venta",
+        SeriesKind.ReturnTicket => "Devolución de venta",
         SeriesKind.OfflineTicket => "Tiquete sin conexión",
-        SeriesKind.ClosingZ => "Cierre de caja (Z)",
+        SeriesKind.ZReport => "Cierre de caja (Z)",
         SeriesKind.Quote => "Cotización",
-        SeriesKind.WorkOrder => "Pedido",
+        SeriesKind.Order => "Pedido",
         SeriesKind.Layaway => "Apartado",
-        SeriesKind.Receipt => "Recibo de caja",
-        SeriesKind.CustomerDeposit => "Anticipo",
-        SeriesKind.CustomerDebit => "Deuda manual de cliente",
-        SeriesKind.GoodsReceipt => "Compra",
-        SeriesKind.GoodsReturn => "Devolución a proveedor",
+        SeriesKind.CashReceipt => "Recibo de caja",
+        SeriesKind.Advance => "Anticipo",
+        SeriesKind.ManualReceivable => "Deuda manual de cliente",
+        SeriesKind.PurchaseEntry => "Compra",
+        SeriesKind.PurchaseReturn => "Devolución a proveedor",
         SeriesKind.PurchaseOrder => "Orden de compra",
-        SeriesKind.SupplierCredit => "Pago a proveedor",
-        SeriesKind.SupplierDebit => "Deuda manual con proveedor",
-        SeriesKind.InventoryAdjustment => "Ajuste de inventario",
-        SeriesKind.InventoryTransfer => "Traslado",
-        SeriesKind.InventoryCount => "Conteo físico",
-        SeriesKind.InventoryIn => "Ingreso de inventario",
-        SeriesKind.InventoryOut => "Egreso de inventario",
-        SeriesKind.ProductionLot => "Producción por lotes",
+        SeriesKind.SupplierPayment => "Pago a proveedor",
+        SeriesKind.ManualPayable => "Deuda manual con proveedor",
+        SeriesKind.Adjustment => "Ajuste de inventario",
+        SeriesKind.Transfer => "Traslado",
+        SeriesKind.PhysicalCount => "Conteo físico",
+        SeriesKind.StockIn => "Ingreso de inventario",
+        SeriesKind.StockOut => "Egreso de inventario",
+        SeriesKind.Production => "Producción por lotes",
         SeriesKind.PayrollRun => "Liquidación de nómina",
         SeriesKind.PayrollPayment => "Pago de nómina",
-        SeriesKind.TreasuryReport => "Tesorería",
+        SeriesKind.Treasury => "Tesorería",
         _ => kind.ToString(),
     };
 }

@@ -84,7 +84,7 @@ public sealed class ExchangeRateService
             currency.Update(code, r.Name, r.Symbol, r.Decimals, r.IsActive);
         }
 
-        _audit.Add(new AuditEntry(_clock.UtcNow, id == null ? "currencies.created" : "currencies.updated", actor.UserId, Terminal: actor.Terminal, Detail: currency.Code + " " + currency.Name));
+        _audit.Add(new AuditEntry(_clock.UtcNow, id == null ? "currencies.created" : "currencies.updated", actor.UserId, terminal: actor.Terminal, details: currency.Code + " " + currency.Name));
         await _uow.SaveChangesAsync(ct);
         return ToDto(currency, business);
     }
@@ -113,9 +113,9 @@ public sealed class ExchangeRateService
         ExchangeRateType type;
         if (id == null)
         {
-            type = new ExchangeRateType(code, r.Name, currencyCode, r.Source, r.IsOfficial);
+            type = new ExchangeRateType(code, r.Name, currencyCode, (ExchangeRateSource)r.Source, r.IsOfficial);
             if (!r.IsActive)
-                type.Update(code, r.Name, currencyCode, r.Source, r.IsOfficial, false);
+                type.Update(code, r.Name, currencyCode, (ExchangeRateSource)r.Source, r.IsOfficial, false);
 
             _data.Add(type);
         }
@@ -132,7 +132,7 @@ public sealed class ExchangeRateService
             if (!r.IsActive && business.PriceRateTypeId == type.Id)
                 throw AppException.Conflict("rate_type.in_use", "Con esta tasa se convierten los precios del negocio: elija otra en las monedas del negocio antes de desactivarla.");
 
-            type.Update(code, r.Name, currencyCode, r.Source, r.IsOfficial, r.IsActive);
+            type.Update(code, r.Name, currencyCode, (ExchangeRateSource)r.Source, r.IsOfficial, r.IsActive);
         }
 
         // A currency has at most one official kind of rate. Marking this one clears the flag on
@@ -142,7 +142,7 @@ public sealed class ExchangeRateService
             foreach (ExchangeRateType other in await _data.ListAsync(_data.Query<ExchangeRateType>().Where(t => t.CurrencyCode == currencyCode && t.Id != type.Id && t.IsOfficial), ct))
                 other.SetOfficial(false);
 
-        _audit.Add(new AuditEntry(_clock.UtcNow, id == null ? "rate_types.created" : "rate_types.updated", actor.UserId, Terminal: actor.Terminal, Detail: type.Code + " " + type.Name));
+        _audit.Add(new AuditEntry(_clock.UtcNow, id == null ? "rate_types.created" : "rate_types.updated", actor.UserId, terminal: actor.Terminal, details: type.Code + " " + type.Name));
         await _uow.SaveChangesAsync(ct);
         // The saved kind is read back with its current value and staleness. It is never filtered
         // out, because inactive kinds are included.
@@ -184,7 +184,7 @@ public sealed class ExchangeRateService
 
         business.SetCurrencies(business.LegalCurrency, referenceCode, priceRateTypeId, r.RequireCurrentRate, r.IgtfPercent);
         business.SetRateFeed(r.RateCheckHours, r.AutoApplyRates);
-        _audit.Add(new AuditEntry(_clock.UtcNow, "currencies.settings", actor.UserId, Terminal: actor.Terminal, Detail: $"Referencia {referenceCode}, IGTF {r.IgtfPercent:0.##} %, tasas cada {r.RateCheckHours} h{(r.AutoApplyRates ? " y se aplican solas" : " y se aplican al aceptarlas")}"));
+        _audit.Add(new AuditEntry(_clock.UtcNow, "currencies.settings", actor.UserId, terminal: actor.Terminal, details: $"Referencia {referenceCode}, IGTF {r.IgtfPercent:0.##} %, tasas cada {r.RateCheckHours} h{(r.AutoApplyRates ? " y se aplican solas" : " y se aplican al aceptarlas")}"));
         await _uow.SaveChangesAsync(ct);
         return await GetAsync(actor, ct);
     }
@@ -211,7 +211,7 @@ public sealed class ExchangeRateService
         // effective time.
         ExchangeRate? previous = await CurrentRateAsync(type.Id, now, ct);
         _data.Add(new ExchangeRate(type.Id, effective, r.Value, ExchangeRateSource.Manual, actor.UserId, r.Note));
-        _audit.Add(new AuditEntry(now, "rates.set", actor.UserId, Terminal: actor.Terminal, Detail: $"{type.Name}: {(previous == null ? "" : $"{previous.Value:0.########} → ")}{r.Value:0.########}{(string.IsNullOrWhiteSpace(r.Note) ? "" : " (" + r.Note.Trim() + ")")}"));
+        _audit.Add(new AuditEntry(now, "rates.set", actor.UserId, terminal: actor.Terminal, details: $"{type.Name}: {(previous == null ? "" : $"{previous.Value:0.########} → ")}{r.Value:0.########}{(string.IsNullOrWhiteSpace(r.Note) ? "" : " (" + r.Note.Trim() + ")")}"));
         await _uow.SaveChangesAsync(ct);
         return (await RateTypesAsync(false, ct)).First(t => t.Id == type.Id);
     }
@@ -227,7 +227,7 @@ public sealed class ExchangeRateService
         Dictionary<Guid, string> names = (await _data.ListAsync(_data.Query<Lanverex.Domain.Users.User>().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.DisplayName }), ct)).ToDictionary(u => u.Id, u => u.DisplayName);
         // Imported values have no user. A user id not found among the users gives a null name
         // instead of failing.
-        return rates.Select(x => new ExchangeRateDto(x.Id, x.RateTypeId, x.EffectiveUtc, x.Value, x.Source, x.UserId == null ? null : names.GetValueOrDefault(x.UserId.Value), x.Note)).ToList();
+        return rates.Select(x => new ExchangeRateDto(x.Id, x.RateTypeId, x.EffectiveUtc, x.Value, (ExchangeRateSourceKind)x.Source, x.UserId == null ? null : names.GetValueOrDefault(x.UserId.Value), x.Note)).ToList();
     }
 
     /// <summary>What the point of sale needs to work: the active currencies, how the total in legal money is computed, and the active rates.</summary>
@@ -328,7 +328,7 @@ public sealed class ExchangeRateService
         if (apply)
             _data.Add(new ExchangeRate(type.Id, proposal.EffectiveUtc, proposal.Value, proposal.Source, actor.UserId, proposal.Note));
 
-        _audit.Add(new AuditEntry(now, apply ? "rates.proposal_applied" : "rates.proposal_ignored", actor.UserId, Terminal: actor.Terminal, Detail: $"{type.Name} {proposal.Value:0.########} desde {proposal.EffectiveUtc:yyyy-MM-dd HH:mm} UTC: {(apply ? "aplicada" : "ignorada")}"));
+        _audit.Add(new AuditEntry(now, apply ? "rates.proposal_applied" : "rates.proposal_ignored", actor.UserId, terminal: actor.Terminal, details: $"{type.Name} {proposal.Value:0.########} desde {proposal.EffectiveUtc:yyyy-MM-dd HH:mm} UTC: {(apply ? "aplicada" : "ignorada")}"));
         await _uow.SaveChangesAsync(ct);
         return await GetAsync(actor, ct);
     }
@@ -371,7 +371,7 @@ public sealed class ExchangeRateService
             // A value ruling from 23:30 local yesterday is stale at 00:10 today. Future-dated
             // values are not current yet, so a kind with only those counts as stale.
             bool stale = current == null || DateOnly.FromDateTime(_clock.ToLocal(current.EffectiveUtc, business.TimeZoneId)) < today;
-            list.Add(new ExchangeRateTypeDto(t.Id, t.Code, t.Name, t.CurrencyCode, t.Source, t.IsOfficial, t.IsActive, current == null ? null : current.Value, current == null ? null : current.EffectiveUtc, stale));
+            list.Add(new ExchangeRateTypeDto(t.Id, t.Code, t.Name, t.CurrencyCode, (ExchangeRateSourceKind)t.Source, t.IsOfficial, t.IsActive, current == null ? null : current.Value, current == null ? null : current.EffectiveUtc, stale));
         }
 
         return list;

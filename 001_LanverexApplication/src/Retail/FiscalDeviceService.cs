@@ -25,7 +25,7 @@ public sealed class FiscalDeviceService(IDataStore data, IUnitOfWork uow, IClock
         // Without a register the sale gets no print row at all and returns silently.
         if (register is null) return; // sin caja: no hay impresora que la atienda
         // Every kind other than Refund prints as an invoice.
-        var kind = sale.Kind == SaleKind.Refund ? FiscalDeviceDocumentKind.CreditNote : FiscalDeviceDocumentKind.Invoice;
+        var kind = sale.Kind == SaleKind.Return ? FiscalDeviceDocumentKind.CreditNote : FiscalDeviceDocumentKind.Invoice;
         var originalId = sale.OriginalSaleId;
         // The channels are checked in order: fiscal printer, then digital printer, then free
         // forms. A register with more than one flag only ever uses the first match. A register
@@ -49,7 +49,7 @@ public sealed class FiscalDeviceService(IDataStore data, IUnitOfWork uow, IClock
             if (kind == FiscalDeviceDocumentKind.CreditNote && originalId is null
                 || kind == FiscalDeviceDocumentKind.CreditNote && !await data.AnyAsync(
                     data.Query<DigitalPrinterDocument>().Where(d => d.SaleId == originalId
-                                                                    && d.Status != DigitalPrinterDocumentStatus.Failed), ct))
+                                                                    && d.Status != DigitalDocumentStatus.Rejected), ct))
                 return;
             // El renglón guarda con qué se imprime y contra qué ambiente.
             var config = await data.FirstOrDefaultAsync(data.Query<DigitalPrinterSettings>(), ct)
@@ -89,7 +89,7 @@ public sealed class FiscalDeviceService(IDataStore data, IUnitOfWork uow, IClock
     /// </summary>
     public async Task<ControlNumberRange?> FreeFormRangeAsync(CashRegister register, CancellationToken ct)
         => (await data.ListAsync(data.Query<ControlNumberRange>()
-                .Where(r => r.IsActive && r.DeletedUtc is null && r.NextNumber <= r.ToNumber
+                .Where(r => r.IsActive && r.DeletedUtc == null && r.NextNumber <= r.ToNumber
                             && (r.RegisterId == register.Id || r.RegisterId == null)), ct))
             .OrderBy(r => r.RegisterId == register.Id ? 0 : 1)
             .ThenBy(r => r.FromNumber)
@@ -162,8 +162,8 @@ public sealed class FiscalDeviceService(IDataStore data, IUnitOfWork uow, IClock
             var quantity = Math.Abs(l.Quantity);
             return new FiscalLineDto(l.ProductName, quantity,
                 Math.Round(Math.Abs(l.Base) / quantity, 2, MidpointRounding.AwayFromZero),
-                Slot(l.TaxCode, l.TaxPercent), ProductCode: l.ProductCode, TaxPercent: l.TaxPercent,
-                Base: Math.Abs(l.Base), Tax: Math.Abs(l.Tax));
+                Slot(l.TaxCode, l.TaxPercent), Code: l.ProductCode, TaxPercent: l.TaxPercent,
+                LineBase: Math.Abs(l.Base), LineTax: Math.Abs(l.Tax));
         }).ToList();
         // El cobro tal como se movió la caja — en divisa cuando lo fue, con su monto en divisa.
         var payments = new List<FiscalPaymentDto>();
@@ -242,13 +242,13 @@ public sealed class FiscalDeviceService(IDataStore data, IUnitOfWork uow, IClock
     /// <summary>La alícuota del código fiscal.</summary>
     public static FiscalTaxSlot Slot(string taxCode, decimal percent) => taxCode.ToUpperInvariant() switch
     {
-        "G" => FiscalTaxSlot.General16,
-        "R" => FiscalTaxSlot.Reduced8,
-        "A" => FiscalTaxSlot.Additional,
+        "G" => FiscalTaxSlot.Rate1,
+        "R" => FiscalTaxSlot.Rate2,
+        "A" => FiscalTaxSlot.Rate3,
         _ when percent <= 0 => FiscalTaxSlot.Exempt,
         // Sin código, la alícuota manda.
-        _ when percent == 16 => FiscalTaxSlot.General16,
-        _ when percent == 8 => FiscalTaxSlot.Reduced8,
-        _ => FiscalTaxSlot.Additional,
+        _ when percent == 16 => FiscalTaxSlot.Rate1,
+        _ when percent == 8 => FiscalTaxSlot.Rate2,
+        _ => FiscalTaxSlot.Rate3,
     };
 }

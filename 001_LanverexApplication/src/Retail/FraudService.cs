@@ -24,13 +24,13 @@ public sealed partial class FraudService(
 
     private static readonly Dictionary<string, FraudPattern> Actions = new()
     {
-        ["sales.discount"] = FraudPattern.Discount,
+        ["sales.discount"] = FraudPattern.Discounts,
         ["drawer.open_no_sale"] = FraudPattern.DrawerNoSale,
-        ["sales.line_removed"] = FraudPattern.LineRemoved,
-        ["sales.price_change"] = FraudPattern.PriceChange,
-        ["restaurant.item_voided"] = FraudPattern.ItemVoided,
-        ["restaurant.courtesy"] = FraudPattern.Courtesy,
-        ["sales.draft_cancelled"] = FraudPattern.DraftCancelled,
+        ["sales.line_removed"] = FraudPattern.LinesRemoved,
+        ["sales.price_change"] = FraudPattern.PriceChanges,
+        ["restaurant.item_voided"] = FraudPattern.VoidedItems,
+        ["restaurant.courtesy"] = FraudPattern.Courtesies,
+        ["sales.draft_cancelled"] = FraudPattern.DraftsCancelled,
         ["sales.quantity_reduced"] = FraudPattern.QuantityReduced,
     };
 
@@ -121,7 +121,7 @@ public sealed partial class FraudService(
             ?? throw AppException.NotFound("fraud.not_found", "La alerta no existe.");
         alert.Review(actor.DisplayName, request.Note, clock.UtcNow);
         audit.Add(new AuditEntry(clock.UtcNow, "security.fraud_reviewed", actor.UserId, null, actor.Terminal,
-            $"{FraudLabels.Of(alert.Pattern)} de {alert.UserName}: {request.Note}", null));
+            $"{FraudLabels.Of((FraudPatternKind)alert.Pattern)} de {alert.UserName}: {request.Note}", null));
         await uow.SaveChangesAsync(ct);
         return ToDto(alert);
     }
@@ -225,7 +225,7 @@ public sealed partial class FraudService(
         if (alerts.Count > 0)
         {
             var lines = string.Join("\n", alerts.Select(a =>
-                $"• {a.UserName} ({a.RegisterName}): {a.Count} {FraudLabels.Of(a.Pattern).ToLowerInvariant()} en el turno (límite {a.Threshold})"
+                $"• {a.UserName} ({a.RegisterName}): {a.Count} {FraudLabels.Of((FraudPatternKind)a.Pattern).ToLowerInvariant()} en el turno (límite {a.Threshold})"
                 + (a.Amount > 0 ? $", {a.Amount:N0} pesos" : "")));
             var notified = await owner.NotifyAsync("Posible fraude en la caja",
                 $"{business.TradeName ?? business.Name}: revise en Reportes › Alertas de fraude.\n{lines}", ct);
@@ -287,11 +287,16 @@ public sealed partial class FraudService(
             var now = Limit(after, pattern);
             if (was != now)
             {
-                changes.Add($"{FraudLabels.Of(pattern)}: {was} → {now}" + (now == 0 ? " (no se vigila)" : ""));
+                changes.Add($"{FraudLabels.Of((FraudPatternKind)pattern)}: {was} → {now}" + (now == 0 ? " (no se vigila)" : ""));
             }
         }
         return changes;
     }
+
+    private static FraudAlertDto ToDto(FraudAlert a) => new(
+        a.Id, a.DetectedUtc, a.UpdatedUtc, a.RegisterName, a.UserName, (FraudPatternKind)a.Pattern,
+        FraudLabels.Of((FraudPatternKind)a.Pattern), a.Count, a.Threshold, a.Amount, a.NotifiedUtc != null,
+        a.ReviewedUtc, a.ReviewedBy, a.ReviewNote);
 
     /// <summary>
     /// A pattern not listed gets 0, which Consider and Changes treat as not watched.
@@ -299,13 +304,13 @@ public sealed partial class FraudService(
     private static int Limit(FraudRulesDto rules, FraudPattern pattern) => pattern switch
     {
         FraudPattern.Returns => rules.MaxReturns,
-        FraudPattern.Discount => rules.MaxDiscounts,
+        FraudPattern.Discounts => rules.MaxDiscounts,
         FraudPattern.DrawerNoSale => rules.MaxDrawerNoSale,
-        FraudPattern.LineRemoved => rules.MaxLinesRemoved,
-        FraudPattern.PriceChange => rules.MaxPriceChanges,
-        FraudPattern.ItemVoided => rules.MaxVoidedItems,
-        FraudPattern.Courtesy => rules.MaxCourtesies,
-        FraudPattern.DraftCancelled => rules.MaxDraftsCancelled,
+        FraudPattern.LinesRemoved => rules.MaxLinesRemoved,
+        FraudPattern.PriceChanges => rules.MaxPriceChanges,
+        FraudPattern.VoidedItems => rules.MaxVoidedItems,
+        FraudPattern.Courtesies => rules.MaxCourtesies,
+        FraudPattern.DraftsCancelled => rules.MaxDraftsCancelled,
         FraudPattern.QuantityReduced => rules.MaxQuantityReduced,
         FraudPattern.AfterPreBill => rules.MaxAfterPreBill,
         FraudPattern.SameAuthorizer => rules.MaxSameAuthorizer,

@@ -89,10 +89,10 @@ public sealed class HeldDocumentService(IDataStore data, IUnitOfWork uow, IClock
     {
         HeldDocumentKind.Purchase => "purchases.receive",
         HeldDocumentKind.PurchaseOrder => "purchases.orders",
-        HeldDocumentKind.InventoryIn or HeldDocumentKind.InventoryOut => "inventory.manage",
+        HeldDocumentKind.StockIn or HeldDocumentKind.StockOut => "inventory.manage",
         HeldDocumentKind.SalesOrder => "sales.orders",
-        HeldDocumentKind.StockTransfer => "inventory.transfers",
-        HeldDocumentKind.SalesReturn or HeldDocumentKind.PurchaseReturn => "purchases.returns",
+        HeldDocumentKind.Transfer => "inventory.transfers",
+        HeldDocumentKind.SupplierCreditNote or HeldDocumentKind.PurchaseReturn => "purchases.returns",
         _ => "sales.quotes",
     };
 

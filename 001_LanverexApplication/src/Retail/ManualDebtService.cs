@@ -69,7 +69,7 @@ public sealed class ManualDebtService(IDataStore data, IUnitOfWork uow, ITransac
                 var number = await numbers.NextAsync(SeriesKind.ManualReceivable, ct);
                 debt = new ManualDebt(number, ManualDebtSide.Receivable, customer.Id, customer.Name,
                     r.Amount, r.Date, dueOn, r.Reference, r.Notes, clock.UtcNow, actor.UserId);
-                data.Add(new AccountEntry(customer.Id, occurredUtc, AccountEntryKind.Debit, r.Amount,
+                data.Add(new AccountEntry(customer.Id, occurredUtc, AccountEntryKind.Charge, r.Amount,
                     number, debt.Id, dueOn, actor.UserId));
             }
             else
@@ -82,7 +82,7 @@ public sealed class ManualDebtService(IDataStore data, IUnitOfWork uow, ITransac
                 var number = await numbers.NextAsync(SeriesKind.ManualPayable, ct);
                 debt = new ManualDebt(number, ManualDebtSide.Payable, supplier.Id, supplier.Name,
                     r.Amount, r.Date, dueOn, r.Reference, r.Notes, clock.UtcNow, actor.UserId);
-                data.Add(new SupplierAccountEntry(supplier.Id, occurredUtc, SupplierEntryKind.Debit,
+                data.Add(new SupplierAccountEntry(supplier.Id, occurredUtc, SupplierEntryKind.Invoice,
                     r.Amount, number, debt.Id, debt.Reference, dueOn, actor.UserId));
             }
 
@@ -116,7 +116,7 @@ public sealed class ManualDebtService(IDataStore data, IUnitOfWork uow, ITransac
         // A missing user gives an empty name, and a missing party gives a null document, rather
         // than an error.
         var user = await data.FirstOrDefaultAsync(data.Query<User>().Where(u => u.Id == d.UserId), ct);
-        return new ManualDebtDto(d.Id, d.Number, d.Side, d.PartyId, d.PartyName, documentNumber,
+        return new ManualDebtDto(d.Id, d.Number, (ManualDebtKind)d.Side, d.PartyId, d.PartyName, documentNumber,
             d.Amount, d.Date, d.DueOn, d.Reference, d.Notes, d.CreatedUtc, user?.DisplayName ?? "");
     }
 

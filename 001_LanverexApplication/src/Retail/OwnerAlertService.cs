@@ -57,7 +57,7 @@ public sealed class OwnerAlertService(
     }
 
     /// <summary>Delivers one alert to every configured channel, best effort.</summary>
-    public async Task<(bool Email, bool WhatsApp, List<string> Errors)> NotifyAsync(
+    public async Task<(bool Email, bool WhatsApp, List<string> Failed)> NotifyAsync(
         string subject, string text, CancellationToken ct)
     {
         var settings = await SettingsAsync(ct);
@@ -131,14 +131,14 @@ public sealed class OwnerAlertService(
         // Refund totals are subtracted: 100000 in sales and 20000 in refunds gives 80000. The
         // average divides that net by the sale count only, and the count check avoids dividing by
         // zero.
-        var total = issued.Sum(s => s.Total) - sales.Where(s => s.Kind == SaleKind.Refund).Sum(s => s.Total);
+        var total = issued.Sum(s => s.Total) - sales.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total);
 
         var lines = new List<string>
         {
             $"Ventas del {day:dd/MM/yyyy}: {issued.Count} por $ {total:N0}{(issued.Count > 0 ? $" (ticket promedio $ {total / issued.Count:N0})." : ".")}",
         };
 
-        var refunds = sales.Count(s => s.Kind == SaleKind.Refund);
+        var refunds = sales.Count(s => s.Kind == SaleKind.Return);
         if (refunds > 0) lines.Add($"Devoluciones: {refunds}.");
 
         // Only sales' payments are grouped, by method name or else the enum name.

@@ -84,7 +84,7 @@ public sealed partial class PosService
 
         // Nro de la nota de credito de cada venta devuelta: la fila del historial la enlaza
         // al detalle (el cajero busca la nota, no la venta original, que es la que muestra).
-        var originalIds = list.Where(s => s.Kind is SaleKind.SaleReturn).Select(s => s.Id).Distinct().ToList();
+        var originalIds = list.Where(s => s.Kind is SaleKind.Return).Select(s => s.Id).Distinct().ToList();
         var originals = originalIds.Count == 0 ? new Dictionary<Guid, string>() : (await store.ListAsync(store.Query<Sale>()
             .Where(o => originalIds.Contains(o.Id))
             .Select(o => new { o.Id, o.Number }), ct)).ToDictionary(o => o.Id, o => o.Number);

@@ -38,7 +38,7 @@ public sealed partial class PosService
         // A credit note reserved for this sale keeps its number. Otherwise the next number is
         // taken from the branch's credit-note series.
         var reservedNote = await ecx.ReserveForReturnAsync(original.Id, session.RegisterId, ct);
-        var number = reservedNote?.Number ?? await ecp.NextForBranchAsync(SeriesKind.CreditNote, session.BranchId, ct);
+        var number = reservedNote?.Number ?? await ecp.NextForBranchAsync(SeriesKind.ReturnTicket, session.BranchId, ct);
         var ret = new Sale(SaleKind.Return, number, ecr.UtcNow, session.RegisterId, session.Id, actor.UserId, actor.DisplayName, original.CustomerId, original.CustomerName, original.CustomerDocument, original.Id, request.Reason);
         ret.SetSite(session.BranchId, warehouseId);
         ret.SetSeller(original.SellerId, original.SellerName);

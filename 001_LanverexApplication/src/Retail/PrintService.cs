@@ -1,17 +1,13 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Inventory;
 using Lanverex.Application.Reporting;
 using Lanverex.Application.Reporting.Documents;
 using Lanverex.Contracts;
 using Lanverex.Countries;
-using Lanverex.Countries.Qr;
-using Lanverex.Countries.RegulatedProducts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Countries.Documents;
 
 namespace Lanverex.Application.Retail;
 

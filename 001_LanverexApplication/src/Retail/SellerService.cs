@@ -71,7 +71,7 @@ public sealed class SellerService
         }
 
         audit.Add(new Domain.Auditing.AuditEntry(clock.UtcNow, id == null ? "sellers.created" : "sellers.updated",
-            actor.UserId, TargetId: null, actor.Terminal, $"{seller.Code} {seller.Name}"));
+            actor.UserId, null, actor.Terminal, $"{seller.Code} {seller.Name}"));
         await uow.SaveChangesAsync(ct);
 
         // Branch names are read after saving, for the returned row.
@@ -95,7 +95,7 @@ public sealed class SellerService
         var business = await reference.BusinessAsync(ct);
         if (business.SellerMode == SellerMode.Off)
         {
-            return new PosSellersDto(SellerMode.Off, Array.Empty<SellerOptionDto>());
+            return new PosSellersDto(SellerModeKind.Off, Array.Empty<SellerOptionDto>());
         }
 
         var sellers = await data.ListAsync(data.Query<Seller>().Where(s => s.DeletedUtc == null && s.IsActive).OrderBy(s => s.Name), ct);
@@ -107,7 +107,7 @@ public sealed class SellerService
             if (branchId != null) sellers = sellers.Where(s => s.WorksAt(branchId.Value)).ToList();
         }
 
-        return new PosSellersDto(business.SellerMode,
+        return new PosSellersDto((SellerModeKind)business.SellerMode,
             sellers.Select(s => new SellerOptionDto(s.Id, s.Code, s.Name)).ToList());
     }
 
@@ -163,8 +163,8 @@ public sealed class SellerService
             .Select(seller =>
             {
                 var own = sales.Where(s => s.SellerId == seller.Id).ToList();
-                var invoices = own.Where(s => s.Kind == SaleKind.Invoice).ToList();
-                var returns = own.Where(s => s.Kind == SaleKind.CreditNote).Sum(s => s.Total);
+                var invoices = own.Where(s => s.Kind == SaleKind.Sale).ToList();
+                var returns = own.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total);
                 var gross = invoices.Sum(s => s.Total);
                 var net = gross - returns;
 
@@ -194,7 +194,7 @@ public sealed class SellerService
         var orphanRow = sales.Where(s => s.SellerId == null);
         // Invoices add and every other kind subtracts, giving the net of sales that have no
         // seller.
-        var orphan = orphanRow.Sum(s => s.Kind == SaleKind.Invoice ? s.Total : -s.Total);
+        var orphan = orphanRow.Sum(s => s.Kind == SaleKind.Sale ? s.Total : -s.Total);
 
         return new SellerGoalsDto(year, month, elapsed, daysInMonth, rows,
             rows.Sum(r => r.Goal), rows.Sum(r => r.Net), orphan);
@@ -246,7 +246,7 @@ public sealed class SellerService
             }
         }
 
-        audit.Add(new Domain.Auditing.AuditEntry(clock.UtcNow, "sellers.goals", actor.UserId, TargetId: null, actor.Terminal,
+        audit.Add(new Domain.Auditing.AuditEntry(clock.UtcNow, "sellers.goals", actor.UserId, null, actor.Terminal,
             $"Metas de {r.Month:00}/{r.Year}"));
         await uow.SaveChangesAsync(ct);
 

@@ -39,7 +39,7 @@ public sealed class SettingsService(IDataStore data, IUnitOfWork uow, ReferenceD
         {
             // A bill waiting for payment counts as open just like one still being served.
             var open = await data.CountAsync(data.Query<DiningOrder>().Where(
-                o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.PendingPayment), ct);
+                o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested), ct);
 
             if (open > 0)
             {
@@ -214,8 +214,8 @@ public sealed class SettingsService(IDataStore data, IUnitOfWork uow, ReferenceD
             business.SuggestedTipPercent, business.KitchenWarnMinutes, business.KitchenLateMinutes,
             business.LoyaltyEnabled, business.LoyaltyAmountPerPoint, business.LoyaltyPointValue, business.LoyaltyMinRedeem,
             business.CounterSalesEnabled, business.AskGuestsOnOpen, business.GroupSameProducts, business.KitchenSendOnBill,
-            business.KitchenOutput, business.SellerMode,
-            business.PosCustomer, business.DefaultCustomerId, consumer?.Name);
+            (KitchenOutputKind)business.KitchenOutput, (SellerModeKind)business.SellerMode,
+            (PosCustomerKind)business.PosCustomer, business.DefaultCustomerId, consumer?.Name);
     }
 
     public async Task<RetailSettingsDto> SaveRetailAsync(Actor actor, RetailSettingsDto r, CancellationToken ct = default)
@@ -232,12 +232,12 @@ public sealed class SettingsService(IDataStore data, IUnitOfWork uow, ReferenceD
         business.SetCounterSales(r.CounterSalesEnabled);
         business.SetAskGuests(r.AskGuests);
         business.SetGroupSameProducts(r.GroupSameProducts);
-        business.SetSellerMode(r.SellerMode);
+        business.SetSellerMode((SellerMode)r.SellerMode);
         // Quién compra y cómo se escoge. Un cliente caído o inexistente se rechaza antes de
         // guardar: «final» sin cliente, o un «elegir» sin uno, dejaría la caja sin manera
         // de empezar una venta.
         var mode = r.PosCustomer;
-        if (mode == PosCustomerMode.Resident)
+        if (mode == PosCustomerKind.Fixed)
         {
             // A missing id is rejected the same way as an unknown one.
             var chosen = r.DefaultCustomerId is { } dcid ? await data.FindAsync<Customer>(dcid, ct) : null;
@@ -245,10 +245,10 @@ public sealed class SettingsService(IDataStore data, IUnitOfWork uow, ReferenceD
                 throw AppException.Conflict("settings.default_customer",
                     "Elija un cliente activo para empezar cada venta.");
             // Final consumer is never a *choice* — the switch for it is its own radio.
-            if (chosen.IsFinalConsumer) mode = PosCustomerMode.Anonymous;
+            if (chosen.IsFinalConsumer) mode = PosCustomerKind.FinalConsumer;
         }
-        business.SetPosCustomer(mode, r.DefaultCustomerId);
-        business.SetKitchenFlow(r.KitchenSendOnBill, r.KitchenOutput);
+        business.SetPosCustomer((PosCustomerMode)mode, r.DefaultCustomerId);
+        business.SetKitchenFlow(r.KitchenSendOnBill, (KitchenOutput)r.KitchenOutput);
         business.UpdateLoyalty(r.LoyaltyEnabled, r.LoyaltyAmountPerPoint, r.LoyaltyPointValue, r.LoyaltyMinRedeem);
 
         audit.Add(new AuditEntry(clock.UtcNow, "settings.retail", actor.UserId, null, actor.Terminal,

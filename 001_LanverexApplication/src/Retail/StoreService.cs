@@ -89,7 +89,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
         await SetNumberingAsync(branch, r, ct);
 
         _audit.Add(new AuditEntry(_clock.UtcNow, "stores.branch_saved",
-            userId: actor.UserId, terminal: actor.Terminal, summary: $"{branch.Code} {branch.Name}"));
+            userId: actor.UserId, terminal: actor.Terminal, details: $"{branch.Code} {branch.Name}"));
         await _uow.SaveChangesAsync(ct);
         // Re-read through the list query so counts and the list name match the list view.
         return (await GetBranchesAsync(ct)).First(b => b.Id == branch.Id);
@@ -162,7 +162,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
         // Draft and sent transfers block in either direction, into or out of the branch. Transfers
         // in any other status don't.
         if (await _data.AnyAsync(_data.Query<StockTransfer>()
-            .Where(t => (t.Status == TransferStatus.Draft || t.Status == TransferStatus.Sent)
+            .Where(t => t.Status == TransferStatus.InTransit
                      && (warehouses.Contains(t.FromWarehouseId) || warehouses.Contains(t.ToWarehouseId))), ct))
             throw AppException.Conflict("branch.transfer_pending", "La sede tiene traslados sin cerrar. Recíbalos o anúlelos y luego desactívela.");
     }
@@ -237,7 +237,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
         var registers = await _data.ListAsync(_data.Query<CashRegister>().Where(r => r.DeletedUtc == null).OrderBy(r => r.Code), ct);
         return registers.Select(r => new RegisterAdminDto(r.Id, r.Code, r.Name, r.BranchId,
             branches.GetValueOrDefault(r.BranchId, ""), r.IsActive, open.Contains(r.Id),
-            r.SendToDianByDefault, r.FiscalChannel)).ToList();
+            r.SendToDianByDefault, (FiscalChannelKind)r.FiscalChannel)).ToList();
     }
 
     public async Task<RegisterAdminDto> SaveRegisterAsync(Actor actor, Guid? id, SaveRegisterRequest r, CancellationToken ct = default)
@@ -278,9 +278,9 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
             register.Update(r.Code, r.Name, r.BranchId, r.IsActive);
         }
         // Applied on both paths, so editing a register can change its fiscal channel.
-        register.SetFiscalChannel(r.FiscalChannel);
+        register.SetFiscalChannel((Lanverex.Domain.Fiscal.FiscalChannel)r.FiscalChannel);
         _audit.Add(new AuditEntry(_clock.UtcNow, "stores.register_saved",
-            userId: actor.UserId, terminal: actor.Terminal, summary: $"{code} {r.Name}{(r.IsActive ? "" : " inactiva")}"));
+            userId: actor.UserId, terminal: actor.Terminal, details: $"{code} {r.Name}{(r.IsActive ? "" : " inactiva")}"));
         await _uow.SaveChangesAsync(ct);
         // Same response shape the collections return: one entry per register, so the
         // client can use the result as-is instead of refetching the whole list.
@@ -456,7 +456,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
                     "Cree medios de tipo tarjeta, transferencia, tarjeta regalo, bono u otro.");
             // The kind is fixed at creation. Update doesn't take it, so editing never changes a
             // method's kind.
-            method = new PaymentMethodConfig(name, r.Kind, r.RequiresReference, r.SortOrder, isSystem: false);
+            method = new PaymentMethodConfig(name, (PaymentMethod)r.Kind, r.RequiresReference, r.SortOrder, isSystem: false);
             method.Update(name, r.RequiresReference, r.SortOrder, r.IsActive);
             _data.Add(method);
         }
@@ -470,7 +470,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
         method.SetElectronicSuggestion(r.SuggestsElectronic, r.ElectronicFromAmount);
         await SetMethodCurrencyAsync(method, r, ct);
         _audit.Add(new AuditEntry(_clock.UtcNow, "stores.payment_method_saved", userId: actor.UserId,
-            terminal: actor.Terminal, summary: name + (r.IsActive ? "" : " inactivo")));
+            terminal: actor.Terminal, details: name + (r.IsActive ? "" : " inactivo")));
         await _uow.SaveChangesAsync(ct);
         // Built from the saved entity, not re-read through the list query.
         return ToDto(method);
@@ -502,7 +502,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
     }
 
     private static PaymentMethodDto ToDto(PaymentMethodConfig m) =>
-        new(m.Id, m.Name, m.Kind, m.RequiresReference, m.SortOrder, m.IsActive, m.IsSystem,
+        new(m.Id, m.Name, (PayMethod)m.Kind, m.RequiresReference, m.SortOrder, m.IsActive, m.IsSystem,
             m.ImageFile is not null, m.ImageFile is null ? null : Path.GetFileNameWithoutExtension(m.ImageFile)[^8..],
             m.QrFile is not null, m.QrFile is null ? null : Path.GetFileNameWithoutExtension(m.QrFile)[^8..],
             m.SuggestsElectronic, m.ElectronicFromAmount, m.Currency, m.RateTypeId, m.ChargesIgtf);

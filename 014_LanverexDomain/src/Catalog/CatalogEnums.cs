@@ -9,6 +9,7 @@ public enum ProductKind
     Standard = 1,
     Kit = 2,
     VariantTemplate = 3,
+    Service = 4,
 }
 
 /// <summary>How a product is sold.</summary>
