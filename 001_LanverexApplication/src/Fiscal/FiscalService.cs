@@ -58,9 +58,9 @@ public sealed partial class FiscalService(
         bool has(ElectronicDocumentKind kind) => ranges.Any(r => r.Kind == kind && r.IsUsable(today)
             && (registerId is null || r.RegisterId == registerId
                 || (r.RegisterId is null && (r.BranchId is null || r.BranchId == branchId))));
-        // Sending counts as pending here. Only Pending counts toward the 24-hour warning below.
+        // Sent (awaiting the provider's answer) counts as pending here. Only Pending counts toward the 24-hour warning below.
         int pending = await data.CountAsync(data.Query<ElectronicDocument>()
-            .Where(d => d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sending), ct);
+            .Where(d => d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sent), ct);
         int rejected = await data.CountAsync(data.Query<ElectronicDocument>()
             .Where(d => d.Status == ElectronicStatus.Rejected), ct);
         // Rangos que están por agotarse o por vencer
@@ -73,24 +73,24 @@ public sealed partial class FiscalService(
             warnings.Add($"{stale} documento(s) llevan más de 24 horas sin transmitirse. Revise la conexión con el proveedor.");
         var business = await reference.BusinessAsync(ct);
         // Only the first unmet condition is shown, and a null message is what marks the module as
-        // ready. Either a support-document range or an invoice range is enough to pass the last
+        // ready. Either a POS electronic range or an invoice range is enough to pass the last
         // check.
         var launch = !issuer.ModuleEnabled ? "La licencia no incluye facturación electrónica."
             : settings.Provider == FiscalProvider.Taxxa && !settings.HasSecret ? "Faltan las credenciales del proveedor tecnológico."
             : settings.Provider == FiscalProvider.TaxxaDemo && !DemoAvailable ? "El modo demo de Taxxa no está disponible en este servidor."
             : settings.Provider == FiscalProvider.Taxxa && Domain.Common.TaxIds.Digits(business.TaxId).Length == 0 ? "Complete el NIT del negocio en Configuración › Datos del negocio."
-            : settings.Provider != FiscalProvider.Lanverex && string.IsNullOrWhiteSpace(business.Email) ? "Complete el correo del negocio en Configuración › Datos del negocio."
-            : !has(ElectronicDocumentKind.SupportDocument) && !has(ElectronicDocumentKind.Invoice) ? "No hay rangos de numeración DIAN vigentes."
+            : settings.Provider != FiscalProvider.Simulator && string.IsNullOrWhiteSpace(business.Email) ? "Complete el correo del negocio en Configuración › Datos del negocio."
+            : !has(ElectronicDocumentKind.PosEquivalent) && !has(ElectronicDocumentKind.Invoice) ? "No hay rangos de numeración DIAN vigentes."
             : null;
         // Missing department or town only warns; it does not block readiness.
-        if (settings.Provider != FiscalProvider.Lanverex && (business.DepartmentCode is null || business.TownCode is null))
+        if (settings.Provider != FiscalProvider.Simulator && (business.DepartmentCode is null || business.TownCode is null))
             warnings.Add("Elija el departamento y el municipio del negocio en Configuración › Datos del negocio.");
         // False whenever no register is given.
         bool defaultDian = registerId is { } rid && await data.AnyAsync(
             data.Query<CashRegister>().Where(r => r.Id == rid && r.SendToDianByDefault), ct);
         return new EInvoiceStatusDto(
-            issuer.ModuleEnabled, launch is null, settings.Provider, settings.Environment, launch,
-            has(ElectronicDocumentKind.SupportDocument), has(ElectronicDocumentKind.Invoice),
+            issuer.ModuleEnabled, launch is null, (EProvider)settings.Provider, (EEnvironment)settings.Environment, launch,
+            has(ElectronicDocumentKind.PosEquivalent), has(ElectronicDocumentKind.Invoice),
             pending, rejected, warnings, defaultDian, settings.OnlyElectronic);
     }
 
@@ -106,7 +106,7 @@ public sealed partial class FiscalService(
         RequireModule();
         var settings = await SettingsAsync(ct);
         // El simulador es para pruebas; no sale a producción por accidente.
-        if (r.Environment == EEnvironment.Production && r.Provider == EProvider.Local)
+        if (r.Environment == EEnvironment.Production && r.Provider == EProvider.Simulator)
             throw new AppException(AppErrorKind.Validation, "einvoice.simulator_production", "El simulador solo funciona en ambiente de pruebas.");
         // El modo demo siempre queda en prueba para que no pueda ir a la DIAN
         // por equivocación.
@@ -115,8 +115,8 @@ public sealed partial class FiscalService(
         // The demo check comes first; then the environment is forced to test, whatever was sent.
         if (r.Provider == EProvider.TaxxaDemo)
             r = r with { Environment = EEnvironment.Test };
-        settings.Update(r.Provider, r.Environment, r.Username, r.ProviderKey, r.Endpoint, r.AutoEmail, r.OnlyElectronic);
-        settings.SetEmailSender(r.EmailSender);
+        settings.Update((FiscalProvider)r.Provider, (FiscalEnvironment)r.Environment, r.Username, r.ProviderKey, r.Endpoint, r.AutoEmail, r.OnlyElectronic);
+        settings.SetEmailSender((EInvoiceEmailSender)r.EmailSender);
         // A null secret keeps the stored one, an empty secret clears it, and any other value is
         // stored protected.
         if (r.Secret is not null)
@@ -198,18 +198,18 @@ public sealed partial class FiscalService(
         var loaded = await data.ListAsync(data.Query<NumberingRange>().Where(r => r.DeletedUtc == null)
             .Select(r => new { r.Prefix, r.FromNumber }), ct);
         return fetched.Select(f => new ProviderResolutionDto(
-            KindOf(f), f.Prefix, f.ResolutionNumber, f.ValidFrom, f.ValidTo,
+            (EDocKind)KindOf(f), f.Prefix, f.ResolutionNumber, f.ValidFrom, f.ValidTo,
             f.From, f.To, f.Current, f.TechnicalKey,
             loaded.Any(l => l.Prefix == f.Prefix && l.FromNumber == f.From))).ToList();
     }
 
     /// <summary>
-    /// A resolution without a technical key is taken as a support document. This matches
+    /// A resolution without a technical key is taken as a POS electronic document. This matches
     /// SaveRangeAsync, which requires the key for invoices.
     /// </summary>
     public static ElectronicDocumentKind KindOf(FiscalResolution resolution)
         => string.IsNullOrWhiteSpace(resolution.TechnicalKey)
-            ? ElectronicDocumentKind.SupportDocument : ElectronicDocumentKind.Invoice;
+            ? ElectronicDocumentKind.PosEquivalent : ElectronicDocumentKind.Invoice;
 
     public async Task<IReadOnlyList<NumberingRangeDto>> GetRangesAsync(CancellationToken ct = default)
     {
@@ -222,7 +222,7 @@ public sealed partial class FiscalService(
             .ToDictionary(b => b.Id, b => b.Name);
         var today = await TodayAsync(ct);
         return ranges.Select(r => new NumberingRangeDto(
-            r.Id, r.Kind, r.Prefix, r.FromNumber, r.ToNumber, r.NextNumber, r.Remaining,
+            r.Id, (EDocKind)r.Kind, r.Prefix, r.FromNumber, r.ToNumber, r.NextNumber, r.Remaining,
             r.ResolutionNumber, r.ResolutionDate, r.ValidFrom, r.ValidTo, r.TechnicalKey,
             r.RegisterId, r.RegisterId is { } rr ? registers.GetValueOrDefault(rr) : null,
             r.IsActive, r.IsUsable(today), RangeWarning(r, today),
@@ -259,7 +259,7 @@ public sealed partial class FiscalService(
         NumberingRange range;
         if (id is null)
         {
-            range = new NumberingRange(r.Kind, r.Prefix, r.From, r.To, r.ResolutionNumber, r.ResolutionDate,
+            range = new NumberingRange((ElectronicDocumentKind)r.Kind, r.Prefix, r.From, r.To, r.ResolutionNumber, r.ResolutionDate,
                 r.ValidFrom, r.ValidTo, r.TechnicalKey, r.RegisterId);
             // The constructor takes no active flag, so a range created inactive is switched off
             // through Update with the same values.
@@ -273,7 +273,7 @@ public sealed partial class FiscalService(
                 ?? throw AppException.NotFound("range.not_found", "Rango no encontrado.");
             range.Update(r.Prefix, r.From, r.To, r.ResolutionNumber, r.ResolutionDate,
                 r.ValidFrom, r.ValidTo, r.TechnicalKey, r.RegisterId, r.IsActive);
-            range.ChangeKind(r.Kind);
+            range.ChangeKind((ElectronicDocumentKind)r.Kind);
         }
         range.SetBranch(r.BranchId);
         // El siguiente consecutivo solo se toca si se indicó otro.
@@ -338,7 +338,7 @@ public sealed partial class FiscalService(
         if (corrected is not null)
         {
             Validate(corrected);
-            doc.Retry((int)corrected.DocType, CustomerDocuments.Normalize(corrected.DocType, corrected.Document),
+            doc.Retry((int)corrected.DocType, CustomerDocuments.Normalize((DocumentType)corrected.DocType, corrected.Document),
                 Names.Upper(corrected.Name), corrected.Email, clock.UtcNow);
         }
         else
@@ -436,7 +436,7 @@ public sealed partial class FiscalService(
         if (typed is not null)
         {
             Validate(typed);
-            var type = typed.DocType;
+            var type = (DocumentType)typed.DocType;
             var number = CustomerDocuments.Normalize(type, typed.Document);
             var found = await data.FirstOrDefaultAsync(data.Query<Customer>()
                 .Where(c => c.DocumentType == type && c.DocumentNumber == number), ct);
@@ -491,13 +491,13 @@ public sealed partial class FiscalService(
                 "El comprador necesita documento y nombre o razón social.");
         // The normalized value is discarded here; callers normalize again when they store the
         // buyer.
-        CustomerDocuments.Normalize(c.DocType, c.Document);
+        CustomerDocuments.Normalize((DocumentType)c.DocType, c.Document);
     }
 
     /// <summary>Si el proveedor se encarga del correo, no se mezcla con el de Lanverex.</summary>
     public static bool ProviderSendsEmail(EInvoiceSettings settings, ElectronicDocument doc)
         => settings.AutoEmail && settings.EmailSender == EInvoiceEmailSender.Provider
-            && doc.Provider != FiscalProvider.Lanverex && doc.CustomerEmail is not null;
+            && doc.Provider != FiscalProvider.Simulator && doc.CustomerEmail is not null;
 
     private Task<bool> TryReserveAsync(Guid documentId, CancellationToken ct)
         => tx.RunAsync(async () =>
@@ -513,13 +513,96 @@ public sealed partial class FiscalService(
             return true;
         }, ct);
 
+    /// <summary>
+    /// Transmite un documento y registra lo que dijo el proveedor: aceptado, recibido, rechazado o
+    /// sin conexión. Espera como máximo <paramref name="wait"/>; si el proveedor no contesta a
+    /// tiempo, el documento sigue en la cola y la venta no se detiene.
+    /// </summary>
+    private async Task TransmitAsync(Guid documentId, TimeSpan wait, CancellationToken ct)
+    {
+        if (!await TryReserveAsync(documentId, ct)) return;
+        var doc = await RequireAsync(documentId, ct);
+        // Una nota sale después de que la DIAN acepte el documento que corrige.
+        if (doc.ReferenceDocumentId is { } originalId
+            && await data.FirstOrDefaultAsync(data.Query<ElectronicDocument>().Where(d => d.Id == originalId), ct)
+                is { Status: not ElectronicStatus.Accepted })
+        {
+            doc.WaitForOriginal("Espera a que la DIAN acepte el documento original.", clock.UtcNow);
+            await uow.SaveChangesAsync(ct);
+            return;
+        }
+
+        var settings = await SettingsAsync(ct);
+        var providerEmail = ProviderSendsEmail(settings, doc);
+        doc.SetProviderEmail(providerEmail);
+        var payload = await BuildAsync(doc, ct) with { SendEmail = providerEmail };
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(wait);
+        var exchanges = FiscalExchanges.Begin();
+        FiscalResult result;
+        try
+        {
+            var provider = Provider(settings, doc.Provider);
+            // Uno ya enviado se consulta; no se vuelve a mandar.
+            result = doc.Status == ElectronicStatus.Sent
+                ? await provider.GetStatusAsync(payload, Credentials(settings), deadline.Token)
+                : await provider.SubmitAsync(payload, Credentials(settings), deadline.Token);
+        }
+        // Se acabó la espera: el vale del envío vence y la cola lo retoma.
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return; }
+        catch (Exception error) when (error is not OperationCanceledException)
+        {
+            result = new FiscalResult(FiscalOutcome.Unreachable, Message: error.Message);
+        }
+        finally { FiscalExchanges.End(); }
+
+        var now = clock.UtcNow;
+        string outcome;
+        switch (result.Outcome)
+        {
+            case FiscalOutcome.Accepted:
+                doc.MarkAccepted(result.Cufe, result.QrData, result.ProviderReference, now);
+                if (providerEmail) doc.MarkEmailed(now, EInvoiceEmailSender.Provider);
+                outcome = "Aceptada por la DIAN";
+                break;
+            case FiscalOutcome.Received:
+                doc.MarkSent(result.ProviderReference, now);
+                outcome = "Recibida, en validación";
+                break;
+            case FiscalOutcome.Rejected:
+                doc.MarkRejected(result.ErrorText, now);
+                outcome = "Rechazada: " + result.ErrorText;
+                break;
+            default:
+                doc.MarkUnreachable(result.ErrorText, now);
+                outcome = "Sin conexión: " + result.ErrorText;
+                break;
+        }
+        foreach (var x in exchanges)
+            data.Add(new ElectronicDocumentExchange(doc.Id, doc.Number, now, x.Method, outcome, x.Request, x.Response));
+        await uow.SaveChangesAsync(ct);
+
+        // Aceptado: el correo al cliente, si el proveedor no lo manda y el negocio lo pide.
+        if (doc.Status == ElectronicStatus.Accepted && settings.AutoEmail && !providerEmail
+            && doc.EmailSentUtc is null && doc.CustomerEmail is { } to)
+        {
+            try { await EmailCoreAsync(doc, to, ct); }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                logger.LogWarning(error, "No se pudo enviar por correo el documento {Number}", doc.Number);
+                doc.MarkEmailFailed(error.Message);
+                await uow.SaveChangesAsync(ct);
+            }
+        }
+    }
+
     /// <summary>Intenta transmitir los documentos de una venta que aún no han salido.</summary>
     public async Task TransmitForSalesAsync(IEnumerable<Guid?> saleIds, CancellationToken ct = default)
     {
         // Null ids are dropped and duplicates removed; with nothing left, no query runs.
         List<Guid> ids = [.. saleIds.Where(i => i.HasValue).Select(i => i!.Value).Distinct()];
         if (ids.Count == 0) return;
-        // Only Pending documents; one already Sending is left to the queue.
+        // Only Pending documents; one already Sent is left to the queue.
         var pending = await data.ListAsync(data.Query<ElectronicDocument>()
             .Where(d => ids.Contains(d.SaleId) && d.Status == ElectronicStatus.Pending)
             .Select(d => d.Id), ct);
@@ -532,11 +615,11 @@ public sealed partial class FiscalService(
         // Training mode transmits nothing and reports 0 processed.
         if (training.IsActive) return 0; // en capacitación no se transmite nada
         var now = clock.UtcNow;
-        // Sending documents come back here once their lease has passed SendingUntilUtc, so a send
+        // Pending and Sent documents come back here once their lease has passed SendingUntilUtc, so a send
         // that died midway is retried. A document with no NextAttemptUtc is never picked up. The
         // most overdue go first, at most take of them.
         var ids = await data.ListAsync(data.Query<ElectronicDocument>()
-            .Where(d => (d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sending)
+            .Where(d => (d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sent)
                 && d.NextAttemptUtc != null && d.NextAttemptUtc <= now
                 && (d.SendingUntilUtc == null || d.SendingUntilUtc <= now))
             .OrderBy(d => d.NextAttemptUtc).Select(d => d.Id).Take(take), ct);
@@ -567,7 +650,7 @@ public sealed partial class FiscalService(
         var settings = await SettingsAsync(ct);
         // Unlike ProviderSendsEmail, AutoEmail is not required here. The document's own provider
         // is used, not the one configured now.
-        if (settings.EmailSender == EInvoiceEmailSender.Provider && doc.Provider != FiscalProvider.Lanverex)
+        if (settings.EmailSender == EInvoiceEmailSender.Provider && doc.Provider != FiscalProvider.Simulator)
         {
             var result = await Provider(settings, doc.Provider)
                 .ResendEmailAsync(await BuildAsync(doc, ct), to, Credentials(settings), ct);
@@ -632,7 +715,7 @@ public sealed partial class FiscalService(
         if (await data.AnyAsync(data.Query<ElectronicDocument>().Where(d => d.SaleId == saleId), ct))
             throw AppException.Conflict("einvoice.not_accepted",
                 "El documento aún no está aceptado por la DIAN; se puede enviar cuando lo esté.");
-        return await messaging.SendSaleAsync(actor, sale.Id, new SendDocumentRequest(to), ct);
+        return await messaging.SendSaleAsync(actor, sale.Id, new SendDocumentRequest(to, null), ct);
     }
 
     private async Task<(Sale Sale, Customer? Customer, ElectronicDocument? Doc)> SaleForEmailAsync(Guid saleId, CancellationToken ct)
@@ -761,11 +844,11 @@ public sealed partial class FiscalService(
     }
 
     /// <summary>
-    /// Every tax kind other than reduced and exempt maps to "01".
+    /// Every tax kind other than INC and exempt maps to "01".
     /// </summary>
     public static string TaxCode(TaxKind kind) => kind switch
     {
-        TaxKind.IvaReduced => "04",
+        TaxKind.Inc => "04",
         TaxKind.Exempt => "ZZ",
         _ => "01",
     };
@@ -847,8 +930,8 @@ public sealed partial class FiscalService(
         var refs = (await data.ListAsync(data.Query<ElectronicDocument>().Where(d => refIds.Contains(d.Id))
             .Select(d => new { d.Id, d.Number }), ct)).ToDictionary(d => d.Id, d => d.Number);
         return docs.Select(d => new ElectronicDocumentDto(
-            d.Id, d.SaleId, sales.GetValueOrDefault(d.SaleId)?.Number ?? "", d.Kind, d.Number, d.IssuedUtc,
-            d.Environment, d.Status, d.Cufe, d.QrData, d.Attempts, d.LastAttemptUtc, d.AcceptedUtc,
+            d.Id, d.SaleId, sales.GetValueOrDefault(d.SaleId)?.Number ?? "", (EDocKind)d.Kind, d.Number, d.IssuedUtc,
+            (EEnvironment)d.Environment, (EDocStatus)d.Status, d.Cufe, d.QrData, d.Attempts, d.LastAttemptUtc, d.AcceptedUtc,
             d.LastError, d.IsContingency,
             d.ReferenceDocumentId is { } rid ? refs.GetValueOrDefault(rid) : null,
             d.CustomerDocType, d.CustomerDocument, d.CustomerName, d.CustomerEmail,
@@ -863,6 +946,6 @@ public sealed partial class FiscalService(
     private bool DemoAvailable => providers.Any(p => p.Kind == FiscalProvider.TaxxaDemo);
 
     private EInvoiceSettingsDto ToDto(EInvoiceSettings s)
-        => new(s.Provider, s.Environment, s.Username, s.HasSecret,
-            s.ProviderKey, s.EndpointOverride, s.AutoEmail, DemoAvailable, s.OnlyElectronic, s.EmailSender);
+        => new((EProvider)s.Provider, (EEnvironment)s.Environment, s.Username, s.HasSecret,
+            s.ProviderKey, s.EndpointOverride, s.AutoEmail, DemoAvailable, s.OnlyElectronic, (EEmailSender)s.EmailSender);
 }

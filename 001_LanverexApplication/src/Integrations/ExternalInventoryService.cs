@@ -3,6 +3,8 @@ using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
+using VoucherConcept = Lanverex.Contracts.VoucherConcept;
+using VoucherDirection = Lanverex.Contracts.VoucherDirection;
 
 namespace Lanverex.Application.Integrations;
 
@@ -29,7 +31,7 @@ public sealed class ExternalInventoryService(
         ["sobrante"] = VoucherConcept.Surplus,
         ["donacion"] = VoucherConcept.Donation,
         ["produccion"] = VoucherConcept.Production,
-        ["devolucion_prestamo"] = VoucherConcept.LoanReturn,
+        ["devolucion_prestamo"] = VoucherConcept.LoanReturned,
         ["saldo_inicial"] = VoucherConcept.OpeningBalance,
         ["otro"] = VoucherConcept.OtherIn
     };
@@ -38,8 +40,8 @@ public sealed class ExternalInventoryService(
     {
         ["merma"] = VoucherConcept.Shrinkage,
         ["dano"] = VoucherConcept.Damage,
-        ["vencimiento"] = VoucherConcept.Expiry,
-        ["consumo_interno"] = VoucherConcept.InternalUse,
+        ["vencimiento"] = VoucherConcept.Expiration,
+        ["consumo_interno"] = VoucherConcept.InternalConsumption,
         ["muestra"] = VoucherConcept.Sample,
         ["prestamo"] = VoucherConcept.Loan,
         ["otro"] = VoucherConcept.OtherOut
@@ -52,8 +54,8 @@ public sealed class ExternalInventoryService(
         Require(caller, "catalogo.leer");
         var take = PageSize(limit);
 
-        // Insumo items are never exposed through this listing, whatever the filters.
-        var query = data.Query<Product>().Where(p => p.IsActive && p.DeletedUtc == null && p.Kind != ProductKind.Insumo);
+        // Variant templates are never exposed through this listing, whatever the filters.
+        var query = data.Query<Product>().Where(p => p.IsActive && p.DeletedUtc == null && p.Kind != ProductKind.VariantTemplate);
         var after = Cursor(cursor);
         // The cursor is the last code already returned and is exclusive, so it only works together
         // with the ordering by Code below.
@@ -89,7 +91,7 @@ public sealed class ExternalInventoryService(
                 p.Unit,
                 listPrices.TryGetValue(p.Id, out var lp) ? lp : p.Price,
                 tax?.Name ?? "", tax?.Percent ?? 0m,
-                p.SaleMode == SaleMode.TakeawayOnly,
+                p.SaleMode == SaleMode.Weight,
                 p.TrackStock,
                 p.ParentId,
                 p.IsIngredient);
@@ -140,7 +142,7 @@ public sealed class ExternalInventoryService(
         }
         var ids = warehouses.Select(w => w.Id).ToList();
 
-        var query = data.Query<Product>().Where(p => p.TrackStock && p.DeletedUtc == null && p.Kind != ProductKind.Insumo);
+        var query = data.Query<Product>().Where(p => p.TrackStock && p.DeletedUtc == null && p.Kind != ProductKind.VariantTemplate);
         if (!string.IsNullOrWhiteSpace(code))
         {
             var c = code.Trim();
@@ -301,7 +303,7 @@ public sealed class ExternalInventoryService(
         }
 
         var transfer = await ops.SendTransferAsync(caller.Actor,
-            new TransferRequest(r.OrigenId, r.DestinoId, Notes(r.Notas, caller), lines), ct, allowInactive: true);
+            new TransferRequest(r.OrigenId, r.DestinoId, Notes(r.Notas, caller), lines), ct, fromIntegration: true);
         return ToDto(transfer);
     }
 
@@ -315,9 +317,8 @@ public sealed class ExternalInventoryService(
         // Recibir es meter mercadería a la bodega destino: va con el acceso de escritura.
         await AllowedWarehouseAsync(caller, transfer.ToWarehouseId, ct);
 
-        // «allowInactive»: el traslado ya vino despachado; se recibe aunque la bodega
-        // tenga apagada la venta.
-        return ToDto(await ops.ReceiveTransferAsync(caller.Actor, id, null, ct, allowInactive: true));
+        // «fromIntegration»: quien recibe por la integración no elige vendedor.
+        return ToDto(await ops.ReceiveTransferAsync(caller.Actor, id, null, ct, fromIntegration: true));
     }
 
     // --- Sub-proyección compartida -------------------------------------------------
