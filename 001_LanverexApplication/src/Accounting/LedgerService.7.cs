@@ -1,10 +1,7 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Accounting.Descriptions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Authorization;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Payments;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Accounting;

@@ -1,9 +1,9 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Domain.Audit;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
-using Lanverex.Domain.Employees;
 using Lanverex.Domain.Payroll;
+using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Payroll;
 

@@ -1,3 +1,5 @@
+using Lanverex.Contracts;
+using Lanverex.Domain.Payroll;
 namespace Lanverex.Application.Payroll;
 
 /// <summary>

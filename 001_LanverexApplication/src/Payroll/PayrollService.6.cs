@@ -5,7 +5,6 @@ using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Payroll;
-using Lanverex.Domain.Thirdparties;
 
 namespace Lanverex.Application.Payroll;
 

@@ -1,7 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
-using Lanverex.Application.Extensions;
-using Lanverex.Application.Security;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;

@@ -3,6 +3,7 @@ using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Restaurant;
+using Lanverex.Contracts;
 
 namespace Lanverex.Application.Restaurant;
 

@@ -1,10 +1,10 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Retail.Features;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Restaurant;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Retail;
 

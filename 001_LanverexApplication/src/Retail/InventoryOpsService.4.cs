@@ -1,14 +1,10 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Cashier;
-using Lanverex.Application.Commerce;
-using Lanverex.Application.Security;
-using Lanverex.Application.Stock;
-using Lanverex.Application.Taxation;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,13 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Contracts;
-using Lanverex.Domain.Auth;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 using Lanverex.Reporting;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

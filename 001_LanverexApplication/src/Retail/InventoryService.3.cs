@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Pricing;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Product = Lanverex.Domain.Catalog.Product;

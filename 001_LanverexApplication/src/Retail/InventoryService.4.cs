@@ -1,13 +1,12 @@
 using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Cash;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
-using Lanverex.Domain.Billing;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,7 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Inventory.Enums;
 
 namespace Lanverex.Application.Retail;
 

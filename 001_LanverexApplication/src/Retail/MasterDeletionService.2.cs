@@ -1,10 +1,10 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Domain.Authorization;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Retail;
 

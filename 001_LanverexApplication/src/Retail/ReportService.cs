@@ -1,3 +1,4 @@
+using Lanverex.Domain.Customers;
 namespace Lanverex.Application.Retail;
 
 using Lanverex.Application.Abstractions;

@@ -1,17 +1,13 @@
 using System.Text.Json;
 
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Documents.Ledger.Current;
-using Lanverex.Application.Inventory.Stock;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Banking;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Contacts;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Reporting.Business;
 

@@ -1,8 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Reporting;
-using Lanverex.Contracts.Reporting;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Parties;
 using System;
 using System.Collections.Generic;
 using System.Linq;

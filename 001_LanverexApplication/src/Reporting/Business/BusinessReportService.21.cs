@@ -3,7 +3,6 @@ namespace Lanverex.Application.Reporting.Business;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Countries;
-using Lanverex.Countries.Documents;
 using Lanverex.Domain;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Sales;

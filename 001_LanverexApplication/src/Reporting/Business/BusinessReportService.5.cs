@@ -1,7 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Parties;
 
 namespace Lanverex.Application.Reporting.Business;
 

@@ -4,12 +4,9 @@ using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Common.Enum;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Sales.Documents;
-using Lanverex.Domain.Sales.Returns;
 using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Reporting.Business;

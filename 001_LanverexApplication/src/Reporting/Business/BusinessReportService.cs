@@ -8,12 +8,8 @@ using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Customers;
-using Lanverex.Domain.Enums;
-using Lanverex.Domain.Purchasing;
 using System.Threading;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
-using Lanverex.Domain.Security;
 namespace Lanverex.Application.Reporting.Business;
 
 
