@@ -213,6 +213,8 @@ public enum PayMethod
     Other = 9,
     Points = 10,
     Advance = 11,
+    /// <summary>Given through the payroll: discounted from the employee's pay.</summary>
+    Payroll = 15,
 }
 
 /// <summary>

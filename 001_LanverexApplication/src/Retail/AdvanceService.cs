@@ -181,7 +181,7 @@ public sealed class AdvanceService
 
         List<Guid> lineIds = byLine.Keys.ToList();
         List<PayrollConceptLine> concepts = await data.ListAsync(data.Query<PayrollConceptLine>()
-            .Where(c => c.Concept == PayrollConcept.AdvanceDeducted && lineIds.Contains(c.LineId)), ct);
+            .Where(c => c.Concept == PayrollConcept.Advance && lineIds.Contains(c.LineId)), ct);
 
         // The first advance per employee is the lower bound for which runs count against that
         // employee.
@@ -264,9 +264,9 @@ public sealed class AdvanceService
                     : null;
             }
 
-            result.Add(new AdvanceDto(advance.Id, advance.Number, advance.Party, advance.PartyId,
+            result.Add(new AdvanceDto(advance.Id, advance.Number, (AdvancePartyKind)advance.Party, advance.PartyId,
                 advance.PartyName, advance.PartyDocument, advance.OccurredUtc,
-                advance.Amount, advance.Amount - remaining, remaining, advance.Method, advance.MethodName,
+                advance.Amount, advance.Amount - remaining, remaining, (PayMethod)advance.Method, advance.MethodName,
                 advance.Reference, advance.Note, advance.UserName, used));
         }
 
@@ -276,12 +276,12 @@ public sealed class AdvanceService
     }
 
     /// <summary>
-    /// Anything that is neither Portfolio nor SalePayment is labelled as a payable offset.
+    /// Anything that is neither CustomerAccount nor Sale is labelled as a payable offset.
     /// </summary>
     private static string UseLabel(AdvanceUse use) => use switch
     {
-        AdvanceUse.Portfolio => "Cruzado con la cartera",
-        AdvanceUse.SalePayment => "Pago de la venta",
+        AdvanceUse.CustomerAccount => "Cruzado con la cartera",
+        AdvanceUse.Sale => "Pago de la venta",
         _ => "Cruzado con la cuenta por pagar",
     };
 
@@ -372,8 +372,8 @@ public sealed class AdvanceService
             string dest = def?.Name ?? (r.Method == PayMethod.Cash ? "Efectivo" : r.Method == PayMethod.Transfer ? "Transferencia" : "Otro");
             string number = await _numbers.NextAsync(SeriesKind.Advance, ct);
 
-            Advance advance = new(number, party, r.PartyId, name, document, _clock.UtcNow, r.Amount,
-                r.Method, dest, r.Reference, r.Note, cashMovementOn, null, actor.UserId, actor.DisplayName);
+            Advance advance = new(number, (AdvanceParty)party, r.PartyId, name, document, _clock.UtcNow, r.Amount,
+                (PaymentMethod)r.Method, dest, r.Reference, r.Note, cashMovementOn, null, actor.UserId, actor.DisplayName);
             _data.Add(advance);
 
             // Only cash produces a register movement, with the same amount as the advance.
@@ -461,7 +461,7 @@ public sealed class AdvanceService
                 throw new AppException(AppErrorKind.Validation, "advance.over_debt", $"El cruce supera lo que se debe ({debt:N0}).");
             }
 
-            AdvanceUse use = party == AdvancePartyKind.Customer ? AdvanceUse.Portfolio : AdvanceUse.Payable;
+            AdvanceUse use = party == AdvancePartyKind.Customer ? AdvanceUse.CustomerAccount : AdvanceUse.SupplierAccount;
             // Writes one application and one account payment per advance drawn from, each tagged
             // with that advance's number.
             foreach ((Advance source, decimal take) in await TakeAsync(_data, kind, partyId, r.Amount, ct))

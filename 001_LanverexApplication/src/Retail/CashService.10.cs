@@ -12,12 +12,12 @@ public sealed partial class CashService
 public async Task<IReadOnlyList<CashSessionRowDto>> ListSessionsAsync(Actor actor, CashSessionsQuery query, CancellationToken ct)
 {
     RequireSupervisor(actor);
-    BusinessProfile business = await _businessProfiles.BusinessAsync(ct);
+    BusinessProfile business = await reference.BusinessAsync(ct);
 
-    IQueryable<CashSession> sessions = _dataStore.Query<CashSession>();
+    IQueryable<CashSession> sessions = data.Query<CashSession>();
     if (query.From is { } from)
     {
-        DateTime fromUtc = _clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
+        DateTime fromUtc = clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
         sessions = sessions.Where(s => s.OpenedUtc >= fromUtc);
     }
 
@@ -25,7 +25,7 @@ public async Task<IReadOnlyList<CashSessionRowDto>> ListSessionsAsync(Actor acto
     {
         // To is inclusive: the bound is the next local midnight, exclusive, so To of the 5th
         // admits sessions opened before midnight starting the 6th.
-        DateTime toUtc = _clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
+        DateTime toUtc = clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
         sessions = sessions.Where(s => s.OpenedUtc < toUtc);
     }
 
@@ -54,16 +54,16 @@ public async Task<IReadOnlyList<CashSessionRowDto>> ListSessionsAsync(Actor acto
     }
 
     // Newest first, with Take kept between 1 and 1000.
-    List<CashSession> list = await _dataStore.ListAsync(
+    List<CashSession> list = await data.ListAsync(
         sessions.OrderByDescending(s => s.OpenedUtc).Take(Math.Clamp(query.Take, 1, 1000)), ct);
-    List<CashRegister> registers = await _dataStore.ListAsync(_dataStore.Query<CashRegister>(), ct);
+    List<CashRegister> registers = await data.ListAsync(data.Query<CashRegister>(), ct);
 
     List<Guid> ids = [.. list.Select(s => s.Id)];
-    IQueryable<Sale> salesQuery = _dataStore.Query<Sale>()
+    IQueryable<Sale> salesQuery = data.Query<Sale>()
         .Where(x => ids.Contains(x.CashSessionId));
     // Sales add their total and every other kind subtracts it, so a 100 sale and a 30 return give
     // Net 70 with one ticket.
-    var totalsList = await _dataStore.ListAsync(
+    var totalsList = await data.ListAsync(
         salesQuery
             .GroupBy(x => x.CashSessionId)
             .Select(g => new
@@ -84,7 +84,7 @@ public async Task<IReadOnlyList<CashSessionRowDto>> ListSessionsAsync(Actor acto
     {
         (int tickets, decimal net) = totals.GetValueOrDefault(session.Id);
         CashSessionCount? cashCount = session.Counts.FirstOrDefault(c =>
-            c.Method == PaymentMethod.Efectivo && c.Currency.Length == 0);
+            c.Method == PaymentMethod.Cash && c.Currency.Length == 0);
         // A stored count supplies expected cash. An open session without one has it computed from
         // its report, and a closed one shows 0.
         decimal expectedCash = cashCount?.Expected ?? (session.IsOpen ? (await BuildReportAsync(session, ct)).ExpectedCash : 0m);

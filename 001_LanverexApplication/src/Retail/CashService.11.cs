@@ -15,7 +15,7 @@ public sealed partial class CashService
     /// <summary>Crea un concepto nuevo (<paramref name="id"/> <c>null</c>) o corrige uno
     /// existente.</summary>
     public async Task<CashConceptDto> SaveConceptAsync(
-        Guid? id, SaveCashConceptRequest request, Actor actor, CancellationToken ct = default)
+        Actor actor, Guid? id, SaveCashConceptRequest request, CancellationToken ct = default)
     {
         // The permission check comes before any query.
         actor.Require("settings.manage");
@@ -55,9 +55,9 @@ public sealed partial class CashService
         }
         audit.Add(new AuditEntry(clock.UtcNow, ConceptSaved, actor.UserId, null, actor.Terminal,
             $"{concept.Name}: cuenta {code}", null));
-        await unitOfWork.SaveChangesAsync(ct);
-        return new CashConceptDto(concept.Id, concept.Name, concept.Flow, concept.Account, account.Name,
+        await uow.SaveChangesAsync(ct);
+        return new CashConceptDto(concept.Id, concept.Name, (CashFlow)concept.Flow, concept.Account, account.Name,
             concept.AsksThirdParty, concept.IsActive, concept.SortOrder,
-            concept.Use == CashConceptUse.Control);
+            concept.Use == CashConceptUse.EmployeeAdvance);
     }
 }

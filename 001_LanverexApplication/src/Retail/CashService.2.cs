@@ -46,7 +46,7 @@ public sealed partial class CashService
                 continue;
             // When expected and counted agree there is no gap to value, so the rate lookup is
             // skipped and 1 is passed instead.
-            var rate = theirs == counting ? 1m : (await dsh.PaymentRateAsync(code, null, ct)).rate;
+            var rate = theirs == counting ? 1m : (await reference.PaymentRateAsync(code, null, ct)).Rate;
             result.Add(new ForeignCashCount(code, theirs, counting, rate));
         }
         return result;
@@ -135,7 +135,7 @@ public sealed partial class CashService
     /// </summary>
     public async Task<CashReportDto?> ReportForPrintAsync(Guid sessionId, bool blind, CancellationToken ct = default)
     {
-        var session = await dsa.FirstOrDefaultAsync(dsa.Query<CashSessionEntity>().Where(s => s.Id == sessionId), ct);
+        var session = await data.FirstOrDefaultAsync(data.Query<CashSessionEntity>().Where(s => s.Id == sessionId), ct);
         if (session is null)
             return null;
 
@@ -150,7 +150,7 @@ public sealed partial class CashService
     /// </summary>
     public async Task<CashReportDto> CountedAsync(Actor actor, Guid sessionId, CancellationToken ct = default)
     {
-        var session = await dsa.FirstOrDefaultAsync(dsa.Query<CashSessionEntity>().Where(s => s.Id == sessionId), ct)
+        var session = await data.FirstOrDefaultAsync(data.Query<CashSessionEntity>().Where(s => s.Id == sessionId), ct)
             ?? throw AppException.NotFound("cash.session_not_found", "Turno no encontrado.");
         // The blind count is printed only after the close, never for a shift still running.
         if (session.IsOpen)
@@ -174,9 +174,9 @@ public sealed partial class CashService
             actor.Require("cash.close");
 
         // The take is clamped to 1..500. A take of 0 gives 1 session, and 10000 gives 500.
-        var sessions = await dsa.ListAsync(dsa.Query<CashSessionEntity>().OrderByDescending(s => s.OpenedUtc).Take(Math.Clamp(take, 1, 500)), ct);
+        var sessions = await data.ListAsync(data.Query<CashSessionEntity>().OrderByDescending(s => s.OpenedUtc).Take(Math.Clamp(take, 1, 500)), ct);
         // All registers, deactivated ones too, so older sessions keep theirs.
-        var registers = await dsa.ListAsync(dsa.Query<Lanverex.Domain.Cash.CashRegister>(), ct);
+        var registers = await data.ListAsync(data.Query<Lanverex.Domain.Cash.CashRegister>(), ct);
 
         return sessions.Select(s => ToDto(s, registers)).ToList();
     }
@@ -196,15 +196,15 @@ public sealed partial class CashService
         RequireSupervisor(actor);
 
         // Deactivated registers drop out of the supervision.
-        var registers = await dsa.ListAsync(dsa.Query<Lanverex.Domain.Cash.CashRegister>()
+        var registers = await data.ListAsync(data.Query<Lanverex.Domain.Cash.CashRegister>()
             .Where(r => r.IsActive)
             .OrderBy(r => r.Code), ct);
 
-        var branches = (await dsa.ListAsync(dsa.Query<Branch>(), ct))
+        var branches = (await data.ListAsync(data.Query<Branch>(), ct))
             .ToDictionary(b => b.Id, b => b.Name);
 
-        var open = await dsa.ListAsync(
-            dsa.Query<CashSessionEntity>().Where(s => s.Status == CashSessionStatus.Open), ct);
+        var open = await data.ListAsync(
+            data.Query<CashSessionEntity>().Where(s => s.Status == CashSessionStatus.Open), ct);
 
         var result = new List<RegisterStatusDto>();
         foreach (var r in registers)
@@ -222,7 +222,7 @@ public sealed partial class CashService
             }
 
             // The last close is the most recent non-open session by ClosedUtc.
-            var last = await dsa.FirstOrDefaultAsync(dsa.Query<CashSessionEntity>()
+            var last = await data.FirstOrDefaultAsync(data.Query<CashSessionEntity>()
                 .Where(x => x.RegisterId == r.Id && x.Status != CashSessionStatus.Open)
                 .OrderByDescending(x => x.ClosedUtc), ct);
 
@@ -245,7 +245,7 @@ public sealed partial class CashService
             return [];
 
         var codes = payments.Select(p => p.Currency).Distinct().ToList();
-        var currencies = await dsa.ListAsync(dsa.Query<Lanverex.Domain.Currencies.Currency>().Where(c => codes.Contains(c.Code)), ct);
+        var currencies = await data.ListAsync(data.Query<Lanverex.Domain.Currencies.Currency>().Where(c => codes.Contains(c.Code)), ct);
         var byCode = currencies.ToDictionary(c => c.Code);
 
         return payments.GroupBy(p => p.Currency).OrderBy(g => g.Key).Select(g =>
@@ -271,7 +271,7 @@ public sealed partial class CashService
     {
         // The lock comes before the open check and the report, so the cash is worked out on the
         // locked session.
-        await dsa.LockAsync(session, ct);
+        await data.LockAsync(session, ct);
 
         // The cash of this drawer, not that of whichever box the seller is at this moment.
         if (!session.IsOpen)
@@ -298,9 +298,9 @@ public sealed partial class CashService
     public async Task<CashSessionEntity> RequireOpenAsync(Guid sessionId, CancellationToken ct)
     {
         // Lock the session before reading it.
-        await dsa.LockIdAsync<CashSessionEntity>(sessionId, ct, true);
+        await data.LockIdAsync<CashSessionEntity>(sessionId, ct, true);
 
-        var session = await dsa.FindAsync<CashSessionEntity>(sessionId, ct)
+        var session = await data.FindAsync<CashSessionEntity>(sessionId, ct)
                       ?? throw AppException.NotFound("cash.session_not_found", "Turno no encontrado.");
         if (!session.IsOpen)
             throw AppException.Conflict("cash.session_closed", "El turno de caja está cerrado. Abra la caja para vender.");

@@ -16,6 +16,6 @@ public sealed partial class CashService
     public static CashSessionDto ToDto(Domain.Cash.CashSession s, IEnumerable<CashRegister> registers)
         => new(s.Id, s.RegisterId, registers.FirstOrDefault(r => r.Id == s.RegisterId)?.Name ?? "", s.IsOpen,
             s.OpenedByName, s.OpenedUtc, s.OpeningAmount, s.ClosedByName, s.ClosedUtc, s.ZNumber,
-            s.Counts.Select(c => new CashCountDto(c.Method, c.Currency, c.Expected, c.Declared, c.Difference)).ToList(),
+            s.Counts.Select(ToDto).ToList(),
             s.FiscalZNumber, s.FiscalMachineSerial);
 }

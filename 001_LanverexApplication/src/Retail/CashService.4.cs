@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Reporting;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Cash;
@@ -28,44 +27,44 @@ public sealed partial class CashService
         // The register lock comes before the open-shift check, so the check, the new session and
         // the save all happen under it. Two openings on the same register are serialised instead
         // of both seeing no open shift.
-        await _db.LockAsync(register, ct);
+        await data.LockAsync(register, ct);
 
-        if (await _db.AnyAsync(_db.Query<CashSession>().Where(s => s.RegisterId == register.Id && s.Status == CashSessionStatus.Open), ct))
+        if (await data.AnyAsync(data.Query<CashSession>().Where(s => s.RegisterId == register.Id && s.Status == CashSessionStatus.Open), ct))
             throw AlreadyOpen(register);
 
         // Una persona atiende una sola caja: abrir otra la dejaría vigilando dos a la vez, y al final no se sabe
         // cuál de las dos es la suya en un arqueo.
-        var own = await _db.FirstOrDefaultAsync(_db.Query<CashSession>()
+        var own = await data.FirstOrDefaultAsync(data.Query<CashSession>()
             .Where(s => s.OpenedById == actor.UserId && s.Status == CashSessionStatus.Open)
-            .Join(_db.Query<CashRegister>(), s => s.RegisterId, r => r.Id, (s, r) => r.Name), ct);
+            .Join(data.Query<CashRegister>(), s => s.RegisterId, r => r.Id, (s, r) => r.Name), ct);
 
         if (own is not null)
             throw AppException.Conflict("cash.user_has_session", $"Usted ya tiene abierto el turno de {own}. Ciérrelo en el equipo de esa caja antes de abrir {register.Name}.");
 
-        var tid = await _authorizations.RequireAsync(actor, "cash.close", request.AuthorizationId, "cash.opened", ct);
+        var tid = await guard.RequireAsync(actor, "cash.close", request.AuthorizationId, "cash.opened", ct);
 
-        var session = new CashSession(register.Id, register.BranchId, await _warehouses.SalesWarehouseOrNullAsync(register.BranchId, ct), actor.UserId, actor.DisplayName, request.OpeningAmount, _clock.UtcNow);
-        _db.Add(session);
+        var session = new CashSession(register.Id, register.BranchId, await reference.SalesWarehouseOrNullAsync(register.BranchId, ct), actor.UserId, actor.DisplayName, request.OpeningAmount, clock.UtcNow);
+        data.Add(session);
 
-        _log.Add(new AuditEntry(_clock.UtcNow, "cash.opened", actor.UserId, tid, actor.Terminal, $"{register.Name}, base {request.OpeningAmount:N0}"));
+        audit.Add(new AuditEntry(clock.UtcNow, "cash.opened", actor.UserId, tid, actor.Terminal, $"{register.Name}, base {request.OpeningAmount:N0}"));
 
         // A zero float opens no drawer, so only a positive opening amount logs a drawer entry.
         if (request.OpeningAmount > 0)
-            _log.Add(new AuditEntry(_clock.UtcNow, "drawer.opened", actor.UserId, null, actor.Terminal,
+            audit.Add(new AuditEntry(clock.UtcNow, "drawer.opened", actor.UserId, null, actor.Terminal,
                 $"Apertura del turno, base {request.OpeningAmount:N0}")
                 .With(AuditPlaces.Context(new(register.Id, session.Id, register.BranchId),
-                    Amount: request.OpeningAmount, Detail: "Apertura del turno")));
+                    amount: request.OpeningAmount, reason: "Apertura del turno")));
 
         // A terminal bound to a fixed register keeps it. Otherwise the terminal is moved to the
         // register just opened.
         if (terminal is not null && fixedRegister is null)
         {
             terminal.AssignRegister(register.Id);
-            _log.Add(new AuditEntry(_clock.UtcNow, "terminals.register_assigned", actor.UserId, null, actor.Terminal, $"{terminal.Name}: {register.Name}"));
+            audit.Add(new AuditEntry(clock.UtcNow, "terminals.register_assigned", actor.UserId, null, actor.Terminal, $"{terminal.Name}: {register.Name}"));
         }
 
         // One save commits the session, its audit entries and any terminal reassignment together.
-        await _unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         return session;
     }
 
@@ -78,7 +77,7 @@ public sealed partial class CashService
             ? await LockOpenAsync(sessionId, ct)
             : await RequireOpenAsync(sessionId, ct);
 
-        var auth = await _authorizations.RequireAsync(actor, "cash.movements", request.AuthorizationId, "cash.movement", ct);
+        var auth = await guard.RequireAsync(actor, "cash.movements", request.AuthorizationId, "cash.movement", ct);
 
         // Una salida que deja el cajón por debajo de lo que debería haber la firma quien puede: no quien digita.
         if (request.Flow == CashFlow.Out)
@@ -97,115 +96,52 @@ public sealed partial class CashService
                         ? $"En el cajón debería haber {expected:N0} y la salida es de {request.Amount:N0}. Un supervisor debe autorizarla."
                         : $"La salida de {request.Amount:N0} es mayor que el efectivo del cajón. Un supervisor debe autorizarla.");
 
-                var over = await _authorizations.RequireAsync(actor, "cash.over-expected", request.OverdrawAuthorizationId, "cash.movement", ct);
+                var over = await guard.RequireAsync(actor, "cash.over-expected", request.OverdrawAuthorizationId, "cash.movement", ct);
                 // The general movement authorization takes precedence in the audit. The override
                 // id is recorded only when no general one was returned.
                 auth ??= over;
             }
         }
 
-        var movement = new CashMovement(session.Id, request.Flow, request.Amount, reason,
-            actor.UserId, actor.DisplayName, _clock.UtcNow);
+        var movement = new CashMovement(session.Id, (CashMovementType)request.Flow, request.Amount, reason,
+            actor.UserId, actor.DisplayName, clock.UtcNow);
 
         movement.SetConcept(concept, request.ThirdPartyDocument, request.ThirdPartyName);
 
-        _db.Add(movement);
+        data.Add(movement);
 
         var what = request.Flow == CashFlow.In ? "Entrada" : "Salida";
         // For example: "Salida 50,000 (Gastos): taxi, a nombre de Ana". The third-party suffix is
         // added only when a name was set.
         var detail = $"{what} {request.Amount:N0} ({concept.Name}): {reason}{(movement.ThirdPartyName is null ? "" : $", a nombre de {movement.ThirdPartyName}")}";
 
-        var places = await AuditPlaces.ForSessionAsync(_db, session.Id, ct);
-        _log.Add(new AuditEntry(_clock.UtcNow, "cash.movement", actor.UserId, auth, actor.Terminal, detail));
+        var places = await AuditPlaces.ForSessionAsync(data, session.Id, ct);
+        audit.Add(new AuditEntry(clock.UtcNow, "cash.movement", actor.UserId, auth, actor.Terminal, detail));
 
         // Every cash movement also counts as a drawer opening, with the same authorization as the
         // movement.
-        _log.Add(new AuditEntry(_clock.UtcNow, "drawer.opened", actor.UserId, auth, actor.Terminal, detail)
-            .With(AuditPlaces.Context(places, Amount: request.Amount, Detail: $"{what} de efectivo: {reason}")));
+        audit.Add(new AuditEntry(clock.UtcNow, "drawer.opened", actor.UserId, auth, actor.Terminal, detail)
+            .With(AuditPlaces.Context(places, amount: request.Amount, reason: $"{what} de efectivo: {reason}")));
 
-        await _unitOfWork.SaveChangesAsync(ct);
-        return new CashMovementDto(movement.Id, request.Flow, movement.Amount, movement.Reason, movement.UserName, movement.OccurredUtc, ConceptName: movement.ConceptName, ThirdPartyName: movement.ThirdPartyName);
-    }
-
-    /// <summary>Los conceptos de caja configurados.</summary>
-    public async Task<IReadOnlyList<CashConceptDto>> ListConceptsAsync(bool includeInactive, CancellationToken ct)
-    {
-        var concepts = await _db.ToListAsync(_db.Query<CashConcept>(), ct);
-
-        // Only concepts with an account are looked up. The inactive filter is applied afterwards,
-        // so names are fetched for all of them.
-        var codes = concepts.Where(c => c.Account is not null).Select(c => c.Account!).ToList();
-        var names = await _accounts.CodesOrNullAsync(codes, ct);
-
-        return concepts
-            .Where(c => includeInactive || c.IsActive)
-            .OrderBy(c => c.SortOrder)
-            .Select(c => new CashConceptDto(c.Id, c.Name, c.Flow, c.Account, c.Account is null ? null : names.GetValueOrDefault(c.Account), c.AsksThirdParty, c.IsActive, c.SortOrder,
-                IsManual: c.Use == CashConceptUse.Manual))
-            .ToList();
-    }
-
-    /// <summary>Da de alta o corrige un concepto de caja.</summary>
-    public async Task<CashConceptDto> SaveConceptAsync(Actor actor, Guid? id, SaveCashConceptRequest request, CancellationToken ct)
-    {
-        var code = request.Account?.Trim();
-        var name = request.Name.Trim();
-
-        // La cuenta es opcional: un concepto puede no llevar cuenta.
-        if (code is not null && await _accounts.Get(code, ct) is null)
-            throw AppException.Validation("cash.concept_account_missing", "La cuenta del concepto debe existir en el plan de cuentas.");
-
-        CashConcept concept;
-        string detail;
-
-        if (id is null)
-        {
-            // Uniqueness is checked on the trimmed name, as it will be stored.
-            if (await _db.AnyAsync(_db.Query<CashConcept>().Where(c => c.Name == name), ct))
-                throw AppException.Conflict("cash.concept_exists", $"Ya existe el concepto «{name}».");
-
-            concept = new CashConcept(name, request.Flow, code, request.AsksThirdParty, request.SortOrder);
-            _db.Add(concept);
-            detail = $"Alta de concepto «{name}»";
-        }
-        else
-        {
-            concept = await Concepts.RequireAsync(id.Value, ct);
-            var before = concept.Name;
-
-            // The duplicate check runs only when the name changes, and the concept itself is
-            // excluded.
-            if (name != concept.Name
-                && await _db.AnyAsync(_db.Query<CashConcept>().Where(c => c.Name == name && c.Id != concept.Id), ct))
-                throw AppException.Conflict("cash.concept_exists", $"Ya existe el concepto «{name}».");
-
-            concept.Edit(name, request.Flow, code, request.AsksThirdParty, request.SortOrder, request.IsActive);
-            detail = before == concept.Name ? $"Ajuste del concepto «{before}»" : $"Renombramiento del concepto: «{before}» a «{concept.Name}»";
-        }
-
-        _log.Add(new AuditEntry(_clock.UtcNow, "cash.concept_changed", actor.UserId, null, actor.Terminal, detail));
-        await _db.SaveChangesAsync(ct);
-
-        // A concept without an account skips the lookup and gets no account name.
-        var names = code is null ? new Dictionary<string, string>() : await _accounts.CodesOrNullAsync([code], ct);
-        return new CashConceptDto(concept.Id, concept.Name, concept.Flow, concept.Account, code is null ? null : names.GetValueOrDefault(code), concept.AsksThirdParty, concept.IsActive, concept.SortOrder,
-            IsManual: concept.Use == CashConceptUse.Manual);
+        await uow.SaveChangesAsync(ct);
+        return new CashMovementDto(movement.Id, request.Flow, movement.Amount, movement.Reason, movement.UserName, movement.OccurredUtc, Concept: movement.ConceptName, ThirdParty: movement.ThirdPartyName);
     }
 
     /// <summary>Los movimientos de un turno, con su anulación cuando la tienen.</summary>
     public async Task<IReadOnlyList<CashMovementDto>> ListMovementsAsync(Guid sessionId, CancellationToken ct)
     {
         // Newest movement first.
-        var movements = await _db.ToListAsync(_db.Query<CashMovement>().Where(m => m.CashSessionId == sessionId).OrderByDescending(m => m.OccurredUtc), ct);
+        var movements = await data.ListAsync(data.Query<CashMovement>().Where(m => m.CashSessionId == sessionId).OrderByDescending(m => m.OccurredUtc), ct);
 
-        var voids = await Voids.ForAsync(movements.Select(m => m.Id), ct);
+        var voids = (await data.ListAsync(data.Query<CashMovementVoid>().Where(v => v.CashSessionId == sessionId), ct))
+            .ToDictionary(v => v.CashMovementId);
 
         // Only voids with an authorizer need a name lookup. The rest report null.
         var authorizerIds = voids.Values.Where(v => v.AuthorizedById is not null).Select(v => v.AuthorizedById!.Value).ToList();
-        var authorizers = await _db.NamesAsync(authorizerIds, u => u.FullName, ct);
+        var authorizers = (await data.ListAsync(data.Query<User>().Where(u => authorizerIds.Contains(u.Id)), ct))
+            .ToDictionary(u => u.Id, u => u.DisplayName);
 
-        return movements.Select(m => new CashMovementDto(m.Id, m.Type, m.Amount, m.Reason, m.UserName, m.OccurredUtc, m.Automatic,
+        return movements.Select(m => new CashMovementDto(m.Id, (CashFlow)m.Type, m.Amount, m.Reason, m.UserName, m.OccurredUtc, m.Automatic,
                 voids.TryGetValue(m.Id, out var v)
                     ? new CashMovementVoidDto(v.Reason, v.UserName, v.AuthorizedById is { } by ? authorizers.GetValueOrDefault(by) : null, v.VoidedUtc)
                     : null,
@@ -221,12 +157,12 @@ public sealed partial class CashService
     /// An empty currency code is reported as null.
     /// </summary>
     private static CashCountDto ToDto(CashSessionCount c) =>
-        new(c.Method, c.Expected, c.Counted, c.Difference, c.Currency.Length != 0 ? c.Currency : null);
+        new((PayMethod)c.Method, c.Expected, c.Counted, c.Difference, c.Currency.Length != 0 ? c.Currency : null);
 
     private static bool IsFixedRegister(CashRegister r, CashRegister fixedRegister) => r.Id == fixedRegister.Id;
 
     private static RegisterDto ToDto(CashRegister r, IReadOnlyDictionary<Guid, string> branches) =>
-        new(r.Id, r.Code, r.Name, r.BranchId, branches.GetValueOrDefault(r.BranchId), r.FiscalChannel);
+        new(r.Id, r.Code, r.Name, r.BranchId, branches.GetValueOrDefault(r.BranchId), (FiscalChannelKind)r.FiscalChannel);
 
     /// <summary>Una sede activa que el usuario puede usar; sin sedes asignadas, puede usarlas todas.</summary>
     private static bool CanUse(User? user, Branch b) =>

@@ -12,7 +12,7 @@ public sealed partial class CashService
     /// Registra una entrada o salida del efectivo. Toda caja la lleva; el concepto es obligatorio,
     /// y se queda siempre escrito quién la hizo y a qué hora.
     /// </summary>
-    public async Task<CashMovementDto> RecordMovementAsync(Guid sessionId, CashMovementRequest request, Actor actor, CancellationToken ct)
+    public async Task<CashMovementDto> AddMovementAsync(Actor actor, Guid sessionId, CashMovementRequest request, CancellationToken ct = default)
     {
         // Either permission is enough: holders of sales.create pass, and everyone else must hold
         // cash.close.
@@ -21,12 +21,12 @@ public sealed partial class CashService
         var conceptId = request.ConceptId ?? throw new AppException(AppErrorKind.Validation, "cash.concept_required", "Elija el concepto de la entrada o la salida.");
         // Soft-deleted or inactive concepts count as missing. The concept is read before the
         // session, so a bad concept fails without touching the till.
-        var concept = await dsa.FirstOrDefaultAsync(dsa.Query<CashConcept>()
+        var concept = await data.FirstOrDefaultAsync(data.Query<CashConcept>()
                           .Where(c => c.Id == conceptId && c.DeletedUtc == null && c.IsActive), ct)
                       ?? throw AppException.NotFound("cash.concept_not_found", "Ese concepto ya no existe o está inactivo. Elija otro.");
         // Un «anticipo» entra o sale por caja igual que cualquier otra entrada o salida, pero va a nombre
         // de un empleado y se le descuenta en la nómina: sin el módulo no hay a quién (ni por dónde) descontárselo.
-        if (concept.Use == CashConceptUse.EmployeeAdvance && dsi.IsEnabled(ModuleKind.Employees))
+        if (concept.Use == CashConceptUse.EmployeeAdvance && modules.IsEnabled(ModuleKind.Payroll))
             throw new AppException(AppErrorKind.Validation, "cash.employee_advance", $"«{concept.Name}» se registra a nombre del empleado para descontárselo en la nómina: elija el empleado.");
         // A name made only of spaces counts as missing. The name itself is passed on untrimmed.
         if (concept.AsksThirdParty && string.IsNullOrWhiteSpace(request.ThirdPartyName))
@@ -34,20 +34,6 @@ public sealed partial class CashService
         // A blank reason falls back to the concept's name, and a given one is trimmed.
         var reason = string.IsNullOrWhiteSpace(request.Reason) ? concept.Name : request.Reason.Trim();
 
-        return await dsc.RunAsync(async () =>
-        {
-            var session = await dsa.FirstOrDefaultAsync(dsa.Query<CashSession>()
-                              .Where(s => s.Id == sessionId), ct);
-            if (session is null)
-                throw AppException.NotFound("session.not_found", "La sesión de caja ya no existe.");
-            if (!session.IsOpen)
-                throw new AppException(AppErrorKind.Validation, "cash.closed", "La caja está cerrada: no se pueden anotar movimientos.");
-
-            // Kind and whether the cash total changes come from the concept, never from the
-            // request.
-            var movement = session.Record(concept.Kind, request.Amount, reason, actor.DisplayName, request.ThirdPartyName, concept.AffectsCash);
-            await dsa.SaveChangesAsync(ct);
-            return new CashMovementDto(movement.Id, movement.Kind, movement.Amount, movement.Reason, movement.RegisteredByName, movement.RegisteredUtc, movement.ThirdPartyName);
-        }, ct);
+        return await AddMovementAsync(actor, sessionId, request, reason, concept, ct);
     }
 }

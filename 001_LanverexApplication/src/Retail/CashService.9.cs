@@ -21,7 +21,7 @@ public sealed partial class CashService
     /// tiendas no abre turno cuando hay mas de una caja activa. Una caja con turno abierto
     /// responde con el codigo de caja ya abierta.
     /// </summary>
-    public async Task<CashSessionDto> OpenAsync(OpenSessionRequest request, Actor actor, CancellationToken ct)
+    public async Task<CashSessionDto> OpenAsync(Actor actor, OpenSessionRequest request, CancellationToken ct = default)
     {
         // Either right is enough to open; with neither, the failure reports the missing cash.close
         // right.
@@ -30,8 +30,8 @@ public sealed partial class CashService
         var register = await data.FirstOrDefaultAsync(data.Query<CashRegister>().Where(r => r.Id == request.RegisterId
                 && r.IsActive && r.DeletedUtc == null), ct)
             ?? throw AppException.NotFound("cash.register_not_found", "Caja no encontrada.");
-        await retail.RequireBranchAccessAsync(actor, register.Id, ct);
-        var business = await retail.BusinessAsync(ct);
+        await reference.RequireBranchAccessAsync(actor, register.Id, ct);
+        var business = await reference.BusinessAsync(ct);
         var fixedPerDevice = business.FixedRegisterPerDevice;
         RegisteredTerminal? terminal = null;
         CashRegister? fixedRegister = null;
@@ -48,68 +48,8 @@ public sealed partial class CashService
         if (terminal is not null && fixedRegister is null && !actor.Has("stores.manage")
             && await data.CountAsync(data.Query<CashRegister>().Where(r => r.IsActive && r.DeletedUtc == null), ct) > 1)
             throw AppException.Forbidden("cash.device_without_register", "Este equipo aún no tiene caja asignada. Un administrador la asigna en Configuración › Equipos autorizados, o abriendo aquí el turno con su PIN.");
-        CashSession session;
-        try
-        {
-            // The session and its seed movement are written in one transaction, so neither is kept
-            // without the other.
-            session = await tx.RunAsync(async () =>
-            {
-                var s = new CashSession
-                {
-                    RegisterId = register.Id,
-                    OpenedByUserId = actor.UserId,
-                    OpeningFloat = Guard.PositiveMoney(request.OpeningFloat, "cash.float_invalid"),
-                };
-                await data.AddAsync(s, ct);
-                // A zero float opens the shift without a seed movement.
-                if (s.OpeningFloat > 0)
-                {
-                    // The seed takes the session's opening time, which ties it to the shift's
-                    // start in the chronological list.
-                    await data.AddAsync(new CashMovement
-                    {
-                        CashSessionId = s.Id, Type = CashMovementType.Seed, Method = PaymentMethod.Cash,
-                        Amount = s.OpeningFloat, Concept = "Fondo inicial",
-                        ByUserId = actor.UserId, OccurredUtc = s.OpenedUtc,
-                    }, ct);
-                }
-                return s;
-            }, ct);
-        }
-        catch (Exception e) when (tx.UniqueViolation(e) is not null)
-        {
-            // Otro turno se abrio a la vez en la misma caja: se responde como caja ya abierta.
-            throw AlreadyOpen(register);
-        }
-        return ToDto(session, new Optional<CashRegister>(register));
-    }
-
-    /// <summary>Movimientos de un turno en orden cronologico, con su anulacion si la tiene.</summary>
-    public async Task<List<CashMovementDto>> MovementsAsync(Guid sessionId, CancellationToken ct)
-    {
-        // Chronological order comes from OccurredUtc alone.
-        var rows = await data.ListAsync(data.Query<CashMovement>()
-            .Where(m => m.CashSessionId == sessionId).OrderBy(m => m.OccurredUtc), ct);
-        var voids = (await data.ListAsync(data.Query<CashMovementVoid>()
-            .Where(v => v.CashSessionId == sessionId), ct)).ToDictionary(v => v.CashMovementId);
-        // Voids with no authoriser are left out, so the user lookup is skipped entirely when none
-        // has one.
-        var authorizerIds = voids.Values.Where(v => v.AuthorizedByUserId is not null)
-            .Select(v => v.AuthorizedByUserId!.Value).Distinct().ToList();
-        var authorizers = authorizerIds.Count == 0 ? new Dictionary<Guid, string>()
-            : (await data.ListAsync(data.Query<User>().Where(u => authorizerIds.Contains(u.Id)), ct))
-                .ToDictionary(u => u.Id, u => u.FullName);
-        // The authoriser's name stays null when the void has no authoriser or that user is not
-        // found.
-        return rows.Select(m => new CashMovementDto(
-            m.Id, m.Type, m.Method, m.Amount, m.Concept, m.ByUserId, m.OccurredUtc, m.SaleId, m.SaleNumber,
-            null, null, null, null, null,
-            voids.TryGetValue(m.Id, out var v)
-                ? new CashMovementVoidInfoDto(v.ByUserId,
-                    v.AuthorizedByUserId is { } aid && authorizers.TryGetValue(aid, out var an) ? an : null,
-                    v.ReasonCode, v.Reason, v.UtcDate)
-                : null)).ToList();
+        var session = await OpenAsync(actor, register, terminal, fixedRegister, request, ct);
+        return ToDto(session, [register]);
     }
 
 }

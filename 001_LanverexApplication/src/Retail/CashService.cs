@@ -42,44 +42,6 @@ public sealed partial class CashService
         this.modules = modules;
     }
 
-    public async Task<PosContextDto> GetContextAsync(
-        Actor actor, Guid? registerId, CancellationToken ct = default)
-    {
-        if (!actor.Has("sales.create"))
-        {
-            actor.Require("cash.close");
-        }
-
-        // Only active, undeleted registers are listed. They are sorted by name in memory after
-        // loading.
-        var everyone = (await data.ListAsync(data.Query<CashRegister>()
-            .Where(r => r.IsActive && r.DeletedUtc == null), ct))
-            .OrderBy(r => r.Name).ToList();
-        var device = await DeviceRegisterAsync(actor, ct);
-        // A device bound to a register overrides the requested id. An unknown or missing id falls
-        // back to the first active register by name, and with no active registers both the
-        // register and the session are null.
-        var register = device ?? everyone.FirstOrDefault(r => r.Id == registerId)
-                       ?? everyone.FirstOrDefault();
-
-        var session = register is null ? null : await data.FirstOrDefaultAsync(
-            data.Query<CashSession>().Where(s => s.RegisterId == register.Id && s.Status == CashSessionStatus.Open), ct);
-
-        string? owner = null;
-        if (session is not null)
-        {
-            owner = (await data.FirstOrDefaultAsync(data.Query<User>().Where(u => u.Id == session.OpenedByUserId)
-                .Select(u => u.DisplayName), ct))!;
-        }
-
-        return new PosContextDto(
-            everyone.Select(r => r.ToDto()).ToList(), register?.Id,
-            session is null ? null : new CashSessionDto(
-                session.Id, session.RegisterId, session.OpenedByUserId, owner, session.OpenedAtUtc,
-                null, session.OpeningAmount),
-            SeesExpected: actor.Has("cash.close"), IsAssigned: device is not null);
-    }
-
     /// <summary>The active register this device is bound to, or null when the
     /// device has none.</summary>
     private async Task<CashRegister?> DeviceRegisterAsync(Actor actor, CancellationToken ct)
@@ -94,144 +56,8 @@ public sealed partial class CashService
             data.Query<CashRegister>().Where(r => r.Id == assigned && r.IsActive && r.DeletedUtc == null), ct);
     }
 
-    public async Task<CashSessionDto> OpenAsync(
-        Actor actor, OpenSessionRequest request, CancellationToken ct = default)
-    {
-        actor.Require("cash.open");
-
-        var register = await data.FirstOrDefaultAsync(
-            data.Query<CashRegister>().Where(r => r.Id == request.RegisterId && r.IsActive), ct)
-                       ?? throw AppException.NotFound("cash.register_not_found", "Caja no encontrada.");
-
-        // The session and its opening time are created before the transaction. The retry in the
-        // catch calls OpenAsync again and builds a fresh one.
-        var session = new CashSession(register.Id, actor.UserId, clock.UtcNow, request.OpeningAmount);
-
-        // Two terminals can prove "none open" at the same instant; the unique
-        // index is the only race-proof referee.
-        try
-        {
-            return await tx.RunAsync(async () =>
-            {
-                if (await data.AnyAsync(data.Query<CashSession>().Where(s => s.RegisterId == register.Id
-                            && s.Status == CashSessionStatus.Open), ct))
-                {
-                    // This is an AppException, not a ConcurrencyException, so it skips the catch
-                    // below. The caller gets the plain conflict without the holder's name or
-                    // session id.
-                    throw AlreadyOpen(register);
-                }
-
-                // The number appears only in the audit text. It is taken inside the transaction,
-                // after the no-open check has passed.
-                var number = await numbers.NextAsync(SeriesKind.CashSession, ct);
-                data.Add(session);
-                audit.Add(new AuditEntry(clock.UtcNow, "cash.opened", actor.UserId, null,
-                    actor.Terminal, $"{register.Name} ({number}) — fondo {request.OpeningAmount:N0}")
-                    .With(AuditPlaces.Context(register.Name, register.BranchId, session.Id, register.CompanyId)));
-                await uow.SaveChangesAsync(ct);
-                return new CashSessionDto(session.Id, session.RegisterId, session.OpenedByUserId,
-                    actor.DisplayName, session.OpenedAtUtc, null, session.OpeningAmount);
-            }, ct);
-        }
-        catch (ConcurrencyException)
-        {
-            // This read runs outside the failed transaction and sees whichever session won the
-            // race.
-            var existing = await data.FirstOrDefaultAsync(
-                data.Query<CashSession>().Where(s => s.RegisterId == register.Id
-                    && s.Status == CashSessionStatus.Open), ct);
-
-            // The insert lost the race and the winner has closed by now:
-            // opening again is safe, and the operator should not have to retry.
-            if (existing is null)
-            {
-                return await OpenAsync(actor, request, ct);
-            }
-
-            var owner = await data.FirstOrDefaultAsync(data.Query<User>().Where(u => u.Id == existing.OpenedByUserId)
-                .Select(u => u.DisplayName), ct);
-
-            // The conflict carries the winning session's id and its opener, so the client can say
-            // who holds the till. The opener may be null if the user row is gone.
-            throw new ConflictException("cash.already_open",
-                $"{register.Name} ya tiene un turno abierto" + (owner is null ? "." : $" por {owner}."))
-                .With(new { SessionId = existing.Id, OpenedBy = owner });
-        }
-    }
-
     private static AppException AlreadyOpen(CashRegister register) =>
         AppException.Conflict("cash.already_open", $"{register.Name} ya tiene un turno abierto.");
-
-    public async Task<CashMovementDto> AddMovementAsync(
-        Actor actor, Guid sessionId, CashMovementRequest request, CancellationToken ct = default)
-    {
-        actor.Require("cash.move");
-        // The direction comes from Flow, not from the sign, so the amount must be strictly
-        // positive.
-        if (request.Amount <= 0)
-        {
-            throw new AppException(AppErrorKind.Validation, "cash.amount_invalid",
-                "El importe debe ser mayor a cero.");
-        }
-
-        // The reason is trimmed before both the check and storage, so a whitespace-only reason is
-        // rejected.
-        var reason = request.Reason?.Trim();
-        if (string.IsNullOrEmpty(reason))
-        {
-            throw new AppException(AppErrorKind.Validation, "cash.reason_required",
-                "Indique el motivo del movimiento.");
-        }
-
-        // Anything that is not income is an outcome.
-        var income = request.Flow == CashFlow.Income;
-        var type = income ? CashMovementType.Income : CashMovementType.Outcome;
-
-        // A concept that no longer exists would orphan the report's grouping,
-        // and one that has since flipped its output contradicts the row's sign.
-        if (request.ConceptId is { } conceptId)
-        {
-            // An inactive concept is treated as missing. The direction check compares the
-            // concept's current Output with the requested flow.
-            var concept = await data.FirstOrDefaultAsync(
-                data.Query<CashConcept>().Where(c => c.Id == conceptId && c.IsActive), ct)
-                ?? throw AppException.NotFound(null, "Concepto no encontrado.");
-            var wantedOutput = income ? CashConceptOutput.Income : CashConceptOutput.Outcome;
-            if (concept.Output != wantedOutput)
-            {
-                throw new AppException(AppErrorKind.Validation, "cash.concept_direction_changed",
-                    $"Ese concepto ya no aplica a {(income ? "ingresos" : "egresos")}.");
-            }
-        }
-
-        // The lock is taken only after every request check passes. Within it, the open check runs
-        // while the row is held.
-        var session = await LockOpenAsync(sessionId, ct);
-
-        // Anyone with the base permission — a cashier included — keeps the
-        // normal self-or-supervisor rule.
-        var authorized = request.AuthorizationId.HasValue && !actor.Has("cash.move");
-
-        var authorizedBy = await guard.RequireAsync(actor, "cash.move", request.AuthorizationId,
-            authorized ? "cash.movement_authorized" : null, ct);
-
-        var movement = new CashMovement(session.Id, actor.UserId, actor.DisplayName, type, reason,
-            request.Amount, clock.UtcNow, request.ConceptId, authorizedBy, actor.Terminal, request.Flow,
-            request.PayMethod);
-
-        data.Add(movement);
-        audit.Add(new AuditEntry(clock.UtcNow, "cash.movement_added", actor.UserId,
-            authorizedBy, actor.Terminal, $"{request.Flow} {request.Amount:N0}: {reason}")
-            .With(await AuditPlaces.ForSessionAsync(data, session.Id, ct)));
-        await uow.SaveChangesAsync(ct);
-
-        // The returned row is built from the request, so ConceptName is null and there is no void
-        // summary.
-        return new CashMovementDto(movement.Id, session.Id, actor.UserId, actor.DisplayName, type,
-            reason, request.Amount, movement.PerformedAtUtc, request.ConceptId, null, authorizedBy,
-            actor.Terminal, request.PayMethod, request.Flow);
-    }
 
     private async Task<CashSession> LockOpenAsync(Guid sessionId, CancellationToken ct)
     {
@@ -299,15 +125,15 @@ public sealed partial class CashService
             data.Query<CashSession>().Where(s => s.Id == sessionId), ct)
             ?? throw AppException.NotFound("cash.session_not_found", "Turno no encontrado.");
 
-        var rows = await LoadMovementsAsync(session.Id, ct);
+        var rows = await ListMovementsAsync(session.Id, ct);
         // Voided rows are still returned for display but are left out of both totals. An empty
         // session gives totals of 0.
         var countable = rows.Where(m => m.Void is null).ToList();
 
         return new CashMovementsDto(
             session.OpeningAmount,
-            countable.Where(m => m.Flow == CashFlow.Income).Sum(m => m.Amount),
-            countable.Where(m => m.Flow == CashFlow.Outcome).Sum(m => m.Amount), rows);
+            countable.Where(m => m.Flow == CashFlow.In).Sum(m => m.Amount),
+            countable.Where(m => m.Flow == CashFlow.Out).Sum(m => m.Amount), rows);
     }
 
     public async Task<CashMovementDto> VoidMovementAsync(
@@ -350,49 +176,14 @@ public sealed partial class CashService
             actor.UserId, actor.DisplayName, authorizedBy, clock.UtcNow));
 
         audit.Add(new AuditEntry(clock.UtcNow, "cash.movement_voided", actor.UserId, authorizedBy, actor.Terminal,
-            $"Anulada {(movement.Type == CashMovementType.Income ? "entrada" : "salida")} {movement.Amount:N0}" +
+            $"Anulada {(movement.Type == CashMovementType.In ? "entrada" : "salida")} {movement.Amount:N0}" +
             $" de {movement.UserName} ({movement.Reason}): {request.Reason.Trim()}")
             .With(AuditPlaces.Context(await AuditPlaces.ForSessionAsync(data, session.Id, ct),
                 movement.UserId, movement.UserName, movement.Amount, null, request.Reason)));
         await uow.SaveChangesAsync(ct);
 
         // The row is reloaded so the response includes the void summary just written.
-        return (await LoadMovementsAsync(session.Id, ct)).First(m => m.Id == movement.Id);
-    }
-
-    private async Task<List<CashMovementDto>> LoadMovementsAsync(Guid sessionId, CancellationToken ct)
-    {
-        var movements = (await data.ListAsync(
-            data.Query<CashMovement>().Where(m => m.CashSessionId == sessionId), ct))
-            .OrderBy(m => m.PerformedAtUtc).ToList();
-
-        var ids = movements.Select(m => m.Id).ToList();
-        // ToDictionary throws on a duplicate CashMovementId. The single-void rule in
-        // VoidMovementAsync keeps keys unique.
-        var voids = (await data.ListAsync(
-            data.Query<CashMovementVoid>().Where(v => ids.Contains(v.CashMovementId)), ct))
-            .ToDictionary(v => v.CashMovementId);
-
-        VoidSummaryDto? SummaryOf(string reason, Guid voidedBy, string voidedByName, DateTime utc)
-        {
-            return new VoidSummaryDto(reason, voidedBy, voidedByName, utc);
-        }
-
-        return movements.Select(m =>
-        {
-            CashMovementVoid? void_;
-            voids.TryGetValue(m.Id, out void_);
-            VoidSummaryDto? vd = null;
-
-            if (void_ is not null)
-            {
-                vd = SummaryOf(void_.Reason, void_.VoidedByUserId, void_.VoidedByUserName, void_.VoidedAtUtc);
-            }
-
-            return new CashMovementDto(m.Id, m.CashSessionId, m.UserId, m.UserName, m.Type, m.Reason,
-                m.Amount, m.PerformedAtUtc, m.ConceptId, m.ConceptName, m.AuthorizedByUserId,
-                m.Terminal, m.PayMethod, m.Flow, m.Automatic, Void: vd);
-        }).ToList();
+        return (await ListMovementsAsync(session.Id, ct)).First(m => m.Id == movement.Id);
     }
 
     public async Task<CashReportDto> ReportAsync(Actor actor, Guid sessionId, CancellationToken ct = default)
@@ -433,7 +224,7 @@ public sealed partial class CashService
             // another is still at the payment prompt. Counting it as unsold
             // work would make every busy till refuse to close.
             var pending = await data.ListAsync(data.Query<SaleDraft>()
-                .Where(d => d.CashSessionId == session.Id && d.Status == SaleDraftStatus.Open), ct);
+                .Where(d => d.CashSessionId == session.Id && d.Status == DraftStatus.Active), ct);
             // Only tickets with lines and no dining order block the close. Dining-linked and empty
             // drafts do not block, and the loop below still removes every open draft.
             var unsold = pending.Where(d => d.Lines.Count > 0 && d.DiningOrderId is null).ToList();
@@ -486,9 +277,8 @@ public sealed partial class CashService
                 counted[PaymentMethod.Transfer] = request.CountedTransfer ?? transferNet;
             }
 
-            // Closing takes its Z number from the same CashSession series that opening uses, so
-            // every open and every close advances one shared sequence.
-            var zNumber = await numbers.NextAsync(SeriesKind.CashSession, ct);
+            // Closing takes its Z number from the Z report series.
+            var zNumber = await numbers.NextAsync(SeriesKind.ZReport, ct);
             var currencies = await ForeignCountsAsync(report, request, ct);
 
             // Existing fiscal Z values are replaced only when at least one of them is supplied.
@@ -538,7 +328,7 @@ public sealed partial class CashService
     {
         if (!actor.Has("sales.create")) { actor.Require("cash.close"); }
 
-        return await ConceptsAsync(c => c.IsActive, ct);
+        return await ComposeConceptDtosAsync(c => c.IsActive, ct);
     }
 
     public async Task<IReadOnlyList<CashConceptDto>> GetConceptsAsync(
@@ -546,89 +336,7 @@ public sealed partial class CashService
     {
         actor.Require("settings.manage");
 
-        return await ConceptsAsync(_ => true, ct);
+        return await ComposeConceptDtosAsync(_ => true, ct);
     }
 
-    private async Task<IReadOnlyList<CashConceptDto>> ConceptsAsync(
-        System.Linq.Expressions.Expression<Func<CashConcept, bool>> filter, CancellationToken ct)
-    {
-        // Higher priority comes first, and ties are ordered by name.
-        var concepts = (await data.ListAsync(data.Query<CashConcept>().Where(filter), ct))
-            .OrderByDescending(c => c.Priority).ThenBy(c => c.Name)
-            .Select(c => c.ToDto()).ToList();
-
-        // All country links are loaded, not only those of the filtered concepts. Concepts without
-        // links get an empty list.
-        var valueById = (await data.ListAsync(data.Query<CashConceptCountry>(), ct))
-            .GroupBy(v => v.ConceptId)
-            .ToDictionary(g => g.Key, g => g.Select(v => v.CountryCode).ToList());
-
-        return concepts.Select(c => c with
-        {
-            Countries = valueById.TryGetValue(c.Id, out var value) ? value.ToList() : []
-        }).ToList();
-    }
-
-    public async Task<CashConceptDto> SaveConceptAsync(
-        Actor actor, Guid? id, SaveCashConceptRequest request, CancellationToken ct = default)
-    {
-        actor.Require("settings.manage");
-
-        var name = request.Name?.Trim();
-        if (string.IsNullOrEmpty(name))
-        {
-            throw new AppException(AppErrorKind.Validation, "cash.concept_name_required", "El concepto necesita un nombre.");
-        }
-        if (request.Output is not (CashConceptOutput.Outcome or CashConceptOutput.Income))
-        {
-            throw new AppException(AppErrorKind.Validation, "cash.concept_output_required",
-                "Indique si el concepto es un ingreso o un egreso.");
-        }
-        if (HasInvalidMoment(request.Moment))
-        {
-            throw new AppException(AppErrorKind.Validation, "receipt.resolution_required",
-                "La fecha y la hora de establecimiento son las dos o ninguna.");
-        }
-
-        // Duplicates are dropped and the list is sorted. Every unsupported code is listed in the
-        // error at once.
-        var countries = request.Countries.Distinct().Order().ToArray();
-        var unknown = countries.Where(c => !Countries.Catalog.IsSupported(c)).ToArray();
-        if (unknown.Length > 0)
-        {
-            throw new AppException(AppErrorKind.Validation, "cash.concept_country_unsupported",
-                $"Concepto sin soporte: {string.Join(", ", unknown)}.");
-        }
-
-        var concept = id is null
-            ? new CashConcept(name.ToUpperInvariant())
-            : await data.FirstOrDefaultAsync(
-                data.Query<CashConcept>().Where(c => c.Id == id.Value), ct)
-              ?? throw AppException.NotFound(null, "Concepto no encontrado.");
-
-        var existing = await data.ListAsync(
-            data.Query<CashConceptCountry>().Where(v => v.ConceptId == concept.Id), ct);
-
-        concept.Update(name, request.Description, request.IsActive,
-            request.Output, request.Priority,
-            request.EstablishedFrom?.MakeUtc(), request.EstablishedTo?.MakeUtc());
-
-        // This syncs the links. Codes no longer listed are removed, new ones are added, and
-        // unchanged ones are kept. An empty Countries list removes them all.
-        foreach (var value in existing.Where(v => !countries.Contains(v.CountryCode)))
-        {
-            data.Remove(value);
-        }
-        foreach (var country in countries.Where(c => existing.All(v => v.CountryCode != c)))
-        {
-            data.Add(new CashConceptCountry(concept.Id, country));
-        }
-
-        audit.Add(new AuditEntry(clock.UtcNow, ConceptSaved, actor.UserId, null, actor.Terminal,
-            $"{CharSeparatedJoin(concept.Info().Output)} \"{concept.Name}\""));
-        await uow.SaveChangesAsync(ct);
-
-        // The returned countries are the deduplicated, sorted list, not a reload.
-        return concept.ToDto(countries);
-    }
 }

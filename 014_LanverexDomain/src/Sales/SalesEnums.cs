@@ -23,6 +23,8 @@ public enum PaymentMethod
     Layaway = 13,
     /// <summary>Compre ahora y pague después con un tercero que financia.</summary>
     PayLater = 14,
+    /// <summary>Dado por nómina: se descuenta del pago del empleado.</summary>
+    Payroll = 15,
 
     // Other names of the same methods.
     Credit = CustomerCredit,
