@@ -18,7 +18,7 @@ public sealed class SellingTests
         private int _next;
         public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
         public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Start, long Step)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
+        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
             throw new NotSupportedException();
     }
 
