@@ -203,21 +203,21 @@ public sealed class ChartOfAccountsService
         LedgerSource.PurchaseReturn => "Devolución o nota crédito de compra",
         LedgerSource.PurchaseCorrection => "Corrección de compra",
         LedgerSource.CashClose => "Cierre de caja",
-        LedgerSource.ArPayment => "Abono de cliente",
-        LedgerSource.ApPayment => "Pago a proveedor",
-        LedgerSource.ApCharge => "Deuda manual",
+        LedgerSource.CashReceipt => "Abono de cliente",
+        LedgerSource.SupplierPayment => "Pago a proveedor",
+        LedgerSource.ManualDebt => "Deuda manual",
         LedgerSource.CashMovement => "Movimiento de caja",
-        LedgerSource.LayawayDeposit => "Apartado",
-        LedgerSource.StoreCredit => "Tarjeta regalo o bono",
-        LedgerSource.Adjustment => "Ajuste de inventario",
-        LedgerSource.InventoryMove => "Ingreso o egreso de mercancía",
-        LedgerSource.ProductionOrder => "Producción",
-        LedgerSource.OpeningInventory => "Inventario inicial",
+        LedgerSource.Layaway => "Apartado",
+        LedgerSource.GiftCard => "Tarjeta regalo o bono",
+        LedgerSource.InventoryAdjustment => "Ajuste de inventario",
+        LedgerSource.InventoryVoucher => "Ingreso o egreso de mercancía",
+        LedgerSource.Production => "Producción",
+        LedgerSource.InitialStock => "Inventario inicial",
         LedgerSource.Payroll => "Nómina",
         LedgerSource.PayrollPayment => "Pago de nómina",
         LedgerSource.Advance => "Anticipo",
-        LedgerSource.AdvanceOffset => "Cruce de anticipo",
-        LedgerSource.AnnualClose => "Cierre anual",
+        LedgerSource.AdvanceApplication => "Cruce de anticipo",
+        LedgerSource.YearClose => "Cierre anual",
         LedgerSource.LoyaltyPoints => "Puntos de clientes",
         LedgerSource.Treasury => "Tesorería",
         _ => s.ToString(),
@@ -225,5 +225,5 @@ public sealed class ChartOfAccountsService
     /// <summary>
     /// The level is reported as the code length: 4, 6, 8 and so on.
     /// </summary>
-    private static LedgerAccountDto ToDto(LedgerAccount a) => new(a.Code, a.Name, a.Nature, a.Code.Length, a.AllowsPosting, a.IsActive, a.RequiresThirdParty, a.IsSystem, a.Id);
+    private static LedgerAccountDto ToDto(LedgerAccount a) => new(a.Code, a.Name, (AccountNatureType)a.Nature, a.Code.Length, a.AllowsPosting, a.IsActive, a.RequiresThirdParty, a.IsSystem, a.Id);
 }

@@ -18,9 +18,9 @@ public sealed partial class LedgerService : ILedgerPoster
     // --- stock-movement sources --------------------------------------------
     private static readonly Lanverex.Domain.Inventory.MovementType[] StockTypes =
     [
-        Lanverex.Domain.Inventory.MovementType.PurchaseEntry, Lanverex.Domain.Inventory.MovementType.PurchaseReturn,
-        Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.SaleInvoice,
-        Lanverex.Domain.Inventory.MovementType.SaleReturn, Lanverex.Domain.Inventory.MovementType.Production,
+        Lanverex.Domain.Inventory.MovementType.Purchase, Lanverex.Domain.Inventory.MovementType.PurchaseReturn,
+        Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.Sale,
+        Lanverex.Domain.Inventory.MovementType.SaleReturn,
         Lanverex.Domain.Inventory.MovementType.AdjustmentIn, Lanverex.Domain.Inventory.MovementType.AdjustmentOut,
         Lanverex.Domain.Inventory.MovementType.TransferOut, Lanverex.Domain.Inventory.MovementType.TransferIn,
     ];

@@ -1,3 +1,4 @@
+using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 
@@ -6,7 +7,7 @@ namespace Lanverex.Application.Accounting;
 /// <inheritdoc cref="ILedgerPoster"/>
 public sealed partial class LedgerService : ILedgerPoster
 {
-    private sealed partial class cvs
+    private sealed partial class cvs(Dictionary<Guid, JournalEntry> added, List<JournalEntry> existing, AccountingAccountsDto accounts)
     {
         /// <summary>
         /// Entries added here take precedence; among stored entries only sequence 0 is the
@@ -29,6 +30,6 @@ public sealed partial class LedgerService : ILedgerPoster
         /// The third-party document is passed only when a name is present.
         /// </summary>
         internal List<LedgerLine> LineasMovimiento(CashMovement m) =>
-            PostingRules.CashMovement(m.Type == CashMovementType.Expense, m.Amount, m.Reason, m.UserName, accounts, m.Account, m.ThirdPartyName == null ? null : m.ThirdPartyDocument, m.ThirdPartyName);
+            PostingRules.CashMovement(m.Type == CashMovementType.Out, m.Amount, m.Reason, m.UserName, accounts, m.Account, m.ThirdPartyName == null ? null : m.ThirdPartyDocument, m.ThirdPartyName);
     }
 }

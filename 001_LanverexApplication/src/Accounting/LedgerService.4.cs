@@ -27,14 +27,14 @@ public sealed partial class LedgerService : ILedgerPoster
         // below as a subquery, so each list is filtered against the journal as it stands when that
         // list is fetched. Sequence 0 marks a document's own entry, and this set is matched
         // against document ids.
-        var posted = store.Query<JournalEntry>()
+        var posted = data.Query<JournalEntry>()
             .Where(e => e.Sequence == 0)
             .Select(e => e.SourceId);
         // Sequence 1 marks a reversing entry. Voids are matched on the id of the document they
         // cancel (CashMovementId, DocumentId, or the card, run, payment or treasury document
         // itself), so each document is reversed at most once, whatever its void record's own id
         // is.
-        var voided = store.Query<JournalEntry>()
+        var voided = data.Query<JournalEntry>()
             .Where(e => e.Sequence == 1)
             .Select(e => e.SourceId);
 
@@ -44,65 +44,65 @@ public sealed partial class LedgerService : ILedgerPoster
         // awaited before the next query starts.
         var batch = new LedgerBatch
         {
-            Sales = await store.ListAsync<Sale>(store.Query<Sale>()
+            Sales = await data.ListAsync<Sale>(data.Query<Sale>()
                 .Where(s => s.IssuedUtc >= startUtc && s.IssuedUtc < endUtc && !posted.Contains(s.Id)), ct),
-            Purchases = await store.ListAsync<PurchaseEntry>(store.Query<PurchaseEntry>()
+            Purchases = await data.ListAsync<PurchaseEntry>(data.Query<PurchaseEntry>()
                 .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
-            Returns = await store.ListAsync<PurchaseReturn>(store.Query<PurchaseReturn>()
+            Returns = await data.ListAsync<PurchaseReturn>(data.Query<PurchaseReturn>()
                 .Where(r => r.OccurredUtc >= startUtc && r.OccurredUtc < endUtc && !posted.Contains(r.Id)), ct),
-            Corrections = await store.ListAsync<PurchaseCorrection>(store.Query<PurchaseCorrection>()
+            Corrections = await data.ListAsync<PurchaseCorrection>(data.Query<PurchaseCorrection>()
                 .Where(c => c.OccurredUtc >= startUtc && c.OccurredUtc < endUtc && !posted.Contains(c.Id)), ct),
-            ClosedSessions = await store.ListAsync<CashSession>(store.Query<CashSession>()
+            ClosedSessions = await data.ListAsync<CashSession>(data.Query<CashSession>()
                 .Where(s => s.ClosedUtc != null && s.ClosedUtc >= startUtc && s.ClosedUtc < endUtc
                     && !posted.Contains(s.Id)), ct),
-            Receipts = await store.ListAsync<CashReceipt>(store.Query<CashReceipt>()
+            Receipts = await data.ListAsync<CashReceipt>(data.Query<CashReceipt>()
                 .Where(r => r.IssuedUtc >= startUtc && r.IssuedUtc < endUtc && !posted.Contains(r.Id)), ct),
-            SupplierPayments = await store.ListAsync<SupplierPayment>(store.Query<SupplierPayment>()
+            SupplierPayments = await data.ListAsync<SupplierPayment>(data.Query<SupplierPayment>()
                 .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
-            ManualDebts = await store.ListAsync<ManualDebt>(store.Query<ManualDebt>()
+            ManualDebts = await data.ListAsync<ManualDebt>(data.Query<ManualDebt>()
                 .Where(d => d.CreatedUtc >= startUtc && d.CreatedUtc < endUtc && !posted.Contains(d.Id)), ct),
-            CashMovements = await store.ListAsync<CashMovement>(store.Query<CashMovement>()
+            CashMovements = await data.ListAsync<CashMovement>(data.Query<CashMovement>()
                 .Where(m => m.OccurredUtc >= startUtc && m.OccurredUtc < endUtc && !m.Automatic
                     && !posted.Contains(m.Id)), ct),
-            CashMovementVoids = await store.ListAsync<CashMovementVoid>(store.Query<CashMovementVoid>()
+            CashMovementVoids = await data.ListAsync<CashMovementVoid>(data.Query<CashMovementVoid>()
                 .Where(v => v.VoidedUtc >= startUtc && v.VoidedUtc < endUtc && !voided.Contains(v.CashMovementId)), ct),
-            DocumentVoids = await store.ListAsync<DocumentVoid>(store.Query<DocumentVoid>()
+            DocumentVoids = await data.ListAsync<DocumentVoid>(data.Query<DocumentVoid>()
                 .Where(v => v.VoidedUtc >= startUtc && v.VoidedUtc < endUtc && !voided.Contains(v.DocumentId)), ct),
-            CancelledLayaways = await store.ListAsync<Layaway>(store.Query<Layaway>()
+            CancelledLayaways = await data.ListAsync<Layaway>(data.Query<Layaway>()
                 .Where(l => l.Status == LayawayStatus.Cancelled && l.ClosedUtc >= startUtc
                     && l.ClosedUtc < endUtc
                     && !posted.Contains(l.Id)), ct),
-            GiftCards = await store.ListAsync<GiftCard>(store.Query<GiftCard>()
-                .Where(c => c.Kind == GiftCardKind.Sold && c.IssuedUtc >= startUtc
+            GiftCards = await data.ListAsync<GiftCard>(data.Query<GiftCard>()
+                .Where(c => c.Kind == GiftCardKind.GiftCard && c.IssuedUtc >= startUtc
                     && c.IssuedUtc < endUtc && !posted.Contains(c.Id)), ct),
-            DeactivatedCards = await store.ListAsync<GiftCard>(store.Query<GiftCard>()
+            DeactivatedCards = await data.ListAsync<GiftCard>(data.Query<GiftCard>()
                 .Where(c => c.DeactivatedUtc >= startUtc && c.DeactivatedUtc < endUtc
                     && c.ForfeitedAmount > 0 && !voided.Contains(c.Id)), ct),
             StockMovements = await PendingStockAsync(startUtc, endUtc, ct),
-            PayrollRuns = await store.ListAsync<PayrollRun>(store.Query<PayrollRun>()
+            PayrollRuns = await data.ListAsync<PayrollRun>(data.Query<PayrollRun>()
                 .Where(r => r.CreatedUtc >= startUtc && r.CreatedUtc < endUtc && !posted.Contains(r.Id)), ct),
-            VoidedPayrollRuns = await store.ListAsync<PayrollRun>(store.Query<PayrollRun>()
+            VoidedPayrollRuns = await data.ListAsync<PayrollRun>(data.Query<PayrollRun>()
                 .Where(r => r.VoidedUtc >= startUtc && r.VoidedUtc < endUtc
                     && !voided.Contains(r.Id)), ct),
-            PayrollPayments = await store.ListAsync<PayrollPayment>(store.Query<PayrollPayment>()
+            PayrollPayments = await data.ListAsync<PayrollPayment>(data.Query<PayrollPayment>()
                 .Where(p => p.OccurredUtc >= startUtc && p.OccurredUtc < endUtc && !posted.Contains(p.Id)), ct),
-            VoidedPayrollPayments = await store.ListAsync<PayrollPayment>(store.Query<PayrollPayment>()
+            VoidedPayrollPayments = await data.ListAsync<PayrollPayment>(data.Query<PayrollPayment>()
                 .Where(p => p.VoidedUtc >= startUtc && p.VoidedUtc < endUtc
                     && !voided.Contains(p.Id)), ct),
             // Advances of every party but the suppliers, and the applications of them that were not used up.
-            Advances = await store.ListAsync<Advance>(store.Query<Advance>()
-                .Where(x => x.Party != Parties.Supplier && x.OccurredUtc >= startUtc && x.OccurredUtc < endUtc
+            Advances = await data.ListAsync<Advance>(data.Query<Advance>()
+                .Where(x => x.Party != AdvanceParty.Supplier && x.OccurredUtc >= startUtc && x.OccurredUtc < endUtc
                     && !posted.Contains(x.Id)), ct),
-            AdvanceApplications = await store.ListAsync<AdvanceApplication>(store.Query<AdvanceApplication>()
-                .Where(x => x.Use != AdvanceApplicationUses.Used && x.OccurredUtc >= startUtc
+            AdvanceApplications = await data.ListAsync<AdvanceApplication>(data.Query<AdvanceApplication>()
+                .Where(x => x.Use != AdvanceUse.Sale && x.OccurredUtc >= startUtc
                     && x.OccurredUtc < endUtc && !posted.Contains(x.Id)), ct),
             // Loyalty points granted or adjusted; redeemed points are left out.
-            LoyaltyMovements = await store.ListAsync<LoyaltyMovement>(store.Query<LoyaltyMovement>()
-                .Where(m => m.Kind != LoyaltyMovementKinds.Redeemed && m.OccurredUtc >= startUtc
+            LoyaltyMovements = await data.ListAsync<LoyaltyMovement>(data.Query<LoyaltyMovement>()
+                .Where(m => m.Kind != LoyaltyMovementKind.Redeem && m.OccurredUtc >= startUtc
                     && m.OccurredUtc < endUtc && !posted.Contains(m.Id)), ct),
-            TreasuryDocuments = await store.ListAsync<TreasuryDocument>(store.Query<TreasuryDocument>()
+            TreasuryDocuments = await data.ListAsync<TreasuryDocument>(data.Query<TreasuryDocument>()
                 .Where(d => d.OccurredUtc >= startUtc && d.OccurredUtc < endUtc && !posted.Contains(d.Id)), ct),
-            VoidedTreasuryDocuments = await store.ListAsync<TreasuryDocument>(store.Query<TreasuryDocument>()
+            VoidedTreasuryDocuments = await data.ListAsync<TreasuryDocument>(data.Query<TreasuryDocument>()
                 .Where(d => d.VoidedUtc >= startUtc && d.VoidedUtc < endUtc
                     && !voided.Contains(d.Id)), ct)
         };
@@ -115,6 +115,18 @@ public sealed partial class LedgerService : ILedgerPoster
         // Nothing is persisted until this call. If posting or saving fails, or the token is
         // cancelled first, the journal is left without these entries, and the next sweep of the
         // range finds the same documents again.
-        await unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
+    }
+
+    /// <summary>
+    /// The stock movements of a range whose document has no entry yet, of the kinds the stock
+    /// entries are built from.
+    /// </summary>
+    private Task<List<StockMovement>> PendingStockAsync(DateTime startUtc, DateTime endUtc, CancellationToken ct)
+    {
+        var posted = data.Query<JournalEntry>().Where(e => e.Sequence == 0).Select(e => e.SourceId);
+        return data.ListAsync(data.Query<StockMovement>()
+            .Where(m => m.OccurredUtc >= startUtc && m.OccurredUtc < endUtc && StockTypes.Contains(m.Type)
+                && !posted.Contains(m.DocumentId ?? m.Id)), ct);
     }
 }

@@ -16,11 +16,11 @@ public sealed partial class LedgerService : ILedgerPoster
     {
         var employeeIds = runs.SelectMany(r => r.Lines).Select(l => l.EmployeeId).Distinct().ToList();
 
-        var employees = (await store.ListAsync(
-                store.Query<Employee>().Where(e => employeeIds.Contains(e.Id)), ct))
+        var employees = (await data.ListAsync(
+                data.Query<Employee>().Where(e => employeeIds.Contains(e.Id)), ct))
             .ToDictionary(e => e.Id);
 
-        var settings = await store.FirstOrDefaultAsync(store.Query<PayrollSettings>(), ct);
+        var settings = await data.FirstOrDefaultAsync(data.Query<PayrollSettings>(), ct);
 
         // Only ids referenced by loaded employees or by settings are fetched, so a line id outside
         // that set resolves to null.
@@ -35,8 +35,8 @@ public sealed partial class LedgerService : ILedgerPoster
         // Skips the query when there are no ids to look up.
         var entities = entityIds.Count == 0
             ? new Dictionary<Guid, SocialSecurityEntity>()
-            : (await store.ListAsync(
-                    store.Query<SocialSecurityEntity>().Where(e => entityIds.Contains(e.Id)), ct))
+            : (await data.ListAsync(
+                    data.Query<SocialSecurityEntity>().Where(e => entityIds.Contains(e.Id)), ct))
                 .ToDictionary(e => e.Id);
 
         SocialSecurityEntity? EntityLookup(Guid? id) =>
@@ -48,10 +48,12 @@ public sealed partial class LedgerService : ILedgerPoster
 
         // Throws KeyNotFoundException if a line's employee was not returned by the query.
         return line => new PayrollParties(
-            employees[line.EmployeeId],
-            line.EpsId is { } eps && entities.TryGetValue(eps, out var e) ? e : null,
-            line.PensionFundId is { } pen && entities.TryGetValue(pen, out var p) ? p : null,
-            arl,
-            familyFund);
+            Party(EntityLookup(employees[line.EmployeeId].EpsId)),
+            Party(EntityLookup(employees[line.EmployeeId].PensionFundId)),
+            Party(arl),
+            Party(familyFund));
+
+        static LedgerParty? Party(SocialSecurityEntity? entity) =>
+            entity is null ? null : new LedgerParty(entity.Nit ?? "", entity.Name);
     }
 }

@@ -26,10 +26,10 @@ public sealed partial class LedgerService : ILedgerPoster
     {
         if (batch.IsEmpty) return;
 
-        var business = await settings.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         var accounts = PostingRules.Accounts(business.AccountingAccounts);
 
-        var lck = await store.FirstOrDefaultAsync(store.Query<AccountingLock>(), ct);
+        var lck = await data.FirstOrDefaultAsync(data.Query<AccountingLock>(), ct);
         DateOnly? closedThrough = lck?.ClosedThrough;
 
         // Every source id the batch can post under, so that a single query loads their existing
@@ -41,7 +41,7 @@ public sealed partial class LedgerService : ILedgerPoster
             .Concat(batch.Corrections.Select(c => c.Id)).Concat(batch.ClosedSessions.Select(c => c.Id))
             .Concat(batch.Receipts.Select(r => r.Id)).Concat(batch.SupplierPayments.Select(p => p.Id))
             .Concat(batch.ManualDebts.Select(d => d.Id)).Concat(batch.CashMovements.Select(m => m.Id))
-            .Concat(batch.CashMovementVoids.Select(v => v.Id)).Concat(batch.DocumentVoids.Select(v => v.DocumentId))
+            .Concat(batch.CashMovementVoids.Select(v => v.CashMovementId)).Concat(batch.DocumentVoids.Select(v => v.DocumentId))
             .Concat(batch.CancelledLayaways.Select(l => l.Id)).Concat(batch.GiftCards.Select(g => g.Id))
             .Concat(batch.DeactivatedCards.Select(g => g.Id)).Concat(batch.StockMovements.Select(StockKey))
             .Concat(batch.PayrollRuns.Concat(batch.VoidedPayrollRuns).Select(r => r.Id))
@@ -51,10 +51,11 @@ public sealed partial class LedgerService : ILedgerPoster
             .Concat(batch.LoyaltyMovements.Select(m => m.Id))
             .Concat(batch.TreasuryDocuments.Concat(batch.VoidedTreasuryDocuments).Select(d => d.Id))
             .Distinct().ToList();
-        var existing = await store.ListAsync(store.Query<JournalEntry>().Where(e => ids.Contains(e.SourceId)), ct);
+        var existing = await data.ListAsync(data.Query<JournalEntry>().Where(e => ids.Contains(e.SourceId)), ct);
         // Keyed by source and version, so an original (0) and its reversal (1) are tracked apart.
-        var posted = existing.Select(e => (e.SourceId, e.Version)).ToHashSet();
+        var posted = existing.Select(e => (e.SourceId, e.Sequence)).ToHashSet();
         var added = new Dictionary<Guid, JournalEntry>();
+        var book = new cvs(added, existing, accounts);
 
         // Only sessions that are set are kept. Their branches are read in one query, and none is
         // read when the list is empty.
@@ -66,22 +67,22 @@ public sealed partial class LedgerService : ILedgerPoster
             .Concat(batch.TreasuryDocuments.Concat(batch.VoidedTreasuryDocuments).Select(d => d.CashSessionId))
             .OfType<Guid>().Distinct().ToList();
         var sessionBranches = sessionIds.Count == 0 ? new Dictionary<Guid, Guid>()
-            : (await store.ListAsync(store.Query<CashSession>().Where(x => sessionIds.Contains(x.Id)), ct))
+            : (await data.ListAsync(data.Query<CashSession>().Where(x => sessionIds.Contains(x.Id)), ct))
                 .ToDictionary(s => s.Id, s => s.BranchId);
 
         // Los apartados existentes a los que remiten los cobros de las ventas.
-        var linked = batch.Sales.SelectMany(s => s.Payments).Where(p => p.LayawayId != null)
-            .Select(p => p.LayawayId!.Value).Distinct().ToList();
-        // Holds the linked layaways that exist in the store. A payment pointing to a layaway that
+        var linked = batch.Sales.SelectMany(s => s.Payments).Where(p => p.LinkedId != null)
+            .Select(p => p.LinkedId!.Value).Distinct().ToList();
+        // Holds the linked layaways that exist in the data. A payment pointing to a layaway that
         // is not found is left out of the set.
-        var production = linked.Count == 0 ? [] : (await store.ListAsync(
-            store.Query<Layaway>().Where(l => linked.Contains(l.Id)).Select(l => l.Id), ct)).ToHashSet();
+        var production = linked.Count == 0 ? [] : (await data.ListAsync(
+            data.Query<Layaway>().Where(l => linked.Contains(l.Id)).Select(l => l.Id), ct)).ToHashSet();
 
         foreach (var sale in batch.Sales)
         {
             // Credit notes post under SaleReturn and ordinary sales under Sale, both as version 0.
-            Post(sale.Kind == SaleKind.CreditNote ? LedgerSource.SaleReturn : LedgerSource.Sale, sale.Id, 0, When(sale.IssuedUtc), sale.Number,
-                sale.Kind == SaleKind.CreditNote ? $"Devolución de venta a {sale.CustomerName}" : $"Venta a {sale.CustomerName}",
+            Post(sale.Kind == SaleKind.Return ? LedgerSource.SaleReturn : LedgerSource.Sale, sale.Id, 0, When(sale.IssuedUtc), sale.Number,
+                sale.Kind == SaleKind.Return ? $"Devolución de venta a {sale.CustomerName}" : $"Venta a {sale.CustomerName}",
                 PostingRules.Sale(sale, accounts, production),
                 sale.UserId, sale.BranchId);
         }
@@ -93,17 +94,17 @@ public sealed partial class LedgerService : ILedgerPoster
             var old = Lines(sale.Id);
             // Nothing is posted when the sale has no lines, or when every line already carries the
             // new customer document.
-            if (old == null || old.All(l => l.Document == sale.CustomerDocument)) continue;
+            if (old == null || old.All(l => l.ThirdPartyId == sale.CustomerDocument)) continue;
             // The new version is one above the highest version already stored for this sale, or 1
             // when none is stored. For example, with versions 0 and 1 stored the change posts as
             // 2, so every change of third party gets its own entry.
-            var version = existing.Where(e => e.SourceId == sale.Id).Select(e => e.Version)
+            var version = existing.Where(e => e.SourceId == sale.Id).Select(e => e.Sequence)
                 .DefaultIfEmpty(0).Max() + 1;
             // The entry is dated now, not at the sale date. It holds the full reversal plus the
             // same lines under the new document, so its net amount is zero.
             Post(LedgerSource.Sale, sale.Id, version, When(clock.UtcNow),
                 $"{sale.Number} a {sale.CustomerDocument}", $"Venta {sale.Number} facturada a {sale.CustomerName}: cambio de tercero",
-                [.. PostingRules.Reverse(old, "Cambio de tercero"), .. old.Select(l => l with { Document = sale.CustomerDocument })],
+                [.. PostingRules.Reverse(old, "Cambio de tercero"), .. old.Select(l => l with { ThirdPartyId = sale.CustomerDocument })],
                 sale.UserId, sale.BranchId);
         }
 
@@ -115,7 +116,7 @@ public sealed partial class LedgerService : ILedgerPoster
             var business2 = PurchaseFigures.Of(purchase);
             if (purchase.CorrectionCount > 0)
             {
-                var corrections = await store.FirstOrDefaultAsync(store.Query<PurchaseCorrection>()
+                var corrections = await data.FirstOrDefaultAsync(data.Query<PurchaseCorrection>()
                     .Where(c => c.PurchaseEntryId == purchase.Id && c.Sequence == 1), ct);
                 // If no Sequence 1 correction is found, the purchase is posted at its current
                 // figures.
@@ -129,7 +130,7 @@ public sealed partial class LedgerService : ILedgerPoster
 
         var returnedIds = batch.Returns.Where(r => r.PurchaseEntryId != null).Select(r => r.PurchaseEntryId!.Value).Distinct().ToList();
         var returnedPurchases = returnedIds.Count == 0 ? new Dictionary<Guid, PurchaseEntry>()
-            : (await store.ListAsync(store.Query<PurchaseEntry>().Where(p => returnedIds.Contains(p.Id)), ct))
+            : (await data.ListAsync(data.Query<PurchaseEntry>().Where(p => returnedIds.Contains(p.Id)), ct))
                 .ToDictionary(p => p.Id);
         foreach (var purchaseReturn in batch.Returns)
         {
@@ -140,13 +141,13 @@ public sealed partial class LedgerService : ILedgerPoster
             // The VAT and income-tax parts of the retention are reversed separately, and the rest
             // of RetentionTotal goes in the first slot. For example, a total of 100 with 30 VAT
             // and 50 income tax leaves 20.
-            var reversedVat = ReportService.Reversed(purchaseReturn, purchase, RetentionType.Iva);
-            var reversedIncome = ReportService.Reversed(purchaseReturn, purchase, RetentionType.IncomeTax);
+            var reversedVat = ReportService.Reversed(purchaseReturn, purchase, RetentionType.Vat);
+            var reversedIncome = ReportService.Reversed(purchaseReturn, purchase, RetentionType.Ica);
             Post(LedgerSource.PurchaseReturn, purchaseReturn.Id, 0, When(purchaseReturn.OccurredUtc), purchaseReturn.Number,
                 purchaseReturn.Kind switch
                 {
-                    PurchaseReturnKind.Credit => $"Nota crédito de {purchaseReturn.SupplierName}",
-                    PurchaseReturnKind.Cancellation => $"Anulación de la compra {purchaseReturn.PurchaseNumber}",
+                    PurchaseReturnKind.CreditNote => $"Nota crédito de {purchaseReturn.SupplierName}",
+                    PurchaseReturnKind.Annulment => $"Anulación de la compra {purchaseReturn.PurchaseNumber}",
                     _ => $"Devolución de compra a {purchaseReturn.SupplierName}",
                 },
                 PostingRules.PurchaseReturn(purchaseReturn, accounts, (purchaseReturn.RetentionTotal - reversedVat - reversedIncome, reversedVat, reversedIncome)),
@@ -158,7 +159,7 @@ public sealed partial class LedgerService : ILedgerPoster
         {
             // A correction whose purchase is not found is skipped. The branch comes from the
             // purchase, not from the correction.
-            var purchase = await store.FirstOrDefaultAsync(store.Query<PurchaseEntry>().Where(p => p.Id == c.PurchaseEntryId), ct);
+            var purchase = await data.FirstOrDefaultAsync(data.Query<PurchaseEntry>().Where(p => p.Id == c.PurchaseEntryId), ct);
             if (purchase == null) continue;
             Post(LedgerSource.PurchaseCorrection, c.Id, 0, When(c.OccurredUtc),
                 $"{c.PurchaseNumber} corrección {c.Sequence}", $"Corrección de la compra {c.PurchaseNumber}: {c.Reason}",
@@ -168,7 +169,7 @@ public sealed partial class LedgerService : ILedgerPoster
         // Registers are read only when there is a closing or a cash movement to post.
         if (batch.ClosedSessions.Count + batch.CashMovements.Count + batch.CashMovementVoids.Count > 0)
         {
-            var registers = (await store.ListAsync(store.Query<CashRegister>(), ct))
+            var registers = (await data.ListAsync(data.Query<CashRegister>(), ct))
                 .ToDictionary(r => r.Id, r => r.Code);
             foreach (var session in batch.ClosedSessions.Where(s => s.ClosedUtc != null))
             {
@@ -198,13 +199,13 @@ public sealed partial class LedgerService : ILedgerPoster
             .Concat(batch.GiftCards.Concat(batch.DeactivatedCards).Where(g => g.CustomerId != null).Select(g => g.CustomerId!.Value))
             .Distinct().ToList();
         var customers = customerIds.Count == 0 ? new Dictionary<Guid, Customer>()
-            : (await store.ListAsync(store.Query<Customer>().Where(c => customerIds.Contains(c.Id)), ct))
+            : (await data.ListAsync(data.Query<Customer>().Where(c => customerIds.Contains(c.Id)), ct))
                 .ToDictionary(c => c.Id);
         var supplierIds = batch.SupplierPayments.Select(p => p.SupplierId)
             .Concat(batch.ManualDebts.Where(d => d.Side == ManualDebtSide.Payable).Select(d => d.PartyId))
             .Distinct().ToList();
         var suppliers = supplierIds.Count == 0 ? new Dictionary<Guid, Supplier>()
-            : (await store.ListAsync(store.Query<Supplier>().Where(s => supplierIds.Contains(s.Id)), ct))
+            : (await data.ListAsync(data.Query<Supplier>().Where(s => supplierIds.Contains(s.Id)), ct))
                 .ToDictionary(s => s.Id);
 
         foreach (var receipt in batch.Receipts)
@@ -218,7 +219,7 @@ public sealed partial class LedgerService : ILedgerPoster
                 {
                     ReceiptPurpose.LayawayPayment => $"Abono de {name} al apartado {receipt.TargetNumber}",
                     ReceiptPurpose.GiftCardSale => $"Tarjeta regalo {receipt.TargetNumber}",
-                    ReceiptPurpose.SaleAdvance => $"Anticipo {receipt.TargetNumber} de {name}",
+                    ReceiptPurpose.CustomerAdvance => $"Anticipo {receipt.TargetNumber} de {name}",
                     _ => $"Abono de {name}",
                 }, PostingRules.CustomerPayment(receipt.Method, receipt.Amount, customer?.DocumentNumber, customer?.Name, receipt.Number, accounts, receipt.Purpose, receipt.TargetNumber),
                 receipt.UserId, receipt.BranchId);
@@ -227,7 +228,7 @@ public sealed partial class LedgerService : ILedgerPoster
         // La anulación del apartado va a cargo de la sucursal de su bodega.
         var layawayWarehouses = batch.CancelledLayaways.Select(l => l.WarehouseId).Distinct().ToList();
         var layawayBranches = layawayWarehouses.Count == 0 ? new Dictionary<Guid, Guid>()
-            : (await store.ListAsync(store.Query<Warehouse>().Where(w => layawayWarehouses.Contains(w.Id)), ct))
+            : (await data.ListAsync(data.Query<Warehouse>().Where(w => layawayWarehouses.Contains(w.Id)), ct))
                 .ToDictionary(w => w.Id, w => w.BranchId);
         // Cancelled layaways without ClosedUtc are skipped. The branch is null when the warehouse
         // is not found.
@@ -236,7 +237,7 @@ public sealed partial class LedgerService : ILedgerPoster
             // Counts as spent when any gift card movement, in the batch or stored, names the
             // layaway number as its document.
             var spent = batch.GiftCardMovements.Any(m => m.Document == layaway.Number)
-                || await store.AnyAsync(store.Query<GiftCardMovement>()
+                || await data.AnyAsync(data.Query<GiftCardMovement>()
                     .Where(m => m.Document == layaway.Number), ct);
             Post(LedgerSource.Layaway, layaway.Id, 0, When(layaway.ClosedUtc!.Value),
                 $"{layaway.Number} anulado",
@@ -261,9 +262,9 @@ public sealed partial class LedgerService : ILedgerPoster
             // The write-off posts as version 1 under the same GiftCard source, so it sits beside
             // the issue entry at version 0.
             Post(LedgerSource.GiftCard, card.Id, 1, When(card.DeactivatedUtc!.Value), $"BAJA {card.Code}",
-                card.Kind == GiftCardKind.Certificate
+                card.Kind == GiftCardKind.Voucher
                     ? $"Baja del bono {card.Code}" : $"Aprovechamiento de la tarjeta {card.Code}",
-                PostingRules.GiftCardWriteOff(card.Kind == GiftCardKind.Certificate, card.ForfeitedAmount,
+                PostingRules.GiftCardWriteOff(card.Kind == GiftCardKind.Voucher, card.ForfeitedAmount,
                     card.CustomerId is { } customerId ? customers.GetValueOrDefault(customerId)?.DocumentNumber : null,
                     card.CustomerId is { } customerId2 ? customers.GetValueOrDefault(customerId2)?.Name : null, card.Code, accounts),
                 batch.GiftCardMovements.FirstOrDefault(m => m.GiftCardId == card.Id)?.UserId ?? Guid.Empty);
@@ -298,23 +299,23 @@ public sealed partial class LedgerService : ILedgerPoster
                 advance.UserId, Branch(advance.CashSessionId));
         }
         // Refunds are not posted here.
-        foreach (var used in batch.AdvanceApplications.Where(u => u.Use != AdvanceUse.Refund))
+        foreach (var used in batch.AdvanceApplications.Where(u => u.Use != AdvanceUse.Sale))
         {
             Post(LedgerSource.AdvanceApplication, used.Id, 0, When(used.OccurredUtc),
-                $"{used.AdvanceNumber} cruce", used.Use == AdvanceUse.Payroll
+                $"{used.AdvanceNumber} cruce", used.Use == AdvanceUse.SupplierAccount
                     ? $"Cruce del anticipo {used.AdvanceNumber} con lo que se le debe a {used.PartyName}"
                     : $"Cruce del anticipo {used.AdvanceNumber} con la cartera de {used.PartyName}",
-                PostingRules.AdvanceApplied(used.Use == AdvanceUse.Payroll, used.Amount, used.PartyDocument, used.PartyName, used.AdvanceNumber, accounts),
+                PostingRules.AdvanceApplied(used.Use == AdvanceUse.SupplierAccount, used.Amount, used.PartyDocument, used.PartyName, used.AdvanceNumber, accounts),
                 used.UserId);
         }
 
-        foreach (var entry in await StockEntriesAsync(batch.StockMovements, batch, accounts, ct))
+        foreach (var entry in await BuildEntriesForStockGroupsAsync(batch.StockMovements, batch, accounts, ct))
             Post(entry.Source, entry.Key, 0, When(entry.OccurredUtc), entry.Voucher, entry.Description,
                 entry.Lines, entry.UserId, entry.BranchId);
 
         // Parties are read only when some run is posted or voided, and are null otherwise.
         var payrollParties = batch.PayrollRuns.Count + batch.VoidedPayrollRuns.Count > 0
-            ? await PayrollPartiesAsync(batch.PayrollRuns.Concat(batch.VoidedPayrollRuns), ct) : null;
+            ? await LoadPayrollPartiesAsync(batch.PayrollRuns.Concat(batch.VoidedPayrollRuns), ct) : null;
         // A run is dated at the end of its period.
         foreach (var run in batch.PayrollRuns)
             Post(LedgerSource.Payroll, run.Id, 0, Open(run.To), run.Number,
@@ -330,7 +331,7 @@ public sealed partial class LedgerService : ILedgerPoster
 
         var payrollLineIds = batch.PayrollPayments.Concat(batch.VoidedPayrollPayments).Select(p => p.LineId).Distinct().ToList();
         var payrollLines = payrollLineIds.Count == 0 ? new Dictionary<Guid, PayrollRunLine>()
-            : (await store.ListAsync(store.Query<PayrollRunLine>().Where(l => payrollLineIds.Contains(l.Id)), ct))
+            : (await data.ListAsync(data.Query<PayrollRunLine>().Where(l => payrollLineIds.Contains(l.Id)), ct))
                 .ToDictionary(l => l.Id);
         foreach (var payment in batch.PayrollPayments)
             Post(LedgerSource.PayrollPayment, payment.Id, 0, When(payment.OccurredUtc), payment.Number,
@@ -344,11 +345,11 @@ public sealed partial class LedgerService : ILedgerPoster
 
         // Only earned and redeemed movements are posted. Every other kind is ignored.
         var loyaltySteps = batch.LoyaltyMovements
-            .Where(m => m.Kind == LoyaltyMovementKind.Earned || m.Kind == LoyaltyMovementKind.Redeemed).ToList();
+            .Where(m => m.Kind == LoyaltyMovementKind.Earn || m.Kind == LoyaltyMovementKind.Redeem).ToList();
         if (loyaltySteps.Count > 0)
         {
             var loyaltyCustomers = loyaltySteps.Select(m => m.CustomerId).Distinct().ToList();
-            var customer = (await store.ListAsync(store.Query<Customer>()
+            var customer = (await data.ListAsync(data.Query<Customer>()
                     .Where(c => loyaltyCustomers.Contains(c.Id)), ct))
                 .ToDictionary(c => c.Id);
             foreach (var step in loyaltySteps)
@@ -358,8 +359,8 @@ public sealed partial class LedgerService : ILedgerPoster
                 // LoyaltyPointValue. For example, -40 points at a value of 25 post 40 points for
                 // 1000.
                 var points = Math.Abs(step.Points);
-                var earned = step.Kind == LoyaltyMovementKind.Earned;
-                Post(LedgerSource.LoyaltyMovement, step.Id, 0, When(step.OccurredUtc),
+                var earned = step.Kind == LoyaltyMovementKind.Earn;
+                Post(LedgerSource.LoyaltyPoints, step.Id, 0, When(step.OccurredUtc),
                     $"PUNTOS {step.Document}",
                     earned
                         ? $"Puntos ganados por {person?.Name ?? "el cliente"} en {step.Document}"
@@ -371,20 +372,20 @@ public sealed partial class LedgerService : ILedgerPoster
         }
 
         foreach (var t in batch.TreasuryDocuments)
-            Post(LedgerSource.TreasuryDocument, t.Id, 0, When(t.OccurredUtc), t.Number,
+            Post(LedgerSource.Treasury, t.Id, 0, When(t.OccurredUtc), t.Number,
                 TreasuryDescription(t), PostingRules.Treasury(t, accounts), t.UserId,
                 Branch(t.CashSessionId));
         foreach (var t in batch.VoidedTreasuryDocuments.Where(t => t.VoidedUtc != null))
-            Post(LedgerSource.TreasuryDocument, t.Id, 1, When(t.VoidedUtc!.Value),
+            Post(LedgerSource.Treasury, t.Id, 1, When(t.VoidedUtc!.Value),
                 $"{t.Number} anulado", $"Anulación de {t.Number}: {t.VoidReason}",
                 PostingRules.Reverse(Lines(t.Id) ?? PostingRules.Treasury(t, accounts), "Anulación"),
                 t.VoidedById ?? t.UserId, PostedBranch(t.Id) ?? Branch(t.CashSessionId));
 
         foreach (var voided in batch.CashMovementVoids)
         {
-            // The batch is searched first, then the store.
+            // The batch is searched first, then the data.
             var movement = batch.CashMovements.FirstOrDefault(m => m.Id == voided.CashMovementId)
-                ?? await store.FirstOrDefaultAsync(store.Query<CashMovement>()
+                ?? await data.FirstOrDefaultAsync(data.Query<CashMovement>()
                     .Where(m => m.Id == voided.CashMovementId), ct);
             // A void whose movement is automatic, or is found neither in the batch nor in the
             // store, posts nothing.
@@ -406,12 +407,12 @@ public sealed partial class LedgerService : ILedgerPoster
             // skipped below, even after its original has been rebuilt.
             var (source, original) = voided.Kind switch
             {
-                VoidableDocument.Payments => (LedgerSource.SupplierPayment, Lines(voided.DocumentId)),
-                VoidableDocument.ManualDebts => (LedgerSource.ManualDebt, Lines(voided.DocumentId)),
-                VoidableDocument.CashReceipts => (LedgerSource.CashReceipt, Lines(voided.DocumentId)),
-                VoidableDocument.FiscalSales => (LedgerSource.FiscalSale, Lines(voided.DocumentId)),
-                VoidableDocument.FiscalPurchases => (LedgerSource.FiscalPurchase, Lines(voided.DocumentId)),
-                VoidableDocument.FiscalReturns => (LedgerSource.FiscalReturn, Lines(voided.DocumentId)),
+                VoidableDocument.SupplierPayment => (LedgerSource.SupplierPayment, Lines(voided.DocumentId)),
+                VoidableDocument.ManualDebt => (LedgerSource.ManualDebt, Lines(voided.DocumentId)),
+                VoidableDocument.CashReceipt => (LedgerSource.CashReceipt, Lines(voided.DocumentId)),
+                VoidableDocument.Adjustment => (LedgerSource.InventoryAdjustment, Lines(voided.DocumentId)),
+                VoidableDocument.Voucher => (LedgerSource.InventoryVoucher, Lines(voided.DocumentId)),
+                VoidableDocument.Production => (LedgerSource.Production, Lines(voided.DocumentId)),
                 _ => (default, Lines(voided.DocumentId)),
             };
             // When no posted lines are found, the original is rebuilt from the document so that it
@@ -424,5 +425,30 @@ public sealed partial class LedgerService : ILedgerPoster
                 PostingRules.Reverse(original, "Anulación"), voided.UserId,
                 PostedBranch(voided.DocumentId) ?? await VoidedBranchAsync(voided, ct));
         }
+        // The entry of a document is written once: a (source id, sequence) already in the journal
+        // or added by this batch is skipped.
+        void Post(LedgerSource source, Guid sourceId, int sequence, DateOnly date, string voucher,
+            string description, List<LedgerLine> lines, Guid userId, Guid? branchId = null)
+        {
+            if (lines.Count == 0 || !posted.Add((sourceId, sequence))) return;
+            var entry = new JournalEntry(date, clock.UtcNow, source, sourceId, sequence, voucher, description,
+                lines.Select(l => (l.Account, (string?)l.ThirdPartyId, (string?)l.ThirdPartyName, l.Detail, l.Debit, l.Credit)),
+                userId, branchId);
+            data.Add(entry);
+            if (sequence == 0) added[sourceId] = entry;
+        }
+
+        // A date inside the closed period posts on the first open day.
+        DateOnly Open(DateOnly date) => lck?.PostingDate(date) ?? date;
+        DateOnly When(DateTime utc) => Open(DateOnly.FromDateTime(clock.ToLocal(utc, business.TimeZoneId)));
+        List<LedgerLine>? Lines(Guid sourceId) => book.Reconstruir(sourceId);
+        Guid? PostedBranch(Guid sourceId) => book.Sucursal(sourceId);
+        List<LedgerLine> Support(CashMovement m) => book.LineasMovimiento(m);
+        Guid? Branch(Guid? sessionId) =>
+            sessionId is { } id && sessionBranches.TryGetValue(id, out var branch) ? branch : null;
+        List<LedgerLine> PayrollSupport(PayrollPayment p) =>
+            PostingRules.PayrollPayment(p.Method == Domain.Payroll.EmployeePayMethod.Cash, p.Amount,
+                payrollLines.GetValueOrDefault(p.LineId)?.DocumentNumber,
+                payrollLines.GetValueOrDefault(p.LineId)?.EmployeeName, p.Number, accounts);
     }
 }

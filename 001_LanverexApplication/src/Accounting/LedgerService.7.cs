@@ -1,10 +1,7 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Accounting.Descriptions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Authorization;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Payments;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Accounting;
@@ -26,22 +23,22 @@ public sealed partial class LedgerService : ILedgerPoster
         // Batch documents come before stored ones, so DistinctBy keeps the in-memory copy when
         // both exist. Without DistinctBy, ToDictionary would throw on the duplicate Id.
         var vouchers = batch.Vouchers
-            .Concat(await _store.ListAsync(_store.Query<InventoryVoucher>()
+            .Concat(await data.ListAsync(data.Query<InventoryVoucher>()
                 .Where(v => keys.Contains(v.Id)), ct))
             .DistinctBy(v => v.Id)
             .ToDictionary(v => v.Id);
         var adjustments = batch.Adjustments
-            .Concat(await _store.ListAsync(_store.Query<InventoryAdjustment>()
+            .Concat(await data.ListAsync(data.Query<InventoryAdjustment>()
                 .Where(x => keys.Contains(x.Id)), ct))
             .DistinctBy(x => x.Id)
             .ToDictionary(x => x.Id);
         var productions = batch.Productions
-            .Concat(await _store.ListAsync(_store.Query<ProductionBatch>()
+            .Concat(await data.ListAsync(data.Query<ProductionBatch>()
                 .Where(p => keys.Contains(p.Id)), ct))
             .DistinctBy(p => p.Id)
             .ToDictionary(p => p.Id);
         var warehouseIds = groups.Select(g => g.First().WarehouseId).Distinct().ToList();
-        var warehouseBranches = (await _store.ListAsync(_store.Query<Warehouse>()
+        var warehouseBranches = (await data.ListAsync(data.Query<Warehouse>()
             .Where(w => warehouseIds.Contains(w.Id)), ct))
             .ToDictionary(w => w.Id, w => w.BranchId);
 
@@ -67,25 +64,25 @@ public sealed partial class LedgerService : ILedgerPoster
             else if (vouchers.TryGetValue(g.Key, out var voucher))
             {
                 var (draw, contra) = PostingRules.VoucherContra(voucher.Concept, a);
-                var action = voucher.Direction == VoucherDirection.In ? "Ingreso" : "Egreso";
+                var action = voucher.Direction == Domain.Inventory.VoucherDirection.In ? "Ingreso" : "Egreso";
                 entries.Add(BuildEntry(first, g.Key,
-                    LedgerSource.InventoryMovement, $"{action} de mercancía {voucher.Number}{(voucher.Notes is null ? "" : $": {voucher.Notes}")}",
+                    LedgerSource.InventoryVoucher, $"{action} de mercancía {voucher.Number}{(voucher.Notes is null ? "" : $": {voucher.Notes}")}",
                     PostingRules.InventoryMovement(inAmount, outAmount, draw, contra, $"{action} {voucher.Number}", $"{action} {voucher.Number}", a)));
             }
-            else if (first.Type == MovementType.InitialBalance)
+            else if (first.Type == MovementType.Initial)
                 entries.Add(BuildEntry(first, g.Key,
-                    LedgerSource.InitialInventory, "Inventario inicial", PostingRules.InventoryMovement(inAmount, outAmount, a.ManualDebtOffset, a.ManualDebtOffset,
+                    LedgerSource.InitialStock, "Inventario inicial", PostingRules.InventoryMovement(inAmount, outAmount, a.ManualDebtOffset, a.ManualDebtOffset,
                     "Inventario inicial", "Inventario inicial", a)));
             else // adjustments / counts
             {
                 // A count or missing adjustment gives null here, so the contra falls back to
                 // InventoryLoss and no notes are added.
                 var reason = adjustments.GetValueOrDefault(g.Key);
-                var contra = reason is { Reason: AdjustmentReason.InternalUse }
+                var contra = reason is { Reason: AdjustmentReason.InternalConsumption }
                     ? a.InternalUse
                     : a.InventoryLoss;
                 // One Count movement is enough to describe the whole group as a physical count.
-                var isCount = g.Any(m => m.Type == MovementType.Count);
+                var isCount = g.Any(m => m.Type == MovementType.PhysicalCount);
                 entries.Add(BuildEntry(first, g.Key,
                     LedgerSource.InventoryAdjustment, isCount ? $"Conteo físico {number}" : $"Ajuste de inventario {number}{(reason?.Notes is null ? "" : $": {reason.Notes}")}",
                     PostingRules.InventoryMovement(inAmount, outAmount, a.InventorySurplus, contra,
@@ -94,5 +91,11 @@ public sealed partial class LedgerService : ILedgerPoster
             }
         }
         return entries;
+
+        // The entry of one document's movements: dated and numbered by its first movement, in the
+        // branch of its warehouse.
+        StockEntry BuildEntry(StockMovement first, Guid key, LedgerSource source, string description, List<LedgerLine> lines) =>
+            new(source, key, first.OccurredUtc, first.DocumentNumber, description, lines, first.UserId,
+                warehouseBranches.TryGetValue(first.WarehouseId, out var branch) ? branch : null);
     }
 }

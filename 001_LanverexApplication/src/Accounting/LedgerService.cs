@@ -19,9 +19,6 @@ public sealed partial class LedgerService : ILedgerPoster
     private readonly IUnitOfWork uow;
     private readonly IAuditLog audit;
 
-    public static readonly MovementType[] StockTypes =
-        [MovementType.Purchase, MovementType.Sale, MovementType.Return, MovementType.SaleReversal];
-
     public LedgerService(IDataStore data, IClock clock, ReferenceData reference, IUnitOfWork uow, IAuditLog audit)
     {
         this.data = data;
@@ -33,9 +30,9 @@ public sealed partial class LedgerService : ILedgerPoster
 
     private static string TreasuryDescription(TreasuryDocument d) => d.Kind switch
     {
-        TreasuryKind.WithholdingCertificate =>
+        TreasuryKind.RetentionSuffered =>
             "Retenciones que practicó " + d.PartyName + (d.Reference is not null ? " (" + d.Reference + ")" : ""),
-        TreasuryKind.TerminalSettlement => "Consignación del datáfono de " + d.PartyName,
+        TreasuryKind.CardSettlement => "Consignación del datáfono de " + d.PartyName,
         _ => "Pago de obligaciones a " + d.PartyName,
     };
 
@@ -58,9 +55,9 @@ public sealed partial class LedgerService : ILedgerPoster
                     .Where(s => sessions.Contains(s.Id))
                     .Select(s => s.BranchId), ct);
             }
-            case VoidableDocument.SaleInvoice:
-            case VoidableDocument.SaleReturn:
-            case VoidableDocument.PurchaseInvoice:
+            case VoidableDocument.Adjustment:
+            case VoidableDocument.Voucher:
+            case VoidableDocument.Production:
             {
                 // Sale, return and purchase documents reach their branch through the warehouse of
                 // their stock movements. This is null when none match.
@@ -74,6 +71,27 @@ public sealed partial class LedgerService : ILedgerPoster
             default:
                 return null;
         }
+    }
+
+    /// <summary>
+    /// The entry of a voided document rebuilt from the document itself, for one whose entry is not
+    /// in the journal. Null for a kind that has no rule of its own or a document not found.
+    /// </summary>
+    private async Task<List<LedgerLine>?> BuildOriginalAsync(DocumentVoid v, AccountingAccountsDto a, CancellationToken ct)
+    {
+        if (v.Kind == VoidableDocument.SupplierPayment && await data.FindAsync<SupplierPayment>(v.DocumentId, ct) is { } p)
+        {
+            var supplier = await data.FindAsync<Supplier>(p.SupplierId, ct);
+            return PostingRules.SupplierPayment(p.Method, p.Amount, supplier?.TaxId, supplier?.Name, p.Number, a);
+        }
+        if (v.Kind == VoidableDocument.ManualDebt && await data.FindAsync<ManualDebt>(v.DocumentId, ct) is { } d)
+            return PostingRules.ManualDebt(d.Side == ManualDebtSide.Receivable, d.Amount, null, d.PartyName, d.Number, a);
+        if (v.Kind == VoidableDocument.CashReceipt && await data.FindAsync<CashReceipt>(v.DocumentId, ct) is { } r)
+        {
+            var customer = r.CustomerId is { } id ? await data.FindAsync<Domain.Customers.Customer>(id, ct) : null;
+            return PostingRules.CustomerPayment(r.Method, r.Amount, customer?.DocumentNumber, customer?.Name, r.Number, a, r.Purpose, r.TargetNumber);
+        }
+        return null;
     }
 
     /// <summary>

@@ -171,7 +171,7 @@ public static class PostingRules
     public static List<LedgerLine> PurchaseReturn(PurchaseReturn r, AccountingAccountsDto a,
         (decimal source, decimal vat, decimal ica)? retentions = null)
     {
-        var tag = r.Kind switch { PurchaseReturnKind.Cancellation => $"Anulación de {r.PurchaseNumber}", PurchaseReturnKind.CreditNote => $"Nota crédito {r.SupplierCreditNote}", _ => $"Devolución de {r.PurchaseNumber}" };
+        var tag = r.Kind switch { PurchaseReturnKind.Annulment => $"Anulación de {r.PurchaseNumber}", PurchaseReturnKind.CreditNote => $"Nota crédito {r.SupplierCreditNote}", _ => $"Devolución de {r.PurchaseNumber}" };
         // With VatAsCost nothing is taken out of VatDeductible. The tax then stays inside the
         // amount credited to Inventory or SupplierDiscounts.
         var vat = r.VatAsCost ? 0 : r.TaxTotal;
@@ -180,7 +180,7 @@ public static class PostingRules
         var (dest, detail) = r.Settlement switch
         {
             PurchaseReturnSettlement.Cash => (a.Cash, "devuelto en efectivo"),
-            PurchaseReturnSettlement.Banks => (a.Banks, "devuelto por transferencia"),
+            PurchaseReturnSettlement.Transfer => (a.Banks, "devuelto por transferencia"),
             _ => (a.Suppliers, "abono a la cuenta del proveedor"),
         };
         l.Add(dest, $"{tag} · {detail}", r.Total, debit: true);
@@ -244,14 +244,14 @@ public static class PostingRules
 
     /// <summary>Lo que entra de un cliente: al crédito, al apartado, a una tarjeta regalo
     /// o a los anticipos. Los anticipos son un pasivo que se cruza después en una factura.</summary>
-    public static List<LedgerLine> CustomerPayment(PaymentMethod method, decimal amount, string? customerId, string? customerName, string number, AccountingAccountsDto a, ReceiptPurpose purpose = ReceiptPurpose.Credit, string? target = null)
+    public static List<LedgerLine> CustomerPayment(PaymentMethod method, decimal amount, string? customerId, string? customerName, string number, AccountingAccountsDto a, ReceiptPurpose purpose = ReceiptPurpose.CreditPayment, string? target = null)
     {
         var l = new Builder(customerId, customerName);
         var (dest, detail) = purpose switch
         {
-            ReceiptPurpose.Layaway => (a.LayawayAdvances, $"Abono {number} al apartado {target}"),
-            ReceiptPurpose.GiftCardPurchase => (a.GiftCards, $"Tarjeta regalo {target} ({number})"),
-            ReceiptPurpose.Advance => (a.CustomerAdvances, $"Anticipo {target} ({number})"),
+            ReceiptPurpose.LayawayPayment => (a.LayawayAdvances, $"Abono {number} al apartado {target}"),
+            ReceiptPurpose.GiftCardSale => (a.GiftCards, $"Tarjeta regalo {target} ({number})"),
+            ReceiptPurpose.CustomerAdvance => (a.CustomerAdvances, $"Anticipo {target} ({number})"),
             _ => (a.CustomerCredit, $"Abono {number}"),
         };
         l.Add(PaymentAccount(method, a), detail, amount, debit: true);
@@ -365,8 +365,8 @@ public static class PostingRules
         foreach (var line in d.Lines) l.Add(line.Account, $"{d.Number} · {line.Detail}", line.Amount, debit: true);
         var (account, concept) = d.Kind switch
         {
-            TreasuryKind.Deduction => (a.CustomerCredit, "retenciones que descuenta el cliente"),
-            TreasuryKind.Card => (a.CardClearing, "tarjetas liquidadas por el datáfono"),
+            TreasuryKind.RetentionSuffered => (a.CustomerCredit, "retenciones que descuenta el cliente"),
+            TreasuryKind.CardSettlement => (a.CardClearing, "tarjetas liquidadas por el datáfono"),
             _ when d.Method == PaymentMethod.Cash => (a.Cash, "pago en efectivo"),
             _ => (a.Banks, "pago desde el banco"),
         };
@@ -406,12 +406,12 @@ public static class PostingRules
     /// <summary>Las contrapartidas de un movimiento de inventario según su concepto: el
     /// préstamo sale y vuelve por la misma cuenta; el consumo interno y la promoción
     /// tienen la suya.</summary>
-    public static (string Contra, string Against) VoucherContra(VoucherConcept concept, AccountingAccountsDto a) => concept switch
+    public static (string Contra, string Against) VoucherContra(Domain.Inventory.VoucherConcept concept, AccountingAccountsDto a) => concept switch
     {
-        VoucherConcept.GiftCardWriteOff => (a.ManualDebtOffset, a.InventoryLoss),
-        VoucherConcept.Loan or VoucherConcept.LoanReturn => (a.LentGoods, a.LentGoods),
-        VoucherConcept.Surplus => (a.InventorySurplus, a.InternalUse),
-        VoucherConcept.Promotion => (a.InventorySurplus, a.Promotions),
+        Domain.Inventory.VoucherConcept.OpeningBalance => (a.ManualDebtOffset, a.InventoryLoss),
+        Domain.Inventory.VoucherConcept.Loan or Domain.Inventory.VoucherConcept.LoanReturned => (a.LentGoods, a.LentGoods),
+        Domain.Inventory.VoucherConcept.InternalConsumption => (a.InventorySurplus, a.InternalUse),
+        Domain.Inventory.VoucherConcept.Sample => (a.InventorySurplus, a.Promotions),
         _ => (a.InventorySurplus, a.InventoryLoss),
     };
 
@@ -464,22 +464,23 @@ public static class PostingRules
     /// la línea.</summary>
     private static (string Account, string Detail) PayrollAccount(PayrollConcept c, AccountingAccountsDto a) => c switch
     {
-        PayrollConcept.Salary or PayrollConcept.PaidLeave or PayrollConcept.Retroactive => (a.PayrollSalaries, "Salario"),
+        PayrollConcept.Basic or PayrollConcept.PaidLeave => (a.PayrollSalaries, "Salario"),
         PayrollConcept.Transport => (a.PayrollTransport, "Auxilio de transporte"),
-        >= PayrollConcept.OvertimeDay and <= PayrollConcept.Surcharge => (a.PayrollOvertime, "Horas extras y recargos"),
-        >= PayrollConcept.SickLeaveDay and <= PayrollConcept.MaternityLeaveDay => (a.PayrollSickLeave, "Incapacidades y licencias"),
+        PayrollConcept.ExtraDay or PayrollConcept.ExtraNight or PayrollConcept.NightSurcharge or PayrollConcept.SundaySurcharge
+            or PayrollConcept.SundayExtraDay or PayrollConcept.SundayExtraNight or PayrollConcept.SundayNightSurcharge => (a.PayrollOvertime, "Horas extras y recargos"),
+        >= PayrollConcept.SickLeave and <= PayrollConcept.Paternity => (a.PayrollSickLeave, "Incapacidades y licencias"),
         PayrollConcept.Commission => (a.PayrollCommissions, "Comisiones"),
-        PayrollConcept.Bonus or PayrollConcept.NonSalaryBonus => (a.PayrollBonuses, "Bonificaciones"),
-        PayrollConcept.VacationEnjoyed or PayrollConcept.VacationPayment => (a.PayrollVacationPayable, "Vacaciones"),
+        PayrollConcept.SalaryBonus or PayrollConcept.NonSalaryBonus => (a.PayrollBonuses, "Bonificaciones"),
+        PayrollConcept.Vacation or PayrollConcept.VacationCompensated => (a.PayrollVacationPayable, "Vacaciones"),
         PayrollConcept.Premium => (a.PayrollPremiumPayable, "Prima de servicios"),
         PayrollConcept.Severance => (a.PayrollSeverancePayable, "Cesantías"),
         PayrollConcept.SeveranceInterest => (a.PayrollInterestPayable, "Intereses sobre cesantías"),
-        PayrollConcept.Severance_Indemnity => (a.PayrollIndemnity, "Indemnización"),
-        PayrollConcept.HealthContribution => (a.PayrollHealthPayable, "Salud del empleado"),
-        PayrollConcept.PensionContribution or PayrollConcept.PensionSolidarityFund or PayrollConcept.PensionSubsistenceFund => (a.PayrollPensionPayable, "Pensión del empleado"),
+        PayrollConcept.Indemnity => (a.PayrollIndemnity, "Indemnización"),
+        PayrollConcept.Health => (a.PayrollHealthPayable, "Salud del empleado"),
+        PayrollConcept.Pension or PayrollConcept.Solidarity => (a.PayrollPensionPayable, "Pensión del empleado"),
         PayrollConcept.Withholding => (a.PayrollWithholding, "Retención en la fuente"),
-        PayrollConcept.AdvanceDeduction => (a.PayrollAdvances, "Descuento de anticipo"),
-        PayrollConcept.LoanInstallment => (a.PayrollLoans, "Cuota de préstamo"),
+        PayrollConcept.Advance => (a.PayrollAdvances, "Descuento de anticipo"),
+        PayrollConcept.Loan => (a.PayrollLoans, "Cuota de préstamo"),
         _ when PayrollConcepts.IsDeduction(c) => (a.PayrollOtherDeductions, "Otros descuentos"),
         _ => (a.PayrollSalaries, "Otros devengados"),
     };
@@ -506,7 +507,7 @@ public static class PostingRules
         PaymentMethod.Transfer => a.Banks,
         PaymentMethod.Credit => a.CustomerCredit,
         PaymentMethod.GiftCard or PaymentMethod.Voucher => a.GiftCards,
-        PaymentMethod.HouseCredit => a.StoreCredit,
+        PaymentMethod.StoreCredit => a.StoreCredit,
         PaymentMethod.Advance => a.CustomerAdvances,
         PaymentMethod.LoyaltyPoints => a.LoyaltyPoints,
         _ => a.OtherPayments,

@@ -31,7 +31,7 @@ public sealed record PurchaseFigures(
         : !OnCredit && Payable > 0m
             ? new[] { new PurchasePayment(PaidWith, Payable) }
             : Array.Empty<PurchasePayment>())
-        .Where(p => p.Method != PaymentMethod.BankTransfer && p.Amount != 0m).ToList();
+        .Where(p => p.Method != PaymentMethod.Transfer && p.Amount != 0m).ToList();
 
     /// <summary>
     /// Bank transfers and zero amounts are left out of Paid, so they remain owed. A payable of 1000
@@ -53,9 +53,9 @@ public sealed record PurchaseFigures(
     /// </summary>
     public static PurchaseFigures Of(Domain.Inventory.PurchaseEntry p) => new(
         p.Payable != 0m ? p.Payable : p.Total,
-        p.Retentions.Where(r => r.Kind == RetentionType.Source).Sum(r => r.Amount),
-        p.Retentions.Where(r => r.Kind == RetentionType.Vat).Sum(r => r.Amount),
-        p.Retentions.Where(r => r.Kind == RetentionType.Ica).Sum(r => r.Amount),
+        p.Retentions.Where(r => r.Kind == (int)RetentionType.Source).Sum(r => r.Amount),
+        p.Retentions.Where(r => r.Kind == (int)RetentionType.Vat).Sum(r => r.Amount),
+        p.Retentions.Where(r => r.Kind == (int)RetentionType.Ica).Sum(r => r.Amount),
         p.VatAsCost ? 0m : p.TaxTotal,
         p.OnCredit,
         p.SupplierName,

@@ -86,7 +86,7 @@ public sealed partial class PayrollElectronicService
             // Only Full documents count towards coverage, whatever their status. A month with
             // every document rejected still raises no missing-filing warning, only the rejected
             // one.
-            System.Collections.Generic.List<Lanverex.Domain.Payroll.PayrollElectronicDocument> month = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(docs, d => d.Year == g.Key.Year && d.Month == g.Key.Month && d.Kind == Lanverex.Domain.Payroll.PayrollDocumentKind.Full));
+            System.Collections.Generic.List<Lanverex.Domain.Payroll.PayrollElectronicDocument> month = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(docs, d => d.Year == g.Key.Year && d.Month == g.Key.Month && d.Kind == Lanverex.Domain.Payroll.PayrollDocumentKind.Individual));
             return new Lanverex.Contracts.PayrollMonthStatusDto(g.Key.Year, g.Key.Month, employees, month.Count, System.Linq.Enumerable.Count(month, d => d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Accepted), Deadline(g.Key.Year, g.Key.Month));
         }));
 
@@ -113,13 +113,13 @@ public sealed partial class PayrollElectronicService
 
         // With no e-invoice settings, the simulator is the provider.
         Lanverex.Domain.Fiscal.FiscalProvider kind = einvoice?.Provider ?? Lanverex.Domain.Fiscal.FiscalProvider.Simulator;
-        return new Lanverex.Contracts.PayrollElectronicStatusDto(settings?.ElectronicEnabled == true, true, ProviderName(kind), System.Linq.Enumerable.Count(docs, d => d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Pending || d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Received), System.Linq.Enumerable.Count(docs, d => d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Rejected), warnings, months);
+        return new Lanverex.Contracts.PayrollElectronicStatusDto(settings?.ElectronicEnabled == true, true, ProviderName(kind), System.Linq.Enumerable.Count(docs, d => d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Pending || d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Sent), System.Linq.Enumerable.Count(docs, d => d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Rejected), warnings, months);
     }
 
     private static string ProviderName(Lanverex.Domain.Fiscal.FiscalProvider p) => p switch
     {
         Lanverex.Domain.Fiscal.FiscalProvider.Taxxa => "Taxxa",
-        Lanverex.Domain.Fiscal.FiscalProvider.TaxxaSandbox => "Taxxa (demostración)",
+        Lanverex.Domain.Fiscal.FiscalProvider.TaxxaDemo => "Taxxa (demostración)",
         _ => "Simulador",
     };
 
@@ -149,9 +149,9 @@ public sealed partial class PayrollElectronicService
 
         // Periodic runs without a second-half run mean the month is still open. A month with no
         // periodic runs at all is allowed through.
-        if (!System.Linq.Enumerable.Any(runs, x => x.Kind == Lanverex.Domain.Payroll.PayrollRunKind.Periodic && x.Half == 2))
+        if (!System.Linq.Enumerable.Any(runs, x => x.Kind == Lanverex.Domain.Payroll.PayrollRunKind.Regular && x.Half == 2))
         {
-            if (System.Linq.Enumerable.Any(runs, x => x.Kind == Lanverex.Domain.Payroll.PayrollRunKind.Periodic))
+            if (System.Linq.Enumerable.Any(runs, x => x.Kind == Lanverex.Domain.Payroll.PayrollRunKind.Regular))
             {
                 throw AppException.Conflict("payroll_e.month_open", "Apruebe primero la nómina de fin de mes: la nómina electrónica reúne el mes completo.");
             }
@@ -176,7 +176,7 @@ public sealed partial class PayrollElectronicService
                 if (document == null)
                 {
                     (string prefix, long consecutive) = settings.TakeNumber(false);
-                    _data.Add(new Lanverex.Domain.Payroll.PayrollElectronicDocument(employee.Key, System.Linq.Enumerable.First(employee).EmployeeName, r.Year, r.Month, Lanverex.Domain.Payroll.PayrollDocumentKind.Full, null, null, prefix, consecutive, (Lanverex.Domain.Fiscal.FiscalEnvironment)settings.ElectronicEnvironment, provider, earnings, deductions, _clock.UtcNow));
+                    _data.Add(new Lanverex.Domain.Payroll.PayrollElectronicDocument(employee.Key, System.Linq.Enumerable.First(employee).EmployeeName, r.Year, r.Month, Lanverex.Domain.Payroll.PayrollDocumentKind.Individual, null, null, prefix, consecutive, (Lanverex.Domain.Fiscal.FiscalEnvironment)settings.ElectronicEnvironment, provider, earnings, deductions, _clock.UtcNow));
                 }
                 else if (document.Earnings != earnings || document.Deductions != deductions)
                 {
@@ -258,7 +258,7 @@ public sealed partial class PayrollElectronicService
             System.Collections.Generic.List<Lanverex.Domain.Payroll.PayrollRunLine> lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(await MonthRunsAsync(original.Year, original.Month, ct), x => x.Lines), l => l.EmployeeId == original.EmployeeId));
             bool delete = r.Type == Lanverex.Contracts.PayrollAdjustment.Delete;
             (string prefix, long consecutive) = settings.TakeNumber(true);
-            Lanverex.Domain.Payroll.PayrollElectronicDocument document = new Lanverex.Domain.Payroll.PayrollElectronicDocument(original.EmployeeId, original.EmployeeName, original.Year, original.Month, Lanverex.Domain.Payroll.PayrollDocumentKind.Adjustment, r.Type, original.Id, prefix, consecutive, original.Environment, original.Provider, delete ? decimal.Zero : System.Linq.Enumerable.Sum(lines, l => l.Earnings), delete ? decimal.Zero : System.Linq.Enumerable.Sum(lines, l => l.Deductions), _clock.UtcNow);
+            Lanverex.Domain.Payroll.PayrollElectronicDocument document = new Lanverex.Domain.Payroll.PayrollElectronicDocument(original.EmployeeId, original.EmployeeName, original.Year, original.Month, Lanverex.Domain.Payroll.PayrollDocumentKind.Adjustment, (Lanverex.Domain.Payroll.PayrollAdjustmentType)r.Type, original.Id, prefix, consecutive, original.Environment, original.Provider, delete ? decimal.Zero : System.Linq.Enumerable.Sum(lines, l => l.Earnings), delete ? decimal.Zero : System.Linq.Enumerable.Sum(lines, l => l.Deductions), _clock.UtcNow);
             _data.Add(document);
             _audit.Add(new Lanverex.Domain.Auditing.AuditEntry(_clock.UtcNow, "payroll.electronic_adjust", actor.UserId, null, actor.Terminal, $"{document.Number} {(delete ? "elimina" : "reemplaza")} {original.Number} ({original.EmployeeName})", null));
             await _uow.SaveChangesAsync(ct);
@@ -293,7 +293,7 @@ public sealed partial class PayrollElectronicService
         System.DateTime now = _clock.UtcNow;
         // A document is due when it is Pending or Received, its next attempt time has passed, and
         // no live lease holds it.
-        System.Collections.Generic.List<System.Guid> due = await _data.ListAsync(_data.Query<Lanverex.Domain.Payroll.PayrollElectronicDocument>().Where(d => (d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Pending || d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Received) && d.NextAttemptUtc <= now && (d.SendingUntilUtc == null || d.SendingUntilUtc <= now)).OrderBy(d => d.NextAttemptUtc).Select(d => d.Id).Take(take), ct);
+        System.Collections.Generic.List<System.Guid> due = await _data.ListAsync(_data.Query<Lanverex.Domain.Payroll.PayrollElectronicDocument>().Where(d => (d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Pending || d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Sent) && d.NextAttemptUtc <= now && (d.SendingUntilUtc == null || d.SendingUntilUtc <= now)).OrderBy(d => d.NextAttemptUtc).Select(d => d.Id).Take(take), ct);
         foreach (System.Guid docId in due)
         {
             await TransmitAsync(docId, ct);
@@ -350,7 +350,7 @@ public sealed partial class PayrollElectronicService
             IPayrollProvider provider = Provider(doc.Provider);
             // A document the provider has already received is polled for its status instead of
             // being submitted a second time.
-            result = await (doc.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Received ? provider.GetStatusAsync(data, Credentials(einvoice, doc.Environment), timeout.Token) : provider.SubmitAsync(data, Credentials(einvoice, doc.Environment), timeout.Token));
+            result = await (doc.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Sent ? provider.GetStatusAsync(data, Credentials(einvoice, doc.Environment), timeout.Token) : provider.SubmitAsync(data, Credentials(einvoice, doc.Environment), timeout.Token));
         }
         catch (AppException ex)
         {
@@ -459,11 +459,16 @@ public sealed partial class PayrollElectronicService
 
         // The department code is the first two characters of the employee's town code, so "ABCDE"
         // gives "AB". Without a town code, both codes come from the business profile.
-        PayrollWorkerData worker = new PayrollWorkerData(employee.DocumentType, employee.DocumentNumber, employee.FirstName, employee.LastName, employee.Contract == Lanverex.Domain.Payroll.ContractType.Apprenticeship ? "12" : employee.Contract == Lanverex.Domain.Payroll.ContractType.ProfessionalPractice ? "23" : "01", "00", employee.HighRiskPension, employee.IntegralSalary, employee.Contract switch { Lanverex.Domain.Payroll.ContractType.Fixed => 1, Lanverex.Domain.Payroll.ContractType.Indefinite => 2, Lanverex.Domain.Payroll.ContractType.Task => 3, Lanverex.Domain.Payroll.ContractType.Apprenticeship => 4, _ => 5 }, employee.Salary, employee.Address, employee.TownCode?.Length >= 2 ? employee.TownCode[..2] : business.DepartmentCode, employee.TownCode ?? business.TownCode, employee.Email, employee.Bank, employee.AccountType == Lanverex.Domain.Payroll.BankAccountType.Checking ? "Corriente" : "Ahorros", employee.AccountNumber);
+        PayrollWorkerData worker = new PayrollWorkerData(employee.DocumentType, employee.DocumentNumber, employee.FirstName, employee.LastName, employee.Contract == Lanverex.Domain.Payroll.ContractType.Apprenticeship ? "12" : employee.Contract == Lanverex.Domain.Payroll.ContractType.Internship ? "23" : "01", "00", employee.HighRiskPension, employee.IntegralSalary, employee.Contract switch { Lanverex.Domain.Payroll.ContractType.FixedTerm => 1, Lanverex.Domain.Payroll.ContractType.Indefinite => 2, Lanverex.Domain.Payroll.ContractType.WorkOrLabor => 3, Lanverex.Domain.Payroll.ContractType.Apprenticeship => 4, _ => 5 }, employee.Salary, employee.Address, employee.TownCode?.Length >= 2 ? employee.TownCode[..2] : business.DepartmentCode, employee.TownCode ?? business.TownCode, employee.Email, employee.Bank, employee.AccountType == Lanverex.Domain.Payroll.BankAccountType.Checking ? "Corriente" : "Ahorros", employee.AccountNumber);
         // Days add up only periodic-run lines and are capped at 30. For example, halves of 15 and
         // 16 days report 30. A delete adjustment reports zero days.
-        return new PayrollDocumentData(doc.Kind, doc.Adjustment, doc.Prefix, doc.Consecutive, doc.Number, _clock.ToLocal(doc.CreatedUtc, business.TimeZoneId), doc.Environment, settings?.TestSetId, new PayrollEmployerData(business.Name, nit, Lanverex.Domain.Common.TaxIds.CheckDigit(nit).ToString(), business.Address, business.DepartmentCode, business.TownCode, business.CountryCode), worker, from, to, employee.HireDate, employee.TerminationDate, delete ? decimal.Zero : System.Math.Min(30, System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(lines, l => System.Linq.Enumerable.First(runs, r => r.Id == l.RunId).Kind == Lanverex.Domain.Payroll.PayrollRunKind.Periodic), l => l.Days)), paid, employee.PayMethod == Lanverex.Domain.Payroll.EmployeePayMethod.Cash ? "10" : "47", System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(concepts, c => !Lanverex.Domain.Payroll.PayrollConcepts.IsDeduction(c.Concept))), System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(concepts, c => Lanverex.Domain.Payroll.PayrollConcepts.IsDeduction(c.Concept))), doc.Earnings, doc.Deductions, doc.Net, adjusted);
+        return new PayrollDocumentData(doc.Kind, doc.Adjustment, doc.Prefix, doc.Consecutive, doc.Number, _clock.ToLocal(doc.CreatedUtc, business.TimeZoneId), doc.Environment, settings?.TestSetId, new PayrollEmployerData(business.Name, nit, Lanverex.Domain.Common.TaxIds.CheckDigit(nit).ToString(), business.Address, business.DepartmentCode, business.TownCode, business.CountryCode), worker, from, to, employee.HireDate, employee.TerminationDate, delete ? decimal.Zero : System.Math.Min(30, System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(lines, l => System.Linq.Enumerable.First(runs, r => r.Id == l.RunId).Kind == Lanverex.Domain.Payroll.PayrollRunKind.Regular), l => l.Days)), paid, employee.PayMethod == Lanverex.Domain.Payroll.EmployeePayMethod.Cash ? "10" : "47", System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(concepts, c => !Lanverex.Domain.Payroll.PayrollConcepts.IsDeduction(c.Concept))), System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(concepts, c => Lanverex.Domain.Payroll.PayrollConcepts.IsDeduction(c.Concept))), doc.Earnings, doc.Deductions, doc.Net, adjusted);
     }
+
+    private static Lanverex.Contracts.PayrollElectronicDocDto ToDto(Lanverex.Domain.Payroll.PayrollElectronicDocument d) => new(
+        d.Id, d.Number, (Lanverex.Contracts.PayrollDocType)d.Kind, (Lanverex.Contracts.PayrollAdjustment?)d.Adjustment, d.EmployeeId,
+        d.EmployeeName, d.Year, d.Month, d.Earnings, d.Deductions, d.Net, (Lanverex.Contracts.EDocStatus)d.Status, d.Cune,
+        d.Attempts, d.LastError, d.CreatedUtc, d.AcceptedUtc, d.SupersededById != null);
 
     /// <summary>
     /// Only incapacity and leave concepts have a matching novelty kind. Every other concept gets
@@ -471,12 +476,11 @@ public sealed partial class PayrollElectronicService
     /// </summary>
     internal static Lanverex.Domain.Payroll.NoveltyKind? ToNovelty(Lanverex.Domain.Payroll.PayrollConcept c) => c switch
     {
-        Lanverex.Domain.Payroll.PayrollConcept.IncapacityCommon => Lanverex.Domain.Payroll.NoveltyKind.IncapacityCommon,
-        Lanverex.Domain.Payroll.PayrollConcept.IncapacityLaw => Lanverex.Domain.Payroll.NoveltyKind.IncapacityLaw,
-        Lanverex.Domain.Payroll.PayrollConcept.IncapacityLaboral => Lanverex.Domain.Payroll.NoveltyKind.IncapacityLaboral,
-        Lanverex.Domain.Payroll.PayrollConcept.MaternityLeave => Lanverex.Domain.Payroll.NoveltyKind.MaternityLeave,
-        Lanverex.Domain.Payroll.PayrollConcept.PaternityLeave => Lanverex.Domain.Payroll.NoveltyKind.PaternityLeave,
-        Lanverex.Domain.Payroll.PayrollConcept.Leave => Lanverex.Domain.Payroll.NoveltyKind.Leave,
+        Lanverex.Domain.Payroll.PayrollConcept.SickLeave => Lanverex.Domain.Payroll.NoveltyKind.SickLeave,
+        Lanverex.Domain.Payroll.PayrollConcept.WorkAccident => Lanverex.Domain.Payroll.NoveltyKind.WorkAccident,
+        Lanverex.Domain.Payroll.PayrollConcept.Maternity => Lanverex.Domain.Payroll.NoveltyKind.Maternity,
+        Lanverex.Domain.Payroll.PayrollConcept.Paternity => Lanverex.Domain.Payroll.NoveltyKind.Paternity,
+        Lanverex.Domain.Payroll.PayrollConcept.PaidLeave => Lanverex.Domain.Payroll.NoveltyKind.PaidLeave,
         _ => null,
     };
 }
