@@ -135,6 +135,16 @@ public sealed partial class LanverexDbContext : DbContext
             ("SupplierTaxId", "proveedor_nit"), ("InvoiceReference", "factura_referencia"));
         Named<PhysicalCount>(b, "inventario_conteo", ("WarehouseId", "bodega_id"), ("Status", "estado"));
         Named<CashSession>(b, "caja_turno", ("RegisterId", "caja_id"), ("Status", "estado"));
+        Named<PayrollRun>(b, "nomina_liquidacion", ("Kind", "tipo"), ("Year", "anio"), ("Month", "mes"), ("Half", "quincena"),
+            ("Status", "estado"));
+        Named<PayrollPayment>(b, "nomina_pago", ("LineId", "linea_id"), ("VoidedUtc", "anulado_utc"));
+
+        // The unique indexes whose violation DatabaseErrors explains: one open session per register, one approved
+        // payroll per period, one live payment per payroll line, a supplier's invoice in one purchase.
+        b.Entity<CashSession>().HasIndex(x => new { x.RegisterId, x.Status }).IsUnique().HasFilter("estado = 1");
+        b.Entity<PayrollRun>().HasIndex(x => new { x.Kind, x.Year, x.Month, x.Half }).IsUnique().HasFilter("estado = 1");
+        b.Entity<PayrollPayment>().HasIndex(x => x.LineId).IsUnique().HasFilter("anulado_utc IS NULL");
+        b.Entity<PurchaseEntry>().HasIndex(x => new { x.SupplierId, x.InvoiceReference }).IsUnique();
     }
 
     /// <summary>Las partes de cada documento que no son entidades: su llave es la del documento y su número de línea.</summary>
@@ -156,6 +166,10 @@ public sealed partial class LanverexDbContext : DbContext
         b.Entity<CashSessionDenomination>().HasKey(x => new { x.CashSessionId, x.Currency, x.Value });
         b.Entity<ProductBarcode>().HasKey(x => new { x.ProductId, x.Code });
         b.Entity<RolePermission>().HasKey(x => new { x.RoleId, x.Permission });
+        // Records whose key is what they record: one void per movement, one use per authorization, one run per key.
+        b.Entity<CashMovementVoid>().HasKey(x => x.CashMovementId);
+        b.Entity<ConsumedAuthorization>().HasKey(x => x.AuthorizationId);
+        b.Entity<OperationRecord>().HasKey(x => x.Key);
     }
 
     private static void Named<T>(ModelBuilder b, string table, params (string Property, string Column)[] columns) where T : class
