@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Lanverex.Application.Reporting;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,16 +1,11 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Options;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Cost;
 using Lanverex.Domain.Fiscal;
-using Lanverex.Domain.Products;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Stock;
-using Lanverex.Domain.Tenants;
 using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
@@ -21,11 +16,11 @@ public sealed partial class PosService
 
     public async Task<PagedResult<SaleSummaryDto>> ListSalesAsync(Actor actor, SalesQuery query, CancellationToken ct)
     {
-        var business = await catalog.BusinessAsync(ct);
-        var sales = store.ReadOnly<Sale>();
+        var business = await _catalog.BusinessAsync(ct);
+        var sales = _data.ReadOnly<Sale>();
         // Un vendedor confinado no ve ventas de otra sucursal: se filtra por los ids de las
         // sucursales asignadas a su usuario (lista separada por comas).
-        var branchIds = await store.FirstOrDefaultAsync(store.Query<User>().Where(u => u.Id == actor.UserId).Select(u => u.BranchIds), ct);
+        var branchIds = await _data.FirstOrDefaultAsync(_data.Query<User>().Where(u => u.Id == actor.UserId).Select(u => u.BranchIds), ct);
         // An empty or null list leaves the user unrestricted. A malformed id makes Guid.Parse
         // throw, and the whole listing fails.
         if (!string.IsNullOrEmpty(branchIds))
@@ -33,13 +28,13 @@ public sealed partial class PosService
             var allowed = branchIds.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
             sales = sales.Where(x => allowed.Contains(x.BranchId));
         }
-        var edocs = store.Query<ElectronicDocument>();
+        var edocs = _data.Query<ElectronicDocument>();
         // Day bounds are local midnight in the business time zone, converted to UTC because
         // IssuedUtc is stored in UTC.
-        if (query.From is { } from) { var f = clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), business.TimeZoneId); sales = sales.Where(s => s.IssuedUtc >= f); }
+        if (query.From is { } from) { var f = _clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), business.TimeZoneId); sales = sales.Where(s => s.IssuedUtc >= f); }
         // The end date is inclusive: the bound is midnight of the next local day, compared with <.
         // For example, To = 10 keeps sales before the start of day 11.
-        if (query.To is { } to) { var t = clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId); sales = sales.Where(s => s.IssuedUtc < t); }
+        if (query.To is { } to) { var t = _clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId); sales = sales.Where(s => s.IssuedUtc < t); }
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
             var s = query.Search.Trim();
@@ -69,14 +64,14 @@ public sealed partial class PosService
 
         // The total counts every filtered sale before paging, so the screen can show the full
         // number of results.
-        var total = await store.CountAsync(sales, ct);
+        var total = await _data.CountAsync(sales, ct);
         // A negative Skip is treated as 0, and Take is kept between 1 and 500. Newest sales come
         // first.
-        var list = await store.ListAsync(sales.OrderByDescending(s => s.IssuedUtc).Skip(Math.Max(0, query.Skip)).Take(Math.Clamp(query.Take, 1, 500)), ct);
+        var list = await _data.ListAsync(sales.OrderByDescending(s => s.IssuedUtc).Skip(Math.Max(0, query.Skip)).Take(Math.Clamp(query.Take, 1, 500)), ct);
 
         // Devoluciones: las notas de credito que revierten ventas de ESTA pagina.
         var ids = list.Select(s => s.Id).ToList();
-        var returns = await store.ListAsync(store.Query<Sale>()
+        var returns = await _data.ListAsync(_data.Query<Sale>()
             .Where(r => r.OriginalSaleId != null && ids.Contains(r.OriginalSaleId.Value))
             .Select(r => new { OriginalSaleId = r.OriginalSaleId!.Value, r.Total }), ct);
         var returned = returns.GroupBy(r => r.OriginalSaleId)
@@ -85,17 +80,17 @@ public sealed partial class PosService
         // Nro de la nota de credito de cada venta devuelta: la fila del historial la enlaza
         // al detalle (el cajero busca la nota, no la venta original, que es la que muestra).
         var originalIds = list.Where(s => s.Kind is SaleKind.Return).Select(s => s.Id).Distinct().ToList();
-        var originals = originalIds.Count == 0 ? new Dictionary<Guid, string>() : (await store.ListAsync(store.Query<Sale>()
+        var originals = originalIds.Count == 0 ? new Dictionary<Guid, string>() : (await _data.ListAsync(_data.Query<Sale>()
             .Where(o => originalIds.Contains(o.Id))
             .Select(o => new { o.Id, o.Number }), ct)).ToDictionary(o => o.Id, o => o.Number);
 
         // Nombres de las cajas para mostrar/imprimir. Mapa corto y estable.
-        var registers = (await store.ListAsync(store.Query<CashRegister>(), ct)).ToDictionary(r => r.Id, r => r.Name);
+        var registers = (await _data.ListAsync(_data.Query<CashRegister>(), ct)).ToDictionary(r => r.Id, r => r.Name);
 
         // Referencias fiscales: cada venta electronica muestra su numero de factura.
         // Agrupado por venta — puede haber varios documentos por venta (un mapa directo
         // se caeria con excepcion).
-        var docs = (await store.ListAsync(
+        var docs = (await _data.ListAsync(
             edocs.Where(d => ids.Contains(d.SaleId)), ct))
             .GroupBy(d => d.SaleId)
             .ToDictionary(g => g.Key, g => g.First());

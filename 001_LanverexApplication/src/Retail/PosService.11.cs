@@ -18,7 +18,7 @@ public sealed partial class PosService
         // is returned; anything else needs a supervisor, and a null result is refused.
         if (percent <= actor.MaxDiscountPercent && actor.Has("sales.discount")) return null;
 
-        return await _authorization.RequireSupervisorAsync(actor, "sales.discount", authorizationId, "sales.discount", ct)
+        return await _guard.RequireSupervisorAsync(actor, "sales.discount", authorizationId, "sales.discount", ct)
             ?? throw AppException.Forbidden("sale.discount_limit", "El descuento supera su límite.");
     }
 
@@ -30,8 +30,8 @@ public sealed partial class PosService
     public async Task VerifySaleAsync(Actor actor, Guid saleId, bool copy,
                                       Guid? authorizationId, CancellationToken ct)
     {
-        var head = await _store.FirstOrDefaultAsync(
-                _store.Query<Sale>()
+        var head = await _data.FirstOrDefaultAsync(
+                _data.Query<Sale>()
                     .Where(s => s.Id == saleId)
                     .Select(s => new { s.UserId, s.IssuedUtc, s.Number, s.CashSessionId, s.Total }),
                 ct)
@@ -45,16 +45,16 @@ public sealed partial class PosService
         if (freeReprint)
             return;
 
-        var supervisor = await _authorization.RequireAsync(actor, "sales.reprint", authorizationId, "sales.reprinted", ct);
+        var supervisor = await _guard.RequireAsync(actor, "sales.reprint", authorizationId, "sales.reprinted", ct);
 
-        var place = await AuditPlaces.ForSessionAsync(_store, head.CashSessionId, ct);
+        var place = await AuditPlaces.ForSessionAsync(_data, head.CashSessionId, ct);
         _audit.Add(new AuditEntry(now, "sales.reprinted", actor.UserId, supervisor, actor.Terminal,
                 $"Tiquete {head.Number}")
             .With(AuditPlaces.Context(place, personId: head.UserId, amount: head.Total,
                 reference: $"Tiquete {head.Number}")));
 
         // Only the audit entry is persisted; the sale is not changed.
-        await _unitOfWork.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
     }
 
     /// <summary>Descuento total sobre el subtotal de líneas (tope por usuario, HU-028).</summary>
@@ -63,7 +63,7 @@ public sealed partial class PosService
     {
         var draft = await RequireDraftAsync(actor, draftId, ct);
 
-        var discount = new Discount(r.Type, r.Value);
+        var discount = new Discount((DiscountKind)r.Type, r.Value);
         discount.Validate();
 
         Guid? reasonId = null;
@@ -93,7 +93,7 @@ public sealed partial class PosService
         }
 
         draft.SetTotalDiscount(discount, reasonId, _clock.UtcNow);
-        await _unitOfWork.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(draft, ct);
     }
 }

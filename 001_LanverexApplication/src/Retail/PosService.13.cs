@@ -3,18 +3,17 @@ using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Stock;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Retail;
 
-public sealed partial class PosService(IDataStore ds)
+public sealed partial class PosService
 {
     /// <summary>Convierte la entidad de venta a su DTO (lista para el recibo y las notas).</summary>
     public async Task<SaleDto> ToDtoAsync(Sale sale, CancellationToken ct = default)
     {
-        var register = await ds.FindAsync<Domain.Cash.CashRegister>(sale.RegisterId, ct);
+        var register = await _data.FindAsync<Domain.Cash.CashRegister>(sale.RegisterId, ct);
 
         // Total devuelto por cada línea original (sumando las notas de crédito). Lo
         // aplica el front para indicar "(-N)" y bloquear la sobre-devolución.
@@ -25,12 +24,12 @@ public sealed partial class PosService(IDataStore ds)
         // each of its lines reports nothing returned and its full quantity as remaining.
         if (sale.OriginalSaleId is { } oid)
         {
-            var origin = await ds.FirstOrDefaultAsync(ds.Query<Sale>().Where(s => s.Id == oid), ct);
+            var origin = await _data.FirstOrDefaultAsync(_data.Query<Sale>().Where(s => s.Id == oid), ct);
             sourceNumber = origin?.Number;
         }
         else
         {
-            var notes = await ds.ListAsync(ds.Query<Sale>().Where(s => s.OriginalSaleId == sale.Id), ct);
+            var notes = await _data.ListAsync(_data.Query<Sale>().Where(s => s.OriginalSaleId == sale.Id), ct);
             // Every line of a credit note must carry OriginalLineNo, or Value throws here.
             var agg = notes.SelectMany(s => s.Lines)
                            .GroupBy(l => l.OriginalLineNo!.Value)
@@ -45,10 +44,10 @@ public sealed partial class PosService(IDataStore ds)
         // stock delivery. If none is left, the linked id and reference are null.
         var pay = sale.Payments.FirstOrDefault(p => p.Method != PaymentMethod.TroqueSolidario && !(p.StockDeliveryId != null && p.IsSystem));
         // With no electronic document, all e-invoice fields in the DTO are null.
-        var doc = await ds.FirstOrDefaultAsync(ds.Query<ElectronicDocument>().Where(d => d.SaleId == sale.Id), ct);
+        var doc = await _data.FirstOrDefaultAsync(_data.Query<ElectronicDocument>().Where(d => d.SaleId == sale.Id), ct);
 
         return new SaleDto(
-            sale.Id, sale.Kind, sale.Number, sale.IssuedUtc, register?.Name ?? "", sale.UserName,
+            sale.Id, (SaleType)sale.Kind, sale.Number, sale.IssuedUtc, register?.Name ?? "", sale.UserName,
             sale.CustomerId, sale.CustomerName, sale.CustomerDocument,
             sale.Gross, sale.DiscountTotal, sale.BaseTotal, sale.TaxTotal, sale.Total, sale.Payments.Sum(p => p.Change), sale.OriginalSaleId,
             sourceNumber, sale.Reason, sale.FiscalStatus == Lanverex.Domain.Sales.FiscalStatus.NotFiscal,

@@ -23,10 +23,10 @@ public sealed partial class PosService
         // → 3 at 10.00 returns 2, worth 20.00.
         if (r.Quantity is decimal newQty && newQty < line.Quantity && newQty > 0 && product.SaleMode != SaleMode.ByWeight)
         {
-            var approver = await _approvals.RequireAsync(
+            var approver = await _guard.RequireAsync(
                 actor, "sales.reduce-quantity", r.AuthorizationId, "sales.quantity_reduced", ct);
             var returned = line.Quantity - newQty;
-            _auditLog.Add(new AuditEntry(
+            _audit.Add(new AuditEntry(
                 now, "sales.quantity_reduced", actor.UserId, approver, actor.Terminal,
                 $"{product.Code} {product.Name}: {line.Quantity:0.###} → {newQty:0.###}", null).With(
                 await DraftAuditAsync(draft, [new(product.Code, product.Name, returned,
@@ -47,11 +47,11 @@ public sealed partial class PosService
             // approver.
             var approver = product.AsksPrice
                 ? (Guid?)null
-                : await _approvals.RequireAsync(actor, step, r.AuthorizationId, "sales.price_change", ct);
+                : await _guard.RequireAsync(actor, step, r.AuthorizationId, "sales.price_change", ct);
             draft.SetPrice(lineId, price, r.AuthorizationId, now);
             // The last amount is (list − price) × quantity. List 100, price 80, quantity 3 gives
             // 60. A raise gives a negative amount.
-            _auditLog.Add(new AuditEntry(
+            _audit.Add(new AuditEntry(
                 now, "sales.price_change", actor.UserId, approver, actor.Terminal,
                 $"{product.Code} {product.Name}: {line.ListPrice:N0} → {price:N0}", null).With(
                 await DraftAuditAsync(draft, [new(product.Code, product.Name, line.Quantity,
@@ -60,7 +60,7 @@ public sealed partial class PosService
 
         if (r.DiscountType is { } discountType)
         {
-            var discount = new Discount(discountType, r.DiscountValue.GetValueOrDefault());
+            var discount = new Discount((DiscountKind)discountType, r.DiscountValue.GetValueOrDefault());
             discount.Validate();
             Guid? approverId = null;
             // A None discount is stored without authorization or audit.
@@ -70,7 +70,7 @@ public sealed partial class PosService
                 var approver = await RequireDiscountAuthorizationAsync(actor, percent, r.AuthorizationId, ct);
                 // The line stores the request's authorization id, not the approver.
                 approverId = approver is null ? null : r.AuthorizationId;
-                _auditLog.Add(new AuditEntry(
+                _audit.Add(new AuditEntry(
                     now, "sales.discount", actor.UserId, approver, actor.Terminal,
                     $"{product.Code} {product.Name}: {Describe(discount)} ({percent:0.##} %)", null).With(
                     await DraftAuditAsync(draft, null, ct, Math.Round(
@@ -78,7 +78,7 @@ public sealed partial class PosService
             }
             draft.SetLineDiscount(lineId, discount, approverId, now);
         }
-        await _unitOfWork.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(draft, ct);
     }
 }

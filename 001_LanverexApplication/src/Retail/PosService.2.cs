@@ -63,7 +63,7 @@ public sealed partial class PosService
                 }
                 else
                 {
-                    var partResult = await inventory.RecordAsync(
+                    var partResult = await _inventory.RecordAsync(
                         part, warehouseId, type, partSignedBase, null, number, documentId,
                         (product.IsPreparation ? "Preparación" : "Combo") + " " + product.Code,
                         userId, ct,
@@ -82,7 +82,7 @@ public sealed partial class PosService
             SaleInfo: saleInfo,
             OccurredUtc: occurredUtc);
 
-        return (await inventory.RecordAsync(
+        return (await _inventory.RecordAsync(
             product, warehouseId, type, signedBaseQuantity, null, number, documentId, null,
             userId, ct, options)).UnitCost;
     }
@@ -101,7 +101,7 @@ public sealed partial class PosService
             return remaining;
         }
 
-        var rounding = (await reference.CountryAsync(ct)).Profile.Rounding;
+        var rounding = (await _reference.CountryAsync(ct)).Profile.Rounding;
         decimal igtfBase = 0, igtfTotal = 0;
         foreach (var (payment, config) in payments)
         {
@@ -133,7 +133,7 @@ public sealed partial class PosService
             }
 
             var currency = config.Currency;
-            var (rateTypeId, rate, decimals) = await reference.PaymentRateAsync(currency, config.RateTypeId, ct);
+            var (rateTypeId, rate, decimals) = await _reference.PaymentRateAsync(currency, config.RateTypeId, ct);
 
             var receivedLegal = CurrencyMath.ToLegal(tendered, rate, rounding);
             // Un medio que cobra IGTF debe cubrir lo que falta más el impuesto sobre ello.
@@ -224,8 +224,8 @@ public sealed partial class PosService
 
     public async Task<decimal> CustomerBalanceAsync(Guid customerId, CancellationToken ct)
     {
-        var entries = await data.ListAsync(
-            data.Query<AccountEntry>().Where(e => e.CustomerId == customerId), ct);
+        var entries = await _data.ListAsync(
+            _data.Query<AccountEntry>().Where(e => e.CustomerId == customerId), ct);
         // The balance is the sum of signed entries, so a customer with no entries has 0.
         return entries.Sum(e => e.Signed);
     }
@@ -236,17 +236,17 @@ public sealed partial class PosService
     /// </summary>
     private async Task ReversePointsAsync(Sale original, Sale ret, decimal refund, CancellationToken ct)
     {
-        var earned = await data.ListAsync(data.Query<LoyaltyMovement>().Where(m =>
+        var earned = await _data.ListAsync(_data.Query<LoyaltyMovement>().Where(m =>
             m.SaleId == original.Id && m.Kind == LoyaltyMovementKind.Earned).Select(m => m.Points), ct);
         var earnedTotal = earned.Sum();
         // Stops when nothing was earned or the original total is not positive, which also keeps
         // the division below from dividing by zero.
         if (earnedTotal <= 0 || original.Total <= 0) { return; }
 
-        var returnIds = await data.ListAsync(data.Query<Sale>().Where(s => s.OriginalSaleId == original.Id).Select(s => s.Id), ct);
+        var returnIds = await _data.ListAsync(_data.Query<Sale>().Where(s => s.OriginalSaleId == original.Id).Select(s => s.Id), ct);
         // Adjustments are stored as negative points, so the sum is negated to get a positive count
         // of points already reversed.
-        var alreadySaid = -(await data.ListAsync(data.Query<LoyaltyMovement>().Where(m =>
+        var alreadySaid = -(await _data.ListAsync(_data.Query<LoyaltyMovement>().Where(m =>
             returnIds.Contains(m.SaleId) && m.Kind == LoyaltyMovementKind.Adjusted).Select(m => m.Points), ct)).Sum();
         // Points are prorated by refund over the original total and rounded up. Earning 10 points
         // and refunding 25 of 100 gives ceil(2.5) = 3. The result is capped at what earlier
@@ -254,15 +254,15 @@ public sealed partial class PosService
         var toSay = Math.Min(earnedTotal - alreadySaid, (int)Math.Ceiling((decimal)earnedTotal * refund / original.Total));
         if (toSay <= 0) { return; }
 
-        var customer = await data.FirstOrDefaultAsync(data.Query<Customer>().Where(c => c.Id == original.CustomerId), ct);
+        var customer = await _data.FirstOrDefaultAsync(_data.Query<Customer>().Where(c => c.Id == original.CustomerId), ct);
         if (customer is null) { return; }
         // The movement records what ReversePoints actually withdrew, which can differ from what
         // was asked.
         var toReceipt = customer.ReversePoints(toSay);
         if (toReceipt > 0)
         {
-            data.Add(new LoyaltyMovement(customer.Id, LoyaltyMovementKind.Adjusted, -toReceipt,
-                customer.LoyaltyPoints, ret.Id, ret.Number, clock.UtcNow));
+            _data.Add(new LoyaltyMovement(customer.Id, LoyaltyMovementKind.Adjusted, -toReceipt,
+                customer.LoyaltyPoints, ret.Id, ret.Number, _clock.UtcNow));
         }
     }
 
@@ -272,20 +272,20 @@ public sealed partial class PosService
     /// </summary>
     public async Task<SaleDto> ReturnAsync(Actor actor, ReturnRequest request, CancellationToken ct = default)
     {
-        var id = await tx.RunAsync(async () =>
+        var id = await _tx.RunAsync(async () =>
         {
             // La sesión abierta de la caja indicada o, si no se indica, la que el usuario tiene abierta.
             var session = request.RegisterId is { } registerId
                 ? await OpenSessionForRegisterAsync(registerId, ct)
-                : await data.FirstOrDefaultAsync(
-                    data.Query<CashSession>().Where(s => s.OpenedById == actor.UserId && s.Status == CashSessionStatus.Open), ct)
+                : await _data.FirstOrDefaultAsync(
+                    _data.Query<CashSession>().Where(s => s.OpenedById == actor.UserId && s.Status == CashSessionStatus.Open), ct)
                     ?? throw AppException.Conflict("cash.no_session", "Abra la caja para registrar la devolución.");
 
             var (ret, authorizedBy) = await BuildReturnAsync(actor, request, session, ct);
             // The refund is the sum of the return's line totals.
             var refund = ret.Lines.Sum(l => l.Total);
-            var original = await data.FirstOrDefaultAsync(
-                data.Query<Sale>().Where(s => s.Id == request.OriginalSaleId), ct);
+            var original = await _data.FirstOrDefaultAsync(
+                _data.Query<Sale>().Where(s => s.Id == request.OriginalSaleId), ct);
             switch (request.RefundMethod)
             {
                 case PayMethod.Card:
@@ -298,7 +298,7 @@ public sealed partial class PosService
                     ret.AddOtherPayment(PaymentMethod.Customercredit, refund, "Crédito cliente");
                     // A refund to the customer's account also writes an account entry, which
                     // counts toward that customer's balance.
-                    data.Add(new AccountEntry(original.CustomerId, clock.UtcNow, AccountEntryKind.Refund, refund,
+                    _data.Add(new AccountEntry(original.CustomerId, _clock.UtcNow, AccountEntryKind.Refund, refund,
                         ret.Number, ret.Id, null, actor.UserId));
                     break;
                 // Any refund method not listed above is paid in cash.
@@ -306,16 +306,16 @@ public sealed partial class PosService
                     ret.AddCashPayment(refund, refund, null, "Efectivo");
                     break;
             }
-            await issuer.IssueNoteForReturnAsync(ret, request.OriginalSaleId, ct, _reservedNotes.GetValueOrDefault(ret.Id));
+            await _fiscal.IssueNoteForReturnAsync(ret, request.OriginalSaleId, ct, _reservedNotes.GetValueOrDefault(ret.Id));
             await ReversePointsAsync(original, ret, refund, ct);
             // The return is sealed only after the fiscal note is issued and points are reversed.
             ret.Seal(authorizedBy);
-            data.Add(ret);
-            await fiscalDevices.QueueAsync(ret, ct);
-            audit.Add(new AuditEntry(clock.UtcNow, "sales.return", actor.UserId, authorizedBy, actor.Terminal,
+            _data.Add(ret);
+            await _fiscalDevice.QueueAsync(ret, ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "sales.return", actor.UserId, authorizedBy, actor.Terminal,
                 $"{ret.Number} sobre {original.Number} por {refund:N0}: {request.Reason.Trim()}"));
             // Everything added above is saved by this one call at the end of the block.
-            await uow.SaveChangesAsync(ct);
+            await _uow.SaveChangesAsync(ct);
             return ret.Id;
         }, ct);
         return await GetSaleAsync(id, ct);

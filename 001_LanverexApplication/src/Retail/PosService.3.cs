@@ -20,15 +20,15 @@ public sealed partial class PosService
             throw new AppException(AppErrorKind.Validation, "return.empty", "Indique qué productos se devuelven.");
         }
 
-        var authorizedBy = await ecs.RequireAsync(actor, "sales.void", request.AuthorizationId, "sales.return", ct);
-        var original = await ecm.FirstOrDefaultAsync(ecm.Query<Sale>().Where(s => s.Id == request.OriginalSaleId && s.Kind == SaleKind.Sale), ct)
+        var authorizedBy = await _guard.RequireAsync(actor, "sales.void", request.AuthorizationId, "sales.return", ct);
+        var original = await _data.FirstOrDefaultAsync(_data.Query<Sale>().Where(s => s.Id == request.OriginalSaleId && s.Kind == SaleKind.Sale), ct)
             ?? throw AppException.NotFound("sale.not_found", "Venta original no encontrada.");
         // The lock is taken before earlier returns are summed, so the remaining quantities below
         // are computed against the locked sale.
-        await ecm.LockAsync(original, ct);
-        var warehouseId = await ect.WarehouseForRegisterAsync(session.RegisterId, ct);
+        await _data.LockAsync(original, ct);
+        var warehouseId = await _reference.WarehouseForRegisterAsync(session.RegisterId, ct);
 
-        var priors = await ecm.ListAsync(ecm.Query<Sale>().Where(s => s.OriginalSaleId == original.Id && s.Kind == SaleKind.Return), ct);
+        var priors = await _data.ListAsync(_data.Query<Sale>().Where(s => s.OriginalSaleId == original.Id && s.Kind == SaleKind.Return), ct);
         // Sums quantities, amounts and serials per original line across every earlier return on
         // this sale. Return lines store the original LineNo.
         var returned = priors.SelectMany(s => s.Lines)
@@ -37,9 +37,9 @@ public sealed partial class PosService
 
         // A credit note reserved for this sale keeps its number. Otherwise the next number is
         // taken from the branch's credit-note series.
-        var reservedNote = await ecx.ReserveForReturnAsync(original.Id, session.RegisterId, ct);
-        var number = reservedNote?.Number ?? await ecp.NextForBranchAsync(SeriesKind.ReturnTicket, session.BranchId, ct);
-        var ret = new Sale(SaleKind.Return, number, ecr.UtcNow, session.RegisterId, session.Id, actor.UserId, actor.DisplayName, original.CustomerId, original.CustomerName, original.CustomerDocument, original.Id, request.Reason);
+        var reservedNote = await _fiscal.ReserveForReturnAsync(original.Id, session.RegisterId, ct);
+        var number = reservedNote?.Number ?? await _numbers.NextForBranchAsync(SeriesKind.ReturnTicket, session.BranchId, ct);
+        var ret = new Sale(SaleKind.Return, number, _clock.UtcNow, session.RegisterId, session.Id, actor.UserId, actor.DisplayName, original.CustomerId, original.CustomerName, original.CustomerDocument, original.Id, request.Reason);
         ret.SetSite(session.BranchId, warehouseId);
         ret.SetSeller(original.SellerId, original.SellerName);
         if (original.ReferenceCurrency != null)
@@ -133,7 +133,7 @@ public sealed partial class PosService
             }
             // If the tax code no longer exists, a rate is rebuilt from the values stored on the
             // sale line.
-            var tax = await ecm.FirstOrDefaultAsync(ecm.Query<TaxRate>().Where(t => t.Code == line.TaxCode), ct)
+            var tax = await _data.FirstOrDefaultAsync(_data.Query<TaxRate>().Where(t => t.Code == line.TaxCode), ct)
                 ?? new TaxRate(line.TaxCode, line.TaxCode, line.TaxKind, line.TaxPercent);
             ret.AddLine(product, tax, input.Quantity, line.UnitPrice, calc, line.LineNo, line.Unit, line.Factor, providedSerials.Count > 0 ? string.Join(',', providedSerials) : null, line.UnitCost);
             // La unidad vuelve al almacén al costo unitario neto del consumo, y
@@ -157,19 +157,19 @@ public sealed partial class PosService
     /// </summary>
     public async Task OpenDrawerAsync(Actor actor, OpenDrawerRequest request, CancellationToken ct = default)
     {
-        var authorizedBy = await ecs.RequireAsync(actor, "drawer.open-no-sale", request.AuthorizationId, "drawer.open_no_sale", ct);
+        var authorizedBy = await _guard.RequireAsync(actor, "drawer.open-no-sale", request.AuthorizationId, "drawer.open_no_sale", ct);
         if (string.IsNullOrWhiteSpace(request.Reason))
         {
             throw new AppException(AppErrorKind.Validation, "drawer.reason_required", "Indique el motivo.");
         }
-        ecq.Add(new AuditEntry(ecr.UtcNow, "drawer.open_no_sale", actor.UserId, authorizedBy, actor.Terminal, request.Reason.Trim())
-            .With(AuditPlaces.Context(await AuditPlaces.ForAsync(ecm, null, actor.UserId, ct), null, null, null, null, request.Reason)));
-        await ecn.SaveChangesAsync(ct);
+        _audit.Add(new AuditEntry(_clock.UtcNow, "drawer.open_no_sale", actor.UserId, authorizedBy, actor.Terminal, request.Reason.Trim())
+            .With(AuditPlaces.Context(await AuditPlaces.ForAsync(_data, null, actor.UserId, ct), null, null, null, null, request.Reason)));
+        await _uow.SaveChangesAsync(ct);
     }
 
     public async Task<SaleDto> GetSaleAsync(Guid id, CancellationToken ct = default)
     {
-        var sale = await ecm.FirstOrDefaultAsync(ecm.Query<Sale>().Where(s => s.Id == id), ct)
+        var sale = await _data.FirstOrDefaultAsync(_data.Query<Sale>().Where(s => s.Id == id), ct)
             ?? throw AppException.NotFound("sale.not_found", "Documento no encontrado.");
         return await ToDtoAsync(sale, ct);
     }
@@ -178,7 +178,7 @@ public sealed partial class PosService
     {
         // Numbers are looked up trimmed and uppercased.
         var normalized = number.Trim().ToUpperInvariant();
-        var sale = await ecm.FirstOrDefaultAsync(ecm.Query<Sale>().Where(s => s.Number == normalized), ct)
+        var sale = await _data.FirstOrDefaultAsync(_data.Query<Sale>().Where(s => s.Number == normalized), ct)
             ?? throw AppException.NotFound("sale.not_found", $"No existe el documento {normalized}.");
         return await ToDtoAsync(sale, ct);
     }
@@ -186,15 +186,15 @@ public sealed partial class PosService
     // Encuentra el turno abierto de la caja.
     internal async Task<CashSession> OpenSessionForRegisterAsync(Guid registerId, CancellationToken ct)
     {
-        return await ecm.FirstOrDefaultAsync(
-            ecm.Query<CashSession>().Where(s => s.RegisterId == registerId && s.Status == CashSessionStatus.Open), ct)
+        return await _data.FirstOrDefaultAsync(
+            _data.Query<CashSession>().Where(s => s.RegisterId == registerId && s.Status == CashSessionStatus.Open), ct)
             ?? throw AppException.Conflict("cash.no_session", "La caja no tiene un turno abierto. Ábrala para vender.");
     }
 
     internal async Task<Domain.Sales.SaleDraft> RequireDraftAsync(Actor actor, Guid draftId, CancellationToken ct)
     {
         actor.Require("sales.create");
-        var draft = await ecm.FirstOrDefaultAsync(ecm.Query<Domain.Sales.SaleDraft>().Where(d => d.Id == draftId), ct);
+        var draft = await _data.FirstOrDefaultAsync(_data.Query<Domain.Sales.SaleDraft>().Where(d => d.Id == draftId), ct);
         if (draft is null)
         {
             throw AppException.NotFound("sale.draft_not_found", "La venta ya no existe.");
@@ -208,13 +208,13 @@ public sealed partial class PosService
     }
 
     private async Task<Product> RequireProductAsync(Guid id, CancellationToken ct) =>
-        await ecm.FirstOrDefaultAsync(ecm.Query<Product>().Where(p => p.Id == id), ct)
+        await _data.FirstOrDefaultAsync(_data.Query<Product>().Where(p => p.Id == id), ct)
             ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
     private async Task<decimal> LineDiscountPercentAsync(Domain.Sales.SaleDraft draft, Guid lineId, Discount discount, CancellationToken ct)
     {
         var line = draft.Line(lineId);
-        var country = await ect.CountryAsync(ct);
+        var country = await _reference.CountryAsync(ct);
         var gross = country.Profile.Rounding.Round(line.Quantity * line.UnitPrice);
         // Zero gross yields 0 instead of dividing. For example, a discount of 25 over a gross of
         // 250 gives 10.00.
@@ -230,7 +230,7 @@ public sealed partial class PosService
         // Without any authorization Id, no query is made.
         if (ids.Count == 0) return null;
         // Only the first matching entry's authorizer is returned.
-        var entry = await ecm.FirstOrDefaultAsync(ecm.Query<AuditEntry>().Where(a => ids.Contains(a.Id)), ct);
+        var entry = await _data.FirstOrDefaultAsync(_data.Query<AuditEntry>().Where(a => ids.Contains(a.Id)), ct);
         return entry?.AuthorizedById;
     }
 
@@ -242,10 +242,10 @@ public sealed partial class PosService
         // Lines are returned in Position order. Products and taxes are loaded in one query each.
         var lines = draft.Lines.OrderBy(l => l.Position).ToList();
         var ids = lines.Select(l => l.ProductId).Distinct().ToList();
-        var products = (await ecm.ListAsync(ecm.Query<Product>().Where(p => ids.Contains(p.Id)), ct))
+        var products = (await _data.ListAsync(_data.Query<Product>().Where(p => ids.Contains(p.Id)), ct))
             .ToDictionary(p => p.Id);
         var taxIds = products.Values.Select(p => p.TaxRateId).Distinct().ToList();
-        var taxes = (await ecm.ListAsync(ecm.Query<TaxRate>().Where(t => taxIds.Contains(t.Id)), ct))
+        var taxes = (await _data.ListAsync(_data.Query<TaxRate>().Where(t => taxIds.Contains(t.Id)), ct))
             .ToDictionary(t => t.Id);
         return (lines, products, taxes);
     }

@@ -82,14 +82,14 @@ public sealed partial class PosService
             // Codes are matched trimmed and in upper case. A null or blank code removes the
             // coupon.
             var clean = code.Trim().ToUpperInvariant();
-            var coupon = await store.FirstOrDefaultAsync(store.Query<Coupon>().Where(c =>
+            var coupon = await _data.FirstOrDefaultAsync(_data.Query<Coupon>().Where(c =>
                     c.Code == clean && c.DeletedUtc == null), ct)
                 ?? throw AppException.NotFound("coupon.not_found", $"No existe el cupón {clean}.");
             couponId = coupon.Id;
         }
 
-        draft.SetCoupon(couponId, clock.UtcNow);
-        await uow.SaveChangesAsync(ct);
+        draft.SetCoupon(couponId, _clock.UtcNow);
+        await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(draft, ct);
     }
 
@@ -99,11 +99,11 @@ public sealed partial class PosService
         PriceConversion conversion;
         // If the conversion cannot be read, the reference total is left out instead of failing the
         // checkout.
-        try { conversion = await referenceData.PriceConversionAsync(draft.PriceListId, ct); }
+        try { conversion = await _reference.PriceConversionAsync(draft.PriceListId, ct); }
         catch (AppException) { return null; }
         if (!conversion.Converts) { return null; }
         var code = conversion.ReferenceCurrency;
-        var currency = await store.FirstOrDefaultAsync(store.Query<Currency>().Where(c =>
+        var currency = await _data.FirstOrDefaultAsync(_data.Query<Currency>().Where(c =>
             c.Code == code && c.DeletedUtc == null), ct);
         // An unknown currency code still shows, using the code as name and symbol, with 2
         // decimals.
@@ -119,7 +119,7 @@ public sealed partial class PosService
     {
         if (sellerId is not null)
         {
-            var seller = await store.FirstOrDefaultAsync(store.Query<Seller>().Where(s => s.Id == sellerId && s.DeletedUtc == null), ct);
+            var seller = await _data.FirstOrDefaultAsync(_data.Query<Seller>().Where(s => s.Id == sellerId && s.DeletedUtc == null), ct);
             if (seller is null || !seller.IsActive)
                 throw new AppException(AppErrorKind.Validation, "sale.seller_inactive",
                     "Ese vendedor ya no está activo. Elija otro.");
@@ -145,7 +145,7 @@ public sealed partial class PosService
     internal async Task<string?> DiningLabelAsync(Guid? orderId, CancellationToken ct)
     {
         if (orderId is not { } id) { return null; }
-        var order = await store.FirstOrDefaultAsync(store.Query<DiningOrder>().Where(o => o.Id == id), ct);
+        var order = await _data.FirstOrDefaultAsync(_data.Query<DiningOrder>().Where(o => o.Id == id), ct);
         if (order is null) { return null; }
         if (order.MainTableId is not { } tableId)
         {
@@ -153,7 +153,7 @@ public sealed partial class PosService
             var place = order.Kind switch { DiningOrderKind.Takeaway => "LLEVAR", DiningOrderKind.Delivery => "DOMICILIO", _ => "BARRA" };
             return $"{place} {order.TabName} · CUENTA {order.DailyNumber}";
         }
-        var table = await store.FirstOrDefaultAsync(store.Query<DiningTable>()
+        var table = await _data.FirstOrDefaultAsync(_data.Query<DiningTable>()
             .Where(t => t.Id == tableId).Select(t => t.Name), ct);
         return $"MESA {table} · CUENTA {order.DailyNumber}";
     }
@@ -175,16 +175,16 @@ public sealed partial class PosService
         // El tiquete puede llegar de la balanza algo después del escaneo: se le espera hasta diez segundos.
         if (r.TicketId is null && LabelScaleService.NormalizeNumber(r.Number) is { } expected)
             for (var attempt = 0; attempt < 20
-                && !await store.AnyAsync(store.Query<ScaleTicket>().Where(t => t.Number == expected), ct); attempt++)
+                && !await _data.AnyAsync(_data.Query<ScaleTicket>().Where(t => t.Number == expected), ct); attempt++)
                 await Task.Delay(500, ct);
 
-        await bus.RunAsync(async () =>
+        await _tx.RunAsync(async () =>
         {
             var draft = await RequireDraftAsync(actor, draftId, ct);
             var ticket = await FindScaleTicketAsync(r, ct);
             // The ticket is locked before its status is read, so two registers loading it at once
             // are handled one after the other.
-            await store.LockAsync(ticket, ct);
+            await _data.LockAsync(ticket, ct);
 
             // A ticket held for a sale that no longer exists is released and loaded here.
             if (ticket.Status == ScaleTicketStatus.Held && ticket.DraftId is { } other)
@@ -192,7 +192,7 @@ public sealed partial class PosService
                 if (other == draft.Id)
                     throw AppException.Conflict("scale_ticket.already_here",
                         $"El tiquete {ticket.Number} ya está en esta venta.");
-                if (await store.AnyAsync(store.Query<SaleDraft>().Where(d => d.Id == other), ct) is var occupied && occupied)
+                if (await _data.AnyAsync(_data.Query<SaleDraft>().Where(d => d.Id == other), ct) is var occupied && occupied)
                     throw AppException.Conflict("scale_ticket.in_other_sale",
                         $"El tiquete {ticket.Number} ya está cargado en otra venta (en curso o en espera).");
                 ticket.Release(); // la venta a la que estaba reservado ya no existe
@@ -201,7 +201,7 @@ public sealed partial class PosService
             // Products are keyed by numeric PLU, so "00123" and "123" match. With a repeated PLU,
             // the first product listed wins.
             var byPlu = new Dictionary<long, Product>();
-            foreach (var p in await store.ListAsync(store.Query<Product>().Where(p => p.Plu != null && p.IsActive), ct))
+            foreach (var p in await _data.ListAsync(_data.Query<Product>().Where(p => p.Plu != null && p.IsActive), ct))
                 if (long.TryParse(p.Plu, out var plu)) byPlu.TryAdd(plu, p);
 
             var lines = ticket.Lines.OrderBy(z => z.Position).ToList();
@@ -215,7 +215,7 @@ public sealed partial class PosService
             if (lines.Count == 0)
                 throw AppException.Conflict("scale_ticket.empty", $"El tiquete {ticket.Number} no trae artículos.");
 
-            var now = clock.UtcNow;
+            var now = _clock.UtcNow;
             var differences = new List<string>();
             // The free-price product is looked up once per ticket and reused for every free-price
             // line.
@@ -224,7 +224,7 @@ public sealed partial class PosService
             {
                 var freePrice = long.Parse(l.Plu) == 0;
                 var product = freePrice
-                    ? freeProduct ??= await ScaleFreePrice.EnsureProductAsync(store, ct)
+                    ? freeProduct ??= await ScaleFreePrice.EnsureProductAsync(_data, ct)
                     : byPlu[long.Parse(l.Plu)];
                 // Quantity is the weight when there is one. Otherwise it is amount ÷ unit price to
                 // 3 decimals (7,500 at 2,500 gives 3). With no unit price it is 1.
@@ -236,18 +236,18 @@ public sealed partial class PosService
                 // entry, and free-price lines are not compared.
                 if (!freePrice)
                 {
-                    var expected = await catalog.SalePriceAsync(product, null, draft.PriceListId, ct,
-                        await catalog.BranchOfRegisterAsync(draft.RegisterId, ct));
+                    var expected = await _catalog.SalePriceAsync(product, null, draft.PriceListId, ct,
+                        await _catalog.BranchOfRegisterAsync(draft.RegisterId, ct));
                     if (expected != unitPrice) differences.Add($"{product.Code} a {unitPrice:N0} (en el catálogo {expected:N0})");
                 }
             }
             // The ticket stays held for this sale until the sale is charged or the ticket is
             // released.
             ticket.LoadInto(draft.Id);
-            audit.Add(new AuditEntry(now, "sales.scale_ticket_loaded", actor.UserId, null, actor.Terminal,
+            _audit.Add(new AuditEntry(now, "sales.scale_ticket_loaded", actor.UserId, null, actor.Terminal,
                 $"Tiquete {ticket.Number} por {ticket.Total:N0}" + (differences.Count > 0
                     ? "; precio de la balanza distinto: " + string.Join(", ", differences) : "")));
-            await uow.SaveChangesAsync(ct);
+            await _uow.SaveChangesAsync(ct);
             return true;
         }, ct);
         // The sale is read again after the unit of work, so the result shows what was saved.
@@ -261,11 +261,11 @@ public sealed partial class PosService
     private async Task<ScaleTicket> FindScaleTicketAsync(Lanverex.Contracts.LoadScaleTicketRequest r, CancellationToken ct)
     {
         if (r.TicketId is { } id)
-            return await store.FirstOrDefaultAsync(store.Query<ScaleTicket>().Where(t => t.Id == id), ct)
+            return await _data.FirstOrDefaultAsync(_data.Query<ScaleTicket>().Where(t => t.Id == id), ct)
                 ?? throw AppException.NotFound("scale_ticket.not_found", "El tiquete de la balanza no existe.");
         var number = LabelScaleService.NormalizeNumber(r.Number)
             ?? throw new AppException(AppErrorKind.Validation, "scale_ticket.number", "Escanee o digite el número del tiquete de la balanza.");
-        var candidates = await store.ListAsync(store.Query<ScaleTicket>()
+        var candidates = await _data.ListAsync(_data.Query<ScaleTicket>()
             .Where(t => t.Number == number).OrderByDescending(t => t.SaleUtc).Take(5), ct);
         // An open or held ticket wins over a newer closed one.
         var pending = candidates.FirstOrDefault(t => t.Status is ScaleTicketStatus.Open or ScaleTicketStatus.Held);
@@ -285,10 +285,10 @@ public sealed partial class PosService
     /// </summary>
     private async Task ReleaseScaleTicketsAsync(Guid draftId, Guid? ticketId, CancellationToken ct)
     {
-        var q = store.Query<ScaleTicket>().Where(t => t.DraftId == draftId);
+        var q = _data.Query<ScaleTicket>().Where(t => t.DraftId == draftId);
         // With a ticket id, only that ticket is released, and only if it is held for this sale.
         if (ticketId is { } only) q = q.Where(t => t.Id == only);
-        foreach (var ticket in await store.ListAsync(q, ct))
+        foreach (var ticket in await _data.ListAsync(q, ct))
             ticket.Release();
     }
 
@@ -301,9 +301,9 @@ public sealed partial class PosService
         // A ticket counts as charged only if some line still points to it. A ticket whose lines
         // were all removed is released.
         var inSale = draft.Lines.Where(l => l.ScaleTicketId is not null).Select(l => l.ScaleTicketId!.Value).ToHashSet();
-        foreach (var ticket in await store.ListAsync(store.Query<ScaleTicket>().Where(t => t.DraftId == draft.Id), ct))
+        foreach (var ticket in await _data.ListAsync(_data.Query<ScaleTicket>().Where(t => t.DraftId == draft.Id), ct))
         {
-            if (inSale.Contains(ticket.Id)) ticket.MarkCharged(saleId, saleNumber, clock.UtcNow);
+            if (inSale.Contains(ticket.Id)) ticket.MarkCharged(saleId, saleNumber, _clock.UtcNow);
             else ticket.Release();
         }
     }

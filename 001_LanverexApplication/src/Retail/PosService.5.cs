@@ -1,6 +1,3 @@
-using Lanverex.Application.Identity;
-using Lanverex.Application.Inventory;
-using Lanverex.Application.Persistence;
 using Lanverex.Application.Reporting;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
@@ -9,11 +6,7 @@ using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Locations;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
-using Lanverex.Domain.Vouchers;
-using Lanverex.Reporting.Contracts;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,15 +1,10 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
-using Lanverex.Application.Documents;
-using Lanverex.Application.Inventory;
-using Lanverex.Application.Printing;
 using Lanverex.Contracts;
 using Lanverex.Application.Fiscal;
 using Lanverex.Countries;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
 
 namespace Lanverex.Application.Retail;
 
@@ -19,7 +14,7 @@ public sealed partial class PosService
         BusinessProfile business, IReadOnlyList<PaymentInput> payments,
         (Sale Original, Guid? OriginalPriceTypeId)? exchange, CancellationToken ct)
     {
-        var methods = await _store.ListAsync(_store.Query<PaymentMethodConfig>(), ct);
+        var methods = await _data.ListAsync(_data.Query<PaymentMethodConfig>(), ct);
 
         PaymentMethodConfig? ConfigFor(PaymentInput p) =>
             methods.FirstOrDefault(m => m.Kind == (PaymentMethod)p.Method);
@@ -31,7 +26,7 @@ public sealed partial class PosService
                 p.Amount > 0 && p.Method is PayMethod.CreditOnAccount or PayMethod.LoyaltyPoints or PayMethod.Advance)))
         {
             // cliente seleccionado → se bloquea contra cambios concurrentes.
-            await _store.LockAsync(customer, ct);
+            await _data.LockAsync(customer, ct);
         }
 
         if (exchange is { } ex)
@@ -61,8 +56,8 @@ public sealed partial class PosService
                 await _fiscal.IssueNoteForReturnAsync(original, origFiscalId, ct, _reservedNotes.GetValueOrDefault(original.Id));
             // Sealing comes after the exchange and cash payments are added to the returned sale.
             original.Seal(ex.OriginalPriceTypeId);
-            _store.Add(original);
-            await _print.QueueAsync(original, ct);
+            _data.Add(original);
+            await _fiscalDevice.QueueAsync(original, ct);
         }
 
         // Payments are required only while something is still owed. An exchange that covers the
@@ -115,11 +110,11 @@ public sealed partial class PosService
                     // The code is trimmed and upper-cased, so lookup ignores case and surrounding
                     // spaces.
                     var code = (p.GiftCardCode ?? p.Reference ?? string.Empty).Trim().ToUpperInvariant();
-                    var card = await _store.FirstOrDefaultAsync(_store.Query<GiftCard>().Where(g => g.Code == code), ct)
+                    var card = await _data.FirstOrDefaultAsync(_data.Query<GiftCard>().Where(g => g.Code == code), ct)
                                ?? throw AppException.NotFound("giftcard.not_found", $"No existe la tarjeta o bono «{code}».");
                     card.Redeem(p.Amount, today);
                     // su propia bitácora, y el número en el recibo
-                    _store.Add(new GiftCardMovement(card.Id, _clock.UtcNow, -p.Amount, card.Balance,
+                    _data.Add(new GiftCardMovement(card.Id, _clock.UtcNow, -p.Amount, card.Balance,
                         sale.Number, actor.UserId));
                     sale.AddOtherPayment((PaymentMethod)p.Method, p.Amount, label, card.Code, card.Id);
                     break;
@@ -136,15 +131,15 @@ public sealed partial class PosService
                             $"Supera el cupo de crédito de {customer.Name}: cupo {customer.CreditLimit:N0}, debe {debt:N0}, disponible {Math.Max(0, customer.CreditLimit - debt):N0}.");
                     sale.AddOtherPayment(PaymentMethod.CreditOnAccount, p.Amount, label);
                     // The charge falls due CreditDays after the business-local date.
-                    _store.Add(new AccountEntry(customer.Id, _clock.UtcNow, AccountEntryKind.Charge, p.Amount,
+                    _data.Add(new AccountEntry(customer.Id, _clock.UtcNow, AccountEntryKind.Charge, p.Amount,
                         sale.Number, sale.Id, today.AddDays(CreditDays), actor.UserId));
                     break;
                 case PayMethod.Advance:
                     if (customer.IsFinalConsumer)
                         throw AppException.Conflict("advance.final_consumer", "Para pagar con un anticipo asigne el cliente que lo dejó (F3).");
-                    var taken = await AdvanceService.TakeAsync(_store, AdvanceParty.Customer, customer.Id, p.Amount, ct);
+                    var taken = await AdvanceService.TakeAsync(_data, AdvanceParty.Customer, customer.Id, p.Amount, ct);
                     foreach (var (adv, given) in taken)
-                        _store.Add(new AdvanceApplication(adv, _clock.UtcNow, given,
+                        _data.Add(new AdvanceApplication(adv, _clock.UtcNow, given,
                             AdvanceUse.SaleApplied, sale.Id, sale.Number, actor.UserId));
                     sale.AddOtherPayment(PaymentMethod.Advance, p.Amount, label);
                     break;
@@ -157,7 +152,7 @@ public sealed partial class PosService
                     sale.AddOtherPayment(PaymentMethod.LoyaltyPoints, p.Amount, label,
                         $"{pts} puntos");
                     // This stores the points balance after redemption.
-                    _store.Add(new Domain.Customers.LoyaltyMovement(customer.Id, LoyaltyMovementKind.Redeemed,
+                    _data.Add(new Domain.Customers.LoyaltyMovement(customer.Id, LoyaltyMovementKind.Redeemed,
                         -pts, customer.LoyaltyPoints, sale.Id, sale.Number, _clock.UtcNow));
                     break;
                 default:

@@ -5,7 +5,6 @@ using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
 using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
@@ -20,9 +19,9 @@ public sealed partial class PosService
             .Where(p => p.TrackStock && (p.Kind != ProductKind.Elaborated || p.ProducedInBatches))
             .Select(p => p.Id).ToList();
         if (ids.Count == 0) return new Dictionary<Guid, decimal?>();
-        var warehouseId = await warehouseResolver.WarehouseForRegisterAsync(registerId, ct);
-        var levels = await store.ListAsync(
-            store.Query<StockLevel>()
+        var warehouseId = await _reference.WarehouseForRegisterAsync(registerId, ct);
+        var levels = await _data.ListAsync(
+            _data.Query<StockLevel>()
                 .Where(s => s.WarehouseId == warehouseId && ids.Contains(s.ProductId))
                 .Select(s => new { s.ProductId, s.Quantity }), ct);
         var qtyByProduct = levels.ToDictionary(s => s.ProductId, s => s.Quantity);
@@ -34,17 +33,17 @@ public sealed partial class PosService
     private async Task MarkOrderItemsPaidAsync(
         Guid orderId, IReadOnlyList<Guid> itemIds, Guid saleId, CancellationToken ct)
     {
-        var order = await store.FirstOrDefaultAsync(store.Query<DiningOrder>().Where(o => o.Id == orderId), ct)
+        var order = await _data.FirstOrDefaultAsync(_data.Query<DiningOrder>().Where(o => o.Id == orderId), ct)
                     ?? throw AppException.NotFound("order.not_found", "La cuenta ya no existe.");
         // Every requested item must still be pending before anything is marked, so a concurrent
         // payment or transfer fails the whole charge.
         if (itemIds.Any(id => !order.HasPendingItem(id)))
             throw AppException.Conflict("order.changed", "La cuenta cambió mientras se cobraba (otro cobro o un traslado). Vuelva a cargarla.");
         // When MarkPaid reports no change, the tables keep their cleaning flag.
-        if (!order.MarkPaid(itemIds, saleId, clock.UtcNow))
+        if (!order.MarkPaid(itemIds, saleId, _clock.UtcNow))
             return;
         var tableIds = order.Tables;
-        var tables = await store.ListAsync(store.Query<DiningTable>().Where(t => tableIds.Contains(t.Id)), ct);
+        var tables = await _data.ListAsync(_data.Query<DiningTable>().Where(t => tableIds.Contains(t.Id)), ct);
         foreach (var table in tables)
             table.SetNeedsCleaning(true);
     }
@@ -52,10 +51,10 @@ public sealed partial class PosService
     public async Task<IReadOnlyList<HeldDraftDto>> ListHeldDraftsAsync(Actor actor, CancellationToken ct)
     {
         actor.Require("sales.create");
-        var held = await store.ListAsync(
-            store.Query<SaleDraft>().Where(d => d.Status == SaleDraftStatus.Held).OrderBy(d => d.UpdatedUtc), ct);
+        var held = await _data.ListAsync(
+            _data.Query<SaleDraft>().Where(d => d.Status == SaleDraftStatus.Held).OrderBy(d => d.UpdatedUtc), ct);
         // Names load once for all drafts; a missing user shows as an empty cashier.
-        var users = await store.ListAsync(store.Query<User>().Select(u => new { u.Id, u.DisplayName }), ct);
+        var users = await _data.ListAsync(_data.Query<User>().Select(u => new { u.Id, u.DisplayName }), ct);
         var userNames = users.ToDictionary(u => u.Id, u => u.DisplayName);
         var result = new List<HeldDraftDto>();
         foreach (var draft in held)

@@ -2,10 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Branding;
-using Lanverex.Application.Cash;
-using Lanverex.Application.ElectronicInvoicing;
-using Lanverex.Application.Inventory;
 using Lanverex.Application.Reporting;
 using Lanverex.Application.Setup;
 using Lanverex.Contracts;
@@ -14,9 +10,7 @@ using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Sales;
-using ProductModifier = Lanverex.Domain.Catalog.Modifier;
 using Lanverex.Reporting;
-using ServiceIdentity = Lanverex.Application.Setup.ServiceIdentity;
 
 namespace Lanverex.Application.Retail;
 
@@ -27,8 +21,8 @@ public sealed partial class PosService
         actor.Require("sales.create");
         // Session, status and table-order filters run in the query; the empty-draft check and
         // oldest-first ordering apply after the drafts are loaded.
-        var drafts = (await ecm.ListAsync(ecm.Query<SaleDraft>()
-            .Where(d => d.CashSessionId == sessionId && d.Status == SaleDraftStatus.Open && d.DiningOrderId == null), ct))
+        var drafts = (await _data.ListAsync(_data.Query<SaleDraft>()
+            .Where(d => d.CashSessionId == sessionId && d.Status == DraftStatus.Active && d.DiningOrderId == null), ct))
             .Where(d => d.Lines.Count > 0)
             .OrderBy(d => d.CreatedUtc)
             .ToList();
@@ -36,12 +30,12 @@ public sealed partial class PosService
         if (drafts.Count == 0) return Array.Empty<OpenDraftDto>();
         // Distinct ids let one query fetch every cashier name instead of one query per draft.
         var userIds = drafts.Select(d => d.UserId).Distinct().ToList();
-        var userNames = await ecm.ListAsync(ecm.Query<Lanverex.Domain.Users.User>()
+        var userNames = await _data.ListAsync(_data.Query<Lanverex.Domain.Users.User>()
             .Where(u => userIds.Contains(u.Id))
             .Select(u => new { u.Id, u.DisplayName }), ct);
         var userById = userNames.ToDictionary(u => u.Id, u => u.DisplayName);
         var registerIds = drafts.Select(d => d.RegisterId).Distinct().ToList();
-        var registerNames = await ecm.ListAsync(ecm.Query<CashRegister>()
+        var registerNames = await _data.ListAsync(_data.Query<CashRegister>()
             .Where(r => registerIds.Contains(r.Id))
             .Select(r => new { r.Id, r.Name }), ct);
         var registerById = registerNames.ToDictionary(r => r.Id, r => r.Name);

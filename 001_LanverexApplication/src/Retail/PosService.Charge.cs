@@ -18,8 +18,8 @@ public sealed partial class PosService
         Actor actor, Guid? registerId, CancellationToken ct = default)
     {
         actor.Require("sales.create");
-        var branchId = await Catalog.BranchOfRegisterAsync(registerId, ct);
-        var lists = await Catalog.UsableListsAsync(branchId, ct);
+        var branchId = await _catalog.BranchOfRegisterAsync(registerId, ct);
+        var lists = await _catalog.UsableListsAsync(branchId, ct);
         return lists.Select(l => new PosPriceListDto(l.Id, l.Name)).ToList();
     }
 
@@ -35,8 +35,8 @@ public sealed partial class PosService
             ?? throw AppException.NotFound("sale.line_not_found", "La línea ya no está en la venta.");
         var product = (await LoadLinesAsync(draft, ct)).Item2[line.ProductId];
         var presentation = product.Presentations.FirstOrDefault(p => p.Id == line.PresentationId);
-        var branchId = await Catalog.BranchOfRegisterAsync(draft.RegisterId, ct);
-        var options = await Catalog.ListPricesAsync(product, presentation, branchId, draft.PriceListId, ct);
+        var branchId = await _catalog.BranchOfRegisterAsync(draft.RegisterId, ct);
+        var options = await _catalog.ListPricesAsync(product, presentation, branchId, draft.PriceListId, ct);
         // The current flag marks the list the sale uses now.
         return options.Select(p => new ListPriceDto(
             p.Item1, p.Item2, p.Item3, p.Item1 == draft.PriceListId, p.Item4,
@@ -52,34 +52,34 @@ public sealed partial class PosService
         CancellationToken ct = default)
     {
         var draft = await RequireDraftAsync(actor, draftId, ct);
-        var max = (await Ref.BusinessAsync(ct)).MaxHeldSales;
+        var max = (await _reference.BusinessAsync(ct)).MaxHeldSales;
         // A limit of zero or less means no limit.
         if (max > 0)
         {
             // The count covers every held sale on the register, whoever parked it. It runs before
             // authorization, so a full register is refused without asking for one.
-            var held = await Db.CountAsync(
-                Db.Query<SaleDraft>().Where(d => d.Status == DraftStatus.Held && d.RegisterId == draft.RegisterId),
+            var held = await _data.CountAsync(
+                _data.Query<SaleDraft>().Where(d => d.Status == DraftStatus.Held && d.RegisterId == draft.RegisterId),
                 ct);
             if (held >= max)
                 throw AppException.Conflict("sale.held_limit",
                     $"Esta caja ya tiene {held} {(held == 1 ? "venta" : "ventas")} en espera, el máximo permitido. Cobre o retome una antes de dejar otra.");
         }
-        var authorizationId = await Guard.RequireAsync(
+        var authorizationId = await _guard.RequireAsync(
             actor, "sales.hold", r.AuthorizationId, "sales.held", ct);
-        draft.Hold(r.Label, Clock.UtcNow);
+        draft.Hold(r.Label, _clock.UtcNow);
         // Guard may return no authorization id; only an authorized hold is written to the audit
         // log.
         if (authorizationId is not null)
-            AuditLog.Add(new AuditEntry(
-                    Clock.UtcNow,
+            _audit.Add(new AuditEntry(
+                    _clock.UtcNow,
                     "sales.held",
                     actor.UserId,
                     authorizationId,
                     actor.Terminal,
                     $"{draft.Lines.Count} productos")
                 .With(await DraftAuditAsync(draft, null, ct)));
-        await Uow.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         // After parking, the register always gets a draft to keep selling.
         return await GetOrCreateDraftAsync(actor, draft.RegisterId, ct);
     }
@@ -92,8 +92,8 @@ public sealed partial class PosService
         CancellationToken ct = default, Guid? authorizationId = null)
     {
         actor.Require("sales.create");
-        var draft = await Db.FirstOrDefaultAsync(
-            Db.Query<SaleDraft>().Where(d => d.Id == draftId && d.Status == DraftStatus.Active), ct)
+        var draft = await _data.FirstOrDefaultAsync(
+            _data.Query<SaleDraft>().Where(d => d.Id == draftId && d.Status == DraftStatus.Active), ct)
             ?? throw AppException.NotFound("sale.draft_not_found", "La venta ya no existe: la cobraron o la vaciaron.");
         // The user's own draft on this same device is returned as is, with no hold and no audit.
         if (draft.UserId == actor.UserId && draft.TerminalId == actor.TerminalId)
@@ -103,8 +103,8 @@ public sealed partial class PosService
         if (draft.UserId != actor.UserId)
             await AuthorizeTakeOverAsync(actor, draft, authorizationId, ct);
         // The draft is put on hold and saved first because ResumeAsync only finds held drafts.
-        draft.Hold(null, Clock.UtcNow);
-        await Uow.SaveChangesAsync(ct);
+        draft.Hold(null, _clock.UtcNow);
+        await _uow.SaveChangesAsync(ct);
         return await ResumeAsync(actor, draft.Id, registerId, ct);
     }
 
@@ -112,12 +112,12 @@ public sealed partial class PosService
     private async Task AuthorizeTakeOverAsync(Actor actor, SaleDraft draft, Guid? authorizationId,
         CancellationToken ct)
     {
-        var owner = await Db.FirstOrDefaultAsync(
-            Db.Query<User>().Where(u => u.Id == draft.UserId).Select(u => u.DisplayName), ct)
+        var owner = await _data.FirstOrDefaultAsync(
+            _data.Query<User>().Where(u => u.Id == draft.UserId).Select(u => u.DisplayName), ct)
             ?? "otro cajero";
-        var authorizedBy = await Guard.RequireAsync(actor, "sales.clear", authorizationId,
+        var authorizedBy = await _guard.RequireAsync(actor, "sales.clear", authorizationId,
             "Tomar la venta en curso de " + owner, ct);
-        AuditLog.Add(new AuditEntry(Clock.UtcNow, DraftTakenOver, actor.UserId,
+        _audit.Add(new AuditEntry(_clock.UtcNow, DraftTakenOver, actor.UserId,
             authorizedBy, actor.Terminal,
             $"Venta en curso de {owner}: {draft.Lines.Count} {(draft.Lines.Count == 1 ? "producto" : "productos")}"));
     }
@@ -128,8 +128,8 @@ public sealed partial class PosService
     /// </summary>
     private async Task<SaleDraft?> ActiveDraftOnDeviceAsync(Actor actor, Guid sessionId, CancellationToken ct)
     {
-        var drafts = await Db.ListAsync(
-            Db.Query<SaleDraft>().Where(d => d.CashSessionId == sessionId
+        var drafts = await _data.ListAsync(
+            _data.Query<SaleDraft>().Where(d => d.CashSessionId == sessionId
                 && d.UserId == actor.UserId && d.Status == DraftStatus.Active),
             ct);
         // A draft on this device comes first, then one with no device. Drafts bound to other
@@ -141,7 +141,7 @@ public sealed partial class PosService
             // The claim on an unassigned draft is saved right away, so it stays bound to this
             // device.
             active.UseOnDevice(actor.TerminalId);
-            await Uow.SaveChangesAsync(ct);
+            await _uow.SaveChangesAsync(ct);
         }
         return active;
     }
@@ -155,8 +155,8 @@ public sealed partial class PosService
     {
         actor.Require("sales.create");
         var sessionId = (await OpenSessionForRegisterAsync(registerId, ct)).Id;
-        var held = await Db.FirstOrDefaultAsync(
-            Db.Query<SaleDraft>().Where(d => d.Id == heldId && d.Status == DraftStatus.Held), ct)
+        var held = await _data.FirstOrDefaultAsync(
+            _data.Query<SaleDraft>().Where(d => d.Id == heldId && d.Status == DraftStatus.Held), ct)
             ?? throw AppException.NotFound("sale.held_not_found", "La venta en espera ya no existe.");
         var current = await ActiveDraftOnDeviceAsync(actor, sessionId, ct);
         if (current is not null)
@@ -164,15 +164,15 @@ public sealed partial class PosService
             // This leaves at most one active draft for the user on this device. An empty draft is
             // deleted rather than held, so it takes no held slot.
             if (current.Lines.Count == 0)
-                Db.Remove(current);
+                _data.Remove(current);
             else
-                current.Hold(null, Clock.UtcNow);
+                current.Hold(null, _clock.UtcNow);
         }
         // Resume moves the held sale to the target register, session and user. The device is then
         // set to this one.
-        held.Resume(registerId, sessionId, actor.UserId, Clock.UtcNow);
+        held.Resume(registerId, sessionId, actor.UserId, _clock.UtcNow);
         held.UseOnDevice(actor.TerminalId);
-        await Uow.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(held, ct);
     }
 
@@ -183,8 +183,8 @@ public sealed partial class PosService
     public async Task<DraftDto> CancelAsync(Actor actor, Guid draftId, Guid? authorizationId = null,
         CancellationToken ct = default)
     {
-        var draft = await Db.FirstOrDefaultAsync(
-            Db.Query<SaleDraft>().Where(d => d.Id == draftId), ct)
+        var draft = await _data.FirstOrDefaultAsync(
+            _data.Query<SaleDraft>().Where(d => d.Id == draftId), ct)
             ?? throw AppException.NotFound("sale.draft_not_found", "La venta ya no existe.");
         actor.Require("sales.create");
         var registerId = draft.RegisterId;
@@ -192,14 +192,14 @@ public sealed partial class PosService
         // An empty draft is cancelled without authorization or an audit entry.
         if (draft.Lines.Count > 0)
         {
-            numberAuthorizationId = await Guard.RequireAsync(actor, "sales.clear", authorizationId,
+            numberAuthorizationId = await _guard.RequireAsync(actor, "sales.clear", authorizationId,
                 "sales.draft_cancelled", ct);
             // Al abandonar una venta con productos queda rastro de qué se descartó,
             // quién lo autorizó y por cuánto.
             var dto = await ToDtoAsync(draft, ct);
             var items = dto.Lines.Select(l =>
                 new AuditItem(l.Code, l.Name, l.Quantity, l.UnitPrice, l.Total)).ToList();
-            AuditLog.Add(new AuditEntry(Clock.UtcNow, "sales.draft_cancelled", actor.UserId,
+            _audit.Add(new AuditEntry(_clock.UtcNow, "sales.draft_cancelled", actor.UserId,
                     numberAuthorizationId,
                     actor.Terminal,
                     $"{draft.Lines.Count} productos por {dto.Total:N0}")
@@ -208,8 +208,8 @@ public sealed partial class PosService
         var draftId2 = draft.Id;
         // Scale tickets tied to the draft are released before the draft is removed.
         await ReleaseScaleTicketsAsync(draftId2, null, ct);
-        Db.Remove(draft);
-        await Uow.SaveChangesAsync(ct);
+        _data.Remove(draft);
+        await _uow.SaveChangesAsync(ct);
         // Siempre queda un panel para seguir vendiendo en la misma caja.
         return await GetOrCreateDraftAsync(actor, registerId, ct);
     }
@@ -225,7 +225,7 @@ public sealed partial class PosService
         // and that sale is returned, so a retry never charges twice.
         if (request.OperationKey is { } key)
         {
-            var existing = await Idempotency.FindAsync(key, ct);
+            var existing = await _keys.FindAsync(key, ct);
             if (existing is { Kind: OperationKind.Sale, DocumentId: { } saleId })
             {
                 await DropChargedDraftAsync(actor, draftId, saleId, ct);
@@ -234,7 +234,7 @@ public sealed partial class PosService
         }
         // Without a key, or when the key has no finished sale yet, the charge runs once under the
         // idempotency record. A later call with the key gets the stored sale back.
-        return await Idempotency.RunOnceAsync(request.OperationKey, OperationKind.Sale, actor,
+        return await _keys.RunOnceAsync(request.OperationKey, OperationKind.Sale, actor,
             () => CheckoutAsync(actor, draftId, request, null, ct),
             sale => sale.Id, ct,
             async id => await GetSaleAsync(id, ct));
@@ -247,16 +247,16 @@ public sealed partial class PosService
     internal async Task DropChargedDraftAsync(Actor actor, Guid draftId, Guid saleId,
         CancellationToken ct)
     {
-        var draft = await Db.FirstOrDefaultAsync(
-            Db.Query<SaleDraft>().Where(d => d.Id == draftId && d.Status == DraftStatus.Active), ct);
+        var draft = await _data.FirstOrDefaultAsync(
+            _data.Query<SaleDraft>().Where(d => d.Id == draftId && d.Status == DraftStatus.Active), ct);
         if (draft is null) return; // retry after a lost response: the draft was already emptied
-        var number = await Db.FirstOrDefaultAsync(
-            Db.Query<Sale>().Where(s => s.Id == saleId).Select(s => s.Number), ct);
-        Db.Remove(draft);
-        AuditLog.Add(new AuditEntry(Clock.UtcNow, ChargedDraftClosed, actor.UserId,
+        var number = await _data.FirstOrDefaultAsync(
+            _data.Query<Sale>().Where(s => s.Id == saleId).Select(s => s.Number), ct);
+        _data.Remove(draft);
+        _audit.Add(new AuditEntry(_clock.UtcNow, ChargedDraftClosed, actor.UserId,
             null, actor.Terminal,
             $"La venta en curso con {draft.Lines.Count} productos ya se había cobrado como {number}: se cerró sin cobrarla otra vez"));
-        await Uow.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
     }
 
     /// <summary>
@@ -271,8 +271,8 @@ public sealed partial class PosService
         var recorded = new List<string>();
         foreach (var (productId, quantity, storedCost) in ParseConsumption(consumption))
         {
-            var product = await Db.FirstOrDefaultAsync(
-                Db.Query<Product>().Where(p => p.Id == productId), ct);
+            var product = await _data.FirstOrDefaultAsync(
+                _data.Query<Product>().Where(p => p.Id == productId), ct);
             // Unknown products are skipped, as are non-kit products without stock tracking.
             // Neither adds cost nor appears in the recorded string.
             if (product is null) continue;
@@ -294,7 +294,7 @@ public sealed partial class PosService
                 // cost, or the product's cost when the entry has none. Zero or outgoing quantities
                 // pass no cost and take the unit cost the inventory reports.
                 decimal? cost = signedBaseQuantity > decimal.Zero ? storedCost ?? product.Cost : null;
-                var result = await Inventory.RecordAsync(product, warehouseId, type,
+                var result = await _inventory.RecordAsync(product, warehouseId, type,
                     signedBaseQuantity * quantity, null, number, documentId, "Opción del plato", userId, ct,
                     new StockOptions(null, null, null, null, cost, null, null, null, null));
                 total += result.UnitCost * quantity;

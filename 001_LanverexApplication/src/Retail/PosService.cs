@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Sales;
 using Lanverex.Application.Fiscal;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
@@ -69,7 +68,7 @@ public sealed partial class PosService
         {
             return new NextNumberDto($"{branch.SalePrefix}{branch.SaleNextNumber}");
         }
-        DocumentSeries? series = await _data.FirstOrDefaultAsync(_data.Query<DocumentSeries>().Where(s => s.Kind == DocumentKind.Sale), ct);
+        DocumentSeries? series = await _data.FirstOrDefaultAsync(_data.Query<DocumentSeries>().Where(s => s.Kind == SeriesKind.SaleTicket), ct);
         return new NextNumberDto(series?.Format(series.NextNumber) ?? "");
     }
 
