@@ -1,9 +1,4 @@
-using Lanverex.Application.Invoicing;
-using Lanverex.Application.Ledger;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Invoicing;
-using Lanverex.Domain.Retail;
-using Lanverex.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace Lanverex.Application.Retail;

@@ -1,6 +1,5 @@
 using Lanverex.Application.Accounting;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Sales;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;

@@ -1,6 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Contracts.Accounting;
-using Lanverex.Domain.Abstractions;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;

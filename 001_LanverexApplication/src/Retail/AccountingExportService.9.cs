@@ -1,6 +1,5 @@
 using Lanverex.Contracts;
 using Lanverex.Domain;
-using Lanverex.Domain.Identidad;
 
 namespace Lanverex.Application.Retail;
 

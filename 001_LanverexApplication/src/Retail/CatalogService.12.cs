@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Identity;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Retail;

@@ -5,7 +5,6 @@ using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Parties;
 using Lanverex.Domain.Scales;
 
 namespace Lanverex.Application.Retail;

@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Audit;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;

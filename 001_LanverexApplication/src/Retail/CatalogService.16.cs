@@ -1,14 +1,10 @@
 using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Countries;
 using Lanverex.Contracts;
 using Lanverex.Domain;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Cash;
-using Lanverex.Domain.Countries;
-using Lanverex.Domain.Identity;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
 
 namespace Lanverex.Application.Retail;
 

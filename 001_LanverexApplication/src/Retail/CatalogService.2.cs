@@ -1,12 +1,9 @@
 using System.Globalization;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Inventory.Transfers;
 using Lanverex.Contracts;
-using Lanverex.Domain.Abstractions;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Purchasing;
 
 namespace Lanverex.Application.Retail;
 

@@ -2,7 +2,6 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Security;
 
 namespace Lanverex.Application.Retail;
 

@@ -4,7 +4,6 @@ using Lanverex.Domain.Common;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Logistics;
 using System.Linq.Expressions;
 
 namespace Lanverex.Application.Retail;

@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Retail.Features;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;

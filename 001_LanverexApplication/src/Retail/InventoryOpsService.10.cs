@@ -5,17 +5,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Cash;
-using Lanverex.Application.Common;
-using Lanverex.Application.Containers;
 using Lanverex.Contracts;
-using Lanverex.Contracts.Localization;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Invoicing;
 using Microsoft.Extensions.Options;
 
 namespace Lanverex.Application.Retail;

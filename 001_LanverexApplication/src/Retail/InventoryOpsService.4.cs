@@ -1,9 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Cashier;
-using Lanverex.Application.Commerce;
-using Lanverex.Application.Security;
-using Lanverex.Application.Stock;
-using Lanverex.Application.Taxation;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;

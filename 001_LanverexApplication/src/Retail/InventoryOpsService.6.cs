@@ -1,8 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Contracts;
-using Lanverex.Domain.Auth;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;

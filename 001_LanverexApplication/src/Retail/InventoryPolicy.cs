@@ -1,5 +1,4 @@
 using System;
-using Lanverex.Application.Common;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Retail;

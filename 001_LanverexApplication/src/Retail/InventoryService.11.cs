@@ -1,15 +1,11 @@
 using Microsoft.Extensions.Logging;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Operations;
-using Lanverex.Application.Work;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Invoicing;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Serials;
 
 namespace Lanverex.Application.Retail;
 

@@ -5,7 +5,7 @@ using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Retail;
 
-public sealed partial class InventoryService(IDataStore db, IFiltroSedes sedeFiltro)
+public sealed partial class InventoryService
 {
     public async Task<IQueryable<StockRow>> SearchAsync(string? search, Guid? warehouseId, Actor actor, CancellationToken ct)
     {

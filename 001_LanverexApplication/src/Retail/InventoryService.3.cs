@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Pricing;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Product = Lanverex.Domain.Catalog.Product;
@@ -271,12 +270,6 @@ public sealed partial class InventoryService
         await dxu.FirstOrDefaultAsync(dxu.Query<Product>().Where(p => p.Id == id), ct)
         ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
-    internal async Task<Dictionary<Guid, string>> UserNamesAsync(CancellationToken ct)
-    {
-        var users = await dxu.ListAsync(dxu.Query<Domain.Identity.User>(), ct);
-        return users.ToDictionary(u => u.Id, u => u.Name);
-    }
-
     /// <summary>Valida los impuestos adicionales de una línea de compra y que el producto los tenga activos.</summary>
     static void ValidateAdditionalTaxes(PurchaseLineInput3 line, Product product)
     {
@@ -354,13 +347,13 @@ public sealed partial class InventoryService
 
     /// <summary>Composición de una entrada para mostrarla: el encabezado, los productos, el proveedor
     /// y la orden de origen cuando la entrada viene de una.</summary>
-    internal sealed record ComposedPurchase(
+    public sealed record ComposedPurchase(
         PurchaseEntry Entry,
         IReadOnlyList<Product> Products,
         Supplier? Supplier,
         PurchaseOrder? Order);
 
-    private sealed class StockRow
+    public sealed class StockRow
     {
         public Guid Id { get; init; }
         public string Code { get; init; } = "";

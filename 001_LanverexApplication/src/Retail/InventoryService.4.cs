@@ -1,9 +1,7 @@
 using System.Linq.Expressions;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Cash;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
-using Lanverex.Domain.Billing;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
@@ -13,7 +11,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class InventoryService
 {
-    public async Task<Guid> ApplyAdjustmentAsync(ActorContext actor, AdjustmentRequest request, CancellationToken ct = default)
+    public async Task<Guid> ApplyAdjustmentAsync(Actor actor, AdjustmentRequest request, CancellationToken ct = default)
     {
         var warehouseId = request.WarehouseId ?? await DefaultWarehouseForAsync(actor, ct);
         // Access is checked before a document number is drawn from the series.

@@ -1,7 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Inventory.Enums;
 
 namespace Lanverex.Application.Retail;
 
@@ -10,7 +9,7 @@ namespace Lanverex.Application.Retail;
 /// (<see cref="LotMovement"/>). Quantity is denormalized on the stock record and
 /// kept in sync here. Lot selection is simple FEFO (first-expire-first-out).
 /// </summary>
-public sealed partial class InventoryService(IDataStore db)
+public sealed partial class InventoryService
 {
     /// <summary>
     /// Reduces stock for a product, lot by lot in FEFO order (soonest expiration

@@ -1,8 +1,6 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Tenancy;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Identity;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Retail;

@@ -6,13 +6,7 @@ using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Retail;
 
-public sealed partial class InventoryService(
-	IDataStore dataStore,
-	ISiteAuthorizer siteAuthorizer,
-	StockMovementWriter movementWriter,
-	CatalogService catalog,
-	
-	ILogger<InventoryService> logger)
+public sealed partial class InventoryService
 {
 	public async Task<PurchaseProductInfoDto> GetPurchaseProductInfoAsync(Guid productId, Guid? warehouseId, Actor actor, CancellationToken ct)
 	{

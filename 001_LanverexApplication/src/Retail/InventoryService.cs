@@ -1,12 +1,8 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Finance;
-using Lanverex.Application.Identity;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Finance;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Masters;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,6 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Retail.Forms;
-using Lanverex.Application.Retail.Models;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;

@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Domain.Authorization;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;

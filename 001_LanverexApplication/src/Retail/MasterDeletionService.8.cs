@@ -1,10 +1,7 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Retail.Rules;
-using Lanverex.Application.Security;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Services;
 
 namespace Lanverex.Application.Retail;
 

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Entities.Common;
-using Lanverex.Domain.Entities.Retail;
 
-using Lanverex.Domain.Abstractions;
 
 namespace Lanverex.Application.Retail;
 

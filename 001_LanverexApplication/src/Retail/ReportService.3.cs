@@ -4,7 +4,6 @@ using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
 using Lanverex.Reporting;
 
 namespace Lanverex.Application.Retail;

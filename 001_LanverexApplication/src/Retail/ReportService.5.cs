@@ -5,8 +5,6 @@ using Lanverex.Countries;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
-using Lanverex.Reporting.Documents;
 
 namespace Lanverex.Application.Retail;
 

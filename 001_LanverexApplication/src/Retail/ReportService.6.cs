@@ -2,8 +2,6 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
-using Lanverex.Domain.Settlements;
 
 namespace Lanverex.Application.Retail;
 

@@ -28,7 +28,7 @@ public sealed class SaleFiscalInfoReader
   public static string ElectronicTitle(EDocKind kind) => kind switch
   {
     EDocKind.Invoice => "FACTURA ELECTRÓNICA DE VENTA",
-    EDocKind.PosTicket => "DOCUMENTO EQUIVALENTE ELECTRÓNICO "
+    EDocKind.PosEquivalent => "DOCUMENTO EQUIVALENTE ELECTRÓNICO "
       + "TIQUETE DE MÁQUINA REGISTRADORA CON SISTEMA P.O.S.",
     EDocKind.CreditNote => "NOTA CRÉDITO ELECTRÓNICA",
     _ => "NOTA DE AJUSTE DEL DOCUMENTO EQUIVALENTE ELECTRÓNICO"
@@ -90,13 +90,13 @@ public sealed class SaleFiscalInfoReader
       Code = doc.Cufe,
       Qr = doc.Cufe is null ? null : doc.QrData ?? doc.Cufe,
       StatusNote = doc.Cufe is not null ? null
-        : doc.Status == ElectronicStatus.PendingCorrection
+        : doc.Status == ElectronicStatus.Rejected
           ? "Documento pendiente de corrección ante la DIAN."
           : $"Documento en transmisión a la DIAN. Consulte el {codeLabel} con el "
             + $"número {doc.Number}.",
       Software = this.Software(),
       // Proveedor tecnológico que transmite el documento, si hay uno configurado.
-      Provider = settings?.Provider is FiscalProvider.None or null
+      Provider = settings?.Provider is FiscalProvider.Simulator or null
         ? null : "Proveedor tecnológico: Taxxa"
     };
   }
@@ -140,12 +140,12 @@ public sealed class SaleFiscalInfoReader
     // the status note refers to the sale number instead.
     return new SaleFiscalInfo
     {
-      FiscalTitle = sale.Type == SaleType.Invoice ? "FACTURA" : "NOTA DE CRÉDITO",
+      FiscalTitle = sale.Type == SaleType.Sale ? "FACTURA" : "NOTA DE CRÉDITO",
       FiscalNumberLine = doc.IsIssued ? $"{kind} N.º {doc.DocumentNumber ?? sale.Number}" : null,
       ControlNumber = doc.IsIssued ? doc.ControlNumber : null,
       Qr = doc.IsIssued ? doc.Url : null,
       StatusNote = doc.IsIssued ? null
-        : doc.Status == DigitalDocumentStatus.PendingCorrection
+        : doc.Status == DigitalDocumentStatus.Rejected
           ? $"{kind} pendiente de corrección en la imprenta digital."
         : $"{kind} en envío a la imprenta digital: el número de control queda con la venta "
           + $"{sale.Number}.",
@@ -171,7 +171,7 @@ public sealed class SaleFiscalInfoReader
     // the RIF is added only when the printer tax id is non-empty.
     return new SaleFiscalInfo
     {
-      FiscalTitle = sale.Type == SaleType.Invoice ? "FACTURA" : "NOTA DE CRÉDITO",
+      FiscalTitle = sale.Type == SaleType.Sale ? "FACTURA" : "NOTA DE CRÉDITO",
       FiscalNumberLine = $"{kind} N.º {sale.Number}",
       ControlNumber = doc.ControlNumber,
       PrinterNote = range is null ? null

@@ -51,7 +51,7 @@ public sealed class TaxSettingsService(IDataStore data, IUnitOfWork uow, Referen
         // other fields are set the same way for new and existing concepts.
         if (id is null)
         {
-            c = new(r.Kind, r.Name, r.RatePercent, r.MinBase);
+            c = new((RetentionKind)r.Kind, r.Name, r.RatePercent, r.MinBase);
             data.Add(c);
         }
         else
@@ -60,7 +60,7 @@ public sealed class TaxSettingsService(IDataStore data, IUnitOfWork uow, Referen
                 ?? throw AppException.NotFound("retention.not_found", "La retención no existe.");
         }
 
-        c.Update(r.Kind, r.Name, r.RatePercent, r.MinBase, r.IsActive);
+        c.Update((RetentionKind)r.Kind, r.Name, r.RatePercent, r.MinBase, r.IsActive);
         // A null or empty town skips the catalog check; any other value must be a known DANE code.
         if (r.TownCode is { Length: > 0 } town && DaneCatalog.Find(town) is null)
             throw new AppException(AppErrorKind.Validation, "retention.town",
@@ -175,6 +175,6 @@ public sealed class TaxSettingsService(IDataStore data, IUnitOfWork uow, Referen
     /// The flag before Code is true for a concept with no town or with the business's own town.
     /// </summary>
     public static RetentionDto ToDto(RetentionConcept r, string businessTown) => new(
-        r.Id, r.Kind, r.Name, r.RatePercent, r.MinBase, r.IsActive, r.TownCode,
+        r.Id, (RetentionType)r.Kind, r.Name, r.RatePercent, r.MinBase, r.IsActive, r.TownCode,
         DaneCatalog.Find(r.TownCode)?.Name, r.TownCode is null || r.TownCode == businessTown, r.Code);
 }

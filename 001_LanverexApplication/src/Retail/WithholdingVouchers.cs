@@ -1,5 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
+using Lanverex.Domain.Common;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Inventory;
 
@@ -24,19 +25,18 @@ internal static class WithholdingVouchers
     public static WithholdingVoucherKind? KindOf(int retentionKind) =>
         retentionKind switch
         {
-            1 => WithholdingVoucherKind.VatSale75,
-            2 => WithholdingVoucherKind.VatSale100,
+            (int)RetentionKind.Source => WithholdingVoucherKind.IncomeTax,
+            (int)RetentionKind.Vat => WithholdingVoucherKind.Vat,
             _ => null
         };
 
     /// <summary>
     /// Syncs this purchase's constancias with its <see cref="PurchaseRetention"/>
     /// rows. The voucher set is built per KIND PRESENT, from the purchase's own
-    /// retentions, so 75% and 100% cycles alike get their vouchers:
+    /// retentions (VAT, 75% and 100% alike, and ISLR):
     /// existing vouchers of a kind get this cycle's total amount, and a kind
     /// present in the cycle but without a voucher yet gets a fresh one with the
-    /// next number from its kind's counter — a 100% cycle settled on top of an
-    /// earlier 75% therefore spawns its own VatSale100 voucher. Idempotent; the
+    /// next number from its kind's counter. Idempotent; the
     /// caller flushes.
     /// </summary>
     public static async Task SyncAsync(
@@ -46,7 +46,7 @@ internal static class WithholdingVouchers
         if (!Applies) return;
 
         // Retentions whose kind has no constancia are dropped, and amounts of one kind are summed.
-        // For example, two 75% rows of 10 and 5 give one VatSale75 entry of 15.
+        // For example, two VAT rows of 10 and 5 give one Vat entry of 15.
         var byKind = purchase.Retentions
             .Select(r => (Kind: KindOf(r.Kind), r.Amount))
             .Where(x => x.Kind.HasValue)
