@@ -4,6 +4,7 @@ using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Restaurant;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Retail;
 

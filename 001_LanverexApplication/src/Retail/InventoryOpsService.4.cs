@@ -4,6 +4,7 @@ using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

@@ -6,6 +6,8 @@ using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 using Lanverex.Reporting;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

@@ -6,6 +6,7 @@ using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 

@@ -4,6 +4,7 @@ using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Retail;
 
