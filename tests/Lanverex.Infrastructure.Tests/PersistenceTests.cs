@@ -1,8 +1,10 @@
 using System.Security.Cryptography;
 using Lanverex.Application.Abstractions;
+using Lanverex.Application.Accounting;
 using Lanverex.Application.Retail;
 using Lanverex.Application.Setup;
 using Lanverex.Countries;
+using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
@@ -23,7 +25,7 @@ namespace Lanverex.Infrastructure.Tests;
 public sealed class PersistenceTests
 {
     [Fact]
-    public async Task Start_builds_the_schema_and_seeds_a_sale_reads_back_with_its_lines_and_a_second_start_applies_nothing()
+    public async Task Start_migrates_and_seeds_then_a_sale_posts_its_entry_reads_back_with_its_lines_and_a_second_start_applies_nothing()
     {
         using var sp = await StartedAsync();
         Guid saleId;
@@ -56,6 +58,8 @@ public sealed class PersistenceTests
             var sale = await data.FirstOrDefaultAsync(data.ReadOnly<Sale>().Where(s => s.Id == saleId));
             Assert.Equal([2m, 1m], sale!.Lines.OrderBy(l => l.LineNo).Select(l => l.Quantity));
             Assert.Equal("sin azúcar", sale.Lines.Single(l => l.LineNo == 2).Note);
+            // The save interceptor posted the sale's journal entry in the same save.
+            Assert.True(await data.AnyAsync(data.Query<JournalEntry>().Where(e => e.SourceId == saleId)));
         }
     }
 
@@ -146,7 +150,16 @@ public sealed class PersistenceTests
         {
             JwtSigningKey = RandomNumberGenerator.GetBytes(32), PinLookupKey = RandomNumberGenerator.GetBytes(32),
         }));
-        services.AddDbContext<LanverexDbContext>(b => LanverexDbContext.Configure(b, cs));
+        services.AddScoped<PendingStockDocuments>();
+        services.AddScoped<LedgerSaveInterceptor>();
+        services.AddScoped<LedgerCommitInterceptor>();
+        services.AddDbContext<LanverexDbContext>((s, b) =>
+        {
+            LanverexDbContext.Configure(b, cs);
+            b.AddInterceptors(s.GetRequiredService<LedgerSaveInterceptor>(), s.GetRequiredService<LedgerCommitInterceptor>());
+        });
+        services.AddScoped<LedgerService>();
+        services.AddScoped<ILedgerPoster>(s => s.GetRequiredService<LedgerService>());
         services.AddScoped<EfRepositories>();
         services.AddScoped<IUserRepository>(s => s.GetRequiredService<EfRepositories>());
         services.AddScoped<IRoleRepository>(s => s.GetRequiredService<EfRepositories>());

@@ -16,7 +16,7 @@ namespace Lanverex.Application.Accounting;
 public sealed partial class LedgerService : ILedgerPoster
 {
     // --- stock-movement sources --------------------------------------------
-    private static readonly Lanverex.Domain.Inventory.MovementType[] StockTypes =
+    public static readonly Lanverex.Domain.Inventory.MovementType[] StockTypes =
     [
         Lanverex.Domain.Inventory.MovementType.Purchase, Lanverex.Domain.Inventory.MovementType.PurchaseReturn,
         Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.Sale,

@@ -119,6 +119,16 @@ public sealed partial class LedgerService : ILedgerPoster
     }
 
     /// <summary>
+    /// The batch of the stock documents a transaction staged (by <see cref="StockKey"/>): their movements of the
+    /// kinds the stock entries are built from, read inside that transaction just before it commits.
+    /// </summary>
+    public async Task<LedgerBatch> StockBatchAsync(IReadOnlyCollection<Guid> keys, CancellationToken ct) => new()
+    {
+        StockMovements = await data.ListAsync(data.Query<StockMovement>()
+            .Where(m => keys.Contains(m.DocumentId ?? m.Id) && StockTypes.Contains(m.Type)), ct),
+    };
+
+    /// <summary>
     /// The stock movements of a range whose document has no entry yet, of the kinds the stock
     /// entries are built from.
     /// </summary>

@@ -79,7 +79,7 @@ internal sealed class LedgerSaveInterceptor : SaveChangesInterceptor
         }
 
         // Each Modified predicate needs the original value to match exactly. A payroll run going
-        // from Closed to Voided counts, but one going from any other status to Voided does not. A
+        // from Approved to Voided counts, but one going from any other status to Voided does not. A
         // sale whose original CustomerId is not a Guid is not treated as reassigned.
         var batch = new LedgerBatch
         {
@@ -96,7 +96,7 @@ internal sealed class LedgerSaveInterceptor : SaveChangesInterceptor
             DocumentVoids = Added<DocumentVoid>(entries),
             CancelledLayaways = Modified<Layaway>(entries, "Status",
                 (before, now) => before is LayawayStatus s
-                                 && s == LayawayStatus.Active
+                                 && s == LayawayStatus.Open
                                  && now.Status == LayawayStatus.Cancelled),
             GiftCards = Added<GiftCard>(entries),
             GiftCardMovements = Added<GiftCardMovement>(entries),
@@ -108,10 +108,10 @@ internal sealed class LedgerSaveInterceptor : SaveChangesInterceptor
             Vouchers = Added<InventoryVoucher>(entries),
             Productions = Added<ProductionBatch>(entries),
             PayrollRuns = Added<PayrollRun>(entries),
-            // Only real voids: a closed run that is now voided.
+            // Only real voids: an approved run that is now voided.
             VoidedPayrollRuns = Modified<PayrollRun>(entries, "Status",
                 (before, now) => before is PayrollRunStatus s
-                                 && s == PayrollRunStatus.Closed
+                                 && s == PayrollRunStatus.Approved
                                  && now.Status == PayrollRunStatus.Voided),
             PayrollPayments = Added<PayrollPayment>(entries),
             VoidedPayrollPayments = Modified<PayrollPayment>(entries, "VoidedUtc",
