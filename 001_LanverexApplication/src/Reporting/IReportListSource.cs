@@ -21,3 +21,6 @@ public interface IReportListSource
         IReadOnlyDictionary<string, string> filters,
         CancellationToken ct = default);
 }
+
+/// <summary>Periodo de un reporte: días de negocio, ambos incluidos.</summary>
+public readonly record struct ReportPeriod(DateOnly From, DateOnly To);

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Common;
+using Lanverex.Application.Reporting.Documents;
 
 namespace Lanverex.Application.Reporting;
 

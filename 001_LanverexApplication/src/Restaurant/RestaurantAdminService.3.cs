@@ -1,10 +1,8 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Contracts;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Restaurant;
-using Lanverex.Domain.Security;
 
 namespace Lanverex.Application.Restaurant;
 

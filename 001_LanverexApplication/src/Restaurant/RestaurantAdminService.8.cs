@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Catalog;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;

@@ -1,8 +1,6 @@
 using Lanverex.Application;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Application.Retail;
-using Lanverex.Application.Sales;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Application.Reporting;
 using Lanverex.Application.Reporting.Documents;
 using Lanverex.Contracts;

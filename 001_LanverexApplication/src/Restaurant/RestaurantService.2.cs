@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Inventory;
 using Lanverex.Application.Restaurant;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;

@@ -1,10 +1,8 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.DianDocuments;
 using Lanverex.Application.Reporting.Documents;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Checkout;
 using Lanverex.Domain.Restaurant;
 
 namespace Lanverex.Application.Restaurant;

@@ -7,8 +7,6 @@ using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Taxes;
-using Lanverex.Domain.Treasury;
 
 namespace Lanverex.Application.Restaurant;
 

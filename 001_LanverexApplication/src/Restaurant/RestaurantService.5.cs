@@ -1,16 +1,9 @@
-using Lanverex.Application.Customers;
-using Lanverex.Application.Inventory;
-using Lanverex.Application.Restaurant.Catalog;
-using Lanverex.Application.Sri;
-using Lanverex.Application.Sri.Producers;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Restaurant;
-using Lanverex.Domain.Sri;
-using Lanverex.Domain.Taxes;
 
 namespace Lanverex.Application.Restaurant;
 

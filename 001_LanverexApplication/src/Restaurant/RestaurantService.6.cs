@@ -1,16 +1,12 @@
 using System.Text.Json;
 using System.Linq.Expressions;
-using Lanverex.Application.Printing;
-using Lanverex.Application.Realtime;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Countries.Registry;
 using Lanverex.Domain.Currencies;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Warehouses;
 
 namespace Lanverex.Application.Restaurant;
 

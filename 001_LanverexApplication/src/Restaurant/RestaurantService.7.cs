@@ -1,19 +1,8 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Countries;
-using Lanverex.Application.KitchenPrinting;
-using Lanverex.Application.Management;
-using Lanverex.Application.OnlineBooking;
-using Lanverex.Application.Printing;
 using Lanverex.Application.Reporting.Documents;
-using Lanverex.Application.Reporting.Fiscal;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Diner;
-using Lanverex.Domain.Management;
-using Lanverex.Domain.Onboarding;
-using Lanverex.Domain.Portions;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Security;
 
 namespace Lanverex.Application.Restaurant;
 

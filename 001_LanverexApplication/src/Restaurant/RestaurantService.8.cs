@@ -4,7 +4,6 @@ using Lanverex.Domain.Restaurant;
 using Lanverex.Contracts;
 using Lanverex.Domain.Common;
 using System.Linq.Expressions;
-using Lanverex.Domain.Identity;
 
 namespace Lanverex.Application.Restaurant;
 

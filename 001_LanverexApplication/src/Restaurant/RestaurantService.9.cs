@@ -1,6 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Countries;
-using Lanverex.Application.Licensing;
 using Lanverex.Application.Reporting;
 using Lanverex.Contracts;
 using Lanverex.Countries;

@@ -1,6 +1,5 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Retail;
-using Lanverex.Application.Security;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Cash;

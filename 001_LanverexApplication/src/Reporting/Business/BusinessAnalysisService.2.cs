@@ -17,25 +17,25 @@ public sealed partial class BusinessAnalysisService
         actor.Require("reports.view");
         var sf = await sites.ForAsync(actor, ct);
         var period = await PeriodAsync(from, to, ct);
-        IQueryable<PurchaseEntry> purchases = store.Query<PurchaseEntry>()
+        IQueryable<PurchaseEntry> purchases = data.Query<PurchaseEntry>()
             .Where(x => x.OccurredUtc >= period.PrevStartUtc && x.OccurredUtc < period.EndUtc);
         purchases = sf.Of(purchases);
-        var allPurchases = await store.ListAsync(purchases, ct);
-        IQueryable<PurchaseReturn> returns = store.Query<PurchaseReturn>()
+        var allPurchases = await data.ListAsync(purchases, ct);
+        IQueryable<PurchaseReturn> returns = data.Query<PurchaseReturn>()
             .Where(x => x.OccurredUtc >= period.PrevStartUtc && x.OccurredUtc < period.EndUtc);
         returns = sf.Of(returns);
-        var allReturns = await store.ListAsync(returns, ct);
-        IQueryable<Sale> sales = sf.Of(store.Query<Sale>().Where(s => s.IssuedUtc >= period.StartUtc && s.IssuedUtc < period.EndUtc));
+        var allReturns = await data.ListAsync(returns, ct);
+        IQueryable<Sale> sales = sf.Of(data.Query<Sale>().Where(s => s.IssuedUtc >= period.StartUtc && s.IssuedUtc < period.EndUtc));
         if (electronic.HasValue)
         {
             var ids = allReturns.Where(x => x.OriginalEntryId.HasValue).Select(x => x.OriginalEntryId!.Value).Distinct().ToList();
-            var tickets = await store.ListAsync(store.Query<PurchaseEntry>().Where(x => ids.Contains(x.Id) && x.PosTicket).Select(x => x.Id), ct);
+            var tickets = await data.ListAsync(data.Query<PurchaseEntry>().Where(x => ids.Contains(x.Id) && x.PosTicket).Select(x => x.Id), ct);
             var pos = tickets.ToHashSet();
             allPurchases = allPurchases.Where(x => x.PosTicket != electronic.Value).ToList();
             allReturns = allReturns.Where(x => (x.OriginalEntryId is { } id && pos.Contains(id)) != electronic.Value).ToList();
             sales = sales.Where(s => (int)s.FiscalStatus == 1 == electronic.Value);
         }
-        var sold = await store.ListAsync(sales, ct);
+        var sold = await data.ListAsync(sales, ct);
         var purchase = allPurchases.Where(x => x.OccurredUtc >= period.StartUtc).ToList();
         var previous = allPurchases.Where(x => x.OccurredUtc < period.StartUtc).ToList();
         var purchaseReturns = allReturns.Where(x => x.OccurredUtc >= period.StartUtc).ToList();
@@ -57,7 +57,7 @@ public sealed partial class BusinessAnalysisService
         var purchaseDaily = Trend(period, flow.Where(x => x.OccurredUtc >= period.StartUtc), x => x.OccurredUtc, x => x.Amount);
         var soldTrend = Trend(period, sold, x => x.IssuedUtc, x => x.TotalPaid);
         var purchaseMonthly = purchaseDaily.Select(Shift).ToList();
-        var entries = await store.ListAsync(store.Query<SupplierAccountEntry>(), ct);
+        var entries = await data.ListAsync(data.Query<SupplierAccountEntry>(), ct);
         decimal future = 0, current = 0, thirty = 0, old = 0;
         foreach (var bySupplier in entries.GroupBy(x => x.Party))
         {

@@ -26,7 +26,7 @@ public sealed partial class BusinessAnalysisService
 
         // One query spans the previous period and the current one, so both get the same filters
         // and the comparison stays like-for-like.
-        var live = site.Of(store.ReadOnly<Sale>()
+        var live = site.Of(data.ReadOnly<Sale>()
             .Where(s => s.IssuedUtc >= p.PrevStartUtc && s.IssuedUtc < p.EndUtc));
         // When true, only Authorized sales are kept; when false, every other fiscal status is
         // kept.
@@ -41,7 +41,7 @@ public sealed partial class BusinessAnalysisService
         var period = live.Where(s => s.IssuedUtc >= startUtc);
 
         // ── Slots del periodo + previo, con kind, fecha, hora y cuarto de hora (UTC) ──
-        var raw = await store.ListAsync(live
+        var raw = await data.ListAsync(live
             .GroupBy(s => new
             {
                 s.Kind,
@@ -72,7 +72,7 @@ public sealed partial class BusinessAnalysisService
         }).ToList();
 
         // Costo (en UTC, otro roundtrip): actual/previo → utilidad bruta (vendido al costo).
-        var costs = await store.ListAsync(live
+        var costs = await data.ListAsync(live
             .SelectMany(s => s.Lines.Select(l => new { s.Kind, Current = s.IssuedUtc >= startUtc, Cost = l.UnitCost * l.Quantity }))
             .GroupBy(x => new { x.Kind, x.Current })
             .Select(g => new { g.Key.Kind, g.Key.Current, Cost = g.Sum(x => x.Cost) }), ct);
@@ -98,7 +98,7 @@ public sealed partial class BusinessAnalysisService
 
         // ── Rankings del periodo ──
         // Por producto (importe en dinero + cantidad vendida con unidad, §2.35)
-        var byProduct = await store.ListAsync(period
+        var byProduct = await data.ListAsync(period
             .SelectMany(s => s.Lines.Select(l => new
             {
                 s.Kind,
@@ -120,7 +120,7 @@ public sealed partial class BusinessAnalysisService
                 Qty = g.Sum(x => (x.Kind == SaleKind.Sale ? 1 : -1) * x.Quantity * x.Factor),
                 Unit = g.Max(x => x.Factor == 1 ? x.Unit : null),
             }), ct);
-        var categories = (await store.ListAsync(store.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
+        var categories = (await data.ListAsync(data.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
         // Products are merged by name. Quantity is in base units (quantity × factor), and returns
         // are negative. The unit only comes from factor-1 lines. With no unit, TrimEnd drops the
         // trailing space.
@@ -134,7 +134,7 @@ public sealed partial class BusinessAnalysisService
         var sections = Rank(bySec, x => x.Value, g => Count(g.Select(x => x.ProductId).Distinct().Count(), "producto", "productos"), Top);
 
         // Por cajero (importe + ventas, §2.35)
-        var bySeller = await store.ListAsync(period.GroupBy(s => new { s.UserId, s.UserName }).Select(g => new
+        var bySeller = await data.ListAsync(period.GroupBy(s => new { s.UserId, s.UserName }).Select(g => new
         {
             g.Key.UserName,
             Value = g.Sum(s => (s.Kind == SaleKind.Sale ? 1 : -1) * s.Total),
@@ -144,7 +144,7 @@ public sealed partial class BusinessAnalysisService
         var cashiers = Rank(bySeller.GroupBy(s => s.UserName), s => s.Value, g => Count(g.Sum(s => s.Tickets), "venta", "ventas"), Top);
 
         // Por forma de pago
-        var byPay = await store.ListAsync(period
+        var byPay = await data.ListAsync(period
             .SelectMany(s => s.Payments.Select(pay => new { s.Kind, pay.Method, pay.MethodName, pay.Amount }))
             .GroupBy(x => new { x.Kind, x.Method, x.MethodName })
             .Select(g => new

@@ -24,7 +24,7 @@ public sealed partial class BusinessReportService
 
     private sealed record AccountSum(string Account, decimal Opening, decimal Debit, decimal Credit);
 
-    private sealed partial record Difference(string Key, string Number, string Kind, DateOnly? Date, string Party, decimal Expected, decimal Actual);
+    private sealed partial record Difference;
 
     /// <summary>
     /// Null and this one fixed document both give an empty text. When RifText answers "—", the

@@ -1,20 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Lanverex.Application.Finance;
-using Lanverex.Application.HorusVat;
-using Lanverex.Application.Operations;
-using Lanverex.Application.Persistence;
-using Lanverex.Application.Stock;
-using Lanverex.Application.Stock.Browsable;
-using Lanverex.Contracts.Business;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Payments;
-using Lanverex.Domain.Persons;
-using Lanverex.Domain.Purchases;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Stock;
-using Lanverex.Domain.Transactions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Lanverex.Application.Reporting.Business;

@@ -1,19 +1,10 @@
 using Microsoft.Extensions.Options;
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Accounting;
-using Lanverex.Application.Invoicing;
-using Lanverex.Application.Finance;
-using Lanverex.Application.Treasury;
 using Lanverex.Application.Reporting;
-using Lanverex.Application.Reporting.Accounting;
-using Lanverex.Application.Reporting.Finance;
 using Lanverex.Application.Setup;
 using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Invoicing;
-using Lanverex.Domain.Finance;
-using Lanverex.Domain.Treasury;
-using Lanverex.Reporting.Catalogs;
 
 namespace Lanverex.Application.Reporting.Business;
 

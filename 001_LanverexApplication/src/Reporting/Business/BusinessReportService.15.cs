@@ -17,8 +17,8 @@ public sealed partial class BusinessReportService
         // Entries without a DocumentId group on their own Id. Invoices and credit notes add and
         // every other kind subtracts. Entries at or after the cutoff count only in All, never in
         // ToCutoff.
-        var rows = await store.ListAsync(
-            store.Query<AccountEntry>()
+        var rows = await data.ListAsync(
+            data.Query<AccountEntry>()
                 .GroupBy(e => e.DocumentId ?? e.Id)
                 .Select(g => new
                 {
@@ -58,10 +58,10 @@ public sealed partial class BusinessReportService
             .ToList();
         // The inner join drops entries with no matching customer, so a document with only such
         // entries stays without a party.
-        var names = await store.ListAsync(
-            store.Query<AccountEntry>()
+        var names = await data.ListAsync(
+            data.Query<AccountEntry>()
                 .Where(e => keys.Contains(e.DocumentId ?? e.Id))
-                .Join(store.Query<Customer>(),
+                .Join(data.Query<Customer>(),
                     e => e.CustomerId,
                     x => x.Id,
                     (e, x) => new { e.Document, x.Name }),

@@ -1,61 +1,18 @@
 using System.Text.Json;
 
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Documents.Ledger.Current;
-using Lanverex.Application.Inventory.Stock;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Banking;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
-using Lanverex.Domain.Contacts;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
 
 namespace Lanverex.Application.Reporting.Business;
 
 /// <summary>Construye los reportes de negocio.</summary>
-public sealed partial class BusinessReportService(IDataStore db, ILotStockService lotStock)
+public sealed partial class BusinessReportService
 {
-    // ─── Ventas por producto ───
-
-    private async Task<ReportTable> SalesByProductAsync(ReportDefinition def, Ctx c, CancellationToken ct)
-    {
-        decimal tax = await TaxPermilleAsync(ct);
-        var lines = await db.ListAsync(SaleLines(db, c), ct);
-        var products = await ProductsAsync(lines.Select(l => l.ProductId), ct);
-
-        var table = new ReportTable(def.Key, $"Ventas por producto · {c.From} a {c.To}")
-            .Text("Código").Text("Producto").Text("Categoría").Number("Cantidad")
-            .Money("Venta sin impuesto").Money("Costo").Money("Utilidad").Percent("Margen");
-
-        // Discount is a percentage applied before tax is removed. For example, 2 × 50 with 10
-        // gives 90.
-        var rows = lines
-            .Select(l => new
-            {
-                Line = l,
-                Product = products.GetValueOrDefault(l.ProductId),
-                Net = RetailRules.NetWithoutTax(l.Quantity * l.UnitPrice * (1 - l.Discount / 100), tax),
-            })
-            .GroupBy(x => x.Line.ProductId)
-            .Select(g => new { Product = g.First().Product, Qty = g.Sum(x => x.Line.Quantity), Sale = g.Sum(x => x.Net) })
-            .Select(x => new { x.Product, x.Qty, x.Sale, Cost = x.Qty * x.Product.Cost })
-            .OrderByDescending(x => x.Sale)
-            .ToList();
-
-        // Margin over sale, to one decimal. For example, sale 200 and cost 150 give 25.0. A zero
-        // sale gives 0 instead of dividing by zero.
-        foreach (var r in rows)
-            table.Row([r.Product.Code, r.Product.Name, "", r.Qty, r.Sale, r.Cost, r.Sale - r.Cost,
-                r.Sale == 0 ? 0 : Math.Round((r.Sale - r.Cost) * 100 / r.Sale, 1)]);
-        // Margin is left blank on the totals row.
-        table.Totals(["", "Total", "", rows.Sum(r => r.Qty), rows.Sum(r => r.Sale), rows.Sum(r => r.Cost),
-            rows.Sum(r => r.Sale - r.Cost), ""]);
-        return table;
-    }
-
     // ─── Pedidos por entregar ───
 
     private async Task<ReportTable> CustomerOrdersPendingAsync(ReportDefinition def, Ctx c, CancellationToken ct)
@@ -63,7 +20,7 @@ public sealed partial class BusinessReportService(IDataStore db, ILotStockServic
         decimal tax = await TaxPermilleAsync(ct);
         // Only open orders with quantity still to deliver are loaded. The From and To dates appear
         // only in the title.
-        var orders = await db.ListAsync(db.Query<CustomerOrder>()
+        var orders = await data.ListAsync(data.Query<CustomerOrder>()
             .Where(o => o.Status == "open" && o.Delivered < o.Quantity)
             .OrderBy(o => o.CreatedAt), ct);
         var products = await ProductsAsync(orders.Select(o => o.ProductId), ct);
@@ -98,13 +55,13 @@ public sealed partial class BusinessReportService(IDataStore db, ILotStockServic
     private async Task<ReportTable> PriceListByProductAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         decimal tax = await TaxPermilleAsync(ct);
-        var levels = (await db.ListAsync(db.Query<PriceLevel>().OrderBy(l => l.Number), ct))
+        var levels = (await data.ListAsync(data.Query<PriceLevel>().OrderBy(l => l.Number), ct))
             .Where(l => l.Number <= 16).ToList();
-        var products = await db.ListAsync(db.Query<Product>()
+        var products = await data.ListAsync(data.Query<Product>()
             .Where(p => p.IsActive)
             .OrderByDescending(p => p.UpdatedAt)
             .ThenByDescending(p => p.CreatedAt), ct);
-        var prices = await db.ListAsync(db.Query<ProductPrice>(), ct);
+        var prices = await data.ListAsync(data.Query<ProductPrice>(), ct);
 
         var table = new ReportTable(def.Key, "Precios por producto")
             .Text("Código").Text("Producto").Text("IVA").Money("Costo");
@@ -125,10 +82,10 @@ public sealed partial class BusinessReportService(IDataStore db, ILotStockServic
     private async Task<ReportTable> SupplierPricesAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         var products = await ProductsAsync(
-            db.Query<SupplierPrice>().Select(x => x.ProductId).Distinct().ToArray(), ct);
+            data.Query<SupplierPrice>().Select(x => x.ProductId).Distinct().ToArray(), ct);
         var suppliers = await NamesAsync<Supplier>(
-            db.Query<SupplierPrice>().Select(x => x.SupplierId).Distinct().ToArray(), ct);
-        var prices = await db.ListAsync(db.Query<SupplierPrice>()
+            data.Query<SupplierPrice>().Select(x => x.SupplierId).Distinct().ToArray(), ct);
+        var prices = await data.ListAsync(data.Query<SupplierPrice>()
             .OrderBy(x => x.ProductId).ThenBy(x => x.SupplierId), ct);
 
         var table = new ReportTable(def.Key, "Precios del proveedor")
@@ -149,7 +106,7 @@ public sealed partial class BusinessReportService(IDataStore db, ILotStockServic
 
     private async Task<ReportTable> ProductsWithoutCodeAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var products = await db.ListAsync(db.Query<Product>()
+        var products = await data.ListAsync(data.Query<Product>()
             .Where(p => p.IsActive && (p.Code == null || p.Code == ""))
             .OrderBy(p => p.Name), ct);
 
@@ -173,16 +130,16 @@ public sealed partial class BusinessReportService(IDataStore db, ILotStockServic
         int days = Math.Clamp(c.Q.Days ?? 30, 0, 730);
         var limit = c.Today.AddDays(days);
 
-        var lots = await db.ListAsync(db.Query<Lot>()
+        var lots = await data.ListAsync(data.Query<Lot>()
             .Where(l => l.ExpiresOn != null && l.ExpiresOn <= limit), ct);
         var lotById = lots.ToDictionary(l => l.Id);
         var lotIds = lotById.Keys.ToList();
 
-        var stockQuery = c.Site.Of(db.Query<LotStock>()
+        var stockQuery = c.Site.Of(data.Query<LotStock>()
             .Where(s => lotIds.Contains(s.LotId) && s.Quantity > 0));
         if (c.Q.WarehouseId is { } w)
             stockQuery = stockQuery.Where(s => s.WarehouseId == w);
-        var stocks = await db.ListAsync(stockQuery, ct);
+        var stocks = await data.ListAsync(stockQuery, ct);
 
         // The lookup cannot miss, because the stock query only keeps the ids of the lots loaded
         // above.

@@ -13,14 +13,14 @@ public sealed partial class BusinessReportService
     /// Non-transfer movements are grouped by document, and a movement without a DocumentId forms
     /// its own group under its Id.
     /// </summary>
-    public async Task<Reconciled> InventoryLedgerAsync(Ctx c, string prefix, CancellationToken ct)
+    private async Task<Reconciled> InventoryLedgerAsync(Ctx c, string prefix, CancellationToken ct)
     {
         // Only movements strictly before this instant count toward ToCutoff; later ones count only
         // in All.
         var end = c.CutoffEndUtc;
         // Un libro por documento: se agota lo movido, el documento y todos los
         // renglones que lo articulan, en una sola consulta.
-        var movs = _dataStore.Query<StockMovement>()
+        var movs = data.Query<StockMovement>()
             .Where(m => m.Type != StockMovementType.Transfer && m.Type != StockMovementType.TransferIn)
             .GroupBy(m => m.DocumentId ?? m.Id)
             .Select(g => new
@@ -35,7 +35,7 @@ public sealed partial class BusinessReportService
                 All = g.Sum(m => m.Quantity * m.UnitCost),
             });
         // Type is the group's lowest numeric type, and an undefined value is shown as its number.
-        var docs = (await _dataStore.ListAsync(movs, ct))
+        var docs = (await data.ListAsync(movs, ct))
             .Select(m => new DocValue(m.Key, m.Number, m.When, Enum.IsDefined(typeof(StockMovementType), m.Type)
                     ? ((StockMovementType)m.Type).ToString()
                     : m.Type.ToString(),

@@ -1,8 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Reporting;
-using Lanverex.Contracts.Reporting;
 using Lanverex.Domain.Accounting;
-using Lanverex.Domain.Parties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,9 +17,9 @@ public sealed partial class BusinessReportService
 private async Task<List<DocValue>> DocsWithValueAsync(System.DateOnly cutoff, bool credit, string prefix, CancellationToken ct)
 {
 var sign = credit ? -1m : 1m;
-var groups = await _store.ListAsync(
-AccountStartsWith(_store.Query<JournalLine>(), prefix)
-.Join(_store.Query<JournalEntry>(), l => l.EntryId, e => e.Id, (l, e) => new
+var groups = await data.ListAsync(
+AccountStartsWith(data.Query<JournalLine>(), prefix)
+.Join(data.Query<JournalEntry>(), l => l.EntryId, e => e.Id, (l, e) => new
 {
 e.SourceId,
 e.Source,

@@ -1,19 +1,10 @@
 using System.Linq.Expressions;
 using Microsoft.Extensions.Logging;
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Abstractions.Common;
 using Lanverex.Application.Accounting;
-using Lanverex.Application.Catalog;
-using Lanverex.Application.Contributions;
-using Lanverex.Application.Customers;
-using Lanverex.Application.Email;
-using Lanverex.Application.Export;
 using Lanverex.Application.Retail;
-using Lanverex.Application.Scheduling;
-using Lanverex.Application.Suppliers;
 using Lanverex.Contracts;
 using Lanverex.Countries;
-using Lanverex.Domain.Auth;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Inventory;
@@ -26,7 +17,7 @@ namespace Lanverex.Application.Reporting.Business;
 public sealed partial class BusinessReportService
 {
     /// <summary>Libro del IVA de compras: lo que se pagó y el IVA soportado.</summary>
-    public async Task<ReportTable> PurchaseVatBookAsync(ReportDefinition def, Ctx c, CancellationToken ct)
+    private async Task<ReportTable> PurchaseVatBookAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         var purchases = await PurchasesAsync(c, ct, false);
         var returns = await ReturnsAsync(c, ct, false);
@@ -35,12 +26,12 @@ public sealed partial class BusinessReportService
         var sourceIds = returns
             .Where(r => r.PurchaseEntryId.HasValue)
             .Select(r => r.PurchaseEntryId!.Value).Distinct().ToList();
-        var sources = (await _store.ListAsync(_store.Query<PurchaseEntry>()
+        var sources = (await data.ListAsync(data.Query<PurchaseEntry>()
             .Where(p => sourceIds.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
         var purchaseIds = purchases.Select(p => p.Id).ToList();
         // ToDictionary throws on a second VAT voucher for the same purchase entry, so each
         // purchase must have at most one.
-        var vouchers = (await _store.ListAsync(_store.Query<WithholdingVoucher>()
+        var vouchers = (await data.ListAsync(data.Query<WithholdingVoucher>()
             .Where(v => v.Kind == WithholdingKind.Vat
                 && purchaseIds.Contains(v.PurchaseEntryId)), ct))
             .ToDictionary(v => v.PurchaseEntryId, v => v.Number);

@@ -1,11 +1,9 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Reporting.Trace;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Reporting;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Reporting.Business;

@@ -6,7 +6,7 @@ public sealed partial class BusinessReportService
     {
         var site = c.Site;
         // Half-open range: StartUtc included, EndUtc excluded.
-        System.Linq.IQueryable<Lanverex.Domain.Inventory.PurchaseReturn> scoped = site.Of(store.Query<Lanverex.Domain.Inventory.PurchaseReturn>().Where(p => p.OccurredUtc >= c.StartUtc && p.OccurredUtc < c.EndUtc));
+        System.Linq.IQueryable<Lanverex.Domain.Inventory.PurchaseReturn> scoped = site.Of(data.Query<Lanverex.Domain.Inventory.PurchaseReturn>().Where(p => p.OccurredUtc >= c.StartUtc && p.OccurredUtc < c.EndUtc));
         // The warehouse filter applies only when byWarehouse is set, even if the query carries
         // one.
         if (byWarehouse && c.Q.WarehouseId is { } w)
@@ -17,14 +17,14 @@ public sealed partial class BusinessReportService
         {
             scoped = scoped.Where(p => p.SupplierId == sup);
         }
-        var returns = await store.ListAsync(scoped, ct);
+        var returns = await data.ListAsync(scoped, ct);
         if (c.Q.Electronic is { } el)
         {
             var ids = returns.Where(r => r.PosTicket is not null).Select(r => (System.Guid)r.PosTicket!).Distinct().ToList();
             // One query for all distinct ticket ids; it yields only the ids of entries whose flag
             // is set.
-            var dian = (await store.ListAsync(
-                store.Query<Lanverex.Domain.Inventory.PurchaseEntry>().Where(p => ids.Contains(p.Id) && p.PosTicket).Select(p => p.Id),
+            var dian = (await data.ListAsync(
+                data.Query<Lanverex.Domain.Inventory.PurchaseEntry>().Where(p => ids.Contains(p.Id) && p.PosTicket).Select(p => p.Id),
                 ct)).ToHashSet();
             // Runs in memory after loading. True keeps only returns whose PosTicket matches an
             // entry with the PosTicket flag set; false keeps the rest, including returns with no
@@ -37,7 +37,7 @@ public sealed partial class BusinessReportService
     /// <summary>Devoluciones de venta (notas crédito): valor devuelto y su peso sobre lo vendido.
     /// Las ventas <see cref="Lanverex.Domain.Sales.SaleKind.Return"/> se incluyen en <see cref="SalesAsync"/>; aquí se
     /// agregan y se relacionan con el número de la venta original.</summary>
-    public async System.Threading.Tasks.Task<Lanverex.Application.Reporting.ReportTable> Returns(Lanverex.Contracts.ReportDefinition def, Ctx c, System.Threading.CancellationToken ct)
+    private async System.Threading.Tasks.Task<ReportTable> Returns(Lanverex.Contracts.ReportDefinition def, Ctx c, System.Threading.CancellationToken ct)
     {
         var sales = await SalesAsync(c, ct, includeReturns: true, includeVoided: false);
         System.Collections.Generic.List<Lanverex.Domain.Sales.Sale> returns = sales
@@ -47,8 +47,8 @@ public sealed partial class BusinessReportService
         var originalIds = returns.Where(r => r.OriginalSaleId is not null).Select(r => (System.Guid)r.OriginalSaleId!).Distinct().ToList();
         // Originals are looked up by id with no date filter, so a return in range still shows the
         // number of a sale issued before it.
-        var originals = (await store.ListAsync(
-            store.Query<Lanverex.Domain.Sales.Sale>().Where(s => originalIds.Contains(s.Id)).Select(s => new { s.Id, s.Number }),
+        var originals = (await data.ListAsync(
+            data.Query<Lanverex.Domain.Sales.Sale>().Where(s => originalIds.Contains(s.Id)).Select(s => new { s.Id, s.Number }),
             ct)).ToDictionary(x => x.Id, x => x.Number);
         var t = new Lanverex.Application.Reporting.ReportTable(def.Key, def.Title)
             .Date("Fecha").Text("Número").Text("Venta original").Text("Cliente").Text("Usuario").Text("Motivo")

@@ -3,14 +3,13 @@ namespace Lanverex.Application.Reporting.Business;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Countries;
-using Lanverex.Countries.Documents;
 using Lanverex.Domain;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Sales;
 using System.Linq.Expressions;
 
-public sealed partial class BusinessReportService(IDataStore store) {
-    public async Task<ReportTable> SalesBookAsync(Ctx c, ReportDefinition def, CancellationToken ct) {
+public sealed partial class BusinessReportService {
+    private async Task<ReportTable> SalesBookAsync(Ctx c, ReportDefinition def, CancellationToken ct) {
         List<Sale> sales = (await this.SalesAsync(c, ct, false, false))
             .OrderBy(s => s.IssuedUtc)
             .ToList();
@@ -23,13 +22,13 @@ public sealed partial class BusinessReportService(IDataStore store) {
         // ToDictionary throws if two documents of one kind share a SaleId, so each sale may have
         // at most one of each kind.
         Dictionary<Guid, FiscalDeviceDocument> device =
-            (await store.ListAsync(store.Query<FiscalDeviceDocument>().Where(d => ids.Contains(d.SaleId)), ct))
+            (await data.ListAsync(data.Query<FiscalDeviceDocument>().Where(d => ids.Contains(d.SaleId)), ct))
             .ToDictionary(d => d.SaleId);
         Dictionary<Guid, DigitalPrinterDocument> digital =
-            (await store.ListAsync(store.Query<DigitalPrinterDocument>().Where(d => ids.Contains(d.SaleId)), ct))
+            (await data.ListAsync(data.Query<DigitalPrinterDocument>().Where(d => ids.Contains(d.SaleId)), ct))
             .ToDictionary(d => d.SaleId);
         Dictionary<Guid, FreeFormDocument> free =
-            (await store.ListAsync(store.Query<FreeFormDocument>().Where(d => ids.Contains(d.SaleId)), ct))
+            (await data.ListAsync(data.Query<FreeFormDocument>().Where(d => ids.Contains(d.SaleId)), ct))
             .ToDictionary(d => d.SaleId);
 
         List<Guid> originalIds = sales.Where(s => s.OriginalSaleId is not null)
@@ -38,8 +37,8 @@ public sealed partial class BusinessReportService(IDataStore store) {
                                       .ToList();
         // Original invoices are looked up by id rather than taken from the period's sales, so a
         // credit note against an earlier month still shows the invoice it affects.
-        Dictionary<Guid, string> originals = (await store.ListAsync(
-                store.Query<Sale>().Where(s => originalIds.Contains(s.Id))
+        Dictionary<Guid, string> originals = (await data.ListAsync(
+                data.Query<Sale>().Where(s => originalIds.Contains(s.Id))
                     .Select(s => new { s.Id, Number = s.Number }), ct))
             .ToDictionary(s => s.Id, s => s.Number);
 

@@ -7,12 +7,12 @@ namespace Lanverex.Application.Reporting.Business;
 // Projections for the business reports.
 public sealed partial class BusinessReportService
 {
-    public async Task<ReportTable> BuildSalesReportAsync(Ctx c, ReportDefinition def, CancellationToken ct)
+    private async Task<ReportTable> BuildSalesReportAsync(Ctx c, ReportDefinition def, CancellationToken ct)
     {
         var sales = await SalesAsync(c, ct);
         var grouping = c.Q.Grouping ?? "day";
         var branches = grouping == "branch"
-            ? (await ctx.ListAsync(ctx.Query<Branch>(), ct)).ToDictionary(b => b.Id, b => b.Name)
+            ? (await data.ListAsync(data.Query<Branch>(), ct)).ToDictionary(b => b.Id, b => b.Name)
             : new Dictionary<Guid, string>();
 
         var table = new ReportTable(def.Key, def.Title)

@@ -9,22 +9,22 @@ namespace Lanverex.Application.Reporting.Business;
 public sealed partial class BusinessReportService
 {
     // <summary>Sin ventas: activos con existencia pero sin venta en el período (capital inmovilizado).</summary>
-    public async Task<ReportTable> NoSalesAsync(ReportDefinition def, Ctx c, CancellationToken ct)
+    private async Task<ReportTable> NoSalesAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         // Defaults to 90 days and is clamped to 7–730, so a request of 1000 gives 730 and 3 gives
         // 7.
         var span = Math.Clamp(c.Q.Days ?? 90, 7, 730);
-        var since = _clock.UtcNow.AddDays(-span);
+        var since = clock.UtcNow.AddDays(-span);
         var products = (await StockProductsAsync(c, ct, false)).ToDictionary(p => p.Id);
         // Quantities are summed over every level row of each listed product.
         var stock = (await LevelsAsync(c, ct)).Where(l => products.ContainsKey(l.ProductId)).GroupBy(l => l.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
         var ids = stock.Keys.ToList();
-        var moves = c.Site.Of(_store.Query<StockMovement>().Where(m => ids.Contains(m.ProductId)
+        var moves = c.Site.Of(data.Query<StockMovement>().Where(m => ids.Contains(m.ProductId)
              && ((int)m.Type == (int)MovementType.Sale || (int)m.Type == (int)MovementType.Purchase)));
         if (c.Q.WarehouseId is { } w) moves = moves.Where(m => m.WarehouseId == w);
         // <summary>Última venta/compra por producto en una sola consulta, en vez de una por activo.</summary>
-        var last = (await _store.ListAsync(moves.GroupBy(m => new { m.ProductId, m.Type })
+        var last = (await data.ListAsync(moves.GroupBy(m => new { m.ProductId, m.Type })
                 .Select(g => new { g.Key.ProductId, g.Key.Type, Last = g.Max(m => m.OccurredUtc) }), ct))
             .ToLookup(x => x.ProductId);
         var names = await CategoryNamesAsync(ct);

@@ -10,8 +10,8 @@ public sealed partial class BusinessReportService
         var end = c.CutoffEndUtc;
         // Entries without a DocumentId form their own group by Id. Kinds 1 and 5 add, all others
         // subtract. ToCutoff counts only entries strictly before the cutoff end.
-        var sums = await _dataStore.ListAsync(
-            _dataStore.Query<SupplierAccountEntry>()
+        var sums = await data.ListAsync(
+            data.Query<SupplierAccountEntry>()
                 .GroupBy(e => e.DocumentId ?? e.Id)
                 .Select(g => new
                 {
@@ -40,11 +40,11 @@ public sealed partial class BusinessReportService
 
         // Missing items are matched by document number, then mapped back to group keys.
         var keys = t.Where(o => missing.Contains(o.Number)).Select(o => o.Key).ToList();
-        var owners = await _dataStore.ListAsync(
-            _dataStore.Query<SupplierAccountEntry>()
+        var owners = await data.ListAsync(
+            data.Query<SupplierAccountEntry>()
                 .Where(e => keys.Contains(e.DocumentId ?? e.Id))
                 .Join(
-                    _dataStore.Query<Supplier>(), e => e.SupplierId, x => x.Id,
+                    data.Query<Supplier>(), e => e.SupplierId, x => x.Id,
                     (e, x) => new { e.Document, x.Name }),
             ct);
         // DistinctBy keeps the first name per document, so ToDictionary never throws on duplicate

@@ -1,7 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Parties;
 
 namespace Lanverex.Application.Reporting.Business;
 
@@ -13,9 +12,9 @@ public sealed partial class BusinessReportService
     private async Task<ReportTable> PurchaseInvoicesAsync(
         ReportDefinition def, Ctx c, List<PurchaseEntry> purchases, CancellationToken ct)
     {
-        var branches = (await _store.ListAsync(_store.Query<Domain.Inventory.Branch>(), ct))
+        var branches = (await data.ListAsync(data.Query<Domain.Inventory.Branch>(), ct))
             .ToDictionary(b => b.Id, b => b.Name);
-        var warehouses = (await _store.ListAsync(_store.Query<Domain.Inventory.Warehouse>(), ct))
+        var warehouses = (await data.ListAsync(data.Query<Domain.Inventory.Warehouse>(), ct))
             .ToDictionary(w => w.Id);
 
         var table = new ReportTable(def.Key, def.Title)

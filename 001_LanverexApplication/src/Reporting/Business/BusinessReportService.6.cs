@@ -1,5 +1,4 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Common;
 using Lanverex.Contracts;
 using Lanverex.Domain.Inventory;
 

@@ -1,12 +1,7 @@
-using Lanverex.Application.Finance;
-using Lanverex.Application.Reporting.Data;
-using Lanverex.Application.Reporting.Designs;
-using Lanverex.Application.Setups;
 using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Parties;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Reporting.Business;

@@ -1,8 +1,6 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Tenancy;
 using Lanverex.Contracts;
 using Lanverex.Domain.Customers;
-using Lanverex.Domain.Purchases;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Reporting.Business;

@@ -14,27 +14,27 @@ public sealed partial class BusinessReportService
     /// </summary>
     private async Task AvisoFueraDePeriodoAsync(ReportTable t, Ctx c, CancellationToken ct)
     {
-        IQueryable<JournalEntry> asientos = _store.Query<JournalEntry>()
+        IQueryable<JournalEntry> asientos = data.Query<JournalEntry>()
             .Where(e =>
                 e.Sequence == 0
                 && (e.Source == JournalSource.Sale || e.Source == JournalSource.Purchase
                     || e.Source == JournalSource.PayrollRun));
 
         // Kept as queries, not loaded lists, so each Any below is composed into the count query.
-        IQueryable<Sale> sales = _store.Query<Sale>();
-        IQueryable<PurchaseEntry> purchases = _store.Query<PurchaseEntry>();
+        IQueryable<Sale> sales = data.Query<Sale>();
+        IQueryable<PurchaseEntry> purchases = data.Query<PurchaseEntry>();
 
         // Entry dates use the inclusive From..To range, while source times use the half-open
         // StartUtc..EndUtc range. An entry dated inside the period whose sale or purchase is
         // before StartUtc counts here.
-        int seCausaronAntes = await _store.CountAsync(
+        int seCausaronAntes = await data.CountAsync(
             asientos.Where(e => e.Date >= c.From && e.Date <= c.To).Where(e =>
                 sales.Any(s => s.Id == e.SourceId && s.IssuedUtc < c.StartUtc)
                 || purchases.Any(p => p.Id == e.SourceId && p.OccurredUtc < c.StartUtc)), ct);
 
         // No upper limit: an entry booked any time after To counts if its source falls inside the
         // period.
-        int seCausaronDespues = await _store.CountAsync(
+        int seCausaronDespues = await data.CountAsync(
             asientos.Where(e => e.Date > c.To).Where(e =>
                 sales.Any(s => s.Id == e.SourceId && s.IssuedUtc >= c.StartUtc && s.IssuedUtc < c.EndUtc)
                 || purchases.Any(p => p.Id == e.SourceId && p.OccurredUtc >= c.StartUtc && p.OccurredUtc < c.EndUtc)), ct);

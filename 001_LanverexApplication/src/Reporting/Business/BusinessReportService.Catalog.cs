@@ -5,8 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Elements;
-using Lanverex.Domain.Purchases;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Reporting.Business;

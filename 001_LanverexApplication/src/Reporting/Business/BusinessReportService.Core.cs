@@ -4,12 +4,9 @@ using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
-using Lanverex.Domain.Common.Enum;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
-using Lanverex.Domain.Sales.Documents;
-using Lanverex.Domain.Sales.Returns;
 using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Reporting.Business;
@@ -69,7 +66,7 @@ public sealed partial class BusinessReportService
         var tz = ( await eum.BusinessAsync(ct) ).TimeZoneId;
         // Today is the business's local date, not the server's, so the defaults and the cutoff
         // follow the shop's calendar.
-        var today = DateOnly.FromDateTime(eul.ToLocal(eul.UtcNow, tz));
+        var today = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, tz));
         // With no start given, the period opens on the first day of the current local month and,
         // with no end, runs to today.
         var from = q.From ?? new DateOnly(today.Year, today.Month, 1);
@@ -96,11 +93,11 @@ public sealed partial class BusinessReportService
             StartOf(cutoff.AddDays(1), tz));
     }
 
-    private DateTime StartOf( DateOnly day, string tz ) => eul.LocalToUtc(day.ToDateTime(TimeOnly.MinValue), tz);
+    private DateTime StartOf( DateOnly day, string tz ) => clock.LocalToUtc(day.ToDateTime(TimeOnly.MinValue), tz);
 
-    private DateTime Local( DateTime utc, Ctx c ) => eul.ToLocal(utc, c.Tz);
+    private DateTime Local( DateTime utc, Ctx c ) => clock.ToLocal(utc, c.Tz);
 
-    private DateOnly LocalDay( DateTime utc, Ctx c ) => DateOnly.FromDateTime(eul.ToLocal(utc, c.Tz));
+    private DateOnly LocalDay( DateTime utc, Ctx c ) => DateOnly.FromDateTime(clock.ToLocal(utc, c.Tz));
     
     private async Task NotesAsync( ReportDefinition def, Ctx c, ReportTable table, CancellationToken ct )
     {

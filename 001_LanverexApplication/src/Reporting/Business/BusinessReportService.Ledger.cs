@@ -17,9 +17,9 @@ public sealed partial class BusinessReportService
 
         var from = c.From;
         var to = c.To;
-        var rows = await _store.ListAsync(
+        var rows = await data.ListAsync(
             from l in AccountStartsWith(LinesOf(c), account)
-            join e in _store.Query<JournalEntry>().Where(e => e.Date >= @from && e.Date <= to)
+            join e in data.Query<JournalEntry>().Where(e => e.Date >= @from && e.Date <= to)
                  on l.EntryId equals e.Id
             select new { e.Date, e.PostedUtc, e.Voucher, l.LineNo, l.Account, l.ThirdPartyId, l.ThirdPartyName, l.Detail, l.Debit, l.Credit }, ct);
         // Sorting by date, posting time, voucher (ordinal, so culture cannot reorder it) and line
@@ -53,9 +53,9 @@ public sealed partial class BusinessReportService
     /// <summary>Nombres de cuenta conocidos del catálogo activo y de la tabla de cuentas.</summary>
     private async Task<Dictionary<string, string>> AccountNamesAsync(CancellationToken ct)
     {
-        var country = await _session.CountryAsync(ct);
+        var country = await reference.CountryAsync(ct);
         var names = country.Seeds.ChartOfAccounts().ToDictionary(a => a.Code, a => a.Name);
-        foreach (var a in await _store.ListAsync(_store.Query<LedgerAccount>().Select(a => new { a.Code, a.Name }), ct))
+        foreach (var a in await data.ListAsync(data.Query<LedgerAccount>().Select(a => new { a.Code, a.Name }), ct))
             names[a.Code] = a.Name;
         return names;
     }

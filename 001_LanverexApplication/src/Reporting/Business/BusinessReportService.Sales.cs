@@ -12,7 +12,7 @@ public sealed partial class BusinessReportService
         // Nombres/códigos de los vendedores involucrados (en lote).
         var ids = sales.Where(s => s.SellerId.HasValue).Select(s => s.SellerId!.Value).Distinct().ToList();
         // One batched lookup for all sellers instead of one query per group.
-        var codes = (await _store.ListAsync(_store.Query<Seller>()
+        var codes = (await data.ListAsync(data.Query<Seller>()
                 .Where(s => ids.Contains(s.Id))
                 .Select(s => new { s.Id, s.Code, s.Name }), ct))
             .ToDictionary(s => s.Id);

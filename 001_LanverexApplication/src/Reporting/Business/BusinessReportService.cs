@@ -8,12 +8,8 @@ using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Customers;
-using Lanverex.Domain.Enums;
-using Lanverex.Domain.Purchasing;
 using System.Threading;
 using Lanverex.Domain.Inventory;
-using Lanverex.Domain.Retail;
-using Lanverex.Domain.Security;
 namespace Lanverex.Application.Reporting.Business;
 
 
@@ -87,11 +83,6 @@ public sealed partial class BusinessReportService
         // widens them.
         return c.Q.BranchId is { } branch ? q.Where(l => l.BranchId == branch) : q;
     }
-
-    /// <summary>Nombre por código de las cuentas que aparecen.</summary>
-    private async Task<Dictionary<string, string>> AccountNamesAsync(CancellationToken ct) =>
-        (await data.Query<Account>().Select(a => new { a.Code, a.Name }).ToListAsync(ct))
-        .ToDictionary(a => a.Code, a => a.Name, StringComparer.Ordinal);
 
     /// <summary>El código visto al nivel-PUC de grouping ('' o un valor no numérico = cuenta a cuenta).</summary>
     private static string Level(string code, string grouping) =>
@@ -324,7 +315,7 @@ public sealed partial class BusinessReportService
         // A catalog key with no case here fails as not found rather than returning an empty table.
         var table = def.Key switch
         {
-            "ventas-periodo" => await SalesByPeriodAsync(def, c, ct),
+            "ventas-periodo" => await BuildSalesReportAsync(c, def, ct),
             "ventas-producto" => await SalesByProductAsync(def, c, ct),
             "ventas-categoria" => await SalesByCategoryAsync(def, c, ct),
             "ventas-vendedor" => await SalesBySellerAsync(def, c, ct),
@@ -337,7 +328,7 @@ public sealed partial class BusinessReportService
             "inventario-rotacion" => await RotationAsync(def, c, ct),
             "inventario-sin-movimiento" => await StaleStockAsync(def, c, ct),
             "inventario-bajo-minimo" => await BelowMinimumAsync(def, c, ct),
-            "inventario-lotes" => await ExpiringLotsAsync(def, c, ct),
+            "inventario-lotes" => await LotsExpiringAsync(def, c, ct),
             "compras-periodo" => await PurchasesByPeriodAsync(def, c, ct),
             "compras-proveedor" => await PurchasesBySupplierAsync(def, c, ct),
             "compras-producto" => await PurchasesByProductAsync(def, c, ct),
@@ -349,13 +340,13 @@ public sealed partial class BusinessReportService
             "cartera-estado-cuenta" => await CustomerStatementAsync(def, c, ct),
             "cartera-abonos" => await CustomerPaymentsAsync(def, c, ct),
             "contabilidad-balance-prueba" => await TrialBalanceAsync(def, c, ct),
-            "contabilidad-auxiliar" => await AccountLedgerAsync(def, c, ct),
+            "contabilidad-auxiliar" => await BuildLedgerAsync(c, def, ct),
             "contabilidad-resultados" => await IncomeStatementAsync(def, c, ct),
             "contabilidad-balance-general" => await BalanceSheetAsync(def, c, ct),
             "contabilidad-conciliaciones" => await ReconciliationAsync(def, c, ct),
             "caja-diferencias" => await CashDifferencesAsync(def, c, ct),
             "ventas-libro-iva" => await SalesBookAsync(def, c, ct),
-            "compras-libro-iva" => await PurchaseBookAsync(def, c, ct),
+            "compras-libro-iva" => await PurchaseVatBookAsync(def, c, ct),
             _ => throw new AppException(AppErrorKind.NotFound, "report.unknown", "El reporte no existe."),
         };
         // Notes are added after the report body, so they can follow what the report produced.

@@ -7,7 +7,6 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Cash;
-using Lanverex.Domain.Reporting;
 using Lanverex.Domain.Sales;
 using Lanverex.Reporting;
 
