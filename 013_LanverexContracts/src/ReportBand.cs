@@ -7,6 +7,9 @@ namespace Lanverex.Contracts;
 /// </summary>
 public sealed class ReportBand
 {
+    /// <summary>Identifica la banda dentro del diseño, como el de sus elementos.</summary>
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+
     public ReportBandKind Kind { get; set; } = ReportBandKind.Detail;
 
     /// <summary>Alto en milímetros; una banda de alto 0 no se imprime.</summary>

@@ -127,7 +127,7 @@ public sealed class ReportDesignerService
             _clock.UtcNow);
         _data.Add(template);
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.created", actor.UserId,
-            Terminal: actor.Terminal, Detail: template.Name));
+            terminal: actor.Terminal, details: template.Name));
         await _uow.SaveChangesAsync(ct);
         return ToDto(template);
     }
@@ -148,7 +148,7 @@ public sealed class ReportDesignerService
         await RequireCompatibleAsync(template.Id, r.Layout, ct);
         template.Update(r.Name, r.Description, source.Key, r.Layout.ToJson(), _clock.UtcNow);
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.saved", actor.UserId,
-            Terminal: actor.Terminal, Detail: template.Name));
+            terminal: actor.Terminal, details: template.Name));
         await _uow.SaveChangesAsync(ct);
         return ToDto(template);
     }
@@ -166,7 +166,7 @@ public sealed class ReportDesignerService
             original.Description, original.SourceKey, original.LayoutJson, _clock.UtcNow);
         _data.Add(copy);
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.duplicated", actor.UserId,
-            Terminal: actor.Terminal, Detail: $"{original.Name} → {name}"));
+            terminal: actor.Terminal, details: $"{original.Name} → {name}"));
         await _uow.SaveChangesAsync(ct);
         return ToDto(copy);
     }
@@ -195,7 +195,7 @@ public sealed class ReportDesignerService
             _data.Remove(template);
         }
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.deleted", actor.UserId,
-            Terminal: actor.Terminal, Detail: template.Name));
+            terminal: actor.Terminal, details: template.Name));
         await _uow.SaveChangesAsync(ct);
     }
 
@@ -207,7 +207,7 @@ public sealed class ReportDesignerService
         var template = await RequireAsync(id, ct);
         _catalog.Restore(template);
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.factory_restored", actor.UserId,
-            Terminal: actor.Terminal, Detail: template.Name));
+            terminal: actor.Terminal, details: template.Name));
         await _uow.SaveChangesAsync(ct);
         return ToDto(template);
     }
@@ -220,7 +220,7 @@ public sealed class ReportDesignerService
         var t = await RequireAsync(id, ct);
         // Export changes no data, but the audit entry still needs SaveChangesAsync to be stored.
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.exported", actor.UserId,
-            Terminal: actor.Terminal, Detail: t.Name));
+            terminal: actor.Terminal, details: t.Name));
         await _uow.SaveChangesAsync(ct);
         // Format name and version 1 must match what ImportAsync accepts. Raising the version here
         // makes older installs reject these files.
@@ -278,7 +278,7 @@ public sealed class ReportDesignerService
             file.Layout.ToJson(), _clock.UtcNow);
         _data.Add(template);
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.imported", actor.UserId,
-            Terminal: actor.Terminal, Detail: unique));
+            terminal: actor.Terminal, details: unique));
         await _uow.SaveChangesAsync(ct);
         return ToDto(template);
     }
@@ -385,12 +385,12 @@ public sealed class ReportDesignerService
             {
                 var need = kind.Output switch
                 {
-                    DocumentOutput.Receipt => "de rollo de 80 o 58 mm",
+                    DocumentOutput.Roll => "de rollo de 80 o 58 mm",
                     DocumentOutput.Label => "de etiqueta (medida libre)",
                     _ => "de carta, media carta, oficio o A4",
                 };
                 throw new AppException(AppErrorKind.Validation, "design.page",
-                    $"Ese documento sale {(kind.Output == DocumentOutput.Receipt ? "por la impresora de tiquetes" : kind.Output == DocumentOutput.Label ? "por la impresora de etiquetas" : "en hoja")}: elija un diseño {need}.");
+                    $"Ese documento sale {(kind.Output == DocumentOutput.Roll ? "por la impresora de tiquetes" : kind.Output == DocumentOutput.Label ? "por la impresora de etiquetas" : "en hoja")}: elija un diseño {need}.");
             }
             if (row is null)
             {
@@ -403,7 +403,7 @@ public sealed class ReportDesignerService
             detail = $"{kind.Name}: {template.Name}";
         }
         _audit.Add(new AuditEntry(_clock.UtcNow, "report.assigned", actor.UserId,
-            Terminal: actor.Terminal, Detail: detail));
+            terminal: actor.Terminal, details: detail));
         await _uow.SaveChangesAsync(ct);
     }
 
@@ -428,7 +428,7 @@ public sealed class ReportDesignerService
         PreviewDocumentRequest r, CancellationToken ct = default)
     {
         var (built, name) = await BuildPreviewAsync(actor, r, ct);
-        return DesignedDocuments.ToPrint(built, name, reprint: false);
+        return DesignedDocuments.ToPrint(built, name, openDrawer: false);
     }
 
     /// <summary>Arma el documento de la vista previa a partir del diseño que viene en la petición (sin
@@ -779,11 +779,11 @@ public sealed class ReportDesignerService
     {
         // Only factory designs built on the same source are candidates.
         var designs = _catalog.Designs.Values.Select(d => d.Item1).Where(d => Same(d.SourceKey, source.Key)).ToList();
-        var roll = page is ReportPageSize.Roll80 or ReportPageSize.Thermal58;
+        var roll = page is ReportPageSize.Roll80 or ReportPageSize.Roll58;
         // An exact page match wins. Otherwise the first design of the same family (roll or sheet)
         // is used, excluding labels.
         var match = designs.FirstOrDefault(d => d.Layout.PageSize == page)
-                    ?? designs.FirstOrDefault(d => (d.Layout.PageSize is ReportPageSize.Roll80 or ReportPageSize.Thermal58) == roll
+                    ?? designs.FirstOrDefault(d => (d.Layout.PageSize is ReportPageSize.Roll80 or ReportPageSize.Roll58) == roll
                                                    && d.Layout.PageSize != ReportPageSize.Custom);
         if (match is not null)
         {
@@ -797,7 +797,7 @@ public sealed class ReportDesignerService
             return layout;
         }
         // Sin diseño de fábrica para esa página: uno con la cabecera de base a la medida pedida.
-        var builder = roll ? LayoutBuilder.Roll(page == ReportPageSize.Thermal58 ? 58 : 80)
+        var builder = roll ? LayoutBuilder.Roll(page == ReportPageSize.Roll58 ? 58 : 80)
             : page == ReportPageSize.Custom ? LayoutBuilder.Label(50d, 30d)
             : LayoutBuilder.Page(page, false);
         // Rolls get the roll header and sheets get the page header with title and number. Labels
@@ -841,7 +841,7 @@ public sealed class ReportDesignerService
         }
 
         // Cabecera: negocio y título.
-        var header = new ReportBand { Kind = ReportBandKind.Header, Height = columns.Count > 0 ? 24 : 18 };
+        var header = new ReportBand { Kind = ReportBandKind.ReportHeader, Height = columns.Count > 0 ? 24 : 18 };
         // The header is 24 mm when column titles are added (titles at Y 17 with height 6, rule at
         // 23.5), and 18 mm otherwise.
         header.Elements.Add(new ReportElement
@@ -884,7 +884,7 @@ public sealed class ReportDesignerService
                 // Rounding to 0.1 mm can shift the last column's right edge by a few tenths. Each
                 // element uses w−1 to leave a 1 mm gap.
                 var w = Math.Round(unit * weights[i], 1);
-                var right = field.Type is ReportFieldType.Number or ReportFieldType.Currency;
+                var right = field.Type is ReportFieldType.Number or ReportFieldType.Money;
                 var align = right ? ReportTextAlign.Right : ReportTextAlign.Left;
                 header.Elements.Add(new ReportElement
                 {
@@ -923,7 +923,7 @@ public sealed class ReportDesignerService
             // Totals reads the detail band when it is called, so it must run after the columns are
             // filled. First cannot fail, because every detail field came from source.Fields.
             foreach (var numeric in detail.Elements.Where(e => source.Fields
-                         .First(f => f.Name == e.Field).Type == ReportFieldType.Currency))
+                         .First(f => f.Name == e.Field).Type == ReportFieldType.Money))
             {
                 band.Elements.Add(new ReportElement
                 {
@@ -958,7 +958,7 @@ public sealed class ReportDesignerService
 
         if (columns.Count > 0)
         {
-            layout.Bands.Add(Totals(ReportBandKind.Footer, "Total general"));
+            layout.Bands.Add(Totals(ReportBandKind.ReportFooter, "Total general"));
         }
 
         var pageFooter = new ReportBand { Kind = ReportBandKind.PageFooter, Height = 8 };

@@ -80,8 +80,8 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
         PaymentMethod.Transfer => "Transferencia",
         PaymentMethod.GiftCard => "Tarjeta regalo",
         PaymentMethod.StoreCredit => "Bono",
-        PaymentMethod.Account => "Crédito",
-        PaymentMethod.CustomerFunds => "Saldo a favor",
+        PaymentMethod.PayLater => "Crédito",
+        PaymentMethod.CustomerCredit => "Saldo a favor",
         PaymentMethod.Advance => "Anticipo",
         PaymentMethod.Other => "Otro",
         _ => m.ToString()
@@ -89,7 +89,7 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
 
     private static string Movement(MovementType t) => t switch
     {
-        MovementType.OpeningBalance => "Saldo inicial",
+        MovementType.Initial => "Saldo inicial",
         MovementType.Purchase => "Compra",
         MovementType.Sale => "Venta",
         MovementType.SaleReturn => "Devolución de venta",
@@ -97,14 +97,14 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
         MovementType.AdjustmentOut => "Ajuste de salida",
         MovementType.TransferOut => "Traslado (sale)",
         MovementType.TransferIn => "Traslado (entra)",
-        MovementType.Reservation => "Apartado",
-        MovementType.ReservationCancel => "Apartado anulado",
-        MovementType.StockTakeCorrection => "Conteo físico",
-        MovementType.PurchaseEntry => "Comprobante de ingreso",
-        MovementType.PurchaseOut => "Comprobante de egreso",
+        MovementType.LayawayReserve => "Apartado",
+        MovementType.LayawayRelease => "Apartado anulado",
+        MovementType.PhysicalCount => "Conteo físico",
+        MovementType.VoucherIn => "Comprobante de ingreso",
+        MovementType.VoucherOut => "Comprobante de egreso",
         MovementType.PurchaseReturn => "Devolución a proveedor",
         MovementType.PurchaseCorrection => "Corrección de compra",
-        MovementType.VoidMovement => "Anulación",
+        MovementType.Void => "Anulación",
         _ => t.ToString()
     };
 
@@ -158,7 +158,7 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
                     [
                         s.Number, issued, DateOnly.FromDateTime(issued), Kind(s.Kind), s.CustomerName,
                         s.CustomerDocument, s.UserName, caja.Register, branches.GetValueOrDefault(s.BranchId, ""),
-                        s.FiscalStatus == FiscalStatus.Accepted, s.Sign * s.Gross, s.Sign * s.DiscountTotal,
+                        s.FiscalStatus == FiscalStatus.Electronic, s.Sign * s.Gross, s.Sign * s.DiscountTotal,
                         s.Sign * s.BaseTotal, s.Sign * s.TaxTotal, s.Sign * s.Tip, s.Sign * s.Total, s.Sign * s.LiquorTaxTotal
                     ];
                 }).ToList();
@@ -274,10 +274,10 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
                 var fifo = config.ValuationMethod == 2;
 
                 var products = (await data.ListAsync(data.Query<Product>()
-                        .Where(x => x.TrackStock && x.Kind == ProductKind.Product), ct))
+                        .Where(x => x.TrackStock && x.Kind == ProductKind.Standard), ct))
                     .ToDictionary(x => x.Id);
 
-                var positions = await StockValuation.NowAsync(data, products, fifo, ct: ct);
+                var positions = await StockValuation.NowAsync(data, products, fifo, null, ct);
 
                 // La política no viaja con el producto: la de cada bodega está
                 // en su propia fila de StockPolicy, indexada por el mismo par
@@ -397,7 +397,7 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
                 return entries.GroupBy(e => e.CustomerId).Select(g =>
                 {
                     var balance = g.Sum(e => e.Signed);
-                    var aging = DebtAging.Of(g.Where(e => e.Kind == AccountEntryKind.Sale)
+                    var aging = DebtAging.Of(g.Where(e => e.Kind == AccountEntryKind.Charge)
                         .Select(e => (e.OccurredUtc, e.Amount, e.DueOn)), balance, today);
 
                     var c = customers.GetValueOrDefault(g.Key);
@@ -437,10 +437,10 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
 
                     var kind = e.Kind switch
                     {
-                        AccountEntryKind.Sale => "Venta a crédito",
+                        AccountEntryKind.Charge => "Venta a crédito",
                         AccountEntryKind.Payment => "Abono",
-                        AccountEntryKind.Return => "Devolución",
-                        AccountEntryKind.Cancellation => "Deuda anulada",
+                        AccountEntryKind.Refund => "Devolución",
+                        AccountEntryKind.ChargeReversal => "Deuda anulada",
                         _ => "Abono anulado"
                     };
 

@@ -79,7 +79,7 @@ public sealed class ReportTemplateCatalog(
 
         var inFactory = Designs.TryGetValue(t.FactoryKey, out var f);
         return new ReportFactoryInfo(
-            t.FactoryKey, t.FactoryVersion, IsModified(t), Outdated: inFactory && f!.Hash != t.FactoryHash);
+            t.FactoryKey, t.FactoryVersion, IsModified(t), UpdateAvailable: inFactory && f!.Hash != t.FactoryHash);
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ public static class StockValuation
             var inTransit = (await data.ListAsync(
                 data.Query<StockTransferLine>()
                     .Join(data.Query<StockTransfer>()
-                            .Where(x => x.Status == TransferStatus.Sent || x.Status == TransferStatus.Received),
+                            .Where(x => x.Status == TransferStatus.InTransit || x.Status == TransferStatus.Received),
                         l => l.TransferId, x => x.Id, (l, x) => new { l.ProductId, l.Quantity }), ct))
                 .Where(x => products.ContainsKey(x.ProductId))
                 .GroupBy(x => x.ProductId)
@@ -77,23 +77,18 @@ public static class StockValuation
         IDataStore data, DateTime endUtc, Guid? warehouseId, CancellationToken ct)
     {
         // Strictly before endUtc, so a movement stamped exactly at endUtc is excluded.
-        var q = data.Query<StockMovement>().Where(m => m.OccurredAt < endUtc);
+        var q = data.Query<StockMovement>().Where(m => m.OccurredUtc < endUtc);
         if (warehouseId is { } w)
             q = q.Where(m => m.WarehouseId == w);
-        // Quantity counts In, Production and Adjustment as +1 and every other type as −1. Value
-        // takes TotalCost as stored for the six listed types and Quantity × UnitCost for the rest.
+        // Movements keep their quantity signed (entries positive, exits negative), so the position
+        // is their sum, each valued at its own unit cost.
         var rows = await data.ListAsync(
             q.GroupBy(m => new { m.ProductId, m.WarehouseId })
              .Select(g => new
              {
                  g.Key.ProductId, g.Key.WarehouseId,
-                 Qty = g.Sum(m => m.Quantity * ((m.Type == MovementType.In
-                     || m.Type == MovementType.Production || m.Type == MovementType.Adjustment) ? 1 : -1)),
-                 Value = g.Sum(m => (m.Type == MovementType.In || m.Type == MovementType.Production
-                     || m.Type == MovementType.Adjustment || m.Type == MovementType.Out
-                     || m.Type == MovementType.WriteOff || m.Type == MovementType.Disassembly)
-                     ? m.TotalCost
-                     : m.Quantity * m.UnitCost)
+                 Qty = g.Sum(m => m.Quantity),
+                 Value = g.Sum(m => m.Quantity * m.UnitCost)
              }), ct);
         // Rows are kept unless both quantity and value are zero; LayerCost stays null.
         return rows.Where(x => x.Qty != 0 || x.Value != 0)

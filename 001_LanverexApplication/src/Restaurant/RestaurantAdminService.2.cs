@@ -18,14 +18,14 @@ public sealed partial class RestaurantAdminService
     {
         actor.Require("reports.view");
         var (start, end) = await RangeAsync(from, to, ct);
-        var sales = await eit.ListAsync(eit.Query<Sale>()
+        var sales = await db.ListAsync(db.Query<Sale>()
             .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end
                 && s.Kind == SaleKind.Sale && s.Lines.Any(l => l.IsCourtesy)), ct);
         var saleIds = sales.Select(s => s.Id).ToList();
         // El motivo vive en la línea de la comanda (la que se envía a cocina),
         // no en la línea de venta. Se cruza por venta + producto, tomando la
         // primera línea de comanda con motivo que coincida.
-        var items = await eit.ListAsync(eit.Query<DiningOrderItem>()
+        var items = await db.ListAsync(db.Query<DiningOrderItem>()
             .Where(i => i.PaidSaleId != null && saleIds.Contains(i.PaidSaleId.Value)
                 && i.CourtesyReason != null), ct);
         // Keyed by (sale, product), so two courtesy lines of the same product in one sale both get
@@ -42,12 +42,12 @@ public sealed partial class RestaurantAdminService
 
     private async Task<(DateTime start, DateTime end)> RangeAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
-        var b = await eiw.BusinessAsync(ct);
+        var b = await reference.BusinessAsync(ct);
         // The end is exclusive: the day after `to`, at local midnight, converted to UTC. With from
         // = to, the range covers that whole local day (00:00 up to the next 00:00), matching the
         // `< end` filter.
-        return (eiv.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), b.TimeZoneId),
-                eiv.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), b.TimeZoneId));
+        return (clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), b.TimeZoneId),
+                clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), b.TimeZoneId));
     }
 
     // ---- Emparejar el móvil de mesero (local, sin internet) ----------
@@ -57,7 +57,7 @@ public sealed partial class RestaurantAdminService
     public PairingInfoDto GetPairing(Actor actor)
     {
         actor.Require("settings.manage");
-        var urls = eiz.LanUrls();
+        var urls = addresses.LanUrls();
         // With no LAN address found, the link points to localhost.
         var first = urls.FirstOrDefault() ?? "http://localhost:5080";
         // Un código en QR que abre un enlace propio de Lanverex.
@@ -68,13 +68,13 @@ public sealed partial class RestaurantAdminService
     // ---- Zonas y mesas ------------------------------------------------
 
     private async Task<DiningTable> RequireTableAsync(Guid id, CancellationToken ct) =>
-        await eit.FirstOrDefaultAsync(eit.Query<DiningTable>().Where(t => t.Id == id), ct)
+        await db.FirstOrDefaultAsync(db.Query<DiningTable>().Where(t => t.Id == id), ct)
         ?? throw AppException.NotFound("table.not_found", "La mesa no existe.");
 
     private async Task<bool> TableBusyAsync(Guid tableId, CancellationToken ct)
     {
         // La mesa se busca en memoria entre las comandas abiertas o impresas.
-        var open = await eit.ListAsync(eit.Query<DiningOrder>()
+        var open = await db.ListAsync(db.Query<DiningOrder>()
             .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Printed), ct);
         // An order can hold several tables, so the table is busy if any open or printed order
         // lists it.
@@ -87,7 +87,7 @@ public sealed partial class RestaurantAdminService
     private async Task RequireWaiterAsync(Guid? waiterId, CancellationToken ct)
     {
         // A null waiter id passes with no query. Inactive or deleted waiters are rejected.
-        if (waiterId is Guid id && !await eit.AnyAsync(eit.Query<Waiter>()
+        if (waiterId is Guid id && !await db.AnyAsync(db.Query<Waiter>()
             .Where(w => w.Id == id && w.IsActive && w.DeletedUtc == null), ct))
             throw AppException.NotFound("waiter.not_found", "El mesero elegido ya no existe o está inactivo.");
     }

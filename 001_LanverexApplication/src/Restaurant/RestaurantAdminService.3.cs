@@ -22,7 +22,7 @@ public sealed partial class RestaurantAdminService
         if (r.Start is < 0 or > 99999)
             throw new DomainException("table.bulk_start", "El número inicial debe estar entre 0 y 99.999.");
 
-        if (!await store.AnyAsync(store.Query<DiningZone>().Where(z => z.Id == r.ZoneId), ct)) throw AppException.NotFound("zone.not_found", "La zona no existe.");
+        if (!await db.AnyAsync(db.Query<DiningZone>().Where(z => z.Id == r.ZoneId), ct)) throw AppException.NotFound("zone.not_found", "La zona no existe.");
         await RequireWaiterAsync(r.WaiterId, ct);
 
         var prefix = (r.Prefix ?? "").Trim().ToUpperInvariant();
@@ -32,10 +32,10 @@ public sealed partial class RestaurantAdminService
         if (names.Any(n => n.Length > 20)) throw new DomainException("table.name_length", "El nombre de la mesa no puede pasar de 20 caracteres.");
 
         // Duplicates are checked against active tables in every zone, not only the target zone.
-        var dup = await store.ListAsync(store.Query<DiningTable>().Where(t => t.IsActive && names.Contains(t.Name)).Select(t => t.Name), ct);
+        var dup = await db.ListAsync(db.Query<DiningTable>().Where(t => t.IsActive && names.Contains(t.Name)).Select(t => t.Name), ct);
         if (dup.Count > 0) throw AppException.Conflict("table.duplicate", $"Ya existen las mesas {string.Join(", ", dup.Order().Take(8))}{(dup.Count > 8 ? "…" : "")}. Cambie el número inicial o el prefijo.");
 
-        var existing = await store.ListAsync(store.Query<DiningTable>().Where(t => t.ZoneId == r.ZoneId && t.IsActive), ct);
+        var existing = await db.ListAsync(db.Query<DiningTable>().Where(t => t.ZoneId == r.ZoneId && t.IsActive), ct);
 
         var size = r.Shape switch { TableShape.Circle => 16m, TableShape.Oval => 24m, _ => 11m };
         // Columns fit in 97 units with a 5-unit gap: circles (16) give 4, ovals (24) give 3, other
@@ -54,12 +54,12 @@ public sealed partial class RestaurantAdminService
             var t = new DiningTable(r.ZoneId, names[i], r.Seats, r.Shape, x, y);
             t.Move(x, y, size, 11);
             t.AssignWaiter(r.WaiterId);
-            store.Add(t);
+            db.Add(t);
             created.Add(t);
         }
         // All new tables are saved together, and the change is published only after the save.
         await uow.SaveChangesAsync(ct);
-        await events.PublishAsync(RestaurantChange.Tables, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         return created.Select(ToDto).ToList();
     }
 }

@@ -1,4 +1,5 @@
 using Lanverex.Application.Abstractions;
+using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
@@ -6,7 +7,8 @@ using Lanverex.Domain.Restaurant;
 
 namespace Lanverex.Application.Restaurant;
 
-public sealed partial class RestaurantAdminService(IDataStore db)
+public sealed partial class RestaurantAdminService(IDataStore db, IUnitOfWork uow, IClock clock,
+    ReferenceData reference, IRestaurantEvents events, IServerAddresses addresses)
 {
     public async Task<ProductKitchenPageDto> ProductsKitchenAsync(ProductKitchenQuery query, CancellationToken ct)
     {

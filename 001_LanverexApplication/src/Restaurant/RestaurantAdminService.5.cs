@@ -9,15 +9,15 @@ public sealed partial class RestaurantAdminService
 {
     public async Task<IReadOnlyList<StationDto>> ListStationsAsync(CancellationToken ct)
     {
-        var rows = await eit.ListAsync(
-            eit.Query<KitchenStation>().Where(s => s.DeletedUtc == null).OrderBy(s => s.SortOrder).ThenBy(s => s.Name), ct);
+        var rows = await db.ListAsync(
+            db.Query<KitchenStation>().Where(s => s.DeletedUtc == null).OrderBy(s => s.SortOrder).ThenBy(s => s.Name), ct);
         return rows.Select(ToDto).ToList();
     }
 
     public async Task<IReadOnlyList<TableDto>> ListTablesAsync(CancellationToken ct)
     {
-        var rows = await eit.ListAsync(
-            eit.Query<DiningTable>().Where(t => t.DeletedUtc == null).OrderBy(t => t.Name), ct);
+        var rows = await db.ListAsync(
+            db.Query<DiningTable>().Where(t => t.DeletedUtc == null).OrderBy(t => t.Name), ct);
         return rows.Select(ToDto).ToList();
     }
 
@@ -26,8 +26,8 @@ public sealed partial class RestaurantAdminService
         // Checked before any query, so an actor without the permission reads nothing.
         actor.Require("reports.view");
         var (start, end) = await RangeAsync(from, to, ct);
-        var sales = await eit.ListAsync(
-            eit.Query<Sale>().Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
+        var sales = await db.ListAsync(
+            db.Query<Sale>().Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
                                      && (s.WaiterId != null || s.Tip > 0m)),
             ct);
 

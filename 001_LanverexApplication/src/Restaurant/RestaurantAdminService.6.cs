@@ -30,7 +30,7 @@ public sealed partial class RestaurantAdminService
             // after the latest: seatings at 19:00 and 21:00 query orders opened 18:00 to 21:30.
             var from = eligibleReservations.Min(r => r.SeatedUtc!.Value) - TimeSpan.FromHours(1);
             var to = eligibleReservations.Max(r => r.SeatedUtc!.Value) + TimeSpan.FromMinutes(30);
-            var orders = await eit.ListAsync(eit.Query<DiningOrder>()
+            var orders = await db.ListAsync(db.Query<DiningOrder>()
                 .Where(o => o.Kind == OrderKind.TableService && o.OpenedUtc >= from && o.OpenedUtc <= to), ct);
             foreach (var res in eligibleReservations)
             {
@@ -52,14 +52,14 @@ public sealed partial class RestaurantAdminService
 
         // Distinct because reservations can share an order.
         var orderIds = reservationToOrderId.Values.Distinct().ToList();
-        var sales = await eit.ListAsync(eit.Query<Lanverex.Domain.Sales.Sale>()
+        var sales = await db.ListAsync(db.Query<Lanverex.Domain.Sales.Sale>()
             .Where(s => s.Kind == Lanverex.Domain.Sales.SaleKind.Sale
                 && s.DiningOrderId != null
                 && orderIds.Contains(s.DiningOrderId.Value))
             .OrderBy(s => s.IssuedUtc), ct);
 
         var saleIds = sales.Select(s => s.Id).ToList();
-        var electronic = await eit.ListAsync(eit.Query<ElectronicDocument>()
+        var electronic = await db.ListAsync(db.Query<ElectronicDocument>()
             .Where(d => saleIds.Contains(d.SaleId)), ct);
         // A sale with several electronic documents keeps the first one's number. A sale with none
         // gets null from GetValueOrDefault.

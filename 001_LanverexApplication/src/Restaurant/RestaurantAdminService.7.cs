@@ -14,15 +14,15 @@ public sealed partial class RestaurantAdminService
         actor.Require("catalog.manage");
         var grupo = id is null
             ? new ModifierGroup(r.Name)
-            : (await dp.FirstOrDefaultAsync(dp.Query<ModifierGroup>().Where(g => g.Id == id), ct)) ?? throw AppException.NotFound("modifier.not_found", "El grupo no existe.");
+            : (await db.FirstOrDefaultAsync(db.Query<ModifierGroup>().Where(g => g.Id == id), ct)) ?? throw AppException.NotFound("modifier.not_found", "El grupo no existe.");
         // A group loaded from the query needs no Add; only a new one is added.
-        if (id is null) dp.Add(grupo);
+        if (id is null) db.Add(grupo);
         grupo.Update(r.Name, r.Required, r.MinSelect, r.MaxSelect, r.SortOrder, r.IsActive, (ModifierKind?)r.Kind);
         grupo.SetHalves(r.AllowsHalves, r.HalfPricing);
         // Cada opción puede decir cuánto se le descuenta al inventario cuando se pide: un producto y una cantidad.
         // Lo que descuenta tiene que ser un producto que controle inventario o una receta.
         var ingredientIds = r.Options.Where(o => o.ProductId != null).Select(o => o.ProductId!.Value).Distinct().ToList();
-        var ingredientes = await dp.ListAsync(dp.Query<Product>().Where(p => ingredientIds.Contains(p.Id)), ct);
+        var ingredientes = await db.ListAsync(db.Query<Product>().Where(p => ingredientIds.Contains(p.Id)), ct);
         // ingredientIds is deduplicated, so fewer products found means some id matched no product.
         // Only recipes, or Unidad products that track stock, pass.
         if (ingredientes.Count != ingredientIds.Count || ingredientes.Any(p => p.Kind != ProductKind.Recipe && (p.Kind != ProductKind.Unidad || !p.TrackStock)))
@@ -30,7 +30,7 @@ public sealed partial class RestaurantAdminService
         grupo.SetOptions(r.Options.Select(o => (o.Id, o.Name, o.Price, o.IsActive, o.ProductId, o.Quantity)).ToList());
         await data.SaveChangesAsync(ct);
         // Published only after the save succeeds, so a failed save announces no menu change.
-        await eventos.PublishAsync(RestaurantChange.MenuChanged, ct);
+        await events.PublishAsync(RestaurantChange.Menu, ct);
         // The helper takes a list, so the single group is wrapped and read back at index 0.
         return (await WithIngredientNamesAsync(new() { RestaurantService.ToDto(grupo) }, ct))[0];
     }

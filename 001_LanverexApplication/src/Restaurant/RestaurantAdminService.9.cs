@@ -18,11 +18,11 @@ public sealed partial class RestaurantAdminService
     /// </summary>
     public async Task<Dictionary<Guid, string>> WaiterNamesAsync(CancellationToken ct)
     {
-        var categories = await store.ListAsync(store.Query<Category>(), ct);
+        var categories = await db.ListAsync(db.Query<Category>(), ct);
         var names = categories.ToDictionary(c => c.Id, c => c.Name);
-        var products = await store.ListAsync(store.Query<Product>().Select(p => new { p.Id, p.Name }), ct);
+        var products = await db.ListAsync(db.Query<Product>().Select(p => new { p.Id, p.Name }), ct);
         foreach (var p in products) names[p.Id] = p.Name;
-        var brands = await store.ListAsync(store.Query<Brand>().Select(b => new { b.Id, b.Name }), ct);
+        var brands = await db.ListAsync(db.Query<Brand>().Select(b => new { b.Id, b.Name }), ct);
         foreach (var b in brands) names[b.Id] = b.Name;
         return names;
     }
@@ -32,19 +32,19 @@ public sealed partial class RestaurantAdminService
     {
         actor.Require("settings.manage");
 
-        if (!await store.AnyAsync(store.Query<DiningZone>().Where(z => z.Id == r.ZoneId), ct))
+        if (!await db.AnyAsync(db.Query<DiningZone>().Where(z => z.Id == r.ZoneId), ct))
             throw AppException.NotFound("zone.not_found", "La zona no existe.");
         await RequireWaiterAsync(r.WaiterId, ct);
         var name = r.Name.Trim().ToUpperInvariant();
         // Only active tables clash, and on edit the table itself is excluded.
-        var clash = await store.AnyAsync(store.Query<DiningTable>().Where(
+        var clash = await db.AnyAsync(db.Query<DiningTable>().Where(
             t => t.Name == name && t.Id != id && t.IsActive), ct);
         if (clash) throw AppException.Conflict("table.duplicate", $"Ya existe la mesa {name}.");
 
         DiningTable table;
         if (id is null)
         {
-            var count = await store.CountAsync(store.Query<DiningTable>().Where(t => t.ZoneId == r.ZoneId), ct);
+            var count = await db.CountAsync(db.Query<DiningTable>().Where(t => t.ZoneId == r.ZoneId), ct);
             // Auto-places new tables on a 6x6 grid, 16 units apart from offset 4, using the zone's
             // table count (inactive included). Example: count 7 gives (20, 20); the 37th table
             // wraps back to (4, 4).
@@ -52,7 +52,7 @@ public sealed partial class RestaurantAdminService
             // The constructor takes no active flag, so an inactive request is applied through
             // Update.
             if (!r.IsActive) table.Update(r.ZoneId, r.Name, r.Seats, r.Shape, false);
-            store.Add(table);
+            db.Add(table);
         }
         else
         {
@@ -63,9 +63,9 @@ public sealed partial class RestaurantAdminService
         }
 
         table.AssignWaiter(r.WaiterId);
-        await unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         // Published only after saving, so listeners read the stored layout.
-        await notifier.PublishAsync(RestaurantChange.Layout, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         return ToDto(table);
     }
 }

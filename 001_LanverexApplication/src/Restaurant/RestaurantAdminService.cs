@@ -19,16 +19,16 @@ public sealed partial class RestaurantAdminService
     /// productos guarda: sobre ella se organiza la cocina.</summary>
     public async Task<IReadOnlyList<CategoryStationDto>> GetCategoryStationsAsync(CancellationToken ct = default)
     {
-        var categories = await eit.ListAsync(eit.Query<Category>().Where(c => c.IsActive)
+        var categories = await db.ListAsync(db.Query<Category>().Where(c => c.IsActive)
             .OrderBy(c => c.SortOrder).ThenBy(c => c.Name), ct);
         // Only active, non-service products with a category are counted. A category with none
         // shows 0 through GetValueOrDefault rather than being left out.
-        var countByCategory = (await eit.ListAsync(
-                eit.Query<Product>().Where(p => p.IsActive && p.CategoryId != null
+        var countByCategory = (await db.ListAsync(
+                db.Query<Product>().Where(p => p.IsActive && p.CategoryId != null
                                                   && p.Kind != ProductKind.Service)
                     .Select(p => p.CategoryId!.Value), ct))
             .GroupBy(id => id).ToDictionary(g => g.Key, g => g.Count());
-        var infos = (await eit.ListAsync(eit.Query<CategoryKitchenInfo>(), ct))
+        var infos = (await db.ListAsync(db.Query<CategoryKitchenInfo>(), ct))
             .ToDictionary(c => c.CategoryId);
 
         return categories.Select(c =>
@@ -54,13 +54,13 @@ public sealed partial class RestaurantAdminService
             .Select(i => i.StationId!.Value).Distinct().ToList();
         // Distinct ids let the count match only when every requested station exists. An empty list
         // skips the query, so clearing all stations needs no lookup.
-        if (stationIds.Count > 0 && await eit.CountAsync(
-                eit.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id)), ct) != stationIds.Count)
+        if (stationIds.Count > 0 && await db.CountAsync(
+                db.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id)), ct) != stationIds.Count)
         {
             throw AppException.NotFound("station.not_found", "Una de las estaciones no existe.");
         }
 
-        var infos = (await eit.ListAsync(eit.Query<CategoryKitchenInfo>(), ct))
+        var infos = (await db.ListAsync(db.Query<CategoryKitchenInfo>(), ct))
             .ToDictionary(c => c.CategoryId);
         // Repetida dos veces, la primera gana en lugar de chocar.
         foreach (var item in items.DistinctBy(i => i.CategoryId))
@@ -76,14 +76,14 @@ public sealed partial class RestaurantAdminService
                     continue;
 
                 info = new CategoryKitchenInfo(item.CategoryId);
-                eit.Add(info);
+                db.Add(info);
             }
             info.SetStation(item.StationId);
             info.SetOutput(item.HiddenFromKitchen, item.NoPrint);
         }
         // Publishing comes after a successful save. If the save throws, no change notice goes out.
-        await eiu.SaveChangesAsync(ct);
-        await eix.PublishAsync(RestaurantChange.Menu, ct);
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Menu, ct);
         // The whole list is re-read so that rows created or skipped above come back in their
         // stored state.
         return await GetCategoryStationsAsync(ct);
@@ -93,10 +93,10 @@ public sealed partial class RestaurantAdminService
     /// aplican, para no mostrar el identificador crudo en la tabla.</summary>
     public async Task<IReadOnlyList<PriceRuleDto>> GetPriceRulesAsync(CancellationToken ct = default)
     {
-        var rules = await eit.ListAsync(eit.Query<PriceRule>().OrderBy(r => r.Name), ct);
+        var rules = await db.ListAsync(db.Query<PriceRule>().OrderBy(r => r.Name), ct);
         var names = await TargetNamesAsync(ct);
-        var business = await eiw.BusinessAsync(ct);
-        var now = eiv.ToLocal(eiv.UtcNow, business.TimeZoneId);
+        var business = await reference.BusinessAsync(ct);
+        var now = clock.ToLocal(clock.UtcNow, business.TimeZoneId);
         return rules.Select(r => ToDto(r, names, now)).ToList();
     }
 
@@ -107,16 +107,16 @@ public sealed partial class RestaurantAdminService
 
         var rule = id is null
             ? new PriceRule(r.Name)
-            : await eit.FirstOrDefaultAsync(eit.Query<PriceRule>().Where(x => x.Id == id), ct)
+            : await db.FirstOrDefaultAsync(db.Query<PriceRule>().Where(x => x.Id == id), ct)
               ?? throw AppException.NotFound("pricerule.not_found", "La promoción no existe.");
         if (id is null)
         {
-            eit.Add(rule);
+            db.Add(rule);
         }
 
         // ¿Cambia el precio solo en marcas concretas? Cada una ha de existir.
         if ((PriceRuleScope)r.Scope == PriceRuleScope.Brand && r.BrandIds is { Count: > 0 } brandIds
-            && await eit.CountAsync(eit.Query<Brand>().Where(b => brandIds.Contains(b.Id)), ct)
+            && await db.CountAsync(db.Query<Brand>().Where(b => brandIds.Contains(b.Id)), ct)
                < brandIds.Distinct().Count())
         {
             // This is reached when fewer brands match than distinct ids were sent. Comparing
@@ -132,10 +132,10 @@ public sealed partial class RestaurantAdminService
         rule.SetBranches(await Retail.BranchScopes.RequireAsync(
             eit, r.BranchIds, ct));
 
-        await eiu.SaveChangesAsync(ct);
-        await eix.PublishAsync(RestaurantChange.Menu, ct);
-        var business = await eiw.BusinessAsync(ct);
-        return ToDto(rule, await TargetNamesAsync(ct), eiv.ToLocal(eiv.UtcNow, business.TimeZoneId));
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Menu, ct);
+        var business = await reference.BusinessAsync(ct);
+        return ToDto(rule, await TargetNamesAsync(ct), clock.ToLocal(clock.UtcNow, business.TimeZoneId));
     }
 
     /// <summary>Reservaciones de un día, ya ordenadas por hora, con la mesa
@@ -145,15 +145,15 @@ public sealed partial class RestaurantAdminService
     {
         actor.Require("tables.operate");
 
-        var business = await eiw.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         // Local midnights are converted separately and the range is half-open, so a day with a
         // clock change covers 23 or 25 hours.
-        var from = eiv.LocalToUtc(date.ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
-        var to = eiv.LocalToUtc(date.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
-        var list = await eit.ListAsync(eit.Query<Reservation>()
+        var from = clock.LocalToUtc(date.ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
+        var to = clock.LocalToUtc(date.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId);
+        var list = await db.ListAsync(db.Query<Reservation>()
                 .Where(r => r.StartUtc >= from && r.StartUtc < to)
                 .OrderBy(r => r.StartUtc), ct);
-        var tables = (await eit.ListAsync(eit.Query<DiningTable>(), ct))
+        var tables = (await db.ListAsync(db.Query<DiningTable>(), ct))
             .ToDictionary(t => t.Id, t => t.Name);
 
         // Venta de cada reservación en un solo viaje.
@@ -186,7 +186,7 @@ public sealed partial class RestaurantAdminService
         }
         // Tolerancia de media hora: guardar una reserva de hora pasada ya no
         // tiene sentido.
-        if (id is null && start < eiv.UtcNow.AddMinutes(-30))
+        if (id is null && start < clock.UtcNow.AddMinutes(-30))
         {
             // Only new reservations are checked, so a past reservation can still be edited. At
             // 20:00 UTC a start of 19:31 is accepted and 19:29 is rejected.
@@ -198,7 +198,7 @@ public sealed partial class RestaurantAdminService
         // no conflict.
         await RequireTableAsync(tid, ct);
         // Una mesa no puede ganar dos reservas con menos de dos horas de diferencia.
-        if (await eit.AnyAsync(eit.Query<Reservation>().Where(x => x.Id != id && x.TableId == tid
+        if (await db.AnyAsync(db.Query<Reservation>().Where(x => x.Id != id && x.TableId == tid
             && x.Status == ReservationStatus.Pending && x.StartUtc > start.AddHours(-2)
             && x.StartUtc < start.AddHours(2)), ct))
         {
@@ -211,20 +211,20 @@ public sealed partial class RestaurantAdminService
 
         var reservation = id is null
             ? new Reservation(r.Name, r.Phone, r.Guests, start, r.TableId, r.Notes, actor.UserId)
-            : await eit.FirstOrDefaultAsync(eit.Query<Reservation>().Where(x => x.Id == id), ct)
+            : await db.FirstOrDefaultAsync(db.Query<Reservation>().Where(x => x.Id == id), ct)
               ?? throw AppException.NotFound("reservation.not_found", "La reserva no existe.");
         if (id is null)
         {
-            eit.Add(reservation);
+            db.Add(reservation);
         }
         else
         {
             reservation.Update(r.Name, r.Phone, r.Guests, start, r.TableId, r.Notes);
         }
 
-        await eiu.SaveChangesAsync(ct);
-        await eix.PublishAsync(RestaurantChange.Reservations, ct);
-        var tables = (await eit.ListAsync(eit.Query<DiningTable>(), ct))
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
+        var tables = (await db.ListAsync(db.Query<DiningTable>(), ct))
             .ToDictionary(t => t.Id, t => t.Name);
         // A reservation just saved has no sale looked up here, so null is passed.
         return RestaurantService.ToDto(reservation, tables, null);
@@ -241,13 +241,13 @@ public sealed partial class RestaurantAdminService
             throw new AppException(AppErrorKind.Validation, "reservation.status", "Estado no válido.");
         }
 
-        var reservation = await eit.FirstOrDefaultAsync(
-            eit.Query<Reservation>().Where(x => x.Id == id), ct)
+        var reservation = await db.FirstOrDefaultAsync(
+            db.Query<Reservation>().Where(x => x.Id == id), ct)
             ?? throw AppException.NotFound("reservation.not_found", "La reserva no existe.");
         reservation.SetStatus((ReservationStatus)status);
-        await eiu.SaveChangesAsync(ct);
-        await eix.PublishAsync(RestaurantChange.Reservations, ct);
-        var tables = (await eit.ListAsync(eit.Query<DiningTable>(), ct))
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
+        var tables = (await db.ListAsync(db.Query<DiningTable>(), ct))
             .ToDictionary(t => t.Id, t => t.Name);
         return RestaurantService.ToDto(reservation, tables, null);
     }

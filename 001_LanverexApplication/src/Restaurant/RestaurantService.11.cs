@@ -121,8 +121,8 @@ public sealed partial class RestaurantService
         item.SetKitchenStep(step, _clock.UtcNow);
         await _unitOfWork.SaveChangesAsync(ct);
         await _realtime.PublishAsync(RestaurantChange.Kitchen, ct);                    // la mesa ve el progreso COCINA → LISTO
-        await _realtime.PublishAsync(RestaurantChange.Tables, ct);
+        await _realtime.PublishAsync(RestaurantChange.Floor, ct);
         if (!wasRunning && item.Status == OrderItemStatus.Preparing)
-            await _realtime.PublishAsync(RestaurantChange.Pos, ct);                    // el plato entró en preparación
+            await _realtime.PublishAsync(RestaurantChange.Floor, ct);                    // el plato entró en preparación
     }
 }

@@ -98,7 +98,7 @@ public sealed partial class RestaurantService
         // print.
         if (ticketIds.Count > 0)
             await PrintTicketsAsync(ticketIds, ct);
-        await ejk.PublishAsync(RestaurantChange.Orders, ct);
+        await ejk.PublishAsync(RestaurantChange.Floor, ct);
         await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
     }
 
@@ -194,10 +194,10 @@ public sealed partial class RestaurantService
                 anyReady |= !wasReady && item.Status == OrderItemStatus.Ready;
             }
         await ejb.SaveChangesAsync(ct);
-        await ejk.PublishAsync(RestaurantChange.Orders, ct);
+        await ejk.PublishAsync(RestaurantChange.Floor, ct);
         await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
         if (anyReady)
-            await ejk.PublishAsync(RestaurantChange.TakeawayReady, ct);
+            await ejk.PublishAsync(RestaurantChange.ItemReady, ct);
     }
 
     public async Task ServeKitchenItemsAsync(Actor actor, KitchenItemsRequest request, CancellationToken ct = default)
@@ -207,7 +207,7 @@ public sealed partial class RestaurantService
             foreach (var item in order.Items.Where(i => request.ItemIds.Contains(i.Id)))
                 item.SetServed(request.Value, eje.UtcNow);
         await ejb.SaveChangesAsync(ct);
-        await ejk.PublishAsync(RestaurantChange.Orders, ct);
+        await ejk.PublishAsync(RestaurantChange.Floor, ct);
         await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
     }
 

@@ -137,7 +137,7 @@ public sealed partial class RestaurantService
 
         // The publish runs only after the whole transfer has finished and been saved. The source
         // order is what gets returned.
-        await ejk.PublishAsync(RestaurantChange.Orders, ct);
+        await ejk.PublishAsync(RestaurantChange.Floor, ct);
         return await GetAsync(actor, orderId, ct);
     }
 
@@ -169,7 +169,7 @@ public sealed partial class RestaurantService
                     freed.SetNeedsCleaning(true);
                 }
             }
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     /// <summary>Sienta a más comensales en la misma cuenta — mesas contiguas que se juntaron, por ejemplo.</summary>
     public Task<DiningOrderDto> JoinTableAsync(
@@ -184,7 +184,7 @@ public sealed partial class RestaurantService
 
             order.AddTable(tableId, eje.UtcNow);
             table.SetNeedsCleaning(false);
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     /// <summary>
     /// Quita una mesa de la cuenta sin mover nada; es lo contrario de <see cref="JoinTableAsync"/>.
@@ -202,7 +202,7 @@ public sealed partial class RestaurantService
                 order.RemoveTable(tableId, eje.UtcNow);
                 return Task.CompletedTask;
             },
-            RestaurantChange.Orders,
+            RestaurantChange.Floor,
             ct);
 
     /// <summary>Marca que la cuenta fue pedida.</summary>
@@ -214,7 +214,7 @@ public sealed partial class RestaurantService
         {
             order.RequestBill(eje.UtcNow);
             return Task.CompletedTask;
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> UpdateDeliveryAsync(
         Actor actor,
@@ -225,7 +225,7 @@ public sealed partial class RestaurantService
         {
             order.SetDelivery(r.Phone, r.Address, r.Reference, r.PromisedUtc, eje.UtcNow);
             return Task.CompletedTask;
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     /// <summary>Sale el pedido: queda en reparto hasta que se marque como entregado.</summary>
     public Task<DiningOrderDto> DispatchAsync(
@@ -245,7 +245,7 @@ public sealed partial class RestaurantService
                 Summary: $"Pedido {order.DailyNumber} {KindLabel(order)}" +
                          (order.Courier is { } c ? $" con {c}" : "")));
             return Task.CompletedTask;
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     /// <summary>Entregado. Aún falta cobrarlo.</summary>
     public Task<DiningOrderDto> MarkDeliveredAsync(
@@ -256,7 +256,7 @@ public sealed partial class RestaurantService
         {
             order.MarkDelivered(eje.UtcNow);
             return Task.CompletedTask;
-        }, RestaurantChange.Orders, ct);
+        }, RestaurantChange.Floor, ct);
 
     private async Task<List<DeliverySummaryDto>> DeliveriesAsync(CancellationToken ct)
     {
@@ -313,7 +313,7 @@ public sealed partial class RestaurantService
             .With(entry));
         await ejb.SaveChangesAsync(ct);
 
-        await ejk.PublishAsync(RestaurantChange.Orders, ct);
+        await ejk.PublishAsync(RestaurantChange.Floor, ct);
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public sealed partial class RestaurantService(
         actor.Require("tables.operate");
         (await RequireTableAsync(tableId, ct)).SetNeedsCleaning(false);
         await uow.SaveChangesAsync(ct);
-        await events.PublishAsync(RestaurantChange.FloorChanged, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
     }
 
     public async Task<DiningOrderDto> OpenAsync(Actor actor, OpenOrderRequest r, CancellationToken ct = default)
@@ -63,7 +63,7 @@ public sealed partial class RestaurantService(
             await uow.SaveChangesAsync(ct);
             return order.Id;
         }, ct);
-        await events.PublishAsync(RestaurantChange.FloorChanged, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         return await GetAsync(actor, orderId, ct);
     }
 
@@ -90,7 +90,7 @@ public sealed partial class RestaurantService(
                 audit.Add(new AuditEntry(clock.UtcNow, "restaurant.waiter_changed", actor.UserId, authorized, actor.Terminal,
                     $"Cuenta {order.DailyNumber}: {before} → {waiterName}"));
             }
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> AddItemAsync(Actor actor, Guid orderId, AddOrderItemRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -122,7 +122,7 @@ public sealed partial class RestaurantService(
             audit.Add(new AuditEntry(clock.UtcNow, "restaurant.item_added", actor.UserId, default, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: {quantity:0.###} x {names[productId]}").With(await OrderAuditAsync(actor, order, [(line, quantity)], null, ct)));
             return;
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> UpdateItemAsync(Actor actor, Guid orderId, Guid itemId, UpdateOrderItemRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -148,7 +148,7 @@ public sealed partial class RestaurantService(
             order.RemovePending(itemId, clock.UtcNow);
             audit.Add(new AuditEntry(clock.UtcNow, "restaurant.item_removed", actor.UserId, default, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: {Qty(item.Quantity)} x {item.ProductName}").With(context));
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public async Task<DiningOrderDto> SendAsync(Actor actor, Guid orderId, CancellationToken ct = default)
     {
@@ -234,7 +234,7 @@ public sealed partial class RestaurantService(
             order.SetCourtesy(itemId, r.Reason, by ?? actor.UserId, clock.UtcNow);
             audit.Add(new AuditEntry(clock.UtcNow, "restaurant.courtesy", actor.UserId, by, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: {Qty(item.Quantity)} x {item.ProductName} ({item.Quantity * item.UnitPrice:N0}). Motivo: {r.Reason.Trim()}").With(context));
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> SetItemPriceAsync(Actor actor, Guid orderId, Guid itemId, ItemPriceRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -253,7 +253,7 @@ public sealed partial class RestaurantService(
             var context = await OrderAuditAsync(actor, order, [(item, item.Quantity)], null, ct, value: Math.Round((before - r.UnitPrice) * item.Quantity, 2));
             audit.Add(new AuditEntry(clock.UtcNow, "sales.price_change", actor.UserId, by, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: {Qty(item.Quantity)} x {item.ProductName}: {before:N0} → {r.UnitPrice:N0}").With(context));
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> SetCustomerAsync(Actor actor, Guid orderId, SetOrderCustomerRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -269,7 +269,7 @@ public sealed partial class RestaurantService(
                 ? null : await catalog.EffectivePriceListAsync(customerId, null, ct);
             // Repricing runs only when the resulting list differs from the current one.
             if (newList != order.PriceListId) await RepriceAsync(order, newList, ct);
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> SetPriceListAsync(Actor actor, Guid orderId, SetPriceListRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -283,7 +283,7 @@ public sealed partial class RestaurantService(
             await RepriceAsync(order, r.PriceListId, ct);
             audit.Add(new AuditEntry(clock.UtcNow, "sales.price_change", actor.UserId, by, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: lista de precios {before} → {name}"));
-        }, RestaurantChange.FloorChanged, ct);
+        }, RestaurantChange.Floor, ct);
 
     private async Task RepriceAsync(DiningOrder order, Guid? list, CancellationToken ct)
     {

@@ -347,7 +347,7 @@ public sealed class WaiterService(
         }, ct);
         // The event is published only after the transaction returns. If the transfer throws,
         // nothing is published.
-        await events.PublishAsync(RestaurantChange.RestaurantChanged, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         return result;
     }
 
@@ -374,7 +374,7 @@ public sealed class WaiterService(
         audit.Add(new AuditEntry(clock.UtcNow, TablesAssigned, actor.UserId, null, actor.Terminal,
             string.Join(", ", tables.Select(t => t.Name).Order().Take(30)) + ": " + (name ?? "sin mesero")));
         await uow.SaveChangesAsync(ct);
-        await events.PublishAsync(RestaurantChange.RestaurantChanged, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
     }
 
     // ---------------------------------------------------------------------

@@ -89,7 +89,7 @@ public sealed partial class BusinessReportService
         CancellationToken ct, bool byUser = false, bool byCustomer = false)
     {
         // The range is half-open, so a sale issued exactly at EndUtc belongs to the next range.
-        var q = c.Site.Of(euk.ReadOnlySplit<Lanverex.Domain.Sales.Sale>()
+        var q = c.Site.Of(data.ReadOnlySplit<Lanverex.Domain.Sales.Sale>()
             .Where(s => s.IssuedUtc >= c.StartUtc && s.IssuedUtc < c.EndUtc));
         // User and customer filters apply only when the caller opts in. The others apply whenever
         // the query sets them.
@@ -100,7 +100,7 @@ public sealed partial class BusinessReportService
         // true keeps only electronic sales, and false keeps every other fiscal status.
         if (c.Q.Electronic is bool e) q = q.Where(s => (s.FiscalStatus == SaleFiscalStatus.Electronic) == e);
         if (c.Q.BranchId is Guid b) q = q.Where(s => s.BranchId == b);
-        return await euk.ListAsync(q, ct);
+        return await data.ListAsync(q, ct);
     }
 
     /// <summary>El costo de venta de una línea —con su signo; la devolución se contabiliza inversa (ADR-0020)—.</summary>

@@ -114,7 +114,7 @@ public sealed partial class BusinessReportService
                 byRateTot, rows.Sum(r => r.withheld)), ""]);
         // The base total covers only the rate columns and excludes non-creditable amounts.
         t.Kpi("Base imponible", byRateTot.Values.Sum(x => x.b));
-        t.Kpi("Crédito fiscal (IVA)", byRateTot.Values.Sum(x => x.v), ExportColumnKind.Currency, "accent");
+        t.Kpi("Crédito fiscal (IVA)", byRateTot.Values.Sum(x => x.v), ExportColumnKind.Money, "accent");
         t.Kpi("Sin derecho a crédito", rows.Sum(r => r.nonCredit));
         t.Kpi("IVA retenido", rows.Sum(r => r.withheld));
         // Only purchases are counted here; returns are not.

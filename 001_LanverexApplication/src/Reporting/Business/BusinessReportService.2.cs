@@ -34,25 +34,25 @@ public sealed partial class BusinessReportService
     /// <param name="includeDeleted">Incluye también los productos eliminados.</param>
     private async Task<List<Product>> StockProductsAsync(Ctx c, CancellationToken ct, bool includeDeleted = false)
     {
-        var products = euk.Query<Product>().Where(p => p.TrackStock && p.Kind == ProductKind.Inventory);
+        var products = data.Query<Product>().Where(p => p.TrackStock && p.Kind == ProductKind.Inventory);
         if (!includeDeleted) products = products.Where(p => p.DeletedUtc == null);
         if (c.Q.CategoryId is { } cat) products = products.Where(p => p.CategoryId == cat);
         if (c.Q.BrandId is { } br) products = products.Where(p => p.BrandId == br);
-        return await euk.ListAsync(products, ct);
+        return await data.ListAsync(products, ct);
     }
 
     /// <summary>Los niveles del sitio (y de la bodega, si se filtra por una).</summary>
     private async Task<List<StockLevel>> LevelsAsync(Ctx c, CancellationToken ct)
     {
-        var s = c.Site.Of(euk.Query<StockLevel>());
+        var s = c.Site.Of(data.Query<StockLevel>());
         if (c.Q.WarehouseId is { } w) s = s.Where(x => x.WarehouseId == w);
-        return await euk.ListAsync(s, ct);
+        return await data.ListAsync(s, ct);
     }
 
     /// <summary>Mapeador del precio con IVA al precio de venta sin impuestos.</summary>
     private async Task<Func<Product, decimal>> NetPriceAsync(CancellationToken ct)
     {
-        var taxes = (await euk.ListAsync(euk.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Percent);
+        var taxes = (await data.ListAsync(data.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Percent);
         // Converts a tax-inclusive price to net by dividing out the product's tax rate, rounded to
         // cents. For example, 119 at 19% gives 100.00. A tax rate id that isn't found counts as
         // 0%, so the price passes through unchanged.
@@ -65,7 +65,7 @@ public sealed partial class BusinessReportService
         // Deleted products are loaded too, so that units they still hold are valued. Deleted
         // products with no position are kept out further down.
         var products = (await StockProductsAsync(c, ct, includeDeleted: true)).ToDictionary(p => p.Id);
-        var business = await eum.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         var fifo = business.ValuationMethod == ValuationMethod.Fifo;
         // Any cutoff before today rebuilds positions from the movement history at the end of the
         // cutoff day. Otherwise the current levels are used.

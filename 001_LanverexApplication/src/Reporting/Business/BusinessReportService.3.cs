@@ -18,9 +18,9 @@ public sealed partial class BusinessReportService
         var level = (await LevelsAsync(c, ct)).Where(l => products.ContainsKey(l.ProductId)).ToList();
         var now = level.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
 
-        var movs = c.Site.Of(euk.Query<StockMovement>().Where(m => m.OccurredUtc >= c.StartUtc));
+        var movs = c.Site.Of(data.Query<StockMovement>().Where(m => m.OccurredUtc >= c.StartUtc));
         if (c.Q.WarehouseId is { } whId) movs = movs.Where(m => m.WarehouseId == whId);
-        var history = (await euk.ListAsync(movs, ct)).Where(m => products.ContainsKey(m.ProductId)).ToList();
+        var history = (await data.ListAsync(movs, ct)).Where(m => products.ContainsKey(m.ProductId)).ToList();
         var after = history.Where(m => m.OccurredUtc >= c.EndUtc).GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.Sum(m => m.Quantity));
         var inPeriod = history.Where(m => m.OccurredUtc < c.EndUtc).GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.ToList());
 
@@ -74,8 +74,8 @@ public sealed partial class BusinessReportService
         var level = (await LevelsAsync(c, ct)).Where(l => products.ContainsKey(l.ProductId) && l.Quantity > 0).ToList();
         var soldProductIds = (await SoldAsync(c, ct)).Keys.ToHashSet();
         var now = level.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
-        var movs = c.Site.Of(euk.Query<StockMovement>().Where(m => m.OccurredUtc >= c.EndUtc));
-        var after = (await euk.ListAsync(movs, ct)).GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.Sum(m => m.Quantity));
+        var movs = c.Site.Of(data.Query<StockMovement>().Where(m => m.OccurredUtc >= c.EndUtc));
+        var after = (await data.ListAsync(movs, ct)).GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.Sum(m => m.Quantity));
         var category = await CategoryNamesAsync(ct);
         var t = new ReportTable(def.Key, def.Title)
             .Text("Código").Text("Producto").Text("Categoría").Number("Existencia").Money("Valor en inventario");

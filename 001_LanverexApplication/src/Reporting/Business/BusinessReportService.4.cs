@@ -31,7 +31,7 @@ public sealed partial class BusinessReportService
         // Último proveedor y último costo: primera aparición en las 1000 compras más recientes.
         var lowIds = low.Select(p => p.Id).ToList();
         // This lookup ignores the report's date range and warehouse.
-        var purchases = await euk.ListAsync(c.Site.Of(euk.Query<PurchaseEntry>())
+        var purchases = await data.ListAsync(c.Site.Of(data.Query<PurchaseEntry>())
             .OrderByDescending(p => p.OccurredUtc).Take(1000), ct);
         var lastBuy = new Dictionary<Guid, (string Supplier, decimal Cost)>();
         foreach (var e in purchases)
@@ -75,12 +75,12 @@ public sealed partial class BusinessReportService
         bool byWarehouse = false)
     {
         // The date range is half-open: Start included, End excluded.
-        var q = c.Site.Of(euk.Query<PurchaseEntry>()
+        var q = c.Site.Of(data.Query<PurchaseEntry>()
             .Where(p => p.OccurredUtc >= c.StartUtc && p.OccurredUtc < c.EndUtc));
         if (byWarehouse && c.Q.WarehouseId is { } w) q = q.Where(p => p.WarehouseId == w);
         if (c.Q.SupplierId is { } s) q = q.Where(p => p.SupplierId == s);
         if (c.Q.Electronic is { } e) q = q.Where(p => p.PosTicket != e);
-        return await euk.ListAsync(q, ct);
+        return await data.ListAsync(q, ct);
     }
 
     /// <summary>

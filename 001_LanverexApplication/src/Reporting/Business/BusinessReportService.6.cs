@@ -9,11 +9,11 @@ public sealed partial class BusinessReportService
     /// <summary>Edades de saldo por proveedor.</summary>
     private async Task<ReportTable> PayablesAgingAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var query = euk.Query<SupplierAccountEntry>().Where(e => e.OccurredUtc < c.CutoffEndUtc);
+        var query = data.Query<SupplierAccountEntry>().Where(e => e.OccurredUtc < c.CutoffEndUtc);
         if (c.Q.SupplierId is { } only) query = query.Where(e => e.SupplierId == only);
-        var entries = await euk.ListAsync(query, ct);
+        var entries = await data.ListAsync(query, ct);
         var ids = entries.Select(e => e.SupplierId).Distinct().ToList();
-        var supplierRows = await euk.ListAsync(euk.Query<Supplier>().Where(x => ids.Contains(x.Id)), ct);
+        var supplierRows = await data.ListAsync(data.Query<Supplier>().Where(x => ids.Contains(x.Id)), ct);
         var suppliers = supplierRows.ToDictionary(x => x.Id);
 
         var report = new ReportTable(def.Key, def.Title)
@@ -54,7 +54,7 @@ public sealed partial class BusinessReportService
         report.Kpi("Por pagar", rows.Sum(r => r.Balance), ExportColumnKind.Money)
             .Kpi("Vencido", rows.Sum(r => r.Aging.D30 + r.Aging.D60 + r.Aging.Over60), ExportColumnKind.Money, "danger")
             .Kpi("Más de 60 días", rows.Sum(r => r.Aging.Over60), ExportColumnKind.Money, "danger")
-            .Kpi("Proveedores", rows.Count, ExportColumnKind.Integer);
+            .Kpi("Proveedores", rows.Count, ExportColumnKind.Number);
         return report;
     }
 
@@ -66,10 +66,10 @@ public sealed partial class BusinessReportService
     {
         // The supplier filter is required here; `.Value` throws if it is missing.
         var supplierId = c.Q.SupplierId!.Value;
-        var supplier = await euk.FirstOrDefaultAsync(euk.Query<Supplier>().Where(s => s.Id == supplierId), ct)
+        var supplier = await data.FirstOrDefaultAsync(data.Query<Supplier>().Where(s => s.Id == supplierId), ct)
             ?? throw new AppException(AppErrorKind.NotFound, "supplier.not_found", "El proveedor no existe.");
         // The ascending order matters because the running balance is built row by row.
-        var entries = await euk.ListAsync(euk.Query<SupplierAccountEntry>()
+        var entries = await data.ListAsync(data.Query<SupplierAccountEntry>()
             .Where(e => e.SupplierId == supplierId && e.OccurredUtc < c.EndUtc)
             .OrderBy(e => e.OccurredUtc), ct);
 

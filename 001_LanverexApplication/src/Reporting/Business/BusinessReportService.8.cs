@@ -12,17 +12,17 @@ public sealed partial class BusinessReportService
     // Result by overdue amount descending, ties by saldo descending.
     private async Task<ReportTable> ReceivablesAgingAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var entries = euk.Query<AccountEntry>();
+        var entries = data.Query<AccountEntry>();
         if (c.Q.CustomerId is { } only)
         { entries = entries.Where(e => e.CustomerId == only); }
 
         // The cutoff is exclusive: an entry exactly at CutoffEndUtc is left out.
-        var cutoffEntries = await euk.ListAsync(entries
+        var cutoffEntries = await data.ListAsync(entries
             .Where(e => e.OccurredUtc < c.CutoffEndUtc), ct);
         var ids = cutoffEntries.Select(e => e.CustomerId).Distinct().ToList();
         // Customers that no longer exist are not found here and drop out of the rows.
-        var customers = (await euk.ListAsync(
-            euk.Query<Customer>().Where(x => ids.Contains(x.Id)), ct))
+        var customers = (await data.ListAsync(
+            data.Query<Customer>().Where(x => ids.Contains(x.Id)), ct))
             .ToDictionary(x => x.Id);
 
         var t = new ReportTable(def.Key, def.Title)
@@ -86,11 +86,11 @@ public sealed partial class BusinessReportService
         // The statement requires a customer filter; with none, .Value throws before any query
         // runs.
         var customerId = c.Q.CustomerId!.Value;
-        var customer = await euk.FirstOrDefaultAsync(
-            euk.Query<Customer>().Where(x => x.Id == customerId), ct)
+        var customer = await data.FirstOrDefaultAsync(
+            data.Query<Customer>().Where(x => x.Id == customerId), ct)
             ?? throw new AppException(AppErrorKind.NotFound, "customer.not_found", "El cliente no existe.");
 
-        var entries = await euk.ListAsync(euk.Query<AccountEntry>()
+        var entries = await data.ListAsync(data.Query<AccountEntry>()
             .Where(e => e.CustomerId == customerId && e.OccurredUtc < c.EndUtc)
             .OrderBy(e => e.OccurredUtc), ct);
         // Everything before the from-day folds into the opening line. The query already ordered

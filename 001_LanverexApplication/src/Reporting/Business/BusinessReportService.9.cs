@@ -15,20 +15,20 @@ public sealed partial class BusinessReportService
     private async Task<ReportTable> CustomerPaymentsAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         // The period is half-open: StartUtc is included and EndUtc is excluded.
-        var receipts = c.Site.Of(euk.Query<CashReceipt>().Where(r =>
+        var receipts = c.Site.Of(data.Query<CashReceipt>().Where(r =>
                 r.Purpose == ReceiptPurpose.CustomerPayment && r.IssuedUtc >= c.StartUtc && r.IssuedUtc < c.EndUtc));
         if (c.Q.CustomerId is { } cu) receipts = receipts.Where(r => r.CustomerId == cu);
         if (c.Q.UserId is { } u) receipts = receipts.Where(r => r.UserId == u);
-        var all = await euk.ListAsync(receipts, ct);
+        var all = await data.ListAsync(receipts, ct);
         var receiptIds = all.Select(r => r.Id).ToList();
         // Voids are looked up only for the receipts already loaded. They are dropped in memory, so
         // the totals, KPIs and customer count all exclude voided receipts.
-        var voided = (await euk.ListAsync(euk.Query<DocumentVoid>().Where(v => receiptIds.Contains(v.DocumentId)).Select(v => v.DocumentId), ct)).ToHashSet();
+        var voided = (await data.ListAsync(data.Query<DocumentVoid>().Where(v => receiptIds.Contains(v.DocumentId)).Select(v => v.DocumentId), ct)).ToHashSet();
         var list = all.Where(r => !voided.Contains(r.Id)).OrderBy(r => r.IssuedUtc).ToList();
         // Built from the non-voided list, so a customer whose only receipts were voided is not
         // counted under "Clientes".
         var customerIds = list.Where(r => r.CustomerId.HasValue).Select(r => r.CustomerId!.Value).Distinct().ToList();
-        var customers = (await euk.ListAsync(euk.Query<Customer>().Where(x => customerIds.Contains(x.Id)), ct)).ToDictionary(x => x.Id);
+        var customers = (await data.ListAsync(data.Query<Customer>().Where(x => customerIds.Contains(x.Id)), ct)).ToDictionary(x => x.Id);
         var t = new ReportTable(def.Key, def.Title).Date("Fecha").Text("Recibo").Text("Cliente").Text("Documento").Text("Medio de pago")
             .Text("Referencia").Text("Usuario").Money("Valor");
         foreach (var r in list)
@@ -40,7 +40,7 @@ public sealed partial class BusinessReportService
             t.Row(Local(r.IssuedUtc, c), r.Number, cl?.Name ?? "", cl?.DocumentNumber ?? "", string.IsNullOrWhiteSpace(r.MethodName) ? MethodName(r.Method) : r.MethodName, r.Reference ?? "", r.UserName, r.Amount);
         }
         t.Totals(null, "Total", "", "", "", "", "", list.Sum(r => r.Amount));
-        t.Kpi("Total abonado", list.Sum(r => r.Amount), ExportColumnKind.Currency, "success");
+        t.Kpi("Total abonado", list.Sum(r => r.Amount), ExportColumnKind.Money, "success");
         t.Kpi("Abonos", list.Count);
         t.Kpi("Clientes", customerIds.Count);
         t.Note("No incluye recibos anulados.");
@@ -50,14 +50,14 @@ public sealed partial class BusinessReportService
     private async Task<ReportTable> CashDifferencesAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         // Only closed sessions have a closing count, and they are filtered by closing time.
-        var sessions = c.Site.Of(euk.Query<CashSession>().Where(s =>
+        var sessions = c.Site.Of(data.Query<CashSession>().Where(s =>
                 s.Status == CashSessionStatus.Closed && s.ClosedUtc >= c.StartUtc && s.ClosedUtc < c.EndUtc));
         // A user matches a session they either opened or closed.
         if (c.Q.UserId is { } u) sessions = sessions.Where(s => s.OpenedById == u || s.ClosedById == u);
         if (c.Q.RegisterId is { } r) sessions = sessions.Where(s => s.RegisterId == r);
         if (c.Q.BranchId is { } b) sessions = sessions.Where(s => s.BranchId == b);
-        var list = await euk.ListAsync(sessions, ct);
-        var registers = (await euk.ListAsync(euk.Query<CashRegister>(), ct)).ToDictionary(i => i.Id, j => j.Name);
+        var list = await data.ListAsync(sessions, ct);
+        var registers = (await data.ListAsync(data.Query<CashRegister>(), ct)).ToDictionary(i => i.Id, j => j.Name);
         var t = new ReportTable(def.Key, def.Title).Text("Cierre").Text("Caja").Text("Abrió").Text("Cerró")
             .Date("Apertura").Date("Cierre").Text("Medio").Money("Esperado").Money("Contado").Money("Diferencia");
         // Expected and Counted are converted with each count's Rate and rounded to 2 decimals per
@@ -71,16 +71,16 @@ public sealed partial class BusinessReportService
                 MethodName(k.Method) + (k.Currency.Length > 0 ? " " + k.Currency : ""), expected, counted, diff);
         t.Totals("Total", "", "", "", null, null, "", rows.Sum(x => x.Expected), rows.Sum(x => x.Counted), rows.Sum(x => x.Diff));
         t.Kpi("Cierres", list.Count);
-        t.Kpi("Faltantes", rows.Where(x => x.Diff < 0).Sum(x => x.Diff), ExportColumnKind.Currency, "danger");
-        t.Kpi("Sobrantes", rows.Where(x => x.Diff > 0).Sum(x => x.Diff), ExportColumnKind.Currency, "success");
+        t.Kpi("Faltantes", rows.Where(x => x.Diff < 0).Sum(x => x.Diff), ExportColumnKind.Money, "danger");
+        t.Kpi("Sobrantes", rows.Where(x => x.Diff > 0).Sum(x => x.Diff), ExportColumnKind.Money, "success");
         // Distinct session ids make a closing with several differing count lines count once.
-        t.Kpi("Cierres con diferencia", rows.Where(x => x.Diff != 0).Select(x => x.S.Id).Distinct().Count(), ExportColumnKind.Integer, "accent");
+        t.Kpi("Cierres con diferencia", rows.Where(x => x.Diff != 0).Select(x => x.S.Id).Distinct().Count(), ExportColumnKind.Number, "accent");
         return t;
     }
 
     private async Task<ReportTable> ReconciliationAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var pack = await eum.BusinessAsync(ct);
+        var pack = await reference.BusinessAsync(ct);
         var accounts = PostingRules.Accounts(pack.AccountingAccounts);
         // With no grouping, the three-part summary is shown.
         var view = c.Q.Grouping ?? "resumen";
@@ -95,7 +95,7 @@ public sealed partial class BusinessReportService
             foreach (var part in all)
                 summary.Row(part.Concept, part.Account, part.Operation, part.Ledger, part.Ledger - part.Operation, part.Items.Count + part.Rounded);
             foreach (var part in all)
-                summary.Kpi("Diferencia " + part.Account, part.Ledger - part.Operation, ExportColumnKind.Currency, Math.Abs(part.Ledger - part.Operation) < 1m ? "success" : "danger");
+                summary.Kpi("Diferencia " + part.Account, part.Ledger - part.Operation, ExportColumnKind.Money, Math.Abs(part.Ledger - part.Operation) < 1m ? "success" : "danger");
             summary.Note("Diferencia = saldo contable menos lo que dice la operación. Elija cada conciliación arriba para ver los documentos que la explican.");
             return summary;
         }
@@ -120,9 +120,9 @@ public sealed partial class BusinessReportService
         if (reconciliation.Rounded > 0)
             table.Row("Redondeo", $"{reconciliation.Rounded} documentos", "", null, "", null, null, reconciliation.RoundedAmount);
         table.Totals("Diferencia total", "", "", null, "", reconciliation.Operation, reconciliation.Ledger, reconciliation.Ledger - reconciliation.Operation);
-        table.Kpi("Según operación", reconciliation.Operation, ExportColumnKind.Currency);
-        table.Kpi("Saldo " + reconciliation.Account, reconciliation.Ledger, ExportColumnKind.Currency);
-        table.Kpi("Diferencia", reconciliation.Ledger - reconciliation.Operation, ExportColumnKind.Currency, Math.Abs(reconciliation.Ledger - reconciliation.Operation) < 1m ? "success" : "danger");
+        table.Kpi("Según operación", reconciliation.Operation, ExportColumnKind.Money);
+        table.Kpi("Saldo " + reconciliation.Account, reconciliation.Ledger, ExportColumnKind.Money);
+        table.Kpi("Diferencia", reconciliation.Ledger - reconciliation.Operation, ExportColumnKind.Money, Math.Abs(reconciliation.Ledger - reconciliation.Operation) < 1m ? "success" : "danger");
         table.Kpi("Documentos con diferencia", reconciliation.Items.Count);
         if (reconciliation.Items.Count > MaxReconciliationRows)
             table.Note($"Se muestran los primeros {MaxReconciliationRows:N0} documentos con diferencia.");

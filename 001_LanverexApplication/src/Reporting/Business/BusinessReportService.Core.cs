@@ -17,41 +17,41 @@ public sealed partial class BusinessReportService
     public async Task<ReportFilterOptionsDto> FiltersAsync( Actor actor, CancellationToken ct = default )
     {
         actor.Require("reports.view");
-        var scope = await eun.ForAsync(actor, ct);
-        var branches = ( await euk.ListAsync(scope.Of(euk.Query<Branch>()), ct) )
+        var scope = await sites.ForAsync(actor, ct);
+        var branches = ( await data.ListAsync(scope.Of(data.Query<Branch>()), ct) )
             .OrderBy(b => b.Name)
             .Select(b => new NamedOption(b.Id, b.Name))
             .ToList();
-        var warehouses = ( await euk.ListAsync(scope.Of(euk.Query<Warehouse>()), ct) )
+        var warehouses = ( await data.ListAsync(scope.Of(data.Query<Warehouse>()), ct) )
             .OrderBy(w => w.Name)
             .Select(w => new NamedOption(w.Id, w.Name))
             .ToList();
-        var categories = ( await euk.ListAsync(euk.Query<Category>().Where(c => c.DeletedUtc == null), ct) )
+        var categories = ( await data.ListAsync(data.Query<Category>().Where(c => c.DeletedUtc == null), ct) )
             .OrderBy(c => c.Name)
             .Select(c => new NamedOption(c.Id, c.Name))
             .ToList();
-        var brands = ( await euk.ListAsync(euk.Query<Brand>(), ct) )
+        var brands = ( await data.ListAsync(data.Query<Brand>(), ct) )
             .OrderBy(b => b.Name)
             .Select(b => new NamedOption(b.Id, b.Name))
             .ToList();
-        var users = ( await euk.ListAsync(euk.Query<User>().Where(u => u.DeletedUtc == null), ct) )
+        var users = ( await data.ListAsync(data.Query<User>().Where(u => u.DeletedUtc == null), ct) )
             .OrderBy(u => u.DisplayName)
             .Select(u => new NamedOption(u.Id, u.DisplayName))
             .ToList();
-        var suppliers = ( await euk.ListAsync(euk.Query<Supplier>().Where(s => s.DeletedUtc == null), ct) )
+        var suppliers = ( await data.ListAsync(data.Query<Supplier>().Where(s => s.DeletedUtc == null), ct) )
             .OrderBy(s => s.Name)
             .Select(s => new NamedOption(s.Id, s.Name, s.TaxId))
             .ToList();
-        var accounts = ( await euk.ListAsync(euk.Query<LedgerAccount>().Where(a => a.IsActive), ct) )
+        var accounts = ( await data.ListAsync(data.Query<LedgerAccount>().Where(a => a.IsActive), ct) )
             .OrderBy(a => a.Code)
             .Select(a => new AccountOption(a.Code, a.Name))
             .ToList();
         var branchNames = branches.ToDictionary(b => b.Id, b => b.Name);
-        var registers = ( await euk.ListAsync(scope.Of(euk.Query<CashRegister>()), ct) )
+        var registers = ( await data.ListAsync(scope.Of(data.Query<CashRegister>()), ct) )
             .OrderBy(r => r.Name)
             .Select(r => new NamedOption(r.Id, r.Name, branches.Count > 1 ? branchNames.GetValueOrDefault(r.BranchId) : null))
             .ToList();
-        var sellers = ( await euk.ListAsync(euk.Query<Seller>().Where(s => s.DeletedUtc == null), ct) )
+        var sellers = ( await data.ListAsync(data.Query<Seller>().Where(s => s.DeletedUtc == null), ct) )
             .Where(s => scope.IsAll || s.BranchIds == null || s.AllowedBranches.Any(scope.AllowsBranch))
             .OrderBy(s => s.Name)
             .Select(s => new NamedOption(s.Id, s.Name))
@@ -63,7 +63,7 @@ public sealed partial class BusinessReportService
     /// <summary>The period of one query: inclusive days, plus the same local days turned into UTC starts for querying.</summary>
     private async Task<Ctx> ContextAsync( ReportQuery q, SiteFilter site, CancellationToken ct )
     {
-        var tz = ( await eum.BusinessAsync(ct) ).TimeZoneId;
+        var tz = ( await reference.BusinessAsync(ct) ).TimeZoneId;
         // Today is the business's local date, not the server's, so the defaults and the cutoff
         // follow the shop's calendar.
         var today = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, tz));
@@ -115,58 +115,58 @@ public sealed partial class BusinessReportService
         var q = c.Q;
         if (def.Filters.HasFlag(ReportFilters.Branch) && q.BranchId is { } branchId)
         {
-            var branch = await euk.FirstOrDefaultAsync(euk.Query<Branch>().Where(x => x.Id == branchId), ct);
+            var branch = await data.FirstOrDefaultAsync(data.Query<Branch>().Where(x => x.Id == branchId), ct);
             // An unknown id leaves only the label, since concatenating a null name adds no text.
             notes.Add("Sucursal: " + branch?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Register) && q.RegisterId is { } registerId)
         {
-            var register = await euk.FirstOrDefaultAsync(euk.Query<CashRegister>().Where(x => x.Id == registerId), ct);
+            var register = await data.FirstOrDefaultAsync(data.Query<CashRegister>().Where(x => x.Id == registerId), ct);
             notes.Add("Caja: " + register?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Seller) && q.SellerId is { } sellerId)
         {
-            var seller = await euk.FirstOrDefaultAsync(euk.Query<Seller>().Where(x => x.Id == sellerId), ct);
+            var seller = await data.FirstOrDefaultAsync(data.Query<Seller>().Where(x => x.Id == sellerId), ct);
             notes.Add("Vendedor: " + seller?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Warehouse) && q.WarehouseId is { } warehouseId)
         {
-            var warehouse = await euk.FirstOrDefaultAsync(euk.Query<Warehouse>().Where(x => x.Id == warehouseId), ct);
+            var warehouse = await data.FirstOrDefaultAsync(data.Query<Warehouse>().Where(x => x.Id == warehouseId), ct);
             notes.Add("Bodega: " + warehouse?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Category) && q.CategoryId is { } categoryId)
         {
-            var category = await euk.FirstOrDefaultAsync(euk.Query<Category>().Where(x => x.Id == categoryId), ct);
+            var category = await data.FirstOrDefaultAsync(data.Query<Category>().Where(x => x.Id == categoryId), ct);
             notes.Add("Categoría: " + category?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Brand) && q.BrandId is { } brandId)
         {
-            var brand = await euk.FirstOrDefaultAsync(euk.Query<Brand>().Where(x => x.Id == brandId), ct);
+            var brand = await data.FirstOrDefaultAsync(data.Query<Brand>().Where(x => x.Id == brandId), ct);
             notes.Add("Marca: " + brand?.Name);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Customer) && q.CustomerId is { } customerId)
         {
-            var customer = await euk.FirstOrDefaultAsync(euk.Query<Customer>().Where(x => x.Id == customerId), ct);
+            var customer = await data.FirstOrDefaultAsync(data.Query<Customer>().Where(x => x.Id == customerId), ct);
             // A missing customer is shown as a dash instead of an empty name.
             notes.Add(customer is null ? "Cliente: —" : "Cliente: " + customer.Name + " · " + customer.DocumentNumber);
         }
 
         if (def.Filters.HasFlag(ReportFilters.Supplier) && q.SupplierId is { } supplierId)
         {
-            var supplier = await euk.FirstOrDefaultAsync(euk.Query<Supplier>().Where(x => x.Id == supplierId), ct);
+            var supplier = await data.FirstOrDefaultAsync(data.Query<Supplier>().Where(x => x.Id == supplierId), ct);
             // The NIT is added only when the tax id is non-empty.
             notes.Add("Proveedor: " + ( supplier is null ? "—" : supplier.Name + ( supplier.TaxId is { Length: > 0 } tax ? " · NIT " + tax : "" ) ));
         }
 
         if (def.Filters.HasFlag(ReportFilters.User) && q.UserId is { } userId)
         {
-            var user = await euk.FirstOrDefaultAsync(euk.Query<User>().Where(x => x.Id == userId), ct);
+            var user = await data.FirstOrDefaultAsync(data.Query<User>().Where(x => x.Id == userId), ct);
             notes.Add("Usuario: " + user?.DisplayName);
         }
 
@@ -204,7 +204,7 @@ public sealed partial class BusinessReportService
         // Ids missing from the catalog are left out of the result, so callers must handle a failed
         // lookup.
         var distinct = ids.Distinct().ToList();
-        return ( await euk.ListAsync(euk.Query<Product>().Where(p => distinct.Contains(p.Id)), ct) )
+        return ( await data.ListAsync(data.Query<Product>().Where(p => distinct.Contains(p.Id)), ct) )
             .ToDictionary(p => p.Id);
     }
 
@@ -212,17 +212,17 @@ public sealed partial class BusinessReportService
     {
         // Deleted categories are kept here, unlike the selector list, so older rows still resolve
         // to a name.
-        return ( await euk.ListAsync(euk.Query<Category>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
+        return ( await data.ListAsync(data.Query<Category>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
     }
 
     private async Task<Dictionary<Guid, string>> BrandNamesAsync( CancellationToken ct )
     {
-        return ( await euk.ListAsync(euk.Query<Brand>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
+        return ( await data.ListAsync(data.Query<Brand>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
     }
 
     private async Task<Dictionary<Guid, string>> WarehouseNamesAsync( CancellationToken ct )
     {
-        return ( await euk.ListAsync(euk.Query<Warehouse>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
+        return ( await data.ListAsync(data.Query<Warehouse>(), ct) ).ToDictionary(c => c.Id, c => c.Name);
     }
 
     private static string Name( IReadOnlyDictionary<Guid, string> names, Guid? id, string none )

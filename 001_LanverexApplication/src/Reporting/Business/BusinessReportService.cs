@@ -143,7 +143,7 @@ public sealed partial class BusinessReportService
         t.Kpi("Diferencia", debits - credits, ExportColumnKind.Money,
               debits == credits ? "success" : "danger");
         // This counts the grouped codes shown, not the ledger accounts behind them.
-        t.Kpi("Cuentas", rows.Count, ExportColumnKind.Count);
+        t.Kpi("Cuentas", rows.Count, ExportColumnKind.Number);
         t.Note("Saldos con signo: débito positivo, crédito negativo.");
         await LateNoteAsync(t, c, ct);
         return t;

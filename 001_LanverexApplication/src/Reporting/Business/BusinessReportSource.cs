@@ -67,12 +67,12 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
         fields.AddRange(columns.Select(c => new ReportFieldDto(TotalPrefix + c.FieldName, $"Totales · {c.FieldLabel}", Type(c.Kind))));
         fields.Add(new ReportFieldDto(TitleField, "Título del reporte", ReportFieldType.Text));
         fields.Add(new ReportFieldDto(NotesField, "Filtros aplicados", ReportFieldType.Text));
-        fields.Add(new ReportFieldDto(HasTotalsField, "Tiene fila de totales", ReportFieldType.Bool));
+        fields.Add(new ReportFieldDto(HasTotalsField, "Tiene fila de totales", ReportFieldType.Boolean));
         // The strong-row field exists only on totals reports. ToDataSet checks the same condition
         // before writing it, otherwise the index lookup would throw.
         if (def.Section == ReportSection.Totals)
         {
-            fields.Add(new ReportFieldDto(StrongField, "Fila destacada (títulos y subtotales)", ReportFieldType.Bool));
+            fields.Add(new ReportFieldDto(StrongField, "Fila destacada (títulos y subtotales)", ReportFieldType.Boolean));
         }
         return fields;
     }

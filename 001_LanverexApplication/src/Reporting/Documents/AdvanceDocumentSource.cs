@@ -134,21 +134,21 @@ namespace Lanverex.Application.Reporting.Documents
                 .Pair("{Medio}", "{Valor}");
             // This band has the condition "Referencia". The note band below has the condition
             // "Nota".
-            b.Band(ReportBandKind.Detail, condition: "Referencia")
+            b.Band(ReportBandKind.Detail, when: "Referencia")
                 .Pair("  Referencia", "{Referencia}");
-            b.Band(ReportBandKind.Detail, condition: "Nota")
+            b.Band(ReportBandKind.Detail, when: "Nota")
                 .Text("Nota: {Nota}");
             b.Band(ReportBandKind.Detail)
                 .Pair("Saldo de anticipos", "{SaldoAnticipos}");
             // The signature line prints only when EsDeCliente is false, that is, for advances paid
             // to employees or suppliers.
-            b.Band(ReportBandKind.Detail, condition: "!EsDeCliente")
+            b.Band(ReportBandKind.Detail, when: "!EsDeCliente")
                 .Space(4)
                 .Text("Recibí: ____________________", align: ReportTextAlign.Center)
                 .Text("{Tercero} · {TerceroDocumento}", align: ReportTextAlign.Center);
             // The barcode is at most 56 wide, and narrower when the roll's width is smaller than
             // that.
-            b.Band(ReportBandKind.Footer).Barcode("Numero", 10,
+            b.Band(ReportBandKind.ReportFooter).Barcode("Numero", 10,
                 Math.Min(b.Width, 56));
             DocumentHeaders.RollFooter(b);
             return b.Build();

@@ -42,19 +42,19 @@ public sealed class CashCountDocumentSource : CashDocumentSource
 
         b.Band(ReportBandKind.PageHeader)
             .Text("CONTEO DE CAJA", b.FontSize + 3, bold: true, align: ReportTextAlign.Center);
-        b.Band(ReportBandKind.PageHeader, condition: "NumeroZ")
+        b.Band(ReportBandKind.PageHeader, when: "NumeroZ")
             .Text("Cierre {NumeroZ}", align: ReportTextAlign.Center);
         b.Band(ReportBandKind.PageHeader)
             .Pair("Caja", "{Caja}")
             .Pair("Cajero", "{Cajero}")
             .Pair("Turno", "{Apertura} {AbiertoPor}");
-        b.Band(ReportBandKind.PageHeader, condition: "Cierre")
+        b.Band(ReportBandKind.PageHeader, when: "Cierre")
             .Pair("Cierre", "{Cierre}");
 
         // Denominations print before the counted totals here, the reverse of the X/Z report.
         Denominations(b);
 
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos").Separator();
+        b.Band(ReportBandKind.ListHeader, list: "Conteos").Separator();
         // Only ContadoTexto is printed. There are no Resultado or Diferencia fields, which keeps
         // the count blind.
         b.Band(ReportBandKind.Detail, group: "Conteos")

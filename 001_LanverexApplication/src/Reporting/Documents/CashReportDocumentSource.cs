@@ -49,7 +49,7 @@ public sealed class CashReportDocumentSource : CashDocumentSource
             .Pair("Apertura", "{Apertura} {AbiertoPor}");
         // This is its own band so the close line drops out under the "Cierre" condition while the
         // rest of the header stays.
-        b.Band(ReportBandKind.PageHeader, condition: "Cierre")
+        b.Band(ReportBandKind.PageHeader, when: "Cierre")
             .Pair("Cierre", "{Cierre} {CerradoPor}");
 
         b.Band(ReportBandKind.PageHeader)
@@ -60,36 +60,36 @@ public sealed class CashReportDocumentSource : CashDocumentSource
             .Pair("Descuentos", "{Descuentos}")
             .Pair("Base", "{Base}")
             .Pair("Impuestos", "{Impuestos}");
-        b.Band(ReportBandKind.PageHeader, condition: "ICL")
+        b.Band(ReportBandKind.PageHeader, when: "ICL")
             .Pair("ICL licores", "{ICL}");
         b.Band(ReportBandKind.PageHeader)
             .Pair("TOTAL NETO", "{TotalNeto}", bold: true)
             .Pair("  Documentos POS", "{DocumentosPOS}")
             .Pair("  Documentos electrónicos", "{DocumentosElectronicos}");
 
-        b.Band(ReportBandKind.DetailHeader, group: "Medios")
+        b.Band(ReportBandKind.ListHeader, list: "Medios")
             .Separator().Text("Medios de pago", bold: true, align: ReportTextAlign.Start);
         b.Band(ReportBandKind.Detail, group: "Medios").Pair("{Medio}", "{Valor}");
 
-        b.Band(ReportBandKind.DetailHeader, group: "Impuestos").Text("Impuestos", bold: true, align: ReportTextAlign.Start);
+        b.Band(ReportBandKind.ListHeader, list: "Impuestos").Text("Impuestos", bold: true, align: ReportTextAlign.Start);
         // ICL rows show only the value. Every other tax shows its base and its value.
-        b.Band(ReportBandKind.Detail, group: "Impuestos", condition: "EsICL")
+        b.Band(ReportBandKind.Detail, group: "Impuestos", when: "EsICL")
             .Pair("{Impuesto}", "{Valor}");
-        b.Band(ReportBandKind.Detail, group: "Impuestos", condition: "!EsICL")
+        b.Band(ReportBandKind.Detail, group: "Impuestos", when: "!EsICL")
             .Pair("{Impuesto}", "{Base} / {Valor}", mm: 0.6);
-        b.Band(ReportBandKind.DetailFooter, group: "Impuestos").Separator();
+        b.Band(ReportBandKind.ListFooter, list: "Impuestos").Separator();
 
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos")
+        b.Band(ReportBandKind.ListHeader, list: "Conteos")
             .Pair("Base inicial", "{BaseInicial}");
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos", condition: "ZFiscal")
+        b.Band(ReportBandKind.ListHeader, list: "Conteos", when: "ZFiscal")
             .Pair("Z de la impresora fiscal", "{ZFiscal}");
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos")
+        b.Band(ReportBandKind.ListHeader, list: "Conteos")
             .Pair("Entradas", "{Entradas}")
             .Pair("Salidas", "-{Salidas}");
         // Per the label, voided sales are listed here but not added to the totals above.
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos", condition: "CantidadAnuladas")
+        b.Band(ReportBandKind.ListHeader, list: "Conteos", when: "CantidadAnuladas")
             .Pair("Anuladas ({CantidadAnuladas}, no suman)", "{Anuladas}");
-        b.Band(ReportBandKind.DetailHeader, group: "Conteos")
+        b.Band(ReportBandKind.ListHeader, list: "Conteos")
             .Pair("Efectivo esperado", "{EfectivoEsperado}", bold: true);
         b.Band(ReportBandKind.Detail, group: "Conteos")
             .Pair("{Medio} contado", "{ContadoTexto}");
@@ -105,7 +105,7 @@ public sealed class CashReportDocumentSource : CashDocumentSource
 
         // Offline sales that reach the server after the close are shown as a difference after the
         // closing, apart from the totals.
-        b.Band(ReportBandKind.ReportFooter, condition: "VentasSinConexion")
+        b.Band(ReportBandKind.ReportFooter, when: "VentasSinConexion")
             .Separator()
             .Text("Diferencia posterior al cierre", bold: true, align: ReportTextAlign.Start)
             .Pair("Ventas sin conexión ({VentasSinConexion})", "{VentasSinConexionValor}")

@@ -34,7 +34,7 @@ public sealed class DocumentFrameService(ReferenceData reference, IBrandProvider
         // TaxCatalog, not the stored string.
         List<string> responsibilities = CustomerDocuments.CountryRules is not null
             ? new List<string>()
-            : [.. TaxCatalog.Responsibilities.Where(r => r.Code != "R-99-PN" && business.Responsibilities.Split(';', StringSplitOptions.TrimEntries).Contains(r.Code)).Select(r => r.Display)];
+            : [.. TaxCatalog.Responsibilities.Where(r => r.Code != "R-99-PN" && business.Responsibilities.Split(';', StringSplitOptions.TrimEntries).Contains(r.Code)).Select(r => r.Code + " " + r.Name)];
 
         var rules = CustomerDocuments.CountryRules;
         // With country rules, the ID is prefixed by the country term (falling back to "RIF").
@@ -110,5 +110,5 @@ public sealed class DocumentFrameService(ReferenceData reference, IBrandProvider
     public Task<Guid?> BranchOfRegisterAsync(Guid? registerId, CancellationToken ct)
         => registerId is not { } rid
             ? Task.FromResult<Guid?>(null)
-            : _data.FirstOrDefaultAsync(_data.Query<CashRegister>().Where(x => x.Id == rid).Select(x => x.BranchId), ct);
+            : _data.FirstOrDefaultAsync(_data.Query<CashRegister>().Where(x => x.Id == rid).Select(x => (Guid?)x.BranchId), ct);
 }

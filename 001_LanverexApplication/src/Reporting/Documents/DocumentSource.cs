@@ -13,7 +13,7 @@ public abstract class DocumentSource<T> : IDocumentSource, IFactoryDesignProvide
     protected abstract DocumentSchema<T> Schema { get; }
 
     /// <summary>El formato de página recomendado para estos documentos.</summary>
-    protected virtual ReportPageSize DefaultPage => ReportPageSize.Ticket80;
+    protected virtual ReportPageSize DefaultPage => ReportPageSize.Roll80;
 
     /// <summary>Los diseños de fábrica que esta fuente ofrece al catálogo.</summary>
     public abstract IEnumerable<FactoryDesign> FactoryDesigns();
@@ -45,5 +45,5 @@ public abstract class DocumentSource<T> : IDocumentSource, IFactoryDesignProvide
     /// <summary>
     /// The sample fills each list with a single line.
     /// </summary>
-    public ReportDataSet Sample() => Schema.Sample(lines: 1);
+    public ReportDataSet Sample() => Schema.Sample(rows: 1);
 }

@@ -194,38 +194,38 @@ public sealed class KitchenOrderDocumentSource : DocumentSource<KitchenTicketPri
         var b = LayoutBuilder.Roll(paperMm);
 
         // La estación, en grande: lo primero que se lee.
-        b.Band(ReportBandKind.Text).Field("Estacion", bold: true, align: C, size: big);
+        b.Band(ReportBandKind.Detail).Field("Estacion", bold: true, align: C, size: big);
 
         // Y la anulación y la reimpresión, para que no se confundan con una comanda nueva.
-        b.Band(ReportBandKind.Text, when: "EsAnulacion").Field("Anulacion", bold: true, align: C, size: big);
-        b.Band(ReportBandKind.Text, when: "EsReimpresion").Field("Reimpresion", bold: true, align: C);
+        b.Band(ReportBandKind.Detail, when: "EsAnulacion").Field("Anulacion", bold: true, align: C, size: big);
+        b.Band(ReportBandKind.Detail, when: "EsReimpresion").Field("Reimpresion", bold: true, align: C);
         // The Aviso text is wrapped in asterisks only when Aviso has a value. Its condition is the
         // field itself.
-        b.Band(ReportBandKind.Text, when: "Aviso").Text("*** {Aviso} ***", bold: true, align: C);
+        b.Band(ReportBandKind.Detail, when: "Aviso").Text("*** {Aviso} ***", bold: true, align: C);
 
         // La mesa o la cuenta, en grande también: es a dónde hay que llevarlo.
-        b.Band(ReportBandKind.Text).Field("Mesa", bold: true, align: C, size: big);
+        b.Band(ReportBandKind.Detail).Field("Mesa", bold: true, align: C, size: big);
 
         // Y, para llevar o domicilio, el aviso de empacarlo — y a qué hora tiene que estar listo.
-        b.Band(ReportBandKind.Text, when: "Empacar").Field("Empacar", bold: true, align: C);
+        b.Band(ReportBandKind.Detail, when: "Empacar").Field("Empacar", bold: true, align: C);
 
-        b.Band(ReportBandKind.Text)
-         .Pair("Cuenta {Cuenta} · {Personas} pers.", "{Hora}", rightSize: .42)
-         .Pair("Mesero: {Mesero}", "{RondaTexto}", rightSize: .42)
+        b.Band(ReportBandKind.Detail)
+         .Pair("Cuenta {Cuenta} · {Personas} pers.", "{Hora}", rightShare: .42)
+         .Pair("Mesero: {Mesero}", "{RondaTexto}", rightShare: .42)
          .Separator();
 
         // Los platos: el título del tiempo delante del primero de cada tiempo, la cantidad y el
         // nombre, y debajo, con el margen, las opciones, la nota y el motivo de la anulación.
-        b.Band(ReportBandKind.List, "Lineas", "TituloTiempo").Field("TituloTiempo", bold: true, align: C);
+        b.Band(ReportBandKind.Detail, "Lineas", "TituloTiempo").Field("TituloTiempo", bold: true, align: C);
         // This band has no condition field, so every dish prints its quantity line. The bands
         // below print only when their own field has a value.
-        b.Band(ReportBandKind.List, "Lineas").Text("{Cantidad} x {Producto}", bold: true, size: big);
-        b.Band(ReportBandKind.List, "Lineas", "Modificadores").Text("   {Modificadores}");
-        b.Band(ReportBandKind.List, "Lineas", "Nota").Text("   NOTA: {Nota}", bold: true);
-        b.Band(ReportBandKind.List, "Lineas", "Motivo").Text("   Motivo: {Motivo}");
+        b.Band(ReportBandKind.Detail, "Lineas").Text("{Cantidad} x {Producto}", bold: true, size: big);
+        b.Band(ReportBandKind.Detail, "Lineas", "Modificadores").Text("   {Modificadores}");
+        b.Band(ReportBandKind.Detail, "Lineas", "Nota").Text("   NOTA: {Nota}", bold: true);
+        b.Band(ReportBandKind.Detail, "Lineas", "Motivo").Text("   Motivo: {Motivo}");
 
         // Las notas de la cuenta (las del envío), al final, con su línea a propósito delante.
-        b.Band(ReportBandKind.Footer, when: "Notas")
+        b.Band(ReportBandKind.ReportFooter, when: "Notas")
          .Separator()
          .Field("Notas");
 

@@ -127,7 +127,7 @@ public sealed class LabelDocuments(
     private async Task<(Lanverex.Domain.Common.ReportTemplate Template, ReportLayout Layout)?> DesignAsync(
         string kind, CancellationToken ct)
     {
-        var t = await designed.AssignedAsync(kind, ct: ct);
+        var t = await designed.AssignedAsync(kind, null, ct);
         if (t is null || PrintDocumentKinds.Find(kind) is not { } doc) return null;
         // Only templates built from the label or shelf-tag source are used; any other source
         // returns null.

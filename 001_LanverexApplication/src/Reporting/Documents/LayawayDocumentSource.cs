@@ -91,26 +91,26 @@ public sealed class LayawayDocumentSource(IDataStore data, DocumentFrameService 
         var b = LayoutBuilder.Roll(paperMm);
         DocumentHeaders.RollHeader(b);
 
-        b.Band(ReportBandKind.Title).Text("APARTADO", bold: true, align: ReportTextAlign.Center).Text("No. {Numero}", bold: true, align: ReportTextAlign.Center)
+        b.Band(ReportBandKind.ReportHeader).Text("APARTADO", bold: true, align: ReportTextAlign.Center).Text("No. {Numero}", bold: true, align: ReportTextAlign.Center)
             .Field("Fecha")
             .Pair("Cliente: {Cliente}", "{ClienteDocumento}");
         // Printed only when there is a pickup date, because the schema maps a missing DueOn to
         // null.
-        b.Band(ReportBandKind.Title, condition: "RecogerAntes").Pair("Recoger antes de", "{RecogerAntes}");
+        b.Band(ReportBandKind.ReportHeader, when: "RecogerAntes").Pair("Recoger antes de", "{RecogerAntes}");
 
         // Un producto por renglón y ninguno puede perderse. La cantidad, su unidad y el precio van
         // en el detalle, así el total cierra la cuenta de cada línea.
-        b.Band(ReportBandKind.ListHeader, bindingPath: "Lineas").Separator();
+        b.Band(ReportBandKind.ListHeader, list: "Lineas").Separator();
         // The row shows the amount before discount, so the discount row below is what brings it
         // down to the line's total.
-        b.Band(ReportBandKind.ListItem, bindingPath: "Lineas").Field("Producto").Pair("  {CantidadPrecio}", "{Bruto}");
+        b.Band(ReportBandKind.Detail, list: "Lineas").Field("Producto").Pair("  {CantidadPrecio}", "{Bruto}");
         // Skipped when the line has neither its own discount nor a share of the sale's, since the
         // schema then gives null instead of zero.
-        b.Band(ReportBandKind.ListItem, bindingPath: "Lineas", condition: "Descuento")
+        b.Band(ReportBandKind.Detail, list: "Lineas", when: "Descuento")
             .Pair("  Descuento", "-{Descuento}");
-        b.Band(ReportBandKind.ListFooter, bindingPath: "Lineas").Separator();
+        b.Band(ReportBandKind.ListFooter, list: "Lineas").Separator();
 
-        b.Band(ReportBandKind.Footer).Pair("TOTAL", "{Total}", bold: true)
+        b.Band(ReportBandKind.ReportFooter).Pair("TOTAL", "{Total}", bold: true)
             .Pair("Abonado", "{Abonado}")
             .Pair("SALDO", "{Saldo}", true, b.FontSize + 3, null, 0.55)
             .Text("La mercancía queda apartada a su nombre.", align: ReportTextAlign.Center)

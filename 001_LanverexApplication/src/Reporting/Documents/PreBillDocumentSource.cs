@@ -55,7 +55,7 @@ public sealed class PreBillDocumentSource : DocumentSource<PreBillPrint>
             .Bool("ParaLlevar", "Es para llevar o domicilio",  x => x.Takeaway)
             .Text("TipoEntrega", "DOMICILIO o PARA LLEVAR", x => x.Kind switch
             {
-                DiningOrderKind.Takeaway => "PARA LLEVAR",
+                DiningOrderKind.Takeout => "PARA LLEVAR",
                 DiningOrderKind.Delivery => "DOMICILIO",
                 _ => null
             })
@@ -182,40 +182,40 @@ public sealed class PreBillDocumentSource : DocumentSource<PreBillPrint>
         // the delivery block. The Valor column prints CORTESÍA instead of an amount for courtesy
         // lines. The total with tip is Subtotal plus Tip, so 100.00 and 10.00 print 110.00.
         // LeyendaPropina is null when Tip is 0.
-        b.Band(ReportBandKind.Header)
+        b.Band(ReportBandKind.ReportHeader)
          .Field("RazonSocial", wide, bold: true, align: ReportTextAlign.Center)
-         .Band(ReportBandKind.Header, when: "Nit")
+         .Band(ReportBandKind.ReportHeader, when: "Nit")
          .Field("Nit", align: ReportTextAlign.Center)
-         .Band(ReportBandKind.Header).Separator()
+         .Band(ReportBandKind.ReportHeader).Separator()
          .Field("Titulo", wide, bold: true, align: ReportTextAlign.Center)
          .Field("Leyenda", align: ReportTextAlign.Center)
-         .Pair("{Mesa}", "Cuenta {Cuenta}", leftWeight: .35)
-         .Pair("Mesero: {Mesero}", "{Fecha}", leftWeight: .45)
-         .Band(ReportBandKind.Header, when: "ParaLlevar").Separator()
+         .Pair("{Mesa}", "Cuenta {Cuenta}", rightShare: 1 - .35)
+         .Pair("Mesero: {Mesero}", "{Fecha}", rightShare: 1 - .45)
+         .Band(ReportBandKind.ReportHeader, when: "ParaLlevar").Separator()
              .Field("TipoEntrega", bold: true, align: ReportTextAlign.Center)
              .Text("Cliente: {Cliente}", bold: true, align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Header, when: "TelefonoCliente")
+         .Band(ReportBandKind.ReportHeader, when: "TelefonoCliente")
              .Text("Tel: {TelefonoCliente}", align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Header, when: "DireccionEntrega")
+         .Band(ReportBandKind.ReportHeader, when: "DireccionEntrega")
              .Field("DireccionEntrega", bold: true, align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Header, when: "ReferenciaDireccion")
+         .Band(ReportBandKind.ReportHeader, when: "ReferenciaDireccion")
              .Field("ReferenciaDireccion", align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Header, when: "HoraEntrega")
+         .Band(ReportBandKind.ReportHeader, when: "HoraEntrega")
              .Text("Entregar a las {HoraEntrega}", bold: true, align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Header).Separator()
-         .Band(ReportBandKind.Items, "Lineas")
-             .Pair("{Cantidad} {Producto}", "{Valor}", leftWeight: .35)
-         .Band(ReportBandKind.Items, "Lineas", "Modificadores")
+         .Band(ReportBandKind.ReportHeader).Separator()
+         .Band(ReportBandKind.Detail, "Lineas")
+             .Pair("{Cantidad} {Producto}", "{Valor}", rightShare: 1 - .35)
+         .Band(ReportBandKind.Detail, "Lineas", "Modificadores")
              .Text(text: "  {Modificadores}", align: ReportTextAlign.Left)
-         .Band(ReportBandKind.Footer).Separator()
-         .Pair("Subtotal (impuestos incluidos)", "{Subtotal}", bold: true, leftWeight: .35)
-         .Band(ReportBandKind.Footer, when: "Propina")
-             .Pair("Propina sugerida {PorcentajePropina} %", "{Propina}", leftWeight: .35)
+         .Band(ReportBandKind.ReportFooter).Separator()
+         .Pair("Subtotal (impuestos incluidos)", "{Subtotal}", bold: true, rightShare: 1 - .35)
+         .Band(ReportBandKind.ReportFooter, when: "Propina")
+             .Pair("Propina sugerida {PorcentajePropina} %", "{Propina}", rightShare: 1 - .35)
              .Pair("TOTAL CON PROPINA", "{TotalConPropina}", bold: true, size: wide,
-                   leftWeight: .45)
+                   rightShare: 1 - .45)
              .Space(2)
              .Field("LeyendaPropina", align: ReportTextAlign.Center)
-         .Band(ReportBandKind.Footer).Space(2);
+         .Band(ReportBandKind.ReportFooter).Space(2);
         // The shared roll footer goes after the final spacing, so it always closes the ticket.
         DocumentHeaders.RollFooter(b);
         return b.Build();

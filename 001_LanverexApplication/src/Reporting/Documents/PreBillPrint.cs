@@ -22,7 +22,7 @@ public sealed record PreBillPrint(DocumentFrame Frame, string Table, string Zone
     IReadOnlyList<PreBillLine> Lines, decimal TipPercent)
 {
     /// <summary>Verdadero si el Kind es "Para llevar" o "Domicilio".</summary>
-    public bool Takeaway => Kind is DiningOrderKind.Takeaway or DiningOrderKind.Delivery;
+    public bool Takeaway => Kind is DiningOrderKind.Takeout or DiningOrderKind.Delivery;
 
     /// <summary>Suma de los totales de todas las líneas.</summary>
     public decimal Subtotal => Lines.Sum(l => l.Total);

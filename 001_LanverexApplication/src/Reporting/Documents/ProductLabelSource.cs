@@ -171,7 +171,7 @@ public sealed class ProductLabelSource(ProductLabelLoader loader) : DocumentSour
     protected override string Name => "Etiqueta de producto";
     protected override string Description => "Un producto con su nombre, precio y código de barras, para la impresora de etiquetas.";
     protected override string? Group => "Etiquetas";
-    protected override ReportPageSize DefaultPage => ReportPageSize.Label50x25;
+    protected override ReportPageSize DefaultPage => ReportPageSize.Custom;
 
     protected override DocumentSchema<ProductLabelData> Schema => ProductLabelFields.Schema;
 
@@ -303,7 +303,7 @@ public sealed class ShelfTagSource(ProductLabelLoader loader) : DocumentSource<P
         // at 6 + 104 pt ≈ 42.69 mm. The barcode spans the middle 60% of the width and ends 6 mm
         // above the frame's bottom.
         b.Band(ReportBandKind.Detail)
-            .Element(new ReportElement { Kind = ReportElementKind.Rectangle, X = 0, Y = 0, Width = w, Height = h, BorderWidth = 0.5, Color = "#808080" })
+            .Element(new ReportElement { Kind = ReportElementKind.Box, X = 0, Y = 0, Width = w, Height = h, BorderWidth = 0.5, Color = "#808080" })
             .Element(new ReportElement { Kind = ReportElementKind.Text, Text = "{Nombre}", X = 6, Y = 6, Width = inner, Height = Math.Round(40 * MmPerPoint, 2), FontSize = 15, Bold = true, Align = ReportTextAlign.Center, WordWrap = true })
             .Element(new ReportElement { Kind = ReportElementKind.Field, Field = "Precio", X = 6, Y = Math.Round(6 + 42 * MmPerPoint, 2), Width = inner, Height = Math.Round(60 * MmPerPoint, 2), FontSize = 44, Bold = true, Align = ReportTextAlign.Center })
             .Element(new ReportElement { Kind = ReportElementKind.Field, Field = "PrecioPorUnidadTexto", X = 6, Y = Math.Round(6 + 104 * MmPerPoint, 2), Width = inner, Height = Math.Round(16 * MmPerPoint, 2), FontSize = 12, Align = ReportTextAlign.Center, Color = "#696969", VisibleWhen = "PrecioPorUnidadTexto" })

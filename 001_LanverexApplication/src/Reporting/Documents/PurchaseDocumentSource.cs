@@ -171,7 +171,7 @@ public sealed class PurchaseDocumentSource(InventoryService inventory, DocumentF
         DocumentHeaders.PageHeader(b, "{Titulo}", "No. {Numero}");
 
         // The annulled mark prints only for annulled purchases, driven by the EsAnulada field.
-        b.Band(ReportBandKind.ReportHeader, visibleWhen: "EsAnulada")
+        b.Band(ReportBandKind.ReportHeader, when: "EsAnulada")
             .Text("{Anulada}", align: ReportTextAlign.Right, bold: true);
 
         SheetLayout.Info(b,

@@ -146,7 +146,7 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
             new SheetLayout.Col("Total", "Total", .15),
             presentationField: "Presentacion");
 
-        b.Band(ReportBandKind.Summary).Space(1)
+        b.Band(ReportBandKind.ReportFooter).Space(1)
             .Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, align: ReportTextAlign.Left);
         SheetLayout.Total(b, "TOTAL", "Total", bold: true, sizePt: 12);
 

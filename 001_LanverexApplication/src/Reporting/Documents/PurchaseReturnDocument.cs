@@ -134,7 +134,7 @@ internal static class PurchaseReturnSchema
             new("Subtotal", "Subtotal", .10, ReportTextAlign.Right),
             new("Impuestos", "Impuestos", .09, ReportTextAlign.Right),
             new("Total", "Total", .10, ReportTextAlign.Right)], banded: "Series");
-        b.Band(ReportBandKind.TotalsBlock).Space(2);
+        b.Band(ReportBandKind.ReportFooter).Space(2);
         SheetLayout.Total(b, creditNote ? "Base" : "Subtotal", "Subtotal");
         SheetLayout.Total(b, "Fletes y recargos", "Recargos", "Recargos");
         // The percentage label comes only from IvaPct, so it shows only in the credit-note

@@ -122,19 +122,19 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         var total = b.FontSize + 3;
         var width = b.Width;
         DocumentHeaders.RollHeader(b);
-        b.Band(ReportBandKind.Header, null, null, 0)
+        b.Band(ReportBandKind.ReportHeader, null, null, 0)
             .Text("{Titulo}", null, true, ReportTextAlign.Center, true, null)
             .Text("No. {Numero}", null, true, ReportTextAlign.Center, true, null);
         // Both rows split the roll 60/40, so the two cells together span the full width.
-        b.Band(ReportBandKind.Header, null, null, 0).Cells([new Cell(0, width * 0.6, Align: ReportTextAlign.Left, Label: "Fecha"),
+        b.Band(ReportBandKind.ReportHeader, null, null, 0).Cells([new Cell(0, width * 0.6, Align: ReportTextAlign.Left, Label: "Fecha"),
             new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "Elaboro")]);
-        b.Band(ReportBandKind.Header, null, null, 0).Cells([new Cell(0, width * 0.6, "Cliente: {Cliente}", null, ReportTextAlign.Left, false, null, default, true),
+        b.Band(ReportBandKind.ReportHeader, null, null, 0).Cells([new Cell(0, width * 0.6, "Cliente: {Cliente}", null, ReportTextAlign.Left, false, null, default, true),
             new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "ClienteDocumento")]);
         // EtiquetaVigencia is null exactly when FechaVigencia is, so label and date are empty
         // together.
-        b.Band(ReportBandKind.Header, null, "FechaVigencia", 0)
+        b.Band(ReportBandKind.ReportHeader, null, "FechaVigencia", 0)
             .Pair("{EtiquetaVigencia}", "{FechaVigencia}", labelRatio: 0.42);
-        b.Band(ReportBandKind.Header, null, null, 0).Separator(1.2);
+        b.Band(ReportBandKind.ReportHeader, null, null, 0).Separator(1.2);
         b.Band(ReportBandKind.Detail, "Lineas", null, 0).Field("Producto", align: ReportTextAlign.Left, wordwrap: true);
         // Two leading spaces indent the quantity line under the product name.
         b.Band(ReportBandKind.Detail, "Lineas", null, 0).Cells([new Cell(0, width * 0.6, Value: "  {CantidadPrecio}"),
@@ -142,12 +142,12 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         b.Band(ReportBandKind.Detail, "Lineas", "Descuento", 0)
             .Pair("  Descuento", "-{Descuento}", labelRatio: 0.42);
         b.Band(ReportBandKind.GroupFooter, "Lineas", null, 0).Separator(1.2);
-        b.Band(ReportBandKind.Summary, null, null, 0).Pair("TOTAL", "{Total}", bold: true, size: total, labelRatio: 0.55);
-        b.Band(ReportBandKind.Summary, null, "Observaciones", 0).Separator(1.2).Field("Observaciones", align: ReportTextAlign.Left, wordwrap: true);
-        b.Band(ReportBandKind.Summary, null, null, 0).Field("LeyendaPrecios", align: ReportTextAlign.Center, wordwrap: true);
-        b.Band(ReportBandKind.Summary, null, "PieNegocio", 0).Field("PieNegocio", align: ReportTextAlign.Center, wordwrap: true);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Pair("TOTAL", "{Total}", bold: true, size: total, labelRatio: 0.55);
+        b.Band(ReportBandKind.ReportFooter, null, "Observaciones", 0).Separator(1.2).Field("Observaciones", align: ReportTextAlign.Left, wordwrap: true);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Field("LeyendaPrecios", align: ReportTextAlign.Center, wordwrap: true);
+        b.Band(ReportBandKind.ReportFooter, null, "PieNegocio", 0).Field("PieNegocio", align: ReportTextAlign.Center, wordwrap: true);
         // The barcode is capped at 56 wide, so on narrower rolls it takes the roll width instead.
-        b.Band(ReportBandKind.Summary, null, null, 0).Barcode("Numero", height: 10, width: Math.Min(width, 56));
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Barcode("Numero", height: 10, width: Math.Min(width, 56));
         DocumentHeaders.RollFooter(b);
         return b.Build();
     }
@@ -173,7 +173,7 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
             new SheetLayout.Col("Desc.", "Descuento", 0.10),
             new SheetLayout.Col("Total", "Total", 0.13),
         ], null);
-        b.Band(ReportBandKind.Summary, null, null, 0).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, false, ReportTextAlign.Left, true, null);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, false, ReportTextAlign.Left, true, null);
         // Subtotal uses the same key as the Descuentos row, so the two are tied to the Descuento
         // field while TOTAL carries no key.
         SheetLayout.Total(b, "Subtotal", "Subtotal", key: "Descuento", size: 9);
@@ -181,7 +181,7 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         SheetLayout.Total(b, "TOTAL", "Total", bold: true, size: 12);
         SheetLayout.Notes(b, "Observaciones");
         // La leyenda va al final para que aplique también a los totales.
-        b.Band(ReportBandKind.Summary, null, null, 0).Space(2).Field("LeyendaPrecios", 8.5, align: ReportTextAlign.Left, wordwrap: true);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Space(2).Field("LeyendaPrecios", 8.5, align: ReportTextAlign.Left, wordwrap: true);
         SheetLayout.Footer(b);
         return b.Build();
     }

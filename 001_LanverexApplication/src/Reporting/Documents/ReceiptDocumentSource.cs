@@ -70,7 +70,7 @@ public sealed class ReceiptDocumentSource(IDataStore data, DocumentFrameService 
         // The balance exists only for account-credit receipts with a customer that still loads. It
         // sums every account entry the customer has when the receipt is printed, so a reprint
         // reflects later movements too. For example, entries of +500, -200 and -100 give 200.
-        if (receipt.Purpose == ReceiptPurpose.CustomerCredit && customer is not null)
+        if (receipt.Purpose == ReceiptPurpose.CreditPayment && customer is not null)
         {
             var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customer.Id), ct);
             balance = entries.Sum(e => e.Signed);
@@ -112,74 +112,74 @@ public sealed class ReceiptDocumentSource(IDataStore data, DocumentFrameService 
     {
         var b = LayoutBuilder.Roll(paperMm);
         DocumentHeaders.RollHeader(b);
-        b.Band(ReportBandKind.Body);
-        b.Text("RECIBO DE CAJA", bold: true, align: ReportTextAlign.Center, separate: true);
-        b.Text("No. {Numero}", bold: true, align: ReportTextAlign.Center, separate: true);
+        b.Band(ReportBandKind.Detail);
+        b.Text("RECIBO DE CAJA", bold: true, align: ReportTextAlign.Center);
+        b.Text("No. {Numero}", bold: true, align: ReportTextAlign.Center);
         b.Pair("{Fecha}", "{Usuario}");
 
-        b.Band(ReportBandKind.Body, when: "Cliente").Pair("Cliente: {Cliente}", "{ClienteDocumento}");
-        b.Band(ReportBandKind.Body);
+        b.Band(ReportBandKind.Detail, when: "Cliente").Pair("Cliente: {Cliente}", "{ClienteDocumento}");
+        b.Band(ReportBandKind.Detail);
         b.Separator(1.2);
         b.Pair("{Concepto}", "{DocumentoAbonado}");
         b.Pair("VALOR", "{Valor}", true, b.FontSize + 3, null, 0.55);
         b.Pair("{Medio}", "{Recibido}");
 
-        b.Band(ReportBandKind.Body, when: "Referencia").Pair("  Referencia", "{Referencia}");
-        b.Band(ReportBandKind.Body, when: "Cambio").Pair("Cambio", "{Cambio}", bold: true);
-        b.Band(ReportBandKind.Body, when: "Nota").Text("Nota: {Nota}");
+        b.Band(ReportBandKind.Detail, when: "Referencia").Pair("  Referencia", "{Referencia}");
+        b.Band(ReportBandKind.Detail, when: "Cambio").Pair("Cambio", "{Cambio}", bold: true);
+        b.Band(ReportBandKind.Detail, when: "Nota").Text("Nota: {Nota}");
 
-        b.Band(ReportBandKind.Body, when: "SaldoPendiente").Pair("Saldo pendiente", "{SaldoPendiente}");
-        b.Band(ReportBandKind.Body, when: "TotalApartado").Pair("Total del apartado", "{TotalApartado}")
+        b.Band(ReportBandKind.Detail, when: "SaldoPendiente").Pair("Saldo pendiente", "{SaldoPendiente}");
+        b.Band(ReportBandKind.Detail, when: "TotalApartado").Pair("Total del apartado", "{TotalApartado}")
             .Pair("Abonado", "{AbonadoApartado}").Pair("Saldo", "{SaldoApartado}", bold: true);
 
         // The barcode width is capped at 56 so it fits the 58 mm roll. On 80 mm it still stays at
         // 56.
-        b.Band(ReportBandKind.Footer).Barcode("Numero", height: 10, widthMm: Math.Min(b.Width, 56));
+        b.Band(ReportBandKind.ReportFooter).Barcode("Numero", height: 10, width: Math.Min(b.Width, 56));
         DocumentHeaders.RollFooter(b);
         return b.Build();
     }
 
     internal static ReportLayout Page()
     {
-        var b = LayoutBuilder.Page(ReportPageSize.Letter, forms: false);
+        var b = LayoutBuilder.Page(ReportPageSize.Letter);
         var w = b.Width;
         DocumentHeaders.PageHeader(b, "RECIBO DE CAJA", "No. {Numero}");
 
         // Columns: the text takes 62% of the width, labels take 20% starting at 62%, and amounts
         // take the last 18% starting at 82%. On a width of 200 that gives labels at 124–164 and
         // amounts at 164–200. The rows below use the same offsets so the amounts line up.
-        b.Band(ReportBandKind.Body).Space(3)
-            .Cells(new Cell(0, w * 0.62, "Recibimos de: {Cliente}", bold: true, wrap: true),
+        b.Band(ReportBandKind.Detail).Space(3)
+            .Cells(new Cell(0, w * 0.62, "Recibimos de: {Cliente}", bold: true, grow: true),
                    new Cell(w * 0.62, w * 0.38, "Fecha: {Fecha}", align: ReportTextAlign.Right))
             .Cells(new Cell(0, w * 0.62, "Documento: {ClienteDocumento}"),
                    new Cell(w * 0.62, w * 0.38, "Recibe: {Usuario}", align: ReportTextAlign.Right))
             .Space(3).Separator()
-            .Cells(new Cell(0, w * 0.6, "Concepto: {Concepto} {DocumentoAbonado}", wrap: true),
+            .Cells(new Cell(0, w * 0.6, "Concepto: {Concepto} {DocumentoAbonado}", grow: true),
                    new Cell(w * 0.62, w * 0.2, "Valor", bold: true, size: 12),
                    new Cell(w * 0.82, w * 0.18, null, "Valor", ReportTextAlign.Right, bold: true, size: 12))
             .Cells(new Cell(0, w * 0.62, "Medio de pago: {Medio}"),
                    new Cell(w * 0.62, w * 0.2, "Recibido"),
                    new Cell(w * 0.82, w * 0.18, null, "Recibido", ReportTextAlign.Right));
 
-        b.Band(ReportBandKind.Body, when: "Referencia").Text("Referencia: {Referencia}");
-        b.Band(ReportBandKind.Body, when: "Cambio").Cells(new Cell(w * 0.62, w * 0.2, "Cambio"),
+        b.Band(ReportBandKind.Detail, when: "Referencia").Text("Referencia: {Referencia}");
+        b.Band(ReportBandKind.Detail, when: "Cambio").Cells(new Cell(w * 0.62, w * 0.2, "Cambio"),
             new Cell(w * 0.82, w * 0.18, null, "Cambio", ReportTextAlign.Right));
-        b.Band(ReportBandKind.Body, when: "Nota").Text("Nota: {Nota}");
+        b.Band(ReportBandKind.Detail, when: "Nota").Text("Nota: {Nota}");
 
-        b.Band(ReportBandKind.Body, when: "SaldoPendiente").Cells(
+        b.Band(ReportBandKind.Detail, when: "SaldoPendiente").Cells(
             new Cell(w * 0.62, w * 0.2, "Saldo pendiente"),
             new Cell(w * 0.82, w * 0.18, null, "SaldoPendiente", ReportTextAlign.Right));
-        b.Band(ReportBandKind.Body, when: "TotalApartado")
+        b.Band(ReportBandKind.Detail, when: "TotalApartado")
             .Cells(new Cell(w * 0.62, w * 0.2, "Total del apartado"), new Cell(w * 0.82, w * 0.18, null, "TotalApartado", ReportTextAlign.Right))
             .Cells(new Cell(w * 0.62, w * 0.2, "Abonado"), new Cell(w * 0.82, w * 0.18, null, "AbonadoApartado", ReportTextAlign.Right))
             .Cells(new Cell(w * 0.62, w * 0.2, "Saldo", bold: true), new Cell(w * 0.82, w * 0.18, null, "SaldoApartado", ReportTextAlign.Right, bold: true));
 
-        b.Band(ReportBandKind.Footer).Space(18)
+        b.Band(ReportBandKind.ReportFooter).Space(18)
             .Cells(new Cell(0, w * 0.4, "______________________________"),
                    new Cell(w * 0.55, w * 0.45, "______________________________"))
             .Cells(new Cell(0, w * 0.4, "Recibe"),
                    new Cell(w * 0.55, w * 0.45, "Entrega"));
-        b.Band(ReportBandKind.Footer, when: "PieNegocio").Space(3).Field("PieNegocio", align: ReportTextAlign.Center);
+        b.Band(ReportBandKind.ReportFooter, when: "PieNegocio").Space(3).Field("PieNegocio", align: ReportTextAlign.Center);
         DocumentHeaders.PageFooter(b);
         return b.Build();
     }

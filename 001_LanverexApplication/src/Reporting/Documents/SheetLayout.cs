@@ -46,11 +46,11 @@ internal static class SheetLayout
     {
         LayoutBuilder band(ReportBandKind kind) => b.Band(kind, list, null);
 
-        band(ReportBandKind.CardHeader).Space(2)
+        band(ReportBandKind.ListHeader).Space(2)
             .Cells(Cells(b.Width, cols, header: true))
             .Separator();
 
-        band(ReportBandKind.Card)
+        band(ReportBandKind.Detail)
             .Cells(Cells(b.Width, cols, header: false));
         // Set on b.Current, so it must come right after the Card band to stripe the data rows and
         // not the header.
@@ -60,10 +60,10 @@ internal static class SheetLayout
         {
             // The tripled braces print one literal pair: note "Lote" gives "    {Lote}". The same
             // name is also the band's condition.
-            b.Band(ReportBandKind.Card, list, note).Text($"    {{{note}}}", size: 8);
+            b.Band(ReportBandKind.Detail, list, note).Text($"    {{{note}}}", size: 8);
         }
 
-        band(ReportBandKind.CardFooter).Separator(1.5);
+        band(ReportBandKind.ListFooter).Separator(1.5);
     }
 
     private static Cell[] Cells(double w, IReadOnlyList<Col> cols, bool header)
@@ -91,14 +91,14 @@ internal static class SheetLayout
     {
         var w = b.Width;
         // The label fills 58–82% of the width and the amount the last 18%, right-aligned.
-        b.Band(ReportBandKind.Summary, null, when).Cells(
+        b.Band(ReportBandKind.ReportFooter, null, when).Cells(
             new Cell(w * .58, w * .24, label, null, ReportTextAlign.Left, bold, size),
             new Cell(w * .82, w * .18, null, field, ReportTextAlign.Right, bold, size));
     }
 
     // El bloque de observaciones: el propio campo decide si va.
     public static void Notes(LayoutBuilder b, string field = "Observaciones") =>
-        b.Band(ReportBandKind.Summary, null, field)
+        b.Band(ReportBandKind.ReportFooter, null, field)
             .Space(3)
             .Text("Observaciones", size: 9, bold: true, align: ReportTextAlign.Left)
             .Field(field, size: 9, align: ReportTextAlign.Left);
@@ -112,7 +112,7 @@ internal static class SheetLayout
         var each = w / labels.Length;
 
         // El guion bajo va dentro de la columna, alineado a ella, no un tercio suelto.
-        b.Band(ReportBandKind.Summary).Space(16).Cells(labels
+        b.Band(ReportBandKind.ReportFooter).Space(16).Cells(labels
             .Select((_, i) => new Cell(i * each + 4, each - 8,
                 "______________________________", null, ReportTextAlign.Center))
             .ToArray())
@@ -125,7 +125,7 @@ internal static class SheetLayout
     // El pie como el de los informes: la frase del negocio y el número de página.
     public static void Footer(LayoutBuilder b)
     {
-        b.Band(ReportBandKind.Summary, null, "PieNegocio").Space(2)
+        b.Band(ReportBandKind.ReportFooter, null, "PieNegocio").Space(2)
             .Field("PieNegocio", align: ReportTextAlign.Center);
 
         Lanverex.Reporting.DocumentHeaders.PageFooter(b);

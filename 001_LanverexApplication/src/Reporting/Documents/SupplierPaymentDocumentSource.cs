@@ -116,7 +116,7 @@ public sealed class SupplierPaymentDocumentSource(PayablesService payables, Docu
         ]);
         // The table splits the width 70/30 between concept and value, so a width of 600 gives
         // columns of 420 and 180.
-        layout.Band(ReportBandKind.Table)
+        layout.Band(ReportBandKind.Detail)
             .Space(4)
             .Cells(
             [

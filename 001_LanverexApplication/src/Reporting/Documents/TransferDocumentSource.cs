@@ -149,7 +149,7 @@ public sealed class TransferDocumentSource(InventoryOpsService ops, DocumentFram
             new SheetLayout.Col("Lote o series", "LoteSeries", 0.22, ReportTextAlign.Left, grow: true));
         // TotalItems counts lines, while Unidades sums their quantities. For example, two lines of
         // 3 and 5 give 2 items and 8 units.
-        b.Band(ReportBandKind.Footer).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", size: 9, bold: true);
+        b.Band(ReportBandKind.ReportFooter).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", size: 9, bold: true);
         SheetLayout.Signatures(b, "Despachó", "Transportó", "Recibió");
         SheetLayout.Footer(b);
         return b.Build();

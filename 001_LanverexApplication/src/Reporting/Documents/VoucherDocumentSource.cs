@@ -122,7 +122,7 @@ public sealed class VoucherDocumentSource(
             new SheetLayout.Col("Costo unit.", "Costo", 0.14, ReportTextAlign.Right, false),
             new SheetLayout.Col("Total", "Total", 0.14, ReportTextAlign.Right, false),
         ], null);
-        page.Band(ReportBandKind.Summary, null, null, 0).Space(1)
+        page.Band(ReportBandKind.ReportFooter, null, null, 0).Space(1)
             .Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, false, ReportTextAlign.Left, true, null);
         // Prints the voucher-level Total field, not the per-line column of the same name.
         SheetLayout.Total(page, "TOTAL AL COSTO", "Total", null, true, 12);
