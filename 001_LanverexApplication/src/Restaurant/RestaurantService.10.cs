@@ -1,6 +1,5 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Retail;
-using static Lanverex.Application.Retail.AuditPlaces;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Common;
 using Lanverex.Contracts;

@@ -7,6 +7,7 @@ using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Customers;
 
 namespace Lanverex.Application.Reporting.Business;
 
