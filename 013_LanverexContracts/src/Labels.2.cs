@@ -17,7 +17,9 @@ public enum LabelPrinterConnection
 }
 
 /// <summary>
-/// Values 0–4 match LabelPrinterConnection. ServerBridge 5 and System 6 exist only here.
+/// Values 0–4 match LabelPrinterConnection. ServerBridge 5, System 6 and Auto 7 exist only here.
+/// Auto prints straight to the device when the till prints by itself and opens the system dialog
+/// when the cashier asks.
 /// </summary>
 public enum PrinterConnection
 {
@@ -28,6 +30,7 @@ public enum PrinterConnection
     WindowsPrinter = 4,
     ServerBridge = 5,
     System = 6,
+    Auto = 7,
 }
 
 public enum PrintAlign
@@ -48,4 +51,6 @@ public enum PrintLineKind
     Cut = 7,
     Logo = 8,
     Image = 9,
+    /// <summary>Opens the cash drawer.</summary>
+    Pulse = 10,
 }

@@ -8,7 +8,8 @@ public sealed record PrintLine(
     bool DoubleSize = false,
     string? Right = null,
     RasterImage? Image = null,
-    bool Separator = false);
+    bool Separator = false,
+    bool Substitution = false);
 
 /// <summary>
 /// Record equality compares Lines by reference, so equal content in different lists is unequal.

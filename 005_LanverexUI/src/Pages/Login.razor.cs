@@ -115,6 +115,13 @@ public partial class Login : ComponentBase
         finally { _busy = false; }
     }
 
+    /// <summary>Opens the session and goes to the start page.</summary>
+    private void Enter(SessionDto session)
+    {
+        Session.SignIn(session);
+        Nav.NavigateTo("home", replace: true);
+    }
+
     /// <summary>
     /// Takes the first letter of the first two words, upper-cased: "ana maría lópez" gives "AM". A
     /// single word gives one letter, and a blank name gives an empty string. RemoveEmptyEntries

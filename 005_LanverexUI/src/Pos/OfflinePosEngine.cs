@@ -149,7 +149,7 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
         var c = await SnapshotAsync(ct);
         // A missing register code becomes an empty string.
         var register = new RegisterDto(c.RegisterId, c.RegisterCode ?? "", c.RegisterName, Guid.Empty, null,
-            FiscalChannelKind.Dgii);
+            FiscalChannelKind.None);
         // The session always uses the fixed offline id, shows as open, and its opening time is
         // when this engine was created.
         var session = new CashSessionDto(OfflineSessionId, c.RegisterId, c.RegisterName, true,
@@ -343,8 +343,8 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
             // same OperationKey and DraftId. The expected total is the figure the cashier was
             // shown.
             saved = await _sync.SaveSaleAsync(c.RegisterId, cashier, lines, payments, ct,
-                userId: _session.Current?.UserId, warehouseId: c.WarehouseId,
-                operationKey: cart.OperationKey, draftId: cart.DraftId, expectedTotal: draft.Total);
+                cashierId: _session.Current?.UserId, warehouseId: c.WarehouseId,
+                operationKey: cart.OperationKey, draftId: cart.DraftId, total: draft.Total);
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
         {
@@ -466,7 +466,7 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
         var footer = s.TicketFooterLines ?? [new PrintLine(PrintLineKind.Cut), new PrintLine(PrintLineKind.Pulse)];
         return SaleTicketLayout.Build(sale, header, footer,
             BusinessTime.ToBusinessTime(sale.IssuedUtc).ToString("dd/MM/yyyy HH:mm"),
-            s.ShowTaxBreakdown, copy, openDrawer, footerText: s.TicketFooter);
+            s.ShowTaxBreakdown, copy, openDrawer, businessFooter: s.TicketFooter);
     }
 
     /// <summary>
@@ -488,7 +488,7 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
                 s.Frame.Local(DateTime.UtcNow), s.Frame.Logo);
             // The drawer opens only when it is asked for and the sale has at least one cash
             // payment.
-            return ReportRasterWriter.ToPrint(ReportEngine.Build(layout, data, run), "Venta")
+            return ReportRasterWriter.ToPrint(ReportEngine.Build(layout, data, run), "Venta", openDrawer)
                 with { OpenDrawer = openDrawer && sale.Payments.Any(p => p.Method == PayMethod.Cash) };
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
@@ -514,7 +514,7 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
         // text with Windows line endings.
         foreach (var l in (s.TicketHeader ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
             lines.Add(new PrintLine(PrintLineKind.Text, l.TrimEnd(), PrintAlign.Center));
-        lines.Add(new PrintLine(PrintLineKind.Rule));
+        lines.Add(new PrintLine(PrintLineKind.Separator));
         return lines;
     }
 
@@ -578,7 +578,7 @@ public sealed class OfflinePosEngine : IPosClient, ICatalogClient
 
     private static PosProductDto ToPos(OfflineProductDto p) => new(
         p.Id, p.Code, p.Name, p.Price, p.Unit,
-        p.ByWeight ? SellBy.Weight : SellBy.Unit, 0, false, p.Category, ProductType.Normal,
+        p.ByWeight ? SellBy.Weight : SellBy.Unit, 0, false, p.Category, ProductType.Standard,
         p.HasImage, p.ImageVersion, p.TracksSerials, AsksPrice: p.AsksPrice);
 
     public async Task<IReadOnlyList<PosProductDto>> GetQuickProductsAsync(

@@ -192,7 +192,7 @@ public sealed partial class PosState(
         try
         {
             // Ingredientes fuera: no tienen precio ni unidad y rompen la línea si se agregan al carro.
-            Browse = (await Catalog.SearchPosProductsAsync(categoryId: categoryId, size: CategoryLimit, register: Register?.Id)).Where(p => !p.IsIngredient).ToList();
+            Browse = (await Catalog.SearchPosProductsAsync("", CategoryLimit, categoryId: categoryId, registerId: Register?.Id)).Where(p => !p.IsIngredient).ToList();
         }
         catch (ApiException e) { Error = e.Message; Browse = Array.Empty<PosProductDto>(); }
         BrowseLoading = false;
@@ -326,7 +326,7 @@ public sealed partial class PosState(
         {
             // El arranque hace dos cosas: muestra lo destacado y deja los datos para las pestañas de categoría. La primera no
             // espera a la segunda: las dos se piden a la vez.
-            var quick = Catalog.GetQuickProductsAsync(register: Register?.Id);
+            var quick = Catalog.GetQuickProductsAsync(registerId: Register?.Id);
             var categories = Offline ? null : Catalog.GetCategoriesAsync(); // sin servidor, solo venta rápida
             // If the quick products fail, the finally block still awaits the categories task
             // through ObserveAsync, so its failure is not left unobserved. The ApiException from
@@ -650,7 +650,7 @@ public sealed partial class PosState(
     {
         try
         {
-            var byCode = await Catalog.SearchPosProductsAsync(code, size: 5, searchType: "exact", register: Register?.Id);
+            var byCode = await Catalog.SearchPosProductsAsync(code, 5, mode: "exact", registerId: Register?.Id);
             // Priority: first a result whose code equals the text, ignoring case. Otherwise a
             // single result, but only if its name does not start with the text. For example,
             // "ARROZ" with one hit named "Arroz blanco" returns null, because that hit was matched
@@ -754,8 +754,8 @@ public sealed partial class PosState(
         try
         {
             var all = await Catalog.SearchPosProductsAsync(term, SearchLimit,
-                searchType: SearchMode switch { PosSearchMode.Exact => "exact", PosSearchMode.Broad => "broad", _ => null },
-                register: Register?.Id);
+                mode: SearchMode switch { PosSearchMode.Exact => "exact", PosSearchMode.Broad => "broad", _ => null },
+                registerId: Register?.Id);
             // Los ingredientes no se venden sueltos.
             Results = all.Where(p => !p.IsIngredient).ToList();
             ResultIndex = 0;
@@ -800,7 +800,7 @@ public sealed partial class PosState(
             authorization = id;
         }
         return await MutateAsync(() => Pos.UpdateLineAsync(Draft!.Id, line.Id,
-            new UpdateLineRequest(Quantity: quantity, Authorization: authorization)));
+            new UpdateLineRequest(Quantity: quantity, AuthorizationId: authorization)));
     }
 
     public IReadOnlyList<PosPriceListDto>? PriceLists { get; private set; }
@@ -829,13 +829,13 @@ public sealed partial class PosState(
     public Task<bool> SetPriceAsync(decimal price, Guid? authorization) =>
         SelectedLine is { } line
             ? MutateAsync(() => Pos.UpdateLineAsync(Draft!.Id, line.Id,
-                new UpdateLineRequest(UnitPrice: price, Authorization: authorization)))
+                new UpdateLineRequest(UnitPrice: price, AuthorizationId: authorization)))
             : Task.FromResult(false);
 
     public Task<bool> SetLineDiscountAsync(DiscountType type, decimal value, Guid? authorization) =>
         SelectedLine is { } line
             ? MutateAsync(() => Pos.UpdateLineAsync(Draft!.Id, line.Id,
-                new UpdateLineRequest(DiscountType: type, DiscountValue: value, Authorization: authorization)))
+                new UpdateLineRequest(DiscountType: type, DiscountValue: value, AuthorizationId: authorization)))
             : Task.FromResult(false);
 
     public Task<bool> SetTotalDiscountAsync(DiscountType type, decimal value, Guid? authorization) =>
@@ -1042,6 +1042,8 @@ public sealed partial class PosState(
     /// </summary>
     public bool TablesMode { get; private set; }
     public Guid? DiningOrderId { get; private set; }
+    /// <summary>La venta de la caja es la cuenta de una mesa.</summary>
+    public bool IsDiningBill => Draft?.DiningOrderId is not null;
     /// <summary>Manejador de teclas de la vista de mesas, igual que <c>PanelKeyHandler</c>.</summary>
     public Func<string, Task>? DiningKeyHandler { get; set; }
 
@@ -1099,7 +1101,7 @@ public sealed partial class PosState(
                 Tip: Tip, SellerId: SellerId,
                 // Una llave por intento (<see cref="CheckoutKey"/>): el reintento de la misma venta manda
                 // la misma llave y el servidor no la duplica. Sin red no se manda.
-                CheckoutKey: Offline ? null : CheckoutKey(Draft!.Id)));
+                OperationKey: Offline ? null : CheckoutKey(Draft!.Id)));
         }) || sale is null) return false;
         // Clearing the key makes the next sale start a new one.
         _checkoutKey = null;
@@ -1314,7 +1316,7 @@ public sealed partial class PosState(
         {
             var doc = Offline
                 ? await _engine.GetCopyPrintAsync(saleId)
-                : await _extras.GetSaleCopyPrintAsync(saleId, authorization: authorization);
+                : await _extras.GetSaleCopyPrintAsync(saleId, authorizationId: authorization);
             await PrintDocumentAsync(doc);
             return true;
         }

@@ -128,7 +128,7 @@ public static partial class ContactInput
     /// letters-and-digits cleaning.
     /// </summary>
     public static bool IsNumericDocument(CustomerDocType type) => !CountryDocuments && type is
-        CustomerDocType.RegistroCivil or CustomerDocType.TarjetaIdentidad or CustomerDocType.Cedula
+        CustomerDocType.RegistroCivil or CustomerDocType.TarjetaIdentidad or CustomerDocType.CedulaCiudadania
         or CustomerDocType.TarjetaExtranjeria or CustomerDocType.CedulaExtranjeria or CustomerDocType.Nit;
 
     public static string? CleanDocument(CustomerDocType type, string? value)

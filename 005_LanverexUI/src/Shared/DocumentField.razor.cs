@@ -16,7 +16,7 @@ public class DocumentField : ComponentBase
 
     [Parameter] public EventCallback<string?> ValueChanged { get; set; }
 
-    [Parameter] public CustomerDocType DocType { get; set; } = CustomerDocType.Cedula;
+    [Parameter] public CustomerDocType DocType { get; set; } = CustomerDocType.CedulaCiudadania;
 
     [Parameter] public string Label { get; set; } = "Número";
 
@@ -60,10 +60,10 @@ public class DocumentField : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var numeric = ContactInput.IsNumericDocument(DocType);
-        // With CountryDocuments every type allows 20. Otherwise PeruRuc allows 17, other numeric
+        // With CountryDocuments every type allows 20. Otherwise a foreign tax id (NitOtroPais) allows 17, other numeric
         // types 15, and the rest 20. This limits raw typed characters, before CleanDocument runs.
         var maxLength = ContactInput.CountryDocuments ? 20
-            : DocType == CustomerDocType.PeruRuc ? 17
+            : DocType == CustomerDocType.NitOtroPais ? 17
             : numeric ? 15 : 20;
 
         builder.OpenComponent<MudTextField<string>>(0);

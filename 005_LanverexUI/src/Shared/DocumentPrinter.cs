@@ -31,9 +31,9 @@ public sealed class DocumentPrinter
             document = TrainingPrint.Mark(document);
         }
         PrinterConnection via = _devices.Settings.Connection;
-        // Browser always opens the dialog, and Auto opens it only for cashier requests. Any other
+        // System (the browser's print dialog) always opens the dialog, and Auto opens it only for cashier requests. Any other
         // connection prints straight to the device.
-        bool showDialog = via == PrinterConnection.Browser
+        bool showDialog = via == PrinterConnection.System
                           || (via == PrinterConnection.Auto && !automatic);
         if (!showDialog)
         {
@@ -77,14 +77,14 @@ public sealed class DocumentPrinter
                 case PrintLineKind.Text:
                     body.Append("<div class=\"t").Append(style).Append("\">").Append(Encode(line.Text)).Append("</div>");
                     break;
-                case PrintLineKind.TwoColumn:
+                case PrintLineKind.Columns:
                     body.Append("<div class=\"cols").Append(style).Append("\"><span>").Append(Encode(line.Text)).Append("</span><span>").Append(Encode(line.Right)).Append("</span></div>");
                     break;
-                case PrintLineKind.Divider:
+                case PrintLineKind.Separator:
                     body.Append("<hr />");
                     break;
                 // Cut has no browser equivalent, so it renders as a blank gap, the same as Gap.
-                case PrintLineKind.Gap:
+                case PrintLineKind.Feed:
                 case PrintLineKind.Cut:
                     body.Append("<div class=\"gap\"></div>");
                     break;
@@ -96,7 +96,7 @@ public sealed class DocumentPrinter
                         body.Append("<div class=\"t center code\">").Append(Encode(line.Text)).Append("</div>");
                     }
                     break;
-                case PrintLineKind.Qr:
+                case PrintLineKind.QrCode:
                     if (!string.IsNullOrEmpty(line.Text))
                     {
                         // The QR is 32 mm wide on 58 mm paper and 40 mm on 80 mm.

@@ -26,7 +26,7 @@ public partial class FingerprintListener : ComponentBase, IAsyncDisposable
 
     // Out of the render tree entirely while the reader is not there.
     private bool _connected;
-    private FingerCaptureStep _step = FingerCaptureStep.Ready;
+    private FingerCaptureStep _step = FingerCaptureStep.PlaceFinger;
     private CancellationTokenSource? _loop;
     private readonly CancellationTokenSource _stop = new();
     private string? _message;
@@ -34,9 +34,9 @@ public partial class FingerprintListener : ComponentBase, IAsyncDisposable
 
     private string Title => _busy ? "Verificando huella…" : _step switch
     {
-        FingerCaptureStep.NoReader => "Conecte el huellero",
-        FingerCaptureStep.Ready => Prompt,
-        FingerCaptureStep.Lifted => "Retire el dedo del lector",
+        FingerCaptureStep.WaitingReader => "Conecte el huellero",
+        FingerCaptureStep.PlaceFinger => Prompt,
+        FingerCaptureStep.LiftFinger => "Retire el dedo del lector",
         _ => Prompt,
     };
 
@@ -45,7 +45,7 @@ public partial class FingerprintListener : ComponentBase, IAsyncDisposable
     /// </summary>
     private string Css => _error ? "error" : _step switch
     {
-        FingerCaptureStep.NoReader => "off",
+        FingerCaptureStep.WaitingReader => "off",
         _ => _busy ? "busy" : "",
     };
 
@@ -53,10 +53,10 @@ public partial class FingerprintListener : ComponentBase, IAsyncDisposable
     {
         _step = step;
         // A message only stays while the reader waits for a finger.
-        if (step != FingerCaptureStep.Ready) _message = null;
+        if (step != FingerCaptureStep.PlaceFinger) _message = null;
         // Not awaited; SetConnectedAsync goes through InvokeAsync, so OnStep can be called off the
         // render thread.
-        _ = SetConnectedAsync(step != FingerCaptureStep.NoReader);
+        _ = SetConnectedAsync(step != FingerCaptureStep.WaitingReader);
     }
 
     protected override void OnParametersSet()
@@ -74,6 +74,39 @@ public partial class FingerprintListener : ComponentBase, IAsyncDisposable
             _loop.Cancel();
             // Cleared so the next Active = true starts a fresh loop.
             _loop = null;
+        }
+    }
+
+    /// <summary>
+    /// Captures one fingerprint after another until cancelled and hands each to <see cref="OnImage"/>.
+    /// A reader or sign-in failure is shown under the indicator, and the next capture starts.
+    /// </summary>
+    private async Task ListenAsync(CancellationToken ct)
+    {
+        // Lets OnParametersSet return before the reader is called.
+        await Task.Yield();
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                var image = await Reader.CaptureAsync(OnStep, ct);
+                _busy = true; _error = false; _message = null;
+                await SafeRefreshAsync();
+                await OnImage(image);
+            }
+            catch (OperationCanceledException) { return; }
+            catch (Exception e) when (e is InvalidOperationException or ApiException)
+            {
+                _error = true; _message = e.Message;
+                // Like the enrolment, a failing reader is tried again after three seconds.
+                try { await Task.Delay(TimeSpan.FromSeconds(3), ct); }
+                catch (OperationCanceledException) { return; }
+            }
+            finally
+            {
+                _busy = false;
+                await SafeRefreshAsync();
+            }
         }
     }
 

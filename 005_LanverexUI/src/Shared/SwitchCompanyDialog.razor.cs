@@ -153,7 +153,7 @@ public partial class SwitchCompanyDialog
             }
 
             // `await` y NO el descarte: el login de la nueva empresa debe leer ya la conexión aplicada.
-            await Connection.ApplyAsync(probe);
+            await Connection.ApplyAsync(probe, address);
 
             // The dialog closes before the forced reload, which restarts the app against the newly
             // applied connection.

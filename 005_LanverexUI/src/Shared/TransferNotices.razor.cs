@@ -87,8 +87,8 @@ public class TransferNotices : ComponentBase, IDisposable
         string text;
         Severity severity;
 
-        // Any kind other than Arrival is worded as a rejection.
-        if (n.Kind != TransferNoticeKind.Arrival)
+        // Any kind other than Incoming is worded as a rejection.
+        if (n.Kind != TransferNoticeKind.Incoming)
         {
             text = $"{n.By} rechazó el traslado {n.Number} hacia {n.To}: {n.Reason}";
             severity = Severity.Warning;

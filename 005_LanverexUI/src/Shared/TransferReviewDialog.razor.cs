@@ -76,7 +76,7 @@ public class TransferReviewDialog : ComponentBase
             await MudDialog.SetTitleAsync("Traslado " + _t.Number);
             // The catalogue matters only when the picker can appear. That is a pending transfer
             // viewed by someone who can receive, keyed by the destination warehouse.
-            if (_t.Status == TransferState.Pending && CanReceive)
+            if (_t.Status == TransferState.InTransit && CanReceive)
             {
                 // A failed catalogue read only hides the picker; the transfer can still be received.
                 try { _sellers = await Inventory.GetTransferSellersAsync(_t.ToWarehouseId); }
@@ -263,7 +263,7 @@ public class TransferReviewDialog : ComponentBase
             // Besides a rejected transfer, this also covers a pending one that still carries a
             // RejectReason, meaning it was resent after a rejection. That case gets the "Rechazado
             // antes" label.
-            if (t.Status == TransferState.Rejected || (t.RejectReason != null && t.Status == TransferState.Pending))
+            if (t.Status == TransferState.Rejected || (t.RejectReason != null && t.Status == TransferState.InTransit))
             {
                 b.OpenElement(48, "div");
                 b.AddAttribute(49, "class", "nx-transfer-reject mt-3");
@@ -336,7 +336,7 @@ public class TransferReviewDialog : ComponentBase
                 b.AddComponentParameter(93, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => _reason = value));
                 b.CloseComponent();
             }
-            else if (t.Status == TransferState.Pending && CanReceive && _sellers is { } s
+            else if (t.Status == TransferState.InTransit && CanReceive && _sellers is { } s
                      && (s.Mode == SellerModeKind.Required || s.Sellers.Count > 0))
             {
                 var required = s.Mode == SellerModeKind.Required;
@@ -398,7 +398,7 @@ public class TransferReviewDialog : ComponentBase
     {
         // Receiving and rejecting are offered only while pending and to someone who can receive;
         // every other state shows at most the close or rejection actions.
-        if (_t?.Status == TransferState.Pending && CanReceive)
+        if (_t?.Status == TransferState.InTransit && CanReceive)
         {
             if (_rejecting)
             {
