@@ -53,4 +53,6 @@ public enum PrintLineKind
     Image = 9,
     /// <summary>Opens the cash drawer.</summary>
     Pulse = 10,
+    /// <summary>The other copy's name for <see cref="Separator"/>.</summary>
+    Rule = Separator,
 }
