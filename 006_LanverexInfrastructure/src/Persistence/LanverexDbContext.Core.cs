@@ -13,6 +13,7 @@ using Lanverex.Domain.Customers;
 using Lanverex.Domain.Integrations;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Payroll;
+using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
 using Lanverex.Domain.Users;
 using Lanverex.Infrastructure.Persistence.Migrations;
@@ -92,13 +93,15 @@ public sealed partial class LanverexDbContext : DbContext
             if (b.Model.GetEntityTypes().All(t => t.ClrType != type)) b.Entity(type);
         }
 
-        // The application reads an aggregate through IDataStore without Include: its lines come with it.
-        foreach (var navigation in b.Model.GetEntityTypes().Where(t => t.ClrType.IsSubclassOf(typeof(Entity)))
-                     .SelectMany(t => t.GetDeclaredNavigations())
-                     .Where(n => n.IsCollection && !n.TargetEntityType.ClrType.IsSubclassOf(typeof(Entity))))
+        // The application reads an aggregate through IDataStore without Include: its parts come with it, and a user
+        // with the role whose permissions make the actor, a product with its tax.
+        foreach (var navigation in b.Model.GetEntityTypes().SelectMany(t => t.GetDeclaredNavigations()).Where(n => n.IsCollection))
         {
             navigation.SetIsEagerLoaded(true);
         }
+
+        b.Entity<User>().Navigation(x => x.Role).AutoInclude();
+        b.Entity<Product>().Navigation(x => x.TaxRate).AutoInclude();
 
         // Ids are never generated: a new child found in a tracked parent's collection is an insert.
         foreach (var type in b.Model.GetEntityTypes().Where(t => t.ClrType.IsSubclassOf(typeof(Entity)) && !t.IsOwned()))
@@ -166,6 +169,17 @@ public sealed partial class LanverexDbContext : DbContext
         b.Entity<CashSessionDenomination>().HasKey(x => new { x.CashSessionId, x.Currency, x.Value });
         b.Entity<ProductBarcode>().HasKey(x => new { x.ProductId, x.Code });
         b.Entity<RolePermission>().HasKey(x => new { x.RoleId, x.Permission });
+        // Children that are entities, linked by the key property their constructor sets.
+        b.Entity<AuditEntry>().HasMany(x => x.Items).WithOne().HasForeignKey(x => x.EntryId);
+        b.Entity<PayrollRun>().HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.RunId);
+        b.Entity<PayrollRunLine>().HasMany(x => x.Concepts).WithOne().HasForeignKey(x => x.LineId);
+        b.Entity<DiningOrder>(e =>
+        {
+            e.HasMany(x => x.Items).WithOne().HasForeignKey(x => x.OrderId);
+            e.Ignore(x => x.Billable);
+        });
+        b.Entity<ModifierGroup>().HasMany(x => x.Options).WithOne().HasForeignKey(x => x.GroupId);
+        b.Entity<SaleDraft>().HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.DraftId);
         // Records whose key is what they record: one void per movement, one use per authorization, one run per key.
         b.Entity<CashMovementVoid>().HasKey(x => x.CashMovementId);
         b.Entity<ConsumedAuthorization>().HasKey(x => x.AuthorizationId);
