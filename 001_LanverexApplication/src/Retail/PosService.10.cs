@@ -16,7 +16,7 @@ public sealed partial class PosService
 
     public async Task<PagedResult<SaleSummaryDto>> ListSalesAsync(Actor actor, SalesQuery query, CancellationToken ct)
     {
-        var business = await _catalog.BusinessAsync(ct);
+        var business = await _reference.BusinessAsync(ct);
         var sales = _data.ReadOnly<Sale>();
         // Un vendedor confinado no ve ventas de otra sucursal: se filtra por los ids de las
         // sucursales asignadas a su usuario (lista separada por comas).
@@ -79,7 +79,7 @@ public sealed partial class PosService
 
         // Nro de la nota de credito de cada venta devuelta: la fila del historial la enlaza
         // al detalle (el cajero busca la nota, no la venta original, que es la que muestra).
-        var originalIds = list.Where(s => s.Kind is SaleKind.Return).Select(s => s.Id).Distinct().ToList();
+        var originalIds = list.Where(s => s.Kind is SaleKind.Return && s.OriginalSaleId != null).Select(s => s.OriginalSaleId!.Value).Distinct().ToList();
         var originals = originalIds.Count == 0 ? new Dictionary<Guid, string>() : (await _data.ListAsync(_data.Query<Sale>()
             .Where(o => originalIds.Contains(o.Id))
             .Select(o => new { o.Id, o.Number }), ct)).ToDictionary(o => o.Id, o => o.Number);
@@ -98,11 +98,11 @@ public sealed partial class PosService
         return new PagedResult<SaleSummaryDto>(list.Select(s =>
         {
             var doc = docs.GetValueOrDefault(s.Id);
-            return new SaleSummaryDto(s.Id, s.Number, s.Timbrado, s.IssuedUtc, s.CustomerName, s.Total, s.Balance, s.Status.ToString(), s.Kind.ToString(),
-                s.UserName, s.RegisterId is { } rid && registers.TryGetValue(rid, out var rname) ? rname : null,
+            return new SaleSummaryDto(s.Id, (SaleType)s.Kind, s.Number, s.IssuedUtc, s.UserName, s.CustomerName, s.Total,
+                s.FiscalStatus == FiscalStatus.Internal, returned.GetValueOrDefault(s.Id),
                 s.OriginalSaleId is { } oid && originals.TryGetValue(oid, out var onum) ? onum : null,
-                s.Copies, s.OriginalSaleId is { } origId ? returned.GetValueOrDefault(origId) : 0,
-                doc?.Number, doc?.EstablishmentCode);
+                s.CustomerDocument, registers.TryGetValue(s.RegisterId, out var rname) ? rname : null,
+                (EDocKind?)doc?.Kind, doc?.Number, (EDocStatus?)doc?.Status);
         }).ToList(), total);
     }
 

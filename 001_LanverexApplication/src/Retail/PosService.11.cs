@@ -50,7 +50,7 @@ public sealed partial class PosService
         var place = await AuditPlaces.ForSessionAsync(_data, head.CashSessionId, ct);
         _audit.Add(new AuditEntry(now, "sales.reprinted", actor.UserId, supervisor, actor.Terminal,
                 $"Tiquete {head.Number}")
-            .With(AuditPlaces.Context(place, personId: head.UserId, amount: head.Total,
+            .With(AuditPlaces.Context(place, sellerId: head.UserId, amount: head.Total,
                 reference: $"Tiquete {head.Number}")));
 
         // Only the audit entry is persisted; the sale is not changed.

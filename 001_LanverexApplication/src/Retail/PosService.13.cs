@@ -40,9 +40,9 @@ public sealed partial class PosService
             returnedSerials = agg.ToDictionary(g => g.Key, g => g.SelectMany(l => (l.Serials ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)).Distinct().ToList());
         }
 
-        // The reference payment skips solidarity troque payments and system payments tied to a
-        // stock delivery. If none is left, the linked id and reference are null.
-        var pay = sale.Payments.FirstOrDefault(p => p.Method != PaymentMethod.TroqueSolidario && !(p.StockDeliveryId != null && p.IsSystem));
+        // The exchange payment points at the returned sale the new one was swapped for. If
+        // there is none, the linked id and reference are null.
+        var pay = sale.Payments.FirstOrDefault(p => p.Method == PaymentMethod.Warranty && p.LinkedId != null);
         // With no electronic document, all e-invoice fields in the DTO are null.
         var doc = await _data.FirstOrDefaultAsync(_data.Query<ElectronicDocument>().Where(d => d.SaleId == sale.Id), ct);
 
@@ -50,34 +50,20 @@ public sealed partial class PosService
             sale.Id, (SaleType)sale.Kind, sale.Number, sale.IssuedUtc, register?.Name ?? "", sale.UserName,
             sale.CustomerId, sale.CustomerName, sale.CustomerDocument,
             sale.Gross, sale.DiscountTotal, sale.BaseTotal, sale.TaxTotal, sale.Total, sale.Payments.Sum(p => p.Change), sale.OriginalSaleId,
-            sourceNumber, sale.Reason, sale.FiscalStatus == Lanverex.Domain.Sales.FiscalStatus.NotFiscal,
+            sourceNumber ?? "", sale.Reason, sale.FiscalStatus == Lanverex.Domain.Sales.FiscalStatus.Internal,
             sale.Lines.OrderBy(l => l.LineNo).Select(l =>
             {
                 var done = returned.TryGetValue(l.LineNo, out var d) ? d : 0m;
-                var done2 = returnedSerials.TryGetValue(l.LineNo, out var list2) ? list2 : [];
-                // Líneas que salieron del inventario por el troque (solo para las reabrir a vender).
-                var troqued = returnedSerials.Where(kv => {
-                    var origLine = sale.Lines.FirstOrDefault(x => x.LineNo == kv.Key);
-                    return origLine != null && (origLine.ProductId == PosService.TroqueProductId || origLine.Name == "Troque solidario");
-                }).SelectMany(kv => kv.Value).ToList();
-                // Clamped at zero, so over-returns never go negative. For example, quantity 5 with
-                // 2 returned gives 3, and 2 with 3 returned gives 0.
-                var remaining = Math.Max(0, l.Quantity - done);
-                // This is null when the line has no serials or nothing remains to return.
-                var remainingSerials = (!string.IsNullOrWhiteSpace(l.Serials) && remaining > 0)
-                    ? l.Serials!.Split(',', StringSplitOptions.RemoveEmptyEntries).Where(s => !done2.Contains(s)).ToList()
-                    : null;
-
-                // Un HELADO devuelve su VASO (empaque retornable, relleno): la etiqueta de
-                // serial legacy del "paquete" se lee como referencia y NO compromete stock
-                // ni devuelve unidades físicas. Un retornable con CostCentralId lógico
-                // sigue siendo físico estándar y sí se restaura.
-                var retornableVasoRefund = l.IsRetornable && l.ProductId != Guid.Empty;
-                return new SaleLineDto(l.LineNo, l.Reference, l.ProductId, l.Name, l.IsRetornable, retornableVasoRefund, l.IsNonReturnable,
-                    l.Serials, l.CostCentralId, l.CostCentralName, l.Quantity, l.UnitPrice, l.TaxRate,
-                    l.BaseAmount, l.TaxAmount, l.PriceIncludesIva, done, remaining, PosService.IsTroqueProductLine(l), troqued, remainingSerials, l.IgtfBase, l.IgtfAmount, l.IsExemptIva, l.IsBiofert);
+                var doneSerials = returnedSerials.TryGetValue(l.LineNo, out var list) ? list : [];
+                var serials = (l.Serials ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries);
+                return new SaleLineDto(l.LineNo, l.ProductId, l.ProductCode, l.ProductName, l.Unit, l.Quantity, l.UnitPrice,
+                    l.Gross, l.Discount, l.Base, l.Tax, l.Total, l.TaxCode, l.TaxPercent, done,
+                    serials.Length == 0 ? null : serials, l.Factor, l.Note, l.IsCourtesy, l.LiquorTax,
+                    doneSerials.Count == 0 ? null : doneSerials);
             }).ToList(),
-            sale.Payments.OrderBy(p => p.LineNo).Select(p => new SalePaymentDto(p.LineNo, p.Method, p.Amount, p.Currency, p.ExchangeRate, p.AmountRef, p.Reference, p.Change, p.CashSessionId, p.SavingsPercentView, p.LinkedId, p.BankAccountId, p.DonorSaleNumber)).ToList(),
+            sale.Payments.OrderBy(p => p.LineNo).Select(p => new SalePaymentDto((PayMethod)p.Method, p.Amount, p.Tendered, p.Change,
+                p.CardBrand, p.CardLast4, p.ApprovalCode, p.MethodName, p.Reference, p.Currency, p.ForeignAmount,
+                p.ForeignTendered, p.Rate, p.ChangeCurrency, p.ChangeForeign)).ToList(),
             sale.SourceDocument,
             pay?.LinkedId, pay?.Reference,
             (EDocKind?)doc?.Kind, doc?.Number, (EDocStatus?)doc?.Status, doc?.Cufe, doc?.LastError, sale.Tip, sale.WaiterName, sale.DiningOrderId, sale.LiquorTaxTotal, sale.SellerName, sale.IgtfBase, sale.IgtfAmount,

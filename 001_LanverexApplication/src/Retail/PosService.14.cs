@@ -21,7 +21,7 @@ public sealed partial class PosService
         // Only a cut to a positive quantity on a non-weighed product is audited as a return, and
         // it is logged before SetQuantity while the line still holds the old quantity. Example: 5
         // → 3 at 10.00 returns 2, worth 20.00.
-        if (r.Quantity is decimal newQty && newQty < line.Quantity && newQty > 0 && product.SaleMode != SaleMode.ByWeight)
+        if (r.Quantity is decimal newQty && newQty < line.Quantity && newQty > 0 && product.SaleMode != SaleMode.Weight)
         {
             var approver = await _guard.RequireAsync(
                 actor, "sales.reduce-quantity", r.AuthorizationId, "sales.quantity_reduced", ct);

@@ -69,7 +69,7 @@ public sealed partial class PosService
                         userId, ct,
                         new StockOptions(
                             OccurredUtc: occurredUtc,
-                            ReturnUnitCost: signedBaseQuantity > 0 ? part.Cost : null));
+                            LayerCost: signedBaseQuantity > 0 ? part.Cost : null));
                     total += partResult.UnitCost * product.PerUnit(component);
                 }
             }
@@ -77,9 +77,9 @@ public sealed partial class PosService
         }
 
         var options = new StockOptions(
-            SerialNumbers: serials.Count > 0 ? serials : null,
-            ReturnUnitCost: returnUnitCost,
-            SaleInfo: saleInfo,
+            Serials: serials.Count > 0 ? serials : null,
+            LayerCost: returnUnitCost,
+            Sale: saleInfo,
             OccurredUtc: occurredUtc);
 
         return (await _inventory.RecordAsync(
@@ -199,7 +199,7 @@ public sealed partial class PosService
                 }
                 else
                 {
-                    sale.AddOtherPayment(config.Kind, legal, config.Name, payment.Reference, foreignReceived: foreignTender);
+                    sale.AddOtherPayment(config.Kind, legal, config.Name, payment.Reference, foreign: foreignTender);
                 }
             }
 
@@ -237,7 +237,7 @@ public sealed partial class PosService
     private async Task ReversePointsAsync(Sale original, Sale ret, decimal refund, CancellationToken ct)
     {
         var earned = await _data.ListAsync(_data.Query<LoyaltyMovement>().Where(m =>
-            m.SaleId == original.Id && m.Kind == LoyaltyMovementKind.Earned).Select(m => m.Points), ct);
+            m.SaleId == original.Id && m.Kind == LoyaltyMovementKind.Earn).Select(m => m.Points), ct);
         var earnedTotal = earned.Sum();
         // Stops when nothing was earned or the original total is not positive, which also keeps
         // the division below from dividing by zero.
@@ -247,7 +247,7 @@ public sealed partial class PosService
         // Adjustments are stored as negative points, so the sum is negated to get a positive count
         // of points already reversed.
         var alreadySaid = -(await _data.ListAsync(_data.Query<LoyaltyMovement>().Where(m =>
-            returnIds.Contains(m.SaleId) && m.Kind == LoyaltyMovementKind.Adjusted).Select(m => m.Points), ct)).Sum();
+            returnIds.Contains(m.SaleId) && m.Kind == LoyaltyMovementKind.Reverse).Select(m => m.Points), ct)).Sum();
         // Points are prorated by refund over the original total and rounded up. Earning 10 points
         // and refunding 25 of 100 gives ceil(2.5) = 3. The result is capped at what earlier
         // returns of the same ticket have not already taken back.
@@ -261,7 +261,7 @@ public sealed partial class PosService
         var toReceipt = customer.ReversePoints(toSay);
         if (toReceipt > 0)
         {
-            _data.Add(new LoyaltyMovement(customer.Id, LoyaltyMovementKind.Adjusted, -toReceipt,
+            _data.Add(new LoyaltyMovement(customer.Id, LoyaltyMovementKind.Reverse, -toReceipt,
                 customer.LoyaltyPoints, ret.Id, ret.Number, _clock.UtcNow));
         }
     }
@@ -294,8 +294,8 @@ public sealed partial class PosService
                 case PayMethod.Transfer:
                     ret.AddOtherPayment(PaymentMethod.Transfer, refund, "Transferencia", "Devolución");
                     break;
-                case PayMethod.Account:
-                    ret.AddOtherPayment(PaymentMethod.Customercredit, refund, "Crédito cliente");
+                case PayMethod.CustomerCredit:
+                    ret.AddOtherPayment(PaymentMethod.CustomerCredit, refund, "Crédito cliente", null);
                     // A refund to the customer's account also writes an account entry, which
                     // counts toward that customer's balance.
                     _data.Add(new AccountEntry(original.CustomerId, _clock.UtcNow, AccountEntryKind.Refund, refund,

@@ -143,10 +143,10 @@ public sealed partial class PosService
             // gives 100 per base unit, and returning 2 units moves 24 base units.
             var unitCost = line.Factor == 0 ? line.UnitCost : line.UnitCost / line.Factor;
             // The restock cost is the unit cost minus consumption, floored at zero.
-            await RecordSaleStockAsync(product, warehouseId, input.Quantity * line.Factor, number, ret.Id, actor.UserId, providedSerials, null, MovementType.Return, ct, Math.Max(0, unitCost - consumptionCost));
+            await RecordSaleStockAsync(product, warehouseId, input.Quantity * line.Factor, number, ret.Id, actor.UserId, providedSerials, null, MovementType.SaleReturn, ct, Math.Max(0, unitCost - consumptionCost));
             if (!string.IsNullOrEmpty(line.Consumption))
             {
-                await RecordConsumptionAsync(line.Consumption, warehouseId, input.Quantity * line.Factor, number, ret.Id, actor.UserId, MovementType.Return, ct);
+                await RecordConsumptionAsync(line.Consumption, warehouseId, input.Quantity * line.Factor, number, ret.Id, actor.UserId, MovementType.SaleReturn, ct);
             }
         }
         return (ret, authorizedBy);

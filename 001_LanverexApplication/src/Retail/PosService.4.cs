@@ -129,7 +129,7 @@ public sealed partial class PosService
                     $"{seller.Name} no atiende en la sede de esta caja. Elija otro vendedor.");
             sale.SetSeller(seller.Id, seller.Name);
         }
-        else if (business.SellerMode == SellerMode.Mandatory && !offline)
+        else if (business.SellerMode == SellerMode.Required && !offline)
         {
             // Las ventas de una cuenta del comedor quedan exentas.
             if (sale.DiningOrderId is null)
@@ -150,7 +150,7 @@ public sealed partial class PosService
         if (order.MainTableId is not { } tableId)
         {
             // Any kind other than takeaway or delivery is labelled as the bar.
-            var place = order.Kind switch { DiningOrderKind.Takeaway => "LLEVAR", DiningOrderKind.Delivery => "DOMICILIO", _ => "BARRA" };
+            var place = order.Kind switch { DiningOrderKind.Takeout => "LLEVAR", DiningOrderKind.Delivery => "DOMICILIO", _ => "BARRA" };
             return $"{place} {order.TabName} · CUENTA {order.DailyNumber}";
         }
         var table = await _data.FirstOrDefaultAsync(_data.Query<DiningTable>()
@@ -187,7 +187,7 @@ public sealed partial class PosService
             await _data.LockAsync(ticket, ct);
 
             // A ticket held for a sale that no longer exists is released and loaded here.
-            if (ticket.Status == ScaleTicketStatus.Held && ticket.DraftId is { } other)
+            if (ticket.Status == ScaleTicketStatus.InCart && ticket.DraftId is { } other)
             {
                 if (other == draft.Id)
                     throw AppException.Conflict("scale_ticket.already_here",
@@ -268,7 +268,7 @@ public sealed partial class PosService
         var candidates = await _data.ListAsync(_data.Query<ScaleTicket>()
             .Where(t => t.Number == number).OrderByDescending(t => t.SaleUtc).Take(5), ct);
         // An open or held ticket wins over a newer closed one.
-        var pending = candidates.FirstOrDefault(t => t.Status is ScaleTicketStatus.Open or ScaleTicketStatus.Held);
+        var pending = candidates.FirstOrDefault(t => t.Status is ScaleTicketStatus.Pending or ScaleTicketStatus.InCart);
         if (pending is not null) return pending;
         var closed = candidates.FirstOrDefault();
         if (closed is null)

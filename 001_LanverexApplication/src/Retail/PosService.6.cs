@@ -16,14 +16,19 @@ public sealed partial class PosService
     {
         var methods = await _data.ListAsync(_data.Query<PaymentMethodConfig>(), ct);
 
-        PaymentMethodConfig? ConfigFor(PaymentInput p) =>
-            methods.FirstOrDefault(m => m.Kind == (PaymentMethod)p.Method);
+        // The method the cashier picked, or the system one of that kind.
+        PaymentMethodConfig? ConfigFor(PaymentInput p) => p.MethodId is { } id
+            ? methods.FirstOrDefault(m => m.Id == id)
+            : methods.FirstOrDefault(m => m.Kind == (PaymentMethod)p.Method && m.IsSystem)
+              ?? methods.FirstOrDefault(m => m.Kind == (PaymentMethod)p.Method);
+        // A tender in another currency: a method set up in that currency, handed over in it.
+        bool IsForeign(PaymentInput p) => p.ForeignTendered > 0 && ConfigFor(p)?.Currency is not null;
 
         decimal remaining = total; // se descuenta con los pagos válidos
         // The customer is locked before any debt, advance or points are read, so concurrent sales
         // can't both pass the same limit or spend the same balance.
         if (!customer.IsFinalConsumer && (business.LoyaltyEnabled || payments.Any(p =>
-                p.Amount > 0 && p.Method is PayMethod.CreditOnAccount or PayMethod.LoyaltyPoints or PayMethod.Advance)))
+                p.Amount > 0 && p.Method is PayMethod.CustomerCredit or PayMethod.Points or PayMethod.Advance)))
         {
             // cliente seleccionado → se bloquea contra cambios concurrentes.
             await _data.LockAsync(customer, ct);
@@ -43,13 +48,13 @@ public sealed partial class PosService
             // Aplicado a esta venta como medio aparte (al total la descuenta).
             if (applied > 0)
             {
-                sale.AddOtherPayment(PaymentMethod.ExchangeCredit, applied, "Cambio de producto", original.Number,
+                sale.AddOtherPayment(PaymentMethod.Warranty, applied, "Cambio de producto", original.Number,
                     original.Id);
                 remaining -= applied;
             }
             // The returned sale records the same applied amount, pointing back to this sale, so
             // both documents agree.
-            original.AddOtherPayment(PaymentMethod.ExchangeCredit, applied, "Aplicado a venta", sale.Number, sale.Id);
+            original.AddOtherPayment(PaymentMethod.Warranty, applied, "Aplicado a venta", sale.Number, sale.Id);
             if (forReturn > applied) // devolución mayor al total: el resto es efectivo real
                 original.AddCashPayment(forReturn - applied, forReturn - applied);
             if (original.OriginalSaleId is { } origFiscalId)
@@ -69,7 +74,7 @@ public sealed partial class PosService
         var today = DateOnly.FromDateTime(_clock.ToLocal(_clock.UtcNow, business.TimeZoneId));
 
         // El efectivo del sistema también puede estar desactivado.
-        if (!asCharged && payments.Any(p => p.Method == PayMethod.CashNational && p.Amount > 0))
+        if (!asCharged && payments.Any(p => p.Method == PayMethod.Cash && !IsForeign(p) && p.Amount > 0))
         {
             var cashCfg = methods.FirstOrDefault(m => m.Kind == PaymentMethod.Cash && m.IsSystem);
             if (cashCfg is { IsActive: false })
@@ -78,8 +83,7 @@ public sealed partial class PosService
 
         // Cash and foreign tenders are left for last because cash takes whatever remains after the
         // other methods.
-        foreach (var p in payments.Where(p =>
-                     p.Method is not (PayMethod.CashNational or PayMethod.CashForeign or PayMethod.ForeignCard)))
+        foreach (var p in payments.Where(p => p.Method != PayMethod.Cash && !IsForeign(p)))
         {
             // Zero or negative amounts are skipped without any check.
             if (p.Amount <= 0) continue;
@@ -91,15 +95,16 @@ public sealed partial class PosService
                 throw AppException.Conflict("paymethod.inactive", $"El medio {label} está desactivado.");
             switch (p.Method)
             {
-                case PayMethod.CreditCard:
+                case PayMethod.Card:
                     if (cfg?.RequiresReference == true && !asCharged &&
                         p.TerminalTransactionId == null && string.IsNullOrWhiteSpace(p.ApprovalCode))
                         throw new AppException(AppErrorKind.Validation, "payment.approval_required",
                             $"Digite el número de aprobación de {label}.");
                     sale.AddCardPayment(p.Amount, p.CardBrand, p.CardLast4, p.ApprovalCode, p.TerminalTransactionId);
                     break;
-                case PayMethod.BankTransfer:
-                case PayMethod.Terminal:
+                case PayMethod.Transfer:
+                case PayMethod.Voucher:
+                case PayMethod.Other:
                     if (cfg?.RequiresReference == true && !asCharged && string.IsNullOrWhiteSpace(p.Reference))
                         throw new AppException(AppErrorKind.Validation, "payment.reference_required",
                             $"Digite la referencia de {label}.");
@@ -118,7 +123,7 @@ public sealed partial class PosService
                         sale.Number, actor.UserId));
                     sale.AddOtherPayment((PaymentMethod)p.Method, p.Amount, label, card.Code, card.Id);
                     break;
-                case PayMethod.CreditOnAccount:
+                case PayMethod.CustomerCredit:
                     actor.Require("sales.credit");
                     if (customer.IsFinalConsumer)
                         throw AppException.Conflict("credit.final_consumer", "Para vender a crédito asigne un cliente (F3).");
@@ -129,7 +134,7 @@ public sealed partial class PosService
                     if (!customer.CanOwe(debt, p.Amount))
                         throw AppException.Conflict("credit.limit",
                             $"Supera el cupo de crédito de {customer.Name}: cupo {customer.CreditLimit:N0}, debe {debt:N0}, disponible {Math.Max(0, customer.CreditLimit - debt):N0}.");
-                    sale.AddOtherPayment(PaymentMethod.CreditOnAccount, p.Amount, label);
+                    sale.AddOtherPayment(PaymentMethod.CustomerCredit, p.Amount, label, null);
                     // The charge falls due CreditDays after the business-local date.
                     _data.Add(new AccountEntry(customer.Id, _clock.UtcNow, AccountEntryKind.Charge, p.Amount,
                         sale.Number, sale.Id, today.AddDays(CreditDays), actor.UserId));
@@ -140,19 +145,19 @@ public sealed partial class PosService
                     var taken = await AdvanceService.TakeAsync(_data, AdvanceParty.Customer, customer.Id, p.Amount, ct);
                     foreach (var (adv, given) in taken)
                         _data.Add(new AdvanceApplication(adv, _clock.UtcNow, given,
-                            AdvanceUse.SaleApplied, sale.Id, sale.Number, actor.UserId));
-                    sale.AddOtherPayment(PaymentMethod.Advance, p.Amount, label);
+                            AdvanceUse.Sale, sale.Id, sale.Number, actor.UserId));
+                    sale.AddOtherPayment(PaymentMethod.Advance, p.Amount, label, null);
                     break;
-                case PayMethod.LoyaltyPoints:
+                case PayMethod.Points:
                     if (!business.LoyaltyEnabled) throw AppException.Conflict("points.disabled", "El programa de puntos no está activo.");
                     // The amount is converted to points first. Redemption then enforces the
                     // business minimum.
                     var pts = business.PointsToPay(p.Amount);
                     customer.RedeemPoints(pts, business.LoyaltyMinRedeem);
-                    sale.AddOtherPayment(PaymentMethod.LoyaltyPoints, p.Amount, label,
+                    sale.AddOtherPayment(PaymentMethod.Points, p.Amount, label,
                         $"{pts} puntos");
                     // This stores the points balance after redemption.
-                    _data.Add(new Domain.Customers.LoyaltyMovement(customer.Id, LoyaltyMovementKind.Redeemed,
+                    _data.Add(new Domain.Customers.LoyaltyMovement(customer.Id, LoyaltyMovementKind.Redeem,
                         -pts, customer.LoyaltyPoints, sale.Id, sale.Number, _clock.UtcNow));
                     break;
                 default:
@@ -163,13 +168,11 @@ public sealed partial class PosService
         }
 
         remaining = await ApplyForeignPaymentsAsync(sale,
-            payments.Where(p => p.Method is PayMethod.CashForeign or PayMethod.ForeignCard).Select(p =>
-                (p, methods.First(m => m.FxCurrencyCode == p.Tender!.CurrencyCode && m.Kind == (PaymentMethod)p.Method))).ToList(),
+            payments.Where(IsForeign).Select(p => (p, ConfigFor(p)!)).ToList(),
             remaining, business, ct);
 
-        // Foreign cash without a Tender is treated as local cash here.
-        var cash = payments.Where(p => p.Method is PayMethod.CashNational or PayMethod.CashForeign
-            && p.Tender is null).ToList();
+        // Cash handed over in the local currency.
+        var cash = payments.Where(p => p.Method == PayMethod.Cash && !IsForeign(p)).ToList();
         if (cash.Count > 0)
         {
             // Cash handed over falls back to Amount when Tendered is absent.

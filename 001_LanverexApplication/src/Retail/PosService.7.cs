@@ -16,7 +16,7 @@ public sealed partial class PosService
     {
         // Only stock-tracked products count, and elaborated ones only when produced in batches.
         var ids = products
-            .Where(p => p.TrackStock && (p.Kind != ProductKind.Elaborated || p.ProducedInBatches))
+            .Where(p => p.TrackStock && (p.Kind != ProductKind.Kit || p.ProducedInBatches))
             .Select(p => p.Id).ToList();
         if (ids.Count == 0) return new Dictionary<Guid, decimal?>();
         var warehouseId = await _reference.WarehouseForRegisterAsync(registerId, ct);
@@ -37,7 +37,7 @@ public sealed partial class PosService
                     ?? throw AppException.NotFound("order.not_found", "La cuenta ya no existe.");
         // Every requested item must still be pending before anything is marked, so a concurrent
         // payment or transfer fails the whole charge.
-        if (itemIds.Any(id => !order.HasPendingItem(id)))
+        if (itemIds.Any(id => !order.Billable.Any(i => i.Id == id)))
             throw AppException.Conflict("order.changed", "La cuenta cambió mientras se cobraba (otro cobro o un traslado). Vuelva a cargarla.");
         // When MarkPaid reports no change, the tables keep their cleaning flag.
         if (!order.MarkPaid(itemIds, saleId, _clock.UtcNow))
@@ -52,7 +52,7 @@ public sealed partial class PosService
     {
         actor.Require("sales.create");
         var held = await _data.ListAsync(
-            _data.Query<SaleDraft>().Where(d => d.Status == SaleDraftStatus.Held).OrderBy(d => d.UpdatedUtc), ct);
+            _data.Query<SaleDraft>().Where(d => d.Status == DraftStatus.Held).OrderBy(d => d.UpdatedUtc), ct);
         // Names load once for all drafts; a missing user shows as an empty cashier.
         var users = await _data.ListAsync(_data.Query<User>().Select(u => new { u.Id, u.DisplayName }), ct);
         var userNames = users.ToDictionary(u => u.Id, u => u.DisplayName);

@@ -3,8 +3,10 @@ namespace Lanverex.Application.Retail;
 using System.Globalization;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 using Lanverex.Domain.Users;
@@ -238,6 +240,135 @@ public sealed partial class PosService
             () => CheckoutAsync(actor, draftId, request, null, ct),
             sale => sale.Id, ct,
             async id => await GetSaleAsync(id, ct));
+    }
+
+    /// <summary>
+    /// El cobro en sí: arma la venta desde el borrador con sus precios, promociones y cupón, la
+    /// paga, la sella, descuenta el inventario, emite el documento fiscal y cierra el borrador, todo
+    /// en una transacción. Con <paramref name="offline"/> la venta ya se emitió sin conexión y se
+    /// registra tal como salió: su número, su hora, su turno y sus descuentos.
+    /// </summary>
+    private async Task<SaleDto> CheckoutAsync(Actor actor, Guid draftId, CheckoutRequest request,
+        OfflineIssue? offline, CancellationToken ct)
+    {
+        var id = await _tx.RunAsync(async () =>
+        {
+            var draft = await RequireDraftAsync(actor, draftId, ct);
+            if (draft.Status != DraftStatus.Active)
+                throw AppException.Conflict("sale.held", "La venta está en espera; recupérela para cobrarla.");
+            if (draft.Lines.Count == 0)
+                throw new AppException(AppErrorKind.Validation, "sale.empty", "No hay productos en la venta.");
+            var session = offline is null
+                ? await _cash.RequireOpenAsync(draft.CashSessionId, ct)
+                : await _data.FindAsync<Domain.Cash.CashSession>(offline.CashSessionId, ct)
+                  ?? throw AppException.NotFound("cash.session_not_found", "Turno no encontrado.");
+            var business = await _reference.BusinessAsync(ct);
+            var rounding = (await _reference.CountryAsync(ct)).Profile.Rounding;
+            var customer = await _data.FindAsync<Domain.Customers.Customer>(draft.CustomerId, ct)
+                ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
+            var (lines, products, taxes) = await LoadLinesAsync(draft, ct);
+            var priced = offline is null ? await PriceAsync(draft, lines, products, taxes, ct) : AsCharged(lines, offline, rounding);
+            var warehouseId = offline?.WarehouseId ?? session.WarehouseId ?? await _reference.SalesWarehouseIdAsync(session.BranchId, ct);
+
+            // The electronic document takes its number from its own range, reserved before the
+            // sale is written so a rejected buyer never uses up a consecutive.
+            var electronic = offline is null && _fiscal.ModuleEnabled
+                && (request.SendToDian == true || request.AsInvoice || await _fiscal.OnlyElectronicAsync(ct));
+            var reserved = electronic ? await _fiscal.ReserveForSaleAsync(customer, request.AsInvoice, session.RegisterId, ct) : null;
+            var number = offline?.Number ?? reserved?.Number ?? await _numbers.NextForBranchAsync(SeriesKind.Sale, session.BranchId, ct);
+
+            var sale = new Sale(SaleKind.Sale, number, offline?.IssuedUtc ?? _clock.UtcNow, session.RegisterId, session.Id,
+                offline?.CashierId ?? actor.UserId, offline?.CashierName ?? actor.DisplayName,
+                customer.Id, customer.Name, customer.DocumentNumber);
+            sale.SetSite(session.BranchId, warehouseId);
+            sale.SetService(request.Tip, draft.WaiterId, draft.WaiterName, draft.DiningOrderId);
+            if (offline is not null)
+            {
+                sale.SetOfflineSource(offline.SourceId);
+                if (offline.AfterClose) sale.MarkAfterClose();
+            }
+            await SetSellerAsync(sale, request.SellerId, business, offline is not null, ct);
+            await _reference.StampCurrenciesAsync(sale, draft.PriceListId, ct);
+
+            // Lines keep the draft's order, so the priced lines match them by position.
+            for (var i = 0; i < lines.Count; i++)
+            {
+                var l = lines[i];
+                var p = products[l.ProductId];
+                sale.AddLine(p, taxes[p.TaxRateId], l.Quantity, l.UnitPrice, priced.Calc.Lines[i], null, l.PresentationName,
+                    l.Factor, l.Serials, null, l.Note, l.IsCourtesy, offline?.Lines[i].TaxPercent);
+                sale.SetLinePromotion(i + 1, priced.Promo.Lines[i].Promotion);
+            }
+            if (priced.Coupon is { } coupon)
+            {
+                sale.SetCoupon(coupon.Code, priced.Promo.CouponDiscount);
+                coupon.Redeem();
+                _data.Add(new CouponRedemption(coupon.Id, sale.Id, customer.Id, priced.Promo.CouponDiscount, _clock.UtcNow));
+            }
+
+            // A swap: the products brought back are returned in the same operation and their value
+            // pays part of the new sale.
+            (Sale Original, Guid? OriginalPriceTypeId)? exchange = null;
+            if (request.Exchange is { } ex)
+            {
+                var (ret, by) = await BuildReturnAsync(actor,
+                    new ReturnRequest(ex.OriginalSaleId, ex.Reason, ex.Lines, PayMethod.Cash, ex.AuthorizationId, session.RegisterId),
+                    session, ct);
+                exchange = (ret, by);
+            }
+            await ValidatePaymentsAsync(sale, actor, offline is not null, priced.Calc.Total + sale.Tip, customer, business,
+                request.Payments, exchange, ct);
+            sale.Seal(await AuthorizerAsync(draft, ct));
+
+            // Stock leaves the register's warehouse in base units; the line keeps the cost it
+            // left at (per sale unit), with what its recipe options consumed.
+            var soldOn = DateOnly.FromDateTime(_clock.ToLocal(sale.IssuedUtc, business.TimeZoneId));
+            for (var i = 0; i < lines.Count; i++)
+            {
+                var l = lines[i];
+                var p = products[l.ProductId];
+                var baseQuantity = l.Quantity * l.Factor;
+                var cost = p.TrackStock || p.Kind == ProductKind.Kit && !p.ProducedInBatches
+                    ? await RecordSaleStockAsync(p, warehouseId, baseQuantity, number, sale.Id, sale.UserId, l.SerialList,
+                        new SerialSaleInfo(sale.Id, number, customer.Id, soldOn), MovementType.Sale, ct, occurredUtc: sale.IssuedUtc) * l.Factor
+                    : p.Cost * l.Factor;
+                if (!string.IsNullOrEmpty(l.Consumption))
+                {
+                    var (consumed, recorded) = await RecordConsumptionAsync(l.Consumption, warehouseId, baseQuantity, number,
+                        sale.Id, sale.UserId, MovementType.Sale, ct);
+                    cost += consumed * l.Factor;
+                    sale.Lines.First(x => x.LineNo == i + 1).SetConsumption(recorded);
+                }
+                sale.SetLineCost(i + 1, cost);
+            }
+
+            var points = business.PointsFor(sale.Total);
+            if (!customer.IsFinalConsumer && points > 0)
+            {
+                customer.EarnPoints(points);
+                _data.Add(new Domain.Customers.LoyaltyMovement(customer.Id, LoyaltyMovementKind.Earn, points,
+                    customer.LoyaltyPoints, sale.Id, sale.Number, _clock.UtcNow));
+            }
+            if (draft.DiningOrderId is { } orderId)
+                await MarkOrderItemsPaidAsync(orderId, draft.DiningItems, sale.Id, ct);
+            if (draft.QuoteId is { } quoteId
+                && await _data.FirstOrDefaultAsync(_data.Query<Quote>().Where(q => q.Id == quoteId), ct) is { } quote)
+                quote.MarkConverted(sale.Id, sale.Number);
+            await CloseScaleTicketsAsync(draft, sale.Id, sale.Number, ct);
+            if (electronic)
+                await _fiscal.IssueForSaleAsync(sale, customer, request.AsInvoice, ct, reserved);
+
+            _data.Add(sale);
+            _data.Remove(draft);
+            await QueueFiscalDeviceAsync(sale, ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "sales.checkout", actor.UserId, sale.AuthorizedById, actor.Terminal,
+                    $"{sale.Number} por {sale.Total:N0}" + (offline is null ? "" : " (sin conexión)"))
+                .With(AuditPlaces.Context(new AuditPlaces.Place(session.RegisterId, session.Id, session.BranchId),
+                    sale.SellerId, sale.SellerName, sale.Total, sale.Number)));
+            await _uow.SaveChangesAsync(ct);
+            return sale.Id;
+        }, ct);
+        return await GetSaleAsync(id, ct);
     }
 
     /// <summary>

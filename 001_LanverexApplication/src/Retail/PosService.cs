@@ -314,7 +314,7 @@ public sealed partial class PosService
     /// </summary>
     private async Task RepriceAsync(SaleDraft draft, Guid? list, CancellationToken ct)
     {
-        (_, Dictionary<Guid, Product> products) = await LoadLinesAsync(draft, ct);
+        (_, Dictionary<Guid, Product> products, _) = await LoadLinesAsync(draft, ct);
         Guid branch = await _catalog.BranchOfRegisterAsync(draft.RegisterId, ct);
         Dictionary<Guid, decimal> prices = [];
         foreach (SaleDraftLine line in draft.Lines)
