@@ -3,6 +3,7 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Application.Accounting;
 using Lanverex.Application.Retail;
 using Lanverex.Application.Setup;
+using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Auditing;
@@ -129,6 +130,25 @@ public sealed class PersistenceTests
             var read = await db.Set<Customer>().AsNoTracking().SingleAsync(c => c.Id == customer.Id);
             Assert.Equal((customer.Phone, customer.Address), (read.Phone, read.Address));
         }
+    }
+
+    [Fact]
+    public async Task A_data_reset_removes_the_chosen_group_and_keeps_the_others()
+    {
+        using var sp = await StartedAsync();
+        using var scope = sp.CreateScope();
+        var data = scope.ServiceProvider.GetRequiredService<IDataStore>();
+        data.Add(new Sale(SaleKind.Sale, "V-1", DateTime.UtcNow, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "cajero",
+            Guid.NewGuid(), "Ana Pérez", "1020304050"));
+        data.Add(new Customer(DocumentType.CedulaCiudadania, "1020304050", "Ana Pérez", null, null, null));
+        await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
+        var store = new DataResetStore(scope.ServiceProvider.GetRequiredService<LanverexDbContext>());
+
+        var removed = await store.ResetAsync(new HashSet<DataResetGroup> { DataResetGroup.Sales }, Guid.NewGuid(), DateTime.UtcNow);
+
+        Assert.Equal(1, removed["Ventas y devoluciones"]);
+        var left = await store.CountAsync();
+        Assert.Equal((0L, 1L), (left[DataResetGroup.Sales], left[DataResetGroup.Customers]));
     }
 
     /// <summary>A new empty database and the services the server's start resolves, migrated by DatabaseMigrator.</summary>

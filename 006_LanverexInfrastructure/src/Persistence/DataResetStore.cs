@@ -5,10 +5,14 @@ using Lanverex.Contracts;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Payroll;
+using Lanverex.Domain.Restaurant;
+using Lanverex.Domain.Scales;
+using Lanverex.Domain.Users;
 using Lanverex.Domain.Sales;
 using Npgsql;
 
@@ -40,9 +44,9 @@ internal sealed class DataResetStore : IDataResetStore
         {
             [DataResetGroup.Sales] = await _db.Set<Sale>().LongCountAsync(ct),
             [DataResetGroup.Purchases] = await _db.Set<PurchaseEntry>().LongCountAsync(ct),
-            [DataResetGroup.Inventory] = await _db.Set<StockLevel>()
+            [DataResetGroup.InventoryZero] = await _db.Set<StockLevel>()
                 .Where(s => s.Quantity != 0).Select(s => s.ProductId).Distinct().LongCountAsync(ct),
-            [DataResetGroup.Catalog] = await _db.Set<Product>().LongCountAsync(ct),
+            [DataResetGroup.Products] = await _db.Set<Product>().LongCountAsync(ct),
             [DataResetGroup.Customers] = await _db.Set<Customer>().LongCountAsync(c => !c.IsFinalConsumer, ct),
             [DataResetGroup.Suppliers] = await _db.Set<Supplier>().LongCountAsync(ct),
             [DataResetGroup.Payroll] = await _db.Set<PayrollRun>().LongCountAsync(ct),
@@ -55,6 +59,14 @@ internal sealed class DataResetStore : IDataResetStore
     /// </summary>
     public Task<int> OpenSessionsAsync(CancellationToken ct = default) =>
         _db.Set<CashSession>().CountAsync(s => s.Status == CashSessionStatus.Open, ct);
+
+    /// <summary>Facturas electrónicas ya entregadas a la DIAN en producción: esas no se borran.</summary>
+    public Task<int> ProductionInvoicesAsync(CancellationToken ct = default) =>
+        _db.Set<ElectronicDocument>().CountAsync(d => d.Environment == FiscalEnvironment.Production && Delivered.Contains(d.Status), ct);
+
+    /// <summary>Lo mismo para la nómina electrónica.</summary>
+    public Task<int> ProductionPayrollAsync(CancellationToken ct = default) =>
+        _db.Set<PayrollElectronicDocument>().CountAsync(d => d.Environment == FiscalEnvironment.Production && Delivered.Contains(d.Status), ct);
 
     /// <summary>
     /// Only the chosen groups are deleted, and an empty set returns an empty result. Dependent rows
@@ -82,128 +94,115 @@ internal sealed class DataResetStore : IDataResetStore
         }
         bool Has(DataResetGroup g) => groups.Contains(g);
 
-        // Lines, taxes, payments and layaways go before the sale headers they point to.
+        // Each group removes what DataResetService's catalogue says; lines, payments and counts go with their
+        // document (their foreign keys cascade).
         if (Has(DataResetGroup.Sales))
         {
-            await DelAdvances("Adelantos (clientes)", AdvanceParty.Customer);
-            await Del("Garantías",
-                _db.Set<Warranty>().Where(w => w.OriginSale != null));
-            await Del("Unidades seriadas",
-                _db.Set<ProductUnit>().Where(u => u.SoldInSale != null || u.OriginReceipt != null));
-
-            await Del("Pagos de caja y transferencias programadas", _db.Set<ScheduledPayment>());
-            await Del("Devoluciones", _db.Set<ReturnRefund>());
-            await Del("Giros de envíos", _db.Set<ShippingRemittance>());
-            await Del("Pagos TPV", _db.Set<PosPayment>());
-            await Del("Impuestos de ventas", _db.Set<SaleTax>());
-            await Del("Líneas de venta", _db.Set<SaleItem>());
-            await Del("Pagos de caja", _db.Set<Payment>().Where(p => p.Transaction != null));
-            await Del("Pedidos recibidos", _db.Set<SaleOrder>());
-            // Layaway cash transactions are removed before the layaways themselves.
-            await Del("Apartados (trazo de caja)", _db.Set<CashTransaction>()
-                .Where(c => c.Kind == CashTransactionKind.Layaway));
-            // This runs before the layaway rows are deleted.
-            await ReleaseOpenLayawaysAsync(ct);
-            await Del("Apartados", _db.Set<Layaway>());
-            await Del("Cuotas", _db.Set<Installment>());
-            await Del("Ventas (cabeceras)", _db.Set<Sale>());
+            await DelAdvances("Anticipos (clientes)", AdvanceParty.Customer);
+            await Del("Ventas y devoluciones", Q<Sale>());
+            await Del("Ventas en espera", Q<SaleDraft>());
+            await Del("Ventas en espera", Q<HeldDocument>());
+            await Del("Ventas en espera", Q<OfflineHeldSale>());
+            await Del("Cotizaciones", Q<Quote>());
+            await Del("Apartados", Q<Layaway>());
+            await Del("Turnos de caja", Q<CashSession>());
+            await Del("Turnos de caja", Q<CashSessionDenomination>());
+            await Del("Movimientos de caja", Q<CashMovementVoid>());
+            await Del("Movimientos de caja", Q<CashMovement>());
+            await Del("Recibos de caja", Q<CashReceipt>());
+            await Del("Anulaciones", Q<DocumentVoid>());
+            await Del("Pedidos del restaurante", Q<DiningOrder>());
+            await Del("Comandas", Q<KitchenTicket>());
+            await Del("Reservas", Q<Reservation>());
+            await Del("Tiquetes de balanza", Q<ScaleTicket>());
+            await Del("Tarjetas regalo", Q<GiftCardMovement>());
+            await Del("Tarjetas regalo", Q<GiftCard>());
+            await Del("Puntos", Q<LoyaltyMovement>());
+            await Del("Usos de cupones", Q<CouponRedemption>());
+            await Del("Cartera de clientes", Q<AccountEntry>());
+            await Del("Deudas manuales", Q<ManualDebt>());
+            await Del("Factura electrónica de pruebas", Q<ElectronicDocumentExchange>());
+            await Del("Factura electrónica de pruebas", Q<ElectronicDocument>());
+            await Del("Documentos fiscales", Q<FiscalDeviceDocument>());
+            await Del("Documentos fiscales", Q<DigitalPrinterDocument>());
+            await Del("Documentos fiscales", Q<FreeFormDocument>());
         }
 
         if (Has(DataResetGroup.Purchases))
         {
-            await DelAdvances("Adelantos (proveedores)", AdvanceParty.Supplier);
-            await Del("Garantías",
-                _db.Set<Warranty>().Where(w => w.OriginReceipt != null));
-            // This is the same filter as in the sales block, so it still runs when only purchases
-            // are chosen. If both groups are chosen, this pass finds nothing left.
-            await Del("Unidades seriadas",
-                _db.Set<ProductUnit>().Where(u => u.SoldInSale != null || u.OriginReceipt != null));
+            await DelAdvances("Anticipos (proveedores)", AdvanceParty.Supplier);
+            await Del("Compras", Q<PurchaseEntry>());
+            await Del("Correcciones de compras", Q<PurchaseCorrection>());
+            await Del("Órdenes de compra", Q<PurchaseOrder>());
+            await Del("Devoluciones a proveedores", Q<PurchaseReturn>());
+            await Del("Cuentas por pagar", Q<SupplierAccountEntry>());
+            await Del("Pagos a proveedores", Q<SupplierPayment>());
+            await Del("Comprobantes de retención", Q<WithholdingVoucher>());
+        }
 
-            await Del("Pagos a proveedores",
-                _db.Set<Payment>().Where(p => p.DisbursementPurchaseId != null));
-            await Del("Pagos de caja y transferencias programadas", _db.Set<ScheduledPayment>());
-            await Del("Devoluciones", _db.Set<ReturnRefund>());
-            await Del("Giros de envíos", _db.Set<ShippingRemittance>());
-            await Del("Planes de pago a proveedores", _db.Set<SupplierPaymentPlan>());
-            await Del("Impuestos de compras", _db.Set<DocumentTax>());
-            await Del("Movimientos de cuentas bancarias", _db.Set<BankAccountMovement>()
-                .Where(m => m.Origin == BankMovementOrigin.PaymentOut));
-            await Del("Registros de devolución", _db.Set<ReturnRecord>());
-            await Del("Líneas de reemplazo de devolución",
-                _db.Set<ReplacementDocument>().Where(r => r.OriginSale == null));
-            await Del("Notas de devolución a proveedores", _db.Set<CreditNote>());
-            // This keeps only lines whose document is a purchase entry, so lines of other
-            // documents stay. It must run before the headers are deleted, or the subquery would
-            // match nothing.
-            await Del("Líneas de compras", _db.Set<DocumentLine>()
-                .Where(l => _db.Set<PurchaseEntry>().Any(e => e.Id == l.DocumentId)));
-            await Del("Compras (cabeceras)", _db.Set<PurchaseEntry>());
+        if (Has(DataResetGroup.InventoryZero))
+        {
+            await _db.Set<StockLevel>().ExecuteUpdateAsync(u => u.SetProperty(x => x.Quantity, 0m), ct);
+            await Del("Kardex", Q<StockMovement>());
+            await Del("Capas de costo", Q<CostLayer>());
+            await Del("Lotes", Q<LotStock>());
+            await Del("Lotes", Q<Lot>());
+            await Del("Seriales", Q<SerialItem>());
+            await Del("Ajustes", Q<InventoryAdjustment>());
+            await Del("Conteos", Q<PhysicalCount>());
+            await Del("Traslados", Q<StockTransfer>());
+            await Del("Ingresos y egresos", Q<InventoryVoucher>());
+            await Del("Producción", Q<ProductionBatch>());
+            await Del("Faltantes", Q<StockShortage>());
+        }
+        else if (Has(DataResetGroup.Sales) || Has(DataResetGroup.Purchases))
+        {
+            // Las existencias quedan como están: el kardex de los documentos borrados se reemplaza por el saldo de
+            // apertura de cada existencia.
+            await Del("Kardex", Q<StockMovement>());
+            await InsertOpeningBalancesAsync(userId, nowUtc, ct);
+        }
+
+        if (Has(DataResetGroup.Products))
+        {
+            await Del("Precios", Q<ProductPrice>());
+            await Del("Precios", Q<PresentationPrice>());
+            await Del("Reglas de precio", Q<PriceRule>());
+            await Del("Existencias", Q<StockLevel>());
+            await Del("Políticas de existencias", Q<StockPolicy>());
+            await Del("Cocina", Q<ProductKitchenInfo>());
+            await Del("Productos", Q<Product>());
+        }
+
+        if (Has(DataResetGroup.Customers))
+            await Del("Clientes", Q<Customer>().Where(c => !c.IsFinalConsumer));
+        if (Has(DataResetGroup.Suppliers))
+            await Del("Proveedores", Q<Supplier>());
+
+        if (Has(DataResetGroup.Payroll))
+        {
+            await DelAdvances("Anticipos (empleados)", AdvanceParty.Employee);
+            await Del("Pagos de nómina", Q<PayrollPayment>());
+            await Del("Liquidaciones", Q<PayrollRun>());
+            await Del("Novedades", Q<PayrollNovelty>());
+            await Del("Marcaciones", Q<TimeClockEntry>());
+            await Del("Nómina electrónica de pruebas", Q<PayrollElectronicDocument>());
+        }
+
+        if (Has(DataResetGroup.Employees))
+        {
+            await Del("Conceptos fijos", Q<EmployeeRecurringItem>());
+            await Del("Empleados", Q<Employee>());
+        }
+
+        if (Has(DataResetGroup.Accounting))
+        {
+            await Del("Comprobantes contables", Q<JournalEntry>());
+            await Del("Cierres de periodo", Q<AccountingLock>());
         }
 
         // Labels whose statements removed no rows are left out.
         return deleted.Where(d => d.Value > 0).ToDictionary(d => d.Key, d => d.Value);
-    }
-
-    /// <summary>
-    /// Libera los apartados abiertos para que el reset los borre limpio.
-    /// </summary>
-    private async Task ReleaseOpenLayawaysAsync(CancellationToken ct)
-    {
-        // Only the id and origin sale are read here. FindAsync then loads the full entity, or
-        // returns the instance already tracked.
-        var open = await _db.Set<Layaway>()
-            .Where(l => l.Status == LayawayStatus.Open)
-            .Select(l => new { l.Id, l.OriginSale })
-            .ToListAsync(ct);
-
-        foreach (var l in open)
-        {
-            // This records whether the context was already tracking this layaway before FindAsync.
-            var before = _db.ChangeTracker.Entries<Layaway>()
-                .Any(e => e.Entity.Id == l.Id);
-            var layaway = await _db.Layaways.FindAsync([l.Id], ct);
-            if (layaway is null) continue;
-
-            // The status comes from the loaded entity, which may be an instance already tracked.
-            var (orderId, posStation, reference) = layaway.Status switch
-            {
-                LayawayStatus.Applied => (layaway.OrderId, LayawayPosStation.Applied, layaway.Reference),
-                LayawayStatus.Cancelled => (layaway.OrderId, LayawayPosStation.Cancelled, layaway.Reference),
-                _ => (layaway.OrderId, (LayawayPosStation?)LayawayPosStation.Released, (string?)null),
-            };
-            // Cancel is only called on layaways that are still open.
-            if (layaway.Status == LayawayStatus.Open)
-            {
-                layaway.Cancel();
-            }
-
-            layaway.AssignPosStation(posStation, reference);
-            layaway.SetOriginatedSale(null);
-
-            // A layaway tied to an order updates the order. Otherwise the link on its origin sale
-            // is cleared.
-            if (orderId is { } orderId2)
-            {
-                var order = await _db.SaleOrders.FindAsync([orderId2], ct);
-                if (order is not null)
-                {
-                    order.AssignStation(SaleOrderStation.FinZ);
-                }
-            }
-            else if (l.OriginSale is { } originSale)
-            {
-                var sale = await _db.Sales.FindAsync([originSale], ct);
-                sale?.SetLayaway(null);
-            }
-
-            // Layaways that this method started tracking are set back to Unchanged, so they leave
-            // no pending writes in the context.
-            if (!before)
-            {
-                _db.ChangeTracker.Entries<Layaway>()
-                    .First(e => e.Entity.Id == l.Id).State = EntityState.Unchanged;
-            }
-        }
     }
 
     /// <summary>
@@ -261,7 +260,7 @@ internal sealed class DataResetStore : IDataResetStore
             new object[]
             {
                 new NpgsqlParameter("now", nowUtc),
-                new NpgsqlParameter("type", (int)StockMovementType.Adjustment),
+                new NpgsqlParameter("type", (int)MovementType.Initial),
                 new NpgsqlParameter("doc", "SALDO INICIAL"),
                 new NpgsqlParameter("reason", "Saldo al vaciar datos"),
                 new NpgsqlParameter("user", userId),
