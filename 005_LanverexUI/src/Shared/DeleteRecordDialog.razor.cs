@@ -40,6 +40,9 @@ public partial class DeleteRecordDialog
         && Kind is MasterKind.Category or MasterKind.Brand
         && _check.Blockers.All(b => b.Contains("producto(s)"));
 
+    /// <summary>Deletion is possible, or the products have somewhere to go.</summary>
+    private bool CanConfirm => _check is not null && (MovesProducts ? _moveTo is not null : _check.CanDelete);
+
     protected override async Task OnInitializedAsync()
     {
         try
@@ -108,12 +111,12 @@ public partial class DeleteRecordDialog
 
         return Kind switch
         {
-            MasterKind.Ingredient =>
+            MasterKind.ModifierGroup =>
                 "Se deja de preguntar en " +
                 (check.ProductCount == 1 ? "el plato que lo usa" : $"los {check.ProductCount} platos que lo usan") + ".",
-            MasterKind.Printer =>
+            MasterKind.DiningZone =>
                 $"También se eliminan sus {check.ProductCount} mesa(s).",
-            MasterKind.PrintStation =>
+            MasterKind.KitchenStation =>
                 $"{check.ProductCount} categoría(s) o plato(s) que iban a ella quedan sin estación.",
             MasterKind.PriceList =>
                 $"{check.ProductCount} cliente(s) que la tenían vuelven al precio normal.",

@@ -26,7 +26,7 @@ public partial class DigitalPrinterNotice
         }
         try
         {
-            var docs = await Printer.GetDigitalDocumentsAsync(reconcile: true);
+            var docs = await Printer.GetDigitalDocumentsAsync(onlyProblems: true);
             _rejected = docs.Count(d => d.Status == DigitalDocumentStatusKind.Rejected);
             // A pending document counts as late only after an hour. One created at 10:00 UTC is
             // late only after 11:00 UTC.

@@ -69,7 +69,7 @@ public partial class ProductPicker : IAsyncDisposable
     {
         // Las plantillas de variantes no se venden: se delega al contenedor o se
         // elige la variante en el diálogo; si no hay variante, se limpia el selector.
-        if (value is not null && value.Kind == ProductType.Template)
+        if (value is not null && value.Kind == ProductType.VariantTemplate)
         {
             if (OnVariantTemplate.HasDelegate)
             {

@@ -109,7 +109,7 @@ title.AddComponentParameter(5, "Typo", Typo.h6);
 title.AddAttribute(6, "ChildContent", (RenderFragment)(text => text.AddContent(7, MudDialog.Title)));
 title.CloseComponent();
 title.OpenComponent<DocNumber>(8);
-title.AddComponentParameter(9, "Kind", (NumberedDocument?)NumberedDocument.PaymentReceipt);
+title.AddComponentParameter(9, "Kind", (NumberedDocument?)NumberedDocument.CashReceipt);
 title.CloseComponent();
 title.CloseElement();
 }));

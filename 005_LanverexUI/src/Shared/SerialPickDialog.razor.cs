@@ -74,7 +74,7 @@ public class SerialPickDialog : ComponentBase
             // Only AVAILABLE rows are kept, restricted to Warehouse when it is set. Detail holds
             // the row's warehouse only when no Warehouse was given.
             _available = rows
-                .Where(s => s.Status == SerialState.AVAILABLE
+                .Where(s => s.Status == SerialState.InStock
                             && (string.IsNullOrEmpty(Warehouse) || s.Warehouse == Warehouse))
                 .Select(s => new Choice(s.Serial, string.IsNullOrEmpty(Warehouse) ? s.Warehouse : null))
                 .ToList();

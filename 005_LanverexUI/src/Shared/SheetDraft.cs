@@ -117,8 +117,8 @@ public sealed class SheetDraft : IDisposable
     {
         try
         {
-            var doc = await _held.SaveHeldDocumentAsync(new SaveHeldDocumentRequest(
-                _kind, Id, s.Title, s.Summary, s.Total, s.Lines, s.Payload));
+            var doc = await _held.SaveHeldDocumentAsync(Id, new SaveHeldDocumentRequest(
+                _kind, s.Title, s.Summary, s.Total, s.Lines, s.Payload));
 
             // Read before Id is overwritten, so Created fires only for the first successful write.
             var becameDraft = Id is null;

@@ -134,7 +134,7 @@ public class StrongConfirmDialog : ComponentBase
         RenderLines(b);
         b.CloseRegion();
 
-        if (Sellers is { } sellers && sellers.Mode != SellerModeKind.None)
+        if (Sellers is { } sellers && sellers.Mode != SellerModeKind.Off)
         {
             b.OpenRegion(6);
             RenderSellers(b, sellers);

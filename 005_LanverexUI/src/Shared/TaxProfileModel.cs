@@ -8,7 +8,7 @@ namespace Lanverex.UI.Shared;
 public sealed class TaxProfileModel
 {
     /// <summary>Profiles start as a legal entity.</summary>
-    public PersonType PersonType { get; set; } = PersonType.LegalEntity;
+    public PersonType PersonType { get; set; } = PersonType.Company;
 
     /// <summary>
     /// TradeName, ContactPerson, CityCode and PersonType are not counted by HasData, so setting

@@ -61,7 +61,7 @@ public class TicketPreviewDialog : ComponentBase
 
         try
         {
-            var result = await Printer.PrintAsync(_document!, preferThermal: false);
+            var result = await Printer.PrintAsync(_document!, automatic: false);
 
             Snackbar.Add(result.Message, result.Success ? Severity.Success : Severity.Warning);
 
