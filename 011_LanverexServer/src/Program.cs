@@ -36,6 +36,7 @@ using Lanverex.Server.Hosting;
 using Lanverex.Server.Installation;
 using Lanverex.Server.Licensing;
 using Lanverex.Server.Monitoring;
+using Lanverex.Server.Middleware;
 using Lanverex.Server.Tunnel;
 using Lanverex.UI;
 using Lanverex.UI.Theming;

@@ -93,12 +93,12 @@ public sealed class ApiExceptionHandler(ILogger<ApiExceptionHandler> logger) : I
     private static int StatusFor(AppErrorKind kind) => kind switch
     {
         AppErrorKind.Validation => 400,
-        AppErrorKind.Unauthenticated => 401,
+        AppErrorKind.Unauthorized => 401,
         AppErrorKind.Forbidden => 403,
         AppErrorKind.NotFound => 404,
         AppErrorKind.Conflict => 409,
         AppErrorKind.Locked => 423,
-        AppErrorKind.RateLimited => 429,
+        AppErrorKind.TooManyRequests => 429,
         _ => 400
     };
 }

@@ -51,7 +51,7 @@ public sealed class JwtTokenService : ITokenService
     public static SymmetricSecurityKey SigningKey(ServerSecrets secrets) =>
         new(secrets.JwtSigningKey);
 
-    public (string Token, DateTime ExpiresAtUtc) Issue(User user, Role role, string? terminal, Guid? terminalId = null, bool remote = false)
+    public (string Token, DateTime ExpiresAt) Issue(User user, Role role, string? terminal, Guid? terminalId = null, bool remote = false)
     {
         var now = clock.UtcNow;
         // For example, with SessionHours 8, a token issued at 10:00 UTC expires at 18:00 UTC,

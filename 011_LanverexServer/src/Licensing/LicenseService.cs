@@ -176,9 +176,9 @@ public sealed partial class LicenseService(
         // verifies.
         if (license is not { IsDemo: false } || State.Token is not { } token)
             throw AppException.Conflict("license.certificate_none", "El certificado solo se expide con una licencia activada (no con la demostración).");
-        // Any mode other than Active, including an expired or tampered one, blocks the certificate
+        // Any mode other than Licensed, including an expired or tampered one, blocks the certificate
         // and shows the evaluation message.
-        if (evaluation.Mode != LicenseMode.Active)
+        if (evaluation.Mode != LicenseMode.Licensed)
             throw AppException.Conflict("license.certificate_invalid", "No se puede expedir el certificado: " + evaluation.Message);
         // El fabricante: el que informó el panel; si no, el soporte directo; si no, el de la marca.
         var support = _support.Current;
@@ -207,7 +207,7 @@ public sealed partial class LicenseService(
     public static IReadOnlyCollection<ModuleKind> ActiveModules(LicensePayload? payload, ModuleSwitches switches) =>
         [.. EnabledModules(payload).Where(module => !(switches.RestaurantOff && module == ModuleKind.Restaurant)
             && !(switches.PayrollOff && module == ModuleKind.Payroll)
-            && !(switches.EInvoicingOff && module == ModuleKind.ElectronicInvoicing))];
+            && !(switches.EInvoicingOff && module == ModuleKind.EInvoicing))];
 
     /// <summary>Activa la demostración localmente (sin panel) y, si hay panel, la registra allí.</summary>
     public async Task StartDemoAsync(string? businessName, string? email, string? phone, CancellationToken ct)

@@ -2,15 +2,15 @@ using Lanverex.Application.Restaurant;
 using Lanverex.Contracts;
 using Lanverex.Server.Auth;
 
-namespace Lanverex.Server.Hosting;
+namespace Lanverex.Server.Api;
 
 public static class WaiterEndpoints {
-    public static void MapWaiterEndpoints(this IEndpointRouteBuilder endpoints) {
-        // Every route below is served under /api and listed under the Waiters tag in the OpenAPI
-        // document.
-        var group = endpoints.MapGroup("/api").WithTags("Waiters").WithOpenApi();
+    public static IEndpointRouteBuilder MapWaitersApi(this IEndpointRouteBuilder endpoints) {
+        // Every route below is served under api/v1/restaurant/waiters and listed under the Waiters
+        // tag in the OpenAPI document. The service checks the permission of each call.
+        var group = endpoints.MapGroup("api/v1/restaurant/waiters").WithTags("Waiters").RequireAuthorization();
 
-        group.MapGet("/waiters", async (
+        group.MapGet("", async (
             System.Security.Claims.ClaimsPrincipal user,
             ActorResolver actors,
             WaiterService waiters,
@@ -18,43 +18,53 @@ public static class WaiterEndpoints {
         ) => {
             // The actor is resolved before the service runs, and each service call receives it.
             var actor = await actors.ResolveAsync(user, ct);
-            return await waiters.GetPosWaitersAsync(actor, ct);
+            return await waiters.GetAsync(actor, ct);
         })
-            .WithName("GetPosWaiters")
-            .WithSummary("Get waiters configured for the authenticated terminal's restaurant");
+            .WithName("GetWaiters");
 
-        // id is not in the route template, so Minimal APIs bind it from the query string
-        // (?id=...). Being a non-nullable Guid, a missing or malformed value is rejected with 400
-        // before the handler runs.
-        group.MapPut("/waiters", async (
+        group.MapPost("", async (
+            SaveWaiterRequest r,
+            System.Security.Claims.ClaimsPrincipal u,
+            ActorResolver a,
+            WaiterService s,
+            CancellationToken ct
+        ) => await s.SaveAsync(await a.ResolveAsync(u, ct), null, r, ct))
+            .WithName("CreateWaiter")
+            .Produces<WaiterDto>();
+
+        // The guid constraint means a non-GUID segment matches no route and yields 404 rather than
+        // a binding error.
+        group.MapPut("{id:guid}", async (
             Guid id,
             SaveWaiterRequest r,
             System.Security.Claims.ClaimsPrincipal u,
             ActorResolver a,
             WaiterService s,
             CancellationToken ct
-        ) => await s.SaveWaiterAsync(id, r, await a.ResolveAsync(u, ct),
-            ct))
+        ) => await s.SaveAsync(await a.ResolveAsync(u, ct), id, r, ct))
             .WithName("SaveWaiter")
-            .WithSummary("Create or update a waiter")
             .Produces<WaiterDto>();
 
-        // The guid constraint means a non-GUID segment matches no route and yields 404 rather than
-        // a binding error.
-        group.MapPost("/waiters/{id:guid}/verify-pin", async (
+        group.MapGet("pos", async (
+            System.Security.Claims.ClaimsPrincipal user,
+            ActorResolver actors,
+            WaiterService waiters,
+            CancellationToken ct
+        ) => await waiters.GetForPosAsync(await actors.ResolveAsync(user, ct), ct))
+            .WithName("GetPosWaiters");
+
+        group.MapPost("{id:guid}/verify-pin", async (
             Guid id,
             VerifyWaiterPinRequest r,
             System.Security.Claims.ClaimsPrincipal u,
             ActorResolver a,
             WaiterService s,
             CancellationToken ct
-        ) => await s.VerifyPinAsync(id, r, await a.ResolveAsync(u, ct),
-            ct))
+        ) => await s.VerifyPinAsync(await a.ResolveAsync(u, ct), id, r, ct))
             .WithName("VerifyWaiterPin")
-            .WithSummary("Verify a waiter's PIN")
             .Produces<WaiterOptionDto>();
 
-        group.MapPost("/waiters/transfer-orders", async (
+        group.MapPost("transfer", async (
             TransferOrdersRequest request,
             System.Security.Claims.ClaimsPrincipal user,
             ActorResolver actors,
@@ -62,11 +72,11 @@ public static class WaiterEndpoints {
             CancellationToken ct
         ) => {
             var actor = await actors.ResolveAsync(user, ct);
-            return await waiters.TransferOrdersAsync(request, actor, ct);
+            return await waiters.TransferAsync(actor, request, ct);
         })
             .WithName("TransferWaiterOrders");
 
-        group.MapPut("/waiters/assign-tables", async (
+        group.MapPut("tables", async (
             AssignTablesRequest r,
             System.Security.Claims.ClaimsPrincipal user,
             ActorResolver a,
@@ -75,12 +85,12 @@ public static class WaiterEndpoints {
         ) => {
             // The service's outcome is not passed back; a completed call always answers 204 with
             // no body.
-            await s.AssignTablesAsync(r, await a.ResolveAsync(user, ct), ct);
+            await s.AssignTablesAsync(await a.ResolveAsync(user, ct), r, ct);
             return Results.NoContent();
         })
             .WithName("AssignWaiterTables");
 
-        group.MapGet("/waiter-settings", async (
+        group.MapGet("settings", async (
             System.Security.Claims.ClaimsPrincipal user,
             ActorResolver actors,
             WaiterService waiters,
@@ -91,14 +101,15 @@ public static class WaiterEndpoints {
         })
             .WithName("GetWaiterSettings");
 
-        group.MapPut("/waiter-settings", async (
+        group.MapPut("settings", async (
             WaiterSettingsDto r,
             System.Security.Claims.ClaimsPrincipal user,
             ActorResolver a,
             WaiterService s,
             CancellationToken ct
-        ) => await s.SaveSettingsAsync(r, await a.ResolveAsync(user, ct),
-            ct))
+        ) => await s.SaveSettingsAsync(await a.ResolveAsync(user, ct), r, ct))
             .WithName("SaveWaiterSettings");
+
+        return endpoints;
     }
 }
