@@ -44,10 +44,10 @@ public static class ReportRasterWriter
         return pages;
     }
 
-    public static PrintLine Line(RasterImage image) => new(PrintLineKind.Raster, null, PrintAlign.Left, false, false, null, image);
+    public static PrintLine Line(RasterImage image) => new(PrintLineKind.Image, null, PrintAlign.Left, false, false, null, image);
 
     /// <summary>Las páginas como imágenes sueltas: sin avance entre ellas (cada página es su propio corte).</summary>
-    public static PrintDocumentDto ToPrint(ReportDocument document, string title, bool openDrawer)
+    public static PrintDocumentDto ToPrint(ReportDocument document, string title, bool openDrawer = false)
     {
         var lines = new List<PrintLine>();
         foreach (var page in Write(document))
@@ -124,11 +124,11 @@ public static class ReportRasterWriter
                 DrawBarcode(ctx, item.Value, rect, color, el);
                 break;
 
-            case ReportElementKind.Qr:
+            case ReportElementKind.QrCode:
                 DrawQr(ctx, item.Value, rect, color);
                 break;
 
-            case ReportElementKind.Rectangle:
+            case ReportElementKind.Box:
                 break; // solo el trazo de abajo
             default:
                 DrawText(ctx, item.Value ?? "", el, rect, color);
