@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
+using Lanverex.Application;
 using Lanverex.Application.Restaurant;
 using Lanverex.Server.Licensing;
 using Lanverex.Contracts;

@@ -611,12 +611,12 @@ public static class RetailCompleteEndpoints
         api.MapGet("supplier-payments", async (Guid? supplierId, int? take, PayablesService s, CancellationToken ct) => await s.GetSupplierPaymentsAsync(supplierId, take ?? 100, ct)).RequirePermission(["purchases.manage"]);
         // Fiado a clientes (sin factura formal).
         api.MapPost("receivables/manual-debts", async (CreateManualDebtRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, ManualDebtService s, CancellationToken ct) =>
-            await s.CreateAsync(await a.ResolveAsync(u, ct), ManualDebtKind.FiadoCustomer, r, ct));
+            await s.CreateAsync(await a.ResolveAsync(u, ct), ManualDebtKind.Receivable, r, ct));
         // Deuda manual por número.
         api.MapGet("manual-debts/{number}", async (string number, ManualDebtService s, CancellationToken ct) => await s.GetByNumberAsync(number, ct)).RequirePermission(["sales.credit", "purchases.manage"]);
         // Cuenta por pagar manual a proveedor
         api.MapPost("payables/manual-debts", async (CreateManualDebtRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, ManualDebtService s, CancellationToken ct) =>
-            await s.CreateAsync(await a.ResolveAsync(u, ct), ManualDebtKind.AccountPayableManual, r, ct));
+            await s.CreateAsync(await a.ResolveAsync(u, ct), ManualDebtKind.Payable, r, ct));
 
         // The root builder is returned, not the group, so callers keep chaining on routes without
         // the api/v1 prefix.

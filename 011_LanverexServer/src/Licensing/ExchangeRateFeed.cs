@@ -105,7 +105,7 @@ public sealed class ExchangeRateFeed(
         // Duplicates are removed. For example, feeds BCV/USD, BCV/EUR and market/USD send
         // sources=bcv,market and currencies=USD,EUR.
         var sources = string.Join(',', feeds.Select(f => SourceKey(f.Source)).Distinct());
-        var currencies = string.Join(',', feeds.Select(f => f.Currency).Distinct());
+        var currencies = string.Join(',', feeds.Select(f => f.CurrencyCode).Distinct());
 
         using var client = http.CreateClient("panel");
         using var request = new HttpRequestMessage(HttpMethod.Get, $"{Route}?sources={sources}&currencies={currencies}");

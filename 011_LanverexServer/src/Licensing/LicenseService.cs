@@ -133,7 +133,7 @@ public sealed partial class LicenseService(
         // Without a license, the demo's fixed terminal counts are reported.
         var terminals = Terminals(license);
         var local = State;
-        // Expiring is true when selling is blocked or at most 7 days remain. A null DaysLeft does
+        // ShowWarning is true when selling is blocked or at most 7 days remain. A null DaysLeft does
         // not match, so it gives false unless selling is blocked. For example, 7 days gives true
         // and 8 gives false.
         return new(
@@ -142,13 +142,13 @@ public sealed partial class LicenseService(
             Message: evaluation.Message,
             ExpiresUtc: evaluation.ExpiresUtc,
             DaysLeft: evaluation.DaysLeft,
-            Expiring: !evaluation.CanSell || evaluation.DaysLeft is <= 7,
+            ShowWarning: !evaluation.CanSell || evaluation.DaysLeft is <= 7,
             Kind: license?.Kind.ToString() ?? (local.DemoStartUtc is not null ? "Demo" : null),
             Customer: license?.Customer ?? local.BusinessName,
             Modules: [.. ActiveModules(license, _switches).Select(m => m.ToString())],
             Terminals: new LicenseTerminalsDto(terminals.Windows, terminals.Android, terminals.Web, terminals.Ios),
             Sites: license?.Sites ?? 1,
-            DistributorName: license?.DistributorName,
+            Distributor: license?.DistributorName,
             InstallationId: local.InstallationId,
             Fingerprint: Fingerprint,
             LastSyncUtc: local.LastSyncUtc,
@@ -161,7 +161,7 @@ public sealed partial class LicenseService(
             Support: _support.Current is { } c
                 ? new SupportContactDto(c.Name, c.IsDistributor, c.ContactName, c.Phone, c.WhatsApp, c.Email, c.Website, c.Hours, c.LegalName, c.TaxId, c.Address, c.City)
                 : null,
-            AvailableModules: [.. EnabledModules(license).Select(m => m.ToString())]);
+            LicensedModules: [.. EnabledModules(license).Select(m => m.ToString())]);
     }
 
     /// <summary>Los puestos de una licencia; sin licencia, los fijos de la demostración.</summary>
@@ -202,6 +202,18 @@ public sealed partial class LicenseService(
             license, token, State.InstallationId, Fingerprint, manufacturer, distributor,
             brand.ProductName, version, brand.Light.Primary, issued));
     }
+
+    /// <summary>
+    /// Los módulos que la licencia otorga (el núcleo siempre); sin licencia, la demostración local
+    /// los deja probar todos. Un nombre que este servidor no conoce se ignora.
+    /// </summary>
+    public static IReadOnlyCollection<ModuleKind> EnabledModules(LicensePayload? payload) =>
+        payload is null
+            ? Enum.GetValues<ModuleKind>()
+            : [.. payload.Modules
+                .Select(name => Enum.TryParse<ModuleKind>(name, ignoreCase: true, out var module) ? module : ModuleKind.Core)
+                .Append(ModuleKind.Core)
+                .Distinct()];
 
     /// <summary>Los módulos que la licencia otorga, sin los que la instalación tiene apagados.</summary>
     public static IReadOnlyCollection<ModuleKind> ActiveModules(LicensePayload? payload, ModuleSwitches switches) =>
