@@ -15,7 +15,7 @@ public sealed partial class CommercialService
 {
     /// <summary>Hoy en la hora y zona del negocio: la fecha de hoy depende de dónde esté implantado el
     /// cliente (Madrid, Lima, Bogotá…), no de la hora del servidor.</summary>
-    private DateOnly Today(BusinessProfile business) => DateOnly.FromDateTime(dtg.ToLocal(dtg.UtcNow, business.TimeZoneId));
+    private DateOnly Today(BusinessProfile business) => DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, business.TimeZoneId));
 
     private static QuoteDto ToDto(Quote q, DateOnly today) => new(
         q.Id, q.Kind, q.Number, q.CreatedUtc, q.CustomerId, q.CustomerName, q.CustomerDocument, q.ValidUntil,
@@ -25,7 +25,7 @@ public sealed partial class CommercialService
     private async Task<LayawayDto> ToDtoAsync(Layaway l, CancellationToken ct)
     {
         // Receipts belong to a layaway when their TargetId is the layaway's id.
-        var receipts = await ReceiptsAsync(dtb.Query<CashReceipt>().Where(r => r.TargetId == l.Id), ct);
+        var receipts = await ReceiptsAsync(data.Query<CashReceipt>().Where(r => r.TargetId == l.Id), ct);
         return ToDto(l, receipts);
     }
 
@@ -39,10 +39,10 @@ public sealed partial class CommercialService
 
     private async Task<List<GiftCardDto>> GiftDtosAsync(IReadOnlyList<GiftCard> cards, CancellationToken ct)
     {
-        var series = (await dtb.Query<GiftSeries>().ToListAsync(ct)).ToDictionary(s => s.Id, s => s.Name);
+        var series = (await data.Query<GiftSeries>().ToListAsync(ct)).ToDictionary(s => s.Id, s => s.Name);
         // A set of distinct customer ids lets a single query fetch all owner names.
         var customers = cards.Where(c => c.CustomerId.HasValue).Select(c => c.CustomerId!.Value).ToHashSet();
-        var names = (await dtb.Query<Customer>().Where(c => customers.Contains(c.Id))
+        var names = (await data.Query<Customer>().Where(c => customers.Contains(c.Id))
             .Select(c => new { c.Id, c.Name })
             .ToListAsync(ct)).ToDictionary(c => c.Id, c => c.Name);
         // An unknown series gives an empty name, and an unknown or absent customer gives a null
@@ -59,7 +59,7 @@ public sealed partial class CommercialService
     public async Task<Guid> SaveQuoteAsync(Actor actor, SaveQuoteRequest r, CancellationToken ct)
     {
         actor.Require(QuotePermission(r.Type));
-        var draft = await dtk.RequireDraftAsync(actor, r.DraftId, ct);
+        var draft = await pos.RequireDraftAsync(actor, r.DraftId, ct);
         // These checks run before a number is requested from the series.
         if (draft.Lines.Count == 0)
         {
@@ -70,38 +70,19 @@ public sealed partial class CommercialService
         {
             throw AppException.Conflict("quote.customer_required", "Para un pedido asigne el cliente (F3).");
         }
-        var register = await dti.RegisterAsync(draft.RegisterId, ct);
-        var number = await dte.NextAsync(r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
-        var business = await dti.BusinessAsync(ct);
-        var quote = new Quote(r.Type, number, dtg.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
+        var register = await reference.RegisterAsync(draft.RegisterId, ct);
+        var number = await numbers.NextAsync(r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
+        var business = await reference.BusinessAsync(ct);
+        var quote = new Quote(r.Type, number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
             r.ValidUntil ?? (r.Type == QuoteType.Quote ? (DateOnly?)Today(business).AddDays(15) : null),
             r.Notes, actor.UserId, actor.DisplayName, register.BranchId);
         // Line snapshots take the draft's total discount so it can be shared across the lines.
         quote.SetLines(await SnapshotLinesAsync(draft, quote.Id, ct), draft.TotalDiscount);
-        dtb.Add(quote);
+        data.Add(quote);
         // The draft is removed by the same save that adds the quote.
-        dtb.Remove(draft);
-        await dtc.SaveChangesAsync(ct);
+        data.Remove(draft);
+        await uow.SaveChangesAsync(ct);
         return quote.Id;
     }
 
-    public async Task<LayawaySummaryDto> GetApartadosSummaryAsync(Actor actor, CancellationToken ct)
-    {
-        actor.Require(CommercialPermissions.ProfileView);
-        // Only the actor's active branch is counted; grouping by PaymentCreditId presence splits
-        // active layaways into pending and settled.
-        var rows = await dtb.Query<Layaway>().Where(x => x.BranchId == actor.ActiveBranchId)
-            .GroupBy(x => new { x.Status, Settled = x.PaymentCreditId != null })
-            .Select(g => new { g.Key.Status, g.Key.Settled, Count = g.Count() }).ToListAsync(ct);
-
-        // Suma de las filas agrupadas cuyo estado cumple la condición.
-        int LayawayCount(Func<LayawayStatus, bool, bool> match) =>
-            rows.Where(r => match(r.Status, r.Settled)).Sum(r => r.Count);
-
-        return new LayawaySummaryDto(
-            LayawayCount((s, paid) => s == LayawayStatus.Active && !paid),
-            LayawayCount((s, paid) => s == LayawayStatus.Active && paid),
-            LayawayCount((s, _) => s == LayawayStatus.Delivered),
-            LayawayCount((s, _) => s == LayawayStatus.Cancelled));
-    }
 }

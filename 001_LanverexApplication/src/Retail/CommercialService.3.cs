@@ -26,14 +26,14 @@ public sealed partial class CommercialService
         if (r.Type == QuoteType.Order && customer.IsFinalConsumer)
             throw AppException.Conflict("quote.customer_required", "Para un pedido elija el cliente.");
 
-        var now = dtg.UtcNow;
+        var now = clock.UtcNow;
         var draft = new SaleDraft(Guid.Empty, Guid.Empty, actor.UserId, customer.Id, now);
         var priceListId = await dtj.EffectivePriceListAsync(customer.Id, null, ct);
         draft.SetPriceList(priceListId, _ => 0m, now);
 
         foreach (var line in r.Lines)
         {
-            var product = await dtb.FirstOrDefaultAsync(dtb.Query<Lanverex.Domain.Catalog.Product>().Where(p => p.Id == line.ProductId), ct)
+            var product = await data.FirstOrDefaultAsync(data.Query<Lanverex.Domain.Catalog.Product>().Where(p => p.Id == line.ProductId), ct)
                 ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
             var suggested = await dtj.SalePriceAsync(product, null, priceListId, ct);
             // A manual price that differs from the suggested one needs a permission: raising it
@@ -51,10 +51,10 @@ public sealed partial class CommercialService
         if (r.TotalDiscountPercent > 0)
             draft.SetTotalDiscount(new Discount(DiscountKind.Percent, r.TotalDiscountPercent), null, now);
 
-        var branch = await dti.DefaultBranchAsync(ct);
-        var number = await dte.NextAsync(
+        var branch = await reference.DefaultBranchAsync(ct);
+        var number = await numbers.NextAsync(
             r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
-        var business = await dti.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         // An explicit date wins. A quote defaults to 15 days after the business's today, and an
         // order without a date has no expiry.
         var validUntil = r.ValidUntil
@@ -63,13 +63,13 @@ public sealed partial class CommercialService
             validUntil, r.Notes, actor.UserId, actor.DisplayName, branch.Id);
         quote.SetLines(await SnapshotLinesAsync(draft, quote.Id, ct), draft.TotalDiscount);
 
-        dtb.Add(quote);
+        data.Add(quote);
         // A held document that is not found is ignored. One that is found is removed in the same
         // save as the new quote.
-        if (r.HeldId is { } heldId && await dtb.FirstOrDefaultAsync(
-                dtb.Query<HeldDocument>().Where(h => h.Id == heldId), ct) is { } held)
-            dtb.Remove(held);
-        await dtc.SaveChangesAsync(ct);
+        if (r.HeldId is { } heldId && await data.FirstOrDefaultAsync(
+                data.Query<HeldDocument>().Where(h => h.Id == heldId), ct) is { } held)
+            data.Remove(held);
+        await uow.SaveChangesAsync(ct);
         return quote.Id;
     }
 
@@ -81,9 +81,9 @@ public sealed partial class CommercialService
     public async Task<PageResult<QuoteDto>> ListQuotesAsync(
         QuoteType t, bool includeClosed, string? search, int page, int pageSize, CancellationToken ct)
     {
-        var business = await dti.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
 
-        var query = dtb.Query<Quote>().Where(q => q.Type == t);
+        var query = data.Query<Quote>().Where(q => q.Type == t);
         if (!includeClosed)
             query = query.Where(q => q.Status == QuoteStatus.Open);
         search = TextSearch.Prepare(search);
@@ -93,7 +93,7 @@ public sealed partial class CommercialService
                 || (q.CustomerDocument != null && q.CustomerDocument.Contains(search))
                 || (q.CustomerPhone != null && q.CustomerPhone.Contains(search)));
 
-        var rows = await dtb.ToListAsync(query.OrderByDescending(q => q.IssuedOn).ThenByDescending(q => q.Consecutive), ct);
+        var rows = await data.ToListAsync(query.OrderByDescending(q => q.IssuedOn).ThenByDescending(q => q.Consecutive), ct);
         // State comes from aging against the business's today, so an open row past its validity
         // date shows as expired.
         var state = rows.Select(x => ToDto(x, Today(business))).ToList();
@@ -110,17 +110,17 @@ public sealed partial class CommercialService
     public async Task<PageResult<QuoteDto>> ListByDateAsync(
         QuoteType type, DateTime from, DateTime to, int page, int pageSize, CancellationToken ct)
     {
-        var business = await dti.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
 
         // From is inclusive and to is exclusive, both read in the business's time zone.
         var fu = OpDay.ToUtcInstant(from, business.TimeZone);
         var tu = OpDay.ToUtcInstant(to, business.TimeZone);
-        var query = dtb.Query<Quote>()
+        var query = data.Query<Quote>()
             .Where(q => q.Type == type && q.IssuedAtUtc >= fu && q.IssuedAtUtc < tu);
 
-        var total = await dtb.CountAsync(query, ct);
+        var total = await data.CountAsync(query, ct);
         var today = Today(business);
-        var rows = await dtb.ToListAsync(
+        var rows = await data.ToListAsync(
             query.OrderByDescending(q => q.IssuedAtUtc).ThenByDescending(q => q.Consecutive)
                 .Skip(page * pageSize).Take(pageSize), ct);
         return new PageResult<QuoteDto>(rows.Select(x => ToDto(x, today)).ToList(), total);

@@ -53,7 +53,7 @@ public sealed partial class CommercialService
         context.Add(apartado);
         context.Remove(draft);
         if (r.FirstPayment is { } first)
-            await ReceiveAsync(actor, first, ReceiptPurpose.Layaway, customerId, apartado.Id, codigo, ct, apartado.AddPayment);
+            await ReceiveAsync(actor, first, ReceiptPurpose.LayawayPayment, customerId, apartado.Id, codigo, ct, apartado.AddPayment);
         await unitOfWork.SaveChangesAsync(ct);
         return apartado.Id;
     }
@@ -83,7 +83,7 @@ public sealed partial class CommercialService
     public async Task AbonarApartadoAsync(Actor actor, Guid id, ReceivePaymentRequest r, CancellationToken ct = default)
     {
         var apartado = await LockLayawayAsync(id, ct);
-        await ReceiveAsync(actor, r, ReceiptPurpose.Layaway, apartado.CustomerId, apartado.Id, apartado.Number, ct, apartado.AddPayment);
+        await ReceiveAsync(actor, r, ReceiptPurpose.LayawayPayment, apartado.CustomerId, apartado.Id, apartado.Number, ct, apartado.AddPayment);
         await unitOfWork.SaveChangesAsync(ct);
     }
 

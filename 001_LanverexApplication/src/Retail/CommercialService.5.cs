@@ -19,7 +19,7 @@ public sealed partial class CommercialService
             throw AppException.Validation("receipt.amount", "El pago debe ser mayor que cero.");
 
         var mid = r.PaymentMethodConfigId;
-        var methods = await dtb.ToListAsync(dtb.Query<PaymentMethodConfig>(), ct);
+        var methods = await data.ToListAsync(data.Query<PaymentMethodConfig>(), ct);
         // Prefer the exact configured method; otherwise fall back to the first configuration of
         // the same kind, and fail only if neither exists.
         var m = methods.FirstOrDefault(x => x.Id == mid)
@@ -29,14 +29,14 @@ public sealed partial class CommercialService
         // The number is the method's prefix followed by a counter keyed "RCB-" plus that prefix,
         // so each prefix keeps its own sequence.
         var receipt = new CashReceipt(
-            $"{m.DocumentPrefix}{await dtb.NextDocumentNumberAsync($"RCB-{m.DocumentPrefix}", ct)}",
+            $"{m.DocumentPrefix}{await data.NextDocumentNumberAsync($"RCB-{m.DocumentPrefix}", ct)}",
             purpose, (PaymentMethod)m.Kind, r.Amount, m.Name,
-            actor.UserId, actor.TerminalId, actor.LocationId, dtg.UtcNow,
+            actor.UserId, actor.TerminalId, actor.LocationId, clock.UtcNow,
             targetId: targetId, customerId: customerId, reference: reference,
             giftCardId: giftCardId);
         // The receipt is only staged here. The caller must save it, so a gift card and its receipt
         // are committed in one SaveChanges.
-        dtb.Add(receipt);
+        data.Add(receipt);
         return receipt;
     }
 
@@ -46,7 +46,7 @@ public sealed partial class CommercialService
         CancellationToken ct, CashReceiptStatus? status = null)
     {
         var offset = await OperationsService.PropertyOffsetAsync(dtb, locationId, ct);
-        var query = dtb.Query<CashReceipt>()
+        var query = data.Query<CashReceipt>()
             .Where(r => r.LocationId == locationId);
         if (status is not null) query = query.Where(r => r.Status == status);
         DateTime? fromUtc, toUtc;
@@ -57,7 +57,7 @@ public sealed partial class CommercialService
         var list = (await query.OrderBy(r => r.IssuedUtc).ToListAsync(ct)).ToList();
         var cids = list.Where(x => x.CustomerId is not null)
                        .Select(x => x.CustomerId!.Value).Distinct().ToList();
-        var customers = await dtb.LookupByIdsAsync<Domain.Crm.Customer, Guid>(
+        var customers = await data.LookupByIdsAsync<Domain.Crm.Customer, Guid>(
             cids, c => c.Id, ct);
         return list.Select(r =>
         {
@@ -80,12 +80,12 @@ public sealed partial class CommercialService
         var code = string.IsNullOrWhiteSpace(r.Code)
             ? await NewGiftCodeAsync(ct)
             : r.Code.Trim().ToUpperInvariant();
-        var exists = await dtb.AnyAsync(dtb.Query<GiftCard>().Where(g => g.Code == code), ct);
+        var exists = await data.AnyAsync(data.Query<GiftCard>().Where(g => g.Code == code), ct);
         if (exists) throw AppException.Conflict(
             "giftcard.code_taken", $"Ya existe una tarjeta con el código {code}.");
 
         var card = new GiftCard(
-            code, r.Type, r.Amount, r.ExpiresOn, r.CustomerId, dtg.UtcNow);
+            code, r.Type, r.Amount, r.ExpiresOn, r.CustomerId, clock.UtcNow);
         // Non-prepaid cards have no receipt, so their opening movement carries this fixed
         // reference.
         var receiptNumber = "BONO";
@@ -100,18 +100,18 @@ public sealed partial class CommercialService
                 "El pago debe ser igual al valor de la tarjeta.");
             // The receipt points to card.Id before the card is staged, which relies on the id
             // being set at construction.
-            var receipt = await ReceiveAsync(actor, payment, ReceiptPurpose.GiftCard,
+            var receipt = await ReceiveAsync(actor, payment, ReceiptPurpose.GiftCardSale,
                 r.CustomerId, card.Id, code, ct);
             receiptNumber = receipt.Number;
         }
 
-        dtb.Add(card);
-        dtb.Add(new GiftCardMovement(
-            card.Id, dtg.UtcNow, r.Amount, r.Amount, receiptNumber, actor.UserId));
-        dtf.Add(new AuditEntry(
-            dtg.UtcNow, "giftcards.issued", actor.UserId, null,
+        data.Add(card);
+        data.Add(new GiftCardMovement(
+            card.Id, clock.UtcNow, r.Amount, r.Amount, receiptNumber, actor.UserId));
+        audit.Add(new AuditEntry(
+            clock.UtcNow, "giftcards.issued", actor.UserId, null,
             actor.Terminal, $"{code} por {r.Amount:N0}"));
-        await dtc.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         return card.Id;
     }
 
@@ -119,16 +119,16 @@ public sealed partial class CommercialService
     public async Task<IReadOnlyList<GiftCardDto>> ListGiftCardsAsync(
         Guid locationId, CancellationToken ct, GiftCardKind? kind = null)
     {
-        var list = await dtb.Query<GiftCard>().OrderByDescending(g => g.IssuedUtc)
+        var list = await data.Query<GiftCard>().OrderByDescending(g => g.IssuedUtc)
                             .ToListAsync(ct);
         if (kind is not null) list = list.Where(g => g.Kind == kind).ToList();
         var cids = list.Where(x => x.CustomerId is not null)
                        .Select(x => x.CustomerId!.Value).Distinct().ToList();
-        var customers = await dtb.LookupByIdsAsync<Domain.Crm.Customer, Guid>(
+        var customers = await data.LookupByIdsAsync<Domain.Crm.Customer, Guid>(
             cids, c => c.Id, ct);
         // The expiry flag compares against the location's business date, not the UTC date. A card
         // expiring on that date is still not expired.
-        var today = dtg.StateOf(locationId).BusinessDate;
+        var today = clock.StateOf(locationId).BusinessDate;
         return list.Select(c =>
         {
             return new GiftCardDto(
@@ -148,7 +148,7 @@ public sealed partial class CommercialService
         // the check.
         actor.Require(QuotePermission(q.Kind));
         q.Cancel();
-        await dtc.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         return await GetQuoteAsync(id, ct);
     }
 }

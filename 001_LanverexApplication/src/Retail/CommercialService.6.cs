@@ -36,7 +36,7 @@ public sealed partial class CommercialService
         // afterwards: debit 100 then credit 40 gives rows 60, 100 and a balance of 60.
         var rows = entries.Select(e => { running += e.Debit - e.Credit; return Entry(e, running); })
             .Reverse().ToList();
-        var today = Today(await _settings.BusinessAsync(ct));
+        var today = Today(await reference.BusinessAsync(ct));
         // Age needs the final running balance, so it must stay after rows is materialized.
         var (age0, age30, age60, age90, ageWa) = Age(entries, running, today);
         return new CustomerAccountDto(customer.Id, customer.Name, customer.DocumentNumber, customer.CreditLimit,

@@ -34,8 +34,8 @@ public sealed partial class CommercialService
         // Charges and adjustments add to the balance and every other kind subtracts. Zero and
         // credit balances are filtered out in the query. LastPayment is null when the customer has
         // no payment rows.
-        var balances = await _store.ListAsync(
-            _store.Query<AccountEntry>()
+        var balances = await data.ListAsync(
+            data.Query<AccountEntry>()
                 .GroupBy(e => e.CustomerId)
                 .Select(g => new
                 {
@@ -48,20 +48,20 @@ public sealed partial class CommercialService
                 .Where(x => x.Balance > 0m),
             ct);
 
-        var today = Today(await _settings.BusinessAsync(ct));
+        var today = Today(await reference.BusinessAsync(ct));
         var ids = balances.Select(x => x.CustomerId).ToList();
 
         // Only charges are aged, so adjustments raise the balance but fall in no band. Indexing
         // the lookup for a customer with no charges yields an empty sequence rather than throwing.
-        var charges = (await _store.ListAsync(
-                _store.Query<AccountEntry>()
+        var charges = (await data.ListAsync(
+                data.Query<AccountEntry>()
                     .Where(e => ids.Contains(e.CustomerId) && e.Kind == AccountEntryKind.Charge)
                     .Select(e => new { e.CustomerId, e.OccurredUtc, e.Amount, e.DueOn }),
                 ct))
             .ToLookup(x => x.CustomerId, x => (x.OccurredUtc, x.Amount, x.DueOn));
 
-        var customers = (await _store.ListAsync(
-                _store.Query<Customer>().Where(c => ids.Contains(c.Id)),
+        var customers = (await data.ListAsync(
+                data.Query<Customer>().Where(c => ids.Contains(c.Id)),
                 ct))
             .ToDictionary(c => c.Id);
 

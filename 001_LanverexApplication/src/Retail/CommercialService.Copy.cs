@@ -372,7 +372,7 @@ public sealed partial class CommercialService(
             if (balance <= 0) throw AppException.Conflict("account.no_debt", $"{customer.Name} no tiene saldo pendiente.");
             if (r.Amount > balance) throw new AppException(AppErrorKind.Validation, "account.overpaid",
                 $"El abono supera la deuda ({balance:N0}).");
-            var receipt = await ReceiveAsync(actor, r, ReceiptPurpose.OnAccount, customer.Id, customer.Id, null, ct);
+            var receipt = await ReceiveAsync(actor, r, ReceiptPurpose.CreditPayment, customer.Id, customer.Id, null, ct);
             data.Add(new AccountEntry(customer.Id, clock.UtcNow, AccountEntryKind.Payment, r.Amount, receipt.Number, receipt.Id, null, actor.UserId));
             await uow.SaveChangesAsync(ct);
             return receipt.Id;

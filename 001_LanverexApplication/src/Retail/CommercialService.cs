@@ -8,7 +8,7 @@ using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 using System.Security.Cryptography;
-using static Lanverex.Application.Retail.CommercialMapper;
+
 
 namespace Lanverex.Application.Retail;
 
@@ -30,7 +30,7 @@ public sealed partial class CommercialService
         ReceivePaymentRequest r, CancellationToken ct = default)
     {
         actor.Require("sales.credit");
-        return await dtd.RunAsync(async () =>
+        return await tx.RunAsync(async () =>
         {
             var customer = await RequireCustomerAsync(customerId, ct);
             // This check runs before a series number is drawn, so a rejected request never reaches
@@ -40,8 +40,8 @@ public sealed partial class CommercialService
                     "El anticipo debe quedar a nombre de un cliente, no de consumidor final.");
             // The same series number goes on the receipt (as its target number) and on the
             // advance.
-            var number = await dte.NextAsync(SeriesKind.CashReceipt, ct);
-            var receipt = await ReceiveAsync(actor, r, ReceiptPurpose.Advance, customer.Id,
+            var number = await numbers.NextAsync(SeriesKind.CashReceipt, ct);
+            var receipt = await ReceiveAsync(actor, r, ReceiptPurpose.CustomerAdvance, customer.Id,
                 targetId: null, number, ct);
             // The advance is built after the receipt so it can copy the receipt's id, cash
             // session, method and issue time.
@@ -49,39 +49,12 @@ public sealed partial class CommercialService
                 customer.DocumentNumber, receipt.IssuedUtc, r.Amount, receipt.Method,
                 receipt.MethodName, receipt.Reference, r.Note, receipt.CashSessionId,
                 receipt.Id, actor.UserId, actor.DisplayName);
-            dtb.Add(advance);
-            dtf.Add(new AuditEntry(dtg.UtcNow, "advances.received", actor.UserId,
+            data.Add(advance);
+            audit.Add(new AuditEntry(clock.UtcNow, "advances.received", actor.UserId,
                 Terminal: actor.Terminal, Details: $"{number} de {customer.Name}: {r.Amount:N0} {receipt.MethodName}"));
-            await dtc.SaveChangesAsync(ct);
+            await uow.SaveChangesAsync(ct);
             return advance.Id;
         }, ct);
-    }
-
-    // ======================================================================= Cartera
-    public async Task<IReadOnlyList<ReceivableRowDto>> GetReceivablesAsync(CancellationToken ct = default)
-    {
-        // At most 2000 customers are listed. Customers without a positive balance still get a row,
-        // with no entries loaded for them.
-        var customers = await dtb.ListAsync(dtb.Query<Customer>().Take(2000), ct);
-        var debtorIds = customers.Where(c => c.Balance > 0).Select(c => c.Id).ToList();
-        // Sin un solo saldo positivo, la carga de los asientos es inútil
-        // (no queda cliente al que repartir desglose ni antigüedad).
-        var entries = debtorIds.Count == 0
-            ? new Dictionary<Guid, List<AccountEntry>>()
-            : await EntriesFor(dtb.Query<AccountEntry>()
-                .Where(e => e.CustomerId != null && debtorIds.Contains(e.CustomerId.Value)), ct);
-        var today = DateOnly.FromDateTime(dtg.UtcNow);
-        return customers.Select(c =>
-        {
-            entries.TryGetValue(c.Id, out var list);
-            list ??= [];
-            var aged = Age(list, c.Balance, today);
-            var (overLimit, available) = CreditMapper.CreditOf(c);
-            return new ReceivableRowDto(c.Id, c.Name, c.DocumentNumber, c.Phone, c.Balance,
-                aged.Current, aged.Days30, aged.Days60, aged.Days90Plus,
-                list.Count(e => e.Kind == AccountEntryKind.Charge && e.DueOn != null), c.CreditLimit,
-                c.UnlimitedCredit, overLimit, available);
-        }).ToList();
     }
 
     /// <summary>
@@ -106,7 +79,7 @@ public sealed partial class CommercialService
 
         // A null price list skips the existence check.
         if (r.PriceListId is { } listId
-            && !await dtb.AnyAsync(dtb.Query<PriceList>().Where(x => x.Id == listId), ct))
+            && !await data.AnyAsync(data.Query<PriceList>().Where(x => x.Id == listId), ct))
             throw AppException.NotFound("pricelist.not_found", "Lista de precios no encontrada.");
 
         // The limit is captured before and after the change so the audit mentions the previous
@@ -115,10 +88,10 @@ public sealed partial class CommercialService
         customer.SetCommercialTerms(r.PriceListId, r.CreditLimit, r.UnlimitedCredit);
         var after = Limit(customer.CreditLimit, customer.UnlimitedCredit);
 
-        dtf.Add(new AuditEntry(dtg.UtcNow, "customers.terms", actor.UserId, Terminal: actor.Terminal,
+        audit.Add(new AuditEntry(clock.UtcNow, "customers.terms", actor.UserId, Terminal: actor.Terminal,
             Details: $"{customer.DocumentNumber}: cupo {after}" +
                      (before != after ? $" (antes {before})" : "")));
-        await dtc.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
     }
 
     /// <summary>Reparto de un saldo por antigüedad.</summary>
@@ -177,24 +150,24 @@ public sealed partial class CommercialService
         // The number is normalised to trimmed upper case, so it matches only receipt numbers
         // stored that way.
         var n = number.Trim().ToUpperInvariant();
-        return (await ReceiptsAsync(dtb.Query<CashReceipt>().Where(r => r.Number == n), ct)).FirstOrDefault()
+        return (await ReceiptsAsync(data.Query<CashReceipt>().Where(r => r.Number == n), ct)).FirstOrDefault()
             ?? throw AppException.NotFound("receipt.not_found", $"No existe el recibo {n}.");
     }
 
     // ======================================================================= Gift cards
     public async Task<IReadOnlyList<GiftCardDto>> GetGiftCardsAsync(string? search, CancellationToken ct = default)
     {
-        var query = dtb.Query<GiftCard>().AsQueryable();
+        var query = data.Query<GiftCard>().AsQueryable();
         if (!string.IsNullOrWhiteSpace(search))
             query = query.Where(g => g.Code.Contains(search.Trim().ToUpper()));
-        var list = await dtb.ListAsync(query.OrderByDescending(g => g.IssuedUtc).Take(300), ct);
+        var list = await data.ListAsync(query.OrderByDescending(g => g.IssuedUtc).Take(300), ct);
         return await GiftDtosAsync(list, ct);
     }
 
     public async Task<GiftCardDto> GetGiftCardAsync(string code, CancellationToken ct = default)
     {
         var c = code.Trim().ToUpperInvariant();
-        var card = await dtb.FirstOrDefaultAsync(dtb.Query<GiftCard>().Where(g => g.Code == c), ct)
+        var card = await data.FirstOrDefaultAsync(data.Query<GiftCard>().Where(g => g.Code == c), ct)
             ?? throw AppException.NotFound("giftcard.not_found", $"No existe la tarjeta o bono «{c}».");
         return (await GiftDtosAsync([card], ct))[0];
     }
@@ -204,34 +177,34 @@ public sealed partial class CommercialService
         CancellationToken ct = default)
     {
         actor.Require(Permissions.GiftCardsManage);
-        return await dtd.RunAsync(async () =>
+        return await tx.RunAsync(async () =>
         {
             if (r.NominalValue is not null && r.NominalValue <= 0)
                 throw AppException.Invalid("giftcard.value", "La tarjeta tiene que tener un valor nominal mayor que cero.");
-            var number = await dte.NextAsync(SeriesKind.CashReceipt, ct);
+            var number = await numbers.NextAsync(SeriesKind.CashReceipt, ct);
             // Codes typed by the user are trimmed and upper-cased, so lookups by code, which
             // normalise the same way, can find them.
             var code = r.Code is { Length: > 0 } c ? c.Trim().ToUpperInvariant() : await NewGiftCodeAsync(ct);
             // This check also covers user-supplied codes; generated ones were already checked
             // inside NewGiftCodeAsync.
-            if (await dtb.AnyAsync(dtb.Query<GiftCard>().Where(g => g.Code == code), ct))
+            if (await data.AnyAsync(data.Query<GiftCard>().Where(g => g.Code == code), ct))
                 throw AppException.Conflict("giftcard.code_taken", $"Ya existe una tarjeta con el código {code}.");
 
             // The receipt is created before the card exists, so it starts without a target and is
             // attached to the card id below.
-            var receipt = await ReceiveAsync(actor, r.Payment, ReceiptPurpose.GiftCard, null, targetId: null,
+            var receipt = await ReceiveAsync(actor, r.Payment, ReceiptPurpose.GiftCardSale, null, targetId: null,
                 targetNumber: code, ct);
             // The card's value is the amount actually received on the receipt. NominalValue is
             // only validated, and only when given.
             var card = new GiftCard(code, receipt.Amount, receipt.IssuedUtc, r.BuyerName, r.BuyerPhone,
                 number, receipt.Id, actor.UserId, actor.DisplayName);
-            dtb.Add(card);
+            data.Add(card);
             // The issuing movement records amount and resulting balance as the same figure.
-            dtb.Add(new GiftCardMovement(card.Id, receipt.IssuedUtc, receipt.Amount, receipt.Amount, "EMISIÓN", actor.UserId));
+            data.Add(new GiftCardMovement(card.Id, receipt.IssuedUtc, receipt.Amount, receipt.Amount, "EMISIÓN", actor.UserId));
             receipt.AttachTarget(card.Id);
-            dtf.Add(new AuditEntry(dtg.UtcNow, Audit.GiftCardIssued, actor.UserId, Terminal: actor.Terminal,
+            audit.Add(new AuditEntry(clock.UtcNow, Audit.GiftCardIssued, actor.UserId, Terminal: actor.Terminal,
                 Details: $"{card.Code} por {card.NominalValue:N0}"));
-            await dtc.SaveChangesAsync(ct);
+            await uow.SaveChangesAsync(ct);
             return (await GiftDtosAsync([card], ct))[0];
         }, ct);
     }
@@ -240,19 +213,19 @@ public sealed partial class CommercialService
     public async Task<GiftCardDto> DeactivateGiftCardAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         actor.Require("giftcards.manage");
-        var card = await dtb.FirstOrDefaultAsync(dtb.Query<GiftCard>().Where(g => g.Id == id), ct)
+        var card = await data.FirstOrDefaultAsync(data.Query<GiftCard>().Where(g => g.Id == id), ct)
             ?? throw AppException.NotFound("giftcard.not_found", "Tarjeta no encontrada.");
         // Domain rule violations on deactivation are reported as conflicts, keeping the domain's
         // code and message.
-        try { card.Deactivate(dtg.UtcNow); }
+        try { card.Deactivate(clock.UtcNow); }
         catch (DomainException x) { throw AppException.Conflict(x.Code, x.Message); }
         // A movement is written only when there was money left. It records the forfeited amount as
         // a negative amount with a resulting balance of zero.
         if (card.ForfeitedAmount > 0)
-            dtb.Add(new GiftCardMovement(card.Id, dtg.UtcNow, -card.ForfeitedAmount, 0, "BAJA", actor.UserId));
-        dtf.Add(new AuditEntry(dtg.UtcNow, "giftcards.deactivated", actor.UserId, Terminal: actor.Terminal,
+            data.Add(new GiftCardMovement(card.Id, clock.UtcNow, -card.ForfeitedAmount, 0, "BAJA", actor.UserId));
+        audit.Add(new AuditEntry(clock.UtcNow, "giftcards.deactivated", actor.UserId, Terminal: actor.Terminal,
             Details: $"{card.Code} con saldo {card.ForfeitedAmount:N0}"));
-        await dtc.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         return (await GiftDtosAsync([card], ct))[0];
     }
 
@@ -279,14 +252,14 @@ public sealed partial class CommercialService
     public async Task<IReadOnlyList<ReceiptDto>> ReceiptsAsync(IQueryable<CashReceipt> query,
         CancellationToken ct)
     {
-        var receipts = await dtb.ListAsync(query.OrderBy(r => r.IssuedUtc), ct);
+        var receipts = await data.ListAsync(query.OrderBy(r => r.IssuedUtc), ct);
         return await ToReceiptDtos(receipts, ct);
     }
 
     private async Task<Dictionary<Guid, List<ReceiptDto>>> ReceiptsByTargetAsync(IQueryable<CashReceipt> query,
         CancellationToken ct)
     {
-        var receipts = await dtb.ListAsync(query.OrderBy(r => r.IssuedUtc), ct);
+        var receipts = await data.ListAsync(query.OrderBy(r => r.IssuedUtc), ct);
         var dtos = await ToReceiptDtos(receipts, ct);
         // This pairs each receipt with the DTO at the same index, which relies on ToReceiptDtos
         // keeping the order and count of its input. Receipts without a target are dropped.
@@ -303,7 +276,7 @@ public sealed partial class CommercialService
         // An empty list skips the portions query. A receipt with no portions reaches ToDto with
         // null.
         var portions = receipts.Count == 0 ? []
-            : await dtb.ListAsync(dtb.Query<ReceiptPortion>()
+            : await data.ListAsync(data.Query<ReceiptPortion>()
                 .Where(p => receipts.Select(r => r.Id).Contains(p.ReceiptId)), ct);
         var byReceipt = portions.GroupBy(p => p.ReceiptId).ToDictionary(g => g.Key, g => g.ToList());
         return receipts.Select(r => ToDto(r, byReceipt.GetValueOrDefault(r.Id))).ToList();
@@ -314,8 +287,8 @@ public sealed partial class CommercialService
     {
         ReceiptPurpose.AccountPayment => "Abono a cartera",
         ReceiptPurpose.LayawayPayment => "Abono a apartado",
-        ReceiptPurpose.GiftCard => "Venta de tarjeta regalo",
-        ReceiptPurpose.Advance => "Anticipo de cliente",
+        ReceiptPurpose.GiftCardSale => "Venta de tarjeta regalo",
+        ReceiptPurpose.CustomerAdvance => "Anticipo de cliente",
         _ => "Recibo",
     };
 
@@ -323,8 +296,8 @@ public sealed partial class CommercialService
     private async Task<List<DocumentLine>> SnapshotLinesAsync(SaleDraft draft, Guid documentId,
         CancellationToken ct)
     {
-        var calc = await dtk.CalculateAsync(draft, ct);
-        var (lines, products, taxes) = await dtk.LoadLinesAsync(draft, ct);
+        var calc = await pos.CalculateAsync(draft, ct);
+        var (lines, products, taxes) = await pos.LoadLinesAsync(draft, ct);
         // Index i pairs each loaded line with calc.Lines[i], so both calls must return lines in
         // the same order. Line numbers start at 1.
         return lines.Select((l, i) =>
@@ -345,13 +318,13 @@ public sealed partial class CommercialService
         // Iterating by LineNo keeps the new sale in the document's line order.
         foreach (var line in lines.OrderBy(l => l.LineNo))
         {
-            var product = await dtb.FirstOrDefaultAsync(dtb.Query<Product>().Where(p => p.Id == line.ProductId), ct)
+            var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == line.ProductId), ct)
                 ?? throw AppException.NotFound("product.not_found", $"{line.ProductName} ya no existe.");
-            var tax = await dtb.FirstOrDefaultAsync(dtb.Query<TaxRate>().Where(t => t.Id == product.TaxRateId), ct)
+            var tax = await data.FirstOrDefaultAsync(data.Query<TaxRate>().Where(t => t.Id == product.TaxRateId), ct)
                 ?? throw new InvalidOperationException();
             // These are the serials that serialOwnerId holds for this product. They are joined
             // with commas, and the value is null when there are none.
-            var serials = await dtb.ListAsync(dtb.Query<SerialItem>()
+            var serials = await data.ListAsync(data.Query<SerialItem>()
                 .Where(s => s.ProductId == product.Id && s.SaleId == serialOwnerId)
                 .Select(s => s.Serial), ct);
             sale.AddLine(product, tax, line.Quantity, line.UnitPrice, line.Calc, Unit: line.Unit,
@@ -364,20 +337,20 @@ public sealed partial class CommercialService
     /// Only an open session on this register qualifies, so money cannot be received without one.
     /// </summary>
     private async Task<CashSession> OpenSessionAsync(Guid registerId, CancellationToken ct) =>
-        await dtb.FirstOrDefaultAsync(dtb.Query<CashSession>()
+        await data.FirstOrDefaultAsync(data.Query<CashSession>()
             .Where(s => s.RegisterId == registerId && s.Status == SessionStatus.Open), ct)
         ?? throw AppException.Conflict("cash.no_session", "La caja no tiene un turno abierto. Ábrala para recibir dinero.");
 
     private async Task<Customer> RequireCustomerAsync(Guid id, CancellationToken ct) =>
-        await dtb.FirstOrDefaultAsync(dtb.Query<Customer>().Where(c => c.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<Customer>().Where(c => c.Id == id), ct)
         ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
 
     private async Task<Quote> RequireQuoteAsync(Guid id, CancellationToken ct) =>
-        await dtb.FirstOrDefaultAsync(dtb.Query<Quote>().Where(q => q.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<Quote>().Where(q => q.Id == id), ct)
         ?? throw AppException.NotFound("quote.not_found", "Cotización o pedido no encontrado.");
 
     private async Task<Layaway> RequireLayawayAsync(Guid id, CancellationToken ct) =>
-        await dtb.FirstOrDefaultAsync(dtb.Query<Layaway>().Where(l => l.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<Layaway>().Where(l => l.Id == id), ct)
         ?? throw AppException.NotFound("layaway.not_found", "Apartado no encontrado.");
 
     /// <summary>Apartado tomado con bloqueo de fila: evita dos abonos leyendo el mismo pagado/total.</summary>
@@ -385,7 +358,7 @@ public sealed partial class CommercialService
     {
         // The lock is taken before the read, so the layaway is loaded only after this transaction
         // holds the row.
-        await dtb.LockIdAsync<Layaway>(id, ct);
+        await data.LockIdAsync<Layaway>(id, ct);
         return await RequireLayawayAsync(id, ct);
     }
 
@@ -399,7 +372,7 @@ public sealed partial class CommercialService
             // GetInt32 returns 0 to int.MaxValue - 1, at most ten digits. D10 left-pads with
             // zeros, so codes are always "TR" plus exactly 10 digits, for example TR0000004321.
             var code = "TR" + RandomNumberGenerator.GetInt32(0, int.MaxValue).ToString("D10");
-            if (!await dtb.AnyAsync(dtb.Query<GiftCard>().Where(g => g.Code == code), ct)) return code;
+            if (!await data.AnyAsync(data.Query<GiftCard>().Where(g => g.Code == code), ct)) return code;
         }
         throw new InvalidOperationException("No se pudo generar un código único.");
     }

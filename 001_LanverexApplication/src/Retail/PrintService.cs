@@ -485,7 +485,7 @@ public sealed class PrintService(
 
         // The layaway figures print only when the receipt targets a layaway that still exists.
         // Otherwise the block is skipped with no error.
-        if (receipt.Purpose == ReceiptPurpose.Layaway && receipt.TargetId is { } lid &&
+        if (receipt.Purpose == ReceiptPurpose.LayawayPayment && receipt.TargetId is { } lid &&
             await data.FirstOrDefaultAsync(data.Query<Layaway>().Where(l => l.Id == lid), ct) is { } layaway)
         {
             lines.Add(new PrintLine(PrintLineKind.KeyValue, "Total del apartado", Value: Money(layaway.Total)));
