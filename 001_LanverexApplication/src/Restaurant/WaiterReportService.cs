@@ -36,7 +36,7 @@ public sealed class WaiterReportService(
 
         // Ventas con mesero o de mesa: base de cuentas, ventas y propinas.
         var sales = await data.ListAsync(data.Query<Sale>()
-            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
+            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Sale
                         && (s.WaiterId != null || s.DiningOrderId != null))
             .Select(s => new SaleRow(s.Id, s.WaiterId, s.WaiterName, s.DiningOrderId, s.Total, s.Tip)), ct);
         var saleIds = sales.Select(s => s.Id).ToList();
@@ -51,7 +51,7 @@ public sealed class WaiterReportService(
 
         // Platos anulados: por la FECHA de la anulación (caen en el periodo en que se anuló).
         var voided = await data.ListAsync(data.Query<DiningOrderItem>()
-            .Where(i => i.Status == DiningOrderItemStatus.Voided
+            .Where(i => i.Status == OrderItemStatus.Voided
                         && i.VoidedUtc >= start && i.VoidedUtc < end), ct);
         // Only orders not already loaded through sales are fetched. They are merged into orders so
         // that voided items can be attributed to their order's waiter.
@@ -61,7 +61,7 @@ public sealed class WaiterReportService(
 
         // Mesas ABIERTAS por mesero (estado actual).
         var openOrders = await data.ListAsync(data.Query<DiningOrder>()
-            .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Billing)
+            .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested)
             .Select(o => o.WaiterId), ct);
         // Counts current open or billing orders regardless of the period. A null waiter becomes a
         // null key, which the row reports as 0.
@@ -170,7 +170,7 @@ public sealed class WaiterReportService(
         // A null waiterId selects table sales without a waiter. Only sales tied to a dining order
         // are included.
         var saleIds = await data.ListAsync(data.Query<Sale>()
-            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
+            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Sale
                 && s.DiningOrderId != null && s.WaiterId == waiterId)
             .Select(s => s.Id), ct);
         var paid = await data.ListAsync(data.Query<DiningOrderItem>()
@@ -201,7 +201,7 @@ public sealed class WaiterReportService(
         var (start, end) = await RangeAsync(from, to, ct);
 
         var sales = await data.ListAsync(data.Query<Sale>()
-            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
+            .Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Sale
                 && (s.WaiterId != null || s.Tip > decimal.Zero)), ct);
 
         var catalog = await CatalogAsync(ct);
@@ -250,7 +250,7 @@ public sealed class WaiterReportService(
         // With TotalFirst, the whole tip total less the kitchen cut is split by points. In any
         // other mode, only tips from sales without a waiter (less their kitchen cut) are split by
         // points. Example: 10,000 in tips at 10% under TotalFirst leaves a pool of 9,000.
-        var poolBase = split != TipSplitMode.TotalFirst
+        var poolBase = split != TipSplitMode.Pool
             ? unassigned - Round(unassigned * kitchenRate)
             : tipsTotal - kitchenTotal;
         var pointShares = Distribute(poolBase,
@@ -260,7 +260,7 @@ public sealed class WaiterReportService(
         // pointShares get 0.
         var shares = eligible.ToDictionary(g => g.WaiterId!.Value, g =>
             pointShares.GetValueOrDefault(g.WaiterId!.Value)
-            + (split == TipSplitMode.WaitersFirst ? g.Tips - Round(g.Tips * kitchenRate) : decimal.Zero));
+            + (split == TipSplitMode.PerWaiter ? g.Tips - Round(g.Tips * kitchenRate) : decimal.Zero));
 
         // El redondeo queda en cocina para que nada quede roto.
         kitchenTotal = tipsTotal - shares.Values.Sum();
@@ -301,7 +301,7 @@ public sealed class WaiterReportService(
 
         var tipsOther = groups.Sum(g => g.Other);
 
-        return new TipSettlementDto(from, to, split, business.KitchenTipPercent,
+        return new TipSettlementDto(from, to, (TipSplitKind)split, business.KitchenTipPercent,
             tipsTotal, tipsTotal - tipsOther, tipsOther, kitchenTotal, rows, rows.Sum(r => r.Paid),
             rows.Sum(r => r.Pending));
     }
@@ -324,7 +324,7 @@ public sealed class WaiterReportService(
                 "Cada mesero va una sola vez en el pago.");
 
         var concept = await data.FirstOrDefaultAsync(data.Query<CashConcept>()
-            .Where(c => c.IsActive && c.DeletedUtc == null && c.Flow == Lanverex.Domain.Cash.CashFlow.Out && c.Account == TipsAccount)
+            .Where(c => c.IsActive && c.DeletedUtc == null && c.Flow == Lanverex.Domain.Cash.CashMovementType.Out && c.Account == TipsAccount)
             .OrderBy(c => c.SortOrder), ct)
             ?? throw AppException.Conflict("tips.concept",
             $"Falta el concepto de salida «Pago de propinas al personal» con la cuenta {TipsAccount}. " +

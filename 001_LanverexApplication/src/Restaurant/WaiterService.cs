@@ -151,7 +151,7 @@ public sealed class WaiterService(
             : all.Where(w => w.WorksAt(branchId.Value)).ToList();
         // The actor's own waiter is preselected only if it works at this branch.
         var mine = visible.FirstOrDefault(w => w.UserId == actor.UserId);
-        return new PosWaitersDto(business.WaiterMode,
+        return new PosWaitersDto((WaiterModeKind)business.WaiterMode,
             visible.Select(Option).ToList(), mine?.Id);
     }
 
@@ -302,7 +302,7 @@ public sealed class WaiterService(
         {
             // Solo se mueven las cuentas abiertas.
             var query = data.Query<DiningOrder>()
-                .Where(o => o.Status == DiningOrderStatus.Sent || o.Status == DiningOrderStatus.Ready);
+                .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested);
             var ids = r.OrderIds;
             // When order ids are given, they alone pick the orders, and those orders need not
             // belong to FromWaiterId. FromWaiterId then only names the giver in the audit and
@@ -385,7 +385,7 @@ public sealed class WaiterService(
     {
         if (!actor.Has("waiters.manage")) actor.Require("settings.manage");
         var business = await BusinessAsync(ct);
-        return new WaiterSettingsDto(business.WaiterMode, business.TipSplit, business.KitchenTipPercent);
+        return new WaiterSettingsDto((WaiterModeKind)business.WaiterMode, (TipSplitKind)business.TipSplit, business.KitchenTipPercent);
     }
 
     /// <summary>
@@ -397,7 +397,7 @@ public sealed class WaiterService(
         actor.Require("settings.manage");
         var business = await data.FirstOrDefaultAsync(data.Query<BusinessProfile>(), ct)
             ?? throw AppException.NotFound("business.not_found", "El negocio no está configurado.");
-        business.SetWaiters(r.Mode, r.TipSplit, r.KitchenTipPercent);
+        business.SetWaiters((WaiterMode)r.Mode, (TipSplitMode)r.TipSplit, r.KitchenTipPercent);
         audit.Add(new AuditEntry(clock.UtcNow, SettingsChanged,
             actor.UserId, null, actor.Terminal,
             "mesero: " + (r.Mode switch
@@ -405,7 +405,7 @@ public sealed class WaiterService(
                 WaiterModeKind.Optional => "opcional",
                 WaiterModeKind.Required => "obligatorio",
                 _ => "no se pide"
-            }) + "; " + "propinas: " + (r.TipSplit == TipSplitKind.Pooled ? "pool por puntos" : "cada mesero lo suyo")
+            }) + "; " + "propinas: " + (r.TipSplit == TipSplitKind.Pool ? "pool por puntos" : "cada mesero lo suyo")
               + "; cocina " + r.KitchenTipPercent.ToString("0.##") + " %"));
         await uow.SaveChangesAsync(ct);
         return await GetSettingsAsync(actor, ct);
@@ -451,7 +451,7 @@ public sealed class WaiterService(
     private async Task<int> OpenOrdersOfAsync(Guid waiterId, CancellationToken ct) =>
         await data.CountAsync(data.Query<DiningOrder>()
             .Where(o => o.WaiterId == waiterId &&
-                (o.Status == DiningOrderStatus.Sent || o.Status == DiningOrderStatus.Ready)), ct);
+                (o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested)), ct);
 
     private static WaiterOptionDto Option(Waiter w) => new(w.Id, w.Code, w.Name, w.HasPin);
 
@@ -464,7 +464,7 @@ public sealed class WaiterService(
         var ids = waiters.Select(w => w.Id).ToList();
         var open = (await data.ListAsync(data.Query<DiningOrder>()
             .Where(o => ids.Contains(o.WaiterId) &&
-                (o.Status == DiningOrderStatus.Sent || o.Status == DiningOrderStatus.Ready))
+                (o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested))
             .Select(o => o.WaiterId), ct))
             .GroupBy(x => x).ToDictionary(g => g.Key, g => g.Count());
         var tables = (await data.ListAsync(data.Query<DiningTable>()

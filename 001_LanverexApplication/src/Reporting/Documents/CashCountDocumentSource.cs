@@ -57,7 +57,7 @@ public sealed class CashCountDocumentSource : CashDocumentSource
         b.Band(ReportBandKind.ListHeader, list: "Conteos").Separator();
         // Only ContadoTexto is printed. There are no Resultado or Diferencia fields, which keeps
         // the count blind.
-        b.Band(ReportBandKind.Detail, group: "Conteos")
+        b.Band(ReportBandKind.Detail, list: "Conteos")
             .Pair("{Medio} contado", "{ContadoTexto}", bold: true);
 
         // Deja espacio para las firmas de quien entrega y quien recibe.

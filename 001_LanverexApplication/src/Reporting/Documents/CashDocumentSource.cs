@@ -83,7 +83,7 @@ public abstract class CashDocumentSource : DocumentSource<CashPrint>
             .Money("Impuestos", "Impuestos", x => x.Report.Tax)
             .Money("ICL", "ICL licores",
                 x => x.Report.ByTax
-                    .Where(t => t.Type == TaxType.Consumption)
+                    .Where(t => t.Type == TaxType.LiquorTax)
                     .Sum(t => t.Tax) is var icl and not 0 ? icl : null)
             .Money("TotalNeto", "Total neto", x => x.Report.NetTotal)
             .Money("DocumentosPOS", "Documentos POS",
@@ -139,10 +139,10 @@ public abstract class CashDocumentSource : DocumentSource<CashPrint>
             // Los impuestos de la venta.
             .List<CashTaxRow>("Impuestos", "Impuestos",
                 x => x.Report.ByTax.Select(t => new CashTaxRow(
-                    t.Type == TaxType.Consumption
+                    t.Type == TaxType.LiquorTax
                         ? "ICL licores"
                         : $"{t.TaxCode} {t.Percent:0.##}%",
-                    t.Type == TaxType.Consumption,
+                    t.Type == TaxType.LiquorTax,
                     t.Base,
                     t.Tax)),
                 l => l
@@ -174,12 +174,12 @@ public abstract class CashDocumentSource : DocumentSource<CashPrint>
                     .Money("Contado", "Contado", i =>
                         i.Currency is null ? i.Counted : null)
                     .Text("ContadoTexto", "Contado (con su moneda)", i =>
-                        i.Currency is null ? i.Counted.Money()
+                        i.Currency is null ? CountryFormat.Money(i.Counted)
                                            : $"{i.Counted:N2} {i.Currency}")
                     .Text("Resultado", "Sobrante o faltante", i =>
                         i.Difference >= 0 ? "Sobrante" : "Faltante")
                     .Text("DiferenciaTexto", "Diferencia (con su moneda)", i =>
-                        i.Currency is null ? Math.Abs(i.Difference).Money()
+                        i.Currency is null ? CountryFormat.Money(Math.Abs(i.Difference))
                                            : $"{Math.Abs(i.Difference):N2} {i.Currency}"))
 
             // El desglose de billetes y monedas contados.

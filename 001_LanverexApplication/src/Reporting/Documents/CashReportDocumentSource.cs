@@ -68,15 +68,15 @@ public sealed class CashReportDocumentSource : CashDocumentSource
             .Pair("  Documentos electrónicos", "{DocumentosElectronicos}");
 
         b.Band(ReportBandKind.ListHeader, list: "Medios")
-            .Separator().Text("Medios de pago", bold: true, align: ReportTextAlign.Start);
-        b.Band(ReportBandKind.Detail, group: "Medios").Pair("{Medio}", "{Valor}");
+            .Separator().Text("Medios de pago", bold: true, align: ReportTextAlign.Left);
+        b.Band(ReportBandKind.Detail, list: "Medios").Pair("{Medio}", "{Valor}");
 
-        b.Band(ReportBandKind.ListHeader, list: "Impuestos").Text("Impuestos", bold: true, align: ReportTextAlign.Start);
+        b.Band(ReportBandKind.ListHeader, list: "Impuestos").Text("Impuestos", bold: true, align: ReportTextAlign.Left);
         // ICL rows show only the value. Every other tax shows its base and its value.
-        b.Band(ReportBandKind.Detail, group: "Impuestos", when: "EsICL")
+        b.Band(ReportBandKind.Detail, list: "Impuestos", when: "EsICL")
             .Pair("{Impuesto}", "{Valor}");
-        b.Band(ReportBandKind.Detail, group: "Impuestos", when: "!EsICL")
-            .Pair("{Impuesto}", "{Base} / {Valor}", mm: 0.6);
+        b.Band(ReportBandKind.Detail, list: "Impuestos", when: "!EsICL")
+            .Pair("{Impuesto}", "{Base} / {Valor}", rightShare: 0.6);
         b.Band(ReportBandKind.ListFooter, list: "Impuestos").Separator();
 
         b.Band(ReportBandKind.ListHeader, list: "Conteos")
@@ -91,12 +91,12 @@ public sealed class CashReportDocumentSource : CashDocumentSource
             .Pair("Anuladas ({CantidadAnuladas}, no suman)", "{Anuladas}");
         b.Band(ReportBandKind.ListHeader, list: "Conteos")
             .Pair("Efectivo esperado", "{EfectivoEsperado}", bold: true);
-        b.Band(ReportBandKind.Detail, group: "Conteos")
+        b.Band(ReportBandKind.Detail, list: "Conteos")
             .Pair("{Medio} contado", "{ContadoTexto}");
-        b.Band(ReportBandKind.Detail, group: "Conteos")
+        b.Band(ReportBandKind.Detail, list: "Conteos")
             .Pair("  {Resultado}", "{DiferenciaTexto}");
 
-        b.Band(ReportBandKind.Detail, group: "OtrasMonedas")
+        b.Band(ReportBandKind.Detail, list: "OtrasMonedas")
             .Pair("Efectivo {Moneda} esperado", "{Esperado}", bold: true);
 
         // These are the same denomination bands as the blind count. Here they come after the
@@ -107,7 +107,7 @@ public sealed class CashReportDocumentSource : CashDocumentSource
         // closing, apart from the totals.
         b.Band(ReportBandKind.ReportFooter, when: "VentasSinConexion")
             .Separator()
-            .Text("Diferencia posterior al cierre", bold: true, align: ReportTextAlign.Start)
+            .Text("Diferencia posterior al cierre", bold: true, align: ReportTextAlign.Left)
             .Pair("Ventas sin conexión ({VentasSinConexion})", "{VentasSinConexionValor}")
             .Pair("  En efectivo", "{VentasSinConexionEfectivo}");
 
