@@ -1,10 +1,54 @@
 using Lanverex.Application.Reporting;
+using Lanverex.Application.Reporting.Business;
+using Lanverex.Application.Retail;
+using Lanverex.Countries;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Tests;
 
 /// <summary>Reporting and restaurant: business reports, aging, designed documents, table service.</summary>
 public sealed class ReportingRestaurantTests
 {
+    private readonly Store _store = new();
+    private readonly Actor _owner = new(Guid.NewGuid(), "DUEÑA", new HashSet<string> { "reports.view" }, "CAJA 1", 0);
+
+    private static Product Product() => new("P1", "ARROZ", null, "UND", SaleMode.Unit, Guid.NewGuid(), 119000, 60000, true);
+
+    private Sale Sale(SaleKind kind, DateTime issuedUtc, int quantity)
+    {
+        var total = 119000m * quantity;
+        var sale = new Sale(kind, "F-1", issuedUtc, Guid.NewGuid(), Guid.NewGuid(), _owner.UserId, "ANA",
+            Guid.NewGuid(), "CLIENTE", "900123", kind == SaleKind.Return ? Guid.NewGuid() : null, "AVERIADO");
+        sale.AddLine(Product(), new TaxRate("01", "IVA 19", TaxKind.Vat, 19), quantity, 119000,
+            new CalcLineResult(total, 0, 0, total, 100000m * quantity, 19000m * quantity), unitCost: 60000);
+        sale.AddCashPayment(total, total);
+        sale.SetSite(Guid.NewGuid(), null);
+        sale.Seal(null);
+        _store.Add(sale);
+        return sale;
+    }
+
+    [Fact]
+    public async Task Sales_analysis_nets_the_period_sales_and_returns_against_the_previous_period()
+    {
+        var day = new DateOnly(2026, 12, 10);
+        Sale(SaleKind.Sale, new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc), 2);
+        Sale(SaleKind.Return, new DateTime(2026, 12, 10, 11, 0, 0, DateTimeKind.Utc), 1);
+        Sale(SaleKind.Sale, new DateTime(2026, 12, 9, 10, 0, 0, DateTimeKind.Utc), 1);
+        var analysis = new BusinessAnalysisService(_store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
+
+        var result = await analysis.SalesAnalysisAsync(_owner, null, null, day, day, null, null, default);
+
+        var kpi = result.Kpis.ToDictionary(k => k.Label);
+        Assert.Equal((119000m, 119000m), (kpi["Venta neta"].Current, kpi["Venta neta"].Previous));
+        Assert.Equal((1m, 1m), (kpi["Ventas"].Current, kpi["Ventas"].Previous));
+        Assert.Equal(119000m, kpi["Devoluciones"].Current);
+        // Profit: 100,000 net of tax minus 60,000 cost per unit, one unit left after the return.
+        Assert.Equal(40000m, kpi["Utilidad bruta"].Current);
+    }
+
     [Fact]
     public void Aging_keeps_the_balance_on_the_newest_charges_by_due_date()
     {

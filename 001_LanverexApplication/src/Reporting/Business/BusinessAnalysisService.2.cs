@@ -28,11 +28,11 @@ public sealed partial class BusinessAnalysisService
         IQueryable<Sale> sales = sf.Of(data.Query<Sale>().Where(s => s.IssuedUtc >= period.StartUtc && s.IssuedUtc < period.EndUtc));
         if (electronic.HasValue)
         {
-            var ids = allReturns.Where(x => x.OriginalEntryId.HasValue).Select(x => x.OriginalEntryId!.Value).Distinct().ToList();
+            var ids = allReturns.Where(x => x.PurchaseEntryId.HasValue).Select(x => x.PurchaseEntryId!.Value).Distinct().ToList();
             var tickets = await data.ListAsync(data.Query<PurchaseEntry>().Where(x => ids.Contains(x.Id) && x.PosTicket).Select(x => x.Id), ct);
             var pos = tickets.ToHashSet();
             allPurchases = allPurchases.Where(x => x.PosTicket != electronic.Value).ToList();
-            allReturns = allReturns.Where(x => (x.OriginalEntryId is { } id && pos.Contains(id)) != electronic.Value).ToList();
+            allReturns = allReturns.Where(x => (x.PurchaseEntryId is { } id && pos.Contains(id)) != electronic.Value).ToList();
             sales = sales.Where(s => (int)s.FiscalStatus == 1 == electronic.Value);
         }
         var sold = await data.ListAsync(sales, ct);
@@ -42,28 +42,29 @@ public sealed partial class BusinessAnalysisService
         var previousReturns = allReturns.Where(x => x.OccurredUtc < period.StartUtc).ToList();
         List<CompareKpi> kpi =
         [
-            new("Compras netas", purchase.Sum(x => x.TotalMove) - Base(purchaseReturns), previous.Sum(x => x.TotalMove) - Base(previousReturns), ExportColumnKind.Money),
+            new("Compras netas", purchase.Sum(x => x.Total) - Returned(purchaseReturns), previous.Sum(x => x.Total) - Returned(previousReturns), ExportColumnKind.Money),
             new("Facturas", purchase.Count, previous.Count),
             new("Proveedores", purchase.Select(x => x.SupplierName).Distinct().Count(), previous.Select(x => x.SupplierName).Distinct().Count()),
-            new("Devoluciones y notas", Base(purchaseReturns), Base(previousReturns), ExportColumnKind.Money),
-            new("IVA descontable", Vat(purchase, purchaseReturns), Vat(previous, previousReturns), ExportColumnKind.Money)
+            new("Devoluciones y notas", Returned(purchaseReturns), Returned(previousReturns), ExportColumnKind.Money),
+            new("IVA descontable", NetTax(purchase, purchaseReturns), NetTax(previous, previousReturns), ExportColumnKind.Money)
         ];
-        var flow = allPurchases.Select(x => (x.OccurredUtc, Amount: x.TotalMove)).Concat(allReturns.Select(x => (x.OccurredUtc, Amount: -x.TotalMove)));
+        var flow = allPurchases.Select(x => (x.OccurredUtc, Amount: x.Total)).Concat(allReturns.Select(x => (x.OccurredUtc, Amount: -x.Total)));
         var trend = Trend(period, flow, x => x.OccurredUtc, x => x.Amount);
-        var supplier = purchase.Select(x => (x.SupplierName, Amount: x.TotalMove, 1)).Concat(purchaseReturns.Select(x => (x.SupplierName, Amount: -x.TotalMove, 0)));
+        var supplier = purchase.Select(x => (x.SupplierName, Amount: x.Total, 1)).Concat(purchaseReturns.Select(x => (x.SupplierName, Amount: -x.Total, 0)));
         var rSup = Rank(supplier.GroupBy(x => x.SupplierName), x => x.Amount, x => x.Key, Top);
-        var lines = purchase.SelectMany(x => x.Lines).GroupBy(x => (x.ItemCode is null or "" ? x.Description : x.ItemCode) + "|" + x.Description);
-        var rItem = Rank(lines, x => x.Subtotal, x => x.Key, Top);
+        var lines = purchase.SelectMany(x => x.Lines).GroupBy(x => (x.ProductCode is null or "" ? x.ProductName : x.ProductCode) + "|" + x.ProductName);
+        var rItem = Rank(lines, x => x.Total, x => x.Key, Top);
         var purchaseDaily = Trend(period, flow.Where(x => x.OccurredUtc >= period.StartUtc), x => x.OccurredUtc, x => x.Amount);
-        var soldTrend = Trend(period, sold, x => x.IssuedUtc, x => x.TotalPaid);
+        var soldTrend = Trend(period, sold, x => x.IssuedUtc, x => x.Sign * x.Total);
+        TrendPoint Shift(TrendPoint point, int i) => point with { Compare = soldTrend[i].Value };
         var purchaseMonthly = purchaseDaily.Select(Shift).ToList();
         var entries = await data.ListAsync(data.Query<SupplierAccountEntry>(), ct);
         decimal future = 0, current = 0, thirty = 0, old = 0;
-        foreach (var bySupplier in entries.GroupBy(x => x.Party))
+        foreach (var bySupplier in entries.GroupBy(x => x.SupplierId))
         {
-            var balance = bySupplier.Sum(x => x.Amount);
+            var balance = bySupplier.Sum(x => x.Signed);
             if (balance <= 0) continue;
-            foreach (var item in bySupplier.Where(x => x.Amount > 0).OrderByDescending(x => x.OccurredUtc))
+            foreach (var item in bySupplier.Where(x => x.Signed > 0).OrderByDescending(x => x.OccurredUtc))
             {
                 if (balance <= 0) break;
                 var pending = Math.Min(item.Amount, balance);
@@ -77,6 +78,7 @@ public sealed partial class BusinessAnalysisService
             future += Math.Max(0, balance);
         }
         var debt = future + current + thirty + old;
+        RankItem Aging(string label, decimal value) => new(label, value, Math.Round(value * 100 / debt, 1));
         List<RankItem> aging = debt == 0
             ? []
             :

@@ -30,7 +30,7 @@ public sealed partial class BusinessAnalysisService
             .Where(s => s.IssuedUtc >= p.PrevStartUtc && s.IssuedUtc < p.EndUtc));
         // When true, only Authorized sales are kept; when false, every other fiscal status is
         // kept.
-        if (electronic is { } el) live = live.Where(s => (s.FiscalStatus == FiscalStatus.Authorized) == el);
+        if (electronic is { } el) live = live.Where(s => (s.FiscalStatus == FiscalStatus.Electronic) == el);
         if (registerId is { } reg) live = live.Where(s => s.RegisterId == reg);
         if (sellerId is { } seller) live = live.Where(s => s.SellerId == seller);
         if (branchId is { } br) live = live.Where(s => s.BranchId == br);
@@ -88,12 +88,12 @@ public sealed partial class BusinessAnalysisService
 
         var kpis = new List<CompareKpi>
         {
-            new("Venta neta", NetSales(cur), NetSales(prev), ExportColumnKind.Money),
-            new("Utilidad bruta", Math.Round(NetBase(cur) - CostNet(true), 2), Math.Round(NetBase(prev) - CostNet(false), 2), ExportColumnKind.Money),
-            new("Ventas", SalesCount(cur), SalesCount(prev), ExportColumnKind.Number),
-            new("Ticket promedio", AverageTicket(cur), AverageTicket(prev), ExportColumnKind.Money),
-            new("Devoluciones", Returns(cur), Returns(prev), ExportColumnKind.Money),
-            new("Impuestos generados", Taxes(cur), Taxes(prev), ExportColumnKind.Money),
+            new("Venta neta", Net(cur), Net(prev), ExportColumnKind.Money),
+            new("Utilidad bruta", Math.Round(NetNoTax(cur) - CostNet(true), 2), Math.Round(NetNoTax(prev) - CostNet(false), 2), ExportColumnKind.Money),
+            new("Ventas", SaleCount(cur), SaleCount(prev), ExportColumnKind.Number),
+            new("Ticket promedio", Ticket(cur), Ticket(prev), ExportColumnKind.Money),
+            new("Devoluciones", NetCredit(cur), NetCredit(prev), ExportColumnKind.Money),
+            new("Impuestos generados", Tax(cur), Tax(prev), ExportColumnKind.Money),
         };
 
         // ── Rankings del periodo ──

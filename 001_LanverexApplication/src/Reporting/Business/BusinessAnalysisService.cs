@@ -227,7 +227,7 @@ public sealed partial class BusinessAnalysisService(
     /// <summary>
     /// Credit totals are summed here without the sign.
     /// </summary>
-    private static decimal NetCredit(IEnumerable<Slot> s) => s.Where(x => x.Kind == SaleKind.Credit).Sum(x => x.Total);
+    private static decimal NetCredit(IEnumerable<Slot> s) => s.Where(x => x.Kind == SaleKind.Return).Sum(x => x.Total);
     private static decimal Tax(IEnumerable<Slot> s) => s.Sum(x => x.Sign * (x.Tax + x.Liquor));
 
     /// <summary>Total devuelto al proveedor, retenciones incluidas.</summary>

@@ -83,7 +83,7 @@ public sealed class BusinessReportDesigns : IFactoryDesignProvider
         // On a totals report each cell is drawn twice, bold and plain, and the row's
         // «Destacado» flag decides which one shows.
         var section = def.Section;
-        var strongCapable = section == ReportSection.Totals;
+        var strongCapable = section == ReportSection.Accounting;
 
         // Width per weight unit. With zero columns it is 0 instead of a division by zero. With 259
         // of width and a weight of 10, a label cell is 46.62 wide.
@@ -105,7 +105,7 @@ public sealed class BusinessReportDesigns : IFactoryDesignProvider
                 Width = w, Height = 8, Bold = true, Align = alignment, FontSize = font, WordWrap = true,
             });
             // Only label columns wrap and grow. Figures and dates stay on one line.
-            var grow = column.Kind == ExportColumnKind.Label;
+            var grow = column.Kind == ExportColumnKind.Text;
             if (strongCapable)
             {
                 // The two copies have opposite conditions, so exactly one shows per row. The "!"
@@ -154,7 +154,7 @@ public sealed class BusinessReportDesigns : IFactoryDesignProvider
 
         static double Weight(BusinessColumn column) => column.Kind switch
         {
-            ExportColumnKind.Label => 1.8,
+            ExportColumnKind.Text => 1.8,
             ExportColumnKind.Date => 1.15,
             _ => 1.0,
         };

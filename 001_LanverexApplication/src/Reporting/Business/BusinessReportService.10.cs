@@ -68,16 +68,16 @@ public sealed partial class BusinessReportService
     /// </summary>
     private static string MovementName(Lanverex.Domain.Inventory.MovementType t) => t switch
     {
-        Lanverex.Domain.Inventory.MovementType.InitialStock => "Inventario inicial",
+        Lanverex.Domain.Inventory.MovementType.Initial => "Inventario inicial",
         Lanverex.Domain.Inventory.MovementType.Purchase => "Compra",
         Lanverex.Domain.Inventory.MovementType.Sale => "Venta",
         Lanverex.Domain.Inventory.MovementType.SaleReturn => "Devolución de venta",
-        Lanverex.Domain.Inventory.MovementType.Adjustment or Lanverex.Domain.Inventory.MovementType.AdjustmentDelta => "Ajuste",
+        Lanverex.Domain.Inventory.MovementType.AdjustmentIn or Lanverex.Domain.Inventory.MovementType.AdjustmentOut => "Ajuste",
         Lanverex.Domain.Inventory.MovementType.LayawayReserve => "Apartado",
         Lanverex.Domain.Inventory.MovementType.LayawayRelease => "Apartado anulado",
-        Lanverex.Domain.Inventory.MovementType.Count => "Conteo físico",
-        Lanverex.Domain.Inventory.MovementType.MerchandiseIn => "Ingreso de mercancía",
-        Lanverex.Domain.Inventory.MovementType.MerchandiseOut => "Egreso de mercancía",
+        Lanverex.Domain.Inventory.MovementType.PhysicalCount => "Conteo físico",
+        Lanverex.Domain.Inventory.MovementType.VoucherIn => "Ingreso de mercancía",
+        Lanverex.Domain.Inventory.MovementType.VoucherOut => "Egreso de mercancía",
         Lanverex.Domain.Inventory.MovementType.PurchaseReturn => "Devolución a proveedor",
         Lanverex.Domain.Inventory.MovementType.PurchaseCorrection => "Corrección de compra",
         Lanverex.Domain.Inventory.MovementType.Void => "Anulación",

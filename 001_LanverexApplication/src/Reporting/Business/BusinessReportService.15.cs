@@ -27,9 +27,9 @@ public sealed partial class BusinessReportService
                     When = g.Min(e => e.OccurredUtc),
                     Kind = g.Min(e => (int)e.Kind),
                     ToCutoff = g.Sum(e => e.OccurredUtc < end
-                        ? (e.Kind == AccountEntryKind.Invoice || e.Kind == AccountEntryKind.CreditNote ? e.Amount : -e.Amount)
+                        ? (e.Kind == AccountEntryKind.Charge || e.Kind == AccountEntryKind.PaymentReversal ? e.Amount : -e.Amount)
                         : 0m),
-                    All = g.Sum(e => e.Kind == AccountEntryKind.Invoice || e.Kind == AccountEntryKind.CreditNote ? e.Amount : -e.Amount)
+                    All = g.Sum(e => e.Kind == AccountEntryKind.Charge || e.Kind == AccountEntryKind.PaymentReversal ? e.Amount : -e.Amount)
                 }),
             ct);
         var docs = rows.Select(r => ToDoc(r.Key, r.Number, r.When, r.Kind, r.ToCutoff, r.All)).ToList();

@@ -17,10 +17,10 @@ public sealed partial class BusinessReportService
         PaymentMethod.Card => "Tarjeta",
         PaymentMethod.Transfer => "Transferencia",
         PaymentMethod.GiftCard => "Tarjeta regalo",
-        PaymentMethod.VoucherCode => "Bono",
+        PaymentMethod.Voucher => "Bono",
         PaymentMethod.Credit => "Crédito",
         PaymentMethod.StoreCredit => "Saldo a favor",
-        PaymentMethod.DepositApplied => "Anticipo",
+        PaymentMethod.Advance => "Anticipo",
         _ => "Otro"
     };
 
@@ -34,7 +34,7 @@ public sealed partial class BusinessReportService
     /// <param name="includeDeleted">Incluye también los productos eliminados.</param>
     private async Task<List<Product>> StockProductsAsync(Ctx c, CancellationToken ct, bool includeDeleted = false)
     {
-        var products = data.Query<Product>().Where(p => p.TrackStock && p.Kind == ProductKind.Inventory);
+        var products = data.Query<Product>().Where(p => p.TrackStock && p.Kind == ProductKind.Standard);
         if (!includeDeleted) products = products.Where(p => p.DeletedUtc == null);
         if (c.Q.CategoryId is { } cat) products = products.Where(p => p.CategoryId == cat);
         if (c.Q.BrandId is { } br) products = products.Where(p => p.BrandId == br);

@@ -73,7 +73,7 @@ public sealed partial class BusinessReportService {
         // day that generates hundreds of them.
         bool summarised = c.Q.Grouping == "summary";
         // One list of dated rows; they are numbered only once sorted by date.
-        List<(DateTime When, object?[] Row)> lines = (summarised ? rows.Where(r => r.Sale.Kind != SaleKind.Invoice || IsTaxpayer(r.Sale.CustomerDocument)).ToList() : rows)
+        List<(DateTime When, object?[] Row)> lines = (summarised ? rows.Where(r => r.Sale.Kind != SaleKind.Sale || IsTaxpayer(r.Sale.CustomerDocument)).ToList() : rows)
             .Select(r => (r.Sale.IssuedUtc, (object?[])[
                 r.Sale.CustomerDocument, r.Sale.CustomerName,
                 Document.Label(r.Sale.Kind), r.Document, r.Control, r.Note,
@@ -86,7 +86,7 @@ public sealed partial class BusinessReportService {
         if (summarised) {
             // The day comes from the UTC issue time, and each register gets its own summary line,
             // so two registers on the same day give two lines.
-            foreach (IGrouping<(DateOnly Day, Guid Register), BookSale> group in rows.Where(r => r.Sale.Kind == SaleKind.Invoice && !IsTaxpayer(r.Sale.CustomerDocument))
+            foreach (IGrouping<(DateOnly Day, Guid Register), BookSale> group in rows.Where(r => r.Sale.Kind == SaleKind.Sale && !IsTaxpayer(r.Sale.CustomerDocument))
                                                                 .GroupBy(r => (DateOnly.FromDateTime(r.Sale.IssuedUtc), r.Sale.RegisterId))) {
                 List<BookSale> day = group.OrderBy(r => r.Sale.IssuedUtc).ToList();
                 // The range runs from the earliest to the latest invoice by issue time, e.g. three

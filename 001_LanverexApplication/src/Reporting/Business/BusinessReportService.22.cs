@@ -49,14 +49,14 @@ public sealed partial class BusinessReportService
         table.Totals(["Total", .. PeriodCells(sales)]);
 
         var net = sales.Sum(s => (decimal)s.Sign * s.Total);
-        var documents = sales.Count(s => s.Kind == SaleKind.Invoice);
+        var documents = sales.Count(s => s.Kind == SaleKind.Sale);
         table.Kpi("Venta neta", net, ExportColumnKind.Money, "success");
         table.Kpi("Ventas", documents, ExportColumnKind.Number);
         // Averages only invoices, with 0 when there are none because decimal division by zero
         // throws; 3 invoices totalling 300 give 100.
         table.Kpi("Ticket promedio", documents == 0 ? 0
-            : sales.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.Total) / documents, ExportColumnKind.Money);
-        table.Kpi("Devoluciones", sales.Where(s => s.Kind == SaleKind.CreditNote).Sum(s => s.Total),
+            : sales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / documents, ExportColumnKind.Money);
+        table.Kpi("Devoluciones", sales.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
             ExportColumnKind.Money, "danger");
         return table;
     }

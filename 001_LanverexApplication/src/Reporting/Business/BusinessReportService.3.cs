@@ -40,7 +40,7 @@ public sealed partial class BusinessReportService
             var startQty = endQty - moved.Sum(m => m.Quantity);
             // Negative balances count as zero, so (50 + 30) / 2 = 40.
             var avg = (Math.Max(0, startQty) + Math.Max(0, endQty)) / 2;
-            var sold = moved.Where(m => m.Type is MovementType.Sale or MovementType.SalesReturn).ToList();
+            var sold = moved.Where(m => m.Type is MovementType.Sale or MovementType.SaleReturn).ToList();
             // Sales carry negative quantities and returns positive ones, so the negated sum is net
             // units out, reduced by returns.
             var outQty = -sold.Sum(m => m.Quantity);

@@ -94,8 +94,8 @@ public sealed partial class BusinessReportService
                 {
                     SupplierEntryKind.Invoice => "Factura de compra",
                     SupplierEntryKind.Payment => "Pago",
-                    SupplierEntryKind.Credit => "Devolución o nota crédito",
-                    SupplierEntryKind.Adjustment => "Corrección de compra",
+                    SupplierEntryKind.Return => "Devolución o nota crédito",
+                    SupplierEntryKind.Correction => "Corrección de compra",
                     _ => "Pago anulado",
                 },
                 e.Kind == SupplierEntryKind.Invoice ? e.DueOn : null,

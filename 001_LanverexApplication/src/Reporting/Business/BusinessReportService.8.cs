@@ -111,7 +111,7 @@ public sealed partial class BusinessReportService
                 AccountEntryKind.Charge => "Venta a crédito",
                 AccountEntryKind.Payment => "Abono",
                 AccountEntryKind.Refund => "Devolución",
-                AccountEntryKind.SaleVoid => "Venta anulada",
+                AccountEntryKind.ChargeReversal => "Venta anulada",
                 _ => "Abono anulado",
             }, e.Kind == AccountEntryKind.Charge ? e.DueOn : null,
             e.Signed > 0 ? e.Signed : 0m, e.Signed < 0 ? -e.Signed : 0m, s);

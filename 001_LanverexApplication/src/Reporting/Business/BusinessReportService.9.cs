@@ -16,7 +16,7 @@ public sealed partial class BusinessReportService
     {
         // The period is half-open: StartUtc is included and EndUtc is excluded.
         var receipts = c.Site.Of(data.Query<CashReceipt>().Where(r =>
-                r.Purpose == ReceiptPurpose.CustomerPayment && r.IssuedUtc >= c.StartUtc && r.IssuedUtc < c.EndUtc));
+                r.Purpose == ReceiptPurpose.CreditPayment && r.IssuedUtc >= c.StartUtc && r.IssuedUtc < c.EndUtc));
         if (c.Q.CustomerId is { } cu) receipts = receipts.Where(r => r.CustomerId == cu);
         if (c.Q.UserId is { } u) receipts = receipts.Where(r => r.UserId == u);
         var all = await data.ListAsync(receipts, ct);

@@ -25,8 +25,8 @@ public sealed partial class BusinessReportService
                 var n = g.Sum(s => s.Sign * s.Total);
                 // The refunded amount adds up return totals as recorded, without the sign. Net
                 // already includes returns through `Sign`.
-                return (name, docs, returns: g.Count(s => s.Kind == SaleKind.SaleReturn),
-                    refunded: g.Where(s => s.Kind == SaleKind.SaleReturn).Sum(s => s.Total),
+                return (name, docs, returns: g.Count(s => s.Kind == SaleKind.Return),
+                    refunded: g.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
                     net: n,
                     avg: docs == 0 ? 0 : g.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / docs,
                     profit: n - cost);
@@ -57,8 +57,8 @@ public sealed partial class BusinessReportService
                 // Taking the name from the latest document shows a cashier's current name when the
                 // same `UserId` has had several names.
                 return (name: g.OrderByDescending(s => s.IssuedUtc).First().UserName, docs,
-                    returns: g.Count(s => s.Kind == SaleKind.SaleReturn),
-                    refunded: g.Where(s => s.Kind == SaleKind.SaleReturn).Sum(s => s.Total),
+                    returns: g.Count(s => s.Kind == SaleKind.Return),
+                    refunded: g.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
                     net, avg: docs == 0 ? 0 : g.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / docs,
                     profit: g.Sum(s => Net(s)) - g.SelectMany(s => s.Lines.Select(l => Cost(s, l))).Sum());
             }).OrderByDescending(r => r.net).ToList();
@@ -87,7 +87,7 @@ public sealed partial class BusinessReportService
                 var any = g.OrderByDescending(s => s.IssuedUtc).First();
                 var docs = g.Count(s => s.Kind == SaleKind.Sale);
                 return (name: any.CustomerName, document: any.CustomerDocument, docs,
-                    returns: g.Count(s => s.Kind == SaleKind.SaleReturn),
+                    returns: g.Count(s => s.Kind == SaleKind.Return),
                     net: g.Sum(s => s.Sign * s.Total),
                     avg: docs == 0 ? 0 : g.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / docs,
                     last: g.Where(s => s.Kind == SaleKind.Sale).Select(s => (DateTime?)s.IssuedUtc).Max());
@@ -119,7 +119,7 @@ public sealed partial class BusinessReportService
             method: g.Key,
             count: g.Count(x => x.sale.Kind == SaleKind.Sale),
             paid: g.Where(x => x.sale.Kind == SaleKind.Sale).Sum(x => x.p.Amount),
-            refunded: g.Where(x => x.sale.Kind == SaleKind.SaleReturn).Sum(x => x.p.Amount)))
+            refunded: g.Where(x => x.sale.Kind == SaleKind.Return).Sum(x => x.p.Amount)))
             .OrderByDescending(r => r.paid - r.refunded).ToList();
         foreach (var r in rows) t.Row(r.method, r.count, r.paid, r.refunded, r.paid - r.refunded,
             ReportTable.Share(r.paid - r.refunded, total));
@@ -135,7 +135,7 @@ public sealed partial class BusinessReportService
     private async Task<ReportTable> SaleReturnsAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         var sales = await SalesAsync(c, ct);
-        var returns = sales.Where(s => s.Kind == SaleKind.SaleReturn).ToList();
+        var returns = sales.Where(s => s.Kind == SaleKind.Return).ToList();
         var t = new ReportTable(def.Key, def.Title).Text("Número").Text("Fecha").Text("Sustituye a")
             .Text("Cliente").Text("Cajero").Text("Forma de devolución").Money("Cantidad devuelta")
             .Money("Total a devolver");
@@ -191,18 +191,18 @@ public sealed partial class BusinessReportService
                 // gross of 116 gives 116 / 1.16 * 0.16 = 16. The document's sign is applied first,
                 // so the VAT takes the same sign as the document.
                 var iva = g.Sum(l => l.Total * sign) / addPct * (g.Key / 100m);
-                t.Row(Local(s.IssuedUtc, c), invoice, "", s.Kind == SaleKind.SaleDebitNote ? invoice : "",
-                    s.Kind == SaleKind.SaleReturn ? invoice : "", "01/REG", "",
+                t.Row(Local(s.IssuedUtc, c), invoice, "", "",
+                    s.Kind == SaleKind.Return ? invoice : "", "01/REG", "",
                     "", "", g.Sum(l => l.Total * sign), "", "", "", "", "", iva.RoundMoney(),
-                    s.Kind == SaleKind.SaleReturn ? (g.Sum(l => l.Total * sign) / addPct).RoundMoney() : 0,
+                    s.Kind == SaleKind.Return ? (g.Sum(l => l.Total * sign) / addPct).RoundMoney() : 0,
                     0, "", 0, 0, "", 0, s.CustomerName, s.CustomerDocument, exempt,
                     (g.Sum(l => l.Total * sign) / addPct).RoundMoney(), iva.RoundMoney(), "", "");
             }
             // A document with only taxed lines adds no exempt row. A document with only exempt
             // lines produces just this row.
             if (exempt != 0)
-                t.Row(Local(s.IssuedUtc, c), invoice, "", s.Kind == SaleKind.SaleDebitNote ? invoice : "",
-                    s.Kind == SaleKind.SaleReturn ? invoice : "", "01/REG", "",
+                t.Row(Local(s.IssuedUtc, c), invoice, "", "",
+                    s.Kind == SaleKind.Return ? invoice : "", "01/REG", "",
                     "", "", exempt, "", "", "", "", "", 0, 0, 0, "", 0, 0, "", 0,
                     s.CustomerName, s.CustomerDocument, exempt, 0, 0, "", "");
         }

@@ -102,7 +102,7 @@ public sealed partial class BusinessReportService
     private async Task NotesAsync( ReportDefinition def, Ctx c, ReportTable table, CancellationToken ct )
     {
         var notes = new List<string>();
-        if (def.Filters.HasFlag(ReportFilters.DateRange))
+        if (def.Filters.HasFlag(ReportFilters.Period))
         {
             notes.Add($"Periodo: {c.From:dd/MM/yyyy} a {c.To:dd/MM/yyyy}");
         }
@@ -170,7 +170,7 @@ public sealed partial class BusinessReportService
             notes.Add("Usuario: " + user?.DisplayName);
         }
 
-        if (def.Filters.HasFlag(ReportFilters.Electronic) && q.Electronic is { } electronic)
+        if (def.Filters.HasFlag(ReportFilters.Origin) && q.Electronic is { } electronic)
         {
             notes.Add(electronic ? "Solo documentos electrónicos" : "Solo documentos POS");
         }

@@ -94,26 +94,26 @@ public sealed partial class BusinessReportService
 
     private static string KindName(PurchaseReturnKind k) => k switch
     {
-        PurchaseReturnKind.PurchaseVoid => "Anulación de compra",
+        PurchaseReturnKind.Annulment => "Anulación de compra",
         PurchaseReturnKind.CreditNote => "Nota crédito",
         _ => "Devolución"
     };
 
     private static string ReasonName(PurchaseReturnReason r) => r switch
     {
-        PurchaseReturnReason.DamagedGoods => "Mercancía averiada",
+        PurchaseReturnReason.Damaged => "Mercancía averiada",
         PurchaseReturnReason.Expired => "Vencida",
-        PurchaseReturnReason.OrderingError => "Error de pedido",
-        PurchaseReturnReason.SurplusItem => "Sobrante",
+        PurchaseReturnReason.OrderError => "Error de pedido",
+        PurchaseReturnReason.Surplus => "Sobrante",
         _ => "Otro"
     };
 
     private static string ConceptName(CreditNoteConcept c) => c switch
     {
-        CreditNoteConcept.EarlyPaymentDiscount => "Pronto pago",
-        CreditNoteConcept.VolumeOrTargetRebate => "Rebate por volumen o metas",
-        CreditNoteConcept.OtherConditionalDiscount => "Otro descuento condicionado",
-        CreditNoteConcept.CommercialDiscountAfterInvoice => "Descuento comercial posterior",
+        CreditNoteConcept.EarlyPayment => "Pronto pago",
+        CreditNoteConcept.Rebate => "Rebate por volumen o metas",
+        CreditNoteConcept.ConditionalDiscount => "Otro descuento condicionado",
+        CreditNoteConcept.CommercialDiscount => "Descuento comercial posterior",
         CreditNoteConcept.PriceAdjustment => "Ajuste de precio",
         _ => "Otro"
     };

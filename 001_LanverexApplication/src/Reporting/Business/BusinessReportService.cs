@@ -294,7 +294,7 @@ public sealed partial class BusinessReportService
             throw new AppException(AppErrorKind.Validation, "report.account", "Elija la cuenta.");
         // The electronic filter is cleared for reports that do not offer it, so a leftover value
         // cannot narrow them.
-        if (!def.Filters.HasFlag(ReportFilters.Electronic))
+        if (!def.Filters.HasFlag(ReportFilters.Origin))
             q = q with { Electronic = null };
 
         // Reports listed in WholeBusiness need access to the whole business, whatever branch,

@@ -70,7 +70,7 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
         fields.Add(new ReportFieldDto(HasTotalsField, "Tiene fila de totales", ReportFieldType.Boolean));
         // The strong-row field exists only on totals reports. ToDataSet checks the same condition
         // before writing it, otherwise the index lookup would throw.
-        if (def.Section == ReportSection.Totals)
+        if (def.Section == ReportSection.Accounting)
         {
             fields.Add(new ReportFieldDto(StrongField, "Fila destacada (títulos y subtotales)", ReportFieldType.Boolean));
         }
@@ -97,8 +97,8 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
         {
             From = def.Filters.HasFlag(ReportFilters.Period) ? period.From : null,
             To = def.Filters.HasFlag(ReportFilters.Period) ? period.To : null,
-            Cutoff = def.Filters.HasFlag(ReportFilters.AsOf) ? parsed.Cutoff ?? period.To : null,
-            Days = def.Filters.HasFlag(ReportFilters.LastDays) ? parsed.Days ?? DefaultDays(def) : null,
+            Cutoff = def.Filters.HasFlag(ReportFilters.Cutoff) ? parsed.Cutoff ?? period.To : null,
+            Days = def.Filters.HasFlag(ReportFilters.Days) ? parsed.Days ?? DefaultDays(def) : null,
             Grouping = parsed.Grouping ?? def.Groupings?.FirstOrDefault()?.Value,
         };
         var service = services.GetRequiredService<BusinessReportService>();
@@ -143,7 +143,7 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
                 }
 
         var notes = string.Join(" · ", table.Notes);
-        var strongCapable = def.Section == ReportSection.Totals;
+        var strongCapable = def.Section == ReportSection.Accounting;
         var rows = new List<object?[]>(table.Rows.Count);
         foreach (var row in table.Rows)
         {
@@ -196,7 +196,7 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
         // with "Total " (case-sensitive) or has a letter and no lower case. "ACTIVO" and "Total
         // ventas" are strong, but "ABC" is not.
         for (var i = 0; i < row.Count && i < table.Columns.Count; i++)
-            if (table.Columns[i].Kind == ExportColumnKind.Label)
+            if (table.Columns[i].Kind == ExportColumnKind.Text)
             {
                 var label = row[i];
                 if (label is { Length: > 3 } && (label.StartsWith("Total ", StringComparison.Ordinal)
