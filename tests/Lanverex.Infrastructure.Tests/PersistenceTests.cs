@@ -9,7 +9,9 @@ using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
 using Lanverex.Domain.Customers;
+using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 using Lanverex.Domain.Users;
 using Lanverex.Infrastructure.Files;
@@ -130,6 +132,18 @@ public sealed class PersistenceTests
             var read = await db.Set<Customer>().AsNoTracking().SingleAsync(c => c.Id == customer.Id);
             Assert.Equal((customer.Phone, customer.Address), (read.Phone, read.Address));
         }
+    }
+
+    [Fact]
+    public async Task A_text_longer_than_its_column_is_refused_by_name_before_the_database()
+    {
+        using var sp = await StartedAsync();
+        using var scope = sp.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IDataStore>().Add(new Branch("NORTE", new string('N', 100), isDefault: false));
+
+        var refused = await Assert.ThrowsAsync<DomainException>(() => scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync());
+
+        Assert.Equal(("field.too_long", "El nombre admite máximo 80 caracteres."), (refused.Code, refused.Message));
     }
 
     [Fact]
