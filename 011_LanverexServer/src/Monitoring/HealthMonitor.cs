@@ -7,6 +7,7 @@ using Lanverex.Contracts;
 using Lanverex.Infrastructure;
 using Lanverex.Infrastructure.Backup;
 using Lanverex.Infrastructure.Persistence;
+using Lanverex.Licensing;
 using Lanverex.Server.Licensing;
 
 namespace Lanverex.Server.Monitoring;
