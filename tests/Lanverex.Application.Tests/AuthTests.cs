@@ -17,11 +17,11 @@ public class AuthTests
         new(_store, _store, _store, _store, origin ?? new LocalRequestOrigin(), new NoHostPrivacy());
 
     private AuthService Auth(SecurityOptions options) =>
-        new(_store, _store, _store, null!, Terminals(), _store, _store, _store, new LoginAttemptThrottle(),
+        new(_store, _store, _store, _store, Terminals(), _store, _store, _store, new LoginAttemptThrottle(),
             new FingerprintService(_store, null!, _store), _store, Options.Create(options),
             new LocalRequestOrigin(), new LocalRequestOrigin(), Reference());
 
-    private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
+    private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
 
     [Fact]
     public async Task Wrong_pins_lock_the_user_and_then_even_the_right_pin_is_refused()
@@ -40,6 +40,21 @@ public class AuthTests
         var right = await Assert.ThrowsAsync<AppException>(() => auth.LoginWithPinAsync(new PinLoginRequest(user.Id, "1234", "CAJA 1")));
         Assert.Equal("auth.locked", right.Code);
         Assert.Contains(_store.Query<Domain.Auditing.AuditEntry>(), a => a.Action == "auth.user_locked" && a.UserId == user.Id);
+    }
+
+    [Fact]
+    public async Task The_right_pin_on_an_approved_device_opens_a_session_with_the_role_permissions()
+    {
+        _store.Add(new Domain.Common.BusinessProfile("MI TIENDA", "900123456", "CO", "America/Bogota"));
+        var manager = _store.AddUser("LUIS", "5678", "users.manage", "sales.create");
+
+        var session = await Auth(new SecurityOptions()).LoginWithPinAsync(
+            new PinLoginRequest(manager.Id, "5678", "CAJA 1", "windows", "dev-1"));
+
+        Assert.Equal("token:" + manager.Id, session.Token);
+        Assert.Equal(["sales.create", "users.manage"], session.Permissions);
+        Assert.NotNull(manager.LastLoginUtc);
+        Assert.Contains(_store.Query<Domain.Auditing.AuditEntry>(), a => a.Action == "auth.login" && a.UserId == manager.Id);
     }
 
     [Fact]

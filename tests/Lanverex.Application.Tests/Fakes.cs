@@ -7,7 +7,7 @@ namespace Lanverex.Application.Tests;
 
 /// <summary>In-test stand-in for the persistence the Infrastructure part provides: one list per type.</summary>
 internal sealed class Store : IDataStore, IUnitOfWork, ITransactionRunner, IAuditLog, IClock,
-    IUserRepository, IRoleRepository, IPasswordHasher, IBusinessProfileRepository
+    IUserRepository, IRoleRepository, IPasswordHasher, IBusinessProfileRepository, ITokenService
 {
     private readonly Dictionary<Type, List<object>> _sets = new();
     public DateTime UtcNow { get; set; } = new(2026, 12, 15, 15, 0, 0, DateTimeKind.Utc);
@@ -57,6 +57,9 @@ internal sealed class Store : IDataStore, IUnitOfWork, ITransactionRunner, IAudi
 
     Task<BusinessProfile> IBusinessProfileRepository.GetAsync(CancellationToken ct) => Task.FromResult(Query<BusinessProfile>().FirstOrDefault()!);
     public void Add(BusinessProfile profile) => Set<BusinessProfile>().Add(profile);
+
+    public (string Token, DateTime ExpiresAt) Issue(User user, Role role, string terminal, Guid? terminalId = null, bool remote = false) =>
+        ("token:" + user.Id, UtcNow.AddHours(1));
 
     /// <summary>A user with a role holding the given permissions, both stored.</summary>
     public User AddUser(string name, string pin, params string[] permissions)
