@@ -16,11 +16,11 @@ public sealed partial class PayrollService
 	public async Task<IReadOnlyList<PayrollPaymentDto>> GetPaymentsByIdsAsync(
 		IReadOnlyList<Guid> ids, CancellationToken ct)
 	{
-		var payments = await store.ListAsync(store.Query<PayrollPayment>()
+		var payments = await _data.ListAsync(_data.Query<PayrollPayment>()
 			.Where(p => ids.Contains(p.Id)), ct);
 
 		var employeeIds = payments.Select(p => p.EmployeeId).ToList();
-		var names = (await store.ListAsync(store.Query<Employee>().Where(e => employeeIds.Contains(e.Id)), ct))
+		var names = (await _data.ListAsync(_data.Query<Employee>().Where(e => employeeIds.Contains(e.Id)), ct))
 			.ToDictionary(e => e.Id, e => e.FullName);
 
 		// Ids with no payment are skipped, and each payment appears once.
@@ -40,8 +40,8 @@ public sealed partial class PayrollService
 		// Takes the latest configured year not after the later of the hire year and the current
 		// year, so a future hire date uses its own year when one exists; with none configured the
 		// save is refused.
-		var hireYear = await store.FirstOrDefaultAsync(store.Query<PayrollYear>()
-			.Where(y => y.Year <= Math.Max(r.HireDate.Year, clock.UtcNow.Year))
+		var hireYear = await _data.FirstOrDefaultAsync(_data.Query<PayrollYear>()
+			.Where(y => y.Year <= Math.Max(r.HireDate.Year, _clock.UtcNow.Year))
 			.OrderByDescending(y => y.Year), ct)
 			?? throw AppException.Conflict("payroll.no_year",
 				"Configure primero los valores del año en Nómina › Ajustes de nómina.");
@@ -51,7 +51,7 @@ public sealed partial class PayrollService
 			r.TownCode, r.EpsId, r.PensionFundId, r.SeveranceFundId, r.RiskClass, r.HighRiskPension,
 			r.Pensioner, r.PayMethod, r.Bank, (BankAccountType?)r.AccountType, r.AccountNumber, r.HasDependents, r.PrepaidHealth, r.HousingInterest,
 			r.VoluntaryContribution, r.UserId);
-		var employeeId = await tx.RunAsync(() => empSvc.SaveAsync(id, data, hireYear.Year, actor, ct), ct);
+		var employeeId = await _tx.RunAsync(() => empSvc.SaveAsync(id, data, hireYear.Year, actor, ct), ct);
 		// Re-reads the list to build the result; First throws if the saved employee is missing
 		// from it.
 		var all = await GetEmployeesAsync(actor, true, null, ct);
@@ -68,23 +68,23 @@ public sealed partial class PayrollService
 		{
 			if (id is { } existing)
 			{
-				entity = await store.FirstOrDefaultAsync(store.Query<SocialSecurityEntity>().Where(e => e.Id == existing), ct)
+				entity = await _data.FirstOrDefaultAsync(_data.Query<SocialSecurityEntity>().Where(e => e.Id == existing), ct)
 					?? throw AppException.NotFound("payroll.entity", "Entidad no encontrada.");
 				entity.Update(r.Name, r.Nit, r.PilaCode, r.IsActive);
 			}
 			else
-				store.Add(entity = new SocialSecurityEntity(r.Kind, r.Name, r.Nit, r.PilaCode));
+				_data.Add(entity = new SocialSecurityEntity(r.Kind, r.Name, r.Nit, r.PilaCode));
 		}
 		catch (Lanverex.Domain.Common.DomainException ex) { throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message); }
 
 		var name = entity.Name;
 		// Duplicates are checked only within the same Kind, using the name as the entity stored
 		// it; its own Id is excluded so an update keeping its name passes.
-		var duplicated = await store.AnyAsync(store.Query<SocialSecurityEntity>().Where(e =>
+		var duplicated = await _data.AnyAsync(_data.Query<SocialSecurityEntity>().Where(e =>
 			e.Kind == entity.Kind && e.Name == name && e.Id != entity.Id), ct);
 		if (duplicated)
 			throw AppException.Conflict("payroll.entity_duplicate", $"Ya existe «{name}».");
-		await unitOfWork.SaveChangesAsync(ct);
+		await _uow.SaveChangesAsync(ct);
 		return ToDto(entity);
 	}
 }

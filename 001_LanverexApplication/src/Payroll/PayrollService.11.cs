@@ -46,7 +46,7 @@ public sealed partial class PayrollService
         {
             if (id is Guid existing)
             {
-                novelty = await _store.FirstOrDefaultAsync(_store.Query<PayrollNovelty>().Where(n => n.Id == existing), ct)
+                novelty = await _data.FirstOrDefaultAsync(_data.Query<PayrollNovelty>().Where(n => n.Id == existing), ct)
                     ?? throw AppException.NotFound("novelty.not_found", "Novedad no encontrada.");
                 novelty.Update(r.Quantity, r.Amount, r.From, r.To, r.PriorDays, r.Notes);
             }
@@ -54,7 +54,7 @@ public sealed partial class PayrollService
             {
                 novelty = new PayrollNovelty(employee.Id, r.Year, r.Month, period.Half, kind, r.Quantity, r.Amount,
                     r.From, r.To, r.PriorDays, r.Notes, actor.UserId);
-                _store.Add(novelty);
+                _data.Add(novelty);
             }
         }
         catch (DomainException ex)
@@ -64,7 +64,7 @@ public sealed partial class PayrollService
 
         // The record itself is excluded so that an update is not reported as overlapping with
         // itself.
-        var others = await _store.ListAsync(_store.Query<PayrollNovelty>().Where(n =>
+        var others = await _data.ListAsync(_data.Query<PayrollNovelty>().Where(n =>
             n.EmployeeId == employee.Id &&
             n.Year == r.Year &&
             n.Month == r.Month &&
@@ -81,7 +81,7 @@ public sealed partial class PayrollService
         }
 
         // Nothing is saved unless every check above has passed.
-        await _unitOfWork.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return ToDto(novelty, employee.FullName, false);
     }
 
@@ -89,14 +89,14 @@ public sealed partial class PayrollService
     {
         var ids = run.Lines.Select(l => l.EmployeeId).ToList();
         // Employees and payments are each loaded in one query, not one per line.
-        var employees = (await _store.ListAsync(_store.Query<Employee>().Where(e => ids.Contains(e.Id)), ct))
+        var employees = (await _data.ListAsync(_data.Query<Employee>().Where(e => ids.Contains(e.Id)), ct))
             .ToDictionary(e => e.Id);
 
         var paymentIds = run.Lines
             .Where(l => l.PaymentId != null)
             .Select(l => l.PaymentId!.Value)
             .ToList();
-        var payments = (await _store.ListAsync(_store.Query<PayrollPayment>().Where(p => paymentIds.Contains(p.Id)), ct))
+        var payments = (await _data.ListAsync(_data.Query<PayrollPayment>().Where(p => paymentIds.Contains(p.Id)), ct))
             .ToDictionary(p => p.Id);
 
         var lines = run.Lines

@@ -52,7 +52,7 @@ public sealed partial class PayrollService
     public async Task DeleteNoveltyAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         Begin(actor, "payroll.employees");
-        var novelty = await _db.FirstOrDefaultAsync(_db.Query<PayrollNovelty>().Where(n => n.Id == id), ct)
+        var novelty = await _data.FirstOrDefaultAsync(_data.Query<PayrollNovelty>().Where(n => n.Id == id), ct)
             ?? throw AppException.NotFound("novelty.not_found", "Novedad no encontrada.");
         // The lock is decided per employee for the run half of the novelty's period, so other
         // employees' novelties in the same period stay deletable.
@@ -61,7 +61,7 @@ public sealed partial class PayrollService
             throw AppException.Conflict("novelty.locked", "La nómina de ese periodo ya está aprobada. Anúlela para cambiar las novedades.");
         }
 
-        _db.Remove(novelty);
+        _data.Remove(novelty);
         await _uow.SaveChangesAsync(ct);
     }
 
@@ -125,7 +125,7 @@ public sealed partial class PayrollService
     public async Task<byte[]> PayslipPdfAsync(Actor actor, Guid runId, Guid lineId, CancellationToken ct = default)
     {
         BeginRead(actor, ["payroll.run", "payroll.pay"]);
-        var renderer = _renderer;
+        var renderer = _payslips;
         var (data, _) = await PayslipAsync(runId, lineId, ct);
         return renderer.Render(data);
     }
@@ -205,7 +205,7 @@ public sealed partial class PayrollService
             throw new AppException(AppErrorKind.Validation, "payroll.no_email", data.Employee + " no tiene correo en su ficha.");
         }
 
-        var pdf = _renderer.Render(data);
+        var pdf = _payslips.Render(data);
         // Name, title, period and business are HTML-encoded because they come from stored data.
         var html = $"<p>Hola, {WebUtility.HtmlEncode(data.Employee)}:</p><p>Adjuntamos su {WebUtility.HtmlEncode(data.Title.ToLowerInvariant())} de {WebUtility.HtmlEncode(data.Period)}. Neto: <b>{Money(data.Net)}</b>.</p><p>{WebUtility.HtmlEncode(data.Business)}</p>";
         await _messaging.SendEmailAsync(
@@ -240,7 +240,7 @@ public sealed partial class PayrollService
             throw new AppException(AppErrorKind.Validation, "pila.nit", "Falta el NIT del negocio (Configuración › Datos del negocio).");
         }
 
-        var entities = (await _db.ListAsync(_db.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
+        var entities = (await _data.ListAsync(_data.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
 
         // A null id, an id with no entity or a null code all give "". The code is trimmed, so
         // whitespace-only counts as missing.

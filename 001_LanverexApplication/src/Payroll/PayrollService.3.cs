@@ -197,9 +197,9 @@ public sealed partial class PayrollService
         {
             // The duplicate check runs after the lock and inside the same unit of work, so the
             // check, the numbering and the save happen together or not at all.
-            runId = await exx.RunAsync(async () =>
+            runId = await _tx.RunAsync(async () =>
             {
-                await exv.LockAsync(settings, ct);
+                await _data.LockAsync(settings, ct);
                 var prior = await ApprovedRunAsync(kind, year, month, half, ct);
                 if (prior is not null) throw AlreadyApproved(prior.Number);
 
@@ -209,19 +209,19 @@ public sealed partial class PayrollService
                 var (from, to) = Range(kind, year, month, half);
                 // The sequence number is drawn only after the duplicate and empty-payroll checks,
                 // so those rejections never reach NextAsync.
-                var number = await exy.NextAsync(SeriesKind.Nomina, ct);
+                var number = await _numbers.NextAsync(SeriesKind.Nomina, ct);
 
-                var run = new PayrollRun(number, kind, year, month, half, from, to, eya.UtcNow, actor.UserId);
+                var run = new PayrollRun(number, kind, year, month, half, from, to, _clock.UtcNow, actor.UserId);
                 await AddLinesAsync(run, computed, ct);
-                exv.Add(run);
+                _data.Add(run);
                 Audit(actor, "payroll.approved",
                     $"{run.Number} {RunLabel(kind, year, month, half)}: {computed.Count} empleados, neto {run.Net:N0}");
 
-                await exw.SaveChangesAsync(ct);
+                await _uow.SaveChangesAsync(ct);
                 return run.Id;
             }, ct);
         }
-        catch (Exception e) when (exx.UniqueViolation(e) is not null)
+        catch (Exception e) when (_tx.UniqueViolation(e) is not null)
         {
             // A concurrent approval of the same period can still win at save time; its unique
             // violation is reported as the same conflict, with the winner's number, or an empty
@@ -246,7 +246,7 @@ public sealed partial class PayrollService
     {
         var applied = computed.SelectMany(c => c.Result.RecurringApplied).ToList();
         var ids = applied.Select(a => a.Item1).ToList();
-        var items = (await exv.ListAsync(exv.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.Id)), ct))
+        var items = (await _data.ListAsync(_data.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.Id)), ct))
             .ToDictionary(i => i.Id);
 
         foreach (var c in computed)
@@ -297,7 +297,7 @@ public sealed partial class PayrollService
     };
 
     private async Task<PayrollRun?> ApprovedRunAsync(PayrollRunKind kind, int year, int month, int half, CancellationToken ct)
-        => await exv.FirstOrDefaultAsync(exv.Query<PayrollRun>().Where(x =>
+        => await _data.FirstOrDefaultAsync(_data.Query<PayrollRun>().Where(x =>
             x.Kind == kind && x.Year == year && x.Month == month && x.Half == half
             && x.Status == PayrollRunStatus.Approved), ct);
 

@@ -20,12 +20,12 @@ public sealed partial class PayrollService
     {
         // Only posted monthly runs lying wholly inside [from, to] count. A run that crosses either
         // bound is left out.
-        var closed = await _store.ListAsync(_store.Query<PayrollRun>()
+        var closed = await _data.ListAsync(_data.Query<PayrollRun>()
             .Where(r => r.Kind == PayrollRunKind.Monthly && r.Status == RunStatus.Posted
                         && r.From >= from && r.To <= to), ct);
         var lines = closed.SelectMany(r => r.Lines).Where(l => l.EmployeeId == employeeId).ToList();
         // Leave quantities are cast to int before summing, so a quantity of 1.5 counts as 1.
-        var licenses = (await _store.ListAsync(_store.Query<PayrollNovelty>()
+        var licenses = (await _data.ListAsync(_data.Query<PayrollNovelty>()
             .Where(n => n.EmployeeId == employeeId
                         && (n.Kind == NoveltyKind.Leave || n.Kind == NoveltyKind.MaternityLeave)
                         && n.From >= from && n.To <= to), ct)).Sum(n => (int)n.Quantity);
@@ -39,12 +39,12 @@ public sealed partial class PayrollService
     public async Task<IReadOnlyList<PayrollRunSummaryDto>> GetRunsAsync(Actor actor, int? year, CancellationToken ct = default)
     {
         BeginRead(actor, "payroll.run", "payroll.pay");
-        IQueryable<PayrollRun> q = _store.Query<PayrollRun>();
+        IQueryable<PayrollRun> q = _data.Query<PayrollRun>();
         if (year.HasValue)
             q = q.Where(r => r.Year == year.Value);
         // Newest first, capped at 200. With no year given, this is the latest 200 runs of any
         // year.
-        var runs = await _store.ListAsync(q.OrderByDescending(r => r.CreatedUtc).Take(200), ct);
+        var runs = await _data.ListAsync(q.OrderByDescending(r => r.CreatedUtc).Take(200), ct);
         // The cash receipt id is shown only once the run has a number.
         return runs.Select(r => new PayrollRunSummaryDto(r.Id, r.Kind, r.Year, r.Month, r.Half, r.Number, r.From, r.To,
             (PayrollRunState)r.Status, r.Voided, r.Employees, r.Earnings, r.Deductions, r.Net, r.EmployerCost,
@@ -60,7 +60,7 @@ public sealed partial class PayrollService
     }
 
     private async Task<PayrollRun> RequireRunAsync(Guid id, CancellationToken ct) =>
-        await _store.FirstOrDefaultAsync(_store.Query<PayrollRun>().Where(r => r.Id == id), ct)
+        await _data.FirstOrDefaultAsync(_data.Query<PayrollRun>().Where(r => r.Id == id), ct)
         ?? throw AppException.NotFound("payroll.not_found", "Nómina no encontrada.");
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed partial class PayrollService
         {
             // Waits for the lock (noWait: false) rather than failing, so a void queues behind a
             // running payment on the same run.
-            await _store.LockIdAsync<PayrollRun>(id, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(id, ct, noWait: false);
             var run = await RequireRunAsync(id, ct);
             run.Void(r.Reason, _clock.UtcNow);
 
@@ -115,7 +115,7 @@ public sealed partial class PayrollService
             var ids = sources.Select(c => c.SourceId!.Value).ToList();
             // Items are loaded in one query. A concept whose item no longer exists is skipped
             // without reverting anything.
-            var items = (await _store.ListAsync(_store.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.Id)), ct))
+            var items = (await _data.ListAsync(_data.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.Id)), ct))
                 .ToDictionary(i => i.Id);
             // Each concept reverts its own amount, so two installments from the same loan in one
             // run are both returned.
@@ -151,7 +151,7 @@ public sealed partial class PayrollService
         {
             // Lock the run before loading it so concurrent pays or voids of the same run are
             // serialized and a line cannot be paid twice.
-            await _store.LockIdAsync<PayrollRun>(runId, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(runId, ct, noWait: false);
             var run = await RequireRunAsync(runId, ct);
             // Payroll pays every pending line. Any other concept pays an advance to the selected
             // Ids, or to all lines when All is set.
@@ -162,7 +162,7 @@ public sealed partial class PayrollService
             foreach (var l in lines)
             {
                 var e = (await RequireEmployeeAsync(l.EmployeeId, ct)).Account();
-                await _store.LockIdAsync<Employee>(e.Id, ct, noWait: false);
+                await _data.LockIdAsync<Employee>(e.Id, ct, noWait: false);
                 var method = r.Method;
                 var pay = run.Register(l, method, r.Adelanto ? PaymentConcept.Adelanto : PaymentConcept.Nomina,
                     r.CashSessionId, r.BankRef, AccountText(e), r.AchBatch, actor.UserId, actor.DisplayName, _clock.UtcNow);
@@ -175,13 +175,13 @@ public sealed partial class PayrollService
                     if (r.CashSessionId is null)
                         throw AppException.Conflict("payroll.cash_required",
                             "Para el pago en efectivo indica de qué turno de caja sale el dinero.");
-                    var db = await _store.FirstOrDefaultAsync(_store.Query<CashSession>()
+                    var db = await _data.FirstOrDefaultAsync(_data.Query<CashSession>()
                         .Where(s => s.Id == r.CashSessionId), ct);
                     if (db is null || db.Status != CashSessionStatus.Open)
                         throw AppException.Conflict("payroll.session_closed",
                             "El turno de caja ya se cerró: elige un turno abierto o paga por otro medio.");
                     // The cash amount taken from the till is the line's net pay.
-                    _store.Add(new CashMovement(r.CashSessionId.Value, CashMovementType.Outgoing, l.Net,
+                    _data.Add(new CashMovement(r.CashSessionId.Value, CashMovementType.Outgoing, l.Net,
                         $"Pago a {l.EmployeeName} — {run.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow));
                 }
                 paid.Add(pay.Id);
@@ -208,27 +208,27 @@ public sealed partial class PayrollService
             // Locking the payment before reading it means a second void of the same payment waits
             // here and then fails the VoidedUtc check below instead of posting a second
             // counter-entry.
-            await _store.LockIdAsync<PayrollPayment>(paymentId, ct, noWait: false);
-            var payment = await _store.FirstOrDefaultAsync(_store.Query<PayrollPayment>()
+            await _data.LockIdAsync<PayrollPayment>(paymentId, ct, noWait: false);
+            var payment = await _data.FirstOrDefaultAsync(_data.Query<PayrollPayment>()
                 .Where(p => p.Id == paymentId), ct) ?? throw AppException.NotFound("payroll.payment", "Pago no encontrado.");
             if (payment.VoidedUtc is not null)
                 throw AppException.Conflict("payroll.payment_voided", "Este pago ya está anulado.");
             // The run is locked too, because the payment's line on that run is cleared below.
-            await _store.LockIdAsync<PayrollRun>(payment.RunId, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(payment.RunId, ct, noWait: false);
 
             // En efectivo el dinero debe volver AL TURNO ORIGINAL.
             // Turno cerrado ⇒ se rechaza: nunca se sacan billetes del
             // cajón de "el abierto".
             if (payment.CashSessionId is { } sid)
             {
-                var session = await _store.FirstOrDefaultAsync(_store.Query<CashSession>()
+                var session = await _data.FirstOrDefaultAsync(_data.Query<CashSession>()
                     .Where(s => s.Id == sid), ct);
                 if (session is null || session.Status != CashSessionStatus.Open)
                     throw AppException.Conflict("payroll.session_closed",
                         "El turno de caja de ese pago ya se cerró: no se puede devolver el efectivo desde aquí.");
                 // The counter-entry always goes to the payment's own session (sid), flagged as a
                 // correction, and never to whichever session happens to be open.
-                _store.Add(new CashMovement(sid, CashMovementType.Outgoing, payment.Amount,
+                _data.Add(new CashMovement(sid, CashMovementType.Outgoing, payment.Amount,
                     $"Anulación del pago de nómina {payment.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow, isCorrection: true));
             }
 

@@ -34,16 +34,16 @@ public sealed partial class PayrollService
     {
         // Only approved regular runs count. Termination runs are left out of the monthly
         // contributions.
-        var runs = await exv.ListAsync(exv.Query<PayrollRun>()
+        var runs = await _data.ListAsync(_data.Query<PayrollRun>()
             .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == PayrollRunState.Approved
                 && r.Year == year && r.Month == month), ct);
         var lines = runs.SelectMany(r => r.Lines).ToList();
         var ids = lines.Select(l => l.EmployeeId).Distinct().ToList();
-        var employees = await exv.ListAsync(
-            exv.Query<Employee>().Where(e => ids.Contains(e.Id)), ct);
+        var employees = await _data.ListAsync(
+            _data.Query<Employee>().Where(e => ids.Contains(e.Id)), ct);
         var byEmployee = employees.ToDictionary(e => e.Id);
 
-        var novelties = await exv.ListAsync(exv.Query<PayrollNovelty>()
+        var novelties = await _data.ListAsync(_data.Query<PayrollNovelty>()
             .Where(n => n.Year == year && n.Month == month && ids.Contains(n.EmployeeId)), ct);
         // A lookup returns an empty sequence for a missing key, so employees with no novelty get
         // an empty list instead of an error.
@@ -113,8 +113,8 @@ public sealed partial class PayrollService
         BeginRead(actor, "payroll.run", "payroll.pay");
         var settings = await EnsureSetupAsync(ct);
         var rows = await MonthContributionsAsync(year, month, ct);
-        var entities = (await exv.ListAsync(
-            exv.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
+        var entities = (await _data.ListAsync(
+            _data.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
 
         var totals = new List<SocialSecurityEntityTotalDto>();
 
@@ -199,7 +199,7 @@ public sealed partial class PayrollService
         BeginRead(actor, "payroll.employees", "payroll.run");
         var today = await TodayAsync(ct);
 
-        var employees = await exv.ListAsync(exv.Query<Employee>()
+        var employees = await _data.ListAsync(_data.Query<Employee>()
             .Where(e => e.IsActive).OrderBy(e => e.FirstName), ct);
         var result = new List<VacationBalanceDto>();
         // Service and pensioner contracts accrue no vacation, so they get no balance.
@@ -222,13 +222,13 @@ public sealed partial class PayrollService
         Employee e, DateOnly asOf, CancellationToken ct)
     {
         // Los días de licencia no remunerada o de huelga no causan vacaciones.
-        var unpaid = (await exv.ListAsync(exv.Query<PayrollNovelty>()
+        var unpaid = (await _data.ListAsync(_data.Query<PayrollNovelty>()
             .Where(n => n.EmployeeId == e.Id
                 && (n.Kind == NoveltyKind.UnpaidLeave || n.Kind == NoveltyKind.Strike)), ct))
             .Sum(n => (int)n.Quantity);
         // Taken days come from every approved run of any kind and year, so they accumulate over
         // the whole employment. Runs are queried once per employee.
-        var runs = await exv.ListAsync<PayrollRun>(exv.Query<PayrollRun>()
+        var runs = await _data.ListAsync<PayrollRun>(_data.Query<PayrollRun>()
             .Where(r => r.Status == PayrollRunState.Approved), ct);
         var taken = runs.SelectMany(r => r.Lines).Where(l => l.EmployeeId == e.Id)
             .SelectMany(l => l.Concepts)

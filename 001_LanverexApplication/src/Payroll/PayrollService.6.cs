@@ -23,22 +23,22 @@ public sealed partial class PayrollService
         Begin(actor, "payroll.run");
         // The sheet is built from the run id after the transaction has finished, so it reads the
         // saved run rather than the in-memory one.
-        var runId = await tx.RunAsync(async () =>
+        var runId = await _tx.RunAsync(async () =>
         {
             var (employee, computed, _) = await ComputeTerminationAsync(employeeId, r, ct);
-            var number = await numbers.NextAsync(SeriesKind.PayrollTermination, ct);
+            var number = await _numbers.NextAsync(SeriesKind.PayrollTermination, ct);
             // The period is the year and month of the last day, and it runs from the hire date to
             // the last day.
             var run = new PayrollRun(
                 number, PayrollRunKind.Termination, r.LastDay.Year, r.LastDay.Month, 0,
-                employee.HireDate, r.LastDay, time.UtcNow, actor.UserId,
+                employee.HireDate, r.LastDay, _clock.UtcNow, actor.UserId,
                 $"{CauseName(r.Cause)}. Último día: {r.LastDay:dd/MM/yyyy}. {r.Notes}".Trim());
             await AddLinesAsync(run, [new Computed(employee, computed, 0)], ct);
-            db.Add(run);
+            _data.Add(run);
             employee.Terminate(r.LastDay);
             Audit(actor, "payroll.termination",
                 $"{run.Number} {employee.FullName}: {CauseName(r.Cause)}, neto {run.Net:N0}");
-            await uow.SaveChangesAsync(ct);
+            await _uow.SaveChangesAsync(ct);
             return run.Id;
         }, ct);
         var saved = await RequireRunAsync(runId, ct);
@@ -60,39 +60,4 @@ public sealed partial class PayrollService
     // Cálculo reutilizable por la previsualización y por la aprobación.
     private sealed record Computed(Employee Employee, PayrollResult Result, int Novelties);
 
-    /// <summary>
-    /// Returns an empty string when the id is null, not among the entities, or the entity has no
-    /// PilaCode.
-    /// </summary>
-    private static string Code(Guid? id, ref Inline i) =>
-        id is { } g && i.entities.TryGetValue(g, out var e) ? e.PilaCode ?? "" : "";
-
-    /// <summary>Fecha mínima de las novedades de los tipos dados (inicio de la ausencia/periodo).</summary>
-    private static DateOnly? MinNoveltyDate(NoveltyKind[] kinds, ref PayrollSheetLoad i) =>
-        i.c.Novelties.Where(n => kinds.Contains(n.Kind)).Min(n => n.From);
-
-    /// <summary>Fecha máxima de las novedades de los tipos dados (fin del periodo).</summary>
-    private static DateOnly? MaxNoveltyDate(NoveltyKind[] kinds, ref PayrollSheetLoad i) =>
-        i.c.Novelties.Where(n => kinds.Contains(n.Kind)).Max(n => n.To);
-
-    /// <summary>
-    /// This range test relies on enum order: every overtime concept must be declared between
-    /// Overtime25 and OvertimeSundayNight.
-    /// </summary>
-    internal static bool IsEmployer(PayrollConcept c) =>
-        PayrollConcepts.IsSalary(c) || c is >= PayrollConcept.Overtime25 and <= PayrollConcept.OvertimeSundayNight
-            or PayrollConcept.EpsEmployer;
-
-    /// <summary>
-    /// This relies on enum order: the provision concepts sit between Severance and Bonus.
-    /// </summary>
-    internal static bool IsProvision(PayrollConcept c) =>
-        c is >= PayrollConcept.Severance and <= PayrollConcept.Bonus
-            or PayrollConcept.VacationProvision or PayrollConcept.CompensationFund;
-
-    /// <summary>
-    /// Adds every line with this concept; gives 0 when there are none.
-    /// </summary>
-    private static decimal Concept(PayrollConcept c, ref PayrollSheetBuild i) =>
-        i.concepts.Where(x => x.Concept == c).Sum(x => x.Amount);
 }

@@ -19,7 +19,7 @@ public sealed partial class PayrollService
     public async Task<List<PayrollRunSummaryDto>> ListPayrollRunsAsync(CancellationToken ct)
     {
         // Within the same period, runs sort by Kind, then Number. Only 200 are returned.
-        var rows = await db.ListAsync(db.Query<PayrollRun>()
+        var rows = await _data.ListAsync(_data.Query<PayrollRun>()
             .OrderByDescending(r => r.Year).ThenByDescending(r => r.Month).ThenByDescending(r => r.Half)
             .ThenBy(r => r.Kind).ThenBy(r => r.Number)
             .Take(200), ct);
@@ -90,7 +90,7 @@ public sealed partial class PayrollService
             if (id is null)
             {
                 employee = new Employee(d, hireYear.MinimumWage);
-                db.Add(employee);
+                _data.Add(employee);
             }
             else
             {
@@ -105,7 +105,7 @@ public sealed partial class PayrollService
             }
 
             // La casilla sola (sin firma cargada) ya registra la autorización.
-            if (r.DataConsent) employee.RecordDataConsent(clock.UtcNow);
+            if (r.DataConsent) employee.RecordDataConsent(_clock.UtcNow);
 
             // A previously recorded consent still passes when the box is unticked on an update. A
             // new employee without the box always fails here, and the throw skips
@@ -118,14 +118,14 @@ public sealed partial class PayrollService
             var document = employee.DocumentNumber;
             // Excludes this employee and soft-deleted ones, so a document can be reused after
             // deletion.
-            if (await db.AnyAsync(db.Query<Employee>()
+            if (await _data.AnyAsync(_data.Query<Employee>()
                     .Where(e => e.DocumentNumber == document && e.Id != employee.Id
                                 && e.DeletedUtc == null), ct))
                 throw AppException.Conflict("employee.duplicate",
                     $"Ya hay un empleado con el documento {document}.");
 
             // Recurrentes: alta y actualización.
-            var existing = await db.ListAsync(db.Query<EmployeeRecurringItem>()
+            var existing = await _data.ListAsync(_data.Query<EmployeeRecurringItem>()
                 .Where(i => i.EmployeeId == employee.Id), ct);
             foreach (var req in r.Recurring ?? [])
             {
@@ -135,7 +135,7 @@ public sealed partial class PayrollService
                 var item = req.Id is { } itemId ? existing.FirstOrDefault(i => i.Id == itemId) : null;
                 if (item is null)
                 {
-                    db.Add(new EmployeeRecurringItem(employee.Id,
+                    _data.Add(new EmployeeRecurringItem(employee.Id,
                         req.Kind, req.Description, req.AmountPerPeriod, req.LoanTotal));
                 }
                 else
@@ -153,7 +153,7 @@ public sealed partial class PayrollService
 
         Audit(actor, id is null ? "payroll.employee_created" : "payroll.employee_updated",
             $"{employee.FullName} ({employee.DocumentNumber}), salario {employee.Salary:N0}");
-        await unitOfWork.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return employee.Id;
     }
 }

@@ -3,14 +3,14 @@ using Lanverex.Domain.Payroll;
 
 namespace Lanverex.Application.Payroll;
 
-public sealed partial class PayrollService(IDataStore db)
+public sealed partial class PayrollService
 {
     /// <summary>Calcula la corrida y anota en qué casos conviene mirarla otra vez:
     /// los valores del año por confirmar, la primera quincena sin aprobar de la que
     /// dependen la retención del segundo corte y el Fondo de Solidaridad, la EPS o
     /// el fondo que faltan, los retiros y los anticipos por descontar.</summary>
-    public async Task<(List<Computed> Computed, List<string> Warnings, bool ValuesConfirmed, bool SecondHalf)> Compute(
-        int year, int month, PayrollRunKind kind, int half, PayrollSettings settings, CancellationToken ct)
+    private async Task<(List<Computed> Computed, List<string> Warnings, bool ValuesConfirmed, bool SecondHalf)> ComputeAsync(
+        PayrollRunKind kind, int year, int month, int half, PayrollSettings settings, CancellationToken ct)
     {
         var values     = await YearAsync(year, ct);
         var rules      = PayrollRules.From(values, settings);
@@ -23,7 +23,7 @@ public sealed partial class PayrollService(IDataStore db)
         var (from, to) = Range(kind, year, month, half);
         // Hire dates are filtered in the query, and the active or termination check runs in
         // memory. Anyone hired after the period end, or who left before it began, is left out.
-        var employees = (await db.ListAsync(db.Query<Employee>().Where(e => e.HireDate <= to), ct))
+        var employees = (await _data.ListAsync(_data.Query<Employee>().Where(e => e.HireDate <= to), ct))
             .Where(e => e.Active || e.TerminationDate is { } term && term >= from)
             .ToList();
         // Set before the first-half filter below, so it is true whenever any biweekly employee is
@@ -37,12 +37,12 @@ public sealed partial class PayrollService(IDataStore db)
             // En la primera quincena solo entran los que cobran por quincena.
             if (half == 1) employees = employees.Where(e => e.Frequency == PayFrequency.Biweekly).ToList();
             var ids = employees.Select(e => e.Id).ToList();
-            var noveltyRows = await db.ListAsync(
-                db.Query<PayrollNovelty>()
+            var noveltyRows = await _data.ListAsync(
+                _data.Query<PayrollNovelty>()
                   .Where(n => n.Year == year && n.Month == month && ids.Contains(n.EmployeeId)), ct);
             var noveltiesByEmployeeHalf = noveltyRows.ToLookup(n => (n.EmployeeId, n.Half));
-            var recurring = (await db.ListAsync(
-                db.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.EmployeeId) && i.IsActive), ct))
+            var recurring = (await _data.ListAsync(
+                _data.Query<EmployeeRecurringItem>().Where(i => ids.Contains(i.EmployeeId) && i.IsActive), ct))
                 .ToLookup(i => i.EmployeeId);
 
             // The approved first half is looked up only for a second half with biweekly staff.
@@ -75,8 +75,8 @@ public sealed partial class PayrollService(IDataStore db)
                 warnings.Add($"{e.FullName} se retiró el {e.TerminationDate:dd/MM/yyyy}: se liquidan sus días hasta esa fecha.");
 
             // Anticipos del empleado: si queda saldo sin descontar en esta nómina, se avisa.
-            var withAdvances = await db.ListAsync(
-                db.Query<Lanverex.Domain.Sales.Advance>()
+            var withAdvances = await _data.ListAsync(
+                _data.Query<Lanverex.Domain.Sales.Advance>()
                   .Where(a => (int)a.Party == (int)Lanverex.Domain.Sales.AdvanceParty.Employee
                               && ids.Contains(a.PartyId))
                   .Select(a => a.PartyId), ct);
@@ -86,7 +86,7 @@ public sealed partial class PayrollService(IDataStore db)
             foreach (var e in employees.Where(e => hadAdvances.Contains(e.Id)))
             {
                 var balance = await Lanverex.Application.Retail.AdvanceService.BalanceAsync(
-                    db, Lanverex.Domain.Sales.AdvanceParty.Employee, e.Id, ct);
+                    _data, Lanverex.Domain.Sales.AdvanceParty.Employee, e.Id, ct);
                 // Uses the same half key as the calculation, so only deductions entered for this
                 // payroll count. For example, a balance of 500,000 with a 200,000 deduction warns
                 // about 300,000. Zero or a negative remainder raises nothing.

@@ -12,10 +12,3 @@ public sealed record PayslipData(string Business, string TaxId, string Address,
     string Position, decimal Salary, int Days, string PayMethod, string PaidText,
     IReadOnlyList<PayrollConceptDto> Concepts, decimal Earnings, decimal Deductions,
     decimal Net, string Footer);
-
-// Empleado + días + IBC + descuentos + aportes del patrón +
-// el detalle de novedades y conceptos que respalda el IBC.
-internal sealed record MonthContribution(Employee Employee, int Days, decimal Ibc,
-    decimal Health, decimal Pension, decimal Solidarity, decimal EmployerHealth,
-    decimal EmployerPension, decimal Arl, decimal FamilyFund, decimal Icbf, decimal Sena,
-    IReadOnlyList<PayrollNovelty> Novelties, IReadOnlyList<PayrollConceptLine> Concepts);

@@ -1,0 +1,12 @@
+// Second MonthContribution, moved out of PayrollServiceComparison.cs and left out of the build:
+// the one built stands in PayrollService.5.cs.
+using Lanverex.Domain.Payroll;
+
+namespace Lanverex.Application.Payroll;
+
+// Empleado + días + IBC + descuentos + aportes del patrón +
+// el detalle de novedades y conceptos que respalda el IBC.
+internal sealed record MonthContribution(Employee Employee, int Days, decimal Ibc,
+    decimal Health, decimal Pension, decimal Solidarity, decimal EmployerHealth,
+    decimal EmployerPension, decimal Arl, decimal FamilyFund, decimal Icbf, decimal Sena,
+    IReadOnlyList<PayrollNovelty> Novelties, IReadOnlyList<PayrollConceptLine> Concepts);
