@@ -35,11 +35,11 @@ public sealed class TreasuryService
     /// </summary>
     private static readonly LiabilityKind[] Listed =
     [
-        LiabilityKind.Vat, LiabilityKind.Inc, LiabilityKind.Retentions, LiabilityKind.RetentionVat,
-        LiabilityKind.RetentionIca, LiabilityKind.AutoRetentionPayable,
-        LiabilityKind.PayrollWithholding, LiabilityKind.PayrollHealthPayable, LiabilityKind.PayrollPensionPayable, LiabilityKind.PayrollArlPayable,
-        LiabilityKind.PayrollParafiscalPayable, LiabilityKind.PayrollSalariesPayable, LiabilityKind.PayrollSeverancePayable, LiabilityKind.PayrollInterestPayable,
-        LiabilityKind.PayrollPremiumPayable, LiabilityKind.PayrollVacationPayable,
+        LiabilityKind.Vat, LiabilityKind.Inc, LiabilityKind.SourceRetention, LiabilityKind.VatRetention,
+        LiabilityKind.IcaRetention, LiabilityKind.AutoRetention,
+        LiabilityKind.PayrollWithholding, LiabilityKind.Health, LiabilityKind.Pension, LiabilityKind.Arl,
+        LiabilityKind.Parafiscals, LiabilityKind.Salaries, LiabilityKind.Severance, LiabilityKind.SeveranceInterest,
+        LiabilityKind.Premium, LiabilityKind.Vacation,
     ];
 
     public TreasuryService(
@@ -63,20 +63,20 @@ public sealed class TreasuryService
     {
         LiabilityKind.Vat => "IVA por pagar",
         LiabilityKind.Inc => "Impuesto al consumo",
-        LiabilityKind.Retentions => "Retención en la fuente",
-        LiabilityKind.RetentionVat => "ReteIVA",
-        LiabilityKind.RetentionIca => "ReteICA",
-        LiabilityKind.AutoRetentionPayable => "Autorretención",
+        LiabilityKind.SourceRetention => "Retención en la fuente",
+        LiabilityKind.VatRetention => "ReteIVA",
+        LiabilityKind.IcaRetention => "ReteICA",
+        LiabilityKind.AutoRetention => "Autorretención",
         LiabilityKind.PayrollWithholding => "Retención de nómina",
-        LiabilityKind.PayrollHealthPayable => "Salud (EPS)",
-        LiabilityKind.PayrollPensionPayable => "Pensión",
-        LiabilityKind.PayrollArlPayable => "Riesgos laborales (ARL)",
-        LiabilityKind.PayrollParafiscalPayable => "Caja, ICBF y SENA",
-        LiabilityKind.PayrollSalariesPayable => "Salarios por pagar",
-        LiabilityKind.PayrollSeverancePayable => "Cesantías",
-        LiabilityKind.PayrollInterestPayable => "Intereses de cesantías",
-        LiabilityKind.PayrollPremiumPayable => "Prima de servicios",
-        LiabilityKind.PayrollVacationPayable => "Vacaciones",
+        LiabilityKind.Health => "Salud (EPS)",
+        LiabilityKind.Pension => "Pensión",
+        LiabilityKind.Arl => "Riesgos laborales (ARL)",
+        LiabilityKind.Parafiscals => "Caja, ICBF y SENA",
+        LiabilityKind.Salaries => "Salarios por pagar",
+        LiabilityKind.Severance => "Cesantías",
+        LiabilityKind.SeveranceInterest => "Intereses de cesantías",
+        LiabilityKind.Premium => "Prima de servicios",
+        LiabilityKind.Vacation => "Vacaciones",
         _ => "Otra obligación",
     };
 
@@ -85,20 +85,20 @@ public sealed class TreasuryService
     {
         LiabilityKind.Vat => a.Vat,
         LiabilityKind.Inc => a.Inc,
-        LiabilityKind.Retentions => a.Retentions,
-        LiabilityKind.RetentionVat => a.RetentionVat,
-        LiabilityKind.RetentionIca => a.RetentionIca,
-        LiabilityKind.AutoRetentionPayable => a.AutoRetentionPayable,
+        LiabilityKind.SourceRetention => a.Retentions,
+        LiabilityKind.VatRetention => a.RetentionVat,
+        LiabilityKind.IcaRetention => a.RetentionIca,
+        LiabilityKind.AutoRetention => a.AutoRetentionPayable,
         LiabilityKind.PayrollWithholding => a.PayrollWithholding,
-        LiabilityKind.PayrollHealthPayable => a.PayrollHealthPayable,
-        LiabilityKind.PayrollPensionPayable => a.PayrollPensionPayable,
-        LiabilityKind.PayrollArlPayable => a.PayrollArlPayable,
-        LiabilityKind.PayrollParafiscalPayable => a.PayrollParafiscalPayable,
-        LiabilityKind.PayrollSalariesPayable => a.PayrollSalariesPayable,
-        LiabilityKind.PayrollSeverancePayable => a.PayrollSeverancePayable,
-        LiabilityKind.PayrollInterestPayable => a.PayrollInterestPayable,
-        LiabilityKind.PayrollPremiumPayable => a.PayrollPremiumPayable,
-        LiabilityKind.PayrollVacationPayable => a.PayrollVacationPayable,
+        LiabilityKind.Health => a.PayrollHealthPayable,
+        LiabilityKind.Pension => a.PayrollPensionPayable,
+        LiabilityKind.Arl => a.PayrollArlPayable,
+        LiabilityKind.Parafiscals => a.PayrollParafiscalPayable,
+        LiabilityKind.Salaries => a.PayrollSalariesPayable,
+        LiabilityKind.Severance => a.PayrollSeverancePayable,
+        LiabilityKind.SeveranceInterest => a.PayrollInterestPayable,
+        LiabilityKind.Premium => a.PayrollPremiumPayable,
+        LiabilityKind.Vacation => a.PayrollVacationPayable,
         _ => throw new AppException(AppErrorKind.Validation, "treasury.account", "Digite la cuenta del pasivo."),
     };
 
@@ -206,15 +206,15 @@ public sealed class TreasuryService
             }
 
             // The voucher number is taken only after every check in this transaction has passed.
-            var number = await Numbers.NextAsync(SeriesKind.TreasuryVoucher, ct);
-            var doc = new TreasuryDocument(number, TreasuryKind.Payment, Clock.UtcNow, null,
+            var number = await Numbers.NextAsync(SeriesKind.Treasury, ct);
+            var doc = new TreasuryDocument(number, TreasuryKind.LiabilityPayment, Clock.UtcNow, null,
                 r.PartyName, r.PartyDocument, (PaymentMethod)r.Method, sessionId, r.Reference, r.Note, lines, actor.UserId, actor.DisplayName);
             Data.Add(doc);
 
             // The till movement uses the document's own total and is written only for cash
             // payments.
             if (sessionId is { } sid)
-                Data.Add(new CashMovement(sid, CashMovementType.PaidOut, doc.Total, $"Pago a {doc.PartyName} ({number})", actor.UserId, actor.DisplayName, Clock.UtcNow, true));
+                Data.Add(new CashMovement(sid, CashMovementType.Out, doc.Total, $"Pago a {doc.PartyName} ({number})", actor.UserId, actor.DisplayName, Clock.UtcNow, true));
 
             Audit.Add(new AuditEntry(Clock.UtcNow, LiabilityPaid, actor.UserId, null, actor.Terminal,
                 $"{number} {doc.PartyName}: {doc.Total:N0} ({string.Join(", ", lines.Select(l => l.Detail))})"));
@@ -243,7 +243,7 @@ public sealed class TreasuryService
             var customer = await Data.FirstOrDefaultAsync(Data.Query<Customer>().Where(c => c.Id == r.CustomerId), ct)
                 ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
 
-            var number = await Numbers.NextAsync(SeriesKind.TreasuryVoucher, ct);
+            var number = await Numbers.NextAsync(SeriesKind.Treasury, ct);
             var doc = new TreasuryDocument(number, TreasuryKind.RetentionSuffered, Clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
                 null, null, r.Reference, r.Note, lines, actor.UserId, actor.DisplayName);
 
@@ -294,7 +294,7 @@ public sealed class TreasuryService
         // A card settlement carries no customer and never touches the accounts receivable.
         var id = await TransactionRunner.RunAsync(async () =>
         {
-            var number = await Numbers.NextAsync(SeriesKind.TreasuryVoucher, ct);
+            var number = await Numbers.NextAsync(SeriesKind.Treasury, ct);
             var doc = new TreasuryDocument(number, TreasuryKind.CardSettlement, Clock.UtcNow, null, r.PartyName, r.PartyDocument,
                 null, null, r.Reference, r.Note, lines, actor.UserId, actor.DisplayName);
             Data.Add(doc);
@@ -338,13 +338,13 @@ public sealed class TreasuryService
                 if (session is null)
                     throw AppException.Conflict("treasury.void_no_session", "El efectivo del pago debe volver a la caja: abra el turno de esa caja y anule de nuevo.");
                 // The refund into the till is the full document total, as an income movement.
-                Data.Add(new CashMovement(session.Id, CashMovementType.Income, doc.Total, $"Anulación de {doc.Number}", actor.UserId, actor.DisplayName, Clock.UtcNow, true));
+                Data.Add(new CashMovement(session.Id, CashMovementType.In, doc.Total, $"Anulación de {doc.Number}", actor.UserId, actor.DisplayName, Clock.UtcNow, true));
             }
             // Only retentions suffered touched the receivables, so only they get a reversing entry
             // for the customer. Payments and card settlements carry no customer.
             if (doc.Kind == TreasuryKind.RetentionSuffered && doc.PartyId is { } customerId)
             {
-                Data.Add(new AccountEntry(customerId, Clock.UtcNow, AccountEntryKind.Adjustment, doc.Total,
+                Data.Add(new AccountEntry(customerId, Clock.UtcNow, AccountEntryKind.ChargeReversal, doc.Total,
                     $"{doc.Number} anulado", doc.Id, null, actor.UserId));
             }
 
@@ -375,7 +375,7 @@ public sealed class TreasuryService
                 .ToDictionary(a => a.Code, a => a.Name);
         // Method is null for retentions and card settlements, so the cast keeps it nullable.
         return docs.Select(d => new TreasuryDocumentDto(
-            d.Id, d.Number, d.Kind, d.OccurredUtc, d.PartyName, d.PartyDocument, (PayMethod?)d.Method, d.Reference, d.Note, d.Total, d.UserName,
+            d.Id, d.Number, (TreasuryKindDto)d.Kind, d.OccurredUtc, d.PartyName, d.PartyDocument, (PayMethod?)d.Method, d.Reference, d.Note, d.Total, d.UserName,
             d.Lines.Select(l => new TreasuryLineDto(l.Account, names.GetValueOrDefault(l.Account), l.Detail, l.Amount)).ToList(),
             d.VoidedUtc, d.VoidReason)).ToList();
     }
