@@ -86,6 +86,23 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task A_supervisor_pin_authorizes_only_the_permissions_of_the_supervisor_role()
+    {
+        _store.AddUser("SUPER", "7777", "sales.void");
+        _store.AddUser("OTRO", "8888", "sales.discount");
+        var cashier = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);
+        var service = new SupervisorAuthorizationService(_store, _store, _store, _store, _store, _store,
+            new FingerprintService(_store, null!, _store), Options.Create(new SecurityOptions()));
+
+        var granted = await service.AuthorizeAsync(cashier, new SupervisorAuthorizationRequest("7777", "sales.void", "cliente devolvió"));
+        Assert.Equal("SUPER", granted.SupervisorName);
+        var denied = await Assert.ThrowsAsync<AppException>(() =>
+            service.AuthorizeAsync(cashier, new SupervisorAuthorizationRequest("8888", "sales.void", "otra vez")));
+        Assert.Equal("auth.supervisor_denied", denied.Code);
+        Assert.Equal(1, await _store.CountSinceAsync("auth.supervisor_denied", cashier.UserId, DateTime.MinValue.ToUniversalTime()));
+    }
+
+    [Fact]
     public void Remote_and_order_taker_sessions_only_lose_permissions()
     {
         string[] role = ["sales.create", "tables.operate", "reports.view"];
