@@ -98,7 +98,7 @@ public sealed partial class BusinessReportService
         if (c.Q.RegisterId is Guid r) q = q.Where(s => s.RegisterId == r);
         if (c.Q.SellerId is Guid seller) q = q.Where(s => s.SellerId == seller);
         // true keeps only electronic sales, and false keeps every other fiscal status.
-        if (c.Q.Electronic is bool e) q = q.Where(s => (s.FiscalStatus == SaleFiscalStatus.Electronic) == e);
+        if (c.Q.Electronic is bool e) q = q.Where(s => (s.FiscalStatus == FiscalStatus.Electronic) == e);
         if (c.Q.BranchId is Guid b) q = q.Where(s => s.BranchId == b);
         return await data.ListAsync(q, ct);
     }

@@ -66,18 +66,18 @@ public sealed partial class BusinessReportService
         // products with no position are kept out further down.
         var products = (await StockProductsAsync(c, ct, includeDeleted: true)).ToDictionary(p => p.Id);
         var business = await reference.BusinessAsync(ct);
-        var fifo = business.ValuationMethod == ValuationMethod.Fifo;
+        var fifo = (ValuationMethod)business.ValuationMethod == ValuationMethod.Fifo;
         // Any cutoff before today rebuilds positions from the movement history at the end of the
         // cutoff day. Otherwise the current levels are used.
         var atCutoff = c.Cutoff < c.Today;
         List<StockValuation.Position> positions;
         if (atCutoff)
         {
-            positions = await StockValuation.AtAsync(euk, c.CutoffEndUtc, c.Q.WarehouseId, ct);
+            positions = await StockValuation.AtAsync(data, c.CutoffEndUtc, c.Q.WarehouseId, ct);
         }
         else
         {
-            positions = await StockValuation.NowAsync(euk, products, fifo, c.Q.WarehouseId, ct);
+            positions = await StockValuation.NowAsync(data, products, fifo, c.Q.WarehouseId, ct);
         }
         // Drops positions whose product was filtered out by kind, category or brand, and positions
         // with neither quantity nor value.

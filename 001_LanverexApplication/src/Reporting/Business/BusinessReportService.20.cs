@@ -2,7 +2,7 @@ namespace Lanverex.Application.Reporting.Business;
 
 public sealed partial class BusinessReportService
 {
-    async System.Threading.Tasks.Task<System.Collections.Generic.List<Lanverex.Domain.Inventory.PurchaseReturn>> ReturnsInRange(Ctx c, bool byWarehouse, System.Threading.CancellationToken ct)
+    async System.Threading.Tasks.Task<System.Collections.Generic.List<Lanverex.Domain.Inventory.PurchaseReturn>> ReturnsAsync(Ctx c, System.Threading.CancellationToken ct, bool byWarehouse = false)
     {
         var site = c.Site;
         // Half-open range: StartUtc included, EndUtc excluded.

@@ -67,6 +67,11 @@ public sealed partial class BusinessReportService
         return t;
     }
 
+    /// <summary>Lo vendido en el periodo por producto: unidades, con el signo de cada venta.</summary>
+    private async Task<Dictionary<Guid, decimal>> SoldAsync(Ctx c, CancellationToken ct)
+        => (await SalesAsync(c, ct)).SelectMany(s => s.Lines.Select(l => (l.ProductId, Qty: s.Sign * l.Quantity)))
+            .GroupBy(x => x.ProductId).ToDictionary(g => g.Key, g => g.Sum(x => x.Qty));
+
     /// <summary>Productos con stock y sin ventas en el periodo, con sus días en existencia.</summary>
     private async Task<ReportTable> StaleStockAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
@@ -82,12 +87,12 @@ public sealed partial class BusinessReportService
         // This query is lazy, so each loop, Sum and Count below runs it again.
         var rows = now.Where(x => !soldProductIds.Contains(x.Key))
             .Select(x => (p: products[x.Key], qty: x.Value - after.GetValueOrDefault(x.Key)))
-            .Where(r => r.qty > 0).OrderByDescending(r => r.qty * r.p.StandardCost).ThenBy(r => r.p.Name);
+            .Where(r => r.qty > 0).OrderByDescending(r => r.qty * r.p.Cost).ThenBy(r => r.p.Name);
         foreach (var r in rows)
-            t.Row(r.p.Code, r.p.Name, Name(category, r.p.CategoryId, "Sin categoría"), r.qty, r.qty * r.p.StandardCost);
-        t.Totals("", "Total", "", rows.Sum(r => r.qty), rows.Sum(r => r.qty * r.p.StandardCost));
+            t.Row(r.p.Code, r.p.Name, Name(category, r.p.CategoryId, "Sin categoría"), r.qty, r.qty * r.p.Cost);
+        t.Totals("", "Total", "", rows.Sum(r => r.qty), rows.Sum(r => r.qty * r.p.Cost));
         t.Kpi("Productos sin movimiento", rows.Count(), ExportColumnKind.Number, "warning");
-        t.Kpi("Valor inmovilizado", rows.Sum(r => r.qty * r.p.StandardCost), ExportColumnKind.Money, "danger");
+        t.Kpi("Valor inmovilizado", rows.Sum(r => r.qty * r.p.Cost), ExportColumnKind.Money, "danger");
         t.Note($"Productos con existencia que no registraron ninguna venta ni salida durante el periodo del " +
                $"{c.StartUtc.ToLocalTime():dd/MM/yyyy} al {c.EndUtc.AddTicks(-1).ToLocalTime():dd/MM/yyyy}.");
         return t;

@@ -10,8 +10,11 @@ public sealed partial class BusinessReportService
     {
         // El mínimo viene de la Regla de reabastecimiento; si no la hay, del producto.
         var policies = c.Q.WarehouseId is { } pw
-            ? await Retail.StockPolicyService.ForWarehouseAsync(euk, pw, ct)
+            ? await Retail.StockPolicyService.ForWarehouseAsync(data, pw, ct)
             : [];
+        // La regla de la bodega, si la hay, manda sobre el mínimo y el máximo del producto.
+        decimal? EffMin(Product p) => policies.TryGetValue(p.Id, out var rule) ? rule.MinStock : p.MinStock;
+        decimal? EffMax(Product p) => policies.TryGetValue(p.Id, out var rule) ? rule.MaxStock : p.MaxStock;
 
         var products = await StockProductsAsync(c, ct);
         // Producto → mínimo y máximo efectivos (pólizas por encima del producto).
@@ -89,6 +92,9 @@ public sealed partial class BusinessReportService
     /// </summary>
     static decimal InvoiceValue(PurchaseReturn r) => r.Total + r.RetentionTotal;
 
+    /// <summary>La clave del día (o del mes) local de un documento.</summary>
+    string Period(Ctx c, DateTime utc) => Local(utc, c).ToString(c.Q.Grouping == "month" ? "yyyy-MM" : "yyyy-MM-dd");
+
     async Task<ReportTable> PurchasesByPeriodAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         var purchases = await PurchasesAsync(c, ct, byWarehouse: true);
@@ -100,8 +106,8 @@ public sealed partial class BusinessReportService
             .Text(byMonth ? "Mes" : "Día").Number("Facturas").Money("Subtotal").Money("Descuentos")
             .Money("Impuestos").Money("Total facturas").Money("Retenciones")
             .Money("Devoluciones y notas").Money("Compras netas");
-        var byPeriod = purchases.ToLookup(Period(c.Q.Grouping));
-        var returnsByPeriod = returns.ToLookup(Period(c.Q.Grouping));
+        var byPeriod = purchases.ToLookup(x => Period(c, x.OccurredUtc));
+        var returnsByPeriod = returns.ToLookup(x => Period(c, x.OccurredUtc));
         foreach (var key in byPeriod.Select(g => g.Key).Union(returnsByPeriod.Select(g => g.Key))
             .OrderBy(k => k, StringComparer.Ordinal))
         {

@@ -51,8 +51,8 @@ public sealed partial class BusinessReportService
     private async Task<ReportTable> PurchasesBySupplierAsync(
         ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var purchases = await PurchasesAsync(c, ct, confirmed: true);
-        var returns = await ReturnsAsync(c, ct, confirmed: true);
+        var purchases = await PurchasesAsync(c, ct);
+        var returns = await ReturnsAsync(c, ct);
 
         var table = new ReportTable(def.Key, def.Title)
             .Text("Proveedor").Text(CountryFormat.Term("id_tributario", "NIT"))
@@ -71,8 +71,8 @@ public sealed partial class BusinessReportService
             .ToList()
             .Select(k =>
             {
-                var ps = purchases.Where(p => Same(p.SupplierId, p.SupplierName, k)).ToList();
-                var rs = returns.Where(x => Same(x.SupplierId, x.SupplierName, k)).ToList();
+                var ps = purchases.Where(p => SameKey(p.SupplierId, p.SupplierName, k)).ToList();
+                var rs = returns.Where(x => SameKey(x.SupplierId, x.SupplierName, k)).ToList();
                 // Subtotal, taxes and retentions are net of returns, while Gross covers invoices
                 // only and Back holds the returns. Count counts purchase invoices only.
                 return (

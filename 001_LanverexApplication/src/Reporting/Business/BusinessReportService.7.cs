@@ -30,7 +30,7 @@ public sealed partial class BusinessReportService
                 .GroupBy(x => (x.e.SupplierName, x.e.SupplierTaxId, x.r.Name, x.r.Kind, x.r.RatePercent))
                 .Select(g => (g.Key, Base: g.Sum(x => x.r.Base), Amount: g.Sum(x => x.r.Amount)))
                 .Concat(returnsRet.GroupBy(r => (r.SupplierName, r.SupplierTaxId))
-                    .Select(g => ((g.Key.SupplierName, g.Key.SupplierTaxId, "Reversión por devoluciones y notas crédito", 0, 0m), 0m, -g.Sum(r => r.RetentionTotal))))
+                    .Select(g => (Key: (g.Key.SupplierName, g.Key.SupplierTaxId, "Reversión por devoluciones y notas crédito", 0, 0m), Base: 0m, Amount: -g.Sum(r => r.RetentionTotal))))
                 .OrderBy(r => r.Key.SupplierName).ThenBy(r => r.Key.Item4 == 0).ThenBy(r => r.Key.Item4).ThenBy(r => r.Key.Item3)
                 .ToList();
             foreach (var r in rows)

@@ -34,13 +34,13 @@ public sealed partial class BusinessReportService
             g.First().l,
             p = products.GetValueOrDefault(g.Key),
             q = g.Sum(x => x.s.Sign * x.l.BaseQuantity),
-            gross = g.Sum(x => x.s.Sign * x.l.LineSubtotal),
-            discount = g.Sum(x => x.s.Sign * x.l.LineDiscount),
-            net = g.Sum(x => ConsumerReportKit.Net(x.s, x.l)),
-            tax = g.Sum(x => ConsumerReportKit.Tax(x.s, x.l)),
+            gross = g.Sum(x => x.s.Sign * x.l.Gross),
+            discount = g.Sum(x => x.s.Sign * x.l.Discount),
+            net = g.Sum(x => Net(x.s, x.l)),
+            tax = g.Sum(x => x.s.Sign * x.l.Tax),
             total = g.Sum(x => x.s.Sign * x.l.Total),
-            cost = g.Sum(x => x.s.Sign * x.l.BaseQuantity * (x.l.UnitLandedCost != 0
-                ? x.l.UnitLandedCost : products.GetValueOrDefault(x.l.ProductId)?.Cost ?? 0))
+            cost = g.Sum(x => x.s.Sign * x.l.BaseQuantity * (x.l.UnitCost != 0
+                ? x.l.UnitCost : products.GetValueOrDefault(x.l.ProductId)?.Cost ?? 0))
         }).OrderByDescending(r => r.total).ToList();
         foreach (var x in groups)
             t.Row(x.l.ProductCode, x.l.ProductName, Name(categories, x.l.CategoryId, "Sin categoría"),

@@ -54,9 +54,12 @@ internal sealed class ReportTable
     /// <summary>
     /// Any kind other than Money gets the 4-decimal format.
     /// </summary>
-    public void Kpi(string label, decimal value,
-                    ExportColumnKind kind = ExportColumnKind.Money, string tone = "") =>
+    public ReportTable Kpi(string label, decimal value,
+                    ExportColumnKind kind = ExportColumnKind.Money, string tone = "")
+    {
         _kpis.Add(new ReportKpi(label, Format(value, kind), kind, tone));
+        return this;
+    }
 
     /// <summary>Nota al pie: decisiones y criterios que el módulo aplica de forma
     /// propia ("la publicidad no se prorratea", "el código es la columna estable").</summary>
