@@ -18,13 +18,13 @@ public sealed partial class RestaurantService
     public async Task<MenuDto> GetMenuAsync(Actor actor, CancellationToken ct = default)
     {
         // Every menu query is limited to the actor's tenant and company.
-        List<Product> products = await eja.ListAsync(eja.Query<Product>()
+        List<Product> products = await data.ListAsync(data.Query<Product>()
             .Where(o => o.TenantId == actor.TenantId
                         && o.CompanyId == actor.CompanyId
                         && o.IsActive),
             ct);
 
-        List<Category> categories = await eja.ListAsync(eja.Query<Category>()
+        List<Category> categories = await data.ListAsync(data.Query<Category>()
             .Where(o => o.TenantId == actor.TenantId
                         && o.CompanyId == actor.CompanyId
                         && o.IsActive),
@@ -32,7 +32,7 @@ public sealed partial class RestaurantService
 
         // ToDictionary throws if two active kitchen-info rows share a ProductId, so each product
         // may have at most one.
-        Dictionary<Guid, ProductKitchenInfo> kitchenInfos = (await eja.ListAsync(eja.Query<ProductKitchenInfo>()
+        Dictionary<Guid, ProductKitchenInfo> kitchenInfos = (await data.ListAsync(data.Query<ProductKitchenInfo>()
             .Where(o => o.TenantId == actor.TenantId
                         && o.CompanyId == actor.CompanyId
                         && o.IsActive),
@@ -40,12 +40,12 @@ public sealed partial class RestaurantService
 
         // Inactive links are also read here. A product linked to two categories makes ToDictionary
         // throw, so each product belongs to at most one category.
-        var productIdToCategoryId = (await eja.ListAsync(eja.Query<CategoryProduct>()
+        var productIdToCategoryId = (await data.ListAsync(data.Query<CategoryProduct>()
             .Where(o => o.TenantId == actor.TenantId
                         && o.CompanyId == actor.CompanyId),
             ct)).ToDictionary(o => o.ProductId, o => o.CategoryId);
 
-        List<ModifierGroup> modifierGroups = await eja.ListAsync(eja.Query<ModifierGroup>()
+        List<ModifierGroup> modifierGroups = await data.ListAsync(data.Query<ModifierGroup>()
             .Where(o => o.TenantId == actor.TenantId
                 && o.CompanyId == actor.CompanyId
                 && o.IsActive
@@ -55,7 +55,7 @@ public sealed partial class RestaurantService
 
         var rules = await LoadPriceRulesAsync(actor, ct);
 
-        var profile = await eja.GetCommonServiceAsync<BusinessProfile>(ct);
+        var profile = await reference.BusinessAsync(ct);
         // One rate, based on the business country, converts every price on the menu.
         PriceConversion conversion = await currencyConversion.GetCountryConversionAsync(profile.CountryCode, ct);
 
@@ -80,7 +80,7 @@ public sealed partial class RestaurantService
                 var options = new List<ModifierOptionDto>();
                 // Options are queried once for each product and group pair, so a group shared by
                 // several products is read again for each of them.
-                foreach (ModifierOption option in await eja.ListAsync(eja.Query<ModifierOption>()
+                foreach (ModifierOption option in await data.ListAsync(data.Query<ModifierOption>()
                     .Where(o => o.TenantId == actor.TenantId
                         && o.CompanyId == actor.CompanyId
                         && o.ModifierGroupId == group.Id
@@ -163,7 +163,7 @@ public sealed partial class RestaurantService
         if (optionIds.Count == 0)
             return new Dictionary<Guid, string>();
 
-        List<ModifierOption> options = await eja.ListAsync(eja.Query<ModifierOption>()
+        List<ModifierOption> options = await data.ListAsync(data.Query<ModifierOption>()
                 .Where(o => optionIds.Contains(o.Id) && o.ProductId != null),
             ct);
         IReadOnlyDictionary<Guid, ModifierOption> optionLookup = options.ToDictionary(o => o.Id, o => o);

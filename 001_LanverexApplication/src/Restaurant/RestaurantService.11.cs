@@ -20,17 +20,17 @@ public sealed partial class RestaurantService
     /// </summary>
     public async Task PrintKitchenTicketsAsync(IReadOnlyCollection<Guid> ticketIds, CancellationToken ct = default)
     {
-        var tickets = await _store.ListAsync(
-            _store.Query<KitchenTicket>().Where(t => ticketIds.Contains(t.Id)), ct);
-        var business = await _catalog.BusinessAsync(ct);
+        var tickets = await data.ListAsync(
+            data.Query<KitchenTicket>().Where(t => ticketIds.Contains(t.Id)), ct);
+        var business = await reference.BusinessAsync(ct);
         bool kitchenOnly = business.KitchenOutput == KitchenOutput.KitchenOnly;
         // All stations load in one query so the loop does no per-ticket lookups.
         var stationIds = tickets.Where(t => t.StationId.HasValue)
             .Select(t => t.StationId!.Value).Distinct().ToList();
-        var stations = (await _store.ListAsync(
-            _store.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id)), ct)).ToDictionary(s => s.Id);
+        var stations = (await data.ListAsync(
+            data.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id)), ct)).ToDictionary(s => s.Id);
         // The design is checked once for the whole batch, not once per ticket.
-        bool hasDesign = await _designed.AssignedAsync("comanda", null, ct) is not null;
+        bool hasDesign = await designs.AssignedAsync("comanda", null, ct) is not null;
         // Tickets that already have PrintedAtUtc are skipped, so calling this again does not
         // reprint them.
         foreach (var ticket in tickets.Where(t => t.PrintedAtUtc is null))
@@ -40,19 +40,19 @@ public sealed partial class RestaurantService
             // screen-only without a print attempt.
             if (kitchenOnly && ticket.Kind != KitchenTicketKind.Final)
             {
-                ticket.MarkPrinted("Solo pantalla de cocina", _clock.UtcNow);
+                ticket.MarkPrinted("Solo pantalla de cocina", clock.UtcNow);
                 continue;
             }
 
             // This also covers tickets with no StationId and stations not found in the lookup.
             if (station?.Printer is null)
             {
-                ticket.MarkPrinted("Solo pantalla de cocina", _clock.UtcNow);
+                ticket.MarkPrinted("Solo pantalla de cocina", clock.UtcNow);
                 continue;
             }
 
             var designed = hasDesign
-                ? await _designed.TryPrintAsync("comanda", ticket.Id, null, ticket.Title, ct)
+                ? await designs.TryPrintAsync("comanda", ticket.Id, null, ticket.Title, ct)
                 : null;
             var content = designed
                 ?? JsonSerializer.Deserialize<PrintDocumentDto>(ticket.Content, Json);
@@ -64,7 +64,7 @@ public sealed partial class RestaurantService
             string? error = await SafePrintAsync(station.Printer, content!, width, cts.Token);
             if (error is null)
             {
-                ticket.MarkPrinted(station.Printer, _clock.UtcNow);
+                ticket.MarkPrinted(station.Printer, clock.UtcNow);
                 continue;
             }
 
@@ -91,7 +91,7 @@ public sealed partial class RestaurantService
                 if (rescueError is null)
                 {
                     /* La impresora que de verdad salió es la de respaldo. */
-                    ticket.MarkPrinted(backup, _clock.UtcNow);
+                    ticket.MarkPrinted(backup, clock.UtcNow);
                     continue;
                 }
                 error = $"{error} · Respaldo: {rescueError}";
@@ -100,7 +100,7 @@ public sealed partial class RestaurantService
             ticket.MarkFailed(error);
         }
         // A single save persists every printed, screen-only and failed mark from the batch.
-        await _unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
     }
 
     /// <summary>
@@ -111,18 +111,18 @@ public sealed partial class RestaurantService
     {
         // kitchen.view alone is enough. Without it, tables.operate is required.
         if (!actor.Has("kitchen.view")) actor.Require("tables.operate");
-        var sale = await _store.FirstOrDefaultAsync(
-            _store.Query<DiningOrder>().Where(o => o.Items.Any(i => i.Id == itemId)), ct)
+        var sale = await data.FirstOrDefaultAsync(
+            data.Query<DiningOrder>().Where(o => o.Items.Any(i => i.Id == itemId)), ct)
             ?? throw AppException.NotFound("order.item_not_found", "El plato ya no está en ninguna cuenta.");
         var item = sale.Item(itemId);
         // This is read before the step changes, so the Pos notice fires only when the dish enters
         // Preparing, not when it stays there.
         bool wasRunning = item.Status == OrderItemStatus.Preparing;
-        item.SetKitchenStep(step, _clock.UtcNow);
-        await _unitOfWork.SaveChangesAsync(ct);
-        await _realtime.PublishAsync(RestaurantChange.Kitchen, ct);                    // la mesa ve el progreso COCINA → LISTO
-        await _realtime.PublishAsync(RestaurantChange.Floor, ct);
+        item.SetKitchenStep(step, clock.UtcNow);
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Kitchen, ct);                    // la mesa ve el progreso COCINA → LISTO
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         if (!wasRunning && item.Status == OrderItemStatus.Preparing)
-            await _realtime.PublishAsync(RestaurantChange.Floor, ct);                    // el plato entró en preparación
+            await events.PublishAsync(RestaurantChange.Floor, ct);                    // el plato entró en preparación
     }
 }

@@ -21,14 +21,14 @@ public sealed partial class RestaurantService
         // set skips the query.
         var ids = orders.Where(o => o.Tables is { Count: > 0 }).SelectMany(o => o.Tables!).Distinct().ToList();
         if (ids.Count == 0) return new Dictionary<Guid, string>();
-        var rows = await _store.ListAsync(
-            _store.Query<DiningTable>().Where(t => ids.Contains(t.Id)).Select(t => new { t.Id, t.Name }), ct);
+        var rows = await data.ListAsync(
+            data.Query<DiningTable>().Where(t => ids.Contains(t.Id)).Select(t => new { t.Id, t.Name }), ct);
         return rows.ToDictionary(t => t.Id, t => t.Name);
     }
 
     private async Task<DiningOrderDto> ToDtoAsync(DiningOrder order, CancellationToken ct)
     {
-        Dictionary<Guid, string> stations = (await _store.ListAsync(_store.Query<KitchenStation>(), ct))
+        Dictionary<Guid, string> stations = (await data.ListAsync(data.Query<KitchenStation>(), ct))
             .ToDictionary(s => s.Id, s => s.Name);
         // Id breaks ties so items opened at the same instant keep a stable order.
         var items = order.Items.OrderBy(i => i.OpenedUtc).ThenBy(i => i.Id).Select(i => new OrderItemDto(
@@ -43,8 +43,8 @@ public sealed partial class RestaurantService
         string? customerName = null, customerDoc = null;
         if (order.CustomerId is { } cid)
         {
-            var cust = await _store.FirstOrDefaultAsync(
-                _store.Query<Customer>().Where(c => c.Id == cid).Select(c => new { c.Name, c.DocumentNumber }), ct);
+            var cust = await data.FirstOrDefaultAsync(
+                data.Query<Customer>().Where(c => c.Id == cid).Select(c => new { c.Name, c.DocumentNumber }), ct);
             // A missing customer leaves both fields null.
             customerName = cust?.Name;
             customerDoc = cust?.DocumentNumber;
@@ -53,8 +53,8 @@ public sealed partial class RestaurantService
         string? priceListName = null;
         if (order.PriceListId is { } lid)
         {
-            priceListName = await _store.FirstOrDefaultAsync(
-                _store.Query<PriceList>().Where(l => l.Id == lid).Select(l => l.Name), ct);
+            priceListName = await data.FirstOrDefaultAsync(
+                data.Query<PriceList>().Where(l => l.Id == lid).Select(l => l.Name), ct);
         }
 
         // Only takeaway orders carry delivery details, and a null delivery status shows as
@@ -63,7 +63,7 @@ public sealed partial class RestaurantService
             order.Id, order.Kind, order.DailyNumber, await LabelAsync(order, ct),
             order.Tables, order.TabName, order.Guests,
             order.WaiterId, order.WaiterName, order.Status, order.OpenedUtc,
-            order.StaggerCourses, order.Notes, items, order.Total, tax, (await _settings.BusinessAsync(ct)).SuggestedTipPercent,
+            order.StaggerCourses, order.Notes, items, order.Total, tax, (await reference.BusinessAsync(ct)).SuggestedTipPercent,
             order.IsTakeaway ? new DeliveryDto(order.Phone, order.Address, order.AddressReference,
                 order.PromisedUtc, order.Courier, order.DeliveryStatus ?? DeliveryStatus.Pending, order.DispatchedUtc, order.DeliveredUtc) : null,
             order.CustomerId, customerName, customerDoc, order.PriceListId, priceListName);

@@ -20,7 +20,7 @@ public sealed partial class RestaurantService
     /// </summary>
     private void RequireModule()
     {
-        if (ejf.IsEnabled(ModuleKind.Restaurant))
+        if (modules.IsEnabled(ModuleKind.Restaurant))
             return;
 
         throw AppException.Forbidden("module.restaurant",
@@ -33,18 +33,18 @@ public sealed partial class RestaurantService
     /// Órdenes abiertas o en preparación, de la más antigua a la más nueva.
     /// </summary>
     private async Task<List<DiningOrder>> OpenOrdersAsync(CancellationToken ct) =>
-        [.. await eja.ListAsync(
-            eja.Query<DiningOrder>()
+        [.. await data.ListAsync(
+            data.Query<DiningOrder>()
                 .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Preparing)
                 .OrderBy(o => o.OpenedUtc),
             ct)];
 
     private async Task<DiningOrder> RequireOrderAsync(Guid id, CancellationToken ct) =>
-        await eja.FirstOrDefaultAsync(eja.Query<DiningOrder>().Where(o => o.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<DiningOrder>().Where(o => o.Id == id), ct)
         ?? throw AppException.NotFound("order.not_found", "La cuenta no existe.");
 
     private async Task<DiningTable> RequireTableAsync(Guid id, CancellationToken ct) =>
-        await eja.FirstOrDefaultAsync(eja.Query<DiningTable>().Where(t => t.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<DiningTable>().Where(t => t.Id == id), ct)
         ?? throw AppException.NotFound("table.not_found", "La mesa no existe.");
 
     /// <summary>
@@ -62,15 +62,15 @@ public sealed partial class RestaurantService
 
     private async Task<int> NextDailyNumberAsync(CancellationToken ct)
     {
-        BusinessProfile b = await ejh.BusinessAsync(ct);
+        BusinessProfile b = await reference.BusinessAsync(ct);
         // The day is taken in the business time zone, then its local midnight is turned back into
         // UTC for the query.
-        DateTime dia = eje.ToLocal(eje.UtcNow, b.TimeZoneId).Date;
-        DateTime start = eje.LocalToUtc(dia, b.TimeZoneId);
+        DateTime dia = clock.ToLocal(clock.UtcNow, b.TimeZoneId).Date;
+        DateTime start = clock.LocalToUtc(dia, b.TimeZoneId);
 
         // Orders of any status opened since local midnight count, so with four opened today the
         // next number is 5.
-        int today = await eja.CountAsync(eja.Query<DiningOrder>().Where(o => o.OpenedUtc >= start), ct);
+        int today = await data.CountAsync(data.Query<DiningOrder>().Where(o => o.OpenedUtc >= start), ct);
         return today + 1;
     }
 
@@ -97,7 +97,7 @@ public sealed partial class RestaurantService
         }
 
         // Inactive groups are left out, so their options fall through to the leftover check.
-        List<ModifierGroup> all = [.. await eja.ListAsync(eja.Query<ModifierGroup>().Where(g => groupIds.Contains(g.Id) && g.IsActive), ct)];
+        List<ModifierGroup> all = [.. await data.ListAsync(data.Query<ModifierGroup>().Where(g => groupIds.Contains(g.Id) && g.IsActive), ct)];
         // Groups keep the order the product lists them in, which sets the order of the label and
         // id text.
         List<ModifierGroup> groups = [.. all.OrderBy(g => groupIds.ToList().IndexOf(g.Id))];
@@ -256,14 +256,14 @@ public sealed partial class RestaurantService
     private async Task<HashSet<Guid>> CategoryProductsAsync(
         IEnumerable<Guid> productIds, System.Linq.Expressions.Expression<Func<CategoryKitchenInfo, bool>> rule, CancellationToken ct)
     {
-        var categories = await eja.ListAsync(eja.Query<CategoryKitchenInfo>().Where(rule).Select(c => c.CategoryId), ct);
+        var categories = await data.ListAsync(data.Query<CategoryKitchenInfo>().Where(rule).Select(c => c.CategoryId), ct);
         // With no matching category the product query is skipped and an empty set is returned.
         if (categories.Count == 0) return [];
 
         var ids = productIds.Distinct().ToList();
 
-        return (await eja.ListAsync(
-                eja.Query<Product>()
+        return (await data.ListAsync(
+                data.Query<Product>()
                     .Where(p => ids.Contains(p.Id) && p.CategoryId != null && categories.Contains(p.CategoryId.Value))
                     .Select(p => p.Id), ct))
             .ToHashSet();
@@ -275,11 +275,11 @@ public sealed partial class RestaurantService
             return null;  // sin mesa no hay zona
 
         // A missing table or a table without a zone both give no zone name.
-        if (await eja.FirstOrDefaultAsync(
-                eja.Query<DiningTable>().Where(t => t.Id == main).Select(t => t.ZoneId), ct) is not { } z)
+        if (await data.FirstOrDefaultAsync(
+                data.Query<DiningTable>().Where(t => t.Id == main).Select(t => t.ZoneId), ct) is not { } z)
             return null;
 
-        return await eja.FirstOrDefaultAsync(
-            eja.Query<DiningZone>().Where(x => x.Id == z).Select(x => x.Name), ct);
+        return await data.FirstOrDefaultAsync(
+            data.Query<DiningZone>().Where(x => x.Id == z).Select(x => x.Name), ct);
     }
 }

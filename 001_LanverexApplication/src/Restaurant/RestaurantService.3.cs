@@ -98,8 +98,8 @@ public sealed partial class RestaurantService
         // print.
         if (ticketIds.Count > 0)
             await PrintTicketsAsync(ticketIds, ct);
-        await ejk.PublishAsync(RestaurantChange.Floor, ct);
-        await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
+        await events.PublishAsync(RestaurantChange.Kitchen, ct);
     }
 
     /// <summary>Fires every ticket not yet printed (oldest first) — the heartbeat that self-heals
@@ -110,8 +110,8 @@ public sealed partial class RestaurantService
         // Only tickets from the last six hours with fewer than 20 attempts are retried. Older
         // tickets, or a printer that keeps failing, drop out of the heartbeat instead of being
         // retried forever.
-        var since = eje.UtcNow.AddHours(-6);
-        var pending = await eja.ListAsync(eja.Query<KitchenTicket>()
+        var since = clock.UtcNow.AddHours(-6);
+        var pending = await data.ListAsync(data.Query<KitchenTicket>()
             .Where(t => t.PrintedUtc == null && t.CreatedUtc >= since && t.Attempts < 20)
             .OrderBy(t => t.CreatedUtc).Select(t => t.Id), ct);
         // Nothing pending means no print call, and the heartbeat reports 0.
@@ -127,7 +127,7 @@ public sealed partial class RestaurantService
         // Any exception becomes a reason string, so one failing printer never stops the caller.
         // OperationCanceledException must stay above the general catch, or it could never be
         // reached.
-        try { return await ejl.PrintAsync(target, doc, width, ct); }
+        try { return await printer.PrintAsync(target, doc, width, ct); }
         // A printer that overruns the driver timeout: record it, retry on the next pass.
         catch (OperationCanceledException) { return "La impresora no respondió a tiempo."; }
         catch (Exception ex) { return ex.Message; }
@@ -139,20 +139,20 @@ public sealed partial class RestaurantService
     {
         // The kitchen reprints with kitchen.view; the operator too, with any tables right.
         if (!actor.Has("kitchen.view")) actor.Require("tables.operate");
-        var ticket = await eja.FirstOrDefaultAsync(
-            eja.Query<KitchenTicket>().Where(t => t.Id == ticketId), ct)
+        var ticket = await data.FirstOrDefaultAsync(
+            data.Query<KitchenTicket>().Where(t => t.Id == ticketId), ct)
             ?? throw AppException.NotFound("ticket.not_found", "La comanda no existe.");
         // The copy reuses the original's title and content but has a new creation time, so it
         // starts its own six-hour retry window.
         var copy = new KitchenTicket(ticket.OrderId, ticket.StationId, KitchenTicketKind.Reprint,
-            ticket.Title, ticket.Content, eje.UtcNow);
-        eja.Add(copy);
+            ticket.Title, ticket.Content, clock.UtcNow);
+        data.Add(copy);
         // The original would otherwise still be picked up by the pending sweep and print alongside
         // the copy. Marking it printed with this reason leaves a trace of why.
-        if (ticket.IsPending) ticket.MarkPrinted("reemplazada por reimpresión", eje.UtcNow);
+        if (ticket.IsPending) ticket.MarkPrinted("reemplazada por reimpresión", clock.UtcNow);
         // Both the copy and the original's change are saved before printing. If the print fails,
         // the copy is already stored and unprinted, so the heartbeat can pick it up.
-        await ejb.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         await AfterKitchenChangeAsync(new[] { copy.Id }, ct);
     }
 
@@ -160,8 +160,8 @@ public sealed partial class RestaurantService
     {
         // Closed orders are considered only for 12 hours after closing. Plates left in preparation
         // beyond that drop off the board.
-        var since = eje.UtcNow.AddHours(-12);
-        var closed = await eja.ListAsync(eja.Query<DiningOrder>()
+        var since = clock.UtcNow.AddHours(-12);
+        var closed = await data.ListAsync(data.Query<DiningOrder>()
             .Where(o => o.Status == OrderStatus.Closed && o.ClosedUtc >= since), ct);
         // A closed order stays on the board while it still has plates in preparation or
         // waiting to be picked up.
@@ -188,16 +188,16 @@ public sealed partial class RestaurantService
             foreach (var item in order.Items.Where(i => request.ItemIds.Contains(i.Id)))
             {
                 bool wasReady = item.Status == OrderItemStatus.Ready;
-                item.SetReady(request.Value, eje.UtcNow);
+                item.SetReady(request.Value, clock.UtcNow);
                 // This flags only plates that move into Ready during this call. Plates already
                 // ready, or an un-ready request, do not trigger a takeaway-ready notice.
                 anyReady |= !wasReady && item.Status == OrderItemStatus.Ready;
             }
-        await ejb.SaveChangesAsync(ct);
-        await ejk.PublishAsync(RestaurantChange.Floor, ct);
-        await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
+        await events.PublishAsync(RestaurantChange.Kitchen, ct);
         if (anyReady)
-            await ejk.PublishAsync(RestaurantChange.ItemReady, ct);
+            await events.PublishAsync(RestaurantChange.ItemReady, ct);
     }
 
     public async Task ServeKitchenItemsAsync(Actor actor, KitchenItemsRequest request, CancellationToken ct = default)
@@ -205,10 +205,10 @@ public sealed partial class RestaurantService
         if (!actor.Has("kitchen.view")) actor.Require("tables.operate");
         foreach (var order in await OrdersWithItemsAsync(request.ItemIds, ct))
             foreach (var item in order.Items.Where(i => request.ItemIds.Contains(i.Id)))
-                item.SetServed(request.Value, eje.UtcNow);
-        await ejb.SaveChangesAsync(ct);
-        await ejk.PublishAsync(RestaurantChange.Floor, ct);
-        await ejk.PublishAsync(RestaurantChange.Kitchen, ct);
+                item.SetServed(request.Value, clock.UtcNow);
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
+        await events.PublishAsync(RestaurantChange.Kitchen, ct);
     }
 
     public async Task MarchFromKitchenAsync(Actor actor, Guid orderId, CancellationToken ct = default)
@@ -223,7 +223,7 @@ public sealed partial class RestaurantService
         // An empty list returns no orders without querying. The not-found error is raised only
         // when ids were given and none matched.
         if (itemIds.Count == 0) return Array.Empty<DiningOrder>();
-        var orders = await eja.ListAsync(eja.Query<DiningOrder>()
+        var orders = await data.ListAsync(data.Query<DiningOrder>()
             .Where(o => o.Items.Any(i => itemIds.Contains(i.Id))), ct);
         if (orders.Count == 0)
             throw AppException.NotFound("order.item_not_found", "El plato ya no está en ninguna cuenta.");
@@ -244,20 +244,20 @@ public sealed partial class RestaurantService
     public async Task SetSoldOutAsync(Actor actor, Guid productId, bool soldOut, CancellationToken ct = default)
     {
         if (!actor.Has("kitchen.view")) actor.Require("tables.operate");
-        var product = await eja.FirstOrDefaultAsync(eja.Query<Product>().Where(p => p.Id == productId), ct)
+        var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == productId), ct)
             ?? throw AppException.NotFound("product.not_found", "El producto no existe.");
-        var info = await eja.FirstOrDefaultAsync(eja.Query<ProductKitchenInfo>()
+        var info = await data.FirstOrDefaultAsync(data.Query<ProductKitchenInfo>()
             .Where(k => k.ProductId == productId), ct);
         // The kitchen info row is created on the first toggle, so a product without one counts as
         // never marked.
-        if (info is null) { info = new ProductKitchenInfo(productId); eja.Add(info); }
+        if (info is null) { info = new ProductKitchenInfo(productId); data.Add(info); }
         info.SetSoldOut(soldOut);
         // The audit entry is added before the save, so it is stored in the same save as the
         // sold-out flag.
-        ejd.Add(new AuditEntry(eje.UtcNow, "restaurant.sold_out", actor.UserId, null, actor.Terminal,
+        audit.Add(new AuditEntry(clock.UtcNow, "restaurant.sold_out", actor.UserId, null, actor.Terminal,
             product.Name + ": " + (soldOut ? "agotado" : "disponible de nuevo")));
-        await ejb.SaveChangesAsync(ct);
-        await ejk.PublishAsync(RestaurantChange.Menu, ct);
+        await uow.SaveChangesAsync(ct);
+        await events.PublishAsync(RestaurantChange.Menu, ct);
     }
 
     internal static ModifierGroupDto ToDto(Domain.Restaurant.ModifierGroup g)

@@ -17,7 +17,7 @@ public sealed partial class RestaurantService
 {
     private async Task AddItemAsync(DiningOrder order, AddOrderItemRequest r, CancellationToken ct, Actor actor)
     {
-        var product = await _data!.FirstOrDefaultAsync(_data.Query<Product>().Where(p => p.Id == r.ProductId), ct)
+        var product = await _data!.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == r.ProductId), ct)
             ?? throw AppException.NotFound("product.not_found", "El producto no existe.");
         if (!product.IsActive)
         {
@@ -30,7 +30,7 @@ public sealed partial class RestaurantService
 
         product.ValidateQuantity(r.Quantity);
 
-        var kitchenInfo = await _data.FirstOrDefaultAsync(_data.Query<ProductKitchenInfo>().Where(k => k.ProductId == product.Id), ct);
+        var kitchenInfo = await data.FirstOrDefaultAsync(data.Query<ProductKitchenInfo>().Where(k => k.ProductId == product.Id), ct);
         // A product without kitchen info is never treated as sold out.
         if (kitchenInfo?.SoldOut == true)
         {
@@ -39,8 +39,8 @@ public sealed partial class RestaurantService
 
         // Null option lists are passed on as empty.
         var (mods, options, extra) = await ResolveModifiersAsync(product, kitchenInfo, r.ModifierOptionIds ?? [], r.HalfOptionIds ?? [], ct);
-        var conversion = await _business.PriceConversionAsync(order.PriceListId, ct);
-        var basePrice = await _catalog.PriceForAsync(product, null, order.PriceListId, ct);
+        var conversion = await reference.PriceConversionAsync(order.PriceListId, ct);
+        var basePrice = await catalog.PriceForAsync(product, null, order.PriceListId, ct);
         // Modifier extras are added before conversion, so both are in price-list currency and are
         // converted once: base 10 plus extra 2 converts 12.
         var unitPrice = conversion.ToLegal(basePrice + extra);
@@ -50,7 +50,7 @@ public sealed partial class RestaurantService
         // has none, and the item stays unrouted (null) if neither exists.
         if (stationId is null && product.CategoryId is { } categoryId)
         {
-            var kitchenCategory = await _data.FirstOrDefaultAsync(_data.Query<CategoryKitchenInfo>()
+            var kitchenCategory = await data.FirstOrDefaultAsync(data.Query<CategoryKitchenInfo>()
                 .Where(c => c.CategoryId == categoryId), ct);
             stationId = kitchenCategory?.StationId;
         }
@@ -58,6 +58,6 @@ public sealed partial class RestaurantService
         // Without kitchen info, the item gets the default course.
         order.AddItem(product.Id, product.Name, r.Quantity, unitPrice, mods, options,
             r.Note, kitchenInfo?.Course ?? Domain.Restaurant.Course.Default, stationId,
-            userId: actor.UserId, nowUtc: _clock.UtcNow, groupSameProducts: (await _business.BusinessAsync(ct)).GroupSameProducts);
+            userId: actor.UserId, nowUtc: clock.UtcNow, groupSameProducts: (await reference.BusinessAsync(ct)).GroupSameProducts);
     }
 }

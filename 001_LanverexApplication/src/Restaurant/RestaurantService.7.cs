@@ -25,7 +25,7 @@ public sealed partial class RestaurantService
         // Empty input returns an empty list, never null, and skips the business lookup.
         if (items.Count == 0) return all;
 
-        var business = await _identity.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         if (business.KitchenOutput == KitchenOutput.PrintAndScreen)
         {
             var screenOnly = await CategoryProductsAsync(items.Select(i => i.ProductId),
@@ -40,15 +40,15 @@ public sealed partial class RestaurantService
         // query.
         var stationIds = items.Where(i => i.KitchenStationId is not null)
             .Select(i => i.KitchenStationId!.Value).Distinct().ToList();
-        var stations = (await _db.ListAsync<KitchenStation>(
-                _db.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id) && s.IsActive), ct))
+        var stations = (await data.ListAsync<KitchenStation>(
+                data.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id) && s.IsActive), ct))
             .ToDictionary(s => s.Id);
 
         var label = await LabelAsync(order, ct);
         var zone = await ZoneNameAsync(order, ct);
         // Local time is taken once, so every ticket from one call shows the same time.
-        var now = _time.ToLocal(_time.UtcNow, business.TimeZoneId);
-        var promised = order.PromisedUtc is { } p ? _time.ToLocal(p, business.TimeZoneId) : (DateTime?)null;
+        var now = clock.ToLocal(clock.UtcNow, business.TimeZoneId);
+        var promised = order.PromisedUtc is { } p ? clock.ToLocal(p, business.TimeZoneId) : (DateTime?)null;
         // Lines whose station is inactive or missing from the query drop out here without a
         // ticket. Grouping gives exactly one ticket per station.
         foreach (var byStation in items.Where(i => i.KitchenStationId is { } sid && stations.ContainsKey(sid))
@@ -58,8 +58,8 @@ public sealed partial class RestaurantService
             var data = ComandaData(station.Name, label, zone, order, byStation.ToList(), kind, banner, now, promised);
             var content = KitchenOrderDocumentSource.Pack(Comanda(data), data);
             var ticket = new KitchenTicket(order.Id, station.Id, kind,
-                $"{station.Name} · {label}", content, _time.UtcNow);
-            _db.Add(ticket);
+                $"{station.Name} · {label}", content, clock.UtcNow);
+            data.Add(ticket);
             all.Add(ticket.Id);
         }
         return all;

@@ -13,17 +13,17 @@ public sealed partial class RestaurantService
     {
         RequireModule();
         actor.Require("tables.operate");
-        var zones = await _store.ListAsync(
-            _store.Query<DiningZone>().Where(z => z.IsActive).OrderBy(z => z.SortOrder).ThenBy(z => z.Name), ct);
-        var tables = await _store.ListAsync(
-            _store.Query<DiningTable>().Where(t => t.IsActive).OrderBy(t => t.Name), ct);
+        var zones = await data.ListAsync(
+            data.Query<DiningZone>().Where(z => z.IsActive).OrderBy(z => z.SortOrder).ThenBy(z => z.Name), ct);
+        var tables = await data.ListAsync(
+            data.Query<DiningTable>().Where(t => t.IsActive).OrderBy(t => t.Name), ct);
         var orders = await OpenOrdersAsync(ct);
         // Read once so the reservation window and the returned time agree.
-        var now = _clock.UtcNow;
+        var now = clock.UtcNow;
         // Only pending reservations from ReservedAfter before now up to 12 hours ahead; the list
         // is sorted by start.
-        var reservations = await _store.ListAsync(
-            _store.Query<Reservation>()
+        var reservations = await data.ListAsync(
+            data.Query<Reservation>()
                 .Where(r => r.Status == ReservationStatus.Pending
                     && r.StartUtc >= now - ReservedAfter && r.StartUtc <= now.AddHours(12))
                 .OrderBy(r => r.StartUtc),

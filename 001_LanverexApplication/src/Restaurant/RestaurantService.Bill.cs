@@ -25,20 +25,20 @@ public sealed partial class RestaurantService
         var order = await RequireOrderAsync(orderId, ct);
         var item = order.Item(itemId);
 
-        var product = await eja.FirstOrDefaultAsync(eja.Query<Product>().Where(p => p.Id == item.ProductId), ct)
+        var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == item.ProductId), ct)
             ?? throw AppException.NotFound("product.not_found", "El producto no existe.");
 
-        var conversion = await ejh.PriceConversionAsync(order.PriceListId, ct);
+        var conversion = await reference.PriceConversionAsync(order.PriceListId, ct);
         // The base price is taken without a presentation in the order's price list and converted
         // to the legal currency, so it can be compared with the line's unit price.
-        var baseUnit = conversion.ToLegal(await eji.PriceForAsync(product, null, order.PriceListId, ct));
+        var baseUnit = conversion.ToLegal(await catalog.PriceForAsync(product, null, order.PriceListId, ct));
         // Any amount the line carries above the base price is added to every list price. A line at
         // 120 over a base of 100 adds 20 to each list. A line priced under base adds 0, never a
         // negative amount.
         var extra = Math.Max(0, item.UnitPrice - baseUnit);
 
-        var list = await eji.ListPricesAsync(
-            product, null, (await ejh.DefaultBranchAsync(ct)).Id, order.PriceListId, ct);
+        var list = await catalog.ListPricesAsync(
+            product, null, (await reference.DefaultBranchAsync(ct)).Id, order.PriceListId, ct);
 
         return list.Select(p => new ListPriceDto(
             p.PresentationId,
@@ -54,7 +54,7 @@ public sealed partial class RestaurantService
         MutateAsync(actor, orderId, order =>
         {
             // Null is passed as notify, so a split saves without publishing a change.
-            order.SplitItem(itemId, r.Quantity, eje.UtcNow);
+            order.SplitItem(itemId, r.Quantity, clock.UtcNow);
             return Task.CompletedTask;
         }, null, ct);
 
@@ -71,7 +71,7 @@ public sealed partial class RestaurantService
             throw new AppException(AppErrorKind.Validation, "order.no_items", "Elija los productos a trasladar.");
         }
 
-        await ejc.RunAsync(async () =>
+        await tx.RunAsync(async () =>
         {
             var source = await RequireOrderAsync(orderId, ct);
 
@@ -96,10 +96,10 @@ public sealed partial class RestaurantService
                         guests: 1,
                         waiterId: source.WaiterId,
                         waiterName: source.WaiterName,
-                        openedUtc: eje.UtcNow);
+                        openedUtc: clock.UtcNow);
                     // The table now has an order, so it no longer waits for cleaning.
                     table.SetNeedsCleaning(false);
-                    eja.Add(target);
+                    data.Add(target);
                 }
             }
             else
@@ -116,28 +116,28 @@ public sealed partial class RestaurantService
 
             // El traslado queda en la bitácora con producto por producto: quién, de dónde a dónde y a qué hora es
             // justo lo que se pide cuando un mesero le pasa cosas a otro sin dejar rastro.
-            var moved = source.DetachItems(r.ItemIds, eje.UtcNow);
+            var moved = source.DetachItems(r.ItemIds, clock.UtcNow);
 
             // The audit is built from the detached items with their full quantities before they
             // are attached to the target.
             var moveEntry = await OrderAuditAsync(actor, source, moved.Select(i => (i, i.Quantity)).ToList(), null, ct);
-            target.AttachItems(moved, eje.UtcNow);
+            target.AttachItems(moved, clock.UtcNow);
 
-            ejd.Add(new AuditEntry(
-                    OccurredUtc: eje.UtcNow,
+            audit.Add(new AuditEntry(
+                    OccurredUtc: clock.UtcNow,
                     Action: "restaurant.items_moved",
                     UserId: actor.UserId,
                     CashSessionId: null,
                     Terminal: actor.Terminal,
                     Summary: $"{moved.Count} producto(s) de la cuenta {source.DailyNumber} a la {target.DailyNumber}")
                 .With(moveEntry));
-            await ejb.SaveChangesAsync(ct);
+            await uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
 
         // The publish runs only after the whole transfer has finished and been saved. The source
         // order is what gets returned.
-        await ejk.PublishAsync(RestaurantChange.Floor, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
         return await GetAsync(actor, orderId, ct);
     }
 
@@ -157,10 +157,10 @@ public sealed partial class RestaurantService
             // The table set is captured before MoveToTable so the tables being left can still be
             // found.
             var previous = order.Tables;
-            order.MoveToTable(tableId, eje.UtcNow);
+            order.MoveToTable(tableId, clock.UtcNow);
             table.SetNeedsCleaning(false);
 
-            foreach (var freed in await eja.ListAsync(eja.Query<DiningTable>()
+            foreach (var freed in await data.ListAsync(data.Query<DiningTable>()
                 .Where(t => previous.Contains(t.Id) && t.Id != tableId), ct))
             {
                 // Only tables the order no longer holds after the move are marked for cleaning.
@@ -182,7 +182,7 @@ public sealed partial class RestaurantService
             var table = await RequireTableAsync(tableId, ct);
             await EnsureTableFreeAsync(table, order.Id, ct);
 
-            order.AddTable(tableId, eje.UtcNow);
+            order.AddTable(tableId, clock.UtcNow);
             table.SetNeedsCleaning(false);
         }, RestaurantChange.Floor, ct);
 
@@ -199,7 +199,7 @@ public sealed partial class RestaurantService
             orderId,
             order =>
             {
-                order.RemoveTable(tableId, eje.UtcNow);
+                order.RemoveTable(tableId, clock.UtcNow);
                 return Task.CompletedTask;
             },
             RestaurantChange.Floor,
@@ -212,7 +212,7 @@ public sealed partial class RestaurantService
         CancellationToken ct = default) =>
         MutateAsync(actor, orderId, order =>
         {
-            order.RequestBill(eje.UtcNow);
+            order.RequestBill(clock.UtcNow);
             return Task.CompletedTask;
         }, RestaurantChange.Floor, ct);
 
@@ -223,7 +223,7 @@ public sealed partial class RestaurantService
         CancellationToken ct = default) =>
         MutateAsync(actor, orderId, order =>
         {
-            order.SetDelivery(r.Phone, r.Address, r.Reference, r.PromisedUtc, eje.UtcNow);
+            order.SetDelivery(r.Phone, r.Address, r.Reference, r.PromisedUtc, clock.UtcNow);
             return Task.CompletedTask;
         }, RestaurantChange.Floor, ct);
 
@@ -235,9 +235,9 @@ public sealed partial class RestaurantService
         CancellationToken ct = default) =>
         MutateAsync(actor, orderId, order =>
         {
-            order.Dispatch(r.Courier, eje.UtcNow);
-            ejd.Add(new AuditEntry(
-                OccurredUtc: eje.UtcNow,
+            order.Dispatch(r.Courier, clock.UtcNow);
+            audit.Add(new AuditEntry(
+                OccurredUtc: clock.UtcNow,
                 Action: "restaurant.dispatched",
                 UserId: actor.UserId,
                 CashSessionId: null,
@@ -254,7 +254,7 @@ public sealed partial class RestaurantService
         CancellationToken ct = default) =>
         MutateAsync(actor, orderId, order =>
         {
-            order.MarkDelivered(eje.UtcNow);
+            order.MarkDelivered(clock.UtcNow);
             return Task.CompletedTask;
         }, RestaurantChange.Floor, ct);
 
@@ -262,8 +262,8 @@ public sealed partial class RestaurantService
     {
         // Pedidos para llevar y a domicilio de las últimas veinticuatro horas, sin los cancelados, que siguen
         // pendientes de entrega.
-        var since = eje.UtcNow.AddHours(-24);
-        var orders = await eja.ListAsync(eja.Query<DiningOrder>()
+        var since = clock.UtcNow.AddHours(-24);
+        var orders = await data.ListAsync(data.Query<DiningOrder>()
             .Where(o => (o.Kind == DiningOrderKind.Takeout || o.Kind == DiningOrderKind.Delivery) &&
                         o.OpenedUtc >= since && o.Status != DiningOrderStatus.Cancelled)
             .OrderBy(o => o.OpenedUtc), ct);
@@ -302,18 +302,18 @@ public sealed partial class RestaurantService
 
         // Lo que quedaba por cobrar queda en la bitácora junto con el cierre de la cuenta.
         var entry = await OrderAuditAsync(actor, order, order.Billable.Select(i => (i, i.Quantity)).ToList(), null, ct);
-        order.Cancel(eje.UtcNow);
-        ejd.Add(new AuditEntry(
-                OccurredUtc: eje.UtcNow,
+        order.Cancel(clock.UtcNow);
+        audit.Add(new AuditEntry(
+                OccurredUtc: clock.UtcNow,
                 Action: "restaurant.order_cancelled",
                 UserId: actor.UserId,
                 CashSessionId: null,
                 Terminal: actor.Terminal,
                 Summary: $"Cuenta {order.DailyNumber} cerrada sin consumo")
             .With(entry));
-        await ejb.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
 
-        await ejk.PublishAsync(RestaurantChange.Floor, ct);
+        await events.PublishAsync(RestaurantChange.Floor, ct);
     }
 
     /// <summary>
@@ -330,8 +330,8 @@ public sealed partial class RestaurantService
 
         // Una venta en curso no se pierde: la caja elige qué hacer con ella antes de cobrar la mesa. El borrador
         // que pertenece a una cuenta sí entra.
-        var draft = await ejj.GetOrCreateDraftAsync(actor, r.RegisterId, ct);
-        var saleDraft = await ejj.RequireDraftAsync(actor, draft.Id, ct);
+        var draft = await pos.GetOrCreateDraftAsync(actor, r.RegisterId, ct);
+        var saleDraft = await pos.RequireDraftAsync(actor, draft.Id, ct);
         // An empty draft, or one already tied to a dining order, is reused. Only a draft with
         // lines and no dining order blocks billing.
         if (saleDraft.Lines.Count > 0 && saleDraft.DiningOrderId is null)
@@ -354,8 +354,8 @@ public sealed partial class RestaurantService
         }
 
         var productIds = chosen.Select(i => i.ProductId).Distinct().ToList();
-        var products = (await eja.ListAsync(
-                eja.Query<Product>().Where(p => productIds.Contains(p.Id)), ct))
+        var products = (await data.ListAsync(
+                data.Query<Product>().Where(p => productIds.Contains(p.Id)), ct))
             .ToDictionary(p => p.Id);
 
         // Consumo de las opciones elegidas en cada línea.
@@ -375,37 +375,37 @@ public sealed partial class RestaurantService
                 Extra: consumption.GetValueOrDefault(i.Id))).ToList(),
             order.WaiterId,
             order.WaiterName,
-            eje.UtcNow);
+            clock.UtcNow);
 
         // Sin cliente en la cuenta se cobra a consumidor final; si el negocio lo pide, el cliente queda por asignar.
-        saleDraft.SetCustomer(order.CustomerId ?? (await ejh.FinalConsumerAsync(ct)).Id, eje.UtcNow);
+        saleDraft.SetCustomer(order.CustomerId ?? (await reference.FinalConsumerAsync(ct)).Id, clock.UtcNow);
         // The customer is marked pending only when the order had none and fell back to the final
         // consumer.
         if (order.CustomerId is null
-            && (await ejh.BusinessAsync(ct)).PosCustomer == PosCustomerMode.Pending)
+            && (await reference.BusinessAsync(ct)).PosCustomer == PosCustomerMode.Pending)
         {
             saleDraft.MarkCustomerPending();
         }
         // The selector returns each line's own unit price, so the prices brought over from the
         // order are kept when the list is set.
-        saleDraft.SetPriceList(order.PriceListId, l => l.UnitPrice, eje.UtcNow);
+        saleDraft.SetPriceList(order.PriceListId, l => l.UnitPrice, clock.UtcNow);
 
         // Counter orders always send their lines to the kitchen when billed. Other kinds do so
         // only when the business setting asks for it.
-        var sent = (order.Kind == DiningOrderKind.Counter || (await ejh.BusinessAsync(ct)).KitchenSendOnBill)
-            ? order.SendForBilling(chosen.Select(i => i.Id).ToList(), eje.UtcNow)
+        var sent = (order.Kind == DiningOrderKind.Counter || (await reference.BusinessAsync(ct)).KitchenSendOnBill)
+            ? order.SendForBilling(chosen.Select(i => i.Id).ToList(), clock.UtcNow)
             : [];
 
         // Tickets are created before the save so they are stored together with the draft and the
         // order.
         var tickets = await CreateTicketsAsync(order, sent, KitchenTicketKind.Bill, null, ct);
-        await ejb.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         // The kitchen follow-up runs only if something was actually sent.
         if (sent.Count > 0)
         {
             await AfterKitchenChangeAsync(tickets, ct);
         }
-        return await ejj.ToDtoAsync(saleDraft, ct);
+        return await pos.ToDtoAsync(saleDraft, ct);
     }
 
     /// <summary>
@@ -424,10 +424,10 @@ public sealed partial class RestaurantService
 
         var order = await RequireOrderAsync(orderId, ct);
         await change(order);
-        await ejb.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         if (notify is { } what)
         {
-            await ejk.PublishAsync(what, ct);
+            await events.PublishAsync(what, ct);
         }
         return await ToDtoAsync(order, ct);
     }
