@@ -18,7 +18,7 @@ public sealed partial class BusinessReportService
     {
         // Only an upper bound, so all earlier history feeds Opening.
         var entries = data.Query<JournalEntry>().Where(e => e.Date <= to);
-        if (withoutYearClose) entries = entries.Where(e => e.Source != JournalSource.Period); // strip the closing
+        if (withoutYearClose) entries = entries.Where(e => e.Source != LedgerSource.YearClose); // strip the closing
         var lines = LinesOf(c);
         // A null prefix keeps every account.
         if (prefix is not null) lines = AccountStartsWith(lines, prefix);

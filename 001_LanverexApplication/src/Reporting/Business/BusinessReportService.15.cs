@@ -32,13 +32,21 @@ public sealed partial class BusinessReportService
                     All = g.Sum(e => e.Kind == AccountEntryKind.Charge || e.Kind == AccountEntryKind.PaymentReversal ? e.Amount : -e.Amount)
                 }),
             ct);
-        var docs = rows.Select(r => ToDoc(r.Key, r.Number, r.When, r.Kind, r.ToCutoff, r.All)).ToList();
+        // Any kind outside 1–4 gets the last label.
+        var docs = rows.Select(r => new DocValue(r.Key, r.Number ?? "", r.Kind switch
+        {
+            1 => "Venta a crédito o deuda",
+            2 => "Abono",
+            3 => "Devolución",
+            4 => "Deuda anulada",
+            _ => "Abono anulado"
+        }, LocalDay(r.When, c), null!, r.ToCutoff, r.All)).ToList();
 
         var reconciled = Reconcile(
             "Cartera de clientes",
             prefix,
             docs,
-            await LedgerByDocumentAsync(prefix, c.Cutoff, false, ct),
+            await DocsWithValueAsync(c.Cutoff, false, prefix, ct),
             "Sin movimiento en la cartera");
 
         var missing = reconciled.Items

@@ -21,7 +21,7 @@ public sealed partial class BusinessReportService
         // Un libro por documento: se agota lo movido, el documento y todos los
         // renglones que lo articulan, en una sola consulta.
         var movs = data.Query<StockMovement>()
-            .Where(m => m.Type != StockMovementType.Transfer && m.Type != StockMovementType.TransferIn)
+            .Where(m => m.Type != MovementType.TransferOut && m.Type != MovementType.TransferIn)
             .GroupBy(m => m.DocumentId ?? m.Id)
             .Select(g => new
             {
@@ -36,12 +36,10 @@ public sealed partial class BusinessReportService
             });
         // Type is the group's lowest numeric type, and an undefined value is shown as its number.
         var docs = (await data.ListAsync(movs, ct))
-            .Select(m => new DocValue(m.Key, m.Number, m.When, Enum.IsDefined(typeof(StockMovementType), m.Type)
-                    ? ((StockMovementType)m.Type).ToString()
-                    : m.Type.ToString(),
+            .Select(m => new DocValue(m.Key, m.Number, MovementName((MovementType)m.Type), LocalDay(m.When, c), null!,
                 m.ToCutoff, m.All))
             .ToList();
-        return Reconcile("Inventario", prefix, docs, await LedgerByDocumentAsync(prefix, c.Cutoff, false, ct),
+        return Reconcile("Inventario", prefix, docs, await DocsWithValueAsync(c.Cutoff, false, prefix, ct),
             "Sin movimiento en el kardex");
     }
 }

@@ -1,4 +1,5 @@
 using Lanverex.Application.Abstractions;
+using Lanverex.Application.Accounting;
 using Lanverex.Application.Reporting;
 using Lanverex.Domain.Accounting;
 using System;
@@ -43,7 +44,7 @@ ct);
 // The final value is the amount dated after the cutoff: All 100 and ToCutoff 70 give 30, or -30
 // for credit.
 return groups
-.Select(a => new DocValue(a.Key, (LedgerSource)a.Source, a.Voucher, a.Date, a.Party, a.All, sign * (a.All - a.ToCutoff)))
+.Select(a => new DocValue(a.Key, a.Voucher ?? "", ChartOfAccountsService.SourceName((LedgerSource)a.Source), a.Date, a.Party!, sign * a.ToCutoff, sign * a.All))
 .ToList();
 }
 }

@@ -20,7 +20,7 @@ public sealed partial class BusinessReportService
         var returns = await data.ListAsync(scoped, ct);
         if (c.Q.Electronic is { } el)
         {
-            var ids = returns.Where(r => r.PosTicket is not null).Select(r => (System.Guid)r.PosTicket!).Distinct().ToList();
+            var ids = returns.Where(r => r.PurchaseEntryId is not null).Select(r => (System.Guid)r.PurchaseEntryId!).Distinct().ToList();
             // One query for all distinct ticket ids; it yields only the ids of entries whose flag
             // is set.
             var dian = (await data.ListAsync(
@@ -29,7 +29,7 @@ public sealed partial class BusinessReportService
             // Runs in memory after loading. True keeps only returns whose PosTicket matches an
             // entry with the PosTicket flag set; false keeps the rest, including returns with no
             // ticket.
-            returns = returns.Where(r => el ? r.PosTicket is not null && dian.Contains((System.Guid)r.PosTicket!) : r.PosTicket is null || !dian.Contains((System.Guid)r.PosTicket!)).ToList();
+            returns = returns.Where(r => el ? r.PurchaseEntryId is not null && dian.Contains((System.Guid)r.PurchaseEntryId!) : r.PurchaseEntryId is null || !dian.Contains((System.Guid)r.PurchaseEntryId!)).ToList();
         }
         return returns;
     }
@@ -39,7 +39,7 @@ public sealed partial class BusinessReportService
     /// agregan y se relacionan con el número de la venta original.</summary>
     private async System.Threading.Tasks.Task<ReportTable> Returns(Lanverex.Contracts.ReportDefinition def, Ctx c, System.Threading.CancellationToken ct)
     {
-        var sales = await SalesAsync(c, ct, includeReturns: true, includeVoided: false);
+        var sales = await SalesAsync(c, ct);
         System.Collections.Generic.List<Lanverex.Domain.Sales.Sale> returns = sales
             .Where(s => s.Kind == Lanverex.Domain.Sales.SaleKind.Return)
             .OrderBy(s => s.IssuedUtc)
@@ -50,7 +50,7 @@ public sealed partial class BusinessReportService
         var originals = (await data.ListAsync(
             data.Query<Lanverex.Domain.Sales.Sale>().Where(s => originalIds.Contains(s.Id)).Select(s => new { s.Id, s.Number }),
             ct)).ToDictionary(x => x.Id, x => x.Number);
-        var t = new Lanverex.Application.Reporting.ReportTable(def.Key, def.Title)
+        var t = new ReportTable(def.Key, def.Title)
             .Date("Fecha").Text("Número").Text("Venta original").Text("Cliente").Text("Usuario").Text("Motivo")
             .Number("Unidades").Money("Base").Money("Impuestos").Money("Total");
         foreach (Lanverex.Domain.Sales.Sale n in returns)
@@ -69,7 +69,7 @@ public sealed partial class BusinessReportService
             .Where(s => s.Kind == Lanverex.Domain.Sales.SaleKind.Sale).Sum(s => s.Total);
         t.Kpi("Devoluciones", returns.Count);
         t.Kpi("Valor devuelto", returns.Sum(r => r.Total), kind: Lanverex.Contracts.ExportColumnKind.Money, tone: "danger");
-        t.Kpi("Sobre lo vendido %", Lanverex.Application.Reporting.ReportTable.Share(returns.Sum(r => r.Total), sold));
+        t.Kpi("Sobre lo vendido %", ReportTable.Share(returns.Sum(r => r.Total), sold));
         return t;
     }
 

@@ -22,6 +22,28 @@ public sealed partial class BusinessReportService
             .Money("Bruto").Money("Descuentos").Money("Base").Money("Impuestos").Money("Total")
             .Money("Ticket promedio");
 
+        // The key sorts in time order and the label is what the row shows.
+        (string, string) PeriodKey(Sale s)
+        {
+            var local = Local(s.IssuedUtc, c);
+            switch (grouping)
+            {
+                case "month":
+                    return (local.ToString("yyyy-MM"), Capital(local.ToString("MMMM yyyy", Co)));
+                case "hour":
+                    // The two-digit key keeps the string order chronological: hour 9 becomes "09".
+                    return (local.Hour.ToString("00"), $"{local.Hour:00}:00 – {local.Hour:00}:59");
+                case "weekday":
+                    // Monday first: Monday (1) becomes 0 and Sunday (0) becomes 6.
+                    return ((((int)local.DayOfWeek + 6) % 7).ToString(), Capital(Co.DateTimeFormat.GetDayName(local.DayOfWeek)));
+                case "branch":
+                    // Sales with an unknown branch fall under "Sin sede".
+                    return (branches.GetValueOrDefault(s.BranchId, "Sin sede"), branches.GetValueOrDefault(s.BranchId, "Sin sede"));
+                default:
+                    return (local.ToString("yyyy-MM-dd"), local.ToString("ddd d MMM yyyy", Co));
+            }
+        }
+
         var groups = sales.GroupBy(PeriodKey)
             .ToDictionary(g => g.Key.Item1, g => (label: g.Key.Item2, list: g.ToList()));
 

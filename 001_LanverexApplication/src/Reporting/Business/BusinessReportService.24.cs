@@ -25,14 +25,16 @@ public sealed partial class BusinessReportService
                     All = g.Sum(e => (int)e.Kind == 1 || (int)e.Kind == 5 ? e.Amount : -e.Amount),
                 }), ct);
 
-        var t = sums.Select(o => new DocValue(o.Key, o.Number, o.When, "", 0m, o.ToCutoff)).ToList();
-        var subs = await LedgerByDocumentAsync(prefix, c.Cutoff, requireParty: true, ct);
-        var r = Reconcile(
-            term: "Proveedores",
-            anchor: prefix,
-            subs: t,
-            mirror: subs,
-            commentWhenMissing: "Sin movimiento en la cuenta del proveedor");
+        var t = sums.Select(o => new DocValue(o.Key, o.Number ?? "", o.Kind switch
+        {
+            1 => "Compra a crédito o deuda",
+            2 => "Pago",
+            3 => "Devolución o nota crédito",
+            4 => "Corrección o anulación",
+            _ => "Pago anulado"
+        }, LocalDay(o.When, c), null!, o.ToCutoff, o.All)).ToList();
+        var subs = await DocsWithValueAsync(c.Cutoff, true, prefix, ct);
+        var r = Reconcile("Proveedores", prefix, t, subs, "Sin movimiento en la cuenta del proveedor");
 
         var missing = r.Items.Where(d => d.Party is null).Select(d => d.Document).ToHashSet();
         // Returning here skips the supplier query when every item already has a party.

@@ -67,7 +67,7 @@ public sealed partial class BusinessReportService
         .SelectMany(s => s.Counts.Select(k => (S: s, K: k,
             Expected: Math.Round(k.Expected * k.Rate, 2), Counted: Math.Round(k.Counted * k.Rate, 2), Diff: k.LegalDifference))).ToList();
         foreach (var (s, k, expected, counted, diff) in rows)
-            t.Row(s.ZNumber ?? "", Name(registers, s.RegisterId), s.OpenedByName, s.ClosedByName ?? "", Local(s.OpenedUtc, c), s.ClosedUtc is { } d ? Local(d, c) : null,
+            t.Row(s.ZNumber ?? "", Name(registers, s.RegisterId, ""), s.OpenedByName, s.ClosedByName ?? "", Local(s.OpenedUtc, c), s.ClosedUtc is { } d ? Local(d, c) : null,
                 MethodName(k.Method) + (k.Currency.Length > 0 ? " " + k.Currency : ""), expected, counted, diff);
         t.Totals("Total", "", "", "", null, null, "", rows.Sum(x => x.Expected), rows.Sum(x => x.Counted), rows.Sum(x => x.Diff));
         t.Kpi("Cierres", list.Count);
@@ -86,9 +86,9 @@ public sealed partial class BusinessReportService
         var view = c.Q.Grouping ?? "resumen";
         if (view == "resumen")
         {
-            var inventory = await InventoryReconciliationAsync(Owned(accounts.Inventory), c, ct);
-            var customers = await CustomersReconciliationAsync(Owned(accounts.CustomerCredit), c, ct);
-            var suppliers = await SuppliersReconciliationAsync(Owned(accounts.Suppliers), c, ct);
+            var inventory = await InventoryLedgerAsync(c, AccountGroup(accounts.Inventory), ct);
+            var customers = await ReconcileReceivablesAsync(c, AccountGroup(accounts.CustomerCredit), ct);
+            var suppliers = await ByPartyAsync(c, AccountGroup(accounts.Suppliers), false, ct);
             var all = new[] { inventory, customers, suppliers };
             var summary = new ReportTable(def.Key, $"Conciliaciones al {c.Cutoff:dd/MM/yyyy}")
                 .Text("Concepto").Text("Cuenta").Money("Según operación").Money("Según contabilidad").Money("Diferencia").Number("Documentos con diferencia");
@@ -103,9 +103,9 @@ public sealed partial class BusinessReportService
         // Any view value other than "clientes" or "proveedores" falls back to inventory.
         var reconciliation = view switch
         {
-            "clientes" => await CustomersReconciliationAsync(Owned(accounts.CustomerCredit), c, ct),
-            "proveedores" => await SuppliersReconciliationAsync(Owned(accounts.Suppliers), c, ct),
-            _ => await InventoryReconciliationAsync(Owned(accounts.Inventory), c, ct)
+            "clientes" => await ReconcileReceivablesAsync(c, AccountGroup(accounts.CustomerCredit), ct),
+            "proveedores" => await ByPartyAsync(c, AccountGroup(accounts.Suppliers), false, ct),
+            _ => await InventoryLedgerAsync(c, AccountGroup(accounts.Inventory), ct)
         };
         var table = new ReportTable(def.Key, $"{reconciliation.Concept} frente a la {reconciliation.Account} al {c.Cutoff:dd/MM/yyyy}")
             .Text("Causa").Text("Documento").Text("Tipo").Date("Fecha").Text("Tercero")

@@ -17,8 +17,8 @@ public sealed partial class BusinessReportService
         IQueryable<JournalEntry> asientos = data.Query<JournalEntry>()
             .Where(e =>
                 e.Sequence == 0
-                && (e.Source == JournalSource.Sale || e.Source == JournalSource.Purchase
-                    || e.Source == JournalSource.PayrollRun));
+                && (e.Source == LedgerSource.Sale || e.Source == LedgerSource.Purchase
+                    || e.Source == LedgerSource.Payroll));
 
         // Kept as queries, not loaded lists, so each Any below is composed into the count query.
         IQueryable<Sale> sales = data.Query<Sale>();

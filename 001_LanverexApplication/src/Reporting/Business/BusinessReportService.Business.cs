@@ -21,7 +21,7 @@ public sealed partial class BusinessReportService
                 var name = g.FirstOrDefault(s => s.SellerName is not null)?.SellerName
                            ?? g.OrderByDescending(s => s.IssuedUtc).First().UserName;
                 var docs = g.Count(s => s.Kind == SaleKind.Sale);
-                var cost = g.Sum(s => Cost(s));
+                var cost = g.Sum(s => s.Lines.Sum(l => Cost(s, l)));
                 var n = g.Sum(s => s.Sign * s.Total);
                 // The refunded amount adds up return totals as recorded, without the sign. Net
                 // already includes returns through `Sign`.
@@ -76,7 +76,7 @@ public sealed partial class BusinessReportService
     // ============================================================ Ventas por cliente
     private async Task<ReportTable> SalesByCustomerAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
-        var sales = await SalesAsync(c, ct, customerOnly: true);
+        var sales = await SalesAsync(c, ct, byCustomer: true);
         var t = new ReportTable(def.Key, def.Title).Text("Cliente").Text("Documento")
             .Number("Compras").Number("Devoluciones").Money("Venta neta").Money("Ticket promedio")
             .Date("Última compra").Number("Participación %");
@@ -131,25 +131,6 @@ public sealed partial class BusinessReportService
         return t;
     }
 
-    // ============================================================ Devoluciones de ventas
-    private async Task<ReportTable> SaleReturnsAsync(ReportDefinition def, Ctx c, CancellationToken ct)
-    {
-        var sales = await SalesAsync(c, ct);
-        var returns = sales.Where(s => s.Kind == SaleKind.Return).ToList();
-        var t = new ReportTable(def.Key, def.Title).Text("Número").Text("Fecha").Text("Sustituye a")
-            .Text("Cliente").Text("Cajero").Text("Forma de devolución").Money("Cantidad devuelta")
-            .Money("Total a devolver");
-        foreach (var s in returns)
-            t.Row(s.Number ?? "—", Local(s.IssuedUtc, c), s.OriginalNumber ?? "—", s.CustomerName ?? "—",
-                s.UserName, string.Join(" + ", s.Payments.Select(p => MethodName(p.Method))),
-                s.Lines.Sum(l => l.Quantity), s.Total);
-        t.Totals("Total", returns.Count, "", "", "", "", returns.Sum(s => s.Lines.Sum(l => l.Quantity)),
-            returns.Sum(s => s.Total));
-        t.Kpi("Devoluciones", returns.Count);
-        t.Kpi("Total devuelto", returns.Sum(s => s.Total), kind: ExportColumnKind.Money, tone: "danger");
-        return t;
-    }
-
     /// <summary>
     /// Uppercases only the first character, using culture `Co`. An empty string is returned
     /// unchanged.
@@ -162,7 +143,7 @@ public sealed partial class BusinessReportService
     {
         // Annulled documents are loaded here so they can appear in the book. Documents whose
         // customer document fails `IsTaxpayer` are dropped next.
-        var sales = await SalesAsync(c, ct, includeAnnulled: true);
+        var sales = await SalesAsync(c, ct);
         sales = sales.Where(s => IsTaxpayer(s.CustomerDocument)).ToList();
         var t = new ReportTable(def.Key, def.Title)
             .Text("Fecha de la factura").Text("N° de factura de control").Text("No. de factura").Text("No. nota de débito")

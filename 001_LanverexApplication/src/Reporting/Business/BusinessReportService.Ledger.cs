@@ -12,7 +12,7 @@ public sealed partial class BusinessReportService
         var names = await AccountNamesAsync(ct);
         // The opening balance covers sums up to the day before the period, so lines dated on the
         // start day appear only as movements.
-        var sums = await AccountSumsAsync(c, c.From, c.From.AddDays(-1), ct, account);
+        var sums = await GroupAccount(c.From.AddDays(-1), c.From, false, c, account, ct);
         decimal opening = sums.Sum(s => s.Opening + s.Debit - s.Credit);
 
         var from = c.From;

@@ -44,38 +44,6 @@ public sealed partial class BusinessReportService
             ? lines.Where(l => SqlText.Binary(l.Account).StartsWith(prefix))
             : lines.Where(l => l.Account.StartsWith(prefix));
 
-    /// <summary>
-    /// El saldo con signo de las cuentas (o solo de las que empiezan por el
-    /// prefijo), cuenta a cuenta: opening es el saldo anterior al desde,
-    /// débitos y créditos los del período; sin los asientos de anulación y,
-    /// si se pide, sin los del cierre anual.
-    /// </summary>
-    private async Task<List<AccountSum>> AccountSumsAsync(
-        Ctx c, DateOnly from, DateOnly to, CancellationToken ct,
-        string? prefix = null, bool withoutYearClose = false)
-    {
-        IQueryable<JournalLine> lines = LinesOf(c);
-        if (withoutYearClose)
-            lines = lines.Where(l => !l.Entry.Reference.StartsWith(
-                AccountingConstants.Adjustments.YearClose));
-        // Voiding entries are always excluded. Opening takes lines dated before from, and Debit
-        // and Credit take lines from from through to. The nullable cast plus ?? 0 gives zero when
-        // a group has no line on one side of from.
-        var rows = await (prefix is null ? lines : AccountStartsWith(lines, prefix))
-            .Where(l => l.Entry.Date <= to
-                && !l.Entry.Reference.StartsWith(AccountingConstants.Voiding))
-            .GroupBy(l => l.Account)
-            .Select(g => new
-            {
-                Account = g.Key,
-                Opening = g.Where(l => l.Entry.Date < from).Sum(l => (decimal?)(l.Debit - l.Credit)) ?? 0,
-                Debit = g.Where(l => l.Entry.Date >= from && l.Entry.Date <= to).Sum(l => (decimal?)l.Debit) ?? 0,
-                Credit = g.Where(l => l.Entry.Date >= from && l.Entry.Date <= to).Sum(l => (decimal?)l.Credit) ?? 0,
-            })
-            .ToListAsync(ct);
-        return rows.Select(r => new AccountSum(r.Account, r.Opening, r.Debit, r.Credit)).ToList();
-    }
-
     private IQueryable<JournalLine> LinesOf(Ctx c)
     {
         var q = c.Site.Of(data.Query<JournalLine>());
@@ -101,7 +69,7 @@ public sealed partial class BusinessReportService
         // Dígitos del código por nivel del PUC (por omisión 4):
         // '' = cuenta a cuenta.
         var grouping = c.Q.Grouping ?? "4";
-        var sums = await AccountSumsAsync(c, c.From, c.To, ct);
+        var sums = await GroupAccount(c.To, c.From, false, c, null, ct);
         // AccountNamesAsync loads every account. ToDictionary throws if two accounts share a code.
         var names = await AccountNamesAsync(ct);
 
@@ -154,7 +122,7 @@ public sealed partial class BusinessReportService
         // Year-close entries are dropped so that closing a year to retained earnings does not zero
         // the result accounts inside the period. Filtering with IsResult also guarantees a
         // non-empty code for the a[0] tests in each section.
-        var sums = (await AccountSumsAsync(c, c.From, c.To, ct, withoutYearClose: true))
+        var sums = (await GroupAccount(c.To, c.From, true, c, null, ct))
             .Where(s => IsResult(s.Account)).ToList();
         var names = await AccountNamesAsync(ct);
         var t = new ReportTable(def.Key, def.Title)
@@ -207,7 +175,7 @@ public sealed partial class BusinessReportService
         // the first of January through the cutoff. This split is what separates the current year's
         // result from unclosed prior years. Year-close entries are not excluded here, unlike the
         // income statement.
-        var sums = await AccountSumsAsync(c, year, c.Cutoff, ct);
+        var sums = await GroupAccount(c.Cutoff, year, false, c, null, ct);
         var names = await AccountNamesAsync(ct);
         var t = new ReportTable(def.Key, def.Title).Text("Cuenta").Text("Nombre").Money("Valor");
         decimal Fold(char block, string title, bool credit)
@@ -257,6 +225,13 @@ public sealed partial class BusinessReportService
             t.Note("Hay resultados de años anteriores sin cerrar: haga el cierre anual en "
                 + "Libro contable › Cierre anual.");
         return t;
+    }
+
+    /// <summary>Si hay movimientos en cuentas que el catálogo de cuentas no nombra.</summary>
+    private async Task<bool> HasUnclassifiedAsync(ReportTable t, Ctx c, CancellationToken ct)
+    {
+        var names = await AccountNamesAsync(ct);
+        return (await data.ListAsync(LinesOf(c).Select(l => l.Account).Distinct(), ct)).Any(a => !names.ContainsKey(a));
     }
 
     /// <summary>Nota fina sobre cuentas sin clasificar, si las hay.</summary>
@@ -322,7 +297,7 @@ public sealed partial class BusinessReportService
             "ventas-cajero" => await SalesByCashierAsync(def, c, ct),
             "ventas-cliente" => await SalesByCustomerAsync(def, c, ct),
             "ventas-medio-pago" => await SalesByPaymentAsync(def, c, ct),
-            "ventas-devoluciones" => await SaleReturnsAsync(def, c, ct),
+            "ventas-devoluciones" => await Returns(def, c, ct),
             "inventario-existencias" => await StockValueAsync(def, c, ct),
             "inventario-utilidad" => await ProfitAsync(def, c, ct),
             "inventario-rotacion" => await RotationAsync(def, c, ct),

@@ -37,7 +37,7 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
         SourceKey(definition.Key),
         definition.Title,
         definition.Subtitle,
-        HasPeriod: definition.Filters.HasFlag(ReportFilters.Period),
+        UsesDateRange: definition.Filters.HasFlag(ReportFilters.Period),
         Fields(definition),
         null,
         null,
