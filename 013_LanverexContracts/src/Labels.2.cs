@@ -55,4 +55,10 @@ public enum PrintLineKind
     Pulse = 10,
     /// <summary>The other copy's name for <see cref="Separator"/>.</summary>
     Rule = Separator,
+    /// <summary>A blank line.</summary>
+    Spacer = 11,
+    /// <summary>Centred, emphasised title.</summary>
+    Heading = 12,
+    /// <summary>Text on the left, <see cref="PrintLine.Right"/> on the right.</summary>
+    Pair = 13,
 }

@@ -34,7 +34,10 @@ public sealed record RasterImage(int Width, int Height, byte[] Bits)
         new(Width, rows, Bits.AsSpan(top * RowBytes, rows * RowBytes).ToArray());
 
     /// <summary>PNG en escala de grises de 1 bit, como data URL (en PNG el 0 es negro).</summary>
-    public string ToPngDataUrl()
+    public string ToPngDataUrl() => "data:image/png;base64," + Convert.ToBase64String(ToPng());
+
+    /// <summary>Los bytes del mismo PNG.</summary>
+    public byte[] ToPng()
     {
         var raw = new byte[(RowBytes + 1) * Height];
         for (var y = 0; y < Height; y++)
@@ -52,7 +55,7 @@ public sealed record RasterImage(int Width, int Height, byte[] Bits)
         Chunk(png, "IHDR", header);
         Chunk(png, "IDAT", deflated.ToArray());
         Chunk(png, "IEND", []);
-        return "data:image/png;base64," + Convert.ToBase64String(png.ToArray());
+        return png.ToArray();
     }
 
     private static void Chunk(Stream png, string type, byte[] data)

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.Extensions.Options;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
+using Lanverex.Infrastructure.Persistence;
 using Lanverex.Infrastructure.Security;
 using Npgsql;
 using Microsoft.Extensions.Logging;
@@ -222,6 +223,7 @@ public sealed class PgDumpBackupService(
         var bin = RequireBin();
         var csb = new NpgsqlConnectionStringBuilder(connection.ConnectionString);
         var rehearsal = csb.Database + "_verificacion";
+        var file = Path.GetFileName(backupFile);
 
         await Gate.WaitAsync(ct);
         try
@@ -231,7 +233,6 @@ public sealed class PgDumpBackupService(
                  "CREATE DATABASE " + Quote(rehearsal) + " ENCODING 'UTF8'"],
                 ct);
 
-            string? consoleName = null;
             try
             {
                 await RestoreFileAsync(bin, csb, backupFile,
@@ -242,34 +243,27 @@ public sealed class PgDumpBackupService(
                 await using var db = new NpgsqlConnection(counting.ConnectionString);
                 await db.OpenAsync(ct);
 
-                var people = await TryCountAsync(db, "\"ConsolePeople\"", ct);
-                var states = await TryCountAsync(db, "\"ConsoleStates\"", ct);
-                var records = await TryCountAsync(db, "\"DownloadRecords\"", ct);
+                var tables = Convert.ToInt32(await ScalarAsync(db,
+                    "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = '" + LanverexDbContext.Schema + "'", ct));
+                var sales = await TryCountAsync(db, LanverexDbContext.Schema + ".sales", ct);
+                var products = await TryCountAsync(db, LanverexDbContext.Schema + ".products", ct);
 
-                // TryCountAsync gives -1 for a missing table and 0 for an empty one, and both fail
-                // the test. The detail shows counts only when the people table has rows.
-                if (people <= 0 || states <= 0 || records <= 0)
+                // TryCountAsync gives -1 for a missing table, which fails the test; empty tables
+                // still restore.
+                if (tables == 0 || sales < 0 || products < 0)
                 {
-                    var detail = people > 0 ? $"Consultantes: {people} · Pantallas: {states}" : "faltan tablas de Lanverex";
-                    return new RestoreTestResult(false, null, started, clock.UtcNow, detail);
+                    return new RestoreTestResult(false, file, tables, sales, products, "", clock.UtcNow - started, "faltan tablas de Lanverex");
                 }
 
-                var markerKey = nameof(LanverexDbContext.ConsoleProfile);
-                var data = await ScalarAsync(db,
-                    "SELECT \"Data\" FROM \"SystemSettings\" WHERE \"Key\" = '" + markerKey.Replace("'", "''") + "'", ct);
-                if (data is null) return new RestoreTestResult(false, null, started, clock.UtcNow, "sin aparato de consola");
-
-                // A value that is not JSON throws here and ends up as a failed result in the outer
-                // catch.
-                using var doc = System.Text.Json.JsonDocument.Parse((string)data);
-                consoleName = doc.RootElement.TryGetProperty("Name", out var v) ? v.GetString() : null;
-                if (string.IsNullOrWhiteSpace(consoleName))
+                var lastMigration = await ScalarAsync(db,
+                    "SELECT " + LanverexHistoryRepository.MigrationIdColumn + " FROM " + LanverexDbContext.Schema
+                    + ".historial_migraciones ORDER BY 1 DESC LIMIT 1", ct) as string;
+                if (string.IsNullOrWhiteSpace(lastMigration))
                 {
-                    return new RestoreTestResult(false, null, started, clock.UtcNow, "sin aparato de consola");
+                    return new RestoreTestResult(false, file, tables, sales, products, "", clock.UtcNow - started, "sin historial de migraciones");
                 }
 
-                return new RestoreTestResult(true, consoleName, started, clock.UtcNow,
-                    $"Consultantes: {people} · Pantallas: {states} · Registros: {records}");
+                return new RestoreTestResult(true, file, tables, sales, products, lastMigration, clock.UtcNow - started, null);
             }
             finally
             {
@@ -281,7 +275,7 @@ public sealed class PgDumpBackupService(
         catch (Exception ex)
         {
             logger.LogWarning(ex, "Falló la verificación del respaldo {File}", backupFile);
-            return new RestoreTestResult(false, null, started, clock.UtcNow, Trim(ex.Message));
+            return new RestoreTestResult(false, file, 0, 0, 0, "", clock.UtcNow - started, Trim(ex.Message));
         }
         finally
         {

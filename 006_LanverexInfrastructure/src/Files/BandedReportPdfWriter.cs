@@ -74,7 +74,7 @@ internal sealed class BandedReportPdfWriter : IReportPdfWriter
                 else gfx.DrawLine(pen, rect.Left + rect.Width / 2, rect.Top, rect.Left + rect.Width / 2, rect.Bottom);
                 // Returns instead of breaking, so the trailing border is not drawn a second time.
                 return;
-            case ReportElementKind.Rectangle:
+            case ReportElementKind.Box:
                 if (el.BorderWidth > 0) gfx.DrawRectangle(new XPen(color, el.BorderWidth), rect);
                 return;
             case ReportElementKind.Image:
@@ -83,7 +83,7 @@ internal sealed class BandedReportPdfWriter : IReportPdfWriter
             case ReportElementKind.Barcode:
                 DrawBarcode(gfx, item.Value, rect, color, el);
                 break;
-            case ReportElementKind.Qr:
+            case ReportElementKind.QrCode:
                 DrawQr(gfx, item.Value, rect, color);
                 break;
             default:

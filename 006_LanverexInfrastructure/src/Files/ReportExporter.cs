@@ -1,8 +1,8 @@
 using System.Globalization;
 using ClosedXML.Excel;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using PdfSharp.Fonts;
@@ -24,6 +24,10 @@ internal sealed class ReportExporter : IReportExporter
         // A resolver already set elsewhere is kept. The static constructor sets this one before
         // any PDF is rendered.
         GlobalFontSettings.FontResolver ??= new SystemFontResolver();
+        // MigraDocCore draws with PdfSharpCore: the same faces, and ImageSharp to read the logo.
+        PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new CoreFontResolver();
+        MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??=
+            new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
     }
 
     public byte[] Excel(ExportRequest r, string businessName, DateTime generatedLocal) =>
@@ -91,7 +95,7 @@ internal sealed class ReportExporter : IReportExporter
             if (kind == ExportColumnKind.Money) col.Style.NumberFormat.Format = "$ #,##0;-$ #,##0";
             // Trailing zeros trimmed — "#,##0.##".
             else if (kind == ExportColumnKind.Number) col.Style.NumberFormat.Format = "#,##0.##";
-            else if (kind == ExportColumnKind.DateTime) col.Style.DateFormat.Format = "dd/mm/yyyy hh:mm";
+            else if (kind == ExportColumnKind.Date) col.Style.DateFormat.Format = "dd/mm/yyyy hh:mm";
         }
         // Widths are measured from the header row down only, so a long title or filter in column 1
         // does not widen it. Each width is held between 10 and 60.
@@ -114,7 +118,7 @@ internal sealed class ReportExporter : IReportExporter
             if ((kind == ExportColumnKind.Number || kind == ExportColumnKind.Money)
                 && decimal.TryParse(values[i], NumberStyles.Number, Inv, out var n))
                 cell.Value = n;
-            else if (kind == ExportColumnKind.DateTime && DateTime.TryParse(values[i], Inv, DateTimeStyles.None, out var d))
+            else if (kind == ExportColumnKind.Date && DateTime.TryParse(values[i], Inv, DateTimeStyles.None, out var d))
                 cell.Value = d;
             else cell.Value = values[i];
         }
@@ -144,8 +148,8 @@ internal sealed class ReportExporter : IReportExporter
         section.PageSetup.BottomMargin = Unit.FromCentimeter(1.6);
         if (logo is { Length: > 0 } && LogoImage.Size(logo) is not null)
         {
-            // MigraDoc's "base64:" source embeds the logo from memory, with no file on disk.
-            var image = section.AddImage("base64:" + Convert.ToBase64String(logo));
+            // The logo is embedded from memory, with no file on disk.
+            var image = section.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromBinary("logo.png", () => logo));
             image.LockAspectRatio = true;
             var (widthCm, heightCm) = LogoImage.Fit(logo, 6, 1.6);
             image.Width = Unit.FromCentimeter(widthCm);
@@ -191,7 +195,7 @@ internal sealed class ReportExporter : IReportExporter
         header.HeadingFormat = true;
         header.Format.Font.Bold = true;
         header.Format.Font.Color = Colors.White;
-        header.Shading.Color = new MigraDoc.DocumentObjectModel.Color(0x25, 0x63, 0xEB);
+        header.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(0x25, 0x63, 0xEB);
         for (var i = 0; i < r.Columns.Count; i++)
             header.Cells[i].AddParagraph(r.Columns[i].Header);
 
@@ -201,7 +205,7 @@ internal sealed class ReportExporter : IReportExporter
         foreach (var values in r.Rows)
         {
             var row = table.AddRow();
-            if (shaded) row.Shading.Color = new MigraDoc.DocumentObjectModel.Color(0xF3, 0xF5, 0xF7);
+            if (shaded) row.Shading.Color = new MigraDocCore.DocumentObjectModel.Color(0xF3, 0xF5, 0xF7);
             shaded = !shaded;
             FillRow(row, r.Columns, values);
         }
@@ -246,7 +250,7 @@ internal sealed class ReportExporter : IReportExporter
     /// <summary>Column weight from the longest values seen (sampled), data kinds fixed.</summary>
     private static double Weight(ExportColumn column, IEnumerable<string?> values)
     {
-        if (column.Kind == ExportColumnKind.DateTime) return 4.2;
+        if (column.Kind == ExportColumnKind.Date) return 4.2;
         if (IsNumeric(column.Kind)) return 2.6;
         // Only the first 300 values; an empty column counts as 0.
         var longest = values.Take(300).Select(v => v?.Length ?? 0).DefaultIfEmpty(0).Max();
@@ -277,7 +281,7 @@ internal sealed class ReportExporter : IReportExporter
                 if (decimal.TryParse(value, NumberStyles.Number, Inv, out var n))
                     return n.ToString("#,##0.##", Co); // trailing zeros trimmed
                 break;
-            case ExportColumnKind.DateTime:
+            case ExportColumnKind.Date:
                 if (DateTime.TryParse(value, Inv, DateTimeStyles.None, out var d))
                     return d.ToString("dd/MM/yyyy h:mm tt", Co);
                 break;
@@ -327,5 +331,18 @@ internal sealed class ReportExporter : IReportExporter
             // there is at most one level of recursion.
             return faceName == "regular" ? null : GetFont("regular");
         }
+    }
+
+    /// <summary>The same faces for PdfSharpCore, which MigraDocCore renders with.</summary>
+    private sealed class CoreFontResolver : PdfSharpCore.Fonts.IFontResolver
+    {
+        private readonly SystemFontResolver faces = new();
+
+        public string DefaultFontName => "Arial";
+
+        public PdfSharpCore.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) =>
+            new(faces.ResolveTypeface(familyName, isBold, isItalic)!.FaceName);
+
+        public byte[] GetFont(string faceName) => faces.GetFont(faceName)!;
     }
 }

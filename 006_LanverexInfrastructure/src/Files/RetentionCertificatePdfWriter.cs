@@ -170,7 +170,7 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
                 line.Concept, Money(line.Payment), Money(line.Base),
                 // ICA is reported as a rate per thousand, so it is shown that
                 // way instead of as a percentage.
-                kind == RetentionType.MunicipalIca
+                kind == RetentionType.Ica
                     ? (line.RatePercent * 10).ToString("0.##", Co) + " ‰"
                     : line.RatePercent.ToString("0.##", Co) + " %",
                 Money(line.Amount),
@@ -202,7 +202,7 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
 
         // A blank city counts as none, so the sentence ends without "de" or "en".
         var city = string.IsNullOrWhiteSpace(d.City) ? null : d.City;
-        var consignee = kind == RetentionType.MunicipalIca
+        var consignee = kind == RetentionType.Ica
             ? city is null ? "Las retenciones de este certificado se declaran y consignan al municipio."
                            : $"Las retenciones de este certificado se declaran y consignan al municipio de {city}."
             : city is null ? "Las retenciones de este certificado se declaran y consignan a la DIAN."
@@ -210,7 +210,7 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
         // The default arm covers every kind other than Income and Vat, including MunicipalIca.
         var authority = kind switch
         {
-            RetentionType.Income => "Se expide según el artículo 381 del Estatuto Tributario.",
+            RetentionType.Source => "Se expide según el artículo 381 del Estatuto Tributario.",
             RetentionType.Vat =>
                 "Se expide según el artículo 381 del Estatuto Tributario y el artículo 1.6.1.12.13 del Decreto 1625 de 2016.",
             // No national code article states the municipal certificate's content,

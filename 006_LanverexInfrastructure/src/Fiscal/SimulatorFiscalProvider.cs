@@ -113,10 +113,10 @@ public sealed class SimulatorFiscalProvider : IFiscalProvider
             Email: $"cliente{digits}@correo.test",
             Phone: null,
             Address: "CALLE 10 # 20-30",
-            Department: "11",
-            Municipality: "11001",
-            Responsibility: company ? "O-15" : "R-99-PN",
-            FiscalRegime: company ? "48" : "49",
+            DepartmentCode: "11",
+            TownCode: "11001",
+            Responsibilities: company ? "O-15" : "R-99-PN",
+            Regime: company ? "48" : "49",
             IsCompany: company));
     }
 

@@ -56,7 +56,7 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
     /// environment.
     /// </summary>
     private FiscalCredentials Demo()
-        => new(FiscalEnvironment.Demo, _demo.Username, _demo.Password, _demo.Domain, null);
+        => new(FiscalEnvironment.Test, _demo.Username, _demo.Password, _demo.Domain, null);
 
     /// <summary>
     /// The document as the demo sends it: test company and, when it carries a number, a
@@ -69,7 +69,7 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
         // renumbered below.
         var t = d with
         {
-            Environment = FiscalEnvironment.Demo,
+            Environment = FiscalEnvironment.Test,
             Issuer = d.Issuer with { Nit = DemoNit, CheckDigit = DemoCheckDigit },
         };
 

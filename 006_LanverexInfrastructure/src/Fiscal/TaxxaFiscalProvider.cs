@@ -57,7 +57,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             // El consecutivo ya lo usó otro documento con otro contenido: prohibido reintentar con el
             // mismo. Hay que tomar el siguiente número del rango y reenviar manualmente.
             return status.Outcome == FiscalOutcome.Accepted && !SameTotal(status.QrData, d)
-                ? new FiscalResult(FiscalOutcome.Error, null, null, null, new[] { $"El número {d.Number} ya fue usado en Taxxa por otro documento. Revise el siguiente número del rango de numeración y reenvíe." })
+                ? new FiscalResult(FiscalOutcome.Rejected, null, null, null, new[] { $"El número {d.Number} ya fue usado en Taxxa por otro documento. Revise el siguiente número del rango de numeración y reenvíe." })
                 : status;
         }
 
@@ -71,16 +71,16 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             var messages = Messages(body["smessage"]);
             return validated
                 ? new FiscalResult(FiscalOutcome.Accepted, cufe, Qr(Str(jret, "sqr")), Str(jret, "rtaxxadocument") ?? Str(jret, "sref"),
-                    message: messages.Count > 0 ? string.Join("\n", messages) : "Documento validado por la DIAN.")
-                : new FiscalResult(FiscalOutcome.Pending, cufe, Qr(Str(jret, "sqr")), Str(jret, "rtaxxadocument") ?? Str(jret, "sref"),
-                    message: messages.Count > 0 ? string.Join("\n", messages) : "Registrado en Taxxa; la DIAN aún no confirma (contingencia).");
+                    Message: messages.Count > 0 ? string.Join("\n", messages) : "Documento validado por la DIAN.")
+                : new FiscalResult(FiscalOutcome.Received, cufe, Qr(Str(jret, "sqr")), Str(jret, "rtaxxadocument") ?? Str(jret, "sref"),
+                    Message: messages.Count > 0 ? string.Join("\n", messages) : "Registrado en Taxxa; la DIAN aún no confirma (contingencia).");
         }
 
         var detail = Messages(body["smessage"]);
         // Messages containing "Rechazo" are preferred. Failing those, all messages are used, and
         // failing those, a generic text with the code.
         var rejected = detail.Where(e => e.Contains("Rechazo", StringComparison.OrdinalIgnoreCase)).ToList();
-        return new FiscalResult(FiscalOutcome.Error, null, null, null,
+        return new FiscalResult(FiscalOutcome.Rejected, null, null, null,
             rejected.Count > 0 ? rejected : (detail.Count > 0 ? detail : new[] { $"Taxxa respondió el código {response.Code} sin detalle." }));
     }
 
@@ -104,7 +104,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             // CUFE depende sólo de esos datos, así queda el mismo documento y no un duplicado.
             return resubmitIfMissing
                 ? await SubmitAsync(d, c, ct)
-                : new FiscalResult(FiscalOutcome.NotRegistered, message: "Taxxa no tiene registrado el documento.");
+                : new FiscalResult(FiscalOutcome.Unreachable, Message: "Taxxa no tiene registrado el documento.");
         }
 
         var qr = Qr(Str(jret, "sqr"));
@@ -113,9 +113,9 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
         // status, is reported as still pending.
         return Str(jret, "wdocumentstatus") switch
         {
-            "O" => new FiscalResult(FiscalOutcome.Accepted, cufe, qr, reference, message: "Documento validado por la DIAN."),
-            "R" => new FiscalResult(FiscalOutcome.Error, cufe, qr, reference, new[] { Str(jret, "serrormessage") is { Length: > 0 } e ? e : "La DIAN rechazó el documento." }),
-            _ => new FiscalResult(FiscalOutcome.Pending, cufe, qr, reference, message: "Registrado en Taxxa; la DIAN aún no confirma.")
+            "O" => new FiscalResult(FiscalOutcome.Accepted, cufe, qr, reference, Message: "Documento validado por la DIAN."),
+            "R" => new FiscalResult(FiscalOutcome.Rejected, cufe, qr, reference, new[] { Str(jret, "serrormessage") is { Length: > 0 } e ? e : "La DIAN rechazó el documento." }),
+            _ => new FiscalResult(FiscalOutcome.Received, cufe, qr, reference, Message: "Registrado en Taxxa; la DIAN aún no confirma.")
         };
     }
 
@@ -138,12 +138,12 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             // credentials instead of reusing an earlier token.
             tokens.TryRemove(CacheKey(c), out _);
             await TokenAsync(c, ct);
-            return new FiscalResult(FiscalOutcome.Accepted, message: $"Conexión correcta con Taxxa ({Endpoint(c)}).");
+            return new FiscalResult(FiscalOutcome.Accepted, Message: $"Conexión correcta con Taxxa ({Endpoint(c)}).");
         }
         catch (TaxxaException e)
         {
             // Network failures map to NotRegistered. Missing or rejected credentials map to Error.
-            return new FiscalResult(e.Unreachable ? FiscalOutcome.NotRegistered : FiscalOutcome.Error, message: e.Message);
+            return new FiscalResult(e.Unreachable ? FiscalOutcome.Unreachable : FiscalOutcome.Rejected, Message: e.Message);
         }
     }
 
@@ -171,12 +171,12 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             if (node is not JsonObject o) continue;
             list.Add(new FiscalResolution(
                 Prefix: Str(o, "sprefix") ?? "",
-                Number: Str(o, "sresolutionnumber") ?? "",
+                ResolutionNumber: Str(o, "sresolutionnumber") ?? "",
                 ValidFrom: DateOf(Str(o, "dvalidfrom") ?? Str(o, "tvalidfrom")),
                 ValidTo: DateOf(Str(o, "dvalidto") ?? Str(o, "tvalidto")),
-                RangeFrom: Long(o, "irangefrom"),
-                RangeTo: Long(o, "irangeto"),
-                Now: Long(o, "irangenow"),
+                From: Long(o, "irangefrom"),
+                To: Long(o, "irangeto"),
+                Current: Long(o, "irangenow"),
                 TechnicalKey: Str(o, "stechnicalkey") is { Length: > 0 } key ? key : null));
         }
         return list;
@@ -215,8 +215,8 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
 
     internal static JsonObject BuildDocument(FiscalDocumentData d)
     {
-        var credit = d.Kind is ElectronicDocumentKind.NoteCredit or ElectronicDocumentKind.PosNoteCredit;
-        var pos = d.Kind is ElectronicDocumentKind.PosInvoice or ElectronicDocumentKind.PosNoteCredit;
+        var credit = d.Kind is ElectronicDocumentKind.CreditNote or ElectronicDocumentKind.PosAdjustmentNote;
+        var pos = d.Kind is ElectronicDocumentKind.PosEquivalent or ElectronicDocumentKind.PosAdjustmentNote;
         // Lines with both Total and Gross at zero are dropped. Every amount and the item counts
         // use only the remaining lines.
         var lines = d.Lines.Where(l => l.Total != 0 || l.Gross != 0).ToList();
@@ -243,15 +243,15 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             ["wdocumenttype"] = d.Kind switch
             {
                 ElectronicDocumentKind.Invoice => "Invoice",
-                ElectronicDocumentKind.NoteCredit => "CreditNote",
-                ElectronicDocumentKind.PosNoteCredit => "PosCreditNote",
+                ElectronicDocumentKind.CreditNote => "CreditNote",
+                ElectronicDocumentKind.PosAdjustmentNote => "PosCreditNote",
                 _ => "Pos"
             },
             ["wdocumenttypecode"] = d.Kind switch
             {
                 ElectronicDocumentKind.Invoice => "01",
-                ElectronicDocumentKind.NoteCredit => "91",
-                ElectronicDocumentKind.PosNoteCredit => "94",
+                ElectronicDocumentKind.CreditNote => "91",
+                ElectronicDocumentKind.PosAdjustmentNote => "94",
                 _ => "20"
             },
             ["sdocumentprefix"] = d.Prefix,
@@ -531,7 +531,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
                 // A response that is not a JSON object counts as "no answer" (NotRegistered), the
                 // same as a network failure.
                 if (json == null)
-                    return new Response(-1, null, new FiscalResult(FiscalOutcome.NotRegistered, message: $"Taxxa no respondió correctamente (HTTP {(int)status})."));
+                    return new Response(-1, null, new FiscalResult(FiscalOutcome.Unreachable, Message: $"Taxxa no respondió correctamente (HTTP {(int)status})."));
 
                 if (code != 0 && attempt == 0 && MessageText(json).Contains("token", StringComparison.OrdinalIgnoreCase))
                 {
@@ -546,7 +546,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
             // Failures are logged too, with the token masked the same way.
             FiscalExchanges.Record(method, new JsonObject { ["sToken"] = "***", ["jApi"] = new JsonObject { ["sMethod"] = method, ["jParams"] = parameters.DeepClone() } }.ToJsonString(),
                 JsonSerializer.Serialize(new { error = e.Message }));
-            return new Response(-1, null, new FiscalResult(e.Unreachable ? FiscalOutcome.NotRegistered : FiscalOutcome.Error, message: e.Message));
+            return new Response(-1, null, new FiscalResult(e.Unreachable ? FiscalOutcome.Unreachable : FiscalOutcome.Rejected, Message: e.Message));
         }
     }
 

@@ -44,7 +44,7 @@ public sealed class SimulatorPayrollProvider : IPayrollProvider
         string N(decimal m) => m.ToString("0.00", CultureInfo.InvariantCulture);
         var sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-        sb.AppendLine($"<{(d.Kind == PayrollDocumentKind.Payroll ? "NominaIndividual" : "NominaIndividualDeAjuste")} simulacion=\"true\">");
+        sb.AppendLine($"<{(d.Kind == PayrollDocumentKind.Individual ? "NominaIndividual" : "NominaIndividualDeAjuste")} simulacion=\"true\">");
         sb.AppendLine($"  <NumeroSecuenciaXML Prefijo=\"{Escape(d.Prefix)}\" Consecutivo=\"{d.Consecutive}\" Numero=\"{Escape(d.Number)}\"/>");
         sb.AppendLine($"  <Periodo FechaIngreso=\"{d.HireDate:yyyy-MM-dd}\" FechaLiquidacionInicio=\"{d.PeriodFrom:yyyy-MM-dd}\" FechaLiquidacionFin=\"{d.PeriodTo:yyyy-MM-dd}\"/>");
         sb.AppendLine($"  <Empleador NIT=\"{d.Employer.Nit}\" DV=\"{d.Employer.CheckDigit}\" RazonSocial=\"{Escape(d.Employer.Name)}\"/>");
@@ -60,7 +60,7 @@ public sealed class SimulatorPayrollProvider : IPayrollProvider
         sb.AppendLine($"  <DevengadosTotal>{N(d.TotalEarnings)}</DevengadosTotal><DeduccionesTotal>{N(d.TotalDeductions)}</DeduccionesTotal><ComprobanteTotal>{N(d.Net)}</ComprobanteTotal>");
         // Recomputed from the same data, so it matches the CUNE returned by SubmitAsync.
         sb.AppendLine($"  <CUNE>{Cune(d)}</CUNE>");
-        sb.AppendLine($"</{(d.Kind == PayrollDocumentKind.Payroll ? "NominaIndividual" : "NominaIndividualDeAjuste")}>");
+        sb.AppendLine($"</{(d.Kind == PayrollDocumentKind.Individual ? "NominaIndividual" : "NominaIndividualDeAjuste")}>");
         return Task.FromResult(System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
     }
 

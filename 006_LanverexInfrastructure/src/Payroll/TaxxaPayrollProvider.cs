@@ -50,7 +50,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 		// Checked before the body is read, so a duplicate never yields a CUNE here, even when the
 		// earlier document was accepted.
 		if (status == Duplicated)
-			return new FiscalResult(FiscalOutcome.Error, null, null, null,
+			return new FiscalResult(FiscalOutcome.Rejected, null, null, null,
 				[$"El número {d.Number} ya está registrado en Taxxa. Revise en su portal si fue aceptado y, si no, cambie el consecutivo de nómina electrónica en Nómina › Ajustes de nómina."], null);
 
 		var ret = body["jret"] as JsonObject;
@@ -71,10 +71,10 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 				? new FiscalResult(FiscalOutcome.Accepted, cune, qr, reference, null, messages.Count > 0 ? string.Join("\n", messages) : "Nómina validada por la DIAN.")
 				// The document is in Taxxa but the DIAN has not confirmed it (contingency):
 				// keep polling until it is.
-				: new FiscalResult(FiscalOutcome.Pending, cune, qr, reference, null, "Registrada en Taxxa; la DIAN aún no confirma.");
+				: new FiscalResult(FiscalOutcome.Received, cune, qr, reference, null, "Registrada en Taxxa; la DIAN aún no confirma.");
 		}
 
-		return new FiscalResult(FiscalOutcome.Error, null, null, null, messages.Count > 0 ? messages : [$"Taxxa respondió el código {status} sin detalle."], null);
+		return new FiscalResult(FiscalOutcome.Rejected, null, null, null, messages.Count > 0 ? messages : [$"Taxxa respondió el código {status} sin detalle."], null);
 	}
 
 	// Payroll has no status query: re-submitting returns the CUNE while it is kept.
@@ -126,7 +126,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 		var worktime = new JsonObject();
 
 		// Base salary of the period: the sum of the basic salary lines.
-		var basicSalary = d.Earnings.Where(x => x.Concept == PayrollConcept.BasicSalary).Sum(x => x.Amount);
+		var basicSalary = d.Earnings.Where(x => x.Concept == PayrollConcept.Basic).Sum(x => x.Amount);
 
 		// Concepts without a case here, including BasicSalary, Severance and SeveranceInterest,
 		// add no line in this loop. Basic salary only feeds nperiodbasesalary, and severance is
@@ -140,7 +140,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 					// of namount.
 					AddIncome(new JsonObject { ["wincomecode"] = "Transporte", ["nauxiliotransporte"] = N(e.Amount) });
 					continue;
-				case PayrollConcept.Subsidy:
+				case PayrollConcept.ApprenticeSupport:
 					AddIncome(new JsonObject
 					{
 						["wincomecode"] = "ApoyoSost",
@@ -151,32 +151,32 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 					AddIncome(new JsonObject { ["wincomecode"] = "Comision", ["namount"] = N(e.Amount) });
 					continue;
 				// Both bonus kinds send both fields, with the unused one set to 0.
-				case PayrollConcept.BonusSalary:
+				case PayrollConcept.SalaryBonus:
 					AddIncome(new JsonObject { ["wincomecode"] = "Bonificacion", ["nbonificacions"] = N(e.Amount), ["nbonificacionns"] = 0m });
 					continue;
-				case PayrollConcept.BonusNonSalary:
+				case PayrollConcept.NonSalaryBonus:
 					AddIncome(new JsonObject { ["wincomecode"] = "Bonificacion", ["nbonificacions"] = 0m, ["nbonificacionns"] = N(e.Amount) });
 					continue;
-				case PayrollConcept.ServiceBonus:
+				case PayrollConcept.Premium:
 					AddIncome(new JsonObject { ["wincomecode"] = "Primas", ["namount"] = N(e.Amount), ["nquantity"] = N(e.Quantity), ["npagons"] = 0m });
 					continue;
 				case PayrollConcept.Indemnity:
 					AddIncome(new JsonObject { ["wincomecode"] = "Indemnizacion", ["namount"] = N(e.Amount) });
 					continue;
-				case PayrollConcept.CommonVacation:
+				case PayrollConcept.Vacation:
 					AddIncome(new JsonObject { ["wincomecode"] = "VacacionesComunes", ["tsince"] = D(e.From), ["tuntil"] = D(e.To), ["nquantity"] = N(e.Quantity), ["namount"] = N(e.Amount) });
 					continue;
-				case PayrollConcept.CompensatedVacation:
+				case PayrollConcept.VacationCompensated:
 					AddIncome(new JsonObject { ["wincomecode"] = "VacacionesCompensadas", ["nquantity"] = N(e.Quantity), ["namount"] = N(e.Amount) });
 					continue;
 				// Both sickness kinds share one code and differ only in stipo: "1" for
 				// SicknessInca, "3" for SicknessArl.
-				case PayrollConcept.SicknessInca:
-				case PayrollConcept.SicknessArl:
+				case PayrollConcept.SickLeave:
+				case PayrollConcept.WorkAccident:
 					AddIncome(new JsonObject
 					{
 						["wincomecode"] = "Incapacidad",
-						["stipo"] = e.Concept == PayrollConcept.SicknessInca ? "1" : "3",
+						["stipo"] = e.Concept == PayrollConcept.SickLeave ? "1" : "3",
 						["namount"] = N(e.Amount),
 						["nquantity"] = N(e.Quantity),
 						["tsince"] = D(e.From),
@@ -185,8 +185,8 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 					continue;
 				// Maternity and paternity both map to LicenciaMP; only PaidLeave maps to
 				// LicenciaR.
-				case PayrollConcept.MaternityLeave:
-				case PayrollConcept.PaternityLeave:
+				case PayrollConcept.Maternity:
+				case PayrollConcept.Paternity:
 				case PayrollConcept.PaidLeave:
 					AddIncome(new JsonObject
 					{
@@ -197,22 +197,22 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 						["namount"] = N(e.Amount)
 					});
 					continue;
-				case PayrollConcept.OvertimeDayHour:
-				case PayrollConcept.OvertimeNightHour:
-				case PayrollConcept.RecargoNight:
-				case PayrollConcept.RecargoDayHoliday:
-				case PayrollConcept.OvertimeDayHolidayHour:
-				case PayrollConcept.OvertimeNightHolidayHour:
-				case PayrollConcept.RecargoNightHoliday:
+				case PayrollConcept.ExtraDay:
+				case PayrollConcept.ExtraNight:
+				case PayrollConcept.NightSurcharge:
+				case PayrollConcept.SundaySurcharge:
+				case PayrollConcept.SundayExtraDay:
+				case PayrollConcept.SundayExtraNight:
+				case PayrollConcept.SundayNightSurcharge:
 					// Overtime and surcharges go to the work-time details, keyed by position.
 					var (code, rate) = e.Concept switch
 					{
-						PayrollConcept.OvertimeDayHour => ("HED", 25m),
-						PayrollConcept.OvertimeNightHour => ("HEN", 75m),
-						PayrollConcept.RecargoNight => ("HRN", 35m),
-						PayrollConcept.RecargoDayHoliday => ("HRDDF", 75m),
-						PayrollConcept.OvertimeDayHolidayHour => ("HEDDF", 100m),
-						PayrollConcept.OvertimeNightHolidayHour => ("HENDF", 150m),
+						PayrollConcept.ExtraDay => ("HED", 25m),
+						PayrollConcept.ExtraNight => ("HEN", 75m),
+						PayrollConcept.NightSurcharge => ("HRN", 35m),
+						PayrollConcept.SundaySurcharge => ("HRDDF", 75m),
+						PayrollConcept.SundayExtraDay => ("HEDDF", 100m),
+						PayrollConcept.SundayExtraNight => ("HENDF", 150m),
 						_ => ("HRNDF", 110m)
 					};
 					// The key is the count before insertion, so entries are numbered "0", "1", …
@@ -248,17 +248,17 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 		foreach (var de in d.Deductions)
 			switch (de.Concept)
 			{
-				case PayrollConcept.HealthContribution:
+				case PayrollConcept.Health:
 					AddDeduction(new JsonObject { ["wdeductioncode"] = "Salud", ["namount"] = N(de.Amount), ["npercentage"] = 4m });
 					break;
-				case PayrollConcept.PensionContribution:
+				case PayrollConcept.Pension:
 					AddDeduction(new JsonObject { ["wdeductioncode"] = "FondoPension", ["namount"] = N(de.Amount), ["npercentage"] = 4m });
 					break;
-				case PayrollConcept.PensionAdditional:
+				case PayrollConcept.Solidarity:
 					// The amount goes in ndeduccionsp; the sub fields are always sent as 0.
 					AddDeduction(new JsonObject { ["wdeductioncode"] = "FondoSP", ["npercentage"] = 1m, ["ndeduccionsp"] = N(de.Amount), ["nporcentajesub"] = 0m, ["ndeduccionsub"] = 0m });
 					break;
-				case PayrollConcept.WithholdingTax:
+				case PayrollConcept.Withholding:
 					AddDeduction(new JsonObject { ["wdeductioncode"] = "RetencionFuente", ["namount"] = N(de.Amount) });
 					break;
 				case PayrollConcept.Advance:
@@ -400,7 +400,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 			root["sdoctype"] = "NominaIndividualDeAjuste";
 			root["jbasedocument"] = new JsonObject
 			{
-				["waction"] = d.Adjustment == PayrollAdjustmentType.Deletion ? "delete" : "update",
+				["waction"] = d.Adjustment == PayrollAdjustmentType.Delete ? "delete" : "update",
 				["sreference"] = src.Number,
 				["shash"] = src.Cune,
 				["tissuedate"] = src.IssuedUtc.ToString("yyyy-MM-dd", Inv)

@@ -22,7 +22,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
     public async Task<DigitalPrintResult> SubmitAsync(DigitalDocumentData d, DigitalPrinterCredentials credentials, CancellationToken ct)
     {
         if (Problem(credentials) is { } reason)
-            return new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null, reason);
+            return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null, reason);
 
         try
         {
@@ -45,7 +45,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
             // Reached only when the caller has not cancelled. An HttpClient timeout surfaces as
             // TaskCanceledException and becomes an Error result, while a cancellation by the
             // caller propagates.
-            return new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null,
+            return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
                 "No se pudo conectar con The Factory HKA: " + ex.Message);
         }
     }
@@ -60,12 +60,12 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
         {
             using var client = Client(credentials);
             var session = await LoginAsync(client, credentials, ct);
-            return session.Error ?? new DigitalPrintResult(DigitalOutcome.Accepted, null, null, null, null,
+            return session.Error ?? new DigitalPrintResult(DigitalOutcome.Issued, null, null, null, null,
                 "Conexión correcta con The Factory HKA.");
         }
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
         {
-            return new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null, "No se pudo conectar con The Factory HKA: " + ex.Message);
+            return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null, "No se pudo conectar con The Factory HKA: " + ex.Message);
         }
     }
 
@@ -100,9 +100,9 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
         // Only 5xx counts as the service being down. Every other failure is reported as a rejected
         // user or key.
         if ((int)response.StatusCode >= 500)
-            return new Login(null, new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null,
+            return new Login(null, new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
                 $"The Factory HKA no responde ({(int)response.StatusCode})."));
-        return new Login(null, new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null,
+        return new Login(null, new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
             "The Factory HKA no aceptó el usuario o la clave: " + (Find(reply, "mensaje") ?? response.ReasonPhrase)
             + ". Revíselos en Configuración › Imprenta digital."));
     }
@@ -120,11 +120,11 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
         // A 5xx or 408 is an Error whatever the body says, so a body carrying a control number
         // still does not count as accepted.
         if ((int)status >= 500 || status == HttpStatusCode.RequestTimeout)
-            return new DigitalPrintResult(DigitalOutcome.Error, null, null, null, null,
+            return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
                 $"The Factory HKA no responde ({(int)status}). {message}".Trim());
         // Accepted only on an OK status with code 200 (or none) and a control number.
         if (status == HttpStatusCode.OK && (code == null || code == "200") && !string.IsNullOrWhiteSpace(control))
-            return new DigitalPrintResult(DigitalOutcome.Accepted, Find(reply, "numeroDocumento"), control,
+            return new DigitalPrintResult(DigitalOutcome.Issued, Find(reply, "numeroDocumento"), control,
                 Find(reply, "urlConsulta") ?? Find(reply, "url"),
                 Find(reply, "transaccionId") ?? Find(reply, "idDocumento"), message);
 
@@ -273,7 +273,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
 
     private static string TaxCode(FiscalTaxSlot slot) => slot switch
     {
-        FiscalTaxSlot.General => "G", FiscalTaxSlot.Reduced => "R", FiscalTaxSlot.Additional => "A", _ => "E",
+        FiscalTaxSlot.Rate1 => "G", FiscalTaxSlot.Rate2 => "R", FiscalTaxSlot.Rate3 => "A", _ => "E",
     };
 
     /// <summary>

@@ -29,11 +29,11 @@ public sealed class SimulatorDigitalPrinter : IDigitalPrinterProvider
         // "A00000042". Sequences above 99,999,999 produce longer numbers.
         string control = $"{credentials.Series}{d.Sequence:D8}";
         return Task.FromResult(new DigitalPrintResult(
-            DigitalOutcome.Success, control, $"00-{d.Sequence:D8}", null,
+            DigitalOutcome.Issued, control, $"00-{d.Sequence:D8}", null,
             "SIM-" + d.InternalNumber, "Documento emitido (simulación: sin validez fiscal)."));
     }
 
     public Task<DigitalPrintResult> TestAsync(DigitalPrinterCredentials credentials, CancellationToken ct) =>
-        Task.FromResult(new DigitalPrintResult(DigitalOutcome.Success, null, null, null, null,
+        Task.FromResult(new DigitalPrintResult(DigitalOutcome.Issued, null, null, null, null,
              "Simulador listo: los documentos reciben número de control de prueba."));
 }
