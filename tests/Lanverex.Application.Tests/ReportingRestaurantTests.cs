@@ -1,9 +1,13 @@
-using Lanverex.Application.Reporting;
+using Lanverex.Application.Abstractions;
 using Lanverex.Application.Reporting.Business;
+using Lanverex.Application.Reporting.Documents;
+using Lanverex.Application.Reporting;
 using Lanverex.Application.Retail;
+using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Sales;
+using Lanverex.Reporting;
 
 namespace Lanverex.Application.Tests;
 
@@ -63,5 +67,33 @@ public sealed class ReportingRestaurantTests
 
         Assert.Equal((100m, 0m, 50m, 50m), (aging.NotDue, aging.D30, aging.D60, aging.Overdue));
         Assert.Equal(cutoff.AddDays(10), aging.NextDue);
+    }
+
+    private sealed class Brand : IBrandProvider
+    {
+        public BrandDto Current { get; } = new() { Id = "t", ProductName = "Lanverex", Manufacturer = "Fabricante" };
+        public string ResolveAsset(string file) => file;
+    }
+
+    [Fact]
+    public async Task Layaway_source_fills_its_factory_ticket_with_the_lines_and_the_balance()
+    {
+        var layaway = new Layaway("A-7", _store.UtcNow, Guid.NewGuid(), "ANA PÉREZ", "52123", null, Guid.NewGuid(), _owner.UserId);
+        layaway.SetLines([new DocumentLine(layaway.Id, 1, Guid.NewGuid(), "P1", "ARROZ", "UND", null, 1, 2, 50000,
+            DiscountKind.None, 0, 19, new CalcLineResult(100000, 0, 0, 100000, 84034, 15966))]);
+        layaway.AddPayment(30000);
+        _store.Add(layaway);
+        IDocumentSource source = new LayawayDocumentSource(_store, new DocumentFrameService(
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new Brand(), new NoSoftwareMaker(), _store, _store));
+
+        var data = await source.LoadAsync(layaway.Id, new DocumentLoadOptions());
+        var design = ((IFactoryDesignProvider)source).FactoryDesigns().First();
+        var printed = ReportEngine.Build(design.Layout, data!, new ReportRunInfo("TIENDA", null, design.Name, null, null, _store.UtcNow))
+            .Pages.SelectMany(p => p.Items).Select(i => i.Value).ToList();
+
+        // The business header comes first, then the document, its lines and what is left to pay.
+        Assert.True(printed.IndexOf("Mi negocio") < printed.IndexOf("APARTADO"));
+        Assert.Equal(["ARROZ", "2 UND x $ 50.000", "$ 100.000"], printed.SkipWhile(v => v != "ARROZ").Take(3));
+        Assert.Equal("$ 70.000", printed[printed.IndexOf("SALDO") + 1]);
     }
 }

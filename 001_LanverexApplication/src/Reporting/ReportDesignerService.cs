@@ -841,7 +841,7 @@ public sealed class ReportDesignerService
         }
 
         // Cabecera: negocio y título.
-        var header = new ReportBand { Kind = ReportBandKind.ReportHeader, Height = columns.Count > 0 ? 24 : 18 };
+        var header = new ReportBand { Kind = ReportBandKind.PageHeader, Height = columns.Count > 0 ? 24 : 18 };
         // The header is 24 mm when column titles are added (titles at Y 17 with height 6, rule at
         // 23.5), and 18 mm otherwise.
         header.Elements.Add(new ReportElement

@@ -294,12 +294,12 @@ public abstract class CashDocumentSource : DocumentSource<CashPrint>
         // The band name and the placeholders must match the schema names: the "Billetes" list and
         // the Cantidad, Denominacion, Subtotal and TotalContado fields. Renaming any of them
         // leaves these lines blank.
-        b.Band(ReportBandKind.ReportHeader, "Billetes")
+        b.Band(ReportBandKind.ListHeader, "Billetes")
             .Separator()
             .Text("Conteo del efectivo", bold: true);
         b.Band(ReportBandKind.Detail, "Billetes")
             .Pair("{Cantidad} x {Denominacion}", "{Subtotal}");
-        b.Band(ReportBandKind.ReportFooter, "Billetes")
+        b.Band(ReportBandKind.ListFooter, "Billetes")
             .Pair("Total contado", "{TotalContado}", bold: true);
     }
 }

@@ -91,12 +91,12 @@ public sealed class LayawayDocumentSource(IDataStore data, DocumentFrameService 
         var b = LayoutBuilder.Roll(paperMm);
         DocumentHeaders.RollHeader(b);
 
-        b.Band(ReportBandKind.ReportHeader).Text("APARTADO", bold: true, align: ReportTextAlign.Center).Text("No. {Numero}", bold: true, align: ReportTextAlign.Center)
+        b.Band(ReportBandKind.Detail).Text("APARTADO", bold: true, align: ReportTextAlign.Center).Text("No. {Numero}", bold: true, align: ReportTextAlign.Center)
             .Field("Fecha")
             .Pair("Cliente: {Cliente}", "{ClienteDocumento}");
         // Printed only when there is a pickup date, because the schema maps a missing DueOn to
         // null.
-        b.Band(ReportBandKind.ReportHeader, when: "RecogerAntes").Pair("Recoger antes de", "{RecogerAntes}");
+        b.Band(ReportBandKind.Detail, when: "RecogerAntes").Pair("Recoger antes de", "{RecogerAntes}");
 
         // Un producto por renglón y ninguno puede perderse. La cantidad, su unidad y el precio van
         // en el detalle, así el total cierra la cuenta de cada línea.

@@ -122,19 +122,19 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         var total = b.FontSize + 3;
         var width = b.Width;
         DocumentHeaders.RollHeader(b);
-        b.Band(ReportBandKind.ReportHeader, null, null, 0)
+        b.Band(ReportBandKind.Detail, null, null, 0)
             .Text("{Titulo}", null, true, ReportTextAlign.Center, true, null)
             .Text("No. {Numero}", null, true, ReportTextAlign.Center, true, null);
         // Both rows split the roll 60/40, so the two cells together span the full width.
-        b.Band(ReportBandKind.ReportHeader, null, null, 0).Cells([new Cell(0, width * 0.6, Align: ReportTextAlign.Left, Label: "Fecha"),
+        b.Band(ReportBandKind.Detail, null, null, 0).Cells([new Cell(0, width * 0.6, Align: ReportTextAlign.Left, Label: "Fecha"),
             new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "Elaboro")]);
-        b.Band(ReportBandKind.ReportHeader, null, null, 0).Cells([new Cell(0, width * 0.6, "Cliente: {Cliente}", null, ReportTextAlign.Left, false, null, default, true),
+        b.Band(ReportBandKind.Detail, null, null, 0).Cells([new Cell(0, width * 0.6, "Cliente: {Cliente}", null, ReportTextAlign.Left, false, null, default, true),
             new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "ClienteDocumento")]);
         // EtiquetaVigencia is null exactly when FechaVigencia is, so label and date are empty
         // together.
-        b.Band(ReportBandKind.ReportHeader, null, "FechaVigencia", 0)
+        b.Band(ReportBandKind.Detail, null, "FechaVigencia", 0)
             .Pair("{EtiquetaVigencia}", "{FechaVigencia}", labelRatio: 0.42);
-        b.Band(ReportBandKind.ReportHeader, null, null, 0).Separator(1.2);
+        b.Band(ReportBandKind.Detail, null, null, 0).Separator(1.2);
         b.Band(ReportBandKind.Detail, "Lineas", null, 0).Field("Producto", align: ReportTextAlign.Left, wordwrap: true);
         // Two leading spaces indent the quantity line under the product name.
         b.Band(ReportBandKind.Detail, "Lineas", null, 0).Cells([new Cell(0, width * 0.6, Value: "  {CantidadPrecio}"),
