@@ -586,14 +586,14 @@ public partial class Program
             try
             {
                 var reference = scope.ServiceProvider.GetRequiredService<ReferenceData>();
-                var business = await reference.BusinessAsync();
+                var business = await reference.BusinessAsync(CancellationToken.None);
                 BusinessTime.Use(business.TimeZoneId);
 
                 var switches = scope.ServiceProvider.GetRequiredService<ModuleSwitches>();
                 switches.RestaurantOff = business.RestaurantOff;
                 if (!string.IsNullOrEmpty(business.CountryCode))
                 {
-                    switches.PayrollOff = !(await reference.CountryAsync()).Profile.HasPayroll;
+                    switches.PayrollOff = !(await reference.CountryAsync(CancellationToken.None)).Profile.HasPayroll;
                 }
             }
             catch (Exception ex) when (ex is NpgsqlException or InvalidOperationException)

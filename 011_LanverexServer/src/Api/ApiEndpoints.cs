@@ -26,6 +26,18 @@ public static partial class ApiEndpoints
     /// <summary>The contract version this server speaks; see <see cref="Middleware.ApiVersionMiddleware"/>.</summary>
     public const int ApiVersion = 1;
 
+    /// <summary>
+    /// The local backup files live on the disk of the computer that runs the server: a cloud
+    /// server does not hand its folders to the stores it hosts.
+    /// </summary>
+    public static void RequireLocalBackupFolders(ServerOptions server)
+    {
+        if (server.IsCloud)
+        {
+            throw AppException.Forbidden("backup.local_only", "Las copias locales se manejan solo en el servidor del local.");
+        }
+    }
+
     public static IEndpointRouteBuilder MapLanverexApi(this IEndpointRouteBuilder app)
     {
         var api = app.MapGroup("api/v1");
