@@ -194,9 +194,9 @@ public sealed class HealthMonitor : BackgroundService
 	  licenses.PanelConfigured,
 	  state.LastRestoreTest,
 	  options.Value.Backup.RestoreTestDays,
-	  errors: total,
-	  recentErrors: recent.Select(e => new ErrorSampleDto(e.OccurredUtc, e.Source, e.Message)).ToList(),
-	  databaseEncryption: encryption.Current);
+	  ErrorsLast24h: total,
+	  LastErrors: recent.Select(e => new ErrorSampleDto(e.OccurredUtc, e.Source, e.Message)).ToList(),
+	  Encryption: encryption.Current);
   }
 
   /// <summary>Runs the test now rather than waiting for the scheduled one.</summary>
