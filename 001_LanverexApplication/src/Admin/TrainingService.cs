@@ -122,10 +122,10 @@ public sealed class TrainingService
         return new TrainingEndResultDto(state.StartedUtc, now, practiced);
     }
 
-    // The master group is not counted as "practiced"; every other group is.
+    // The stock group (products holding stock) is not counted as "practiced"; every other group is.
     private async Task<Dictionary<string, long>> CountsAsync(CancellationToken ct) =>
         (await counter.CountAsync(ct))
-            .Where(c => c.Key != DataResetGroup.Products)
+            .Where(c => c.Key != DataResetGroup.InventoryZero)
             .ToDictionary(c => Label(c.Key), c => c.Value);
 
     /// <summary>
