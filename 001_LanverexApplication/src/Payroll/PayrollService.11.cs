@@ -36,7 +36,7 @@ public sealed partial class PayrollService
                 $"Las fechas deben quedar dentro del periodo ({period.From:dd/MM} al {period.To:dd/MM}). Si sigue en el siguiente, regístrelo allá como continuación.");
         }
 
-        if (kind == NoveltyKind.Vacation && employee.Contract is ContractType.Apprentice or ContractType.Intern)
+        if (kind == NoveltyKind.Vacation && employee.Contract is ContractType.Apprenticeship or ContractType.Internship)
         {
             throw new AppException(AppErrorKind.Validation, "novelty.trainee", "Los aprendices y practicantes no tienen vacaciones.");
         }

@@ -26,20 +26,20 @@ public sealed partial class PayrollService
     {
         NoveltyKind.ExtraDay => "Horas extra diurnas",
         NoveltyKind.ExtraNight => "Horas extra nocturnas",
-        NoveltyKind.NightRate => "Recargo nocturno",
-        NoveltyKind.HolidayRate => "Recargo dominical o festivo",
-        NoveltyKind.HolidayExtraDay => "Extra diurna dominical o festiva",
-        NoveltyKind.HolidayExtraNight => "Extra nocturna dominical o festiva",
-        NoveltyKind.HolidayNightRate => "Recargo nocturno dominical o festivo",
+        NoveltyKind.NightSurcharge => "Recargo nocturno",
+        NoveltyKind.SundaySurcharge => "Recargo dominical o festivo",
+        NoveltyKind.SundayExtraDay => "Extra diurna dominical o festiva",
+        NoveltyKind.SundayExtraNight => "Extra nocturna dominical o festiva",
+        NoveltyKind.SundayNightSurcharge => "Recargo nocturno dominical o festivo",
         NoveltyKind.SickLeave => "Incapacidad por enfermedad",
         NoveltyKind.WorkLeave => "Incapacidad laboral",
-        NoveltyKind.MaternityLeave => "Licencia de maternidad",
-        NoveltyKind.PaternityLeave => "Licencia de paternidad",
+        NoveltyKind.Maternity => "Licencia de maternidad",
+        NoveltyKind.Paternity => "Licencia de paternidad",
         NoveltyKind.PaidLeave => "Licencia remunerada",
         NoveltyKind.UnpaidLeave => "Licencia no remunerada",
         NoveltyKind.Suspension => "Suspensión",
         NoveltyKind.Vacation => "Vacaciones",
-        NoveltyKind.VacationCash => "Vacaciones en dinero",
+        NoveltyKind.VacationCompensated => "Vacaciones en dinero",
         NoveltyKind.Commission => "Comisión",
         NoveltyKind.SalaryBonus => "Bonificación salarial",
         NoveltyKind.NonSalaryBonus => "Bonificación no salarial",
@@ -89,8 +89,8 @@ public sealed partial class PayrollService
             : null;
         var title = run.Kind switch
         {
-            PayrollRunKind.Settlement => "Liquidación de contrato de trabajo",
-            PayrollRunKind.ServiceBonus => "Comprobante de pago de prima de servicios",
+            PayrollRunKind.Termination => "Liquidación de contrato de trabajo",
+            PayrollRunKind.Premium => "Comprobante de pago de prima de servicios",
             PayrollRunKind.Severance => "Liquidación de cesantías",
             PayrollRunKind.SeveranceInterest => "Comprobante de pago de intereses sobre cesantías",
             _ => "Comprobante de pago de nómina",
@@ -116,7 +116,7 @@ public sealed partial class PayrollService
             line.Earnings,
             line.Deductions,
             line.Net,
-            run.Kind == PayrollRunKind.Settlement && run.Notes is not null
+            run.Kind == PayrollRunKind.Termination && run.Notes is not null
                 ? run.Notes
                 : "Recibí a satisfacción el valor neto de este comprobante.");
         return (data, line.Email);

@@ -24,10 +24,10 @@ public sealed partial class PayrollService
         var e = c.Employee;
         // Learning agreements and apprentices pay no pension and no family fund. Health is 12.5%
         // for a learning agreement and zero for an apprentice.
-        var exento = e.Contract is ContractType.LearningAgreement or ContractType.Apprentice;
+        var exento = e.Contract is ContractType.Apprenticeship or ContractType.Internship;
         var nov = PilaNovelties(c, year, month);
         var ausentes = c.Novelties.Where(n => PayrollNovelty.IsAbsence(n.Kind)).Sum(n => (int)n.Quantity);
-        var lma = c.Novelties.Where(n => n.Kind == NoveltyKind.MaternityLeave).Sum(n => (int)n.Quantity);
+        var lma = c.Novelties.Where(n => n.Kind == NoveltyKind.Maternity).Sum(n => (int)n.Quantity);
         // Clamped so absences beyond the worked days give 0: 30 days with 4 absent gives 26.
         var elapsed = Math.Max(0, c.Days - ausentes);
 
@@ -38,7 +38,7 @@ public sealed partial class PayrollService
         // No employer health share on a non-exempt employee sets health to 4% only, zeroes the
         // solidarity and sub rates, and writes "S" below.
         var otherThanPrincipal = c.EmployerHealth == 0 && !exento;
-        var healthRate = exento ? (e.Contract == ContractType.LearningAgreement ? 0.125m : 0m)
+        var healthRate = exento ? (e.Contract == ContractType.Apprenticeship ? 0.125m : 0m)
             : 0.04m + (otherThanPrincipal ? 0m : 0.085m);
         var arlRate = PayrollLaw.ArlRate(e.RiskClass);
         // Both bases are derived back from the contributions: ARL 5,220 at rate 0.00522 gives
@@ -60,7 +60,7 @@ public sealed partial class PayrollService
         var s = new StringBuilder(700);
         N(s, 2, 2); N(s, sequence, 5);
         A(s, PilaDocType(e.DocumentType), 2); A(s, e.DocumentNumber, 16);
-        A(s, e.Contract switch { ContractType.LearningAgreement => "12", ContractType.Apprentice => "23", _ => "01" }, 2);
+        A(s, e.Contract switch { ContractType.Apprenticeship => "12", ContractType.Internship => "23", _ => "01" }, 2);
         A(s, e.Pensioner ? "01" : "00", 2);
         A(s, "", 1); A(s, "", 1);
         A(s, town[..2].Trim(), 2); A(s, town[2..].Trim(), 3);
@@ -114,17 +114,17 @@ public sealed partial class PayrollService
         Date(s, nov.Contains("ING") ? e.HireDate : null);
         Date(s, nov.Contains("RET") ? e.TerminationDate : null);
         Date(s, null);
-        Date(s, RealPeriod(new[] { NoveltyKind.VacationTaken, NoveltyKind.VacationMoney }, c));
-        Date(s, RealPeriodEnd(new[] { NoveltyKind.VacationTaken, NoveltyKind.VacationMoney }, c));
-        Date(s, RealPeriod(new[] { NoveltyKind.PaternityLeave }, c));
-        Date(s, RealPeriodEnd(new[] { NoveltyKind.PaternityLeave }, c));
-        Date(s, RealPeriod(new[] { NoveltyKind.DisabilityGeneral, NoveltyKind.DisabilityProfessional }, c));
-        Date(s, RealPeriodEnd(new[] { NoveltyKind.DisabilityGeneral, NoveltyKind.DisabilityProfessional }, c));
+        Date(s, RealPeriod(new[] { NoveltyKind.Vacation, NoveltyKind.VacationCompensated }, c));
+        Date(s, RealPeriodEnd(new[] { NoveltyKind.Vacation, NoveltyKind.VacationCompensated }, c));
+        Date(s, RealPeriod(new[] { NoveltyKind.Paternity }, c));
+        Date(s, RealPeriodEnd(new[] { NoveltyKind.Paternity }, c));
+        Date(s, RealPeriod(new[] { NoveltyKind.SickLeave, NoveltyKind.WorkAccident }, c));
+        Date(s, RealPeriodEnd(new[] { NoveltyKind.SickLeave, NoveltyKind.WorkAccident }, c));
         Date(s, RealPeriod(new[] { NoveltyKind.EtaSupportedPractice, NoveltyKind.UniversityPractice }, c));
         Date(s, RealPeriodEnd(new[] { NoveltyKind.EtaSupportedPractice, NoveltyKind.UniversityPractice }, c));
         Date(s, null); Date(s, null);
-        Date(s, RealPeriod(new[] { NoveltyKind.MaternityLeave }, c));
-        Date(s, RealPeriodEnd(new[] { NoveltyKind.MaternityLeave }, c));
+        Date(s, RealPeriod(new[] { NoveltyKind.Maternity }, c));
+        Date(s, RealPeriodEnd(new[] { NoveltyKind.Maternity }, c));
         N(s, exento ? 0 : cajaBase, 9); N(s, 0, 3);
         A(s, "", 10);
         // A missing activity code is left-padded with zeros to seven characters.
@@ -144,7 +144,7 @@ public sealed partial class PayrollService
 
     private static string KindName(PayrollRunKind k) => k switch
     {
-        PayrollRunKind.Monthly => "Nómina", PayrollRunKind.Bonus => "Prima",
+        PayrollRunKind.Regular => "Nómina", PayrollRunKind.Premium => "Prima",
         PayrollRunKind.SeveranceInterest => "Intereses de cesantías",
         PayrollRunKind.Severance => "Cesantías", _ => "Liquidación de contrato",
     };
@@ -155,9 +155,9 @@ public sealed partial class PayrollService
     /// </summary>
     private static string RunLabel(PayrollRunKind kind, int year, int month, int half) => kind switch
     {
-        PayrollRunKind.Monthly => half == 1 ? new PayrollPeriod(year, month, PayrollHalf.First).Label
+        PayrollRunKind.Regular => half == 1 ? new PayrollPeriod(year, month, PayrollHalf.First).Label
                                             : new PayrollPeriod(year, month, PayrollHalf.Full).Label,
-        PayrollRunKind.Bonus => $"Prima del {(half == 1 ? "primer" : "segundo")} semestre de {year}",
+        PayrollRunKind.Premium => $"Prima del {(half == 1 ? "primer" : "segundo")} semestre de {year}",
         PayrollRunKind.Severance => $"Cesantías de {year}",
         PayrollRunKind.SeveranceInterest => $"Intereses de cesantías de {year}",
         _ => $"Liquidación de contrato ({PayrollPeriod.MonthName(month)} {year})",
@@ -209,7 +209,7 @@ public sealed partial class PayrollService
                 var (from, to) = Range(kind, year, month, half);
                 // The sequence number is drawn only after the duplicate and empty-payroll checks,
                 // so those rejections never reach NextAsync.
-                var number = await _numbers.NextAsync(SeriesKind.Nomina, ct);
+                var number = await _numbers.NextAsync(SeriesKind.PayrollRun, ct);
 
                 var run = new PayrollRun(number, kind, year, month, half, from, to, _clock.UtcNow, actor.UserId);
                 await AddLinesAsync(run, computed, ct);
@@ -268,11 +268,11 @@ public sealed partial class PayrollService
             throw new AppException(AppErrorKind.Validation, "payroll.year", "Año no válido.");
         switch (kind)
         {
-            case PayrollRunKind.Monthly:
+            case PayrollRunKind.Regular:
                 if (r.Month < 1 || r.Month > 12)
                     throw new AppException(AppErrorKind.Validation, "payroll.month", "Mes no válido.");
                 return (kind, r.Year, r.Month, r.Half == 1 ? 1 : 2);
-            case PayrollRunKind.Bonus:
+            case PayrollRunKind.Premium:
                 return (kind, r.Year, r.Half == 1 ? 6 : 12, r.Half == 1 ? 1 : 2);
             case PayrollRunKind.SeveranceInterest:
             case PayrollRunKind.Severance:
@@ -289,10 +289,10 @@ public sealed partial class PayrollService
     /// </summary>
     private static (DateOnly from, DateOnly to) Range(PayrollRunKind kind, int year, int month, int half) => kind switch
     {
-        PayrollRunKind.Monthly => half == 1
+        PayrollRunKind.Regular => half == 1
             ? (new DateOnly(year, month, 1), new DateOnly(year, month, 15))
             : (new DateOnly(year, month, 1), new DateOnly(year, month, DateTime.DaysInMonth(year, month))),
-        PayrollRunKind.Bonus => (new DateOnly(year, half == 1 ? 1 : 7, 1), BenefitsCalculator.SemesterEnd(year, half)),
+        PayrollRunKind.Premium => (new DateOnly(year, half == 1 ? 1 : 7, 1), BenefitsCalculator.SemesterEnd(year, half)),
         _ => (new DateOnly(year, 1, 1), new DateOnly(year, 12, 31)),
     };
 
@@ -306,7 +306,7 @@ public sealed partial class PayrollService
     /// </summary>
     private static PriorInMonth PriorOf(PayrollRunLine l) => new(
         l.Earnings, l.Ibc,
-        l.Concepts.Where(c => c.Concept is PayrollConcept.HealthDeduction or PayrollConcept.PensionDeduction).Sum(c => c.Amount),
-        l.Concepts.Where(c => c.Concept == PayrollConcept.SolidarityFund).Sum(c => c.Amount),
-        l.Concepts.Where(c => c.Concept == PayrollConcept.WithholdingTax).Sum(c => c.Amount));
+        l.Concepts.Where(c => c.Concept is PayrollConcept.Health or PayrollConcept.Pension).Sum(c => c.Amount),
+        l.Concepts.Where(c => c.Concept == PayrollConcept.Solidarity).Sum(c => c.Amount),
+        l.Concepts.Where(c => c.Concept == PayrollConcept.Withholding).Sum(c => c.Amount));
 }

@@ -21,13 +21,13 @@ public sealed partial class PayrollService
         // Only posted monthly runs lying wholly inside [from, to] count. A run that crosses either
         // bound is left out.
         var closed = await _data.ListAsync(_data.Query<PayrollRun>()
-            .Where(r => r.Kind == PayrollRunKind.Monthly && r.Status == RunStatus.Posted
+            .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == RunStatus.Posted
                         && r.From >= from && r.To <= to), ct);
         var lines = closed.SelectMany(r => r.Lines).Where(l => l.EmployeeId == employeeId).ToList();
         // Leave quantities are cast to int before summing, so a quantity of 1.5 counts as 1.
         var licenses = (await _data.ListAsync(_data.Query<PayrollNovelty>()
             .Where(n => n.EmployeeId == employeeId
-                        && (n.Kind == NoveltyKind.Leave || n.Kind == NoveltyKind.MaternityLeave)
+                        && (n.Kind == NoveltyKind.PaidLeave || n.Kind == NoveltyKind.Maternity)
                         && n.From >= from && n.To <= to), ct)).Sum(n => (int)n.Quantity);
         return new BenefitHistory(
             lines.Sum(l => l.Days),
@@ -111,7 +111,7 @@ public sealed partial class PayrollService
             // Restituye lo ya devengado de cada préstamo y, si era una
             // liquidación final, reintegra a los trabajadores retirados.
             var sources = run.Lines.SelectMany(l => l.Concepts)
-                .Where(c => c.SourceId is not null && c.Concept == PayrollConcept.LoanInstallment).ToList();
+                .Where(c => c.SourceId is not null && c.Concept == PayrollConcept.Loan).ToList();
             var ids = sources.Select(c => c.SourceId!.Value).ToList();
             // Items are loaded in one query. A concept whose item no longer exists is skipped
             // without reverting anything.
@@ -123,7 +123,7 @@ public sealed partial class PayrollService
                 if (items.TryGetValue(c.SourceId!.Value, out var item))
                     item.Revert(c.Amount);
             // Only a final settlement reinstates staff. Every line's employee is reinstated.
-            if (run.Kind == PayrollRunKind.FinalSettlement)
+            if (run.Kind == PayrollRunKind.Termination)
             {
                 foreach (var l in run.Lines)
                     (await RequireEmployeeAsync(l.EmployeeId, ct)).Reinstate();
@@ -181,7 +181,7 @@ public sealed partial class PayrollService
                         throw AppException.Conflict("payroll.session_closed",
                             "El turno de caja ya se cerró: elige un turno abierto o paga por otro medio.");
                     // The cash amount taken from the till is the line's net pay.
-                    _data.Add(new CashMovement(r.CashSessionId.Value, CashMovementType.Outgoing, l.Net,
+                    _data.Add(new CashMovement(r.CashSessionId.Value, CashMovementType.Out, l.Net,
                         $"Pago a {l.EmployeeName} — {run.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow));
                 }
                 paid.Add(pay.Id);
@@ -228,7 +228,7 @@ public sealed partial class PayrollService
                         "El turno de caja de ese pago ya se cerró: no se puede devolver el efectivo desde aquí.");
                 // The counter-entry always goes to the payment's own session (sid), flagged as a
                 // correction, and never to whichever session happens to be open.
-                _data.Add(new CashMovement(sid, CashMovementType.Outgoing, payment.Amount,
+                _data.Add(new CashMovement(sid, CashMovementType.Out, payment.Amount,
                     $"Anulación del pago de nómina {payment.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow, isCorrection: true));
             }
 

@@ -63,9 +63,9 @@ public sealed partial class PayrollService
                     byEmployee[g.Key],
                     Math.Min(30, g.Sum(l => l.Days)),
                     g.Sum(l => l.Ibc),
-                    Sum(concepts, PayrollConcept.HealthDeduction),
-                    Sum(concepts, PayrollConcept.PensionDeduction),
-                    Sum(concepts, PayrollConcept.SolidarityFund),
+                    Sum(concepts, PayrollConcept.Health),
+                    Sum(concepts, PayrollConcept.Pension),
+                    Sum(concepts, PayrollConcept.Solidarity),
                     g.Sum(l => l.EmployerHealth),
                     g.Sum(l => l.EmployerPension),
                     g.Sum(l => l.Arl),
@@ -91,14 +91,14 @@ public sealed partial class PayrollService
         if (c.Novelties.Any(n => n.Kind == NoveltyKind.VariableSalaryIncrease)) codes.Add("IGE");
         if (c.Novelties.Any(n => n.Kind is NoveltyKind.CommonLeave or NoveltyKind.Maternity)) codes.Add("LMA");
         if (c.Novelties.Any(n => n.Kind is NoveltyKind.Vacation or NoveltyKind.TerminationVacation)) codes.Add("VAC");
-        if (c.Novelties.Any(n => n.Kind is NoveltyKind.UnpaidLeave or NoveltyKind.Strike)) codes.Add("SLN");
-        if (c.Novelties.Any(n => n.Kind == NoveltyKind.WorkRisk)) codes.Add("IRL");
+        if (c.Novelties.Any(n => n.Kind is NoveltyKind.UnpaidLeave or NoveltyKind.Suspension)) codes.Add("SLN");
+        if (c.Novelties.Any(n => n.Kind == NoveltyKind.WorkAccident)) codes.Add("IRL");
         // This range test depends on the declared order of PayrollConcept. Every concept declared
         // between DaytimeOvertime and NightSundaySurcharge counts as a variable-salary item, so
         // inserting a new member there changes which employees get VST.
-        if (c.Concepts.Any(x => (x.Concept >= PayrollConcept.DaytimeOvertime
-            && x.Concept <= PayrollConcept.NightSundaySurcharge)
-            || x.Concept is PayrollConcept.Bonuses or PayrollConcept.Commissions)) codes.Add("VST");
+        if (c.Concepts.Any(x => (x.Concept >= PayrollConcept.ExtraDay
+            && x.Concept <= PayrollConcept.SundayNightSurcharge)
+            || x.Concept is PayrollConcept.SalaryBonus or PayrollConcept.Commission)) codes.Add("VST");
         return codes;
     }
 
@@ -224,7 +224,7 @@ public sealed partial class PayrollService
         // Los días de licencia no remunerada o de huelga no causan vacaciones.
         var unpaid = (await _data.ListAsync(_data.Query<PayrollNovelty>()
             .Where(n => n.EmployeeId == e.Id
-                && (n.Kind == NoveltyKind.UnpaidLeave || n.Kind == NoveltyKind.Strike)), ct))
+                && (n.Kind == NoveltyKind.UnpaidLeave || n.Kind == NoveltyKind.Suspension)), ct))
             .Sum(n => (int)n.Quantity);
         // Taken days come from every approved run of any kind and year, so they accumulate over
         // the whole employment. Runs are queried once per employee.
@@ -232,7 +232,7 @@ public sealed partial class PayrollService
             .Where(r => r.Status == PayrollRunState.Approved), ct);
         var taken = runs.SelectMany(r => r.Lines).Where(l => l.EmployeeId == e.Id)
             .SelectMany(l => l.Concepts)
-            .Where(c => c.Concept is PayrollConcept.Leave or PayrollConcept.TerminationLeave)
+            .Where(c => c.Concept is PayrollConcept.PaidLeave or PayrollConcept.TerminationLeave)
             .Sum(c => c.Quantity);
         return (BenefitsCalculator.VacationEarned(e, asOf, unpaid), taken);
     }

@@ -26,7 +26,7 @@ public sealed partial class PayrollService
         var runId = await _tx.RunAsync(async () =>
         {
             var (employee, computed, _) = await ComputeTerminationAsync(employeeId, r, ct);
-            var number = await _numbers.NextAsync(SeriesKind.PayrollTermination, ct);
+            var number = await _numbers.NextAsync(SeriesKind.PayrollRun, ct);
             // The period is the year and month of the last day, and it runs from the hire date to
             // the last day.
             var run = new PayrollRun(

@@ -91,7 +91,7 @@ public sealed partial class PayrollService
                 // payroll count. For example, a balance of 500,000 with a 200,000 deduction warns
                 // about 300,000. Zero or a negative remainder raises nothing.
                 var discounted = noveltiesByEmployeeHalf[(e.Id, PeriodOf(e, year, month, half).Half)]
-                    .Where(n => n.Kind == NoveltyKind.AdvanceDeduction)
+                    .Where(n => n.Kind == NoveltyKind.Advance)
                     .Sum(n => n.Amount);
                 var remaining = balance - discounted;
                 if (remaining > 0m)
@@ -129,7 +129,7 @@ public sealed partial class PayrollService
 
             if (kind == PayrollRunKind.Severance)
                 warnings.Add("Las cesantías se consignan al fondo de cada empleado a más tardar el 14 de febrero. Registre el pago como transferencia con el número de la consignación.");
-            if (kind == PayrollRunKind.Interest)
+            if (kind == PayrollRunKind.SeveranceInterest)
                 warnings.Add("Los intereses se pagan directamente al empleado a más tardar el 31 de enero.");
         }
         return (computed, warnings, values.Confirmed, secondHalfIncluded);

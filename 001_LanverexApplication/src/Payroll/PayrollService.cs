@@ -444,7 +444,7 @@ public sealed partial class PayrollService
     private async Task<HashSet<Guid>> LockedEmployeesAsync(int year, int month, int runHalf, CancellationToken ct)
     {
         List<PayrollRun> runs = await _data.ListAsync(
-            _data.Query<PayrollRun>().Where(r => r.Kind == PayrollRunKind.Payroll && r.Year == year
+            _data.Query<PayrollRun>().Where(r => r.Kind == PayrollRunKind.Regular && r.Year == year
                 && r.Month == month && r.Half == runHalf && r.Status == PayrollRunStatus.Sent), ct);
         // An employee appears once even if several sent runs include them.
         return runs.SelectMany(r => r.Lines).Select(l => l.EmployeeId).ToHashSet();
