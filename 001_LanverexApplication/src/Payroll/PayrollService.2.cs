@@ -26,20 +26,20 @@ public sealed partial class PayrollService
     {
         NoveltyKind.ExtraDay => "Horas extra diurnas",
         NoveltyKind.ExtraNight => "Horas extra nocturnas",
-        NoveltyKind.NightRate => "Recargo nocturno",
-        NoveltyKind.HolidayRate => "Recargo dominical o festivo",
-        NoveltyKind.HolidayExtraDay => "Extra diurna dominical o festiva",
-        NoveltyKind.HolidayExtraNight => "Extra nocturna dominical o festiva",
-        NoveltyKind.HolidayNightRate => "Recargo nocturno dominical o festivo",
+        NoveltyKind.NightSurcharge => "Recargo nocturno",
+        NoveltyKind.SundaySurcharge => "Recargo dominical o festivo",
+        NoveltyKind.SundayExtraDay => "Extra diurna dominical o festiva",
+        NoveltyKind.SundayExtraNight => "Extra nocturna dominical o festiva",
+        NoveltyKind.SundayNightSurcharge => "Recargo nocturno dominical o festivo",
         NoveltyKind.SickLeave => "Incapacidad por enfermedad",
         NoveltyKind.WorkLeave => "Incapacidad laboral",
-        NoveltyKind.MaternityLeave => "Licencia de maternidad",
-        NoveltyKind.PaternityLeave => "Licencia de paternidad",
+        NoveltyKind.Maternity => "Licencia de maternidad",
+        NoveltyKind.Paternity => "Licencia de paternidad",
         NoveltyKind.PaidLeave => "Licencia remunerada",
         NoveltyKind.UnpaidLeave => "Licencia no remunerada",
         NoveltyKind.Suspension => "Suspensión",
         NoveltyKind.Vacation => "Vacaciones",
-        NoveltyKind.VacationCash => "Vacaciones en dinero",
+        NoveltyKind.VacationCompensated => "Vacaciones en dinero",
         NoveltyKind.Commission => "Comisión",
         NoveltyKind.SalaryBonus => "Bonificación salarial",
         NoveltyKind.NonSalaryBonus => "Bonificación no salarial",
@@ -52,7 +52,7 @@ public sealed partial class PayrollService
     public async Task DeleteNoveltyAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         Begin(actor, "payroll.employees");
-        var novelty = await _db.FirstOrDefaultAsync(_db.Query<PayrollNovelty>().Where(n => n.Id == id), ct)
+        var novelty = await _data.FirstOrDefaultAsync(_data.Query<PayrollNovelty>().Where(n => n.Id == id), ct)
             ?? throw AppException.NotFound("novelty.not_found", "Novedad no encontrada.");
         // The lock is decided per employee for the run half of the novelty's period, so other
         // employees' novelties in the same period stay deletable.
@@ -61,7 +61,7 @@ public sealed partial class PayrollService
             throw AppException.Conflict("novelty.locked", "La nómina de ese periodo ya está aprobada. Anúlela para cambiar las novedades.");
         }
 
-        _db.Remove(novelty);
+        _data.Remove(novelty);
         await _uow.SaveChangesAsync(ct);
     }
 
@@ -89,8 +89,8 @@ public sealed partial class PayrollService
             : null;
         var title = run.Kind switch
         {
-            PayrollRunKind.Settlement => "Liquidación de contrato de trabajo",
-            PayrollRunKind.ServiceBonus => "Comprobante de pago de prima de servicios",
+            PayrollRunKind.Termination => "Liquidación de contrato de trabajo",
+            PayrollRunKind.Premium => "Comprobante de pago de prima de servicios",
             PayrollRunKind.Severance => "Liquidación de cesantías",
             PayrollRunKind.SeveranceInterest => "Comprobante de pago de intereses sobre cesantías",
             _ => "Comprobante de pago de nómina",
@@ -116,7 +116,7 @@ public sealed partial class PayrollService
             line.Earnings,
             line.Deductions,
             line.Net,
-            run.Kind == PayrollRunKind.Settlement && run.Notes is not null
+            run.Kind == PayrollRunKind.Termination && run.Notes is not null
                 ? run.Notes
                 : "Recibí a satisfacción el valor neto de este comprobante.");
         return (data, line.Email);
@@ -125,7 +125,7 @@ public sealed partial class PayrollService
     public async Task<byte[]> PayslipPdfAsync(Actor actor, Guid runId, Guid lineId, CancellationToken ct = default)
     {
         BeginRead(actor, ["payroll.run", "payroll.pay"]);
-        var renderer = _renderer;
+        var renderer = _payslips;
         var (data, _) = await PayslipAsync(runId, lineId, ct);
         return renderer.Render(data);
     }
@@ -205,7 +205,7 @@ public sealed partial class PayrollService
             throw new AppException(AppErrorKind.Validation, "payroll.no_email", data.Employee + " no tiene correo en su ficha.");
         }
 
-        var pdf = _renderer.Render(data);
+        var pdf = _payslips.Render(data);
         // Name, title, period and business are HTML-encoded because they come from stored data.
         var html = $"<p>Hola, {WebUtility.HtmlEncode(data.Employee)}:</p><p>Adjuntamos su {WebUtility.HtmlEncode(data.Title.ToLowerInvariant())} de {WebUtility.HtmlEncode(data.Period)}. Neto: <b>{Money(data.Net)}</b>.</p><p>{WebUtility.HtmlEncode(data.Business)}</p>";
         await _messaging.SendEmailAsync(
@@ -240,7 +240,7 @@ public sealed partial class PayrollService
             throw new AppException(AppErrorKind.Validation, "pila.nit", "Falta el NIT del negocio (Configuración › Datos del negocio).");
         }
 
-        var entities = (await _db.ListAsync(_db.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
+        var entities = (await _data.ListAsync(_data.Query<SocialSecurityEntity>(), ct)).ToDictionary(e => e.Id);
 
         // A null id, an id with no entity or a null code all give "". The code is trimmed, so
         // whitespace-only counts as missing.
