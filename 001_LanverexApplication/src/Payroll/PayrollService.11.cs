@@ -85,7 +85,7 @@ public sealed partial class PayrollService
         return ToDto(novelty, employee.FullName, false);
     }
 
-    private async Task<PayrollSheetDto> BuildRunSheetAsync(PayrollRun run, CancellationToken ct)
+    private async Task<PayrollSheetDto> SheetAsync(PayrollRun run, CancellationToken ct)
     {
         var ids = run.Lines.Select(l => l.EmployeeId).ToList();
         // Employees and payments are each loaded in one query, not one per line.

@@ -309,4 +309,12 @@ public sealed partial class PayrollService
         l.Concepts.Where(c => c.Concept is PayrollConcept.Health or PayrollConcept.Pension).Sum(c => c.Amount),
         l.Concepts.Where(c => c.Concept == PayrollConcept.Solidarity).Sum(c => c.Amount),
         l.Concepts.Where(c => c.Concept == PayrollConcept.Withholding).Sum(c => c.Amount));
+
+    /// <summary>Fecha mínima de las novedades de los tipos dados (inicio de la ausencia/periodo).</summary>
+    private static DateOnly? RealPeriod(NoveltyKind[] kinds, MonthContribution c) =>
+        c.Novelties.Where(n => kinds.Contains(n.Kind)).Min(n => n.From);
+
+    /// <summary>Fecha máxima de las novedades de los tipos dados (fin del periodo).</summary>
+    private static DateOnly? RealPeriodEnd(NoveltyKind[] kinds, MonthContribution c) =>
+        c.Novelties.Where(n => kinds.Contains(n.Kind)).Max(n => n.To);
 }

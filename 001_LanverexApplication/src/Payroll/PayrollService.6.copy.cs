@@ -1,6 +1,7 @@
 // Hoisted copies of local functions, moved out of PayrollService.6.cs and left out of the build:
-// their closure types (Inline, PayrollSheetLoad, PayrollSheetBuild) and concepts (Overtime25,
-// EpsEmployer...) are found nowhere, and nothing calls them; Code stands in PayrollService.2.cs.
+// their closure types (Inline, PayrollSheetBuild) and concepts (Overtime25, EpsEmployer...) are
+// found nowhere, and nothing calls them; Code stands in PayrollService.2.cs. MinNoveltyDate and
+// MaxNoveltyDate stand in PayrollService.3.cs as RealPeriod and RealPeriodEnd, the names it calls.
 using Lanverex.Domain.Payroll;
 
 namespace Lanverex.Application.Payroll;
@@ -13,14 +14,6 @@ public sealed partial class PayrollService
     /// </summary>
     private static string Code(Guid? id, ref Inline i) =>
         id is { } g && i.entities.TryGetValue(g, out var e) ? e.PilaCode ?? "" : "";
-
-    /// <summary>Fecha mínima de las novedades de los tipos dados (inicio de la ausencia/periodo).</summary>
-    private static DateOnly? MinNoveltyDate(NoveltyKind[] kinds, ref PayrollSheetLoad i) =>
-        i.c.Novelties.Where(n => kinds.Contains(n.Kind)).Min(n => n.From);
-
-    /// <summary>Fecha máxima de las novedades de los tipos dados (fin del periodo).</summary>
-    private static DateOnly? MaxNoveltyDate(NoveltyKind[] kinds, ref PayrollSheetLoad i) =>
-        i.c.Novelties.Where(n => kinds.Contains(n.Kind)).Max(n => n.To);
 
     /// <summary>
     /// This range test relies on enum order: every overtime concept must be declared between
