@@ -17,14 +17,14 @@ public sealed class ReportingRestaurantTests
     private readonly Store _store = new();
     private readonly Actor _owner = new(Guid.NewGuid(), "DUEÑA", new HashSet<string> { "reports.view" }, "CAJA 1", 0);
 
-    private static Product Product() => new("P1", "ARROZ", null, "UND", SaleMode.Unit, Guid.NewGuid(), 119000, 60000, true);
+    private readonly Product _product = new("P1", "ARROZ", null, "UND", SaleMode.Unit, Guid.NewGuid(), 119000, 60000, true);
 
     private Sale Sale(SaleKind kind, DateTime issuedUtc, int quantity)
     {
         var total = 119000m * quantity;
         var sale = new Sale(kind, "F-1", issuedUtc, Guid.NewGuid(), Guid.NewGuid(), _owner.UserId, "ANA",
             Guid.NewGuid(), "CLIENTE", "900123", kind == SaleKind.Return ? Guid.NewGuid() : null, "AVERIADO");
-        sale.AddLine(Product(), new TaxRate("01", "IVA 19", TaxKind.Vat, 19), quantity, 119000,
+        sale.AddLine(_product, new TaxRate("01", "IVA 19", TaxKind.Vat, 19), quantity, 119000,
             new CalcLineResult(total, 0, 0, total, 100000m * quantity, 19000m * quantity), unitCost: 60000);
         sale.AddCashPayment(total, total);
         sale.SetSite(Guid.NewGuid(), null);
@@ -95,5 +95,23 @@ public sealed class ReportingRestaurantTests
         Assert.True(printed.IndexOf("Mi negocio") < printed.IndexOf("APARTADO"));
         Assert.Equal(["ARROZ", "2 UND x $ 50.000", "$ 100.000"], printed.SkipWhile(v => v != "ARROZ").Take(3));
         Assert.Equal("$ 70.000", printed[printed.IndexOf("SALDO") + 1]);
+    }
+
+    [Fact]
+    public async Task Sales_by_product_nets_returns_and_costs_over_the_period()
+    {
+        Sale(SaleKind.Sale, new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc), 3);
+        Sale(SaleKind.Return, new DateTime(2026, 12, 11, 10, 0, 0, DateTimeKind.Utc), 1);
+        Sale(SaleKind.Sale, new DateTime(2026, 11, 30, 10, 0, 0, DateTimeKind.Utc), 5);
+        var reports = new BusinessReportService(_store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
+
+        var table = await reports.RunAsync(_owner, "ventas-producto",
+            new ReportQuery(new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 15)));
+
+        // Two units left: 200,000 net of tax against 120,000 of cost, a 40 % margin.
+        var row = Assert.Single(table.Rows);
+        Assert.Equal(["P1", "ARROZ", "2", "200000", "120000", "80000", "40"],
+            new[] { 0, 1, 4, 7, 10, 11, 12 }.Select(i => row[i]));
     }
 }

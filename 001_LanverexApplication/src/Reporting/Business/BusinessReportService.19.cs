@@ -32,7 +32,7 @@ public sealed partial class BusinessReportService
         // ToDictionary throws on a second VAT voucher for the same purchase entry, so each
         // purchase must have at most one.
         var vouchers = (await data.ListAsync(data.Query<WithholdingVoucher>()
-            .Where(v => v.Kind == WithholdingKind.Vat
+            .Where(v => v.Kind == WithholdingVoucherKind.Vat
                 && purchaseIds.Contains(v.PurchaseEntryId)), ct))
             .ToDictionary(v => v.PurchaseEntryId, v => v.Number);
         var breakdown = purchases.ToDictionary(p => p.Id,
@@ -99,6 +99,14 @@ public sealed partial class BusinessReportService
                 -r.Lines.Where(l => l.TaxPercent == 0).Sum(l => l.Base),
                 byRate, -id, ""));
         }
+
+        // The amount cells of a row: total, non-creditable, a base/VAT pair per rate (empty where
+        // the row has none of that rate) and the VAT withheld.
+        object?[] F(decimal total, decimal nonCredit, Dictionary<decimal, (decimal b, decimal v)> byRate, decimal withheld) =>
+            [total, nonCredit, .. rates.SelectMany(r => byRate.TryGetValue(r, out var x) ? new object?[] { x.b, x.v } : [null, null]), withheld];
+        (decimal b, decimal v) BookByRate(IEnumerable<(DateTime date, object[] prefix, decimal total, decimal nonCredit,
+            Dictionary<decimal, (decimal b, decimal v)> byRate, decimal withheld, string voucher)> all, decimal rate) =>
+            (all.Sum(r => r.byRate.GetValueOrDefault(rate).b), all.Sum(r => r.byRate.GetValueOrDefault(rate).v));
 
         // Numbering is assigned after sorting, so N.º follows date order.
         var k = 0;

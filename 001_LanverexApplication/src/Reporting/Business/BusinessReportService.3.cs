@@ -1,5 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
+using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Reporting.Business;
@@ -96,5 +97,62 @@ public sealed partial class BusinessReportService
         t.Note($"Productos con existencia que no registraron ninguna venta ni salida durante el periodo del " +
                $"{c.StartUtc.ToLocalTime():dd/MM/yyyy} al {c.EndUtc.AddTicks(-1).ToLocalTime():dd/MM/yyyy}.");
         return t;
+    }
+
+    // ─── Lotes por vencer o vencidos ───
+
+    private async Task<ReportTable> LotsExpiringAsync(ReportDefinition def, Ctx c, CancellationToken ct)
+    {
+        // Defaults to 30 days and is held between 0 and 730. With 0 the limit is today, so only
+        // lots already expired or expiring today are listed, which is why the title changes.
+        int days = Math.Clamp(c.Q.Days ?? 30, 0, 730);
+        var limit = c.Today.AddDays(days);
+
+        var lots = await data.ListAsync(data.Query<Lot>()
+            .Where(l => l.ExpiresOn != null && l.ExpiresOn <= limit), ct);
+        var lotById = lots.ToDictionary(l => l.Id);
+        var lotIds = lotById.Keys.ToList();
+
+        var stockQuery = c.Site.Of(data.Query<LotStock>()
+            .Where(s => lotIds.Contains(s.LotId) && s.Quantity > 0));
+        if (c.Q.WarehouseId is { } w)
+            stockQuery = stockQuery.Where(s => s.WarehouseId == w);
+        var stocks = await data.ListAsync(stockQuery, ct);
+
+        // The lookup cannot miss, because the stock query only keeps the ids of the lots loaded
+        // above.
+        var products = await ProductsAsync(stocks.Select(s => lotById[s.LotId].ProductId), ct);
+        var warehouses = await WarehouseNamesAsync(ct);
+
+        var table = new ReportTable(def.Key, days == 0 ? "Lotes vencidos" : $"Lotes que vencen en {days} días")
+            .Text("Código").Text("Producto").Text("Lote").Text("Bodega").Date("Vence").Number("Días")
+            .Number("Existencia").Money("Costo").Money("Valor");
+
+        // Stock rows whose product is not found are dropped, so the totals and KPIs below cover
+        // only the listed rows.
+        var rows = (from s in stocks
+                    where lotById.ContainsKey(s.LotId)
+                    let l = lotById[s.LotId]
+                    let p = products.GetValueOrDefault(l.ProductId)
+                    where p != null
+                    orderby l.ExpiresOn, p.Name
+                    select new { p, Lot = l, Stock = s })
+            .ToList();
+
+        foreach (var r in rows)
+            table.Row([r.p.Code, r.p.Name, r.Lot.Number, Name(warehouses, r.Stock.WarehouseId, ""),
+                r.Lot.ExpiresOn, r.Lot.ExpiresOn!.Value.DayNumber - c.Today.DayNumber,
+                r.Stock.Quantity, r.p.Cost, r.Stock.Quantity * r.p.Cost]);
+        table.Totals(["", "Total", "", "", null, null,
+            rows.Sum(r => r.Stock.Quantity), null, rows.Sum(r => r.Stock.Quantity * r.p.Cost)]);
+
+        // Strictly before today, so a lot expiring today counts in "Lotes" but not in "Ya
+        // vencidos".
+        var expired = rows.Where(r => r.Lot.ExpiresOn < c.Today).ToList();
+        table.Kpi("Lotes", rows.Count, ExportColumnKind.Number, "");
+        table.Kpi("Ya vencidos", expired.Count, ExportColumnKind.Number, "danger");
+        table.Kpi("Valor en riesgo", rows.Sum(r => r.Stock.Quantity * r.p.Cost), ExportColumnKind.Money, "danger");
+        table.Note("Días: los que faltan para vencer; negativos, los que lleva vencido.");
+        return table;
     }
 }

@@ -162,10 +162,10 @@ public sealed partial class BusinessReportService
         {
             var sign = s.Sign;
             var invoice = s.Kind == SaleKind.Sale ? (s.Number ?? "") : "";
-            var exempt = s.Lines.Where(l => l.TaxRate == 0).Sum(l => l.Total * sign);
+            var exempt = s.Lines.Where(l => l.TaxPercent == 0).Sum(l => l.Total * sign);
             // Each positive rate on a document gets its own book row. Zero-rate lines are summed
             // into `exempt` and written as one separate row below.
-            foreach (var g in s.Lines.Where(l => l.TaxRate > 0).GroupBy(l => l.TaxRate))
+            foreach (var g in s.Lines.Where(l => l.TaxPercent > 0).GroupBy(l => l.TaxPercent))
             {
                 var addPct = 1m + g.Key / 100m;
                 // Line totals include VAT, so the tax is taken back out of the gross. At 16 %, a
@@ -174,10 +174,10 @@ public sealed partial class BusinessReportService
                 var iva = g.Sum(l => l.Total * sign) / addPct * (g.Key / 100m);
                 t.Row(Local(s.IssuedUtc, c), invoice, "", "",
                     s.Kind == SaleKind.Return ? invoice : "", "01/REG", "",
-                    "", "", g.Sum(l => l.Total * sign), "", "", "", "", "", iva.RoundMoney(),
-                    s.Kind == SaleKind.Return ? (g.Sum(l => l.Total * sign) / addPct).RoundMoney() : 0,
+                    "", "", g.Sum(l => l.Total * sign), "", "", "", "", "", Math.Round(iva, 2),
+                    s.Kind == SaleKind.Return ? Math.Round(g.Sum(l => l.Total * sign) / addPct, 2) : 0,
                     0, "", 0, 0, "", 0, s.CustomerName, s.CustomerDocument, exempt,
-                    (g.Sum(l => l.Total * sign) / addPct).RoundMoney(), iva.RoundMoney(), "", "");
+                    Math.Round(g.Sum(l => l.Total * sign) / addPct, 2), Math.Round(iva, 2), "", "");
             }
             // A document with only taxed lines adds no exempt row. A document with only exempt
             // lines produces just this row.

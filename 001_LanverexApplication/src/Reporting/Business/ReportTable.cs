@@ -22,6 +22,7 @@ internal sealed class ReportTable
     private readonly List<IReadOnlyList<string>> _rows = [];
     private readonly List<ReportKpi> _kpis = [];
     private readonly List<string> _notes = [];
+    private readonly HashSet<int> _hidden = [];
     /// <summary>
     /// Null until Totals is called; a later call replaces it.
     /// </summary>
@@ -37,6 +38,13 @@ internal sealed class ReportTable
     public ReportTable Money(string header) => Column(header, ExportColumnKind.Money);
     public ReportTable Number(string header) => Column(header, ExportColumnKind.Number);
     public ReportTable Date(string header) => Column(header, ExportColumnKind.Date);
+
+    /// <summary>Columna auxiliar: recibe su celda en cada fila, pero no sale en el reporte.</summary>
+    public ReportTable Hidden(string header)
+    {
+        _hidden.Add(_columns.Count);
+        return Column(header, ExportColumnKind.Text);
+    }
 
     private ReportTable Column(string header, ExportColumnKind kind)
     {
@@ -74,7 +82,10 @@ internal sealed class ReportTable
 
     public int RowCount => _rows.Count;
 
-    public ReportTableDto Build() => new(_key, _title, _columns, _rows, _totals, _kpis, _notes);
+    public ReportTableDto Build() => new(_key, _title, Shown(_columns), _rows.Select(Shown).ToList(),
+        _totals is null ? null : Shown(_totals), _kpis, _notes);
+
+    private List<T> Shown<T>(IReadOnlyList<T> cells) => cells.Where((_, i) => !_hidden.Contains(i)).ToList();
 
     private List<string> Cells(object?[] cells)
     {
