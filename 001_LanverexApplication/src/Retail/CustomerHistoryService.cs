@@ -47,7 +47,7 @@ public sealed class CustomerHistoryService(IDataStore data, ReferenceData refere
             sales.Select(s => new CustomerSaleRow(s.Id, s.Number, s.IssuedUtc, s.Kind == SaleKind.Return, s.Total,
                 string.Join(", ", s.Payments.Select(p => p.MethodName).Distinct()))).ToList(),
             ledger.Select(m => new LoyaltyRow(m.OccurredUtc,
-                m.Kind == LoyaltyMovementKind.Earn ? "Ganados" : m.Kind == LoyaltyMovementKind.Redeemed ? "Usados" : "Devolución",
+                m.Kind == LoyaltyMovementKind.Earn ? "Ganados" : m.Kind == LoyaltyMovementKind.Redeem ? "Usados" : "Devolución",
                 m.Points, m.Balance, m.Document)).ToList());
     }
 }

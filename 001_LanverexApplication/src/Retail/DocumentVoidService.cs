@@ -51,16 +51,16 @@ public sealed class DocumentVoidService(
             // a cash note that is appended to the audit text (empty when no cash moved).
             var (number, authorizedBy, caja) = request.Kind switch
             {
-                VoidableDocument.InventoryAdjustment => await VoidAdjustmentAsync(actor, request, reason, ct),
-                VoidableDocument.InventoryVoucher => await VoidVoucherAsync(actor, request, reason, ct),
-                VoidableDocument.ProductionBatch => await VoidProductionAsync(actor, request, reason, ct),
-                VoidableDocument.SupplierPayment => await VoidSupplierPaymentAsync(actor, request, reason, ct),
-                VoidableDocument.ManualDebt => await VoidManualDebtAsync(actor, request, reason, ct),
-                VoidableDocument.Receipt => await VoidReceiptAsync(actor, request, reason, ct),
+                VoidKind.Adjustment => await VoidAdjustmentAsync(actor, request, reason, ct),
+                VoidKind.Voucher => await VoidVoucherAsync(actor, request, reason, ct),
+                VoidKind.Production => await VoidProductionAsync(actor, request, reason, ct),
+                VoidKind.SupplierPayment => await VoidSupplierPaymentAsync(actor, request, reason, ct),
+                VoidKind.ManualDebt => await VoidManualDebtAsync(actor, request, reason, ct),
+                VoidKind.CashReceipt => await VoidReceiptAsync(actor, request, reason, ct),
                 _ => throw new AppException(AppErrorKind.Validation, "void.kind", "Ese documento no se anula.")
             };
 
-            var voidDoc = new DocumentVoid(request.Kind, request.Id, number, reason, actor.UserId, authorizedBy, clock.UtcNow);
+            var voidDoc = new DocumentVoid((VoidableDocument)request.Kind, request.Id, number, reason, actor.UserId, authorizedBy, clock.UtcNow);
             data.Add(voidDoc);
             audit.Add(new AuditEntry(clock.UtcNow, AuditVoided, actor.UserId, authorizedBy, actor.Terminal,
                 $"{number} anulado: {reason}{caja}"));
@@ -140,7 +140,7 @@ public sealed class DocumentVoidService(
         var payment = await data.FirstOrDefaultAsync(data.Query<SupplierPayment>().Where(p => p.Id == r.Id), ct)
             ?? throw AppException.NotFound("void.not_found", "Pago no encontrado.");
 
-        data.Add(new SupplierAccountEntry(payment.SupplierId, clock.UtcNow, SupplierEntryKind.PaymentReversed,
+        data.Add(new SupplierAccountEntry(payment.SupplierId, clock.UtcNow, SupplierEntryKind.PaymentReversal,
             payment.Amount, payment.Number, payment.Id, null, null, actor.UserId));
 
         var caja = "";
@@ -148,7 +148,7 @@ public sealed class DocumentVoidService(
         {
             var session = await OpenSessionAsync(original, r.RegisterId, ct);
             // The original payment took cash out of the drawer, so the void records it as income.
-            data.Add(new CashMovement(session.Id, CashMovementType.Income, payment.Amount,
+            data.Add(new CashMovement(session.Id, CashMovementType.In, payment.Amount,
                 $"Anulación del pago {payment.Number}", actor.UserId, actor.DisplayName, clock.UtcNow, true));
             // Only payments tied to a cash session touch the drawer; others only reverse the
             // supplier account.
@@ -165,19 +165,19 @@ public sealed class DocumentVoidService(
             ?? throw AppException.NotFound("void.not_found", "Deuda no encontrada.");
         // The permission depends on the debt's side, so the debt must be loaded before the check.
         var authorizedBy = await guard.RequireAsync(actor,
-            debt.Side == ManualDebtSide.WeOwe ? "purchases.manage" : "sales.credit",
+            debt.Side == ManualDebtSide.Payable ? "purchases.manage" : "sales.credit",
             r.AuthorizationId, AuditVoided, ct);
 
-        // WeOwe is reversed on the supplier account, and the other side on the customer account.
+        // A payable is reversed on the supplier account, and the other side on the customer account.
         // Neither side moves cash.
-        if (debt.Side == ManualDebtSide.WeOwe)
+        if (debt.Side == ManualDebtSide.Payable)
         {
-            data.Add(new SupplierAccountEntry(debt.PartyId, clock.UtcNow, SupplierEntryKind.WeOweVoided,
+            data.Add(new SupplierAccountEntry(debt.PartyId, clock.UtcNow, SupplierEntryKind.Correction,
                 debt.Amount, debt.Number, debt.Id, debt.Reference, null, actor.UserId));
             return (debt.Number, authorizedBy, "");
         }
 
-        data.Add(new AccountEntry(debt.PartyId, clock.UtcNow, AccountEntryKind.OweMeVoided,
+        data.Add(new AccountEntry(debt.PartyId, clock.UtcNow, AccountEntryKind.ChargeReversal,
             debt.Amount, debt.Number, debt.Id, null, actor.UserId));
         return (debt.Number, authorizedBy, "");
     }
@@ -192,12 +192,12 @@ public sealed class DocumentVoidService(
             ?? throw AppException.NotFound("void.not_found", "Recibo no encontrado.");
         // Only account-charge receipts with a customer are voided here. Every other case is
         // rejected, and the message depends on whether the purpose is CustomerOrder.
-        if (receipt.Purpose != ReceiptPurpose.AccountCharge || receipt.CustomerId is not { } customerId)
-            throw AppException.Conflict("void.receipt_purpose", receipt.Purpose == ReceiptPurpose.CustomerOrder
+        if (receipt.Purpose != ReceiptPurpose.CreditPayment || receipt.CustomerId is not { } customerId)
+            throw AppException.Conflict("void.receipt_purpose", receipt.Purpose == ReceiptPurpose.LayawayPayment
                 ? "El abono a un apartado se deshace anulando el apartado."
                 : "La venta de una tarjeta regalo se deshace anulando la tarjeta.");
 
-        data.Add(new AccountEntry(customerId, clock.UtcNow, AccountEntryKind.PaymentVoided,
+        data.Add(new AccountEntry(customerId, clock.UtcNow, AccountEntryKind.PaymentReversal,
             receipt.Amount, receipt.Number, receipt.Id, null, actor.UserId));
 
         var caja = "";
@@ -205,7 +205,7 @@ public sealed class DocumentVoidService(
         {
             var session = await OpenSessionAsync(receipt.CashSessionId, r.RegisterId, ct);
             // The receipt brought cash in, so the void records it as an expense.
-            data.Add(new CashMovement(session.Id, CashMovementType.Expense, receipt.Amount,
+            data.Add(new CashMovement(session.Id, CashMovementType.Out, receipt.Amount,
                 $"Anulación del abono {receipt.Number}", actor.UserId, actor.DisplayName, clock.UtcNow, true));
             caja = $" — {receipt.Amount:N0} en efectivo salen de la caja";
         }
@@ -269,7 +269,7 @@ public sealed class DocumentVoidService(
     /// An unknown voiding user maps to an empty name, but an unknown authorizer maps to null.
     /// </summary>
     private static DocumentVoidDto ToDto(DocumentVoid v, Dictionary<Guid, string> users) => new(
-        v.Kind, v.DocumentId, v.Number, v.Reason,
+        (VoidKind)v.Kind, v.DocumentId, v.Number, v.Reason,
         users.GetValueOrDefault(v.UserId, ""),
         v.AuthorizedById is { } a ? users.GetValueOrDefault(a) : null,
         v.VoidedUtc);
