@@ -18,8 +18,8 @@ public sealed partial class CommercialService
     private DateOnly Today(BusinessProfile business) => DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, business.TimeZoneId));
 
     private static QuoteDto ToDto(Quote q, DateOnly today) => new(
-        q.Id, q.Kind, q.Number, q.CreatedUtc, q.CustomerId, q.CustomerName, q.CustomerDocument, q.ValidUntil,
-        q.Notes, q.UserName, q.Status,
+        q.Id, (QuoteType)q.Kind, q.Number, q.CreatedUtc, q.CustomerId, q.CustomerName, q.CustomerDocument, q.ValidUntil,
+        q.Notes, q.UserName, (QuoteState)q.Status,
         q.Status == QuoteStatus.Open && q.IsExpired(today), q.SaleNumber, q.Total, Lines(q.Lines));
 
     private async Task<LayawayDto> ToDtoAsync(Layaway l, CancellationToken ct)
@@ -30,7 +30,7 @@ public sealed partial class CommercialService
     }
 
     private static LayawayDto ToDto(Layaway l, IReadOnlyList<ReceiptDto> receipts) => new(
-        l.Id, l.Number, l.CreatedUtc, l.CustomerId, l.CustomerName, l.CustomerDocument, l.DueOn, l.Status, l.Total,
+        l.Id, l.Number, l.CreatedUtc, l.CustomerId, l.CustomerName, l.CustomerDocument, l.DueOn, (LayawayState)l.Status, l.Total,
         l.Paid, l.Balance, l.SaleNumber, Lines(l.Lines), receipts, null);
 
     private static List<DocumentLineDto> Lines(IEnumerable<DocumentLine> lines) =>
@@ -73,7 +73,7 @@ public sealed partial class CommercialService
         var register = await reference.RegisterAsync(draft.RegisterId, ct);
         var number = await numbers.NextAsync(r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
         var business = await reference.BusinessAsync(ct);
-        var quote = new Quote(r.Type, number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
+        var quote = new Quote((QuoteKind)r.Type, number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
             r.ValidUntil ?? (r.Type == QuoteType.Quote ? (DateOnly?)Today(business).AddDays(15) : null),
             r.Notes, actor.UserId, actor.DisplayName, register.BranchId);
         // Line snapshots take the draft's total discount so it can be shared across the lines.

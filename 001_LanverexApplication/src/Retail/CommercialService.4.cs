@@ -46,7 +46,7 @@ public sealed partial class CommercialService
         // factor of 12 move -24 out of the register's warehouse. Serials are recorded against this
         // layaway's number and customer.
         foreach (var l in lineas)
-            await host.RecordSaleStockAsync(products[l.ProductId], bodega, -l.Quantity * l.Factor, raiz, apartado.Id, actor.UserId, l.SerialList, seriesInfo, MovementType.Layaway, ct);
+            await host.RecordSaleStockAsync(products[l.ProductId], bodega, -l.Quantity * l.Factor, raiz, apartado.Id, actor.UserId, l.SerialList, seriesInfo, MovementType.LayawayReserve, ct);
 
         // Adding the layaway, removing the draft and taking the optional first payment all happen
         // before the single save below. This method persists none of them separately.
@@ -63,7 +63,7 @@ public sealed partial class CommercialService
     public async Task<IReadOnlyList<LayawayDto>> ApartadosAsync(bool incluirCerrados, CancellationToken ct = default)
     {
         var query = context.Layaways.AsNoTracking();
-        if (!incluirCerrados) query = query.Where(l => l.Status == LayawayStatus.Active);
+        if (!incluirCerrados) query = query.Where(l => l.Status == LayawayStatus.Open);
         // Only the 500 highest-numbered layaways are returned. When closed ones are included,
         // older records beyond that cap are left out.
         var apartados = await query.OrderByDescending(l => l.Number).Take(500).ToListAsync(ct);

@@ -59,8 +59,8 @@ public sealed partial class CommercialService
         // Only Active is split by settlement. Canceled and Completed are counted whatever was
         // paid, and any other status lands in no count.
         return new LayawayCountsDto(
-            CountByStatus((s, paid) => s == LayawayStatus.Active && !paid),
-            CountByStatus((s, paid) => s == LayawayStatus.Active && paid),
+            CountByStatus((s, paid) => s == LayawayStatus.Open && !paid),
+            CountByStatus((s, paid) => s == LayawayStatus.Open && paid),
             CountByStatus((s, _) => s == LayawayStatus.Canceled),
             CountByStatus((s, _) => s == LayawayStatus.Completed));
     }

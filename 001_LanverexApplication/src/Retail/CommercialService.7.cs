@@ -18,11 +18,11 @@ public sealed partial class CommercialService(
     {
         var query = await LayawayQueryAsync(search, from, to, ct);
         // Combined with the Completed or Cancelled stage, this yields an empty list.
-        if (openOnly) query = query.Where(x => x.Status == LayawayStatus.Active);
+        if (openOnly) query = query.Where(x => x.Status == LayawayStatus.Open);
         query = stage switch
         {
-            LayawayStage.Overdue => query.Where(x => x.Status == LayawayStatus.Active && x.Total > x.Paid),
-            LayawayStage.DueSoon => query.Where(x => x.Status == LayawayStatus.Active && x.Total <= x.Paid),
+            LayawayStage.Overdue => query.Where(x => x.Status == LayawayStatus.Open && x.Total > x.Paid),
+            LayawayStage.DueSoon => query.Where(x => x.Status == LayawayStatus.Open && x.Total <= x.Paid),
             LayawayStage.Completed => query.Where(x => x.Status == LayawayStatus.Completed),
             LayawayStage.Cancelled => query.Where(x => x.Status == LayawayStatus.Cancelled),
             _ => query

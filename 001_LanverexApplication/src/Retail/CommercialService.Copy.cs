@@ -90,7 +90,7 @@ public sealed partial class CommercialService(
         QuoteType? type = null, CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, int take = 300)
     {
         var q = data.Query<Quote>();
-        if (openOnly) q = q.Where(x => x.Status == QuoteStatus.Draft);
+        if (openOnly) q = q.Where(x => x.Status == QuoteStatus.Open);
         if (type is { } t)
         {
             var kind = QuoteTypeMapper.ToKind(t);
@@ -102,8 +102,8 @@ public sealed partial class CommercialService(
             q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search));
         }
         var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
-        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Draft || x.DateUtc >= fu);
-        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Draft || x.DateUtc < tu);
+        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc < tu);
         var business = await reference.BusinessAsync(ct);
         var rows = await data.ListAsync(q.OrderByDescending(x => x.DateUtc), ct, cap: PosService.BackofficeReportCap(take));
         var filas = new List<QuoteDto>(rows.Count);
@@ -165,8 +165,15 @@ public sealed partial class CommercialService(
         int take = 300)
     {
         var q = await LayawayQueryAsync(search, from, to, ct);
-        if (openOnly) q = q.Where(x => x.Status == LayawayStatus.Active);
-        if (stage is { } s) q = q.Where(x => Stage(x) == s);
+        if (openOnly) q = q.Where(x => x.Status == LayawayStatus.Open);
+        // The same stages Stage paints, written over the stored columns so the filter runs in the query.
+        if (stage is { } s) q = s switch
+        {
+            LayawayStage.Done => q.Where(x => x.Status == LayawayStatus.Completed),
+            LayawayStage.Cancelled => q.Where(x => x.Status == LayawayStatus.Cancelled),
+            LayawayStage.Due => q.Where(x => x.Status == LayawayStatus.Open && x.Total > x.Paid),
+            _ => q.Where(x => x.Status == LayawayStatus.Open && x.Total <= x.Paid),
+        };
         var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
         var out2 = new List<LayawayDto>(rows.Count);
         foreach (var layaway in rows) out2.Add(await ToDtoAsync(layaway, ct));
@@ -181,19 +188,20 @@ public sealed partial class CommercialService(
     {
         var q = await LayawayQueryAsync(search, from, to, ct);
         var layaways = await data.ListAsync(q, ct);
-        var c = new LayawayCountsDto();
-        foreach (var layaway in layaways)
-        {
-            switch (Stage(layaway))
-            {
-                case LayawayStage.Prendado: c = c with { Prendados = c.Prendados + 1 }; break;
-                case LayawayStage.ReadyToPayOff: c = c with { ReadyToPayOff = c.ReadyToPayOff + 1 }; break;
-                case LayawayStage.PendingPickup: c = c with { PendingPickup = c.PendingPickup + 1 }; break;
-                case LayawayStage.Closed: c = c with { Closed = c.Closed + 1 }; break;
-            }
-        }
+        var stages = layaways.Select(Stage).ToList();
+        var c = new LayawayCountsDto(stages.Count(s => s == LayawayStage.Due), stages.Count(s => s == LayawayStage.Paid),
+            stages.Count(s => s == LayawayStage.Done), stages.Count(s => s == LayawayStage.Cancelled));
         return c;
     }
+
+    /// <summary>La etapa que pinta la columna: abierto con saldo, abierto y pagado (por entregar),
+    /// entregado o anulado.</summary>
+    private static LayawayStage Stage(Layaway l) => l.Status switch
+    {
+        LayawayStatus.Completed => LayawayStage.Done,
+        LayawayStatus.Cancelled => LayawayStage.Cancelled,
+        _ => l.Balance > 0 ? LayawayStage.Due : LayawayStage.Paid,
+    };
 
     /// <summary>Base del filtro de apartados: búsqueda por número, cliente o documento,
     /// y rango de fechas sobre el cierre.</summary>
@@ -209,8 +217,8 @@ public sealed partial class CommercialService(
         }
         var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
         // Los activos entran siempre; los cerrados, por su fecha de cierre.
-        if (fu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Active || x.ClosedUtc >= fu);
-        if (tu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Active || x.ClosedUtc < tu);
+        if (fu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Open || x.ClosedUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == LayawayStatus.Open || x.ClosedUtc < tu);
         return q;
     }
 
@@ -227,14 +235,10 @@ public sealed partial class CommercialService(
         await tx.RunAsync(async () =>
         {
             var layaway = await LockLayawayAsync(id, ct);
-            if (layaway.Status != LayawayStatus.Active)
+            if (layaway.Status != LayawayStatus.Open)
                 throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
-            var session = await OpenSessionAsync(r.RegisterId, ct);
-            await RecordPaymentAsync(layaway, actor, r, session, LayawayMovementType.Payment, ct);
-            layaway.RegisterPayment(r.Amount);
-            data.Add(new LayawayPayment(layaway.Id, r.Amount, layaway.Balance, r.Method,
-                ((Tender)r.Tender).EffectiveRounding, new DateOnly(1900, 1, 1),
-                r.Reference, r.Notes, clock.UtcNow, actor.UserId));
+            await ReceiveAsync(actor, r, ReceiptPurpose.LayawayPayment, layaway.CustomerId, layaway.Id, layaway.Number, ct,
+                layaway.AddPayment);
             audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_payment", actor.UserId,
                 null, actor.Terminal, $"{layaway.Number}: {r.Amount:N0}", null));
             await uow.SaveChangesAsync(ct);
@@ -250,7 +254,7 @@ public sealed partial class CommercialService(
         var saleId = await tx.RunAsync(async () =>
         {
             var layaway = await LockLayawayAsync(id, ct);
-            if (layaway.Status != LayawayStatus.Active)
+            if (layaway.Status != LayawayStatus.Open)
                 throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
             if (layaway.Balance != 0)
                 throw AppException.Conflict("layaway.balance", $"Falta pagar {layaway.Balance:N0} para entregar el apartado.");
@@ -263,9 +267,9 @@ public sealed partial class CommercialService(
             await reference.StampCurrenciesAsync(sale, null, ct);
             await AddDocumentLinesAsync(sale, layaway.Lines, layaway.Id, ct);
             sale.SetSource(layaway.Number);
-            sale.AddOtherPayment(PaymentMethod.PartialPayment, layaway.Paid,
+            sale.AddOtherPayment(PaymentMethod.Layaway, layaway.Paid,
                 "Abonos del apartado", layaway.Number, layaway.Id);
-            sale.Seal();
+            sale.Seal(null);
             layaway.Complete(sale.Id, number, clock.UtcNow);
             data.Add(sale);
             await pos.QueueFiscalDeviceAsync(sale, ct);
@@ -287,17 +291,17 @@ public sealed partial class CommercialService(
         await tx.RunAsync(async () =>
         {
             var layaway = await LockLayawayAsync(id, ct);
-            if (layaway.Status != LayawayStatus.Active)
+            if (layaway.Status != LayawayStatus.Open)
                 throw AppException.Conflict("layaway.closed", "El apartado ya está cerrado.");
             var authorized = await guard.RequireAsync(actor, "sales.void", r.AuthorizationId,
                 "sales.return", ct);
 
             if (layaway.Paid > 0)
             {
-                if (r.Refund == LayawayRefund.ToGiftCard)
+                if (r.Refund == LayawayRefund.GiftCard)
                 {
                     giftCode = await NewGiftCodeAsync(ct);
-                    var card = new GiftCard(giftCode, GiftCardKind.Deposit, layaway.Paid,
+                    var card = new GiftCard(giftCode, GiftCardKind.Voucher, layaway.Paid,
                         null, layaway.CustomerId, clock.UtcNow);
                     data.Add(card);
                     data.Add(new GiftCardMovement(card.Id, clock.UtcNow, layaway.Paid, layaway.Paid,
@@ -306,7 +310,7 @@ public sealed partial class CommercialService(
                 else
                 {
                     var session = await OpenSessionAsync(r.RegisterId, ct);
-                    data.Add(new CashMovement(session.Id, CashMovementType.Withdrawal, layaway.Paid,
+                    data.Add(new CashMovement(session.Id, CashMovementType.Out, layaway.Paid,
                         $"Devolución de abonos {layaway.Number}: {r.Reason.Trim()}", actor.UserId,
                         actor.DisplayName, clock.UtcNow, true));
                 }
@@ -314,7 +318,7 @@ public sealed partial class CommercialService(
             layaway.Cancel(clock.UtcNow);
             // Reingresa lo que el apartado sacó del inventario, por producto, bodega y lote.
             var layawayIssues = (await data.ListAsync(data.Query<StockMovement>()
-                    .Where(m => m.DocumentId == layaway.Id && m.Type == MovementType.Layaway), ct))
+                    .Where(m => m.DocumentId == layaway.Id && m.Type == MovementType.LayawayReserve), ct))
                 .GroupBy(m => new { m.ProductId, m.WarehouseId, m.LotId })
                 .Select(g => new { g.Key.ProductId, g.Key.WarehouseId, g.Key.LotId,
                     Quantity = -g.Sum(m => m.Quantity), Value = -g.Sum(m => m.Quantity * m.UnitCost) })
@@ -329,7 +333,7 @@ public sealed partial class CommercialService(
                     .Where(s => s.ProductId == product.Id && s.SaleId == layaway.Id)
                     .Select(s => s.Serial), ct);
                 var unitCost = Math.Round(issue.Value / issue.Quantity, 4);
-                await inventory.RecordAsync(product, issue.WarehouseId, MovementType.LayawayReturn, issue.Quantity,
+                await inventory.RecordAsync(product, issue.WarehouseId, MovementType.LayawayRelease, issue.Quantity,
                     unitCost,
                     layaway.Number, layaway.Id, null, actor.UserId, ct,
                     new StockOptions(Lot: issue.LotId,

@@ -51,7 +51,7 @@ public sealed partial class CommercialService
                 receipt.Id, actor.UserId, actor.DisplayName);
             data.Add(advance);
             audit.Add(new AuditEntry(clock.UtcNow, "advances.received", actor.UserId,
-                Terminal: actor.Terminal, Details: $"{number} de {customer.Name}: {r.Amount:N0} {receipt.MethodName}"));
+                terminal: actor.Terminal, details: $"{number} de {customer.Name}: {r.Amount:N0} {receipt.MethodName}"));
             await uow.SaveChangesAsync(ct);
             return advance.Id;
         }, ct);
@@ -88,8 +88,8 @@ public sealed partial class CommercialService
         customer.SetCommercialTerms(r.PriceListId, r.CreditLimit, r.UnlimitedCredit);
         var after = Limit(customer.CreditLimit, customer.UnlimitedCredit);
 
-        audit.Add(new AuditEntry(clock.UtcNow, "customers.terms", actor.UserId, Terminal: actor.Terminal,
-            Details: $"{customer.DocumentNumber}: cupo {after}" +
+        audit.Add(new AuditEntry(clock.UtcNow, "customers.terms", actor.UserId, terminal: actor.Terminal,
+            details: $"{customer.DocumentNumber}: cupo {after}" +
                      (before != after ? $" (antes {before})" : "")));
         await uow.SaveChangesAsync(ct);
     }
@@ -202,8 +202,8 @@ public sealed partial class CommercialService
             // The issuing movement records amount and resulting balance as the same figure.
             data.Add(new GiftCardMovement(card.Id, receipt.IssuedUtc, receipt.Amount, receipt.Amount, "EMISIÓN", actor.UserId));
             receipt.AttachTarget(card.Id);
-            audit.Add(new AuditEntry(clock.UtcNow, Audit.GiftCardIssued, actor.UserId, Terminal: actor.Terminal,
-                Details: $"{card.Code} por {card.NominalValue:N0}"));
+            audit.Add(new AuditEntry(clock.UtcNow, Audit.GiftCardIssued, actor.UserId, terminal: actor.Terminal,
+                details: $"{card.Code} por {card.NominalValue:N0}"));
             await uow.SaveChangesAsync(ct);
             return (await GiftDtosAsync([card], ct))[0];
         }, ct);
@@ -223,28 +223,16 @@ public sealed partial class CommercialService
         // a negative amount with a resulting balance of zero.
         if (card.ForfeitedAmount > 0)
             data.Add(new GiftCardMovement(card.Id, clock.UtcNow, -card.ForfeitedAmount, 0, "BAJA", actor.UserId));
-        audit.Add(new AuditEntry(clock.UtcNow, "giftcards.deactivated", actor.UserId, Terminal: actor.Terminal,
-            Details: $"{card.Code} con saldo {card.ForfeitedAmount:N0}"));
+        audit.Add(new AuditEntry(clock.UtcNow, "giftcards.deactivated", actor.UserId, terminal: actor.Terminal,
+            details: $"{card.Code} con saldo {card.ForfeitedAmount:N0}"));
         await uow.SaveChangesAsync(ct);
         return (await GiftDtosAsync([card], ct))[0];
     }
 
-    // ======================================================================= Cobros
-    /// <summary>
-    /// Registra un cobro y devuelve su recibo. Separa medios exigibles, disponibles e informativos:
-    /// crédito y saldo a favor nunca se presentan como dinero recibido.
-    /// </summary>
-    private async Task<CashReceipt> ReceiveAsync(Actor actor, ReceivePaymentRequest r,
+    private Task<CashReceipt> ReceiveAsync(Actor actor, ReceivePaymentRequest r,
         ReceiptPurpose purpose, Guid? customerId, Guid? targetId, string targetNumber,
         CancellationToken ct, Action<decimal>? apply = null)
-    {
-        var (method, session, customer) = await PrepareReceiptAsync(
-            actor, r, purpose, customerId, ct);
-        // No extra work is needed before applying, so the pre-step passed is a completed no-op.
-        return await CreateAndApplyReceiptAsync(
-            actor, r, purpose, targetId, targetNumber, ct, () => Task.CompletedTask,
-            method, session, customer, apply);
-    }
+        => ReceivePaymentAsync(r, ct, apply, purpose, customerId, targetId, targetNumber, actor);
 
     // ======================================================================= Helpers
 
@@ -269,23 +257,14 @@ public sealed partial class CommercialService
             .ToDictionary(g => g.Key, g => g.ToList());
     }
 
-    /// <summary>DTOs de recibo cuyo desglose por medio ya está cargado en bloque.</summary>
-    private async Task<IReadOnlyList<ReceiptDto>> ToReceiptDtos(IReadOnlyList<CashReceipt> receipts,
-        CancellationToken ct)
-    {
-        // An empty list skips the portions query. A receipt with no portions reaches ToDto with
-        // null.
-        var portions = receipts.Count == 0 ? []
-            : await data.ListAsync(data.Query<ReceiptPortion>()
-                .Where(p => receipts.Select(r => r.Id).Contains(p.ReceiptId)), ct);
-        var byReceipt = portions.GroupBy(p => p.ReceiptId).ToDictionary(g => g.Key, g => g.ToList());
-        return receipts.Select(r => ToDto(r, byReceipt.GetValueOrDefault(r.Id))).ToList();
-    }
+    /// <summary>DTOs de recibo, con el nombre del cliente de cada uno.</summary>
+    private Task<IReadOnlyList<ReceiptDto>> ToReceiptDtos(IReadOnlyList<CashReceipt> receipts,
+        CancellationToken ct) => MapReceiptsAsync(receipts, ct);
 
     /// <summary>Etiqueta de un recibo.</summary>
     public static string PurposeLabel(ReceiptPurpose p) => p switch
     {
-        ReceiptPurpose.AccountPayment => "Abono a cartera",
+        ReceiptPurpose.CreditPayment => "Abono a cartera",
         ReceiptPurpose.LayawayPayment => "Abono a apartado",
         ReceiptPurpose.GiftCardSale => "Venta de tarjeta regalo",
         ReceiptPurpose.CustomerAdvance => "Anticipo de cliente",
@@ -338,7 +317,7 @@ public sealed partial class CommercialService
     /// </summary>
     private async Task<CashSession> OpenSessionAsync(Guid registerId, CancellationToken ct) =>
         await data.FirstOrDefaultAsync(data.Query<CashSession>()
-            .Where(s => s.RegisterId == registerId && s.Status == SessionStatus.Open), ct)
+            .Where(s => s.RegisterId == registerId && s.Status == CashSessionStatus.Open), ct)
         ?? throw AppException.Conflict("cash.no_session", "La caja no tiene un turno abierto. Ábrala para recibir dinero.");
 
     private async Task<Customer> RequireCustomerAsync(Guid id, CancellationToken ct) =>
