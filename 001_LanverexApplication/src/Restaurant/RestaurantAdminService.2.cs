@@ -75,13 +75,13 @@ public sealed partial class RestaurantAdminService
     {
         // La mesa se busca en memoria entre las comandas abiertas o impresas.
         var open = await db.ListAsync(db.Query<DiningOrder>()
-            .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Printed), ct);
+            .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested), ct);
         // An order can hold several tables, so the table is busy if any open or printed order
         // lists it.
         return open.Any(o => o.Tables.Contains(tableId));
     }
 
-    private static TableDto ToDto(DiningTable t) => new(t.Id, t.ZoneId, t.Name, t.Seats, t.Shape,
+    private static TableDto ToDto(DiningTable t) => new(t.Id, t.ZoneId, t.Name, t.Seats, (TableShapeKind)t.Shape,
         t.X, t.Y, t.Width, t.Height, t.IsActive, t.WaiterId);
 
     private async Task RequireWaiterAsync(Guid? waiterId, CancellationToken ct)

@@ -37,7 +37,7 @@ public sealed partial class RestaurantAdminService
 
         var existing = await db.ListAsync(db.Query<DiningTable>().Where(t => t.ZoneId == r.ZoneId && t.IsActive), ct);
 
-        var size = r.Shape switch { TableShape.Circle => 16m, TableShape.Oval => 24m, _ => 11m };
+        var size = r.Shape switch { TableShapeKind.Round => 16m, TableShapeKind.Rectangle => 24m, _ => 11m };
         // Columns fit in 97 units with a 5-unit gap: circles (16) give 4, ovals (24) give 3, other
         // shapes (11) give 6.
         var cols = Math.Max(1, (int)(97 / (size + 5)));

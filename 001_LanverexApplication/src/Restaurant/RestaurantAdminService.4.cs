@@ -14,7 +14,7 @@ public sealed partial class RestaurantAdminService(IDataStore db, IUnitOfWork uo
     {
         var infos = db.ReadOnly<ProductKitchenInfo>();
         var categoryStations = db.ReadOnly<CategoryKitchenInfo>().Where(c => c.StationId != null);
-        var products = db.ReadOnly<Product>().Where(p => p.IsActive && p.Kind != ProductKind.KitchenSupply);
+        var products = db.ReadOnly<Product>().Where(p => p.IsActive && !p.IsIngredient);
         var all = products
             .Select(p => new KitchenRow
             {

@@ -27,7 +27,7 @@ public sealed partial class RestaurantAdminService
         actor.Require("reports.view");
         var (start, end) = await RangeAsync(from, to, ct);
         var sales = await db.ListAsync(
-            db.Query<Sale>().Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Invoice
+            db.Query<Sale>().Where(s => s.IssuedUtc >= start && s.IssuedUtc < end && s.Kind == SaleKind.Sale
                                      && (s.WaiterId != null || s.Tip > 0m)),
             ct);
 

@@ -32,7 +32,7 @@ public sealed partial class RestaurantAdminService
             var from = eligibleReservations.Min(r => r.SeatedUtc!.Value) - TimeSpan.FromHours(1);
             var to = eligibleReservations.Max(r => r.SeatedUtc!.Value) + TimeSpan.FromMinutes(30);
             var orders = await db.ListAsync(db.Query<DiningOrder>()
-                .Where(o => o.Kind == OrderKind.TableService && o.OpenedUtc >= from && o.OpenedUtc <= to), ct);
+                .Where(o => o.Kind == DiningOrderKind.Table && o.OpenedUtc >= from && o.OpenedUtc <= to), ct);
             foreach (var res in eligibleReservations)
             {
                 var table = res.TableId!.Value.ToString();

@@ -25,7 +25,7 @@ public sealed partial class RestaurantAdminService
         var ingredientes = await db.ListAsync(db.Query<Product>().Where(p => ingredientIds.Contains(p.Id)), ct);
         // ingredientIds is deduplicated, so fewer products found means some id matched no product.
         // Only recipes, or Unidad products that track stock, pass.
-        if (ingredientes.Count != ingredientIds.Count || ingredientes.Any(p => p.Kind != ProductKind.Recipe && (p.Kind != ProductKind.Unidad || !p.TrackStock)))
+        if (ingredientes.Count != ingredientIds.Count || ingredientes.Any(p => p.Kind != ProductKind.Kit && (p.Kind != ProductKind.Standard || !p.TrackStock)))
             throw new AppException(AppErrorKind.Validation, "modifier.ingredient", "Lo que descuenta cada opción debe ser un producto que controle inventario o una receta.");
         grupo.SetOptions(r.Options.Select(o => (o.Id, o.Name, o.Price, o.IsActive, o.ProductId, o.Quantity)).ToList());
         await data.SaveChangesAsync(ct);

@@ -40,7 +40,7 @@ public sealed partial class RestaurantAdminService
 
         var categories = (await db.ListAsync(db.Query<Category>(), ct))
             .ToDictionary(c => c.Id, c => c.Name);
-        var categoryStations = await CategoryStationsAsync(_store, ct);
+        var categoryStations = await CategoryStationsAsync(db, ct);
         return ToDto(product, info, categories, categoryStations);
     }
 }

@@ -130,7 +130,7 @@ public sealed partial class RestaurantAdminService
             r.DaysMask, r.StartTime, r.EndTime, r.ValidFrom, r.ValidTo, r.IsActive, r.BrandIds);
         rule.SetPromotion(r.BuyQuantity, r.PayQuantity, r.Priority, r.Stackable);
         rule.SetBranches(await Retail.BranchScopes.RequireAsync(
-            eit, r.BranchIds, ct));
+            db, r.BranchIds, ct));
 
         await uow.SaveChangesAsync(ct);
         await events.PublishAsync(RestaurantChange.Menu, ct);
