@@ -10,7 +10,7 @@ public sealed partial class InventoryService
     public async Task<PagedResult<StockDto>> ListStockAsync(
         Actor actor, string? search, Guid? warehouseId, bool onlyWithStock, int skip, int take, CancellationToken ct)
     {
-        var rows = await StockRowsAsync(actor, search, warehouseId, ct);
+        var rows = await SearchAsync(search, warehouseId, actor, ct);
         // Only an exact zero is hidden, so items with negative quantities still show.
         if (onlyWithStock) rows = rows.Where(r => r.Quantity != 0);
         // The total is counted after the stock filter and before paging.
@@ -22,9 +22,9 @@ public sealed partial class InventoryService
         var cats = await dbContext.ListAsync(dbContext.Query<Category>(), ct);
         var catNames = cats.ToDictionary(c => c.Id, c => c.Name);
         var list = page.Select(x => new StockDto(
-            x.Id, x.Sku, x.Name, x.UnitId, x.IsSoldByWeight, x.MinimumStock,
-            x.Quantity, x.WarehouseId.HasValue, Workspace.Truncate(x.WarehouseName, 50) ?? "—",
-            x.CategoryId == null ? "—" : catNames.GetValueOrDefault(x.CategoryId.Value, "—"), x.UpdatedAt)).ToList();
+            x.Id, x.Code, x.Name, x.Unit,
+            x.CategoryId == null ? "—" : catNames.GetValueOrDefault(x.CategoryId.Value, "—"),
+            x.Quantity, x.Cost, x.Quantity * x.Cost)).ToList();
         return new PagedResult<StockDto>(list, total);
     }
 }

@@ -82,11 +82,12 @@ public sealed partial class InventoryService
             .ToDictionary(l => (l.ProductId, l.WarehouseId), l => l.Quantity);
         var categories = (await dataStore.ListAsync(dataStore.Query<Category>(), ct))
             .ToDictionary(c => c.Id, c => c.Name);
-        var rows = products.Select(p => new StockMatrixRowDto(p.Id, p.Name, p.Code, p.UnitSymbol,
-            p.CategoryId is { } cid && categories.TryGetValue(cid, out var catName) ? catName : null, p.IsActive,
-            p.SerialMode, p.BatchMode)).ToList();
+        var rows = products.Select(p => (p, q: warehouses.Select(w => stock.GetValueOrDefault((p.Id, w.Id))).ToList()))
+            .Select(x => new StockMatrixRowDto(x.p.Id, x.p.Code, x.p.Name, x.p.Unit,
+                x.p.CategoryId is { } cid && categories.TryGetValue(cid, out var catName) ? catName : null, x.p.Cost,
+                x.p.MinStock, x.q, x.q.Sum(), x.q.Sum() * x.p.Cost)).ToList();
         var whs = warehouses.Select(w => new StockByWarehouseDto(w.Id, w.Name, w.BranchId,
-            w.BranchId is { } bid && branches.TryGetValue(bid, out var bn) ? bn : w.Name)).ToList();
+            branches.TryGetValue(w.BranchId, out var bn) ? bn : w.Name, 0m)).ToList();
         return new StockMatrixDto(whs, rows, total);
     }
 }

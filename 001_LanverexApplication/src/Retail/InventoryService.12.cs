@@ -28,8 +28,7 @@ public sealed partial class InventoryService
         return (await _store.ListAsync(_store.Query<StockTransferLine>()
                 .Where(l => productIds.Contains(l.ProductId))
                 .Join(_store.Query<StockTransfer>().Where(t =>
-                          t.Status == TransferStatus.InTransit
-                       || t.Status == TransferStatus.Pending),
+                          t.Status == TransferStatus.InTransit),
                       l => l.TransferId,
                       t => t.Id,
                       (l, t) => new { l.ProductId, l.Quantity }), ct))
@@ -76,9 +75,9 @@ public sealed partial class InventoryService
         var outOfStock = totalProducts - totals.Count(x => x.Quantity > 0);
 
         return new StockSummaryDto(
-            TotalProducts: totalProducts,
-            TotalUnits: totalUnits,
-            TotalValue: totalValue,
-            OutOfStockCount: outOfStock);
+            Products: totalProducts,
+            Units: totalUnits,
+            Value: totalValue,
+            OutOfStock: outOfStock);
     }
 }

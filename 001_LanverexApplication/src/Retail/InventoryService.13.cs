@@ -213,4 +213,10 @@ public sealed partial class InventoryService
 
         return new StockResult(valuation, allocations, serials);
     }
+
+    /// <summary>Existencia del producto sobre la que se promedia su costo: la de todas sus bodegas
+    /// más la que va en traslados.</summary>
+    private async Task<decimal> AverageCostAsync(Product product, CancellationToken ct) =>
+        (await store.ListAsync(store.Query<StockLevel>().Where(l => l.ProductId == product.Id)
+            .Select(l => l.Quantity), ct)).Sum() + await InTransitAsync(product.Id, ct);
 }

@@ -45,27 +45,7 @@ public sealed partial class InventoryService
             // Only the part not absorbed by negative layers opens a new layer. Receiving 10 when
             // Settle consumes 4 adds a layer of 6 at the product's current cost.
             if (qty > consumed) _db.Add(new Lanverex.Domain.Inventory.CostLayer(product.Id, warehouseId, now, qty - consumed, sourceCost, documentNumber));
-            _db.Add(StockMovement.Record(product, level, type, qty, sourceCost, now, documentNumber, documentId, reason, userId, previousQuantity: previous));
+            _db.Add(StockMovement.Record(product, level, type, qty, sourceCost, now, documentNumber, documentId, reason, userId, totalQuantityBefore: previous));
         }
-    }
-
-    // Ajuste multi-línea de existencia; guarda el documento y lo regresa.
-    public async Task<AdjustmentDto> PostAdjustmentAsync(AdjustmentRequest3 request, Actor actor, CancellationToken ct = default)
-    {
-        actor.Require("inventory.manage");
-        if (request.Lines.Count == 0)
-            throw new AppException(AppErrorKind.Validation, "adjustment.empty", "Agregue al menos un producto.");
-
-        var id = await _unitOfWork.RunAsync(async () =>
-        {
-            var adjustmentId = await _sequences.NextAsync("ajuste", ct);
-            // Zero-padded to six digits: sequence 42 becomes AJU-000042.
-            var number = $"AJU-{adjustmentId:D6}";
-            _db.Add(new InventoryAdjustment(adjustmentId, number, request.Reason, request.Notes, request.Summary, actor.UserId));
-            return adjustmentId;
-        }, ct);
-
-        var doc = await _db.FirstOrDefaultAsync(_db.Query<InventoryAdjustment>().Where(x => x.Id == id), ct);
-        return ToDto(doc!, await UserNamesAsync(ct));
     }
 }

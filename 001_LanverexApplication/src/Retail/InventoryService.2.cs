@@ -13,6 +13,35 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class InventoryService
 {
+    // ---- Compras ----
+
+    /// <summary>Compra simple: se traduce a la compra completa con los valores por defecto.</summary>
+    public Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, PurchaseRequest request, CancellationToken ct = default) =>
+        RegisterPurchaseAsync(actor, new PurchaseRequest3(
+            null,
+            request.SupplierName,
+            request.SupplierTaxId,
+            request.InvoiceReference,
+            request.Notes,
+            null,
+            null,
+            request.Lines.Select(l => new PurchaseLineInput3(
+                l.ProductId, l.Quantity, l.UnitCost,
+                null, null, null,
+                0m, null, null,
+                0m, 0m, 0m, null)).ToList(),
+            false,
+            null, 0m,
+            null, null,
+            false,
+            null, null,
+            null,
+            false, false,
+            null,
+            null, null,
+            null),
+        ct);
+
     /// <summary>Registers a purchase entry: composes it, stocks each line at its net cost, books what goes on
     /// account and what the supplier's advances pay, and returns the saved entry.</summary>
     public async Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, PurchaseRequest3 request, CancellationToken ct = default)

@@ -19,132 +19,9 @@ public sealed partial class InventoryService
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
         Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
     {
-        // An empty adjustment is rejected before any product lookup or number request.
-        if (request.Lines.Count == 0)
-            throw new AppException(AppErrorKind.Validation, "adjustment.empty", "El ajuste debe incluir líneas.");
-
-        var userId = actor.UserId ?? Guid.Empty;
-        var products = new Dictionary<Guid, Domain.Catalog.Product>();
-        foreach (var line in request.Lines)
-        {
-            var product = await RequireProductAsync(line.ProductId, ct);
-            // The product action check runs once per distinct product. The category check below
-            // still runs for every line.
-            if (!products.ContainsKey(product.Id))
-            {
-                // Only NegativeSaleMode.Allow maps to the Allow action. Every other mode is
-                // checked as Block.
-                var allow = product.NegativeSaleMode == NegativeSaleMode.Allow
-                    ? ProductNegativeAction.Allow
-                    : ProductNegativeAction.Block;
-                await actor.EnforceProductActionAsync(allow, product.Id, dxu.Query<ProductAccess>(), ct);
-            }
-            actor.EnforceCategory(product.CategoryId);
-            products[product.Id] = product;
-        }
-
-        // The number is requested only after every product has been found and authorized.
-        var number = await dxu.NextNumberAsync(await dya.CompanyIdAsync(ct), "ADJ", ct);
-        var lines = new List<InventoryAdjustmentLine>();
-        var counter = 0;
-        var now = dxz.UtcNow;
-
-        // Agrupa por producto y almacén para procesar cada uno una sola vez.
-        var groups = request.Lines
-            .Select((input, index) => new { input, product = products[input.ProductId] })
-            .GroupBy(x => new { Product = x.product, x.input.WarehouseId });
-
-        // Grouping uses the Product instance as part of the key. This works because every line
-        // gets the same instance from the products dictionary, so repeated lines for one product
-        // and warehouse fall into one group. The group's order follows each key's first appearance
-        // in the request.
-        foreach (var group in groups)
-        {
-            var product = group.Key;
-            var context = await LocateAsync(product.Product.Id, group.Key.WarehouseId, ct);
-            var stock = context.Stock;
-
-            foreach (var item in group)
-            {
-                var serials = item.input.Serials ?? new List<string>();
-                // Serials are required only on outgoing lines (negative delta) of serial-tracked
-                // products. Incoming lines may omit them.
-                if (product.Product.TracksSerials && serials.Count == 0 && item.input.QuantityDelta < 0)
-                    throw new AppException(AppErrorKind.Validation, "serial.required",
-                        $"{product.Product.Name} exige indicar los seriales de la salida.");
-
-                // The line counter runs across groups, so numbering follows grouped order rather
-                // than request order. Lines A, B, A become A=1, A=2, B=3.
-                lines.Add(new InventoryAdjustmentLine
-                {
-                    AdjustmentId = Guid.Empty, // se completa al guardar el encabezado
-                    LineNo = ++counter,
-                    ProductId = product.Product.Id,
-                    QuantityDelta = item.input.QuantityDelta,
-                    UnitCost = Money.Round(product.Product.Cost)
-                });
-
-                await stock.AdjustLevelAsync(context.Warehouse.Id, product.Product.Id,
-                    item.input.QuantityDelta, Money.Round(product.Product.Cost), now, ct);
-
-                // The flag passed per serial is true only for a positive delta, so a zero delta
-                // counts as outgoing. A product without serial tracking that receives serials
-                // fails the whole adjustment, although its level was already adjusted above;
-                // nothing is saved until SaveAsync.
-                if (product.Product.TracksSerials)
-                    foreach (var serial in serials)
-                        await stock.UpsertSerialAsync(context.Warehouse.Id, product.Product.Id, serial, item.input.QuantityDelta > 0, userId, now, ct);
-                else if (serials.Count > 0)
-                    throw new AppException(AppErrorKind.Validation, "serial.unsupported", $"{product.Product.Name} no usa seriales.");
-
-                // A lot code that is null or blank after trimming is silently ignored, even for
-                // lot-tracked products.
-                if (product.Product.TracksLots && item.input.LotCode?.Trim() is { Length: > 0 } lotCode)
-                    await stock.ApplyLotAsync(context.Warehouse.Id, product.Product.Id, lotCode, item.input.LotExpiresOn,
-                        item.input.QuantityDelta, Money.Round(product.Product.Cost), now, ct);
-            }
-
-            // Each product and warehouse pair gets only one movement, holding the sum of its
-            // lines. Deltas of -2 and +5 record a single movement of +3, while stock levels were
-            // already changed line by line.
-            await stock.AppendMovementAsync(new InventoryMovement
-            {
-                CompanyId = await dya.CompanyIdAsync(ct),
-                BranchId = context.Warehouse.BranchId,
-                WarehouseId = context.Warehouse.Id,
-                ProductId = product.Product.Id,
-                OccurredUtc = now,
-                Type = Lanverex.Domain.Inventory.MovementType.Adjustment,
-                Quantity = group.Sum(x => x.input.QuantityDelta),
-                UnitCost = Money.Round(product.Product.Cost),
-                ReferenceType = "Adjustment",
-                ReferenceId = Guid.Empty,
-                UserId = userId
-            }, ct);
-
-            // The alert check reads on-hand after this group's movement, at the same timestamp
-            // used for the adjustment.
-            if (stock.NeedsStockAlert(product.Product, await stock.OnHandAsync(context.Warehouse.Id, product.Product.Id, now, ct)))
-                await dxu.EnqueueAsync(actor.AccountId, "stock-alert", new StockAlertPayload(context.Warehouse.Id, product.Product.Id), null, ct);
-        }
-
-        var adjustment = new Domain.Inventory.InventoryAdjustment
-        {
-            CompanyId = await dya.CompanyIdAsync(ct),
-            Number = number,
-            OccurredUtc = now,
-            Reason = request.Cause.ToAdjustmentReason(),
-            Notes = request.Notes?.Trim(),
-            UserId = userId,
-            Lines = lines
-        };
-        dxu.Add(adjustment);
-        // Header and lines are persisted in one save. Nothing before this call writes the
-        // adjustment itself.
-        await dxu.SaveAsync(ct);
-
-        var users = await UserNamesAsync(ct);
-        return ToDto(adjustment, users);
+        var id = await ApplyAdjustmentAsync(actor, request, ct);
+        var adjustment = await dxu.FirstOrDefaultAsync(dxu.Query<Domain.Inventory.InventoryAdjustment>().Where(a => a.Id == id), ct);
+        return ToDto(adjustment!, await UserNamesAsync(ct));
     }
 
     /// <para>Almacén por omisión del usuario: el principal si su alcance lo incluye, si no el de venta
@@ -189,51 +66,11 @@ public sealed partial class InventoryService
     /// </summary>
     static AdjustmentDto ToDto(
         Domain.Inventory.InventoryAdjustment a, Dictionary<Guid, string> users) =>
-        new(a.Id, a.Number, a.OccurredUtc, a.Reason, a.Notes, users.GetValueOrDefault(a.UserId, ""),
+        new(a.Id, a.Number, a.OccurredUtc, (AdjustmentCause)a.Reason, a.Notes ?? "", users.GetValueOrDefault(a.UserId, ""),
             a.Lines.OrderBy(l => l.LineNo)
-                .Select(l => new AdjustmentLineDto(l.ProductCode, l.ProductName, l.QuantityDelta))
+                .Select(l => new AdjustmentLineDto(l.ProductCode, l.ProductName, l.QuantityDelta, l.UnitCost))
                 .ToList());
 
-    /// <para>Kárdex de un producto, cada movimiento con el saldo después.</para>
-    public async Task<IReadOnlyList<KardexEntryDto>> GetKardexAsync(
-        Actor actor, Guid productId, int take, CancellationToken ct = default)
-    {
-        await RequireProductAsync(productId, ct);
-        var scope = await dyb.ForAsync(actor, ct);
-        // The count is clamped to 10..2000, so asking for 5 still returns up to 10 movements.
-        var rows = await dxu.ListAsync(scope.Of(dxu.Query<InventoryMovement>())
-            .Where(m => m.ProductId == productId)
-            .OrderByDescending(m => m.OccurredUtc)
-            .Take(Math.Clamp(take, 10, 2000)), ct);
-        // El ordenamiento de toma es descendente y la lista se devuelve al revés: de más antiguo a
-        // más reciente es como lleva luego el saldo acumulado.
-        rows.Reverse();
-
-        var users = await UserNamesAsync(ct);
-        var warehouses = await WarehouseLabelsAsync(
-            rows.Select(m => m.WarehouseId).Distinct().ToList(), ct);
-
-        // The running balance starts at zero at the oldest fetched movement and adds every
-        // warehouse in scope. With more movements than were taken, it sums only the window and is
-        // not the on-hand stock.
-        decimal balance = 0;
-        var entries = new List<KardexEntryDto>();
-        foreach (var m in rows)
-        {
-            balance += m.Quantity;
-            entries.Add(new KardexEntryDto(
-                m.OccurredUtc,
-                m.Type.ToString(),
-                warehouses.GetValueOrDefault(m.WarehouseId, ""),
-                m.Quantity,
-                m.UnitCost,
-                balance,
-                m.ReferenceType == null ? "" : $"{m.ReferenceType} {m.ReferenceId}",
-                m.Note ?? "",
-                users.GetValueOrDefault(m.UserId, "")));
-        }
-        return entries;
-    }
 
     /// <para>Nombres de los almacenes, cada uno con su sede cuando el negocio tiene más de una —
     /// en una sola el nombre del almacén basta y no se repite.</para>
@@ -255,10 +92,10 @@ public sealed partial class InventoryService
     public static string CauseLabel(AdjustmentCause cause) => cause switch
     {
         AdjustmentCause.Shrinkage => "Merma",
-        AdjustmentCause.Damaged => "Daño",
-        AdjustmentCause.Expired => "Vencimiento",
-        AdjustmentCause.InternalUse => "Consumo interno",
-        AdjustmentCause.Count => "Conteo físico",
+        AdjustmentCause.Damage => "Daño",
+        AdjustmentCause.Expiration => "Vencimiento",
+        AdjustmentCause.InternalConsumption => "Consumo interno",
+        AdjustmentCause.PhysicalCount => "Conteo físico",
         _ => "Otro"
     };
 
@@ -338,12 +175,12 @@ public sealed partial class InventoryService
                 r.RatePercent, r.Base, r.Amount)).ToList(),
             e.WarehouseId is { } wid ? warehouses.GetValueOrDefault(wid) : null,
             e.InvoiceDate, e.AdditionalTaxTotal,
-            // Marca exclusiva del detalle: el historial la recibe de la lista.
-            Listed: false,
-            CorrectionCount: e.CorrectionCount, LastCorrectedUtc: e.LastCorrectedUtc,
+            Corrections: e.CorrectionCount, CorrectedUtc: e.LastCorrectedUtc,
             ControlNumber: e.ControlNumber,
             Payments: e.EffectivePayments.Select(ToPaymentDto).ToList(),
             OnAccount: e.OnAccount);
+
+    static PurchasePaymentDto ToPaymentDto(PurchasePayment p) => new((PayMethod)p.Method, p.Amount);
 
     /// <summary>Composición de una entrada para mostrarla: el encabezado, los productos, el proveedor
     /// y la orden de origen cuando la entrada viene de una.</summary>

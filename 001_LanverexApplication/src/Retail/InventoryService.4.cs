@@ -12,13 +12,13 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class InventoryService
 {
-    public async Task<Guid> ApplyAdjustmentAsync(Actor actor, AdjustmentRequest request, CancellationToken ct = default)
+    public async Task<Guid> ApplyAdjustmentAsync(Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
     {
         var warehouseId = request.WarehouseId ?? await DefaultWarehouseForAsync(actor, ct);
         // Access is checked before a document number is drawn from the series.
         await _access.RequireWarehouseAsync(actor, warehouseId, ct);
-        string docNumber = await _series.NextAsync(SeriesKind.InventoryAdjustment, ct);
-        var adjustment = new InventoryAdjustment(docNumber, _clock.UtcNow, request.Cause, request.Notes, actor.UserId);
+        string docNumber = await _series.NextAsync(SeriesKind.Adjustment, ct);
+        var adjustment = new InventoryAdjustment(docNumber, _clock.UtcNow, (AdjustmentReason)request.Cause, request.Notes, actor.UserId);
         adjustment.SetWarehouse(warehouseId);
         string causeLabel = CauseLabel(request.Cause);
         // Blank or null notes leave the reason as the cause label alone; otherwise the trimmed
@@ -79,7 +79,7 @@ public sealed partial class InventoryService
         var warehouseIds = page.Select(m => m.WarehouseId).Where(id => id != System.Guid.Empty).Distinct().ToList();
         var users        = userIds.Count == 0
             ? new Dictionary<System.Guid, string>()
-            : (await _data.ListAsync(_userDirectory.Query<User>().Where(u => userIds.Contains(u.Id)), ct)).ToDictionary(u => u.Id, u => u.FullName.Value);
+            : (await _data.ListAsync(_userDirectory.Query<User>().Where(u => userIds.Contains(u.Id)), ct)).ToDictionary(u => u.Id, u => u.DisplayName);
         var names        = warehouseIds.Count == 0
             ? new Dictionary<System.Guid, string>()
             : (await _data.ListAsync(_data.Query<Warehouse>().Where(x => warehouseIds.Contains(x.Id)), ct)).ToDictionary(x => x.Id, x => x.Name);
@@ -89,7 +89,7 @@ public sealed partial class InventoryService
             : (await _data.ListAsync(_data.Query<Warehouse>().Where(x => warehouseIds.Contains(x.Id)).Select(x => (Guid?)x.BranchId), ct)).FirstOrDefault();
         var branches = branchId is not { } b
             ? new Dictionary<System.Guid, string>()
-            : (await _data.ListAsync(_data.Query<Branch>().Where(x => x.Id == b), ct)).ToDictionary(x => x.Id, x => x.Name.Value);
+            : (await _data.ListAsync(_data.Query<Branch>().Where(x => x.Id == b), ct)).ToDictionary(x => x.Id, x => x.Name);
 
         string Label(Warehouse w)
             => branches.Count > 1 && branches.TryGetValue(w.BranchId, out var bn) && !string.Equals(bn, w.Name, System.StringComparison.OrdinalIgnoreCase)
@@ -97,7 +97,7 @@ public sealed partial class InventoryService
                 : w.Name;
 
         // A user or warehouse that is not found yields a null name rather than failing the row.
-        KardexEntryDto Row(StockMovement m) => new(m.OccurredUtc, m.Type, m.DocumentNumber, m.Quantity, m.UnitCost, m.BalanceQuantity, m.AverageCost, m.Reason,
+        KardexEntryDto Row(StockMovement m) => new(m.OccurredUtc, (StockMovementKind)m.Type, m.DocumentNumber, m.Quantity, m.UnitCost, m.BalanceQuantity, m.AverageCost, m.Reason,
             users.GetValueOrDefault(m.UserId), m.WarehouseId, names.GetValueOrDefault(m.WarehouseId));
         return (page.Select(Row).ToList(), total);
     }

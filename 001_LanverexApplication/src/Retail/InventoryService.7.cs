@@ -83,4 +83,14 @@ public sealed partial class InventoryService
 
         return movements.Select(m => ToKardexEntry(m, users, names)).ToList();
     }
+
+    /// <summary>La bodega con su sede al lado, cuando la sede se llama distinto.</summary>
+    private static string WarehouseLabel(Warehouse w, Dictionary<Guid, string> branches) =>
+        branches.TryGetValue(w.BranchId, out var branch) && !string.Equals(branch, w.Name, StringComparison.OrdinalIgnoreCase)
+            ? $"{w.Name} · {branch}" : w.Name;
+
+    /// <summary>Una línea del kardex: el movimiento con el saldo y el promedio que dejó.</summary>
+    private static KardexEntryDto ToKardexEntry(StockMovement m, Dictionary<Guid, string> users, Dictionary<Guid, string> names) =>
+        new(m.OccurredUtc, (StockMovementKind)m.Type, m.DocumentNumber, m.Quantity, m.UnitCost, m.BalanceQuantity,
+            m.AverageCost, m.Reason ?? "", users.GetValueOrDefault(m.UserId, ""), m.WarehouseId, names.GetValueOrDefault(m.WarehouseId));
 }

@@ -79,7 +79,7 @@ public sealed partial class InventoryService
         foreach (var m in rows)
         {
             entries.Add(new KardexEntryDto(
-                m.OccurredUtc, m.Type, m.DocumentNumber, m.Quantity,
+                m.OccurredUtc, (StockMovementKind)m.Type, m.DocumentNumber, m.Quantity,
                 m.UnitCost, balance, m.AverageCost, m.Reason,
                 users.GetValueOrDefault(m.UserId),
                 m.WarehouseId,

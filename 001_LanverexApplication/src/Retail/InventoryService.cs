@@ -14,138 +14,29 @@ public sealed partial class InventoryService(
 {
     private const int KardexMaxEntries = 2000;
 
+    // The fragments of this class name the injected services each their own way: one field each.
+    private IDataStore dxu => data; private IDataStore dataStore => data; private IDataStore _store => data;
+    private IDataStore store => data; private IDataStore _db => data; private IDataStore db => data;
+    private IDataStore _data => data; private IDataStore dbContext => data; private IDataStore _userDirectory => data;
+    private IUnitOfWork unitOfWork => uow; private IUnitOfWork _unitOfWork => uow;
+    private ITransactionRunner dxw => tx; private INumberAllocator _series => numbers; private IAuditLog _audit => audit;
+    private IClock dxz => clock; private IClock _clock => clock;
+    private ReferenceData dya => reference; private ReferenceData profiles => reference;
+    private ReferenceData settings => reference; private ReferenceData _business => reference;
+    private SiteScope dyb => sites; private SiteScope _scope => sites; private SiteScope _siteFilter => sites;
+    private SiteScope sedeFiltro => sites; private SiteScope siteAuthorizer => sites; private SiteScope _access => sites;
+    private SiteScope access => sites; private SiteScope branchGuard => sites; private SiteScope _tenancy => sites;
+
     // ---- Movimiento de stock: el corazón del módulo ----
 
     /// <summary>Registra un movimiento de inventario: actualiza el nivel de la bodega,
     /// escribe el kardex y, si el producto controla lotes o series, sus lotes y sus series.</summary>
-    public async Task<StockResult> RecordAsync(
+    public Task<StockResult> RecordAsync(
         Product product, Guid warehouseId, MovementType type, decimal signedQuantity,
         decimal? entryCost, string? documentNumber, Guid? documentId, string? reason,
-        Guid userId, CancellationToken ct, StockOptions? options = null)
-    {
-        // All validations run before anything is read or added, so a rejected movement leaves no
-        // partial changes tracked.
-        if (!product.IsActive)
-            throw new AppException(AppErrorKind.Validation, "product.inactive", product.Name + " está inactivo.");
-        if (product.IsService)
-            throw new AppException(AppErrorKind.Validation, "product.service_no_stock", product.Name + " es un servicio: no maneja stock.");
-        if (signedQuantity == 0)
-            throw new AppException(AppErrorKind.Validation, "inventory.zero_quantity", "La cantidad del movimiento no puede ser 0.");
-
-        // Un producto unitario solo entra/sale unidad por unidad, identificada por su serie.
-        var incoming = IsIncoming(type);
-        // Unit-based products move exactly +1 or -1 per call.
-        if (product.IsUnitBased && Math.Abs(signedQuantity) != 1)
-            throw new AppException(AppErrorKind.Validation, "serial.single_unit",
-                product.Name + " es serializado: el movimiento es una unidad por serie.");
-
-        // Missing options mean no Avco, no forced lot and no serials, so serial-tracked entries
-        // will fail with serial.required.
-        var options0 = options ?? new StockOptions();
-        var level = await data.FirstOrDefaultAsync(
-            data.Query<StockLevel>().Where(s => s.ProductId == product.Id && s.WarehouseId == warehouseId), ct);
-        // The level row is created on the first movement for this product and warehouse.
-        if (level is null)
-        {
-            level = new StockLevel(product.Id, warehouseId);
-            data.Add(level);
-        }
-
-        // Captured before the level changes, so the kardex row carries the before, change and
-        // after balance.
-        var before = level.Quantity;
-        var now = clock.UtcNow;
-        if (incoming)
-        {
-            level.ApplyPositive(signedQuantity, entryCost, now);
-            // Order matters: ApplyPositive runs first, so an explicit Avco on an AdjustmentIn
-            // overrides whatever average it produced. The same value also becomes the product's
-            // reference cost.
-            if (type == MovementType.AdjustmentIn && options0.Avco is { } avco)
-            {
-                level.SetAverageCost(avco);
-                product.RecordReferenceCost(avco);
-            }
-        }
-        else
-        {
-            // Under Free, no limit is passed. Under AllowAndRecord, the limit is the balance plus
-            // MaxNegative; otherwise it is the balance alone. Example: balance 5 and MaxNegative
-            // 10 give 15 available.
-            var available = InventoryPolicy.NegativeStock == NegativeStockMode.Free
-                ? (decimal?)null
-                : level.Quantity + (InventoryPolicy.NegativeStock == NegativeStockMode.AllowAndRecord ? level.MaxNegative : 0m);
-            var shortfall = level.ApplyNegative(-signedQuantity, available);
-            // Any shortfall goes to RecordShortage, but a row is written only under
-            // AllowAndRecord.
-            if (shortfall > 0) RecordShortage(product, level, shortfall, type, documentNumber, documentId, now, userId);
-        }
-
-        // Lots are allocated only on exits in this method. Entries do not touch lot balances here.
-        if (!incoming && product.ControlsLots)
-        {
-            var quantity = -signedQuantity;
-            var picks = await AllocateLotsAsync(product, warehouseId, quantity,
-                type == MovementType.Entry ? options0.LotId : null, ct);
-            foreach (var (lotId, q) in picks)
-            {
-                // A pick with no lot id falls back to the SIN-LOTE lot.
-                var lot = lotId is not null
-                    ? await data.FirstOrDefaultAsync(data.Query<Lot>().Where(l => l.Id == lotId), ct)
-                      ?? throw AppException.NotFound("lot.not_found", "Lote no encontrado.")
-                    : await NoLotAsync(product, ct);
-                // The delta is negative because this is an exit of q units from the lot.
-                await ApplyLotAsync(lot.Id, warehouseId, -q, ct);
-                data.Add(new LotMovement(lot.Id, warehouseId, type, -q, documentNumber ?? type.ToString(), documentId, now, userId));
-            }
-        }
-
-        if (product.TracksSerials)
-        {
-            var entering = IsIncoming(type);
-            // Entries need the full Serials list. Exits take the single Serial, and only SaleNote
-            // may omit it.
-            var list = entering
-                ? (options0.Serials ?? throw new AppException(AppErrorKind.Validation, "serial.required",
-                                          product.Name + " requiere su número de serie.")).ToList()
-                : (options0.Serial is not null
-                    ? new List<string> { options0.Serial }
-                    : (type == MovementType.SaleNote ? new List<string>() : throw new AppException(AppErrorKind.Validation,
-                        "serial.required", product.Name + ": indique la serie a vender.")));
-            if (!entering)
-            {
-                // The cast drops any fraction, so 2.5 units count as 2.
-                var units = (int)Math.Abs(signedQuantity);
-                // The serial count must match the units moved. A SaleNote is the one case allowed
-                // with no serial at all.
-                if (list.Count != units && !(type == MovementType.SaleNote && list.Count == 0))
-                    throw new AppException(AppErrorKind.Validation, "serial.count_mismatch",
-                        $"Se indicaron {list.Count} series para {units} unidades de {product.Name}.");
-                await ExitSerialsAsync(product, warehouseId, list, type, options0, ct);
-            }
-            else await EnterSerialsAsync(product, warehouseId, list, type, documentNumber ?? type.ToString(), ct);
-        }
-
-        // El saldo total del producto es la raíz única de la concurrencia: dos ventas al
-        // mismo tiempo compiten por su fila y la segunda reintenta.
-        product.BumpVersion();
-        await uow.SaveChangesAsync(ct);
-        await data.AddAsync(new StockMovement(
-            product.Id, warehouseId, type, before, signedQuantity, level.Quantity,
-            documentNumber, documentId, reason, entryCost, userId, now, options0.RegisterId), ct);
-
-        // El kardex se limita a 2.000 movimientos por producto: si queda con más,
-        // se borran los más antiguos.
-        var total = await data.CountAsync(data.Query<StockMovement>().Where(m => m.ProductId == product.Id), ct);
-        // The oldest rows are trimmed by Date, then Id. Example: 2003 rows after this movement
-        // delete the 3 oldest.
-        if (total > KardexMaxEntries)
-            await data.ExecuteDeleteAsync(
-                data.Query<StockMovement>().Where(m => m.ProductId == product.Id)
-                    .OrderBy(m => m.Date).ThenBy(m => m.Id).Take(total - KardexMaxEntries), ct);
-
-        return new StockResult(product.Id, warehouseId, before, level.Quantity);
-    }
+        Guid userId, CancellationToken ct, StockOptions? options = null) =>
+        MoveAsync(product, warehouseId, signedQuantity, type, reason ?? "", entryCost,
+            documentNumber ?? type.ToString(), documentId, userId, options, ct);
 
     /// <summary>Deja constancia del faltante cuando la política permite stock negativo y pide registrarlo.</summary>
     private void RecordShortage(
@@ -166,8 +57,7 @@ public sealed partial class InventoryService(
         await data.ListAsync(data.Query<StockTransferLine>()
             .Where(l => productIds.Contains(l.ProductId))
             .Join(data.Query<StockTransfer>()
-                    .Where(t => t.Status == TransferStatus.Sent
-                                || t.Status == TransferStatus.PartialReceipt),
+                    .Where(t => t.Status == TransferStatus.InTransit),
                 l => l.TransferId, t => t.Id, (l, t) => new { l.ProductId, l.Quantity }), ct)
             .ContinueWith(t => t.Result.GroupBy(x => x.ProductId)
                                 .ToDictionary(g => g.Key, g => g.Sum(x => x.Quantity)), ct);
@@ -177,8 +67,7 @@ public sealed partial class InventoryService(
         (await data.ListAsync(data.Query<StockTransferLine>()
             .Where(l => l.ProductId == productId)
             .Join(data.Query<StockTransfer>()
-                    .Where(t => t.Status == TransferStatus.Sent
-                                || t.Status == TransferStatus.PartialReceipt),
+                    .Where(t => t.Status == TransferStatus.InTransit),
                 l => l.TransferId, t => t.Id, (l, t) => l.Quantity), ct)).Sum();
 
     /// <summary>Registro masivo de movimientos por unidades: el signo lo da el tipo de
@@ -195,14 +84,12 @@ public sealed partial class InventoryService(
             switch (type)
             {
                 case MovementType.AdjustmentOut:
-                case MovementType.Damage:
                 case MovementType.Sale:
-                case MovementType.SaleNote:
                     signed = -units;
                     break;
                 case MovementType.AdjustmentIn:
                 case MovementType.Purchase:
-                case MovementType.Return:
+                case MovementType.SaleReturn:
                 case MovementType.TransferIn:
                     signed = units;
                     break;
@@ -210,8 +97,7 @@ public sealed partial class InventoryService(
                     throw new AppException(AppErrorKind.Validation, "inventory.mass_bad_type",
                         "Ese tipo de movimiento no se registra por unidades.");
             }
-            // No cost or options are passed. A serial-tracked product therefore fails here unless
-            // the type is SaleNote.
+            // No cost or options are passed. A serial-tracked product therefore fails here.
             await RecordAsync(product, warehouseId, type, signed, null, documentNumber, documentId, reason, userId, ct);
         }
     }
@@ -249,7 +135,7 @@ public sealed partial class InventoryService(
         {
             // Compra/entrada de producto que controla lotes: el número se obliga. Los demás
             // movimientos usan el comodín "SIN LOTE".
-            if (type is MovementType.Entry or MovementType.Purchase)
+            if (type is MovementType.Initial or MovementType.Purchase)
                 throw new AppException(AppErrorKind.Validation, "lot.required",
                     product.Name + " controla lotes: indique el lote y su vencimiento.");
             // This must be the same number NoLotAsync searches for, so that both paths land on one
@@ -368,17 +254,16 @@ public sealed partial class InventoryService(
             switch (type)
             {
                 // Devolución de venta: vuelve a estar disponible.
-                case MovementType.Return:
+                case MovementType.SaleReturn:
                     existing.Return(warehouseId);
                     break;
                 // Traslado de vuelta / transferencia entrante: cambia de bodega aquí.
                 case MovementType.TransferIn:
-                case MovementType.ReturnedToLocation:
-                    existing.MoveTo(warehouseId, keepOwnership: false);
+                    existing.MoveTo(warehouseId, inTransit: false);
                     break;
                 // Ya estaba disponible: un reingreso repetido solo la ubica en esta bodega.
-                case var _ when existing.Status == SerialStatus.Available:
-                    existing.MoveTo(warehouseId, keepOwnership: false);
+                case var _ when existing.Status == SerialStatus.InStock:
+                    existing.MoveTo(warehouseId, inTransit: false);
                     break;
                 default:
                     throw AppException.Conflict("serial.duplicate", $"La serie {s} de {product.Name} ya está registrada.");
@@ -411,15 +296,10 @@ public sealed partial class InventoryService(
                             product.WarrantyMonths <= 0 ? null : fac.SoldOn.AddMonths(product.WarrantyMonths));
                     else item.WriteOff();
                     break;
-                case MovementType.SaleNote: // nota de venta: se vende sin garantía
-                    if (options.Sale is { } dif)
-                        item.Sell(dif.SaleId, dif.SaleNumber, dif.CustomerId, clock.UtcNow, null);
-                    else item.WriteOff();
-                    break;
                 case MovementType.TransferOut:
                     // The serial keeps ownership and moves to the destination. When no destination
                     // is given, it stays in the source warehouse.
-                    item.MoveTo(options.TransferToWarehouseId ?? warehouseId, keepOwnership: true);
+                    item.MoveTo(options.TransferToWarehouseId ?? warehouseId, inTransit: true);
                     break;
                 default:
                     item.WriteOff();
@@ -427,183 +307,4 @@ public sealed partial class InventoryService(
             }
         }
     }
-
-    // ---- Consulta ----
-
-    public async Task<PagedResult<StockDto>> GetStockAsync(
-        Actor actor, string? search, bool onlyWithStock, int skip, int take,
-        CancellationToken ct = default, Guid? warehouseId = null)
-    {
-        var rows = await StockRowsAsync(actor, search, warehouseId, ct);
-        // Only zero is excluded; negative balances still appear.
-        var withStock = onlyWithStock ? rows.Where(r => r.Level.Quantity != 0) : rows;
-
-        var total = await data.CountAsync(withStock, ct);
-        var page = await data.ListAsync(withStock.OrderBy(r => r.Product.Name).Skip(skip).Take(take), ct);
-
-        return new PagedResult<StockDto>(
-            page.Select(r => new StockDto(
-                r.Level.ProductId, r.Product.Name, r.Product.Kind,
-                r.Warehouse?.Name ?? "Bodega no disponible", r.Level.Quantity,
-                r.Product.Unit, r.Product.MinStock, r.Level.WarehouseId)).ToList(),
-            total, take);
-    }
-
-    /// <summary>Resumen del inventario visible: cuántos productos hay, cuánto vale lo que
-    /// hay en existencia y cuántos están bajo el mínimo. El valor es unidades ×
-    /// costo promedio.</summary>
-    public async Task<StockSummaryDto> GetStockSummaryAsync(
-        Actor actor, Guid? warehouseId = null, CancellationToken ct = default)
-    {
-        var rows = await StockRowsAsync(actor, null, warehouseId, ct);
-        // Non-zero includes negatives, so the on-hand sum can be reduced by negative balances.
-        var withStock = rows.Where(r => r.Level.Quantity != 0);
-        var productCount = await data.CountAsync(withStock, ct);
-        var onHand = await data.ListAsync(withStock.Select(r => r.Level.Quantity), ct);
-        // Only products with a positive minimum count as below it. Rows at exactly 0 are already
-        // excluded, so an empty product is not counted.
-        var below = await data.CountAsync(withStock.Where(r => r.Product.MinStock > 0
-                                                               && r.Level.Quantity < r.Product.MinStock), ct);
-        // Value is computed in memory over all visible rows. Zero rows add nothing. Example: 3
-        // units at an average of 2.50 add 7.50.
-        var totalValue = rows.ToList().Sum(r => r.Level.Quantity * r.Level.AverageCost);
-        return new StockSummaryDto(productCount, onHand.Sum(), below, totalValue);
-    }
-
-    /// <summary>Filas de existencia visibles para el actor: hay que cruzar con los sitios
-    /// del actor. Misma regla para la grilla y su resumen: nadie ve existencia de una sede
-    /// que no le corresponde.</summary>
-    private async Task<IQueryable<StockRow>> StockRowsAsync(
-        Actor actor, string? search, Guid? warehouseId, CancellationToken ct)
-    {
-        // Every stock query here is limited to the warehouses this actor may see.
-        var site = await IdentityAuthorization.SitesAsync(
-            data.Query<Warehouse>(), sites.AllowedTargets, actor.UserId, actor.IsAdmin, ct);
-
-        var hasSearch = !string.IsNullOrWhiteSpace(search);
-        // The term is compared against lower-cased fields, so the search ignores case.
-        var term = hasSearch ? RowCodec.CasePattern(search) : null;
-        return from level in data.Query<StockLevel>()
-               join product in data.Query<Product>() on level.ProductId equals product.Id
-               join warehouse in data.Query<Warehouse>() on level.WarehouseId equals warehouse.Id
-               where site.Contains(level.WarehouseId)
-                     && (warehouseId == null || level.WarehouseId == warehouseId)
-                     && (!hasSearch
-                         || product.Name.ToLower().Contains(term!) || product.Sku.ToLower().Contains(term!)
-                         || (product.Barcode != null && product.Barcode.ToLower().Contains(term!))
-                         || (product.BrandName != null && product.BrandName.ToLower().Contains(term!)))
-               select new StockRow(level, product, warehouse as Warehouse);
-    }
-
-    /// <summary>Disponibilidad de un producto bodega a bodega: cada bodega activa con su
-    /// sucursal; sin existencia aparece igual, en 0.</summary>
-    public async Task<IReadOnlyList<StockByWarehouseDto>> GetStockByWarehouseAsync(
-        Actor actor, Guid productId, CancellationToken ct = default)
-    {
-        // Solo los sitios donde este usuario tiene permiso de ver inventario
-        var site = await StockSitesAsync(actor, ct);
-
-        // Warehouses whose branch is inactive are dropped below.
-        var branches = (await data.ListAsync(data.Query<Branch>().Where(b => b.IsActive), ct))
-            .ToDictionary(b => b.Id, b => b.Name);
-        var warehouses = (await data.ListAsync(site.Of(data.Query<Warehouse>())
-                .Where(w => w.IsActive), ct))
-            .Where(w => branches.ContainsKey(w.BranchId))
-            .ToList();
-        // A warehouse with no level row shows 0 through GetValueOrDefault.
-        var levels = (await data.ListAsync(data.Query<StockLevel>()
-            .Where(s => s.ProductId == productId), ct))
-            .ToDictionary(s => s.WarehouseId, s => s.Quantity);
-
-        // Sorted by branch name, with each branch's default warehouse listed first.
-        return warehouses.OrderBy(w => branches.GetValueOrDefault(w.BranchId))
-            .ThenByDescending(w => w.IsDefault)
-            .Select(w => new StockByWarehouseDto(w.Id, w.Name, w.BranchId,
-                branches.GetValueOrDefault(w.BranchId, ""), levels.GetValueOrDefault(w.Id)))
-            .ToList();
-    }
-
-    /// <summary>La grilla producto x bodega, paginada.</summary>
-    public async Task<StockMatrixDto> GetStockMatrixAsync(
-        Actor actor, string? search, Guid? categoryId, Guid? branchId, bool onlyWithStock,
-        int skip, int take, CancellationToken ct = default)
-    {
-        var site = await StockSitesAsync(actor, ct);
-        var warehouses = await data.ListAsync(site.Of(data.Query<Warehouse>())
-            .Where(w => w.IsActive), ct);
-        // The branch filter runs after the visibility filter, so it can only narrow the visible
-        // warehouses.
-        if (branchId is not null) warehouses = warehouses.Where(w => w.BranchId == branchId).ToList();
-        var branches = (await data.ListAsync(data.Query<Branch>().Where(b => b.IsActive), ct))
-            .ToDictionary(b => b.Id, b => b.Name);
-        warehouses = warehouses.Where(w => branches.ContainsKey(w.BranchId)).ToList();
-
-        var productsQ = data.Query<Product>().Where(p => p.IsActive && p.Kind != ProductKind.Service);
-        if (!string.IsNullOrWhiteSpace(search))
-        {
-            var term = RowCodec.CasePattern(search);
-            productsQ = productsQ.Where(p => p.Name.ToLower().Contains(term)
-                || p.Sku.ToLower().Contains(term) || (p.Barcode != null && p.Barcode.ToLower().Contains(term)));
-        }
-        if (categoryId is not null) productsQ = productsQ.Where(p => p.CategoryId == categoryId);
-
-        // Levels are loaded for every active product in the visible warehouses, not just the
-        // current page. onlyWithStock and the cells both read from this set.
-        var levelsQ = data.Query<StockLevel>().Where(l =>
-            data.Query<Product>().Where(p => p.IsActive).Select(p => p.Id).Contains(l.ProductId)
-            && warehouses.Select(w => w.Id).Contains(l.WarehouseId));
-        var levels = await data.ListAsync(levelsQ, ct);
-        var byProduct = levels.GroupBy(l => l.ProductId)
-            .ToDictionary(g => g.Key, g => g.ToDictionary(l => l.WarehouseId, l => l.Quantity));
-
-        if (onlyWithStock)
-        {
-            // This only checks that a level row exists in a visible warehouse. A product whose
-            // level is exactly 0 still counts as "with stock" here, unlike GetStockAsync, which
-            // filters on quantity.
-            var ids = byProduct.Keys.ToHashSet();
-            productsQ = productsQ.Where(p => ids.Contains(p.Id));
-        }
-        var total = await data.CountAsync(productsQ, ct);
-        var products = await data.ListAsync(productsQ.OrderBy(p => p.Name).Skip(skip).Take(take), ct);
-
-        return new StockMatrixDto(
-            warehouses.OrderBy(w => branches.GetValueOrDefault(w.BranchId)).ThenByDescending(w => w.IsDefault)
-                .Select(w => new StockMatrixWarehouseDto(w.Id, w.Name, w.BranchId,
-                    branches.GetValueOrDefault(w.BranchId, ""))).ToList(),
-            products.Select(p => new StockMatrixRowDto(p.Id, p.Sku, p.Name, p.Description, p.Unit,
-                [.. warehouses.OrderBy(w => branches.GetValueOrDefault(w.BranchId))
-                    .ThenByDescending(w => w.IsDefault)
-                    .Select(w => byProduct.TryGetValue(p.Id, out var m) && m.TryGetValue(w.Id, out var q) ? q : 0m)])).ToList(),
-            total, take);
-    }
-
-    // ---- Compras ----
-
-    /// <summary>Compra simple: se traduce a la compra completa con los valores por defecto.</summary>
-    public Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, PurchaseRequest request, CancellationToken ct = default) =>
-        RegisterPurchaseAsync(actor, new PurchaseRequest3(
-            null,
-            request.SupplierName,
-            request.SupplierTaxId,
-            request.InvoiceReference,
-            request.Notes,
-            null,
-            null,
-            request.Lines.Select(l => new PurchaseLineInput3(
-                l.ProductId, l.Quantity, l.UnitCost,
-                null, null, null,
-                0m, null, null,
-                0m, 0m, 0m, null)).ToList(),
-            false,
-            null, 0m,
-            null, null,
-            false,
-            null, null,
-            null,
-            false, false,
-            null,
-            null, null,
-            null),
-        ct);
 }

@@ -46,9 +46,9 @@ public sealed partial class TraceabilityService
     /// <summary>Los tipos de movimiento cuya razón lleva las series al final.</summary>
     internal static bool KeepsSerialsInReason(MovementType type) => type switch
     {
-        MovementType.Initial or MovementType.Adjustment or MovementType.Out or
-            MovementType.LayawayReserve or MovementType.LayawayCancellation or
-            MovementType.CountAdjustment or MovementType.ErpIn or MovementType.ErpOut => true,
+        MovementType.Initial or MovementType.AdjustmentIn or MovementType.AdjustmentOut or
+            MovementType.LayawayReserve or MovementType.LayawayRelease or
+            MovementType.PhysicalCount or MovementType.VoucherIn or MovementType.VoucherOut => true,
         _ => false,
     };
 

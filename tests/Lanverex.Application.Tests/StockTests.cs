@@ -1,0 +1,85 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Application.Retail;
+using Lanverex.Contracts;
+using Lanverex.Countries;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Inventory;
+
+namespace Lanverex.Application.Tests;
+
+/// <summary>The stock side: movements, average cost, shortages, adjustments.</summary>
+public sealed class StockTests
+{
+    private readonly Store _store = new();
+
+    private sealed class Numbers : INumberAllocator
+    {
+        private int _next;
+        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
+        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
+        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
+            throw new NotSupportedException();
+    }
+
+    private InventoryService Inventory() => new(_store, _store, _store, new Numbers(), _store, _store,
+        new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
+
+    private static readonly Actor Clerk = new(Guid.NewGuid(), "ANA", new HashSet<string>(), "T1", 0);
+
+    private (Product Product, Guid WarehouseId) Stocked()
+    {
+        var product = new Product("P1", "ARROZ", null, "UND", SaleMode.Unit, Guid.NewGuid(), 500m, 0m, true);
+        var warehouse = new Warehouse("PRINCIPAL", Guid.NewGuid(), true);
+        _store.Add(product);
+        _store.Add(warehouse);
+        return (product, warehouse.Id);
+    }
+
+    private decimal Level(Guid productId, Guid warehouseId) =>
+        _store.Query<StockLevel>().Single(l => l.ProductId == productId && l.WarehouseId == warehouseId).Quantity;
+
+    [Fact]
+    public async Task Purchases_raise_stock_and_average_the_cost()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 200m, "C-2", null, null, Clerk.UserId, default);
+
+        Assert.Equal(20m, Level(product.Id, warehouseId));
+        Assert.Equal(150m, product.Cost);
+        Assert.Equal([10m, 20m], _store.Query<StockMovement>().Select(m => m.BalanceQuantity));
+    }
+
+    [Fact]
+    public async Task An_exit_beyond_the_stock_goes_negative_and_records_the_shortage()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 2m, 100m, "C-1", null, null, Clerk.UserId, default);
+
+        var result = await inventory.RecordAsync(product, warehouseId, MovementType.Sale, -5m, null, "V-1", null, null, Clerk.UserId, default);
+
+        Assert.Equal(-3m, Level(product.Id, warehouseId));
+        Assert.Equal(100m, result.UnitCost);
+        Assert.Equal(3m, Assert.Single(_store.Query<StockShortage>()).Quantity);
+    }
+
+    [Fact]
+    public async Task An_adjustment_moves_the_stock_and_keeps_its_document()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
+
+        var dto = await inventory.RegisterAdjustmentAsync(Clerk, new AdjustmentRequest3(AdjustmentCause.Damage, "roto", warehouseId,
+            [new AdjustmentLineInput3(product.Id, -3m)]));
+
+        Assert.Equal(7m, Level(product.Id, warehouseId));
+        Assert.Equal("Adjustment-1", dto.Number);
+        Assert.Equal(-3m, Assert.Single(dto.Lines).QuantityDelta);
+        Assert.Equal("Daño: roto", _store.Query<StockMovement>().Last().Reason);
+    }
+}
