@@ -17,7 +17,7 @@ namespace Lanverex.Application.Reporting.Business;
 public sealed partial class BusinessReportService
 {
     /// <summary>Libro del IVA de compras: lo que se pagó y el IVA soportado.</summary>
-    public async Task<ReportTable> PurchaseVatBookAsync(ReportDefinition def, Ctx c, CancellationToken ct)
+    private async Task<ReportTable> PurchaseVatBookAsync(ReportDefinition def, Ctx c, CancellationToken ct)
     {
         var purchases = await PurchasesAsync(c, ct, false);
         var returns = await ReturnsAsync(c, ct, false);
@@ -26,12 +26,12 @@ public sealed partial class BusinessReportService
         var sourceIds = returns
             .Where(r => r.PurchaseEntryId.HasValue)
             .Select(r => r.PurchaseEntryId!.Value).Distinct().ToList();
-        var sources = (await _store.ListAsync(_store.Query<PurchaseEntry>()
+        var sources = (await data.ListAsync(data.Query<PurchaseEntry>()
             .Where(p => sourceIds.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
         var purchaseIds = purchases.Select(p => p.Id).ToList();
         // ToDictionary throws on a second VAT voucher for the same purchase entry, so each
         // purchase must have at most one.
-        var vouchers = (await _store.ListAsync(_store.Query<WithholdingVoucher>()
+        var vouchers = (await data.ListAsync(data.Query<WithholdingVoucher>()
             .Where(v => v.Kind == WithholdingKind.Vat
                 && purchaseIds.Contains(v.PurchaseEntryId)), ct))
             .ToDictionary(v => v.PurchaseEntryId, v => v.Number);
@@ -114,7 +114,7 @@ public sealed partial class BusinessReportService
                 byRateTot, rows.Sum(r => r.withheld)), ""]);
         // The base total covers only the rate columns and excludes non-creditable amounts.
         t.Kpi("Base imponible", byRateTot.Values.Sum(x => x.b));
-        t.Kpi("Crédito fiscal (IVA)", byRateTot.Values.Sum(x => x.v), ExportColumnKind.Currency, "accent");
+        t.Kpi("Crédito fiscal (IVA)", byRateTot.Values.Sum(x => x.v), ExportColumnKind.Money, "accent");
         t.Kpi("Sin derecho a crédito", rows.Sum(r => r.nonCredit));
         t.Kpi("IVA retenido", rows.Sum(r => r.withheld));
         // Only purchases are counted here; returns are not.
