@@ -13,7 +13,7 @@ public sealed partial class CatalogService
     /// Revisa la planilla y te dice, fila por fila, qué va a pasar — sin guardar nada. Así antes de
     /// cargar miles de productos ya puedes ver los errores y corregirlos.
     /// </summary>
-    public async Task<(List<ImportPlan> Plan, List<ImportErrorDto> Errors)> PlanAsync(
+    private async Task<(List<ImportPlan> Plan, List<ImportErrorDto> Errors)> PlanAsync(
         Actor actor,
         IReadOnlyList<ProductSheetRow> rows,
         IReadOnlyList<StockColumn> warehouses,

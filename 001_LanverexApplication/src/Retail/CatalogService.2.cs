@@ -108,18 +108,18 @@ public sealed partial class CatalogService
         IFileVault files, ICustomerSpreadsheet customerSheet,
         ILabelScaleGateway scales, ITransactionRunner tx, SiteScope sites)
     {
-        dso = data;
-        dsp = uow;
-        dsq = audit;
-        dsr = clock;
-        dss = spreadsheet;
-        dst = inventory;
-        dsu = reference;
-        dsv = files;
-        dsw = customerSheet;
-        dsx = scales;
-        dsy = tx;
-        dsz = sites;
+        store = data;
+        unitOfWork = uow;
+        auditLog = audit;
+        this.clock = clock;
+        productSpreadsheet = spreadsheet;
+        this.inventory = inventory;
+        referenceData = reference;
+        fileVault = files;
+        customerSpreadsheet = customerSheet;
+        labelScales = scales;
+        transactions = tx;
+        siteScope = sites;
     }
 
     /// <summary>Impuestos por tipo, de mayor a menor porcentaje.</summary>

@@ -40,8 +40,8 @@ public sealed class InventoryVoucherService(
             // Without a warehouse in the request, the actor's default warehouse is used.
             var warehouseId = request.WarehouseId ?? await _inventory.DefaultWarehouseForAsync(actor, ct);
             await _sites.RequireWarehouseAsync(actor, warehouseId, ct);
-            var number = await _numbers.NextAsync(isIn ? SeriesKind.InventoryIn : SeriesKind.InventoryOut, ct);
-            var voucher = new InventoryVoucher(request.Direction, number, _clock.UtcNow, request.Concept, request.Notes, warehouseId, actor.UserId);
+            var number = await _numbers.NextAsync(isIn ? SeriesKind.StockIn : SeriesKind.StockOut, ct);
+            var voucher = new InventoryVoucher((Domain.Inventory.VoucherDirection)request.Direction, number, _clock.UtcNow, (Domain.Inventory.VoucherConcept)request.Concept, request.Notes, warehouseId, actor.UserId);
             var reason = $"{VoucherConcepts.Label(request.Concept)}{(string.IsNullOrWhiteSpace(request.Notes) ? "" : ": " + request.Notes.Trim())}";
             foreach (var line in request.Lines)
             {
@@ -54,7 +54,7 @@ public sealed class InventoryVoucherService(
                 // An "In" voucher records what the stock cost; an "Out" voucher passes none and takes the cost the movement reports.
                 var unitCost = isIn ? line.UnitCost ?? product.Cost : (decimal?)null;
                 var stock = await _inventory.RecordAsync(product, warehouseId, isIn ? MovementType.VoucherIn : MovementType.VoucherOut,
-                    isIn ? line.Quantity : -line.Quantity, unitCost, number, refId: voucher.Id, reason: reason, userId: actor.UserId, ct: ct,
+                    isIn ? line.Quantity : -line.Quantity, unitCost, number, documentId: voucher.Id, reason: reason, userId: actor.UserId, ct: ct,
                     new StockOptions(line.LotNumber, line.ExpiresOn, null, line.Serials, null, null, null, null, null));
                 // For Out lines the cost comes from the recorded movement, so the line and voucher
                 // totals use the cost the stock actually left at.
@@ -115,7 +115,7 @@ public sealed class InventoryVoucherService(
         var vouchers = await _data.ListAsync(q, ct);
         var lines = vouchers.SelectMany(v => v.Lines).ToList();
         // Grouping and sums run in memory over every voucher in the range, not in the store.
-        var byConcept = vouchers.GroupBy(v => v.Concept).Select(g => new VoucherConceptTotalDto(g.Key, g.Count(), g.SelectMany(v => v.Lines).Sum(l => l.Quantity), g.Sum(v => v.Total))).OrderByDescending(x => x.Total).ToList();
+        var byConcept = vouchers.GroupBy(v => v.Concept).Select(g => new VoucherConceptTotalDto((VoucherConcept)g.Key, g.Count(), g.SelectMany(v => v.Lines).Sum(l => l.Quantity), g.Sum(v => v.Total))).OrderByDescending(x => x.Total).ToList();
         // Code and name come from the first line of each product group, so if lines carry
         // differing snapshots, the first one wins.
         var byProduct = lines.GroupBy(l => l.ProductId).Select(g => new VoucherProductTotalDto(g.Key, g.First().ProductCode, g.First().ProductName, g.Sum(l => l.Quantity), g.Sum(l => l.Total))).OrderByDescending(x => x.Total).ToList();
@@ -125,7 +125,7 @@ public sealed class InventoryVoucherService(
     /// <summary>The number the next posted voucher will get (format preview).</summary>
     public async Task<NextNumberDto> PeekNumberAsync(VoucherDirection direction, CancellationToken ct = default)
     {
-        var kind = direction == VoucherDirection.In ? SeriesKind.InventoryIn : SeriesKind.InventoryOut;
+        var kind = direction == VoucherDirection.In ? SeriesKind.StockIn : SeriesKind.StockOut;
         var s = await _data.FirstOrDefaultAsync(_data.Query<DocumentSeries>().Where(x => (int)x.Kind == (int)kind), ct);
         // This only reads the series and reserves nothing, so a concurrent posting can take the
         // shown number first. Without a series row, the first number of the default format is

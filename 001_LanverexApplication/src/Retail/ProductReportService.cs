@@ -55,9 +55,9 @@ public sealed class ProductReportService(
             .Select((x, i) => new BestSellerRow(
                 i + 1, x.Line.ProductId, x.Line.Code, x.Line.Name,
                 Category(categories, x.Line.CategoryId),
-                Quantity: x.Quantity, Revenue: x.Revenue,
-                Share: total == 0 ? 0 : Math.Round(x.Revenue * 100 / total, 2),
-                Sales: x.Sales))];
+                Quantity: x.Quantity, Total: x.Revenue,
+                SharePercent: total == 0 ? 0 : Math.Round(x.Revenue * 100 / total, 2),
+                Documents: x.Sales))];
 
         return new BestSellersDto(from, to, ranking, total);
     }
@@ -238,8 +238,8 @@ public sealed class ProductReportService(
             }).OrderByDescending(r => r.Value)];
 
         return new InventoryRotationDto(days,
-            Value: Math.Round(stock.Where(s => products.ContainsKey(s.Key)).Sum(s => s.Value * products[s.Key].Cost), 2),
-            StaleValue: rows.Sum(r => r.Value), rows);
+            InventoryValue: Math.Round(stock.Where(s => products.ContainsKey(s.Key)).Sum(s => s.Value * products[s.Key].Cost), 2),
+            NoRotationValue: rows.Sum(r => r.Value), rows);
     }
 
     /// <summary>Liquors measured by volume (ml, cl, l, oz): what is left, in the unit and in
@@ -269,8 +269,8 @@ public sealed class ProductReportService(
 
         List<StockMovement> moves = await data.ListAsync(site.Of(data.Query<StockMovement>())
             .Where(m => ids.Contains(m.ProductId) && m.OccurredUtc >= start && m.OccurredUtc < end
-                        && (m.Type == MovementType.Sale || m.Type == MovementType.Waste
-                            || m.Type == MovementType.OpeningBalance)), ct);
+                        && (m.Type == MovementType.Sale || m.Type == MovementType.AdjustmentOut
+                            || m.Type == MovementType.Initial)), ct);
 
         List<LiquorRow> rows = [.. liquors.Select(p =>
         {
@@ -283,8 +283,8 @@ public sealed class ProductReportService(
 
             // Sale and waste quantities are summed and negated together; opening balances are
             // summed apart without a sign change.
-            decimal containers = -item.Where(m => m.Type != MovementType.OpeningBalance).Sum(m => m.Quantity);
-            decimal opening = item.Where(m => m.Type == MovementType.OpeningBalance).Sum(m => m.Quantity);
+            decimal containers = -item.Where(m => m.Type != MovementType.Initial).Sum(m => m.Quantity);
+            decimal opening = item.Where(m => m.Type == MovementType.Initial).Sum(m => m.Quantity);
 
             return new LiquorRow(p.Id, p.Code, p.Name, p.Unit, mlPerBottle,
                 remaining, mlPerBottle is { } f ? Math.Round(remaining / f, 2) : null,
