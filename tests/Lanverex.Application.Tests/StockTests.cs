@@ -44,13 +44,16 @@ public sealed class StockTests
     {
         var (product, warehouseId) = Stocked();
         var inventory = Inventory();
+        var buyer = Clerk with { Permissions = new HashSet<string> { "purchases.receive" } };
 
-        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
-        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 200m, "C-2", null, null, Clerk.UserId, default);
+        foreach (var cost in new[] { 100m, 200m })
+            await inventory.RegisterPurchaseAsync(buyer, new PurchaseRequest3(null, "DISTRIBUIDORA", null, null, null,
+                warehouseId, null, [new PurchaseLineInput3(product.Id, 10m, cost)]));
 
         Assert.Equal(20m, Level(product.Id, warehouseId));
         Assert.Equal(150m, product.Cost);
         Assert.Equal([10m, 20m], _store.Query<StockMovement>().Select(m => m.BalanceQuantity));
+        Assert.Equal(2000m, _store.Query<PurchaseEntry>().Last().Payable);
     }
 
     [Fact]

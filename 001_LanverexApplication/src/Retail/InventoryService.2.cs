@@ -57,7 +57,7 @@ public sealed partial class InventoryService
         {
             // The number is drawn inside the run, so the movements, account entries and advance
             // applications all carry it.
-            var number = await dxx.NextAsync(SeriesKind.Purchase, ct);
+            var number = await dxx.NextAsync(SeriesKind.PurchaseEntry, ct);
 
             // The whole purchase is composed BEFORE any composition is written: discounts are declared % or
             // amount (findings 06.001-06.006), charges split equally or proportionally.
@@ -122,7 +122,7 @@ public sealed partial class InventoryService
             {
                 dxu.Add(new SupplierAccountEntry(purchase.SupplierId!.Value, dxz.UtcNow,
                     SupplierEntryKind.Invoice, purchase.OnAccount, number, purchase.Id,
-                    purchase.InvoiceReference, purchase.DueOn, createdBy: actor.UserId));
+                    purchase.InvoiceReference, purchase.DueOn, actor.UserId));
             }
 
             // Finding 06.012: the purchase pays from what the supplier owes it. Inside the same transaction:
@@ -146,7 +146,7 @@ public sealed partial class InventoryService
             if (request.Lines.Any(l => l.Prices is { Count: > 0 }))
             {
                 dxy.Add(new AuditEntry(dxz.UtcNow, "inventory.adjusted", actor.UserId,
-                    Terminal: actor.Terminal, Detail: $"{number}: precios de venta actualizados desde la compra"));
+                    terminal: actor.Terminal ?? "", details: $"{number}: precios de venta actualizados desde la compra"));
             }
 
             // The entry is added before the withholding vouchers are synced, and everything is
@@ -228,11 +228,11 @@ public sealed partial class InventoryService
         {
             // Each application is built before its account entry, because that entry points at
             // application.Id.
-            var application = new AdvanceApplication(advance, now, applied, AdvanceUse.Purchase, purchase.Id, number,
+            var application = new AdvanceApplication(advance, now, applied, AdvanceUse.SupplierAccount, purchase.Id, number,
                 actor.UserId);
             dxu.Add(application);
-            dxu.Add(new SupplierAccountEntry(supplierId, now, SupplierEntryKind.Advance, applied, advance.Number,
-                application.Id, createdBy: actor.UserId));
+            dxu.Add(new SupplierAccountEntry(supplierId, now, SupplierEntryKind.Payment, applied, advance.Number,
+                application.Id, null, null, actor.UserId));
         }
     }
 
@@ -270,7 +270,7 @@ public sealed partial class InventoryService
     public async Task<string> PeekPurchaseNumberAsync(CancellationToken ct = default)
     {
         var series = await dxu.FirstOrDefaultAsync(dxu.Query<DocumentSeries>()
-            .Where(s => s.Kind == SeriesKind.Purchase), ct);
+            .Where(s => s.Kind == SeriesKind.PurchaseEntry), ct);
         // This only reads the series and reserves nothing. With no purchase series it returns an
         // empty string.
         return series is null ? "" : series.Format(series.NextNumber);
@@ -306,7 +306,7 @@ public sealed partial class InventoryService
         }
 
         var list = await dxu.ListAsync(entries.OrderByDescending(p => p.OccurredUtc)
-            .Take(DocumentPeriod.Take(take)), ct);
+            .Take(DocumentPeriod.Take(take, 300)), ct);
         // The list carries who entered each purchase and which invoices were annulled since (card REQ-M-014,
         // §04 audit; findings 03.009/03.010) — whole lookups, never one per entry.
         var users = await UserNamesAsync(ct);
@@ -315,7 +315,7 @@ public sealed partial class InventoryService
         // a total return.
         var annulled = new HashSet<Guid>(await dxu.ListAsync(
             dxu.Query<PurchaseReturn>()
-                .Where(r => r.Kind == PurchaseReturnKind.Total && r.PurchaseEntryId != null
+                .Where(r => r.Kind == PurchaseReturnKind.Annulment && r.PurchaseEntryId != null
                     && ids.Contains(r.PurchaseEntryId!.Value))
                 .Select(r => r.PurchaseEntryId!.Value), ct));
         var warehouses = await WarehouseNamesAsync(ct);
@@ -329,7 +329,7 @@ public sealed partial class InventoryService
     {
         // The annulled purchases answer nowhere in this finder.
         var annulled = dxu.Query<PurchaseReturn>()
-            .Where(r => r.Kind == PurchaseReturnKind.Total && r.PurchaseEntryId != null)
+            .Where(r => r.Kind == PurchaseReturnKind.Annulment && r.PurchaseEntryId != null)
             .Select(r => r.PurchaseEntryId!.Value);
         var site = await dyb.ForAsync(actor, ct);
         // Annulled purchases are left out through a subquery in the same database query.

@@ -3,6 +3,7 @@ using Lanverex.Contracts;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Retail;
 
@@ -40,7 +41,7 @@ public sealed partial class InventoryService
         entry.SetControlNumber(request.ControlNumber);
         // A POS ticket always treats VAT as cost.
         var includeVat = request.VatAsCost || request.PosTicket;
-        var taxRates = (await data.ListAsync(data.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Rate);
+        var taxRates = (await data.ListAsync(data.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Percent);
         var products = new List<Product>();
         foreach (var l in request.Lines)
         {
@@ -52,35 +53,32 @@ public sealed partial class InventoryService
             products.Select(p => p.Id).ToList(),
             request.Lines.Select(p => p.PresentationId).ToList(),
             ct);
-        // products[i] matches request.Lines[i] because products were loaded in line order. The tax
-        // base here is quantity times unit cost, before discounts.
-        var lineTaxes = request.Lines.Select((l, i) => tax.Liability(l.Taxes, l.TaxIds, [l.VatOptionId, .. l.Taxes.Select(t => t.VatOptionId)], taxRates, products[i].Code, l.Quantity * l.UnitCost).Rate).ToList();
+        // products[i] matches request.Lines[i] because products were loaded in line order. A line
+        // without its own VAT rate takes its product's.
+        var lineTaxes = request.Lines.Select((l, i) => l.TaxPercent ?? taxRates.GetValueOrDefault(products[i].TaxRateId)).ToList();
         // Zero-amount charges are dropped silently. Negative ones fail the check below.
         var charges = (request.Charges ?? []).Where(c => c.Amount != 0).ToList();
         if (charges.Any(c => string.IsNullOrWhiteSpace(c.Description) || c.Amount <= 0)) throw new AppException(AppErrorKind.Validation, "purchase.charge", "Cada recargo necesita una descripción y un valor positivo.");
         var concepts = new List<RetentionConcept>();
         foreach (var rid in (request.RetentionIds ?? []).Distinct())
             concepts.Add(await data.FirstOrDefaultAsync(data.Query<RetentionConcept>().Where(r => r.Id == rid), ct) ?? throw AppException.NotFound("retention.not_found", "La retención no existe."));
-        if (concepts.FirstOrDefault(static c => !c.Active) is { } inactive) throw new AppException(AppErrorKind.Validation, "retention.inactive", $"La retención {inactive.Name} está inactiva.");
+        if (concepts.FirstOrDefault(static c => !c.IsActive) is { } inactive) throw new AppException(AppErrorKind.Validation, "retention.inactive", $"La retención {inactive.Name} está inactiva.");
         var businessTown = (await settings.BusinessAsync(ct)).TownCode;
-        // A same-town retention needs a purchase order whose town equals the business town.
-        // Without an order, it is always rejected.
-        if (concepts.FirstOrDefault(c => c.Residency == RetentionResidency.SameTown && (order is null || order.TownCode != businessTown)) is { } wrongTown)
+        // A retention tied to a town applies only where the business is that town.
+        if (concepts.FirstOrDefault(c => c.TownCode is not null && c.TownCode != businessTown) is { } wrongTown)
             throw new AppException(AppErrorKind.Validation, "retention.town", $"{wrongTown.Name} solo se practica cuando el proveedor y el negocio son del mismo municipio de esa retención.");
         if (request.TotalDiscount < 0) throw new AppException(AppErrorKind.Validation, "purchase.discount", "El descuento no puede ser negativo.");
-        // Manual retentions with no amount and a blank name are ignored, not rejected.
-        var manuals = (request.ManualRetentions ?? []).Where(m => m.Amount > 0 || !string.IsNullOrWhiteSpace(m.Name)).ToList();
-        if (manuals.Any(m => string.IsNullOrWhiteSpace(m.Name) || m.Pct is < 0 or > 100 || m.Amount <= 0)) throw new AppException(AppErrorKind.Validation, "purchase.retention", "Revise las retenciones: nombre, tarifa entre 0 y 100 y base positiva.");
+        // Manual retentions with no rate and a blank name are ignored, not rejected.
+        var manuals = (request.ManualRetentions ?? []).Where(m => m.RatePercent > 0 || !string.IsNullOrWhiteSpace(m.Name)).ToList();
+        if (manuals.Any(m => string.IsNullOrWhiteSpace(m.Name) || m.RatePercent is < 0 or > 100 || m.Base <= 0)) throw new AppException(AppErrorKind.Validation, "purchase.retention", "Revise las retenciones: nombre, tarifa entre 0 y 100 y base positiva.");
         for (var i = 0; i < request.Lines.Count; i++) ValidateAdditionalTaxes(request.Lines[i], products[i]);
-        var math = request.Lines.Select((l, i) => new PurchaseMathLine(l.Quantity, l.UnitCost, l.DiscountPercent, [], lineTaxes[i], l.VatIncluded, l.LiquorTax, l.WaterTax, l.UltraProcessedTaxPercent)).ToList();
-        var dtos = charges.Select(c => new PurchaseMathCharge(c.Amount, c.TaxPercent, c.VatIncluded, c.LiquorTax)).ToList();
-        var preview = PurchaseMath.Compute(math, request.TotalDiscount, dtos, null, includeVat, request.CostsIncludeVat);
-        var manualBases = manuals.Select(m => m.Amount).ToList();
-        // Catalog retentions go first with a base of 0, then manual ones with their own amount as
+        var math = request.Lines.Select((l, i) => new PurchaseMathLine(l.Quantity, l.UnitCost, l.DiscountPercent, lineTaxes[i], l.LiquorTaxPerUnit, l.SugaryDrinkTaxPerUnit, l.UltraProcessedTaxPercent)).ToList();
+        var dtos = charges.Select(c => new PurchaseMathCharge(c.Amount, c.TaxPercent, c.AddToCost)).ToList();
+        // Catalog retentions go first with their minimum base, then manual ones with their own
         // base. The result arrays are read back in this order below, so both lists must keep it.
         var totals = PurchaseMath.Compute(math, request.TotalDiscount, dtos,
-            concepts.Select(c => new PurchaseMathRetention(c.Pct, 0, c.RetentionVatRate))
-                .Concat(manuals.Select((m, i) => new PurchaseMathRetention(m.Pct ?? 0, manualBases[i], m.RetentionVatRate))).ToList(),
+            concepts.Select(c => new PurchaseMathRetention((RetentionType)c.Kind, c.RatePercent, c.MinBase))
+                .Concat(manuals.Select(m => new PurchaseMathRetention(m.Kind, m.RatePercent, 0m, m.Base))).ToList(),
             includeVat, request.CostsIncludeVat);
         // Lot, expiry or serial data requires the catalog.manage permission.
         if (request.Lines.Any(l => l.ExpiresOn.HasValue || l.Serials is { Count: > 0 } || l.LotNumber != null)) actor.Require("catalog.manage");
@@ -103,15 +101,18 @@ public sealed partial class InventoryService
         // Retention numbers are given before the filter, so a dropped retention leaves a gap in
         // the sequence.
         entry.SetTotals(totals.LineDiscounts + totals.TotalDiscount, totals.Charges, totals.Tax,
-            charges.Select(static (c, i) => new PurchaseCharge(i + 1, c.Description, c.Amount, c.TaxPercent, c.VatIncluded, c.LiquorTax))
+            charges.Select(static c => new PurchaseCharge(c.Description, c.Amount, c.TaxPercent,
+                    Math.Round(c.Amount * c.TaxPercent / 100m, 2, MidpointRounding.AwayFromZero), c.AddToCost))
                .ToList(),
-            concepts.Select((c, i) => new PurchaseRetention(i + 1, c.Pct, totals.AppliedLiabilityBases[i], c.RetentionVatRate, normalizedRetentionBasis: totals.RetentionBasisBases[i]))
-               .Concat(manuals.Select((m, i) => new PurchaseRetention(concepts.Count + i + 1, m.Pct ?? 0, manualBases[i], m.RetentionVatRate, normalizedRetentionBasis: totals.RetentionBasisBases[concepts.Count + i])))
-               .Where(r => r.Pct > 0 || r.VatInProductPct > 0).ToList(), includeVat, request.InvoiceDate);
+            concepts.Select((c, i) => new PurchaseRetention(c.Id, c.Name, (int)c.Kind, c.RatePercent,
+                    c.Kind == RetentionKind.Vat ? totals.Tax : totals.RetentionBase, totals.Retentions[i]))
+               .Concat(manuals.Select((m, i) => new PurchaseRetention(Guid.Empty, m.Name.Trim(), (int)m.Kind, m.RatePercent,
+                    m.Base ?? (m.Kind == RetentionType.Vat ? totals.Tax : totals.RetentionBase), totals.Retentions[concepts.Count + i])))
+               .Where(r => r.Amount > 0).ToList(), includeVat, request.InvoiceDate);
         // Sin pagos detallados, una compra de contado se salda completa con el medio indicado.
         var payments = request.Payments is { Count: > 0 }
-            ? request.Payments.Select(static p => new PurchasePayment(p.Method, p.Amount, p.Tendered, p.Reference)).ToList()
-            : !request.OnCredit ? [new PurchasePayment(request.PaidWith ?? PayMethod.Cash, entry.Payable)] : [];
+            ? request.Payments.Select(static p => new PurchasePayment((PaymentMethod)p.Method, p.Amount)).ToList()
+            : !request.OnCredit ? [new PurchasePayment((PaymentMethod)(request.PaidWith ?? PayMethod.Cash), entry.Payable)] : [];
         // With no due date, the term is today (UTC) plus the supplier's credit days, or 30 days
         // when those are zero or unset.
         var due = request.DueOn ?? DateOnly.FromDateTime(clock.UtcNow).AddDays(supplier?.CreditDays > 0 ? supplier.CreditDays : 30);

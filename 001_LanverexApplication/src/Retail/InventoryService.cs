@@ -20,6 +20,7 @@ public sealed partial class InventoryService(
     private IDataStore _data => data; private IDataStore dbContext => data; private IDataStore _userDirectory => data;
     private IUnitOfWork unitOfWork => uow; private IUnitOfWork _unitOfWork => uow;
     private ITransactionRunner dxw => tx; private INumberAllocator _series => numbers; private IAuditLog _audit => audit;
+    private INumberAllocator dxx => numbers; private IAuditLog dxy => audit; private IUnitOfWork dxv => uow;
     private IClock dxz => clock; private IClock _clock => clock;
     private ReferenceData dya => reference; private ReferenceData profiles => reference;
     private ReferenceData settings => reference; private ReferenceData _business => reference;

@@ -50,12 +50,12 @@ public sealed class PayablesService
     /// </summary>
     public async Task<IReadOnlyList<PayableRowDto>> GetPayablesAsync(CancellationToken ct = default)
     {
-        // This is only a filter, built as a query so it can run in the database. Purchases and
-        // opening balances add to the balance and every other kind subtracts. Only suppliers who
+        // This is only a filter, built as a query so it can run in the database. Invoices and
+        // payment reversals add to the balance and every other kind subtracts. Only suppliers who
         // owe have their ledgers loaded on the next line.
         var owing = _data.Query<SupplierAccountEntry>()
             .GroupBy(e => e.SupplierId)
-            .Where(g => g.Sum(e => e.Kind == SupplierEntryKind.Purchase || e.Kind == SupplierEntryKind.OpeningBalance
+            .Where(g => g.Sum(e => e.Kind == SupplierEntryKind.Invoice || e.Kind == SupplierEntryKind.PaymentReversal
                                        ? e.Amount : -e.Amount) > decimal.Zero)
             .Select(g => g.Key);
 
@@ -107,15 +107,14 @@ public sealed class PayablesService
             running += e.Signed;
             var source = e.Kind switch
             {
-                SupplierEntryKind.OpeningBalance => EntrySource.Opening,
-                SupplierEntryKind.DebtNote       => e.DocumentId is { } n && manual.Contains(n) ? EntrySource.Opening : EntrySource.DebitNote,
-                SupplierEntryKind.Payment        => EntrySource.Payment,
-                SupplierEntryKind.Adjustment     => EntrySource.Adjustment,
-                _                                => e.DocumentId is { } d && manual.Contains(d) ? EntrySource.ManualDebt : EntrySource.Purchase,
+                SupplierEntryKind.Payment or SupplierEntryKind.PaymentReversal => EntrySource.Payment,
+                SupplierEntryKind.Return         => EntrySource.Return,
+                SupplierEntryKind.Correction     => EntrySource.Correction,
+                _                                => e.DocumentId is { } m && manual.Contains(m) ? EntrySource.ManualDebt : EntrySource.Purchase,
             };
-            return new SupplierEntryDto(e.OccurredUtc, e.Kind, e.Document, e.InvoiceReference, e.Amount,
+            return new SupplierEntryDto(e.OccurredUtc, (SupplierEntryType)e.Kind, e.Document, e.InvoiceReference, e.Amount,
                 running, e.DueOn, source, e.DocumentId,
-                Voided: source != EntrySource.Opening && e.DocumentId is { } d && voided.Contains(d));
+                Voided: e.DocumentId is { } d && voided.Contains(d));
         }).Reverse().ToList();
 
         var debt = running;
@@ -184,11 +183,11 @@ public sealed class PayablesService
             }
 
             // The number is allocated inside the transaction, next to the rows that use it.
-            var number = await _numbers.NextAsync(SeriesKind.PaymentOut, ct);
+            var number = await _numbers.NextAsync(SeriesKind.SupplierPayment, ct);
 
             // A method name given by the caller takes the place of the default label.
             var label = string.IsNullOrWhiteSpace(r.MethodName) ? MethodLabel(r.Method) : r.MethodName.Trim();
-            var payment = new SupplierPayment(number, _clock.UtcNow, supplier.Id, r.Amount, r.Method, label,
+            var payment = new SupplierPayment(number, _clock.UtcNow, supplier.Id, r.Amount, (PaymentMethod)r.Method, label,
                                               r.Reference, r.Notes, register, actor.UserId);
             _data.Add(payment);
 
@@ -197,7 +196,7 @@ public sealed class PayablesService
 
             // Cash reconciliation after payables and petty cash.
             if (register is { } registerId2)
-                _data.Add(new CashMovement(registerId2, CashMovementType.PaidOut, r.Amount,
+                _data.Add(new CashMovement(registerId2, CashMovementType.Out, r.Amount,
                                          $"Pago a proveedor {supplier.Name} ({number})", actor.UserId, actor.DisplayName, _clock.UtcNow, true));
 
             _audit.Add(new AuditEntry(_clock.UtcNow, "purchases.payment", actor.UserId, null, actor.Terminal,
@@ -246,7 +245,7 @@ public sealed class PayablesService
 
         return payments.Select(p => new SupplierPaymentDto(
             p.Id, p.Number, p.OccurredUtc, p.SupplierId,
-            suppliers.GetValueOrDefault(p.SupplierId, ""), p.Amount, p.Method, p.MethodName, p.Reference, p.Notes,
+            suppliers.GetValueOrDefault(p.SupplierId, ""), p.Amount, (PayMethod)p.Method, p.MethodName, p.Reference, p.Notes,
             users.GetValueOrDefault(p.UserId, ""))).ToList();
     }
 
@@ -282,7 +281,7 @@ public sealed class PayablesService
 
         var overpayment = balance;
         foreach (var charge in entries
-                     .Where(e => e.Kind == SupplierEntryKind.Purchase)
+                     .Where(e => e.Kind == SupplierEntryKind.Invoice)
                      .OrderByDescending(e => e.OccurredUtc))
         {
             // Once the balance is used up, every older purchase counts as fully paid.
