@@ -14,7 +14,7 @@ public sealed partial class MasterDeletionService
     /// Planifica el borrado de un empleado: reúne lo que lo impide y decide si se conserva
     /// porque tiene historia (nómina, pagos, documentos electrónicos o anticipos).
     /// </summary>
-    public async Task<Plan> PlanEmployeeAsync(Guid id, Actor actor, CancellationToken ct = default)
+    private async Task<Plan> PlanEmployeeAsync(Guid id, Actor actor, CancellationToken ct = default)
     {
         // Soft-deleted employees are treated as not found.
         var employee = await _db.FirstOrDefaultAsync(_db.Query<Employee>()

@@ -11,12 +11,9 @@ namespace Lanverex.Application.Retail;
 /// Prepara el borrado de un producto junto con su variedad: reúne los pendientes que lo bloquean y
 /// entrega al usuario el plan para que decida. Solo al confirmar, se ejecuta.
 /// </summary>
-public sealed partial class MasterDeletionService(IDataStore store, RetailFormService forms)
+public sealed partial class MasterDeletionService
 {
-    public sealed record Plan(string Summary, IReadOnlyList<string> Blockers,
-        bool Keeps, Func<Task> Commit, int Status = 0, Action? OnLifeboat = null);
-
-    public async Task<Plan> PrepareAsync(Guid id, Actor actor, CancellationToken ct)
+    private async Task<Plan> PrepareAsync(Guid id, Actor actor, CancellationToken ct)
     {
         var product = await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Id == id && p.DeletedUtc == null), ct)
             ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
@@ -103,9 +100,13 @@ public sealed partial class MasterDeletionService(IDataStore store, RetailFormSe
         // The offline-sale check runs only when no history is found, because || short-circuits.
         var keeps = await ProductHasHistoryAsync(ids, ct) || await MaybeInOfflineSaleAsync(family, ct);
 
-        // Blockers are returned, not enforced here. Commit only drafts a "delete" form for the
-        // same id, and it reuses the cancellation token from this call.
-        return new Plan(product.Code + " " + product.Name, blockers, keeps,
-            () => forms.DraftAsync(RetailEntityType.Product, id, "delete", actor, null, ct));
+        // Blockers are returned, not enforced here. Apply hides a product that figures in
+        // documents and removes one that never did, with the rest of its family.
+        return new Plan(product.Code + " " + product.Name, blockers, keeps, () =>
+        {
+            foreach (var p in family)
+                if (keeps) p.MarkDeleted(actor.UserId, _clock.UtcNow); else store.Remove(p);
+            return Task.CompletedTask;
+        }, family.Count);
     }
 }

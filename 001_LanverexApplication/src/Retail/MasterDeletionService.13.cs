@@ -15,7 +15,7 @@ public sealed partial class MasterDeletionService
     /// What deleting a bodega would cost — its blockers (open business it would orphan), whether its
     /// history keeps it, and a delete delegate that re-runs the same checks.
     /// </summary>
-    public async Task<Plan> Preview(Guid id, Actor actor, CancellationToken ct)
+    private async Task<Plan> Preview(Guid id, Actor actor, CancellationToken ct)
     {
         // An already retired warehouse counts as not found, so deleting it a second time fails
         // here.

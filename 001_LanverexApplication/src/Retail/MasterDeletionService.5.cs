@@ -28,8 +28,6 @@ namespace Lanverex.Application.Retail;
 /// </summary>
 public sealed partial class MasterDeletionService
 {
-    /// <summary>El diagnóstico de borrar y la acción sobre el almacén.</summary>
-    private sealed record Plan(string Name, List<string> Blockers, bool Soft, Func<Task> Do, int AlsoRemoved = 0, Action? AfterCommit = null);
 
     private async Task<Plan> RetentionPlanAsync(Guid id, CancellationToken ct)
     {

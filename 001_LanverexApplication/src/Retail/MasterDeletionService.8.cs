@@ -7,7 +7,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class MasterDeletionService
 {
-    public async Task<Plan> PlanCustomerAsync(Guid id, Actor actor, CancellationToken ct)
+    private async Task<Plan> PlanCustomerAsync(Guid id, Actor actor, CancellationToken ct)
     {
         // A customer already soft-deleted counts as not found.
         var customer = await dataStore.FirstOrDefaultAsync(

@@ -26,6 +26,13 @@ public sealed partial class MasterDeletionService
     private readonly ILabelScaleGateway _scaleGateway;
     private readonly ReferenceData _reference;
 
+    // The fragments of this class name the services above each their own way: one field each.
+    private IDataStore eal => _data; private IDataStore data => _data; private IDataStore store => _data;
+    private IDataStore _db => _data; private IDataStore dataStore => _data; private IDataStore _store => _data;
+    private IClock eap => _clock; private IClock clock => _clock; private IRoleRepository roles => _roles;
+    private IModuleGate modules => _modules; private ILabelScaleGateway labelScales => _scaleGateway;
+    private ReferenceData reference => _reference; private ReferenceData business => _reference; private ReferenceData eau => _reference;
+
     public MasterDeletionService(IDataStore data, IUnitOfWork uow, ITransactionRunner tx,
         IAuditLog audit, IClock clock, IRoleRepository roles, IModuleGate modules,
         IFileVault files, ILabelScaleGateway scaleGateway, ReferenceData reference)
@@ -337,7 +344,7 @@ public sealed partial class MasterDeletionService
     private Task<Plan> PlanAsync(Actor actor, MasterKind kind, Guid id, CancellationToken ct, Guid? moveTo = null)
         => kind switch
         {
-            MasterKind.Product => ProductPlanAsync(actor, id, ct),
+            MasterKind.Product => PrepareAsync(id, actor, ct),
             MasterKind.Category => CategoryPlanAsync(actor, id, moveTo, ct),
             MasterKind.Brand => BrandPlanAsync(id, moveTo, ct),
             MasterKind.Unit => UnitPlanAsync(id, ct),
@@ -352,7 +359,7 @@ public sealed partial class MasterDeletionService
             MasterKind.PriceRule => PriceRulePlanAsync(id, ct),
             MasterKind.Coupon => CouponPlanAsync(actor, id, ct),
             MasterKind.Branch => BranchPlanAsync(actor, id, ct),
-            MasterKind.Warehouse => WarehousePlanAsync(actor, id, ct),
+            MasterKind.Warehouse => Preview(id, actor, ct),
             MasterKind.Register => RegisterPlanAsync(actor, id, ct),
             MasterKind.PriceList => PriceListPlanAsync(id, ct),
             MasterKind.TaxRate => TaxRatePlanAsync(id, ct),
@@ -361,7 +368,7 @@ public sealed partial class MasterDeletionService
             MasterKind.DocumentSeries => RangePlanAsync(actor, id, ct),
             MasterKind.LedgerAccount => LedgerAccountPlanAsync(id, ct),
             MasterKind.SocialEntity => SocialEntityPlanAsync(id, ct),
-            MasterKind.Employee => EmployeePlanAsync(actor, id, ct),
+            MasterKind.Employee => PlanEmployeeAsync(id, actor, ct),
             MasterKind.RecurringItem => RecurringItemPlanAsync(id, ct),
             MasterKind.Integration => IntegrationPlanAsync(id, ct),
             MasterKind.Terminal => TerminalPlanAsync(actor, id, ct),
