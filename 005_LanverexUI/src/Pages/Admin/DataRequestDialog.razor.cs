@@ -5,7 +5,7 @@ using Lanverex.Contracts;
 namespace Lanverex.UI.Pages.Admin;
 public partial class DataRequestDialog
 {
-    private DataRequestType _kind = DataRequestType.Access;
+    private DataRequestType _kind = DataRequestType.Query;
     private DateTime? _received = DateTime.Today;
     private string? _holder, _document, _contact, _details, _answer;
     private DateTime? _answeredOn = DateTime.Today;

@@ -38,7 +38,7 @@ public class FingerEnrollDialog : ComponentBase, IAsyncDisposable
     /// through to the placement text.
     /// </summary>
     private string Instruction => _samples.Count == Total ? "Listo"
-        : _step == FingerCaptureStep.WaitingDevice ? "Conecte el huellero"
+        : _step == FingerCaptureStep.WaitingReader ? "Conecte el huellero"
         : _step == FingerCaptureStep.LiftFinger ? "Retire el dedo"
         : _samples.Count == 0 ? $"Ponga el {Finger} en el lector"
         : $"Ponga otra vez el {Finger}";

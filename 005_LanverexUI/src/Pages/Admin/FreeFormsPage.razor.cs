@@ -71,7 +71,7 @@ public partial class FreeFormsPage
 
     private async Task ShowDeletedAsync()
     {
-        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.FreeFormControlRange, "Lotes eliminados"))
+        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.ControlNumberRange, "Lotes eliminados"))
         {
             await LoadAsync();
         }

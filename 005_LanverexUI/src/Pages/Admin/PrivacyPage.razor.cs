@@ -15,9 +15,9 @@ public partial class PrivacyPage
 
     public static string Kind(DataRequestType kind) => kind switch
     {
-        DataRequestType.Inquiry => "Consulta",
+        DataRequestType.Query => "Consulta",
         DataRequestType.Complaint => "Reclamo",
-        DataRequestType.Correction => "Corrección",
+        DataRequestType.Update => "Corrección",
         DataRequestType.Deletion => "Supresión",
         DataRequestType.Revocation => "Revocar autorización",
         _ => "Solicitud"

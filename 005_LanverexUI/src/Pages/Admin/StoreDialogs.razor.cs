@@ -66,7 +66,7 @@ public class StoreDialogs : ComponentBase
     {
         StoreKind.Branch when Branch is not null => (MasterKind.Branch, Branch.Id, "la sucursal " + Branch.Name),
         StoreKind.Warehouse when Warehouse is not null => (MasterKind.Warehouse, Warehouse.Id, "la bodega " + Warehouse.Name),
-        StoreKind.Register when Register is not null => (MasterKind.Register, Register.Id, "la caja " + Register.Name),
+        StoreKind.Register when Register is not null => (MasterKind.CashRegister, Register.Id, "la caja " + Register.Name),
         _ => null,
     };
 

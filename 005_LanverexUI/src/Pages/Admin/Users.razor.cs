@@ -55,6 +55,6 @@ public partial class Users
     private async Task ShowDeletedAsync()
     {
         // Reloads only when this returns true.
-        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.Users, "Usuarios eliminados")) await LoadAsync();
+        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.User, "Usuarios eliminados")) await LoadAsync();
     }
 }

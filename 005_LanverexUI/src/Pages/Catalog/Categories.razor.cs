@@ -71,6 +71,6 @@ public partial class Categories
 
     private async Task ShowDeletedAsync()
     {
-        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.Categories, "Categorías eliminadas")) await LoadAsync();
+        if (await MasterDeletion.ShowDeletedAsync(Dialogs, MasterKind.Category, "Categorías eliminadas")) await LoadAsync();
     }
 }

@@ -149,7 +149,7 @@ public class TaxDialog : ComponentBase
             if (Tax is not null)
             {
                 actions.OpenComponent<DeleteDialogButton>(53);
-                actions.AddComponentParameter(54, "Kind", MasterKind.Tax);
+                actions.AddComponentParameter(54, "Kind", MasterKind.TaxRate);
                 actions.AddComponentParameter(55, "Id", Tax.Id);
                 actions.AddComponentParameter(56, "Name", "el impuesto " + Tax.Name);
                 actions.AddComponentParameter(57, "OnDeleted",

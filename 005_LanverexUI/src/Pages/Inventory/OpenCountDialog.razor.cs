@@ -65,7 +65,7 @@ public class OpenCountDialog : ComponentBase
             title.AddComponentParameter(6, "ChildContent", (RenderFragment)(text => text.AddContent(7, MudDialog.Title)));
             title.CloseComponent();
             title.OpenComponent<DocNumber>(8);
-            title.AddComponentParameter(9, "Kind", (NumberedDocument?)NumberedDocument.InventoryCount);
+            title.AddComponentParameter(9, "Kind", (NumberedDocument?)NumberedDocument.PhysicalCount);
             title.CloseComponent();
             title.CloseElement();
         }));

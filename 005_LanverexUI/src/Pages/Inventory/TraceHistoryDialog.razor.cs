@@ -60,7 +60,7 @@ public class TraceHistoryDialog : ComponentBase
         SerialState.InStock    => $"En {s.Warehouse}",
         SerialState.Sold       => $"Vendida{(s.SaleNumber is null ? "" : $" ({s.SaleNumber})")}",
         SerialState.Returned   => $"Devuelta ({s.Warehouse})",
-        SerialState.InTransfer => "En traslado",
+        SerialState.InTransit => "En traslado",
         _                      => "Dada de baja",
     };
 

@@ -200,7 +200,7 @@ public class CouponDialog : ComponentBase
             f.AddAttribute(6, "ChildContent", (RenderFragment)(o =>
             {
                 SelectItem(o, 0, CouponType.Percent, "Porcentaje");
-                SelectItem(o, 10, CouponType.Fixed, "Valor fijo");
+                SelectItem(o, 10, CouponType.Amount, "Valor fijo");
             }));
             f.CloseComponent();
         });

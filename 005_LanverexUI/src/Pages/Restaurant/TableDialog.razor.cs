@@ -308,7 +308,7 @@ public class TableDialog : ComponentBase
         if (Table is not null)
         {
             b.OpenComponent<DeleteDialogButton>(0);
-            b.AddComponentParameter(1, "Kind", MasterKind.Table);
+            b.AddComponentParameter(1, "Kind", MasterKind.DiningTable);
             b.AddComponentParameter(2, "Id", Table.Id);
             b.AddComponentParameter(3, "Name", "la mesa " + Table.Name);
             // Deleting closes with Ok(true), while saving closes with the saved table and bulk
