@@ -22,7 +22,7 @@ public sealed partial class MasterDeletionService
         var family = new List<Product> { product };
         // Only a template pulls in its children. A variant passed alone is checked by itself,
         // without its siblings or its parent.
-        if (product.Kind == ProductKind.Template)
+        if (product.Kind == ProductKind.VariantTemplate)
         {
             family.AddRange(await store.ListAsync(store.Query<Product>().Where(v => v.ParentId == product.Id && v.DeletedUtc == null), ct));
         }
@@ -59,13 +59,13 @@ public sealed partial class MasterDeletionService
             blockers.Add("está en una venta en curso o en espera");
         }
 
-        var openOrders = store.Query<DiningOrder>().Where(o => o.Status == OrderStatus.Open || o.Status == OrderStatus.Requested).Select(o => o.Id);
+        var openOrders = store.Query<DiningOrder>().Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested).Select(o => o.Id);
         if (await store.AnyAsync(store.Query<DiningOrderItem>().Where(i => ids.Contains(i.ProductId) && openOrders.Contains(i.OrderId)), ct))
         {
             blockers.Add("está en una cuenta de mesa abierta");
         }
 
-        var openPurchaseOrders = store.Query<PurchaseOrder>().Where(o => o.Status == PoStatus.Open || o.Status == PoStatus.PartiallyReceived || o.Status == PoStatus.Approved).Select(o => o.Id);
+        var openPurchaseOrders = store.Query<PurchaseOrder>().Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.PartiallyReceived).Select(o => o.Id);
         // Only lines still owed units block. A line with 10 ordered and 10 received does not.
         if (await store.AnyAsync(store.Query<PurchaseOrderLine>().Where(l => ids.Contains(l.ProductId) && openPurchaseOrders.Contains(l.PurchaseOrderId) && l.Quantity > l.Received), ct))
         {

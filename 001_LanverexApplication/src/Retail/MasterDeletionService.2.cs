@@ -278,9 +278,8 @@ public sealed partial class MasterDeletionService
         var hasOpenOrders = await eal.AnyAsync(
             eal.Query<PurchaseOrder>().Where(
                 o => o.SupplierId == id &&
-                     (o.Status == PurchaseOrderStatus.Open ||
-                      o.Status == PurchaseOrderStatus.PartiallyReceived ||
-                      o.Status == PurchaseOrderStatus.HistoricalPartiallyReceived)), ct);
+                     (o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent ||
+                      o.Status == PurchaseOrderStatus.PartiallyReceived)), ct);
         if (hasOpenOrders)
             blockers.Add("tiene una orden de compra abierta");
         // Any account entry forces a tombstone, even when the entries sum to zero. The checks

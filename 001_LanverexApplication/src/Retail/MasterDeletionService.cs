@@ -150,7 +150,7 @@ public sealed partial class MasterDeletionService
                         $"El código {product.Code} ya lo usa otro producto. Cámbiele el código a ese producto antes de restaurar.");
                 }
                 product.Restore();
-                if (product.Kind == Domain.Catalog.ProductKind.Parent)
+                if (product.Kind == Domain.Catalog.ProductKind.VariantTemplate)
                 {
                     // Its variants come back with it, except where the code was retaken.
                     var variants = await _data.ListAsync(_data.Query<Domain.Catalog.Product>()
@@ -281,7 +281,7 @@ public sealed partial class MasterDeletionService
                 break;
             }
 
-            case MasterKind.RateType:
+            case MasterKind.ExchangeRateType:
             {
                 var rateType = await DeletedAsync(_data.Query<Domain.Currencies.ExchangeRateType>().Where(t => t.Id == id), ct);
                 if (await _data.AnyAsync(_data.Query<Domain.Currencies.ExchangeRateType>()
@@ -306,7 +306,7 @@ public sealed partial class MasterDeletionService
                 break;
             }
 
-            case MasterKind.Template:
+            case MasterKind.ReportTemplate:
             {
                 var template = await DeletedAsync(_data.Query<Domain.Common.ReportTemplate>().Where(t => t.Id == id), ct);
                 template.Restore();
@@ -352,24 +352,24 @@ public sealed partial class MasterDeletionService
             MasterKind.Supplier => SupplierPlanAsync(actor, id, ct),
             MasterKind.User => UserPlanAsync(actor, id, ct),
             MasterKind.ModifierGroup => ModifierGroupPlanAsync(id, ct),
-            MasterKind.Zone => ZonePlanAsync(actor, id, ct),
-            MasterKind.Table => TablePlanAsync(actor, id, ct),
-            MasterKind.Station => StationPlanAsync(actor, id, ct),
+            MasterKind.DiningZone => ZonePlanAsync(actor, id, ct),
+            MasterKind.DiningTable => TablePlanAsync(actor, id, ct),
+            MasterKind.KitchenStation => StationPlanAsync(actor, id, ct),
             MasterKind.Reservation => ReservationPlanAsync(id, ct),
             MasterKind.PriceRule => PriceRulePlanAsync(id, ct),
             MasterKind.Coupon => CouponPlanAsync(actor, id, ct),
             MasterKind.Branch => BranchPlanAsync(actor, id, ct),
             MasterKind.Warehouse => Preview(id, actor, ct),
-            MasterKind.Register => RegisterPlanAsync(actor, id, ct),
+            MasterKind.CashRegister => RegisterPlanAsync(actor, id, ct),
             MasterKind.PriceList => PriceListPlanAsync(id, ct),
             MasterKind.TaxRate => TaxRatePlanAsync(id, ct),
-            MasterKind.RetentionRate => RetentionPlanAsync(id, ct),
+            MasterKind.RetentionConcept => RetentionPlanAsync(id, ct),
             MasterKind.PaymentMethod => PaymentMethodPlanAsync(actor, id, ct),
-            MasterKind.DocumentSeries => RangePlanAsync(actor, id, ct),
+            MasterKind.NumberingRange => RangePlanAsync(actor, id, ct),
             MasterKind.LedgerAccount => LedgerAccountPlanAsync(id, ct),
-            MasterKind.SocialEntity => SocialEntityPlanAsync(id, ct),
+            MasterKind.SocialSecurityEntity => SocialEntityPlanAsync(id, ct),
             MasterKind.Employee => PlanEmployeeAsync(id, actor, ct),
-            MasterKind.RecurringItem => RecurringItemPlanAsync(id, ct),
+            MasterKind.EmployeeRecurringItem => RecurringItemPlanAsync(id, ct),
             MasterKind.Integration => IntegrationPlanAsync(id, ct),
             MasterKind.Terminal => TerminalPlanAsync(actor, id, ct),
             MasterKind.Campaign => CampaignPlanAsync(id, ct),
@@ -377,13 +377,13 @@ public sealed partial class MasterDeletionService
             MasterKind.CashConcept => CashConceptPlanAsync(actor, id, ct),
             MasterKind.StockPolicy => StockPolicyPlanAsync(id, ct),
             MasterKind.Waiter => WaiterPlanAsync(actor, id, ct),
-            MasterKind.DisplayAdvertisement => DisplayAdPlanAsync(id, ct),
+            MasterKind.DisplayAd => DisplayAdPlanAsync(id, ct),
             MasterKind.Role => RolePlanAsync(actor, id, ct),
             MasterKind.LabelScale => LabelScalePlanAsync(actor, id, ct),
             MasterKind.Currency => CurrencyPlanAsync(actor, id, ct),
-            MasterKind.RateType => RateTypePlanAsync(actor, id, ct),
-            MasterKind.ControlRange => ControlRangePlanAsync(actor, id, ct),
-            MasterKind.Template => ReportTemplatePlanAsync(actor, id, ct),
+            MasterKind.ExchangeRateType => RateTypePlanAsync(actor, id, ct),
+            MasterKind.ControlNumberRange => ControlRangePlanAsync(actor, id, ct),
+            MasterKind.ReportTemplate => ReportTemplatePlanAsync(actor, id, ct),
             _ => throw new AppException(AppErrorKind.Validation, "delete.kind", "Ese tipo de registro no se puede eliminar."),
         };
 
