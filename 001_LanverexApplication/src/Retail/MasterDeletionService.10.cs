@@ -1,4 +1,5 @@
 using Lanverex.Application.Abstractions;
+using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Payroll;
 using Lanverex.Domain.Sales;
 
@@ -45,9 +46,9 @@ public sealed partial class MasterDeletionService
         // Other document statuses do not block, but any document still makes the employee kept.
         if (await _db.AnyAsync(_db.Query<PayrollElectronicDocument>()
                 .Where(d => d.EmployeeId == id
-                    && (d.Status == PayrollElectronicDocumentStatus.Pending
-                        || d.Status == PayrollElectronicDocumentStatus.Sent
-                        || d.Status == PayrollElectronicDocumentStatus.Rejected)), ct))
+                    && (d.Status == ElectronicStatus.Pending
+                        || d.Status == ElectronicStatus.Sent
+                        || d.Status == ElectronicStatus.Rejected)), ct))
             usages.Add("tiene nómina electrónica sin validar por la DIAN");
 
         // con historia (nómina, pagos, documentos o anticipos) se conserva en lugar de borrarse

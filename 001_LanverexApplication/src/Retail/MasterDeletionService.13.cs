@@ -1,3 +1,4 @@
+using Lanverex.Domain.Auditing;
 using System.Linq;
 
 using System.Linq.Expressions;
@@ -32,8 +33,7 @@ public sealed partial class MasterDeletionService
         var stock = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
         if (stock > 0) blockers.Add($"tiene existencias de {stock} producto(s); trasládelas o déjelas en 0");
         bool serials = await _data.AnyAsync(_data.Query<SerialItem>()
-            .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.Available || s.Status == SerialStatus.Reserved
-                || s.Status == SerialStatus.InRepair)), ct);
+            .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.InStock || s.Status == SerialStatus.Returned)), ct);
         if (serials) blockers.Add("tiene seriales disponibles");
         bool transfer = await _data.AnyAsync(_data.Query<StockTransfer>()
             .Where(t => (int)t.Status == 1 && (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct);
@@ -51,7 +51,7 @@ public sealed partial class MasterDeletionService
         // memory, and at most three names go into the message.
         var integrations = await _data.ListAsync(_data.Query<Integration>()
             .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
-        var buffer = integrations.Where(i => i.WarehouseIds!.Contains(id)).Select(i => i.Name).Take(3).ToList();
+        var buffer = integrations.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
         if (buffer.Count > 0) blockers.Add($"es la única bodega de la integración {string.Join(", ", buffer)}; asígnele otra");
         // Stops at the first history source it finds. This only decides retire versus delete and
         // never blocks.
@@ -76,8 +76,7 @@ public sealed partial class MasterDeletionService
             var re1 = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
             if (re1 > 0) re.Add($"tiene existencias de {re1} producto(s); trasládelas o déjelas en 0");
             bool re2 = await _data.AnyAsync(_data.Query<SerialItem>()
-                .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.Available || s.Status == SerialStatus.Reserved
-                    || s.Status == SerialStatus.InRepair)), ct);
+                .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.InStock || s.Status == SerialStatus.Returned)), ct);
             if (re2) re.Add("tiene seriales disponibles");
             bool re3 = await _data.AnyAsync(_data.Query<StockTransfer>()
                 .Where(t => (int)t.Status == 1 && (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct);
@@ -93,14 +92,14 @@ public sealed partial class MasterDeletionService
             if (re6) re.Add("tiene un apartado vigente");
             var re7 = await _data.ListAsync(_data.Query<Integration>()
                 .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
-            var buffer1 = re7.Where(i => i.WarehouseIds!.Contains(id)).Select(i => i.Name).Take(3).ToList();
+            var buffer1 = re7.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
             if (buffer1.Count > 0) re.Add($"es la única bodega de la integración {string.Join(", ", buffer1)}; asígnele otra");
             // All blockers are joined into one message, so two blockers A and B give "No se puede
             // eliminar la bodega · A · B".
             if (re.Count > 0) throw AppException.Conflict("warehouse.has_open_business", "No se puede eliminar la bodega · " + string.Join(" · ", re));
-            bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id && m.TenantId == target.TenantId), ct)
-                || await _data.AnyAsync(_data.Query<StockTransfer>().Where(t => (t.FromWarehouseId == id || t.ToWarehouseId == id) && t.TenantId == target.TenantId), ct)
-                || await _data.AnyAsync(_data.Query<PurchaseOrder>().Where(o => o.WarehouseId == id && o.TenantId == target.TenantId), ct)
+            bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id), ct)
+                || await _data.AnyAsync(_data.Query<StockTransfer>().Where(t => (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct)
+                || await _data.AnyAsync(_data.Query<PurchaseOrder>().Where(o => o.WarehouseId == id), ct)
                 || await _data.AnyAsync(_data.Query<PhysicalCount>().Where(c => c.WarehouseId == id), ct)
                 || await _data.AnyAsync(_data.Query<Layaway>().Where(l => l.WarehouseId == id), ct)
                 || await _data.AnyAsync(_data.Query<SerialItem>().Where(s => s.WarehouseId == id), ct);
@@ -108,21 +107,16 @@ public sealed partial class MasterDeletionService
             // Otherwise it is retired by stamping DeletedUtc, so the history still resolves.
             if (!keeps)
             {
-                // Treasury locations tied to the warehouse are deleted before the warehouse row,
-                // so none is left pointing at a removed warehouse.
-                await _data.ExecuteDeleteAsync(_data.Query<TreasuryLocation>().Where(l => l.WarehouseId == id), ct);
-                await _data.RemoveAsync(target, ct);
+                _data.Remove(target);
             }
             else
             {
-                target.DeletedUtc = _clock.Now;
+                target.MarkDeleted(actor.UserId, _clock.UtcNow);
             }
             // The audit note is null for a physical delete and records the retirement when history
             // kept the warehouse.
-            await _audit.RecordAsync(actor, new[]
-            {
-                new AuditChange("warehouse.deleted", target.Name, keeps ? "retiró (tiene movimientos de historial)" : null)
-            }, ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "warehouse.deleted", actor.UserId, null, actor.Terminal ?? "",
+                keeps ? $"{target.Name}: retiró (tiene movimientos de historial)" : target.Name));
         }
     }
 }
