@@ -60,6 +60,10 @@ public sealed partial class MasterDeletionService
         // The deletion closure captures keeps as computed here, so execution uses the history
         // check made at plan time and does not re-run it.
         return new Plan(employee.FullName, usages, keeps,
-            () => ExecuteEmployeeDeletionAsync(employee, keeps, actor, ct));
+            () =>
+            {
+                if (keeps) employee.MarkDeleted(actor.UserId, _clock.UtcNow); else _db.Remove(employee);
+                return Task.CompletedTask;
+            });
     }
 }

@@ -210,47 +210,6 @@ public sealed partial class MasterDeletionService
     // A customer a sale was ever made for cannot leave the master table
     // either; such a customer becomes a tombstone instead — out of every
     // lookup, kept for whoever still reads it.
-    private async Task<Plan> CustomerPlanAsync(Actor actor, Guid id, CancellationToken ct)
-    {
-        var customer = await eal.FirstOrDefaultAsync(
-                           eal.Query<Customer>().Where(c => c.Id == id && c.DeletedUtc == null), ct)
-                       ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
-        var blockers = new List<string>();
-        if (customer.IsDefaultConsumer)
-            blockers.Add("es el cliente «Consumidor final»");
-
-        // The default consumer starts as kept, so even its action only tombstones it.
-        var keeps = customer.IsDefaultConsumer;
-        // Any sale for this customer both blocks and forces a tombstone.
-        var hasSales = await eal.AnyAsync(
-            eal.Query<Sale>().Where(s => s.CustomerId == id), ct);
-        if (hasSales)
-        {
-            keeps = true;
-            blockers.Add("aparece en documentos de venta conservables");
-        }
-        // This counts tax document lines for the customer, not an amount. One line is enough to
-        // block.
-        var balance = await eal.CountAsync(
-                          eal.Query<TaxDocumentLine>()
-                              .Where(l => l.EntityKind == TaxDocumentEntityKind.Customer && l.EntityId == id), ct);
-        if (balance > 0)
-            blockers.Add($"tiene saldo en {balance} documento(s)");
-
-        return new Plan(customer.Name, blockers, keeps, async () =>
-        {
-            if (keeps) customer.MarkDeleted(actor.UserId, eap.UtcNow);
-            else
-            {
-                // Contacts are removed only on a hard delete; a tombstoned customer keeps them.
-                foreach (var contact in await eal.ListAsync(
-                             eal.Query<CustomerContact>().Where(c => c.CustomerId == id), ct))
-                    eal.Remove(contact);
-                eal.Remove(customer);
-            }
-        }, 0);
-    }
-
     // ---- suppliers --------------------------------------------------
 
     // A supplier that was bought from, or was given credit, survives as a

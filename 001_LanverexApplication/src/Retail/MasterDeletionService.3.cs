@@ -50,7 +50,7 @@ public sealed partial class MasterDeletionService
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Cash.CashSession>().Where(s => s.OpenedById == id && s.Status == Lanverex.Domain.Cash.CashSessionStatus.Open), ct))
             blockers.Add("tiene un turno de caja abierto; ciérrelo primero");
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Restaurant.DiningOrder>()
-                .Where(o => o.WaiterId == id && (o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Open || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Sent)), ct))
+                .Where(o => o.WaiterId == id && (o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Open || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.BillRequested)), ct))
             blockers.Add("tiene cuentas de mesa abiertas; páselas a otro mesero");
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Payroll.Employee>().Where(e => e.UserId == id && e.IsActive), ct))
             blockers.Add("está ligado a un empleado activo de nómina");
@@ -82,7 +82,7 @@ public sealed partial class MasterDeletionService
         // Una cuenta de mesa abierta con un plato que escogió una de estas opciones.
         var openOrders = data.Query<Lanverex.Domain.Restaurant.DiningOrder>()
             .Where(o => o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Open
-                        || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Sent)
+                        || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.BillRequested)
             .Select(o => o.Id);
         // openOrders is still a query, not a list, so it runs as a subquery inside this one. Only
         // items on Open or Sent orders are read.
@@ -110,7 +110,7 @@ public sealed partial class MasterDeletionService
             // HousekeepingCount reports how many dishes lose the group.
             data.Remove(group);
             return Task.CompletedTask;
-        }, HousekeepingCount: dishes.Count);
+        }, ProductCount: dishes.Count);
     }
 
     private async Task<Plan> ZonePlanAsync(Actor actor, Guid id, CancellationToken ct)
@@ -150,7 +150,7 @@ public sealed partial class MasterDeletionService
                 zone.MarkDeleted(actor.UserId, clock.UtcNow);
             else
                 data.Remove(zone);
-        }, HousekeepingCount: tables.Count);
+        }, ProductCount: tables.Count);
     }
 
     private async Task<Plan> TablePlanAsync(Actor actor, Guid id, CancellationToken ct)
@@ -166,7 +166,7 @@ public sealed partial class MasterDeletionService
         // and Sent count as an open account.
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Restaurant.DiningOrder>()
                 .Where(o => (o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Open
-                             || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Sent)
+                             || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.BillRequested)
                             && o.TableIds != null && o.TableIds.Contains(key)), ct))
             blockers.Add($"la mesa {table.Name} tiene una cuenta abierta; cóbrela o pásela a otra mesa");
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Restaurant.Reservation>()
@@ -204,13 +204,13 @@ public sealed partial class MasterDeletionService
 
         var openOrders = data.Query<Lanverex.Domain.Restaurant.DiningOrder>()
             .Where(o => o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Open
-                        || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.Sent)
+                        || o.Status == Lanverex.Domain.Restaurant.DiningOrderStatus.BillRequested)
             .Select(o => o.Id);
         // Items already Served do not block, even on an open account. This check only looks at
         // open or sent accounts.
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Restaurant.DiningOrderItem>()
                 .Where(i => i.StationId == id && openOrders.Contains(i.OrderId)
-                            && i.Status != Lanverex.Domain.Restaurant.TicketStatus.Served), ct))
+                            && i.Status != Lanverex.Domain.Restaurant.OrderItemStatus.Ready), ct))
             blockers.Add("hay platos de cuentas abiertas que van a esta estación; cóbrelas primero");
         // Unprinted tickets block whatever the state of their order.
         if (await data.AnyAsync(data.Query<Lanverex.Domain.Restaurant.KitchenTicket>()
@@ -243,7 +243,7 @@ public sealed partial class MasterDeletionService
             else
                 data.Remove(station);
             return Task.CompletedTask;
-        }, HousekeepingCount: categories.Count + products.Count);
+        }, ProductCount: categories.Count + products.Count);
     }
 
     private async Task<Plan> ReservationPlanAsync(Guid id, CancellationToken ct)

@@ -44,7 +44,7 @@ public sealed partial class MasterDeletionService
         // Only quotes still in Active status block; quotes in any other status only decide
         // stamping.
         if (await eal.AnyAsync(eal.Query<Quote>()
-            .Where(q => q.BranchId == id && q.Status == QuoteStatus.Active), ct))
+            .Where(q => q.BranchId == id && q.Status == QuoteStatus.Open), ct))
             blockers.Add("tiene cotizaciones o pedidos abiertos");
 
         if (await eal.AnyAsync(eal.Query<NumberingRange>()

@@ -82,7 +82,7 @@ public sealed partial class MasterDeletionService
             .Where(r => r.Id == id && r.DeletedUtc == null), ct) ?? throw AppException.NotFound("range.not_found", "La numeración no existe.");
         var blockers = new List<string>();
         if (await eal.AnyAsync(eal.Query<ElectronicDocument>()
-            .Where(d => d.RangeId == id && (d.Status == DianStatus.PendingTransmission || d.Status == DianStatus.Rejected || d.Status == DianStatus.Error)), ct))
+            .Where(d => d.RangeId == id && (d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sent || d.Status == ElectronicStatus.Rejected)), ct))
             blockers.Add("tiene documentos sin validar por la DIAN; envíelos o corríjalos primero");
         var keeps = await eal.AnyAsync(eal.Query<ElectronicDocument>().Where(d => d.RangeId == id), ct);
         return new Plan($"la numeración {range.Prefix} {range.FromNumber}-{range.ToNumber}", blockers, keeps, () =>
@@ -193,7 +193,7 @@ public sealed partial class MasterDeletionService
             blockers.Add("es el equipo que está usando");
         // Keeping a blocked terminal preserves its block. Removing it lets the device ask for
         // access again.
-        if (terminal.Status == TerminalStatus.Blocked)
+        if (terminal.Status == TerminalStatus.Revoked)
             blockers.Add("está bloqueado; si se elimina podría volver a pedir acceso");
         return new Plan(terminal.Name, blockers, false, () =>
         {
@@ -235,7 +235,7 @@ public sealed partial class MasterDeletionService
         // Billed orders count as open until they are closed. With 1 the text reads "cuenta
         // abierta", with 2 "cuentas abiertas".
         var open = await eal.CountAsync(eal.Query<DiningOrder>()
-            .Where(o => o.WaiterId == id && (o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Billed)), ct);
+            .Where(o => o.WaiterId == id && (o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested)), ct);
         if (open > 0)
             blockers.Add($"tiene {open} cuenta{(open == 1 ? "" : "s")} abierta{(open == 1 ? "" : "s")}: traspáselas a otro mesero desde el plano de mesas");
         // Orders, sales and tip payouts are checked in that order, and the checks stop at the
@@ -296,6 +296,6 @@ public sealed partial class MasterDeletionService
         {
             eal.Remove(ad);
             return Task.CompletedTask;
-        }, AfterCommit: () => eas.Delete("displayads", ad.FileName));
+        }, AfterSave: () => eas.Delete("displayads", ad.FileName));
     }
 }

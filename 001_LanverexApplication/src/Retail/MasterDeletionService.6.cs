@@ -61,7 +61,7 @@ public sealed partial class MasterDeletionService
         List<string> blockers = [];
         // Only Pending and OnHold tickets block. Settled tickets just make the deletion soft.
         int waiting = await data.CountAsync(data.Query<ScaleTicket>()
-            .Where(t => t.ScaleId == id && (t.Status == ScaleTicketStatus.Pending || t.Status == ScaleTicketStatus.OnHold)), ct);
+            .Where(t => t.ScaleId == id && (t.Status == ScaleTicketStatus.Pending || t.Status == ScaleTicketStatus.InCart)), ct);
         // With 1 ticket this reads "1 tiquete … cóbrelo … anúlelo". With 2 it reads "2 tiquetes …
         // cóbrelos … anúlelos".
         if (waiting > 0) blockers.Add($"tiene {waiting} tiquete{(waiting == 1 ? "" : "s")} por cobrar: cóbrelo{(waiting == 1 ? "" : "s")} o anúlelo{(waiting == 1 ? "" : "s")} en la caja primero");

@@ -26,7 +26,7 @@ public sealed partial class MasterDeletionService
         var balance = (await dataStore.ListAsync(dataStore.Query<AccountEntry>().Where(e => e.CustomerId == id), ct)).Sum(e => e.Signed);
         if (balance > 0) blockers.Add($"tiene {balance:N0} de cartera por cobrar");
         if (balance < 0) blockers.Add($"tiene un saldo a favor de {-balance:N0}");
-        if (await dataStore.AnyAsync(dataStore.Query<Layaway>().Where(l => l.CustomerId == id && l.Status == LayawayStatus.Active), ct))
+        if (await dataStore.AnyAsync(dataStore.Query<Layaway>().Where(l => l.CustomerId == id && l.Status == LayawayStatus.Open), ct))
             blockers.Add("tiene un apartado vigente");
         if (await dataStore.AnyAsync(dataStore.Query<Quote>().Where(q => q.CustomerId == id && q.Status == QuoteStatus.Open), ct))
             blockers.Add("tiene una cotización o un pedido abierto");
@@ -46,18 +46,12 @@ public sealed partial class MasterDeletionService
                     || await dataStore.AnyAsync(dataStore.Query<CouponRedemption>().Where(r => r.CustomerId == id), ct)
                     || await dataStore.AnyAsync(dataStore.Query<SerialItem>().Where(s => s.CustomerId == id), ct);
 
-        // The delete action uses the `keeps` value computed here, at planning time, and passes
-        // CancellationToken.None so the caller's token cannot stop it between the delete and the
-        // activity record.
-        return new Plan(customer.Name, blockers, keeps, async () =>
+        // The delete action uses the `keeps` value computed here, at planning time.
+        return new Plan(customer.Name, blockers, keeps, () =>
         {
-            if (keeps)
-                await dataStore.ExecuteUpdateAsync<Customer>(c => c.Id == id, (_, c) => c.DeletedUtc = DateTime.UtcNow, CancellationToken.None);
-            else
-                await dataStore.ExecuteDeleteAsync<Customer>(c => c.Id == id, CancellationToken.None);
-
-            // Runs after the row is removed or marked.
-            await activity.VoidCustomerAsync(customer, actor, CancellationToken.None);
+            if (keeps) customer.MarkDeleted(actor.UserId, clock.UtcNow);
+            else dataStore.Remove(customer);
+            return Task.CompletedTask;
         });
     }
 }

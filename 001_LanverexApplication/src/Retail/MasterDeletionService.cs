@@ -348,7 +348,7 @@ public sealed partial class MasterDeletionService
             MasterKind.Category => CategoryPlanAsync(actor, id, moveTo, ct),
             MasterKind.Brand => BrandPlanAsync(id, moveTo, ct),
             MasterKind.Unit => UnitPlanAsync(id, ct),
-            MasterKind.Customer => CustomerPlanAsync(actor, id, ct),
+            MasterKind.Customer => PlanCustomerAsync(id, actor, ct),
             MasterKind.Supplier => SupplierPlanAsync(actor, id, ct),
             MasterKind.User => UserPlanAsync(actor, id, ct),
             MasterKind.ModifierGroup => ModifierGroupPlanAsync(id, ct),
