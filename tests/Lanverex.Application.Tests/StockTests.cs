@@ -5,6 +5,7 @@ using Lanverex.Countries;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Modules;
 
 namespace Lanverex.Application.Tests;
 
@@ -84,5 +85,29 @@ public sealed class StockTests
         Assert.Equal("Adjustment-1", dto.Number);
         Assert.Equal(-3m, Assert.Single(dto.Lines).QuantityDelta);
         Assert.Equal("Daño: roto", _store.Query<StockMovement>().Last().Reason);
+    }
+
+    private sealed class NoModules : IModuleGate
+    {
+        public IReadOnlyCollection<ModuleKind> Enabled => [];
+        public bool IsEnabled(ModuleKind module) => false;
+    }
+
+    [Fact]
+    public async Task A_product_with_stock_cannot_be_deleted_and_one_with_movements_is_only_hidden()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+        var deletion = new MasterDeletionService(_store, _store, _store, _store, _store, _store, new NoModules(), null!,
+            new NullLabelScaleGateway(), new ReferenceData(_store, _store, null!, new CountryRegistry([])));
+        var admin = Clerk with { Permissions = new HashSet<string> { "catalog.manage" } };
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 5m, 100m, "C-1", null, null, Clerk.UserId, default);
+
+        var refused = await Assert.ThrowsAsync<AppException>(() => deletion.DeleteAsync(admin, MasterKind.Product, product.Id, null));
+        Assert.Equal("delete.blocked", refused.Code);
+
+        await inventory.RecordAsync(product, warehouseId, MovementType.Sale, -5m, null, "V-1", null, null, Clerk.UserId, default);
+        await deletion.DeleteAsync(admin, MasterKind.Product, product.Id, null);
+        Assert.NotNull(Assert.Single(_store.Query<Product>()).DeletedUtc);
     }
 }

@@ -32,6 +32,7 @@ public sealed partial class MasterDeletionService
     private IClock eap => _clock; private IClock clock => _clock; private IRoleRepository roles => _roles;
     private IModuleGate modules => _modules; private ILabelScaleGateway labelScales => _scaleGateway;
     private ReferenceData reference => _reference; private ReferenceData business => _reference; private ReferenceData eau => _reference;
+    private IFileVault eas => _files;
 
     public MasterDeletionService(IDataStore data, IUnitOfWork uow, ITransactionRunner tx,
         IAuditLog audit, IClock clock, IRoleRepository roles, IModuleGate modules,
@@ -104,20 +105,17 @@ public sealed partial class MasterDeletionService
         Task<List<DeletedRecordDto>> list = kind switch
         {
             MasterKind.Product => _data.ListAsync(_data.Query<Domain.Catalog.Product>().Where(p => p.DeletedUtc != null)
-                .Select(p => new DeletedRecordDto(p.Id, (int)kind, p.Code + " " + p.Name)).OrderBy(r => r.Name), ct),
+                .Select(p => new DeletedRecordDto(p.Id, p.Code, p.Name, p.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == p.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             MasterKind.Category => _data.ListAsync(_data.Query<Domain.Catalog.Category>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, (int)kind, c.Name)).OrderBy(r => r.Name), ct),
+                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             MasterKind.Customer => _data.ListAsync(_data.Query<Domain.Customers.Customer>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, (int)kind, c.Name)).OrderBy(r => r.Name), ct),
+                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             MasterKind.Supplier => _data.ListAsync(_data.Query<Domain.Inventory.Supplier>().Where(s => s.DeletedUtc != null)
-                .Select(s => new DeletedRecordDto(s.Id, (int)kind, s.Name)).OrderBy(r => r.Name), ct),
+                .Select(s => new DeletedRecordDto(s.Id, s.TaxId ?? "", s.Name, s.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == s.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             MasterKind.User => _data.ListAsync(_data.Query<Domain.Users.User>().Where(u => u.DeletedUtc != null)
-                .Select(u => new DeletedRecordDto(u.Id, (int)kind, u.DisplayName)).OrderBy(r => r.Name), ct),
+                .Select(x => new DeletedRecordDto(x.Id, "", x.DisplayName, x.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == x.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             MasterKind.CashConcept => _data.ListAsync(_data.Query<Domain.Cash.CashConcept>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, (int)kind, c.Name)).OrderBy(r => r.Name), ct),
-            MasterKind.BillingDocument => _data.ListAsync(_data.Query<Domain.Sales.BillingDocument>()
-                .Where(c => c.DeletedUtc != null && c.Status != Domain.Sales.BillingStatus.Voided)
-                .Select(c => new DeletedRecordDto(c.Id, (int)kind, c.Number + " " + (c.CustomerName ?? ""))).OrderBy(r => r.Name), ct),
+                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
             _ => null!,
         };
         if (list is null)
@@ -335,7 +333,8 @@ public sealed partial class MasterDeletionService
     /// it cannot be restored twice.
     /// </summary>
     private async Task<T> DeletedAsync<T>(IQueryable<T> query, CancellationToken ct) where T : class, IDeletable
-        => await _data.SingleAsync(query.Where(e => e.DeletedUtc != null), ct);
+        => await _data.FirstOrDefaultAsync(query.Where(e => e.DeletedUtc != null), ct)
+            ?? throw AppException.NotFound("delete.not_found", "El registro no está en la papelera.");
 
     /// <summary>
     /// This method is not async, so an unknown kind throws straight from the call rather than
@@ -406,7 +405,7 @@ public sealed partial class MasterDeletionService
         // one number was issued. It looks across all series, not just those tied to these
         // products.
         var offlineNumbers = await _data.AnyAsync(
-            _data.Query<Domain.Cash.DocumentSeries>().Where(s => s.Kind == Domain.Documents.DocumentKind.BillingDocument && s.NextNumber > 1L), ct);
+            _data.Query<Domain.Cash.DocumentSeries>().Where(s => s.Kind == Domain.Cash.SeriesKind.OfflineTicket && s.NextNumber > 1L), ct);
         return offlineNumbers;
     }
 

@@ -56,6 +56,8 @@ public class ReportTemplate : Entity, IDeletable
         FactoryVersion++;
     }
 
+    public void Restore() => (DeletedUtc, DeletedById) = (null, null);
+
     public void MarkDeleted(Guid userId, DateTime nowUtc)
     {
         DeletedUtc = nowUtc;
