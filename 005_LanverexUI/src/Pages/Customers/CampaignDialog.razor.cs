@@ -17,7 +17,7 @@ public partial class CampaignDialog : ComponentBase
     [Inject] private ICampaignClient Campaigns { get; set; } = null!;
 
     private CampaignChannelKind _channel = CampaignChannelKind.Email;
-    private CampaignAudienceKind _audience = CampaignAudienceKind.AllConsenting;
+    private CampaignAudienceKind _audience = CampaignAudienceKind.AllWithConsent;
     private int _days = 90;
     private string? _name, _subject, _body, _template, _error;
     private int? _count;

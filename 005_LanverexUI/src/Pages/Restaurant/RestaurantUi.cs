@@ -49,9 +49,9 @@ internal static class RestaurantUi
     /// </summary>
     internal static string CourseLabel(CourseKind c) => c switch
     {
-        CourseKind.Entrada => "Entrada",
-        CourseKind.Fuerte => "Fuerte",
-        CourseKind.Postre => "Postre",
+        CourseKind.Starter => "Entrada",
+        CourseKind.Main => "Fuerte",
+        CourseKind.Dessert => "Postre",
         _ => "Sin tiempo",
     };
 
@@ -62,7 +62,7 @@ internal static class RestaurantUi
     {
         ItemState.Pending => "Por enviar",
         ItemState.Held => "En espera",
-        ItemState.Preparing => "En preparación",
+        ItemState.Sent => "En preparación",
         ItemState.Ready => "Listo",
         _ => "Anulado",
     };

@@ -59,7 +59,7 @@ public class TransferWaiterDialog : ComponentBase
         // sent and any earlier error stays on screen.
         var auth = await Supervisor.EnsureAsync(
             "tables.transfer", "Traspasar mesas a otro mesero");
-        if (!auth.ok) return;
+        if (!auth.Allowed) return;
 
         _busy = true;
         // Clears the previous failure so a retry does not keep showing a stale message.
@@ -76,7 +76,7 @@ public class TransferWaiterDialog : ComponentBase
                 // Con cuentas elegidas NO se arrastran las mesas del que cede:
                 // sólo se mueven esas cuentas.
                 (OrderIds is not { Count: > 0 }) && _tables,
-                auth.supervisorId));
+                auth.AuthorizationId));
             // The server result goes back to the caller in the dialog result; the dialog closes
             // only on success.
             MudDialog.Close(DialogResult.Ok(result));
