@@ -81,7 +81,7 @@ public partial class LotsAndSerials : ComponentBase
             // Blank or whitespace-only input is sent as null, so it never reaches the client as a
             // filter string.
             _serials = await Inventory.FindSerialsAsync(
-                string.IsNullOrWhiteSpace(_serial) ? null : _serial);
+                string.IsNullOrWhiteSpace(_serial) ? null : _serial, null);
         }
         catch (ApiException ex)
         {
@@ -116,7 +116,7 @@ public partial class LotsAndSerials : ComponentBase
     /// </summary>
     private static string SerialLabel(SerialDto s) => s.Status switch
     {
-        SerialState.InStore => "En " + s.Warehouse,
+        SerialState.InStock => "En " + s.Warehouse,
         SerialState.Sold => "Vendida",
         SerialState.Returned => "Devuelta (" + s.Warehouse + ")",
         SerialState.InTransit => "En traslado",

@@ -179,8 +179,8 @@ public class StockByWarehouse : ComponentBase
             // The warehouse columns come from the last page fetched. Every row's Quantities must
             // line up with them by index.
             columns.AddRange(page.Warehouses.Select(w =>
-                new ExportColumn(ColumnTitle(w), ExportColumnKind.Quantity)));
-            columns.Add(new ExportColumn("Total", ExportColumnKind.Quantity));
+                new ExportColumn(ColumnTitle(w), ExportColumnKind.Number)));
+            columns.Add(new ExportColumn("Total", ExportColumnKind.Number));
             columns.Add(new ExportColumn("Valor", ExportColumnKind.Money));
 
             var data = rows.Select(r => (IReadOnlyList<string>)[r.Code, r.Name, r.Category,

@@ -101,7 +101,7 @@ public partial class TransferSuggestions
             var t = await Inventory.SendTransferAsync(new TransferRequest(
                 r.FromWarehouseId,
                 r.ToWarehouseId,
-                Reason: "Reposición sugerida",
+                Notes: "Reposición sugerida",
                 Lines: lines));
 
             Snackbar.Add($"Traslado {t.Number} enviado a {t.To}: queda en tránsito hasta que lo reciban.",

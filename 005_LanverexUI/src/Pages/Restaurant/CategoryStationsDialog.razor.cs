@@ -76,8 +76,8 @@ public class CategoryStationsDialog : ComponentBase
             // the two single ones sends both flags false.
             var items = _rows!.Select(r => new CategoryStationInput(
                 r.CategoryId, r.StationId,
-                PrintOnly: r.Output == CategoryOutput.PrintOnly,
-                ScreenOnly: r.Output == CategoryOutput.ScreenOnly)).ToList();
+                HiddenFromKitchen: r.Output == CategoryOutput.PrintOnly,
+                NoPrint: r.Output == CategoryOutput.ScreenOnly)).ToList();
 
             await Rest.SaveCategoryStationsAsync(items);
             // The dialog closes only on success. A failed save keeps it open with the edits and
