@@ -81,7 +81,7 @@ public partial class OpenOrderDialog
         _tabName = ReservationName;
         // With a table the kind is always DiningRoom, whatever Kind says; the request then sends a
         // null kind.
-        _kind = TableId is null ? Kind : OrderKind.DiningRoom;
+        _kind = TableId is null ? Kind : OrderKind.Table;
     }
 
     private async Task OpenAsync()
@@ -105,7 +105,7 @@ public partial class OpenOrderDialog
             // La hora prometida es de hoy; si quedó más de una hora
             // atrás, es de mañana.
             var encargo = TableId is null
-                && _kind is OrderKind.TakeAway or OrderKind.Delivery;
+                && _kind is OrderKind.Takeout or OrderKind.Delivery;
             DateTime? prometida = null;
             if (encargo && _promised is { } ts)
             {
