@@ -23,8 +23,8 @@ public static class PayrollUi
     {
         EmployeeContract.Indefinite => "Término indefinido",
         EmployeeContract.FixedTerm => "Término fijo",
-        EmployeeContract.TaskOrLabor => "Obra o labor",
-        EmployeeContract.Apprentice => "Aprendiz SENA",
+        EmployeeContract.WorkOrLabor => "Obra o labor",
+        EmployeeContract.Apprenticeship => "Aprendiz SENA",
         _ => "Practicante",
     };
 
@@ -32,7 +32,7 @@ public static class PayrollUi
     {
         SocialEntityKind.Eps => "EPS",
         SocialEntityKind.Pension => "Fondo de pensión",
-        SocialEntityKind.Censantias => "Fondo de cesantías",
+        SocialEntityKind.Severance => "Fondo de cesantías",
         SocialEntityKind.Arl => "ARL",
         _ => "Caja de compensación",
     };
@@ -42,7 +42,7 @@ public static class PayrollUi
         RecurringType.Loan => "Préstamo o libranza",
         RecurringType.Garnishment => "Embargo",
         RecurringType.OtherDeduction => "Otro descuento fijo",
-        RecurringType.SalaryPayment => "Bonificación salarial fija",
+        RecurringType.SalaryBonus => "Bonificación salarial fija",
         _ => "Auxilio no salarial fijo",
     };
 
@@ -51,25 +51,25 @@ public static class PayrollUi
     /// </summary>
     public static string Novelty(NoveltyType t) => t switch
     {
-        NoveltyType.Overtime => "Horas extra diurnas",
-        NoveltyType.NightOvertime => "Horas extra nocturnas",
+        NoveltyType.ExtraDay => "Horas extra diurnas",
+        NoveltyType.ExtraNight => "Horas extra nocturnas",
         NoveltyType.NightSurcharge => "Recargo nocturno",
         NoveltyType.SundaySurcharge => "Recargo dominical o festivo",
-        NoveltyType.SundayOvertime => "Extra diurna dominical o festiva",
-        NoveltyType.SundayNightOvertime => "Extra nocturna dominical o festiva",
+        NoveltyType.SundayExtraDay => "Extra diurna dominical o festiva",
+        NoveltyType.SundayExtraNight => "Extra nocturna dominical o festiva",
         NoveltyType.SundayNightSurcharge => "Recargo nocturno dominical o festivo",
-        NoveltyType.IllnessLeave => "Incapacidad por enfermedad",
-        NoveltyType.WorkAccidentLeave => "Incapacidad por accidente de trabajo",
-        NoveltyType.MaternityLeave => "Licencia de maternidad",
-        NoveltyType.PaternityLeave => "Licencia de paternidad",
+        NoveltyType.SickLeave => "Incapacidad por enfermedad",
+        NoveltyType.WorkAccident => "Incapacidad por accidente de trabajo",
+        NoveltyType.Maternity => "Licencia de maternidad",
+        NoveltyType.Paternity => "Licencia de paternidad",
         NoveltyType.PaidLeave => "Licencia remunerada (luto, calamidad…)",
         NoveltyType.UnpaidLeave => "Licencia no remunerada",
         NoveltyType.Suspension => "Suspensión",
         NoveltyType.Vacation => "Vacaciones",
-        NoveltyType.VacationPayment => "Vacaciones pagadas en dinero",
+        NoveltyType.VacationCompensated => "Vacaciones pagadas en dinero",
         NoveltyType.Commission => "Comisión",
         NoveltyType.SalaryBonus => "Bonificación salarial",
-        NoveltyType.NoSalaryBonus => "Bonificación no salarial",
+        NoveltyType.NonSalaryBonus => "Bonificación no salarial",
         NoveltyType.Advance => "Anticipo",
         _ => "Otro descuento",
     };
@@ -84,7 +84,7 @@ public static class PayrollUi
 
     /// <summary>
     /// Any kind that is neither hours nor absence falls through to the last branch. It shows as
-    /// days only for VacationPayment, and otherwise as money from Amount rather than Quantity.
+    /// days only for VacationCompensated, and otherwise as money from Amount rather than Quantity.
     /// </summary>
     public static string Quantity(NoveltyDto n)
     {
@@ -92,7 +92,7 @@ public static class PayrollUi
         if (IsHours(n.Kind)) return $"{n.Quantity:0.##} h";
         // Dates appear without a year, and fractional days are rounded to whole days.
         if (IsAbsence(n.Kind)) return $"{n.From:dd/MM} al {n.To:dd/MM} ({n.Quantity:0} días)";
-        return n.Kind == NoveltyType.VacationPayment
+        return n.Kind == NoveltyType.VacationCompensated
             ? $"{n.Quantity:0.##} días"
             : PosState.Money(n.Amount);
     }
@@ -112,14 +112,14 @@ public static class PayrollUi
     /// <summary>Catálogo de novedades, agrupado.</summary>
     public static readonly (string Group, NoveltyType[] Kinds)[] NoveltyGroups =
     [
-        ("Horas extra y recargos", new[] { NoveltyType.Overtime, NoveltyType.NightOvertime,
-            NoveltyType.NightSurcharge, NoveltyType.SundaySurcharge, NoveltyType.SundayOvertime,
-            NoveltyType.SundayNightOvertime, NoveltyType.SundayNightSurcharge }),
-        ("Ausencias", new[] { NoveltyType.IllnessLeave, NoveltyType.WorkAccidentLeave,
+        ("Horas extra y recargos", new[] { NoveltyType.ExtraDay, NoveltyType.ExtraNight,
+            NoveltyType.NightSurcharge, NoveltyType.SundaySurcharge, NoveltyType.SundayExtraDay,
+            NoveltyType.SundayExtraNight, NoveltyType.SundayNightSurcharge }),
+        ("Ausencias", new[] { NoveltyType.SickLeave, NoveltyType.WorkAccident,
             NoveltyType.Vacation, NoveltyType.PaidLeave, NoveltyType.UnpaidLeave,
-            NoveltyType.MaternityLeave, NoveltyType.PaternityLeave, NoveltyType.Suspension }),
+            NoveltyType.Maternity, NoveltyType.Paternity, NoveltyType.Suspension }),
         ("Pagos y descuentos", new[] { NoveltyType.Commission, NoveltyType.SalaryBonus,
-            NoveltyType.NoSalaryBonus, NoveltyType.VacationPayment, NoveltyType.Advance,
+            NoveltyType.NonSalaryBonus, NoveltyType.VacationCompensated, NoveltyType.Advance,
             NoveltyType.OtherDeduction }),
     ];
 }

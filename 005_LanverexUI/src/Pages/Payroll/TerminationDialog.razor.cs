@@ -30,7 +30,7 @@ public partial class TerminationDialog
         if (Employee.ContractEnd is { } end && end >= DateOnly.FromDateTime(DateTime.Today))
         {
             _lastDay = PayrollUi.ToDate(end);
-            _cause   = TerminationReason.FixedTermExpired;
+            _cause   = TerminationReason.ContractEnded;
         }
     }
 
@@ -41,7 +41,7 @@ public partial class TerminationDialog
     private TerminationRequest Request() => new(
         PayrollUi.FromDate(_lastDay) ?? DateOnly.FromDateTime(DateTime.Today),
         _cause,
-        _cause == TerminationReason.UnjustifiedFiring ? _indemnity : null,
+        _cause == TerminationReason.WithoutJustCause ? _indemnity : null,
         _notes);
 
     private async Task PreviewAsync()
