@@ -22,7 +22,7 @@ public class CashConceptDialog : ComponentBase
     [Parameter] public CashConceptDto? Concept { get; set; }
 
     private string? _name, _account, _error;
-    private CashFlow _flow = CashFlow.Outflow;
+    private CashFlow _flow = CashFlow.Out;
     private int _order;
     private bool _asksThirdParty, _busy, _active = true;
 
@@ -129,12 +129,12 @@ public class CashConceptDialog : ComponentBase
                     item.AddAttribute(34, "ChildContent", (RenderFragment)(select =>
                     {
                         select.OpenComponent<MudSelectItem<CashFlow>>(35);
-                        select.AddComponentParameter(36, "Value", CashFlow.Outflow);
+                        select.AddComponentParameter(36, "Value", CashFlow.Out);
                         select.AddAttribute(37, "ChildContent", (RenderFragment)(text => text.AddContent(38, "Salida")));
                         select.CloseComponent();
 
                         select.OpenComponent<MudSelectItem<CashFlow>>(40);
-                        select.AddComponentParameter(41, "Value", CashFlow.Inflow);
+                        select.AddComponentParameter(41, "Value", CashFlow.In);
                         select.AddAttribute(42, "ChildContent", (RenderFragment)(text => text.AddContent(43, "Entrada")));
                         select.CloseComponent();
                     }));

@@ -65,13 +65,13 @@ public partial class DigitalPrinterPage
         _busy = true;
         try
         {
-            // Production is sent as false whenever the provider is Simulation, even if the switch
+            // Production is sent as false whenever the provider is Simulator, even if the switch
             // was left on, because the simulator only works in test mode. An empty secret is sent
             // as null.
             var s = await Printer.SaveDigitalPrinterSettingsAsync(new SaveDigitalPrinterSettingsRequest(
                 _provider,
                 // La contraseña solo viaja si se cambió; vacía, el backend conserva la que tiene.
-                _provider != DigitalPrinterProviderKind.Simulation && _production,
+                _provider != DigitalPrinterProviderKind.Simulator && _production,
                 _username,
                 string.IsNullOrEmpty(_secret) ? null : _secret,
                 _endpoint,

@@ -72,7 +72,7 @@ public class EInvoiceCustomerDialog : ComponentBase
     /// <summary>Etiqueta legible del tipo de documento.</summary>
     internal static string DocLabel(CustomerDocType t) => t switch
     {
-        CustomerDocType.NIT => "NIT",
+        CustomerDocType.Nit => "NIT",
         CustomerDocType.CedulaCiudadania => "Cédula de ciudadanía",
         CustomerDocType.CedulaExtranjeria => "Cédula de extranjería",
         CustomerDocType.Pasaporte => "Pasaporte",
@@ -80,8 +80,8 @@ public class EInvoiceCustomerDialog : ComponentBase
         CustomerDocType.RegistroCivil => "Registro civil",
         CustomerDocType.TarjetaExtranjeria => "Tarjeta de extranjería",
         CustomerDocType.DocumentoExtranjero => "Documento extranjero",
-        CustomerDocType.PEP => "PEP",
-        CustomerDocType.PPT => "PPT",
+        CustomerDocType.Pep => "PEP",
+        CustomerDocType.Ppt => "PPT",
         _ => "NIT de otro país"
     };
 
