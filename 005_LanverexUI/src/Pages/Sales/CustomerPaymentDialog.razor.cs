@@ -114,7 +114,7 @@ public class CustomerPaymentDialog : ComponentBase
             _registers = registers.Where(r => r.HasOpenSession).ToList();
             // Inactive methods are fetched too and then narrowed to cash, card and transfer in
             // sort order.
-            var methods = await Stores.GetPaymentMethodsAsync(activeOnly: false);
+            var methods = await Stores.GetPaymentMethodsAsync(includeInactive: true);
             _methods = methods.Where(m => m.Kind is PayMethod.Cash or PayMethod.Card or PayMethod.Transfer)
                               .OrderBy(m => m.SortOrder).ToList();
 
@@ -185,7 +185,7 @@ public class CustomerPaymentDialog : ComponentBase
         b.AddAttribute(4, "ChildContent", (RenderFragment)(text => text.AddContent(0, MudDialog.Title)));
         b.CloseComponent();
         b.OpenComponent<DocNumber>(5);
-        b.AddComponentParameter(6, "Kind", (NumberedDocument?)NumberedDocument.PaymentReceipt);
+        b.AddComponentParameter(6, "Kind", (NumberedDocument?)NumberedDocument.CashReceipt);
         b.CloseComponent();
         b.CloseElement();
     }
