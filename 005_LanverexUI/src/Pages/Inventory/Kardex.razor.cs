@@ -65,7 +65,7 @@ public partial class Kardex
                 // The catalog returns ProductDto; it is mapped to the shape the picker hands over.
                 var p = await product;
                 await SelectAsync(new PosProductDto(p.Id, p.Code, p.Name, p.Price, p.Unit, p.SellBy,
-                    p.Stock, p.TrackStock, p.CategoryName, ProductType.Product, false, null, false, false, false, null, false));
+                    p.Stock, p.TrackStock, p.CategoryName, ProductType.Standard, false, null, false, false, false, null, false));
             }
             catch (ApiException e) { Snackbar.Add(e.Message, Severity.Error); }
         }
@@ -100,21 +100,21 @@ public partial class Kardex
     /// <summary>Traduce el tipo de movimiento al español.</summary>
     public static string KindLabel(StockMovementKind k) => k switch
     {
-        StockMovementKind.Opening => "Inventario inicial",
+        StockMovementKind.Initial => "Inventario inicial",
         StockMovementKind.Purchase => "Compra",
         StockMovementKind.Sale => "Venta",
-        StockMovementKind.Return => "Devolución",
+        StockMovementKind.SaleReturn => "Devolución",
         StockMovementKind.AdjustmentIn => "Ajuste (entra)",
         StockMovementKind.AdjustmentOut => "Ajuste (sale)",
         StockMovementKind.TransferOut => "Traslado (sale)",
         StockMovementKind.TransferIn => "Traslado (entra)",
-        StockMovementKind.Reserve => "Apartado",
-        StockMovementKind.ReserveVoid => "Apartado anulado",
-        StockMovementKind.Count => "Conteo físico",
-        StockMovementKind.ReceiptIn => "Ingreso",
-        StockMovementKind.ReceiptOut => "Egreso",
+        StockMovementKind.LayawayReserve => "Apartado",
+        StockMovementKind.LayawayRelease => "Apartado anulado",
+        StockMovementKind.PhysicalCount => "Conteo físico",
+        StockMovementKind.VoucherIn => "Ingreso",
+        StockMovementKind.VoucherOut => "Egreso",
         StockMovementKind.PurchaseReturn => "Devolución a proveedor",
-        StockMovementKind.PurchaseFix => "Corrección de compra",
+        StockMovementKind.PurchaseCorrection => "Corrección de compra",
         StockMovementKind.Void => "Anulación",
         _ => "Movimiento",
     };

@@ -23,7 +23,7 @@ public partial class ManualRetentionDialog
     private static System.Globalization.CultureInfo Es => CountryFormat.Culture;
     [CascadingParameter] public IMudDialogInstance Dialog { get; set; }
 
-    private RetentionType _kind = RetentionType.Fuente;
+    private RetentionType _kind = RetentionType.Source;
     /// <summary>
     /// ICA rates are per mille: 9.66 on a base of 1,000,000 gives 0.966 % and an amount of 9,660.
     /// </summary>
@@ -33,7 +33,7 @@ public partial class ManualRetentionDialog
     /// cambiar a cualquier otra tarifa con la fila auxiliar.</summary>
     private decimal[] Rates => _kind switch
     {
-        RetentionType.Iva => new decimal[] { 15, 100 },
+        RetentionType.Vat => new decimal[] { 15, 100 },
         RetentionType.Ica => new decimal[] { 2m, 4.14m, 6.9m, 7, 9.66m, 11.04m, 13.8m },
         _ => new decimal[] { 0.1m, 0.5m, 1, 1.5m, 2, 2.5m, 3, 3.5m, 4, 6, 7, 10, 11, 20 },
     };
@@ -45,7 +45,7 @@ public partial class ManualRetentionDialog
     protected override void OnInitialized() => _base = SuggestedBase;
 
     /// <summary>IVA se lee sobre el valor del IVA; ICA/Fuente sobre la compra.</summary>
-    private decimal SuggestedBase => _kind == RetentionType.Iva ? PurchaseVat : PurchaseBase;
+    private decimal SuggestedBase => _kind == RetentionType.Vat ? PurchaseVat : PurchaseBase;
 
     /// <summary>El campo del ICA se escribe en tarifa por mil; todo lo demás, en porcentaje.</summary>
     private decimal RatePercent => _kind == RetentionType.Ica ? _rate / 10m : _rate;
@@ -58,7 +58,7 @@ public partial class ManualRetentionDialog
     /// </summary>
     private string AutoName => _kind switch
     {
-        RetentionType.Iva => "RETEIVA " + _rate.ToString("0.##", Es) + " %",
+        RetentionType.Vat => "RETEIVA " + _rate.ToString("0.##", Es) + " %",
         RetentionType.Ica => "RETEICA " + _rate.ToString("0.##", Es) + " X MIL",
         _ => "RETEFUENTE " + _rate.ToString("0.##", Es) + " %",
     };
@@ -68,7 +68,7 @@ public partial class ManualRetentionDialog
         _kind = kind;
         // These are the default rates per kind; the Fuente value must stay equal to the initial
         // _rate.
-        _rate = kind switch { RetentionType.Iva => 15m, RetentionType.Ica => 9.66m, _ => 2.5m };
+        _rate = kind switch { RetentionType.Vat => 15m, RetentionType.Ica => 9.66m, _ => 2.5m };
         // Switching kind drops any typed base, so Add then leaves the base unpinned unless the
         // operator edits it again.
         _base = SuggestedBase;

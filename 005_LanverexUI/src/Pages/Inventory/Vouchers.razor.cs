@@ -47,14 +47,14 @@ public class Vouchers : ComponentBase
     /// <summary>Dirección del comprobante, por la ruta con que se entró. Es el dato del que parte todo
     /// el cálculo; quien construye la petición no puede darle otro valor.</summary>
     private VoucherDirection Direction =>
-        Nav.Uri.Contains("/egresos", StringComparison.OrdinalIgnoreCase) ? VoucherDirection.Departure : VoucherDirection.Arrival;
+        Nav.Uri.Contains("/egresos", StringComparison.OrdinalIgnoreCase) ? VoucherDirection.Out : VoucherDirection.In;
 
-    private bool IsIn => Direction == VoucherDirection.Arrival;
+    private bool IsIn => Direction == VoucherDirection.In;
     private string Title => IsIn ? "Ingresos de inventario" : "Egresos de inventario";
     private string Noun => IsIn ? "ingreso" : "egreso";
     private string Plural => IsIn ? "ingresos" : "egresos";
     private string SheetUrl => IsIn ? "inventario/ingresos/nuevo" : "inventario/egresos/nuevo";
-    private HeldDocumentKind HeldKind => IsIn ? HeldDocumentKind.InventoryArrival : HeldDocumentKind.InventoryDeparture;
+    private HeldDocumentKind HeldKind => IsIn ? HeldDocumentKind.StockIn : HeldDocumentKind.StockOut;
     private string Subtitle => IsIn
         ? "Mercancía que entra sin compra: sobrantes, producción, donaciones, devoluciones de préstamos."
         : "Mercancía que sale sin venta: mermas, daños, vencimientos, consumo interno, muestras.";

@@ -52,8 +52,8 @@ public partial class TreasuryPage
     /// </summary>
     private static string KindName(TreasuryKindDto kind) => kind switch
     {
-        TreasuryKindDto.WithholdingReceivable => "Retención que le practicaron",
-        TreasuryKindDto.CardDeposit => "Consignación del datáfono",
+        TreasuryKindDto.RetentionSuffered => "Retención que le practicaron",
+        TreasuryKindDto.CardSettlement => "Consignación del datáfono",
         _ => "Pago de obligaciones",
     };
 

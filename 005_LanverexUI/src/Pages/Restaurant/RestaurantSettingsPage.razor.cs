@@ -20,7 +20,7 @@ public partial class RestaurantSettingsPage : ComponentBase
     /// <see cref="RetailSettingsDto.KitchenOutput"/>.</summary>
     private static readonly (KitchenOutputKind Value, string Icon, string Title, string Hint)[] Outputs =
     [
-        (KitchenOutputKind.Print,
+        (KitchenOutputKind.Printed,
             "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M19 8H5c-1.66 0-3 1.34-3 3v4c0 1.1.9 2 2 2h2v2c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2v-2h2c1.1 0 2-.9 2-2v-4c0-1.66-1.34-3-3-3zm-4 11H9c-.55 0-1-.45-1-1v-4h8v4c0 .55-.45 1-1 1zm4-7c-.55 0-1-.45-1-1s.45-1 1-1 1 .45 1 1-.45 1-1 1zm-2-9H7c-.55 0-1 .45-1 1v2c0 .55.45 1 1 1h10c.55 0 1-.45 1-1V4c0-.55-.45-1-1-1z\"/>",
             "Solo impresos",
             "Sale la comanda en la impresora de cada estación"),
