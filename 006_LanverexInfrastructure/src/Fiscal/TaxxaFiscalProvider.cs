@@ -64,7 +64,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
         var jret = body["jret"] as JsonObject;
         var cufe = Str(jret, "scufe");
         // A CUFE with code 0 or a contingency code means Taxxa registered the document. Whether
-        // the DIAN approved it decides between Accepted and Pending.
+        // the DIAN approved it decides between Accepted and Received.
         if (cufe != null && (response.Code == 0 || ContingencyCodes.Contains(response.Code)))
         {
             var validated = Str(jret, "yapprovedbytaxoffice") == "Y";
@@ -142,7 +142,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
         }
         catch (TaxxaException e)
         {
-            // Network failures map to NotRegistered. Missing or rejected credentials map to Error.
+            // Network failures map to Unreachable. Missing or rejected credentials map to Rejected.
             return new FiscalResult(e.Unreachable ? FiscalOutcome.Unreachable : FiscalOutcome.Rejected, Message: e.Message);
         }
     }
@@ -528,7 +528,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
                 // A missing or non-integer "rerror" gives code -1, so it is never mistaken for
                 // success (0).
                 var code = json?["rerror"] is JsonValue v && v.TryGetValue<int>(out var intCode) ? intCode : -1;
-                // A response that is not a JSON object counts as "no answer" (NotRegistered), the
+                // A response that is not a JSON object counts as "no answer" (Unreachable), the
                 // same as a network failure.
                 if (json == null)
                     return new Response(-1, null, new FiscalResult(FiscalOutcome.Unreachable, Message: $"Taxxa no respondió correctamente (HTTP {(int)status})."));
@@ -727,7 +727,7 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
     {
         /// <summary>
         /// Unreachable separates network and timeout failures from configuration or credential
-        /// errors. Callers map them to NotRegistered and Error.
+        /// errors. Callers map them to Unreachable and Rejected.
         /// </summary>
         public TaxxaException(string message, bool unreachable) : base(message) => Unreachable = unreachable;
         public bool Unreachable { get; }

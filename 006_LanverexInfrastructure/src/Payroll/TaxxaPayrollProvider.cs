@@ -65,7 +65,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 			var approved = TaxxaFiscalProvider.Str(ret, "yapprovedbytaxoffice");
 			var qr = TaxxaFiscalProvider.Str(ret, "sqr");
 			var reference = TaxxaFiscalProvider.Str(ret, "sref") ?? TaxxaFiscalProvider.Str(ret, "sdocumentreference");
-			// A missing approval flag counts as accepted. Any value other than "Y" gives Pending
+			// A missing approval flag counts as accepted. Any value other than "Y" gives Received
 			// with the same CUNE, QR and reference.
 			return approved is null or "Y"
 				? new FiscalResult(FiscalOutcome.Accepted, cune, qr, reference, null, messages.Count > 0 ? string.Join("\n", messages) : "Nómina validada por la DIAN.")
@@ -128,7 +128,7 @@ public sealed class TaxxaPayrollProvider : IPayrollProvider
 		// Base salary of the period: the sum of the basic salary lines.
 		var basicSalary = d.Earnings.Where(x => x.Concept == PayrollConcept.Basic).Sum(x => x.Amount);
 
-		// Concepts without a case here, including BasicSalary, Severance and SeveranceInterest,
+		// Concepts without a case here, including Basic, Severance and SeveranceInterest,
 		// add no line in this loop. Basic salary only feeds nperiodbasesalary, and severance is
 		// handled after the loop.
 		foreach (var e in d.Earnings)

@@ -43,7 +43,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
         catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
         {
             // Reached only when the caller has not cancelled. An HttpClient timeout surfaces as
-            // TaskCanceledException and becomes an Error result, while a cancellation by the
+            // TaskCanceledException and becomes an Unreachable result, while a cancellation by the
             // caller propagates.
             return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
                 "No se pudo conectar con The Factory HKA: " + ex.Message);
@@ -53,7 +53,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
     public async Task<DigitalPrintResult> TestAsync(DigitalPrinterCredentials credentials, CancellationToken ct)
     {
         // Missing settings come back as Rejected here, whereas SubmitAsync reports the same text
-        // as Error.
+        // as Unreachable.
         if (Problem(credentials) is { } reason)
             return new DigitalPrintResult(DigitalOutcome.Rejected, null, null, null, null, reason);
         try
@@ -117,7 +117,7 @@ public sealed class HkaDigitalPrinter : IDigitalPrinterProvider
         var message = Find(reply, "mensaje");
         var control = Find(reply, "numeroControl");
 
-        // A 5xx or 408 is an Error whatever the body says, so a body carrying a control number
+        // A 5xx or 408 is Unreachable whatever the body says, so a body carrying a control number
         // still does not count as accepted.
         if ((int)status >= 500 || status == HttpStatusCode.RequestTimeout)
             return new DigitalPrintResult(DigitalOutcome.Unreachable, null, null, null, null,
