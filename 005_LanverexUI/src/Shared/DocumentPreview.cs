@@ -26,7 +26,7 @@ public static class DocumentPreview
     /// </summary>
     public static Task PurchaseReturnAsync(IDialogService dialogs, IDesignedDocumentsClient designs, PurchaseReturnDto r)
         => PdfPreviewDialog.ShowAsync(dialogs, DocumentSheets.PurchaseReturn(r), designs,
-            r.Kind == ReturnKind.PurchaseCreditNote ? "nota-credito-proveedor-hoja" : "devolucion-proveedor-hoja", r.Id);
+            r.Kind == ReturnKind.CreditNote ? "nota-credito-proveedor-hoja" : "devolucion-proveedor-hoja", r.Id);
 
     public static Task SupplierPaymentAsync(IDialogService dialogs, IDesignedDocumentsClient designs, SupplierPaymentDto p)
         => PdfPreviewDialog.ShowAsync(dialogs, DocumentSheets.SupplierPayment(p), designs, "pago-proveedor-hoja", p.Id);

@@ -202,7 +202,7 @@ public static class DocumentSheets
             (r.PurchaseNumber is { } p ? "Compra: " + p : "Sin compra citada")
                 + (r.SupplierCreditNote is { } n ? " · Nota crédito del proveedor: " + n : ""),
             r.Warehouse is null ? null : "Bodega: " + r.Warehouse,
-            $"{(r.Kind == ReturnKind.Charge ? "Concepto" : "Motivo")}: "
+            $"{(r.Kind == ReturnKind.CreditNote ? "Concepto" : "Motivo")}: "
                 + Lanverex.UI.Pages.Purchases.PurchaseReturnTexts.Why(r)
                 + " · " + Lanverex.UI.Pages.Purchases.PurchaseReturnTexts.Settlement(r.Settlement)
                 + (r.Reference is { } ref_ ? " " + ref_ : ""),
