@@ -24,9 +24,9 @@ public static class PurchaseReturnTexts
     /// <summary>La clase de un concepto.</summary>
     public static DiscountClass ClassOf(CreditConcept c) => c switch
     {
-        CreditConcept.EarlyPayment or CreditConcept.Bonus or CreditConcept.OtherConditional
+        CreditConcept.EarlyPayment or CreditConcept.Rebate or CreditConcept.ConditionalDiscount
             => DiscountClass.Conditional,
-        CreditConcept.PostSaleDiscount or CreditConcept.PriceAdjustment
+        CreditConcept.CommercialDiscount or CreditConcept.PriceAdjustment
             => DiscountClass.Unconditional,
         _ => DiscountClass.Other,
     };
@@ -57,7 +57,7 @@ public static class PurchaseReturnTexts
     {
         ReturnReason.Damaged => "Mercancía averiada",
         ReturnReason.Expired => "Vencida",
-        ReturnReason.Mistake => "Error de pedido",
+        ReturnReason.OrderError => "Error de pedido",
         ReturnReason.Surplus => "Sobrante",
         _ => "Otro",
     };
@@ -68,9 +68,9 @@ public static class PurchaseReturnTexts
     public static string Concept(CreditConcept c) => c switch
     {
         CreditConcept.EarlyPayment => "Pronto pago",
-        CreditConcept.Bonus => "Rebate por volumen o metas",
-        CreditConcept.OtherConditional => "Otro descuento condicionado",
-        CreditConcept.PostSaleDiscount => "Descuento comercial posterior",
+        CreditConcept.Rebate => "Rebate por volumen o metas",
+        CreditConcept.ConditionalDiscount => "Otro descuento condicionado",
+        CreditConcept.CommercialDiscount => "Descuento comercial posterior",
         CreditConcept.PriceAdjustment => "Ajuste de precio",
         _ => "Otro",
     };
@@ -87,12 +87,12 @@ public static class PurchaseReturnTexts
     /// </summary>
     public static string Settlement(ReturnSettlement s) => s switch
     {
-        ReturnSettlement.PayableCredit => "Abono a lo que se le debe",
+        ReturnSettlement.Account => "Abono a lo que se le debe",
         ReturnSettlement.Cash => "Efectivo a caja",
         _ => "Transferencia",
     };
 
     /// <summary>Las razones de devolución, en el orden de la pantalla.</summary>
     public static readonly ReturnReason[] Reasons =
-        [ReturnReason.Damaged, ReturnReason.Expired, ReturnReason.Mistake, ReturnReason.Surplus, ReturnReason.Other];
+        [ReturnReason.Damaged, ReturnReason.Expired, ReturnReason.OrderError, ReturnReason.Surplus, ReturnReason.Other];
 }
