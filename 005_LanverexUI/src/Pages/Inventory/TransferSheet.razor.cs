@@ -57,7 +57,7 @@ public partial class TransferSheet : IDisposable
     public Guid? CorrectFromQuery { get; set; }
 
     /// <summary>Falta el vendedor solo cuando la sucursal exige elegirlo.</summary>
-    private bool SellerMissing => _sellers is { Mode: SellerModeKind.SelectionRequired } && !_m.SellerId.HasValue;
+    private bool SellerMissing => _sellers is { Mode: SellerModeKind.Required } && !_m.SellerId.HasValue;
 
     protected override async Task OnInitializedAsync()
     {
