@@ -224,7 +224,7 @@ public sealed class PurchaseReturnService(
             var now = clock.UtcNow;
             var doc = new PurchaseReturn(returnNumber, now, purchase,
                 annul ? PurchaseReturnKind.Annulment : PurchaseReturnKind.Return,
-                request.Reason, request.Notes, request.SupplierCreditNote, actor.UserId);
+                (PurchaseReturnReason)request.Reason, request.Notes, request.SupplierCreditNote, actor.UserId);
 
             foreach (var input in requested)
             {
@@ -316,9 +316,9 @@ public sealed class PurchaseReturnService(
                 // The quantity is negative because goods leave the warehouse. The unit cost comes
                 // from the return line just added.
                 await inventory.RecordAsync(product, storeId, MovementType.PurchaseReturn,
-                    -input.Quantity, reference: returnNumber, sourceId: doc.Id,
-                    notes: $"Devolución a {purchase.SupplierName}",
-                    performedBy: actor.UserId, ct: ct,
+                    -input.Quantity, entryCost: null, documentNumber: returnNumber, documentId: doc.Id,
+                    reason: $"Devolución a {purchase.SupplierName}",
+                    userId: actor.UserId, ct: ct,
                     options: new StockOptions(null, null, lotId, series.Count > 0 ? series : null,
                         null, null, null, new ReturnToSupplier(movement.UnitCost, purchase.Number), null));
             }
@@ -348,7 +348,7 @@ public sealed class PurchaseReturnService(
             // The cash session is resolved before Settle, because Compensate reads CashSessionId
             // after it.
             var sessionId = await SessionForAsync(request.Settlement, request.RegisterId, ct);
-            doc.Settle(retention, request.Settlement, sessionId, request.Reference, authorizedBy, totals);
+            doc.Settle(retention, (PurchaseReturnSettlement)request.Settlement, sessionId, request.Reference, authorizedBy, totals);
             // Compensate must come after Settle, since it posts doc.Total and the settlement
             // chosen there.
             Compensate(actor, doc);
@@ -394,12 +394,12 @@ public sealed class PurchaseReturnService(
                 2, MidpointRounding.AwayFromZero);
 
             var number = await numbers.NextAsync(SeriesKind.PurchaseReturn, ct);
-            var doc = PurchaseReturn.CreditNote(number, clock.UtcNow, supplier, purchase, request.Concept,
+            var doc = PurchaseReturn.CreditNote(number, clock.UtcNow, supplier, purchase, (CreditNoteConcept)request.Concept,
                 request.Notes, request.SupplierCreditNote, request.Base, request.TaxPercent, tax, actor.UserId);
 
             var sessionId = await SessionForAsync(request.Settlement, request.RegisterId, ct);
             // Credit notes carry no retention.
-            doc.Settle(0m, request.Settlement, sessionId, request.Reference, authorizedBy, null);
+            doc.Settle(0m, (PurchaseReturnSettlement)request.Settlement, sessionId, request.Reference, authorizedBy, null);
             Compensate(actor, doc);
             data.Add(doc);
             audit.Add(new Domain.Auditing.AuditEntry(clock.UtcNow, AuditReturn, actor.UserId, authorizedBy, actor.Terminal,
@@ -432,14 +432,14 @@ public sealed class PurchaseReturnService(
         // Any other settlement posts nothing.
         switch (doc.Settlement)
         {
-            case PurchaseReturnSettlement.SupplierAccount:
+            case PurchaseReturnSettlement.Account:
                 // Posts the note to the supplier's account for its total.
                 data.Add(new SupplierAccountEntry(doc.SupplierId!.Value, clock.UtcNow, SupplierEntryKind.Return,
                     doc.Total, doc.Number, doc.Id, doc.SupplierCreditNote, null, actor.UserId));
                 return;
             case PurchaseReturnSettlement.Cash:
                 // Records the note's total as income in the open cash session.
-                data.Add(new CashMovement(doc.CashSessionId!.Value, CashMovementType.Income, doc.Total,
+                data.Add(new CashMovement(doc.CashSessionId!.Value, CashMovementType.In, doc.Total,
                     $"{(doc.Kind == PurchaseReturnKind.CreditNote ? "Nota crédito de" : "Devolución a")} proveedor {doc.SupplierName} ({doc.Number})",
                     actor.UserId, actor.DisplayName, clock.UtcNow, true));
                 return;
@@ -517,7 +517,7 @@ public sealed class PurchaseReturnService(
         if (tracked.Count == 0) return [];
         var rows = await data.ListAsync(data.Query<SerialItem>()
             .Where(s => tracked.Contains(s.ProductId) && s.WarehouseId == purchase.WarehouseId
-                && (s.Status == SerialStatus.Available || s.Status == SerialStatus.Reserved))
+                && s.Status == SerialStatus.InStock)
             .Select(s => new { s.ProductId, s.Serial }), ct);
         return rows.Select(i => (i.ProductId, i.Serial)).ToHashSet();
     }
@@ -546,17 +546,17 @@ public sealed class PurchaseReturnService(
     {
         PurchaseReturnReason.Damaged => "mercancía averiada",
         PurchaseReturnReason.Expired => "vencida",
-        PurchaseReturnReason.WrongOrder => "error de pedido",
-        PurchaseReturnReason.Overage => "sobrante",
+        PurchaseReturnReason.OrderError => "error de pedido",
+        PurchaseReturnReason.Surplus => "sobrante",
         _ => "otro motivo",
     };
 
     public static string ConceptLabel(CreditNoteConcept concept) => concept switch
     {
-        CreditNoteConcept.PromptPayment => "descuento condicionado por pronto pago",
-        CreditNoteConcept.VolumeRebate => "descuento condicionado por volumen o metas (rebate)",
-        CreditNoteConcept.ConditionDiscount => "otro descuento condicionado",
-        CreditNoteConcept.Commercial => "descuento comercial posterior",
+        CreditNoteConcept.EarlyPayment => "descuento condicionado por pronto pago",
+        CreditNoteConcept.Rebate => "descuento condicionado por volumen o metas (rebate)",
+        CreditNoteConcept.ConditionalDiscount => "otro descuento condicionado",
+        CreditNoteConcept.CommercialDiscount => "descuento comercial posterior",
         CreditNoteConcept.PriceAdjustment => "ajuste de precio",
         _ => "otro concepto",
     };
@@ -567,16 +567,16 @@ public sealed class PurchaseReturnService(
         var warehouses = (await data.ListAsync(data.Query<Warehouse>(), ct)).ToDictionary(w => w.Id, w => w.Name);
         return list.Select(r => new PurchaseReturnDto(
             r.Id, r.Number, r.OccurredUtc, r.PurchaseEntryId, r.PurchaseNumber, r.SupplierId,
-            r.SupplierName, r.SupplierTaxId, r.Reason, r.Notes, r.SupplierCreditNote,
+            r.SupplierName, r.SupplierTaxId, (ReturnReason)r.Reason, r.Notes, r.SupplierCreditNote,
             r.Subtotal, r.TaxTotal, r.AdditionalTaxTotal, r.RetentionTotal, r.Total,
-            r.Settlement, r.Reference, users.GetValueOrDefault(r.UserId, ""),
+            (ReturnSettlement)r.Settlement, r.Reference, users.GetValueOrDefault(r.UserId, ""),
             r.AuthorizedById is { } a ? users.GetValueOrDefault(a) : null,
             r.WarehouseId is { } w ? warehouses.GetValueOrDefault(w) : null,
             r.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseReturnLineDto(
                 l.LineNo, l.ProductCode, l.ProductName, l.Quantity, l.UnitCost,
                 l.Base, l.TaxPercent, l.Tax, l.AdditionalTaxes,
                 l.LotNumber, l.Serials)).ToList(),
-            r.Kind, r.Concept is { } c ? (CreditConcept)c : null, r.ChargesTotal, r.TaxPercent)).ToList();
+            (ReturnKind)r.Kind, r.Concept is { } c ? (CreditConcept)c : null, r.ChargesTotal, r.TaxPercent)).ToList();
     }
 
     /// <summary>Lo ya devuelto de un producto, por línea de la compra.</summary>
