@@ -130,7 +130,7 @@ public sealed partial class CatalogService
 
             // EachUnit is only a placeholder. If parsing fails the row has an issue and is never
             // planned.
-            SaleMode mode = SaleMode.EachUnit;
+            SaleMode mode = SaleMode.Unit;
             try
             {
                 mode = ParseMode(row.SaleMode);

@@ -57,7 +57,7 @@ public sealed partial class CatalogService
             q = q.Where(p => (int)p.SaleMode == (int)sellBy);
         // Stock rolls up the product's own levels plus its variants'. A product with no level rows
         // sums to 0, so it counts as out of stock.
-        if (query.Stock is { } stock && stock != StockFilter.All)
+        if (query.Stock is { } stock && stock != StockFilter.Any)
         {
             var levels = StockLevels(query.WarehouseId, filterWarehouses);
             var all = data.Query<Product>();

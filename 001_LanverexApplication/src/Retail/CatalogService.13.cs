@@ -32,10 +32,10 @@ public sealed partial class CatalogService
             if (r.CategoryId is null)
                 throw new AppException(AppErrorKind.Validation, "product.category_required",
                     "Seleccione la categoría del producto.");
-            p = new Product(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.Cost, r.TrackStock);
+            p = new Product(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.Cost, r.TrackStock);
             // The constructor takes no active or quick-access flags, so Update runs right after it
             // to apply them.
-            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
+            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
             Db.Add(p);
         }
         else
@@ -48,7 +48,7 @@ public sealed partial class CatalogService
             if (r.CategoryId is null && p.CategoryId is not null)
                 throw new AppException(AppErrorKind.Validation, "product.category_required",
                     "Seleccione la categoría del producto.");
-            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
+            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
             // The cost changes only while the product has no stock movements. After that, the
             // requested cost is ignored without an error.
             if (p.Cost != r.Cost && !await Db.AnyAsync(Db.Query<StockMovement>().Where(m => m.ProductId == p.Id), ct))

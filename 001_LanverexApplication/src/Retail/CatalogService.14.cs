@@ -21,10 +21,10 @@ public sealed partial class CatalogService
         TaxRate tax;
         if (id is null)
         {
-            tax = new TaxRate(request.Code, request.Name, request.Type, request.Percent);
+            tax = new TaxRate(request.Code, request.Name, (TaxKind)request.Type, request.Percent);
             // The constructor takes no active flag, so an inactive tax is switched off through
             // Update.
-            if (!request.IsActive) tax.Update(request.Code, request.Name, request.Type, request.Percent, false);
+            if (!request.IsActive) tax.Update(request.Code, request.Name, (TaxKind)request.Type, request.Percent, false);
             _dataStore.Add(tax);
         }
         else
@@ -37,7 +37,7 @@ public sealed partial class CatalogService
                 && await _dataStore.AnyAsync(_dataStore.Query<Product>().Where(p => p.TaxRateId == tax.Id), ct))
                 throw AppException.Conflict("tax.in_use",
                     "No se puede cambiar la tarifa de un impuesto en uso. Cree uno nuevo y reasigne los productos.");
-            tax.Update(request.Code, request.Name, request.Type, request.Percent, request.IsActive);
+            tax.Update(request.Code, request.Name, (TaxKind)request.Type, request.Percent, request.IsActive);
         }
 
         await _unitOfWork.SaveChangesAsync(ct);

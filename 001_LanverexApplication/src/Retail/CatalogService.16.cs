@@ -12,7 +12,7 @@ public sealed partial class CatalogService
 {
     // ----- variants -----
 
-    public async Task<VariantMatrixDto> ConfigureVariantsAsync(Actor actor, Guid productId, VariantMatrixRequest request, CancellationToken ct = default)
+    public async Task<VariantMatrixDto> SetVariantMatrixAsync(Actor actor, Guid productId, VariantMatrixRequest request, CancellationToken ct = default)
     {
         RequireProductEdit(actor);
         var product = await RequireAsync(productId, ct);

@@ -6,10 +6,10 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class CatalogService
 {
-    public async Task<List<ProductDto>> MapAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? warehouseId = null, IReadOnlyList<Guid>? allowed = null)
+    public async Task<List<ProductDto>> ToDtosAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? warehouseId = null, IReadOnlyList<Guid>? allowed = null)
     {
         var stock = await StockByProductAsync(products.Select(p => p.Id).ToList(), ct, warehouseId, allowed);
-        var templateIds = products.Where(p => p.Kind == ProductKind.Template).Select(p => p.Id).ToList();
+        var templateIds = products.Where(p => p.Kind == ProductKind.VariantTemplate).Select(p => p.Id).ToList();
         var variantCount = new Dictionary<Guid, int>();
         var stockValue = new Dictionary<Guid, decimal>();
         // With no templates, the variant query is skipped.
@@ -45,7 +45,7 @@ public sealed partial class CatalogService
             var st = stock.TryGetValue(p.Id, out var sv) ? sv : 0m;
             var vc = variantCount.TryGetValue(p.Id, out var c) ? c : 0;
             // A template with no variants gets value 0, not its own stock times cost.
-            var sval = stockValue.TryGetValue(p.Id, out var v) ? v : (p.Kind == ProductKind.Template ? 0m : st * p.Cost);
+            var sval = stockValue.TryGetValue(p.Id, out var v) ? v : (p.Kind == ProductKind.VariantTemplate ? 0m : st * p.Cost);
             var name = p.DefaultLanguage == Localization.SpanishLanguage ? p.NameEs : p.Name;
             return new ProductDto(
                 p.Id, p.Code, name,
@@ -62,7 +62,7 @@ public sealed partial class CatalogService
                 taxes.TryGetValue(p.TaxId ?? default, out var tp) ? tp.Rate : null,
                 st, p.MinStock,
                 p.Kind == ProductKind.Variant ? p.Attributes : null,
-                p.Kind == ProductKind.Template ? vc : null,
+                p.Kind == ProductKind.VariantTemplate ? vc : null,
                 sval);
         }).ToList();
     }

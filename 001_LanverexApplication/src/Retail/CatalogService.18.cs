@@ -17,7 +17,7 @@ public sealed partial class CatalogService {
     /// asignado a esa caja (cada caja consulta su depósito; no siempre
     /// es el predeterminado).
     /// </summary>
-    public async Task<List<PosProductDto>> PosCatalogAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? registerId = null) {
+    public async Task<List<PosProductDto>> ToPosDtosAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? registerId = null) {
         // Stock del depósito asignado a la caja, si se indicó una caja existente.
         Guid? warehouse = null;
         // The warehouse is set only when the register exists. An unknown or absent register passes

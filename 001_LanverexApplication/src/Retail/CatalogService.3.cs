@@ -98,7 +98,7 @@ public sealed partial class CatalogService
         .ToDictionary(g => g.Key, g => g.Sum(s => s.Quantity));
 
     static TaxRateDto ToDto(TaxRate t) =>
-        new(t.Id, t.Code, t.Name, t.Kind, t.Percent, t.IsActive);
+        new(t.Id, t.Code, t.Name, (TaxType)t.Kind, t.Percent, t.IsActive);
 
     /// <summary>
     /// Las marcas del catálogo con la cantidad de productos de cada una.

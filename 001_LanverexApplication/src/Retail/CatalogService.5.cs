@@ -69,7 +69,7 @@ public sealed partial class CatalogService
                     // HashSet.Add returns true only the first time a code is seen, so each new
                     // unit is added once per import, not once per row.
                     if (knownUnits.Add(plan.Unit))
-                        dso.Add(new UnitOfMeasure(plan.Unit, plan.Unit, plan.Mode != SaleMode.ByUnit, 100));
+                        dso.Add(new UnitOfMeasure(plan.Unit, plan.Unit, plan.Mode != SaleMode.Unit, 100));
 
                     Guid? brand = null;
                     if (!string.IsNullOrWhiteSpace(plan.Brand))
@@ -141,7 +141,7 @@ public sealed partial class CatalogService
                 "Inventario inicial", actor.UserId, ct);
 
             foreach (var (product, warehouseId, qty) in corrections)
-                await dst.RecordAsync(product, warehouseId, MovementType.Adjustment, qty, product.Cost, "IMPORTACION",
+                await dst.RecordAsync(product, warehouseId, qty >= 0 ? MovementType.AdjustmentIn : MovementType.AdjustmentOut, qty, product.Cost, "IMPORTACION",
                     correctionBatchId, "Importación: existencia corregida", actor.UserId, ct);
 
             stockLines += entries.Count + corrections.Count;

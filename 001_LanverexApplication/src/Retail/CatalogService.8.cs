@@ -19,19 +19,17 @@ public sealed partial class CatalogService
         // unchanged.
         if (warehouses is null) return result;
 
-        var stocks = await StockByProductAsync(new List<Guid> { id }, ct, warehouses: warehouses);
-        if (result.Kind == ProductType.Service)
+        var stocks = await StockByProductAsync(new List<Guid> { id }, ct, allowed: warehouses);
+        if (result.Kind == ProductType.VariantTemplate)
         {
             var childIds = await _dso.ListAsync(_dso.Query<Product>()
                 .Where(v => v.ParentId == id)
                 .Select(v => v.Id), ct);
 
-            var recipeSum = result with { };
-            var childStocks = await StockByProductAsync(childIds, ct, warehouses: warehouses);
-            // For services, stock is the total of the child products in the visible warehouses;
-            // with no children it is zero.
-            recipeSum.Stock = childStocks.Values.Sum();
-            return recipeSum;
+            var childStocks = await StockByProductAsync(childIds, ct, allowed: warehouses);
+            // For a variant template, stock is the total of its variants in the visible warehouses;
+            // with no variants it is zero.
+            return result with { Stock = childStocks.Values.Sum() };
         }
 
         // A product with no stock in the visible warehouses gets zero.

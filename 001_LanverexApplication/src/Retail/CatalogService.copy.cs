@@ -1,0 +1,179 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Contracts;
+using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Restaurant;
+using Lanverex.Domain.Customers;
+
+namespace Lanverex.Application.Retail;
+
+/// <summary>Productos, precios por lista y sus consultas.</summary>
+public sealed partial class CatalogService
+{
+    /// <summary>Genera el producto con sus variantes (atributos x valores).</summary>
+    public async Task<VariantMatrixDto> SetVariantMatrixAsync(Actor actor, Guid productId, VariantMatrixRequest request,
+        CancellationToken ct = default)
+    {
+        RequireProductEdit(actor);
+        var template = await RequireAsync(productId, ct);
+        var category = await RequireAsync(template.CategoryId, ct);
+        // Values are trimmed and blank entries dropped before any check.
+        var axis1 = request.Values1.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
+        var axis2 = request.Values2.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
+        var hasAttr2 = !string.IsNullOrWhiteSpace(request.Attribute2Name);
+        // The size rule compares the trimmed name case-insensitively and runs before the
+        // empty-matrix check.
+        if (request.Attribute1Name.Trim().ToUpperInvariant() == "TALLE" && axis1.Count == 1)
+        {
+            throw AppException.Validation("variants.single_axis",
+                "Un único valor de talle se vendería como talle 1. Para productos lisos use Talle y Color, o cargue un producto de stock final.");
+        }
+        // Sin valores o sin nombre de atributo no hay combinaciones que generar.
+        if (axis1.Count == 0 || request.Attribute1Name.Trim().Length == 0)
+        {
+            throw AppException.Conflict("variant.no_matrix", "Debe indicar el atributo y al menos un valor.");
+        }
+
+        // Un atributo sin valores para el segundo eje no genera nada, y la matriz
+        // termina vacía en silencio. Se rechaza en vez de guardar una plantilla que
+        // no produce ninguna combinación.
+        if (hasAttr2 && axis2.Count == 0)
+        {
+            throw AppException.Conflict("variant.no_matrix",
+                $"El atributo \"{request.Attribute2Name!.Trim()}\" no trae valores.");
+        }
+
+        // The template takes its new axes before old children are retired. Everything is saved
+        // together at the end.
+        template.BecomeTemplate(request.Attribute1Name.Trim(), axis1,
+            hasAttr2 ? request.Attribute2Name!.Trim() : null, axis2);
+
+        // Igual que con los kits: se ingresa al clásico, se persiste en legal.
+        var conversion = await referenceData.PriceConversionAsync(null, ct);
+
+        // Reemplaza la matriz: lo anterior se retira antes de generar lo nuevo.
+        var obsolete = await store.ListAsync(store.Query<Product>().Where(p => p.ParentId == productId), ct);
+        foreach (var old in obsolete)
+        {
+            old.Delete();
+            await unitOfWork.Stock.ZeroAsync(old.Id, actor.BranchId, ct);
+        }
+
+        // Las cantidades del armado llegan por combinación, no como un stock
+        // inicial genérico. Se aplican una vez que el producto ya existe.
+        var quantities = await AppliedQuantitiesAsync(request.InitialQuantities, ct);
+
+        // The cross product runs size-major: sizes S,M with colours Red,Blue give S/Red, S/Blue,
+        // M/Red, M/Blue.
+        var axes = hasAttr2
+            ? axis1.SelectMany(v => axis2.Select(w => (A: v, B: (string?)w)))
+            : axis1.Select(v => (A: v, B: (string?)null));
+        // Segmentos de código de cada variante generada, para el GTIN propio.
+        var segments = new Dictionary<Guid, string?>();
+        // El resultado dice qué se saltó, por combinación y por código tomado.
+        var skipped = new List<VariantSkipDto>();
+        foreach (var pair in axes)
+        {
+            var label = pair.B is null ? pair.A : $"{pair.A} / {pair.B}";
+            // Dos productos con el mismo código dejan de leerse en el escáner,
+            // por lo que cada combinación lleva uno propio.
+            string code;
+            if (pair.B is null)
+            {
+                // A single-axis code is looked up in Codes by the value itself.
+                if (request.Codes.TryGetValue(pair.A, out var typed) && !string.IsNullOrWhiteSpace(typed))
+                {
+                    code = typed.Trim();
+                }
+                else
+                {
+                    code = NextCode(category.Prefix, pair.A);
+                }
+            }
+            else
+            {
+                const string Key = Backlog.MatrixCodes.CellKey;
+                var pairKey = Backlog.MatrixCodes.For(pair.A, pair.B, "");
+                // For two axes a code typed for the whole cell wins. Next comes a size code and a
+                // colour code joined by CellKey.
+                if (request.Codes.TryGetValue(pairKey, out var typedCell) && !string.IsNullOrWhiteSpace(typedCell))
+                {
+                    code = typedCell.Trim();
+                }
+                else if (request.Codes.TryGetValue(pair.A, out var typedSize) && request.Codes.TryGetValue(pair.B, out var typedColor)
+                         && !string.IsNullOrWhiteSpace(typedSize) && !string.IsNullOrWhiteSpace(typedColor))
+                {
+                    code = typedSize.Trim() + Key + typedColor.Trim();
+                }
+                else
+                {
+                    // This is reached when no full pair of typed codes exists. The code is
+                    // generated from the category prefix, with a typed cell value kept as its
+                    // first segment when present.
+                    code = typedCell is { Length: > 0 }
+                        ? typedCell.Trim() + Key + NextCode(category.Prefix, pair.B ?? "")
+                        : NextCode(category.Prefix, $"{pair.A}{Key}{pair.B}");
+                }
+            }
+
+            // Un código tomado por otro producto no se pisa: esa variante se salta
+            // y queda informada, en vez de tapar en silencio el código ajeno.
+            if (await store.AnyAsync(store.Query<Product>().Where(p => p.Code == code && p.DeletedUtc == null), ct))
+            {
+                skipped.Add(new VariantSkipDto(label, $"El código {code} ya pertenece a otro producto."));
+                continue;
+            }
+
+            // The price is entered in the classic currency and stored in legal currency, like kit
+            // surcharges.
+            var variant = Product.Create(code, template.Name, template.CategoryId, template.Unit,
+                template.SaleMode, template.TaxRateId, conversion.ToLegal(template.Price),
+                template.Cost, template.Stock, template.MinStock, template.IsActive, template.IsQuickAccess);
+            // Cada hija parte con la misma regla de precio que la plantilla, y el
+            // mismo piso de rentabilidad.
+            variant.ConfigurePricing(PricingRules.Restore(template.PriceSource, template.PriceFactor,
+                template.PriceMargin, template.PriceRounding, template.RoundingTarget,
+                template.PriceListId, template.ChildPriceFactor, template.ChildPriceMargin,
+                template.ChildPriceRounding, template.ChildRoundingTarget, template.ChildPriceSource,
+                template.MinPrice));
+            variant.BecomeVariant(template.Id, pair.A, pair.B);
+
+            // El sufijo de la combinación va aparte del código principal.
+            var suffixCode = NextCode(category.Prefix, $"{pair.A}|{pair.B}");
+            variant.ReplaceBarcodes(new[]
+            {
+                new ProductBarcode(code, true),
+                new ProductBarcode(suffixCode, false)
+            });
+            if (template.ActivityMode == ManufacturingActivityMode.Inactive)
+            {
+                variant.ConfigureManufacture(ManufacturingActivityMode.Active,
+                    template.ManufacturingBatchQuantity, template.ManufacturingRecipeSelection,
+                    template.RecipeExplosionPolicy, template.ManufacturingExtraCost,
+                    template.ConsumesMaterials, template.MaterialsConsumptionSource);
+            }
+
+            segments[variant.Id] = pair.B is null ? pair.A : $"{pair.A}{Backlog.MatrixCodes.CellKey}{pair.B}";
+            await unitOfWork.Products.AddAsync(variant, ct);
+
+            // Quantities are keyed by (first value, second value or ""). Only positive quantities
+            // touch stock, and the product's own stock figure is synced afterwards.
+            if (quantities.TryGetValue((pair.A, pair.B ?? ""), out var quantity) && quantity > 0)
+            {
+                var stock = await unitOfWork.Stock.LockAsync(variant.Id, actor.BranchId, ct);
+                stock.Adjust(quantity, actor.UserId);
+                variant.SyncStock(stock.Quantity);
+            }
+        }
+
+        // El GTIN del artículo, fijado y con su dígito generado.
+        var products = await store.ListAsync(store.Query<Product>().Where(p => p.ParentId == productId), ct);
+        Backlog.MatrixGtins.Fix(template, products, segments, () => clock.Next("gtin"));
+
+        await unitOfWork.SaveChangesAsync(ct);
+        var view = await GetVariantsAsync(productId, ct);
+        // Skipped is set only when something was actually skipped.
+        return skipped.Count == 0 ? view : view with { Skipped = skipped };
+    }
+}
