@@ -128,7 +128,7 @@ public sealed partial class CatalogService
                 issues.Add("Falta la categoría (columna Categoria): es obligatoria para crear un producto nuevo.");
             }
 
-            // EachUnit is only a placeholder. If parsing fails the row has an issue and is never
+            // Unit is only a placeholder. If parsing fails the row has an issue and is never
             // planned.
             SaleMode mode = SaleMode.Unit;
             try

@@ -29,7 +29,7 @@ public sealed partial class CatalogService
         if (query.ParentId is { } parentId)
         {
             var variants = await VariantRowsAsync(
-                parentId, status, query.WarehouseId, filterWarehouses, ct);
+                parentId, status, ct, query.WarehouseId, filterWarehouses);
             // This returns early, so search, category, flag and stock filters never apply to the
             // variant page.
             return variants;

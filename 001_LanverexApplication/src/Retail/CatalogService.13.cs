@@ -101,7 +101,7 @@ public sealed partial class CatalogService
         // Los ingredientes, los de precio libre y los servicios no se validan contra el costo.
         if (!p.IsIngredient && !p.AsksPrice && p.Kind != ProductKind.Service &&
             PriceMath.IsBelowCost(p.Price, rate, p.Cost, p.HasLiquorTax ? p.LiquorTaxPerUnit : 0m))
-            throw new AppException(AppErrorKind.Business, "product.price_below_cost",
+            throw new AppException(AppErrorKind.Validation, "product.price_below_cost",
                 $"El precio de venta queda por debajo del costo. El mínimo es {PriceMath.PriceForMargin(p.Cost, 0, rate, p.HasLiquorTax ? p.LiquorTaxPerUnit : 0m):N0}.");
         if (r.Presentations is not null)
             p.SetPresentations(r.Presentations.Select(p => (p.Id, p.Name, p.Factor, p.Price, p.Barcode, p.Purchase)));
@@ -111,7 +111,7 @@ public sealed partial class CatalogService
         // Scale sync is requested only after this save, so the sync sees the stored PLU.
         await UnitOfWork.SaveChangesAsync(ct);
         // El PLU al instante: la venta no debe esperar a la próxima vuelta entera de sincronización.
-        if (plu is not null || r.SendToScale is false) ScaleSync.RequestSync();
+        if (plu is not null || r.SendToScale is false) labelScales.RequestSync();
         return await GetProductAsync(p.Id, ct);
     }
 }

@@ -65,7 +65,7 @@ public sealed partial class CatalogService {
     /// <paramref name="parentId"/>, filtrados por estado y ordenados según
     /// los valores configurables value1/value2 del padre y luego por código.
     /// </summary>
-    public async Task<PagedResult<ProductDto>> ListAsync(Guid parentId, ProductStatusFilter status,
+    public async Task<PagedResult<ProductDto>> VariantRowsAsync(Guid parentId, ProductStatusFilter status,
         CancellationToken ct, Guid? warehouseId = null,
         IReadOnlyList<Guid>? allowed = null) {
         Product parent = await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == parentId), ct)

@@ -81,7 +81,7 @@ public sealed partial class CatalogService
     /// <summary>La conversión de precios vigente; sin ella, ninguna conversión con el redondeo del país.</summary>
     async Task<PriceConversion> DisplayConversionAsync(CancellationToken ct)
     {
-        try { return await dsu.PriceConversionAsync(ct: ct); }
+        try { return await dsu.PriceConversionAsync(null, ct); }
         catch (AppException)
         {
             return PriceConversion.None((await dsu.CountryAsync(ct)).Profile.Rounding);

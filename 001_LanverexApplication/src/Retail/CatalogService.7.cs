@@ -88,8 +88,8 @@ public sealed partial class CatalogService
             var bodegas = warehouses
                 .Where(w => w.BranchId == branch.Id)
                 .Select(w => new WarehouseAvailabilityDto(
-                    w.Id, w.Name, w.IsSales,
-                    levels.FirstOrDefault(s => s.WarehouseId == w.Id)?.Quantity ?? 0))
+                    w.Id, w.Name,
+                    levels.FirstOrDefault(s => s.WarehouseId == w.Id)?.Quantity ?? 0, w.IsDefault))
                 .OrderByDescending(w => w.IsSales).ThenBy(w => w.Warehouse).ToList();
 
             // El precio que pagaría quien comprara ahí, en la moneda del comprobante.

@@ -176,4 +176,34 @@ public sealed partial class CatalogService
         // Skipped is set only when something was actually skipped.
         return skipped.Count == 0 ? view : view with { Skipped = skipped };
     }
+
+    /// <summary>
+    /// Consulta de un código — escanea código de barras, teclea en el buscador o
+    /// pide el detalle de un producto. La lista que aplica sale de la terminal.
+    /// </summary>
+    public async Task<ProductAvailabilityDto> GetAvailabilityAsync(Actor actor, string codeOrId, Guid? registerId, CancellationToken ct = default)
+    {
+        actor.Require("catalog.view");
+        var query = codeOrId.Trim();
+        Product? product = null;
+        if (!string.IsNullOrEmpty(query))
+        {
+            // Lookup order is exact barcode or code, then uppercased code, then PLU. A blank query
+            // goes straight to not found.
+            product = await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Barcode == query || p.Code == query), ct)
+                      ?? await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Code == query.ToUpper()), ct)
+                      ?? await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Plu == query), ct);
+        }
+        if (product is null)
+        {
+            throw new DomainException("product.not_found", "Producto inexistente.");
+        }
+
+        var policy = new SalePolicy(
+            ExpressMode: actor.Has("sales.express"),
+            InventoryPolicy: new InventoryPolicy(ConfigurationValue<bool>(paths.Inventory, "AllowNegative", false)),
+            MinMargin: ConfigurationValue<decimal?>(paths.Inventory, "MinMargin", null),
+            GlobalDiscountLimit: ConfigurationValue(paths.Pricing, "MaxGlobalDiscountPercent", 100m));
+        return Features.ProductMapper.ToAvailability(product, await CurrentPriceListAsync(registerId, ct), referenceData.PriceConversionAsync, cost => policy.ComputeMargin(product.Price, cost));
+    }
 }

@@ -9,4 +9,4 @@ namespace Lanverex.Application.Retail;
 /// (<see cref="ProductPresentation"/>) si el código es de un envase, y la cantidad
 /// y el precio incrustado si el código los lleva.
 /// </summary>
-public sealed record CodeMatch(Product Product, ProductPresentation? Presentation, decimal? Quantity, decimal? EmbeddedPrice);
+public sealed record CodeMatch(Product Product, ProductPresentation? Presentation, decimal? Quantity = null, decimal? EmbeddedPrice = null);

@@ -196,7 +196,7 @@ public static class RetailCompleteEndpoints
             await s.SetSerialsAsync(await a.ResolveAsync(u, ct), id, lineId, r, ct));
         // registerId is optional and passed as-is with the scanned code.
         api.MapGet("pos/availability", async (string code, Guid? registerId, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, CatalogService s, CancellationToken ct) =>
-            await s.GetAvailabilityAsync(await a.ResolveAsync(u, ct), code, registerId, ct)).RequirePermission(Access.Reference);
+            await s.AvailabilityAsync(code, registerId, await a.ResolveAsync(u, ct), ct)).RequirePermission(Access.Reference);
         api.MapGet("sales/{id:guid}/print/copy", async (Guid id, Guid? authorizationId, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, PosService pos, PrintService s, CancellationToken ct) =>
         {
             // The reprint check runs first and its result is discarded. The ticket is only built
