@@ -39,27 +39,26 @@ public sealed partial class CommercialService
 
     private async Task<List<GiftCardDto>> GiftDtosAsync(IReadOnlyList<GiftCard> cards, CancellationToken ct)
     {
-        var series = (await data.Query<GiftSeries>().ToListAsync(ct)).ToDictionary(s => s.Id, s => s.Name);
         // A set of distinct customer ids lets a single query fetch all owner names.
         var customers = cards.Where(c => c.CustomerId.HasValue).Select(c => c.CustomerId!.Value).ToHashSet();
-        var names = (await data.Query<Customer>().Where(c => customers.Contains(c.Id))
-            .Select(c => new { c.Id, c.Name })
-            .ToListAsync(ct)).ToDictionary(c => c.Id, c => c.Name);
-        // An unknown series gives an empty name, and an unknown or absent customer gives a null
-        // owner name.
-        return cards.Select(c => new GiftCardDto(c.Id, c.Code, c.SeriesId, series.GetValueOrDefault(c.SeriesId) ?? "",
-            c.Status, c.OriginalAmount, c.Balance, c.CustomerId,
-            c.CustomerId is { } id && names.TryGetValue(id, out var n) ? n : null, c.CreatedUtc)).ToList();
+        var names = (await data.ListAsync(data.Query<Customer>().Where(c => customers.Contains(c.Id))
+            .Select(c => new { c.Id, c.Name }), ct)).ToDictionary(c => c.Id, c => c.Name);
+        var today = Today(await reference.BusinessAsync(ct));
+        // An unknown or absent customer gives a null owner name. A card is expired from the day
+        // after ExpiresOn, as GiftCard.Redeem counts it.
+        return cards.Select(c => new GiftCardDto(c.Id, c.Code, (GiftCardType)c.Kind, c.InitialAmount, c.Balance, c.ExpiresOn,
+            c.CustomerId is { } id && names.TryGetValue(id, out var n) ? n : null, c.IssuedUtc, c.IsActive,
+            c.ExpiresOn is { } exp && today > exp)).ToList();
     }
 
     /// <summary>Texto de un tope de caja: el monto, o "sin límite" cuando la caja no tiene límite — el
     /// panel no debe enseñarlo como si fuera un 0.</summary>
     internal static string Limit(decimal limit, bool unlimited) => unlimited ? "sin límite" : limit.ToString("N0");
 
-    public async Task<Guid> SaveQuoteAsync(Actor actor, SaveQuoteRequest r, CancellationToken ct)
+    private async Task<Guid> SaveQuoteAsync(Actor actor, Guid draftId, SaveQuoteRequest r, CancellationToken ct)
     {
         actor.Require(QuotePermission(r.Type));
-        var draft = await pos.RequireDraftAsync(actor, r.DraftId, ct);
+        var draft = await pos.RequireDraftAsync(actor, draftId, ct);
         // These checks run before a number is requested from the series.
         if (draft.Lines.Count == 0)
         {

@@ -31,7 +31,7 @@ public sealed partial class CommercialService
 {
     public async Task<IReadOnlyList<ReceivableRowDto>> GetReceivablesAsync(CancellationToken ct)
     {
-        // Charges and adjustments add to the balance and every other kind subtracts. Zero and
+        // Charges and payment reversals add to the balance and every other kind subtracts. Zero and
         // credit balances are filtered out in the query. LastPayment is null when the customer has
         // no payment rows.
         var balances = await data.ListAsync(
@@ -40,7 +40,7 @@ public sealed partial class CommercialService
                 .Select(g => new
                 {
                     CustomerId = g.Key,
-                    Balance = g.Sum(e => e.Kind == AccountEntryKind.Charge || e.Kind == AccountEntryKind.Adjustment
+                    Balance = g.Sum(e => e.Kind == AccountEntryKind.Charge || e.Kind == AccountEntryKind.PaymentReversal
                         ? e.Amount
                         : -e.Amount),
                     LastPayment = g.Max(e => e.Kind == AccountEntryKind.Payment ? (DateTime?)e.OccurredUtc : null),
@@ -51,7 +51,7 @@ public sealed partial class CommercialService
         var today = Today(await reference.BusinessAsync(ct));
         var ids = balances.Select(x => x.CustomerId).ToList();
 
-        // Only charges are aged, so adjustments raise the balance but fall in no band. Indexing
+        // Only charges are aged, so payment reversals raise the balance but fall in no band. Indexing
         // the lookup for a customer with no charges yields an empty sequence rather than throwing.
         var charges = (await data.ListAsync(
                 data.Query<AccountEntry>()

@@ -20,19 +20,7 @@ public sealed partial class CommercialService(
     public async Task<QuoteDto> SaveQuoteFromDraftAsync(Actor actor, Guid draftId,
         SaveQuoteRequest r, CancellationToken ct = default)
     {
-        var id = await tx.RunAsync(async () =>
-        {
-            var session = await pos.AnyOpenSessionByBranchAsync(actor.BranchId, ct);
-            var registerId = session?.CashRegisterId ?? actor.RegisterId;
-            // Caso especial: una cotización guardada se puede abrir de nuevo
-            // (convertir a presupuesto, etc.) sin cambiar su número.
-            if (registerId is null && r.ExistingQuoteId is Guid reopenId
-                    && await data.FirstOrDefaultAsync(
-                        data.Query<Quote>().Where(q => q.Id == reopenId && q.BranchId == actor.BranchId), ct) != null)
-                registerId = Guid.Empty;
-            var created = await SaveDraftQuoteAsync(actor, draftId, r, registerId, isQuote: true, ct);
-            return created.Id;
-        }, ct);
+        var id = await tx.RunAsync(() => SaveQuoteAsync(actor, draftId, r, ct), ct);
         return await GetQuoteAsync(id, ct);
     }
 
@@ -102,10 +90,10 @@ public sealed partial class CommercialService(
             q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search));
         }
         var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
-        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc >= fu);
-        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc < tu);
+        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc < tu);
         var business = await reference.BusinessAsync(ct);
-        var rows = await data.ListAsync(q.OrderByDescending(x => x.DateUtc), ct, cap: PosService.BackofficeReportCap(take));
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
         var filas = new List<QuoteDto>(rows.Count);
         foreach (var row in rows)
         {

@@ -176,12 +176,11 @@ public sealed partial class CommercialService
     public async Task<GiftCardDto> IssueGiftCardAsync(Actor actor, IssueGiftCardRequest r,
         CancellationToken ct = default)
     {
-        actor.Require(Permissions.GiftCardsManage);
+        actor.Require("giftcards.manage");
         return await tx.RunAsync(async () =>
         {
-            if (r.NominalValue is not null && r.NominalValue <= 0)
-                throw AppException.Invalid("giftcard.value", "La tarjeta tiene que tener un valor nominal mayor que cero.");
-            var number = await numbers.NextAsync(SeriesKind.CashReceipt, ct);
+            if (r.Amount <= 0)
+                throw AppException.Validation("giftcard.value", "La tarjeta tiene que tener un valor nominal mayor que cero.");
             // Codes typed by the user are trimmed and upper-cased, so lookups by code, which
             // normalise the same way, can find them.
             var code = r.Code is { Length: > 0 } c ? c.Trim().ToUpperInvariant() : await NewGiftCodeAsync(ct);
@@ -194,16 +193,15 @@ public sealed partial class CommercialService
             // attached to the card id below.
             var receipt = await ReceiveAsync(actor, r.Payment, ReceiptPurpose.GiftCardSale, null, targetId: null,
                 targetNumber: code, ct);
-            // The card's value is the amount actually received on the receipt. NominalValue is
-            // only validated, and only when given.
-            var card = new GiftCard(code, receipt.Amount, receipt.IssuedUtc, r.BuyerName, r.BuyerPhone,
-                number, receipt.Id, actor.UserId, actor.DisplayName);
+            // The card's value is the amount actually received on the receipt. Amount is
+            // only validated.
+            var card = new GiftCard(code, (GiftCardKind)r.Type, receipt.Amount, r.ExpiresOn, r.CustomerId, receipt.IssuedUtc);
             data.Add(card);
             // The issuing movement records amount and resulting balance as the same figure.
             data.Add(new GiftCardMovement(card.Id, receipt.IssuedUtc, receipt.Amount, receipt.Amount, "EMISIÓN", actor.UserId));
             receipt.AttachTarget(card.Id);
-            audit.Add(new AuditEntry(clock.UtcNow, Audit.GiftCardIssued, actor.UserId, terminal: actor.Terminal,
-                details: $"{card.Code} por {card.NominalValue:N0}"));
+            audit.Add(new AuditEntry(clock.UtcNow, "giftcards.issued", actor.UserId, null, actor.Terminal,
+                $"{card.Code} por {card.InitialAmount:N0}"));
             await uow.SaveChangesAsync(ct);
             return (await GiftDtosAsync([card], ct))[0];
         }, ct);

@@ -60,6 +60,8 @@ public class CashReceipt : Entity, IImmutableDocument
     public Guid? CustomerId { get; private set; }
     /// <summary>Cartera o apartado al que se le aplica el abono.</summary>
     public Guid? TargetId { get; private set; }
+    /// <summary>Points a receipt created before its target (a gift card) at it, before it is saved.</summary>
+    public void AttachTarget(Guid targetId) => TargetId = targetId;
     public string? TargetNumber { get; private set; }
     public PaymentMethod Method { get; private set; }
     public string MethodName { get; private set; }
