@@ -81,7 +81,7 @@ public sealed partial class CommercialService(
         if (openOnly) q = q.Where(x => x.Status == QuoteStatus.Open);
         if (type is { } t)
         {
-            var kind = QuoteTypeMapper.ToKind(t);
+            var kind = (QuoteKind)t;
             q = q.Where(x => x.Kind == kind);
         }
         if (!string.IsNullOrWhiteSpace(search))
@@ -93,15 +93,8 @@ public sealed partial class CommercialService(
         if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc >= fu);
         if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc < tu);
         var business = await reference.BusinessAsync(ct);
-        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
-        var filas = new List<QuoteDto>(rows.Count);
-        foreach (var row in rows)
-        {
-            var caja = await data.FirstOrDefaultAsync(data.Query<CashSession>().Where(s => s.Id == row.CashSessionId), ct);
-            filas.Add(ToDto(row, Today(business), await SourceDocumentAsync(row, ct),
-                caja?.Number ?? row.CashSessionNumber, caja?.TerminalName ?? row.CashSessionTerminal));
-        }
-        return filas;
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc).Take(take), ct);
+        return rows.Select(x => ToDto(x, Today(business))).ToList();
     }
 
     public async Task<QuoteDto> GetQuoteAsync(Guid id, CancellationToken ct = default)
@@ -121,9 +114,8 @@ public sealed partial class CommercialService(
     {
         await tx.RunAsync(async () =>
         {
-            var quote = await data.FirstOrDefaultAsync(
-                data.Query<Quote>().Where(x => x.Id == id), ct, required: true);
-            quote!.Cancel(clock.UtcNow);
+            var quote = await RequireQuoteAsync(id, ct);
+            quote.Cancel();
             audit.Add(new AuditEntry(clock.UtcNow, "document.cancelled", actor.UserId, null, actor.Terminal,
                 $"{quote.Number}: anulado.", null));
             await uow.SaveChangesAsync(ct);
@@ -162,7 +154,7 @@ public sealed partial class CommercialService(
             LayawayStage.Due => q.Where(x => x.Status == LayawayStatus.Open && x.Total > x.Paid),
             _ => q.Where(x => x.Status == LayawayStatus.Open && x.Total <= x.Paid),
         };
-        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc).Take(take), ct);
         var out2 = new List<LayawayDto>(rows.Count);
         foreach (var layaway in rows) out2.Add(await ToDtoAsync(layaway, ct));
         return out2;
@@ -324,9 +316,9 @@ public sealed partial class CommercialService(
                 await inventory.RecordAsync(product, issue.WarehouseId, MovementType.LayawayRelease, issue.Quantity,
                     unitCost,
                     layaway.Number, layaway.Id, null, actor.UserId, ct,
-                    new StockOptions(Lot: issue.LotId,
+                    new StockOptions(LotId: issue.LotId,
                         Serials: movedSerials.Count > 0 ? movedSerials : null,
-                        CostPerSerial: unitCost));
+                        LayerCost: unitCost));
             }
             audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_cancelled", actor.UserId, authorized, actor.Terminal,
                 $"{layaway.Number}: {r.Reason.Trim()} (abonado {layaway.Paid:N0})", null));

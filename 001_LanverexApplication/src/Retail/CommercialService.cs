@@ -304,9 +304,9 @@ public sealed partial class CommercialService
             var serials = await data.ListAsync(data.Query<SerialItem>()
                 .Where(s => s.ProductId == product.Id && s.SaleId == serialOwnerId)
                 .Select(s => s.Serial), ct);
-            sale.AddLine(product, tax, line.Quantity, line.UnitPrice, line.Calc, Unit: line.Unit,
-                Factor: line.Factor,
-                SerialsText: serials.Count > 0 ? string.Join(',', serials) : null);
+            sale.AddLine(product, tax, line.Quantity, line.UnitPrice, line.Calc, presentation: line.Unit,
+                factor: line.Factor,
+                serials: serials.Count > 0 ? string.Join(',', serials) : null);
         }
     }
 
