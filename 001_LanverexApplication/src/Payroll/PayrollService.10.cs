@@ -33,7 +33,7 @@ public sealed partial class PayrollService
 	// ---------------------------------------------------- employees & tables
 
 	public async Task<EmployeeDto> SaveEmployeeAsync(
-		SaveEmployeeRequest r, Guid? id, Actor actor, CancellationToken ct)
+		Actor actor, Guid? id, SaveEmployeeRequest r, CancellationToken ct = default)
 	{
 		Begin(actor, "payroll.employees");
 		await EnsureSetupAsync(ct);
@@ -46,12 +46,27 @@ public sealed partial class PayrollService
 			?? throw AppException.Conflict("payroll.no_year",
 				"Configure primero los valores del año en Nómina › Ajustes de nómina.");
 		var data = new EmployeeData(
-			(int)r.DocType, r.DocumentNumber, r.FirstName, r.LastName, r.Position, r.HireDate, r.Contract,
-			r.ContractEnd, r.Frequency, r.Salary, r.IntegralSalary, r.Email, r.Phone, r.Address,
+			(int)r.DocType, r.DocumentNumber, r.FirstName, r.LastName, r.Position ?? "", r.HireDate, (ContractType)r.Contract,
+			r.ContractEnd, (PayFrequency)r.Frequency, r.Salary, r.IntegralSalary, r.Email, r.Phone, r.Address,
 			r.TownCode, r.EpsId, r.PensionFundId, r.SeveranceFundId, r.RiskClass, r.HighRiskPension,
-			r.Pensioner, r.PayMethod, r.Bank, (BankAccountType?)r.AccountType, r.AccountNumber, r.HasDependents, r.PrepaidHealth, r.HousingInterest,
-			r.VoluntaryContribution, r.UserId);
-		var employeeId = await _tx.RunAsync(() => empSvc.SaveAsync(id, data, hireYear.Year, actor, ct), ct);
+			r.Pensioner, (Lanverex.Domain.Payroll.EmployeePayMethod)r.PayMethod, r.Bank, (BankAccountType?)r.AccountType, r.AccountNumber, r.HasDependents, r.PrepaidHealth, r.HousingInterest,
+			r.VoluntaryContribution, r.UserId, null);
+		var employeeId = await _tx.RunAsync(async () =>
+		{
+			Employee employee;
+			try
+			{
+				if (id is { } existing)
+					(employee = await RequireEmployeeAsync(existing, ct)).Update(data, hireYear.MinimumWage);
+				else
+					_data.Add(employee = new Employee(data, hireYear.MinimumWage));
+			}
+			catch (Lanverex.Domain.Common.DomainException ex) { throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message); }
+			if (r.DataConsent) employee.RecordDataConsent(_clock.UtcNow);
+			Audit(actor, "payroll.employee", $"{employee.FullName} ({employee.DocumentNumber})");
+			await _uow.SaveChangesAsync(ct);
+			return employee.Id;
+		}, ct);
 		// Re-reads the list to build the result; First throws if the saved employee is missing
 		// from it.
 		var all = await GetEmployeesAsync(actor, true, null, ct);
@@ -73,7 +88,7 @@ public sealed partial class PayrollService
 				entity.Update(r.Name, r.Nit, r.PilaCode, r.IsActive);
 			}
 			else
-				_data.Add(entity = new SocialSecurityEntity(r.Kind, r.Name, r.Nit, r.PilaCode));
+				_data.Add(entity = new SocialSecurityEntity((SocialSecurityKind)r.Kind, r.Name, r.Nit, r.PilaCode));
 		}
 		catch (Lanverex.Domain.Common.DomainException ex) { throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message); }
 

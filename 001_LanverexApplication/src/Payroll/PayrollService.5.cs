@@ -139,7 +139,7 @@ public sealed partial class PayrollService
         // Employees without an EPS share the null key and form a single "sin asignar" total. The
         // same applies to pension funds below.
         foreach (var group in rows.GroupBy(r => r.Employee.EpsId))
-            Account(SocialEntityKind.Health, group.Key, "EPS sin asignar",
+            Account(SocialEntityKind.Eps, group.Key, "EPS sin asignar",
                 group, c => c.Health, c => c.EmployerHealth);
         foreach (var group in rows.GroupBy(r => r.Employee.PensionFundId))
             Account(SocialEntityKind.Pension, group.Key, "Fondo de pensión sin asignar",
@@ -148,7 +148,7 @@ public sealed partial class PayrollService
         // them, so the employee share is 0.
         Account(SocialEntityKind.Arl, settings.ArlId, "ARL sin asignar",
             rows, _ => 0, c => c.Arl);
-        Account(SocialEntityKind.CompensationFund, settings.FamilyFundId,
+        Account(SocialEntityKind.FamilyFund, settings.FamilyFundId,
             "Caja de compensación sin asignar", rows, _ => 0, c => c.FamilyFund);
 
         // ICBF y SENA: parafiscales a cargo del empleador.
@@ -156,9 +156,9 @@ public sealed partial class PayrollService
         var sena = rows.Sum(r => r.Sena);
         // ICBF and SENA are listed under the CompensationFund kind. They are employer-only and
         // count just the employees with a positive amount.
-        if (icbf > 0) totals.Add(new SocialSecurityEntityTotalDto(SocialEntityKind.CompensationFund,
+        if (icbf > 0) totals.Add(new SocialSecurityEntityTotalDto(SocialEntityKind.FamilyFund,
             "ICBF", "899999239", rows.Count(r => r.Icbf > 0), 0, icbf, icbf));
-        if (sena > 0) totals.Add(new SocialSecurityEntityTotalDto(SocialEntityKind.CompensationFund,
+        if (sena > 0) totals.Add(new SocialSecurityEntityTotalDto(SocialEntityKind.FamilyFund,
             "SENA", "899999034", rows.Count(r => r.Sena > 0), 0, sena, sena));
 
         List<string> notes = [];

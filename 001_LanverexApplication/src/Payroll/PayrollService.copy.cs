@@ -47,3 +47,63 @@ public sealed partial class PayrollService
         return ToDto(entity);
     }
 }
+
+// Second SaveEmployeeAsync, moved out of PayrollService.cs (built: PayrollService.10.cs).
+public sealed partial class PayrollService
+{
+    public async Task<EmployeeDto> SaveEmployeeAsync(Actor actor, Guid? id, SaveEmployeeRequest r,
+        CancellationToken ct = default)
+    {
+        Begin(actor, "payroll.employees");
+        await EnsureSetupAsync(ct);
+        Employee? employee = id.HasValue
+            ? await _data.FirstOrDefaultAsync(_data.Query<Employee>().Where(e => e.Id == id.Value), ct)
+            : null;
+        if (id.HasValue && employee == null)
+        {
+            throw AppException.NotFound("employee.not_found", "Empleado no encontrado.");
+        }
+
+        // The linked user is checked before any entity is created or changed.
+        if (r.UserId.HasValue && !await _data.AnyAsync(_data.Query<User>().Where(u => u.Id == r.UserId.Value), ct))
+        {
+            throw AppException.Validation("user_id.invalid", "El usuario no existe.");
+        }
+
+        EmployeeLogin login;
+        try
+        {
+            if (employee == null)
+            {
+                // Hire date is set only on creation. UpdateData does not take it, so editing never
+                // changes it.
+                employee = new Employee(r.DocumentType, r.DocumentNumber, r.FirstName, r.LastName, r.Position,
+                    r.HireDate, r.Contract, r.ContractEnd, r.Frequency, r.Salary, r.IntegralSalary);
+                _data.Add(employee);
+            }
+            else
+            {
+                employee.UpdateData(r.DocumentType, r.DocumentNumber, r.FirstName, r.LastName, r.Position,
+                    r.ContractEnd, r.Frequency, r.Salary, r.IntegralSalary);
+            }
+
+            employee.UpdateContact(r.Email, r.Phone, r.Address, r.TownCode);
+            employee.UpdateAffiliations(r.EpsId, r.PensionFundId, r.SeveranceFundId);
+            employee.UpdateRisk(r.RiskClass, r.HighRiskPension);
+            employee.UpdateCondition(r.Pensioner, r.PayMethod, r.Bank, r.AccountType, r.AccountNumber, r.HasDependents,
+                r.PrepaidHealth, r.HousingInterest, r.VoluntaryContribution);
+
+            // Inside the try so domain errors from login sync are also reported as validation
+            // errors.
+            login = await SyncLoginAsync(actor, employee, r.Login, ct);
+        }
+        catch (DomainException ex)
+        {
+            throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message);
+        }
+
+        Audit(actor, "payroll.employee", $"{employee.FullName} ({employee.DocumentNumber})");
+        await _uow.SaveChangesAsync(ct);
+        return ToDto(employee, [], await CurrentMinimumAsync(ct));
+    }
+}

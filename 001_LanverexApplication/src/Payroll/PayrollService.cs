@@ -250,7 +250,7 @@ public sealed partial class PayrollService
     }
 
     private static SocialSecurityEntityDto ToDto(SocialSecurityEntity e) =>
-        new(e.Id, e.Kind, e.Name, e.Nit, e.PilaCode, e.IsActive);
+        new(e.Id, (SocialEntityKind)e.Kind, e.Name, e.Nit, e.PilaCode, e.IsActive);
 
     public async Task<IReadOnlyList<EmployeeDto>> GetEmployeesAsync(Actor actor, bool includeRetired,
         string? search, CancellationToken ct = default)
@@ -300,70 +300,14 @@ public sealed partial class PayrollService
     /// calculator is not called then.
     /// </summary>
     private static EmployeeDto ToDto(Employee e, IEnumerable<EmployeeRecurringItem> items, decimal minimum) =>
-        new(e.Id, (CustomerDocType)e.DocumentType, e.DocumentNumber, e.FirstName, e.LastName, e.FullName, e.Position, e.HireDate, e.Contract,
-            e.ContractEnd, e.Frequency, e.Salary, e.IntegralSalary, e.Email, e.Phone, e.Address, e.TownCode, e.EpsId,
-            e.PensionFundId, e.SeveranceFundId, e.RiskClass, e.HighRiskPension, e.Pensioner, e.PayMethod, e.Bank,
+        new(e.Id, (CustomerDocType)e.DocumentType, e.DocumentNumber, e.FirstName, e.LastName, e.FullName, e.Position, e.HireDate, (EmployeeContract)e.Contract,
+            e.ContractEnd, (PayPeriodicity)e.Frequency, e.Salary, e.IntegralSalary, e.Email, e.Phone, e.Address, e.TownCode, e.EpsId,
+            e.PensionFundId, e.SeveranceFundId, e.RiskClass, e.HighRiskPension, e.Pensioner, (Lanverex.Contracts.EmployeePayMethod)e.PayMethod, e.Bank,
             e.AccountType.HasValue ? (BankAccountKind)e.AccountType.Value : null, e.AccountNumber, e.HasDependents,
             e.PrepaidHealth, e.HousingInterest, e.VoluntaryContribution, e.UserId, e.IsActive, e.TerminationDate,
             minimum > decimal.Zero && PayrollCalculator.GetsTransport(e, minimum),
-            items.OrderBy(i => i.Kind).Select(i => new RecurringItemDto(i.Id, i.Kind, i.Name, i.Amount)).ToList(),
+            items.OrderBy(i => i.Kind).Select(i => new RecurringItemDto(i.Id, (RecurringType)i.Kind, i.Description, i.AmountPerPeriod, i.LoanTotal, i.Balance, i.IsActive)).ToList(),
             e.DataConsentUtc, e.PersonalDataSuppressedUtc);
-
-    public async Task<EmployeeDto> SaveEmployeeAsync(Actor actor, Guid? id, SaveEmployeeRequest r,
-        CancellationToken ct = default)
-    {
-        Begin(actor, "payroll.employees");
-        await EnsureSetupAsync(ct);
-        Employee? employee = id.HasValue
-            ? await _data.FirstOrDefaultAsync(_data.Query<Employee>().Where(e => e.Id == id.Value), ct)
-            : null;
-        if (id.HasValue && employee == null)
-        {
-            throw AppException.NotFound("employee.not_found", "Empleado no encontrado.");
-        }
-
-        // The linked user is checked before any entity is created or changed.
-        if (r.UserId.HasValue && !await _data.AnyAsync(_data.Query<User>().Where(u => u.Id == r.UserId.Value), ct))
-        {
-            throw AppException.Validation("user_id.invalid", "El usuario no existe.");
-        }
-
-        EmployeeLogin login;
-        try
-        {
-            if (employee == null)
-            {
-                // Hire date is set only on creation. UpdateData does not take it, so editing never
-                // changes it.
-                employee = new Employee(r.DocumentType, r.DocumentNumber, r.FirstName, r.LastName, r.Position,
-                    r.HireDate, r.Contract, r.ContractEnd, r.Frequency, r.Salary, r.IntegralSalary);
-                _data.Add(employee);
-            }
-            else
-            {
-                employee.UpdateData(r.DocumentType, r.DocumentNumber, r.FirstName, r.LastName, r.Position,
-                    r.ContractEnd, r.Frequency, r.Salary, r.IntegralSalary);
-            }
-
-            employee.UpdateContact(r.Email, r.Phone, r.Address, r.TownCode);
-            employee.UpdateAffiliations(r.EpsId, r.PensionFundId, r.SeveranceFundId);
-            employee.UpdateRisk(r.RiskClass, r.HighRiskPension);
-            employee.UpdateCondition(r.Pensioner, r.PayMethod, r.Bank, r.AccountType, r.AccountNumber, r.HasDependents,
-                r.PrepaidHealth, r.HousingInterest, r.VoluntaryContribution);
-
-            // Inside the try so domain errors from login sync are also reported as validation
-            // errors.
-            login = await SyncLoginAsync(actor, employee, r.Login, ct);
-        }
-        catch (DomainException ex)
-        {
-            throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message);
-        }
-
-        Audit(actor, "payroll.employee", $"{employee.FullName} ({employee.DocumentNumber})");
-        await _uow.SaveChangesAsync(ct);
-        return ToDto(employee, [], await CurrentMinimumAsync(ct));
-    }
 
     /// <summary>Supresión de datos personales sensibles a petición del empleado (arts. 15 y 17 Ley 1581 de 2012).</summary>
     public async Task<EmployeeDto> SuppressEmployeeDataAsync(Actor actor, Guid id, CancellationToken ct = default)
