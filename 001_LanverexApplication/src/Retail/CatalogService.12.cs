@@ -29,7 +29,7 @@ public sealed partial class CatalogService
         if (query.ParentId is { } parentId)
         {
             var variants = await VariantRowsAsync(
-                parentId, status, query.WarehouseId, filterWarehouses, ct);
+                parentId, status, ct, query.WarehouseId, filterWarehouses);
             // This returns early, so search, category, flag and stock filters never apply to the
             // variant page.
             return variants;
@@ -57,7 +57,7 @@ public sealed partial class CatalogService
             q = q.Where(p => (int)p.SaleMode == (int)sellBy);
         // Stock rolls up the product's own levels plus its variants'. A product with no level rows
         // sums to 0, so it counts as out of stock.
-        if (query.Stock is { } stock && stock != StockFilter.All)
+        if (query.Stock is { } stock && stock != StockFilter.Any)
         {
             var levels = StockLevels(query.WarehouseId, filterWarehouses);
             var all = data.Query<Product>();

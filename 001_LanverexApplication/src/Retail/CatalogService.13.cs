@@ -32,10 +32,10 @@ public sealed partial class CatalogService
             if (r.CategoryId is null)
                 throw new AppException(AppErrorKind.Validation, "product.category_required",
                     "Seleccione la categoría del producto.");
-            p = new Product(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.Cost, r.TrackStock);
+            p = new Product(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.Cost, r.TrackStock);
             // The constructor takes no active or quick-access flags, so Update runs right after it
             // to apply them.
-            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
+            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
             Db.Add(p);
         }
         else
@@ -48,7 +48,7 @@ public sealed partial class CatalogService
             if (r.CategoryId is null && p.CategoryId is not null)
                 throw new AppException(AppErrorKind.Validation, "product.category_required",
                     "Seleccione la categoría del producto.");
-            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
+            p.Update(r.Code, r.Name, r.CategoryId, r.Unit, (SaleMode)r.SellBy, r.TaxRateId, r.Price, r.TrackStock, r.IsActive, r.IsQuickAccess);
             // The cost changes only while the product has no stock movements. After that, the
             // requested cost is ignored without an error.
             if (p.Cost != r.Cost && !await Db.AnyAsync(Db.Query<StockMovement>().Where(m => m.ProductId == p.Id), ct))
@@ -101,7 +101,7 @@ public sealed partial class CatalogService
         // Los ingredientes, los de precio libre y los servicios no se validan contra el costo.
         if (!p.IsIngredient && !p.AsksPrice && p.Kind != ProductKind.Service &&
             PriceMath.IsBelowCost(p.Price, rate, p.Cost, p.HasLiquorTax ? p.LiquorTaxPerUnit : 0m))
-            throw new AppException(AppErrorKind.Business, "product.price_below_cost",
+            throw new AppException(AppErrorKind.Validation, "product.price_below_cost",
                 $"El precio de venta queda por debajo del costo. El mínimo es {PriceMath.PriceForMargin(p.Cost, 0, rate, p.HasLiquorTax ? p.LiquorTaxPerUnit : 0m):N0}.");
         if (r.Presentations is not null)
             p.SetPresentations(r.Presentations.Select(p => (p.Id, p.Name, p.Factor, p.Price, p.Barcode, p.Purchase)));
@@ -111,7 +111,7 @@ public sealed partial class CatalogService
         // Scale sync is requested only after this save, so the sync sees the stored PLU.
         await UnitOfWork.SaveChangesAsync(ct);
         // El PLU al instante: la venta no debe esperar a la próxima vuelta entera de sincronización.
-        if (plu is not null || r.SendToScale is false) ScaleSync.RequestSync();
+        if (plu is not null || r.SendToScale is false) labelScales.RequestSync();
         return await GetProductAsync(p.Id, ct);
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class CatalogService {
     /// asignado a esa caja (cada caja consulta su depósito; no siempre
     /// es el predeterminado).
     /// </summary>
-    public async Task<List<PosProductDto>> PosCatalogAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? registerId = null) {
+    public async Task<List<PosProductDto>> ToPosDtosAsync(IReadOnlyList<Product> products, CancellationToken ct, Guid? registerId = null) {
         // Stock del depósito asignado a la caja, si se indicó una caja existente.
         Guid? warehouse = null;
         // The warehouse is set only when the register exists. An unknown or absent register passes
@@ -65,7 +65,7 @@ public sealed partial class CatalogService {
     /// <paramref name="parentId"/>, filtrados por estado y ordenados según
     /// los valores configurables value1/value2 del padre y luego por código.
     /// </summary>
-    public async Task<PagedResult<ProductDto>> ListAsync(Guid parentId, ProductStatusFilter status,
+    public async Task<PagedResult<ProductDto>> VariantRowsAsync(Guid parentId, ProductStatusFilter status,
         CancellationToken ct, Guid? warehouseId = null,
         IReadOnlyList<Guid>? allowed = null) {
         Product parent = await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == parentId), ct)

@@ -81,7 +81,7 @@ public sealed partial class CatalogService
     /// <summary>La conversión de precios vigente; sin ella, ninguna conversión con el redondeo del país.</summary>
     async Task<PriceConversion> DisplayConversionAsync(CancellationToken ct)
     {
-        try { return await dsu.PriceConversionAsync(ct: ct); }
+        try { return await dsu.PriceConversionAsync(null, ct); }
         catch (AppException)
         {
             return PriceConversion.None((await dsu.CountryAsync(ct)).Profile.Rounding);
@@ -98,7 +98,7 @@ public sealed partial class CatalogService
         .ToDictionary(g => g.Key, g => g.Sum(s => s.Quantity));
 
     static TaxRateDto ToDto(TaxRate t) =>
-        new(t.Id, t.Code, t.Name, t.Kind, t.Percent, t.IsActive);
+        new(t.Id, t.Code, t.Name, (TaxType)t.Kind, t.Percent, t.IsActive);
 
     /// <summary>
     /// Las marcas del catálogo con la cantidad de productos de cada una.
