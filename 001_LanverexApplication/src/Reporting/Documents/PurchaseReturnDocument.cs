@@ -57,18 +57,18 @@ internal static class PurchaseReturnSchema
     /// </summary>
     static string Why(PurchaseReturnDto r) => r.Kind == ReturnKind.CreditNote && r.Concept is { } concept ? concept switch
     {
-        CreditConcept.ProntoPago => "Pronto pago", CreditConcept.RebateVolumen => "Rebate por volumen o metas",
-        CreditConcept.DescuentoCondicionado => "Otro descuento condicionado", CreditConcept.DescuentoComercial => "Descuento comercial posterior",
-        CreditConcept.AjustePrecio => "Ajuste de precio", _ => "Otro",
+        CreditConcept.EarlyPayment => "Pronto pago", CreditConcept.Rebate => "Rebate por volumen o metas",
+        CreditConcept.ConditionalDiscount => "Otro descuento condicionado", CreditConcept.CommercialDiscount => "Descuento comercial posterior",
+        CreditConcept.PriceAdjustment => "Ajuste de precio", _ => "Otro",
     } : r.Reason switch
     {
         ReturnReason.Damaged => "Mercancía averiada", ReturnReason.Expired => "Vencida",
-        ReturnReason.WrongOrder => "Error de pedido", ReturnReason.Surplus => "Sobrante", _ => "Otro",
+        ReturnReason.OrderError => "Error de pedido", ReturnReason.Surplus => "Sobrante", _ => "Otro",
     };
 
     static string Settlement(ReturnSettlement s) => s switch
     {
-        ReturnSettlement.CreditNote => "Abono a lo que se le debe", ReturnSettlement.CashRefund => "Efectivo a caja", _ => "Transferencia",
+        ReturnSettlement.Account => "Abono a lo que se le debe", ReturnSettlement.Cash => "Efectivo a caja", _ => "Transferencia",
     };
 
     /// <summary>Carga la devolución — o una anulación cuando <paramref name="creditNote"/> es falso;
@@ -113,14 +113,14 @@ internal static class PurchaseReturnSchema
     /// <summary>Devolución o anulación de compra en hoja carta, para entregarla al proveedor.</summary>
     public static ReportLayout Page(bool creditNote)
     {
-        var b = LayoutBuilder.Page(ReportPageSize.Letter, mono: false);
+        var b = LayoutBuilder.Page(ReportPageSize.Letter);
         DocumentHeaders.PageHeader(b, "{Titulo}", "No. {Numero}");
         SheetLayout.Info(b,
             new SheetLayout.Row("Proveedor: {Proveedor}", "Fecha: {Fecha}"),
             new SheetLayout.Row("NIT: {ProveedorNit}", "Registró: {Registro}"),
-            new SheetLayout.Row("Compra: {Compra}", Field: "Compra"),
-            new SheetLayout.Row("Nota crédito del proveedor: {NotaCreditoProveedor}", Field: "NotaCreditoProveedor"),
-            new SheetLayout.Row("Bodega: {Bodega}", Field: "Bodega"),
+            new SheetLayout.Row("Compra: {Compra}", When: "Compra"),
+            new SheetLayout.Row("Nota crédito del proveedor: {NotaCreditoProveedor}", When: "NotaCreditoProveedor"),
+            new SheetLayout.Row("Bodega: {Bodega}", When: "Bodega"),
             new SheetLayout.Row("{EtiquetaMotivo}: {Motivo}", "Autorizó: {Autorizo}"),
             new SheetLayout.Row("Compensación: {Compensacion}"));
         // The column widths add up to 1.00 (.12 + .30 + .08 + .10 + .11 + .10 + .09 + .10). Keep
@@ -133,7 +133,7 @@ internal static class PurchaseReturnSchema
             new("Costo unit.", "Costo", .11, ReportTextAlign.Right),
             new("Subtotal", "Subtotal", .10, ReportTextAlign.Right),
             new("Impuestos", "Impuestos", .09, ReportTextAlign.Right),
-            new("Total", "Total", .10, ReportTextAlign.Right)], banded: "Series");
+            new("Total", "Total", .10, ReportTextAlign.Right)], note: "Series");
         b.Band(ReportBandKind.ReportFooter).Space(2);
         SheetLayout.Total(b, creditNote ? "Base" : "Subtotal", "Subtotal");
         SheetLayout.Total(b, "Fletes y recargos", "Recargos", "Recargos");
