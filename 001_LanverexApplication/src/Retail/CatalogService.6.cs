@@ -11,7 +11,7 @@ namespace Lanverex.Application.Retail;
 public sealed partial class CatalogService
 {
     /// <summary>Resolves the catalog for a sale: customer first, else register branch, else general.</summary>
-    public async Task<Guid?> ResolvePriceListAsync(Guid? registerId, Guid? customerId, CancellationToken ct)
+    public async Task<Guid?> EffectivePriceListAsync(Guid? customerId, Guid? registerId, CancellationToken ct)
     {
         // Guid.Empty and unknown registers both leave no branch, so only the customer list can
         // apply.

@@ -165,33 +165,6 @@ public sealed partial class CatalogService
         return (10 - sum % 10) % 10;
     }
 
-    /// <summary>La lista de precios que manda: la del cliente, la de la terminal o la de la empresa.</summary>
-    public async Task<Guid?> EffectivePriceListAsync(Guid? customerId, Guid? registerId, CancellationToken ct)
-    {
-        // Priority is customer list, then register list, then the business default. A customer
-        // without a list falls through to the register.
-        if (customerId is not null)
-        {
-            var customer = await store.FirstOrDefaultAsync<Customer>(
-                store.Query<Customer>().Where(c => c.Id == customerId), ct);
-            if (customer?.PriceListId is not null)
-            {
-                return customer.PriceListId;
-            }
-        }
-
-        if (registerId is not null)
-        {
-            var register = await referenceData.RegisterAsync(registerId.Value, ct);
-            if (register.PriceListId is not null)
-            {
-                return register.PriceListId;
-            }
-        }
-
-        return (await referenceData.BusinessAsync(ct)).DefaultPriceListId;
-    }
-
     /// <summary>Las listas que se ofrecen para elegir: las activas y las que aplican allí.</summary>
     public async Task<IReadOnlyList<PriceList>> UsableListsAsync(Guid? branchId, CancellationToken ct) =>
         (await store.ListAsync(store.Query<PriceList>()
