@@ -140,6 +140,37 @@ public sealed partial class CommercialService(
         return await GetLayawayAsync(id, ct);
     }
 
+    /// <summary>Convierte el borrador en apartado: el inventario reservado sale de la bodega
+    /// (series incluidas) y el primer abono, si lo hay, abre el saldo.</summary>
+    private async Task<Guid> CreateLayawayAsync(Actor actor, Guid draftId, CreateLayawayRequest r, CancellationToken ct)
+    {
+        var draft = await pos.RequireDraftAsync(actor, draftId, ct);
+        if (draft.Lines.Count == 0) throw new AppException(AppErrorKind.Validation, "layaway.empty", "No hay productos para apartar.");
+        var customer = await RequireCustomerAsync(draft.CustomerId, ct);
+        if (customer.IsFinalConsumer) throw AppException.Conflict("layaway.customer_required", "Para apartar asigne el cliente (F3).");
+        var (lines, products, _) = await pos.LoadLinesAsync(draft, ct);
+        // Serial-tracked products must have exactly one scanned serial per unit, checked before any stock moves.
+        if (lines.Any(l => products[l.ProductId].TracksSerials && l.SerialList.Count != l.Quantity))
+            throw new AppException(AppErrorKind.Validation, "serial.missing", "Escanee las series de los productos que las controlan.");
+        var warehouse = await reference.WarehouseForRegisterAsync(draft.RegisterId, ct);
+        var number = await numbers.NextAsync(SeriesKind.Layaway, ct);
+        var layaway = new Layaway(number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber, r.DueOn, warehouse, actor.UserId);
+        layaway.SetLines(await SnapshotLinesAsync(draft, layaway.Id, ct));
+        // Each line moves its quantity times its Factor out of the register's warehouse, serials
+        // recorded against this layaway's number and customer.
+        var serialInfo = new SerialSaleInfo(layaway.Id, number, customer.Id, Today(await reference.BusinessAsync(ct)));
+        foreach (var l in lines)
+            await pos.RecordSaleStockAsync(products[l.ProductId], warehouse, -l.Quantity * l.Factor, number, layaway.Id,
+                actor.UserId, l.SerialList, serialInfo, MovementType.LayawayReserve, ct);
+        // The layaway, the draft's removal and the optional first payment go in one save.
+        data.Add(layaway);
+        data.Remove(draft);
+        if (r.FirstPayment is { } first)
+            await ReceiveAsync(actor, first, ReceiptPurpose.LayawayPayment, customer.Id, layaway.Id, number, ct, layaway.AddPayment);
+        await uow.SaveChangesAsync(ct);
+        return layaway.Id;
+    }
+
     public async Task<IReadOnlyList<LayawayDto>> GetLayawaysAsync(bool openOnly, string? search,
         CancellationToken ct = default, LayawayStage? stage = null, DateOnly? from = null, DateOnly? to = null,
         int take = 300)
