@@ -365,13 +365,25 @@ public sealed partial class CommercialService(
     public async Task<CustomerAccountDto> GetCustomerAccountAsync(Guid customerId, CancellationToken ct = default)
     {
         var customer = await RequireCustomerAsync(customerId, ct);
-        var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customerId)
-            .OrderByDescending(e => e.DateUtc), ct, cap: 500);
-        var balance = await pos.CustomerBalanceAsync(customerId, ct);
-        var rows = entries.Select(e => new AccountEntryDto(e.Id, e.DateUtc, e.Kind, e.Amount, e.Number, e.DueUtc)).ToList();
-        var creditAvailable = Math.Max(0, customer.CreditLimit - balance);
-        return new CustomerAccountDto(customerId, balance, customer.CreditLimit, creditAvailable, rows,
-            await pos.CustomerLoyaltyAsync(customerId, ct));
+        // Oldest first, because the running balance builds up in date order; rows are shown newest first.
+        var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customerId).OrderBy(e => e.OccurredUtc), ct);
+        var docIds = entries.Where(e => e.DocumentId.HasValue).Select(e => e.DocumentId!.Value).ToList();
+        var manual = (await data.ListAsync(data.Query<ManualDebt>().Where(d => docIds.Contains(d.Id)).Select(d => d.Id), ct)).ToHashSet();
+        var receipts = (await data.ListAsync(data.Query<CashReceipt>().Where(r => docIds.Contains(r.Id)).Select(r => r.Id), ct)).ToHashSet();
+        var voided = (await data.ListAsync(data.Query<DocumentVoid>().Where(v => docIds.Contains(v.DocumentId)).Select(v => v.DocumentId), ct)).ToHashSet();
+        decimal running = 0m;
+        var rows = entries.Select(e =>
+        {
+            running += e.Signed;
+            var doc = e.DocumentId ?? Guid.Empty;
+            return new AccountEntryDto(e.OccurredUtc, (AccountEntryType)e.Kind, e.Document, e.Amount, running, e.DueOn,
+                manual.Contains(doc) ? EntrySource.ManualDebt : receipts.Contains(doc) ? EntrySource.Receipt : EntrySource.Sale,
+                e.DocumentId, voided.Contains(doc));
+        }).Reverse().ToList();
+        var today = Today(await reference.BusinessAsync(ct));
+        var overdue = Age(entries, running, today).Overdue;
+        return new CustomerAccountDto(customer.Id, customer.Name, customer.DocumentNumber, customer.CreditLimit,
+            running, customer.CreditAvailable(running) ?? 0m, overdue, rows, customer.PriceListId, customer.UnlimitedCredit);
     }
 
     /// <summary>Abono a la cuenta de un cliente. No puede dejar el saldo a favor.</summary>
