@@ -30,6 +30,9 @@ public sealed partial class PayrollService
 			.ToList();
 	}
 
+	private static PayrollPaymentDto ToDto(PayrollPayment p, string? employee) => new(p.Id, p.Number, p.OccurredUtc,
+		p.EmployeeId, employee ?? "", p.Amount, (Lanverex.Contracts.EmployeePayMethod)p.Method, p.Reference, p.VoidedUtc.HasValue);
+
 	// ---------------------------------------------------- employees & tables
 
 	public async Task<EmployeeDto> SaveEmployeeAsync(

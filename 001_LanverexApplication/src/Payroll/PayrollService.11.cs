@@ -28,7 +28,7 @@ public sealed partial class PayrollService
             throw AppException.Conflict("novelty.locked", "La nómina de ese periodo ya está aprobada. Anúlela para cambiar las novedades.");
         }
 
-        var kind = r.Kind;
+        var kind = (NoveltyKind)r.Kind;
         // Only absences must fall inside the period. Other kinds are not bound by its dates.
         if (PayrollNovelty.IsAbsence(kind) && (r.From < period.From || r.To > period.To))
         {

@@ -17,7 +17,7 @@ public sealed partial class PayrollService
 {
     private static NoveltyDto ToDto(PayrollNovelty n, string employee, bool locked) => new(
         n.Id, n.EmployeeId, employee, n.Year, n.Month, n.Half,
-        n.Kind, NoveltyName(n.Kind), n.Quantity, n.Amount, n.From, n.To, n.PriorDays, n.Notes, locked);
+        (NoveltyType)n.Kind, NoveltyName(n.Kind), n.Quantity, n.Amount, n.From, n.To, n.PriorDays, n.Notes, locked);
 
     /// <summary>
     /// Kinds without their own label fall back to "Otro descuento".
@@ -110,7 +110,7 @@ public sealed partial class PayrollService
             line.Position,
             line.Salary,
             line.Days,
-            line.PayMethod == EmployeePayMethod.Cash ? "Efectivo" : "Transferencia",
+            line.PayMethod == Lanverex.Contracts.EmployeePayMethod.Cash ? "Efectivo" : "Transferencia",
             paidText,
             line.Concepts,
             line.Earnings,

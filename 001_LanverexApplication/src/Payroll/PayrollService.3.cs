@@ -155,8 +155,8 @@ public sealed partial class PayrollService
     /// </summary>
     private static string RunLabel(PayrollRunKind kind, int year, int month, int half) => kind switch
     {
-        PayrollRunKind.Regular => half == 1 ? new PayrollPeriod(year, month, PayrollHalf.First).Label
-                                            : new PayrollPeriod(year, month, PayrollHalf.Full).Label,
+        PayrollRunKind.Regular => half == 1 ? new PayrollPeriod(year, month, 1).Label
+                                            : new PayrollPeriod(year, month, 0).Label,
         PayrollRunKind.Premium => $"Prima del {(half == 1 ? "primer" : "segundo")} semestre de {year}",
         PayrollRunKind.Severance => $"Cesantías de {year}",
         PayrollRunKind.SeveranceInterest => $"Intereses de cesantías de {year}",
@@ -263,7 +263,7 @@ public sealed partial class PayrollService
     /// </summary>
     private static (PayrollRunKind kind, int year, int month, int half) Normalize(PayrollPeriodRequest r)
     {
-        var kind = r.Kind;
+        var kind = (PayrollRunKind)r.Kind;
         if (r.Year < 2020 || r.Year > 2100)
             throw new AppException(AppErrorKind.Validation, "payroll.year", "Año no válido.");
         switch (kind)

@@ -69,7 +69,7 @@ public sealed partial class PayrollService
     private static PayrollSheetDto Sheet(PayrollRunKind kind, string label, int year, int month, int half,
         DateOnly from, DateOnly to, IReadOnlyList<PayrollLineDto> lines, IReadOnlyList<string> warnings,
         Guid? runId, string? number, PayrollRunState? state, bool yearConfirmed, bool hasBiweekly) => new(
-        kind, label, year, month, half, from, to, lines,
+        (PayrollRunType)kind, label, year, month, half, from, to, lines,
         lines.Sum(l => l.Earnings), lines.Sum(l => l.Deductions), lines.Sum(l => l.Net),
         lines.Sum(l => l.EmployerCost), warnings, runId, number, state, yearConfirmed, hasBiweekly);
 
@@ -78,7 +78,7 @@ public sealed partial class PayrollService
         r.Ibc,
         r.EmployerHealth + r.EmployerPension + r.Arl + r.FamilyFund + r.Icbf + r.Sena,
         r.ProvisionPremium + r.ProvisionSeverance + r.ProvisionInterest + r.ProvisionVacation,
-        Concepts(r.Concepts), novelties, e.PayMethod, null, null, null, e.Email, e.Phone);
+        Concepts(r.Concepts), novelties, (Lanverex.Contracts.EmployeePayMethod)e.PayMethod, null, null, null, e.Email, e.Phone);
 
     /// <summary>
     /// Earnings come first, because false sorts before true. Then concepts sort by their numeric

@@ -35,7 +35,7 @@ public sealed partial class PayrollService
         // Only approved regular runs count. Termination runs are left out of the monthly
         // contributions.
         var runs = await _data.ListAsync(_data.Query<PayrollRun>()
-            .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == PayrollRunState.Approved
+            .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == PayrollRunStatus.Approved
                 && r.Year == year && r.Month == month), ct);
         var lines = runs.SelectMany(r => r.Lines).ToList();
         var ids = lines.Select(l => l.EmployeeId).Distinct().ToList();
@@ -132,8 +132,8 @@ public sealed partial class PayrollService
             decimal e = members.Sum(employee), p = members.Sum(employer), t = e + p;
             totals.Add(new SocialSecurityEntityTotalDto(kind,
                 entity?.Name ?? unlinkedLabel, entity?.LegalCode ?? "",
-                members.Count, e.Round(RoundingMode.MidpointAway),
-                p.Round(RoundingMode.MidpointAway), t.Round(RoundingMode.MidpointAway)));
+                members.Count, PayrollLaw.Peso(e),
+                PayrollLaw.Peso(p), PayrollLaw.Peso(t)));
         }
 
         // Employees without an EPS share the null key and form a single "sin asignar" total. The
@@ -176,12 +176,12 @@ public sealed partial class PayrollService
         var employees = rows.Select(c => new SocialSecurityEmployeeDto(
             c.Employee.Id, c.Employee.FullName, c.Employee.DocumentType,
             c.Employee.DocumentNumber, c.Days,
-            c.Ibc.Round(RoundingMode.MidpointAway),
-            c.Health.Round(RoundingMode.MidpointAway), c.Pension.Round(RoundingMode.MidpointAway),
-            c.Solidarity.Round(RoundingMode.MidpointAway), c.EmployerHealth.Round(RoundingMode.MidpointAway),
-            c.EmployerPension.Round(RoundingMode.MidpointAway), c.Arl.Round(RoundingMode.MidpointAway),
-            c.FamilyFund.Round(RoundingMode.MidpointAway), c.Icbf.Round(RoundingMode.MidpointAway),
-            c.Sena.Round(RoundingMode.MidpointAway),
+            PayrollLaw.Peso(c.Ibc),
+            PayrollLaw.Peso(c.Health), PayrollLaw.Peso(c.Pension),
+            PayrollLaw.Peso(c.Solidarity), PayrollLaw.Peso(c.EmployerHealth),
+            PayrollLaw.Peso(c.EmployerPension), PayrollLaw.Peso(c.Arl),
+            PayrollLaw.Peso(c.FamilyFund), PayrollLaw.Peso(c.Icbf),
+            PayrollLaw.Peso(c.Sena),
             PilaNovelties(c, year, month))).ToList();
 
         // The grand total adds the entity totals, including ICBF and SENA.
@@ -229,7 +229,7 @@ public sealed partial class PayrollService
         // Taken days come from every approved run of any kind and year, so they accumulate over
         // the whole employment. Runs are queried once per employee.
         var runs = await _data.ListAsync<PayrollRun>(_data.Query<PayrollRun>()
-            .Where(r => r.Status == PayrollRunState.Approved), ct);
+            .Where(r => r.Status == PayrollRunStatus.Approved), ct);
         var taken = runs.SelectMany(r => r.Lines).Where(l => l.EmployeeId == e.Id)
             .SelectMany(l => l.Concepts)
             .Where(c => c.Concept is PayrollConcept.PaidLeave or PayrollConcept.TerminationLeave)

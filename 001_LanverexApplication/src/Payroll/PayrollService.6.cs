@@ -51,8 +51,8 @@ public sealed partial class PayrollService
     public static string CauseName(TerminationReason c) => c switch
     {
         TerminationReason.Resignation => "Renuncia",
-        TerminationReason.JustCauseDismissal => "Despido con justa causa",
-        TerminationReason.Dismissal => "Despido sin justa causa",
+        TerminationReason.JustCause => "Despido con justa causa",
+        TerminationReason.WithoutJustCause => "Despido sin justa causa",
         TerminationReason.ContractEnded => "Terminación del contrato",
         _ => "Mutuo acuerdo",
     };

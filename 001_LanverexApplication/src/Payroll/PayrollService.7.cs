@@ -27,11 +27,11 @@ public sealed partial class PayrollService
         // The weekly label takes the first line's employee name, blank when the run has no lines.
         // Unpaid lines are those without a PaymentId.
         return rows.Select(r => new PayrollRunSummaryDto(
-            r.Id, r.Number, r.Kind, KindName(r.Kind),
+            r.Id, r.Number, (PayrollRunType)r.Kind, KindName(r.Kind),
             r.Kind == PayrollRunKind.Weekly
                 ? $"{RunLabel(r.Kind, r.Year, r.Month, r.Half)}: {r.Lines.FirstOrDefault()?.EmployeeName}"
                 : RunLabel(r.Kind, r.Year, r.Month, r.Half),
-            r.Year, r.Month, r.Half, r.Status, r.CreatedUtc, r.Lines.Count,
+            r.Year, r.Month, r.Half, (PayrollRunState)r.Status, r.CreatedUtc, r.Lines.Count,
             r.Net, r.Lines.Count(l => l.PaymentId is null), r.VoidReason)).ToList();
     }
 }

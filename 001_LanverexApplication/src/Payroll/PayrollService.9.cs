@@ -24,7 +24,7 @@ public sealed partial class PayrollService
         // Hire dates are filtered in the query, and the active or termination check runs in
         // memory. Anyone hired after the period end, or who left before it began, is left out.
         var employees = (await _data.ListAsync(_data.Query<Employee>().Where(e => e.HireDate <= to), ct))
-            .Where(e => e.Active || e.TerminationDate is { } term && term >= from)
+            .Where(e => e.IsActive || e.TerminationDate is { } term && term >= from)
             .ToList();
         // Set before the first-half filter below, so it is true whenever any biweekly employee is
         // in range, whatever the half. It is also returned to the caller.

@@ -156,7 +156,7 @@ public sealed partial class PayrollService
         string provider = dian?.Provider switch
         {
             FiscalProvider.Taxxa => "Taxxa",
-            FiscalProvider.TaxxaTest => "Taxxa (demostración)",
+            FiscalProvider.TaxxaDemo => "Taxxa (demostración)",
             _ => "Simulador",
         };
         return new PayrollSettingsDto(
@@ -371,7 +371,7 @@ public sealed partial class PayrollService
         PayrollPeriod.Check(year, month, half);
         // Fails with a conflict when the year has no UVT configured.
         decimal uvt = (await YearAsync(year, ct)).Uvt;
-        // Only payroll runs already sent for the matching half lock an employee's novelties.
+        // Only approved payroll runs for the matching half lock an employee's novelties.
         HashSet<Guid> locked = await LockedEmployeesAsync(year, month, RunHalfOf(half), ct);
         // Novelties of soft-deleted employees are dropped by the byId filter below.
         List<Employee> employees = await _data.ListAsync(_data.Query<Employee>().Where(e => e.DeletedUtc == null), ct);
@@ -389,8 +389,8 @@ public sealed partial class PayrollService
     {
         List<PayrollRun> runs = await _data.ListAsync(
             _data.Query<PayrollRun>().Where(r => r.Kind == PayrollRunKind.Regular && r.Year == year
-                && r.Month == month && r.Half == runHalf && r.Status == PayrollRunStatus.Sent), ct);
-        // An employee appears once even if several sent runs include them.
+                && r.Month == month && r.Half == runHalf && r.Status == PayrollRunStatus.Approved), ct);
+        // An employee appears once even if several approved runs include them.
         return runs.SelectMany(r => r.Lines).Select(l => l.EmployeeId).ToHashSet();
     }
 }
