@@ -20,19 +20,7 @@ public sealed partial class CommercialService(
     public async Task<QuoteDto> SaveQuoteFromDraftAsync(Actor actor, Guid draftId,
         SaveQuoteRequest r, CancellationToken ct = default)
     {
-        var id = await tx.RunAsync(async () =>
-        {
-            var session = await pos.AnyOpenSessionByBranchAsync(actor.BranchId, ct);
-            var registerId = session?.CashRegisterId ?? actor.RegisterId;
-            // Caso especial: una cotización guardada se puede abrir de nuevo
-            // (convertir a presupuesto, etc.) sin cambiar su número.
-            if (registerId is null && r.ExistingQuoteId is Guid reopenId
-                    && await data.FirstOrDefaultAsync(
-                        data.Query<Quote>().Where(q => q.Id == reopenId && q.BranchId == actor.BranchId), ct) != null)
-                registerId = Guid.Empty;
-            var created = await SaveDraftQuoteAsync(actor, draftId, r, registerId, isQuote: true, ct);
-            return created.Id;
-        }, ct);
+        var id = await tx.RunAsync(() => SaveQuoteAsync(actor, draftId, r, ct), ct);
         return await GetQuoteAsync(id, ct);
     }
 
@@ -93,7 +81,7 @@ public sealed partial class CommercialService(
         if (openOnly) q = q.Where(x => x.Status == QuoteStatus.Open);
         if (type is { } t)
         {
-            var kind = QuoteTypeMapper.ToKind(t);
+            var kind = (QuoteKind)t;
             q = q.Where(x => x.Kind == kind);
         }
         if (!string.IsNullOrWhiteSpace(search))
@@ -102,18 +90,11 @@ public sealed partial class CommercialService(
             q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search));
         }
         var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
-        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc >= fu);
-        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.DateUtc < tu);
+        if (fu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc >= fu);
+        if (tu.HasValue) q = q.Where(x => x.Status == QuoteStatus.Open || x.CreatedUtc < tu);
         var business = await reference.BusinessAsync(ct);
-        var rows = await data.ListAsync(q.OrderByDescending(x => x.DateUtc), ct, cap: PosService.BackofficeReportCap(take));
-        var filas = new List<QuoteDto>(rows.Count);
-        foreach (var row in rows)
-        {
-            var caja = await data.FirstOrDefaultAsync(data.Query<CashSession>().Where(s => s.Id == row.CashSessionId), ct);
-            filas.Add(ToDto(row, Today(business), await SourceDocumentAsync(row, ct),
-                caja?.Number ?? row.CashSessionNumber, caja?.TerminalName ?? row.CashSessionTerminal));
-        }
-        return filas;
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc).Take(take), ct);
+        return rows.Select(x => ToDto(x, Today(business))).ToList();
     }
 
     public async Task<QuoteDto> GetQuoteAsync(Guid id, CancellationToken ct = default)
@@ -133,9 +114,8 @@ public sealed partial class CommercialService(
     {
         await tx.RunAsync(async () =>
         {
-            var quote = await data.FirstOrDefaultAsync(
-                data.Query<Quote>().Where(x => x.Id == id), ct, required: true);
-            quote!.Cancel(clock.UtcNow);
+            var quote = await RequireQuoteAsync(id, ct);
+            quote.Cancel();
             audit.Add(new AuditEntry(clock.UtcNow, "document.cancelled", actor.UserId, null, actor.Terminal,
                 $"{quote.Number}: anulado.", null));
             await uow.SaveChangesAsync(ct);
@@ -174,7 +154,7 @@ public sealed partial class CommercialService(
             LayawayStage.Due => q.Where(x => x.Status == LayawayStatus.Open && x.Total > x.Paid),
             _ => q.Where(x => x.Status == LayawayStatus.Open && x.Total <= x.Paid),
         };
-        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc), ct, cap: PosService.BackofficeReportCap(take));
+        var rows = await data.ListAsync(q.OrderByDescending(x => x.CreatedUtc).Take(take), ct);
         var out2 = new List<LayawayDto>(rows.Count);
         foreach (var layaway in rows) out2.Add(await ToDtoAsync(layaway, ct));
         return out2;
@@ -336,9 +316,9 @@ public sealed partial class CommercialService(
                 await inventory.RecordAsync(product, issue.WarehouseId, MovementType.LayawayRelease, issue.Quantity,
                     unitCost,
                     layaway.Number, layaway.Id, null, actor.UserId, ct,
-                    new StockOptions(Lot: issue.LotId,
+                    new StockOptions(LotId: issue.LotId,
                         Serials: movedSerials.Count > 0 ? movedSerials : null,
-                        CostPerSerial: unitCost));
+                        LayerCost: unitCost));
             }
             audit.Add(new AuditEntry(clock.UtcNow, "sales.layaway_cancelled", actor.UserId, authorized, actor.Terminal,
                 $"{layaway.Number}: {r.Reason.Trim()} (abonado {layaway.Paid:N0})", null));
