@@ -34,11 +34,11 @@ public sealed class SupplierCreditNoteDocumentSource(PurchaseReturnService retur
 
     /// <inheritdoc />
     protected override Task<PurchaseReturnPrint?> GetAsync(Guid id, DocumentLoadOptions options, CancellationToken ct) =>
-        PurchaseReturnSchema.LoadAsync(returns, frames, data, id, supplier: true, ct);
+        PurchaseReturnSchema.LoadAsync(returns, frames, data, id, creditNote: true, ct);
 
     /// <inheritdoc />
     public override Task<Guid?> FindAsync(string number, CancellationToken ct = default) =>
-        PurchaseReturnSchema.FindAsync(data, number, supplier: true, ct);
+        PurchaseReturnSchema.FindAsync(data, number, creditNote: true, ct);
 
     /// <inheritdoc />
     public override IEnumerable<FactoryDesign> FactoryDesigns()
@@ -52,6 +52,6 @@ public sealed class SupplierCreditNoteDocumentSource(PurchaseReturnService retur
             "Nota crédito de proveedor en hoja carta",
             "La nota crédito del proveedor en hoja carta, con su concepto y valores.",
             SourceKey,
-            PurchaseReturnSchema.Page(supplier: true));
+            PurchaseReturnSchema.Page(creditNote: true));
     }
 }
