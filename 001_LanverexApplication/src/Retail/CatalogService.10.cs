@@ -260,9 +260,9 @@ public sealed partial class CatalogService
             }
 
             // The raw row.Cost is passed on, null when the column is empty, not the cost worked
-            // out above. HasUnitColumn records whether the column was given at all.
+            // out above. UnitGiven records whether the column was given at all.
             plan.Add(new ImportPlan(row.Row, code, row.Name!, existing != null, row.Category, unitCode,
-                HasUnitColumn: row.Unit != null,
+                UnitGiven: row.Unit != null,
                 mode, tax!.Id, price, row.Cost, row.TrackStock, row.Brand, barcodes, manualStock));
         }
 
