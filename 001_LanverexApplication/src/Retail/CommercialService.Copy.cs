@@ -40,21 +40,43 @@ public sealed partial class CommercialService(
 
         var id = await tx.RunAsync(async () =>
         {
-            var session = await pos.AnyOpenSessionByBranchAsync(actor.BranchId, ct);
-            var serie = await numbers.NextForBranchAsync(QuoteSeriesFor(r.Type), actor.BranchId, ct);
-            var quote = new Quote(QuoteTypeMapper.ToKind(r.Type), serie.Number, clock.UtcNow, Guid.Empty,
-                session?.Id, actor.UserId, actor.DisplayName,
-                r.CustomerId, r.CustomerName, r.CustomerDocument, r.CustomerPhone, r.CustomerEmail, null);
-            quote.SetSite(actor.BranchId, actor.WarehouseId);
-            await ApplyNotesAsync(quote, r.Notes, ct);
-            await reference.StampCurrenciesAsync(quote, r.CurrencyId, ct);
-            await AddSheetQuoteLinesAsync(quote, r.Lines, r.TotalDiscountPercent, ct);
-            quote.SetValidityDays(r.ValidDays ?? serie.ValidityDays);
-            quote.Seal(actor.UserId, r.CreatedByName);
+            var customer = await RequireCustomerAsync(r.CustomerId, ct);
+            if (r.Type == QuoteType.Order && customer.IsFinalConsumer)
+                throw AppException.Conflict("quote.customer_required", "Para un pedido asigne el cliente (F3).");
+            var business = await reference.BusinessAsync(ct);
+            var branch = await reference.DefaultBranchAsync(ct);
+            var number = await numbers.NextAsync(r.Type == QuoteType.Order ? SeriesKind.Order : SeriesKind.Quote, ct);
+            var quote = new Quote((QuoteKind)r.Type, number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber,
+                r.ValidUntil ?? (r.Type == QuoteType.Quote ? (DateOnly?)Today(business).AddDays(15) : null),
+                r.Notes, actor.UserId, actor.DisplayName, branch.Id);
+            // Sheet lines are priced from the customer's list unless a price is typed, and
+            // calculated with the register's formulas and the country's rounding.
+            var ids = r.Lines.Select(l => l.ProductId).Distinct().ToList();
+            var products = (await data.ListAsync(data.Query<Product>().Where(p => ids.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
+            var taxes = (await data.ListAsync(data.Query<TaxRate>(), ct)).ToDictionary(t => t.Id);
+            var list = await catalog.EffectivePriceListAsync(r.CustomerId, null, ct);
+            var calcLines = new List<CalcLine>();
+            foreach (var l in r.Lines)
+            {
+                var product = products.GetValueOrDefault(l.ProductId)
+                    ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
+                calcLines.Add(new CalcLine(l.Quantity, l.UnitPrice ?? await catalog.SalePriceAsync(product, null, list, ct),
+                    l.DiscountPercent > 0 ? new Discount(DiscountKind.Percent, l.DiscountPercent) : Discount.None,
+                    taxes[product.TaxRateId].Percent));
+            }
+            var total = r.TotalDiscountPercent > 0 ? new Discount(DiscountKind.Percent, r.TotalDiscountPercent) : Discount.None;
+            var calc = SaleCalculator.Calculate(calcLines, total, (await reference.CountryAsync(ct)).Profile.Rounding);
+            quote.SetLines(r.Lines.Select((l, i) =>
+            {
+                var product = products[l.ProductId];
+                return new DocumentLine(quote.Id, i + 1, product.Id, product.Code, product.Name, product.Unit, null, 1,
+                    l.Quantity, calcLines[i].UnitPrice, calcLines[i].LineDiscount.Kind, calcLines[i].LineDiscount.Value,
+                    calcLines[i].TaxPercent, calc.Lines[i]);
+            }).ToList(), total);
             data.Add(quote);
 
             audit.Add(new AuditEntry(clock.UtcNow, "document.saved", actor.UserId, null, actor.Terminal,
-                $"Se guardó {QuoteTypeMapper.ToKind(r.Type)} {serie.Number}.", null));
+                $"Se guardó {quote.Kind} {number}.", null));
             await uow.SaveChangesAsync(ct);
             return quote.Id;
         }, ct);
