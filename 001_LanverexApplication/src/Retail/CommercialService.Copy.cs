@@ -131,6 +131,32 @@ public sealed partial class CommercialService(
     public async Task<DraftDto> LoadQuoteAsync(Actor actor, Guid draftId, Guid quoteId, CancellationToken ct = default)
         => await LoadDocumentAsync(actor, draftId, await RequireQuoteAsync(quoteId, ct), ct);
 
+    /// <summary>Vacía el borrador y pone en él el cliente, las líneas (precio, presentación y
+    /// descuentos) del documento, y lo enlaza al documento.</summary>
+    private async Task<DraftDto> LoadDocumentAsync(Actor actor, Guid draftId, Quote quote, CancellationToken ct)
+    {
+        if (quote.Status != QuoteStatus.Open)
+            throw AppException.Conflict("quote.closed", "El documento ya fue convertido o anulado.");
+        var draft = await pos.RequireDraftAsync(actor, draftId, ct);
+        var now = clock.UtcNow;
+        foreach (var old in draft.Lines.ToList()) draft.RemoveLine(old.Id, now);
+        draft.SetCustomer(quote.CustomerId, now);
+        foreach (var line in quote.Lines.OrderBy(l => l.LineNo))
+        {
+            var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == line.ProductId), ct)
+                ?? throw AppException.NotFound("product.not_found", $"{line.ProductName} ya no existe.");
+            var presentation = line.PresentationId is Guid pid
+                ? await data.FirstOrDefaultAsync(data.Query<ProductPresentation>().Where(p => p.Id == pid), ct) : null;
+            var added = draft.AddProduct(product, line.Quantity, line.UnitPrice, now, presentation, group: false);
+            if (line.DiscountKind != DiscountKind.None)
+                draft.SetLineDiscount(added.Id, new Discount(line.DiscountKind, line.DiscountValue), null, now);
+        }
+        draft.SetTotalDiscount(new Discount(quote.TotalDiscountKind, quote.TotalDiscountValue), null, now);
+        draft.LinkQuote(quote.Id);
+        await uow.SaveChangesAsync(ct);
+        return await pos.ToDtoAsync(draft, ct);
+    }
+
     /// <summary>Anula un presupuesto/cotización.</summary>
     public async Task<QuoteDto> CancelQuoteAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
