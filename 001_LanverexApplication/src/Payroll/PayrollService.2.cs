@@ -32,7 +32,7 @@ public sealed partial class PayrollService
         NoveltyKind.SundayExtraNight => "Extra nocturna dominical o festiva",
         NoveltyKind.SundayNightSurcharge => "Recargo nocturno dominical o festivo",
         NoveltyKind.SickLeave => "Incapacidad por enfermedad",
-        NoveltyKind.WorkLeave => "Incapacidad laboral",
+        NoveltyKind.WorkAccident => "Incapacidad laboral",
         NoveltyKind.Maternity => "Licencia de maternidad",
         NoveltyKind.Paternity => "Licencia de paternidad",
         NoveltyKind.PaidLeave => "Licencia remunerada",
