@@ -140,6 +140,37 @@ public sealed partial class CommercialService(
         return await GetLayawayAsync(id, ct);
     }
 
+    /// <summary>Convierte el borrador en apartado: el inventario reservado sale de la bodega
+    /// (series incluidas) y el primer abono, si lo hay, abre el saldo.</summary>
+    private async Task<Guid> CreateLayawayAsync(Actor actor, Guid draftId, CreateLayawayRequest r, CancellationToken ct)
+    {
+        var draft = await pos.RequireDraftAsync(actor, draftId, ct);
+        if (draft.Lines.Count == 0) throw new AppException(AppErrorKind.Validation, "layaway.empty", "No hay productos para apartar.");
+        var customer = await RequireCustomerAsync(draft.CustomerId, ct);
+        if (customer.IsFinalConsumer) throw AppException.Conflict("layaway.customer_required", "Para apartar asigne el cliente (F3).");
+        var (lines, products, _) = await pos.LoadLinesAsync(draft, ct);
+        // Serial-tracked products must have exactly one scanned serial per unit, checked before any stock moves.
+        if (lines.Any(l => products[l.ProductId].TracksSerials && l.SerialList.Count != l.Quantity))
+            throw new AppException(AppErrorKind.Validation, "serial.missing", "Escanee las series de los productos que las controlan.");
+        var warehouse = await reference.WarehouseForRegisterAsync(draft.RegisterId, ct);
+        var number = await numbers.NextAsync(SeriesKind.Layaway, ct);
+        var layaway = new Layaway(number, clock.UtcNow, customer.Id, customer.Name, customer.DocumentNumber, r.DueOn, warehouse, actor.UserId);
+        layaway.SetLines(await SnapshotLinesAsync(draft, layaway.Id, ct));
+        // Each line moves its quantity times its Factor out of the register's warehouse, serials
+        // recorded against this layaway's number and customer.
+        var serialInfo = new SerialSaleInfo(layaway.Id, number, customer.Id, Today(await reference.BusinessAsync(ct)));
+        foreach (var l in lines)
+            await pos.RecordSaleStockAsync(products[l.ProductId], warehouse, -l.Quantity * l.Factor, number, layaway.Id,
+                actor.UserId, l.SerialList, serialInfo, MovementType.LayawayReserve, ct);
+        // The layaway, the draft's removal and the optional first payment go in one save.
+        data.Add(layaway);
+        data.Remove(draft);
+        if (r.FirstPayment is { } first)
+            await ReceiveAsync(actor, first, ReceiptPurpose.LayawayPayment, customer.Id, layaway.Id, number, ct, layaway.AddPayment);
+        await uow.SaveChangesAsync(ct);
+        return layaway.Id;
+    }
+
     public async Task<IReadOnlyList<LayawayDto>> GetLayawaysAsync(bool openOnly, string? search,
         CancellationToken ct = default, LayawayStage? stage = null, DateOnly? from = null, DateOnly? to = null,
         int take = 300)
@@ -334,13 +365,25 @@ public sealed partial class CommercialService(
     public async Task<CustomerAccountDto> GetCustomerAccountAsync(Guid customerId, CancellationToken ct = default)
     {
         var customer = await RequireCustomerAsync(customerId, ct);
-        var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customerId)
-            .OrderByDescending(e => e.DateUtc), ct, cap: 500);
-        var balance = await pos.CustomerBalanceAsync(customerId, ct);
-        var rows = entries.Select(e => new AccountEntryDto(e.Id, e.DateUtc, e.Kind, e.Amount, e.Number, e.DueUtc)).ToList();
-        var creditAvailable = Math.Max(0, customer.CreditLimit - balance);
-        return new CustomerAccountDto(customerId, balance, customer.CreditLimit, creditAvailable, rows,
-            await pos.CustomerLoyaltyAsync(customerId, ct));
+        // Oldest first, because the running balance builds up in date order; rows are shown newest first.
+        var entries = await data.ListAsync(data.Query<AccountEntry>().Where(e => e.CustomerId == customerId).OrderBy(e => e.OccurredUtc), ct);
+        var docIds = entries.Where(e => e.DocumentId.HasValue).Select(e => e.DocumentId!.Value).ToList();
+        var manual = (await data.ListAsync(data.Query<ManualDebt>().Where(d => docIds.Contains(d.Id)).Select(d => d.Id), ct)).ToHashSet();
+        var receipts = (await data.ListAsync(data.Query<CashReceipt>().Where(r => docIds.Contains(r.Id)).Select(r => r.Id), ct)).ToHashSet();
+        var voided = (await data.ListAsync(data.Query<DocumentVoid>().Where(v => docIds.Contains(v.DocumentId)).Select(v => v.DocumentId), ct)).ToHashSet();
+        decimal running = 0m;
+        var rows = entries.Select(e =>
+        {
+            running += e.Signed;
+            var doc = e.DocumentId ?? Guid.Empty;
+            return new AccountEntryDto(e.OccurredUtc, (AccountEntryType)e.Kind, e.Document, e.Amount, running, e.DueOn,
+                manual.Contains(doc) ? EntrySource.ManualDebt : receipts.Contains(doc) ? EntrySource.Receipt : EntrySource.Sale,
+                e.DocumentId, voided.Contains(doc));
+        }).Reverse().ToList();
+        var today = Today(await reference.BusinessAsync(ct));
+        var overdue = Age(entries, running, today).Overdue;
+        return new CustomerAccountDto(customer.Id, customer.Name, customer.DocumentNumber, customer.CreditLimit,
+            running, customer.CreditAvailable(running) ?? 0m, overdue, rows, customer.PriceListId, customer.UnlimitedCredit);
     }
 
     /// <summary>Abono a la cuenta de un cliente. No puede dejar el saldo a favor.</summary>
