@@ -70,7 +70,7 @@ public sealed partial class AccountingExportService
         [.. returns.Select(r => (IReadOnlyList<string>)new[]
         {
             Date(local(r.OccurredUtc)), Day(posted(r.Id, r.OccurredUtc)), r.Number,
-            r.Kind switch { PurchaseReturnKind.Void => "Anulación", PurchaseReturnKind.SupplierCreditNote => "Nota crédito", _ => "Devolución" },
+            r.Kind switch { PurchaseReturnKind.Annulment => "Anulación", PurchaseReturnKind.CreditNote => "Nota crédito", _ => "Devolución" },
             r.SupplierTaxId, r.SupplierName, r.PurchaseNumber, r.SupplierCreditNote,
             Money(r.Subtotal), Money(r.ChargesTotal), Money(r.TaxTotal), Money(r.AdditionalTaxTotal), Money(r.RetentionTotal), Money(r.Total),
             r.Settlement switch { PurchaseReturnSettlement.Cash => "Efectivo", PurchaseReturnSettlement.Transfer => "Transferencia", _ => "Abono a la cuenta" }

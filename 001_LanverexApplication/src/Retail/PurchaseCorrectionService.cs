@@ -300,7 +300,7 @@ public sealed class PurchaseCorrectionService(
         var kinds = await data.ListAsync(data.Query<PurchaseReturn>()
             .Where(r => r.PurchaseEntryId == p.Id).Select(r => r.Kind), ct);
         // A void is checked first, so a voided purchase that also has returns reports the void.
-        if (kinds.Contains(PurchaseReturnKind.Void))
+        if (kinds.Contains(PurchaseReturnKind.Annulment))
             return $"La compra {p.Number} está anulada.";
         if (kinds.Contains(PurchaseReturnKind.Return))
             return $"La compra {p.Number} tiene devoluciones: corríjala con otra devolución o con una nota crédito del proveedor.";

@@ -50,7 +50,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     private SheetDraft _draft = null!;
     private SheetDraftGuard _guard = null!;
 
-    private ReturnKind _kind = ReturnKind.Partial;
+    private ReturnKind _kind = ReturnKind.Return;
     private PurchaseDto? _purchase;
     private ReturnablePurchaseDto? _returnable;
     private ReturnReason _reason = ReturnReason.Defective;
@@ -75,7 +75,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
         // Only the value "anular" selects annulment. Any other value, or none, keeps the partial
         // default.
         if (KindFromQuery == "anular")
-            _kind = ReturnKind.Annul;
+            _kind = ReturnKind.Annulment;
 
         try
         {
@@ -148,14 +148,14 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
 
         // In annulment every line is counted, even one with nothing left. In a partial return only
         // lines with a quantity above zero are counted.
-        var lines = _kind == ReturnKind.Annul
+        var lines = _kind == ReturnKind.Annulment
             ? _returnable?.Lines.Count ?? 0
             : _returnable?.Lines.Count(l => QuantityOf(l) > 0) ?? 0;
 
         return new SheetDraft.Snapshot(
             $"{PurchaseReturnTexts.Kind(_kind)} · {_purchase.Number} · {_purchase.SupplierName}",
             $"{lines} productos",
-            _kind == ReturnKind.Annul ? _returnable?.AnnulTotal ?? 0 : Total,
+            _kind == ReturnKind.Annulment ? _returnable?.AnnulTotal ?? 0 : Total,
             lines,
             JsonSerializer.Serialize(state, Json));
     }
@@ -247,7 +247,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     /// Cuánto vuelve de esta línea. En la anulación no lo elige nadie: lo que quedó.
     /// </summary>
     private decimal QuantityOf(ReturnableLineDto l) =>
-        _kind == ReturnKind.Annul
+        _kind == ReturnKind.Annulment
             ? l.Purchased - l.Returned
             : l.TracksSerials ? SerialsOf(l).Count : _quantities.GetValueOrDefault(l.LineNo);
 
@@ -314,7 +314,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     /// a quantity above zero.
     /// </summary>
     private bool CanRegister => SettlementReady &&
-        (_kind == ReturnKind.Annul
+        (_kind == ReturnKind.Annulment
             ? _returnable is { Annulled: false, AnnulBlocker: null }
               && (_reason != ReturnReason.Other || !string.IsNullOrWhiteSpace(_notes))
             : _returnable?.Lines.Any(l => QuantityOf(l) > 0) == true
@@ -346,7 +346,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
             var transfer = _settlement == ReturnSettlement.Transfer ? _reference : null;
             // Annulment sends an empty line list together with the kind. A partial return sends
             // only lines with a quantity above zero, with serials only for serial-tracked lines.
-            var lines = _kind == ReturnKind.Annul
+            var lines = _kind == ReturnKind.Annulment
                 ? []
                 : _returnable!.Lines.Where(l => QuantityOf(l) > 0)
                     .Select(l => new PurchaseReturnLineInput(l.LineNo, QuantityOf(l),
@@ -457,8 +457,8 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
         b.AddComponentParameter(5, "SelectionMode", SelectionMode.SingleSelection);
         b.AddComponentParameter(6, "ChildContent", new RenderFragment(items =>
         {
-            KindItem(items, ReturnKind.Partial, "Devolución parcial");
-            KindItem(items, ReturnKind.Annul, "Anulación completa");
+            KindItem(items, ReturnKind.Return, "Devolución parcial");
+            KindItem(items, ReturnKind.Annulment, "Anulación completa");
         }));
         b.CloseComponent();
 
@@ -595,7 +595,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     private void LinesContent(RenderTreeBuilder b)
     {
         // The blocker is shown only in annulment. It is also what keeps CanRegister false there.
-        if (_kind == ReturnKind.Annul && _returnable!.AnnulBlocker is { } blocker)
+        if (_kind == ReturnKind.Annulment && _returnable!.AnnulBlocker is { } blocker)
         {
             b.OpenComponent<MudAlert>(0);
             b.AddComponentParameter(1, "Severity", Severity.Warning);
@@ -614,7 +614,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
 
         b.OpenElement(10, "div");
         b.AddAttribute(11, "class", "d-flex flex-wrap gap-6 justify-end mt-3");
-        if (_kind == ReturnKind.Annul)
+        if (_kind == ReturnKind.Annulment)
         {
             // Freight and surcharges appear only in annulment. The partial Total never includes
             // them.
@@ -714,7 +714,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     {
         // In annulment the quantity is read-only and derived. Serial-tracked lines are edited
         // through the serial dialog, and the rest through a number field.
-        if (_kind == ReturnKind.Annul)
+        if (_kind == ReturnKind.Annulment)
         {
             b.OpenElement(0, "strong");
             b.AddContent(1, QuantityOf(l).ToString("0.###"));
