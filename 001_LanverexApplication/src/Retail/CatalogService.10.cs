@@ -269,4 +269,25 @@ public sealed partial class CatalogService
         // Nothing has been written; the caller decides what to do with the plan.
         return (plan, errors);
     }
+
+    // The import cells: a tax by its code or its percent, the sale mode by its word (empty: unit),
+    // the unit code uppercased and a warehouse by its column or its name.
+    static TaxRate? ResolveTax(string code, List<TaxRate> taxes) =>
+        taxes.FirstOrDefault(t => string.Equals(t.Code, code.Trim(), StringComparison.OrdinalIgnoreCase))
+        ?? (decimal.TryParse(code.Trim().TrimEnd('%'), System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var percent) ? taxes.FirstOrDefault(t => t.Percent == percent) : null);
+
+    static SaleMode ParseMode(string? mode) => mode?.Trim().ToLowerInvariant() switch
+    {
+        null or "" or "unidad" => SaleMode.Unit,
+        "peso" => SaleMode.Weight,
+        "medida" => SaleMode.Measure,
+        _ => throw AppException.Validation("import.sale_mode", $"El modo de venta «{mode}» no existe. Escriba unidad, peso o medida."),
+    };
+
+    static string? UnitCode(string? unit) => string.IsNullOrWhiteSpace(unit) ? null : unit.Trim().ToUpperInvariant();
+
+    static Guid? FindWarehouse(IReadOnlyList<StockColumn> warehouses, string name) => warehouses.FirstOrDefault(w =>
+        string.Equals(w.Column, name, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase))?.WarehouseId;
 }
