@@ -13,7 +13,7 @@ public partial class NumberingRangeDialog
     [Parameter] public IReadOnlyList<RegisterAdminDto> Registers { get; set; } = Array.Empty<RegisterAdminDto>();
     /// <summary>La resolución traída del proveedor, para prellenar una nueva.</summary>
     [Parameter] public ProviderResolutionDto? FromProvider { get; set; }
-    private EDocKind _kind = EDocKind.InvoicePos;
+    private EDocKind _kind = EDocKind.PosEquivalent;
     private string? _prefix;
     private string? _resolution;
     private DateTime? _resolutionDate = DateTime.Today;

@@ -15,7 +15,7 @@ public partial class RetentionDialog : ComponentBase
 
     [Parameter] public RetentionDto? Retention { get; set; }
 
-    private RetentionType _kind = RetentionType.Income;
+    private RetentionType _kind = RetentionType.Source;
     private string _name = string.Empty;
     private decimal _rate;
     private decimal _minBase;
@@ -28,10 +28,10 @@ public partial class RetentionDialog : ComponentBase
     /// <summary>Pista de la tarifa, que es distinta al porcentaje en la municipal.</summary>
     private string RateHint => _kind switch
     {
-        RetentionType.VatIva => CountryFormat.Current.FiscalPrinters
+        RetentionType.Vat => CountryFormat.Current.FiscalPrinters
             ? "Porcentaje del IVA de la compra (75 % o 100 %)."
             : "Porcentaje del IVA de la compra (normalmente 15 %).",
-        RetentionType.Municipal => "Por mil expresado en %: 9,66 ‰ = 0,966 %.",
+        RetentionType.Ica => "Por mil expresado en %: 9,66 ‰ = 0,966 %.",
         _ => "Porcentaje sobre la base sin IVA."
     };
 
@@ -69,8 +69,8 @@ public partial class RetentionDialog : ComponentBase
         try
         {
             // solo la municipal lleva municipio; solo la de renta lleva código de concepto.
-            var townCode = _kind == RetentionType.Municipal ? _town?.Code : null;
-            string? code = _kind == RetentionType.Income ? _code : null;
+            var townCode = _kind == RetentionType.Ica ? _town?.Code : null;
+            string? code = _kind == RetentionType.Source ? _code : null;
             await TaxSettings.SaveRetentionAsync(Retention?.Id, new SaveRetentionRequest(_kind, _name,
                 _rate, _minBase, _active, townCode, code));
             // Ok(true) marks a save; deletion closes with Ok("eliminado").

@@ -13,7 +13,7 @@ namespace Lanverex.UI.Pages.Catalog;
 public class TaxDialog : ComponentBase
 {
     private string _code = string.Empty, _name = string.Empty;
-    private TaxType _type = TaxType.ISV;
+    private TaxType _type = TaxType.Iva;
     private decimal _percent;
     private bool _active = true;
     private string? _error;
@@ -40,7 +40,7 @@ public class TaxDialog : ComponentBase
         // Exempt and not-applicable types always save a zero rate, even if a percentage was typed
         // before the type was switched. This runs before the request is built, and the reset stays
         // in effect even if the save fails.
-        if (_type is TaxType.Exento or TaxType.NoAplica) _percent = 0;
+        if (_type is TaxType.Exempt or TaxType.Excluded) _percent = 0;
         try
         {
             // A null id is passed when creating and the existing id when editing.
@@ -100,9 +100,7 @@ public class TaxDialog : ComponentBase
                 EventCallback.Factory.Create<TaxType>(this, value => _type = value));
             content.AddAttribute(31, "ChildContent", (RenderFragment)(items =>
             {
-                // Exonerado is never offered as a choice. An existing rate loaded with that type
-                // keeps it in _type until the user picks another.
-                foreach (var t in Enum.GetValues<TaxType>().Where(c => c != TaxType.Exonerado))
+                foreach (var t in Enum.GetValues<TaxType>())
                 {
                     // Reusing the same sequence numbers on each loop pass is the normal Blazor
                     // pattern for repeated content.
@@ -125,7 +123,7 @@ public class TaxDialog : ComponentBase
             content.AddComponentParameter(41, "Max", 99m);
             // This is re-evaluated on every render from _type, so changing the type toggles the
             // field once the ValueChanged callback re-renders this component.
-            content.AddComponentParameter(42, "Disabled", _type is TaxType.Exento or TaxType.NoAplica);
+            content.AddComponentParameter(42, "Disabled", _type is TaxType.Exempt or TaxType.Excluded);
             content.AddComponentParameter(43, "Value", _percent);
             content.AddComponentParameter(44, "ValueChanged",
                 EventCallback.Factory.Create<decimal>(this, value => _percent = value));

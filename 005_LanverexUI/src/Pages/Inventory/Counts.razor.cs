@@ -68,7 +68,7 @@ public partial class Counts
         // One more than the 100 shown is requested, so a 101st row means there is a next page.
         var (items, more) = DocumentFilterBar.Cut(await Inventory.GetCountsAsync(
             from: DocumentFilterBar.From(_range), to: DocumentFilterBar.To(_range),
-            search: DocumentFilterBar.Text(_search), limit: 101));
+            search: DocumentFilterBar.Text(_search), take: 101));
         _counts = items;
         _more = more;
     }

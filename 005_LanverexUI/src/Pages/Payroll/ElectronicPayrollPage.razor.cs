@@ -117,7 +117,7 @@ public partial class ElectronicPayrollPage : ComponentBase
             ? $"Se envía una nota de ajuste que reemplaza {d.Number} con lo que hoy está liquidado a {d.Employee} en el mes."
             : $"Se envía una nota de ajuste que elimina {d.Number}. Úsela solo si a {d.Employee} no se le debió reportar nómina ese mes.";
         // Anything but an explicit confirm, including closing the dialog, sends nothing.
-        if (await Dialogs.ConfirmAsync("Nota de ajuste", msg, confirmText: "Enviar") != true)
+        if (await Dialogs.ConfirmAsync("Nota de ajuste", msg, yesText: "Enviar") != true)
             return;
         try
         {

@@ -24,7 +24,7 @@ public partial class NoveltyDialog : ComponentBase
     [Parameter] public NoveltyDto? Novelty { get; set; }
 
     /// <summary>Lo que pasó; decide qué campos se piden.</summary>
-    private NoveltyType _kind = NoveltyType.ExtraNightly;
+    private NoveltyType _kind = NoveltyType.ExtraNight;
 
     private decimal _quantity;
     private decimal _amount;
@@ -95,7 +95,7 @@ public partial class NoveltyDialog : ComponentBase
         var confirmed = await Dialogs.ConfirmAsync(
             "Quitar novedad",
             Novelty!.KindName + " de " + Novelty.Employee + ". Si la necesita, deberá registrarla otra vez.",
-            action: "Quitar", cancel: "Volver", tone: ConfirmTone.Danger);
+            yesText: "Quitar", cancelText: "Volver", tone: ConfirmTone.Danger);
         // Null counts as a refusal, like false.
         if (confirmed != true) return;
         _busy = true;

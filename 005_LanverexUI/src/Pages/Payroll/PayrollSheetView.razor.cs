@@ -48,6 +48,9 @@ public partial class PayrollSheetView : ComponentBase
 
     private readonly HashSet<Guid> _selected = [];
 
+    /// <summary>Liquidada: la nómina ya se guardó y tiene número, pagos y desprendibles.</summary>
+    private bool Approved => Sheet.RunId is not null;
+
     /// <summary>Las líneas que aún no se pagan.</summary>
     private List<PayrollLineDto> Pending
         => Sheet.Lines.Where(l => l.PaymentId is null).ToList();

@@ -97,7 +97,7 @@ public static class PayrollUi
             : PosState.Money(n.Amount);
     }
 
-    public static DialogOptions Options(MaxWidth width) =>
+    public static DialogOptions Options(MaxWidth width = MaxWidth.Small) =>
         new() { MaxWidth = width, FullWidth = true };
 
     /// <summary>

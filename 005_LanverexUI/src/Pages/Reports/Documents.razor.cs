@@ -61,7 +61,7 @@ public class Documents : ComponentBase
     private Task ReloadAsync() => _grid?.ReloadServerData() ?? Task.CompletedTask;
 
     /// <summary>
-    /// Each kind value fills either Type (sales, returns) or ElectronicKind (pos, invoice, credit,
+    /// Each kind value fills either Type (sales, returns) or Kind (pos, invoice, credit,
     /// adjust), never both. "all" leaves both null. A missing range end falls back to today. Blank
     /// search or cashier text becomes null so it doesn't filter, and other text is trimmed.
     /// </summary>
@@ -71,11 +71,11 @@ public class Documents : ComponentBase
         string.IsNullOrWhiteSpace(_search) ? null : _search.Trim(),
         skip, take,
         Type: _kind is "sales" ? SaleType.Sale : _kind is "returns" ? SaleType.Return : null,
-        Dian: _dian is "yes" ? true : _dian is "no" ? false : null,
-        ElectronicKind: _kind is "pos" ? EDocKind.Pos
+        Electronic: _dian is "yes" ? true : _dian is "no" ? false : null,
+        Kind: _kind is "pos" ? EDocKind.PosEquivalent
             : _kind is "invoice" ? EDocKind.Invoice
             : _kind is "credit" ? EDocKind.CreditNote
-            : _kind is "adjust" ? EDocKind.PosAdjustment : null,
+            : _kind is "adjust" ? EDocKind.PosAdjustmentNote : null,
         RegisterId: _scope.RegisterId,
         Cashier: string.IsNullOrWhiteSpace(_cashier) ? null : _cashier.Trim(),
         BranchId: _scope.BranchId, SellerId: _scope.SellerId);
@@ -119,9 +119,9 @@ public class Documents : ComponentBase
         var label = s.ElectronicKind switch
         {
             EDocKind.Invoice => "Factura electrónica",
-            EDocKind.Pos => "Documento POS electrónico",
+            EDocKind.PosEquivalent => "Documento POS electrónico",
             EDocKind.CreditNote => "Nota crédito",
-            EDocKind.PosAdjustment => "Nota de ajuste POS",
+            EDocKind.PosAdjustmentNote => "Nota de ajuste POS",
             _ => null,
         };
         if (label != null)
@@ -328,7 +328,7 @@ public class Documents : ComponentBase
         builder.CloseComponent();
 
         // Without the module this selector is not rendered and _dian stays "all", so the query
-        // sends Dian as null.
+        // sends Electronic as null.
         if (EInvoicing)
         {
             builder.OpenComponent<MudSelect<string>>(45);

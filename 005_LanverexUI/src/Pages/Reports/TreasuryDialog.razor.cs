@@ -44,10 +44,10 @@ public partial class TreasuryDialog : ComponentBase
         // A passed-in selection wins; otherwise the first account still owing. A negative balance
         // starts the line at 0.
         var pre = Selected ?? Balances.FirstOrDefault(b => b.Balance > 0);
-        _lines.Add(new Line { Kind = pre?.Kind ?? LiabilityKind.Supplier,
+        _lines.Add(new Line { Kind = pre?.Kind ?? LiabilityKind.Other,
             Amount = Math.Max(0, pre?.Balance ?? 0) });
-        // Only supplier payments can draw cash, so the other kinds never load registers.
-        if (Kind != TreasuryKindDto.SupplierPayment) return;
+        // Only liability payments can draw cash, so the other kinds never load registers.
+        if (Kind != TreasuryKindDto.LiabilityPayment) return;
         try
         {
             // If either call fails, the register list is emptied and a cash payment then stops at
@@ -98,7 +98,7 @@ public partial class TreasuryDialog : ComponentBase
             _error = "Elija el cliente.";
             return;
         }
-        if (Kind == TreasuryKindDto.SupplierPayment && _method == PayMethod.Cash && _register is null)
+        if (Kind == TreasuryKindDto.LiabilityPayment && _method == PayMethod.Cash && _register is null)
         {
             _error = "Elija de qué caja sale el efectivo.";
             return;

@@ -43,8 +43,8 @@ public partial class HappyHourPage
     /// </summary>
     private static string Benefit(PriceRuleDto r) => r.Kind switch
     {
-        PriceRuleKind.PercentDiscount => $"{r.Value:0.##} % menos",
-        PriceRuleKind.FixedPrice => $"Precio {r.Value:N0}",
+        1 => $"{r.Value:0.##} % menos",
+        2 => $"Precio {r.Value:N0}",
         _ when r.BuyQuantity == 2 && r.PayQuantity == 1 => "2x1",
         _ => $"Lleve {r.BuyQuantity} pague {r.PayQuantity}",
     };

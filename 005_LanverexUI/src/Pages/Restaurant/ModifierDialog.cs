@@ -137,6 +137,14 @@ public partial class ModifierDialog : ComponentBase
     /// <summary>Si una misma opción del grupo se puede pedir más de una vez.</summary>
     private static bool Repeats(ModifierGroupDto g) => g.Kind != ModifierKindDto.Remove && g.MaxSelect > 1;
 
+    /// <summary>
+    /// Whether the group may be closed: in halves, both halves chosen; otherwise at least
+    /// `MinSelect` options counted (the server refuses fewer).
+    /// </summary>
+    private bool Satisfied(ModifierGroupDto g) => g.Id == _halvesGroup
+        ? _half[0] is not null && _half[1] is not null
+        : Count(g) >= g.MinSelect;
+
     /// <summary>Cuántas opciones lleva contadas el grupo.</summary>
     private int Count(ModifierGroupDto g) => g.Options.Sum(o => _counts.GetValueOrDefault(o.Id));
 

@@ -14,7 +14,7 @@ public class ModifierGroupDialog : ComponentBase
 {
     private static readonly IReadOnlyList<Shared.NxSegmented<ModifierKindDto>.Option> Kinds =
     [
-        new(ModifierKindDto.Choice, "Elegir",
+        new(ModifierKindDto.Choose, "Elegir",
             """<path d="M0 0h24v24H0V0z" fill="none"/><path d="M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.42 0-8-3.58-8-8s3.58-8 8-8 8 3.58 8 8-3.58 8-8 8z"/><circle cx="12" cy="12" r="5"/>"""),
         new(ModifierKindDto.Add, "Adicionar",
             """<path d="M0 0h24v24H0V0z" fill="none"/><path d="M12 7c-.55 0-1 .45-1 1v3H8c-.55 0-1 .45-1 1s.45 1 1 1h3v3c0 .55.45 1 1 1s1-.45 1-1v-3h3c.55 0 1-.45 1-1s-.45-1-1-1h-3V8c0-.55-.45-1-1-1zm0-5C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.41 0-8-3.59-8-8s3.59-8 8-8 8 3.59 8 8-3.59 8-8 8z"/>"""),
@@ -23,7 +23,7 @@ public class ModifierGroupDialog : ComponentBase
 
     private static readonly IReadOnlyList<Shared.NxSegmented<HalfPricingKind>.Option> HalfPricings =
     [
-        new(HalfPricingKind.MostExpensive, "La mitad más cara"),
+        new(HalfPricingKind.Highest, "La mitad más cara"),
         new(HalfPricingKind.Average, "Promedio de las dos"),
     ];
 
@@ -41,7 +41,7 @@ public class ModifierGroupDialog : ComponentBase
     [Parameter] public ModifierGroupDto? Group { get; set; }
 
     /// <summary>The kind offered when creating a group.</summary>
-    [Parameter] public ModifierKindDto NewKind { get; set; } = ModifierKindDto.Choice;
+    [Parameter] public ModifierKindDto NewKind { get; set; } = ModifierKindDto.Choose;
 
     private string? _name, _error;
     private int _order;
@@ -97,7 +97,7 @@ public class ModifierGroupDialog : ComponentBase
         _kind = kind;
         // _halves is left as it is when leaving Choice. SaveAsync sends halves only for Choice
         // with a maximum of 1.
-        if (kind == ModifierKindDto.Choice)
+        if (kind == ModifierKindDto.Choose)
         {
             // Choice needs at least one pick, so 0..3 becomes 1..3.
             _min = Math.Max(1, _min);
@@ -160,7 +160,7 @@ public class ModifierGroupDialog : ComponentBase
             Id = o.Id, Name = o.Name, Price = o.Price, IsActive = o.IsActive,
             Product = o.ProductId is { } id
                 ? new PosProductDto(id, "", o.ProductName ?? "Insumo", 0, o.ProductUnit ?? "",
-                        SellBy.Unit, 0, true)
+                        SellBy.Unit, 0, true, "")
                 : null,
             Quantity = o.Quantity,
         }).ToList();
@@ -174,8 +174,8 @@ public class ModifierGroupDialog : ComponentBase
         // At most 20 rows are fetched and then filtered, so fewer than 20 may be shown. Only
         // ingredients and stock-tracked products are kept.
         var rows = await Catalog.SearchPosProductsAsync(text, take: 20, ct);
-        return rows.Where(p => p.Kind == ProductType.Ingredient
-            || (p.TrackStock && p.Kind == ProductType.Product));
+        return rows.Where(p => p.IsIngredient
+            || (p.TrackStock && p.Kind == ProductType.Standard));
     }
 
     private void ProductChanged(Row row, PosProductDto? product)
@@ -217,7 +217,7 @@ public class ModifierGroupDialog : ComponentBase
                     o.Id, o.Name!, _kind == ModifierKindDto.Remove ? 0 : o.Price,
                     o.IsActive, o.Product?.Id, o.Product is null ? 0 : o.Quantity)).ToList(),
                 Kind: _kind,
-                AllowsHalves: _halves && _kind == ModifierKindDto.Choice && _max == 1,
+                AllowsHalves: _halves && _kind == ModifierKindDto.Choose && _max == 1,
                 HalfPricing: _halfPricing);
             // A null Group id means create. Otherwise the existing group is updated.
             var result = await Rest.SaveModifierGroupAsync(Group?.Id, request);
@@ -281,7 +281,7 @@ public class ModifierGroupDialog : ComponentBase
             builder.AddComponentParameter(25, "ValueChanged", EventCallback.Factory.Create<decimal>(this, v => SetMin((int)v)));
             builder.AddComponentParameter(26, "Label", "Mínimo");
             // Floor of 1 for Choice, matching KindChanged.
-            builder.AddComponentParameter(27, "Min", _kind == ModifierKindDto.Choice ? 1m : 0m);
+            builder.AddComponentParameter(27, "Min", _kind == ModifierKindDto.Choose ? 1m : 0m);
             builder.CloseComponent();
         }
         builder.OpenComponent<QuantityStepper>(28);
@@ -297,7 +297,7 @@ public class ModifierGroupDialog : ComponentBase
         builder.CloseElement();
 
         // Half and half.
-        if (_kind == ModifierKindDto.Choice)
+        if (_kind == ModifierKindDto.Choose)
         {
             builder.OpenElement(36, "div");
             builder.AddAttribute(37, "class", "nx-mod-halves");

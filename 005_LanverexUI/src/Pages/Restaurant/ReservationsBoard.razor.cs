@@ -129,4 +129,14 @@ public partial class ReservationsBoard
         ReservationStatus.NoShow => MudBlazor.Color.Error,
         _ => MudBlazor.Color.Info
     };
+
+    /// <summary>The status codes <see cref="ReservationDto.Status"/> carries (the Domain's
+    /// ReservationStatus; a seated reservation reads as consumed).</summary>
+    private static class ReservationStatus
+    {
+        public const int Pending = (int)Domain.Restaurant.ReservationStatus.Pending;
+        public const int Consumed = (int)Domain.Restaurant.ReservationStatus.Seated;
+        public const int Cancelled = (int)Domain.Restaurant.ReservationStatus.Cancelled;
+        public const int NoShow = (int)Domain.Restaurant.ReservationStatus.NoShow;
+    }
 }

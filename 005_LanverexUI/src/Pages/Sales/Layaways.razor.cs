@@ -39,7 +39,7 @@ public partial class Layaways
                 search: DocumentFilterBar.Text(_search),
                 from: DocumentFilterBar.From(_range),
                 to: DocumentFilterBar.To(_range),
-                limit: 101));
+                take: 101));
         }
         catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
         finally { _loading = false; }
