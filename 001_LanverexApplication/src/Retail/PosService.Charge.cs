@@ -248,7 +248,7 @@ public sealed partial class PosService
     /// en una transacción. Con <paramref name="offline"/> la venta ya se emitió sin conexión y se
     /// registra tal como salió: su número, su hora, su turno y sus descuentos.
     /// </summary>
-    private async Task<SaleDto> CheckoutAsync(Actor actor, Guid draftId, CheckoutRequest request,
+    internal async Task<SaleDto> CheckoutAsync(Actor actor, Guid draftId, CheckoutRequest request,
         OfflineIssue? offline, CancellationToken ct)
     {
         var id = await _tx.RunAsync(async () =>

@@ -7,7 +7,7 @@ namespace Lanverex.Application.Retail;
 /// El RIF y el IVA por tarifa de una compra, como los piden los libros de compras y de ventas y
 /// las constancias de retención.
 /// </summary>
-internal static class WithholdingVoucherService
+public sealed class WithholdingVoucherService
 {
     /// <summary>El RIF sin guiones ni espacios, en mayúsculas: «j-12345678-9» da «J123456789».</summary>
     public static string RifPlain(string? document) =>
