@@ -1,7 +1,7 @@
 namespace Lanverex.UI.Shared;
 
 /// <summary>
-/// Items staged for a purchase: product, name, unit, quantity and unit cost.
+/// Items staged for a purchase: product, code, name, quantity and unit cost.
 /// </summary>
 public sealed class ReorderBasket
 {
@@ -9,5 +9,5 @@ public sealed class ReorderBasket
     /// A plain mutable list: the same product can be staged twice, and callers share this one
     /// instance.
     /// </summary>
-    public List<(Guid Product, string Name, string Unit, decimal Quantity, decimal UnitCost)> Items { get; } = new();
+    public List<(Guid Id, string Code, string Name, decimal Quantity, decimal UnitCost)> Items { get; } = new();
 }

@@ -34,9 +34,9 @@ public partial class PaymentsPage : ComponentBase
         PayMethod.GiftCard => "Tarjeta regalo",
         PayMethod.Voucher => "Bono",
         PayMethod.StoreCredit => "Crédito del cliente",
-        PayMethod.Overpayment => "Saldo a favor",
-        PayMethod.Deposit => "Anticipo",
-        PayMethod.LoyaltyPoints => "Puntos del cliente",
+        PayMethod.CustomerCredit => "Saldo a favor",
+        PayMethod.Advance => "Anticipo",
+        PayMethod.Points => "Puntos del cliente",
         _ => "Otro",
     };
 

@@ -129,9 +129,9 @@ public class Products : ComponentBase
     {
         // Set from the current page before any early return, so the name cell knows whether to
         // reserve toggle space on every row.
-        _anyTemplate = page.Any(p => p.Kind == ProductType.Variant);
+        _anyTemplate = page.Any(p => p.Kind == ProductType.VariantTemplate);
         _found.Clear();
-        var abiertas = page.Where(p => p.Kind == ProductType.Variant && IsOpen(p)).ToList();
+        var abiertas = page.Where(p => p.Kind == ProductType.VariantTemplate && IsOpen(p)).ToList();
 
         // With no open template, the page is copied unchanged and no extra queries are made.
         if (abiertas.Count == 0) return [.. page];
@@ -139,7 +139,7 @@ public class Products : ComponentBase
         // Una consulta por cada plantilla abierta, en paralelo.
         var cargas = abiertas.ToDictionary(p => p.Id, p =>
             Catalog.GetProductsAsync(new ProductQuery(
-                Status: _status, Warehouse: _warehouse, TemplateId: p.Id,
+                Status: _status, WarehouseId: _warehouse, ParentId: p.Id,
                 Take: 50), ct));
         // If any variant query fails, the exception reaches LoadAsync and the whole page comes
         // back empty, not just that group.
@@ -250,8 +250,8 @@ public class Products : ComponentBase
                 // Scoped to the same warehouse as the grid, so the figures above the list match
                 // its rows.
                 var resumen = await Inventory.GetStockSummaryAsync(_warehouse);
-                _kpiUnits = Pos.PosState.Qty(resumen.Units);
-                _kpiValue = Pos.PosState.Money(resumen.Value);
+                _kpiUnits = UI.Pos.PosState.Qty(resumen.Units);
+                _kpiValue = UI.Pos.PosState.Money(resumen.Value);
                 _kpiOut = resumen.OutOfStock.ToString("N0");
             }
             else _kpiUnits = _kpiValue = _kpiOut = "—";
@@ -271,23 +271,23 @@ public class Products : ComponentBase
             var sort = state.SortDefinitions.FirstOrDefault();
             var page = await Catalog.GetProductsAsync(new ProductQuery(
                 Search: _search,
-                Category: _category,
+                CategoryId: _category,
                 Skip: state.Page * state.PageSize,
                 Take: state.PageSize,
                 Status: _status,
-                Brand: _brand,
+                BrandId: _brand,
                 Kind: _kind,
-                Lots: _lots,
-                Serials: _serials,
+                TracksLots: _lots,
+                TracksSerials: _serials,
                 QuickAccess: _quick,
-                TracksStock: _track,
+                TrackStock: _track,
                 Stock: _stock,
                 HasImage: _image,
                 SellBy: _sellBy,
-                OnScale: _onScale,
+                OnLabelScale: _onScale,
                 SortBy: sort?.SortBy,
-                Descending: sort?.Descending ?? false,
-                Warehouse: _warehouse), ct);
+                SortDesc: sort?.Descending ?? false,
+                WarehouseId: _warehouse), ct);
 
             // TotalItems is the server count of top-level products only. Variant rows are added on
             // top, so a page of 25 with two open templates of 3 variants each shows 31 rows while
@@ -635,9 +635,9 @@ public class Products : ComponentBase
                 OpenSelect(i, _kind, v => Set(() => _kind = v), "Tipo", clearable: true);
                 i.AddComponentParameter(8, "ChildContent", (RenderFragment)(s =>
                 {
-                    AddSelectItem<ProductType?>(s, ProductType.Simple, "Producto simple");
-                    AddSelectItem<ProductType?>(s, ProductType.Combo, "Combo");
-                    AddSelectItem<ProductType?>(s, ProductType.Variant, "Con variantes");
+                    AddSelectItem<ProductType?>(s, ProductType.Standard, "Producto simple");
+                    AddSelectItem<ProductType?>(s, ProductType.Kit, "Combo");
+                    AddSelectItem<ProductType?>(s, ProductType.VariantTemplate, "Con variantes");
                 }));
                 i.CloseComponent();
             });
@@ -649,7 +649,7 @@ public class Products : ComponentBase
                 {
                     AddSelectItem<StockFilter?>(s, StockFilter.InStock, "Con existencia");
                     AddSelectItem<StockFilter?>(s, StockFilter.OutOfStock, "Sin existencia");
-                    AddSelectItem<StockFilter?>(s, StockFilter.Low, "En o bajo el mínimo");
+                    AddSelectItem<StockFilter?>(s, StockFilter.BelowMin, "En o bajo el mínimo");
                 }));
                 i.CloseComponent();
             });
@@ -753,7 +753,7 @@ public class Products : ComponentBase
         b.OpenElement(11, "div");
         b.AddAttribute(12, "class", "d-flex align-center gap-2");
 
-        if (p.Kind == ProductType.Variant)
+        if (p.Kind == ProductType.VariantTemplate)
         {
             var open = IsOpen(p);
             var toggleText = open ? "Ocultar variantes" : "Ver variantes";
@@ -806,7 +806,7 @@ public class Products : ComponentBase
         b.OpenElement(38, "strong");
         b.AddContent(39, p.Name);
         b.CloseElement();
-        if (p.Kind == ProductType.Variant)
+        if (p.Kind == ProductType.VariantTemplate)
         {
             b.OpenElement(40, "span");
             b.AddAttribute(41, "class", "nx-variant-count");
@@ -832,14 +832,14 @@ public class Products : ComponentBase
     {
         b.OpenElement(0, "span");
         b.AddAttribute(1, "class", cssClass);
-        b.AddContent(2, Pos.PosState.Money(amount));
+        b.AddContent(2, UI.Pos.PosState.Money(amount));
         b.CloseElement();
     };
 
     RenderFragment StockCell(ProductDto p) => b =>
     {
         // Products that do not track stock show a dash. Templates always show their figure.
-        if (!p.TrackStock && p.Kind != ProductType.Variant)
+        if (!p.TrackStock && p.Kind != ProductType.VariantTemplate)
         {
             b.AddMarkupContent(0, "<span class=\"nx-text-muted\">—</span>");
             return;
@@ -852,7 +852,7 @@ public class Products : ComponentBase
             : "ok";
         b.OpenElement(1, "span");
         b.AddAttribute(2, "class", "nx-stock " + level);
-        b.AddContent(3, Pos.PosState.Qty(p.Stock));
+        b.AddContent(3, UI.Pos.PosState.Qty(p.Stock));
         b.AddContent(4, " ");
         b.AddContent(5, p.Unit);
         b.CloseElement();
@@ -865,9 +865,9 @@ public class Products : ComponentBase
         b.AddAttribute(8, "style", "font-size:.75rem");
         // Uses the server value when present. Otherwise negative stock counts as zero: stock -2 at
         // cost 10 gives 0, and stock 4 at cost 2.5 gives 10.
-        b.AddContent(9, Pos.PosState.Money(p.StockValue ?? Math.Max(p.Stock, 0) * p.Cost));
+        b.AddContent(9, UI.Pos.PosState.Money(p.StockValue ?? Math.Max(p.Stock, 0) * p.Cost));
         // Templates get no kardex link.
-        if (p.Kind != ProductType.Variant)
+        if (p.Kind != ProductType.VariantTemplate)
         {
             b.OpenElement(10, "span");
             // Keeps the kardex click from reaching the row.
@@ -893,7 +893,7 @@ public class Products : ComponentBase
     {
         b.OpenElement(0, "div");
         b.AddAttribute(1, "class", "d-flex flex-wrap gap-1 align-center");
-        if (p.Kind == ProductType.Combo) AddChip(b, "Combo");
+        if (p.Kind == ProductType.Kit) AddChip(b, "Combo");
         if (p.TracksLots) AddChip(b, "Lotes");
         if (p.TracksSerials) AddChip(b, "Series");
         if (p.IsIngredient) AddChip(b, "Insumo");

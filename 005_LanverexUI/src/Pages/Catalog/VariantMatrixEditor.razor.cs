@@ -40,7 +40,7 @@ public partial class VariantMatrixEditor
         // the same product.
         if (Product is null || Product.Id == _loadedFor) return;
         _loadedFor = Product.Id;
-        if (Product.Kind != ProductType.Variable) return;
+        if (Product.Kind != ProductType.VariantTemplate) return;
 
         try
         {

@@ -26,7 +26,7 @@ public partial class CustomersPage
         return c ?? t switch
         {
             CustomerDocType.CedulaCiudadania => "CC",
-            CustomerDocType.NIT => "NIT",
+            CustomerDocType.Nit => "NIT",
             CustomerDocType.CedulaExtranjeria => "CE",
             CustomerDocType.Pasaporte => "PA",
             CustomerDocType.TarjetaIdentidad => "TI",

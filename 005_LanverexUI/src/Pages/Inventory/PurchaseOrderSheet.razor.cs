@@ -175,7 +175,7 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
     async Task NewSupplierAsync()
     {
         var dialog = await Dialogs.ShowAsync<SupplierDialog>("Nuevo proveedor",
-            new DialogParameters<SupplierDialog> { [x => x.InitialText] = _supplierText },
+            new DialogParameters<SupplierDialog> { { x => x.InitialText, _supplierText } },
             new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true });
         var result = await dialog.Result;
         // The new supplier is selected only when the dialog is confirmed and returns a

@@ -62,6 +62,6 @@ public partial class Reorder : ComponentBase
         // and those must not reach the order.
         Basket.Items.AddRange(_selected.Where(r => r.Suggested > 0)
             .Select(r => (r.ProductId, r.Code, r.Name, r.Suggested, r.LastCost)));
-        Nav.NavigateTo("inventario/ordenes");
+        Nav.NavigateTo("inventario/ordenes/nueva");
     }
 }

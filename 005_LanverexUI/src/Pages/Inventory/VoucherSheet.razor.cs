@@ -56,7 +56,7 @@ public partial class VoucherSheet : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         if (!Session.Has("inventory.manage")) return;
-        _m.Concept = IsIn ? VoucherConcept.Purchase : VoucherConcept.Sale;
+        _m.Concept = IsIn ? VoucherConcept.OtherIn : VoucherConcept.OtherOut;
 
         try
         {
@@ -233,7 +233,7 @@ public partial class VoucherSheet : ComponentBase, IDisposable
     private string? Validate()
     {
         if (_m.WarehouseId is null) return "Elija la bodega.";
-        if (_m.Concept is VoucherConcept.Adjustment or VoucherConcept.Damage
+        if (_m.Concept is VoucherConcept.Shrinkage or VoucherConcept.Damage
             && string.IsNullOrWhiteSpace(_m.Notes))
             return "Explique el motivo en las observaciones.";
         // This runs before the serial check, so a zero quantity is reported here and not as
@@ -265,7 +265,7 @@ public partial class VoucherSheet : ComponentBase, IDisposable
                     l.ProductId, l.Quantity, IsIn ? l.UnitCost : null,
                     l.Lot, l.Expires is { } e ? DateOnly.FromDateTime(e) : null,
                     l.TracksSerials ? l.SerialList() : null)).ToList(),
-                HeldDocumentId: _heldId));
+                HeldId: _heldId));
 
             Snackbar.Add($"{VoucherConcepts.Title(Direction)} {number.Number} registrado por {PosState.Money(number.Total)}.", Severity.Success);
             await DocumentPreview.VoucherAsync(Dialogs, Designs, number);

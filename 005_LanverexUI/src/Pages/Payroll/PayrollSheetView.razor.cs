@@ -107,8 +107,8 @@ public partial class PayrollSheetView : ComponentBase
             "Registrar pago de nómina",
             new DialogParameters<PayPayrollDialog>
             {
-                [x => x.RunId] = Sheet.RunId!.Value,
-                [x => x.Lines] = lines
+                { x => x.RunId, Sheet.RunId!.Value },
+                { x => x.Lines, lines }
             },
             PayrollUi.Options());
         var result = await dialog.Result;
@@ -136,8 +136,8 @@ public partial class PayrollSheetView : ComponentBase
             $"Anular {Sheet.Number}",
             new DialogParameters<ReasonDialog>
             {
-                [x => x.Message] =
-                    "La nómina queda anulada (no se borra) y el periodo se puede volver a liquidar. Los préstamos recuperan las cuotas descontadas."
+                { x => x.Message,
+                    "La nómina queda anulada (no se borra) y el periodo se puede volver a liquidar. Los préstamos recuperan las cuotas descontadas." }
             },
             PayrollUi.Options());
         var result = await dialog.Result;

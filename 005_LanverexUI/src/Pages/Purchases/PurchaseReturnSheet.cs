@@ -53,8 +53,8 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     private ReturnKind _kind = ReturnKind.Return;
     private PurchaseDto? _purchase;
     private ReturnablePurchaseDto? _returnable;
-    private ReturnReason _reason = ReturnReason.Defective;
-    private ReturnSettlement _settlement = ReturnSettlement.ToSupplier;
+    private ReturnReason _reason = ReturnReason.Damaged;
+    private ReturnSettlement _settlement = ReturnSettlement.Account;
     private string? _creditNote;
     private string? _notes;
     private List<RegisterAdminDto> _registers = [];
@@ -86,7 +86,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
         }
         catch (ApiException) { _registers = []; }
         // A register is preselected only when exactly one is open. With several, the user must
-        // choose one before ToRegister is ready.
+        // choose one before Cash is ready.
         _registerId = _registers.Count == 1 ? _registers[0].Id : null;
 
         try
@@ -231,16 +231,19 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
 
     private decimal SupplierBalance => _returnable?.SupplierBalance ?? 0;
 
+    /// <summary>La compra tiene proveedor: se le puede abonar a lo que se le debe.</summary>
+    private bool HasSupplier => _returnable?.SupplierId is not null;
+
     /// <summary>
-    /// ToSupplier is the default only for a purchase on credit that has a supplier. Otherwise cash
+    /// Account is the default only for a purchase on credit that has a supplier. Otherwise cash
     /// to a register is the default when any register is open, and a transfer when none is.
     /// </summary>
     private ReturnSettlement DefaultSettlement()
     {
         if (HasSupplier && _returnable is { OnCredit: true })
-            return ReturnSettlement.ToSupplier;
+            return ReturnSettlement.Account;
 
-        return _registers.Count > 0 ? ReturnSettlement.ToRegister : ReturnSettlement.Transfer;
+        return _registers.Count > 0 ? ReturnSettlement.Cash : ReturnSettlement.Transfer;
     }
 
     /// <summary>
@@ -302,9 +305,9 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
     private bool SettlementReady =>
         _settlement switch
         {
-            ReturnSettlement.ToRegister => _registerId is not null,
+            ReturnSettlement.Cash => _registerId is not null,
             ReturnSettlement.Transfer => !string.IsNullOrWhiteSpace(_reference),
-            ReturnSettlement.ToSupplier => HasSupplier,
+            ReturnSettlement.Account => HasSupplier,
             _ => true,
         };
 
@@ -342,7 +345,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
             // Only the field for the chosen settlement is sent. A register or reference picked
             // earlier under another settlement stays in state and in the draft, but does not reach
             // the request.
-            var paidAt = _settlement == ReturnSettlement.ToRegister ? _registerId : null;
+            var paidAt = _settlement == ReturnSettlement.Cash ? _registerId : null;
             var transfer = _settlement == ReturnSettlement.Transfer ? _reference : null;
             // Annulment sends an empty line list together with the kind. A partial return sends
             // only lines with a quantity above zero, with serials only for serial-tracked lines.
@@ -772,8 +775,8 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
             // Crediting the supplier is offered only when there is a supplier. The label shows the
             // current balance owed.
             if (HasSupplier)
-                SettlementRadio(radios, ReturnSettlement.ToSupplier, $"Abono a lo que se le debe ({PosState.Money(SupplierBalance)})");
-            SettlementRadio(radios, ReturnSettlement.ToRegister, "Efectivo a caja");
+                SettlementRadio(radios, ReturnSettlement.Account, $"Abono a lo que se le debe ({PosState.Money(SupplierBalance)})");
+            SettlementRadio(radios, ReturnSettlement.Cash, "Efectivo a caja");
             SettlementRadio(radios, ReturnSettlement.Transfer, "Transferencia");
         }));
         b.CloseComponent();
@@ -790,9 +793,9 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
 
     private void SettlementDetail(RenderTreeBuilder b)
     {
-        // Only the register and transfer options need an extra field. ToSupplier needs none beyond
+        // Only the register and transfer options need an extra field. Account needs none beyond
         // having a supplier.
-        if (_settlement == ReturnSettlement.ToRegister)
+        if (_settlement == ReturnSettlement.Cash)
         {
             b.OpenComponent<MudSelect<Guid?>>(0);
             b.AddComponentParameter(1, "Label", "Caja que recibe");

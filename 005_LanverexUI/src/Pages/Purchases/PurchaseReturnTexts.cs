@@ -31,6 +31,10 @@ public static class PurchaseReturnTexts
         _ => DiscountClass.Other,
     };
 
+    /// <summary>Los conceptos de una clase, en el orden del enum.</summary>
+    public static IReadOnlyList<CreditConcept> ConceptsOf(DiscountClass c) =>
+        Enum.GetValues<CreditConcept>().Where(x => ClassOf(x) == c).ToList();
+
     /// <summary>El título de la banda del agrupado por clase.</summary>
     public static string ClassName(DiscountClass c) => c switch
     {

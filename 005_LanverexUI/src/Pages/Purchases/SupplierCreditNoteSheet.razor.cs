@@ -18,8 +18,8 @@ public partial class SupplierCreditNoteSheet : IDisposable
     private List<RegisterAdminDto> _registers = [];
 
     private PurchaseReturnTexts.DiscountClass _class = PurchaseReturnTexts.DiscountClass.Conditional;
-    private CreditConcept _concept = CreditConcept.Devolution;
-    private ReturnSettlement _settlement = ReturnSettlement.OffsetBalance;
+    private CreditConcept _concept = CreditConcept.EarlyPayment;
+    private ReturnSettlement _settlement = ReturnSettlement.Account;
 
     [SupplyParameterFromQuery(Name = "espera")]
     public Guid? HeldFromQuery { get; set; }
@@ -74,7 +74,7 @@ public partial class SupplierCreditNoteSheet : IDisposable
 
         // Built after ResumeAsync so Start gets the resumed held id and the restored state.
         // Created records the id once the draft is first stored.
-        _draft = new SheetDraft(Held, HeldDocumentKind.CreditNote, Snapshot);
+        _draft = new SheetDraft(Held, HeldDocumentKind.SupplierCreditNote, Snapshot);
         _draft.Created += created => _heldId = created;
         _draft.Start(_heldId, Snapshot()?.Payload);
     }
@@ -162,8 +162,8 @@ public partial class SupplierCreditNoteSheet : IDisposable
         // Default settlement is to offset what is owed when the balance is positive, else cash if
         // a register is open, else transfer.
         _settlement = (Supplier?.Balance ?? 0m) > 0m
-            ? ReturnSettlement.OffsetBalance
-            : _registers.Count > 0 ? ReturnSettlement.CashRefund : ReturnSettlement.BankTransfer;
+            ? ReturnSettlement.Account
+            : _registers.Count > 0 ? ReturnSettlement.Cash : ReturnSettlement.Transfer;
     }
 
     private void ClassChanged(PurchaseReturnTexts.DiscountClass c)
@@ -182,9 +182,9 @@ public partial class SupplierCreditNoteSheet : IDisposable
 
     private bool CanRegister => _supplierId is not null && _base > 0m
         && !string.IsNullOrWhiteSpace(_creditNote)
-        && (_concept != CreditConcept.OtherClose || !string.IsNullOrWhiteSpace(_notes))
-        && (_settlement != ReturnSettlement.CashRefund || _registerId is not null)
-        && (_settlement != ReturnSettlement.BankTransfer || !string.IsNullOrWhiteSpace(_reference));
+        && (_concept != CreditConcept.Other || !string.IsNullOrWhiteSpace(_notes))
+        && (_settlement != ReturnSettlement.Cash || _registerId is not null)
+        && (_settlement != ReturnSettlement.Transfer || !string.IsNullOrWhiteSpace(_reference));
 
     private async Task RegisterAsync()
     {
@@ -210,8 +210,8 @@ public partial class SupplierCreditNoteSheet : IDisposable
             // from another choice are dropped.
             var created = await Returns.CreateSupplierCreditNoteAsync(new CreateSupplierCreditNoteRequest(
                 _supplierId!.Value, _purchase?.Id, _concept, _notes, _creditNote, _base, _taxPercent, _settlement,
-                _settlement == ReturnSettlement.CashRefund ? _registerId : null,
-                _settlement == ReturnSettlement.BankTransfer ? _reference : null,
+                _settlement == ReturnSettlement.Cash ? _registerId : null,
+                _settlement == ReturnSettlement.Transfer ? _reference : null,
                 AuthorizationId: authorizationId));
             await _draft.DiscardAsync();
             await DocumentPreview.PurchaseReturnAsync(Dialogs, Designs, created);

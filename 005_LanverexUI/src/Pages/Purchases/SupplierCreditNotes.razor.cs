@@ -30,10 +30,10 @@ public partial class SupplierCreditNotes
         _loading = true;
         try
         {
-            // Only the date part is sent, so time of day is dropped. creditNote: true limits
+            // Only the date part is sent, so time of day is dropped. creditNotes: true limits
             // results to credit notes. If an ApiException occurs, the previous _items stay on
             // screen.
-            _items = await Returns.GetPurchaseReturnsAsync(_search, _from.HasValue ? DateOnly.FromDateTime(_from.Value) : null, _to.HasValue ? DateOnly.FromDateTime(_to.Value) : null, creditNote: true);
+            _items = await Returns.GetPurchaseReturnsAsync(_search, _from.HasValue ? DateOnly.FromDateTime(_from.Value) : null, _to.HasValue ? DateOnly.FromDateTime(_to.Value) : null, creditNotes: true);
         }
         catch (ApiException e) { Snackbar.Add(e.Message, Severity.Error); }
         finally { _loading = false; }

@@ -191,7 +191,7 @@ public class ReportTemplates : ComponentBase
         await Dialogs.ShowAsync<RunReportDialog>($"{row.Name}: {template?.Name ?? row.TemplateName}", new DialogParameters<RunReportDialog>
         {
             { x => x.TemplateId, templateId }, { x => x.Name, template?.Name ?? row.Name }, { x => x.IsDocument, template?.IsDocument ?? true },
-            { x => x.IsRoll, template?.PageSize is ReportPageSize.Thermal80mm or ReportPageSize.Thermal58mm },
+            { x => x.IsRoll, template?.PageSize is ReportPageSize.Roll80 or ReportPageSize.Roll58 },
             { x => x.UsesDateRange, _sources?.FirstOrDefault(s => s.Key == template?.SourceKey)?.UsesDateRange ?? true },
         }, new DialogOptions { MaxWidth = MaxWidth.ExtraExtraLarge, FullWidth = true });
     }
@@ -230,7 +230,7 @@ public class ReportTemplates : ComponentBase
             { x => x.TemplateId, t.Id }, { x => x.Name, t.Name },
             { x => x.UsesDateRange, source?.UsesDateRange ?? true },
             { x => x.IsDocument, t.IsDocument },
-            { x => x.IsRoll, t.PageSize is ReportPageSize.Thermal80mm or ReportPageSize.Thermal58mm },
+            { x => x.IsRoll, t.PageSize is ReportPageSize.Roll80 or ReportPageSize.Roll58 },
         }, new DialogOptions { MaxWidth = MaxWidth.ExtraExtraLarge, FullWidth = true });
     }
 

@@ -102,7 +102,7 @@ public partial class OfflineHeldDialog
         _error = null;
         var dialog = await Dialogs.ShowAsync<ResolveOfflineHeldDialog>(
             "Marcar resuelta la venta " + h.Number,
-            new DialogParameters<ResolveOfflineHeldDialog> { [d => d.Sale] = h },
+            new DialogParameters<ResolveOfflineHeldDialog> { { d => d.Sale, h } },
             new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true });
         var result = await dialog.Result;
         // A cancelled or dismissed dialog leaves both the list and the change flag untouched.

@@ -67,11 +67,11 @@ public class ReturnSaleDialog : ComponentBase
         catch (ApiException) { _registers = null; } // sin él, el backend avisa al guardar
 
         // Lo que se compró aplazado en cuenta no hay dinero al que devolverlo: va a la cuenta del cliente.
-        if (Sale.Payments.All(p => p.Method == PayMethod.CustomerAccount))
+        if (Sale.Payments.All(p => p.Method == PayMethod.CustomerCredit))
         {
             // All is also true when Payments is empty, so a sale with no payments defaults to the
             // customer account too.
-            _method = PayMethod.CustomerAccount;
+            _method = PayMethod.CustomerCredit;
         }
     }
 
@@ -400,9 +400,9 @@ public class ReturnSaleDialog : ComponentBase
                 RenderSelectItem(o, 20, PayMethod.Transfer, "Transferencia");
                 // Crediting the customer's account is offered only if the sale was paid at least
                 // partly on account.
-                if (Sale.Payments.Any(p => p.Method == PayMethod.CustomerAccount))
+                if (Sale.Payments.Any(p => p.Method == PayMethod.CustomerCredit))
                 {
-                    RenderSelectItem(o, 30, PayMethod.CustomerAccount, "Abono a la cuenta del cliente");
+                    RenderSelectItem(o, 30, PayMethod.CustomerCredit, "Abono a la cuenta del cliente");
                 }
             }));
             i.CloseComponent();

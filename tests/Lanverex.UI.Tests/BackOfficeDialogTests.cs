@@ -1,0 +1,97 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using MudBlazor.Services;
+using NSubstitute;
+using Lanverex.Contracts;
+using Lanverex.UI;
+using Lanverex.UI.Pages.Admin;
+using Lanverex.UI.Pages.Catalog;
+using Lanverex.UI.Pages.Inventory;
+
+namespace Lanverex.UI.Tests;
+
+/// <summary>The back office's record dialogs save through the client interfaces.</summary>
+public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
+{
+    private readonly ICatalogClient _catalog = Substitute.For<ICatalogClient>();
+    private readonly ICatalogMasterClient _master = Substitute.For<ICatalogMasterClient>();
+    private readonly IAdminClient _admin = Substitute.For<IAdminClient>();
+    private readonly IInventoryAdvancedClient _inventory = Substitute.For<IInventoryAdvancedClient>();
+
+    public BackOfficeDialogTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddMudServices();
+        Services.AddSingleton(new ClientSession([]));
+        Services.AddSingleton(_catalog);
+        Services.AddSingleton(_master);
+        Services.AddSingleton(_admin);
+        Services.AddSingleton(_inventory);
+        Services.AddSingleton(Substitute.For<ICatalogAdvancedClient>());
+    }
+
+    // MudBlazor's services dispose only asynchronously.
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    /// <summary>Opens the dialog in a provider and returns both, so the test can fill it and read its result.</summary>
+    private async Task<(IRenderedComponent<MudDialogProvider>, IDialogReference)> OpenAsync<T>(DialogParameters<T> parameters)
+        where T : ComponentBase
+    {
+        var provider = Render<MudDialogProvider>();
+        IDialogReference? dialog = null;
+        await provider.InvokeAsync(async () => dialog = await Services.GetRequiredService<IDialogService>().ShowAsync<T>("x", parameters));
+        return (provider, dialog!);
+    }
+
+    private static void Click(IRenderedComponent<MudDialogProvider> provider, string text) =>
+        provider.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
+
+    [Fact]
+    public async Task Product_dialog_saves_a_new_product_with_the_first_active_tax_and_unit()
+    {
+        var tax = new TaxRateDto(Guid.NewGuid(), "01", "IVA 19", TaxType.Iva, 19, true);
+        _catalog.GetTaxesAsync().Returns([new TaxRateDto(Guid.NewGuid(), "00", "Viejo", TaxType.Iva, 16, false), tax]);
+        _master.GetUnitsAsync().Returns([new UnitDto(Guid.NewGuid(), "UND", "Unidad", false, 1, true, 0)]);
+        _catalog.SaveProductAsync(null, Arg.Any<SaveProductRequest>())
+            .Returns(c => new ProductDto(Guid.NewGuid(), "P1", "CAFE", null, null, "UND", SellBy.Unit, tax.Id, "IVA 19", 19, 0, 0, true, true, false, [], 0));
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.InitialCode, "P1" }, { x => x.Categories, [] } });
+        provider.FindAll("input")[1].Change("CAFE");
+        Click(provider, "Guardar");
+
+        var result = await dialog.Result;
+        await _catalog.Received(1).SaveProductAsync(null, Arg.Is<SaveProductRequest>(r =>
+            r.Code == "P1" && r.Name == "CAFE" && r.TaxRateId == tax.Id && r.Unit == "UND"));
+        Assert.IsType<ProductDto>(result!.Data);
+    }
+
+    [Fact]
+    public async Task Role_dialog_creates_the_role_with_the_permissions_ticked()
+    {
+        _admin.CreateRoleAsync(Arg.Any<SaveRoleRequest>()).Returns(c => new RoleDto(Guid.NewGuid(), "CAJA", false, c.Arg<SaveRoleRequest>().Permissions));
+        PermissionDto[] permissions = [new("sales.create", "Vender", false), new("users.manage", "Usuarios", true)];
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<RoleDialog> { { x => x.Permissions, permissions } });
+        provider.FindAll("input")[0].Change("CAJA");
+        provider.FindAll("input[type=checkbox]")[0].Change(true);
+        Click(provider, "Guardar");
+
+        await dialog.Result;
+        await _admin.Received(1).CreateRoleAsync(Arg.Is<SaveRoleRequest>(r => r.Name == "CAJA" && r.Permissions.SequenceEqual(new[] { "sales.create" })));
+    }
+
+    [Fact]
+    public async Task Supplier_dialog_starts_from_the_text_searched_and_returns_the_saved_supplier()
+    {
+        _inventory.SaveSupplierAsync(null, Arg.Any<SaveSupplierRequest>())
+            .Returns(c => new SupplierDto(Guid.NewGuid(), c.Arg<SaveSupplierRequest>().Name, null, null, null, null, null, true));
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<SupplierDialog> { { x => x.InitialText, " Lácteos del Sur " } });
+        Click(provider, "Guardar");
+
+        var result = await dialog.Result;
+        Assert.Equal("Lácteos del Sur", Assert.IsType<SupplierDto>(result!.Data).Name);
+    }
+}
