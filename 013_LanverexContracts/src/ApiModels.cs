@@ -198,8 +198,8 @@ public enum SupplierEntryType
 }
 
 /// <summary>
-/// Other = 9 is not the highest value, because Points and Advance follow at 10 and 11. New methods
-/// take 12.
+/// Other = 9 is not the highest value, because Points, Advance and Exchange follow at 10 to 12. New methods
+/// take 13.
 /// </summary>
 public enum PayMethod
 {
@@ -213,6 +213,8 @@ public enum PayMethod
     Other = 9,
     Points = 10,
     Advance = 11,
+    /// <summary>Product exchange: what was returned pays the sale (Domain's Warranty); no money comes in.</summary>
+    Exchange = 12,
     /// <summary>Given through the payroll: discounted from the employee's pay.</summary>
     Payroll = 15,
 }

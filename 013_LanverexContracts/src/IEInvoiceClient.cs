@@ -50,8 +50,8 @@ public interface IEInvoiceClient
     /// </summary>
     Task<ElectronicDocumentDto> GetDocumentForSaleAsync(Guid saleId, CancellationToken ct = default);
 
-    /// <summary>Corrige los datos del cliente y reintenta la emisión.</summary>
-    Task<ElectronicDocumentDto> RetryAsync(Guid documentId, EInvoiceCustomerInput correctedCustomer,
+    /// <summary>Reintenta la emisión, con los datos del cliente corregidos si se dan.</summary>
+    Task<ElectronicDocumentDto> RetryAsync(Guid documentId, EInvoiceCustomerInput? correctedCustomer = null,
         CancellationToken ct = default);
 
     /// <summary>Rangos en los que el comprobante puede tomar un nuevo folio.</summary>

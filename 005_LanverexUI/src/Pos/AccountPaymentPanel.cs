@@ -91,7 +91,7 @@ public class AccountPaymentPanel : ComponentBase
         builder.AddComponentParameter(2, "Subtitle", _account?.Name);
         builder.AddComponentParameter(3, "OnClose", EventCallback.Factory.Create(this, State.Close));
         builder.AddComponentParameter(4, "Wide", true);
-        builder.AddComponentParameter(5, "NumberKind", (NumberedDocument?)NumberedDocument.Receipt);
+        builder.AddComponentParameter(5, "NumberKind", (NumberedDocument?)NumberedDocument.CashReceipt);
         builder.AddComponentParameter(6, "ChildContent", (RenderFragment)RenderContent);
         builder.CloseComponent();
     }

@@ -26,7 +26,7 @@ public class CustomerPanel : ComponentBase, IDisposable
     private bool _busy;
     private string? _error;
 
-    private CustomerDocType _docType = CustomerDocType.Cc;
+    private CustomerDocType _docType = CustomerDocType.CedulaCiudadania;
     private string _doc = string.Empty, _name = string.Empty, _email = string.Empty, _phone = string.Empty;
     private TaxProfileModel _tax = new();
     private PartySettingsDto _settings = new(false, false, false);
@@ -75,14 +75,14 @@ public class CustomerPanel : ComponentBase, IDisposable
 
     private static readonly (CustomerDocType Type, string Label)[] ColombianDocTypes =
     {
-        (CustomerDocType.Cc, "Cédula de ciudadanía"),
+        (CustomerDocType.CedulaCiudadania, "Cédula de ciudadanía"),
         (CustomerDocType.Nit, "NIT"),
-        (CustomerDocType.Ce, "Cédula de extranjería"),
-        (CustomerDocType.Passport, "Pasaporte"),
-        (CustomerDocType.Ti, "Tarjeta de identidad"),
-        (CustomerDocType.Pptm, "PPT"),
+        (CustomerDocType.CedulaExtranjeria, "Cédula de extranjería"),
+        (CustomerDocType.Pasaporte, "Pasaporte"),
+        (CustomerDocType.TarjetaIdentidad, "Tarjeta de identidad"),
+        (CustomerDocType.Ppt, "PPT"),
         (CustomerDocType.Pep, "PEP"),
-        (CustomerDocType.Foreign, "Documento extranjero"),
+        (CustomerDocType.DocumentoExtranjero, "Documento extranjero"),
         (CustomerDocType.NitOtroPais, "NIT de otro país"),
     };
 
@@ -158,11 +158,11 @@ public class CustomerPanel : ComponentBase, IDisposable
         ContactInput.CountryShort(t) ?? t switch
         {
             CustomerDocType.Nit => "NIT",
-            CustomerDocType.Cc => "CC",
-            CustomerDocType.Ce => "CE",
-            CustomerDocType.Passport => "PA",
-            CustomerDocType.Ti => "TI",
-            CustomerDocType.Pptm => "PPT",
+            CustomerDocType.CedulaCiudadania => "CC",
+            CustomerDocType.CedulaExtranjeria => "CE",
+            CustomerDocType.Pasaporte => "PA",
+            CustomerDocType.TarjetaIdentidad => "TI",
+            CustomerDocType.Ppt => "PPT",
             CustomerDocType.Pep => "PEP",
             CustomerDocType.NitOtroPais => "NIT otro país",
             _ => "Doc.",
@@ -235,7 +235,7 @@ public class CustomerPanel : ComponentBase, IDisposable
         _notice = null;
         _checkedKey = string.Empty;
         _error = null;
-        _docType = CustomerDocType.Cc;
+        _docType = CustomerDocType.CedulaCiudadania;
         _doc = _name = _email = _phone = string.Empty;
         _address = null;
         _consent = false;
@@ -469,7 +469,7 @@ public class CustomerPanel : ComponentBase, IDisposable
         var tax = _tax.ToDto();
         // Un NIT es siempre jurídica. Se fija al crear, sin tocar los editados.
         if (_editing is null && _docType == CustomerDocType.Nit)
-            tax = tax with { PersonType = PersonType.JuridicalPerson };
+            tax = tax with { PersonType = PersonType.Company };
 
         // La base del NIT, sin dígito de verificación; ese se calcula al facturar.
         var number = Normalize(_doc);

@@ -41,7 +41,7 @@ public class GiftCardPanel : ComponentBase
             // Amount is read again from the text at submit time. The form is keyed on that same
             // value, so the form and the issued card agree.
             _issued = await Commercial.IssueGiftCardAsync(
-                new IssueGiftCardRequest(GiftCardType.Gift, Amount, expires, null, null, payment));
+                new IssueGiftCardRequest(GiftCardType.GiftCard, Amount, expires, null, null, payment));
         }
         catch (ApiException ex) { State.Error = ex.Message; }
     }

@@ -75,7 +75,7 @@ public partial class LayawaysPanel
     /// paid off.</summary>
     private static string StateLabel(LayawayDto x) => x.Status switch
     {
-        LayawayState.Done => "Entregado",
+        LayawayState.Completed => "Entregado",
         LayawayState.Cancelled => "Cancelado",
         _ when x.Balance <= 0 => "Pagado · por entregar",
         _ when x.DueOn is { } d && d < DateOnly.FromDateTime(DateTime.Today) => "Vencido",
@@ -86,7 +86,7 @@ public partial class LayawaysPanel
     /// is settled, and nothing at all when it was released.</summary>
     private static string StateTone(LayawayDto x) => x.Status switch
     {
-        LayawayState.Done => "ok",
+        LayawayState.Completed => "ok",
         LayawayState.Cancelled => "",
         _ when x.Balance <= 0 => "accent",
         _ when x.DueOn is { } d && d < DateOnly.FromDateTime(DateTime.Today) => "danger",
@@ -218,7 +218,7 @@ public partial class LayawaysPanel
         try
         {
             var sale = await Commercial.CompleteLayawayAsync(_selected!.Id, State.Register.Id);
-            await State.PrintDocumentAsync(await Pos.GetSalePrintAsync(sale.Id));
+            await State.PrintDocumentAsync(await Pos.GetSalePrintAsync(sale.Id, false));
             _message = $"Apartado entregado con la venta {sale.Number}.";
             // Refetching shows the delivered state and sale number, which also hides the deliver
             // button.

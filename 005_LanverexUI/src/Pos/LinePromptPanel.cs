@@ -15,12 +15,12 @@ public class LinePromptPanel : ComponentBase
     [Parameter] public LinePromptMode Mode { get; set; } = LinePromptMode.Quantity;
 
     private string _value = string.Empty;
-    private DiscountType _type = DiscountType.Percentage;
+    private DiscountType _type = DiscountType.Percent;
 
     /// <summary>
     /// Discounts use this; prices are always amounts, as IsAmount shows.
     /// </summary>
-    private bool IsPercent => Mode is (LinePromptMode.LineDiscount or LinePromptMode.TotalDiscount) && _type == DiscountType.Percentage;
+    private bool IsPercent => Mode is (LinePromptMode.LineDiscount or LinePromptMode.TotalDiscount) && _type == DiscountType.Percent;
     /// <summary>
     /// Price and AskPrice are always amounts, and discounts are amounts only on the Value tab. This
     /// choice controls dot stripping, decimal entry and the nx-amount class.
@@ -52,10 +52,10 @@ public class LinePromptPanel : ComponentBase
     /// </summary>
     private string Label => Mode switch
     {
-        LinePromptMode.Quantity => Line?.SellBy == SellBy.Entero ? "Unidades" : "Cantidad en " + Line?.Unit,
+        LinePromptMode.Quantity => Line?.SellBy == SellBy.Unit ? "Unidades" : "Cantidad en " + Line?.Unit,
         LinePromptMode.Price => "Nuevo precio unitario (impuestos incluidos)",
         LinePromptMode.AskPrice => "Precio unitario (impuestos incluidos)",
-        _ => _type == DiscountType.Percentage ? "Porcentaje de descuento" : "Valor del descuento",
+        _ => _type == DiscountType.Percent ? "Porcentaje de descuento" : "Valor del descuento",
     };
 
     // El número con su motivo: cuándo hace falta autorización.
@@ -195,7 +195,7 @@ public class LinePromptPanel : ComponentBase
     /// </summary>
     private decimal PercentOf(decimal value)
     {
-        if (_type == DiscountType.Percentage) return value;
+        if (_type == DiscountType.Percent) return value;
         var basis = Mode == LinePromptMode.LineDiscount ? Line?.Gross : State.Draft?.Gross;
         return basis is null or 0 ? 0 : Math.Round(value * 100 / basis.Value, 2);
     }
@@ -216,10 +216,10 @@ public class LinePromptPanel : ComponentBase
                 __builder2.AddAttribute(6, "class", "pay-tabs");
                 __builder2.OpenElement(7, "button");
                 __builder2.AddAttribute(8, "type", "button");
-                __builder2.AddAttribute(9, "class", _type == DiscountType.Percentage ? "active" : "");
+                __builder2.AddAttribute(9, "class", _type == DiscountType.Percent ? "active" : "");
                 // Switching the tab keeps the typed text, so the same number is then read as a
                 // percent or as an amount.
-                __builder2.AddAttribute(10, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, () => _type = DiscountType.Percentage));
+                __builder2.AddAttribute(10, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<MouseEventArgs>(this, () => _type = DiscountType.Percent));
                 __builder2.AddContent(11, "Porcentaje %");
                 __builder2.CloseElement();
                 __builder2.AddMarkupContent(12, "\r\n                ");

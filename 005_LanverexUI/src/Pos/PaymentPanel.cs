@@ -21,6 +21,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
     [Inject] private IPaymentTerminal Terminal { get; set; } = default!;
     [Inject] private ICommercialClient Commercial { get; set; } = default!;
     [Inject] private IStoreClient Stores { get; set; } = default!;
+    [Inject] private OfflinePosEngine Offline { get; set; } = default!;
     [Inject] private PosJs Js { get; set; } = default!;
     [Inject] private PosState State { get; set; } = default!;
 
@@ -365,7 +366,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
                     => _card is { IsActive: true, IsExpired: false } && _card.Balance >= value,
                 PayMethod.CustomerCredit
                     => State.Draft?.CustomerCreditUnlimited == true || value <= (State.Draft?.CustomerCreditAvailable ?? 0),
-                PayMethod.CustomerAdvance
+                PayMethod.Advance
                     => value <= (State.Draft?.CustomerAdvanceAvailable ?? 0),
                 PayMethod.Points
                     => State.Draft is { PointValue: > 0 } d
@@ -400,7 +401,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
     private bool MissingReference(PaymentMethodDto m) => m.Kind switch
     {
         PayMethod.Card => !Terminal.IsIntegrated && m.RequiresReference && _reference.Trim().Length == 0,
-        PayMethod.TerminalTransfer or PayMethod.DigitalWallet => m.RequiresReference && _reference.Trim().Length == 0,
+        PayMethod.Transfer => m.RequiresReference && _reference.Trim().Length == 0,
         _ => false
     };
 
@@ -583,7 +584,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
                     "Hay cobros aprobados en el datáfono",
                     $"{(one ? "Un pago" : $"{approved.Count} pagos")} con tarjeta por {PosState.Money(approved.Sum(t => t.Input.Amount))} ya {(one ? "está aprobado" : "están aprobados")}. "
                     + "Para salir del cobro hay que anularlos en el datáfono.",
-                    confirmText: "Anular y salir", cancelText: "Seguir cobrando") != true)
+                    yesText: "Anular y salir", cancelText: "Seguir cobrando") != true)
                 return;
             // Voids run in order and stop at the first one the terminal refuses. Voided payments
             // are already gone from the list; the rest stay, and the panel remains open.
@@ -666,7 +667,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
         {
             if (await ConfirmDialogs.ConfirmAsync(Dialogs, "Anular pago con tarjeta",
                     $"El pago de {PosState.Money(t.Input.Amount)} ya está aprobado en el datáfono. Al quitarlo se anula en el datáfono.",
-                    confirmText: "Anular y quitar", cancelText: "No quitar") is true)
+                    yesText: "Anular y quitar", cancelText: "No quitar") is true)
                 await VoidTerminalAsync(t);
             // If the dialog is cancelled or the void is refused, the tender stays where it is.
             return;
@@ -756,7 +757,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
 
     /// <summary>«Del anticipo» se ofrece solo si el cliente tiene anticipos por aplicar.</summary>
     private bool OffersAdvance(PaymentMethodDto m) =>
-        m.Kind != PayMethod.CustomerAdvance || State.Draft?.CustomerAdvanceAvailable > 0m;
+        m.Kind != PayMethod.Advance || State.Draft?.CustomerAdvanceAvailable > 0m;
 
     /// <summary>«Con puntos» se ofrece solo si el cliente tiene puntos.</summary>
     private bool OffersPoints(PaymentMethodDto m) =>
@@ -2019,7 +2020,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
                 builder.CloseElement();
                 return;
 
-            case PayMethod.CustomerAdvance:
+            case PayMethod.Advance:
                 builder.OpenElement(459, "div");
                 builder.AddAttribute(460, "class", "pos-hint ok");
                 builder.AddContent(461, "Anticipos de ");

@@ -206,14 +206,14 @@ public partial class ReceiptPanel
                     return;
                 }
                 EInvoiceCustomerInput? corrected = null;
-                if (fix.Area == EInvoiceFixArea.Customer)
+                if (fix.Area == EInvoiceFixArea.Buyer)
                 {
                     // El reenvio identico solo serviria para repetir el mismo rechazo: se
                     // corrigen antes los datos del cliente.
                     var correct = await Dialogs.ShowAsync<EInvoiceCustomerDialog>($"Corregir y reenviar {doc.Number}",
                                   new DialogParameters<EInvoiceCustomerDialog>
                                   {
-                                      { x => x.Initial, new EInvoiceCustomerInput(doc.CustomerDocType, doc.CustomerDocument, doc.CustomerName, doc.CustomerEmail, null, null) },
+                                      { x => x.Initial, new EInvoiceCustomerInput((CustomerDocType)doc.CustomerDocType, doc.CustomerDocument, doc.CustomerName, doc.CustomerEmail, null, null) },
                                       { x => x.Intro, $"Motivo del rechazo: {doc.LastError}" },
                                       { x => x.AcceptText, "Reenviar" },
                                   },
@@ -298,7 +298,7 @@ public partial class ReceiptPanel
     };
 
     /// <summary>
-    /// Accepted and Rejected are final and checked first. Contingency then overrides Submitted and
+    /// Accepted and Rejected are final and checked first. Contingency then overrides Sent and
     /// the queued text.
     /// </summary>
     public static string StatusText(EDocStatus? status, string? error, bool contingency) => status switch
@@ -306,7 +306,7 @@ public partial class ReceiptPanel
         EDocStatus.Accepted => "Aceptado por la DIAN.",
         EDocStatus.Rejected => "Rechazado: " + error,
         _ when contingency => "Sin respuesta de la DIAN o del proveedor: quedó en contingencia y se reenvía solo al volver la conexión. La venta es válida.",
-        EDocStatus.Submitted => "Recibido por el proveedor: falta la respuesta de la DIAN.",
+        EDocStatus.Sent => "Recibido por el proveedor: falta la respuesta de la DIAN.",
         _ => "En cola: se envía a la DIAN en unos segundos.",
     };
 }

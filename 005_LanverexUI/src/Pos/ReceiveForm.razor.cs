@@ -143,7 +143,7 @@ public class ReceiveForm : ComponentBase
                 _method.Id,
                 _method.Kind == PayMethod.Transfer && _reference.Trim().Length > 0 ? _reference.Trim() : null,
                 brand, last4, approval,
-                ClientOperationId: _operationKey));
+                OperationKey: _operationKey));
         }
         finally
         {

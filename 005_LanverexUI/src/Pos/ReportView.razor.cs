@@ -34,8 +34,8 @@ public partial class ReportView
         PayMethod.Transfer => "Transferencias y billeteras",
         PayMethod.GiftCard => "Tarjetas regalo",
         PayMethod.Voucher => "Bonos",
-        PayMethod.Credit => "Crédito",
-        PayMethod.CustomerCredit => "Anticipo",
+        PayMethod.CustomerCredit => "Crédito",
+        PayMethod.Advance => "Anticipo",
         _ => m.ToString()
     };
 

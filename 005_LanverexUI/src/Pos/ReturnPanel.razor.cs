@@ -137,7 +137,7 @@ public partial class ReturnPanel : IDisposable
     /// <summary>
     /// Any kind other than DebitNote, null included, is shown as a credit note.
     /// </summary>
-    private static string NoteName(EDocKind? kind) => kind == EDocKind.DebitNote ? "Nota de ajuste" : "Nota crédito";
+    private static string NoteName(EDocKind? kind) => kind == EDocKind.PosAdjustmentNote ? "Nota de ajuste" : "Nota crédito";
 
     /// <summary>
     /// Espera a que la nota crédito o ajuste de una devolución Electrónica
@@ -706,7 +706,7 @@ public partial class ReturnPanel : IDisposable
 
         var descriptions = lines.Select(Describe).ToList();
         State.StartExchange(new PendingExchange(
-            new ExchangeInput(_sale.Id, _reason, lines, auth.Supervisor),
+            new ExchangeInput(_sale.Id, _reason, lines, auth.AuthorizationId),
             _sale.Number, total, descriptions));
     }
 
@@ -729,7 +729,7 @@ public partial class ReturnPanel : IDisposable
         try
         {
             var result = await Pos.ReturnAsync(new ReturnRequest(
-                _sale.Id, _reason, lines, _method, auth.Supervisor, State.Register?.Id));
+                _sale.Id, _reason, lines, _method, auth.AuthorizationId, State.Register?.Id));
             _result = result;
             // Una Electrónica produce nota crédito o ajuste que pasa por la
             // DIAN; se sigue hasta que se resuelva.

@@ -102,7 +102,7 @@ public class ScaleTicketsPanel : ComponentBase, IDisposable
     /// <summary>Un tiquete de la lista: se carga con un clic; el pendiente se puede anular.</summary>
     private void RenderTicket(RenderTreeBuilder b, ScaleTicketDto t)
     {
-        var loaded = t.State == ScaleTicketState.Loaded;
+        var loaded = t.State == ScaleTicketState.InCart;
         var confirming = _confirmVoid == t.Id;
 
         b.OpenElement(0, "li");

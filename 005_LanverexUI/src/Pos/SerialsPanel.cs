@@ -57,10 +57,10 @@ public class SerialsPanel : ComponentBase
         if (Line is not { } line) return;
         try
         {
-            var all = await Inventory.FindSerialsAsync(productId: line.ProductId);
+            var all = await Inventory.FindSerialsAsync("", line.ProductId);
             // Only units in the Available status are offered, and the product's other serials are
             // dropped.
-            _available = all.Where(s => s.Status == SerialState.Available).ToList();
+            _available = all.Where(s => s.Status == SerialState.InStock).ToList();
         }
         catch (ApiException ex) { _error = ex.Message; _available = Array.Empty<SerialDto>(); }
     }

@@ -37,7 +37,7 @@ public partial class TableFigure : ComponentBase
                     .Select(i => new Chair("round", $"--a:{Inv(360m * i / n)}deg")),
 
             // Tablero corrido: todos sobre el lado largo.
-            TableShapeKind.Counter =>
+            TableShapeKind.Bar =>
                 Side(Wide() ? "b" : "r", n),
 
             _ => Both(n),

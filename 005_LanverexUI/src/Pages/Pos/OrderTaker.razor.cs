@@ -47,7 +47,7 @@ public class OrderTaker : ComponentBase, IDisposable
         StateHasChanged();
 
         // con mesero por mesa y nadie elegido, se pide quién usa el equipo
-        if (_waiters is { Mode: WaiterModeKind.PerTable } && _waiters.MyWaiterId == null && State.ActiveWaiter is null)
+        if (_waiters is { Mode: WaiterModeKind.Required } && _waiters.MyWaiterId == null && State.ActiveWaiter is null)
             await ChangeWaiterAsync();
     }
 
@@ -57,12 +57,12 @@ public class OrderTaker : ComponentBase, IDisposable
     private async Task ChangeWaiterAsync()
     {
         if (_waiters is null) return;
-        // "None" is offered only in Shared mode, so in PerTable mode someone must be picked; the
+        // "None" is offered only in Optional mode, so in Required mode someone must be picked; the
         // PIN is asked for every time.
         var dialog = await Dialogs.ShowAsync<WaiterPickerDialog>("¿Quién usa este equipo?", new DialogParameters<WaiterPickerDialog>
         {
             { x => x.Waiters, _waiters.Waiters },
-            { x => x.AllowNone, _waiters.Mode == WaiterModeKind.Shared },
+            { x => x.AllowNone, _waiters.Mode == WaiterModeKind.Optional },
             { x => x.RequirePin, true },
             { x => x.CurrentId, State.ActiveWaiter?.Id }
         }, new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
@@ -129,7 +129,7 @@ public class OrderTaker : ComponentBase, IDisposable
         builder.CloseElement();
 
         // The waiter chip appears only once waiters have loaded and the mode is not None.
-        if (_waiters is { } waiters && waiters.Mode != WaiterModeKind.None)
+        if (_waiters is { } waiters && waiters.Mode != WaiterModeKind.Off)
         {
             builder.OpenElement(16, "button");
             builder.AddAttribute(17, "type", "button");
