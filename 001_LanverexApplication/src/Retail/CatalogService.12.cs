@@ -65,7 +65,7 @@ public sealed partial class CatalogService
             {
                 // Out of stock: tracked and nothing on hand, unit-level or any variant sibling.
                 StockFilter.OutOfStock => q.Where(p =>
-                    (p.TrackStock || p.Kind == ProductKind.Stocked)
+                    (p.TrackStock || p.Kind == ProductKind.VariantTemplate)
                     && levels.Where(l =>
                             l.ProductId == p.Id
                             || all.Any(v => v.Id == l.ProductId && v.ParentId == p.Id))
@@ -78,7 +78,7 @@ public sealed partial class CatalogService
                         .Sum(l => l.Quantity) > 0),
                 // Replenishment: tracked, with a minimum, and at or below it across the unit
                 // and its variant siblings.
-                _ => q.Where(p => (p.TrackStock || p.Kind == ProductKind.Stocked)
+                _ => q.Where(p => (p.TrackStock || p.Kind == ProductKind.VariantTemplate)
                     && p.MinStock != null
                     && levels.Where(l =>
                             l.ProductId == p.Id

@@ -46,24 +46,24 @@ public sealed partial class CatalogService
             var vc = variantCount.TryGetValue(p.Id, out var c) ? c : 0;
             // A template with no variants gets value 0, not its own stock times cost.
             var sval = stockValue.TryGetValue(p.Id, out var v) ? v : (p.Kind == ProductKind.VariantTemplate ? 0m : st * p.Cost);
-            var name = p.DefaultLanguage == Localization.SpanishLanguage ? p.NameEs : p.Name;
+            var tax = taxes.GetValueOrDefault(p.TaxRateId);
             return new ProductDto(
-                p.Id, p.Code, name,
-                p.AlternateCodes,
-                p.CatalogNumber, p.ItemClass, p.AverageCostMethod, p.EnforceExpirationDate,
-                p.Kind,
-                p.IsActive, p.Price, p.Cost,
-                p.Kind is ProductKind.Kit or ProductKind.DimensionalKit
+                p.Id, p.Code, p.Name,
+                p.CategoryId, categories.TryGetValue(p.CategoryId ?? default, out var cat) ? cat : null,
+                p.Unit, (SellBy)p.SaleMode,
+                p.TaxRateId, tax?.Name ?? "", tax?.Percent ?? 0m,
+                p.Price, p.Cost, p.TrackStock, p.IsActive, p.IsQuickAccess,
+                p.Barcodes.Select(b => b.Code).ToList(), st,
+                (ProductType)p.Kind, p.ParentId, VariantLabel(p), p.Plu, p.ImageFile is not null,
+                p.MinStock, p.MaxStock, p.TracksLots, p.TracksSerials, p.WarrantyMonths,
+                p.Presentations.Select(x => new PresentationDto(x.Id, x.Name, x.Factor, x.Price, x.Barcode ?? "", x.IsPurchaseDefault)).ToList(),
+                p.Kind == ProductKind.Kit
                     ? p.Components.Select(k => new KitComponentDto(k.ComponentId, names.TryGetValue(k.ComponentId, out var n) ? n.Code : "", names.TryGetValue(k.ComponentId, out n) ? n.Name : "", k.Quantity)).ToList()
-                    : [],
-                categories.TryGetValue(p.CategoryId ?? default, out var cat) ? cat : null,
-                brands.TryGetValue(p.BrandId ?? default, out var bnd) ? bnd : null,
-                taxes.TryGetValue(p.TaxId ?? default, out var tax) ? tax.Name : null,
-                taxes.TryGetValue(p.TaxId ?? default, out var tp) ? tp.Rate : null,
-                st, p.MinStock,
-                p.Kind == ProductKind.Variant ? p.Attributes : null,
-                p.Kind == ProductKind.VariantTemplate ? vc : null,
-                sval);
+                    : null,
+                ImageVersion(p), p.BrandId, brands.TryGetValue(p.BrandId ?? default, out var bnd) ? bnd : null,
+                p.HasLiquorTax || p.HasSugaryDrinkTax || p.HasUltraProcessedTax ? AdditionalTaxesOf(p) : null,
+                p.IsIngredient, p.RecipeYield, null, p.ProducedInBatches, p.ScaleKey, p.AsksPrice,
+                vc, sval);
         }).ToList();
     }
 }

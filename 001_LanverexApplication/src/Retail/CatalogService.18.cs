@@ -34,29 +34,26 @@ public sealed partial class CatalogService {
         PriceConversion conversion = await DisplayConversionAsync(ct);
 
         return products.Select(p => {
-            // An empty Value1 or Value2 counts as missing and falls back to Tags or Owners. If
-            // both are empty the field is null. Brand name and price both come from the first
-            // BrandPrices entry.
+            // Products missing from the stock dictionary show zero.
             return new PosProductDto(
                           p.Id,
                           p.Code,
                           p.Name,
-                          p.Type.ToString(),
-                          p.ImagePath,
-                          p.TaxRate,
-                          ResolvePosSalePrice(p),
-                          p.CategoryId is null ? null : (categories.TryGetValue(p.CategoryId.Value, out string? c) ? c : null),
-                          p.BrandPrices.FirstOrDefault()?.Brand.Name,
-                          (p.Value1 is { Length: > 0 } ? p.Value1 : null) ?? (p.Tags is { Length: > 0 } ? p.Tags : null),
-                          (p.Value2 is { Length: > 0 } ? p.Value2 : null) ?? (p.Owners is { Length: > 0 } ? p.Owners : null),
-                          Convert(p.BrandPrices.FirstOrDefault()?.Price, conversion)
-            )
-            {
-                // Products missing from the stock dictionary show zero.
-                HasSubproducts = p.SubProducts.Count > 0,
-                UnitPriceAll = ResolveUnitPriceDisplay(p),
-                StockQuantity = stock.GetValueOrDefault (p.Id, 0m),
-            };
+                          conversion.ToLegal(p.Price),
+                          p.Unit,
+                          (SellBy)p.SaleMode,
+                          stock.GetValueOrDefault(p.Id, 0m),
+                          p.TrackStock,
+                          p.CategoryId is null ? "" : (categories.TryGetValue(p.CategoryId.Value, out string? c) ? c : ""),
+                          (ProductType)p.Kind,
+                          p.ImageFile is not null,
+                          ImageVersion(p),
+                          p.TracksSerials,
+                          p.TracksLots,
+                          p.IsIngredient,
+                          p.Presentations.Count == 0 ? null : p.Presentations.Select(x => new PosPresentationDto(
+                              x.Id, x.Name, x.Factor, conversion.ToLegal(x.Price), x.Barcode, x.IsPurchaseDefault)).ToList(),
+                          p.AsksPrice);
         }).ToList();
     }
 
@@ -85,8 +82,8 @@ public sealed partial class CatalogService {
         // parent's list, and a null value is looked up as an empty string, so unlisted subproducts
         // sort before listed ones. Code breaks ties.
         List<Product> items = (await dso.ListAsync(query, ct))
-                              .OrderBy(p => values1.IndexOf(p.Value1 ?? string.Empty))
-                              .ThenBy(p => values2.IndexOf(p.Value2 ?? string.Empty))
+                              .OrderBy(p => values1.IndexOf(p.Attribute1Value ?? string.Empty))
+                              .ThenBy(p => values2.IndexOf(p.Attribute2Value ?? string.Empty))
                               .ThenBy(p => p.Code)
                               .ToList();
 

@@ -233,4 +233,152 @@ public sealed partial class CatalogService
 
         return (await referenceData.BusinessAsync(ct)).DefaultPriceListId;
     }
+
+    // The list prices of CatalogService.cs, on per-list items, margins and borrowed prices
+    // (PriceListItem, ListMarginService, PriceList.ProductPriceId/ResolveUnit), found nowhere;
+    // built: PriceGridAsync in .9, on Domain's ProductPrice/PresentationPrice, the shape ListPriceDto carries.
+    /// <summary>
+    /// Un precio por lista: primero el de la empresa y después el de cada lista
+    /// que aplica en la sucursal.
+    /// </summary>
+    public async Task<IReadOnlyList<(Guid? ListId, string Name, decimal Price, bool IsDefault, decimal? MinPrice)>>
+        ListPricesAsync(Product product, ProductPresentation? presentation, Guid? branchId, Guid? current, CancellationToken ct)
+    {
+        // The null entry stands for the business default. It is always the first row and the only
+        // one with IsDefault set.
+        var lists = new List<PriceList?> { null };
+        lists.AddRange(await UsableListsAsync(branchId, ct));
+
+        // Un solo viaje por cada tabla, no uno por lista.
+        var presentationId = presentation?.Id;
+        // At most one item per list may exist for this product. A duplicate PriceListId makes
+        // ToDictionary throw, and so does an item without a list.
+        var custom = (await store.ListAsync(store.Query<PriceListItem>()
+            .Where(i => i.ProductId == product.Id && i.VariantProductId == null), ct))
+            .ToDictionary(i => i.PriceListId!.Value);
+        // When there is no presentation this query matches the same items as the one above, but
+        // its result is only read when a presentation exists.
+        var variant = (await store.ListAsync(store.Query<PriceListItem>()
+            .Where(i => i.ProductId == product.Id && i.VariantProductId == presentationId), ct))
+            .ToDictionary(i => i.PriceListId!.Value);
+        // Products that other lists borrow their price from are loaded in one query, ahead of the
+        // loop.
+        var priceProductIds = lists.Where(l => l?.ProductPriceId is not null)
+            .Select(l => l!.ProductPriceId!.Value).ToList();
+        var products = (await store.ListAsync(store.Query<Product>()
+            .Where(p => priceProductIds.Contains(p.Id)), ct))
+            .ToDictionary(p => p.Id);
+        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
+
+        var result = new List<(Guid?, string, decimal, bool, decimal?)>();
+        foreach (var list in lists)
+        {
+            var name = list?.Name
+                       ?? (await referenceData.BusinessAsync(ct)).DefaultPriceListName;
+
+            // Rows without a presentation go through SalePriceAsync, so they are in legal currency
+            // and carry no floor.
+            if (presentation is null)
+            {
+                // El servicio central — igual que la caja, ni precio negativo.
+                var value = Math.Max(
+                    await SalePriceAsync(product, null, list?.Id, ct),
+                    0);
+                result.Add((list?.Id, name, value, list is null, null));
+                continue;
+            }
+
+            PriceListItem? item = null;
+            PriceListItem? variantItem = null;
+            var hasCustom = list is not null && custom.TryGetValue(list.Id, out item);
+            var hasVariant = list is not null && variant.TryGetValue(list.Id, out variantItem);
+            // El piso es por presentación. Con precio propio se respeta lo que
+            // se escribió; si no, se calcula con el margen de la lista.
+            decimal? price = hasVariant ? variantItem!.Price : hasCustom ? item!.Price : null;
+            decimal? floor = hasVariant ? variantItem!.MinPrice : hasCustom ? item!.MinPrice : null;
+            // Price and floor are computed from the list's margin only when no item gave a price.
+            // An item's floor is then replaced by the computed one.
+            if (list is not null && price is null)
+            {
+                // El descuento es por unidad del artículo — los packs se
+                // calculan sobre esa base y luego se pasan a la escala de la
+                // presentación.
+                var factor = presentation.Factor;
+                var priceProduct = list.ProductPriceId is { } priceProductId && products.TryGetValue(priceProductId, out var other) ? other : product;
+                // Example: a pack of 6 priced 600 gives a unit base of 100. If the list resolves
+                // that to 110, the pack price becomes 660, rounded to whole units.
+                var computed = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), priceProduct.Price / factor, priceProduct.Cost / factor);
+                if (computed is not null)
+                {
+                    price = Math.Round(computed.Value * factor, 0, MidpointRounding.AwayFromZero);
+                }
+                var chosenProduct = list.ProductPriceId is { } chosenProductId && products.TryGetValue(chosenProductId, out var otherProduct) ? otherProduct : product;
+                floor = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), chosenProduct.MinPrice / factor, chosenProduct.Cost / factor);
+                if (floor is not null)
+                {
+                    floor = Math.Round(floor.Value * factor, 0, MidpointRounding.AwayFromZero);
+                }
+            }
+
+            // With no list price, and always for the business row, the presentation costs the
+            // product price times its factor. Negative results are shown as 0.
+            var fallbackPrice = price ?? product.Price * presentation.Factor;
+            result.Add((list?.Id, name, Math.Max(fallbackPrice, 0),
+                list is null, floor));
+        }
+
+        return result;
+    }
+
+    // Its price chain (ListResolutionPolicy, PriceListService.ChainAsync), found nowhere; built:
+    // PriceForAsync hands on to EffectivePriceAsync in .11 (presentation, list row, happy hour).
+    public async Task<decimal> PriceForAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
+    {
+        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
+        var business = await referenceData.BusinessAsync(ct);
+        var policy = new ListResolutionPolicy(product.PriceMode(policy: business.PricePolicy));
+        // Se resuelve primero la cadena completa. El precio fijo del producto
+        // solo manda cuando la cadena no trae uno propio: las redondas de las
+        // pizzerías nacen con precio 0 y su precio vive en las presentaciones,
+        // así que probar el producto antes volvía inalcanzables las listas hijas.
+        var resolved = await PriceListService.ChainAsync(
+            store, policy, business, product, presentation, margins, priceListId, branchId, ct);
+
+        return resolved!.Value;
+    }
+
+    // Its quantity discounts (QuantityDiscount, found nowhere); built: QuantityTieredPriceAsync in .11,
+    // on the list rows' minimum quantities.
+    public async Task<decimal> QuantityPriceAsync(Guid productId, decimal quantity, decimal price, CancellationToken ct, Guid? branchId = null)
+    {
+        // A zero or negative quantity gets no quantity discount.
+        if (quantity <= 0)
+        {
+            return price;
+        }
+
+        var best = price;
+        // Rules with no ProductId apply to every product. Branch filtering happens in memory after
+        // the query.
+        var today = (await store.ListAsync(store.Query<QuantityDiscount>()
+            .Where(q => (q.ProductId == null || q.ProductId == productId)
+                        && q.IsActive
+                        && q.MinQuantity <= quantity), ct)).Where(q => q.AppliesInBranch(branchId));
+        foreach (var rule in today)
+        {
+            // A ByQuantity rule subtracts a fixed amount. Otherwise the amount is a percentage
+            // rounded to whole units: 1990 at 15% gives 1691.5, which becomes 1692.
+            var candidate = rule.ByQuantity
+                ? price - rule.Amount
+                : Math.Round(price * (100 - rule.Amount) / 100, 0, MidpointRounding.AwayFromZero);
+            // Rules never stack. The lowest non-negative candidate wins, and a rule that would
+            // push the price below zero is ignored.
+            if (candidate < best && candidate >= 0)
+            {
+                best = candidate;
+            }
+        }
+
+        return best;
+    }
 }

@@ -172,119 +172,14 @@ public sealed partial class CatalogService
             .OrderBy(l => l.Name), ct))
         .Where(l => l.AppliesIn(branchId)).ToList();
 
-    /// <summary>
-    /// Un precio por lista: primero el de la empresa y después el de cada lista
-    /// que aplica en la sucursal.
-    /// </summary>
-    public async Task<IReadOnlyList<(Guid? ListId, string Name, decimal Price, bool IsDefault, decimal? MinPrice)>>
-        ListPricesAsync(Product product, ProductPresentation? presentation, Guid? branchId, Guid? current, CancellationToken ct)
-    {
-        // The null entry stands for the business default. It is always the first row and the only
-        // one with IsDefault set.
-        var lists = new List<PriceList?> { null };
-        lists.AddRange(await UsableListsAsync(branchId, ct));
-
-        // Un solo viaje por cada tabla, no uno por lista.
-        var presentationId = presentation?.Id;
-        // At most one item per list may exist for this product. A duplicate PriceListId makes
-        // ToDictionary throw, and so does an item without a list.
-        var custom = (await store.ListAsync(store.Query<PriceListItem>()
-            .Where(i => i.ProductId == product.Id && i.VariantProductId == null), ct))
-            .ToDictionary(i => i.PriceListId!.Value);
-        // When there is no presentation this query matches the same items as the one above, but
-        // its result is only read when a presentation exists.
-        var variant = (await store.ListAsync(store.Query<PriceListItem>()
-            .Where(i => i.ProductId == product.Id && i.VariantProductId == presentationId), ct))
-            .ToDictionary(i => i.PriceListId!.Value);
-        // Products that other lists borrow their price from are loaded in one query, ahead of the
-        // loop.
-        var priceProductIds = lists.Where(l => l?.ProductPriceId is not null)
-            .Select(l => l!.ProductPriceId!.Value).ToList();
-        var products = (await store.ListAsync(store.Query<Product>()
-            .Where(p => priceProductIds.Contains(p.Id)), ct))
-            .ToDictionary(p => p.Id);
-        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
-
-        var result = new List<(Guid?, string, decimal, bool, decimal?)>();
-        foreach (var list in lists)
-        {
-            var name = list?.Name
-                       ?? (await referenceData.BusinessAsync(ct)).DefaultPriceListName;
-
-            // Rows without a presentation go through SalePriceAsync, so they are in legal currency
-            // and carry no floor.
-            if (presentation is null)
-            {
-                // El servicio central — igual que la caja, ni precio negativo.
-                var value = Math.Max(
-                    await SalePriceAsync(product, null, list?.Id, ct),
-                    0);
-                result.Add((list?.Id, name, value, list is null, null));
-                continue;
-            }
-
-            PriceListItem? item = null;
-            PriceListItem? variantItem = null;
-            var hasCustom = list is not null && custom.TryGetValue(list.Id, out item);
-            var hasVariant = list is not null && variant.TryGetValue(list.Id, out variantItem);
-            // El piso es por presentación. Con precio propio se respeta lo que
-            // se escribió; si no, se calcula con el margen de la lista.
-            decimal? price = hasVariant ? variantItem!.Price : hasCustom ? item!.Price : null;
-            decimal? floor = hasVariant ? variantItem!.MinPrice : hasCustom ? item!.MinPrice : null;
-            // Price and floor are computed from the list's margin only when no item gave a price.
-            // An item's floor is then replaced by the computed one.
-            if (list is not null && price is null)
-            {
-                // El descuento es por unidad del artículo — los packs se
-                // calculan sobre esa base y luego se pasan a la escala de la
-                // presentación.
-                var factor = presentation.Factor;
-                var priceProduct = list.ProductPriceId is { } priceProductId && products.TryGetValue(priceProductId, out var other) ? other : product;
-                // Example: a pack of 6 priced 600 gives a unit base of 100. If the list resolves
-                // that to 110, the pack price becomes 660, rounded to whole units.
-                var computed = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), priceProduct.Price / factor, priceProduct.Cost / factor);
-                if (computed is not null)
-                {
-                    price = Math.Round(computed.Value * factor, 0, MidpointRounding.AwayFromZero);
-                }
-                var chosenProduct = list.ProductPriceId is { } chosenProductId && products.TryGetValue(chosenProductId, out var otherProduct) ? otherProduct : product;
-                floor = list.ResolveUnit(await ListMarginService.OfAsync(list.Id, margins, ct), chosenProduct.MinPrice / factor, chosenProduct.Cost / factor);
-                if (floor is not null)
-                {
-                    floor = Math.Round(floor.Value * factor, 0, MidpointRounding.AwayFromZero);
-                }
-            }
-
-            // With no list price, and always for the business row, the presentation costs the
-            // product price times its factor. Negative results are shown as 0.
-            var fallbackPrice = price ?? product.Price * presentation.Factor;
-            result.Add((list?.Id, name, Math.Max(fallbackPrice, 0),
-                list is null, floor));
-        }
-
-        return result;
-    }
-
     /// <summary>La sucursal de una terminal, o la predeterminada si no hay terminal.</summary>
     public async Task<Guid> BranchOfRegisterAsync(Guid? registerId, CancellationToken ct) =>
         registerId is not null && registerId != Guid.Empty
             ? (await referenceData.RegisterAsync(registerId.Value, ct)).BranchId
             : (await referenceData.DefaultBranchAsync(ct)).Id;
 
-    public async Task<decimal> PriceForAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
-    {
-        var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
-        var business = await referenceData.BusinessAsync(ct);
-        var policy = new ListResolutionPolicy(product.PriceMode(policy: business.PricePolicy));
-        // Se resuelve primero la cadena completa. El precio fijo del producto
-        // solo manda cuando la cadena no trae uno propio: las redondas de las
-        // pizzerías nacen con precio 0 y su precio vive en las presentaciones,
-        // así que probar el producto antes volvía inalcanzables las listas hijas.
-        var resolved = await PriceListService.ChainAsync(
-            store, policy, business, product, presentation, margins, priceListId, branchId, ct);
-
-        return resolved!.Value;
-    }
+    public Task<decimal> PriceForAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null) =>
+        EffectivePriceAsync(product, priceListId, presentation, branchId, ct);
 
     public async Task<decimal> SalePriceAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
     {
@@ -298,42 +193,9 @@ public sealed partial class CatalogService
         // Quantity discounts apply to the price in the list's own currency, and conversion to
         // legal currency comes last.
         var priceInMoneda = await PriceForAsync(product, null, priceListId, ct, branchId);
-        var best = await QuantityPriceAsync(product.Id, quantity, priceInMoneda, ct, branchId);
+        var best = await QuantityTieredPriceAsync(branchId, product.Id, quantity, priceInMoneda, ct);
         var conversion = await referenceData.PriceConversionAsync(priceListId, ct);
         return conversion.ToLegal(best);
-    }
-
-    public async Task<decimal> QuantityPriceAsync(Guid productId, decimal quantity, decimal price, CancellationToken ct, Guid? branchId = null)
-    {
-        // A zero or negative quantity gets no quantity discount.
-        if (quantity <= 0)
-        {
-            return price;
-        }
-
-        var best = price;
-        // Rules with no ProductId apply to every product. Branch filtering happens in memory after
-        // the query.
-        var today = (await store.ListAsync(store.Query<QuantityDiscount>()
-            .Where(q => (q.ProductId == null || q.ProductId == productId)
-                        && q.IsActive
-                        && q.MinQuantity <= quantity), ct)).Where(q => q.AppliesInBranch(branchId));
-        foreach (var rule in today)
-        {
-            // A ByQuantity rule subtracts a fixed amount. Otherwise the amount is a percentage
-            // rounded to whole units: 1990 at 15% gives 1691.5, which becomes 1692.
-            var candidate = rule.ByQuantity
-                ? price - rule.Amount
-                : Math.Round(price * (100 - rule.Amount) / 100, 0, MidpointRounding.AwayFromZero);
-            // Rules never stack. The lowest non-negative candidate wins, and a rule that would
-            // push the price below zero is ignored.
-            if (candidate < best && candidate >= 0)
-            {
-                best = candidate;
-            }
-        }
-
-        return best;
     }
 
     /// <summary>
@@ -356,7 +218,7 @@ public sealed partial class CatalogService
 
         var now = localNow ?? clock.ToLocal(clock.UtcNow, (await referenceData.BusinessAsync(ct)).TimeZoneId);
 
-        // Quantity rules are left to QuantityPriceAsync. Among matching rules the cheapest result
+        // Quantity rules are left to QuantityTieredPriceAsync. Among matching rules the cheapest result
         // wins.
         var best = rules
             .Where(r => !r.IsQuantityRule && r.IsActiveAt(now)
@@ -396,23 +258,16 @@ public sealed partial class CatalogService
         RequireProductEdit(actor);
         var product = await RequireAsync(productId, ct);
         // A direct self-reference is rejected before any store query.
-        if (request.Components.Any(c => c.ComponentId == productId))
+        if (request.Components.Any(c => c.ProductId == productId))
         {
             throw AppException.Conflict("kit.cycle", "Un producto no puede ser su propio componente.");
         }
 
-        // El sobrecosto se ingresa al clásico, como todo precio; se persiste en
-        // la moneda legal.
-        var conversion = await referenceData.PriceConversionAsync(null, ct);
-        // Only Fixed amounts are money and get converted to legal currency. Other modifiers keep
-        // the amount as entered.
-        var components = request.Components
-            .Select(c => new KitComponent(c.ComponentId, c.Quantity,
-                c.Modifier == KitModifier.Fixed ? conversion.ToLegal(c.Amount) : c.Amount, c.Modifier));
+        var components = request.Components.Select(c => (c.ProductId, c.Quantity));
 
         // Tope de profundidad: sin acotar, un ciclo o una cadena larga hacían
         // crecer la resolución en cada consulta o cobro.
-        var tree = await RecipeTreeAsync(request.Components.Select(c => c.ComponentId), ct);
+        var tree = await RecipeTreeAsync(request.Components.Select(c => c.ProductId), ct);
         // The product must not appear anywhere in the closure of its new components, or the recipe
         // would contain itself.
         if (tree.ContainsKey(productId))
@@ -427,12 +282,8 @@ public sealed partial class CatalogService
         }
 
         // Nothing is changed on the product until every check has passed.
-        if (product.IsIntegratedManufacture)
-        {
-            product.MakeSaleRecipe();
-        }
-
-        product.SetKit(components);
+        product.MakeKit(components, request.Yield);
+        product.SetProducedInBatches(request.ProducedInBatches);
         await unitOfWork.SaveChangesAsync(ct);
         return await GetProductAsync(productId, ct);
     }
