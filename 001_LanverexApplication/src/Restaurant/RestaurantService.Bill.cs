@@ -37,16 +37,16 @@ public sealed partial class RestaurantService
         // negative amount.
         var extra = Math.Max(0, item.UnitPrice - baseUnit);
 
-        var list = await catalog.ListPricesAsync(
-            product, null, (await reference.DefaultBranchAsync(ct)).Id, order.PriceListId, ct);
+        var list = await catalog.PriceGridAsync(
+            product, null, ct, (await reference.DefaultBranchAsync(ct)).Id);
 
         return list.Select(p => new ListPriceDto(
-            p.PresentationId,
-            p.PresentationName,
-            p.Price + extra,
-            p.PresentationId == order.PriceListId,
-            p.Earns,
-            p.MinimumPrice)).ToList();
+            p.priceListId,
+            p.label,
+            p.price + extra,
+            p.priceListId == order.PriceListId,
+            p.isAssigned,
+            p.minQuantity)).ToList();
     }
 
     public Task<DiningOrderDto> SplitItemAsync(

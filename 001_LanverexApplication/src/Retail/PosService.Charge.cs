@@ -38,7 +38,7 @@ public sealed partial class PosService
         var product = (await LoadLinesAsync(draft, ct)).Item2[line.ProductId];
         var presentation = product.Presentations.FirstOrDefault(p => p.Id == line.PresentationId);
         var branchId = await _catalog.BranchOfRegisterAsync(draft.RegisterId, ct);
-        var options = await _catalog.ListPricesAsync(product, presentation, branchId, draft.PriceListId, ct);
+        var options = await _catalog.PriceGridAsync(product, presentation, ct, branchId);
         // The current flag marks the list the sale uses now.
         return options.Select(p => new ListPriceDto(
             p.Item1, p.Item2, p.Item3, p.Item1 == draft.PriceListId, p.Item4,
