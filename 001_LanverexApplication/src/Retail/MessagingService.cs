@@ -46,10 +46,10 @@ public sealed class MessagingService
         s.Update(
             r.SmtpHost, r.SmtpPort, r.SmtpUseSsl, r.SmtpUser,
             // null = no tocar; vacío = quitar; en otro caso, cifrar.
-            protectedPassword: r.SmtpPassword is null ? null : r.SmtpPassword.Length == 0 ? "" : _secrets.Protect(r.SmtpPassword),
+            passwordProtected: r.SmtpPassword is null ? null : r.SmtpPassword.Length == 0 ? "" : _secrets.Protect(r.SmtpPassword),
             r.SmtpFromAddress, r.SmtpFromName,
             r.WhatsAppPhoneNumberId,
-            protectedToken: r.WhatsAppToken is null ? null : r.WhatsAppToken.Length == 0 ? "" : _secrets.Protect(r.WhatsAppToken.Trim()),
+            waTokenProtected: r.WhatsAppToken is null ? null : r.WhatsAppToken.Length == 0 ? "" : _secrets.Protect(r.WhatsAppToken.Trim()),
             r.WhatsAppTemplate, r.WhatsAppLanguage, r.DefaultCountryCode);
         _audit.Add(new AuditEntry(_clock.UtcNow, "settings.messaging", actor.UserId, null, actor.Terminal, "Configuración de correo y WhatsApp"));
         await _uow.SaveChangesAsync(ct);
@@ -86,7 +86,7 @@ public sealed class MessagingService
 
         var business = await _reference.BusinessAsync(ct);
         // Building the ticket for sending does not count as a print.
-        var document = await _print.SaleTicketAsync(saleId, reprint: false, ct, countAsPrinted: false);
+        var document = await _print.SaleTicketAsync(saleId, openDrawer: false, ct);
 
         // Si hay una página del comprobante ya generada se usa; si no, se
         // genera el PDF según el ancho del papel.
@@ -263,9 +263,9 @@ public sealed class MessagingService
     /// </summary>
     private static MessagingSettingsDto ToDto(MessagingSettings s) => new(
         s.SmtpHost, s.SmtpPort, s.SmtpUseSsl, s.SmtpUser,
-        SmtpPasswordSet: s.SmtpPasswordProtected is not null,
+        HasSmtpPassword: s.SmtpPasswordProtected is not null,
         s.SmtpFromAddress, s.SmtpFromName,
-        s.WhatsAppPhoneNumberId, WhatsAppTokenSet: s.WhatsAppTokenProtected is not null,
+        s.WhatsAppPhoneNumberId, HasWhatsAppToken: s.WhatsAppTokenProtected is not null,
         s.WhatsAppTemplate, s.WhatsAppLanguage, s.DefaultCountryCode,
         s.EmailEnabled, s.WhatsAppEnabled);
 }

@@ -35,7 +35,7 @@ public sealed class PrintService(
         // The tenant's own design wins: when an explicit «Ticket de venta» is assigned
         // to this branch or as the default, its layout renders the same receipt.
         var designed = await designs.TryPrintAsync("venta-tiquete", saleId, branch,
-            reportTitle: "Venta", ct, new DocumentLoadOptions(Copy: copy));
+            title: "Venta", ct, new DocumentLoadOptions(Copy: copy));
         if (designed is not null)
         {
             var sale = await pos.GetSaleAsync(saleId, ct);
@@ -148,33 +148,33 @@ public sealed class PrintService(
         // final report, "Informe X" for a partial one.
         if (await designs.TryPrintAsync(
                 "caja-informe", sessionId, await BranchOfAsync(r.Session.RegisterId, ct),
-                reportTitle: r.IsFinal ? $"Z {r.Number}" : "Informe X", ct) is { } designed)
+                title: r.IsFinal ? $"Z {r.Number}" : "Informe X", ct) is { } designed)
             return designed;
 
         var business = await reference.BusinessAsync(ct);
         var lines = Header(business, await SiteAsync(r.Session.RegisterId, ct));
         lines.Add(new PrintLine(PrintLineKind.Text, r.IsFinal ? "INFORME Z " + r.Number : "INFORME X (PARCIAL)", PrintAlign.Center, true, true));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Caja", Value: r.Session.RegisterName));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Apertura", Value: Local(r.Session.OpenedUtc, business.TimeZoneId) + " " + r.Session.OpenedBy));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Caja", Right: r.Session.RegisterName));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Apertura", Right: Local(r.Session.OpenedUtc, business.TimeZoneId) + " " + r.Session.OpenedBy));
         if (r.Session.ClosedUtc is { } closed)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cierre", Value: Local(closed, business.TimeZoneId) + " " + r.Session.ClosedBy));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Generado", Value: Local(r.GeneratedUtc, business.TimeZoneId)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Cierre", Right: Local(closed, business.TimeZoneId) + " " + r.Session.ClosedBy));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Generado", Right: Local(r.GeneratedUtc, business.TimeZoneId)));
         lines.Add(new PrintLine(PrintLineKind.Separator));
 
         // Electronic and point-of-sale documents are two independent series, each with
         // its own total — they never merge into one.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, $"Ventas ({r.SalesCount})", Value: Money(r.NetTotal + r.ReturnsTotal)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, $"Devoluciones ({r.ReturnsCount})", Value: "-" + Money(r.ReturnsTotal)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Descuentos", Value: Money(r.Discounts)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Base", Value: Money(r.Base)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Impuestos", Value: Money(r.Tax)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, $"Ventas ({r.SalesCount})", Right: Money(r.NetTotal + r.ReturnsTotal)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, $"Devoluciones ({r.ReturnsCount})", Right: "-" + Money(r.ReturnsTotal)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Descuentos", Right: Money(r.Discounts)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Base", Right: Money(r.Base)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Impuestos", Right: Money(r.Tax)));
         // Alcohol excise is pulled out beside the summed taxes. Only the first such entry is
         // shown, and it appears again in the per-tax list below.
-        if (r.ByTax.FirstOrDefault(t => t.Type == TaxType.AlcoholExcise) is { } icl)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "ICL licores", Value: Money(icl.Tax)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "TOTAL NETO", Bold: true, Value: Money(r.NetTotal)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "  Documentos POS", Value: Money(r.InternalTotal)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "  Documentos electrónicos", Value: Money(r.ElectronicTotal)));
+        if (r.ByTax.FirstOrDefault(t => t.Type == TaxType.LiquorTax) is { } icl)
+            lines.Add(new PrintLine(PrintLineKind.Columns, "ICL licores", Right: Money(icl.Tax)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "TOTAL NETO", Bold: true, Right: Money(r.NetTotal)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "  Documentos POS", Right: Money(r.InternalTotal)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "  Documentos electrónicos", Right: Money(r.ElectronicTotal)));
         lines.Add(new PrintLine(PrintLineKind.Separator));
 
         lines.Add(new PrintLine(PrintLineKind.Text, "Medios de pago", Bold: true));
@@ -183,26 +183,26 @@ public sealed class PrintService(
         if (r.ByMethodName is not null && r.ByMethodName.Count > 0)
         {
             foreach (var m in r.ByMethodName)
-                lines.Add(new PrintLine(PrintLineKind.KeyValue, m.Name, Value: Money(m.Net)));
+                lines.Add(new PrintLine(PrintLineKind.Columns, m.Name, Right: Money(m.Net)));
         }
         else foreach (var m in r.ByMethod)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, KindName(m.Method), Value: Money(m.Net)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, KindName(m.Method), Right: Money(m.Net)));
 
         lines.Add(new PrintLine(PrintLineKind.Text, "Impuestos", Bold: true));
         // The excise line shows only its tax. Every other tax shows its code and rate with base
         // and tax, for example "IVA 19%" with the rate trimmed to at most two decimals.
         foreach (var t in r.ByTax)
-            lines.Add(t.Type == TaxType.AlcoholExcise
-                ? new PrintLine(PrintLineKind.KeyValue, "ICL licores", Value: Money(t.Tax))
-                : new PrintLine(PrintLineKind.KeyValue, $"{t.TaxCode} {t.Percent:0.##}%", Value: Money(t.Base) + " / " + Money(t.Tax)));
+            lines.Add(t.Type == TaxType.LiquorTax
+                ? new PrintLine(PrintLineKind.Columns, "ICL licores", Right: Money(t.Tax))
+                : new PrintLine(PrintLineKind.Columns, $"{t.TaxCode} {t.Percent:0.##}%", Right: Money(t.Base) + " / " + Money(t.Tax)));
 
         lines.Add(new PrintLine(PrintLineKind.Separator));
         // Opening float is a tenant amount too — segmented and decimal-marked alike.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Base inicial", Value: Money(r.Session.OpeningAmount)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Base inicial", Right: Money(r.Session.OpeningAmount)));
         if (r.Session.FiscalZNumber is { } z)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Z de la impresora fiscal", Value: $"{z} {r.Session.FiscalMachineSerial}"));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Entradas", Value: Money(r.CashIn)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Salidas", Value: "-" + Money(r.CashOut)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Z de la impresora fiscal", Right: $"{z} {r.Session.FiscalMachineSerial}"));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Entradas", Right: Money(r.CashIn)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Salidas", Right: "-" + Money(r.CashOut)));
 
         // Voided cash movements stay listed, flagged and outside the sums — the
         // cashier still accounts for every drawer movement of the shift.
@@ -210,26 +210,26 @@ public sealed class PrintService(
         // Voided movements print only as a count and a summed amount, and the label states they
         // are not included in the totals.
         if (voided.Count > 0)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, $"Anuladas ({voided.Count}, no suman)",
-                Value: Money(voided.Sum(m => m.Amount))));
+            lines.Add(new PrintLine(PrintLineKind.Columns, $"Anuladas ({voided.Count}, no suman)",
+                Right: Money(voided.Sum(m => m.Amount))));
 
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Efectivo esperado", Bold: true, Value: Money(r.ExpectedCash)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Efectivo esperado", Bold: true, Right: Money(r.ExpectedCash)));
         // A null foreign-cash list prints nothing.
         foreach (var f in r.ForeignCash ?? [])
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Efectivo " + f.Currency + " esperado", Bold: true,
-                Value: $"{f.Symbol} {f.Expected:N2}"));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Efectivo " + f.Currency + " esperado", Bold: true,
+                Right: $"{f.Symbol} {f.Expected:N2}"));
         foreach (var c in r.Session.Counts)
         {
             // A count in a foreign currency prints with two decimals beside its code. A count in
             // the tenant's own currency goes through the tenant money format.
             string Money2(decimal v) => c.Currency is not null ? $"{v:N2} {c.Currency}" : Money(v);
             var label = KindName(c.Method) + (c.Currency is not null ? " " + c.Currency : "");
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, label + " contado", Value: Money2(c.Counted)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, label + " contado", Right: Money2(c.Counted)));
             // Zero counts as Sobrante, and it is bold only when nonzero. The amount prints as an
             // absolute value, so the label alone carries the sign. A difference of -5000 prints
             // "Faltante" with 5000.
-            lines.Add(new PrintLine(PrintLineKind.KeyValue,
-                c.Difference >= 0 ? "  Sobrante" : "  Faltante", Bold: c.Difference != 0, Value: Money2(Math.Abs(c.Difference))));
+            lines.Add(new PrintLine(PrintLineKind.Columns,
+                c.Difference >= 0 ? "  Sobrante" : "  Faltante", Bold: c.Difference != 0, Right: Money2(Math.Abs(c.Difference))));
         }
 
         AddDenominations(lines, r);
@@ -240,9 +240,9 @@ public sealed class PrintService(
         {
             lines.Add(new PrintLine(PrintLineKind.Separator));
             lines.Add(new PrintLine(PrintLineKind.Text, "Diferencia posterior al cierre", Bold: true));
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, $"Ventas sin conexión ({r.LateSalesCount})",
-                Value: Money(r.LateSalesTotal)));
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "  En efectivo", Value: Money(r.LateCash)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, $"Ventas sin conexión ({r.LateSalesCount})",
+                Right: Money(r.LateSalesTotal)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "  En efectivo", Right: Money(r.LateCash)));
         }
 
         lines.Add(new PrintLine(PrintLineKind.Feed));
@@ -261,7 +261,7 @@ public sealed class PrintService(
         var r = await cash.CountedAsync(actor, sessionId, ct);
         if (await designs.TryPrintAsync(
                 "caja-conteo", sessionId, await BranchOfAsync(r.Session.RegisterId, ct),
-                reportTitle: r.Number is { } n ? "Conteo " + n : "Conteo de caja", ct) is { } designed)
+                title: r.Number is { } n ? "Conteo " + n : "Conteo de caja", ct) is { } designed)
             return designed;
 
         var business = await reference.BusinessAsync(ct);
@@ -269,16 +269,16 @@ public sealed class PrintService(
         lines.Add(new PrintLine(PrintLineKind.Text, "CONTEO DE CAJA", PrintAlign.Center, true, true));
         if (r.Number is { } close)
             lines.Add(new PrintLine(PrintLineKind.Text, "Cierre " + close, Align: PrintAlign.Center));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Caja", Value: r.Session.RegisterName));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Caja", Right: r.Session.RegisterName));
         // The cashier is whoever closed the session, else whoever opened it.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cajero",
-            Value: r.Session.ClosedBy ?? r.Session.OpenedBy));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Cajero",
+            Right: r.Session.ClosedBy ?? r.Session.OpenedBy));
         // The shift line always shows the opener, even when the cashier line above shows whoever
         // closed the session.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Turno",
-            Value: Local(r.Session.OpenedUtc, business.TimeZoneId) + " " + r.Session.OpenedBy));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Turno",
+            Right: Local(r.Session.OpenedUtc, business.TimeZoneId) + " " + r.Session.OpenedBy));
         if (r.Session.ClosedUtc is { } closed)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cierre", Value: Local(closed, business.TimeZoneId)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Cierre", Right: Local(closed, business.TimeZoneId)));
 
         // The cash divided into denominations, exactly as the closer counted it.
         AddDenominations(lines, r);
@@ -292,8 +292,8 @@ public sealed class PrintService(
                 ? "EFECTIVO " + c.Currency + " CONTADO"
                 : c.Method == PayMethod.Cash ? "EFECTIVO CONTADO" : KindName(c.Method) + " entregado";
             // Foreign currency counts print with cents beside their code.
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, label, Bold: c.Method == PayMethod.Cash,
-                Value: c.Currency is not null ? $"{c.Counted:N2} {c.Currency}" : Money(c.Counted)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, label, Bold: c.Method == PayMethod.Cash,
+                Right: c.Currency is not null ? $"{c.Counted:N2} {c.Currency}" : Money(c.Counted)));
         }
 
         lines.Add(new PrintLine(PrintLineKind.Feed));
@@ -312,12 +312,12 @@ public sealed class PrintService(
         lines.Add(new PrintLine(PrintLineKind.Separator));
         lines.Add(new PrintLine(PrintLineKind.Text, "Conteo del efectivo", Bold: true));
         foreach (var d in denominations)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue,
-                $"{d.Quantity} x {Money(d.Value)}", Value: Money(d.Subtotal)));
+            lines.Add(new PrintLine(PrintLineKind.Columns,
+                $"{d.Quantity} x {Money(d.Value)}", Right: Money(d.Subtotal)));
         // The total is the sum of the denomination subtotals as recorded, not recomputed from
         // quantity times value. For example, 3 x 10000 plus 2 x 5000 prints 40000.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Total contado", Bold: true,
-            Value: Money(denominations.Sum(d => d.Subtotal))));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Total contado", Bold: true,
+            Right: Money(denominations.Sum(d => d.Subtotal))));
     }
 
     /// <summary>The display name of a fixed payment kind.</summary>
@@ -366,7 +366,7 @@ public sealed class PrintService(
             // When country rules are registered but the tax id is blank, no identification line
             // prints at all. There is no fallback to the NIT form in that case.
             if (!string.IsNullOrWhiteSpace(b.TaxId))
-                lines.Add(new PrintLine(PrintLineKind.Text, CountryFormat.Term("id_tributario", "RIF") + " " + doc.Display(DocumentType.NIT, b.TaxId), Align: PrintAlign.Center));
+                lines.Add(new PrintLine(PrintLineKind.Text, CountryFormat.Term("id_tributario", "RIF") + " " + doc.Display(DocumentType.Nit, b.TaxId), Align: PrintAlign.Center));
         }
         else if (TaxIds.Digits(b.TaxId) is [_, ..] digits)
         {
@@ -385,7 +385,7 @@ public sealed class PrintService(
             : TaxCatalog.Responsibilities
                 .Where(r => r.Code != "R-99-PN" &&
                             b.Responsibilities.Split(';', StringSplitOptions.TrimEntries).Contains(r.Code))
-                .Select(r => r.Label).ToList();
+                .Select(r => r.Name).ToList();
         // Codes are matched exactly after splitting on ';' and trimming each part. An empty list
         // prints no line.
         if (responsibilities.Count > 0)
@@ -456,31 +456,31 @@ public sealed class PrintService(
         var lines = Header(business);
         lines.Add(new PrintLine(PrintLineKind.Text, "RECIBO DE CAJA", Align: PrintAlign.Center, Bold: true));
         lines.Add(new PrintLine(PrintLineKind.Text, "No. " + receipt.Number, Align: PrintAlign.Center, Bold: true));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, Local(receipt.IssuedUtc, business.TimeZoneId), Value: receipt.UserName));
+        lines.Add(new PrintLine(PrintLineKind.Columns, Local(receipt.IssuedUtc, business.TimeZoneId), Right: receipt.UserName));
         if (customer is not null)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cliente: " + customer.Name, Value: customer.DocumentNumber));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Cliente: " + customer.Name, Right: customer.DocumentNumber));
         lines.Add(new PrintLine(PrintLineKind.Separator));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, CommercialService.PurposeLabel(receipt.Purpose), Value: receipt.TargetNumber ?? ""));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "VALOR", PrintAlign.Left, true, true, Money(receipt.Amount)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, CommercialService.PurposeLabel(receipt.Purpose), Right: receipt.TargetNumber ?? ""));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "VALOR", PrintAlign.Left, true, true, Money(receipt.Amount)));
         // The method line shows the amount tendered, not the receipt value. Change appears only
         // when it is positive.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, receipt.MethodName, Value: Money(receipt.Tendered)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, receipt.MethodName, Right: Money(receipt.Tendered)));
         if (receipt.Reference is not null)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "  Referencia", Value: receipt.Reference));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "  Referencia", Right: receipt.Reference));
         if (receipt.Change > 0)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cambio", Bold: true, Value: Money(receipt.Change)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Cambio", Bold: true, Right: Money(receipt.Change)));
         if (receipt.Note is not null)
             lines.Add(new PrintLine(PrintLineKind.Text, "Nota: " + receipt.Note));
 
         // Balance left after this receipt, so the receiver knows where the account stands.
-        if (receipt.Purpose == ReceiptPurpose.CustomerPayment && customer is not null)
+        if (receipt.Purpose == ReceiptPurpose.CreditPayment && customer is not null)
         {
             // This is the sum of every signed account entry of the customer. A customer with no
             // entries shows zero.
             var balance = (await data.ListAsync(
                 data.Query<AccountEntry>().Where(e => e.CustomerId == customer.Id), ct))
                 .Sum(e => e.Signed);
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Saldo pendiente", Value: Money(balance)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Saldo pendiente", Right: Money(balance)));
         }
 
         // The layaway figures print only when the receipt targets a layaway that still exists.
@@ -488,9 +488,9 @@ public sealed class PrintService(
         if (receipt.Purpose == ReceiptPurpose.LayawayPayment && receipt.TargetId is { } lid &&
             await data.FirstOrDefaultAsync(data.Query<Layaway>().Where(l => l.Id == lid), ct) is { } layaway)
         {
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Total del apartado", Value: Money(layaway.Total)));
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Abonado", Value: Money(layaway.Paid)));
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Saldo", Bold: true, Value: Money(layaway.Balance)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Total del apartado", Right: Money(layaway.Total)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Abonado", Right: Money(layaway.Paid)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Saldo", Bold: true, Right: Money(layaway.Balance)));
         }
 
         lines.Add(new PrintLine(PrintLineKind.Barcode, receipt.Number, Align: PrintAlign.Center));
@@ -513,19 +513,19 @@ public sealed class PrintService(
                 AdvanceParty.Employee => "ANTICIPO A EMPLEADO", _ => "ANTICIPO A PROVEEDOR" },
             Align: PrintAlign.Center, Bold: true));
         lines.Add(new PrintLine(PrintLineKind.Text, "No. " + a.Number, Align: PrintAlign.Center, Bold: true));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, Local(a.OccurredUtc, business.TimeZoneId), Value: a.UserName));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, a.PartyName, Value: a.PartyDocument ?? ""));
+        lines.Add(new PrintLine(PrintLineKind.Columns, Local(a.OccurredUtc, business.TimeZoneId), Right: a.UserName));
+        lines.Add(new PrintLine(PrintLineKind.Columns, a.PartyName, Right: a.PartyDocument ?? ""));
         lines.Add(new PrintLine(PrintLineKind.Separator));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "VALOR", PrintAlign.Left, true, true, Money(a.Amount)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "VALOR", PrintAlign.Left, true, true, Money(a.Amount)));
         // Advances record no tendered amount, so the method line repeats the advance value.
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, a.MethodName, Value: Money(a.Amount)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, a.MethodName, Right: Money(a.Amount)));
         if (a.Reference is not null)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "  Referencia", Value: a.Reference));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "  Referencia", Right: a.Reference));
         if (a.Note is not null)
             lines.Add(new PrintLine(PrintLineKind.Text, "Nota: " + a.Note));
 
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Saldo de anticipos",
-            Value: Money(await AdvanceService.BalanceAsync(data, a.Party, a.PartyId, ct))));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Saldo de anticipos",
+            Right: Money(await AdvanceService.BalanceAsync(data, a.Party, a.PartyId, ct))));
         // An advance paid to an employee or supplier carries a signature line.
         if (a.Party != AdvanceParty.Customer)
         {
@@ -552,12 +552,12 @@ public sealed class PrintService(
         lines.Add(new PrintLine(PrintLineKind.Text, q.Kind == QuoteKind.Quote ? "COTIZACIÓN" : "PEDIDO",
             Align: PrintAlign.Center, Bold: true));
         lines.Add(new PrintLine(PrintLineKind.Text, "No. " + q.Number, Align: PrintAlign.Center, Bold: true));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, Local(q.CreatedUtc, business.TimeZoneId), Value: q.UserName));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cliente: " + q.CustomerName, Value: q.CustomerDocument));
+        lines.Add(new PrintLine(PrintLineKind.Columns, Local(q.CreatedUtc, business.TimeZoneId), Right: q.UserName));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Cliente: " + q.CustomerName, Right: q.CustomerDocument));
         if (q.ValidUntil is { } until)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Válida hasta", Value: until.ToString("dd/MM/yyyy")));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Válida hasta", Right: until.ToString("dd/MM/yyyy")));
         AddDocumentLines(lines, q.Lines);
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "TOTAL", PrintAlign.Left, true, true, Money(q.Total)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "TOTAL", PrintAlign.Left, true, true, Money(q.Total)));
         if (q.Notes is not null)
         {
             lines.Add(new PrintLine(PrintLineKind.Separator));
@@ -581,14 +581,14 @@ public sealed class PrintService(
         var lines = Header(business);
         lines.Add(new PrintLine(PrintLineKind.Text, "APARTADO", Align: PrintAlign.Center, Bold: true));
         lines.Add(new PrintLine(PrintLineKind.Text, "No. " + l.Number, Align: PrintAlign.Center, Bold: true));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, Local(l.CreatedUtc, business.TimeZoneId)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Cliente: " + l.CustomerName, Value: l.CustomerDocument));
+        lines.Add(new PrintLine(PrintLineKind.Columns, Local(l.CreatedUtc, business.TimeZoneId)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Cliente: " + l.CustomerName, Right: l.CustomerDocument));
         if (l.DueOn is { } due)
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, "Recoger antes de", Value: due.ToString("dd/MM/yyyy")));
+            lines.Add(new PrintLine(PrintLineKind.Columns, "Recoger antes de", Right: due.ToString("dd/MM/yyyy")));
         AddDocumentLines(lines, l.Lines);
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "TOTAL", Bold: true, Value: Money(l.Total)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "Abonado", Value: Money(l.Paid)));
-        lines.Add(new PrintLine(PrintLineKind.KeyValue, "SALDO", PrintAlign.Left, true, true, Money(l.Balance)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "TOTAL", Bold: true, Right: Money(l.Total)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "Abonado", Right: Money(l.Paid)));
+        lines.Add(new PrintLine(PrintLineKind.Columns, "SALDO", PrintAlign.Left, true, true, Money(l.Balance)));
         lines.Add(new PrintLine(PrintLineKind.Text, "La mercancía queda apartada a su nombre.", Align: PrintAlign.Center));
         lines.Add(new PrintLine(PrintLineKind.Barcode, l.Number, Align: PrintAlign.Center));
         Footer(lines);
@@ -603,12 +603,12 @@ public sealed class PrintService(
         {
             lines.Add(new PrintLine(PrintLineKind.Text, it.ProductName));
             // This is the gross amount before discount; the discount follows on its own line.
-            lines.Add(new PrintLine(PrintLineKind.KeyValue, $"  {Qty(it.Quantity)} {it.Unit} x {Money(it.UnitPrice)}", Value: Money(it.Gross)));
+            lines.Add(new PrintLine(PrintLineKind.Columns, $"  {Qty(it.Quantity)} {it.Unit} x {Money(it.UnitPrice)}", Right: Money(it.Gross)));
             // The per-line discount and the line's share of the document discount print as one
             // amount. For example, 500 plus 200 prints "-700". A zero total adds no line.
             var discount = it.LineDiscount + it.TotalDiscountShare;
             if (discount != 0)
-                lines.Add(new PrintLine(PrintLineKind.KeyValue, "  Descuento", Value: "-" + Money(discount)));
+                lines.Add(new PrintLine(PrintLineKind.Columns, "  Descuento", Right: "-" + Money(discount)));
         }
         lines.Add(new PrintLine(PrintLineKind.Separator));
     }
@@ -641,7 +641,7 @@ public sealed class PrintService(
                 lines.Add(new PrintLine(PrintLineKind.Text, code, Align: PrintAlign.Center));
                 // When no QR payload was produced, the QR encodes the code text itself. That keeps
                 // a code and a scannable QR always printed together.
-                lines.Add(new PrintLine(PrintLineKind.Qr, info.Qr ?? code, Align: PrintAlign.Center));
+                lines.Add(new PrintLine(PrintLineKind.QrCode, info.Qr ?? code, Align: PrintAlign.Center));
             }
             else if (info.StatusNote is not null)
                 lines.Add(new PrintLine(PrintLineKind.Text, info.StatusNote, Align: PrintAlign.Center));
@@ -658,7 +658,7 @@ public sealed class PrintService(
         if (info.ControlNumber is { } control)
             lines.Add(new PrintLine(PrintLineKind.Text, "N.º de control " + control, Align: PrintAlign.Center, Bold: true));
         if (info.Qr is not null)
-            lines.Add(new PrintLine(PrintLineKind.Qr, info.Qr, Align: PrintAlign.Center));
+            lines.Add(new PrintLine(PrintLineKind.QrCode, info.Qr, Align: PrintAlign.Center));
         if (info.StatusNote is not null)
             lines.Add(new PrintLine(PrintLineKind.Text, info.StatusNote, Align: PrintAlign.Center));
         // On a non-electronic document the test-environment warning follows the QR and status

@@ -26,7 +26,7 @@ public sealed class RetentionCertificateService { private readonly IDataStore Da
   // variant does not split a line. For IVA the first base is the purchase total, counted once per
   // purchase even when it has several retentions in the same group. The other two columns sum the
   // retention bases and amounts.
-  var business = await Reference.BusinessAsync(ct); var lines = items.GroupBy(i => (Concept: i.Retention.Name.Trim().ToUpperInvariant(), Rate: i.Retention.RatePercent)).Select(g => new RetentionCertificateLine(g.Key.Concept, g.Key.Rate, kind == RetentionType.Iva ? g.Select(i => i.Purchase).DistinctBy(p => p.Id).Sum(p => p.Total) : g.Sum(i => i.Retention.Base), g.Sum(i => i.Retention.Base), g.Sum(i => i.Retention.Amount))).OrderBy(l => l.Concept).ThenByDescending(l => l.RatePercent).ToList();
+  var business = await Reference.BusinessAsync(ct); var lines = items.GroupBy(i => (Concept: i.Retention.Name.Trim().ToUpperInvariant(), Rate: i.Retention.RatePercent)).Select(g => new RetentionCertificateLine(g.Key.Concept, g.Key.Rate, kind == RetentionType.Vat ? g.Select(i => i.Purchase).DistinctBy(p => p.Id).Sum(p => p.Total) : g.Sum(i => i.Retention.Base), g.Sum(i => i.Retention.Base), g.Sum(i => i.Retention.Amount))).OrderBy(l => l.Concept).ThenByDescending(l => l.RatePercent).ToList();
   // "Today" is taken in the business time zone, not the server's. Blank address parts are dropped
   // before joining.
   var today = DateOnly.FromDateTime(Clocks.ToLocal(Clocks.UtcNow, business.TimeZoneId)); var title = RetentionCertificateText.Title(kind); var agent = Nit(business.TaxId); return (new RetentionCertificateData(kind, title, RetentionCertificateText.Period(from, to), business.City, today, business.Name, agent, string.Join(" · ", new[] { business.Address, business.City }.Where(x => !string.IsNullOrWhiteSpace(x))), business.IsCompany, supplier.Name, Document(supplier.DocumentType, supplier.TaxId), lines, reversals.Sum(r => r.Refund), Reference.BusinessLogo(business)), supplier); }
@@ -49,7 +49,7 @@ public sealed class RetentionCertificateService { private readonly IDataStore Da
  /// Any kind other than Fuente or Iva is named "reteica". In the period, non-alphanumerics become
  /// dashes, runs of dashes collapse to one, and the ends are trimmed: "Ab, Cd" gives "ab-cd".
  /// </summary>
- private static string FileName(RetentionCertificateData d, Supplier s) { var kind = d.Kind switch { RetentionType.Fuente => "retefuente", RetentionType.Iva => "reteiva", _ => "reteica" }; var who = s.TaxId is { Length: > 0 } ? TaxIds.Digits(s.TaxId) : s.Name; var period = new string(d.Period.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-'); while (period.Contains("--", StringComparison.Ordinal)) period = period.Replace("--", "-", StringComparison.Ordinal); return $"certificado-{kind}-{who}-{period}.pdf"; }
+ private static string FileName(RetentionCertificateData d, Supplier s) { var kind = d.Kind switch { RetentionType.Source => "retefuente", RetentionType.Vat => "reteiva", _ => "reteica" }; var who = s.TaxId is { Length: > 0 } ? TaxIds.Digits(s.TaxId) : s.Name; var period = new string(d.Period.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-'); while (period.Contains("--", StringComparison.Ordinal)) period = period.Replace("--", "-", StringComparison.Ordinal); return $"certificado-{kind}-{who}-{period}.pdf"; }
  /// <summary>
  /// Only 1 to 15 digits get a check digit. Anything else prints "NIT —".
  /// </summary>
