@@ -38,7 +38,7 @@ public sealed partial class PosService
         var product = (await LoadLinesAsync(draft, ct)).Item2[line.ProductId];
         var presentation = product.Presentations.FirstOrDefault(p => p.Id == line.PresentationId);
         var branchId = await _catalog.BranchOfRegisterAsync(draft.RegisterId, ct);
-        var options = await _catalog.ListPricesAsync(product, presentation, branchId, draft.PriceListId, ct);
+        var options = await _catalog.PriceGridAsync(product, presentation, ct, branchId);
         // The current flag marks the list the sale uses now.
         return options.Select(p => new ListPriceDto(
             p.Item1, p.Item2, p.Item3, p.Item1 == draft.PriceListId, p.Item4,
@@ -248,7 +248,7 @@ public sealed partial class PosService
     /// en una transacción. Con <paramref name="offline"/> la venta ya se emitió sin conexión y se
     /// registra tal como salió: su número, su hora, su turno y sus descuentos.
     /// </summary>
-    private async Task<SaleDto> CheckoutAsync(Actor actor, Guid draftId, CheckoutRequest request,
+    internal async Task<SaleDto> CheckoutAsync(Actor actor, Guid draftId, CheckoutRequest request,
         OfflineIssue? offline, CancellationToken ct)
     {
         var id = await _tx.RunAsync(async () =>
