@@ -25,7 +25,7 @@ public partial class SessionReportDialog
             var document = await Pos.GetCashReportPrintAsync(Report.Session.Id);
             // A failed print returns a result shown as a warning. Only an ApiException from either
             // call shows as an error.
-            var res = await Printer.PrintAsync(document, retryBehind: false);
+            var res = await Printer.PrintAsync(document, automatic: false);
             Snackbar.Add(res.Message, res.Success ? Severity.Success : Severity.Warning);
         }
         catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
