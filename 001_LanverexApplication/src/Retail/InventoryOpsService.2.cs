@@ -27,7 +27,7 @@ public sealed partial class InventoryOpsService
             // The warehouse branch is only looked up when the seller has a branch list. With no
             // list, or a warehouse without a branch, any active seller passes.
             var branchId = seller.BranchIds is not null
-                ? await dwn.FirstOrDefaultAsync(dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => w.BranchId), ct)
+                ? await dwn.FirstOrDefaultAsync(dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => (Guid?)w.BranchId), ct)
                 : null;
             if (branchId is Guid b && !seller.WorksAt(b))
                 throw new AppException(AppErrorKind.Validation, "transfer.seller_branch",
@@ -35,7 +35,7 @@ public sealed partial class InventoryOpsService
             return seller;
         }
         // Con el modo vendedor activo, el traslado exige vendedor salvo que venga de una integración.
-        if (business.SellerMode == SellerMode.Active && !fromIntegration)
+        if (business.SellerMode == SellerMode.Required && !fromIntegration)
             throw new AppException(AppErrorKind.Validation, sending ? "transfer.seller_required" : "transfer.receiver_seller_required",
                 sending ? "Elija el vendedor que envía el traslado." : "Elija el vendedor que recibe el traslado.");
         return null;
@@ -53,7 +53,7 @@ public sealed partial class InventoryOpsService
         if (branchId is Guid b)
             sellers = sellers.Where(s => s.WorksAt(b)).ToList();
         return new PosSellersDto(
-            business.SellerMode == SellerMode.Active ? SellerModeKind.Active : SellerModeKind.Off,
+            (SellerModeKind)business.SellerMode,
             sellers.Select(s => new SellerOptionDto(s.Id, s.Code, s.Name)).ToList());
     }
 
@@ -96,12 +96,12 @@ public sealed partial class InventoryOpsService
             await dwx.RequireWarehouseAsync(actor, r.FromWarehouseId, ct);
             var transferSeller = await TransferSellerAsync(r.SellerId, r.FromWarehouseId, sending: true, fromIntegration: false, ct);
             // La mercancía se reparte con las cantidades nuevas: se devuelve lo ya descontado antes de tocar la bodega.
-            await ReturnLinesAsync(actor, transfer, transfer.FromWarehouseId, "Traslado corregido", ct);
+            await ReceiveTransferLinesAsync(transfer, transfer.FromWarehouseId, "Traslado corregido", actor, ct);
             transfer.Revise(r.FromWarehouseId, r.ToWarehouseId, r.Notes, dws.UtcNow);
             transfer.SetSentSeller(transferSeller?.Id, transferSeller?.Name);
             // The revised header is saved before the lines are sent again.
             await dwo.SaveChangesAsync(ct);
-            await SendLinesAsync(actor, transfer, r, ct);
+            await DispatchTransferLinesAsync(r, transfer, actor, ct);
             dwr.Add(new AuditEntry(dws.UtcNow, "inventory.transfer_resent", actor.UserId, null, actor.Terminal, $"{transfer.Number}"));
             await dwo.SaveChangesAsync(ct);
             return 0;
@@ -191,7 +191,7 @@ public sealed partial class InventoryOpsService
             }
             // Cancelling or accepting a rejection puts the goods back in the origin. Receiving
             // puts them into the destination.
-            await ReturnLinesAsync(actor, transfer, cancel ? transfer.FromWarehouseId : transfer.ToWarehouseId, cancel ? (wasRejected ? "Rechazo de traslado aceptado" : "Traslado anulado") : "Traslado recibido", ct);
+            await ReceiveTransferLinesAsync(transfer, cancel ? transfer.FromWarehouseId : transfer.ToWarehouseId, cancel ? (wasRejected ? "Rechazo de traslado aceptado" : "Traslado anulado") : "Traslado recibido", actor, ct);
             dwr.Add(new AuditEntry(dws.UtcNow, cancel ? (wasRejected ? "inventory.transfer_rejection_accepted" : "inventory.transfer_cancelled") : "inventory.transfer_received", actor.UserId, null, actor.Terminal, transfer.Number + (transfer.ReceivedSellerName is { } receiver ? " · recibe " + receiver : "")));
             await dwo.SaveChangesAsync(ct);
             return 0;
@@ -272,6 +272,6 @@ public sealed partial class InventoryOpsService
         // an empty name.
         return dtos.Select(t => t.Status == TransferState.Rejected
             ? new TransferNoticeDto(t.Id, t.Number, TransferNoticeKind.Rejected, t.From, t.To, t.RejectedUtc ?? t.SentUtc, t.RejectedBy ?? "", t.RejectReason)
-            : new TransferNoticeDto(t.Id, t.Number, TransferNoticeKind.ToReceive, t.From, t.To, t.SentUtc, t.SentBy, t.Notes)).ToList();
+            : new TransferNoticeDto(t.Id, t.Number, TransferNoticeKind.Incoming, t.From, t.To, t.SentUtc, t.SentBy, t.Notes)).ToList();
     }
 }

@@ -37,7 +37,7 @@ public sealed partial class InventoryOpsService
         }
         // Newest opened first, limited by DocumentPeriod.Take with 200 as its second argument.
         var counts = await _store.ListAsync(q.OrderByDescending(c => c.OpenedUtc).Take(DocumentPeriod.Take(take, 200)), ct);
-        return await ToDtosAsync(counts, ct);
+        return await ToCountDtosAsync(counts, false, ct);
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ public sealed partial class InventoryOpsService
         var count = await RequireCountAsync(id, ct);
         await _scope.RequireWarehouseAsync(actor, count.WarehouseId, ct);
         // One count goes in, so the single element is at index 0.
-        return (await ToDtosAsync([count], ct, withLines: true))[0];
+        return (await ToCountDtosAsync([count], true, ct))[0];
     }
 
     /// <summary>
@@ -58,38 +58,7 @@ public sealed partial class InventoryOpsService
     private async Task<CountDto> GetCountAsync(Guid id, CancellationToken ct)
     {
         var count = await RequireCountAsync(id, ct);
-        return (await ToDtosAsync([count], ct, withLines: true))[0];
-    }
-
-    public async Task<CountDto> OpenCountAsync(Actor actor, OpenCountRequest r, CancellationToken ct = default)
-    {
-        actor.Require("inventory.counts");
-        await _scope.RequireWarehouseAsync(actor, r.WarehouseId, ct);
-        var id = await _tx.RunAsync(async () =>
-        {
-            // Una bodega tiene a lo sumo un conteo abierto; se verifica bajo
-            // bloqueo para que dos cajeros no abran el suyo a la vez.
-            await _store.LockAsync<Warehouse, PhysicalCount>(r.WarehouseId, c => c.WarehouseId, ct);
-            // The lock taken just above keeps another open count from being inserted between this
-            // check and the insert below.
-            var abierto = await _store.Query<PhysicalCount>()
-                .Where(c => c.WarehouseId == r.WarehouseId && c.Status == PhysicalCountStatus.Open)
-                .Select(c => c.Number).FirstOrDefaultAsync(ct);
-            if (abierto is not null)
-                throw CountAlreadyOpen();
-
-            var openedUtc = _clock.UtcNow;
-            // Numbers are sequential per year across all counts. With 41 numbers already starting
-            // with CON and the year, the new count gets sequence 42. It is computed inside the
-            // transaction, after the warehouse lock.
-            var number = Seq("CON", openedUtc.Year,
-                await _store.Query<PhysicalCount>().CountAsync(c => c.Number.StartsWith("CON" + openedUtc.Year), ct) + 1);
-            var count = new PhysicalCount(Guid.NewGuid(), number, r.WarehouseId, actor.UserId, actor.DisplayName, openedUtc, r.Notes);
-            await _store.AddAsync(count, ct);
-            await _uow.SaveChangesAsync(ct);
-            return count.Id;
-        }, ct);
-        return await GetCountAsync(id, ct);
+        return (await ToCountDtosAsync([count], true, ct))[0];
     }
 
     private static AppException CountAlreadyOpen() =>
@@ -132,64 +101,6 @@ public sealed partial class InventoryOpsService
         return dto;
     }
 
-    /// <summary>
-    /// Cierra el conteo aplicando las diferencias contadas como ajuste de
-    /// inventario. <paramref name="authorizationId"/> es la autorización con
-    /// que se confirma el ajuste cuando éste la requiere.
-    /// </summary>
-    public async Task<CountDto> ApplyCountAsync(
-        Actor actor, Guid id, Guid? authorizationId = null, CancellationToken ct = default)
-    {
-        actor.Require("inventory.counts");
-        await _tx.RunAsync(async () =>
-        {
-            // Que no corra a la vez con otro cierre sobre el mismo conteo.
-            await _store.LockIdAsync<PhysicalCount>(id, ct);
-            var count = await RequireCountAsync(id, ct);
-            await _scope.RequireWarehouseAsync(actor, count.WarehouseId, ct);
-            // Checked after the lock, so a second close waits and then sees the first close's
-            // result.
-            if (count.Status != PhysicalCountStatus.Open)
-                throw AppException.Conflict("count.closed", "Este conteo ya fue cerrado o anulado.");
-            if (count.Lines.Count == 0)
-                throw new AppException(AppErrorKind.Validation, "count.empty", "No se contó nada: escanee al menos un producto.");
-
-            var policy = await _inventory.LoadPolicyAsync(actor, ct);
-            var date = await _reference.TodayAsync(ct);
-            var supplier = await _inventory.ShrinkageSupplierAsync(actor, ct);
-            var expected = await ExpectedAtCountAsync(count, count.Lines, ct);
-            var plan = count.PlanAdjustment(expected, actor.Permissions.Contains("inventory.approve"), policy.CountTolerancePercent);
-            // The supplied authorization goes through the gate before anything is posted.
-            var authorization = await _inventory.GateAdjustmentAsync(actor, id, plan.Needs, plan.HighestCost, plan.Shortfall, authorizationId, ct);
-
-            // One instant is captured and recorded as the count's applied time.
-            var at = _clock.UtcNow;
-            await _inventory.PostAdjustmentAsync(
-                actor, count.WarehouseId, date, plan.Surpluses,
-                supplier.Id, supplier.Name, "VENCIDO", supplier.Returnable,
-                _clock.UtcNow, "Auto-ajuste", id, plan.Reviewed, plan.Closes, 0, s =>
-                {
-                    // The count keeps the adjustment's id and number, which is how
-                    // MovesSinceOpenAsync later recognises its movements.
-                    count.Applied(s.Id!.Value, at, authorization, s.Number);
-
-                    var missingQty = plan.Shortfalls.Sum(x => x.Quantity);
-                    if (missingQty > 0m && plan.Reviewed.Count < plan.Surpluses.Count + plan.Shortfalls.Count)
-                        s.Loss("VENCIDO", missingQty, _clock.UtcNow, "vencido", s.Number,
-                            reviewed: true, surplus: false, reverse: false,
-                            supplierId: supplier.Id, supplierName: supplier.Name, returnable: supplier.Returnable);
-
-                    var overageQty = plan.Overages.Sum(x => x.Quantity);
-                    if (overageQty > 0m && plan.Reviewed.Count < plan.Surpluses.Count + plan.Shortfalls.Count)
-                        s.Gain("adjust", overageQty, _clock.UtcNow, "vencido", s.Number, reviewed: true,
-                            supplierId: supplier.Id, supplierName: supplier.Name, returnable: supplier.Returnable);
-                }, isCount: true, pendingReversal: plan.Vigilan);
-            await _uow.SaveChangesAsync(ct);
-            return 0;
-        }, ct);
-        return await GetCountAsync(id, ct);
-    }
-
     public async Task<CountDto> CancelCountAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         actor.Require("inventory.counts");
@@ -204,45 +115,6 @@ public sealed partial class InventoryOpsService
             return 0;
         }, ct);
         return await GetCountAsync(id, ct);
-    }
-
-    /// <summary>
-    /// La cantidad que debía haber de cada producto contado en el momento en
-    /// que se contó, según los movimientos ocurridos desde que se abrió el
-    /// conteo hasta el último escaneo.
-    /// </summary>
-    private async Task<Dictionary<Guid, decimal>> ExpectedAtCountAsync(
-        PhysicalCount count, IReadOnlyCollection<PhysicalCountLine> lines, CancellationToken ct)
-    {
-        // Only scanned lines set the window. It ends at the latest scan. If nothing was scanned,
-        // no query runs, and every line gets ExpectedAt over an empty move list.
-        var counted = lines.Where(l => l.CountedUtc is not null).ToList();
-        var moves = counted.Count == 0
-            ? []
-            : await MovesSinceOpenAsync(count, [.. counted.Select(l => l.ProductId)], counted.Max(l => l.CountedUtc!.Value), ct);
-        // ToDictionary throws on a repeated key, so a count must hold at most one line per
-        // product.
-        return lines.ToDictionary(l => l.ProductId, l => l.ExpectedAt(moves));
-    }
-
-    /// <summary>
-    /// Movimientos ocurridos después de abrir el conteo y no posteriores a
-    /// <paramref name="until"/> que no son el propio resultado del conteo.
-    /// </summary>
-    private async Task<List<(Guid ProductId, DateTime OccurredUtc, decimal Quantity)>> MovesSinceOpenAsync(
-        PhysicalCount count, List<Guid> productIds, DateTime until, CancellationToken ct)
-    {
-        // Both ends of the window are inclusive, from the opening instant to the last scan.
-        var rows = await _store.ListAsync<StockMovement>(
-            _store.Query<StockMovement>()
-                .Where(m => m.WarehouseId == count.WarehouseId && productIds.Contains(m.ProductId)
-                            && m.OccurredUtc >= count.OpenedUtc && m.OccurredUtc <= until), ct);
-        // This count's own adjustment movements are dropped, so expected quantities read after
-        // closing don't include the adjustment they produced.
-        return [.. rows
-            .Where(m => m.Type != StockMovementType.CountAdjust
-                        || m.DocumentNumber != count.Number)
-            .Select(m => (m.ProductId, m.OccurredUtc, m.Quantity))];
     }
 
     private static CountLineDto LineDto(PhysicalCountLine l, decimal expected)
@@ -265,7 +137,7 @@ public sealed partial class InventoryOpsService
             q = q.Where(s => s.Status == StockShortageStatus.Pending);
         // Newest first, at most 500.
         var shortages = await _store.ListAsync(q.OrderByDescending(s => s.OccurredUtc).Take(500), ct);
-        return await ShortageDtosAsync(shortages, ct);
+        return await ToShortageDtosAsync(shortages, ct);
     }
 
     public async Task<ShortageDto> ResolveShortageAsync(
@@ -296,22 +168,7 @@ public sealed partial class InventoryOpsService
         }, ct);
         // Reloaded without the scope filter; access was already checked inside the transaction.
         var fresh = await _store.ListAsync(_store.Query<StockShortage>().Where(s => s.Id == id), ct);
-        return (await ShortageDtosAsync(fresh, ct))[0];
-    }
-
-    private async Task<List<ShortageDto>> ShortageDtosAsync(IReadOnlyList<StockShortage> shortages, CancellationToken ct)
-    {
-        // An empty list returns before any warehouse or product query runs.
-        if (shortages.Count == 0) return [];
-        // A warehouse or product missing from these lookups shows as an empty string.
-        var warehouses = (await _store.ListAsync(_store.Query<Warehouse>(), ct)).ToDictionary(w => w.Id, w => w.Name);
-        var productIds = shortages.Select(s => s.ProductId).Distinct().ToList();
-        var units = (await _store.ListAsync(_store.Query<Product>().Where(p => productIds.Contains(p.Id)), ct))
-            .ToDictionary(p => p.Id, p => p.Unit);
-        return [.. shortages.Select(s => new ShortageDto(s.Id, warehouses.GetValueOrDefault(s.WarehouseId, ""),
-            s.ProductId, s.ProductCode, s.ProductName, units.GetValueOrDefault(s.ProductId, ""),
-            s.UnitCost, s.Quantity, s.OccurredUtc, s.DocumentNumber, s.Source, s.Note, s.Status,
-            s.ResolvedByName, s.ResolvedUtc, s.Resolution))];
+        return (await ToShortageDtosAsync(fresh, ct))[0];
     }
 
     // ------------------------------------------------------ sugerencia de pedido
@@ -346,7 +203,7 @@ public sealed partial class InventoryOpsService
         var since = _clock.UtcNow.AddDays(-30);
         var moves = await _store.ListAsync(_store.Query<StockMovement>()
             .Where(m => m.WarehouseId == wh && ids.Contains(m.ProductId) && m.OccurredUtc >= since
-                        && (m.Type == StockMovementType.Sale || m.Type == StockMovementType.SaleReturn)), ct);
+                        && (m.Type == MovementType.Sale || m.Type == MovementType.SaleReturn)), ct);
         // The sum is negated, so net sales come out positive. Sales of -10 and a return of +2 give
         // sold = 8.
         var sold = moves.GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => -g.Sum(m => m.Quantity));

@@ -15,51 +15,6 @@ namespace Lanverex.Application.Retail;
 /// </summary>
 public sealed partial class InventoryOpsService
 {
-    public async Task<IReadOnlyList<LotDto>> GetLotsAsync(
-        Actor actor, Guid? productId, bool onlyExpiring, CancellationToken ct = default)
-    {
-        // Either permission is enough to list lots.
-        if (!actor.Can(Permissions.ProductsEdit) && !actor.Can(Permissions.InventoryCounts))
-            throw AppException.Forbidden();
-
-        IQueryable<Lot> query = (await scope.ForAsync(actor, ct)).Of(data.Query<Lot>());
-        if (productId is { } pid)
-            query = query.Where(l => l.ProductId == pid);
-
-        List<Lot> lots = await data.ListAsync(query.OrderBy(l => l.ExpiresOn).Take(500), ct);
-        // The expiry filter runs in memory on the 500 lots already fetched. Because they are
-        // ordered by ExpiresOn ascending, the lots nearest expiry are the ones kept.
-        if (onlyExpiring)
-            lots = lots.Where(x => x.AlertsExpiry && InventoryPolicy.IsNearExpiry(x.ExpiresOn)).ToList();
-        // Returning early skips the stock, product and warehouse lookups when nothing matched.
-        if (lots.Count == 0) return [];
-
-        List<Guid> ids = lots.Select(l => ((Entity)l).Id).ToList();
-        List<LotStock> stock = await data.ListAsync(
-            data.Query<LotStock>().Where(s => ids.Contains(s.LotId)), ct);
-        // The balance is the sum over every warehouse holding the lot. A lot with no stock rows
-        // gets 0 from GetValueOrDefault below.
-        Dictionary<Guid, decimal> balance = stock.GroupBy(s => s.LotId)
-                                                 .ToDictionary(g => g.Key, g => g.Sum(s => s.Quantity));
-        Dictionary<Guid, Product> products = await ProductsAsync(lots.Select(l => l.ProductId).Distinct(), ct);
-        Dictionary<Guid, Warehouse> sites = await WarehousesAsync(stock.Select(s => s.WarehouseId).Distinct(), ct);
-
-        return lots.Select(lot =>
-        {
-            // There is one entry per stock row, in row order. A warehouse missing from the lookup
-            // shows as "—".
-            var where = stock.Where(s => s.LotId == ((Entity)lot).Id)
-                             .Select(s => sites.TryGetValue(s.WarehouseId, out Warehouse? w) ? w.Name : "—")
-                             .ToList();
-            // If the product cannot be found, its Id text stands in for the name, so a row is
-            // never dropped.
-            return new LotDto(lot.ProductId,
-                               products.TryGetValue(lot.ProductId, out Product? p) ? p.Name : lot.ProductId.ToString(),
-                               ((Entity)lot).Id, lot.Number, lot.ExpiresOn,
-                               balance.GetValueOrDefault(((Entity)lot).Id), InventoryPolicy.IsNearExpiry(lot.ExpiresOn),
-                               lot.AlertsExpiry, where);
-        }).ToList();
-    }
 
     public async Task<IReadOnlyList<SerialDto>> FindSerialsAsync(
         Actor actor, string? serial, Guid? productId, CancellationToken ct = default)
@@ -92,20 +47,36 @@ public sealed partial class InventoryOpsService
                                         .Select(i => i.CustomerId!.Value).Distinct();
         Dictionary<Guid, string> customers = await CustomersAsync(customerIds, ct);
 
-        // A null Status becomes "sold" when SoldOnTime is set, otherwise an empty string. The sold
-        // flag is true if either the status is Sold or SoldOnTime is set.
+        // Today is taken in the business time zone, and a warranty stays active through its last
+        // day. A missing product shows its Id text as the name.
+        DateOnly today = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, (await business.BusinessAsync(ct)).TimeZoneId));
         return items.Select(i => new SerialDto(
-            i.ProductId,
-            products.TryGetValue(i.ProductId, out Product? p) ? p.Name : i.ProductId.ToString(),
-            ((Entity)i).Id, i.Serial, i.Status ?? (i.SoldOnTime is null ? "" : "sold"),
-            i.Status == SerialStatuses.Sold || i.SoldOnTime is not null,
-            i.WarrantyMonths, i.SoldAtUtc,
-            i.CustomerId,
-            i.CustomerId is { } cid && customers.TryGetValue(cid, out string? cName) ? cName : null,
-            i.SoldInvoiceId, i.SoldDocumentNumber,
-            i.WarrantyVoidedAtUtc, i.WarrantyVoidReason,
-            i.WarehouseId,
-            warehouses.TryGetValue(i.WarehouseId, out Warehouse? w) ? w.Name : i.WarehouseId.ToString())).ToList();
+            ((Entity)i).Id, i.ProductId,
+            products.TryGetValue(i.ProductId, out Product? p) ? p.Code : "",
+            p?.Name ?? i.ProductId.ToString(),
+            i.Serial, (SerialState)i.Status,
+            warehouses.TryGetValue(i.WarehouseId, out Warehouse? w) ? w.Name : i.WarehouseId.ToString(),
+            i.SourceDocument, i.SaleNumber!,
+            i.CustomerId is { } cid && customers.TryGetValue(cid, out string? cName) ? cName : null!,
+            i.SoldUtc, i.WarrantyUntil, i.WarrantyUntil is { } wu && wu >= today)).ToList();
+    }
+
+    private async Task<Dictionary<Guid, Product>> ProductsAsync(IEnumerable<Guid> ids, CancellationToken ct)
+    {
+        var list = ids.ToList();
+        return (await data.ListAsync(data.Query<Product>().Where(p => list.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
+    }
+
+    private async Task<Dictionary<Guid, Warehouse>> WarehousesAsync(IEnumerable<Guid> ids, CancellationToken ct)
+    {
+        var list = ids.ToList();
+        return (await data.ListAsync(data.Query<Warehouse>().Where(w => list.Contains(w.Id)), ct)).ToDictionary(w => w.Id);
+    }
+
+    private async Task<Dictionary<Guid, string>> CustomersAsync(IEnumerable<Guid> ids, CancellationToken ct)
+    {
+        var list = ids.ToList();
+        return (await data.ListAsync(data.Query<Lanverex.Domain.Customers.Customer>().Where(c => list.Contains(c.Id)), ct)).ToDictionary(c => c.Id, c => c.Name);
     }
 
     private async Task<PurchaseOrder> RequireOrderAsync(Guid id, CancellationToken ct) =>
@@ -153,89 +124,4 @@ public sealed partial class InventoryOpsService
         TaxProfiles.ToDto(s.Tax),
         s.Retentions);
 
-    private async Task<List<PurchaseOrderDto>> ToDtosAsync(
-        IReadOnlyList<PurchaseOrder> orders, CancellationToken ct)
-    {
-        Dictionary<Guid, Supplier> suppliers = (await data.ListAsync(data.Query<Supplier>(), ct))
-                                               .ToDictionary(s => ((Entity)s).Id);
-        Dictionary<Guid, string> warehouses = (await data.ListAsync(data.Query<Warehouse>(), ct))
-                                              .ToDictionary(w => ((Entity)w).Id, w => w.Name);
-        Dictionary<Guid, string> users = await inventory.UserNamesAsync(ct);
-
-        // Unknown supplier or warehouse ids fall back to their Guid text. Lines are emitted in
-        // LineNo order whatever order they are stored in.
-        return orders.Select(o => new PurchaseOrderDto(
-            ((Entity)o).Id, o.Number, o.SupplierId,
-            suppliers.TryGetValue(o.SupplierId, out Supplier? s) ? s.Name : o.SupplierId.ToString(),
-            warehouses.TryGetValue(o.WarehouseId, out string? w) ? w : o.WarehouseId.ToString(),
-            o.TotalCost, o.CreatedUtc, o.UserId, Display(users, o.UserId),
-            o.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseOrderLineDto(
-                l.LineNo, l.ProductId, l.ProductCode, l.ProductName,
-                l.Quantity, l.UnitCost, l.Received,
-                l.PresentationId, l.PresentationName, l.Factor)).ToList())).ToList();
-    }
-
-    private async Task<List<TransferDto>> ToDtosAsync(
-        IReadOnlyList<StockTransfer> transfers, CancellationToken ct)
-    {
-        Dictionary<Guid, string> warehouses = (await data.ListAsync(data.Query<Warehouse>(), ct))
-                                              .ToDictionary(w => ((Entity)w).Id, w => w.Name);
-        Dictionary<Guid, string> users = await inventory.UserNamesAsync(ct);
-
-        // The lot of every transferred unit, when there was one — for the carta de porte.
-        List<Guid> lotIds = transfers.SelectMany(t => t.Lines).Where(l => l.LotId is not null)
-                                     .Select(l => l.LotId!.Value).Distinct().ToList();
-        // With no lots on any line the query is skipped. Lines whose lot is not found get a null
-        // lot number.
-        Dictionary<Guid, string> lotNumbers = lotIds.Count == 0 ? []
-            : (await data.ListAsync(data.Query<Lot>().Where(l => lotIds.Contains(((Entity)l).Id)), ct))
-              .ToDictionary(l => ((Entity)l).Id, l => l.Number);
-
-        // Both warehouse names fall back to the Id text, so a transfer between deleted warehouses
-        // still shows.
-        return transfers.Select(t => new TransferDto(
-            ((Entity)t).Id, t.Number,
-            t.FromWarehouseId,
-            warehouses.TryGetValue(t.FromWarehouseId, out string? f) ? f : t.FromWarehouseId.ToString(),
-            t.ToWarehouseId,
-            warehouses.TryGetValue(t.ToWarehouseId, out string? d) ? d : t.ToWarehouseId.ToString(),
-            t.Note, t.Status, t.CreatedUtc, t.UserId, Display(users, t.UserId),
-            t.ShippedUtc, t.ReceivedUtc,
-            t.Lines.OrderBy(l => l.LineNo).Select(l => new TransferLineDto(
-                l.LineNo, l.ProductId, l.ProductCode, l.ProductName, l.Quantity,
-                l.LotId, l.LotId is { } lid && lotNumbers.TryGetValue(lid, out string? ln) ? ln : null)).ToList(),
-            t.TransportDocId, t.TransportDescription, t.CarrierTaxId, t.CarrierName,
-            t.DriverTaxId, t.DriverName, t.Plate, t.DestinationName, t.DestinationAddress,
-            t.Resends, t.ChangeReason)).ToList();
-    }
-
-    private async Task<List<CountDto>> ToDtosAsync(
-        IReadOnlyList<PhysicalCount> counts, CancellationToken ct, bool withLines)
-    {
-        Dictionary<Guid, string> warehouses = (await data.ListAsync(data.Query<Warehouse>(), ct))
-                                              .ToDictionary(w => ((Entity)w).Id, w => w.Name);
-        Dictionary<Guid, string> users = await inventory.UserNamesAsync(ct);
-
-        // Line totals and match figures come from the count itself, so they stay filled in when
-        // withLines is false and the line list is empty.
-        return counts.Select(c => new CountDto(
-            ((Entity)c).Id, c.Number, c.WarehouseId,
-            warehouses.TryGetValue(c.WarehouseId, out string? w) ? w : c.WarehouseId.ToString(),
-            c.Status, c.Notes, c.CreatedUtc, c.ClosedUtc,
-            c.UserId, Display(users, c.UserId), c.AuthorizedByUserId, Display(users, c.AuthorizedByUserId),
-            c.AuthorizedUtc, c.ReopenReason,
-            c.Lines.Count, c.CountedLines, c.MatchedLines, c.DivergentLines,
-            c.PositiveAdjustment, c.NegativeAdjustment,
-            InventoryPolicy.CountNeedsAuthorization(c),
-            withLines ? c.Lines.OrderBy(l => l.ProductName).Select(l =>
-                    new CountLineDto(l.ProductId, l.ProductCode, l.ProductName, l.Expected, l.Counted,
-                                     l.Difference, l.Status, l.Notes, l.CountedUtc, l.UnitCost,
-                                     // Legacy counts (no frozen baseline) fall back to the live
-                                     // number, which keeps their old behaviour.
-                                     l.ExpectedAtCount is { } baseline
-                                         ? InventoryPolicy.IsLargeCountDifference(baseline, l.Difference, l.UnitCost)
-                                         : InventoryPolicy.IsLargeLine(l)))
-                      .ToList()
-                : new List<CountLineDto>())).ToList();
-    }
 }

@@ -8,12 +8,10 @@ using Lanverex.Domain.Inventory;
 namespace Lanverex.Application.Retail;
 
 /// <summary>Operación de inventario: conteo físico/arqueo y consignación.</summary>
-public sealed partial class InventoryOpsService(
-    IAppDbContext db, IUnitOfWork unitOfWork, IDocumentNumbers numbers, IClock clock, IStock stock,
-    IAuthorizationService authz, IAuditLog audit, ICurrentScope scope, IWarehouseAccess warehouseAccess)
+public sealed partial class InventoryOpsService
 {
     public async Task<Guid> StartCountAsync(Actor actor, Guid warehouseId, IReadOnlyCollection<Guid> productIds,
-        CancellationToken ct)
+        string scope, CancellationToken ct)
     {
         // Single throws if the warehouse id does not exist.
         var warehouse = (await db.ListAsync(db.Query<Warehouse>().Where(w => w.Id == warehouseId), ct)).Single();
@@ -25,7 +23,7 @@ public sealed partial class InventoryOpsService(
         if (await db.AnyAsync(db.Query<PhysicalCount>()
                 .Where(c => c.WarehouseId == warehouseId && c.Status == PhysicalCountStatus.Open), ct))
             throw CountAlreadyOpen();
-        var number = await numbers.NextAsync(SeriesKind.Count, ct);
+        var number = await numbers.NextAsync(SeriesKind.PhysicalCount, ct);
         var count = new PhysicalCount(number, warehouse.Id, scope, clock.UtcNow, actor.UserId);
         var levels = (await db.ListAsync(db.Query<StockLevel>()
             .Where(s => s.WarehouseId == warehouseId && pids.Contains(s.ProductId)), ct))
@@ -41,7 +39,15 @@ public sealed partial class InventoryOpsService(
 
     /// <summary>Conciliar un conteo: las diferencias se vuelven un ajuste auditado. Si hay
     /// diferencias grandes, la conciliación requiere permiso de inventario o autorización.</summary>
-    public async Task<int> ApplyCountAsync(Actor actor, Guid id, Guid? authorizationId,
+    public async Task<CountDto> ApplyCountAsync(
+        Actor actor, Guid id, Guid? authorizationId = null, CancellationToken ct = default)
+    {
+        actor.Require("inventory.counts");
+        await _tx.RunAsync(() => ApplyCountCoreAsync(actor, id, authorizationId, ct), ct);
+        return await GetCountAsync(id, ct);
+    }
+
+    private async Task<int> ApplyCountCoreAsync(Actor actor, Guid id, Guid? authorizationId,
         CancellationToken ct)
     {
         // The count row is locked before it is read, so a second concurrent apply waits and then
@@ -52,14 +58,14 @@ public sealed partial class InventoryOpsService(
         if (count.Status != PhysicalCountStatus.Open)
             throw AppException.Conflict("count.closed", "El conteo ya fue conciliado o anulado.");
         // Only counted lines are reconciled. Uncounted lines never produce an adjustment.
-        var doneLines = count.Lines.Where(l => l.Counted).ToList();
+        var doneLines = count.Lines.Where(l => l.Counted != null).ToList();
         var expected = await ExpectedAtCountAsync(count, doneLines, ct);
         foreach (var line in doneLines) line.Reconcile(expected[line.ProductId]);
         var diffs = doneLines.Where(l => l.Difference != 0).ToList();
         Guid? approver = null;
-        // Size is the absolute difference times unit cost. Example: -4 units at a cost of 30
-        // weighs 120 against the threshold. One large line puts the whole count under approval.
-        if (diffs.Any(l => Math.Abs(l.Difference) * l.UnitCost > LedgerRules.LargeDifferenceThreshold))
+        // A line is large by InventoryPolicy's count rule, the one its CountLineDto shows. One
+        // large line puts the whole count under approval.
+        if (diffs.Any(l => InventoryPolicy.IsLargeCountDifference(expected[l.ProductId], l.Difference, l.UnitCost)))
         {
             // Without the permission or an authorization to check, this fails early. Otherwise
             // RequireAsync decides, and its result is recorded as the approver in the audit.
@@ -75,7 +81,7 @@ public sealed partial class InventoryOpsService(
         if (diffs.Count > 0)
         {
             adjustmentNumber = await numbers.NextAsync(SeriesKind.Adjustment, ct);
-            var adjustment = new InventoryAdjustment(adjustmentNumber, clock.UtcNow, AdjustmentReason.Inventory,
+            var adjustment = new InventoryAdjustment(adjustmentNumber, clock.UtcNow, AdjustmentReason.PhysicalCount,
                 $"Conteo {count.Number}", actor.UserId);
             adjustment.SetWarehouse(count.WarehouseId);
             foreach (var line in diffs)
@@ -83,7 +89,7 @@ public sealed partial class InventoryOpsService(
                 var product = await stock.RequireProductAsync(line.ProductId, ct);
                 adjustment.AddLine(product, line.Difference);
                 // Each difference becomes a stock movement tied to the adjustment number and id.
-                await stock.RecordAsync(product, count.WarehouseId, MovementType.InventoryCount, line.Difference,
+                await stock.RecordAsync(product, count.WarehouseId, MovementType.PhysicalCount, line.Difference,
                     null, adjustmentNumber, adjustment.Id, $"Conteo físico {count.Number}", actor.UserId, ct);
             }
             db.Add(adjustment);
@@ -103,12 +109,9 @@ public sealed partial class InventoryOpsService(
         IReadOnlyCollection<PhysicalCountLine> done, CancellationToken ct)
     {
         var pids = done.Select(line => line.ProductId).ToList();
-        var moves = (await db.ListAsync(db.Query<StockMovement>()
-            .Where(m => m.WarehouseId == count.WarehouseId && pids.Contains(m.ProductId))
-            .Select(m => new { m.ProductId, m.OccurredUtc, m.Quantity }), ct))
-            .Select(m => (m.ProductId, m.OccurredUtc, m.Quantity)).ToList();
-        // A line with no counted time keeps its start snapshot. Otherwise, every movement up to
-        // and including that time is added to it. Example: snapshot 10, with movements -3 and +1
+        var moves = await PostCountMovementsAsync(count, pids, done.Max(l => l.CountedUtc) ?? count.OpenedUtc, ct);
+        // A line with no counted time keeps its start snapshot. Otherwise, every movement after the
+        // opening up to and including that time is added to it. Example: snapshot 10, with movements -3 and +1
         // at or before the counted time, gives 8.
         return done.ToDictionary(l => l.ProductId,
             l => l.CountedUtc is not { } at ? l.Expected
@@ -118,57 +121,22 @@ public sealed partial class InventoryOpsService(
     /// <summary>Los faltantes sin resolver, con el stock vigente.</summary>
     public async Task<IReadOnlyList<ShortageDto>> OpenShortagesAsync(int take, CancellationToken ct)
     {
-        var rows = await db.ListAsync(db.Query<StockShortage>().Where(s => s.Status == ShortageStatus.Open)
+        var rows = await db.ListAsync(db.Query<StockShortage>().Where(s => s.Status == StockShortageStatus.Pending)
             .OrderByDescending(s => s.OccurredUtc).Take(take), ct);
-        var productIds = rows.Select(s => s.ProductId).Distinct().ToList();
-        var products = (await db.ListAsync(db.Query<Product>().Where(p => productIds.Contains(p.Id)), ct))
-            .ToDictionary(p => p.Id);
-        var warehouses = (await db.ListAsync(db.Query<Warehouse>(), ct)).ToDictionary(w => w.Id, w => w.Name);
-        var stock = (await db.ListAsync(db.Query<StockLevel>().Where(s => productIds.Contains(s.ProductId)), ct))
-            .ToDictionary(s => (s.ProductId, s.WarehouseId), s => s.Quantity);
-        var users = (await db.ListAsync(db.Query<Lanverex.Domain.Identity.User>(), ct))
-            .ToDictionary(u => u.Id, u => u.DisplayName);
-        return rows.Select(s =>
-        {
+        return await ToShortageDtosAsync(rows, ct);
+    }
+
+    private static ShortageDto ToShortageDto(StockShortage s, Dictionary<Guid, Product> products, Dictionary<Guid, string> warehouses,
+        Dictionary<(Guid ProductId, Guid WarehouseId), decimal> stock, Dictionary<Guid, string> users)
+    {
             products.TryGetValue(s.ProductId, out var product);
             // A product that no longer exists is listed with a placeholder name and empty code and
             // unit.
             return new ShortageDto(s.Id, s.OccurredUtc, s.ProductId, product?.Code ?? "",
                 product?.Name ?? "Producto eliminado", product?.Unit ?? "", s.WarehouseId,
                 warehouses.GetValueOrDefault(s.WarehouseId, ""), s.Quantity, s.BalanceAfter,
-                stock.GetValueOrDefault((s.ProductId, s.WarehouseId)), s.MovementType, s.DocumentNumber,
-                users.GetValueOrDefault(s.UserId, ""), s.Status, s.ResolvedUtc, s.ResolvedByName, s.Resolution);
-        }).ToList();
+                stock.GetValueOrDefault((s.ProductId, s.WarehouseId)), (StockMovementKind)s.MovementType, s.DocumentNumber,
+                users.GetValueOrDefault(s.UserId, ""), (ShortageState)s.Status, s.ResolvedUtc, s.ResolvedByName, s.Resolution);
     }
 
-    public async Task<IReadOnlyList<LotDto>> LotsAsync(Guid? productId, bool includeFinished, bool? bundlesOnly,
-        int take, CancellationToken ct)
-    {
-        var query = db.Query<Lot>();
-        if (!includeFinished) query = query.Where(l => l.Quantity > 0);
-        if (bundlesOnly is { } ofBundle) query = query.Where(l => l.OfBundle == ofBundle);
-        if (productId is { } pid) query = query.Where(l => l.ProductId == pid);
-        var lots = await db.ListAsync(query.OrderBy(l => l.ExpiresOn).Take(take), ct);
-        var pids = lots.Select(l => l.ProductId).Distinct().ToList();
-        var products = (await db.ListAsync(db.Query<Product>()
-            .Where(p => pids.Contains(p.Id))
-            .Select(p => new { p.Id, p.Code, p.Name }), ct))
-            .ToDictionary(p => p.Id);
-        var lotIds = lots.Select(l => l.Id).ToList();
-        // The stock of a lot is summed over every warehouse that holds it.
-        var qty = (await db.ListAsync(db.Query<StockLevel>()
-            .Where(s => s.LotId != null && lotIds.Contains(s.LotId.Value))
-            .GroupBy(s => s.LotId!.Value)
-            .Select(g => new { g.Key, Qty = g.Sum(s => s.Quantity) }), ct))
-            .ToDictionary(x => x.Key, x => x.Qty);
-        // Days to expiry use the local date. Expiring two days after today gives 2, a past date
-        // goes negative, and a lot with no expiry gives null.
-        var today = DateOnly.FromDateTime(clock.UtcNow.ToLocalTime().DateTime);
-        // Lots with zero stock across all levels are dropped unless a product is given. Because
-        // Take already ran, fewer than take rows can come back.
-        return lots.Where(l => qty.GetValueOrDefault(l.Id) != 0 || productId is not null)
-            .Select(l => new LotDto(l.Id, l.ProductId, products.GetValueOrDefault(l.ProductId)?.Code ?? "", products.GetValueOrDefault(l.ProductId)?.Name ?? "",
-            l.Number, l.ExpiresOn, qty.GetValueOrDefault(l.Id), l.ExpiresOn is { } e ? e.DayNumber - today.DayNumber : null))
-            .ToList();
-    }
 }

@@ -11,29 +11,11 @@ using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Retail;
 
-public sealed partial class InventoryOpsService(IDataStore db, ISiteFilterResolver scope, IAuditLogger audit, IClock clock, CodeGenerator codes, IToastBus toast, IConfigurationScopeService config, IBusinessProfileService business)
+public sealed partial class InventoryOpsService
 {
-    public async Task<SerialDto?> GetSerialAsync(string serial, CancellationToken ct)
-    {
-        Lanverex.Domain.Inventory.SerialItem? s = await db.GetBySerialOrDefaultAsync<Lanverex.Domain.Inventory.SerialItem>(serial, "Serial", ct);
-        if (s is null) return null;
-        IDomainLookupService lookup = scope.UnsafeStore.ServiceProvider.GetRequiredService<IDomainLookupService>();
-        IReadOnlyDictionary<Guid, Product> prodMap = await lookup.WithIdsAsync<Product>([s.ProductId], ct);
-        IReadOnlyDictionary<Guid, Warehouse> whMap = await lookup.WithIdsAsync<Warehouse>([s.WarehouseId], ct);
-        // An item with no customer skips the customer query, and the empty map gives a null
-        // customer name.
-        IReadOnlyDictionary<Guid, Customer> custMap = s.CustomerId is { } cid ? await lookup.WithIdsAsync<Customer>([cid], ct) : EmptyDictionaries.Customer;
-        // Today is taken in the business time zone, and a warranty stays active through its last
-        // day.
-        DateOnly today = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, (await business.BusinessAsync(ct)).TimeZoneId));
-        // A missing product yields empty code and name rather than null.
-        string code  = prodMap.GetValueOrDefault(s.ProductId)?.Code ?? "";
-        string name  = prodMap.GetValueOrDefault(s.ProductId)?.Name ?? "";
-        return new(s.Id, s.ProductId, code, name, s.Serial, s.Status, whMap.GetValueOrDefault(s.WarehouseId)?.Name, s.SourceDocument, s.SaleNumber, s.CustomerId is { } cust ? custMap.GetValueOrDefault(cust)?.Name : null, s.SoldUtc, s.WarrantyUntil, s.WarrantyUntil is { } wu && wu >= today);
-    }
 
     /// Lots, optionally filtered to a product and/or the expiring window (expires within the business alert days, unexpired). Branch-scoped via lot stock.
-    public async Task<IReadOnlyList<LotDto>> ListLotsAsync(Actor actor, Guid? productId, bool onlyExpiring, CancellationToken ct)
+    public async Task<IReadOnlyList<LotDto>> GetLotsAsync(Actor actor, Guid? productId, bool onlyExpiring, CancellationToken ct)
     {
         SiteFilter s = await scope.ForAsync(actor, ct);
         BusinessProfile b = await business.BusinessAsync(ct);
@@ -55,21 +37,24 @@ public sealed partial class InventoryOpsService(IDataStore db, ISiteFilterResolv
         // A null ExpiresOn compares false with today, so lots without an expiry date are dropped
         // here along with lots already expired. This filter is also what keeps the
         // ExpiresOn!.Value below from throwing.
-        return lots.Where(l => l.ExpiresOn >= today).Select(l => new LotDto(l.Id, l.ProductId, products.GetValueOrDefault(l.ProductId)?.Code ?? "", products.GetValueOrDefault(l.ProductId)?.Name ?? "", l.Number, l.ExpiresOn, l.ExpiresOn!.Value.ToDateTime(default), qty.GetValueOrDefault(l.Id))).ToList();
+        return lots.Where(l => l.ExpiresOn >= today).Select(l => new LotDto(l.Id, l.ProductId, products.GetValueOrDefault(l.ProductId)?.Code ?? "", products.GetValueOrDefault(l.ProductId)?.Name ?? "", l.Number, l.ExpiresOn, qty.GetValueOrDefault(l.Id), l.ExpiresOn!.Value.DayNumber - today.DayNumber)).ToList();
     }
 
-    public async Task<IReadOnlyList<PurchaseOrderDto>> PurchaseOrdersAsync(IReadOnlyList<PurchaseOrder> orders, CancellationToken ct)
+    public async Task<IReadOnlyList<PurchaseOrderDto>> ToDtosAsync(IReadOnlyList<PurchaseOrder> orders, CancellationToken ct)
     {
         var supplierIds = orders.Select(o => o.SupplierId).Distinct().ToList();
         var whIds = orders.Select(o => o.WarehouseId).Distinct().ToList();
         var userIds = orders.Select(o => o.UserId).Distinct().ToList();
         var suppliers = (await db.ListAsync(db.Query<Supplier>().Where(s => supplierIds.Contains(s.Id)), ct)).ToDictionary(s => s.Id);
         var warehouses = (await db.ListAsync(db.Query<Warehouse>().Where(x => whIds.Contains(x.Id)), ct)).ToDictionary(x => x.Id, x => x.Name);
-        var users = (await db.ListAsync(db.Query<User>().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.FullName }), ct)).ToDictionary(u => u.Id, u => u.FullName);
+        var users = (await db.ListAsync(db.Query<User>().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.DisplayName }), ct)).ToDictionary(u => u.Id, u => u.DisplayName);
         // A missing supplier, warehouse or user gives "" (and a null email) rather than failing.
         // Lines are ordered by LineNo.
-        return [.. orders.Select(o => new PurchaseOrderDto(o.Id, o.Number, o.SupplierId, suppliers.GetValueOrDefault(o.SupplierId)?.Name ?? "", suppliers.GetValueOrDefault(o.SupplierId)?.Email, o.WarehouseId, warehouses.GetValueOrDefault(o.WarehouseId, ""), o.CreatedUtc, o.ExpectedOn, o.Notes, o.Status, o.Total, users.GetValueOrDefault(o.UserId, ""), o.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseOrderLineDto(l.LineNo, l.ProductId, l.ProductCode ?? "", l.ProductName ?? "", l.Qty, l.UnitCost, l.QtyReceived)).ToList()))];
+        return [.. orders.Select(o => new PurchaseOrderDto(o.Id, o.Number, o.SupplierId, suppliers.GetValueOrDefault(o.SupplierId)?.Name ?? "", suppliers.GetValueOrDefault(o.SupplierId)?.Email, o.WarehouseId, warehouses.GetValueOrDefault(o.WarehouseId, ""), o.CreatedUtc, o.ExpectedOn, o.Notes, (PurchaseOrderState)o.Status, o.Total, users.GetValueOrDefault(o.UserId, ""), o.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseOrderLineDto(l.LineNo, l.ProductId, l.ProductCode ?? "", l.ProductName ?? "", l.Quantity, l.UnitCost, l.Received, l.PresentationId, l.PresentationName, l.Factor)).ToList()))];
     }
+
+    private async Task<IReadOnlyList<TransferDto>> ToDtosAsync(IReadOnlyList<StockTransfer> list, CancellationToken ct) =>
+        await TransfersAsync(list, (await db.ListAsync(db.Query<Warehouse>(), ct)).ToDictionary(w => w.Id), ct);
 
     private async Task<IReadOnlyList<TransferDto>> TransfersAsync(IReadOnlyList<StockTransfer> list, Dictionary<Guid, Warehouse> all, CancellationToken ct)
     {
@@ -79,9 +64,9 @@ public sealed partial class InventoryOpsService(IDataStore db, ISiteFilterResolv
         // Warehouse names come from the caller's map. A warehouse absent from it shows as "" with
         // a null branch.
         var warehouses = all.ToDictionary(kv => kv.Key, kv => kv.Value.Name);
-        var users = (await db.ListAsync(db.Query<User>().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.FullName }), ct)).ToDictionary(u => u.Id, u => u.FullName);
+        var users = (await db.ListAsync(db.Query<User>().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.DisplayName }), ct)).ToDictionary(u => u.Id, u => u.DisplayName);
         var lots = (await db.ListAsync(db.Query<Lot>().Where(l => lotIds.Contains(l.Id)), ct)).ToDictionary(l => l.Id, l => l.Number);
-        return list.Select(t => new TransferDto(t.Id, t.Number, t.FromWarehouseId, warehouses.GetValueOrDefault(t.FromWarehouseId, ""), t.ToWarehouseId, warehouses.GetValueOrDefault(t.ToWarehouseId, ""), t.SentUtc, users.GetValueOrDefault(t.SentById, ""), t.ReceivedUtc, t.ReceivedById is { } rid ? users.GetValueOrDefault(rid) : null, t.Status, t.Notes,
+        return list.Select(t => new TransferDto(t.Id, t.Number, t.FromWarehouseId, warehouses.GetValueOrDefault(t.FromWarehouseId, ""), t.ToWarehouseId, warehouses.GetValueOrDefault(t.ToWarehouseId, ""), t.SentUtc, users.GetValueOrDefault(t.SentById, ""), t.ReceivedUtc, t.ReceivedById is { } rid ? users.GetValueOrDefault(rid) : null, (TransferState)t.Status, t.Notes,
             t.Lines.OrderBy(l => l.LineNo).Select(l => new TransferLineDto(l.LineNo, l.ProductId, l.ProductCode, l.ProductName, l.Quantity, l.UnitCost, l.LotId is { } lid ? lots.GetValueOrDefault(lid) : null, l.Serials)).ToList(),
             t.SentById, t.RejectReason, t.RejectedById is { } jid ? users.GetValueOrDefault(jid) : null, t.RejectedUtc, t.Resends, all.GetValueOrDefault(t.FromWarehouseId)?.BranchId, all.GetValueOrDefault(t.ToWarehouseId)?.BranchId, t.SentSellerName, t.ReceivedSellerName, t.ReturnReason)).ToList();
     }

@@ -23,7 +23,7 @@ public sealed partial class InventoryOpsService
             .Select(m => (m.ProductId, m.OccurredUtc, m.Quantity))
             .ToList();
     }
-    public async Task<CountDto> OpenCountAsync(OpenCountRequest r, CancellationToken ct, Actor actor)
+    public async Task<CountDto> OpenCountAsync(Actor actor, OpenCountRequest r, CancellationToken ct = default)
     {
         actor.Require("inventory.counts");
         var warehouse = await _data.FirstOrDefaultAsync(_data.Query<Warehouse>()
@@ -31,7 +31,7 @@ public sealed partial class InventoryOpsService
             ?? throw AppException.NotFound("warehouse.not_found", "Bodega no encontrada.");
         await _ownerships.RequireWarehouseAsync(actor, r.WarehouseId, ct);
         if (await _data.AnyAsync(_data.Query<PhysicalCount>()
-            .Where(c => c.WarehouseId == r.WarehouseId && c.Status == CountStatus.Open), ct))
+            .Where(c => c.WarehouseId == r.WarehouseId && c.Status == PhysicalCountStatus.Open), ct))
             throw CountAlreadyOpen();
 
         // Serial-tracked products are never part of a count.
@@ -78,23 +78,8 @@ public sealed partial class InventoryOpsService
         // reported as the same "count already open" error.
         try
         {
-            countId = await _unitOfWork.RunAsync(async () =>
-            {
-                var count = new PhysicalCount
-                {
-                    WarehouseId = r.WarehouseId, OpenedBy = actor.UserId, Status = CountStatus.Open,
-                    SourceLocked = r.LockSource, ScopeSummary = scope[..Math.Min(scope.Length, 200)],
-                    Notes = r.Notes?.Trim()[..Math.Min(r.Notes.Trim().Length, 250)],
-                    Lines = [.. products.Select(p => new PhysicalCountLine
-                    {
-                        ProductId = p.Id,
-                        ExpectedQty = levels.TryGetValue(p.Id, out var n) ? n : 0m,
-                    })],
-                };
-                _data.Add(count);
-                await _data.SaveChangesAsync(ct);
-                return count.Id;
-            }, ct);
+            countId = await _unitOfWork.RunAsync(() =>
+                StartCountAsync(actor, r.WarehouseId, [.. products.Select(p => p.Id)], scope[..Math.Min(scope.Length, 200)], ct), ct);
         }
         catch (Exception ex) when (_unitOfWork.UniqueViolation(ex) is not null)
         { throw CountAlreadyOpen(); }

@@ -36,9 +36,9 @@ public sealed partial class InventoryOpsService
             // The quantity check above guarantees this outgoing movement is negative. The returned
             // stock supplies the lots drawn and the unit cost that travel with the transfer.
             var stock = await _inventory.RecordAsync(product, r.FromWarehouseId, MovementType.TransferOut, -tl.Quantity,
-                reference: transfer.Number, transferId: transfer.Id,
+                entryCost: null, documentNumber: transfer.Number, documentId: transfer.Id,
                 reason: "Traslado a " + warehouses.First(w => w.Id == r.ToWarehouseId).Name,
-                createdByUserId: actor.UserId, ct: ct,
+                userId: actor.UserId, ct: ct,
                 options: new StockOptions(null, null, null, tl.Serials, null, null, r.ToWarehouseId, null, null));
 
             // La copia de seriales que viaja al destino queda en mayúsculas canónicas.
@@ -72,8 +72,8 @@ public sealed partial class InventoryOpsService
             // The incoming movement reuses the outgoing lot and unit cost, so the destination
             // keeps the origin's cost.
             await _inventory.RecordAsync(product, target, MovementType.TransferIn, line.Quantity,
-                reference: transfer.Number, transferId: transfer.Id,
-                reason: reason, createdByUserId: actor.UserId, ct: ct,
+                entryCost: null, documentNumber: transfer.Number, documentId: transfer.Id,
+                reason: reason, userId: actor.UserId, ct: ct,
                 options: new StockOptions(null, null, line.LotId, serialIds, line.UnitCost, null, null, null, null));
         }
     }

@@ -28,12 +28,22 @@ public sealed partial class InventoryOpsService
         IAuditLog audit, IClock clock, ReferenceData reference, InventoryService inventory, CatalogService catalog, AuthorizationGuard guard, SiteScope sites)
     { _data = data; _uow = uow; _tx = tx; _numbers = numbers; _audit = audit; _clock = clock; _reference = reference; _inventory = inventory; _catalog = catalog; _guard = guard; _sites = sites; }
 
+    // The fragments of this class name the injected services each their own way: one field each.
+    private IDataStore dwn => _data; private IDataStore _store => _data; private IDataStore data => _data;
+    private IDataStore db => _data; private IDataStore _db => _data;
+    private IUnitOfWork dwo => _uow; private IUnitOfWork unitOfWork => _uow; private ITransactionRunner dwp => _tx;
+    private IClock dws => _clock; private IClock clock => _clock; private IAuditLog dwr => _audit; private IAuditLog audit => _audit;
+    private INumberAllocator numbers => _numbers; private ReferenceData dwt => _reference; private ReferenceData business => _reference;
+    private SiteScope dwx => _sites; private SiteScope _scope => _sites; private SiteScope scope => _sites;
+    private SiteScope warehouseAccess => _sites; private SiteScope _ownerships => _sites; private ITransactionRunner _unitOfWork => _tx;
+    private InventoryService inventory => _inventory; private InventoryService stock => _inventory; private AuthorizationGuard authz => _guard;
+
     /// <summary>Todos los proveedores activos, para los selectores. La lista paginada va por <see cref="GetSuppliersPageAsync"/>.</summary>
     public async Task<IReadOnlyList<SupplierDto>> GetSuppliersAsync(string? search, CancellationToken ct = default)
     {
         // At most 500 suppliers are returned for selectors.
         var list = await _data.ListAsync(SuppliersQuery(search).OrderBy(s => s.Name).Take(500), ct);
-        return await WithBalancesAsync(list, ct);
+        return await ToSupplierDtosAsync(list, ct);
     }
 
     /// <summary>Proveedores de la lista con su página y total — el saldo se calcula solo para la página.</summary>
@@ -45,7 +55,7 @@ public sealed partial class InventoryOpsService
         // Id breaks ties between equal names so pages don't overlap or skip rows. A negative skip
         // becomes 0, and take is kept in 1..200, e.g. 0 → 1 and 500 → 200.
         var list = await _data.ListAsync(query.OrderBy(x => x.Name).ThenBy(x => x.Id).Skip(Math.Max(skip, 0)).Take(Math.Clamp(take, 1, 200)), ct);
-        return new PagedResult<SupplierDto>(await WithBalancesAsync(list, ct), total);
+        return new PagedResult<SupplierDto>(await ToSupplierDtosAsync(list, ct), total);
     }
 
     private IQueryable<Supplier> SuppliersQuery(string? search)
@@ -67,7 +77,7 @@ public sealed partial class InventoryOpsService
         Supplier supplier;
         if (id == null)
         {
-            supplier = new Supplier(r.Name);
+            supplier = new Supplier(r.Name, r.TaxId);
             _data.Add(supplier);
         }
         else
@@ -105,7 +115,7 @@ public sealed partial class InventoryOpsService
         var q = (await _sites.ForAsync(actor, ct)).Of(_data.Query<PurchaseOrder>());
         if (openOnly)
         {
-            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.Partial);
+            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.PartiallyReceived);
         }
 
         var (fu, tu) = await DocumentPeriod.UtcAsync(_clock, _reference, from, to, ct);
@@ -113,14 +123,14 @@ public sealed partial class InventoryOpsService
         {
             // Open orders (draft, sent, partial) pass this filter whatever their date, so pending
             // work stays listed even when the period is in the past.
-            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.Partial || o.CreatedUtc >= fu);
+            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.PartiallyReceived || o.CreatedUtc >= fu);
         }
 
         if (tu != null)
         {
             // The same open-status exemption applies to the upper bound, so an open order created
             // after the period still shows.
-            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.Partial || o.CreatedUtc < tu);
+            q = q.Where(o => o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent || o.Status == PurchaseOrderStatus.PartiallyReceived || o.CreatedUtc < tu);
         }
 
         if (!string.IsNullOrWhiteSpace(search))
@@ -230,7 +240,7 @@ public sealed partial class InventoryOpsService
             case PurchaseOrderState.Cancelled:
                 order.Cancel();
                 break;
-            case PurchaseOrderState.Closed:
+            case PurchaseOrderState.Received:
                 order.Close();
                 break;
             default:
@@ -253,13 +263,13 @@ public sealed partial class InventoryOpsService
         {
             // Transfers still in Sent status are kept regardless of the period, so goods in
             // transit are never filtered out by date.
-            q = q.Where(t => t.Status == TransferStatus.Sent || t.SentUtc >= fu);
+            q = q.Where(t => t.Status == TransferStatus.InTransit || t.SentUtc >= fu);
         }
 
         if (tu != null)
         {
             // The same in-transit exemption applies to the upper bound.
-            q = q.Where(t => t.Status == TransferStatus.Sent || t.SentUtc < tu);
+            q = q.Where(t => t.Status == TransferStatus.InTransit || t.SentUtc < tu);
         }
 
         if (!string.IsNullOrWhiteSpace(search))
@@ -323,11 +333,11 @@ public sealed partial class InventoryOpsService
     private async Task<StockTransfer> SendCoreAsync(Actor actor, TransferRequest r, bool fromIntegration, CancellationToken ct)
     {
         var seller = await TransferSellerAsync(r.SellerId, r.FromWarehouseId, true, fromIntegration, ct);
-        var number = await _numbers.NextAsync(SeriesKind.StockTransfer, ct);
+        var number = await _numbers.NextAsync(SeriesKind.Transfer, ct);
         var transfer = new StockTransfer(number, r.FromWarehouseId, r.ToWarehouseId, _clock.UtcNow, r.Notes, actor.UserId);
         transfer.SetSentSeller(seller?.Id, seller?.Name);
         // Lines are processed before the transfer is added to the store.
-        await SendLinesAsync(actor, transfer, r, ct);
+        await DispatchTransferLinesAsync(r, transfer, actor, ct);
         _data.Add(transfer);
         _audit.Add(new AuditEntry(_clock.UtcNow, "inventory.transfer_sent", actor.UserId, null, actor.Terminal,
             seller == null ? number : number + " · despacha " + seller.Name));
