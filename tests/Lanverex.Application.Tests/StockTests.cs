@@ -10,7 +10,7 @@ using Lanverex.Domain.Modules;
 namespace Lanverex.Application.Tests;
 
 /// <summary>The stock side: movements, average cost, shortages, adjustments.</summary>
-public sealed class StockTests
+public sealed partial class StockTests
 {
     private readonly Store _store = new();
 

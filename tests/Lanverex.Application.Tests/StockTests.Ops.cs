@@ -1,0 +1,71 @@
+using Lanverex.Application.Retail;
+using Lanverex.Contracts;
+using Lanverex.Countries;
+using Lanverex.Domain.Inventory;
+
+namespace Lanverex.Application.Tests;
+
+/// <summary>The supply side (InventoryOpsService): transfers, counts, purchase orders.</summary>
+public sealed partial class StockTests
+{
+    private InventoryOpsService Ops(InventoryService inventory) => new(_store, _store, _store, new Numbers(), _store, _store,
+        new ReferenceData(_store, _store, null!, new CountryRegistry([])), inventory, null!, new AuthorizationGuard(_store, _store), new SiteScope(_store));
+
+    private static readonly Actor Keeper = Clerk with { Permissions = new HashSet<string> { "inventory.transfers", "inventory.counts", "purchases.orders", "purchases.receive" } };
+
+    [Fact]
+    public async Task A_transfer_takes_the_stock_out_of_the_origin_and_into_the_destination_on_receipt()
+    {
+        var (product, from) = Stocked();
+        var to = new Warehouse("SUCURSAL", Guid.NewGuid(), true);
+        _store.Add(to);
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, from, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
+        var ops = Ops(inventory);
+
+        var sent = await ops.SendTransferAsync(Keeper, new TransferRequest(from, to.Id, "reponer", [new TransferLineInput(product.Id, 4m)]));
+        Assert.Equal((6m, TransferState.InTransit), (Level(product.Id, from), sent.Status));
+
+        var received = await ops.ReceiveTransferAsync(Keeper, sent.Id);
+        Assert.Equal((6m, 4m, TransferState.Received), (Level(product.Id, from), Level(product.Id, to.Id), received.Status));
+        Assert.Equal(100m, Assert.Single(received.Lines).UnitCost);
+    }
+
+    [Fact]
+    public async Task A_count_applied_sets_the_stock_to_the_counted_figure()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
+        var ops = Ops(inventory);
+
+        var count = await ops.OpenCountAsync(Keeper, new OpenCountRequest(warehouseId, null, [product.Id], false));
+        var line = await ops.ScanCountAsync(Keeper, count.Id, new CountScanRequest("", product.Id, 7m));
+        Assert.Equal((10m, -3m), (line.Expected, line.Difference));
+
+        var applied = await ops.ApplyCountAsync(Keeper, count.Id);
+        Assert.Equal(7m, Level(product.Id, warehouseId));
+        Assert.Equal(CountState.Applied, applied.Status);
+        Assert.Equal(-3m, Assert.Single(_store.Query<InventoryAdjustment>()).Lines.Single().QuantityDelta);
+    }
+
+    [Fact]
+    public async Task A_purchase_order_received_raises_the_stock_and_closes_the_order()
+    {
+        var (product, warehouseId) = Stocked();
+        var supplier = new Supplier("DISTRIBUIDORA", "900");
+        _store.Add(supplier);
+        var inventory = Inventory();
+        var ops = Ops(inventory);
+        var order = await ops.SavePurchaseOrderAsync(Keeper, null, new SavePurchaseOrderRequest(supplier.Id, warehouseId, null, null,
+            [new PurchaseOrderLineInput(product.Id, 5m, 80m)]));
+        await ops.SetPurchaseOrderStatusAsync(Keeper, order.Id, PurchaseOrderState.Sent);
+
+        await inventory.RegisterPurchaseAsync(Keeper, new PurchaseRequest3(null, null, null, null, null, null, order.Id,
+            [new PurchaseLineInput3(product.Id, 5m, 80m)]));
+
+        Assert.Equal(5m, Level(product.Id, warehouseId));
+        var received = await ops.GetPurchaseOrderAsync(Keeper, order.Id);
+        Assert.Equal((PurchaseOrderState.Received, 5m), (received.Status, received.Lines.Single().Received));
+    }
+}
