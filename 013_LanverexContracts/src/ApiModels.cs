@@ -239,6 +239,8 @@ public enum StockMovementKind
     PurchaseReturn = 14,
     PurchaseCorrection = 15,
     Void = 16,
+    ProductionUsed = 17,
+    ProductionMade = 18,
 }
 
 /// <summary>What a serial (IMEI) is doing now. Written only by the business flows: purchase → InStock, sale → Sold, return → InStock, transfer dispatch → InTransit, reception → InStock.</summary>

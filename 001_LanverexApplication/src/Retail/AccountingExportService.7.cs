@@ -11,7 +11,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class AccountingExportService
 {
-    private async Task<Book> BookAsync(DateOnly from, DateOnly to, Actor actor, CancellationToken ct,
+    private async Task<Book> BuildAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct,
         bool? electronic = null)
     {
         actor.Require("reports.view");

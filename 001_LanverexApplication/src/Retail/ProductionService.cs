@@ -111,7 +111,7 @@ public sealed class ProductionService(
             foreach (var input in inputs)
             {
                 var spent = await inventory.RecordAsync(input.Product, warehouseId,
-                    MovementType.ProductionUsed, -input.Quantity, reference: number,
+                    MovementType.ProductionUsed, -input.Quantity, entryCost: null, documentNumber: number,
                     documentId: batch.Id, reason: reason, userId: actor.UserId, ct: ct);
                 // The line keeps the quantity rounded to 4 decimals, but stock was moved by the
                 // unrounded amount. Step 2 records the finished goods at batch.UnitCost, so every
@@ -123,7 +123,7 @@ public sealed class ProductionService(
             // 2. El producto se prepara a su costo: la suma de lo que le entra.
             await inventory.RecordAsync(product, warehouseId,
                 MovementType.ProductionMade, batch.Quantity,
-                cost: batch.UnitCost, reference: number, documentId: batch.Id,
+                entryCost: batch.UnitCost, documentNumber: number, documentId: batch.Id,
                 reason: reason, userId: actor.UserId, ct: ct,
                 new StockOptions(null, null, null, null, batch.UnitCost, null, null, null, null));
 

@@ -50,11 +50,11 @@ public sealed class PurchaseCorrectionService(
         return new PurchaseCorrectionSourceDto(p.Id, p.Number,
             new PurchaseRequest3(
                 p.SupplierId, p.SupplierName, p.SupplierTaxId,
-                p.WarehouseId, p.InvoiceReference, p.InvoiceDate, p.OnCredit, p.DueOn,
-                p.PaidWith, p.EffectivePayments.Select(x => new PurchasePaymentDto(x.Method, x.Amount)).ToList(),
-                p.VatAsCost, p.PosTicket, p.Notes, p.PurchaseOrderId,
-                p.Charges.Select(c => new PurchaseChargeInput(c.Description, c.Amount, c.TaxPercent, c.AddToCost)).ToList(),
-                p.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseLineInput3(
+                WarehouseId: p.WarehouseId, InvoiceReference: p.InvoiceReference, InvoiceDate: p.InvoiceDate, OnCredit: p.OnCredit, DueOn: p.DueOn,
+                PaidWith: (PayMethod)p.PaidWith, Payments: p.EffectivePayments.Select(x => new PurchasePaymentDto((PayMethod)x.Method, x.Amount)).ToList(),
+                VatAsCost: p.VatAsCost, PosTicket: p.PosTicket, Notes: p.Notes, PurchaseOrderId: p.PurchaseOrderId,
+                Charges: p.Charges.Select(c => new PurchaseChargeInput(c.Description, c.Amount, c.TaxPercent, c.AddToCost)).ToList(),
+                Lines: p.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseLineInput3(
                     l.ProductId, (Presentation(l) is null ? l.Quantity : l.PresentationQuantity),
                     (Presentation(l) is null ? l.UnitCost : l.PresentationUnitCost),
                     l.LotNumber, l.ExpiresOn, l.Serials?.Length > 0
@@ -63,11 +63,11 @@ public sealed class PurchaseCorrectionService(
                     PerUnit(l.LiquorTax, (Presentation(l) is null ? l.Quantity : l.PresentationQuantity)),
                     PerUnit(l.SugaryDrinkTax, (Presentation(l) is null ? l.Quantity : l.PresentationQuantity)),
                     l.UltraProcessedTaxPercent, Presentation(l)?.Id)).ToList(),
-                p.Retentions.Where(r => r.ConceptId == Guid.Empty).Select(r => new ManualRetentionInput(
+                ManualRetentions: p.Retentions.Where(r => r.ConceptId == Guid.Empty).Select(r => new ManualRetentionInput(
                         (RetentionType)r.Kind, r.Name,
                         r.RatePercent, r.Base == (r.Kind == 2 ? p.TaxTotal : p.Subtotal) ? null : r.Base))
                     .ToList(),
-                p.Retentions.Where(r => r.ConceptId != Guid.Empty).Select(r => r.ConceptId).ToList()),
+                RetentionIds: p.Retentions.Where(r => r.ConceptId != Guid.Empty).Select(r => r.ConceptId).ToList()),
             [.. p.Lines.OrderBy(l => l.LineNo).Select(l =>
                 products.TryGetValue(l.ProductId, out var prod)
                     ? new PurchaseSourceLineDto(prod.Id, prod.Code, prod.Name, prod.Unit,
@@ -76,7 +76,7 @@ public sealed class PurchaseCorrectionService(
                                 p.Name, p.Factor, p.Price, p.Barcode, p.IsPurchaseDefault))])
                     : new PurchaseSourceLineDto(l.ProductId, l.ProductCode, l.ProductName, "UND",
                         false, false, null))],
-            await BlockerAsync(p, ct));
+            await BlockerAsync(p, ct), p.PurchaseOrderId is not null);
     }
 
     /// <summary>The corrections of a purchase, in order — the evidence the books show.</summary>
@@ -209,15 +209,15 @@ public sealed class PurchaseCorrectionService(
                 }
                 if (quantityDelta > 0)
                     await inventory.RecordAsync(product, purchase.WarehouseId!.Value,
-                        MovementType.PurchaseQuantityCorrection, quantityDelta,
+                        MovementType.PurchaseCorrection, quantityDelta,
                         newTotal.Quantity > 0 ? newTotal.Value / newTotal.Quantity : null,
                         purchase.Number, purchase.Id, note, actor.UserId, ct);
                 else if (quantityDelta < 0)
                     await inventory.RecordAsync(product, purchase.WarehouseId!.Value,
-                        MovementType.PurchaseQuantityCorrection, quantityDelta,
+                        MovementType.PurchaseCorrection, quantityDelta,
                         null,
                         purchase.Number, purchase.Id, note, actor.UserId, ct,
-                        new StockOptions(ReturnTo: new ReturnToSupplier(newUnit, purchase.Number)));
+                        new StockOptions(Return: new ReturnToSupplier(newUnit, purchase.Number)));
                 if (quantityDelta != 0)
                     changes.Add($"{product.Name}: cantidad {oldTotal.Quantity:0.###} → {newTotal.Quantity:0.###}");
             }
@@ -238,11 +238,11 @@ public sealed class PurchaseCorrectionService(
                 || purchase.DueOn != corrected.DueOn)
             {
                 if (oldOnAccount > 0 && purchase.SupplierId is { } oldSupplier)
-                    data.Add(new SupplierAccountEntry(oldSupplier, when, SupplierEntryKind.PurchaseReversal,
+                    data.Add(new SupplierAccountEntry(oldSupplier, when, SupplierEntryKind.Correction,
                         oldOnAccount, purchase.Number, purchase.Id,
                         purchase.InvoiceReference, null, actor.UserId));
                 if (newOnAccount > 0 && corrected.SupplierId is { } newSupplier)
-                    data.Add(new SupplierAccountEntry(newSupplier, when, SupplierEntryKind.Purchase,
+                    data.Add(new SupplierAccountEntry(newSupplier, when, SupplierEntryKind.Invoice,
                         newOnAccount, purchase.Number, purchase.Id,
                         corrected.InvoiceReference, corrected.DueOn, actor.UserId));
             }

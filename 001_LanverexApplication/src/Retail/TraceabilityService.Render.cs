@@ -48,7 +48,7 @@ public sealed partial class TraceabilityService
         var detail = WithoutSerials(first.Reason);
         switch (first.Type)
         {
-            case MovementType.In or MovementType.CorrectionIn:
+            case MovementType.Purchase or MovementType.PurchaseCorrection:
                 if (doc is { } du && c.Purchases.TryGetValue(du, out var pu))
                     detail = Join($"Proveedor {pu.Supplier}", pu.Invoice is null ? null : $"factura {pu.Invoice}");
                 break;
@@ -61,7 +61,7 @@ public sealed partial class TraceabilityService
                             ? $"garantía hasta {w:dd/MM/yyyy}" : null);
                 break;
 
-            case MovementType.Return:
+            case MovementType.SaleReturn:
                 if (doc is { } dr && c.Sales.TryGetValue(dr, out var re))
                     detail = Join($"Cliente {re.CustomerName}",
                         re.OriginalSaleId is { } o && c.OriginalSales.TryGetValue(o, out var on)
@@ -75,17 +75,17 @@ public sealed partial class TraceabilityService
                         t.Notes is { } n && n.StartsWith("Devolución del traslado", StringComparison.Ordinal) ? n : null);
                 break;
 
-            case MovementType.ReturnIn:
+            case MovementType.PurchaseReturn:
                 if (doc is { } der && c.PurchaseReturns.TryGetValue(der, out var rr))
                     detail = Join($"Proveedor {rr.Supplier}", rr.Purchase is null ? null : $"compra {rr.Purchase}");
                 break;
 
-            case MovementType.LayawayReserve or MovementType.LayawayCancellation:
+            case MovementType.LayawayReserve or MovementType.LayawayRelease:
                 // A cancellation keeps its reason after the customer, while a reserve shows the
                 // customer alone.
                 if (doc is { } dl && c.Layaways.TryGetValue(dl, out var la))
                     detail = Join($"Cliente {la.CustomerName}",
-                        first.Type == MovementType.LayawayCancellation ? detail : null);
+                        first.Type == MovementType.LayawayRelease ? detail : null);
                 break;
         }
 
@@ -105,11 +105,11 @@ public sealed partial class TraceabilityService
     private static string Title(MovementType type, string? reason) => type switch
     {
         MovementType.Initial => "Inventario inicial",
-        MovementType.In => "Compra",
+        MovementType.Purchase => "Compra",
         MovementType.Sale => "Venta",
-        MovementType.Return => "Devolución del cliente",
-        MovementType.Adjustment => "Ajuste de entrada",
-        MovementType.Out => "Ajuste de salida",
+        MovementType.SaleReturn => "Devolución del cliente",
+        MovementType.AdjustmentIn => "Ajuste de entrada",
+        MovementType.AdjustmentOut => "Ajuste de salida",
         MovementType.TransferOut => "Traslado enviado",
         MovementType.TransferIn => reason switch
         {
@@ -119,13 +119,13 @@ public sealed partial class TraceabilityService
             _ => "Traslado recibido",
         },
         MovementType.LayawayReserve => "Apartado",
-        MovementType.LayawayCancellation => "Apartado anulado",
-        MovementType.CountAdjustment => "Conteo físico",
-        MovementType.ErpIn => "Ingreso de inventario",
-        MovementType.ErpOut => "Egreso de inventario",
-        MovementType.ReturnIn => "Devolución al proveedor",
-        MovementType.CorrectionIn => "Corrección de compra",
-        MovementType.Cancellation => "Anulación",
+        MovementType.LayawayRelease => "Apartado anulado",
+        MovementType.PhysicalCount => "Conteo físico",
+        MovementType.VoucherIn => "Ingreso de inventario",
+        MovementType.VoucherOut => "Egreso de inventario",
+        MovementType.PurchaseReturn => "Devolución al proveedor",
+        MovementType.PurchaseCorrection => "Corrección de compra",
+        MovementType.Void => "Anulación",
         _ => "Movimiento",
     };
 

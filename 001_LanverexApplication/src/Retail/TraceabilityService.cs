@@ -103,7 +103,7 @@ public sealed partial class TraceabilityService(IDataStore data, IClock clock, R
         }
 
         // Los apartados entregados que cerraron el ciclo.
-        foreach (var l in context.Layaways.Values.Where(l => l.Status == LayawayStatus.Delivered && l.ClosedUtc != null))
+        foreach (var l in context.Layaways.Values.Where(l => l.Status == LayawayStatus.Completed && l.ClosedUtc != null))
         {
             if (!site.AllowsWarehouse(l.WarehouseId)) { hidden++; continue; }
             events.Add(new TraceEventDto(l.ClosedUtc!.Value, null, "Apartado entregado",
@@ -118,13 +118,13 @@ public sealed partial class TraceabilityService(IDataStore data, IClock clock, R
         var notes = new List<string>();
 
         // Estado actual sin el movimiento que lo explique.
-        if (item.Status == SerialStatus.Retired && !events.Any(e => e.Kind is StockMovementKind.Out or
-                StockMovementKind.CountAdjustment or StockMovementKind.ErpOut or StockMovementKind.ReturnIn))
+        if (item.Status == SerialStatus.WrittenOff && !events.Any(e => e.Kind is StockMovementKind.AdjustmentOut or
+                StockMovementKind.PhysicalCount or StockMovementKind.VoucherOut or StockMovementKind.PurchaseReturn))
             notes.Add("La serie está dada de baja, pero el ajuste o egreso que la sacó no guardó qué serie era. Búsquelo en el kardex del producto.");
 
         // Skipped when something is hidden, because the entry may be among the hidden groups.
-        if (hidden == 0 && !events.Any(e => e.Kind is StockMovementKind.Initial or StockMovementKind.In or
-                StockMovementKind.Adjustment or StockMovementKind.ErpIn))
+        if (hidden == 0 && !events.Any(e => e.Kind is StockMovementKind.Initial or StockMovementKind.Purchase or
+                StockMovementKind.AdjustmentIn or StockMovementKind.VoucherIn))
             notes.Add(source is null
                 ? "No se encontró el documento con que entró la serie."
                 : $"La serie entró con {source}, pero ese documento no aparece en el kardex del producto.");

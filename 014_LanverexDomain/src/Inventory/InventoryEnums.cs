@@ -45,9 +45,11 @@ public enum MovementType
     PurchaseReturn = 14,
     PurchaseCorrection = 15,
     /// <summary>
-    /// Members run 1–16 without gaps, and Void is the last value.
+    /// Members run without gaps.
     /// </summary>
     Void = 16,
+    ProductionUsed = 17,
+    ProductionMade = 18,
 }
 
 /// <summary>State of a physical count.</summary>
