@@ -202,7 +202,7 @@ public sealed class ProductionService(
 
         // 1. La receta entera (anidados incluidos), y los insumos que descuenta
         //    plegados por producto.
-        var tree = await catalog.RecipeTreeAsync(new(product.Id), ct);
+        var tree = await catalog.RecipeTreeAsync([product.Id], ct);
 
         var totals = new Dictionary<Guid, decimal>();
 

@@ -6,7 +6,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class ReportService
 {
-    public async Task<List<Row>> SalesDetailAsync(
+    private async Task<List<Row>> SalesDetailAsync(
         DateOnly from, DateOnly to, string tz, SiteFilter site, SalesScope scope, CancellationToken ct)
     {
         // Reversed dates are swapped, not rejected.
