@@ -42,8 +42,8 @@ public sealed partial class AccountingExportService
             Money(p.Payable != 0m ? p.Payable : p.Total),
             p.OnCredit ? "Crédito" + (p.DueOn is { } due ? $" (vence {due:dd/MM/yyyy})" : "") : "Contado"
         })],
-        Footer: null,
-        TotalsRow: new[] { null, null, null, null, "Total", null, Money(purchases.Sum(p => p.Subtotal)), Money(purchases.Sum(p => p.DiscountTotal)),
+        Filters: null,
+        Totals: new[] { null, null, null, null, "Total", null, Money(purchases.Sum(p => p.Subtotal)), Money(purchases.Sum(p => p.DiscountTotal)),
             Money(purchases.Sum(p => p.TaxTotal)), Money(purchases.Sum(p => p.AdditionalTaxTotal)), Money(purchases.Sum(p => p.RetentionTotal)),
             Money(purchases.Sum(p => p.Payable != 0m ? p.Payable : p.Total)), null });
 
@@ -75,8 +75,8 @@ public sealed partial class AccountingExportService
             Money(r.Subtotal), Money(r.ChargesTotal), Money(r.TaxTotal), Money(r.AdditionalTaxTotal), Money(r.RetentionTotal), Money(r.Total),
             r.Settlement switch { PurchaseReturnSettlement.Cash => "Efectivo", PurchaseReturnSettlement.Transfer => "Transferencia", _ => "Abono a la cuenta" }
         })],
-        Footer: null,
-        TotalsRow: new[] { null, null, null, null, null, "Total", null, null,
+        Filters: null,
+        Totals: new[] { null, null, null, null, null, "Total", null, null,
             Money(returns.Sum(r => r.Subtotal)), Money(returns.Sum(r => r.ChargesTotal)), Money(returns.Sum(r => r.TaxTotal)),
             Money(returns.Sum(r => r.AdditionalTaxTotal)), Money(returns.Sum(r => r.RetentionTotal)), Money(returns.Sum(r => r.Total)), null });
 
@@ -93,7 +93,7 @@ public sealed partial class AccountingExportService
         // from the local calendar day of its timestamp. Both sides are compared as DateOnly, so a
         // different time on the same day never counts. Ordering by the UTC instant keeps the three
         // kinds interleaved chronologically.
-        var rows = sales.Select(s => (Type: s.Kind == SaleKind.CreditNote ? "Devolución de venta" : "Venta",
+        var rows = sales.Select(s => (Type: s.Kind == SaleKind.Return ? "Devolución de venta" : "Venta",
                 Number: s.Number, s.Id, OccurredUtc: s.IssuedUtc))
             .Concat(purchases.Select(p => (Type: "Compra", Number: p.Number, p.Id, p.OccurredUtc)))
             .Concat(returns.Select(r => (Type: "Devolución o nota crédito de compra", Number: r.Number, r.Id, r.OccurredUtc)))
@@ -116,7 +116,7 @@ public sealed partial class AccountingExportService
                 new("Tipo", ExportColumnKind.Text), new("Documento", ExportColumnKind.Text),
                 new("Fecha del documento", ExportColumnKind.Date), new("Fecha contable", ExportColumnKind.Date)
             },
-            rows, Footer: null);
+            rows, Filters: null);
     }
 
     /// <summary>
@@ -186,6 +186,6 @@ public sealed partial class AccountingExportService
                 new("Base", ExportColumnKind.Money), new("Valor", ExportColumnKind.Money)
             },
             rows,
-            Footer: null);
+            Filters: null);
     }
 }

@@ -15,11 +15,11 @@ public sealed partial class AccountingExportService
     /// <param name="local">hora UTC → hora de la tienda.</param>
     private static ExportRequest CashSheet(List<CashSession> sessions, Dictionary<Guid, string> registers,
         Func<DateTime, DateTime> local) => new(
-        ExportFormat.Xlsx,
+        ExportFormat.Excel,
         "Cuadres de caja",
         [
             new ExportColumn("Cierre", ExportColumnKind.Text), new ExportColumn("Caja", ExportColumnKind.Text),
-            new ExportColumn("Apertura", ExportColumnKind.DateTime), new ExportColumn("Cierre", ExportColumnKind.DateTime),
+            new ExportColumn("Apertura", ExportColumnKind.Date), new ExportColumn("Cierre", ExportColumnKind.Date),
             new ExportColumn("Abrió", ExportColumnKind.Text), new ExportColumn("Cerró", ExportColumnKind.Text),
             new ExportColumn("Base inicial", ExportColumnKind.Money), new ExportColumn("Medio", ExportColumnKind.Text),
             new ExportColumn("Esperado", ExportColumnKind.Money), new ExportColumn("Contado", ExportColumnKind.Money),
@@ -36,10 +36,10 @@ public sealed partial class AccountingExportService
     /// <summary>Excel del movimiento contable: una fila por movimiento, con cuenta, nombre de la cuenta,
     /// NIT/documento del tercero, el tercero y el detalle del movimiento; al final, la fila de los totales.</summary>
     private static ExportRequest JournalSheet(List<JournalLine> journal, Dictionary<string, string> names) => new(
-        ExportFormat.Xlsx,
+        ExportFormat.Excel,
         "Movimiento contable",
         [
-            new ExportColumn("Fecha", ExportColumnKind.DateTime), new ExportColumn("Comprobante", ExportColumnKind.Text),
+            new ExportColumn("Fecha", ExportColumnKind.Date), new ExportColumn("Comprobante", ExportColumnKind.Text),
             new ExportColumn("Cuenta", ExportColumnKind.Text), new ExportColumn("Nombre de la cuenta", ExportColumnKind.Text),
             new ExportColumn("NIT / Documento", ExportColumnKind.Text), new ExportColumn("Tercero", ExportColumnKind.Text),
             new ExportColumn("Detalle", ExportColumnKind.Text), new ExportColumn("Débito", ExportColumnKind.Money),
@@ -48,12 +48,12 @@ public sealed partial class AccountingExportService
         journal.Select(j => (IReadOnlyList<string>)[
             Day(j.Date), j.Voucher, j.Account, names.GetValueOrDefault(j.Account), j.ThirdPartyId, j.ThirdParty,
             j.Detail, Money(j.Debit), Money(j.Credit)]).ToList(),
-        total: [null, null, null, null, null, null, "Sumas iguales", Money(journal.Sum(j => j.Debit)), Money(journal.Sum(j => j.Credit))]);
+        Totals: [null, null, null, null, null, null, "Sumas iguales", Money(journal.Sum(j => j.Debit)), Money(journal.Sum(j => j.Credit))]);
 
     /// <summary>Excel del balance de prueba: una fila por cuenta, con sus débitos, créditos y saldo; al final, la
     /// fila de los totales.</summary>
     private static ExportRequest TrialBalanceSheet(List<JournalLine> journal, Dictionary<string, string> names) => new(
-        ExportFormat.Xlsx,
+        ExportFormat.Excel,
         "Balance de prueba",
         [
             new ExportColumn("Cuenta", ExportColumnKind.Text), new ExportColumn("Nombre", ExportColumnKind.Text),
@@ -64,15 +64,15 @@ public sealed partial class AccountingExportService
             .Select(g => (IReadOnlyList<string>)[
                 g.Key, names.GetValueOrDefault(g.Key), Money(g.Sum(j => j.Debit)), Money(g.Sum(j => j.Credit)),
                 Money(g.Sum(j => j.Debit - j.Credit))]).ToList(),
-        total: [null, "Sumas iguales", Money(journal.Sum(j => j.Debit)), Money(journal.Sum(j => j.Credit)),
+        Totals: [null, "Sumas iguales", Money(journal.Sum(j => j.Debit)), Money(journal.Sum(j => j.Credit)),
             Money(journal.Sum(j => j.Debit - j.Credit))]);
 
     /// <summary>«IVA (19%)» / «INC (8%)» / «Exento» / «Excluido» a partir del impuesto del catálogo.</summary>
     private static string TaxName(TaxKind kind, string code) => kind switch
     {
-        TaxKind.IvaGravado => $"IVA ({code})",
-        TaxKind.IncGravado => $"INC ({code})",
-        TaxKind.Exento => "Exento",
+        TaxKind.Iva => $"IVA ({code})",
+        TaxKind.Inc => $"INC ({code})",
+        TaxKind.Exempt => "Exento",
         _ => $"Excluido ({code})",
     };
 

@@ -21,7 +21,7 @@ public sealed partial class AccountingExportService
         // pass.
         if (to.DayNumber - from.DayNumber >= MaxDays)
             throw new AppException(AppErrorKind.Validation, "accounting.range", "Exporte como máximo un año a la vez.");
-        var business = await businessProfiles.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         var tz = business.TimeZoneId;
         var codes = PostingRules.Accounts(business.AccountingAccounts);
         var start = clock.LocalToUtc(from.ToDateTime(TimeOnly.MinValue), tz);
@@ -30,7 +30,7 @@ public sealed partial class AccountingExportService
         var end = clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), tz);
 
         // El cierre de mes debe estar cargado antes de leer el asiento (US17f).
-        await retroactive.EnsurePostedAsync(start, end, ct);
+        await ledger.PostAsync(start, end, ct);
 
         // «Asiento» ya cruza el rango por sus dos fechas; aquí se añaden las anulaciones
         // contabilizadas durante el rango aunque su venta y su cierre sean de otro proceso,
@@ -72,10 +72,10 @@ public sealed partial class AccountingExportService
         // origin.
         if (electronic is { } only)
         {
-            sales = sales.Where(s => IsElectronic(s) == only).ToList();
-            purchases = purchases.Where(p => (p.DocumentKind == PurchaseDocumentKind.Invoice) == only).ToList();
-            returns = await OfOriginAsync(returns, only, ct);
-            entries = await EntriesOfOriginAsync(entries, only, ct);
+            sales = sales.Where(s => (s.FiscalStatus == FiscalStatus.Electronic) == only).ToList();
+            purchases = purchases.Where(p => !p.PosTicket == only).ToList();
+            returns = await EnrichReturnsAsync(returns, only, ct);
+            entries = await EnrichSelectionAsync(entries, only, ct);
         }
 
         // If several first postings share a source, the earliest by Date and then PostedUtc wins.
@@ -89,7 +89,7 @@ public sealed partial class AccountingExportService
         var accounts = (await data.ListAsync(data.Query<LedgerAccount>(), ct))
             .ToDictionary(a => a.Code, a => a.Name);
 
-        DateTime Local(DateTime utc) => clock.UtcToLocal(utc, tz);
+        DateTime Local(DateTime utc) => clock.ToLocal(utc, tz);
         // Falls back to the local date of the document's own timestamp when no kept posting date
         // is found.
         DateOnly AccountingDate(Guid id, DateTime utc)

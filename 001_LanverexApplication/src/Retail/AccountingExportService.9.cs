@@ -16,8 +16,7 @@ public sealed partial class AccountingExportService
         // in order.
         if (to < from) (from, to) = (to, from);
         // A copy, so setting ClosesPeriod leaves book.Summary untouched.
-        var summary = book.Summary with { };
-        summary.ClosesPeriod = await ClosesPeriodAsync(from, to, electronic, ct);
+        var summary = book.Summary with { ClosesPeriod = await ClosesPeriodAsync(from, to, electronic, ct) };
         return summary;
     }
 }

@@ -188,12 +188,12 @@ public sealed partial class AccountingExportService(
     /// <summary>
     /// A payment's own name takes priority over the label for its method.
     /// </summary>
-    private static string Label(PaymentMethod method, string? name) => name ?? method switch
+    private static string Label(PaymentMethod method, string? name = null) => name ?? method switch
     {
         PaymentMethod.Cash => "Efectivo",
         PaymentMethod.Card => "Tarjeta",
         PaymentMethod.Transfer => "Transferencia",
-        PaymentMethod.AccountCredit => "Crédito",
+        PaymentMethod.CustomerCredit => "Crédito",
         _ => "Otro"
     };
 
@@ -216,17 +216,17 @@ public sealed partial class AccountingExportService(
                 Date(local(s.IssuedUtc)), Day(posted(s.Id, s.IssuedUtc)), s.Number,
                 s.Kind == SaleKind.Return ? "Devolución" : "Venta", s.CustomerDocument, s.CustomerName,
                 Money(s.Sign * s.Lines.Sum(l => l.Base)),
-                Money(s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.VatStandard).Sum(l => l.Tax)),
-                Money(s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.VatReduced).Sum(l => l.Tax)),
-                Money(s.Sign * (s.Lines.Where(l => l.TaxKind is not TaxKind.VatStandard and not TaxKind.VatReduced).Sum(l => l.Tax) + s.Lines.Sum(l => l.LiquorTax))),
+                Money(s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.Iva).Sum(l => l.Tax)),
+                Money(s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.Inc).Sum(l => l.Tax)),
+                Money(s.Sign * (s.Lines.Where(l => l.TaxKind is not TaxKind.Iva and not TaxKind.Inc).Sum(l => l.Tax) + s.Lines.Sum(l => l.LiquorTax))),
                 Money(s.Sign * s.Tip), Money(s.Sign * s.Total),
                 string.Join(", ", s.Payments.GroupBy(p => p.Method).Select(g => $"{Label(g.Key, g.First().MethodName)} {g.Sum(p => p.Amount):N0}")),
-                s.FiscalStatus == FiscalStatus.Valid ? "Sí" : "No"
+                s.FiscalStatus == FiscalStatus.Electronic ? "Sí" : "No"
             ])],
             null,
             [null, null, null, null, null, "Total", Money(sales.Sum(s => s.Sign * s.Lines.Sum(l => l.Base))),
-             Money(sales.Sum(s => s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.VatStandard).Sum(l => l.Tax))),
-             Money(sales.Sum(s => s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.VatReduced).Sum(l => l.Tax))),
-             Money(sales.Sum(s => s.Sign * (s.Lines.Where(l => l.TaxKind is not TaxKind.VatStandard and not TaxKind.VatReduced).Sum(l => l.Tax) + s.Lines.Sum(l => l.LiquorTax)))),
+             Money(sales.Sum(s => s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.Iva).Sum(l => l.Tax))),
+             Money(sales.Sum(s => s.Sign * s.Lines.Where(l => l.TaxKind == TaxKind.Inc).Sum(l => l.Tax))),
+             Money(sales.Sum(s => s.Sign * (s.Lines.Where(l => l.TaxKind is not TaxKind.Iva and not TaxKind.Inc).Sum(l => l.Tax) + s.Lines.Sum(l => l.LiquorTax)))),
              Money(sales.Sum(s => s.Sign * s.Tip)), Money(sales.Sum(s => s.Sign * s.Total)), null, null]);
 }
