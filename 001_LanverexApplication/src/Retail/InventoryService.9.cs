@@ -8,7 +8,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class InventoryService
 {
-	public async Task<PurchaseProductInfoDto> GetPurchaseProductInfoAsync(Guid productId, Guid? warehouseId, Actor actor, CancellationToken ct)
+	public async Task<PurchaseProductInfoDto> GetPurchaseProductInfoAsync(Actor actor, Guid productId, Guid? warehouseId, CancellationToken ct)
 	{
 		// An inaccessible requested warehouse fails here, rather than being silently dropped by
 		// the site filter below.
@@ -26,7 +26,7 @@ public sealed partial class InventoryService
 		decimal totalStock = stockLevels.Sum(s => s.Quantity);
 		// Reads all warehouses, not just accessible ones; null when no purchase exists.
 		decimal? lastCost = await dataStore.FirstOrDefaultAsync(dataStore.ReadOnly<StockMovement>()
-			.Where(m => m.ProductId == productId && m.Type == StockMovementType.Purchase)
+			.Where(m => m.ProductId == productId && m.Type == MovementType.Purchase)
 			.OrderByDescending(m => m.OccurredUtc)
 			.Select(m => (decimal?)m.UnitCost), ct);
 		var priceLists = await dataStore.ListAsync(dataStore.ReadOnly<PriceList>().Where(l => l.IsActive).OrderBy(l => l.Name)
