@@ -151,14 +151,14 @@ public sealed record LabelScaleLiveStatus(
     string? LastSendMessage);
 
 /// <summary>
-/// Ticket de venta que informa la báscula. <see cref="Items"/> es la venta por ítem (código, cantidad,
-/// importe, descuento); <see cref="Total"/> es el total del ticket.
+/// Ticket de venta que informa la báscula. <see cref="Items"/> es la venta por ítem (PLU, peso en kilos
+/// o unidades, precio unitario, importe); <see cref="Total"/> es el total del ticket.
 /// </summary>
 public sealed record IncomingScaleTicket(
     string Number,
     DateTime SaleTimeLocal,
     decimal Total,
-    IReadOnlyList<(string Code, decimal Quantity, decimal Amount, decimal Discount)> Items,
+    IReadOnlyList<(string Plu, decimal Weight, decimal UnitPrice, decimal Amount)> Items,
     string Raw,
     IReadOnlyList<string> Warnings,
     bool Complete);

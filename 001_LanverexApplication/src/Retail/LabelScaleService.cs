@@ -341,7 +341,7 @@ public sealed class LabelScaleService
         // Positions start at 1 and follow the order in which the scale sent the lines.
         int line = 1;
         foreach (var i in t.Items)
-            ticket.AddLine(line++, i.Plu, i.Weight, i.UnitPrice, i.Amount);
+            ticket.AddLine(line++, i.Plu, i.Weight, i.Amount, i.UnitPrice);
         dzs.Add(ticket);
         await dzt.SaveChangesAsync(ct);
         return true;
@@ -357,7 +357,7 @@ public sealed class LabelScaleService
         // returned, newest sale first.
         var since = dzu.UtcNow.AddDays(-3);
         var query = dzs.Query<ScaleTicket>()
-            .Where(t => (t.Status == ScaleTicketStatus.Received || t.Status == ScaleTicketStatus.InDraft) && t.ReceivedUtc >= since);
+            .Where(t => (t.Status == ScaleTicketStatus.Pending || t.Status == ScaleTicketStatus.InCart) && t.ReceivedUtc >= since);
         var n = NormalizeNumber(number);
         // Input that does not normalize to a ticket number applies no filter, so the whole pending
         // list is returned.
@@ -376,7 +376,7 @@ public sealed class LabelScaleService
             ?? throw AppException.NotFound("scale_ticket.not_found", "El tiquete de la balanza no existe.");
         // A draft that no longer exists is released first, so Void starts from a ticket that is no
         // longer tied to a draft.
-        if (ticket.Status == ScaleTicketStatus.InDraft && ticket.DraftId is { } draftId
+        if (ticket.Status == ScaleTicketStatus.InCart && ticket.DraftId is { } draftId
             && !await dzs.AnyAsync(dzs.Query<SaleDraft>().Where(d => d.Id == draftId), ct))
             ticket.Release();
         ticket.Void(dzu.UtcNow);
@@ -429,8 +429,8 @@ public sealed class LabelScaleService
             : (await dzs.ListAsync(dzs.Query<SaleDraft>().Where(d => draftIds.Contains(d.Id)).Select(d => d.Id), ct)).ToHashSet();
         return tickets.Select(t => new ScaleTicketDto(t.Id, t.ScaleId, names.GetValueOrDefault(t.ScaleId) ?? "Balanza",
             t.Number, t.SaleUtc, t.Total,
-            t.Status == ScaleTicketStatus.InDraft && t.DraftId is { } d && !liveDrafts.Contains(d)
-                ? ScaleTicketState.Received : (ScaleTicketState)t.Status,
+            t.Status == ScaleTicketStatus.InCart && t.DraftId is { } d && !liveDrafts.Contains(d)
+                ? ScaleTicketState.Pending : (ScaleTicketState)t.Status,
             t.Lines.OrderBy(l => l.Position).Select(l =>
             {
                 var product = byPlu.GetValueOrDefault(PluNumber(l.Plu));
