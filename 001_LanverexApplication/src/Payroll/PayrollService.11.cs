@@ -7,7 +7,7 @@ namespace Lanverex.Application.Payroll;
 
 public sealed partial class PayrollService
 {
-    private async Task<NoveltyDto> SaveNoveltyAsync(Guid? id, SaveNoveltyRequest r, Actor actor, CancellationToken ct)
+    public async Task<NoveltyDto> SaveNoveltyAsync(Actor actor, Guid? id, SaveNoveltyRequest r, CancellationToken ct = default)
     {
         Begin(actor, "payroll.employees");
         var employee = await RequireEmployeeAsync(r.EmployeeId, ct);
@@ -116,6 +116,22 @@ public sealed partial class PayrollService
         }
 
         return Sheet(run.Kind, RunLabel(run.Kind, run.Year, run.Month, run.Half), run.Year, run.Month, run.Half,
-            run.From, run.To, lines, notes, run.Id, run.Number, run.Status, true, false);
+            run.From, run.To, lines, notes, run.Id, run.Number, (PayrollRunState)run.Status, true, false);
+    }
+
+    /// <summary>
+    /// A stored line keeps the name, document and salary of its run; position and contact come
+    /// from the employee, and the method from the payment once paid.
+    /// </summary>
+    private static PayrollLineDto ToLineDto(PayrollRunLine l, Dictionary<Guid, Employee> employees,
+        Dictionary<Guid, PayrollPayment> payments)
+    {
+        var e = employees.GetValueOrDefault(l.EmployeeId);
+        var payment = l.PaymentId is { } id ? payments.GetValueOrDefault(id) : null;
+        return new PayrollLineDto(l.Id, l.EmployeeId, l.EmployeeName, l.DocumentNumber, e?.Position, l.Salary, l.Days,
+            l.Earnings, l.Deductions, l.Net, l.Ibc, l.EmployerContributions, l.Provisions,
+            Concepts(l.Concepts.Select(c => new ConceptAmount(c.Concept, c.Detail, c.Quantity, c.Amount, c.SourceId))), 0,
+            (Lanverex.Contracts.EmployeePayMethod)(payment?.Method ?? e?.PayMethod ?? Lanverex.Domain.Payroll.EmployeePayMethod.Cash),
+            l.PaymentId, payment?.Number, l.PaidUtc, e?.Email, e?.Phone);
     }
 }

@@ -176,11 +176,11 @@ public sealed partial class PayrollService
         if (approved is not null)
             return await SheetAsync(approved, ct);
 
-        var (computed, warnings, pilaIncomplete, incapacityShort) = await ComputeAsync(kind, year, month, half, settings, ct);
+        var (computed, warnings, confirmed, biweekly) = await ComputeAsync(kind, year, month, half, settings, ct);
         var (from, to) = Range(kind, year, month, half);
         return Sheet(kind, RunLabel(kind, year, month, half), year, month, half, from, to,
             computed.Select(c => Line(c.Employee, c.Result, c.Novelties)).ToList(), warnings,
-            pilaIncomplete: pilaIncomplete, incapacityShort: incapacityShort);
+            null, null, null, yearConfirmed: confirmed, hasBiweekly: biweekly);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using Lanverex.Domain.Cash;
 using Lanverex.Domain.Payroll;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Sales;
+using EmployeePayMethod = Lanverex.Domain.Payroll.EmployeePayMethod;
 
 namespace Lanverex.Application.Payroll;
 
@@ -18,10 +19,10 @@ public sealed partial class PayrollService
 
     private async Task<BenefitHistory> HistoryAsync(Guid employeeId, DateOnly from, DateOnly to, CancellationToken ct)
     {
-        // Only posted monthly runs lying wholly inside [from, to] count. A run that crosses either
+        // Only approved monthly runs lying wholly inside [from, to] count. A run that crosses either
         // bound is left out.
         var closed = await _data.ListAsync(_data.Query<PayrollRun>()
-            .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == RunStatus.Posted
+            .Where(r => r.Kind == PayrollRunKind.Regular && r.Status == PayrollRunStatus.Approved
                         && r.From >= from && r.To <= to), ct);
         var lines = closed.SelectMany(r => r.Lines).Where(l => l.EmployeeId == employeeId).ToList();
         // Leave quantities are cast to int before summing, so a quantity of 1.5 counts as 1.
@@ -31,10 +32,20 @@ public sealed partial class PayrollService
                         && n.From >= from && n.To <= to), ct)).Sum(n => (int)n.Quantity);
         return new BenefitHistory(
             lines.Sum(l => l.Days),
-            lines.SelectMany(l => l.Concepts).Where(c => IsTransportAllowance(c.Concept)).Sum(c => c.Amount),
+            lines.SelectMany(l => l.Concepts).Where(c => PayrollConcepts.IsSalary(c.Concept)
+                || IsTransportAllowance(c.Concept) || IsReclassifiedOvertime(c.Concept)).Sum(c => c.Amount),
             lines.SelectMany(l => l.Concepts).Where(c => IsReclassifiedOvertime(c.Concept)).Sum(c => c.Amount),
             licenses);
     }
+
+    private static bool IsTransportAllowance(PayrollConcept c) => c == PayrollConcept.Transport;
+
+    /// <summary>El pago variable que cuenta como salario para las prestaciones: horas extra,
+    /// recargos, comisiones y bonificaciones salariales.</summary>
+    private static bool IsReclassifiedOvertime(PayrollConcept c) => c is PayrollConcept.ExtraDay
+        or PayrollConcept.ExtraNight or PayrollConcept.NightSurcharge or PayrollConcept.SundaySurcharge
+        or PayrollConcept.SundayExtraDay or PayrollConcept.SundayExtraNight or PayrollConcept.SundayNightSurcharge
+        or PayrollConcept.Commission or PayrollConcept.SalaryBonus;
 
     public async Task<IReadOnlyList<PayrollRunSummaryDto>> GetRunsAsync(Actor actor, int? year, CancellationToken ct = default)
     {
@@ -45,11 +56,7 @@ public sealed partial class PayrollService
         // Newest first, capped at 200. With no year given, this is the latest 200 runs of any
         // year.
         var runs = await _data.ListAsync(q.OrderByDescending(r => r.CreatedUtc).Take(200), ct);
-        // The cash receipt id is shown only once the run has a number.
-        return runs.Select(r => new PayrollRunSummaryDto(r.Id, r.Kind, r.Year, r.Month, r.Half, r.Number, r.From, r.To,
-            (PayrollRunState)r.Status, r.Voided, r.Employees, r.Earnings, r.Deductions, r.Net, r.EmployerCost,
-            r.EmployerContributions, r.Provisions, r.PayrollTax,
-            r.PostedUtc, r.Number is null ? null : r.CashReceiptId)).ToList();
+        return runs.Select(Summary).ToList();
     }
 
     public async Task<PayrollSheetDto> GetRunAsync(Actor actor, Guid id, CancellationToken ct = default)
@@ -71,7 +78,7 @@ public sealed partial class PayrollService
         Guid? runId, string? number, PayrollRunState? state, bool yearConfirmed, bool hasBiweekly) => new(
         (PayrollRunType)kind, label, year, month, half, from, to, lines,
         lines.Sum(l => l.Earnings), lines.Sum(l => l.Deductions), lines.Sum(l => l.Net),
-        lines.Sum(l => l.EmployerCost), warnings, runId, number, state, yearConfirmed, hasBiweekly);
+        lines.Sum(l => l.EmployerContributions + l.Provisions), warnings, runId, number, state, yearConfirmed, hasBiweekly);
 
     private static PayrollLineDto Line(Employee e, PayrollResult r, int novelties) => new(
         null, e.Id, e.FullName, e.DocumentNumber, e.Position, e.Salary, r.Days, r.Earnings, r.Deductions, r.Net,
@@ -102,9 +109,9 @@ public sealed partial class PayrollService
         Begin(actor, "payroll.run");
         await _tx.RunAsync(async () =>
         {
-            // Waits for the lock (noWait: false) rather than failing, so a void queues behind a
+            // Waits for the lock rather than failing, so a void queues behind a
             // running payment on the same run.
-            await _data.LockIdAsync<PayrollRun>(id, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(id, ct);
             var run = await RequireRunAsync(id, ct);
             run.Void(r.Reason, _clock.UtcNow);
 
@@ -140,7 +147,7 @@ public sealed partial class PayrollService
     // ---- Pagos, dispersión y recibos -------------------------------------
 
     private static string? AccountText(Employee e) => e.AccountNumber is null ? null
-        : ($"{e.Bank} {(e.AccountType == BankAccountType.Corriente ? "corriente" : "ahorros")} " +
+        : ($"{e.Bank} {(e.AccountType == BankAccountType.Checking ? "corriente" : "ahorros")} " +
           $"{e.AccountNumber}").Trim();
 
     public async Task<IReadOnlyList<PayrollPaymentDto>> PayAsync(Actor actor, Guid runId, PayPayrollRequest r,
@@ -151,49 +158,59 @@ public sealed partial class PayrollService
         {
             // Lock the run before loading it so concurrent pays or voids of the same run are
             // serialized and a line cannot be paid twice.
-            await _data.LockIdAsync<PayrollRun>(runId, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(runId, ct);
             var run = await RequireRunAsync(runId, ct);
-            // Payroll pays every pending line. Any other concept pays an advance to the selected
-            // Ids, or to all lines when All is set.
-            var lines = r.Concept == PaymentConcept.Nomina
-                ? run.PayPending(_clock.UtcNow)
-                : run.PayAdvance(_clock.UtcNow, r.Ids, r.All);
+            if (run.Status == PayrollRunStatus.Voided)
+                throw AppException.Conflict("payroll.voided", "Esta nómina está anulada.");
+            // Without LineIds every pending line is paid; paid lines are never paid again.
+            var lines = run.Lines.Where(l => l.PaymentId is null && (r.LineIds is null || r.LineIds.Contains(l.Id))).ToList();
+            if (lines.Count == 0)
+                throw AppException.Conflict("payroll.nothing_to_pay", "No hay empleados pendientes de pago en esta nómina.");
+            var employeeIds = lines.Select(l => l.EmployeeId).ToList();
+            var employees = (await _data.ListAsync(_data.Query<Employee>().Where(e => employeeIds.Contains(e.Id)), ct))
+                .ToDictionary(e => e.Id);
+            // A method in the request overrides each employee's own.
+            EmployeePayMethod MethodOf(PayrollRunLine l) => r.Method is { } m ? (EmployeePayMethod)m
+                : employees.TryGetValue(l.EmployeeId, out var e) ? e.PayMethod : EmployeePayMethod.Cash;
+
+            // El efectivo sale del cajón de una caja con turno abierto, y debe alcanzar para
+            // todo lo que se paga en efectivo.
+            CashSession? session = null;
+            var cash = lines.Where(l => MethodOf(l) == EmployeePayMethod.Cash).Sum(l => l.Net);
+            if (cash > 0m)
+            {
+                if (r.RegisterId is not { } registerId)
+                    throw new AppException(AppErrorKind.Validation, "payroll.register", "Indique de qué caja sale el efectivo.");
+                session = await _data.FirstOrDefaultAsync(_data.Query<CashSession>()
+                    .Where(s => s.RegisterId == registerId && s.Status == CashSessionStatus.Open), ct)
+                    ?? throw AppException.Conflict("cash.no_session", "Esa caja no tiene un turno abierto. Pague por transferencia o abra el turno.");
+                await _cash.EnsureCashAvailableAsync(actor, session, cash, ct);
+            }
+
             var paid = new List<Guid>();
             foreach (var l in lines)
             {
-                var e = (await RequireEmployeeAsync(l.EmployeeId, ct)).Account();
-                await _data.LockIdAsync<Employee>(e.Id, ct, noWait: false);
-                var method = r.Method;
-                var pay = run.Register(l, method, r.Adelanto ? PaymentConcept.Adelanto : PaymentConcept.Nomina,
-                    r.CashSessionId, r.BankRef, AccountText(e), r.AchBatch, actor.UserId, actor.DisplayName, _clock.UtcNow);
-                // El efectivo sale del cajón real y, si el turno está
-                // cerrado, se rechaza todo el pago.
-                if (method == PaymentMethod.Cash)
-                {
-                    // A throw anywhere in the loop skips SaveChanges below, so no line from this
-                    // call is stored, not only the cash one.
-                    if (r.CashSessionId is null)
-                        throw AppException.Conflict("payroll.cash_required",
-                            "Para el pago en efectivo indica de qué turno de caja sale el dinero.");
-                    var db = await _data.FirstOrDefaultAsync(_data.Query<CashSession>()
-                        .Where(s => s.Id == r.CashSessionId), ct);
-                    if (db is null || db.Status != CashSessionStatus.Open)
-                        throw AppException.Conflict("payroll.session_closed",
-                            "El turno de caja ya se cerró: elige un turno abierto o paga por otro medio.");
-                    // The cash amount taken from the till is the line's net pay.
-                    _data.Add(new CashMovement(r.CashSessionId.Value, CashMovementType.Out, l.Net,
-                        $"Pago a {l.EmployeeName} — {run.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow));
-                }
+                var method = MethodOf(l);
+                employees.TryGetValue(l.EmployeeId, out var e);
+                var number = await _numbers.NextAsync(SeriesKind.PayrollPayment, ct);
+                var pay = new PayrollPayment(number, _clock.UtcNow, run.Id, l.Id, l.EmployeeId, l.Net, method,
+                    r.Reference ?? (method == EmployeePayMethod.Transfer && e is not null ? AccountText(e) : null),
+                    method == EmployeePayMethod.Cash ? session!.Id : null, actor.UserId);
+                _data.Add(pay);
+                l.MarkPaid(pay.Id, _clock.UtcNow);
+                // The cash amount taken from the till is the line's net pay.
+                if (method == EmployeePayMethod.Cash)
+                    _data.Add(new CashMovement(session!.Id, CashMovementType.Out, l.Net,
+                        $"Pago a {l.EmployeeName} — {run.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow, automatic: true));
                 paid.Add(pay.Id);
             }
-            Audit(actor, r.Concept == PaymentConcept.Nomina ? AuditActions.PayrollPaid : AuditActions.PayrollAdvance,
-                $"{run.Number}: {paid.Count} trabajadores, {r.Method}");
+            Audit(actor, "payroll.paid", $"{run.Number}: {paid.Count} trabajadores");
             await _uow.SaveChangesAsync(ct);
             return paid;
         }, ct);
         // Payments are re-read after the transaction returns so the result reflects what was
         // saved.
-        return await PaymentsAsync(ids, ct);
+        return await GetPaymentsByIdsAsync(ids, ct);
     }
 
     /// <summary>Anula un pago: el trabajador vuelve a estar pendiente y, si el
@@ -208,13 +225,13 @@ public sealed partial class PayrollService
             // Locking the payment before reading it means a second void of the same payment waits
             // here and then fails the VoidedUtc check below instead of posting a second
             // counter-entry.
-            await _data.LockIdAsync<PayrollPayment>(paymentId, ct, noWait: false);
+            await _data.LockIdAsync<PayrollPayment>(paymentId, ct);
             var payment = await _data.FirstOrDefaultAsync(_data.Query<PayrollPayment>()
                 .Where(p => p.Id == paymentId), ct) ?? throw AppException.NotFound("payroll.payment", "Pago no encontrado.");
             if (payment.VoidedUtc is not null)
                 throw AppException.Conflict("payroll.payment_voided", "Este pago ya está anulado.");
             // The run is locked too, because the payment's line on that run is cleared below.
-            await _data.LockIdAsync<PayrollRun>(payment.RunId, ct, noWait: false);
+            await _data.LockIdAsync<PayrollRun>(payment.RunId, ct);
 
             // En efectivo el dinero debe volver AL TURNO ORIGINAL.
             // Turno cerrado ⇒ se rechaza: nunca se sacan billetes del
@@ -226,10 +243,10 @@ public sealed partial class PayrollService
                 if (session is null || session.Status != CashSessionStatus.Open)
                     throw AppException.Conflict("payroll.session_closed",
                         "El turno de caja de ese pago ya se cerró: no se puede devolver el efectivo desde aquí.");
-                // The counter-entry always goes to the payment's own session (sid), flagged as a
-                // correction, and never to whichever session happens to be open.
-                _data.Add(new CashMovement(sid, CashMovementType.Out, payment.Amount,
-                    $"Anulación del pago de nómina {payment.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow, isCorrection: true));
+                // The counter-entry always goes to the payment's own session (sid), recorded by the
+                // system, and never to whichever session happens to be open: the cash comes back in.
+                _data.Add(new CashMovement(sid, CashMovementType.In, payment.Amount,
+                    $"Anulación del pago de nómina {payment.Number}", actor.UserId, actor.DisplayName, _clock.UtcNow, automatic: true));
             }
 
             payment.Void(_clock.UtcNow);

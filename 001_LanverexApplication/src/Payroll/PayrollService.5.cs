@@ -88,17 +88,13 @@ public sealed partial class PayrollService
         var codes = new List<string>();
         if (c.Employee.HireDate.Year == year && c.Employee.HireDate.Month == month) codes.Add("ING");
         if (c.Employee.TerminationDate is { } end && end.Year == year && end.Month == month) codes.Add("RET");
-        if (c.Novelties.Any(n => n.Kind == NoveltyKind.VariableSalaryIncrease)) codes.Add("IGE");
-        if (c.Novelties.Any(n => n.Kind is NoveltyKind.CommonLeave or NoveltyKind.Maternity)) codes.Add("LMA");
-        if (c.Novelties.Any(n => n.Kind is NoveltyKind.Vacation or NoveltyKind.TerminationVacation)) codes.Add("VAC");
+        if (c.Novelties.Any(n => n.Kind == NoveltyKind.SickLeave)) codes.Add("IGE");
+        if (c.Novelties.Any(n => n.Kind is NoveltyKind.Paternity or NoveltyKind.Maternity)) codes.Add("LMA");
+        if (c.Novelties.Any(n => n.Kind is NoveltyKind.Vacation or NoveltyKind.VacationCompensated)) codes.Add("VAC");
         if (c.Novelties.Any(n => n.Kind is NoveltyKind.UnpaidLeave or NoveltyKind.Suspension)) codes.Add("SLN");
         if (c.Novelties.Any(n => n.Kind == NoveltyKind.WorkAccident)) codes.Add("IRL");
-        // This range test depends on the declared order of PayrollConcept. Every concept declared
-        // between DaytimeOvertime and NightSundaySurcharge counts as a variable-salary item, so
-        // inserting a new member there changes which employees get VST.
-        if (c.Concepts.Any(x => (x.Concept >= PayrollConcept.ExtraDay
-            && x.Concept <= PayrollConcept.SundayNightSurcharge)
-            || x.Concept is PayrollConcept.SalaryBonus or PayrollConcept.Commission)) codes.Add("VST");
+        // Overtime, surcharges, commissions and salary bonuses are variable-salary items.
+        if (c.Concepts.Any(x => IsReclassifiedOvertime(x.Concept))) codes.Add("VST");
         return codes;
     }
 
@@ -131,7 +127,7 @@ public sealed partial class PayrollService
             // 1.0 summed stays 1. The note added further down covers this.
             decimal e = members.Sum(employee), p = members.Sum(employer), t = e + p;
             totals.Add(new SocialSecurityEntityTotalDto(kind,
-                entity?.Name ?? unlinkedLabel, entity?.LegalCode ?? "",
+                entity?.Name ?? unlinkedLabel, entity?.Nit ?? "",
                 members.Count, PayrollLaw.Peso(e),
                 PayrollLaw.Peso(p), PayrollLaw.Peso(t)));
         }
@@ -173,13 +169,14 @@ public sealed partial class PayrollService
             notes.Add("Hay empleados sin EPS o fondo de pensión en su ficha.");
         notes.Add("Los valores de la planilla se redondean al pagar: el operador puede mostrar unos pesos de diferencia.");
 
+        // Health and pension add the employee's and the employer's shares, as the entity totals do.
+        string Name(Guid? id) => id is { } key && entities.TryGetValue(key, out var found) ? found.Name : "sin asignar";
         var employees = rows.Select(c => new SocialSecurityEmployeeDto(
-            c.Employee.Id, c.Employee.FullName, c.Employee.DocumentType,
+            c.Employee.Id, c.Employee.FullName,
             c.Employee.DocumentNumber, c.Days,
-            PayrollLaw.Peso(c.Ibc),
-            PayrollLaw.Peso(c.Health), PayrollLaw.Peso(c.Pension),
-            PayrollLaw.Peso(c.Solidarity), PayrollLaw.Peso(c.EmployerHealth),
-            PayrollLaw.Peso(c.EmployerPension), PayrollLaw.Peso(c.Arl),
+            PayrollLaw.Peso(c.Ibc), Name(c.Employee.EpsId), Name(c.Employee.PensionFundId),
+            PayrollLaw.Peso(c.Health + c.EmployerHealth), PayrollLaw.Peso(c.Pension + c.EmployerPension),
+            PayrollLaw.Peso(c.Solidarity), PayrollLaw.Peso(c.Arl),
             PayrollLaw.Peso(c.FamilyFund), PayrollLaw.Peso(c.Icbf),
             PayrollLaw.Peso(c.Sena),
             PilaNovelties(c, year, month))).ToList();
@@ -202,9 +199,9 @@ public sealed partial class PayrollService
         var employees = await _data.ListAsync(_data.Query<Employee>()
             .Where(e => e.IsActive).OrderBy(e => e.FirstName), ct);
         var result = new List<VacationBalanceDto>();
-        // Service and pensioner contracts accrue no vacation, so they get no balance.
+        // Apprentices and interns accrue no vacation, so they get no balance.
         foreach (var e in employees.Where(e => e.Contract
-            is not ContractType.Services and not ContractType.Pensioner))
+            is not ContractType.Apprenticeship and not ContractType.Internship))
         {
             var (earned, taken) = await VacationAsync(e, today, ct);
             // Days taken beyond days earned give a balance of 0, never a negative one.
@@ -232,7 +229,7 @@ public sealed partial class PayrollService
             .Where(r => r.Status == PayrollRunStatus.Approved), ct);
         var taken = runs.SelectMany(r => r.Lines).Where(l => l.EmployeeId == e.Id)
             .SelectMany(l => l.Concepts)
-            .Where(c => c.Concept is PayrollConcept.PaidLeave or PayrollConcept.TerminationLeave)
+            .Where(c => c.Concept is PayrollConcept.Vacation or PayrollConcept.VacationCompensated)
             .Sum(c => c.Quantity);
         return (BenefitsCalculator.VacationEarned(e, asOf, unpaid), taken);
     }

@@ -58,6 +58,67 @@ public sealed partial class PayrollService
     };
 
     // Cálculo reutilizable por la previsualización y por la aprobación.
+
+    /// <summary>
+    /// Liquidación de contrato al último día: prima del semestre y cesantías del año con sus
+    /// intereses (las que no se pagaron ya en su corrida), las vacaciones pendientes en dinero y,
+    /// en el despido sin justa causa, la indemnización (o la acordada). Los días trabajados del
+    /// último periodo se pagan en la nómina de ese periodo.
+    /// </summary>
+    private async Task<(Employee Employee, PayrollResult Result, List<string> Warnings)> ComputeTerminationAsync(
+        Guid employeeId, TerminationRequest r, CancellationToken ct)
+    {
+        var employee = await RequireEmployeeAsync(employeeId, ct);
+        if (!employee.IsActive)
+            throw AppException.Conflict("payroll.retired", employee.FullName + " ya está retirado.");
+        if (r.LastDay < employee.HireDate)
+            throw new AppException(AppErrorKind.Validation, "employee.termination", "El retiro no puede ser antes del ingreso.");
+        await EnsureSetupAsync(ct);
+        var values = await YearAsync(r.LastDay.Year, ct);
+        var items = new List<ConceptAmount>();
+        var warnings = new List<string>
+        {
+            $"Los días trabajados hasta el {r.LastDay:dd/MM/yyyy} se pagan en la nómina de ese periodo.",
+        };
+
+        // A benefit already paid in its own run for this employee is not paid again.
+        async Task<bool> PaidAsync(PayrollRunKind kind, int month, int half) =>
+            (await ApprovedRunAsync(kind, r.LastDay.Year, month, half, ct))?.Lines.Any(l => l.EmployeeId == employee.Id) == true;
+
+        var semester = BenefitsCalculator.SemesterStart(r.LastDay);
+        var half = semester.Month == 1 ? 1 : 2;
+        if (!await PaidAsync(PayrollRunKind.Premium, half == 1 ? 6 : 12, half)
+            && BenefitsCalculator.Premium(employee, semester, r.LastDay, values.MinimumWage, values.TransportAllowance,
+                await HistoryAsync(employee.Id, semester, r.LastDay, ct)) is { } premium)
+            items.Add(premium);
+
+        var yearStart = new DateOnly(r.LastDay.Year, 1, 1);
+        if (!await PaidAsync(PayrollRunKind.Severance, 12, 0))
+        {
+            var severance = BenefitsCalculator.Severance(employee, yearStart, r.LastDay, values.MinimumWage,
+                values.TransportAllowance, await HistoryAsync(employee.Id, yearStart, r.LastDay, ct));
+            if (severance is not null) items.Add(severance);
+            if (BenefitsCalculator.SeveranceInterest(severance) is { } interest) items.Add(interest);
+        }
+
+        var (earned, taken) = await VacationAsync(employee, r.LastDay, ct);
+        var pending = Math.Max(0m, earned - taken);
+        if (pending > 0m)
+            items.Add(new ConceptAmount(PayrollConcept.VacationCompensated,
+                $"{pending.ToString("0.##", Co)} días pendientes × {Money(employee.Salary / 30m)}", pending,
+                PayrollLaw.Peso(employee.Salary / 30m * pending)));
+
+        if (r.Cause == TerminationReason.WithoutJustCause)
+        {
+            var indemnity = BenefitsCalculator.Indemnity(employee, r.LastDay, values.MinimumWage);
+            if (r.IndemnityOverride is { } agreed and > 0m)
+                indemnity = new ConceptAmount(PayrollConcept.Indemnity, "Valor acordado", 1, PayrollLaw.Peso(agreed));
+            if (indemnity is not null) items.Add(indemnity);
+        }
+
+        return (employee, PayrollResult.Only(items, PayrollLaw.Days360(employee.HireDate, r.LastDay)), warnings);
+    }
+
     private sealed record Computed(Employee Employee, PayrollResult Result, int Novelties);
 
 }

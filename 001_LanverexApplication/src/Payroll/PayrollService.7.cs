@@ -13,8 +13,8 @@ public sealed partial class PayrollService
 
     /// <summary>
     /// Últimas corridas de nómina, de la más reciente a la más antigua, con su
-    /// etiqueta y la cantidad de líneas aún sin pagar. La semanal lleva además
-    /// el nombre de su empleado.
+    /// etiqueta y la cantidad de líneas aún sin pagar. La liquidación de contrato
+    /// lleva además el nombre de su empleado.
     /// </summary>
     public async Task<List<PayrollRunSummaryDto>> ListPayrollRunsAsync(CancellationToken ct)
     {
@@ -23,15 +23,18 @@ public sealed partial class PayrollService
             .OrderByDescending(r => r.Year).ThenByDescending(r => r.Month).ThenByDescending(r => r.Half)
             .ThenBy(r => r.Kind).ThenBy(r => r.Number)
             .Take(200), ct);
+        return rows.Select(Summary).ToList();
+    }
 
-        // The weekly label takes the first line's employee name, blank when the run has no lines.
-        // Unpaid lines are those without a PaymentId.
-        return rows.Select(r => new PayrollRunSummaryDto(
+    /// <summary>
+    /// The termination label takes the first line's employee name, blank when the run has no lines.
+    /// Unpaid lines are those without a PaymentId.
+    /// </summary>
+    private static PayrollRunSummaryDto Summary(PayrollRun r) => new(
             r.Id, r.Number, (PayrollRunType)r.Kind, KindName(r.Kind),
-            r.Kind == PayrollRunKind.Weekly
+            r.Kind == PayrollRunKind.Termination
                 ? $"{RunLabel(r.Kind, r.Year, r.Month, r.Half)}: {r.Lines.FirstOrDefault()?.EmployeeName}"
                 : RunLabel(r.Kind, r.Year, r.Month, r.Half),
             r.Year, r.Month, r.Half, (PayrollRunState)r.Status, r.CreatedUtc, r.Lines.Count,
-            r.Net, r.Lines.Count(l => l.PaymentId is null), r.VoidReason)).ToList();
-    }
+            r.Net, r.Lines.Count(l => l.PaymentId is null), r.VoidReason);
 }

@@ -67,7 +67,7 @@ public sealed partial class PayrollService
             // Sin la EPS o el fondo de pensión no se puede pagar la planilla:
             // se avisa antes de aprobar.
             foreach (var e in employees.Where(e => e.EpsId is null || (e.PensionFundId is null && !e.Pensioner
-                   && e.Contract is not ContractType.ProductiveAssociatedSalary and not ContractType.ProductiveSolidarity)))
+                   && e.Contract is not ContractType.Apprenticeship and not ContractType.Internship)))
                 warnings.Add($"A {e.FullName} le falta la EPS o el fondo de pensión: complételo en su ficha antes de pagar la planilla.");
 
             // Quien se retiró dentro del periodo se liquida hasta su último día.
@@ -134,4 +134,11 @@ public sealed partial class PayrollService
         }
         return (computed, warnings, values.Confirmed, secondHalfIncluded);
     }
+
+    /// <summary>
+    /// Prima y cesantías de la corrida: a quien tiene prestaciones y no se retiró hasta el corte
+    /// (al que se retiró se le pagaron en su liquidación de contrato).
+    /// </summary>
+    private static bool EarnsBenefits(Employee e, DateOnly cutoff)
+        => BenefitsCalculator.HasBenefits(e) && !(e.TerminationDate is { } end && end <= cutoff);
 }

@@ -376,13 +376,11 @@ public sealed partial class PayrollService
         // Novelties of soft-deleted employees are dropped by the byId filter below.
         List<Employee> employees = await _data.ListAsync(_data.Query<Employee>().Where(e => e.DeletedUtc == null), ct);
         Dictionary<Guid, Employee> byId = employees.ToDictionary(e => e.Id);
-        // Telework records share this table but are never listed as novelties.
         List<PayrollNovelty> rows = await _data.ListAsync(_data.Query<PayrollNovelty>().Where(results =>
-            results.Year == year && results.Month == month && results.Half == half
-            && results.Status != NoveltyStatus.Telework), ct);
+            results.Year == year && results.Month == month && results.Half == half), ct);
         return rows.Where(n => byId.ContainsKey(n.EmployeeId))
             .OrderBy(n => byId[n.EmployeeId].FirstName).ThenBy(n => n.Kind)
-            .Select(n => ToDto(n, byId[n.EmployeeId], uvt, locked)).ToList();
+            .Select(n => ToDto(n, byId[n.EmployeeId].FullName, locked.Contains(n.EmployeeId))).ToList();
     }
 
     private async Task<HashSet<Guid>> LockedEmployeesAsync(int year, int month, int runHalf, CancellationToken ct)

@@ -367,6 +367,13 @@ public readonly record struct PayrollPeriod(int Year, int Month, int Half)
         => new(year, month, frequency == PayFrequency.Monthly ? 0 : half is 1 or 2 ? half
             : throw new DomainException("payroll.half", "Indique la quincena."));
 
+    /// <summary>Un periodo pedido por año, mes y quincena (0 = el mes entero).</summary>
+    public static void Check(int year, int month, int half)
+    {
+        if (year is < 2000 or > 2100 || month is < 1 or > 12 || half is < 0 or > 2)
+            throw new DomainException("payroll.period", "Periodo no válido.");
+    }
+
     public DateOnly From => new(Year, Month, Half == 2 ? 16 : 1);
     /// <summary>
     /// Half 1 ends on the 15th. Half 2 and monthly periods both end on the month's last day, so a

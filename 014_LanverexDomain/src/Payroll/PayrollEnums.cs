@@ -47,6 +47,9 @@ public enum NoveltyKind
     Suspension = 26,
     Vacation = 27,
     VacationCompensated = 30,
+    // Prácticas (casilla de la PILA): ni horas, ni ausencia, ni dinero.
+    EtaSupportedPractice = 31,
+    UniversityPractice = 32,
     Commission = 40,
     SalaryBonus = 41,
     NonSalaryBonus = 42,

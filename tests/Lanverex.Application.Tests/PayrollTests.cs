@@ -1,0 +1,88 @@
+using Lanverex.Application.Abstractions;
+using Lanverex.Application.Payroll;
+using Lanverex.Application.Retail;
+using Lanverex.Contracts;
+using Lanverex.Countries;
+using Lanverex.Domain.Cash;
+using Lanverex.Domain.Modules;
+using Lanverex.Domain.Payroll;
+
+namespace Lanverex.Application.Tests;
+
+/// <summary>Payroll: a monthly run and a termination settlement, through PayrollService.</summary>
+public sealed class PayrollTests
+{
+    private readonly Store _store = new();
+    private readonly Actor _boss = new(Guid.NewGuid(), "JEFE", new HashSet<string> { "payroll.run", "payroll.employees" }, "T1", 0);
+
+    private sealed class Numbers : INumberAllocator
+    {
+        private int _next;
+        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
+        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
+        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
+            throw new NotSupportedException();
+    }
+
+    private sealed class PayrollModule : IModuleGate
+    {
+        public IReadOnlyCollection<ModuleKind> Enabled => [ModuleKind.Payroll];
+        public bool IsEnabled(ModuleKind module) => module == ModuleKind.Payroll;
+    }
+
+    private PayrollService Payroll() => new(_store, _store, _store, new Numbers(), _store, _store, new PayrollModule(),
+        new ReferenceData(_store, _store, null!, new CountryRegistry([])), null!, null!, null!);
+
+    /// <summary>Monthly, 2,200,000 a month (10,000 an hour at 220 hours), so he earns transport.</summary>
+    private Employee Hire(DateOnly hired)
+    {
+        var e = new Employee(new EmployeeData(13, "1020", "LUIS", "PÉREZ", "BODEGA", hired, ContractType.Indefinite, null,
+            PayFrequency.Monthly, 2_200_000, false, null, null, null, null, null, null, null, 1, false, false,
+            Lanverex.Domain.Payroll.EmployeePayMethod.Cash, null, null, null, false, 0, 0, 0, null, null), 1_750_905);
+        _store.Add(e);
+        return e;
+    }
+
+    private static decimal Amount(PayrollLineDto line, PayrollConcept concept) =>
+        line.Concepts.Where(c => c.Code == (int)concept).Sum(c => c.Amount);
+
+    [Fact]
+    public async Task A_monthly_run_pays_salary_transport_and_overtime_less_health_and_pension()
+    {
+        var payroll = Payroll();
+        var e = Hire(new DateOnly(2025, 1, 1));
+        await payroll.SaveNoveltyAsync(_boss, null,
+            new SaveNoveltyRequest(e.Id, 2026, 3, 2, NoveltyType.ExtraDay, 10, 0, null, null, 0, null));
+
+        var sheet = await payroll.ApproveAsync(_boss, new PayrollPeriodRequest(PayrollRunType.Regular, 2026, 3, 2));
+
+        var line = Assert.Single(sheet.Lines);
+        Assert.Equal(2_200_000m, Amount(line, PayrollConcept.Basic));
+        Assert.Equal(249_095m, Amount(line, PayrollConcept.Transport));
+        Assert.Equal(125_000m, Amount(line, PayrollConcept.ExtraDay));
+        Assert.Equal(93_000m, Amount(line, PayrollConcept.Health));
+        Assert.Equal(93_000m, Amount(line, PayrollConcept.Pension));
+        Assert.Equal((2_574_095m, 186_000m, 2_388_095m), (sheet.Earnings, sheet.Deductions, sheet.Net));
+        Assert.Equal(2_388_095m, _store.Query<PayrollRun>().Single().Net);
+    }
+
+    [Fact]
+    public async Task A_dismissal_without_just_cause_settles_benefits_vacation_and_indemnity()
+    {
+        var e = Hire(new DateOnly(2025, 1, 1));
+
+        var sheet = await Payroll().ApproveTerminationAsync(_boss, e.Id,
+            new TerminationRequest(new DateOnly(2026, 3, 31), TerminationReason.WithoutJustCause, null, null));
+
+        var line = Assert.Single(sheet.Lines);
+        // 90 days of the semester and of the year on 2,449,095 (salary and transport).
+        Assert.Equal(612_274m, Amount(line, PayrollConcept.Premium));
+        Assert.Equal(612_274m, Amount(line, PayrollConcept.Severance));
+        Assert.Equal(18_368m, Amount(line, PayrollConcept.SeveranceInterest));
+        // 450 days give 18.75 vacation days; 1.25 years give 30 + 5 days of indemnity.
+        Assert.Equal(1_375_000m, Amount(line, PayrollConcept.VacationCompensated));
+        Assert.Equal(2_566_667m, Amount(line, PayrollConcept.Indemnity));
+        Assert.Equal(5_184_583m, sheet.Net);
+        Assert.Equal((false, new DateOnly(2026, 3, 31)), (e.IsActive, e.TerminationDate));
+    }
+}
