@@ -54,6 +54,9 @@ public partial class NavMenu : ComponentBase, IDisposable
         [
             Leaf("compras.proveedores", "Proveedores", "inventario/proveedores", "purchases.suppliers"),
             Leaf("compras.reposicion", "Reposición", "inventario/reposicion", "purchases.orders"),
+            Leaf("compras.entradas", "Registrar compra", "compras/entradas", "purchases.receive"),
+            Leaf("compras.ordenes", "Órdenes de compra", "inventario/ordenes", "purchases.orders"),
+            Leaf("compras.pagar", "Cuentas por pagar", "compras/cuentas-por-pagar", "purchases.manage"),
             Leaf("compras.devoluciones", "Devoluciones", "compras/devoluciones", "purchases.returns"),
             Leaf("compras.notas-credito", "Notas crédito", "compras/notas-credito", "purchases.returns"),
             Leaf("compras.analisis", "Análisis de compras", "compras/analisis", "reports.view"),
@@ -70,9 +73,11 @@ public partial class NavMenu : ComponentBase, IDisposable
         ]),
         new("nomina", "gestion", "Nómina", Icons.Material.Rounded.Badge, Module: "Payroll", Children:
         [
+            Leaf("nomina.liquidar", "Liquidar nómina", "nomina/liquidar", "payroll.run"),
             Leaf("nomina.empleados", "Empleados", "nomina/empleados", "payroll.employees"),
             Leaf("nomina.seguridad", "Seguridad social", "nomina/seguridad-social", "payroll.run"),
-            Leaf("nomina.electronica", "Nómina electrónica", "nomina/electronica", "payroll.run")
+            Leaf("nomina.electronica", "Nómina electrónica", "nomina/electronica", "payroll.run"),
+            Leaf("nomina.ajustes", "Ajustes de nómina", "nomina/ajustes", "payroll.run")
         ]),
 
         new("reportes", "analisis", "Reportes", Icons.Material.Rounded.Assessment, Children:
@@ -92,6 +97,8 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.impuestos", "Impuestos", "productos/impuestos", "catalog.manage"),
             Leaf("config.unidades", "Unidades", "productos/unidades", "catalog.manage"),
             Leaf("config.numeracion", "Numeración", "admin/numeracion", "settings.manage"),
+            Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "settings.manage"),
+            Leaf("config.monedas", "Monedas y tasas", "admin/monedas", "settings.manage"),
             Leaf("config.inventario", "Inventario", "admin/inventario", "settings.manage"),
             Leaf("config.visor", "Visor del cliente", "admin/visor", "settings.manage"),
             Leaf("config.formas-libres", "Formas libres", "admin/formas-libres", "settings.manage"),

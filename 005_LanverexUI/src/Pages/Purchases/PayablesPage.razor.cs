@@ -1,0 +1,50 @@
+using Lanverex.Contracts;
+using Lanverex.UI.Shared;
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+
+namespace Lanverex.UI.Pages.Purchases;
+
+/// <summary>
+/// Cuentas por pagar: el saldo de cada proveedor por edades de vencimiento, el
+/// pago (abono) a uno de ellos y los últimos pagos registrados.
+/// </summary>
+[RequirePermission("purchases.manage")]
+[Route("/compras/cuentas-por-pagar")]
+public partial class PayablesPage
+{
+    [Inject] private IPayablesClient Payables { get; set; } = default!;
+    [Inject] private IDialogService Dialogs { get; set; } = default!;
+    [Inject] private ISnackbar Snackbar { get; set; } = default!;
+
+    private IReadOnlyList<PayableRowDto> _rows = [];
+    private IReadOnlyList<SupplierPaymentDto> _payments = [];
+    private bool _loading = true;
+    private string? _error;
+
+    protected override Task OnInitializedAsync() => LoadAsync();
+
+    private async Task LoadAsync()
+    {
+        _loading = true;
+        try
+        {
+            _rows = await Payables.GetPayablesAsync();
+            _payments = await Payables.GetSupplierPaymentsAsync();
+        }
+        catch (ApiException ex) { _error = ex.Message; }
+        finally { _loading = false; }
+    }
+
+    private async Task PayAsync(PayableRowDto row)
+    {
+        var dialog = await Dialogs.ShowAsync<SupplierPaymentDialog>("Pago a " + row.Name,
+            new DialogParameters<SupplierPaymentDialog> { { x => x.SupplierId, row.SupplierId }, { x => x.Balance, row.Balance } },
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        if ((await dialog.Result) is { Canceled: false, Data: SupplierPaymentDto paid })
+        {
+            Snackbar.Add($"Pago {paid.Number} registrado.", Severity.Success);
+            await LoadAsync();
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using Lanverex.Contracts;
+using Lanverex.UI.Shared;
+using Microsoft.AspNetCore.Components;
+using MudBlazor;
+
+namespace Lanverex.UI.Pages.Reports;
+
+/// <summary>
+/// Un reporte del catálogo (<see cref="ReportCatalog"/>): sus filtros, los que
+/// el reporte declara, y la tabla que arma el servidor con sus indicadores y
+/// totales.
+/// </summary>
+[RequirePermission("reports.view")]
+[Route("/reportes/{Key}")]
+public partial class ReportsPage
+{
+    [Parameter] public string Key { get; set; } = "";
+
+    [Inject] private IBusinessReportsClient Reports { get; set; } = default!;
+    [Inject] private NavigationManager Nav { get; set; } = default!;
+
+    private ReportDefinition? _def;
+    private ReportFilterOptionsDto? _options;
+    private ReportTableDto? _table;
+    private DateRange _range = new(DateTime.Today.AddDays(1 - DateTime.Today.Day), DateTime.Today);
+    private DateTime? _cutoff = DateTime.Today;
+    private int? _days;
+    private string? _grouping;
+    private Guid? _branch, _warehouse, _category, _brand, _supplier, _user, _register, _seller;
+    private bool _busy;
+    private string? _error;
+
+    private bool Has(ReportFilters f) => _def is not null && _def.Filters.HasFlag(f);
+
+    private static string Align(ExportColumn c) => c.Kind == ExportColumnKind.Text ? "" : "text-align:right";
+
+    /// <summary>Otro reporte de la misma página empieza sin tabla y con sus propias opciones.</summary>
+    protected override async Task OnParametersSetAsync()
+    {
+        if (_def?.Key == Key) return;
+        _def = ReportCatalog.Find(Key);
+        _table = null;
+        _days = _def?.DayOptions?.FirstOrDefault();
+        _grouping = _def?.Groupings?.FirstOrDefault()?.Value;
+        if (_def is null || _options is not null) return;
+        try { _options = await Reports.GetReportFiltersAsync(); }
+        catch (ApiException ex) { _error = ex.Message; }
+    }
+
+    private async Task RunAsync()
+    {
+        if (_def is null) return;
+        _busy = true;
+        _error = null;
+        try
+        {
+            _table = await Reports.RunReportAsync(_def.Key, new ReportQuery(
+                From: Has(ReportFilters.Period) && _range.Start is { } f ? DateOnly.FromDateTime(f) : null,
+                To: Has(ReportFilters.Period) && _range.End is { } t ? DateOnly.FromDateTime(t) : null,
+                Cutoff: Has(ReportFilters.Cutoff) && _cutoff is { } c ? DateOnly.FromDateTime(c) : null,
+                BranchId: _branch, WarehouseId: _warehouse, CategoryId: _category, BrandId: _brand,
+                SupplierId: _supplier, UserId: _user, Days: _days, Grouping: _grouping,
+                RegisterId: _register, SellerId: _seller));
+        }
+        catch (ApiException ex) { _error = ex.Message; }
+        finally { _busy = false; }
+    }
+}
