@@ -3,8 +3,12 @@ using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
 using Lanverex.Domain.Cash;
+using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Modules;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Tests;
 
@@ -22,18 +26,25 @@ public sealed class CatalogPosTests
             throw new NotSupportedException();
     }
 
+    private sealed class NoModules : IModuleGate
+    {
+        public IReadOnlyCollection<ModuleKind> Enabled => [];
+        public bool IsEnabled(ModuleKind module) => false;
+    }
+
     private readonly ReferenceData _reference;
+    private readonly InventoryService _inventory;
     private readonly CatalogService _catalog;
 
     public CatalogPosTests()
     {
         _reference = new ReferenceData(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
-        var inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, _reference, new SiteScope(_store));
-        _catalog = new CatalogService(_store, _store, _store, _store, null!, inventory, _reference, null!, null!,
+        _inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, _reference, new SiteScope(_store));
+        _catalog = new CatalogService(_store, _store, _store, _store, null!, _inventory, _reference, null!, null!,
             new NullLabelScaleGateway(), _store, new SiteScope(_store));
     }
 
-    private static readonly Actor Admin = new(Guid.NewGuid(), "ANA", new HashSet<string> { "products.create", "catalog.manage" }, "T1", 0);
+    private static readonly Actor Admin = new(Guid.NewGuid(), "ANA", new HashSet<string> { "products.create", "catalog.manage", "sales.create", "cash.close" }, "T1", 0);
 
     private async Task<ProductDto> RiceAsync()
     {
@@ -59,5 +70,58 @@ public sealed class CatalogPosTests
 
         Assert.Equal((dto.Id, "P1", 2500m, 19m), (found.Id, found.Code, found.Price, dto.TaxPercent));
         Assert.Equal(2200m, await _catalog.SalePriceAsync(match!.Product, null, list.Id, default));
+    }
+
+    /// <summary>A till with an open cash session, a rice product with 10 in stock, and a draft holding two.</summary>
+    private async Task<(PosService Pos, Guid DraftId, Guid ProductId, Guid WarehouseId)> DraftAsync()
+    {
+        var product = await RiceAsync();
+        var branch = new Branch("01", "Principal", true);
+        var register = new CashRegister("C1", "Caja 1", branch.Id);
+        var warehouse = new Warehouse("PRINCIPAL", branch.Id, true);
+        _store.Add(branch);
+        _store.Add(register);
+        _store.Add(warehouse);
+        _store.Add(Customer.CreateFinalConsumer());
+        await _inventory.RecordAsync(_store.Query<Product>().Single(), warehouse.Id, MovementType.Purchase, 10m, 1000m, "C-1", null, null, Admin.UserId, default);
+        var numbers = new Numbers();
+        var guard = new AuthorizationGuard(_store, _store);
+        var cash = new CashService(_store, _store, _store, numbers, _store, _store, guard, _reference, new NoModules());
+        var pos = new PosService(_store, _store, _store, numbers, _store, _store, guard, _reference, _catalog, _inventory, cash,
+            new Lanverex.Application.Fiscal.FiscalIssuer(_store, _store, new NoModules(), _reference),
+            new OperationKeys(_store, _store, _store, _store), new FiscalDeviceService(_store, _store, _store));
+        await cash.OpenAsync(Admin, new OpenSessionRequest(register.Id, 50_000));
+        var draft = await pos.GetOrCreateDraftAsync(Admin, register.Id);
+        await pos.AddItemAsync(Admin, draft.Id, new AddItemRequest("7701234", null, 2));
+        return (pos, draft.Id, product.Id, warehouse.Id);
+    }
+
+    [Fact]
+    public async Task A_checkout_seals_the_sale_takes_the_stock_and_keeps_the_payment_with_its_change()
+    {
+        var (pos, draftId, productId, warehouseId) = await DraftAsync();
+
+        var sale = await pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 5_000m, 10_000m)]));
+
+        Assert.Equal(5_000m, sale.Total);
+        var stored = Assert.Single(_store.Query<Sale>());
+        var payment = Assert.Single(stored.Payments);
+        Assert.Equal((5_000m, 5_000m), (payment.Amount, payment.Change));
+        Assert.Equal(8m, _store.Query<StockLevel>().Single(l => l.ProductId == productId && l.WarehouseId == warehouseId).Quantity);
+        Assert.Equal(-2m, _store.Query<StockMovement>().Last().Quantity);
+        Assert.Empty(_store.Query<SaleDraft>());
+    }
+
+    [Fact]
+    public async Task A_checkout_paid_short_is_refused_and_leaves_stock_and_draft_alone()
+    {
+        var (pos, draftId, _, _) = await DraftAsync();
+
+        var refused = await Assert.ThrowsAsync<DomainException>(() =>
+            pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 5_000m, 4_000m)])));
+
+        Assert.Empty(_store.Query<Sale>());
+        Assert.Single(_store.Query<SaleDraft>());
+        Assert.Single(_store.Query<StockMovement>());
     }
 }

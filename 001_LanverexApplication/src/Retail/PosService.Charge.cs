@@ -318,7 +318,6 @@ public sealed partial class PosService
             }
             await ValidatePaymentsAsync(sale, actor, offline is not null, priced.Calc.Total + sale.Tip, customer, business,
                 request.Payments, exchange, ct);
-            sale.Seal(await AuthorizerAsync(draft, ct));
 
             // Stock leaves the register's warehouse in base units; the line keeps the cost it
             // left at (per sale unit), with what its recipe options consumed.
@@ -327,7 +326,7 @@ public sealed partial class PosService
             {
                 var l = lines[i];
                 var p = products[l.ProductId];
-                var baseQuantity = l.Quantity * l.Factor;
+                var baseQuantity = -l.Quantity * l.Factor;
                 var cost = p.TrackStock || p.Kind == ProductKind.Kit && !p.ProducedInBatches
                     ? await RecordSaleStockAsync(p, warehouseId, baseQuantity, number, sale.Id, sale.UserId, l.SerialList,
                         new SerialSaleInfo(sale.Id, number, customer.Id, soldOn), MovementType.Sale, ct, occurredUtc: sale.IssuedUtc) * l.Factor
@@ -341,6 +340,8 @@ public sealed partial class PosService
                 }
                 sale.SetLineCost(i + 1, cost);
             }
+            // Sealed once the lines carry their cost: a sealed sale takes no more changes.
+            sale.Seal(await AuthorizerAsync(draft, ct));
 
             var points = business.PointsFor(sale.Total);
             if (!customer.IsFinalConsumer && points > 0)
