@@ -152,7 +152,7 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
                 {
                     using var scope = scopes.CreateScope();
                     var ticket = new IncomingScaleTicket(t.Number, t.SaleTime, t.Total,
-                        [.. t.Items.Select(i => (i.Plu, i.WeightKg, (decimal)i.Amount, 0m))], t.Raw, t.Warnings, t.Complete);
+                        [.. t.Items.Select(i => (i.Plu, i.WeightKg, i.UnitPrice, (decimal)i.Amount))], t.Raw, t.Warnings, t.Complete);
                     // Only a ticket stored (or already stored) is acknowledged; the host keeps the rest and sends them again.
                     if (await scope.ServiceProvider.GetRequiredService<LabelScaleService>().RegisterTicketAsync(scaleId, ticket))
                     {
