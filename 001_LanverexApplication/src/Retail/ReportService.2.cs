@@ -17,8 +17,8 @@ public sealed partial class ReportService
             .GroupBy(x => x.p.Method)
             .Select(g => new SalesReportRow(
                 Key: g.Key.ToString(), Label: g.Key == PaymentMethod.Cash ? "Efectivo" : "Tarjeta",
-                Ventas: g.Select(x => x.s.Id).Distinct().Count(),
-                Cantidad: 0m, Bruto: 0m, Descuento: 0m, Base: 0m, Impuesto: 0m,
+                Documents: g.Select(x => x.s.Id).Distinct().Count(),
+                Quantity: 0m, Gross: 0m, Discount: 0m, Base: 0m, Tax: 0m,
                 Total: g.Sum(x => x.s.Sign * x.p.Amount)))
             .OrderByDescending(r => r.Total)
             .ToList();
@@ -75,12 +75,12 @@ public sealed partial class ReportService
         var list = rows as IList<Row> ?? rows.ToList();
         return new SalesReportRow(
             Key: key, Label: label,
-            Ventas: list.Select(r => r.SaleId).Distinct().Count(),
-            Cantidad: list.Sum(r => r.Sign * r.Quantity),
-            Bruto: list.Sum(r => r.Sign * r.Gross),
-            Descuento: list.Sum(r => r.Sign * r.Discount),
+            Documents: list.Select(r => r.SaleId).Distinct().Count(),
+            Quantity: list.Sum(r => r.Sign * r.Quantity),
+            Gross: list.Sum(r => r.Sign * r.Gross),
+            Discount: list.Sum(r => r.Sign * r.Discount),
             Base: list.Sum(r => r.Sign * r.Base),
-            Impuesto: list.Sum(r => r.Sign * r.Tax),
+            Tax: list.Sum(r => r.Sign * r.Tax),
             Total: list.Sum(r => r.Sign * r.Total));
     }
 }

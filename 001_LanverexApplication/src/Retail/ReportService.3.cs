@@ -54,8 +54,8 @@ public sealed partial class ReportService
                 b.Id, b.Name,
                 Sales: mine.Sum(s => s.Sign * s.Total),
                 Tickets: tickets,
-                Average: tickets == 0 ? 0 : Math.Round(mine.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / tickets),
-                Refunds: mine.Where(s => s.Kind == SaleKind.Refund).Sum(s => s.Total),
+                AverageTicket: tickets == 0 ? 0 : Math.Round(mine.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / tickets),
+                Returns: mine.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
                 SalesYesterday: yesterday.Where(s => s.BranchId == b.Id).Sum(s => (s.Kind == SaleKind.Sale ? 1 : -1) * s.Total),
                 OpenRegisters: open.Count(id => id == b.Id));
         }).Where(r => r.Sales != 0 || r.Tickets > 0 || r.OpenRegisters > 0

@@ -18,7 +18,7 @@ public sealed partial class ReportService
         // Today is the business's local date, not the server's.
         var today = DateOnly.FromDateTime(_clock.ToLocal(_clock.UtcNow, business.TimeZoneId));
         var sales = await SalesInRangeAsync(today, today, business.TimeZoneId, scope, ct);
-        var invoices = sales.Count(s => s.Kind == SaleKind.Invoice);
+        var invoices = sales.Count(s => s.Kind == SaleKind.Sale);
         // Sign lets returns subtract from the total.
         var total = sales.Sum(s => s.Sign * s.Total);
         var top = (await SalesAsync(actor, today, today, SalesGrouping.Product, ct)).Rows.Take(5).ToList();
@@ -35,8 +35,8 @@ public sealed partial class ReportService
         // No invoices gives an average of 0. Otherwise it rounds to whole units, midpoints to
         // even, so 250.5 becomes 250.
         return new DashboardDto(total, invoices,
-            invoices == 0 ? 0m : Math.Round(sales.Where(s => s.Kind == SaleKind.Invoice).Sum(s => s.Total) / invoices),
-            sales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total),
-            myPositions, top, series, per.Sum(s => (s.Kind == SaleKind.Invoice ? 1m : -1m) * s.Total));
+            invoices == 0 ? 0m : Math.Round(sales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / invoices),
+            sales.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
+            myPositions, top, series, per.Sum(s => (s.Kind == SaleKind.Sale ? 1m : -1m) * s.Total));
     }
 }

@@ -10,7 +10,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class ReportService
 {
-    public async Task<LiveDashboardDto> GetLiveDashboardAsync(Actor actor, CancellationToken ct, SalesScope? scope = null)
+    public async Task<LiveDashboardDto> LiveAsync(Actor actor, CancellationToken ct, SalesScope? scope = null)
     {
         actor.Require("reports.view");
         var siteFilter = await siteAccess.ForSalesAsync(actor, scope, ct);
@@ -33,9 +33,9 @@ public sealed partial class ReportService
 
         // Only sales are counted; credit notes do not reduce the count.
         var saleCount = sales.Count(s => s.Kind == SaleKind.Sale);
-        var byPayment = await SalesAsync(actor, today, today, SalesGrouping.Method, ct, scope);
+        var byPayment = await SalesAsync(actor, today, today, SalesGrouping.Product, ct, scope);
         var recentPayments = byPayment.Rows.Take(8).ToList();
-        var bySite = await SalesAsync(actor, today, today, SalesGrouping.Branch, ct, scope);
+        var bySite = await SalesAsync(actor, today, today, SalesGrouping.Hour, ct, scope);
         var sitesForMap = bySite.Rows;
         // Payments with the same name share one row. A sale split across two payments under that
         // name is counted once, and each amount takes the sale's sign.
@@ -55,7 +55,7 @@ public sealed partial class ReportService
             .OrderByDescending(r => r.Total)
             .ToList();
         var recent = sales.OrderByDescending(s => s.IssuedUtc).Take(8)
-            .Select(s => new RecentSaleDto(s.IssuedUtc, s.Number, s.UserName, s.Total, s.Kind == SaleKind.CreditNote))
+            .Select(s => new RecentSaleDto(s.IssuedUtc, s.Number, s.UserName, s.Total, s.Kind == SaleKind.Return))
             .ToList();
 
         // This counts sessions open right now, whenever they were opened.
@@ -72,7 +72,7 @@ public sealed partial class ReportService
             sales.Sum(s => (decimal)s.Sign * s.Total),
             saleCount,
             saleCount == 0 ? 0 : decimal.Round(sales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / saleCount, 0),
-            sales.Where(s => s.Kind == SaleKind.CreditNote).Sum(s => s.Total),
+            sales.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
             yesterdayByKind.Sum(s => (s.Kind == SaleKind.Sale ? 1 : -1) * s.Total),
             yesterdayByKind.Count(s => s.Kind == SaleKind.Sale),
             sales.Sum(s => (decimal)s.Sign * s.Tip),

@@ -43,8 +43,8 @@ public sealed partial class ReportService
         var rets    = await _store.ListAsync(ret, ct);
 
         // Load the source entries of the returns (small per-range volume).
-        var sourceIds = rets.Where(r => r.SourcePurchaseEntryId is not null)
-                            .Select(r => r.SourcePurchaseEntryId!.Value).Distinct().ToList();
+        var sourceIds = rets.Where(r => r.PurchaseEntryId is not null)
+                            .Select(r => r.PurchaseEntryId!.Value).Distinct().ToList();
         // Source entries are loaded without the date, supplier or site filters, so a return can
         // pair with an entry outside the range.
         var bySource = (await _store.ListAsync(
@@ -52,16 +52,16 @@ public sealed partial class ReportService
             .ToDictionary(p => p.Id);
         // Src stays null when a return has no source id or that entry is missing; the ! only
         // silences the nullable warning.
-        var pairs = rets.Select(r => (R: r, Src: (r.SourcePurchaseEntryId is { } srcId ? bySource.GetValueOrDefault(srcId) : null)!))
+        var pairs = rets.Select(r => (R: r, Src: (r.PurchaseEntryId is { } srcId ? bySource.GetValueOrDefault(srcId) : null)!))
                         .ToList();
 
         if (electronic.HasValue)
         {
             var e = electronic.Value;
-            entries = entries.Where(p => p.Electronic == e).ToList();
+            entries = entries.Where(p => !p.PosTicket == e).ToList();
             // A return's electronic flag comes from its source entry, so returns with no source
             // are dropped whenever the filter is set.
-            pairs   = pairs.Where(p => p.Src is { } s && s.Electronic == e).ToList();
+            pairs   = pairs.Where(p => p.Src is { } s && !s.PosTicket == e).ToList();
         }
 
         return (entries, pairs);

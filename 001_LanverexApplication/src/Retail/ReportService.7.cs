@@ -6,8 +6,8 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class ReportService
 {
-    private async Task<List<Row>> SalesDetailAsync(
-        DateOnly from, DateOnly to, string tz, SiteFilter site, SalesScope scope, CancellationToken ct)
+    private async Task<List<Row>> RowsAsync(
+        DateOnly from, DateOnly to, string tz, SiteFilter site, CancellationToken ct, SalesScope? scope = null)
     {
         // Reversed dates are swapped, not rejected.
         if (to < from) (from, to) = (to, from);

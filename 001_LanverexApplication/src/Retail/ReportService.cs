@@ -18,6 +18,12 @@ public sealed partial class ReportService(
     IReportExporter exporter,
     SiteScope sites)
 {
+    // The fragments of this class name the injected services each their own way: one field each.
+    private IDataStore store => data; private IDataStore _store => data; private IDataStore db => data; private IDataStore _data => data;
+    private IClock _clock => clock; private ReferenceData business => reference; private ReferenceData _business => reference;
+    private ReferenceData queries => reference; private SiteScope _scope => sites; private SiteScope scopes => sites;
+    private SiteScope siteAccess => sites; private SiteScope scopeAccess => sites;
+
     /// <summary>A finished report, ready to stream. The page exports exactly what it
     /// drew: the engine never runs a second, differently-scoped query.</summary>
     public async Task<(byte[] Bytes, string ContentType, string FileName)> ExportAsync(Actor actor, ExportRequest request, CancellationToken ct = default)
@@ -53,7 +59,7 @@ public sealed partial class ReportService(
 
         // Grouping by payment method is built by a separate path and returns before the sale rows
         // are loaded.
-        if (grouping == SalesGrouping.ByPaymentMethod)
+        if (grouping == SalesGrouping.PaymentMethod)
             return await ByPaymentMethodAsync(from, to, tz, site, ct, scope);
 
         var rows = await RowsAsync(from, to, tz, site, ct, scope);
@@ -62,29 +68,29 @@ public sealed partial class ReportService(
         List<IGrouping<(string Key, string Label), Row>> buckets;
         switch (grouping)
         {
-            case SalesGrouping.ByDay:
+            case SalesGrouping.Day:
                 buckets = [.. rows.GroupBy(r =>
                 {
                     var local = clock.ToLocal(r.IssuedUtc, tz).Date;
                     return (Key: local.ToString("yyyy-MM-dd"), Label: local.ToString("ddd d MMM yyyy"));
                 })];
                 break;
-            case SalesGrouping.ByHour:
+            case SalesGrouping.Hour:
                 buckets = [.. rows.GroupBy(r =>
                 {
                     var h = clock.ToLocal(r.IssuedUtc, tz).Hour;
                     return (Key: h.ToString("00"), Label: $"{h:00}:00 – {h:00}:59");
                 })];
                 break;
-            case SalesGrouping.ByProduct:
+            case SalesGrouping.Product:
                 buckets = [.. rows.GroupBy(r => (Key: r.ProductCode, Label: r.ProductCode + " · " + r.ProductName))];
                 break;
-            case SalesGrouping.ByCategory:
+            case SalesGrouping.Category:
                 // Rows without a category share the key "-". A category id that is not in the
                 // catalog is labelled "Sin categoría" but keeps its own key.
                 buckets = [.. rows.GroupBy(r => (Key: r.CategoryId?.ToString() ?? "-", Label: r.CategoryId is { } id ? categories.GetValueOrDefault(id, "Sin categoría") : "Sin categoría"))];
                 break;
-            case SalesGrouping.ByCashier:
+            case SalesGrouping.Cashier:
                 buckets = [.. rows.GroupBy(r => (Key: r.Cashier, Label: r.Cashier))];
                 break;
             default:
@@ -93,69 +99,12 @@ public sealed partial class ReportService(
 
         var items = buckets.Select(g => ToRow(g.Key.Key, g.Key.Label, g)).ToList();
         // Time groupings sort by key, which is chronological because the keys are zero-padded.
-        items = grouping is SalesGrouping.ByProduct or SalesGrouping.ByCategory or SalesGrouping.ByCashier
+        items = grouping is SalesGrouping.Product or SalesGrouping.Category or SalesGrouping.Cashier
             ? [.. items.OrderByDescending(r => r.Total)]
             : [.. items.OrderBy(r => r.Key)];
 
         // The total row is computed from all rows rather than by summing the buckets.
         return new SalesReportDto(from, to, grouping, items, ToRow("total", "Total", rows));
-    }
-
-    /// <summary>IVA de ventas y de compras por tarifa, con el detalle de los
-    /// documentos de compra y de las devoluciones del período.</summary>
-    public async Task<TaxReportDto> TaxesAsync(Actor actor, DateOnly from, DateOnly to, bool? electronic = null, CancellationToken ct = default)
-    {
-        actor.Require("reports.view");
-        var business = await reference.BusinessAsync(ct);
-        var tz = business.TimeZoneId;
-        // The tax book covers every site, whatever the actor's site scope.
-        var rows = await RowsAsync(from, to, tz, SiteFilter.Unrestricted, ct);
-        var (purchases, returns) = await PurchaseDocumentsAsync(from, to, tz, electronic, ct);
-        return new TaxReportDto(from, to, business.VatCondition, ComputeTax(rows), PurchaseTaxes(purchases, returns),
-            [.. purchases.Select(p => new TaxPurchaseDocumentRow(p.DocumentType, p.Number, p.Cufe, p.ReceivedUtc, p.SupplierTaxId,
-                    p.Supplier == null ? p.Counterparty.Name : p.Supplier.Name,
-                    p.DocumentType is DocumentType.CompraElectronica or DocumentType.NotaDebito ? p.Total : -p.Total,
-                    p.TaxTotal, p.RetentionTotal,
-                    p.ReceptionStatus.ToString(), p.ReceptionRejection,
-                    p.Retentions.Select(r => new TaxRetentionRow((RetentionType)r.Kind, r.Amount)).ToList()))],
-            [.. returns.Select(x => new TaxPurchaseReturnRow(x.Ret.Id, x.Ret.PurchaseEntryId, x.P.Cufe, x.Ret.ReturnedOn, x.Ret.ElectronicNumber, x.Ret.Reason,
-                    -Math.Round(x.Ret.Subtotal + x.Ret.ChargesTotal, 2), -x.Ret.TaxTotal, -x.Ret.RetentionTotal,
-                    supplierTaxId: x.P.SupplierTaxId,
-                    supplierName: x.P.Supplier == null ? x.P.Counterparty.Name : x.P.Supplier.Name))]);
-    }
-
-    /// <summary>Compras no anuladas del rango (las electrónicas, solo si fueron
-    /// aceptadas) y las devoluciones de ese mismo período.</summary>
-    internal async Task<(List<PurchaseEntry> Purchases, List<(PurchaseReturn Ret, PurchaseEntry P)> Returns)> PurchaseDocumentsAsync(DateOnly from, DateOnly to, string tz, bool? electronic, CancellationToken ct, Guid? supplierId = null, SiteFilter? site = null)
-    {
-        var f = from.ToDateTime(TimeOnly.MinValue);
-        // The upper bound is midnight after the last local day, used exclusively, so a one-day
-        // range spans a full local day in UTC.
-        var t = to.AddDays(1).ToDateTime(TimeOnly.MinValue);
-        var fromUtc = clock.ToUtc(f, tz);
-        var toUtc = clock.ToUtc(t, tz);
-        // Electronic purchases count only after their reception is approved. The electronic flag
-        // keeps only electronic or only non-electronic documents, and null keeps both.
-        var purchases = await data.ListAsync(data.Query<PurchaseEntry>().Where(p =>
-                !p.Voided
-                && p.ReceivedUtc >= fromUtc
-                && p.ReceivedUtc < toUtc
-                && (p.DocumentType != DocumentType.CompraElectronica
-                    || p.ReceptionStatus == PurchaseReceptionStatus.Approved)
-                && (electronic == null
-                    || (p.DocumentType == DocumentType.CompraElectronica) == electronic)
-                && (supplierId == null || p.CounterpartyId == supplierId)
-                && (site == null || site.Includes(p.LocationId))), ct);
-        // Returns are filtered on their local date, with both ends inclusive. A return counts as
-        // electronic when it has an electronic number.
-        var returns = await data.ListAsync(data.Query<PurchaseReturn>().Where(r =>
-                r.ReturnedOn >= from
-                && r.ReturnedOn <= to
-                && (electronic == null
-                    || (r.ElectronicNumber != null) == electronic)
-                && (supplierId == null || r.Entry.CounterpartyId == supplierId)
-                && (site == null || site.Includes(r.Entry.LocationId))), ct);
-        return (purchases, [.. returns.Select(r => (r, r.Entry))]);
     }
 
     /// <summary>Desglose de compras por tarifa de IVA: base, IVA descontable e IVA
@@ -182,21 +131,4 @@ public sealed partial class ReportService(
             .Where(r => r.Base != 0 || r.ReturnsBase != 0)];
     }
 
-    /// <summary>Tablero en vivo: total del día, ventas por cajero, mermas y las
-    /// últimas ventas del día.</summary>
-    public async Task<LiveDashboardDto> LiveAsync(Actor actor, CancellationToken ct = default, SalesScope? scope = null)
-    {
-        actor.Require("reports.view");
-        var site = await sites.ForSalesAsync(actor, scope, ct);
-        var business = await reference.BusinessAsync(ct);
-        var tz = business.TimeZoneId;
-        var now = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, tz));
-        var day = (await RowsAsync(now, now, tz)).Where(r => site.Includes(r.LocationId)).ToList();
-        var perCashier = day
-            .GroupBy(r => r.Cashier).Select(g => ToRow(g.Key, g.Key, g)).OrderByDescending(r => r.Total).ToList();
-        var waste = await data.ListAsync(data.Query<WasteEntry>().Where(x => !x.CancelledByIncident && !x.Voided && site.Includes(x.LocationId)), ct);
-        return new LiveDashboardDto(ToRow("today", "Hoy", day), perCashier,
-            clock.UtcNow, [.. waste.Select(w => new WasteLive(w.Quantity, w.Cost, w.Kind))],
-            [.. day.OrderByDescending(r => r.IssuedUtc).Take(8).Select(r => new FeedItem("sale", r.IssuedUtc, r.Email + " · " + r.DocumentNumber, "venta", r.Total))]);
-    }
 }
