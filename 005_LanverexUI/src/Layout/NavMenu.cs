@@ -111,6 +111,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.asistencia", "Asistencia", "admin/asistencia", "users.manage"),
             Leaf("config.capacitacion", "Capacitación", "admin/capacitacion", "training.manage"),
             Leaf("config.sistema", "Sistema", "admin/system", "settings.manage"),
+            Leaf("config.licencia", "Licencia", "admin/licencia", "settings.manage"),
             Leaf("config.vaciar", "Vaciar datos", "admin/vaciar-datos", "data.reset"),
             Leaf("auditoria", "Auditoría", "admin/audit", "audit.view")
         ])
