@@ -47,6 +47,7 @@ public static class UiServices
         services.AddScoped<OfflineSync>();
         services.AddScoped<OfflinePosEngine>();
         services.AddScoped<PosState>();
+        services.AddScoped<PosView>();
         return services;
     }
 }

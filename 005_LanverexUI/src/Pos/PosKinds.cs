@@ -5,7 +5,9 @@ public enum PosPanel
 {
     None, Payment, Cash, Customer, Held, Layaways, Quotes, Receipt, GiftCard, AccountPayment,
     AskPrice, LineDiscount, TotalDiscount, Presentations, Variants, Serials, ScaleTickets,
-    Availability, SwitchCashier
+    Availability, SwitchCashier,
+    // The till's own panels: the line prompts, returns and reprints, the drawer and the help.
+    Quantity, Price, Return, Reprint, Drawer, Help
 }
 
 /// <summary>What the line prompt asks for.</summary>

@@ -287,6 +287,8 @@ public sealed partial class PosState(
     {
         Loading = true;
         Notify();
+        // With the server back (the till opens or returns online), the sales made without it go up first.
+        if (!Offline) await _sync.UploadAsync();
         await RunAsync(async () =>
         {
             var saved = Guid.TryParse(await _prefs.GetAsync(RegisterKey), out var id) ? id : (Guid?)null;

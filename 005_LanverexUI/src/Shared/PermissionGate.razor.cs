@@ -39,12 +39,8 @@ public class PermissionGate : ComponentBase, IDisposable
         && (RouteData.PageType.GetCustomAttribute<RequirePermissionAttribute>() is not null
             || RouteData.PageType == typeof(Pages.Home));
 
-    /// <summary>
-    /// The order taker's screen is the page routed at the address it is sent to; it is found by
-    /// that route, so the gate does not need the till's page type to build.
-    /// </summary>
-    private bool IsOrderTakerPage =>
-        RouteData.PageType.GetCustomAttributes<RouteAttribute>().Any(r => r.Template.Trim('/') == "tomapedidos");
+    /// <summary>The order taker's screen.</summary>
+    private bool IsOrderTakerPage => RouteData.PageType == typeof(Pages.Pos.OrderTaker);
 
     /// <summary>Lleva al tomador de pedidos a su pantalla si está en otra.</summary>
     private void RedirectOrderTaker()

@@ -1,0 +1,202 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+using MudBlazor;
+using Lanverex.Contracts;
+using Lanverex.UI.Pos;
+using Lanverex.UI.Shared;
+
+namespace Lanverex.UI.Pages.Pos.Caja;
+
+/// <summary>
+/// La caja. La venta vive en <see cref="PosState"/>: esta página la pinta, le pasa lo que el cajero
+/// escribe o toca y abre encima el panel que el estado tenga abierto.
+/// </summary>
+public partial class PosPage : IAsyncDisposable
+{
+    [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private OfflineSync Sync { get; set; } = default!;
+
+    /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
+    [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
+
+    /// <summary>Las teclas de la caja, como las lista la ayuda.</summary>
+    internal static readonly Shortcut[] Keys =
+    [
+        new("F1", "Ayuda"), new("F2", "Buscar o escanear"), new("F3", "Cliente"), new("F4", "Cantidad de la línea"),
+        new("F5", "Ventas en espera"), new("F6", "Descuento de la línea"), new("F7", "Descuento al total"),
+        new("F8", "Reimprimir"), new("F9", "Cobrar"), new("F10", "Abrir el cajón"), new("F12", "Caja: entradas, salidas y cierre"),
+        new("↑ ↓", "Elegir resultado o línea"), new("Supr", "Quitar la línea elegida"), new("Esc", "Cerrar el panel"),
+    ];
+
+    private static readonly string[] KeyNames = ["F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10", "F11", "F12", "Escape"];
+
+    private string _search = string.Empty;
+    private string _opening = string.Empty;
+    private IReadOnlyList<PosCategoryTab> _tabs = [];
+    private IReadOnlyList<CategoryDto>? _tabsFrom;
+    private DotNetObjectReference<PosPage>? _self;
+    private IJSObjectReference? _keys, _focus;
+
+    /// <summary>Las acciones de la barra de abajo, con su tecla.</summary>
+    private IEnumerable<(string Label, string Key, Func<Task> Action)> Actions
+    {
+        get
+        {
+            yield return ("En espera", "F5", () => Open(PosPanel.Held));
+            yield return ("Devolución", "", () => Open(PosPanel.Return));
+            yield return ("Reimprimir", "F8", () => Open(PosPanel.Reprint));
+            yield return ("Cotizaciones", "", () => Open(PosPanel.Quotes));
+            yield return ("Apartados", "", () => Open(PosPanel.Layaways));
+            yield return ("Tarjeta regalo", "", () => Open(PosPanel.GiftCard));
+            yield return ("Abonos", "", () => Open(PosPanel.AccountPayment));
+            if (State.Context?.HasScaleTickets == true) yield return ("Balanza", "", () => Open(PosPanel.ScaleTickets));
+            yield return ("Cambiar cajero", "", () => Open(PosPanel.SwitchCashier));
+            yield return ("Cajón", "F10", () => Open(PosPanel.Drawer));
+            yield return ("Caja", "F12", () => Open(PosPanel.Cash));
+            yield return ("Vaciar", "", State.CancelSaleAsync);
+            yield return ("Ayuda", "F1", () => Open(PosPanel.Help));
+        }
+    }
+
+    private Task Open(PosPanel panel)
+    {
+        State.Open(panel);
+        return Task.CompletedTask;
+    }
+
+    protected override void OnInitialized()
+    {
+        State.Changed += OnChanged;
+        View.Changed += OnChanged;
+        State.OfflineBlocked += OnOfflineBlocked;
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (!firstRender) return;
+        await View.LoadAsync();
+        State.SearchMode = View.Settings.Search;
+        State.AlwaysShowReceipt = View.Settings.AlwaysShowReceipt;
+        if (Mode == "mesas") State.SetTablesMode(true);
+        await State.InitAsync();
+        _self = DotNetObjectReference.Create(this);
+        _keys = await Js.RegisterKeysAsync(_self, KeyNames);
+        _focus = await Js.KeepScanFocusAsync("#pos-search");
+        await FocusSearchAsync();
+    }
+
+    private void OnChanged()
+    {
+        // Las pestañas se rehacen solo cuando llega otra lista: PosCategoryTabs compara por referencia.
+        if (!ReferenceEquals(_tabsFrom, State.Categories))
+        {
+            _tabsFrom = State.Categories;
+            _tabs = State.Categories.Select(c => new PosCategoryTab(c.Id, c.Name)).ToList();
+        }
+        _ = InvokeAsync(StateHasChanged);
+    }
+
+    private void OnOfflineBlocked(string what) =>
+        _ = InvokeAsync(() => Snackbar.Add($"{what} necesita la conexión con el servidor.", Severity.Warning));
+
+    private Task FocusSearchAsync() => Js.FocusAsync("#pos-search");
+
+    private async Task OnSearchInput(ChangeEventArgs e)
+    {
+        _search = e.Value?.ToString() ?? string.Empty;
+        if (_search.Trim().Length >= 2) await State.SearchAsync(_search);
+        else if (State.Results.Count > 0) State.ClearResults();
+    }
+
+    private async Task OnSearchKeyAsync(KeyboardEventArgs e)
+    {
+        switch (e.Key)
+        {
+            case "Enter":
+                var text = _search;
+                _search = string.Empty;
+                if (await State.SubmitCodeAsync(text)) await Js.ChimeAsync();
+                else if (State.Error is not null) await Js.ErrorBeepAsync();
+                break;
+            case "ArrowDown" or "ArrowUp":
+                var delta = e.Key == "ArrowDown" ? 1 : -1;
+                if (State.Results.Count == 0) { State.MoveSelection(delta); break; }
+                State.ResultIndex = Math.Clamp(State.ResultIndex + delta, 0, State.Results.Count - 1);
+                break;
+            case "Delete" when _search.Length == 0:
+                await State.RemoveSelectedAsync();
+                break;
+        }
+    }
+
+    private async Task PickAsync(PosProductDto product)
+    {
+        if (product.Kind == ProductType.VariantTemplate)
+        {
+            if (await VariantPickDialog.ShowAsync(Dialogs, product.Id, product.Name) is { } cell)
+                await State.AddProductAsync(cell.ProductId);
+        }
+        else
+        {
+            await State.AddProductAsync(product, null);
+        }
+        _search = string.Empty;
+        await FocusSearchAsync();
+    }
+
+    private async Task OpenSessionAsync()
+    {
+        var amount = PosState.TryParseNumber(_opening.Replace(".", ""), out var v) ? v : 0m;
+        await State.OpenSessionAsync(amount);
+    }
+
+    private void ToggleTables() => State.SetTablesMode(!State.TablesMode);
+
+    private async Task GoOfflineAsync()
+    {
+        if (!await State.GoOfflineAsync())
+            Snackbar.Add("Este equipo no tiene una copia del catálogo para vender sin conexión.", Severity.Warning);
+    }
+
+    /// <summary>Las teclas que lanverex.js le pasa a la caja.</summary>
+    [JSInvokable]
+    public Task OnPosKey(string key) => InvokeAsync(async () =>
+    {
+        if (State.Panel != PosPanel.None)
+        {
+            if (key == "Escape") State.Close();
+            else if (State.PanelKeyHandler is { } panel) await panel(key);
+            return;
+        }
+        if (State.TablesMode && State.DiningKeyHandler is { } dining) { await dining(key); return; }
+        switch (key)
+        {
+            case "F1": State.Open(PosPanel.Help); break;
+            case "F2": await FocusSearchAsync(); break;
+            case "F3": State.Open(PosPanel.Customer); break;
+            case "F4" when State.SelectedLine is not null: State.Open(PosPanel.Quantity); break;
+            case "F5": State.Open(PosPanel.Held); break;
+            case "F6" when State.SelectedLine is not null: State.Open(PosPanel.LineDiscount); break;
+            case "F7": State.Open(PosPanel.TotalDiscount); break;
+            case "F8": State.Open(PosPanel.Reprint); break;
+            case "F9" when State.Draft is { Lines.Count: > 0 }: State.Open(PosPanel.Payment); break;
+            case "F10": State.Open(PosPanel.Drawer); break;
+            case "F12": State.Open(PosPanel.Cash); break;
+        }
+    });
+
+    public async ValueTask DisposeAsync()
+    {
+        State.Changed -= OnChanged;
+        View.Changed -= OnChanged;
+        State.OfflineBlocked -= OnOfflineBlocked;
+        try
+        {
+            if (_keys is not null) await _keys.DisposeAsync();
+            if (_focus is not null) await _focus.DisposeAsync();
+        }
+        catch (JSDisconnectedException) { }
+        _self?.Dispose();
+    }
+}
