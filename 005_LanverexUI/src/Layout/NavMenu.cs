@@ -28,6 +28,7 @@ public partial class NavMenu : ComponentBase, IDisposable
         new("home", "operacion", "Inicio", Icons.Material.Rounded.Home, "home", ExactMatch: true),
         new("vender", "operacion", "Vender", Icons.Material.Rounded.PointOfSale, "caja", "sales.create"),
         new("reservas", "operacion", "Reservas", Icons.Material.Rounded.EventSeat, "reservas", "tables.operate", Module: "Restaurant"),
+        new("cocina", "operacion", "Cocina", Icons.Material.Rounded.SoupKitchen, "cocina", "kitchen.view", Module: "Restaurant"),
 
         new("inventario", "gestion", "Inventario", Icons.Material.Rounded.Inventory2, Children:
         [
