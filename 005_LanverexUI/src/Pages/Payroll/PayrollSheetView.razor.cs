@@ -48,6 +48,9 @@ public partial class PayrollSheetView : ComponentBase
 
     private readonly HashSet<Guid> _selected = [];
 
+    /// <summary>Liquidada: la nómina ya se guardó y tiene número, pagos y desprendibles.</summary>
+    private bool Approved => Sheet.RunId is not null;
+
     /// <summary>Las líneas que aún no se pagan.</summary>
     private List<PayrollLineDto> Pending
         => Sheet.Lines.Where(l => l.PaymentId is null).ToList();
@@ -104,8 +107,8 @@ public partial class PayrollSheetView : ComponentBase
             "Registrar pago de nómina",
             new DialogParameters<PayPayrollDialog>
             {
-                [x => x.RunId] = Sheet.RunId!.Value,
-                [x => x.Lines] = lines
+                { x => x.RunId, Sheet.RunId!.Value },
+                { x => x.Lines, lines }
             },
             PayrollUi.Options());
         var result = await dialog.Result;
@@ -133,8 +136,8 @@ public partial class PayrollSheetView : ComponentBase
             $"Anular {Sheet.Number}",
             new DialogParameters<ReasonDialog>
             {
-                [x => x.Message] =
-                    "La nómina queda anulada (no se borra) y el periodo se puede volver a liquidar. Los préstamos recuperan las cuotas descontadas."
+                { x => x.Message,
+                    "La nómina queda anulada (no se borra) y el periodo se puede volver a liquidar. Los préstamos recuperan las cuotas descontadas." }
             },
             PayrollUi.Options());
         var result = await dialog.Result;
