@@ -155,8 +155,9 @@ public partial class PosPage : IAsyncDisposable
 
     private async Task GoOfflineAsync()
     {
-        if (!await State.GoOfflineAsync())
-            Snackbar.Add("Este equipo no tiene una copia del catálogo para vender sin conexión.", Severity.Warning);
+        // Sin conexión la caja se vuelve a leer, ahora desde la copia del equipo.
+        if (await State.GoOfflineAsync()) await State.InitAsync();
+        else Snackbar.Add("Este equipo no tiene una copia del catálogo para vender sin conexión.", Severity.Warning);
     }
 
     /// <summary>Las teclas que lanverex.js le pasa a la caja.</summary>

@@ -1,0 +1,195 @@
+using System.Reflection;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Lanverex.Contracts;
+using Lanverex.UI;
+using Lanverex.UI.Pages.Pos;
+using Lanverex.UI.Pages.Pos.Caja;
+using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pos;
+
+namespace Lanverex.UI.Tests;
+
+/// <summary>A stand-in for a client interface: answers what the test sets in <see cref="On"/>, else an empty result, and notes each call.</summary>
+public class Fake : DispatchProxy
+{
+    public Dictionary<string, Func<object?[], object?>> On { get; } = [];
+    public List<(string Name, object?[] Args)> Calls { get; } = [];
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        Calls.Add((method!.Name, args ?? []));
+        var value = On.TryGetValue(method.Name, out var answer) ? answer(args ?? []) : null;
+        var type = method.ReturnType;
+        if (type == typeof(Task)) return Task.CompletedTask;
+        if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+        {
+            var result = type.GetGenericArguments()[0];
+            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result).Invoke(null, [value ?? Empty(result)]);
+        }
+        return type == typeof(void) ? null : value ?? Empty(type);
+    }
+
+    private static object? Empty(Type t) =>
+        t.IsGenericType && t.GetGenericTypeDefinition() is var g && (g == typeof(IReadOnlyList<>) || g == typeof(IEnumerable<>) || g == typeof(IReadOnlyCollection<>))
+            ? Array.CreateInstance(t.GetGenericArguments()[0], 0)
+            : t.IsValueType ? Activator.CreateInstance(t) : null;
+}
+
+/// <summary>A <see cref="Fake"/> for each client interface of Contracts that nobody else registered.</summary>
+public sealed class Fakes
+{
+    private readonly Dictionary<Type, object> _made = [];
+    private object Get(Type t) => _made.TryGetValue(t, out var f) ? f : _made[t] = DispatchProxy.Create(t, typeof(Fake));
+    public Fake Of<T>() => (Fake)Get(typeof(T));
+
+    public void AddTo(IServiceCollection services)
+    {
+        foreach (var t in typeof(IPosClient).Assembly.GetTypes().Where(t => t.IsInterface && !t.IsGenericType))
+            services.TryAddSingleton(t, _ => Get(t));
+    }
+}
+
+/// <summary>An offline store in memory: the catalogue copy, the numbers and the queue of sales.</summary>
+public sealed class MemoryOfflineStore(OfflineSnapshotDto snapshot) : IOfflineStore
+{
+    public List<OfflineSaleDto> Pending { get; } = [];
+    private long _next = 1;
+    public bool Supported => true;
+    public Task<OfflineSnapshotDto?> LoadSnapshotAsync(CancellationToken ct = default) => Task.FromResult<OfflineSnapshotDto?>(snapshot);
+    public Task SaveSnapshotAsync(OfflineSnapshotDto s, CancellationToken ct = default) => Task.CompletedTask;
+    public Task<IReadOnlyList<OfflineSaleDto>> PendingAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<OfflineSaleDto>>([.. Pending]);
+    public Task AddPendingAsync(OfflineSaleDto sale, CancellationToken ct = default) { Pending.Add(sale); return Task.CompletedTask; }
+    public Task RemovePendingAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct = default) { Pending.RemoveAll(s => ids.Contains(s.Id)); return Task.CompletedTask; }
+    public Task<string?> NextNumberAsync(CancellationToken ct = default) => Task.FromResult<string?>("F-" + _next++);
+    public Task<long> RemainingNumbersAsync(CancellationToken ct = default) => Task.FromResult(100L);
+}
+
+public class FrontOfHouseTests : BunitContext, IAsyncLifetime
+{
+    private readonly Fakes _fakes = new();
+    private static readonly RegisterDto Register = new(Guid.NewGuid(), "C1", "Caja 1");
+
+    public FrontOfHouseTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLanverexUi();
+        _fakes.AddTo(Services);
+        // An open shift on one register, with an empty sale.
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetContextAsync)] = _ => new PosContextDto([Register],
+            new CashSessionDto(Guid.NewGuid(), Register.Id, Register.Name, true, "ANA", DateTime.UtcNow, 0, null, null, null, []), Guid.NewGuid());
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft();
+        _fakes.Of<IPosDevices>().On["get_Settings"] = _ => new DeviceSettings();
+        _fakes.Of<IPosDevices>().On[nameof(IPosDevices.PrintAsync)] = _ => new DeviceResult(true, "");
+    }
+
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    private void SignIn(params string[] permissions)
+    {
+        var session = Services.GetRequiredService<ClientSession>();
+        session.SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Cajero", permissions, 0));
+        session.SetModules(["Restaurant"]);
+    }
+
+    private static DraftDto Draft(params DraftLineDto[] lines) => new(Guid.NewGuid(), false, null, DateTime.UtcNow, Guid.NewGuid(),
+        "CONSUMIDOR FINAL", null, lines, DiscountType.None, 0, lines.Sum(l => l.Total), 0, 0, 0, lines.Sum(l => l.Total),
+        lines.Sum(l => l.Quantity), []);
+
+    private static DraftLineDto Line(decimal quantity, decimal price) => new(Guid.NewGuid(), Guid.NewGuid(), "7702", "ARROZ", "UND",
+        SellBy.Unit, quantity, price, price, DiscountType.None, 0, quantity * price, 0, quantity * price, "IVA", 0);
+
+    [Fact]
+    public void The_till_adds_a_product_by_its_code_and_shows_the_total()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.AddItemAsync)] = args => Draft(Line(((AddItemRequest)args[1]!).Quantity, 2500));
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.Find("#pos-search").Input("3*7702");
+        till.Find("#pos-search").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Equal(PosState.Money(7500), till.Find("#pos-total").TextContent));
+        var added = (AddItemRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.AddItemAsync)).Args[1]!;
+        Assert.Equal(("7702", 3m), (added.Code, added.Quantity));
+    }
+
+    [Fact]
+    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    {
+        SignIn("tables.operate");
+        var tableId = Guid.NewGuid();
+        var productId = Guid.NewGuid();
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(tableId, Guid.NewGuid(), "Mesa 4", 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        restaurant.On[nameof(IRestaurantClient.GetMenuAsync)] = _ => new MenuDto([], [new MenuProductDto(productId, "B1", "Bandeja paisa",
+            null, 30000, 30000, false, CourseKind.None, null, [], false, true)], [], null);
+        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [tableId], "", 1, Guid.Empty, "ANA",
+            OrderState.Open, DateTime.UtcNow, false, "", items, items.Sum(i => i.Total), 0, 10);
+        restaurant.On[nameof(IRestaurantClient.OpenOrderAsync)] = _ => Order();
+        restaurant.On[nameof(IRestaurantClient.GetOrderAsync)] = _ => Order();
+        restaurant.On[nameof(IRestaurantClient.AddItemAsync)] = _ => Order(new OrderItemDto(Guid.NewGuid(), productId, "Bandeja paisa", 1, 30000,
+            30000, "", "", CourseKind.None, "", ItemState.Pending, 1, DateTime.UtcNow, null, null, false, "", "", false, KitchenStepKind.Received));
+        var page = Render<OrderTaker>();
+
+        page.WaitForElement(".pos-table").Click();
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Enviar a cocina").Click());
+
+        Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SendAsync)).Args[0]);
+        var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
+        Assert.Equal(tableId, opened.TableId);
+    }
+
+    private static readonly Guid OrderId = Guid.NewGuid();
+
+    [Fact]
+    public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
+    {
+        SignIn("kitchen.view");
+        var itemId = Guid.NewGuid();
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 1,
+            DateTime.UtcNow, [new KitchenLineDto(itemId, "Bandeja paisa", 2, null, null, CourseKind.None, null, null, ItemState.Sent)])], [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForAssertion(() => Assert.Contains("Mesa 4", page.Find(".kds-card").TextContent));
+        page.Find(".kds-line").Click();
+
+        var bumped = (KitchenItemsRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.BumpKitchenItemsAsync)).Args[0]!;
+        Assert.Equal([itemId], bumped.ItemIds);
+        Assert.True(bumped.Value);
+    }
+
+    [Fact]
+    public async Task A_sale_made_without_the_server_is_queued_and_goes_up_when_the_till_is_back()
+    {
+        var product = new OfflineProductDto(Guid.NewGuid(), "7702", [], "ARROZ", 2500, "UND", false, true, "Granos");
+        var store = new MemoryOfflineStore(new OfflineSnapshotDto(DateTime.UtcNow, Register.Id, Register.Name, "TIENDA", "900", "", "", 80,
+            [product], [], new OfflineBlockDto("F-", 1, 100)));
+        var upload = _fakes.Of<IOfflineClient>();
+        upload.On[nameof(IOfflineClient.UploadOfflineSalesAsync)] = args =>
+            new OfflineUploadResult([.. ((OfflineUploadRequest)args[0]!).Sales.Select(s => s.Number)], [], []);
+        Services.AddSingleton<IOfflineStore>(store);
+        SignIn("sales.create");
+        var state = Services.GetRequiredService<PosState>();
+        await state.InitAsync();
+
+        Assert.True(await state.GoOfflineAsync());
+        await state.InitAsync();
+        Assert.True(await state.SubmitCodeAsync("2*7702"));
+        Assert.True(await state.CheckoutAsync([new PaymentInput(PayMethod.Cash, 5000, 10000)]));
+        Assert.Equal(5000, store.Pending.Single().Total);
+        Assert.DoesNotContain(upload.Calls, c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync));
+
+        Assert.True(await state.GoOnlineAsync());
+        Assert.Empty(store.Pending);
+        var sent = (OfflineUploadRequest)upload.Calls.Single(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)).Args[0]!;
+        Assert.Equal(5000, sent.Sales.Single().Total);
+    }
+}
