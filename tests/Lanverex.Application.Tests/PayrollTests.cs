@@ -30,8 +30,13 @@ public sealed class PayrollTests
         public bool IsEnabled(ModuleKind module) => module == ModuleKind.Payroll;
     }
 
+    private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
+
+    private CashService Cash() => new(_store, _store, _store, new Numbers(), _store, _store,
+        new AuthorizationGuard(_store, _store), Reference(), new PayrollModule());
+
     private PayrollService Payroll() => new(_store, _store, _store, new Numbers(), _store, _store, new PayrollModule(),
-        new ReferenceData(_store, _store, null!, new CountryRegistry([])), null!, null!, null!);
+        Reference(), null!, null!, Cash());
 
     /// <summary>Monthly, 2,200,000 a month (10,000 an hour at 220 hours), so he earns transport.</summary>
     private Employee Hire(DateOnly hired)
@@ -84,5 +89,30 @@ public sealed class PayrollTests
         Assert.Equal(2_566_667m, Amount(line, PayrollConcept.Indemnity));
         Assert.Equal(5_184_583m, sheet.Net);
         Assert.Equal((false, new DateOnly(2026, 3, 31)), (e.IsActive, e.TerminationDate));
+    }
+
+    [Fact]
+    public async Task A_cash_payment_leaves_the_register_and_its_void_brings_it_back()
+    {
+        var payroll = Payroll();
+        Hire(new DateOnly(2025, 1, 1));
+        var register = new CashRegister("C1", "Caja 1", Guid.NewGuid());
+        _store.Add(register);
+        await Cash().OpenAsync(new(Guid.NewGuid(), "ANA", new HashSet<string> { "cash.close" }, "T1", 0),
+            new OpenSessionRequest(register.Id, 3_000_000));
+        var run = await payroll.ApproveAsync(_boss, new PayrollPeriodRequest(PayrollRunType.Regular, 2026, 3, 2));
+        var payer = _boss with { Permissions = new HashSet<string> { "payroll.pay" } };
+
+        var payment = Assert.Single(await payroll.PayAsync(payer, run.RunId!.Value, new PayPayrollRequest(null, null, register.Id, null)));
+
+        Assert.Equal(run.Net, payment.Amount);
+        Assert.Equal(-run.Net, _store.Query<CashMovement>().Sum(m => m.Signed));
+        Assert.Equal(payment.Id, _store.Query<PayrollRun>().Single().Lines.Single().PaymentId);
+        await Assert.ThrowsAsync<AppException>(() => payroll.PayAsync(payer, run.RunId!.Value, new PayPayrollRequest(null, null, register.Id, null)));
+
+        await payroll.VoidPaymentAsync(payer, payment.Id);
+
+        Assert.Equal(0m, _store.Query<CashMovement>().Sum(m => m.Signed));
+        Assert.Null(_store.Query<PayrollRun>().Single().Lines.Single().PaymentId);
     }
 }
