@@ -4,11 +4,15 @@ using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Modules;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Tests;
 
-/// <summary>The commercial side: document voids.</summary>
+/// <summary>The commercial side: layaways, gift cards, document voids.</summary>
 public sealed class CommercialTests
 {
     private readonly Store _store = new();
@@ -22,11 +26,89 @@ public sealed class CommercialTests
             throw new NotSupportedException();
     }
 
-    private static readonly Actor Clerk = new(Guid.NewGuid(), "ANA", new HashSet<string> { "inventory.manage" }, "T1", 0);
+    private sealed class NoModules : IModuleGate
+    {
+        public IReadOnlyCollection<ModuleKind> Enabled => [];
+        public bool IsEnabled(ModuleKind module) => false;
+    }
+
+    private static readonly Actor Clerk = new(Guid.NewGuid(), "ANA", new HashSet<string>
+        { "inventory.manage", "products.create", "sales.create", "cash.close", "sales.layaways", "giftcards.manage" }, "T1", 0);
 
     private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
 
     private InventoryService Inventory() => new(_store, _store, _store, new Numbers(), _store, _store, Reference(), new SiteScope(_store));
+
+    /// <summary>A till with an open session, a 2.500 product with 10 in stock and a draft holding two of it.</summary>
+    private async Task<(CommercialService Commercial, PosService Pos, Guid RegisterId, Guid DraftId)> TillAsync()
+    {
+        var reference = new ReferenceData(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
+        var inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, reference, new SiteScope(_store));
+        var catalog = new CatalogService(_store, _store, _store, _store, null!, inventory, reference, null!, null!,
+            new NullLabelScaleGateway(), _store, new SiteScope(_store));
+        var tax = new TaxRate("IVA19", "IVA 19%", TaxKind.Iva, 19m);
+        var category = new Category("GRANOS");
+        var branch = new Branch("01", "Principal", true);
+        var register = new CashRegister("C1", "Caja 1", branch.Id);
+        var warehouse = new Warehouse("PRINCIPAL", branch.Id, true);
+        _store.Add(tax);
+        _store.Add(category);
+        _store.Add(new UnitOfMeasure("UND", "Unidad", false, 0));
+        _store.Add(branch);
+        _store.Add(register);
+        _store.Add(warehouse);
+        _store.Add(Customer.CreateFinalConsumer());
+        await catalog.SaveProductAsync(new SaveProductRequest("p1", "Arroz", category.Id, "UND", SellBy.Unit, tax.Id,
+            2500m, 1000m, true, true, false, ["7701234"]), Clerk, null);
+        await inventory.RecordAsync(_store.Query<Product>().Single(), warehouse.Id, MovementType.Purchase, 10m, 1000m, "C-1", null, null, Clerk.UserId, default);
+        var numbers = new Numbers();
+        var guard = new AuthorizationGuard(_store, _store);
+        var cash = new CashService(_store, _store, _store, numbers, _store, _store, guard, reference, new NoModules());
+        var pos = new PosService(_store, _store, _store, numbers, _store, _store, guard, reference, catalog, inventory, cash,
+            new Lanverex.Application.Fiscal.FiscalIssuer(_store, _store, new NoModules(), reference),
+            new OperationKeys(_store, _store, _store, _store), new FiscalDeviceService(_store, _store, _store));
+        var commercial = new CommercialService(_store, _store, _store, numbers, _store, _store, guard, reference, catalog, pos, inventory);
+        await cash.OpenAsync(Clerk, new OpenSessionRequest(register.Id, 50_000));
+        var draft = await pos.GetOrCreateDraftAsync(Clerk, register.Id);
+        await pos.AddItemAsync(Clerk, draft.Id, new AddItemRequest("7701234", null, 2));
+        return (commercial, pos, register.Id, draft.Id);
+    }
+
+    [Fact]
+    public async Task A_layaway_paid_in_parts_is_delivered_as_a_sale_only_once_paid()
+    {
+        var (commercial, pos, registerId, draftId) = await TillAsync();
+        var customer = new Customer(DocumentType.CedulaCiudadania, "1020304050", "LUISA PEREZ", null, null, null);
+        _store.Add(customer);
+        await pos.SetCustomerAsync(Clerk, draftId, new SetCustomerRequest(customer.Id));
+
+        var layaway = await commercial.CreateLayawayFromDraftAsync(Clerk, draftId,
+            new CreateLayawayRequest(null, new ReceivePaymentRequest(registerId, PayMethod.Cash, 2_000m)));
+        var unpaid = await Assert.ThrowsAsync<AppException>(() => commercial.CompleteLayawayAsync(Clerk, layaway.Id, registerId));
+        layaway = await commercial.PayLayawayAsync(Clerk, layaway.Id, new ReceivePaymentRequest(registerId, PayMethod.Cash, 3_000m));
+        var sale = await commercial.CompleteLayawayAsync(Clerk, layaway.Id, registerId);
+
+        Assert.Equal("layaway.balance", unpaid.Code);
+        Assert.Equal(5_000m, sale.Total);
+        Assert.Equal(8m, _store.Query<StockLevel>().Single().Quantity);
+        Assert.Equal(2, _store.Query<CashReceipt>().Count(r => r.Purpose == ReceiptPurpose.LayawayPayment));
+        Assert.Equal(LayawayStatus.Completed, _store.Query<Layaway>().Single().Status);
+    }
+
+    [Fact]
+    public async Task A_gift_card_cannot_pay_past_its_balance()
+    {
+        var (commercial, pos, registerId, draftId) = await TillAsync();
+        await commercial.IssueGiftCardAsync(Clerk, new IssueGiftCardRequest(GiftCardType.GiftCard, 4_000m, null, null, "REGALO1",
+            new ReceivePaymentRequest(registerId, PayMethod.Cash, 4_000m)));
+
+        var refused = await Assert.ThrowsAsync<DomainException>(() => pos.CheckoutAsync(Clerk, draftId,
+            new CheckoutRequest([new PaymentInput(PayMethod.GiftCard, 5_000m, GiftCardCode: " regalo1 ")])));
+
+        Assert.Equal("giftcard.balance", refused.Code);
+        Assert.Equal(4_000m, _store.Query<GiftCard>().Single().Balance);
+        Assert.Empty(_store.Query<Sale>());
+    }
 
     [Fact]
     public async Task Voiding_an_adjustment_puts_the_stock_back_once()
