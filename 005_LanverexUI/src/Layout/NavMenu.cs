@@ -38,6 +38,9 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("inventario.existencias", "Existencias", "inventario/existencias", "inventory.view"),
             Leaf("inventario.kardex", "Kardex", "inventario/kardex", "inventory.view"),
             Leaf("inventario.lotes", "Lotes y seriales", "inventario/lotes", "inventory.view"),
+            Leaf("inventario.ingresos", "Ingresos", "inventario/ingresos", "inventory.manage"),
+            Leaf("inventario.egresos", "Egresos", "inventario/egresos", "inventory.manage"),
+            Leaf("inventario.produccion", "Producción", "inventario/produccion", "inventory.production"),
             Leaf("inventario.conteos", "Conteos", "inventario/conteos", "inventory.counts"),
             Leaf("inventario.traslados", "Traslados", "inventario/traslados", "inventory.transfers"),
             Leaf("inventario.reposicion-sedes", "Sugerido de traslado", "inventario/sugerido-traslado", "inventory.transfers")
@@ -49,6 +52,8 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("ventas.clientes", "Clientes", "clientes", "customers.manage"),
             Leaf("ventas.apartados", "Apartados", "ventas/apartados", "sales.layaways"),
             Leaf("ventas.campanas", "Campañas", "ventas/campanas", "customers.manage"),
+            Leaf("ventas.cartera", "Cartera", "ventas/cartera", "sales.credit"),
+            Leaf("ventas.vendedores", "Vendedores", "ventas/vendedores", "sellers.manage"),
             Leaf("ventas.promociones", "Promociones", "productos/promociones", "promotions.manage")
         ]),
         new("compras", "gestion", "Compras", Icons.Material.Rounded.LocalShipping, Children:
@@ -69,6 +74,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("restaurante.carta", "Carta", "restaurante/carta", "catalog.manage"),
             Leaf("restaurante.modificadores", "Modificadores", "restaurante/modificadores", "catalog.manage"),
             Leaf("restaurante.estaciones", "Estaciones de cocina", "restaurante/estaciones", "settings.manage"),
+            Leaf("restaurante.meseros", "Meseros", "restaurante/meseros", "waiters.manage"),
             Leaf("restaurante.happy-hour", "Happy hour", "restaurante/happy-hour", "promotions.manage"),
             Leaf("restaurante.ajustes", "Ajustes del restaurante", "restaurante/ajustes", "settings.manage")
         ]),
@@ -93,6 +99,7 @@ public partial class NavMenu : ComponentBase, IDisposable
         [
             Leaf("config.negocio", "Negocio", "admin/negocio", "settings.manage"),
             Leaf("config.empresas", "Empresas", "admin/empresas", "settings.manage"),
+            Leaf("config.sucursales", "Sedes, bodegas y cajas", "admin/sucursales", "stores.manage"),
             Leaf("config.ventas", "Ventas y tiquete", "admin/ventas", "settings.manage"),
             Leaf("config.pagos", "Formas de pago", "admin/pagos", "settings.manage"),
             Leaf("config.impuestos", "Impuestos", "productos/impuestos", "catalog.manage"),
@@ -105,6 +112,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.formas-libres", "Formas libres", "admin/formas-libres", "settings.manage"),
             Leaf("config.imprenta", "Imprenta digital", "admin/imprenta-digital", "settings.manage"),
             Leaf("config.mensajeria", "Mensajería", "admin/mensajeria", "settings.manage"),
+            Leaf("config.integraciones", "Integraciones", "admin/integraciones", "integrations.manage"),
             Leaf("config.datos", "Datos personales", "admin/datos-personales", "settings.manage"),
             Leaf("config.usuarios", "Usuarios", "admin/users", "users.manage"),
             Leaf("config.roles", "Roles y permisos", "admin/roles", "roles.manage"),

@@ -7,8 +7,8 @@ namespace Lanverex.UI.Pages.Payroll;
 
 /// <summary>
 /// Ajustes de nómina: aportes de la empresa, ARL y caja por defecto, la
-/// numeración y el ambiente de la nómina electrónica, y el salario mínimo de
-/// cada año.
+/// numeración y el ambiente de la nómina electrónica, las entidades de
+/// seguridad social y el salario mínimo de cada año.
 /// </summary>
 [RequirePermission("payroll.run")]
 [Route("/nomina/ajustes")]
@@ -78,6 +78,17 @@ public partial class PayrollSettingsPage
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
+    }
+
+    private async Task EditEntityAsync(SocialSecurityEntityDto? entity)
+    {
+        var dialog = await Dialogs.ShowAsync<SocialEntityDialog>(entity?.Name ?? "Nueva entidad",
+            new DialogParameters<SocialEntityDialog> { { x => x.Entity, entity } }, PayrollUi.Options());
+        if ((await dialog.Result) is { Canceled: false })
+        {
+            try { _entities = await Payroll.GetSocialSecurityEntitiesAsync(); }
+            catch (ApiException ex) { _error = ex.Message; }
+        }
     }
 
     private async Task EditYearAsync(PayrollYearDto year)
