@@ -352,7 +352,7 @@ public sealed class PrintService(
         var lines = new List<PrintLine>();
         // Logo first, only when the tenant has one.
         if (reference.BusinessLogoDataUrl(b) is { } logo)
-            lines.Add(new PrintLine(PrintLineKind.Image, logo, Align: PrintAlign.Center));
+            lines.Add(new PrintLine(PrintLineKind.Logo, logo, Align: PrintAlign.Center));
         // The trade name leads when present. The legal name prints below it only when the two
         // differ.
         lines.Add(new PrintLine(PrintLineKind.Text, b.TradeName ?? b.Name, PrintAlign.Center, true, true));
