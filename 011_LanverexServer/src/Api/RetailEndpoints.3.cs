@@ -10,7 +10,7 @@ using Lanverex.Server.Licensing;
 namespace Lanverex.Server.Api;
 
 /// <summary>Superficie de control Retail: tarifa e impuestos (taxonomía local).</summary>
-public static class RetailEndpoints
+public static partial class RetailEndpoints
 {
     public static IEndpointRouteBuilder MapRetailApi(this IEndpointRouteBuilder app)
     {
@@ -19,165 +19,77 @@ public static class RetailEndpoints
         var group = app.MapGroup("api/v1").RequireAuthorization();
 
         // Configuración de impuestos (§5.1–5.2; el modelo retail se queda local).
-        group.MapGet("/taxes", (CatalogService svc, CancellationToken ct)
-            => svc.ListActiveTaxesAsync(ct)).RequirePermission(Access.Reference);
-        group.MapGet("/settings/parties", (TaxSettingsService svc, CancellationToken ct)
-            => svc.GetPartySettingsAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPut("/settings/parties", (PartySettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            TaxSettingsService svc, CancellationToken ct)
-            => svc.SavePartySettingsAsync(dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/settings/taxes", (TaxSettingsService svc, CancellationToken ct)
-            => svc.GetTaxDefaultsAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPut("/settings/taxes", (TaxDefaultsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            TaxSettingsService svc, CancellationToken ct)
-            => svc.SaveTaxDefaultsAsync(dto, actorResolver.BuildUstd(user), ct));
+        group.MapGet("/taxes", GetTaxes).RequirePermission(Access.Reference);
+        group.MapGet("/settings/parties", GetPartySettings).RequirePermission(Access.Reference);
+        group.MapPut("/settings/parties", SavePartySettings);
+        group.MapGet("/settings/taxes", GetTaxDefaults).RequirePermission(Access.Reference);
+        group.MapPut("/settings/taxes", SaveTaxDefaults);
 
-        group.MapGet("/retentions", (TaxSettingsService svc, CancellationToken ct)
-            => svc.ListActiveRetentionsAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPost("/retentions", (SaveRetentionRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            TaxSettingsService svc, CancellationToken ct)
-            => svc.SaveRetentionAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/retentions/{id:guid}", (Guid id, SaveRetentionRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            TaxSettingsService svc, CancellationToken ct)
-            => svc.SaveRetentionAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/taxes", (SaveTaxRateRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveTaxAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/taxes/{id:guid}", (Guid id, SaveTaxRateRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveTaxAsync(id, dto, actorResolver.BuildUstd(user), ct));
+        group.MapGet("/retentions", GetRetentions).RequirePermission(Access.Reference);
+        group.MapPost("/retentions", CreateRetention);
+        group.MapPut("/retentions/{id:guid}", UpdateRetention);
+        group.MapPost("/taxes", CreateTax);
+        group.MapPut("/taxes/{id:guid}", UpdateTax);
 
         // Catálogo local multi-empresa (§4).
-        group.MapGet("/categories", (CatalogService svc, CancellationToken ct)
-            => svc.ListCategoriesAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPost("/categories", (SaveCategoryRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveCategoryAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/categories/{id:guid}", (Guid id, SaveCategoryRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveCategoryAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/products", (ProductQuery query, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.ListProductsAsync(query, actorResolver.BuildUstd(user).AllAccess, ct)).RequirePermission(Access.Reference);
-        group.MapGet("/products/{id:guid}", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.GetProductAsync(id, actorResolver.BuildUstd(user).AllAccess, ct)).RequirePermission(Access.Reference);
-        group.MapPost("/products", (SaveProductRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveProductAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/products/{id:guid}", (Guid id, SaveProductRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.SaveProductAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/products/export", (string? format, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.ExportProductsAsync(format, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/products/import", (IFormFile file, ClaimsPrincipal user, ActorResolver actorResolver,
-            CatalogService svc, CancellationToken ct)
-            => svc.ImportProductsAsync(file, actorResolver.BuildUstd(user), ct)).DisableAntiforgery();
+        group.MapGet("/categories", GetCategories).RequirePermission(Access.Reference);
+        group.MapPost("/categories", CreateCategory);
+        group.MapPut("/categories/{id:guid}", UpdateCategory);
+        group.MapGet("/products", QueryProducts).RequirePermission(Access.Reference);
+        group.MapGet("/products/{id:guid}", GetProduct).RequirePermission(Access.Reference);
+        group.MapPost("/products", CreateProduct);
+        group.MapPut("/products/{id:guid}", UpdateProduct);
+        group.MapGet("/products/export", ExportProducts);
+        group.MapPost("/products/import", ImportProducts).DisableAntiforgery();
 
         // Búsqueda de productos desde el punto de venta.
-        group.MapGet("/pos/products", (string? search, int? take, Guid? categoryId, string? sort, Guid? branchId,
-            CatalogService svc, CancellationToken ct)
-            => svc.SearchPosProductsAsync(search, take, categoryId, sort, branchId, ct)).RequirePermission(Access.Reference);
-        group.MapGet("/pos/products/by-code", (string code, Guid? branchId, CatalogService svc, CancellationToken ct)
-            => svc.FindPosProductsByCodeAsync(code, branchId, ct)).RequirePermission(Access.Reference);
-        group.MapGet("/pos/products/quick", (Guid? branchId, CatalogService svc, CancellationToken ct)
-            => svc.ListQuickPosProductsAsync(branchId, ct)).RequirePermission(Access.Reference);
+        group.MapGet("/pos/products", SearchPosProducts).RequirePermission(Access.Reference);
+        group.MapGet("/pos/products/by-code", FindPosProductByCode).RequirePermission(Access.Reference);
+        group.MapGet("/pos/products/quick", GetQuickAccess).RequirePermission(Access.Reference);
 
         // §40.4: cadenas brutas del catálogo/inventario, paginadas en servidor.
-        group.MapGet("/inventory/stock", (string? search, bool? lowOnly, int? page, int? pageSize,
-            ClaimsPrincipal user, ActorResolver actorResolver, InventoryService svc, CancellationToken ct)
-            => svc.ListStockAsync(search, lowOnly ?? false, page ?? 1, pageSize ?? 0, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapGet("/inventory/stock/summary", (System.Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
-            InventoryService svc, CancellationToken ct)
-            => svc.GetStockSummaryAsync(actorResolver.BuildUstd(user), branchId, ct));
+        group.MapGet("/inventory/stock", GetStock);
+        group.MapGet("/inventory/stock/summary", GetStockSummary);
 
-        group.MapPost("/inventory/purchases", (PurchaseRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            InventoryService svc, CancellationToken ct)
-            => svc.AddPurchaseAsync(dto, actorResolver.Build(user), ct));
-        group.MapGet("/inventory/purchases", (int? days, DateOnly? from, DateOnly? to, string? search,
-            ClaimsPrincipal user, ActorResolver actorResolver, InventoryService svc, CancellationToken ct)
-            => svc.ListPurchasesAsync(days, from, to, search, actorResolver.BuildUstd(user).AllAccess, ct));
+        group.MapPost("/inventory/purchases", RegisterPurchase);
+        group.MapGet("/inventory/purchases", GetPurchases);
 
-        group.MapPost("/inventory/adjustments", (AdjustmentRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            InventoryService svc, CancellationToken ct)
-            => svc.AddAdjustmentAsync(dto, actorResolver.Build(user), ct));
-        group.MapGet("/inventory/adjustments", (int? days, ClaimsPrincipal user, ActorResolver actorResolver,
-            InventoryService svc, CancellationToken ct)
-            => svc.ListAdjustmentsAsync(days, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapGet("/inventory/kardex/{productId:guid}", (Guid productId, int? take, ClaimsPrincipal user, ActorResolver actorResolver,
-            InventoryService svc, CancellationToken ct)
-            => svc.GetKardexAsync(productId, take ?? Concurrency.ReadLimits.MaxKardexRows, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapGet("/inventory/kardex", (Guid productId, Guid? branchId, DateOnly? from, DateOnly? to,
-            ClaimsPrincipal user, ActorResolver actorResolver, InventoryService svc, CancellationToken ct)
-            => svc.GetKardexDetailAsync(productId, branchId, from, to, actorResolver.BuildUstd(user).AllAccess, ct));
+        group.MapPost("/inventory/adjustments", RegisterAdjustment);
+        group.MapGet("/inventory/adjustments", GetAdjustments);
+        group.MapGet("/inventory/kardex/{productId:guid}", GetKardexEntries);
+        group.MapGet("/inventory/kardex", GetKardex);
 
         // Clientes (§4.3/§19), paginación de servidor.
-        group.MapGet("/customers", (string? search, int? page, int? pageSize,
-            CustomerService svc, CancellationToken ct)
-            => svc.SearchAsync(search, page ?? 1, pageSize ?? 0, ct))
+        group.MapGet("/customers", QueryCustomers)
             .RequirePermission(Access.Customers);
-        group.MapGet("/customers/lookup", (CustomerDocType docType, string document, CustomerService svc,
-            FiscalService fiscal, CancellationToken ct) => svc.LookupAsync(docType, document, fiscal, ct))
+        group.MapGet("/customers/lookup", LookupCustomer)
             .RequirePermission(Access.Customers);
-        group.MapPost("/customers", (SaveCustomerRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CustomerService svc, CancellationToken ct)
-            => svc.CreateAsync(dto, actorResolver.Build(user), ct));
-        group.MapPut("/customers/{id:guid}", (Guid id, SaveCustomerRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            CustomerService svc, CancellationToken ct)
-            => svc.UpdateAsync(id, dto, actorResolver.Build(user), ct));
+        group.MapPost("/customers", CreateCustomer);
+        group.MapPut("/customers/{id:guid}", UpdateCustomer);
         // Olvidar cliente (Ley Orgánica de Protección de Datos Personales): por petición del propio
         // cliente se anonimiza; las ventas conservan el vínculo por Id (SERVICE_CONTRACT_01 §4.3).
-        group.MapPost("/customers/{id:guid}/suppress", async (Guid id, ClaimsPrincipal user,
-            ActorResolver actorResolver, CustomerService svc, CancellationToken ct) =>
-            await svc.SuppressAsync(id, actorResolver.Build(user), ct) ? Results.Ok() : Results.NotFound());
-        group.MapPost("/customers/import", (IFormFile file, ClaimsPrincipal user, ActorResolver actorResolver,
-            CustomerService svc, CancellationToken ct)
-            => svc.ImportExcelAsync(file, actorResolver.Build(user), ct)).DisableAntiforgery();
+        group.MapPost("/customers/{id:guid}/suppress", SuppressCustomer);
+        group.MapPost("/customers/import", ImportCustomers).DisableAntiforgery();
 
         // Impresora digital: datos estructurados firmados por el servidor; la app local solo
         // imprime.
-        group.MapGet("/digital-printer/settings", (ClaimsPrincipal user, ActorResolver actorResolver,
-            DigitalPrinterService svc, CancellationToken ct)
-            => svc.GetSettingsAsync(actorResolver.BuildUstd(user).BranchId, ct));
-        group.MapPut("/digital-printer/settings", (SaveDigitalPrinterSettingsRequest dto, ClaimsPrincipal user,
-            ActorResolver actorResolver, DigitalPrinterService svc, CancellationToken ct)
-            => svc.SaveSettingsAsync(dto, actorResolver.BuildUstd(user).BranchId, ct));
-        group.MapPost("/digital-printer/settings/test", (ClaimsPrincipal user, ActorResolver actorResolver,
-            DigitalPrinterService svc, CancellationToken ct)
-            => svc.TestAsync(actorResolver.BuildUstd(user), ct));
-        group.MapGet("/digital-printer/documents", (bool? onlyFailed, ClaimsPrincipal user, ActorResolver actorResolver,
-            DigitalPrinterService svc, CancellationToken ct)
-            => svc.ListDocumentsAsync(actorResolver.BuildUstd(user).BranchId, onlyFailed == true, ct));
-        group.MapPost("/digital-printer/documents/{id:guid}/retry", (Guid id, ClaimsPrincipal user,
-            ActorResolver actorResolver, DigitalPrinterService svc, CancellationToken ct)
-            => svc.RetryAsync(id, actorResolver.BuildUstd(user).BranchId, ct));
+        group.MapGet("/digital-printer/settings", GetDigitalPrinterSettings);
+        group.MapPut("/digital-printer/settings", SaveDigitalPrinterSettings);
+        group.MapPost("/digital-printer/settings/test", TestDigitalPrinter);
+        group.MapGet("/digital-printer/documents", ListDigitalDocuments);
+        group.MapPost("/digital-printer/documents/{id:guid}/retry", RetryDigitalDocument);
 
-        group.MapGet("/withholding-vouchers", (WithholdingVoucherType type, DateOnly from, DateOnly to,
-            ClaimsPrincipal user, ActorResolver actorResolver, WithholdingVoucherService svc, CancellationToken ct)
-            => svc.ListAsync(type, from, to, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapGet("/withholding-vouchers/{id:guid}/pdf", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            WithholdingVoucherService svc, CancellationToken ct)
-            => svc.GetPdfAsync(id, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapGet("/withholding-vouchers/file", (WithholdingVoucherType type, DateOnly from, DateOnly to,
-            ClaimsPrincipal user, ActorResolver actorResolver, WithholdingVoucherService svc, CancellationToken ct)
-            => svc.GetListingPdfAsync(type, actorResolver.BuildUstd(user).AllAccess, from, to, false, ct));
+        group.MapGet("/withholding-vouchers", ListWithholdingVouchers);
+        group.MapGet("/withholding-vouchers/{id:guid}/pdf", GetWithholdingVoucherPdf);
+        group.MapGet("/withholding-vouchers/file", GetWithholdingVoucherFile);
 
         // Talonarios de notas de venta no tributarias. NO son comprobantes fiscales.
-        group.MapGet("/free-forms", (ClaimsPrincipal user, ActorResolver actorResolver,
-            FreeFormService svc, CancellationToken ct)
-            => svc.ListAsync(actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPost("/free-forms", (SaveControlNumberRangeRequest dto, ClaimsPrincipal user,
-            ActorResolver actorResolver, FreeFormService svc, CancellationToken ct)
-            => svc.CreateAsync(dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/free-forms/{id:guid}", (Guid id, SaveControlNumberRangeRequest dto, ClaimsPrincipal user,
-            ActorResolver actorResolver, FreeFormService svc, CancellationToken ct)
-            => svc.UpdateAsync(id, dto, actorResolver.BuildUstd(user), ct));
+        group.MapGet("/free-forms", ListControlNumberRanges);
+        group.MapPost("/free-forms", CreateControlNumberRange);
+        group.MapPut("/free-forms/{id:guid}", UpdateControlNumberRange);
 
-        group.MapGet("/fiscal-device/pending", (Guid branchId, FiscalDeviceService svc, CancellationToken ct)
-            => svc.ListPendingAsync(branchId, ct)).RequirePermission(Access.Sell); // el cliente de la caja hace polling
-        group.MapGet("/fiscal-device/{saleId:guid}/document", (Guid saleId, FiscalDeviceService svc, CancellationToken ct)
-            => svc.GetDocumentAsync(saleId, ct)).RequirePermission(Access.Sell);
+        group.MapGet("/fiscal-device/pending", GetFiscalDevicePending).RequirePermission(Access.Sell); // el cliente de la caja hace polling
+        group.MapGet("/fiscal-device/{saleId:guid}/document", GetFiscalDocument).RequirePermission(Access.Sell);
         group.MapPost("/fiscal-device/{saleId:guid}/confirm", (Guid saleId, ConfirmFiscalDeviceRequest request,
             FiscalDeviceService svc, CancellationToken ct) => svc.ConfirmAsync(saleId, request, ct))
             .RequirePermission(Access.Sell);
@@ -186,312 +98,276 @@ public static class RetailEndpoints
             .RequirePermission(Access.Sell);
 
         // Ciclo de venta POS / cajeros / cierre de día (SERVICE_CONTRACT_RETAIL_01 §16, §36).
-        group.MapGet("/pos/context", (Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/pos/context", async (Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.GetPosContextAsync(actorResolver.Build(user), branchId, ct)).RequirePermission(Access.Sell);
-        group.MapPost("/pos/device-register", (ChooseDeviceRegisterRequest dto, ClaimsPrincipal user,
+            => await svc.GetPosContextAsync(await actorResolver.ResolveAsync(user, ct), branchId, ct)).RequirePermission(Access.Sell);
+        group.MapPost("/pos/device-register", async (ChooseDeviceRegisterRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, DeviceRegisterService svc, CancellationToken ct)
-            => svc.ChooseAsync(dto, actorResolver.BuildUstd(user), ct)).RequirePermission(Access.Sell);
-        group.MapPost("/cash/sessions", (OpenSessionRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.ChooseAsync(await actorResolver.ResolveAsync(user, ct), dto, ct)).RequirePermission(Access.Sell);
+        group.MapPost("/cash/sessions", async (OpenSessionRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.OpenSessionAsync(dto, actorResolver.BuildUstd(user), ct)).RequireSellingLicense();
+            => await svc.OpenAsync(await actorResolver.ResolveAsync(user, ct), dto, ct)).RequireSellingLicense();
         // Histórico de turnos (Fase 4).
-        group.MapGet("/cash/sessions", (int? limit, ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/cash/sessions", async (int? take, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.ListSessionsAsync(actorResolver.BuildUstd(user), limit, ct));
-        group.MapPost("/cash/sessions/{id:guid}/movements", (Guid id, CashMovementRequest dto,
+            => await svc.GetSessionsAsync(await actorResolver.ResolveAsync(user, ct), take ?? 50, ct));
+        group.MapPost("/cash/sessions/{id:guid}/movements", async (Guid id, CashMovementRequest dto,
             ClaimsPrincipal user, ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.AddMovementAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/cash/sessions/{id:guid}/drawer", (Guid id, OpenDrawerRequest dto,
+            => await svc.AddMovementAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapPost("/cash/sessions/{id:guid}/drawer", async (Guid id, OpenDrawerRequest dto,
             ClaimsPrincipal user, ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.OpenDrawerAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/cash/sessions/{id:guid}/movements", (Guid id, ClaimsPrincipal user,
+            => { await svc.OpenDrawerToCountAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct); return Results.NoContent(); });
+        group.MapGet("/cash/sessions/{id:guid}/movements", async (Guid id, ClaimsPrincipal user,
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.GetMovementsAsync(id, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/cash/concepts", (ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.GetMovementsAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
+        group.MapGet("/cash/concepts", async (ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.ListConceptsAsync(actorResolver.BuildUstd(user).AllAccess, onlyActive: true, ct));
+            => await svc.GetActiveConceptsAsync(await actorResolver.ResolveAsync(user, ct), ct));
         // Catálogo completo (activos e inactivos) para la administración.
-        group.MapGet("/cash/concepts/all", (ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/cash/concepts/all", async (ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.ListConceptsAsync(actorResolver.BuildUstd(user).AllAccess, onlyActive: false, ct));
-        group.MapPost("/cash/concepts", (SaveCashConceptRequest dto, ClaimsPrincipal user,
+            => await svc.GetConceptsAsync(await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapPost("/cash/concepts", async (SaveCashConceptRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.SaveConceptAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/cash/concepts/{id:guid}", (Guid id, SaveCashConceptRequest dto,
+            => await svc.SaveConceptAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/cash/concepts/{id:guid}", async (Guid id, SaveCashConceptRequest dto,
             ClaimsPrincipal user, ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.SaveConceptAsync(id, dto, actorResolver.BuildUstd(user), ct));
+            => await svc.SaveConceptAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
         group.MapPost("/cash/sessions/{id:guid}/movements/{movementId:guid}/void",
-            (Guid id, Guid movementId, VoidCashMovementRequest dto, ClaimsPrincipal user,
+            async (Guid id, Guid movementId, VoidCashMovementRequest dto, ClaimsPrincipal user,
              ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.VoidMovementAsync(id, movementId, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/cash/registers/status", (ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.VoidMovementAsync(await actorResolver.ResolveAsync(user, ct), id, movementId, dto, ct));
+        group.MapGet("/cash/registers/status", async (ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => svc.GetRegisterStatusesAsync(actorResolver.Build(user), ct));
+            => await svc.GetRegisterStatusAsync(await actorResolver.ResolveAsync(user, ct), ct));
 
         // Búsqueda/reapertura de cierres (Fase F): filtro por fecha, empresa/sucursal y estado.
-        group.MapGet("/cash/sessions/search", (DateOnly? from, DateOnly? to, Guid? branchId, bool? hasDifference,
-            bool? descuadre, string? responsible, int? limit, Guid? registerId, ClaimsPrincipal user,
+        group.MapGet("/cash/sessions/search", async ([AsParameters] CashSessionsQuery query, ClaimsPrincipal user,
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.SearchSessionsAsync(from, to, branchId, hasDifference, descuadre, responsible, limit,
-                registerId, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/cash/sessions/{id:guid}/report", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            CashService svc, CancellationToken ct) => svc.GetReportAsync(id, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/cash/sessions/{id:guid}/close", (Guid id, CloseSessionRequest dto, ClaimsPrincipal user,
+            => await svc.ListSessionsAsync(await actorResolver.ResolveAsync(user, ct), query, ct));
+        group.MapGet("/cash/sessions/{id:guid}/report", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
+            CashService svc, CancellationToken ct) => await svc.ReportAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
+        group.MapPost("/cash/sessions/{id:guid}/close", async (Guid id, CloseSessionRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
-            => svc.CloseSessionAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/cash/sessions/{id:guid}/print", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PrintService svc, CancellationToken ct) => svc.GetCashReportPrintAsync(id, actorResolver.BuildUstd(user), ct)); // doc impresión §22.8
-        group.MapGet("/cash/sessions/{id:guid}/count/print", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PrintService svc, CancellationToken ct) => svc.GetTurnCountPrintAsync(id, actorResolver.BuildUstd(user), ct));
+            => await svc.CloseAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapGet("/cash/sessions/{id:guid}/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
+            PrintService svc, CancellationToken ct) => await svc.GetCashReportPrintAsync(await actorResolver.ResolveAsync(user, ct), id, ct)); // doc impresión §22.8
+        group.MapGet("/cash/sessions/{id:guid}/count/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
+            PrintService svc, CancellationToken ct) => await svc.GetTurnCountPrintAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
 
         // Punto de venta: número en vivo, borradores/cobro, ventas (§7.1/§7.2/§36 orden OPCIONES FINALES).
-        group.MapGet("/pos/next-number", (Guid registerId, bool? preview, bool? consume,
+        group.MapGet("/pos/next-number", async (Guid registerId, bool? electronic, bool? asInvoice,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.GetNextNumberAsync(actorResolver.BuildUstd(user), registerId, preview == true, consume == true, ct));
-        group.MapPost("/pos/draft", (Guid registerId, ClaimsPrincipal user, ActorResolver actorResolver,
-            PosService svc, CancellationToken ct) => svc.CreateDraftAsync(actorResolver.BuildUstd(user), registerId, ct)).RequireSellingLicense();
-        group.MapPost("/pos/draft/{id:guid}/items", (Guid id, AddItemRequest dto, ClaimsPrincipal user,
+            => await svc.PeekSaleNumberAsync(await actorResolver.ResolveAsync(user, ct), registerId, electronic == true, asInvoice == true, ct));
+        group.MapPost("/pos/draft", async (Guid registerId, ClaimsPrincipal user, ActorResolver actorResolver,
+            PosService svc, CancellationToken ct) => await svc.GetOrCreateDraftAsync(await actorResolver.ResolveAsync(user, ct), registerId, ct)).RequireSellingLicense();
+        group.MapPost("/pos/draft/{id:guid}/items", async (Guid id, AddItemRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.AddItemAsync(actorResolver.BuildUstd(user), id, dto, ct)).RequireSellingLicense();
-        group.MapPatch("/pos/draft/{id:guid}/lines/{lineId:guid}", (Guid id, Guid lineId, UpdateLineRequest dto,
+            => await svc.AddItemAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct)).RequireSellingLicense();
+        group.MapPatch("/pos/draft/{id:guid}/lines/{lineId:guid}", async (Guid id, Guid lineId, UpdateLineRequest dto,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.UpdateLineAsync(actorResolver.BuildUstd(user), id, lineId, dto, ct));
-        group.MapDelete("/pos/draft/{id:guid}/lines/{lineId:guid}", (Guid id, Guid lineId, Guid? registerId,
+            => await svc.UpdateLineAsync(await actorResolver.ResolveAsync(user, ct), id, lineId, dto, ct));
+        group.MapDelete("/pos/draft/{id:guid}/lines/{lineId:guid}", async (Guid id, Guid lineId, Guid? authorizationId,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.RemoveLineAsync(actorResolver.BuildUstd(user), id, lineId, registerId, ct));
-        group.MapPut("/pos/draft/{id:guid}/discount", (Guid id, TotalDiscountRequest dto, ClaimsPrincipal user,
+            => await svc.RemoveLineAsync(await actorResolver.ResolveAsync(user, ct), id, lineId, authorizationId, ct));
+        group.MapPut("/pos/draft/{id:guid}/discount", async (Guid id, TotalDiscountRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ApplyTotalDiscountAsync(actorResolver.BuildUstd(user), id, dto, ct));
-        group.MapPut("/pos/draft/{id:guid}/coupon", (Guid id, ApplyCouponRequest dto, ClaimsPrincipal user,
+            => await svc.ApplyTotalDiscountAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapPut("/pos/draft/{id:guid}/coupon", async (Guid id, ApplyCouponRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ApplyCouponAsync(actorResolver.BuildUstd(user), id, dto, ct));
+            => await svc.SetCouponAsync(await actorResolver.ResolveAsync(user, ct), id, dto.Code, ct));
 
         // Descuentos / promociones: reglas datos-dirigidas.
         group.MapGet("/promotions/rules", (RestaurantAdminService svc, CancellationToken ct)
             => svc.ListRulesAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPost("/promotions/rules", (SavePriceRuleRequest dto, ClaimsPrincipal user,
+        group.MapPost("/promotions/rules", async (SavePriceRuleRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, RestaurantAdminService svc, CancellationToken ct)
-            => svc.SaveRuleAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/promotions/rules/{id:guid}", (Guid id, SavePriceRuleRequest dto, ClaimsPrincipal user,
+            => await svc.SaveRuleAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/promotions/rules/{id:guid}", async (Guid id, SavePriceRuleRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, RestaurantAdminService svc, CancellationToken ct)
-            => svc.SaveRuleAsync(id, dto, actorResolver.BuildUstd(user), ct));
+            => await svc.SaveRuleAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
 
         // Descuentos / cupones (Fase B).
-        group.MapGet("/promotions/coupons", (ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/promotions/coupons", async (ClaimsPrincipal user, ActorResolver actorResolver,
             CouponService svc, CancellationToken ct)
-            => svc.ListCouponsAsync(actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPost("/promotions/coupons", (SaveCouponRequest dto, ClaimsPrincipal user,
+            => await svc.GetAsync(await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapPost("/promotions/coupons", async (SaveCouponRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, CouponService svc, CancellationToken ct)
-            => svc.SaveCouponAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/promotions/coupons/{id:guid}", (Guid id, SaveCouponRequest dto, ClaimsPrincipal user,
+            => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/promotions/coupons/{id:guid}", async (Guid id, SaveCouponRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, CouponService svc, CancellationToken ct)
-            => svc.SaveCouponAsync(id, dto, actorResolver.BuildUstd(user), ct));
+            => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
 
         // Vendedores y venta en moneda extranjera (SERVICE_CONTRACT_RETAIL_01 §16.5/§16.6).
-        group.MapGet("/sellers", (ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/sellers", async (ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
-            => svc.ListAsync(actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPost("/sellers", (SaveSellerRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.GetAsync(await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapPost("/sellers", async (SaveSellerRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
-            => svc.SaveAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/sellers/{id:guid}", (Guid id, SaveSellerRequest dto, ClaimsPrincipal user,
+            => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/sellers/{id:guid}", async (Guid id, SaveSellerRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, SellerService svc, CancellationToken ct)
-            => svc.SaveAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/sellers/goals", (int year, int month, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapGet("/sellers/goals", async (int year, int month, ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
-            => svc.GetGoalsAsync(year, month, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPut("/sellers/goals", (SaveSellerGoalsRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.GetGoalsAsync(await actorResolver.ResolveAsync(user, ct), year, month, ct));
+        group.MapPut("/sellers/goals", async (SaveSellerGoalsRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
-            => svc.SaveGoalsAsync(dto, actorResolver.BuildUstd(user), ct));
+            => await svc.SaveGoalsAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
 
-        group.MapGet("/currencies", (ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/currencies", async (ClaimsPrincipal user, ActorResolver actorResolver,
             ExchangeRateService svc, CancellationToken ct)
-            => svc.GetOverviewAsync(actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPost("/currencies", (SaveCurrencyRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.GetAsync(await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapPost("/currencies", async (SaveCurrencyRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             ExchangeRateService svc, CancellationToken ct)
-            => svc.SaveCurrencyAsync(null, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/currencies/{id:guid}", (Guid id, SaveCurrencyRequest dto, ClaimsPrincipal user,
+            => await svc.SaveCurrencyAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/currencies/{id:guid}", async (Guid id, SaveCurrencyRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.SaveCurrencyAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/currencies/settings", (CurrencySettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.SaveCurrencyAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapPut("/currencies/settings", async (CurrencySettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
             ExchangeRateService svc, CancellationToken ct)
-            => svc.SaveSettingsAsync(dto, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/currencies/rate-types", (SaveExchangeRateTypeRequest dto, ClaimsPrincipal user,
+            => await svc.SaveSettingsAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
+        group.MapPost("/currencies/rate-types", async (SaveExchangeRateTypeRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.CreateRateTypeAsync(dto, actorResolver.BuildUstd(user), ct));
-        group.MapPut("/currencies/rate-types/{id:guid}", (Guid id, SaveExchangeRateTypeRequest dto,
+            => await svc.SaveRateTypeAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+        group.MapPut("/currencies/rate-types/{id:guid}", async (Guid id, SaveExchangeRateTypeRequest dto,
             ClaimsPrincipal user, ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.UpdateRateTypeAsync(id, dto, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/currencies/rates", (SetExchangeRateRequest dto, ClaimsPrincipal user,
+            => await svc.SaveRateTypeAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapPost("/currencies/rates", async (SetExchangeRateRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.SetRateAsync(dto, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/currencies/rate-types/{id:guid}/history", (Guid id, ClaimsPrincipal user,
+            => await svc.SetRateAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
+        group.MapGet("/currencies/rate-types/{id:guid}/history", async (Guid id, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.GetHistoryAsync(id, actorResolver.BuildUstd(user).AllAccess, ct));
-        group.MapPost("/currencies/proposals/{id:guid}/apply", (Guid id, ClaimsPrincipal user,
+            => await svc.HistoryAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
+        group.MapPost("/currencies/proposals/{id:guid}/apply", async (Guid id, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.ApplyProposalAsync(id, actorResolver.BuildUstd(user), ct));
-        group.MapPost("/currencies/proposals/{id:guid}/ignore", (Guid id, ClaimsPrincipal user,
+            => await svc.ResolveProposalAsync(await actorResolver.ResolveAsync(user, ct), id, true, ct));
+        group.MapPost("/currencies/proposals/{id:guid}/ignore", async (Guid id, ClaimsPrincipal user,
             ActorResolver actorResolver, ExchangeRateService svc, CancellationToken ct)
-            => svc.IgnoreProposalAsync(id, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/pos/rates", (ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.ResolveProposalAsync(await actorResolver.ResolveAsync(user, ct), id, false, ct));
+        group.MapGet("/pos/rates", async (ClaimsPrincipal user, ActorResolver actorResolver,
             ExchangeRateService svc, CancellationToken ct)
-            => svc.GetPosRatesAsync(actorResolver.BuildUstd(user).BranchId, ct));
-        group.MapGet("/pos/sellers", (Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.PosRatesAsync(await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapGet("/pos/sellers", async (Guid? registerId, ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
-            => svc.GetPosSellersAsync(actorResolver.BuildUstd(user), branchId, ct));
-        group.MapPut("/pos/draft/{id:guid}/customer", (Guid id, SetCustomerRequest dto, ClaimsPrincipal user,
+            => await svc.GetForPosAsync(await actorResolver.ResolveAsync(user, ct), registerId, ct));
+        group.MapPut("/pos/draft/{id:guid}/customer", async (Guid id, SetCustomerRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.SetCustomerAsync(actorResolver.BuildUstd(user), id, dto, ct));
-        group.MapPut("/pos/draft/{id:guid}/price-list", (Guid id, SetPriceListRequest dto, ClaimsPrincipal user,
+            => await svc.SetCustomerAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapPut("/pos/draft/{id:guid}/price-list", async (Guid id, SetPriceListRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.SetPriceListAsync(actorResolver.BuildUstd(user), id, dto, ct));
-        group.MapGet("/pos/price-lists", (Guid? branchId, ClaimsPrincipal user,
+            => await svc.SetPriceListAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapGet("/pos/price-lists", async (Guid? registerId, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ListPriceListsAsync(actorResolver.BuildUstd(user), branchId, ct));
-        group.MapGet("/pos/draft/{id:guid}/lines/{lineId:guid}/list-prices", (Guid id, Guid lineId,
+            => await svc.PosPriceListsAsync(await actorResolver.ResolveAsync(user, ct), registerId, ct));
+        group.MapGet("/pos/draft/{id:guid}/lines/{lineId:guid}/list-prices", async (Guid id, Guid lineId,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.GetListPricesAsync(actorResolver.BuildUstd(user), id, lineId, ct));
-        group.MapPost("/pos/draft/{id:guid}/hold", (Guid id, HoldRequest dto, ClaimsPrincipal user,
+            => await svc.LineListPricesAsync(await actorResolver.ResolveAsync(user, ct), id, lineId, ct));
+        group.MapPost("/pos/draft/{id:guid}/hold", async (Guid id, HoldRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.HoldAsync(actorResolver.BuildUstd(user), id, dto, ct));
-        group.MapDelete("/pos/draft/{id:guid}", (Guid id, Guid? registerId, ClaimsPrincipal user,
+            => await svc.HoldAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+        group.MapDelete("/pos/draft/{id:guid}", async (Guid id, Guid? authorizationId, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.DiscardAsync(actorResolver.BuildUstd(user), id, registerId, ct));
+            => await svc.CancelAsync(await actorResolver.ResolveAsync(user, ct), id, authorizationId, ct));
         // Requiere cupo: clona una venta Retenida como Draft propio en SU caja (cola de públicos).
-        group.MapPost("/pos/draft/{id:guid}/take", (Guid id, Guid registerId, Guid? sessionId,
+        group.MapPost("/pos/draft/{id:guid}/take", async (Guid id, Guid registerId, Guid? authorizationId,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.TakeHeldAsync(actorResolver.BuildUstd(user), id, registerId, sessionId, ct)).RequireSellingLicense();
-        group.MapGet("/cash/sessions/{id:guid}/open-drafts", (Guid id, ClaimsPrincipal user,
+            => await svc.TakeOverAsync(await actorResolver.ResolveAsync(user, ct), id, registerId, ct, authorizationId)).RequireSellingLicense();
+        group.MapGet("/cash/sessions/{id:guid}/open-drafts", async (Guid id, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ListOpenDraftsAsync(id, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/pos/held", (ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ListHeldAsync(actorResolver.BuildUstd(user), ct));
+            => await svc.ListDraftsAsync(id, await actorResolver.ResolveAsync(user, ct), ct));
+        group.MapGet("/pos/held", async (ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
+            => await svc.ListHeldDraftsAsync(await actorResolver.ResolveAsync(user, ct), ct));
         // Resume requiere cupo (levanta una retenida para cobrarla, §16.1).
-        group.MapPost("/pos/held/{id:guid}/resume", (Guid id, Guid registerId, ClaimsPrincipal user,
+        group.MapPost("/pos/held/{id:guid}/resume", async (Guid id, Guid registerId, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.ResumeAsync(actorResolver.BuildUstd(user), id, registerId, ct)).RequireSellingLicense();
+            => await svc.ResumeAsync(await actorResolver.ResolveAsync(user, ct), id, registerId, ct)).RequireSellingLicense();
         group.MapPost("/pos/draft/{id:guid}/checkout", async (Guid id, CheckoutRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, FiscalService fiscal, DigitalPrinterService digitalPrinter,
             CancellationToken ct) =>
         {
-            var auth = actorResolver.BuildUstd(user);
-            var sale = await svc.CheckoutAsync(auth, id, dto, ct);
-            // Best-effort: las notas de venta no tributarias y una licencia que no incluye
-            // impresora fiscal no participan del flujo fiscal.
-            try
-            {
-                if (sale.Kind != EDocKind.NonTaxable)
-                {
-                    await fiscal.BeginDeviceRoutingAsync(auth, sale.Id, ct);
-                }
-            }
-            catch (LicenseFeatureBlockedException)
-            {
-                // Sin cupo de impresora fiscal la venta cierra sin cadena fiscal.
-            }
-
-            // La impresora digital corre en paralelo y no depende de la licencia de impresora fiscal.
-            _ = sale.Status == SaleStatus.Confirmed
-                ? digitalPrinter.NotifyClientAsync(auth.TenantId, ct)
-                : digitalPrinter.EnqueueAndNotifyAsync(sale.Id, ct);
-            return sale;
+            var sale = await svc.CheckoutAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct);
+            // The digital printer and the electronic invoice are sent at once, for the sale and for
+            // the return an exchange produced; the sale is read again to carry their state.
+            await digitalPrinter.TransmitForSalesAsync([sale.Id, sale.ExchangeReturnId], ct);
+            if (sale.ElectronicKind is null && sale.ExchangeReturnId is null) return sale;
+            await fiscal.TransmitForSalesAsync([sale.Id, sale.ExchangeReturnId], ct);
+            return await svc.GetSaleAsync(sale.Id, ct);
         }).RequireSellingLicense();
 
         // Apertura manual del cajón de dinero (Fase 5 §16.1); auditada por el servicio.
-        group.MapPost("/pos/drawer", (OpenDrawerRequest dto, ClaimsPrincipal user,
+        group.MapPost("/pos/drawer", async (OpenDrawerRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
-            => svc.OpenDrawerAsync(dto, actorResolver.BuildUstd(user), ct));
+            => await svc.OpenDrawerAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
 
         // Historial/reimpresión de ventas (Fase 4 §16.1): lista liviana y detalle bajo demanda.
-        group.MapGet("/sales", (DateOnly? from, DateOnly? to, string? search, int? page, int? pageSize,
-            SaleType? type, bool? posted, EDocKind? eDocKind, Guid? registerId, string? sequencePrefix,
-            Guid? sellerId, Guid? customerId, ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/sales", async ([AsParameters] SalesQuery query, ClaimsPrincipal user, ActorResolver actorResolver,
             PosService svc, CancellationToken ct)
-            => svc.ListSalesAsync(from, to, search, page ?? 1, pageSize ?? 0,
-                type, posted, eDocKind, registerId, sequencePrefix, sellerId, customerId,
-                actorResolver.BuildUstd(user), ct)).RequirePermission(Access.SalesRead);
-        group.MapGet("/sales/{id:guid}", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PosService svc, CancellationToken ct)
-            => svc.IsSaleVisibleToCaller(id, actorResolver.BuildUstd(user))
-                ? await svc.GetSaleAsync(id, ct) : null).RequirePermission(Access.SalesRead);
+            => await svc.ListSalesAsync(await actorResolver.ResolveAsync(user, ct), query, ct)).RequirePermission(Access.SalesRead);
+        group.MapGet("/sales/{id:guid}", (Guid id, PosService svc, CancellationToken ct) => svc.GetSaleAsync(id, ct)).RequirePermission(Access.SalesRead);
         group.MapGet("/sales/number/{number}", (string number, PosService svc, CancellationToken ct)
-            => svc.FindSaleByNumberAsync(number, ct)).RequirePermission(Access.SalesRead);
-        group.MapPost("/sales/returns", (ReturnRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => svc.GetSaleByNumberAsync(number, ct)).RequirePermission(Access.SalesRead);
+        group.MapPost("/sales/returns", async (ReturnRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             PosService svc, FiscalService fiscal, DigitalPrinterService digitalPrinter, CancellationToken ct) =>
         {
-            var auth = actorResolver.BuildUstd(user);
-            return svc.CreateReturnAsync(dto, auth, ct)
-                .ContinueWith(t =>
-                {
-                    var credit = t.Result;
-                    var queueReturn = async () =>
-                    {
-                        try
-                        {
-                            if (credit.Kind != EDocKind.NonTaxable)
-                            {
-                                await fiscal.BeginDeviceRoutingAsync(auth, credit.Id, CancellationToken.None);
-                            }
-                        }
-                        catch (LicenseFeatureBlockedException)
-                        {
-                            // La venta original quedó cerrada sin documento fiscal; también
-                            // su nota de crédito queda solo documentada.
-                        }
-                        await digitalPrinter.EnqueueAndNotifyAsync(credit.Id, CancellationToken.None);
-                    };
-                    return queueReturn().ContinueWith(_ => credit, CancellationToken.None);
-                }, ct).Unwrap();
+            var credit = await svc.ReturnAsync(await actorResolver.ResolveAsync(user, ct), dto, ct);
+            // The credit note is sent like the sale: digital printer first, then the electronic document.
+            await digitalPrinter.TransmitForSalesAsync([credit.Id], ct);
+            if (credit.ElectronicKind is null) return credit;
+            await fiscal.TransmitForSalesAsync([credit.Id], ct);
+            return await svc.GetSaleAsync(credit.Id, ct);
         });
-        group.MapGet("/sales/{id:guid}/print", (Guid id, bool? reprint, Guid? correlationId,
-            ClaimsPrincipal user, ActorResolver actorResolver, PosService posSvc, PrintService printSvc, CancellationToken ct)
-            => posSvc.IsSaleVisibleToCaller(id, actorResolver.BuildUstd(user))
-                ? printSvc.GetSalePrintAsync(id, reprint == true, correlationId, ct) : Task.FromResult<Lanverex.Contracts.PrintDocumentDto?>(null))
+        group.MapGet("/sales/{id:guid}/print", async (Guid id, bool? drawer, Guid? authorizationId,
+            ClaimsPrincipal user, ActorResolver actorResolver, PosService posSvc, PrintService printSvc, CancellationToken ct) =>
+        {
+            await posSvc.RequireReprintAsync(await actorResolver.ResolveAsync(user, ct), id, authorizationId, ct: ct);
+            return await printSvc.SaleTicketAsync(id, drawer ?? false, ct);
+        })
             .RequirePermission(Access.SalesRead);
 
         // Reportes: series diarias y comparativos (§8.2). El scoping vive en el servicio.
-        group.MapGet("/reports/sales", (DateOnly from, DateOnly to, SalesGrouping? groupBy,
-            Guid? sellerId, Guid? customerId, Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/reports/sales", async (DateOnly from, DateOnly to, SalesGrouping? grouping,
+            [AsParameters] SalesScope scope, ClaimsPrincipal user, ActorResolver actorResolver,
             ReportService svc, CancellationToken ct)
-            => svc.GetSalesReportAsync(from, to, groupBy ?? SalesGrouping.Day, sellerId, customerId, branchId,
-                actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/taxes", (DateOnly from, DateOnly to, bool? includeInactive,
+            => await svc.SalesAsync(await actorResolver.ResolveAsync(user, ct), from, to, grouping ?? SalesGrouping.Day, ct, scope));
+        group.MapGet("/reports/taxes", async (DateOnly from, DateOnly to, bool? electronic,
             ClaimsPrincipal user, ActorResolver actorResolver, ReportService svc, CancellationToken ct)
-            => svc.GetTaxReportAsync(from, to, includeInactive == true, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/dashboard", (ClaimsPrincipal user, ActorResolver actorResolver,
+            => await svc.TaxesAsync(await actorResolver.ResolveAsync(user, ct), from, to, electronic, ct));
+        group.MapGet("/reports/dashboard", async (ClaimsPrincipal user, ActorResolver actorResolver,
             ReportService svc, CancellationToken ct)
-            => svc.GetDashboardAsync(actorResolver.Build(user), ct));
+            => await svc.DashboardAsync(await actorResolver.ResolveAsync(user, ct), ct));
         // Reportes de productos/inventario (§4/§39.9).
-        group.MapGet("/reports/best-sellers", (DateOnly from, DateOnly to, int? topN, Guid? categoryId,
-            Guid? branchId, Guid? customerId, ClaimsPrincipal user, ActorResolver actorResolver,
-            ProductReportService svc, CancellationToken ct) => svc.BestSellersAsync(from, to, topN, categoryId, branchId, customerId, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/profit", (DateOnly from, DateOnly to, Guid? categoryId,
-            Guid? branchId, Guid? customerId, ClaimsPrincipal user, ActorResolver actorResolver,
-            ProductReportService svc, CancellationToken ct) => svc.ProfitAsync(from, to, categoryId, branchId, customerId, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/no-rotation", (int? days, ClaimsPrincipal user, ActorResolver actorResolver,
-            ProductReportService svc, CancellationToken ct) => svc.NoRotationAsync(days, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/dish-cost", (DateOnly from, DateOnly to, ClaimsPrincipal user,
-            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => svc.DishCostAsync(from, to, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/liquor", (DateOnly from, DateOnly to, ClaimsPrincipal user,
-            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => svc.LiquorAsync(from, to, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/reports/kitchen-times", (DateOnly from, DateOnly to, ClaimsPrincipal user,
-            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => svc.KitchenTimesAsync(from, to, actorResolver.BuildUstd(user), ct));
-        group.MapGet("/products/{id:guid}/recipe-cost", (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            ProductReportService svc, CancellationToken ct) => svc.RecipeCostAsync(id, actorResolver.BuildUstd(user), ct));
+        group.MapGet("/reports/best-sellers", async (DateOnly from, DateOnly to, int top, [AsParameters] SalesScope scope,
+            ClaimsPrincipal user, ActorResolver actorResolver,
+            ProductReportService svc, CancellationToken ct) => await svc.BestSellersAsync(await actorResolver.ResolveAsync(user, ct), from, to, top, ct, scope));
+        group.MapGet("/reports/profit", async (DateOnly from, DateOnly to, [AsParameters] SalesScope scope,
+            ClaimsPrincipal user, ActorResolver actorResolver,
+            ProductReportService svc, CancellationToken ct) => await svc.ProfitAsync(await actorResolver.ResolveAsync(user, ct), from, to, ct, scope));
+        group.MapGet("/reports/no-rotation", async (int days, ClaimsPrincipal user, ActorResolver actorResolver,
+            ProductReportService svc, CancellationToken ct) => await svc.NoRotationAsync(await actorResolver.ResolveAsync(user, ct), days, ct));
+        group.MapGet("/reports/dish-cost", async (DateOnly from, DateOnly to, ClaimsPrincipal user,
+            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => await svc.DishCostAsync(await actorResolver.ResolveAsync(user, ct), from, to, ct));
+        group.MapGet("/reports/liquor", async (DateOnly from, DateOnly to, ClaimsPrincipal user,
+            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => await svc.LiquorAsync(await actorResolver.ResolveAsync(user, ct), from, to, ct));
+        group.MapGet("/reports/kitchen-times", async (DateOnly from, DateOnly to, ClaimsPrincipal user,
+            ActorResolver actorResolver, ProductReportService svc, CancellationToken ct) => await svc.KitchenTimesAsync(await actorResolver.ResolveAsync(user, ct), from, to, ct));
+        group.MapGet("/products/{id:guid}/recipe-cost", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
+            ProductReportService svc, CancellationToken ct) => await svc.RecipeCostAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
 
         // Exportación descargable (PDF en A4 / XLSX) de los reportes y su vista previa (§8.4).
-        group.MapPost("/reports/export", (ExportRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
-            ReportService svc, CancellationToken ct)
-            => svc.ExportAsync(dto, actorResolver.Build(user), ct)).RequirePermission(Access.Export);
+        group.MapPost("/reports/export", async (ExportRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            ReportService svc, CancellationToken ct) =>
+        {
+            var (content, contentType, fileName) = await svc.ExportAsync(await actorResolver.ResolveAsync(user, ct), dto, ct);
+            return Results.File(content, contentType, fileName);
+        }).RequirePermission(Access.Export);
 
         // Configuración empresarial (§5.1).
         group.MapGet("/settings/business", (SettingsService svc, CancellationToken ct)
-            => svc.GetBusinessAsync(ct)).RequirePermission(Access.Reference);
-        group.MapPut("/settings/business", (BusinessSettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
+            => svc.GetAsync(ct)).RequirePermission(Access.Reference);
+        group.MapPut("/settings/business", async (BusinessSettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,
             SettingsService svc, CancellationToken ct)
-            => svc.SaveBusinessAsync(dto, actorResolver.BuildUstd(user), ct));
+            => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
 
         return app;
     }
