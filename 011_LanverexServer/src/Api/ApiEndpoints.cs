@@ -48,7 +48,7 @@ public static partial class ApiEndpoints
             await setup.GetStatusAsync(ct) with { RequiresSetupCode = server.Value.IsCloud });
 
         api.MapPost("setup", async (SetupRequest request, SetupService setup, IOptions<ServerOptions> server,
-            CloudSetupCode code, CancellationToken ct) =>
+            CloudSetupCode code, LicenseService licenses, CancellationToken ct) =>
         {
             if (server.Value.IsCloud && !code.Matches(request.SetupCode ?? ""))
             {
@@ -56,6 +56,8 @@ public static partial class ApiEndpoints
             }
 
             await setup.CompleteAsync(request, ct);
+            // The new business starts the local trial under its own name and contact.
+            await licenses.StartDemoAsync(request.BusinessName, request.Email, request.Phone, ct);
             if (server.Value.IsCloud)
             {
                 code.Consume();

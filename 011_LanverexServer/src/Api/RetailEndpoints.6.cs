@@ -58,13 +58,13 @@ public static partial class RetailEndpoints
     private static async Task<TaxRateDto> CreateTax(SaveTaxRateRequest request, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.SaveTaxAsync(actor, null, request, ct);
+        return await service.SaveTaxRateAsync(actor, null, request, ct);
     }
 
     private static async Task<TaxRateDto> UpdateTax(Guid id, SaveTaxRateRequest request, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.SaveTaxAsync(actor, id, request, ct);
+        return await service.SaveTaxRateAsync(actor, id, request, ct);
     }
 
     private static Task<IReadOnlyList<CategoryDto>> GetCategories(CatalogService service, CancellationToken ct)
@@ -85,25 +85,25 @@ public static partial class RetailEndpoints
     private static async Task<PagedResult<ProductDto>> QueryProducts([AsParameters] ProductQuery query, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.QueryProductsAsync(actor, query, ct);
+        return await service.SearchAsync(actor, query, ct);
     }
 
     private static async Task<ProductDto> GetProduct(Guid id, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.GetProductAsync(actor, id, ct);
+        return await service.GetProductAsync(id, actor, ct);
     }
 
     private static async Task<ProductDto> CreateProduct(SaveProductRequest request, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.SaveProductAsync(actor, null, request, ct);
+        return await service.SaveProductAsync(request, actor, null, ct);
     }
 
     private static async Task<ProductDto> UpdateProduct(Guid id, SaveProductRequest request, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
-        return await service.SaveProductAsync(actor, id, request, ct);
+        return await service.SaveProductAsync(request, actor, id, ct);
     }
 
     private static async Task<IResult> ExportProducts(string format, ClaimsPrincipal user, ActorResolver actors, CatalogService service, CancellationToken ct)
@@ -141,7 +141,7 @@ public static partial class RetailEndpoints
     /// when omitted.
     /// </summary>
     private static Task<IReadOnlyList<PosProductDto>> SearchPosProducts(string search, int? take, Guid? categoryId, string mode, Guid? registerId, CatalogService service, CancellationToken ct)
-        => service.SearchForPosAsync(search, take ?? 30, ct, categoryId, mode, registerId);
+        => service.SearchAsync(search, mode, take ?? 30, categoryId, registerId, ct);
 
     private static Task<IReadOnlyList<PosProductDto>> FindPosProductByCode(string code, Guid? registerId, CatalogService service, CancellationToken ct)
         => service.FindPosProductByCodeAsync(code, ct, registerId);
@@ -156,7 +156,7 @@ public static partial class RetailEndpoints
         RequireAny(actor, new[] { "inventory.view", "inventory.manage" });
         // Omitted values become onlyWithStock = false, skip = 0 and take = 100. The final argument
         // is always null from this handler.
-        return await service.GetStockAsync(actor, search, onlyWithStock ?? false, skip ?? 0, take ?? 100, ct, null);
+        return await service.ListStockAsync(actor, search, null, onlyWithStock ?? false, skip ?? 0, take ?? 100, ct);
     }
 
     private static async Task<StockSummaryDto> GetStockSummary(Guid? warehouseId, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
@@ -164,7 +164,7 @@ public static partial class RetailEndpoints
         var actor = await ResolveActorAsync(user, actors, ct);
         // Same either-permission rule as the stock listing; warehouseId may be null.
         RequireAny(actor, new[] { "inventory.view", "inventory.manage" });
-        return await service.GetStockSummaryAsync(actor, warehouseId, ct);
+        return await service.GetStockSummaryAsync(warehouseId, actor, ct);
     }
 
     private static async Task<PurchaseDto> RegisterPurchase(PurchaseRequest request, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
@@ -202,7 +202,7 @@ public static partial class RetailEndpoints
         var actor = await ResolveActorAsync(user, actors, ct);
         RequireAny(actor, new[] { "inventory.view", "inventory.manage" });
         // This overload returns up to 500 entries by default, more than the other listings' 100.
-        return await service.GetKardexAsync(actor, productId, take ?? 500, ct);
+        return await service.KardexAsync(actor, productId, take ?? 500, ct);
     }
 
     private static async Task<KardexDto> GetKardex(Guid productId, Guid? warehouseId, DateOnly? from, DateOnly? to, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
@@ -210,7 +210,7 @@ public static partial class RetailEndpoints
         var actor = await ResolveActorAsync(user, actors, ct);
         RequireAny(actor, new[] { "inventory.view", "inventory.manage" });
         // This overload filters by optional warehouse and date range instead of a count.
-        return await service.GetKardexAsync(actor, productId, warehouseId, from, to, ct);
+        return await service.KardexAsync(actor, productId, warehouseId, from, to, ct);
     }
 
     /// <summary>
