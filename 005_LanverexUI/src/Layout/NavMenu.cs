@@ -28,6 +28,7 @@ public partial class NavMenu : ComponentBase, IDisposable
         new("home", "operacion", "Inicio", Icons.Material.Rounded.Home, "home", ExactMatch: true),
         new("vender", "operacion", "Vender", Icons.Material.Rounded.PointOfSale, "caja", "sales.create"),
         new("reservas", "operacion", "Reservas", Icons.Material.Rounded.EventSeat, "reservas", "tables.operate", Module: "Restaurant"),
+        new("cocina", "operacion", "Cocina", Icons.Material.Rounded.SoupKitchen, "cocina", "kitchen.view", Module: "Restaurant"),
 
         new("inventario", "gestion", "Inventario", Icons.Material.Rounded.Inventory2, Children:
         [
@@ -111,6 +112,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.asistencia", "Asistencia", "admin/asistencia", "users.manage"),
             Leaf("config.capacitacion", "Capacitación", "admin/capacitacion", "training.manage"),
             Leaf("config.sistema", "Sistema", "admin/system", "settings.manage"),
+            Leaf("config.licencia", "Licencia", "admin/licencia", "settings.manage"),
             Leaf("config.vaciar", "Vaciar datos", "admin/vaciar-datos", "data.reset"),
             Leaf("auditoria", "Auditoría", "admin/audit", "audit.view")
         ])
