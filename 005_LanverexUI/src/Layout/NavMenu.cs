@@ -89,6 +89,8 @@ public partial class NavMenu : ComponentBase, IDisposable
 
         new("reportes", "analisis", "Reportes", Icons.Material.Rounded.Assessment, Children:
         [
+            Leaf("reportes.turnos", "Turnos de caja", "reportes/turnos", "reports.view"),
+            Leaf("reportes.antifraude", "Antifraude", "reportes/antifraude", "antifraud.view"),
             Leaf("reportes.disenados", "Reportes diseñados", "reportes/disenados", "reports.view"),
             Leaf("reportes.libro", "Libro contable", "reportes/libro-contable", "reports.view"),
             Leaf("reportes.puc", "Plan de cuentas", "reportes/plan-de-cuentas", "reports.view"),
