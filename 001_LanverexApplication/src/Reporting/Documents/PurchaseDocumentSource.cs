@@ -178,41 +178,41 @@ public sealed class PurchaseDocumentSource(InventoryService inventory, DocumentF
             new SheetLayout.Row("Proveedor: {Proveedor}", "Fecha: {Fecha}"),
             new SheetLayout.Row("NIT: {ProveedorNit}", "Registró: {Registro}"),
             new SheetLayout.Row("Factura del proveedor: {FacturaProveedor}", "Fecha de la factura: {FechaFactura}"),
-            new SheetLayout.Row("N.º de control: {NumeroControl}", visibleWhen: "NumeroControl"),
-            new SheetLayout.Row("Bodega: {Bodega}", visibleWhen: "Bodega"),
+            new SheetLayout.Row("N.º de control: {NumeroControl}", When: "NumeroControl"),
+            new SheetLayout.Row("Bodega: {Bodega}", When: "Bodega"),
             new SheetLayout.Row("{FormaPago}"),
-            new SheetLayout.Row("{Modificada}", visibleWhen: "Modificada"));
+            new SheetLayout.Row("{Modificada}", When: "Modificada"));
 
         // The column widths add up to 1.00 of the page width. Producto is the flexible column, so
         // a width change elsewhere must be balanced here.
-        SheetLayout.Table(b, "Lineas",
+        SheetLayout.Table(b, "Lineas", [
             new SheetLayout.Col("Código", "Codigo", 0.11, ReportTextAlign.Left),
-            new SheetLayout.Col("Producto", "Producto", 0.27, ReportTextAlign.Left, Flex: true),
+            new SheetLayout.Col("Producto", "Producto", 0.27, ReportTextAlign.Left, Grow: true),
             new SheetLayout.Col("Cant.", "Cantidad", 0.07, ReportTextAlign.Right),
             new SheetLayout.Col("Costo unit.", "Costo", 0.11, ReportTextAlign.Right),
             new SheetLayout.Col("Desc. %", "DescuentoPct", 0.07, ReportTextAlign.Right),
             new SheetLayout.Col("IVA %", "IvaPct", 0.06, ReportTextAlign.Right),
             new SheetLayout.Col("Subtotal", "Subtotal", 0.11, ReportTextAlign.Right),
             new SheetLayout.Col("Impuestos", "Impuestos", 0.09, ReportTextAlign.Right),
-            new SheetLayout.Col("Total", "Total", 0.11, ReportTextAlign.Right));
+            new SheetLayout.Col("Total", "Total", 0.11, ReportTextAlign.Right)]);
 
-        b.Band(ReportBandKind.GroupHeader, group: "Recargos").Space().Text("Fletes y recargos", size: 9, align: ReportTextAlign.Left, bold: true);
+        b.Band(ReportBandKind.ListHeader, list: "Recargos").Space(2).Text("Fletes y recargos", size: 9, align: ReportTextAlign.Left, bold: true);
         // These offsets line up with the retention rows below. Amounts start at 0.50 and the last
         // column starts at 0.67, so the two lists read as one grid.
-        b.Band(ReportBandKind.Detail, group: "Recargos").Cells(
+        b.Band(ReportBandKind.Detail, list: "Recargos").Cells(
             new Cell(0, b.Width * 0.50, null, "Concepto", ReportTextAlign.Left),
             new Cell(b.Width * 0.50, b.Width * 0.15, null, "Valor", ReportTextAlign.Right),
             new Cell(b.Width * 0.67, b.Width * 0.15, "IVA {IVA}", null, ReportTextAlign.Right));
-        b.Band(ReportBandKind.GroupHeader, group: "Retenciones").Space().Text("Retenciones", size: 9, align: ReportTextAlign.Left, bold: true);
+        b.Band(ReportBandKind.ListHeader, list: "Retenciones").Space(2).Text("Retenciones", size: 9, align: ReportTextAlign.Left, bold: true);
         // The concept is narrower here (0.40) to make room for the rate, and it ends where the
         // rate column begins.
-        b.Band(ReportBandKind.Detail, group: "Retenciones").Cells(
+        b.Band(ReportBandKind.Detail, list: "Retenciones").Cells(
             new Cell(0, b.Width * 0.40, null, "Concepto", ReportTextAlign.Left),
             new Cell(b.Width * 0.40, b.Width * 0.10, "{Tarifa} %", null, ReportTextAlign.Right),
             new Cell(b.Width * 0.50, b.Width * 0.15, null, "Base", ReportTextAlign.Right),
             new Cell(b.Width * 0.67, b.Width * 0.15, null, "Valor", ReportTextAlign.Right));
 
-        b.Band(ReportBandKind.GroupFooter).Space().Text("Total ítems: {TotalItems} · Unidades: {Unidades}", align: ReportTextAlign.Left, size: 8.5);
+        b.Band(ReportBandKind.ReportFooter).Space(2).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", align: ReportTextAlign.Left, size: 8.5);
 
         // Totals follow the arithmetic order. The invoice total comes before retentions are taken
         // off, and the net payable comes last.

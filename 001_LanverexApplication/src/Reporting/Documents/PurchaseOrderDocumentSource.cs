@@ -42,7 +42,7 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
             {
                 PurchaseOrderState.Draft => "Borrador",
                 PurchaseOrderState.Sent => "Enviada",
-                PurchaseOrderState.Partial => "Recibida en parte",
+                PurchaseOrderState.PartiallyReceived => "Recibida en parte",
                 PurchaseOrderState.Received => "Recibida",
                 _ => "Anulada",
             })
@@ -80,7 +80,7 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
         // Only the warehouse id is read, to confirm the order exists before the full DTO is
         // loaded. The same id also picks the branch whose letterhead heads the page.
         var order = await _data.FirstOrDefaultAsync(
-            _data.Query<PurchaseOrder>().Where(o => o.Id == id).Select(o => o.WarehouseId), ct);
+            _data.Query<PurchaseOrder>().Where(o => o.Id == id).Select(o => (Guid?)o.WarehouseId), ct);
         // A missing order returns null here, so no DTO or frame is built for it.
         if (!order.HasValue) return null;
 
@@ -114,7 +114,7 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
         var ds = data;
         var warehouse = await data.FirstOrDefaultAsync(
             data.Query<PurchaseOrder>()
-                .Where(o => o.Id == id).Select(o => o.WarehouseId), ct);
+                .Where(o => o.Id == id).Select(o => (Guid?)o.WarehouseId), ct);
         return await SheetLayout.BranchOfWarehouseAsync(ds, warehouse, ct);
     }
 
@@ -138,17 +138,17 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
             new("Entregar en: {Bodega}", "Elaboró: {Elaboro}", null),
             new("Entrega esperada: {EntregaEsperada}", null, "EntregaEsperada"));
 
-        SheetLayout.Table(b, "Lineas",
+        SheetLayout.Table(b, "Lineas", [
             new SheetLayout.Col("Código", "Codigo", .14, ReportTextAlign.Left),
             new SheetLayout.Col("Producto", "Producto", .44, ReportTextAlign.Left, true),
             new SheetLayout.Col("Cantidad", "Cantidad", .12),
             new SheetLayout.Col("Costo unit.", "Costo", .15),
-            new SheetLayout.Col("Total", "Total", .15),
-            presentationField: "Presentacion");
+            new SheetLayout.Col("Total", "Total", .15)],
+            note: "Presentacion");
 
         b.Band(ReportBandKind.ReportFooter).Space(1)
             .Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, align: ReportTextAlign.Left);
-        SheetLayout.Total(b, "TOTAL", "Total", bold: true, sizePt: 12);
+        SheetLayout.Total(b, "TOTAL", "Total", bold: true, size: 12);
 
         SheetLayout.Notes(b, "Observaciones");
         SheetLayout.Signatures(b, "Elaboró", "Autorizó");

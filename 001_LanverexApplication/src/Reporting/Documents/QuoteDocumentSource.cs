@@ -71,7 +71,7 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
     {
         // Only the branch id is read first; a missing quote returns null here before the full
         // quote or the frame is loaded.
-        var branch = await _data.FirstOrDefaultAsync(_data.Query<Quote>().Where(q => q.Id == id).Select(q => q.BranchId), ct);
+        var branch = await _data.FirstOrDefaultAsync(_data.Query<Quote>().Where(q => q.Id == id).Select(q => (Guid?)q.BranchId), ct);
         if (branch is null)
         {
             return null;
@@ -101,7 +101,7 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
     /// Same branch lookup as GetAsync, returning null for an unknown id.
     /// </summary>
     public static Task<Guid?> BranchAsync(IDataStore data, Guid id, CancellationToken ct) =>
-        data.FirstOrDefaultAsync(data.Query<Quote>().Where(q => q.Id == id).Select(q => q.BranchId), ct);
+        data.FirstOrDefaultAsync(data.Query<Quote>().Where(q => q.Id == id).Select(q => (Guid?)q.BranchId), ct);
 
     public override IEnumerable<FactoryDesign> FactoryDesigns()
     {
@@ -126,26 +126,26 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
             .Text("{Titulo}", null, true, ReportTextAlign.Center, true, null)
             .Text("No. {Numero}", null, true, ReportTextAlign.Center, true, null);
         // Both rows split the roll 60/40, so the two cells together span the full width.
-        b.Band(ReportBandKind.Detail, null, null, 0).Cells([new Cell(0, width * 0.6, Align: ReportTextAlign.Left, Label: "Fecha"),
-            new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "Elaboro")]);
+        b.Band(ReportBandKind.Detail, null, null, 0).Cells([new Cell(0, width * 0.6, align: ReportTextAlign.Left, field: "Fecha"),
+            new Cell(width * 0.6, width * 0.4, align: ReportTextAlign.Right, field: "Elaboro")]);
         b.Band(ReportBandKind.Detail, null, null, 0).Cells([new Cell(0, width * 0.6, "Cliente: {Cliente}", null, ReportTextAlign.Left, false, null, default, true),
-            new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "ClienteDocumento")]);
+            new Cell(width * 0.6, width * 0.4, align: ReportTextAlign.Right, field: "ClienteDocumento")]);
         // EtiquetaVigencia is null exactly when FechaVigencia is, so label and date are empty
         // together.
         b.Band(ReportBandKind.Detail, null, "FechaVigencia", 0)
-            .Pair("{EtiquetaVigencia}", "{FechaVigencia}", labelRatio: 0.42);
+            .Pair("{EtiquetaVigencia}", "{FechaVigencia}", rightShare: 0.58);
         b.Band(ReportBandKind.Detail, null, null, 0).Separator(1.2);
-        b.Band(ReportBandKind.Detail, "Lineas", null, 0).Field("Producto", align: ReportTextAlign.Left, wordwrap: true);
+        b.Band(ReportBandKind.Detail, "Lineas", null, 0).Field("Producto", align: ReportTextAlign.Left, grow: true);
         // Two leading spaces indent the quantity line under the product name.
-        b.Band(ReportBandKind.Detail, "Lineas", null, 0).Cells([new Cell(0, width * 0.6, Value: "  {CantidadPrecio}"),
-            new Cell(width * 0.6, width * 0.4, Align: ReportTextAlign.Right, Label: "Bruto")]);
+        b.Band(ReportBandKind.Detail, "Lineas", null, 0).Cells([new Cell(0, width * 0.6, text: "  {CantidadPrecio}"),
+            new Cell(width * 0.6, width * 0.4, align: ReportTextAlign.Right, field: "Bruto")]);
         b.Band(ReportBandKind.Detail, "Lineas", "Descuento", 0)
-            .Pair("  Descuento", "-{Descuento}", labelRatio: 0.42);
-        b.Band(ReportBandKind.GroupFooter, "Lineas", null, 0).Separator(1.2);
-        b.Band(ReportBandKind.ReportFooter, null, null, 0).Pair("TOTAL", "{Total}", bold: true, size: total, labelRatio: 0.55);
-        b.Band(ReportBandKind.ReportFooter, null, "Observaciones", 0).Separator(1.2).Field("Observaciones", align: ReportTextAlign.Left, wordwrap: true);
-        b.Band(ReportBandKind.ReportFooter, null, null, 0).Field("LeyendaPrecios", align: ReportTextAlign.Center, wordwrap: true);
-        b.Band(ReportBandKind.ReportFooter, null, "PieNegocio", 0).Field("PieNegocio", align: ReportTextAlign.Center, wordwrap: true);
+            .Pair("  Descuento", "-{Descuento}", rightShare: 0.58);
+        b.Band(ReportBandKind.ListFooter, "Lineas", null, 0).Separator(1.2);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Pair("TOTAL", "{Total}", bold: true, size: total, rightShare: 0.45);
+        b.Band(ReportBandKind.ReportFooter, null, "Observaciones", 0).Separator(1.2).Field("Observaciones", align: ReportTextAlign.Left, grow: true);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Field("LeyendaPrecios", align: ReportTextAlign.Center, grow: true);
+        b.Band(ReportBandKind.ReportFooter, null, "PieNegocio", 0).Field("PieNegocio", align: ReportTextAlign.Center, grow: true);
         // The barcode is capped at 56 wide, so on narrower rolls it takes the roll width instead.
         b.Band(ReportBandKind.ReportFooter, null, null, 0).Barcode("Numero", height: 10, width: Math.Min(width, 56));
         DocumentHeaders.RollFooter(b);
@@ -157,10 +157,10 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         var b = LayoutBuilder.Page(ReportPageSize.Letter, false);
         DocumentHeaders.PageHeader(b, "{Titulo}", "No. {Numero}");
         SheetLayout.Info(b,
-            new SheetLayout.Row(left: "Cliente: {Cliente}", right: "Fecha: {Fecha}"),
-            new SheetLayout.Row(left: "Documento: {ClienteDocumento}", right: "Elaboró: {Elaboro}"),
-            new SheetLayout.Row(left: "{EtiquetaVigencia}: {FechaVigencia}", key: "FechaVigencia"),
-            new SheetLayout.Row(left: "Convertida en la venta {Venta}", key: "Venta"));
+            new SheetLayout.Row(Left: "Cliente: {Cliente}", Right: "Fecha: {Fecha}"),
+            new SheetLayout.Row(Left: "Documento: {ClienteDocumento}", Right: "Elaboró: {Elaboro}"),
+            new SheetLayout.Row(Left: "{EtiquetaVigencia}: {FechaVigencia}", When: "FechaVigencia"),
+            new SheetLayout.Row(Left: "Convertida en la venta {Venta}", When: "Venta"));
         // Column ratios add up to 1.00 of the page width (0.13 + 0.35 + 0.08 + 0.08 + 0.13 + 0.10
         // + 0.13).
         SheetLayout.Table(b, "Lineas",
@@ -176,12 +176,12 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         b.Band(ReportBandKind.ReportFooter, null, null, 0).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", 8.5, false, ReportTextAlign.Left, true, null);
         // Subtotal uses the same key as the Descuentos row, so the two are tied to the Descuento
         // field while TOTAL carries no key.
-        SheetLayout.Total(b, "Subtotal", "Subtotal", key: "Descuento", size: 9);
-        SheetLayout.Total(b, "Descuentos", "Descuento", key: "Descuento", size: 9);
+        SheetLayout.Total(b, "Subtotal", "Subtotal", when: "Descuento", size: 9);
+        SheetLayout.Total(b, "Descuentos", "Descuento", when: "Descuento", size: 9);
         SheetLayout.Total(b, "TOTAL", "Total", bold: true, size: 12);
         SheetLayout.Notes(b, "Observaciones");
         // La leyenda va al final para que aplique también a los totales.
-        b.Band(ReportBandKind.ReportFooter, null, null, 0).Space(2).Field("LeyendaPrecios", 8.5, align: ReportTextAlign.Left, wordwrap: true);
+        b.Band(ReportBandKind.ReportFooter, null, null, 0).Space(2).Field("LeyendaPrecios", 8.5, align: ReportTextAlign.Left, grow: true);
         SheetLayout.Footer(b);
         return b.Build();
     }

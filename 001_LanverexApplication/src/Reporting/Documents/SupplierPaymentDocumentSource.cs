@@ -120,19 +120,19 @@ public sealed class SupplierPaymentDocumentSource(PayablesService payables, Docu
             .Space(4)
             .Cells(
             [
-                new Cell(0, width * 0.7, "Concepto", null, ReportTextAlign.Left, Header: true, FontSize: 9),
-                new Cell(width * 0.7, width * 0.3, "Valor", null, ReportTextAlign.Right, Header: true, FontSize: 9)
+                new Cell(0, width * 0.7, "Concepto", null, ReportTextAlign.Left, bold: true, size: 9),
+                new Cell(width * 0.7, width * 0.3, "Valor", null, ReportTextAlign.Right, bold: true, size: 9)
             ])
             .Separator()
             .Cells(
             [
-                new Cell(0, width * 0.7, null, "Concepto", ReportTextAlign.Left, FontSize: 9, HasValue: true),
-                new Cell(width * 0.7, width * 0.3, null, valueField, ReportTextAlign.Right, FontSize: 9)
+                new Cell(0, width * 0.7, null, "Concepto", ReportTextAlign.Left, size: 9, grow: true),
+                new Cell(width * 0.7, width * 0.3, null, valueField, ReportTextAlign.Right, size: 9)
             ])
             .Separator(1.5);
         // The page has only one row, so the total reads the same field and equals that row's
         // value.
-        SheetLayout.Total(layout, "TOTAL", valueField, strong: true);
+        SheetLayout.Total(layout, "TOTAL", valueField, bold: true);
         SheetLayout.Notes(layout, "Observaciones");
         SheetLayout.Signatures(layout, signatures);
         SheetLayout.Footer(layout);

@@ -34,7 +34,7 @@ public sealed class TransferDocumentSource(InventoryOpsService ops, DocumentFram
     protected override string Group => "Inventario";
 
     /// <inheritdoc />
-    protected override ReportPageSize DefaultPage => ReportPageSize.LetterPortrait;
+    protected override ReportPageSize DefaultPage => ReportPageSize.Letter;
 
     /// <inheritdoc />
     protected override DocumentSchema<TransferPrint> Schema { get; } = new DocumentSchema<TransferPrint>()
@@ -128,7 +128,7 @@ public sealed class TransferDocumentSource(InventoryOpsService ops, DocumentFram
     /// <summary>El traslado en hoja carta.</summary>
     internal static ReportLayout Page()
     {
-        var b = LayoutBuilder.Page(ReportPageSize.LetterPortrait);
+        var b = LayoutBuilder.Page(ReportPageSize.Letter);
         Lanverex.Reporting.DocumentHeaders.PageHeader(b, "{Titulo}", "No. {Numero}");
         // The {…} placeholders and the when: names must match field keys declared in Schema, so
         // renaming a key there breaks these rows.
@@ -136,17 +136,17 @@ public sealed class TransferDocumentSource(InventoryOpsService ops, DocumentFram
             new SheetLayout.Row("Desde: {Origen}", "Enviado: {Fecha}"),
             new SheetLayout.Row("Hacia: {Destino}", "Envió: {EnviadoPor}"),
             new SheetLayout.Row("Concepto: {Concepto}", "Estado: {Estado}"),
-            new SheetLayout.Row("Despacha: {Despacha}", when: "Despacha"),
-            new SheetLayout.Row("Recibido el {FechaRecibido} por {RecibidoPor}", when: "FechaRecibido"),
-            new SheetLayout.Row("Recibe: {Recibe}", when: "Recibe"),
-            new SheetLayout.Row("Motivo de la devolución: {MotivoDevolucion}", when: "MotivoDevolucion"));
+            new SheetLayout.Row("Despacha: {Despacha}", When: "Despacha"),
+            new SheetLayout.Row("Recibido el {FechaRecibido} por {RecibidoPor}", When: "FechaRecibido"),
+            new SheetLayout.Row("Recibe: {Recibe}", When: "Recibe"),
+            new SheetLayout.Row("Motivo de la devolución: {MotivoDevolucion}", When: "MotivoDevolucion"));
         // The column widths add up to the full row: 0.16 + 0.5 + 0.12 + 0.22 = 1.0. Each second
         // argument names a field of the "Lineas" list in Schema.
-        SheetLayout.Table(b, "Lineas",
+        SheetLayout.Table(b, "Lineas", [
             new SheetLayout.Col("Código", "Codigo", 0.16, ReportTextAlign.Left),
-            new SheetLayout.Col("Producto", "Producto", 0.5, ReportTextAlign.Left, grow: true),
+            new SheetLayout.Col("Producto", "Producto", 0.5, ReportTextAlign.Left, Grow: true),
             new SheetLayout.Col("Cantidad", "Cantidad", 0.12, ReportTextAlign.Right),
-            new SheetLayout.Col("Lote o series", "LoteSeries", 0.22, ReportTextAlign.Left, grow: true));
+            new SheetLayout.Col("Lote o series", "LoteSeries", 0.22, ReportTextAlign.Left, Grow: true)]);
         // TotalItems counts lines, while Unidades sums their quantities. For example, two lines of
         // 3 and 5 give 2 items and 8 units.
         b.Band(ReportBandKind.ReportFooter).Space(1).Text("Total ítems: {TotalItems} · Unidades: {Unidades}", size: 9, bold: true);
