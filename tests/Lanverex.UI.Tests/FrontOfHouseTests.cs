@@ -7,11 +7,13 @@ using Lanverex.UI;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
 
 namespace Lanverex.UI.Tests;
 
-/// <summary>A stand-in for a client interface: answers what the test sets in <see cref="On"/>, else an empty result, and notes each call.</summary>
+/// <summary>A stand-in for a client interface: answers what the test sets in <see cref="On"/>, else an empty list, or fails
+/// like an unreachable server where an object is due; notes each call.</summary>
 public class Fake : DispatchProxy
 {
     public Dictionary<string, Func<object?[], object?>> On { get; } = [];
@@ -26,7 +28,10 @@ public class Fake : DispatchProxy
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
         {
             var result = type.GetGenericArguments()[0];
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result).Invoke(null, [value ?? Empty(result)]);
+            if ((value ??= Empty(result)) is null && result.IsClass)
+                return typeof(Task).GetMethods().Single(m => m.Name == nameof(Task.FromException) && m.IsGenericMethod).MakeGenericMethod(result)
+                    .Invoke(null, [new ApiException(0, "client.unreachable", method.Name)]);
+            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result).Invoke(null, [value]);
         }
         return type == typeof(void) ? null : value ?? Empty(type);
     }
@@ -191,5 +196,53 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Empty(store.Pending);
         var sent = (OfflineUploadRequest)upload.Calls.Single(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)).Args[0]!;
         Assert.Equal(5000, sent.Sales.Single().Total);
+    }
+
+    [Fact]
+    public void The_attendance_page_punches_the_chosen_employee_with_the_pin_typed()
+    {
+        var userId = Guid.NewGuid();
+        _fakes.Of<IAuthClient>().On[nameof(IAuthClient.GetLoginUsersAsync)] = _ => new List<LoginUserDto> { new(userId, "ANA", "Cajero") };
+        var attendance = _fakes.Of<IAttendanceClient>();
+        attendance.On[nameof(IAttendanceClient.PunchAsync)] = _ => new PunchResultDto("ANA", true, DateTime.UtcNow, 1.5);
+        JSInterop.SetupModule("./_content/Lanverex.UI/lanverex.js").Setup<string>("readInput", _ => true).SetResult("1234");
+        var page = Render<AttendancePage>();
+
+        page.WaitForElement(".nx-user-row").Click();
+        page.Find(".nx-pin-input").KeyDown("Enter");
+
+        page.WaitForAssertion(() => Assert.Contains("Entrada de ANA", page.Markup));
+        var punch = (PunchRequest)attendance.Calls.Single(c => c.Name == nameof(IAttendanceClient.PunchAsync)).Args[0]!;
+        Assert.Equal((userId, "1234"), (punch.UserId, punch.Pin));
+    }
+
+    [Fact]
+    public void The_till_takes_part_by_card_and_the_rest_in_cash_and_shows_the_change()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 10000));
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+        {
+            new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true),
+            new(Guid.NewGuid(), "Tarjeta", PayMethod.Card, false, 2, true, true),
+        };
+        pos.On[nameof(IPosClient.CheckoutAsync)] = _ => new SaleDto(Guid.NewGuid(), SaleType.Sale, "F-1", DateTime.UtcNow, "Caja 1", "ANA",
+            Guid.NewGuid(), "CONSUMIDOR FINAL", "", 10000, 0, 10000, 0, 10000, 4000, null, "", null, false, [],
+            [new SalePaymentDto(PayMethod.Card, 4000, 4000, 0, null, null, null), new SalePaymentDto(PayMethod.Cash, 6000, 10000, 4000, null, null, null)]);
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.Find(".pos-primary").Click();
+        till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
+        till.WaitForElement("#pay-amount").Input("4000");
+        till.Find("#pay-amount").KeyDown("Enter");
+        till.InvokeAsync(() => till.Instance.OnPosKey("F1"));
+        till.WaitForElement("#pay-cash").Input("10000");
+        till.Find("#pay-cash").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Contains(PosState.Money(4000), till.Find(".pos-modal").TextContent));
+        var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
+        Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
     }
 }
