@@ -194,16 +194,18 @@ public sealed class OfflineSalesService(
                     .Where(s => s.RegisterId == offline.RegisterId && s.Status == CashSessionStatus.Open), ct);
             if (session is null)
                 throw AppException.Conflict("offline.no_session", "La caja no tenía un turno abierto para esta venta: ábralo y reintente.");
+            // Por su id, o por su código la que se vendió contra otro servidor (importada).
             var ids = offline.Lines.Select(l => l.ProductId).Distinct().ToList();
-            var products = (await data.ListAsync(data.Query<Product>().Where(p => ids.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
-            var taxIds = products.Values.Select(p => p.TaxRateId).Distinct().ToList();
+            var codes = offline.Lines.Select(l => l.Code).Distinct().ToList();
+            var products = await data.ListAsync(data.Query<Product>().Where(p => ids.Contains(p.Id) || codes.Contains(p.Code)), ct);
+            var taxIds = products.Select(p => p.TaxRateId).Distinct().ToList();
             var taxes = (await data.ListAsync(data.Query<TaxRate>().Where(t => taxIds.Contains(t.Id)), ct)).ToDictionary(t => t.Id);
 
             var draft = new SaleDraft(offline.RegisterId, session.Id, actor.UserId, (await reference.StartingCustomerAsync(ct)).CustomerId, clock.UtcNow);
             var lines = new List<PosService.OfflineLine>();
             foreach (var l in offline.Lines)
             {
-                var product = products.GetValueOrDefault(l.ProductId)
+                var product = products.FirstOrDefault(p => p.Id == l.ProductId) ?? products.FirstOrDefault(p => p.Code == l.Code)
                     ?? throw AppException.NotFound("product.not_found", $"El producto {l.Code} {l.Name} no existe en el servidor.");
                 draft.AddProduct(product, l.Quantity, l.UnitPrice, clock.UtcNow, null, false, true);
                 lines.Add(new PosService.OfflineLine(l.TaxPercent ?? taxes[product.TaxRateId].Percent,
