@@ -39,7 +39,7 @@ public static class AccountingEndpoints
         // export use it.
         api.MapGet("accounting/accounts", async (ClaimsPrincipal u, ActorResolver a, AccountingExportService s, CancellationToken ct) => await s.GetAccountsAsync(await a.ResolveAsync(u, ct), ct));
         api.MapPut("accounting/accounts", async (AccountingAccountsDto r, ClaimsPrincipal u, ActorResolver a, AccountingExportService s, CancellationToken ct) => await s.SaveAccountsAsync(await a.ResolveAsync(u, ct), r, ct));
-        whole.MapGet("accounting/preview", async (DateOnly from, DateOnly to, bool? electronic, ClaimsPrincipal u, ActorResolver a, AccountingExportService s, CancellationToken ct) => await s.PreviewAsync(await a.ResolveAsync(u, ct), from, to, electronic, ct));
+        whole.MapGet("accounting/preview", async (DateOnly from, DateOnly to, bool? electronic, ClaimsPrincipal u, ActorResolver a, AccountingExportService s, CancellationToken ct) => await s.PreviewAsync(await a.ResolveAsync(u, ct), from, to, ct, electronic));
 
         whole.MapGet("accounting/export", async (DateOnly from, DateOnly to, bool? electronic, ClaimsPrincipal u, ActorResolver a, AccountingExportService s, CancellationToken ct) =>
         {

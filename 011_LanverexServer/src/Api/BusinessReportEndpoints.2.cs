@@ -46,16 +46,14 @@ public static class BusinessReportEndpoints
             ClaimsPrincipal user, ActorResolver actors, BusinessAnalysisService analysis, CancellationToken ct) =>
         {
             var actor = await actors.ResolveAsync(user, ct);
-            // The service takes ct before registerId and sellerId, so those two are passed after
-            // the token.
-            return await analysis.SalesAsync(actor, from, to, branchId, electronic, ct, registerId, sellerId);
+            return await analysis.SalesAnalysisAsync(actor, branchId, registerId, from, to, electronic, sellerId, ct);
         });
 
         api.MapGet("reports/analysis/purchases", async (DateOnly from, DateOnly to, bool? electronic,
             ClaimsPrincipal user, ActorResolver actors, BusinessAnalysisService analysis, CancellationToken ct) =>
         {
             var actor = await actors.ResolveAsync(user, ct);
-            return await analysis.PurchasesAsync(actor, from, to, electronic, ct);
+            return await analysis.PurchaseAnalysisAsync(actor, from, to, null, electronic, ct);
         });
 
         // Certificados de retención por proveedor: los proveedores con retenciones en

@@ -201,7 +201,7 @@ public static class RetailCompleteEndpoints
         {
             // The reprint check runs first and its result is discarded. The ticket is only built
             // after it returns.
-            await pos.RequireReprintAsync(await a.ResolveAsync(u, ct), id, authorizationId, true, ct);
+            await pos.VerifySaleAsync(await a.ResolveAsync(u, ct), id, true, authorizationId, ct);
             return await s.SaleTicketAsync(id, false, ct, true);
         }).RequirePermission(Access.SalesRead);
         api.MapPost("pos/draft/{id:guid}/quote", async (Guid id, SaveQuoteRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, CommercialService s, CancellationToken ct) =>
@@ -288,7 +288,7 @@ public static class RetailCompleteEndpoints
         // skip defaults to 0 and take to 50. A missing onlyWithStock counts as false.
         api.MapGet("inventory/stock-matrix", async (string? search, Guid? categoryId, Guid? branchId, bool? onlyWithStock, int? skip, int? take,
             System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, CancellationToken ct) =>
-            await s.GetStockMatrixAsync(await a.ResolveAsync(u, ct), search, categoryId, branchId, onlyWithStock == true, skip ?? 0, take ?? 50, ct))
+            await s.StockMatrixAsync(await a.ResolveAsync(u, ct), branchId, categoryId, search, onlyWithStock == true, skip ?? 0, take ?? 50, ct))
             .RequirePermission([.. Access.Stock, "inventory.other-warehouses"]);
         api.MapPost("inventory/receipts", async (PurchaseRequest3 r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, OperationKeys k, CancellationToken ct) =>
         {
@@ -346,7 +346,7 @@ public static class RetailCompleteEndpoints
         {
             var actor = await a.ResolveAsync(u, ct);
             // Unlike purchases and layaway payments, no reload function is passed for adjustments.
-            return await k.RunOnceAsync(r.OperationKey, OperationKind.InventoryAdjustment, actor, () => s.RegisterAdjustmentAsync(actor, r, ct), x => x.Id, ct);
+            return await k.RunOnceAsync(r.OperationKey, OperationKind.Adjustment, actor, () => s.RegisterAdjustmentAsync(actor, r, ct), x => x.Id, ct);
         });
 
         // ============ Proveedores y órdenes de compra ============
@@ -480,7 +480,7 @@ public static class RetailCompleteEndpoints
             var actor = await a.ResolveAsync(u, ct);
             // The layaway id taken from the result is reloaded through GetLayawayAsync when a
             // stored id is used.
-            return await k.RunOnceAsync(r.OperationKey, OperationKind.PayLayaway, actor, () => s.PayLayawayAsync(actor, id, r, ct), l => l.Id,
+            return await k.RunOnceAsync(r.OperationKey, OperationKind.LayawayPayment, actor, () => s.PayLayawayAsync(actor, id, r, ct), l => l.Id,
                 ct, layawayId => s.GetLayawayAsync(layawayId, ct));
         });
         // Cierre de apartado — crear la venta real, con los pagos del apartado.
@@ -498,7 +498,7 @@ public static class RetailCompleteEndpoints
         {
             var actor = await a.ResolveAsync(u, ct);
             // As with adjustments, no reload function is passed here.
-            return await k.RunOnceAsync(r.OperationKey, OperationKind.ReceivePayment, actor, () => s.PayCustomerAccountAsync(actor, id, r, ct), x => x.Id, ct);
+            return await k.RunOnceAsync(r.OperationKey, OperationKind.CustomerPayment, actor, () => s.PayCustomerAccountAsync(actor, id, r, ct), x => x.Id, ct);
         });
         api.MapPut("customers/{id:guid}/terms", async (Guid id, SetCreditTermsRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, CommercialService s, CancellationToken ct) =>
         {
@@ -603,9 +603,9 @@ public static class RetailCompleteEndpoints
         api.MapPost("suppliers/{id:guid}/payments", async (Guid id, PaySupplierRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, PayablesService s, OperationKeys k, CancellationToken ct) =>
         {
             var actor = await a.ResolveAsync(u, ct);
-            // Supplier payments share the operation-key path with OperationKind.PaySupplier and no
+            // Supplier payments share the operation-key path with OperationKind.SupplierPayment and no
             // reload function.
-            return await k.RunOnceAsync(r.OperationKey, OperationKind.PaySupplier, actor,
+            return await k.RunOnceAsync(r.OperationKey, OperationKind.SupplierPayment, actor,
                 () => s.PaySupplierAsync(actor, id, r, ct), x => x.Id, ct);
         });
         api.MapGet("supplier-payments", async (Guid? supplierId, int? take, PayablesService s, CancellationToken ct) => await s.GetSupplierPaymentsAsync(supplierId, take ?? 100, ct)).RequirePermission(["purchases.manage"]);

@@ -151,9 +151,9 @@ public static partial class RetailEndpoints
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
             => await svc.CloseAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
         group.MapGet("/cash/sessions/{id:guid}/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PrintService svc, CancellationToken ct) => await svc.GetCashReportPrintAsync(await actorResolver.ResolveAsync(user, ct), id, ct)); // doc impresión §22.8
+            PrintService svc, CancellationToken ct) => await svc.CashReportAsync(await actorResolver.ResolveAsync(user, ct), id, ct)); // doc impresión §22.8
         group.MapGet("/cash/sessions/{id:guid}/count/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PrintService svc, CancellationToken ct) => await svc.GetTurnCountPrintAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
+            PrintService svc, CancellationToken ct) => await svc.CashCountAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
 
         // Punto de venta: número en vivo, borradores/cobro, ventas (§7.1/§7.2/§36 orden OPCIONES FINALES).
         group.MapGet("/pos/next-number", async (Guid registerId, bool? electronic, bool? asInvoice,
@@ -320,7 +320,7 @@ public static partial class RetailEndpoints
         group.MapGet("/sales/{id:guid}/print", async (Guid id, bool? drawer, Guid? authorizationId,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService posSvc, PrintService printSvc, CancellationToken ct) =>
         {
-            await posSvc.RequireReprintAsync(await actorResolver.ResolveAsync(user, ct), id, authorizationId, ct: ct);
+            await posSvc.VerifySaleAsync(await actorResolver.ResolveAsync(user, ct), id, false, authorizationId, ct);
             return await printSvc.SaleTicketAsync(id, drawer ?? false, ct);
         })
             .RequirePermission(Access.SalesRead);
