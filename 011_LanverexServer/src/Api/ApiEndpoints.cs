@@ -3,7 +3,10 @@ using System.Security.Claims;
 using Microsoft.Extensions.Options;
 using Lanverex.Application;
 using Lanverex.Application.Abstractions;
+using Lanverex.Application.Admin;
 using Lanverex.Application.Auth;
+using Lanverex.Application.Integrations;
+using Lanverex.Application.Retail;
 using Lanverex.Application.Setup;
 using Lanverex.Contracts;
 using Lanverex.Server.Auth;
@@ -118,6 +121,67 @@ public static partial class ApiEndpoints
             SupervisorAuthorizationService supervisors, CancellationToken ct) =>
             await supervisors.AuthorizeAsync(await actors.ResolveAsync(user, ct), request, ct))
             .RequireAuthorization().RequireRateLimiting("auth");
+
+        // ---------- Usuarios, roles, auditoría y respaldos ----------
+        // Every route needs a session; AdminService checks each permission itself.
+        var admin = api.MapGroup("").RequireAuthorization();
+        admin.MapGet("users", async (ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.GetUsersAsync(await a.ResolveAsync(u, ct), ct));
+        admin.MapPost("users", async (CreateUserRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.CreateUserAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapPut("users/{id:guid}", async (Guid id, UpdateUserRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.UpdateUserAsync(await a.ResolveAsync(u, ct), id, r, ct));
+        admin.MapGet("roles", async (ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.GetRolesAsync(await a.ResolveAsync(u, ct), ct));
+        admin.MapPost("roles", async (SaveRoleRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.CreateRoleAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapPut("roles/{id:guid}", async (Guid id, SaveRoleRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.UpdateRoleAsync(await a.ResolveAsync(u, ct), id, r, ct));
+        admin.MapGet("permissions", (AdminService s) => s.GetPermissions());
+        admin.MapGet("audit", async (int? take, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.GetAuditAsync(await a.ResolveAsync(u, ct), take ?? 100, ct));
+        admin.MapPost("audit/query", async (AuditQuery q, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.QueryAuditAsync(await a.ResolveAsync(u, ct), q, ct));
+        admin.MapGet("audit/actions", async (ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.AuditActionsAsync(await a.ResolveAsync(u, ct), ct));
+        admin.MapPost("backup", async (ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.RunBackupAsync(await a.ResolveAsync(u, ct), ct));
+        admin.MapGet("backup/location", async (ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            s.GetBackupLocation(await a.ResolveAsync(u, ct)));
+        admin.MapPut("backup/location", async (SaveBackupLocationRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            await s.SaveBackupLocationAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapGet("backup/folders", async (string? path, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            s.BrowseBackupFolders(await a.ResolveAsync(u, ct), path));
+        admin.MapPost("backup/folders", async (CreateFolderRequest r, ClaimsPrincipal u, ActorResolver a, AdminService s, CancellationToken ct) =>
+            s.CreateBackupFolder(await a.ResolveAsync(u, ct), r));
+
+        // ---------- Series de documentos, anulaciones, integraciones, correcciones de compra ----------
+        admin.MapGet("document-series", (DocumentSeriesService s, CancellationToken ct) => s.ListAsync(ct));
+        admin.MapPut("document-series", async (SaveDocumentPrefixesRequest r, ClaimsPrincipal u, ActorResolver a, DocumentSeriesService s, CancellationToken ct) =>
+            await s.SaveAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapGet("document-series/{kind:int}/next", async (int kind, ClaimsPrincipal u, ActorResolver a, DocumentSeriesService s, CancellationToken ct) =>
+            new NextNumberDto(await s.PeekAsync(await a.ResolveAsync(u, ct), (Lanverex.Domain.Cash.SeriesKind)kind, ct)));
+        admin.MapGet("voids", (VoidKind kind, DocumentVoidService s, CancellationToken ct) => s.ListAsync(kind, ct));
+        admin.MapPost("voids", async (VoidDocumentRequest r, ClaimsPrincipal u, ActorResolver a, DocumentVoidService s, CancellationToken ct) =>
+            await s.VoidAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapGet("integrations", async (ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.ListAsync(await a.ResolveAsync(u, ct), ct));
+        admin.MapPost("integrations", async (SaveIntegrationRequest r, ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.CreateAsync(await a.ResolveAsync(u, ct), r, ct));
+        admin.MapPut("integrations/{id:guid}", async (Guid id, SaveIntegrationRequest r, ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.UpdateAsync(await a.ResolveAsync(u, ct), id, r, ct));
+        admin.MapPost("integrations/{id:guid}/rotate", async (Guid id, ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.RotateKeyAsync(await a.ResolveAsync(u, ct), id, ct));
+        admin.MapPost("integrations/{id:guid}/active", async (Guid id, bool active, ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.SetActiveAsync(await a.ResolveAsync(u, ct), id, active, ct));
+        admin.MapPost("integrations/{id:guid}/revoke", async (Guid id, ClaimsPrincipal u, ActorResolver a, IntegrationService s, CancellationToken ct) =>
+            await s.RevokeAsync(await a.ResolveAsync(u, ct), id, ct));
+        admin.MapGet("purchases/{id:guid}/correction-source", async (Guid id, ClaimsPrincipal u, ActorResolver a, PurchaseCorrectionService s, CancellationToken ct) =>
+            await s.GetSourceAsync(await a.ResolveAsync(u, ct), id, ct));
+        admin.MapPost("purchases/{id:guid}/correct", async (Guid id, CorrectPurchaseRequest r, ClaimsPrincipal u, ActorResolver a, PurchaseCorrectionService s, CancellationToken ct) =>
+            await s.CorrectAsync(await a.ResolveAsync(u, ct), id, r, ct));
+        admin.MapGet("purchases/{id:guid}/corrections", async (Guid id, ClaimsPrincipal u, ActorResolver a, PurchaseCorrectionService s, CancellationToken ct) =>
+            await s.ListAsync(await a.ResolveAsync(u, ct), id, ct));
 
         return app;
     }

@@ -110,6 +110,10 @@ public static class WaiterEndpoints {
         ) => await s.SaveSettingsAsync(await a.ResolveAsync(user, ct), r, ct))
             .WithName("SaveWaiterSettings");
 
+        group.MapPost("tips/pay", async (PayTipsRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a,
+            Lanverex.Application.Restaurant.WaiterReportService s, CancellationToken ct) =>
+            await s.PayAsync(await a.ResolveAsync(u, ct), r, ct));
+
         return endpoints;
     }
 }
