@@ -1,0 +1,193 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.SignalR.Client;
+using Lanverex.Application.Abstractions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Lanverex.Client;
+using Lanverex.Contracts;
+using Npgsql;
+
+namespace Lanverex.Server.Tests;
+
+/// <summary>
+/// The real <see cref="Program"/> under WebApplicationFactory, on a new database of the PostgreSQL
+/// that .ci/run starts (LANVEREX_TEST_PG), set up once as a new user would: the setup wizard, then
+/// sign-in with the owner's PIN.
+/// </summary>
+public sealed class ServerFixture : IAsyncLifetime
+{
+    private const string Pin = "482915";
+
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+
+    public TestClock Clock { get; } = new();
+
+    public Guid OwnerId { get; private set; }
+
+    public string Token { get; private set; } = "";
+
+    public async Task InitializeAsync()
+    {
+        var admin = Environment.GetEnvironmentVariable("LANVEREX_TEST_PG")
+                    ?? "Host=127.0.0.1;Port=55432;Username=postgres;Database=postgres";
+        var name = "lanverex_server_" + Guid.NewGuid().ToString("N");
+        await using (var connection = new NpgsqlConnection(admin))
+        {
+            await connection.OpenAsync();
+            await using var create = new NpgsqlCommand($"CREATE DATABASE {name}", connection);
+            await create.ExecuteNonQueryAsync();
+        }
+
+        // The start reads these before its host is built, so they go in as the environment does.
+        Environment.SetEnvironmentVariable("ConnectionStrings__Lanverex", new NpgsqlConnectionStringBuilder(admin) { Database = name }.ConnectionString);
+        Environment.SetEnvironmentVariable("Lanverex__DataDirectory", Directory.CreateTempSubdirectory("lanverex-server-").FullName);
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+            b.ConfigureTestServices(s => s.AddSingleton<TimeProvider>(Clock)));
+
+        using var http = Factory.CreateClient();
+        var setup = await http.PostAsJsonAsync("api/v1/setup", new SetupRequest("Tienda Prueba", "900123456", "CO",
+            "America/Bogota", "Ana Dueña", Pin, "ana@example.com"));
+        setup.EnsureSuccessStatusCode();
+        OwnerId = (await http.GetFromJsonAsync<List<LoginUserDto>>("api/v1/auth/users"))!.Single().Id;
+        Token = (await LoginAsync(http, "web", "navegador-1")).Token;
+    }
+
+    public async Task<SessionDto> LoginAsync(HttpClient http, string platform, string deviceId)
+    {
+        var response = await http.PostAsJsonAsync("api/v1/auth/pin", new PinLoginRequest(OwnerId, Pin, "CAJA-" + deviceId, platform, deviceId));
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<SessionDto>())!;
+    }
+
+    /// <summary>The real API client of the tills and the UI, reaching the test server with the owner's session.</summary>
+    public LanverexApiClient Client() => new(new Clients(Factory, Token), new Clients(Factory, Token), new Clients(Factory, Token), []);
+
+    public async Task DisposeAsync() => await Factory.DisposeAsync();
+
+    private sealed class Clients(WebApplicationFactory<Program> factory, string token) : IHttpClientFactory, IServerEndpoint, IAccessTokenProvider
+    {
+        public HttpClient CreateClient(string name) => factory.CreateClient();
+        public Uri BaseAddress => new("http://localhost/");
+        public bool IsConfigurable => false;
+        public void Set(Uri baseAddress) { }
+        public string? AccessToken => token;
+        public void OnUnauthorized() { }
+    }
+}
+
+/// <summary>The server's clock (its <see cref="TimeProvider"/>), moved by the tests.</summary>
+public sealed class TestClock : TimeProvider
+{
+    public TimeSpan Offset { get; set; }
+
+    public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
+}
+
+public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [Fact]
+    public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()
+    {
+        using var http = server.Factory.CreateClient();
+
+        var anonymous = await http.GetAsync("api/v1/users");
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        var signedIn = await http.GetAsync("api/v1/users");
+        var again = await http.PostAsJsonAsync("api/v1/setup", new SetupRequest("Otra", "1", "CO", "America/Bogota", "Otro", "111111"));
+
+        Assert.Equal((HttpStatusCode.Unauthorized, HttpStatusCode.OK, HttpStatusCode.Conflict),
+            (anonymous.StatusCode, signedIn.StatusCode, again.StatusCode));
+    }
+
+    [Fact]
+    public async Task The_client_reads_the_users_and_the_licence_from_the_server()
+    {
+        var client = server.Client();
+
+        var users = await client.GetUsersAsync();
+        var licence = await client.GetLicenseAsync();
+
+        Assert.Equal(server.OwnerId, Assert.Single(users).Id);
+        Assert.Equal(("Demo", true), (licence.Mode, licence.CanSell));
+    }
+
+    [Fact]
+    public async Task The_ui_host_page_is_served_with_the_blazor_script()
+    {
+        using var http = server.Factory.CreateClient();
+
+        var page = await http.GetStringAsync("/");
+
+        Assert.Contains("_framework/blazor.web", page);
+    }
+
+    [Fact]
+    public async Task A_trial_past_its_days_refuses_the_checkout()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        server.Clock.Offset = TimeSpan.FromDays(16);
+        try
+        {
+            var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{Guid.NewGuid()}/checkout", new { });
+            var error = await checkout.Content.ReadFromJsonAsync<ApiError>();
+
+            Assert.Equal((HttpStatusCode.Forbidden, "license.cannot_sell"), (checkout.StatusCode, error!.Code));
+        }
+        finally
+        {
+            server.Clock.Offset = TimeSpan.Zero;
+        }
+    }
+
+    [Fact]
+    public async Task A_second_windows_terminal_over_the_trial_quota_is_refused()
+    {
+        using var http = server.Factory.CreateClient();
+        await server.LoginAsync(http, "windows", "caja-windows-1");
+
+        var second = await http.PostAsJsonAsync("api/v1/auth/pin", new PinLoginRequest(server.OwnerId, "482915", "CAJA-2", "windows", "caja-windows-2"));
+        var error = await second.Content.ReadFromJsonAsync<ApiError>();
+
+        Assert.Equal((HttpStatusCode.Forbidden, "license.terminal_limit"), (second.StatusCode, error!.Code));
+    }
+
+    [Fact]
+    public async Task A_restaurant_change_reaches_a_connected_display_through_the_hub()
+    {
+        var server1 = server.Factory.Server;
+        await using var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(server1.BaseAddress, "hubs/restaurante"), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => server1.CreateHandler();
+                o.Transports = HttpTransportType.LongPolling;
+                o.AccessTokenProvider = () => Task.FromResult<string?>(server.Token);
+            })
+            .Build();
+        var received = new TaskCompletionSource<RestaurantChange>();
+        hub.On<RestaurantChange>("changed", change => received.TrySetResult(change));
+        await hub.StartAsync();
+
+        await server.Factory.Services.GetRequiredService<IRestaurantEvents>().PublishAsync(RestaurantChange.Kitchen);
+
+        Assert.Equal(RestaurantChange.Kitchen, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task A_lan_discovery_probe_is_answered_with_the_business_name()
+    {
+        using var udp = new UdpClient(AddressFamily.InterNetwork);
+        await udp.SendAsync("LANVEREX?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, LanServerDiscovery.Port));
+
+        var reply = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
+    }
+
+    private sealed record ApiError(string Code, string Message);
+}
