@@ -16,6 +16,8 @@ public partial class PosPage : IAsyncDisposable
 {
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private OfflineSync Sync { get; set; } = default!;
+    [Inject] private ICustomerDisplayWindow DisplayWindow { get; set; } = default!;
+    [Inject] private IServerEndpoint Endpoint { get; set; } = default!;
 
     /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
     [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
@@ -149,6 +151,15 @@ public partial class PosPage : IAsyncDisposable
     {
         var amount = PosState.TryParseNumber(_opening.Replace(".", ""), out var v) ? v : 0m;
         await State.OpenSessionAsync(amount);
+    }
+
+    /// <summary>El visor del cliente de esta caja: en su ventana donde el equipo la tiene, si no en otra pestaña.</summary>
+    private async Task OpenDisplayAsync()
+    {
+        if (State.Register is not { } register) return;
+        if (DisplayWindow.IsAvailable) DisplayWindow.Open(register.Id);
+        else if (CustomerDisplayAddress.Build(new Uri(Nav.BaseUri), Endpoint.BaseAddress, false, register.Id) is { } url)
+            await Js.OpenWindowAsync(url.ToString());
     }
 
     private void ToggleTables() => State.SetTablesMode(!State.TablesMode);
