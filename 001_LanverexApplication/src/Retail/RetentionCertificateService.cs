@@ -46,7 +46,7 @@ public sealed class RetentionCertificateService { private readonly IDataStore Da
  // Pone el periodo en minúscula para usarlo dentro de una frase.
  private static string Lower(string period) => period.Length > 0 && !period.StartsWith("Del ", StringComparison.Ordinal) ? char.ToLowerInvariant(period[0]) + period[1..] : period.Replace("Del ", "el periodo del ", StringComparison.Ordinal);
  /// <summary>
- /// Any kind other than Fuente or Iva is named "reteica". In the period, non-alphanumerics become
+ /// Any kind other than Source or Vat is named "reteica". In the period, non-alphanumerics become
  /// dashes, runs of dashes collapse to one, and the ends are trimmed: "Ab, Cd" gives "ab-cd".
  /// </summary>
  private static string FileName(RetentionCertificateData d, Supplier s) { var kind = d.Kind switch { RetentionType.Source => "retefuente", RetentionType.Vat => "reteiva", _ => "reteica" }; var who = s.TaxId is { Length: > 0 } ? TaxIds.Digits(s.TaxId) : s.Name; var period = new string(d.Period.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-'); while (period.Contains("--", StringComparison.Ordinal)) period = period.Replace("--", "-", StringComparison.Ordinal); return $"certificado-{kind}-{who}-{period}.pdf"; }
