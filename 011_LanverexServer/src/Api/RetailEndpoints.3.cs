@@ -320,7 +320,7 @@ public static partial class RetailEndpoints
         group.MapGet("/sales/{id:guid}/print", async (Guid id, bool? drawer, Guid? authorizationId,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService posSvc, PrintService printSvc, CancellationToken ct) =>
         {
-            await posSvc.RequireReprintAsync(await actorResolver.ResolveAsync(user, ct), id, authorizationId, ct: ct);
+            await posSvc.VerifySaleAsync(await actorResolver.ResolveAsync(user, ct), id, false, authorizationId, ct);
             return await printSvc.SaleTicketAsync(id, drawer ?? false, ct);
         })
             .RequirePermission(Access.SalesRead);
