@@ -104,6 +104,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.sucursales", "Sedes, bodegas y cajas", "admin/sucursales", "stores.manage"),
             Leaf("config.ventas", "Ventas y tiquete", "admin/ventas", "settings.manage"),
             Leaf("config.pagos", "Formas de pago", "admin/pagos", "settings.manage"),
+            Leaf("config.conceptos", "Conceptos de caja", "admin/conceptos-caja", "settings.manage"),
             Leaf("config.impuestos", "Impuestos", "productos/impuestos", "catalog.manage"),
             Leaf("config.unidades", "Unidades", "productos/unidades", "catalog.manage"),
             Leaf("config.numeracion", "Numeración", "admin/numeracion", "settings.manage"),
