@@ -15,15 +15,15 @@ public sealed partial class RestaurantService
     /// "comanda" si hay uno asignado o con el contenido guardado en la comanda. Sin impresora
     /// configurada la comanda se marca como solo pantalla de cocina.
     ///
-    /// En kitchen = KitchenOnly la impresión se salta, salvo las comandas de tipo
-    /// <see cref="KitchenTicketKind.Final"/>, que imprimen SIEMPRE.
+    /// En kitchen = Screen la impresión se salta, salvo las comandas de tipo
+    /// <see cref="KitchenTicketKind.PreBill"/>, que imprimen SIEMPRE.
     /// </summary>
     public async Task PrintKitchenTicketsAsync(IReadOnlyCollection<Guid> ticketIds, CancellationToken ct = default)
     {
         var tickets = await data.ListAsync(
             data.Query<KitchenTicket>().Where(t => ticketIds.Contains(t.Id)), ct);
         var business = await reference.BusinessAsync(ct);
-        bool kitchenOnly = business.KitchenOutput == KitchenOutput.KitchenOnly;
+        bool kitchenOnly = business.KitchenOutput == KitchenOutput.Screen;
         // All stations load in one query so the loop does no per-ticket lookups.
         var stationIds = tickets.Where(t => t.StationId.HasValue)
             .Select(t => t.StationId!.Value).Distinct().ToList();
@@ -31,14 +31,14 @@ public sealed partial class RestaurantService
             data.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id)), ct)).ToDictionary(s => s.Id);
         // The design is checked once for the whole batch, not once per ticket.
         bool hasDesign = await designs.AssignedAsync("comanda", null, ct) is not null;
-        // Tickets that already have PrintedAtUtc are skipped, so calling this again does not
+        // Tickets that already have PrintedUtc are skipped, so calling this again does not
         // reprint them.
-        foreach (var ticket in tickets.Where(t => t.PrintedAtUtc is null))
+        foreach (var ticket in tickets.Where(t => t.PrintedUtc is null))
         {
             KitchenStation? station = ticket.StationId is { } sid && stations.TryGetValue(sid, out var st) ? st : null;
-            // In KitchenOnly mode only Final tickets reach a printer. Every other kind is marked
+            // In Screen mode only PreBill tickets reach a printer. Every other kind is marked
             // screen-only without a print attempt.
-            if (kitchenOnly && ticket.Kind != KitchenTicketKind.Final)
+            if (kitchenOnly && ticket.Kind != KitchenTicketKind.PreBill)
             {
                 ticket.MarkPrinted("Solo pantalla de cocina", clock.UtcNow);
                 continue;
@@ -117,12 +117,12 @@ public sealed partial class RestaurantService
         var item = sale.Item(itemId);
         // This is read before the step changes, so the Pos notice fires only when the dish enters
         // Preparing, not when it stays there.
-        bool wasRunning = item.Status == OrderItemStatus.Preparing;
-        item.SetKitchenStep(step, clock.UtcNow);
+        bool wasRunning = item.CurrentKitchenStep == KitchenStep.Preparing;
+        item.SetKitchenStep((KitchenStep)step, clock.UtcNow);
         await uow.SaveChangesAsync(ct);
         await events.PublishAsync(RestaurantChange.Kitchen, ct);                    // la mesa ve el progreso COCINA → LISTO
         await events.PublishAsync(RestaurantChange.Floor, ct);
-        if (!wasRunning && item.Status == OrderItemStatus.Preparing)
+        if (!wasRunning && item.CurrentKitchenStep == KitchenStep.Preparing)
             await events.PublishAsync(RestaurantChange.Floor, ct);                    // el plato entró en preparación
     }
 }

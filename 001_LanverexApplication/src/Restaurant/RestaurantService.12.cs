@@ -31,14 +31,13 @@ public sealed partial class RestaurantService
         Dictionary<Guid, string> stations = (await data.ListAsync(data.Query<KitchenStation>(), ct))
             .ToDictionary(s => s.Id, s => s.Name);
         // Id breaks ties so items opened at the same instant keep a stable order.
-        var items = order.Items.OrderBy(i => i.OpenedUtc).ThenBy(i => i.Id).Select(i => new OrderItemDto(
-            i.Id, i.Kind, i.Name, i.UnitPrice, i.Quantity, i.IsTaxed, i.PriceIncludesTax,
-            i.Course, i.Status, i.OpenedUtc, i.SentUtc, i.ReadyUtc, i.LineTotal, i.Notes,
-            i.Sent, i.MenuItemId, i.Modifiers, i.StationId, i.CookName,
-            i.BaseUnitPrice == 0m ? null : i.BaseUnitPrice)).ToList();
-        // Sum of the line totals of taxed items, not a tax amount: taxed lines of 10 and 5 plus an
-        // untaxed line of 3 give 15.
-        decimal tax = order.Items.Where(i => i.IsTaxed).Sum(i => i.LineTotal);
+        var items = order.Items.OrderBy(i => i.AddedUtc).ThenBy(i => i.Id).Select(i => new OrderItemDto(
+            i.Id, i.ProductId, i.ProductName, i.Quantity, i.UnitPrice, i.Total, i.Modifiers ?? "", i.Note ?? "",
+            (CourseKind)i.Course, i.StationId is { } sid ? stations.GetValueOrDefault(sid, "") : "", (ItemState)i.Status, i.Round,
+            i.AddedUtc, i.SentUtc, i.ReadyUtc, i.IsCourtesy, i.CourtesyReason ?? "", i.VoidReason ?? "",
+            i.PaidSaleId is not null, (KitchenStepKind)i.CurrentKitchenStep)).ToList();
+        // What the sales already charged of this order.
+        decimal paid = order.Items.Where(i => i.PaidSaleId is not null && i.Status != OrderItemStatus.Voided).Sum(i => i.Quantity * i.UnitPrice);
 
         string? customerName = null, customerDoc = null;
         if (order.CustomerId is { } cid)
@@ -60,12 +59,12 @@ public sealed partial class RestaurantService
         // Only takeaway orders carry delivery details, and a null delivery status shows as
         // Pending.
         return new DiningOrderDto(
-            order.Id, order.Kind, order.DailyNumber, await LabelAsync(order, ct),
-            order.Tables, order.TabName, order.Guests,
-            order.WaiterId, order.WaiterName, order.Status, order.OpenedUtc,
-            order.StaggerCourses, order.Notes, items, order.Total, tax, (await reference.BusinessAsync(ct)).SuggestedTipPercent,
-            order.IsTakeaway ? new DeliveryDto(order.Phone, order.Address, order.AddressReference,
-                order.PromisedUtc, order.Courier, order.DeliveryStatus ?? DeliveryStatus.Pending, order.DispatchedUtc, order.DeliveredUtc) : null,
+            order.Id, (OrderKind)order.Kind, order.DailyNumber, await LabelAsync(order, ct),
+            order.Tables, order.TabName ?? "", order.Guests,
+            order.WaiterId, order.WaiterName, (OrderState)order.Status, order.OpenedUtc,
+            order.StaggerCourses, order.Notes ?? "", items, order.Total, paid, (await reference.BusinessAsync(ct)).SuggestedTipPercent,
+            order.IsTakeaway ? new DeliveryDto(order.Phone ?? "", order.Address ?? "", order.AddressReference,
+                order.PromisedUtc, order.Courier, (DeliveryState)(order.DeliveryStatus ?? DeliveryStatus.Pending), order.DispatchedUtc, order.DeliveredUtc) : null,
             order.CustomerId, customerName, customerDoc, order.PriceListId, priceListName);
     }
 }

@@ -1,5 +1,5 @@
 using Lanverex.Application.Abstractions;
-using Lanverex.Application.Restaurant;
+using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
 using Lanverex.Domain.Catalog;
@@ -35,7 +35,7 @@ public sealed partial class RestaurantService
     private async Task<List<DiningOrder>> OpenOrdersAsync(CancellationToken ct) =>
         [.. await data.ListAsync(
             data.Query<DiningOrder>()
-                .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.Preparing)
+                .Where(o => o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested)
                 .OrderBy(o => o.OpenedUtc),
             ct)];
 
@@ -58,6 +58,22 @@ public sealed partial class RestaurantService
         if ((await OpenOrdersAsync(ct)).Any(o => o.Id != exceptOrderId && o.Tables.Contains(table.Id)))
             throw AppException.Conflict("table.occupied",
                 $"La mesa {table.Name} tiene otra cuenta abierta. Traslade los productos en lugar de unirlas.");
+    }
+
+    /// <summary>
+    /// Where a change to an order happens (the actor's open register, session and branch), its
+    /// waiter, the lines it touches with their amount, and the reason, for the audit entries of
+    /// the dining room.
+    /// </summary>
+    private async Task<AuditContext> OrderAuditAsync(Actor actor, DiningOrder order,
+        IReadOnlyList<(DiningOrderItem Item, decimal Quantity)> items, string? reason, CancellationToken ct,
+        decimal? value = null)
+    {
+        var place = await AuditPlaces.ForAsync(data, null, actor.UserId, ct);
+        var lines = items.Select(x => new AuditItem(null, x.Item.ProductName, x.Quantity, x.Item.UnitPrice,
+            Math.Round(x.Quantity * x.Item.UnitPrice, 2))).ToList();
+        return place.Context(order.WaiterId, order.WaiterName, value ?? lines.Sum(l => l.Total),
+            $"Cuenta {order.DailyNumber}", reason, order.LastPreBillUtc is not null, lines);
     }
 
     private async Task<int> NextDailyNumberAsync(CancellationToken ct)
@@ -235,11 +251,11 @@ public sealed partial class RestaurantService
     }
 
     private OrderSummaryDto Summary(DiningOrder o, IReadOnlyDictionary<Guid, string> tableNames) =>
-        new(o.Id, o.Kind, o.DailyNumber,
+        new(o.Id, (OrderKind)o.Kind, o.DailyNumber,
             o.MainTableId is not null
                 ? "MESA " + tableNames.GetValueOrDefault(o.MainTableId.Value, "?")
                 : KindLabel(o),
-            o.Guests, o.WaiterName, o.OpenedUtc, o.Status, o.Total, o.Items.Count(i => !i.Voided));
+            o.Guests, o.WaiterName, o.OpenedUtc, (OrderState)o.Status, o.Total, o.Items.Count(i => i.IsWaitingPickup));
 
     private static ZoneDto ToDto(DiningZone z) => new(z.Id, z.Name, z.SortOrder, z.IsActive);
 
@@ -276,7 +292,7 @@ public sealed partial class RestaurantService
 
         // A missing table or a table without a zone both give no zone name.
         if (await data.FirstOrDefaultAsync(
-                data.Query<DiningTable>().Where(t => t.Id == main).Select(t => t.ZoneId), ct) is not { } z)
+                data.Query<DiningTable>().Where(t => t.Id == main).Select(t => (Guid?)t.ZoneId), ct) is not { } z)
             return null;
 
         return await data.FirstOrDefaultAsync(

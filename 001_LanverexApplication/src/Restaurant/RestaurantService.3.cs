@@ -38,8 +38,8 @@ public sealed partial class RestaurantService
             localTime, isVoid, banner,
             order.IsTakeaway, promisedLocal,
             // The round number marks add-on tickets once an order has more than one round.
-            kind == KitchenTicketKind.AddOn && order.Rounds > 1 ? order.Rounds : null,
-            kind == KitchenTicketKind.AddOn ? order.Notes : null,
+            kind == KitchenTicketKind.Order && order.Rounds > 1 ? order.Rounds : null,
+            kind == KitchenTicketKind.Order ? order.Notes : null,
             lines);
     }
 
@@ -56,10 +56,10 @@ public sealed partial class RestaurantService
         // Walk-in cue: pack and hand off as it leaves the kitchen (with the promised time, if any).
         if (d.Takeaway) lines.Add(new(Lanverex.Contracts.PrintLineKind.Text,
             d.PromisedLocal is { } p ? $"EMPACAR · LISTO A LAS {p:HH:mm}" : "EMPACAR", Lanverex.Contracts.PrintAlign.Center, Bold: true));
-        lines.Add(new(Lanverex.Contracts.PrintLineKind.Meta,
-            $"Cuenta {d.OrderNumber} · {d.Guests} pers.", Extra: d.TimeLocal.ToString("HH:mm")));
-        lines.Add(new(Lanverex.Contracts.PrintLineKind.Meta,
-            "Mesero: " + d.Waiter, Extra: d.Round is int n ? $"Ronda {n}" : null));
+        lines.Add(new(Lanverex.Contracts.PrintLineKind.Text,
+            $"Cuenta {d.OrderNumber} · {d.Guests} pers.", Right: d.TimeLocal.ToString("HH:mm")));
+        lines.Add(new(Lanverex.Contracts.PrintLineKind.Text,
+            "Mesero: " + d.Waiter, Right: d.Round is int n ? $"Ronda {n}" : null));
         lines.Add(new(Lanverex.Contracts.PrintLineKind.Rule));
         foreach (var l in d.Lines)
         {
@@ -97,7 +97,7 @@ public sealed partial class RestaurantService
         // The order and kitchen refreshes are always published, even when there is nothing to
         // print.
         if (ticketIds.Count > 0)
-            await PrintTicketsAsync(ticketIds, ct);
+            await PrintKitchenTicketsAsync(ticketIds, ct);
         await events.PublishAsync(RestaurantChange.Floor, ct);
         await events.PublishAsync(RestaurantChange.Kitchen, ct);
     }
@@ -116,7 +116,7 @@ public sealed partial class RestaurantService
             .OrderBy(t => t.CreatedUtc).Select(t => t.Id), ct);
         // Nothing pending means no print call, and the heartbeat reports 0.
         if (pending.Count == 0) return 0;
-        await PrintTicketsAsync(pending, ct);
+        await PrintKitchenTicketsAsync(pending, ct);
         return pending.Count;
     }
 
@@ -162,11 +162,11 @@ public sealed partial class RestaurantService
         // beyond that drop off the board.
         var since = clock.UtcNow.AddHours(-12);
         var closed = await data.ListAsync(data.Query<DiningOrder>()
-            .Where(o => o.Status == OrderStatus.Closed && o.ClosedUtc >= since), ct);
+            .Where(o => o.Status == DiningOrderStatus.Closed && o.ClosedUtc >= since), ct);
         // A closed order stays on the board while it still has plates in preparation or
         // waiting to be picked up.
         var paid = closed
-            .Where(o => o.Items.Any(i => i.Status == OrderItemStatus.Preparing || i.IsWaitingPickup));
+            .Where(o => o.Items.Any(i => i.Status == OrderItemStatus.Sent || i.IsWaitingPickup));
         // Open orders and closed orders that still have pending plates share one board, oldest
         // opened first.
         return (await OpenOrdersAsync(ct))
@@ -234,8 +234,8 @@ public sealed partial class RestaurantService
 
     /// <summary>Marks one plate ready (or takes the check off).</summary>
     public Task SetItemReadyAsync(Actor actor, Guid itemId, bool ready, CancellationToken ct = default)
-        => SetKitchenStepAsync(actor, itemId,
-            ready ? KitchenStepKind.Ready : KitchenStepKind.Pending, ct);
+        => SetKitchenStepAsync(itemId,
+            ready ? KitchenStepKind.Ready : KitchenStepKind.Received, actor, ct);
 
     // --- Menu (spec 10) ---------------------------------------------------
 
@@ -263,5 +263,5 @@ public sealed partial class RestaurantService
     internal static ModifierGroupDto ToDto(Domain.Restaurant.ModifierGroup g)
         => new(g.Id, g.Name, g.Required, g.MinSelect, g.MaxSelect, g.SortOrder, g.IsActive,
             g.Options.OrderBy(o => o.SortOrder).Select(o => new ModifierOptionDto(
-                o.Id, o.Name, o.Price, o.IsActive, o.ProductId, o.Quantity)).ToList(), g.Kind, g.AllowsHalves, g.HalfPricing);
+                o.Id, o.Name, o.Price, o.IsActive, o.ProductId, o.Quantity)).ToList(), (ModifierKindDto)g.Kind, g.AllowsHalves, (HalfPricingKind)g.HalfPricing);
 }

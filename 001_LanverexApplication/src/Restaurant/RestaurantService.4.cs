@@ -25,43 +25,43 @@ public sealed partial class RestaurantService
 
         var lines = new List<PrintLine>
         {
-            new(PrintLineKind.Title, business.Name, PrintAlign.Center, bold: true, large: true),
+            new(PrintLineKind.Text, business.Name, PrintAlign.Center, Bold: true, DoubleSize: true),
         };
         var tax = TaxIds.Digits(business.TaxId);
         // The NIT line appears only when the tax id contains digits. The check digit is computed
         // from those digits alone.
         if (tax is { Length: > 0 })
         {
-            lines.Add(new(PrintLineKind.Title, $"NIT {tax}-{TaxIds.CheckDigit(tax)}", PrintAlign.Center));
+            lines.Add(new(PrintLineKind.Text, $"NIT {tax}-{TaxIds.CheckDigit(tax)}", PrintAlign.Center));
         }
         lines.Add(new(PrintLineKind.Separator));
-        lines.Add(new(PrintLineKind.Title, "PRECUENTA", PrintAlign.Center, bold: true, large: true));
-        lines.Add(new(PrintLineKind.Title, "No es factura ni documento equivalente", PrintAlign.Center));
-        lines.Add(new(PrintLineKind.Pair, label, right: $"Cuenta {order.DailyNumber}"));
+        lines.Add(new(PrintLineKind.Text, "PRECUENTA", PrintAlign.Center, Bold: true, DoubleSize: true));
+        lines.Add(new(PrintLineKind.Text, "No es factura ni documento equivalente", PrintAlign.Center));
+        lines.Add(new(PrintLineKind.Pair, label, Right: $"Cuenta {order.DailyNumber}"));
         lines.Add(new(PrintLineKind.Pair, "Mesero: " + order.WaiterName,
-            right: clock.ToLocal(clock.UtcNow, business.TimeZoneId).ToString("dd/MM/yyyy HH:mm")));
+            Right: clock.ToLocal(clock.UtcNow, business.TimeZoneId).ToString("dd/MM/yyyy HH:mm")));
         if (order.IsTakeaway)
         {
             lines.Add(new(PrintLineKind.Separator));
-            lines.Add(new(PrintLineKind.Title,
+            lines.Add(new(PrintLineKind.Text,
                 order.Kind == DiningOrderKind.Delivery ? "DOMICILIO" : "PARA LLEVAR",
-                PrintAlign.Center, bold: true));
-            lines.Add(new(PrintLineKind.Title, "Cliente: " + order.TabName, bold: true));
+                PrintAlign.Center, Bold: true));
+            lines.Add(new(PrintLineKind.Text, "Cliente: " + order.TabName, Bold: true));
             if (order.Phone is not null)
             {
-                lines.Add(new(PrintLineKind.Title, "Tel: " + order.Phone));
+                lines.Add(new(PrintLineKind.Text, "Tel: " + order.Phone));
             }
             if (order.Address is not null)
             {
-                lines.Add(new(PrintLineKind.Title, order.Address, bold: true));
+                lines.Add(new(PrintLineKind.Text, order.Address, Bold: true));
             }
             if (order.AddressReference is not null)
             {
-                lines.Add(new(PrintLineKind.Title, order.AddressReference));
+                lines.Add(new(PrintLineKind.Text, order.AddressReference));
             }
             if (order.PromisedUtc is { } p)
             {
-                lines.Add(new(PrintLineKind.Title, $"Entregar a las {clock.ToLocal(p, business.TimeZoneId):HH:mm}", bold: true));
+                lines.Add(new(PrintLineKind.Text, $"Entregar a las {clock.ToLocal(p, business.TimeZoneId):HH:mm}", Bold: true));
             }
         }
         lines.Add(new(PrintLineKind.Separator));
@@ -71,10 +71,10 @@ public sealed partial class RestaurantService
         foreach (var item in billable.OrderBy(i => i.AddedUtc))
         {
             lines.Add(new(PrintLineKind.Pair, Qty(item.Quantity) + " " + item.ProductName,
-                right: item.IsCourtesy ? "CORTESÍA" : CountryFormat.Money(item.Total)));
+                Right: item.IsCourtesy ? "CORTESÍA" : CountryFormat.Money(item.Total)));
             if (item.Modifiers is not null)
             {
-                lines.Add(new(PrintLineKind.Title, "  " + item.Modifiers));
+                lines.Add(new(PrintLineKind.Text, "  " + item.Modifiers));
             }
         }
         var subtotal = billable.Sum(i => i.Total);
@@ -85,37 +85,37 @@ public sealed partial class RestaurantService
         // subtotal at 10 % gives 4,525.5, which prints as 4,526.
         var tip = Math.Round(subtotal * tipPercent / 100m, 0, MidpointRounding.AwayFromZero);
         lines.Add(new(PrintLineKind.Separator));
-        lines.Add(new(PrintLineKind.Pair, "Subtotal (impuestos incluidos)", bold: true, right: CountryFormat.Money(subtotal)));
+        lines.Add(new(PrintLineKind.Pair, "Subtotal (impuestos incluidos)", Bold: true, Right: CountryFormat.Money(subtotal)));
         // A zero percentage, or a tip that rounds to zero, prints no tip lines and no
         // voluntary-tip notice, only a blank line.
         if (tip > 0m)
         {
-            lines.Add(new(PrintLineKind.Pair, $"Propina sugerida {tipPercent:0.##} %", right: CountryFormat.Money(tip)));
-            lines.Add(new(PrintLineKind.Pair, "TOTAL CON PROPINA", bold: true, large: true, right: CountryFormat.Money(subtotal + tip)));
-            lines.Add(new(PrintLineKind.Blank));
-            lines.Add(new(PrintLineKind.Title,
+            lines.Add(new(PrintLineKind.Pair, $"Propina sugerida {tipPercent:0.##} %", Right: CountryFormat.Money(tip)));
+            lines.Add(new(PrintLineKind.Pair, "TOTAL CON PROPINA", Bold: true, DoubleSize: true, Right: CountryFormat.Money(subtotal + tip)));
+            lines.Add(new(PrintLineKind.Spacer));
+            lines.Add(new(PrintLineKind.Text,
                 "La propina es voluntaria. Puede aceptarla, cambiar su valor o pedir que se retire.",
                 PrintAlign.Center));
         }
         else
         {
-            lines.Add(new(PrintLineKind.Blank));
+            lines.Add(new(PrintLineKind.Spacer));
         }
-        lines.Add(new(PrintLineKind.Title, brand.Current.TicketFooter ?? brand.Current.ProductName, PrintAlign.Center));
-        lines.Add(new(PrintLineKind.Blank));
+        lines.Add(new(PrintLineKind.Text, brand.Current.TicketFooter ?? brand.Current.ProductName, PrintAlign.Center));
+        lines.Add(new(PrintLineKind.Spacer));
         lines.Add(new(PrintLineKind.Cut));
         order.MarkPreBill(clock.UtcNow);
-        var place = await AuditPlaces.ForAsync(store, null, actor.UserId, ct);
+        var place = await AuditPlaces.ForAsync(data, null, actor.UserId, ct);
         audit.Add(new AuditEntry(clock.UtcNow, "restaurant.prebill", actor.UserId, null, actor.Terminal,
             $"Precuenta {label} por {subtotal:N0}").With(AuditPlaces.Context(place,
-            waiterId: order.WaiterId, waiterName: order.WaiterName, amount: subtotal,
+            sellerId: order.WaiterId, sellerName: order.WaiterName, amount: subtotal,
             reference: $"Cuenta {order.DailyNumber}")));
         // The pre-bill mark and the audit entry are saved before any printing is attempted, so
         // both persist whichever layout is returned.
-        await unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         // A designed "precuenta" layout wins when one is available. Otherwise the lines built
         // above are returned.
-        return await print.TryPrintAsync("precuenta", order.Id, null, "Precuenta " + label, ct)
+        return await designs.TryPrintAsync("precuenta", order.Id, null, "Precuenta " + label, ct)
             ?? new PrintDocumentDto("Precuenta " + label, lines);
     }
 

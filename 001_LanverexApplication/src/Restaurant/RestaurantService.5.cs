@@ -32,37 +32,37 @@ public sealed partial class RestaurantService
         var counter = table is null && r.Kind == OrderKind.Counter;
         if (counter && actor.OrderTaker)
         { throw AppException.Forbidden("ordertaker.counter", "Este equipo solo toma pedidos de las mesas."); }
-        var (waiterId, waiterName) = await waiterSelection.ResolveForOpenAsync(actor, r.WaiterId, r.WaiterPin, table, ct, counter);
+        var (waiterId, waiterName) = await waiters.ResolveForOpenAsync(actor, r.WaiterId, r.WaiterPin, table, ct, counter);
         // A table always makes the order OnSite, whatever r.Kind says. Any kind not listed falls
         // back to Takeaway.
-        var kind = table is not null ? DiningOrderKind.OnSite
+        var kind = table is not null ? DiningOrderKind.Table
             : r.Kind == OrderKind.Delivery ? DiningOrderKind.Delivery
-            : r.Kind == OrderKind.Online ? DiningOrderKind.Online
+            : r.Kind == OrderKind.Tab ? DiningOrderKind.Tab
             : r.Kind == OrderKind.Counter ? DiningOrderKind.Counter
-            : DiningOrderKind.Takeaway;
+            : DiningOrderKind.Takeout;
         var dailyNumber = await NextDailyNumberAsync(ct);
         // Only counter orders get a default name; other kinds keep TabName as sent, even if blank.
         var tabName = kind == DiningOrderKind.Counter && string.IsNullOrWhiteSpace(r.TabName) ? "MOSTRADOR" : r.TabName;
         var order = new DiningOrder(kind, dailyNumber, table?.Id, tabName, r.Guests, waiterId, waiterName, clock.UtcNow);
         // La cuenta nace a nombre del cliente inicial; si no es el CONSUMIDOR FINAL, se le asigna
         // junto con su lista de precios efectiva.
-        var (customerId, _) = await customerDefaults.StartingCustomerAsync(ct);
-        var fcCustomer = await customerDefaults.FinalConsumerAsync(ct);
+        var (customerId, _) = await reference.StartingCustomerAsync(ct);
+        var fcCustomer = await reference.FinalConsumerAsync(ct);
         // The final consumer keeps the order's default price list; only another starting customer
         // gets theirs.
         if (customerId != fcCustomer.Id)
         {
             order.SetCustomer(customerId, clock.UtcNow);
-            var effective = await priceLists.EffectivePriceListAsync(customerId, null, ct);
+            var effective = await catalog.EffectivePriceListAsync(customerId, null, ct);
             order.SetPriceList(effective, _ => null, clock.UtcNow);
         }
         if (order.IsTakeaway)
         { order.SetDelivery(r.Delivery?.Phone, r.Delivery?.Address, r.Delivery?.Reference, r.Delivery?.PromisedUtc, clock.UtcNow); }
-        db.Add(order);
+        data.Add(order);
         if (table is not null && !r.IgnoreReservation)
         {
             var now = clock.UtcNow;
-            var reservations = db.Query<Reservation>()
+            var reservations = data.Query<Reservation>()
                 .Where(x => x.TableId == table.Id && x.Status == ReservationStatus.Pending
                             && x.StartUtc >= now - ReservedAfter && x.StartUtc <= now + ReservedBefore);
             if (r.ReservationId is { } pickedId)
@@ -72,7 +72,7 @@ public sealed partial class RestaurantService
             }
             // Takes the earliest pending reservation for this table starting between ReservedAfter
             // before now and ReservedBefore after now; with a chosen id, only that one qualifies.
-            var customerReservation = await db.FirstOrDefaultAsync(reservations.OrderBy(x => x.StartUtc), ct);
+            var customerReservation = await data.FirstOrDefaultAsync(reservations.OrderBy(x => x.StartUtc), ct);
             // Without a chosen id, finding no reservation is fine. Only an explicit choice that is
             // no longer valid fails, before anything is saved.
             if (customerReservation is null && r.ReservationId is not null)
@@ -84,7 +84,7 @@ public sealed partial class RestaurantService
         }
         // One save commits the order, the table's cleaning flag and the seated reservation
         // together.
-        await unitOfWork.SaveChangesAsync(ct);
+        await uow.SaveChangesAsync(ct);
         return order.Id;
     }
 }

@@ -17,13 +17,13 @@ public sealed partial class RestaurantService
 {
     private async Task AddItemAsync(DiningOrder order, AddOrderItemRequest r, CancellationToken ct, Actor actor)
     {
-        var product = await _data!.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == r.ProductId), ct)
+        var product = await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == r.ProductId), ct)
             ?? throw AppException.NotFound("product.not_found", "El producto no existe.");
         if (!product.IsActive)
         {
             throw AppException.Conflict("product.inactive", $"{product.Name} está inactivo.");
         }
-        if (product.Kind == ProductKind.Compuesto)
+        if (product.Kind == ProductKind.VariantTemplate)
         {
             throw AppException.Conflict("sale.variant_required", $"{product.Name} tiene variantes: elija la presentación.");
         }
@@ -57,7 +57,7 @@ public sealed partial class RestaurantService
 
         // Without kitchen info, the item gets the default course.
         order.AddItem(product.Id, product.Name, r.Quantity, unitPrice, mods, options,
-            r.Note, kitchenInfo?.Course ?? Domain.Restaurant.Course.Default, stationId,
-            userId: actor.UserId, nowUtc: clock.UtcNow, groupSameProducts: (await reference.BusinessAsync(ct)).GroupSameProducts);
+            r.Note, kitchenInfo?.Course ?? Domain.Restaurant.Course.None, stationId,
+            addedBy: actor.UserId, nowUtc: clock.UtcNow, group: (await reference.BusinessAsync(ct)).GroupSameProducts);
     }
 }

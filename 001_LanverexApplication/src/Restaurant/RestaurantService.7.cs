@@ -26,7 +26,7 @@ public sealed partial class RestaurantService
         if (items.Count == 0) return all;
 
         var business = await reference.BusinessAsync(ct);
-        if (business.KitchenOutput == KitchenOutput.PrintAndScreen)
+        if (business.KitchenOutput == KitchenOutput.Both)
         {
             var screenOnly = await CategoryProductsAsync(items.Select(i => i.ProductId),
                 c => c.NoPrint, ct);
@@ -38,8 +38,8 @@ public sealed partial class RestaurantService
 
         // Lines with no station are skipped, and duplicate station ids are removed before the
         // query.
-        var stationIds = items.Where(i => i.KitchenStationId is not null)
-            .Select(i => i.KitchenStationId!.Value).Distinct().ToList();
+        var stationIds = items.Where(i => i.StationId is not null)
+            .Select(i => i.StationId!.Value).Distinct().ToList();
         var stations = (await data.ListAsync<KitchenStation>(
                 data.Query<KitchenStation>().Where(s => stationIds.Contains(s.Id) && s.IsActive), ct))
             .ToDictionary(s => s.Id);
@@ -51,12 +51,12 @@ public sealed partial class RestaurantService
         var promised = order.PromisedUtc is { } p ? clock.ToLocal(p, business.TimeZoneId) : (DateTime?)null;
         // Lines whose station is inactive or missing from the query drop out here without a
         // ticket. Grouping gives exactly one ticket per station.
-        foreach (var byStation in items.Where(i => i.KitchenStationId is { } sid && stations.ContainsKey(sid))
-                     .GroupBy(i => i.KitchenStationId!.Value))
+        foreach (var byStation in items.Where(i => i.StationId is { } sid && stations.ContainsKey(sid))
+                     .GroupBy(i => i.StationId!.Value))
         {
             var station = stations[byStation.Key];
-            var data = ComandaData(station.Name, label, zone, order, byStation.ToList(), kind, banner, now, promised);
-            var content = KitchenOrderDocumentSource.Pack(Comanda(data), data);
+            var comanda = ComandaData(station.Name, label, zone, order, byStation.ToList(), kind, banner, now, promised);
+            var content = KitchenOrderDocumentSource.Pack(Comanda(comanda), comanda);
             var ticket = new KitchenTicket(order.Id, station.Id, kind,
                 $"{station.Name} · {label}", content, clock.UtcNow);
             data.Add(ticket);

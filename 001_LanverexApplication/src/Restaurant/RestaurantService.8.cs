@@ -42,69 +42,53 @@ public sealed partial class RestaurantService
         var tileTables = tables.Select(table =>
         {
             byTable.TryGetValue(table.Id, out var order);
+            // The table's next pending reservation, if any.
+            var reservation = reservations.FirstOrDefault(r => r.TableId == table.Id);
             return new FloorTableDto(
                 table.Id,
                 table.ZoneId,
                 table.Name,
+                table.Seats,
+                (TableShapeKind)table.Shape,
                 table.X,
                 table.Y,
                 table.Width,
                 table.Height,
-                table.Shape,
-                Status: order switch
+                order switch
                 {
-                    null => table.IsDisabled ? TableStatus.Disabled : TableStatus.Free,
-                    { Resting: not null } => TableStatus.Resting,
-                    _ when order.Items.Count == 0 => TableStatus.Opened,
-                    _ => TableStatus.Busy,
+                    null => table.NeedsCleaning ? TableStatus.Dirty
+                        : reservation is not null ? TableStatus.Reserved : TableStatus.Free,
+                    { Status: DiningOrderStatus.BillRequested } => TableStatus.BillRequested,
+                    _ => TableStatus.Occupied,
                 },
-                order is null ? 0m : Total(order),
-                order?.CreatedAtUtc,
-                order is null ? null : names.GetValueOrDefault(order.RootTableId),
-                order is null ? 0 : Guests(order),
-                table.DefaultCapacity,
-                Reserved: reservations.Exists(r =>
-                    r.TableId == table.Id || r.Tables.Contains(table.Id)),
-                order is null ? null : ToDto(order)).GetMainInformation();
+                order?.Id,
+                order?.DailyNumber,
+                order?.Guests,
+                order?.WaiterName,
+                order?.OpenedUtc,
+                order?.Total ?? 0m,
+                order?.Items.Count(i => i.IsWaitingPickup) ?? 0,
+                order?.Items.Count(i => i.Status == OrderItemStatus.Held) ?? 0,
+                order is { Tables.Count: > 1 }
+                    ? string.Join("+", order.Tables.Where(t => t != table.Id).Select(t => names.GetValueOrDefault(t, "?")))
+                    : null,
+                reservation?.Name,
+                reservation?.StartUtc,
+                order?.WaiterId,
+                table.WaiterId);
         }).ToList();
 
-        // Dine-in orders with no items are left out of the summaries; deliveries are always
-        // listed.
+        // Orders with no items are left out of the summaries; deliveries are always listed.
         var activeOrders = orders
-            .Where(o => o.Kind == DiningOrderKind.Delivery
-                || (o.Kind == DiningOrderKind.Dining && o.Items.Count > 0))
-            .Select(o =>
-            {
-                // Falls back to the ticket when the order has no tables or its first table is
-                // inactive and so missing from names.
-                var owner = o.Tables.Count == 0 || !names.TryGetValue(o.Tables[0], out var name)
-                    ? o.Ticket
-                    : name;
-                return new OrderSummaryDto(
-                    o.Id,
-                    o.RootTableId,
-                    owner,
-                    Guests(o),
-                    o.CreatedAtUtc,
-                    Total(o),
-                    CountPayments(o),
-                    CountShares(o),
-                    ItemCount(o),
-                    o.Resting,
-                    Kind: o.Kind == DiningOrderKind.Delivery ? "Delivery" : "Dining",
-                    Ticket: o.Ticket,
-                    Customer: o.Customer,
-                    WipOrText: o.WipOrText).GetMainInformation();
-            })
+            .Where(o => o.Kind == DiningOrderKind.Delivery || o.Items.Count > 0)
+            .Select(o => Summary(o, names))
             .ToList();
 
         return new FloorDto(
             zones.Select(ToDto).ToList(),
             tileTables,
             activeOrders,
-            reservations.Select(r => new ReservationDto(
-                r.Id, r.Guest, r.StartUtc, r.EndUtc, r.Status, r.Seated, r.Guests,
-                r.Tables.Select(names.GetValueOrDefault).Where(n => n is not null).ToList()!)).ToList(),
+            reservations.Select(r => ToDto(r, names)).ToList(),
             now,
             Deliveries: await DeliveriesAsync(ct));
     }

@@ -31,15 +31,15 @@ public sealed partial class RestaurantService
             stationId = null;
 
         var orders = await KitchenOrdersAsync(ct);
-        var stations = (await store.ListAsync(store.Query<KitchenStation>(), ct))
+        var stations = (await data.ListAsync(data.Query<KitchenStation>(), ct))
             .ToDictionary(s => s.Id, s => s.Name);
         var productIds = orders.SelectMany(o => o.Items).Select(i => i.ProductId).Distinct().ToList();
         // Products with no prep minutes are left out of the map.
-        var prep = (await store.ListAsync(store.Query<ProductKitchenInfo>()
+        var prep = (await data.ListAsync(data.Query<ProductKitchenInfo>()
                 .Where(k => productIds.Contains(k.ProductId) && k.PrepMinutes != null), ct))
             .ToDictionary(k => k.ProductId, k => k.PrepMinutes!.Value);
 
-        var business = await settings.BusinessAsync(ct);
+        var business = await reference.BusinessAsync(ct);
         // Categories hidden from the kitchen are dropped only when kitchen output is the screen.
         var hidden = business.KitchenOutput == KitchenOutput.Screen
             ? await CategoryProductsAsync(productIds, c => c.HiddenFromKitchen, ct)
@@ -99,7 +99,7 @@ public sealed partial class RestaurantService
                     round.Key,
                     round.Min(i => i.SentUtc ?? i.AddedUtc),
                     kitchenLines,
-                    order.Kind,
+                    (OrderKind)order.Kind,
                     order.Guests,
                     order.PromisedUtc,
                     order.Notes,
@@ -111,7 +111,7 @@ public sealed partial class RestaurantService
         // Tickets que la impresora rechazó y siguen sin salir.
         var since = clock.UtcNow.AddHours(-6);
         // Only tickets tried at least once and still unprinted, from the last six hours.
-        var issues = await store.ListAsync(store.Query<KitchenTicket>()
+        var issues = await data.ListAsync(data.Query<KitchenTicket>()
             .Where(t => t.PrintedUtc == null && t.Attempts > 0 && t.CreatedUtc >= since)
             .Where(t => stationId == null || t.StationId == stationId)
             .OrderBy(t => t.CreatedUtc), ct);
@@ -122,6 +122,19 @@ public sealed partial class RestaurantService
             clock.UtcNow,
             business.KitchenWarnMinutes,
             business.KitchenLateMinutes,
-            business.KitchenOutput);
+            (KitchenOutputKind)business.KitchenOutput);
     }
+
+    /// <summary>A plate as the kitchen board shows it, with its station and prep minutes.</summary>
+    private static KitchenLineDto KitchenLine(DiningOrderItem i, IReadOnlyDictionary<Guid, string> stations,
+        IReadOnlyDictionary<Guid, int> prep) =>
+        new(i.Id, i.ProductName, i.Quantity, i.Modifiers, i.Note, (CourseKind)i.Course, i.StationId,
+            i.StationId is { } sid ? stations.GetValueOrDefault(sid) : null, (ItemState)i.Status,
+            (KitchenStepKind)i.CurrentKitchenStep, prep.TryGetValue(i.ProductId, out var minutes) ? minutes : null,
+            i.Status == OrderItemStatus.Voided);
+
+    /// <summary>A ticket the printer refused, with its station and last error.</summary>
+    private static KitchenPrintIssueDto PrintIssue(KitchenTicket t, IReadOnlyDictionary<Guid, string> stations) =>
+        new(t.Id, t.Title, t.StationId is { } sid ? stations.GetValueOrDefault(sid, "") : "", t.Attempts,
+            t.LastError ?? "", t.CreatedUtc);
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
 using Lanverex.Domain.Auditing;
@@ -96,7 +97,7 @@ public sealed partial class RestaurantService
                         guests: 1,
                         waiterId: source.WaiterId,
                         waiterName: source.WaiterName,
-                        openedUtc: clock.UtcNow);
+                        nowUtc: clock.UtcNow);
                     // The table now has an order, so it no longer waits for cleaning.
                     table.SetNeedsCleaning(false);
                     data.Add(target);
@@ -124,12 +125,12 @@ public sealed partial class RestaurantService
             target.AttachItems(moved, clock.UtcNow);
 
             audit.Add(new AuditEntry(
-                    OccurredUtc: clock.UtcNow,
-                    Action: "restaurant.items_moved",
-                    UserId: actor.UserId,
-                    CashSessionId: null,
-                    Terminal: actor.Terminal,
-                    Summary: $"{moved.Count} producto(s) de la cuenta {source.DailyNumber} a la {target.DailyNumber}")
+                    occurredUtc: clock.UtcNow,
+                    action: "restaurant.items_moved",
+                    userId: actor.UserId,
+                    authorizedById: null,
+                    terminal: actor.Terminal,
+                    details: $"{moved.Count} producto(s) de la cuenta {source.DailyNumber} a la {target.DailyNumber}")
                 .With(moveEntry));
             await uow.SaveChangesAsync(ct);
             return 0;
@@ -237,12 +238,12 @@ public sealed partial class RestaurantService
         {
             order.Dispatch(r.Courier, clock.UtcNow);
             audit.Add(new AuditEntry(
-                OccurredUtc: clock.UtcNow,
-                Action: "restaurant.dispatched",
-                UserId: actor.UserId,
-                CashSessionId: null,
-                Terminal: actor.Terminal,
-                Summary: $"Pedido {order.DailyNumber} {KindLabel(order)}" +
+                occurredUtc: clock.UtcNow,
+                action: "restaurant.dispatched",
+                userId: actor.UserId,
+                authorizedById: null,
+                terminal: actor.Terminal,
+                details: $"Pedido {order.DailyNumber} {KindLabel(order)}" +
                          (order.Courier is { } c ? $" con {c}" : "")));
             return Task.CompletedTask;
         }, RestaurantChange.Floor, ct);
@@ -271,17 +272,23 @@ public sealed partial class RestaurantService
         // The pending-delivery test is applied to the loaded list, oldest first.
         return orders.Where(o => o.IsDeliveryPending).Select(o => new DeliverySummaryDto(
             o.Id,
+            (OrderKind)o.Kind,
             o.DailyNumber,
-            o.Kind,
-            o.Status,
-            o.PesoTotal,
-            o.ItemCount,
             o.TabName,
             o.Phone,
             o.Address,
-            o.Reference,
+            o.AddressReference,
             o.PromisedUtc,
-            o.Courier)).ToList();
+            o.Courier,
+            (DeliveryState)(o.DeliveryStatus ?? DeliveryStatus.Pending),
+            (OrderState)o.Status,
+            o.Total,
+            o.Items.Where(i => i.PaidSaleId is not null && i.Status != OrderItemStatus.Voided).Sum(i => i.Quantity * i.UnitPrice),
+            o.Items.Count(i => i.Status != OrderItemStatus.Voided),
+            o.Items.Count(i => i.Status == OrderItemStatus.Sent),
+            o.Items.Count(i => i.Status == OrderItemStatus.Ready),
+            o.OpenedUtc,
+            o.WaiterName)).ToList();
     }
 
     /// <summary>
@@ -304,12 +311,12 @@ public sealed partial class RestaurantService
         var entry = await OrderAuditAsync(actor, order, order.Billable.Select(i => (i, i.Quantity)).ToList(), null, ct);
         order.Cancel(clock.UtcNow);
         audit.Add(new AuditEntry(
-                OccurredUtc: clock.UtcNow,
-                Action: "restaurant.order_cancelled",
-                UserId: actor.UserId,
-                CashSessionId: null,
-                Terminal: actor.Terminal,
-                Summary: $"Cuenta {order.DailyNumber} cerrada sin consumo")
+                occurredUtc: clock.UtcNow,
+                action: "restaurant.order_cancelled",
+                userId: actor.UserId,
+                authorizedById: null,
+                terminal: actor.Terminal,
+                details: $"Cuenta {order.DailyNumber} cerrada sin consumo")
             .With(entry));
         await uow.SaveChangesAsync(ct);
 
@@ -382,7 +389,7 @@ public sealed partial class RestaurantService
         // The customer is marked pending only when the order had none and fell back to the final
         // consumer.
         if (order.CustomerId is null
-            && (await reference.BusinessAsync(ct)).PosCustomer == PosCustomerMode.Pending)
+            && (await reference.BusinessAsync(ct)).PosCustomer == PosCustomerMode.Ask)
         {
             saleDraft.MarkCustomerPending();
         }
@@ -398,7 +405,7 @@ public sealed partial class RestaurantService
 
         // Tickets are created before the save so they are stored together with the draft and the
         // order.
-        var tickets = await CreateTicketsAsync(order, sent, KitchenTicketKind.Bill, null, ct);
+        var tickets = await EmitAsync(order, sent, KitchenTicketKind.Order, null, ct);
         await uow.SaveChangesAsync(ct);
         // The kitchen follow-up runs only if something was actually sent.
         if (sent.Count > 0)
@@ -406,6 +413,25 @@ public sealed partial class RestaurantService
             await AfterKitchenChangeAsync(tickets, ct);
         }
         return await pos.ToDtoAsync(saleDraft, ct);
+    }
+
+    /// <summary>
+    /// What the chosen options of each line take from stock, per unit of the line ("product|quantity"
+    /// entries separated by ';', as the sale records its consumption); options of "remove" groups
+    /// take nothing.
+    /// </summary>
+    private async Task<Dictionary<Guid, string>> OptionConsumptionAsync(IReadOnlyList<DiningOrderItem> items, CancellationToken ct)
+    {
+        // ModifierIds holds "id" or "id*factor" entries separated by ','.
+        static IEnumerable<(Guid Id, decimal Factor)> Picked(DiningOrderItem i) =>
+            (i.ModifierIds ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split('*'))
+                .Select(p => (Guid.Parse(p[0]), p.Length > 1 ? decimal.Parse(p[1], CultureInfo.InvariantCulture) : 1m));
+        var ids = items.SelectMany(Picked).Select(p => p.Id).Distinct().ToList();
+        var groups = ids.Count == 0 ? [] : await data.ListAsync(data.Query<ModifierGroup>()
+            .Where(g => g.Kind != ModifierKind.Remove && g.Options.Any(o => ids.Contains(o.Id))), ct);
+        var options = groups.SelectMany(g => g.Options).Where(o => o.ProductId != null && ids.Contains(o.Id)).ToDictionary(o => o.Id);
+        return items.ToDictionary(i => i.Id, i => string.Join(';', Picked(i).Where(p => options.ContainsKey(p.Id))
+            .Select(p => $"{options[p.Id].ProductId}|{(options[p.Id].Quantity * p.Factor).ToString(CultureInfo.InvariantCulture)}")));
     }
 
     /// <summary>

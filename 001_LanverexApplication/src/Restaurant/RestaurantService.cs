@@ -41,28 +41,7 @@ public sealed partial class RestaurantService(
 
         // The event and the returned DTO come after the transaction has completed, so both see the
         // committed order.
-        var orderId = await tx.RunAsync(async () =>
-        {
-            if (r.TableId != null)
-            {
-                var t = await RequireTableAsync(r.TableId.Value, ct);
-                // Checked inside the transaction, in the same unit as the insert of the new order.
-                if (t.IsOccupied) throw new AppException(AppErrorKind.Conflict, "table.occupied", "Esta mesa ya tiene una cuenta abierta.");
-            }
-            var (waiterId, waiterName, waiterAuth) = await waiters.ResolveForChangeAsync(actor, r.WaiterId, r.AuthorizationId, ct);
-            // A guest count of zero or less is stored as 1.
-            var order = new DiningOrder(r.TableId, r.Kind, actor.UserId, waiterId, waiterName, r.Guests > 0 ? r.Guests : 1, clock.UtcNow);
-            if (!string.IsNullOrWhiteSpace(r.Notes)) order.SetNotes(r.Notes);
-            data.Add(order);
-            // The waiter assignment is audited only when resolution returned an authorization.
-            if (waiterAuth != null) audit.Add(new AuditEntry(clock.UtcNow, "restaurant.waiter_changed", actor.UserId, waiterAuth, actor.Terminal,
-                $"Cuenta {order.DailyNumber}: asignada a {waiterName} al abrir").With(await OrderRefsAsync(order, ct)));
-            // The new order has no lines yet, so the repricing callback returns null and changes
-            // nothing.
-            order.SetPriceList(await reference.EffectivePriceListAsync(null, ct), _ => null, clock.UtcNow);
-            await uow.SaveChangesAsync(ct);
-            return order.Id;
-        }, ct);
+        var orderId = await tx.RunAsync(() => OpenOrderAsync(actor, r, ct), ct);
         await events.PublishAsync(RestaurantChange.Floor, ct);
         return await GetAsync(actor, orderId, ct);
     }
@@ -93,36 +72,7 @@ public sealed partial class RestaurantService(
         }, RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> AddItemAsync(Actor actor, Guid orderId, AddOrderItemRequest r, CancellationToken ct = default) =>
-        MutateAsync(actor, orderId, async order =>
-        {
-            var lines = (await catalog.ResolveSaleLinesAsync(actor,
-                [new SaleLineRequest(r.ProductId, r.Quantity, r.Modifiers.Select(m => m.ModifierId).ToArray(), r.Note, Pricing: r.Pricing, PriceListId: order.PriceListId)], ct)).ToList();
-            // Only one request line is sent, so only the first result is read.
-            var (productId, quantity, unitPrice, modifiers, note) = lines[0];
-            // The order has its own price list but the resolved price carries no snapshot. One is
-            // built from the order's list so the line records where its price came from.
-            if (order.PriceListId != null && unitPrice.Snapshot == null)
-            {
-                var product = await catalog.FindProductAsync(productId, ct)
-                    ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
-                unitPrice = unitPrice with { Snapshot = new PriceSnapshot(
-                    await catalog.PriceForAsync(product, r.Pricing, order.PriceListId, ct),
-                    order.PriceListId!.Value, "Lista de precios de la mesa") };
-            }
-            var names = await catalog.ProductNamesAsync([productId], ct);
-            var modDelta = modifiers.Sum(m => m.PriceDelta);
-
-            // A manual price replaces the base, then modifier deltas are added. A base of 10 with
-            // modifiers of +2 and +1.5 gives 13.5.
-            var line = order.AddPending(productId, names[productId], quantity, (unitPrice.IsManual ? unitPrice.UnitPrice : unitPrice.Base) + modDelta,
-                modifiers.Select(m => new DiningOrderItemModifier(null, m.ModifierId, m.Name, m.PriceDelta)).ToList(), note, clock.UtcNow);
-            // The override is recorded with the price before modifiers, matching the snapshot.
-            if (unitPrice.Snapshot != null)
-                line.PriceOverride(clock.UtcNow, unitPrice.IsManual ? unitPrice.UnitPrice : unitPrice.Base, unitPrice.Snapshot.PriceListId, unitPrice.Snapshot.Name);
-            audit.Add(new AuditEntry(clock.UtcNow, "restaurant.item_added", actor.UserId, default, actor.Terminal,
-                $"Cuenta {order.DailyNumber}: {quantity:0.###} x {names[productId]}").With(await OrderAuditAsync(actor, order, [(line, quantity)], null, ct)));
-            return;
-        }, RestaurantChange.Floor, ct);
+        MutateAsync(actor, orderId, order => AddItemAsync(order, r, ct, actor), RestaurantChange.Floor, ct);
 
     public Task<DiningOrderDto> UpdateItemAsync(Actor actor, Guid orderId, Guid itemId, UpdateOrderItemRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
@@ -160,9 +110,9 @@ public sealed partial class RestaurantService(
             var sent = order.SendPending(clock.UtcNow);
             // Throws only when nothing was sent and no New line remains. If held New lines remain,
             // the call succeeds without creating tickets.
-            if (sent.Count == 0 && !order.Items.Any(i => i.Status == OrderItemStatus.New))
+            if (sent.Count == 0 && !order.Items.Any(i => i.Status == OrderItemStatus.Pending))
                 throw new AppException(AppErrorKind.Validation, "order.nothing_to_send", "No hay productos nuevos para enviar a cocina.");
-            tickets.AddRange(await CreateTicketsAsync(order, sent, KitchenTicketKind.New, null, ct));
+            tickets.AddRange(await EmitAsync(order, sent, KitchenTicketKind.Order, null, ct));
             await uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
@@ -186,7 +136,7 @@ public sealed partial class RestaurantService(
         {
             var order = await RequireOrderAsync(orderId, ct);
             var marched = order.MarchNextCourse(clock.UtcNow);
-            tickets.AddRange(await CreateTicketsAsync(order, marched, KitchenTicketKind.New, "MARCHAR", ct));
+            tickets.AddRange(await EmitAsync(order, marched, KitchenTicketKind.Order, "MARCHAR", ct));
             await uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
@@ -204,14 +154,14 @@ public sealed partial class RestaurantService(
             Guid? authorizedBy = null;
             // Authorization is requested only for lines already sent or in preparation. New lines
             // are voided without it.
-            if (item.Status is OrderItemStatus.Sent or OrderItemStatus.Preparing)
+            if (item.Status is OrderItemStatus.Sent or OrderItemStatus.Ready)
                 authorizedBy = await guard.RequireAsync(actor, "tables.void-sent", r.AuthorizationId, "restaurant.item_voided", ct);
             // Captured before VoidItem, so the context describes the line as it was before
             // voiding.
             var context = await OrderAuditAsync(actor, order, [(item, item.Quantity)], r.Reason, ct);
             // A kitchen void ticket is created only when VoidItem returns true.
             if (order.VoidItem(itemId, r.Reason, actor.UserId, clock.UtcNow))
-                tickets.AddRange(await CreateTicketsAsync(order, [item], KitchenTicketKind.Void, null, ct));
+                tickets.AddRange(await EmitAsync(order, [item], KitchenTicketKind.Void, null, ct));
             audit.Add(new AuditEntry(clock.UtcNow, "restaurant.item_voided", actor.UserId, authorizedBy, actor.Terminal,
                 $"Cuenta {order.DailyNumber}: {Qty(item.Quantity)} x {item.ProductName}. Motivo: {r.Reason.Trim()}").With(context));
             await uow.SaveChangesAsync(ct);
