@@ -2,10 +2,17 @@ using Lanverex.Application.Abstractions;
 using Lanverex.Application.Reporting.Business;
 using Lanverex.Application.Reporting.Documents;
 using Lanverex.Application.Reporting;
+using Lanverex.Application.Restaurant;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Countries;
+using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Common;
+using Lanverex.Domain.Customers;
+using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Modules;
+using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
 using Lanverex.Reporting;
 
@@ -113,5 +120,76 @@ public sealed class ReportingRestaurantTests
         var row = Assert.Single(table.Rows);
         Assert.Equal(["P1", "ARROZ", "2", "200000", "120000", "80000", "40"],
             new[] { 0, 1, 4, 7, 10, 11, 12 }.Select(i => row[i]));
+    }
+
+    private sealed class Numbers : INumberAllocator
+    {
+        private int _next;
+        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
+        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
+        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
+            throw new NotSupportedException();
+    }
+
+    private sealed class RestaurantModule : IModuleGate, IRestaurantEvents
+    {
+        public IReadOnlyCollection<ModuleKind> Enabled => [ModuleKind.Restaurant];
+        public bool IsEnabled(ModuleKind module) => module == ModuleKind.Restaurant;
+        public Task PublishAsync(RestaurantChange change, CancellationToken ct = default) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task A_table_order_sent_to_the_kitchen_and_billed_at_the_till_closes_into_a_sale()
+    {
+        var waiter = new Actor(Guid.NewGuid(), "LUIS", new HashSet<string> { "tables.operate", "sales.create", "products.create", "cash.close" }, "T1", 0);
+        var modules = new RestaurantModule();
+        var reference = new ReferenceData(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
+        var inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, reference, new SiteScope(_store));
+        var catalog = new CatalogService(_store, _store, _store, _store, null!, inventory, reference, null!, null!,
+            new NullLabelScaleGateway(), _store, new SiteScope(_store));
+        var guard = new AuthorizationGuard(_store, _store);
+        var cash = new CashService(_store, _store, _store, new Numbers(), _store, _store, guard, reference, modules);
+        var pos = new PosService(_store, _store, _store, new Numbers(), _store, _store, guard, reference, catalog, inventory, cash,
+            new Lanverex.Application.Fiscal.FiscalIssuer(_store, _store, modules, reference),
+            new OperationKeys(_store, _store, _store, _store), new FiscalDeviceService(_store, _store, _store));
+        var restaurant = new RestaurantService(_store, _store, _store, _store, _store, modules, guard, reference, catalog, pos,
+            modules, null!, new Brand(), new WaiterService(_store, _store, _store, _store, _store, modules, _store,
+                new Lanverex.Application.Auth.LoginAttemptThrottle(), guard, modules),
+            new DesignedDocuments(_store, null!, reference, null!, _store, Microsoft.Extensions.Logging.Abstractions.NullLogger<DesignedDocuments>.Instance));
+        var tax = new TaxRate("IVA19", "IVA 19%", TaxKind.Iva, 19m);
+        var category = new Category("PLATOS");
+        _store.Add(tax);
+        _store.Add(category);
+        _store.Add(new UnitOfMeasure("UND", "Unidad", false, 0));
+        var product = await catalog.SaveProductAsync(new SaveProductRequest("B1", "Bandeja", category.Id, "UND", SellBy.Unit, tax.Id,
+            30000m, 12000m, false, true, false, []), waiter, null);
+        var station = new KitchenStation("COCINA", 1);
+        var kitchen = new ProductKitchenInfo(product.Id);
+        kitchen.Update(station.Id, Course.Main, []);
+        var branch = new Branch("01", "Principal", true);
+        var register = new CashRegister("C1", "Caja 1", branch.Id);
+        var table = new DiningTable(Guid.NewGuid(), "M1", 4, TableShape.Square, 0, 0);
+        _store.Add(station);
+        _store.Add(kitchen);
+        _store.Add(branch);
+        _store.Add(register);
+        _store.Add(new Warehouse("PRINCIPAL", branch.Id, true));
+        _store.Add(table);
+        _store.Add(Customer.CreateFinalConsumer());
+        _store.Add(new BusinessProfile("EL FOGÓN", "900123456", "CO", "America/Bogota"));
+        await cash.OpenAsync(waiter, new OpenSessionRequest(register.Id, 0));
+
+        var order = await restaurant.OpenAsync(waiter, new OpenOrderRequest(table.Id, "", 2));
+        await restaurant.AddItemAsync(waiter, order.Id, new AddOrderItemRequest(product.Id, 2));
+        var sent = await restaurant.SendAsync(waiter, order.Id);
+        var draft = await restaurant.BillAsync(waiter, order.Id, new BillOrderRequest(register.Id));
+        var sale = await pos.CheckoutAsync(waiter, draft.Id, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 60000m, 60000m)]));
+
+        // The plates went to the kitchen on one ticket; the till charged them and the table waits for cleaning.
+        Assert.Equal((ItemState.Sent, 60000m), (Assert.Single(sent.Items).Status, sent.Total));
+        Assert.Equal("COCINA · MESA M1", Assert.Single(_store.Query<KitchenTicket>()).Title);
+        Assert.Equal(60000m, sale.Total);
+        Assert.Equal(DiningOrderStatus.Closed, _store.Query<DiningOrder>().Single().Status);
+        Assert.True(table.NeedsCleaning);
     }
 }
