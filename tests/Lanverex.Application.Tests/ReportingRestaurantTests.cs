@@ -192,4 +192,23 @@ public sealed class ReportingRestaurantTests
         Assert.Equal(DiningOrderStatus.Closed, _store.Query<DiningOrder>().Single().Status);
         Assert.True(table.NeedsCleaning);
     }
+
+    [Fact]
+    public async Task A_table_with_an_open_order_cannot_be_deactivated()
+    {
+        var manager = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "settings.manage" }, "T1", 0);
+        var zone = new DiningZone("SALÓN", 1);
+        var table = new DiningTable(zone.Id, "M1", 4, TableShape.Square, 0, 0);
+        _store.Add(zone);
+        _store.Add(table);
+        _store.Add(new DiningOrder(DiningOrderKind.Table, 1, table.Id, null, 2, manager.UserId, "ANA", _store.UtcNow));
+        var admin = new RestaurantAdminService(_store, _store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new RestaurantModule(), null!);
+
+        var refused = await Assert.ThrowsAsync<AppException>(() =>
+            admin.SaveTableAsync(new SaveTableRequest(zone.Id, "M1", 4, TableShapeKind.Square, false), table.Id, manager, default));
+
+        Assert.Equal("table.busy", refused.Code);
+        Assert.True(table.IsActive);
+    }
 }

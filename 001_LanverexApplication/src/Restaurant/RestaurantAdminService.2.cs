@@ -1,5 +1,6 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Contracts;
+using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
@@ -94,7 +95,7 @@ public sealed partial class RestaurantAdminService
 
     // ---- Cocinas y reglas de precio -----------------------------------
 
-    private static StationDto ToDto(KitchenStation s) => new(s.Id, s.Name, s.Printer, s.SaveToPath, s.PaperWidthMm, s.IsActive, s.SortOrder);
+    private static StationDto ToDto(KitchenStation s) => new(s.Id, s.Name, s.Printer, s.BackupPrinter, s.PaperWidthMm, s.IsActive, s.SortOrder);
 
     /// <summary>
     /// For brand rules, brand ids with no entry in `names` are dropped and the rest are sorted and
@@ -109,6 +110,22 @@ public sealed partial class RestaurantAdminService
         r.DaysMask, r.StartTime, r.EndTime, r.ValidFrom, r.ValidTo, r.IsActive,
         r.IsActiveAt(localNow), r.BuyQuantity, r.PayQuantity, r.Priority, r.Stackable,
         r.Scope == PriceRuleScope.Brand ? r.Brands : null, r.Branches);
+
+    /// <summary>The station each category sends its products to, for the categories that have one.</summary>
+    private static async Task<Dictionary<Guid, Guid>> CategoryStationsAsync(IDataStore db, CancellationToken ct) =>
+        (await db.ListAsync(db.Query<CategoryKitchenInfo>().Where(c => c.StationId != null), ct))
+            .ToDictionary(c => c.CategoryId, c => c.StationId!.Value);
+
+    /// <summary>A product's kitchen settings: its own station, course and modifiers, and the station its category gives it.</summary>
+    private static ProductKitchenDto ToDto(Product p, ProductKitchenInfo? info, IReadOnlyDictionary<Guid, string> categories,
+        IReadOnlyDictionary<Guid, Guid> categoryStations) =>
+        new(p.Id, p.Code, p.Name, p.CategoryId is { } c ? categories.GetValueOrDefault(c) : null, info?.StationId,
+            (CourseKind)(info?.Course ?? Course.None), info?.ModifierGroups ?? [], info?.SoldOut ?? false,
+            p.CategoryId is { } cid && categoryStations.TryGetValue(cid, out var station) ? station : null, info?.PrepMinutes);
+
+    private static ProductKitchenDto Map(Product p, IReadOnlyDictionary<Guid, Guid> categoryStations,
+        IReadOnlyDictionary<Guid, ProductKitchenInfo> kitchen, IReadOnlyDictionary<Guid, string> categories) =>
+        ToDto(p, kitchen.GetValueOrDefault(p.Id), categories, categoryStations);
 
     private sealed class KitchenRow
     {

@@ -51,7 +51,7 @@ public sealed partial class RestaurantAdminService
         {
             var x = 4m + (i % cols) * (size + 5);
             var y = bottom + (i / cols) * 18m;
-            var t = new DiningTable(r.ZoneId, names[i], r.Seats, r.Shape, x, y);
+            var t = new DiningTable(r.ZoneId, names[i], r.Seats, (TableShape)r.Shape, x, y);
             t.Move(x, y, size, 11);
             t.AssignWaiter(r.WaiterId);
             db.Add(t);

@@ -33,14 +33,14 @@ public sealed partial class RestaurantAdminService
 
         // Sales with a tip but no waiter share the null key and form one row of their own.
         var rows = sales.GroupBy(s => s.WaiterId)
-            .Select(g => new TipRowDto(g.Key, g.Count(), g.Sum(s => s.Tip), g.Sum(s => s.TipWithheld)))
-            .OrderByDescending(r => r.Tip).ToList();
+            .Select(g => new TipRowDto(g.Key, g.First().WaiterName ?? "", g.Count(), g.Sum(s => s.Total), g.Sum(s => s.Tip)))
+            .OrderByDescending(r => r.Tips).ToList();
 
-        var total = rows.Sum(r => r.Tip);
-        var tipped = rows.Count(r => r.Tip > 0m);
+        var total = rows.Sum(r => r.Tips);
+        var tipped = rows.Count(r => r.Tips > 0m);
         // Average is per tipped row, not per sale: 250 over 3 rows is 83.33, rounded to 83; no
         // tipped row gives 0.
-        return new TipReportDto(from, to, rows, total, rows.Sum(r => r.TipWithheld),
+        return new TipReportDto(from, to, rows, total, rows.Sum(r => r.Sales),
             tipped == 0 ? 0m : decimal.Round(total / tipped, 0, MidpointRounding.AwayFromZero));
     }
 }

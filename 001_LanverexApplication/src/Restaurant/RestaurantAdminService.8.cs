@@ -31,7 +31,7 @@ public sealed partial class RestaurantAdminService
         var info = await db.FirstOrDefaultAsync(db.Query<ProductKitchenInfo>().Where(k => k.ProductId == productId), ct);
         // A product without kitchen settings gets a new record on its first save.
         if (info is null) { info = new ProductKitchenInfo(productId); db.Add(info); }
-        info.Update(r.StationId, r.Course, groupIds, r.PrepMinutes);
+        info.Update(r.StationId, (Course)r.Course, groupIds, r.PrepMinutes);
 
         // Changes are saved before the menu update is announced, so a failed save never publishes
         // an update.

@@ -48,10 +48,10 @@ public sealed partial class RestaurantAdminService
             // Auto-places new tables on a 6x6 grid, 16 units apart from offset 4, using the zone's
             // table count (inactive included). Example: count 7 gives (20, 20); the 37th table
             // wraps back to (4, 4).
-            table = new DiningTable(r.ZoneId, r.Name, r.Seats, r.Shape, 4 + count % 6 * 16, 4 + count / 6 % 6 * 16);
+            table = new DiningTable(r.ZoneId, r.Name, r.Seats, (TableShape)r.Shape, 4 + count % 6 * 16, 4 + count / 6 % 6 * 16);
             // The constructor takes no active flag, so an inactive request is applied through
             // Update.
-            if (!r.IsActive) table.Update(r.ZoneId, r.Name, r.Seats, r.Shape, false);
+            if (!r.IsActive) table.Update(r.ZoneId, r.Name, r.Seats, (TableShape)r.Shape, false);
             db.Add(table);
         }
         else
@@ -59,7 +59,7 @@ public sealed partial class RestaurantAdminService
             table = await RequireTableAsync(id.Value, ct);
             if (!r.IsActive && await TableBusyAsync(table.Id, ct))
                 throw AppException.Conflict("table.busy", "La mesa tiene una cuenta abierta; ciérrela antes de desactivarla.");
-            table.Update(r.ZoneId, r.Name, r.Seats, r.Shape, r.IsActive);
+            table.Update(r.ZoneId, r.Name, r.Seats, (TableShape)r.Shape, r.IsActive);
         }
 
         table.AssignWaiter(r.WaiterId);
