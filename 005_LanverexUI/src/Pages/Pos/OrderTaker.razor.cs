@@ -197,6 +197,10 @@ public class OrderTaker : ComponentBase, IDisposable
             builder.CloseComponent();
         }
 
+        // The errors the screen sets on State (loading the waiters, the tables' calls) show here, as on the till.
+        builder.OpenComponent<PosErrorHost>(52);
+        builder.CloseComponent();
+
         builder.CloseElement();
     }
 }
