@@ -60,7 +60,7 @@ public partial class NavMenu : ComponentBase, IDisposable
         [
             Leaf("compras.proveedores", "Proveedores", "inventario/proveedores", "purchases.suppliers"),
             Leaf("compras.reposicion", "Reposición", "inventario/reposicion", "purchases.orders"),
-            Leaf("compras.entradas", "Registrar compra", "compras/entradas", "purchases.receive"),
+            Leaf("compras.entradas", "Facturas de compra", "compras/entradas", "purchases.receive"),
             Leaf("compras.ordenes", "Órdenes de compra", "inventario/ordenes", "purchases.orders"),
             Leaf("compras.pagar", "Cuentas por pagar", "compras/cuentas-por-pagar", "purchases.manage"),
             Leaf("compras.devoluciones", "Devoluciones", "compras/devoluciones", "purchases.returns"),

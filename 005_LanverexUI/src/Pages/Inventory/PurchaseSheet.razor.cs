@@ -11,12 +11,14 @@ namespace Lanverex.UI.Pages.Inventory;
 /// entra la mercancía y deja la compra numerada.
 /// </summary>
 [RequirePermission("purchases.receive")]
-[Route("/compras/entradas")]
+[Route("/compras/entradas/nueva")]
 public partial class PurchaseSheet
 {
     [Inject] private IInventoryAdvancedClient Inventory { get; set; } = default!;
     [Inject] private IStoreClient Stores { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private IDialogService Dialogs { get; set; } = default!;
+    [Inject] private IDesignedDocumentsClient Designs { get; set; } = default!;
 
     private PurchaseSheetModel _m = new();
     private IReadOnlyList<WarehouseDto> _warehouses = [];
@@ -86,6 +88,7 @@ public partial class PurchaseSheet
             _m = new PurchaseSheetModel { WarehouseId = _m.WarehouseId };
             _supplier = null;
             _operationKey = Guid.NewGuid();
+            await DocumentPreview.PurchaseAsync(Dialogs, Designs, purchase);
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }

@@ -16,6 +16,7 @@ public partial class PayablesPage
     [Inject] private IPayablesClient Payables { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private IDesignedDocumentsClient Designs { get; set; } = default!;
 
     private IReadOnlyList<PayableRowDto> _rows = [];
     private IReadOnlyList<SupplierPaymentDto> _payments = [];
@@ -45,6 +46,7 @@ public partial class PayablesPage
         {
             Snackbar.Add($"Pago {paid.Number} registrado.", Severity.Success);
             await LoadAsync();
+            await DocumentPreview.SupplierPaymentAsync(Dialogs, Designs, paid);
         }
     }
 }
