@@ -18,11 +18,11 @@ export function revealLast(selector, preferred) {
     if (el) el.scrollIntoView({ block: 'nearest' });
 }
 
-// Takes the focus back to the scan field whenever a click lands outside an input.
+// Takes the focus back to the scan field whenever a click lands outside an input or an open panel of the till.
 export function keepScanFocus(selector) {
     const back = e => {
         const t = e.target;
-        if (t && t.closest && t.closest('input, textarea, select, [contenteditable], .mud-popover, .mud-dialog')) return;
+        if (t && t.closest && t.closest('input, textarea, select, [contenteditable], .mud-popover, .mud-dialog, .pos-modal')) return;
         setTimeout(() => { const el = document.querySelector(selector); if (el) el.focus(); }, 0);
     };
     document.addEventListener('click', back);
