@@ -179,12 +179,14 @@ public sealed class ReportingRestaurantTests
         _store.Add(new BusinessProfile("EL FOGÓN", "900123456", "CO", "America/Bogota"));
         await cash.OpenAsync(waiter, new OpenSessionRequest(register.Id, 0));
 
+        var menu = await restaurant.GetMenuAsync(waiter);
         var order = await restaurant.OpenAsync(waiter, new OpenOrderRequest(table.Id, "", 2));
         await restaurant.AddItemAsync(waiter, order.Id, new AddOrderItemRequest(product.Id, 2));
         var sent = await restaurant.SendAsync(waiter, order.Id);
         var draft = await restaurant.BillAsync(waiter, order.Id, new BillOrderRequest(register.Id));
         var sale = await pos.CheckoutAsync(waiter, draft.Id, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 60000m, 60000m)]));
 
+        Assert.Equal((30000m, station.Id), (Assert.Single(menu.Products).Price, menu.Products[0].StationId));
         // The plates went to the kitchen on one ticket; the till charged them and the table waits for cleaning.
         Assert.Equal((ItemState.Sent, 60000m), (Assert.Single(sent.Items).Status, sent.Total));
         Assert.Equal("COCINA · MESA M1", Assert.Single(_store.Query<KitchenTicket>()).Title);

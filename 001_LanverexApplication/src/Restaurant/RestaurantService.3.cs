@@ -260,6 +260,41 @@ public sealed partial class RestaurantService
         await events.PublishAsync(RestaurantChange.Menu, ct);
     }
 
+    /// <summary>The dining room's menu: the active products on sale with their price, their
+    /// kitchen settings (the category's station when the product has none) and modifier groups,
+    /// the categories that hold them, and the active modifier groups.</summary>
+    public async Task<MenuDto> GetMenuAsync(Actor actor, CancellationToken ct = default)
+    {
+        RequireModule();
+        if (!actor.Has("kitchen.view")) actor.Require("tables.operate");
+        var products = await data.ListAsync(data.Query<Product>()
+            .Where(p => p.IsActive && !p.IsIngredient && p.Kind != ProductKind.Service).OrderBy(p => p.Name), ct);
+        var kitchen = (await data.ListAsync(data.Query<ProductKitchenInfo>(), ct)).ToDictionary(k => k.ProductId);
+        var byCategory = (await data.ListAsync(data.Query<CategoryKitchenInfo>().Where(c => c.StationId != null), ct))
+            .ToDictionary(c => c.CategoryId, c => c.StationId);
+        var categoryIds = products.Where(p => p.CategoryId != null).Select(p => p.CategoryId!.Value).Distinct().ToList();
+        var categories = await data.ListAsync(data.Query<Category>().Where(c => c.IsActive && categoryIds.Contains(c.Id))
+            .OrderBy(c => c.SortOrder).ThenBy(c => c.Name), ct);
+        var groups = await data.ListAsync(data.Query<ModifierGroup>().Where(g => g.IsActive).OrderBy(g => g.SortOrder), ct);
+        var conversion = await reference.PriceConversionAsync(null, ct);
+
+        var items = new List<MenuProductDto>();
+        foreach (var p in products)
+        {
+            kitchen.TryGetValue(p.Id, out var k);
+            items.Add(new MenuProductDto(p.Id, p.Code, p.Name, p.CategoryId,
+                conversion.ToLegal(await catalog.PriceForAsync(p, null, null, ct)), p.Price, k?.SoldOut ?? false,
+                (CourseKind)(k?.Course ?? Course.None),
+                k?.StationId ?? (p.CategoryId is { } c ? byCategory.GetValueOrDefault(c) : null),
+                k?.ModifierGroups ?? [], p.AllowsFraction, p.IsQuickAccess,
+                HasVariants: p.Kind == ProductKind.VariantTemplate, ParentId: p.ParentId,
+                SoldByWeight: p.SaleMode == SaleMode.Weight));
+        }
+
+        return new MenuDto(categories.Select(c => new MenuCategoryDto(c.Id, c.Name)).ToList(), items,
+            groups.Select(ToDto).ToList(), null);
+    }
+
     internal static ModifierGroupDto ToDto(Domain.Restaurant.ModifierGroup g)
         => new(g.Id, g.Name, g.Required, g.MinSelect, g.MaxSelect, g.SortOrder, g.IsActive,
             g.Options.OrderBy(o => o.SortOrder).Select(o => new ModifierOptionDto(
