@@ -37,7 +37,7 @@ public sealed partial class RestaurantService
             i.AddedUtc, i.SentUtc, i.ReadyUtc, i.IsCourtesy, i.CourtesyReason ?? "", i.VoidReason ?? "",
             i.PaidSaleId is not null, (KitchenStepKind)i.CurrentKitchenStep)).ToList();
         // What the sales already charged of this order.
-        decimal paid = order.Items.Where(i => i.PaidSaleId is not null && i.Status != OrderItemStatus.Voided).Sum(i => i.Quantity * i.UnitPrice);
+        decimal paid = order.Items.Where(i => i.PaidSaleId is not null).Sum(i => i.Total);
 
         string? customerName = null, customerDoc = null;
         if (order.CustomerId is { } cid)

@@ -283,7 +283,7 @@ public sealed partial class RestaurantService
             (DeliveryState)(o.DeliveryStatus ?? DeliveryStatus.Pending),
             (OrderState)o.Status,
             o.Total,
-            o.Items.Where(i => i.PaidSaleId is not null && i.Status != OrderItemStatus.Voided).Sum(i => i.Quantity * i.UnitPrice),
+            o.Items.Where(i => i.PaidSaleId is not null).Sum(i => i.Total),
             o.Items.Count(i => i.Status != OrderItemStatus.Voided),
             o.Items.Count(i => i.Status == OrderItemStatus.Sent),
             o.Items.Count(i => i.Status == OrderItemStatus.Ready),
