@@ -55,6 +55,9 @@ public sealed class InstallerAppUpdater : IAppUpdater
 
     public bool IsSupported => true;
 
+    /// <summary>The till looks for its setup on the server from the start (AppUpdatePrompt).</summary>
+    public bool ChecksOnStart => true;
+
     public async Task<UpdateStatusDto> CheckAsync(PosReleaseDto? serverRelease,
         CancellationToken ct = default, IProgress<int>? progress = null)
     {
