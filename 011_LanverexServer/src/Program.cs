@@ -217,6 +217,8 @@ public partial class Program
 
         builder.Services.AddSingleton(sp =>
             new ExternalApiRateLimiter(sp.GetService<TimeProvider>() ?? TimeProvider.System));
+        builder.Services.AddSingleton(builder.Configuration.GetSection("Lanverex:Api").Get<ApiSettings>() ?? new ApiSettings());
+        builder.Services.AddScoped<IntegrationAuthenticator>();
 
         builder.Services.AddSingleton<LicenseTrust>();
         builder.Services.AddSingleton<LicenseService>();
@@ -396,6 +398,7 @@ public partial class Program
         builder.Services.AddOpenApi();
 
         builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+            .AddScheme<Microsoft.AspNetCore.Authentication.AuthenticationSchemeOptions, IntegrationBasicHandler>("Basic", null)
             .AddJwtBearer()
             .Services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
             .Configure<ServerSecrets>((o, secrets) =>

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Lanverex.Application.Integrations;
 using Lanverex.Contracts;
-using static Lanverex.Server.Auth.Authz;
+using Lanverex.Server.Auth;
 
 namespace Lanverex.Server.Endpoints;
 
@@ -49,7 +49,7 @@ public static class ExternalEndpoints
     private static async Task<ExternalPage<ExternalProductDto>> Productos(HttpContext h, string? desde, int? limite, string? buscar,
         Guid? categoria, ExternalInventoryService s, CancellationToken ct)
     {
-        var page = await s.ProductosAsync(desde, limite ?? 200, buscar, categoria, ct);
+        var page = await s.ProductsAsync(Caller(h), desde, limite ?? 200, buscar, categoria, ct);
         return page;
     }
 
@@ -58,15 +58,18 @@ public static class ExternalEndpoints
     /// </summary>
     private static async Task<IReadOnlyList<ExternalCategoryDto>> Categorias(HttpContext h, ExternalInventoryService s, CancellationToken ct)
     {
-        var items = await s.CategoriasAsync(ct);
+        var items = await s.CategoriesAsync(Caller(h), ct);
         return items;
     }
 
     private static async Task<IReadOnlyList<ExternalWarehouseDto>> Bodegas(HttpContext h, ExternalInventoryService s, CancellationToken ct)
     {
-        var items = await s.BodegasAsync(ct);
+        var items = await s.WarehousesAsync(Caller(h), ct);
         return items;
     }
+
+    /// <summary>The integration <see cref="IntegrationAuth.RequireIntegration"/> let in.</summary>
+    private static IntegrationCaller Caller(HttpContext h) => ((AuthenticatedIntegration)h.Items["integration"]!).Caller;
 
     /// <summary>
     /// Every filter is optional. A missing limite becomes 200; the rest, cambiadosDesde included,
@@ -75,7 +78,7 @@ public static class ExternalEndpoints
     private static async Task<ExternalPage<ExternalStockDto>> Stock(HttpContext h, Guid? bodega, string? codigo, DateTimeOffset? cambiadosDesde,
         string? desde, int? limite, ExternalInventoryService s, CancellationToken ct)
     {
-        var page = await s.StockAsync(bodega, codigo, cambiadosDesde, desde, limite ?? 200, ct);
+        var page = await s.StockAsync(Caller(h), bodega, codigo, cambiadosDesde?.UtcDateTime, desde, limite ?? 200, ct);
         return page;
     }
 }
