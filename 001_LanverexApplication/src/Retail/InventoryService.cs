@@ -88,6 +88,7 @@ public sealed partial class InventoryService(
                 case MovementType.Sale:
                     signed = -units;
                     break;
+                case MovementType.Initial:
                 case MovementType.AdjustmentIn:
                 case MovementType.Purchase:
                 case MovementType.SaleReturn:

@@ -295,6 +295,59 @@ public sealed class ProductReportService(
         return new LiquorReportDto(from, to, rows);
     }
 
+    /// <summary>The dishes (products with a recipe) sold in the period: the cost their recipe gives
+    /// today against the cost the sales recorded, each as a share of the net price.</summary>
+    public async Task<DishCostReportDto> DishCostAsync(Actor actor, DateOnly from, DateOnly to, CancellationToken ct = default)
+    {
+        actor.Require("reports.view");
+
+        SiteFilter site = await sites.ForSalesAsync(actor, null, ct);
+        List<Line> lines = await LinesAsync(site, from, to, ct);
+        Dictionary<Guid, decimal> taxes = await TaxesAsync(ct);
+        Dictionary<Guid, Product> products = (await data.ListAsync(data.Query<Product>(), ct)).ToDictionary(p => p.Id);
+
+        List<DishCostRow> rows = [.. lines
+            .Where(l => products.GetValueOrDefault(l.ProductId)?.Kind == ProductKind.Kit)
+            .GroupBy(l => l.ProductId)
+            .Select(g =>
+            {
+                Product dish = products[g.Key];
+                decimal net = NetPrice(dish, taxes);
+                decimal theoretical = Recipes.TheoreticalCost(dish, products.GetValueOrDefault);
+                decimal sold = g.Sum(l => l.Sign * l.Quantity);
+                // The real unit cost is what the sold units carried, returns taking theirs back.
+                decimal real = sold == 0 ? 0 : Math.Round(g.Sum(l => l.Sign * l.Quantity * l.UnitCost) / sold, 2);
+                return new DishCostRow(dish.Id, dish.Code, dish.Name, net, theoretical, Percent(theoretical, net),
+                    sold, real, Percent(real, net), real - theoretical);
+            })
+            .OrderByDescending(r => r.Variance)];
+
+        return new DishCostReportDto(from, to, rows);
+    }
+
+    /// <summary>What one product's recipe costs at today's ingredient costs, ingredient by ingredient
+    /// (preparations opened down to their ingredients).</summary>
+    public async Task<RecipeCostDto> RecipeCostAsync(Actor actor, Guid productId, CancellationToken ct = default)
+    {
+        actor.Require("reports.view");
+
+        Dictionary<Guid, Product> products = (await data.ListAsync(data.Query<Product>(), ct)).ToDictionary(p => p.Id);
+        Product product = products.GetValueOrDefault(productId)
+            ?? throw AppException.NotFound("product.not_found", "El producto no existe.");
+        Dictionary<Guid, decimal> taxes = await TaxesAsync(ct);
+
+        decimal net = NetPrice(product, taxes);
+        decimal theoretical = Recipes.TheoreticalCost(product, products.GetValueOrDefault);
+        List<RecipeLineDto> lines = [.. Recipes.Explode(product, products.GetValueOrDefault)
+            .Select(x => (Part: products[x.Key], Quantity: x.Value))
+            .Select(x => new RecipeLineDto(x.Part.Id, x.Part.Code, x.Part.Name, x.Part.Unit, x.Quantity, x.Part.Cost,
+                Math.Round(x.Quantity * x.Part.Cost, 2)))
+            .OrderByDescending(l => l.Cost)];
+
+        return new RecipeCostDto(product.Id, product.Name, product.RecipeYield, product.Price, net, theoretical,
+            Percent(theoretical, net), lines);
+    }
+
     /// <summary>The UTC range that covers the requested days in the business's time zone:
     /// a day is the owner's day, even if in UTC it has already turned.</summary>
     private async Task<(DateTime From, DateTime To)> RangeAsync(

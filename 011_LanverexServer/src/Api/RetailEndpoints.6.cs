@@ -140,7 +140,7 @@ public static partial class RetailEndpoints
     /// No actor is resolved here; the service receives only the query values. take defaults to 30
     /// when omitted.
     /// </summary>
-    private static Task<IReadOnlyList<PosProductDto>> SearchPosProducts(string search, int? take, Guid? categoryId, string mode, Guid? registerId, CatalogService service, CancellationToken ct)
+    private static Task<IReadOnlyList<PosProductDto>> SearchPosProducts(string? search, int? take, Guid? categoryId, string? mode, Guid? registerId, CatalogService service, CancellationToken ct)
         => service.SearchAsync(search, mode, take ?? 30, categoryId, registerId, ct);
 
     private static Task<IReadOnlyList<PosProductDto>> FindPosProductByCode(string code, Guid? registerId, CatalogService service, CancellationToken ct)
@@ -149,7 +149,7 @@ public static partial class RetailEndpoints
     private static Task<IReadOnlyList<PosProductDto>> GetQuickAccess(Guid? registerId, CatalogService service, CancellationToken ct)
         => service.QuickAccessAsync(ct, registerId);
 
-    private static async Task<PagedResult<StockDto>> GetStock(string search, bool? onlyWithStock, int? skip, int? take, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
+    private static async Task<PagedResult<StockDto>> GetStock(string? search, bool? onlyWithStock, int? skip, int? take, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
         // Either permission is enough to read stock.
@@ -173,7 +173,7 @@ public static partial class RetailEndpoints
         return await service.RegisterPurchaseAsync(actor, request, ct);
     }
 
-    private static async Task<IReadOnlyList<PurchaseDto>> GetPurchases(int? take, DateOnly? from, DateOnly? to, string search, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
+    private static async Task<IReadOnlyList<PurchaseDto>> GetPurchases(int? take, DateOnly? from, DateOnly? to, string? search, ClaimsPrincipal user, ActorResolver actors, InventoryService service, CancellationToken ct)
     {
         var actor = await ResolveActorAsync(user, actors, ct);
         // Listing purchases needs purchases.receive specifically. Inventory permissions alone do
@@ -216,7 +216,7 @@ public static partial class RetailEndpoints
     /// <summary>
     /// No actor is resolved for customer queries. skip defaults to 0 and take to 50.
     /// </summary>
-    private static Task<PagedResult<CustomerDto>> QueryCustomers(string search, int? skip, int? take, CustomerService service, CancellationToken ct)
+    private static Task<PagedResult<CustomerDto>> QueryCustomers(string? search, int? skip, int? take, CustomerService service, CancellationToken ct)
         => service.QueryAsync(search, skip ?? 0, take ?? 50, ct);
 
     private static async Task<CustomerLookupDto> LookupCustomer(CustomerDocType docType, string number, CustomerService service, FiscalService fiscal, CancellationToken ct)
