@@ -42,6 +42,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("inventario.egresos", "Egresos", "inventario/egresos", "inventory.manage"),
             Leaf("inventario.produccion", "Producción", "inventario/produccion", "inventory.production"),
             Leaf("inventario.conteos", "Conteos", "inventario/conteos", "inventory.counts"),
+            Leaf("inventario.faltantes", "Faltantes", "inventario/faltantes", "inventory.view"),
             Leaf("inventario.traslados", "Traslados", "inventario/traslados", "inventory.transfers"),
             Leaf("inventario.reposicion-sedes", "Sugerido de traslado", "inventario/sugerido-traslado", "inventory.transfers")
         ]),
