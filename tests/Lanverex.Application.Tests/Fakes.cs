@@ -71,3 +71,10 @@ internal sealed class Store : IDataStore, IUnitOfWork, ITransactionRunner, IAudi
         return user;
     }
 }
+
+/// <summary>The brand the host would load from its brand package.</summary>
+internal sealed class Brand : IBrandProvider
+{
+    public Lanverex.Contracts.BrandDto Current { get; } = new() { Id = "t", ProductName = "Lanverex", Manufacturer = "Fabricante" };
+    public string ResolveAsset(string file) => file;
+}

@@ -10,12 +10,14 @@ using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Modules;
 using Lanverex.Domain.Sales;
+using Lanverex.Application.Reporting.Documents;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Lanverex.Application.Tests;
 
 /// <summary>
-/// The offline upload: what the till sold without the server becomes a sale through the POS checkout, once;
-/// what cannot become one is held on the server.
+/// Selling offline: the snapshot the till sells from, and the upload, where what the till sold becomes a
+/// sale through the POS checkout, once, and what cannot become one is held on the server.
 /// </summary>
 public sealed class OfflineSalesTests
 {
@@ -27,13 +29,31 @@ public sealed class OfflineSalesTests
         public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
         public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
         public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
+            Task.FromResult(("SC-", 2001L));
     }
 
     private sealed class NoModules : IModuleGate
     {
         public IReadOnlyCollection<ModuleKind> Enabled => [];
         public bool IsEnabled(ModuleKind module) => false;
+    }
+
+    private readonly CashRegister _register;
+    private readonly Product _product;
+    private readonly CashSession _session;
+    private readonly Actor _actor = new(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);
+
+    public OfflineSalesTests()
+    {
+        _store.Add(new BusinessProfile("MI TIENDA", "900123456", "CO", "America/Bogota"));
+        _store.Add(Customer.CreateFinalConsumer());
+        var branch = new Branch("01", "Principal", true);
+        var warehouse = new Warehouse("PRINCIPAL", branch.Id, true);
+        _register = new CashRegister("C1", "Caja 1", branch.Id);
+        var tax = new TaxRate("01", "IVA 19", TaxKind.Vat, 19m);
+        _product = new Product("P1", "ARROZ", null, "UND", SaleMode.Unit, tax.Id, 1_000m, 600m, false);
+        _session = new CashSession(_register.Id, branch.Id, warehouse.Id, Guid.NewGuid(), "ANA", 0, _store.UtcNow.AddHours(-2));
+        _store.Add(branch); _store.Add(warehouse); _store.Add(_register); _store.Add(tax); _store.Add(_product); _store.Add(_session);
     }
 
     private OfflineSalesService Service()
@@ -47,30 +67,22 @@ public sealed class OfflineSalesTests
         var keys = new OperationKeys(_store, _store, _store, _store);
         var pos = new PosService(_store, _store, _store, numbers, _store, _store, guard, reference, catalog, inventory, cash,
             new FiscalIssuer(_store, _store, new NoModules(), reference), keys, new FiscalDeviceService(_store, _store, _store));
-        return new OfflineSalesService(_store, _store, _store, numbers, _store, _store, reference, pos, null!, keys);
+        var print = new PrintService(reference, new Brand(), _store, pos, cash, _store, null!,
+            new DesignedDocuments(_store, null!, reference, null!, _store, NullLogger<DesignedDocuments>.Instance), null!);
+        return new OfflineSalesService(_store, _store, _store, numbers, _store, _store, reference, pos, print, keys);
     }
 
     [Fact]
     public async Task An_uploaded_offline_sale_becomes_a_sale_once_and_one_that_cannot_is_held()
     {
-        _store.Add(new BusinessProfile("MI TIENDA", "900123456", "CO", "America/Bogota"));
-        _store.Add(Customer.CreateFinalConsumer());
-        var branch = new Branch("01", "Principal", true);
-        var warehouse = new Warehouse("PRINCIPAL", branch.Id, true);
-        var register = new CashRegister("C1", "Caja 1", branch.Id);
-        var tax = new TaxRate("01", "IVA 19", TaxKind.Vat, 19m);
-        var product = new Product("P1", "ARROZ", null, "UND", SaleMode.Unit, tax.Id, 1_000m, 600m, false);
-        var session = new CashSession(register.Id, branch.Id, warehouse.Id, Guid.NewGuid(), "ANA", 0, _store.UtcNow.AddHours(-2));
-        _store.Add(branch); _store.Add(warehouse); _store.Add(register); _store.Add(tax); _store.Add(product); _store.Add(session);
-        var actor = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);
-        var sold = new OfflineSaleDto(Guid.NewGuid(), register.Id, "SC-1", _store.UtcNow.AddHours(-1), "ANA",
-            [new OfflineSaleLineDto(product.Id, "P1", "ARROZ", 2m, 1_000m)],
+        var sold = new OfflineSaleDto(Guid.NewGuid(), _register.Id, "SC-1", _store.UtcNow.AddHours(-1), "ANA",
+            [new OfflineSaleLineDto(_product.Id, "P1", "ARROZ", 2m, 1_000m)],
             [new OfflinePaymentDto(PayMethod.Cash, 2_000m, 2_000m, null, "Efectivo", "")], 2_000m);
         var unknown = sold with { Id = Guid.NewGuid(), Number = "SC-2", Lines = [new OfflineSaleLineDto(Guid.NewGuid(), "X9", "BORRADO", 1m, 500m)] };
         var offline = Service();
 
-        var first = await offline.UploadAsync(actor, new OfflineUploadRequest([sold, unknown]));
-        var second = await offline.UploadAsync(actor, new OfflineUploadRequest([sold]));
+        var first = await offline.UploadAsync(_actor, new OfflineUploadRequest([sold, unknown]));
+        var second = await offline.UploadAsync(_actor, new OfflineUploadRequest([sold]));
 
         Assert.Equal(["SC-1"], first.Accepted);
         Assert.Equal([sold.Id, unknown.Id], first.Stored!);
@@ -78,9 +90,24 @@ public sealed class OfflineSalesTests
         Assert.Equal(["SC-1"], second.Duplicates);
         Assert.Equal([sold.Id], second.Stored!);
         var sale = Assert.Single(_store.Query<Sale>());
-        Assert.Equal(("SC-1", sold.Id, session.Id, 2_000m), (sale.Number, sale.OfflineSourceId, sale.CashSessionId, sale.Total));
+        Assert.Equal(("SC-1", sold.Id, _session.Id, 2_000m), (sale.Number, sale.OfflineSourceId, sale.CashSessionId, sale.Total));
         Assert.Empty(_store.Query<SaleDraft>());
         var held = Assert.Single(_store.Query<OfflineHeldSale>());
         Assert.Equal(("SC-2", OfflineHeldStatus.Pending), (held.Number, held.Status));
+    }
+
+    [Fact]
+    public async Task The_snapshot_carries_what_sells_the_final_consumer_and_a_new_block_of_numbers()
+    {
+        var flour = new Product("I1", "HARINA", null, "KG", SaleMode.Unit, _product.TaxRateId, 0m, 0m, true);
+        flour.SetIngredient(true);
+        _store.Add(flour);
+
+        var snapshot = await Service().SnapshotAsync(_actor, _register.Id, newBlock: true);
+
+        Assert.Equal(["P1"], snapshot.Products.Select(p => p.Code));
+        Assert.Equal(19m, snapshot.Products[0].TaxPercent);
+        Assert.Equal(_store.Query<Customer>().Single().Id, snapshot.FinalConsumerId);
+        Assert.Equal(new OfflineBlockDto("SC-", 2001, 2000 + OfflineSalesService.BlockSize), snapshot.Block);
     }
 }

@@ -76,12 +76,6 @@ public sealed class ReportingRestaurantTests
         Assert.Equal(cutoff.AddDays(10), aging.NextDue);
     }
 
-    private sealed class Brand : IBrandProvider
-    {
-        public BrandDto Current { get; } = new() { Id = "t", ProductName = "Lanverex", Manufacturer = "Fabricante" };
-        public string ResolveAsset(string file) => file;
-    }
-
     [Fact]
     public async Task Layaway_source_fills_its_factory_ticket_with_the_lines_and_the_balance()
     {
