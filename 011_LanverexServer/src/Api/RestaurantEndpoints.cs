@@ -36,7 +36,7 @@ public static class RestaurantEndpoints
             await s.GetFloorAsync(await A(u, a, ct), ct));
         // These read-only admin lists check a permission and call the service without resolving an
         // actor.
-        g.MapGet("tables", (RestaurantAdminService s, CancellationToken ct) => s.GetTablesAsync(ct)).RequirePermission(Access.Floor);
+        g.MapGet("tables", (RestaurantAdminService s, CancellationToken ct) => s.ListTablesAsync(ct)).RequirePermission(Access.Floor);
         g.MapGet("zones", (RestaurantAdminService s, CancellationToken ct) => s.GetZonesAsync(ct)).RequirePermission(Access.Floor);
         // A null id tells the service to create a new entity, and the matching PUT passes the
         // route id to update it. Zones, tables, stations, modifier groups, price rules and
@@ -46,11 +46,11 @@ public static class RestaurantEndpoints
         g.MapPut("zones/{id:guid}", async (Guid id, SaveZoneRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.SaveZoneAsync(await A(u, a, ct), id, r, ct));
         g.MapPost("tables", async (SaveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveTableAsync(await A(u, a, ct), null, r, ct));
+            await s.SaveTableAsync(r, null, await A(u, a, ct), ct));
         g.MapPost("tables/bulk", async (BulkTablesRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.CreateTablesAsync(await A(u, a, ct), r, ct));
+            await s.AddTablesInBulkAsync(r, await A(u, a, ct), ct));
         g.MapPut("tables/{id:guid}", async (Guid id, SaveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveTableAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveTableAsync(r, id, await A(u, a, ct), ct));
         g.MapPut("tables/{id:guid}/position", async (Guid id, MoveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.MoveTableAsync(await A(u, a, ct), id, r, ct));
         // Routes that return Results.NoContent answer 204 with no body. The others serialize
@@ -142,7 +142,7 @@ public static class RestaurantEndpoints
         // El tablero es de toda la cocina: no filtra por el login. ?stationId (opcional) selecciona
         // una estación.
         g.MapGet("kitchen", async (Guid? stationId, bool? expo, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.GetKitchenAsync(await A(u, a, ct), stationId, ct, expo ?? false));
+            await s.KitchenBoardAsync(await A(u, a, ct), stationId, expo ?? false, ct));
         g.MapPut("kitchen/bump", async (KitchenItemsRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
             await s.BumpKitchenItemsAsync(await A(u, a, ct), r, ct);
@@ -167,7 +167,7 @@ public static class RestaurantEndpoints
         // The step kind is bound from the query string, not from the body.
         g.MapPut("kitchen/items/{itemId:guid}/step", async (Guid itemId, KitchenStepKind step, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.SetKitchenStepAsync(await A(u, a, ct), itemId, step, ct);
+            await s.SetKitchenStepAsync(itemId, step, await A(u, a, ct), ct);
             return Results.NoContent();
         });
         g.MapPost("kitchen/tickets/{id:guid}/reprint", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
@@ -176,7 +176,7 @@ public static class RestaurantEndpoints
             return Results.NoContent();
         });
 
-        g.MapGet("stations", (RestaurantAdminService s, CancellationToken ct) => s.GetStationsAsync(ct)).RequirePermission(Access.Stations);
+        g.MapGet("stations", (RestaurantAdminService s, CancellationToken ct) => s.ListStationsAsync(ct)).RequirePermission(Access.Stations);
         g.MapGet("stations/printers", () => Hardware.KitchenPrinter.InstalledPrinters()).RequirePermission(Access.Stations);
         g.MapPost("stations", async (SaveStationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.SaveStationAsync(await A(u, a, ct), null, r, ct));
@@ -191,15 +191,15 @@ public static class RestaurantEndpoints
         g.MapGet("modifiers", (RestaurantAdminService s, CancellationToken ct) => s.GetModifierGroupsAsync(ct))
             .RequirePermission(Access.Reference);
         g.MapPost("modifiers", async (SaveModifierGroupRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveModifierGroupAsync(await A(u, a, ct), null, r, ct));
+            await s.SaveModifierGroupAsync(null, r, await A(u, a, ct), ct));
         g.MapPut("modifiers/{id:guid}", async (Guid id, SaveModifierGroupRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveModifierGroupAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveModifierGroupAsync(id, r, await A(u, a, ct), ct));
         g.MapGet("products", (RestaurantAdminService s, CancellationToken ct) => s.GetProductKitchenAsync(ct))
             .RequirePermission(Access.Reference);
         // Missing paging values default to skip 0 and take 50, and onlyWithoutKitchen defaults to
         // false. For example, skip=100 with no take returns items 101 to 150.
         g.MapGet("products/page", (string? search, Guid? categoryId, Guid? stationId, bool? onlyWithoutKitchen, int? skip, int? take, RestaurantAdminService s, CancellationToken ct) =>
-            s.GetProductKitchenPageAsync(new ProductKitchenQuery(search, categoryId, stationId, onlyWithoutKitchen ?? false, skip ?? 0, take ?? 50), ct))
+            s.ProductsKitchenAsync(new ProductKitchenQuery(search, categoryId, stationId, onlyWithoutKitchen ?? false, skip ?? 0, take ?? 50), ct))
             .RequirePermission(Access.Reference);
         // The guid constraint means only a GUID segment reaches this handler. A literal segment
         // such as "page" is served by its own route.
@@ -208,7 +208,7 @@ public static class RestaurantEndpoints
         g.MapGet("modifiers/uses", (RestaurantAdminService s, CancellationToken ct) => s.GetModifierUsesAsync(ct))
             .RequirePermission(Access.Reference);
         g.MapPut("products/{id:guid}", async (Guid id, SaveProductKitchenRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveProductKitchenAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveProductKitchenAsync(id, r, await A(u, a, ct), ct));
         g.MapGet("category-stations", (RestaurantAdminService s, CancellationToken ct) => s.GetCategoryStationsAsync(ct))
             .RequirePermission(Access.Reference);
         // The body is the whole list of category-station inputs, sent as a bare JSON array.
@@ -232,7 +232,7 @@ public static class RestaurantEndpoints
         // numeric values are therefore the wire contract, and renumbering its members changes what
         // existing clients mean.
         g.MapPut("reservations/{id:guid}/status", async (Guid id, int status, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SetReservationStatusAsync(await A(u, a, ct), id, (ReservationStatus)status, ct));
+            await s.SetReservationStatusAsync(await A(u, a, ct), id, status, ct));
 
         // ——— Reportes de salón (Plan T3.15) ———
         g.MapGet("reports/tips", async (DateOnly from, DateOnly to, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>

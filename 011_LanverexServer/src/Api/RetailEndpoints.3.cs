@@ -179,13 +179,13 @@ public static partial class RetailEndpoints
 
         // Descuentos / promociones: reglas datos-dirigidas.
         group.MapGet("/promotions/rules", (RestaurantAdminService svc, CancellationToken ct)
-            => svc.ListRulesAsync(ct)).RequirePermission(Access.Reference);
+            => svc.GetPriceRulesAsync(ct)).RequirePermission(Access.Reference);
         group.MapPost("/promotions/rules", async (SavePriceRuleRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, RestaurantAdminService svc, CancellationToken ct)
-            => await svc.SaveRuleAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
+            => await svc.SavePriceRuleAsync(await actorResolver.ResolveAsync(user, ct), null, dto, ct));
         group.MapPut("/promotions/rules/{id:guid}", async (Guid id, SavePriceRuleRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, RestaurantAdminService svc, CancellationToken ct)
-            => await svc.SaveRuleAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
+            => await svc.SavePriceRuleAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
 
         // Descuentos / cupones (Fase B).
         group.MapGet("/promotions/coupons", async (ClaimsPrincipal user, ActorResolver actorResolver,
