@@ -29,6 +29,8 @@ public partial class ProductDialog
     [Inject] private ICatalogClient Catalog { get; set; } = null!;
     [Inject] private ICatalogMasterClient Master { get; set; } = null!;
     [Inject] private ClientSession Session { get; set; } = null!;
+    [Inject] private IInventoryAdvancedClient Inventory { get; set; } = null!;
+    [Inject] private IDialogService Dialogs { get; set; } = null!;
 
     private IReadOnlyList<CategoryDto> _categories = [];
     private IReadOnlyList<TaxRateDto> _taxes = [];
@@ -78,6 +80,26 @@ public partial class ProductDialog
             _tax = _taxes.FirstOrDefault(t => t.IsActive)?.Id ?? Guid.Empty;
             _unit = _units.FirstOrDefault(u => u.IsActive)?.Code ?? string.Empty;
         }
+    }
+
+    /// <summary>El mínimo y el máximo del producto en cada bodega: se guardan los que cambiaron.</summary>
+    private async Task LimitsAsync()
+    {
+        if (Product is not { } p) return;
+        _error = null;
+        try
+        {
+            var current = (await Inventory.GetStockPoliciesAsync(null, p.Code)).Where(x => x.ProductId == p.Id)
+                .Select(x => new WarehouseLimitsDialog.WarehouseLimit(x.WarehouseId, x.Id, x.Min, x.Max)).ToList();
+            var dialog = await Dialogs.ShowAsync<WarehouseLimitsDialog>("Mínimos y máximos de " + p.Name,
+                new DialogParameters<WarehouseLimitsDialog> { { x => x.Current, current }, { x => x.ProductMin, p.MinStock }, { x => x.ProductMax, p.MaxStock } },
+                new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+            if ((await dialog.Result) is not { Canceled: false, Data: List<WarehouseLimitsDialog.WarehouseLimit> limits }) return;
+            // A row left empty that never had a policy is not sent.
+            foreach (var l in limits.Where(l => !current.Contains(l) && (l.PolicyId is not null || l.Min is not null || l.Max is not null)))
+                await Inventory.SaveStockPolicyAsync(l.PolicyId, new SaveStockPolicyRequest(p.Id, l.WarehouseId, l.Min, l.Max));
+        }
+        catch (ApiException ex) { _error = ex.Message; }
     }
 
     /// <summary>
