@@ -8,7 +8,7 @@ using Lanverex.Domain.Restaurant;
 namespace Lanverex.Application.Restaurant;
 
 public sealed partial class RestaurantAdminService(IDataStore db, IUnitOfWork uow, IClock clock,
-    ReferenceData reference, IRestaurantEvents events, IServerAddresses addresses)
+    ReferenceData reference, IRestaurantEvents events, IServerAddresses addresses, IKitchenPrinter? printer = null)
 {
     public async Task<ProductKitchenPageDto> ProductsKitchenAsync(ProductKitchenQuery query, CancellationToken ct)
     {
