@@ -675,10 +675,11 @@ public partial class Program
         app.UseWhen(
             ctx => ctx.Request.Path.StartsWithSegments("/_content"),
             branch => branch.UseResponseCompression());
-        // API paths keep their raw status codes and problem details. Only page requests are
-        // re-executed to /not-found.
+        // API paths (and the external API's, which answer integrations) keep their raw status
+        // codes and problem details. Only page requests are re-executed to /not-found.
+        var externalPrefixes = app.Services.GetRequiredService<ApiSettings>().Integrations.Select(i => i.Prefix.TrimEnd('/')).ToList();
         app.UseWhen(
-            ctx => !ctx.Request.Path.StartsWithSegments("/api"),
+            ctx => !ctx.Request.Path.StartsWithSegments("/api") && !externalPrefixes.Any(p => ctx.Request.Path.StartsWithSegments(p)),
             branch => branch.UseStatusCodePagesWithReExecute("/not-found"));
         app.UseMiddleware<ApiVersionMiddleware>();
         app.UseRateLimiter();

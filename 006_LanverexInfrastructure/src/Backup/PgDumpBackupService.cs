@@ -246,7 +246,7 @@ public sealed class PgDumpBackupService(
                 var tables = Convert.ToInt32(await ScalarAsync(db,
                     "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = '" + LanverexDbContext.Schema + "'", ct));
                 var sales = await TryCountAsync(db, LanverexDbContext.Schema + ".sales", ct);
-                var products = await TryCountAsync(db, LanverexDbContext.Schema + ".products", ct);
+                var products = await TryCountAsync(db, LanverexDbContext.Schema + ".inventario_producto", ct);
 
                 // TryCountAsync gives -1 for a missing table, which fails the test; empty tables
                 // still restore.

@@ -1,8 +1,15 @@
+using System.IO.Compression;
 using System.Security.Claims;
+using System.Text.Json;
+using Microsoft.Extensions.Options;
 using Lanverex.Application;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
+using Lanverex.Domain.Auditing;
+using Lanverex.Infrastructure;
+using Lanverex.Server.Api;
 using Lanverex.Server.Auth;
+using Lanverex.Server.Licensing;
 
 namespace Lanverex.Server.Monitoring;
 
@@ -41,6 +48,29 @@ public static class HealthEndpoints
             // The permission check above has to finish before the restore test starts, so an
             // unauthorized call never triggers one.
             return await monitor.RunRestoreTestAsync(ct);
+        });
+
+        // The support file (IOnboardingClient.GetDiagnosticsAsync): the health snapshot with its
+        // errors, the licence status and the server's logs, in one zip.
+        g.MapGet("diagnostics", async (HttpContext http, ClaimsPrincipal u, ActorResolver actors, HealthMonitor monitor,
+            LicenseService licenses, IOptions<LanverexOptions> options, CancellationToken ct) =>
+        {
+            (await ResolveActorAsync(u, actors, ct)).Require("settings.manage");
+            using var buffer = new MemoryStream();
+            using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
+            {
+                await using (var entry = zip.CreateEntry("estado.json").Open())
+                    await JsonSerializer.SerializeAsync(entry, new { Version = ApiEndpoints.ServerVersion, Health = monitor.Get(), License = licenses.Status() }, JsonSerializerOptions.Web, ct);
+                var logs = options.Value.ResolveLogsDirectory();
+                foreach (var file in Directory.Exists(logs) ? Directory.EnumerateFiles(logs) : [])
+                {
+                    await using var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    await using var target = zip.CreateEntry("logs/" + Path.GetFileName(file)).Open();
+                    await source.CopyToAsync(target, ct);
+                }
+            }
+            await ServerAudit.WriteAsync(http, AuditActions.DiagnosticsExported, "");
+            return Results.File(buffer.ToArray(), "application/zip", $"diagnostico-{DateTime.Now:yyyyMMdd-HHmm}.zip");
         });
 
         // Owner alerts.
