@@ -124,7 +124,7 @@ public sealed class AdapterTests
             await new NpgsqlCommand("""
                 CREATE SCHEMA lanverex;
                 CREATE TABLE lanverex.sales (id int); INSERT INTO lanverex.sales VALUES (1), (2), (3);
-                CREATE TABLE lanverex.products (id int); INSERT INTO lanverex.products VALUES (1);
+                CREATE TABLE lanverex.inventario_producto (id int); INSERT INTO lanverex.inventario_producto VALUES (1);
                 CREATE TABLE lanverex.historial_migraciones (migracion_id text);
                 INSERT INTO lanverex.historial_migraciones VALUES ('20260101000000_Inicial'), ('20260301000000_Huellas');
                 """, db).ExecuteNonQueryAsync();

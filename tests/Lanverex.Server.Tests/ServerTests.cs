@@ -189,5 +189,24 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
+    [Fact]
+    public async Task The_support_file_is_a_zip_holding_the_server_state()
+    {
+        var file = await server.Client().GetDiagnosticsAsync();
+
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file));
+        using var state = JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
+        Assert.Equal("Demo", state.RootElement.GetProperty("license").GetProperty("mode").GetString());
+    }
+
+    [Fact]
+    public async Task The_external_api_refuses_a_wrong_key_with_401()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("x:nxk_live_wrong"u8.ToArray()));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("v1/productos")).StatusCode);
+    }
+
     private sealed record ApiError(string Code, string Message);
 }
