@@ -50,7 +50,7 @@ public static class LicenseEndpoints
         );
         app.MapGet(
             "api/v1/license/request-code",
-            async (string key, ClaimsPrincipal u, ActorResolver a, IUserRepository users, LicenseService licenses, CancellationToken ct) =>
+            async (string? key, ClaimsPrincipal u, ActorResolver a, IUserRepository users, LicenseService licenses, CancellationToken ct) =>
             {
                 await RequireAdminOrNewAsync(u, a, users, ct, allowNew: setupOpen);
                 // Read-only, so no audit entry is written, unlike activation and token loading.
