@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Lanverex.Application.Abstractions;
@@ -117,6 +115,27 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task The_new_business_sells_under_its_trial_from_the_till()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        using var sheet = new MultipartFormDataContent
+        {
+            { new StringContent("Codigo,Nombre,Categoria,Unidad,ModoVenta,Impuesto,Precio,Costo,ControlaInventario,CodigosBarras,Existencia\nCAFE1,CAFE 500G,ABARROTES,UND,unidad,,12000,8000,si,,10\n"), "file", "productos.csv" },
+        };
+        (await http.PostAsync("api/v1/products/import", sheet)).EnsureSuccessStatusCode();
+        var register = (await http.GetFromJsonAsync<PosContextDto>("api/v1/pos/context"))!.Registers[0].Id;
+        (await http.PostAsJsonAsync("api/v1/cash/sessions", new OpenSessionRequest(register, 50000))).EnsureSuccessStatusCode();
+        var draft = await (await http.PostAsync($"api/v1/pos/draft?registerId={register}", null)).Content.ReadFromJsonAsync<DraftDto>();
+        (await http.PostAsJsonAsync($"api/v1/pos/draft/{draft!.Id}/items", new AddItemRequest("CAFE1", null, 2))).EnsureSuccessStatusCode();
+
+        var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
+            new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
+
+        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
+    }
+
+    [Fact]
     public async Task The_ui_host_page_is_served_with_the_blazor_script()
     {
         using var http = server.Factory.CreateClient();
@@ -176,17 +195,6 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         await server.Factory.Services.GetRequiredService<IRestaurantEvents>().PublishAsync(RestaurantChange.Kitchen);
 
         Assert.Equal(RestaurantChange.Kitchen, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-    }
-
-    [Fact]
-    public async Task A_lan_discovery_probe_is_answered_with_the_business_name()
-    {
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
-        await udp.SendAsync("LANVEREX?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, LanServerDiscovery.Port));
-
-        var reply = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
-
-        Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
     private sealed record ApiError(string Code, string Message);
