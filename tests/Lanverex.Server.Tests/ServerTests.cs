@@ -203,7 +203,7 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var file = await server.Client().GetDiagnosticsAsync();
 
         using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file));
-        using var state = JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
+        using var state = System.Text.Json.JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
         Assert.Equal("Demo", state.RootElement.GetProperty("license").GetProperty("mode").GetString());
     }
 
