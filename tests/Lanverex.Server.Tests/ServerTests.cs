@@ -189,5 +189,15 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
+    [Fact]
+    public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
+    {
+        var client = server.Client();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+
+        foreach (var report in ReportCatalog.All.Where(r => r.Required == ReportFilters.None))
+            Assert.Equal(report.Key, (await client.RunReportAsync(report.Key, new ReportQuery(today.AddDays(-7), today, today))).Key);
+    }
+
     private sealed record ApiError(string Code, string Message);
 }

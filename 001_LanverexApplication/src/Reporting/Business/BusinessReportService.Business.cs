@@ -189,7 +189,7 @@ public sealed partial class BusinessReportService
         }
         // The totals row is intentionally blank in every column.
         t.Totals("Total", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
-            "", "", "", "", "");
+            "", "", "", "", "", "");
         t.Kpi("Operaciones", order.Count);
         return t;
     }
