@@ -45,7 +45,7 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
     {
         var barcode = scale.IsSat ? SatPluFormat.BarcodeFor(options.Prefix, options.PluDigits, options.ValueIsPrice, out _) : null;
         var reply = await runner.SendAsync(Endpoint(scale), [.. items.Select(i => new ScaleProductLine(i.Plu, i.Key, i.Name, i.Price, i.ByUnit))],
-            ct, barcode);
+            ct, barcode, scale.IsSat ? SatPluFormat.HotkeyTable(items.Select(i => (i.Key, i.Plu))) : null);
         var state = states.GetOrAdd(scale.Id, _ => new ScaleHostState());
         state.LastSendUtc = DateTime.UtcNow;
         state.LastSendMessage = reply.Message;
@@ -56,6 +56,7 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
 
     public async Task<(bool Read, string? Report)> ProbeAsync(LabelScale scale, CancellationToken ct)
     {
+        if (!scale.IsSat) return await ScaleHostRunner.ProbeAsync(scale.Ip, scale.SendPort, ct);
         var reply = await runner.ProbeSdkAsync(Endpoint(scale), ct);
         return (reply.Ok, reply.Message);
     }

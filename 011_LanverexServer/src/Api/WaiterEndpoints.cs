@@ -114,6 +114,18 @@ public static class WaiterEndpoints {
             Lanverex.Application.Restaurant.WaiterReportService s, CancellationToken ct) =>
             await s.PayAsync(await a.ResolveAsync(u, ct), r, ct));
 
+        group.MapGet("performance", async (DateOnly from, DateOnly to, System.Security.Claims.ClaimsPrincipal u, ActorResolver a,
+            Lanverex.Application.Restaurant.WaiterReportService s, CancellationToken ct) =>
+            await s.GetPerformanceAsync(await a.ResolveAsync(u, ct), from, to, ct));
+
+        group.MapGet("products", async (Guid? waiterId, DateOnly from, DateOnly to, System.Security.Claims.ClaimsPrincipal u,
+            ActorResolver a, Lanverex.Application.Restaurant.WaiterReportService s, CancellationToken ct) =>
+            await s.GetProductsAsync(await a.ResolveAsync(u, ct), waiterId, from, to, ct));
+
+        group.MapGet("tips", async (DateOnly from, DateOnly to, System.Security.Claims.ClaimsPrincipal u, ActorResolver a,
+            Lanverex.Application.Restaurant.WaiterReportService s, CancellationToken ct) =>
+            await s.GetSettlementAsync(await a.ResolveAsync(u, ct), from, to, ct));
+
         return endpoints;
     }
 }
