@@ -117,6 +117,19 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task The_client_reads_the_waiter_reports_from_the_server()
+    {
+        var client = server.Client();
+        var day = DateOnly.FromDateTime(DateTime.UtcNow);
+
+        var performance = await client.GetWaiterPerformanceAsync(day, day);
+        var products = await client.GetWaiterProductsAsync(null, day, day);
+        var tips = await client.GetTipSettlementAsync(day, day);
+
+        Assert.Equal((day, day, 0, 0m), (performance.From, tips.To, products.Count, tips.TotalTips));
+    }
+
+    [Fact]
     public async Task The_ui_host_page_is_served_with_the_blazor_script()
     {
         using var http = server.Factory.CreateClient();
