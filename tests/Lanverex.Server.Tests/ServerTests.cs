@@ -115,6 +115,19 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task The_client_reads_the_waiter_reports_from_the_server()
+    {
+        var client = server.Client();
+        var day = DateOnly.FromDateTime(DateTime.UtcNow);
+
+        var performance = await client.GetWaiterPerformanceAsync(day, day);
+        var products = await client.GetWaiterProductsAsync(null, day, day);
+        var tips = await client.GetTipSettlementAsync(day, day);
+
+        Assert.Equal((day, day, 0, 0m), (performance.From, tips.To, products.Count, tips.TotalTips));
+    }
+
+    [Fact]
     public async Task The_new_business_sells_under_its_trial_from_the_till()
     {
         using var http = server.Factory.CreateClient();
