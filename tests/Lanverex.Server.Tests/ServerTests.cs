@@ -115,6 +115,19 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task The_client_reads_the_waiter_reports_from_the_server()
+    {
+        var client = server.Client();
+        var day = DateOnly.FromDateTime(DateTime.UtcNow);
+
+        var performance = await client.GetWaiterPerformanceAsync(day, day);
+        var products = await client.GetWaiterProductsAsync(null, day, day);
+        var tips = await client.GetTipSettlementAsync(day, day);
+
+        Assert.Equal((day, day, 0, 0m), (performance.From, tips.To, products.Count, tips.TotalTips));
+    }
+
+    [Fact]
     public async Task The_new_business_sells_under_its_trial_from_the_till()
     {
         using var http = server.Factory.CreateClient();
@@ -214,6 +227,16 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("x:nxk_live_wrong"u8.ToArray()));
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("v1/productos")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
+    {
+        var client = server.Client();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+
+        foreach (var report in ReportCatalog.All.Where(r => r.Required == ReportFilters.None))
+            Assert.Equal(report.Key, (await client.RunReportAsync(report.Key, new ReportQuery(today.AddDays(-7), today, today))).Key);
     }
 
     private sealed record ApiError(string Code, string Message);
