@@ -45,7 +45,7 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
     {
         var barcode = scale.IsSat ? SatPluFormat.BarcodeFor(options.Prefix, options.PluDigits, options.ValueIsPrice, out _) : null;
         var reply = await runner.SendAsync(Endpoint(scale), [.. items.Select(i => new ScaleProductLine(i.Plu, i.Key, i.Name, i.Price, i.ByUnit))],
-            ct, barcode, scale.IsSat ? SatPluFormat.HotkeyTable(items.Select(i => (i.Key, i.Plu))) : null);
+            ct, barcode, scale.IsSat ? SatPluFormat.HotkeyTable(options.Keys) : null);
         var state = states.GetOrAdd(scale.Id, _ => new ScaleHostState());
         state.LastSendUtc = DateTime.UtcNow;
         state.LastSendMessage = reply.Message;
