@@ -73,6 +73,8 @@ public static class DependencyInjection
 
         services.AddSingleton<ITrainingMode, TrainingDatabase>();
         services.AddSingleton<IProductSpreadsheet, ProductSpreadsheet>();
+        // Its static constructor sets the PDF font resolver that every PDF writer draws with.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ReportExporter).TypeHandle);
         services.AddSingleton<IReportExporter, ReportExporter>();
         services.AddSingleton<ILabelPdfWriter, LabelPdfWriter>();
         services.AddSingleton<Lanverex.Application.Reporting.IReportPdfWriter, BandedReportPdfWriter>();

@@ -43,8 +43,9 @@ public sealed partial class CatalogService
         var topLevel = q.Where(p => p.ParentId == null);
         if (query.CategoryId is { } cat) q = q.Where(p => p.CategoryId == cat);
         if (query.BrandId is { } brand) q = q.Where(p => p.BrandId == brand);
-        if (query.Kind is { } kind)
-            q = q.Where(p => (int)p.Kind == (int)kind);
+        // Compared as ints taken first: EF cannot turn a contract enum into the domain one.
+        if (query.Kind is { } kind && (int)kind is var kindValue)
+            q = q.Where(p => (int)p.Kind == kindValue);
         if (query.TracksLots is { } lots) q = q.Where(p => p.TracksLots == lots);
         if (query.TracksSerials is { } serials) q = q.Where(p => p.TracksSerials == serials);
         if (query.QuickAccess is { } quick) q = q.Where(p => p.IsQuickAccess == quick);
@@ -53,8 +54,8 @@ public sealed partial class CatalogService
         if (query.TrackStock is { } track) q = q.Where(p => p.TrackStock == track);
         if (query.HasImage is { } img) q = q.Where(p => (p.ImageFile != null) == img);
         // Compared by numeric value, like Kind above.
-        if (query.SellBy is { } sellBy)
-            q = q.Where(p => (int)p.SaleMode == (int)sellBy);
+        if (query.SellBy is { } sellBy && (int)sellBy is var sellByValue)
+            q = q.Where(p => (int)p.SaleMode == sellByValue);
         // Stock rolls up the product's own levels plus its variants'. A product with no level rows
         // sums to 0, so it counts as out of stock.
         if (query.Stock is { } stock && stock != StockFilter.Any)
@@ -91,11 +92,11 @@ public sealed partial class CatalogService
             var s = query.Search.Trim();
             var serialsQuery = data.Query<SerialItem>();
             var key = await data.SearchKeyAsync(s, ct);
-            // When a folded key exists, name and code must match both the key and the raw text.
-            // Otherwise the raw text alone is used.
+            // When a folded key exists, name and code match on it (the raw columns keep the
+            // database's case- and accent-sensitive collation). Otherwise the raw text alone is used.
             if (key != null)
             {
-                // Name and code match on both the folded key and the raw text; barcodes and
+                // Name and code match on the folded key; barcodes and
                 // serials resolve to the products that own them.
                 var owners = await BarcodeOwnersAsync(s, ct);
                 // Serial owners join the barcode owners. A duplicate id is harmless because the
@@ -103,8 +104,8 @@ public sealed partial class CatalogService
                 owners.AddRange(await data.ListAsync(
                     serialsQuery.Where(x => x.Serial == s).Select(x => x.ProductId), ct));
                 q = q.Where(p =>
-                    (p.NameKey.Contains(key) && p.Name.Contains(s))
-                    || (p.CodeKey.Contains(key) && p.Code.Contains(s))
+                    p.NameKey.Contains(key)
+                    || p.CodeKey.Contains(key)
                     || owners.Contains(p.Id)
                     || p.Plu == s);
             }

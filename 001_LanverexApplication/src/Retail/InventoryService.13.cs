@@ -117,7 +117,9 @@ public sealed partial class InventoryService
             }
 
             var inbound = await ResolveLotForEntryAsync(product, options, type, ct);
-            var lines = await EnterLotsAsync(product, warehouseId, inbound.Id,
+            // The lot may be new in this unit of work, so the entry goes through AllocateAsync,
+            // which also raises the lot's balance in the warehouse.
+            IReadOnlyList<(Guid? LotId, decimal Quantity)> lines = await AllocateAsync(product, inbound.Id, warehouseId,
                 signedQuantity, ct);
             if (entryCost is { } correction)
             {

@@ -16,9 +16,9 @@ public sealed partial class InventoryService
         if (!string.IsNullOrWhiteSpace(search))
         {
             var key = await db.SearchKeyAsync(search, ct);
-            // With a key, a product must match both the key column and the raw text.
+            // With a key, a product matches on the key columns.
             q = key is not null
-              ? q.Where(p => (p.NameKey.Contains(key) && p.Name.Contains(search)) || (p.CodeKey.Contains(key) && p.Code.Contains(search)))
+              ? q.Where(p => p.NameKey.Contains(key) || p.CodeKey.Contains(key))
               : q.Where(p => p.Name.Contains(search) || p.Code.Contains(search));
         }
 

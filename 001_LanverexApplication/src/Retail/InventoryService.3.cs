@@ -19,7 +19,7 @@ public sealed partial class InventoryService
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
         Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
     {
-        var id = await ApplyAdjustmentAsync(actor, request, ct);
+        var id = await dxw.RunAsync(() => ApplyAdjustmentAsync(actor, request, ct), ct);
         var adjustment = await dxu.FirstOrDefaultAsync(dxu.Query<Domain.Inventory.InventoryAdjustment>().Where(a => a.Id == id), ct);
         return ToDto(adjustment!, await UserNamesAsync(ct));
     }

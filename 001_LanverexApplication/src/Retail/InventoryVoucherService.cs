@@ -96,7 +96,7 @@ public sealed class InventoryVoucherService(
         var q = await FilteredAsync(actor, query.Direction, query.From, query.To, query.WarehouseId, ct);
         // Contract and domain enums are distinct types, so they are compared through their int
         // values, which must stay aligned.
-        if (query.Concept is { } c) { var want = (VoucherConcept)(int)c; q = q.Where(v => (int)v.Concept == (int)want); }
+        if (query.Concept is { } c) { var want = (int)c; q = q.Where(v => (int)v.Concept == want); }
         if (!string.IsNullOrWhiteSpace(query.Search)) { var s = query.Search.Trim(); q = q.Where(v => v.Number.Contains(s) || (v.Notes != null && v.Notes.Contains(s)) || v.Lines.Any(l => l.ProductName.Contains(s) || l.ProductCode.Contains(s))); }
         var total = await _data.CountAsync(q, ct);
         // Total is counted before paging; a negative Skip becomes 0, and Take is held between 1
@@ -139,7 +139,9 @@ public sealed class InventoryVoucherService(
         if (warehouseId is { } w) await _sites.RequireWarehouseAsync(actor, w, ct);
         // Days are local to the business time zone; the "to" day is inclusive.
         var profile = await _reference.BusinessAsync(ct);
-        var q = (await _sites.ForAsync(actor, ct)).Of(_data.Query<InventoryVoucher>()).Where(v => (int)v.Direction == (int)direction);
+        // Compared as ints: EF cannot turn a contract enum into the domain one.
+        var dir = (int)direction;
+        var q = (await _sites.ForAsync(actor, ct)).Of(_data.Query<InventoryVoucher>()).Where(v => (int)v.Direction == dir);
         if (from is { } f) { var start = _clock.LocalToUtc(f.ToDateTime(TimeOnly.MinValue), profile.TimeZoneId); q = q.Where(v => v.OccurredUtc >= start); }
         // The end bound is the start of the following local day, exclusive. For example, from = to
         // = the 5th covers the 5th at 00:00 up to the 6th at 00:00 local time, converted to UTC.

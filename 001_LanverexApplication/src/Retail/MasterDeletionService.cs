@@ -105,17 +105,17 @@ public sealed partial class MasterDeletionService
         Task<List<DeletedRecordDto>> list = kind switch
         {
             MasterKind.Product => _data.ListAsync(_data.Query<Domain.Catalog.Product>().Where(p => p.DeletedUtc != null)
-                .Select(p => new DeletedRecordDto(p.Id, p.Code, p.Name, p.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == p.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(p => p.Name).Select(p => new DeletedRecordDto(p.Id, p.Code, p.Name, p.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == p.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             MasterKind.Category => _data.ListAsync(_data.Query<Domain.Catalog.Category>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(c => c.Name).Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             MasterKind.Customer => _data.ListAsync(_data.Query<Domain.Customers.Customer>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(c => c.Name).Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             MasterKind.Supplier => _data.ListAsync(_data.Query<Domain.Inventory.Supplier>().Where(s => s.DeletedUtc != null)
-                .Select(s => new DeletedRecordDto(s.Id, s.TaxId ?? "", s.Name, s.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == s.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(s => s.Name).Select(s => new DeletedRecordDto(s.Id, s.TaxId ?? "", s.Name, s.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == s.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             MasterKind.User => _data.ListAsync(_data.Query<Domain.Users.User>().Where(u => u.DeletedUtc != null)
-                .Select(x => new DeletedRecordDto(x.Id, "", x.DisplayName, x.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == x.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(x => x.DisplayName).Select(x => new DeletedRecordDto(x.Id, "", x.DisplayName, x.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == x.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             MasterKind.CashConcept => _data.ListAsync(_data.Query<Domain.Cash.CashConcept>().Where(c => c.DeletedUtc != null)
-                .Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")).OrderBy(r => r.Name), ct),
+                .OrderBy(c => c.Name).Select(c => new DeletedRecordDto(c.Id, "", c.Name, c.DeletedUtc!.Value, _data.Query<Domain.Users.User>().Where(u => u.Id == c.DeletedById).Select(u => u.DisplayName).FirstOrDefault() ?? "")), ct),
             _ => null!,
         };
         if (list is null)

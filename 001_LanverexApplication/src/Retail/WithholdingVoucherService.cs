@@ -95,8 +95,10 @@ public sealed class WithholdingVoucherService(IDataStore data, ReferenceData ref
     private async Task<List<(WithholdingVoucher Voucher, PurchaseEntry Purchase)>> LoadAsync(WithholdingVoucherType kind,
         DateOnly from, DateOnly to, CancellationToken ct)
     {
+        // Compared as ints taken first: EF cannot turn a contract enum into the domain one.
+        var kindValue = (int)kind;
         var vouchers = await data.ListAsync(data.Query<WithholdingVoucher>()
-            .Where(v => (int)v.Kind == (int)kind && v.IssuedOn >= from && v.IssuedOn <= to).OrderBy(v => v.Number), ct);
+            .Where(v => (int)v.Kind == kindValue && v.IssuedOn >= from && v.IssuedOn <= to).OrderBy(v => v.Number), ct);
         var ids = vouchers.Select(v => v.PurchaseEntryId).Distinct().ToList();
         var purchases = (await data.ListAsync(data.Query<PurchaseEntry>().Where(p => ids.Contains(p.Id)), ct)).ToDictionary(p => p.Id);
         return vouchers.Where(v => purchases.ContainsKey(v.PurchaseEntryId)).Select(v => (v, purchases[v.PurchaseEntryId])).ToList();
