@@ -86,7 +86,7 @@ public sealed class TestClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
 
-public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+public sealed partial class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
     public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()

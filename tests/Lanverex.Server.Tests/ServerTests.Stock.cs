@@ -1,0 +1,65 @@
+using Lanverex.Client;
+using Lanverex.Contracts;
+
+namespace Lanverex.Server.Tests;
+
+/// <summary>The stock side through the client's routes: catalog search, lots, adjustments, vouchers, deletion.</summary>
+public sealed partial class ServerTests
+{
+    private static async Task<ProductDto> ProductAsync(LanverexApiClient client, string code, bool lots = false) =>
+        await client.SaveProductAsync(null, new SaveProductRequest(code, "Leche entera " + code,
+            (await client.SaveCategoryAsync(null, new SaveCategoryRequest("Lácteos " + code, 1, true))).Id, "UND", SellBy.Unit,
+            (await client.GetTaxesAsync())[0].Id, 5000, 2000, true, true, false, [], TracksLots: lots));
+
+    [Fact]
+    public async Task A_product_is_found_by_a_lowercase_search_and_by_its_kind()
+    {
+        var client = server.Client();
+        var saved = await ProductAsync(client, "BUS1");
+
+        var found = await client.GetProductsAsync(new ProductQuery(Search: "leche entera bus1"));
+        var standard = await client.GetProductsAsync(new ProductQuery(Kind: ProductType.Standard, SellBy: SellBy.Unit));
+
+        Assert.Equal(saved.Id, Assert.Single(found.Items).Id);
+        Assert.Contains(standard.Items, p => p.Id == saved.Id);
+    }
+
+    [Fact]
+    public async Task A_purchase_of_a_lot_product_raises_the_lot_and_an_adjustment_and_a_voucher_are_listed()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "LOT1", lots: true);
+        var warehouse = (await client.GetWarehousesAsync())[0].Id;
+        await client.RegisterPurchase3Async(new PurchaseRequest3(null, "Lácteos SA", "900555", "F-1", null, warehouse, null,
+            [new PurchaseLineInput3(product.Id, 6, 2000, "L-7", DateOnly.FromDateTime(DateTime.Today.AddDays(20)))]));
+
+        var adjustment = await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Damage, "roto", warehouse,
+            [new AdjustmentLineInput3(product.Id, -1)]));
+        await client.RegisterVoucherAsync(new VoucherRequest(VoucherDirection.In, VoucherConcept.Donation, warehouse, null,
+            [new VoucherLineInput(product.Id, 1, 2000, "L-7")]));
+        var lot = Assert.Single(await client.GetLotsAsync(product.Id, false));
+        var vouchers = await client.GetVouchersAsync(new VoucherQuery(VoucherDirection.In));
+
+        Assert.Equal(("L-7", 6m), (lot.Number, lot.Quantity));
+        Assert.Equal(-1, Assert.Single(adjustment.Lines).QuantityDelta);
+        Assert.Contains(vouchers.Items, v => v.Lines.Any(l => l.ProductId == product.Id));
+    }
+
+    [Fact]
+    public async Task A_product_deleted_with_history_is_listed_in_the_bin_and_restored()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "BIN1");
+        var warehouse = (await client.GetWarehousesAsync())[0].Id;
+        await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Other, "alta", warehouse, [new AdjustmentLineInput3(product.Id, 2)]));
+        await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Other, "baja", warehouse, [new AdjustmentLineInput3(product.Id, -2)]));
+
+        var deleted = await client.DeleteMasterAsync(MasterKind.Product, product.Id);
+        var bin = await client.GetDeletedAsync(MasterKind.Product);
+        await client.RestoreMasterAsync(MasterKind.Product, product.Id);
+
+        Assert.True(deleted.Hidden);
+        Assert.Contains(bin, r => r.Id == product.Id);
+        Assert.DoesNotContain(await client.GetDeletedAsync(MasterKind.Product), r => r.Id == product.Id);
+    }
+}
