@@ -98,9 +98,9 @@ public static partial class RetailEndpoints
             .RequirePermission(Access.Sell);
 
         // Ciclo de venta POS / cajeros / cierre de día (SERVICE_CONTRACT_RETAIL_01 §16, §36).
-        group.MapGet("/pos/context", async (Guid? branchId, ClaimsPrincipal user, ActorResolver actorResolver,
+        group.MapGet("/pos/context", async (Guid? registerId, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
-            => await svc.GetPosContextAsync(await actorResolver.ResolveAsync(user, ct), branchId, ct)).RequirePermission(Access.Sell);
+            => await svc.GetPosContextAsync(await actorResolver.ResolveAsync(user, ct), registerId, ct)).RequirePermission(Access.Sell);
         group.MapPost("/pos/device-register", async (ChooseDeviceRegisterRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, DeviceRegisterService svc, CancellationToken ct)
             => await svc.ChooseAsync(await actorResolver.ResolveAsync(user, ct), dto, ct)).RequirePermission(Access.Sell);
