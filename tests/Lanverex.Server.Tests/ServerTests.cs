@@ -189,5 +189,13 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
+    [Fact]
+    public async Task The_client_lists_the_voided_cash_receipts()
+    {
+        var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
+
+        Assert.Empty(voids);
+    }
+
     private sealed record ApiError(string Code, string Message);
 }

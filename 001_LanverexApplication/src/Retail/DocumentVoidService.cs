@@ -27,9 +27,10 @@ public sealed class DocumentVoidService(
     /// <summary>Documentos anulados, más recientes primero.</summary>
     public async Task<IReadOnlyList<DocumentVoidDto>> ListAsync(VoidKind kind, CancellationToken ct = default)
     {
-        // Kind is compared by numeric value across two enum types, so VoidKind and
-        // VoidableDocument must keep matching numbers.
-        var voids = await data.ListAsync(data.Query<DocumentVoid>().Where(v => (int)v.Kind == (int)kind).OrderByDescending(v => v.VoidedUtc), ct);
+        // VoidKind and VoidableDocument keep matching numbers; the kind is turned into the column's
+        // enum before the query, which cannot convert one enum into the other.
+        var stored = (VoidableDocument)kind;
+        var voids = await data.ListAsync(data.Query<DocumentVoid>().Where(v => v.Kind == stored).OrderByDescending(v => v.VoidedUtc), ct);
         var users = await inventory.UserNamesAsync(ct);
         return voids.Select(v => ToDto(v, users)).ToList();
     }
@@ -43,7 +44,8 @@ public sealed class DocumentVoidService(
         var id = await tx.RunAsync(async () =>
         {
             // The duplicate check runs inside the same RunAsync call that writes the void record.
-            if (await data.AnyAsync(data.Query<DocumentVoid>().Where(v => (int)v.Kind == (int)request.Kind && v.DocumentId == request.Id), ct))
+            var stored = (VoidableDocument)request.Kind;
+            if (await data.AnyAsync(data.Query<DocumentVoid>().Where(v => v.Kind == stored && v.DocumentId == request.Id), ct))
                 throw AppException.Conflict("void.already", "Ese documento ya está anulado.");
 
             var reason = request.Reason.Trim();
