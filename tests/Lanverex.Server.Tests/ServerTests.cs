@@ -86,7 +86,7 @@ public sealed class TestClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
 
-public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+public sealed partial class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
     public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()
@@ -208,6 +208,24 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         await server.Factory.Services.GetRequiredService<IRestaurantEvents>().PublishAsync(RestaurantChange.Kitchen);
 
         Assert.Equal(RestaurantChange.Kitchen, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
+    {
+        var client = server.Client();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+
+        foreach (var report in ReportCatalog.All.Where(r => r.Required == ReportFilters.None))
+            Assert.Equal(report.Key, (await client.RunReportAsync(report.Key, new ReportQuery(today.AddDays(-7), today, today))).Key);
+    }
+
+    [Fact]
+    public async Task The_client_lists_the_voided_cash_receipts()
+    {
+        var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
+
+        Assert.Empty(voids);
     }
 
     private sealed record ApiError(string Code, string Message);
