@@ -309,7 +309,7 @@ public sealed class DigitalPrinterService
             return new DigitalDocumentDto(d.Id, d.SaleId, sale?.Number ?? "",
                 d.Kind == FiscalDeviceDocumentKind.CreditNote ? FiscalDocumentKind.CreditNote : FiscalDocumentKind.Invoice,
                 (DigitalDocumentStatusKind)d.Status, d.DocumentNumber, d.ControlNumber, d.IssuedUtc, d.Url, d.CreatedUtc, Math.Abs(sale?.Total ?? 0),
-                sale?.CustomerName ?? "", d.Attempts, d.LastError, d.Environment == FiscalEnvironment.Production);
+                sale?.CustomerName ?? "", d.Attempts, d.LastError, d.Environment == FiscalEnvironment.Test);
         }).ToList();
     }
 
