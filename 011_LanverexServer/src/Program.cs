@@ -675,10 +675,10 @@ public partial class Program
         app.UseWhen(
             ctx => ctx.Request.Path.StartsWithSegments("/_content"),
             branch => branch.UseResponseCompression());
-        // API paths keep their raw status codes and problem details. Only page requests are
+        // API paths (the external API under /v1 too) keep their raw status codes and problem details. Only page requests are
         // re-executed to /not-found.
         app.UseWhen(
-            ctx => !ctx.Request.Path.StartsWithSegments("/api"),
+            ctx => !ctx.Request.Path.StartsWithSegments("/api") && !ctx.Request.Path.StartsWithSegments("/v1"),
             branch => branch.UseStatusCodePagesWithReExecute("/not-found"));
         app.UseMiddleware<ApiVersionMiddleware>();
         app.UseRateLimiter();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Lanverex.Application.Abstractions;
@@ -195,6 +196,23 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         await server.Factory.Services.GetRequiredService<IRestaurantEvents>().PublishAsync(RestaurantChange.Kitchen);
 
         Assert.Equal(RestaurantChange.Kitchen, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task An_integration_key_reads_the_external_api_and_a_wrong_key_is_refused()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        var created = await http.PostAsJsonAsync("api/v1/integrations",
+            new SaveIntegrationRequest("Tienda web", ["catalogo.leer", "inventario.leer"], [], null, 120));
+        var key = (await created.Content.ReadFromJsonAsync<IntegrationKeyDto>())!.Key;
+
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tienda:" + key)));
+        var warehouses = await http.GetAsync("v1/bodegas");
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tienda:nxk_live_otra")));
+        var refused = await http.GetAsync("v1/bodegas");
+
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Unauthorized), (warehouses.StatusCode, refused.StatusCode));
     }
 
     private sealed record ApiError(string Code, string Message);
