@@ -87,7 +87,7 @@ public sealed class TestClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
 
-public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+public sealed partial class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
     public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()
@@ -212,6 +212,16 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task The_support_file_is_a_zip_holding_the_server_state()
+    {
+        var file = await server.Client().GetDiagnosticsAsync();
+
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file));
+        using var state = System.Text.Json.JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
+        Assert.Equal("Demo", state.RootElement.GetProperty("license").GetProperty("mode").GetString());
+    }
+
+    [Fact]
     public async Task An_integration_key_reads_the_external_api_and_a_wrong_key_is_refused()
     {
         using var http = server.Factory.CreateClient();
@@ -236,6 +246,14 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
 
         foreach (var report in ReportCatalog.All.Where(r => r.Required == ReportFilters.None))
             Assert.Equal(report.Key, (await client.RunReportAsync(report.Key, new ReportQuery(today.AddDays(-7), today, today))).Key);
+    }
+
+    [Fact]
+    public async Task The_client_lists_the_voided_cash_receipts()
+    {
+        var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
+
+        Assert.Empty(voids);
     }
 
     private sealed record ApiError(string Code, string Message);
