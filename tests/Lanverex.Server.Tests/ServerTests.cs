@@ -149,6 +149,18 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
+    public async Task A_product_the_label_scale_cannot_take_comes_back_rejected_with_its_reason()
+    {
+        var runtime = server.Factory.Services.GetRequiredService<Lanverex.Server.Api.LabelScaleRuntime>();
+        var product = Guid.NewGuid();
+
+        var outcome = await runtime.SendAsync(new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true),
+            [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000)], null!, CancellationToken.None);
+
+        Assert.Equal(product, Assert.Single(outcome.Rejected).ProductId);
+    }
+
+    [Fact]
     public async Task The_ui_host_page_is_served_with_the_blazor_script()
     {
         using var http = server.Factory.CreateClient();

@@ -44,14 +44,25 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
         LabelScaleSendOptions options, CancellationToken ct)
     {
         var barcode = scale.IsSat ? SatPluFormat.BarcodeFor(options.Prefix, options.PluDigits, options.ValueIsPrice, out _) : null;
-        var reply = await runner.SendAsync(Endpoint(scale), [.. items.Select(i => new ScaleProductLine(i.Plu, i.Key, i.Name, i.Price, i.ByUnit))],
-            ct, barcode, scale.IsSat ? SatPluFormat.HotkeyTable(options.Keys) : null);
+        // Each product goes in the scale's own form (DibalPluFormat/SatPluFormat.Normalize); one it can't take is rejected with the reason.
+        var lines = new List<ScaleProductLine>();
+        var sent = new List<Guid>();
+        var rejected = new List<(Guid, string)>();
+        foreach (var i in items)
+        {
+            var raw = new ScaleProductLine(i.Plu, i.Key, i.Name, i.Price, i.ByUnit);
+            string? error;
+            var line = scale.IsSat ? SatPluFormat.Normalize(raw, options.PluDigits, out error) : DibalPluFormat.Normalize(raw, out error);
+            if (line is null) rejected.Add((i.ProductId, error!));
+            else { lines.Add(line); sent.Add(i.ProductId); }
+        }
+
+        if (lines.Count == 0) return new LabelScaleSendOutcome(true, "", [], rejected);
+        var reply = await runner.SendAsync(Endpoint(scale), lines, ct, barcode, scale.IsSat ? SatPluFormat.HotkeyTable(options.Keys) : null);
         var state = states.GetOrAdd(scale.Id, _ => new ScaleHostState());
         state.LastSendUtc = DateTime.UtcNow;
         state.LastSendMessage = reply.Message;
-        return reply.Ok
-            ? new LabelScaleSendOutcome(true, reply.Message, [.. items.Select(i => i.ProductId)], [])
-            : new LabelScaleSendOutcome(false, reply.Message, [], []);
+        return new LabelScaleSendOutcome(reply.Ok, reply.Message, reply.Ok ? sent : [], rejected);
     }
 
     public async Task<(bool Read, string? Report)> ProbeAsync(LabelScale scale, CancellationToken ct)
