@@ -62,4 +62,20 @@ public sealed partial class ServerTests
         Assert.Contains(bin, r => r.Id == product.Id);
         Assert.DoesNotContain(await client.GetDeletedAsync(MasterKind.Product), r => r.Id == product.Id);
     }
+    [Fact]
+    public async Task A_count_with_a_large_difference_is_valued_at_cost_asks_for_approval_and_sets_the_stock()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "CNT1");
+        var warehouse = (await client.GetWarehousesAsync())[0].Id;
+        var count = await client.OpenCountAsync(new OpenCountRequest(warehouse, null, [product.Id], false));
+        await client.ScanCountAsync(count.Id, new CountScanRequest("CNT1", null, 200));
+
+        var counted = await client.GetCountAsync(count.Id);
+        var applied = await client.ApplyCountAsync(count.Id, new ApplyCountRequest());
+        var stock = (await client.GetStockByWarehouseAsync(product.Id)).Single(s => s.WarehouseId == warehouse);
+
+        Assert.Equal((true, 400000m), (counted.NeedsAuthorization, counted.DifferenceValue));
+        Assert.Equal((CountState.Applied, 200m), (applied.Status, stock.Quantity));
+    }
 }

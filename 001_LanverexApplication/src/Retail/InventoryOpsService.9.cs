@@ -29,15 +29,15 @@ public sealed partial class InventoryOpsService
             // Lines sort by product name. Difference is counted minus expected and stays 0 until
             // counted, e.g. expected 10, counted 7 gives -3.
             var lineDtos = CountLines(c.Lines.OrderBy(l => l.ProductName), expected);
-            // The total difference sums counted lines only. The last flag is set only for an open
-            // count with a counted line whose expected is zero or below.
+            // The difference value sums counted lines only, at their unit cost. The last flag is set
+            // for an open count with a counted line under approval, the rule ApplyCountAsync applies.
             result.Add(new CountDto(
                 c.Id, c.Number, c.WarehouseId, warehouses.GetValueOrDefault(c.WarehouseId, ""),
                 c.Scope, c.OpenedUtc, users.GetValueOrDefault(c.OpenedById, ""), (CountState)c.Status, c.AdjustmentNumber,
                 c.Lines.Count(l => l.Counted != null), c.Lines.Count,
-                lineDtos.Where(l => l.Counted != null).Sum(l => l.Difference),
+                lineDtos.Where(l => l.Counted != null).Sum(l => l.Difference * l.UnitCost),
                 withLines ? lineDtos : new List<CountLineDto>(),
-                c.Status == PhysicalCountStatus.Open && lineDtos.Any(l => l.Counted != null && l.Expected <= 0)));
+                c.Status == PhysicalCountStatus.Open && lineDtos.Any(l => l.Counted != null && l.NeedsAuthorization)));
         }
         return result;
     }
