@@ -145,7 +145,8 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
             new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
 
-        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
+        var sale = (await checkout.Content.ReadFromJsonAsync<SaleDto>())!;
+        Assert.Equal((HttpStatusCode.OK, 24000m, null), (checkout.StatusCode, sale.Total, sale.OriginalNumber));
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public sealed partial class PosService
             sale.Id, (SaleType)sale.Kind, sale.Number, sale.IssuedUtc, register?.Name ?? "", sale.UserName,
             sale.CustomerId, sale.CustomerName, sale.CustomerDocument,
             sale.Gross, sale.DiscountTotal, sale.BaseTotal, sale.TaxTotal, sale.Total, sale.Payments.Sum(p => p.Change), sale.OriginalSaleId,
-            sourceNumber ?? "", sale.Reason, sale.FiscalStatus == Lanverex.Domain.Sales.FiscalStatus.Internal,
+            sourceNumber, sale.Reason, sale.FiscalStatus == Lanverex.Domain.Sales.FiscalStatus.Internal,
             sale.Lines.OrderBy(l => l.LineNo).Select(l =>
             {
                 var done = returned.TryGetValue(l.LineNo, out var d) ? d : 0m;
