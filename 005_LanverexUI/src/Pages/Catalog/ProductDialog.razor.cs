@@ -82,6 +82,11 @@ public partial class ProductDialog
         }
     }
 
+    /// <summary>Imprime o descarga etiquetas del producto (<see cref="LabelQuickDialog"/>).</summary>
+    private Task LabelsAsync() => Dialogs.ShowAsync<LabelQuickDialog>("Etiquetas de " + Product!.Name,
+        new DialogParameters<LabelQuickDialog> { { x => x.ProductId, Product.Id }, { x => x.ProductName, Product.Name } },
+        new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+
     /// <summary>El mínimo y el máximo del producto en cada bodega: se guardan los que cambiaron.</summary>
     private async Task LimitsAsync()
     {
