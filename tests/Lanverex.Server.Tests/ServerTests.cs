@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Lanverex.Application.Abstractions;
@@ -88,7 +86,7 @@ public sealed class TestClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
 
-public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+public sealed partial class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
     public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()
@@ -114,6 +112,40 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
 
         Assert.Equal(server.OwnerId, Assert.Single(users).Id);
         Assert.Equal(("Demo", true), (licence.Mode, licence.CanSell));
+    }
+
+    [Fact]
+    public async Task The_client_reads_the_waiter_reports_from_the_server()
+    {
+        var client = server.Client();
+        var day = DateOnly.FromDateTime(DateTime.UtcNow);
+
+        var performance = await client.GetWaiterPerformanceAsync(day, day);
+        var products = await client.GetWaiterProductsAsync(null, day, day);
+        var tips = await client.GetTipSettlementAsync(day, day);
+
+        Assert.Equal((day, day, 0, 0m), (performance.From, tips.To, products.Count, tips.TotalTips));
+    }
+
+    [Fact]
+    public async Task The_new_business_sells_under_its_trial_from_the_till()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        using var sheet = new MultipartFormDataContent
+        {
+            { new StringContent("Codigo,Nombre,Categoria,Unidad,ModoVenta,Impuesto,Precio,Costo,ControlaInventario,CodigosBarras,Existencia\nCAFE1,CAFE 500G,ABARROTES,UND,unidad,,12000,8000,si,,10\n"), "file", "productos.csv" },
+        };
+        (await http.PostAsync("api/v1/products/import", sheet)).EnsureSuccessStatusCode();
+        var register = (await http.GetFromJsonAsync<PosContextDto>("api/v1/pos/context"))!.Registers[0].Id;
+        (await http.PostAsJsonAsync("api/v1/cash/sessions", new OpenSessionRequest(register, 50000))).EnsureSuccessStatusCode();
+        var draft = await (await http.PostAsync($"api/v1/pos/draft?registerId={register}", null)).Content.ReadFromJsonAsync<DraftDto>();
+        (await http.PostAsJsonAsync($"api/v1/pos/draft/{draft!.Id}/items", new AddItemRequest("CAFE1", null, 2))).EnsureSuccessStatusCode();
+
+        var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
+            new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
+
+        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
     }
 
     [Fact]
@@ -179,14 +211,40 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
-    public async Task A_lan_discovery_probe_is_answered_with_the_business_name()
+    public async Task The_support_file_is_a_zip_holding_the_server_state()
     {
-        using var udp = new UdpClient(AddressFamily.InterNetwork);
-        await udp.SendAsync("LANVEREX?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, LanServerDiscovery.Port));
+        var file = await server.Client().GetDiagnosticsAsync();
 
-        var reply = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file));
+        using var state = System.Text.Json.JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
+        Assert.Equal("Demo", state.RootElement.GetProperty("license").GetProperty("mode").GetString());
+    }
 
-        Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
+    [Fact]
+    public async Task The_external_api_refuses_a_wrong_key_with_401()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("x:nxk_live_wrong"u8.ToArray()));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("v1/productos")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
+    {
+        var client = server.Client();
+        var today = DateOnly.FromDateTime(DateTime.Today);
+
+        foreach (var report in ReportCatalog.All.Where(r => r.Required == ReportFilters.None))
+            Assert.Equal(report.Key, (await client.RunReportAsync(report.Key, new ReportQuery(today.AddDays(-7), today, today))).Key);
+    }
+
+    [Fact]
+    public async Task The_client_lists_the_voided_cash_receipts()
+    {
+        var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
+
+        Assert.Empty(voids);
     }
 
     private sealed record ApiError(string Code, string Message);
