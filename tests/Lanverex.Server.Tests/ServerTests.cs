@@ -146,7 +146,20 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
             new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
 
-        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
+        var sale = (await checkout.Content.ReadFromJsonAsync<SaleDto>())!;
+        Assert.Equal((HttpStatusCode.OK, 24000m, null), (checkout.StatusCode, sale.Total, sale.OriginalNumber));
+    }
+
+    [Fact]
+    public async Task A_product_the_label_scale_cannot_take_comes_back_rejected_with_its_reason()
+    {
+        var runtime = server.Factory.Services.GetRequiredService<Lanverex.Server.Api.LabelScaleRuntime>();
+        var product = Guid.NewGuid();
+
+        var outcome = await runtime.SendAsync(new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true),
+            [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000)], null!, CancellationToken.None);
+
+        Assert.Equal(product, Assert.Single(outcome.Rejected).ProductId);
     }
 
     [Fact]
