@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Lanverex.Application.Abstractions;
@@ -145,7 +146,20 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
             new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
 
-        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
+        var sale = (await checkout.Content.ReadFromJsonAsync<SaleDto>())!;
+        Assert.Equal((HttpStatusCode.OK, 24000m, null), (checkout.StatusCode, sale.Total, sale.OriginalNumber));
+    }
+
+    [Fact]
+    public async Task A_product_the_label_scale_cannot_take_comes_back_rejected_with_its_reason()
+    {
+        var runtime = server.Factory.Services.GetRequiredService<Lanverex.Server.Api.LabelScaleRuntime>();
+        var product = Guid.NewGuid();
+
+        var outcome = await runtime.SendAsync(new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true),
+            [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000)], null!, CancellationToken.None);
+
+        Assert.Equal(product, Assert.Single(outcome.Rejected).ProductId);
     }
 
     [Fact]
@@ -221,12 +235,20 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
-    public async Task The_external_api_refuses_a_wrong_key_with_401()
+    public async Task An_integration_key_reads_the_external_api_and_a_wrong_key_is_refused()
     {
         using var http = server.Factory.CreateClient();
-        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("x:nxk_live_wrong"u8.ToArray()));
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        var created = await http.PostAsJsonAsync("api/v1/integrations",
+            new SaveIntegrationRequest("Tienda web", ["catalogo.leer", "inventario.leer"], [], null, 120));
+        var key = (await created.Content.ReadFromJsonAsync<IntegrationKeyDto>())!.Key;
 
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("v1/productos")).StatusCode);
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tienda:" + key)));
+        var warehouses = await http.GetAsync("v1/bodegas");
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("tienda:nxk_live_otra")));
+        var refused = await http.GetAsync("v1/bodegas");
+
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Unauthorized), (warehouses.StatusCode, refused.StatusCode));
     }
 
     [Fact]
