@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Security.Claims;
 using Microsoft.Extensions.Options;
+using Microsoft.AspNetCore.StaticFiles;
 using Lanverex.Application;
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Admin;
@@ -87,9 +88,12 @@ public static partial class ApiEndpoints
 
         // ---------- Marca ----------
         api.MapGet("brand", (IBrandProvider brand) => brand.Current);
-        // Brand files live under the server base, not under api/v1.
+        // Brand files live under the server base, not under api/v1; each goes with its own type
+        // (an SVG logo sent as octet-stream is not drawn under nosniff).
         app.MapGet("brand/{file}", (string file, IBrandProvider brand) =>
-            brand.ResolveAsset(file) is { } path ? Results.File(path) : Results.NotFound());
+            brand.ResolveAsset(file) is { } path
+                ? Results.File(path, new FileExtensionContentTypeProvider().TryGetContentType(path, out var type) ? type : "application/octet-stream")
+                : Results.NotFound());
 
         // ---------- Autenticación ----------
         api.MapGet("auth/users", (AuthService auth, CancellationToken ct) => auth.GetLoginUsersAsync(false, ct))
