@@ -225,6 +225,17 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
+    public async Task The_brand_logo_is_served_as_svg()
+    {
+        using var http = server.Factory.CreateClient();
+        var brand = await server.Client().GetBrandAsync();
+
+        var logo = await http.GetAsync("brand/" + brand.LogoFile);
+
+        Assert.Equal("image/svg+xml", logo.Content.Headers.ContentType?.MediaType);
+    }
+
+    [Fact]
     public async Task The_support_file_is_a_zip_holding_the_server_state()
     {
         var file = await server.Client().GetDiagnosticsAsync();
