@@ -78,4 +78,19 @@ public sealed partial class ServerTests
         Assert.Equal((true, 400000m), (counted.NeedsAuthorization, counted.DifferenceValue));
         Assert.Equal((CountState.Applied, 200m), (applied.Status, stock.Quantity));
     }
+    [Fact]
+    public async Task A_supplier_and_its_purchase_are_found_by_a_lowercase_search()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "SUP1");
+        var supplier = await client.SaveSupplierAsync(null, new SaveSupplierRequest("Granja del Valle", "900777", null, "3001234567", null, null, true));
+        await client.RegisterPurchase3Async(new PurchaseRequest3(supplier.Id, null, null, "FV-9", null, null, null,
+            [new PurchaseLineInput3(product.Id, 3, 2000)]));
+
+        var suppliers = await client.GetSuppliersPageAsync("granja del", 0, 10);
+        var purchases = await client.GetPurchasesAsync(50, search: "granja del");
+
+        Assert.Equal(supplier.Id, Assert.Single(suppliers.Items).Id);
+        Assert.Equal("FV-9", Assert.Single(purchases).InvoiceReference);
+    }
 }

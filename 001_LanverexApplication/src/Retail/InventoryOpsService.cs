@@ -64,8 +64,10 @@ public sealed partial class InventoryOpsService
         var q = _data.ReadOnly<Supplier>().Where(s => s.DeletedUtc == null);
         if (!string.IsNullOrWhiteSpace(search))
         {
-            // Name matches anywhere, while tax id matches only as a prefix.
-            q = q.Where(s => s.Name.Contains(search) || (s.TaxId != null && s.TaxId.StartsWith(search)));
+            // Name matches anywhere, while tax id matches only as a prefix. Names are stored in
+            // upper case and the column's collation tells case apart, so the text goes in upper case.
+            var upper = search.ToUpperInvariant();
+            q = q.Where(s => s.Name.Contains(upper) || (s.TaxId != null && s.TaxId.StartsWith(search)));
         }
 
         return q;

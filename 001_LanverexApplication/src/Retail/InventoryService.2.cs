@@ -373,18 +373,18 @@ public sealed partial class InventoryService
     /// <summary>
     /// Purchase text search (finding 06.002): the purchase number, the supplier NAME or the invoice
     /// reference by contains, the supplier's tax id by prefix. When the text has a search key that does not
-    /// hang on letter case, the entry's search key must contain it too.
+    /// hang on letter case, the entry's search key holds the match instead.
     /// </summary>
     private async Task<IQueryable<PurchaseEntry>> PurchaseTextAsync(IQueryable<PurchaseEntry> q, string t,
         string upper, CancellationToken ct)
     {
         var key = await dxu.SearchKeyAsync(t, ct);
-        // The search-key filter is added only when the text has a key and its uppercase form gives
-        // the same key, so the key does not depend on letter case. It is ANDed with the text match
-        // below.
+        // The search key is used only when the text has a key and its uppercase form gives the
+        // same key, so the key does not depend on letter case. It covers the four fields below (the
+        // raw columns keep the database's case- and accent-sensitive collation).
         if (key is not null && (upper == t || await dxu.SearchKeyAsync(upper, ct) == key))
         {
-            q = q.Where(p => p.SearchKey.Contains(key));
+            return q.Where(p => p.SearchKey.Contains(key));
         }
 
         // The number is matched on the uppercased text, while name and invoice are matched on the
