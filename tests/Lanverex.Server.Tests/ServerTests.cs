@@ -228,5 +228,16 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         Assert.Empty(voids);
     }
 
+    [Fact]
+    public async Task The_till_finds_a_customer_typed_without_capitals_or_accents()
+    {
+        var client = server.Client();
+        await client.SaveCustomerAsync(null, new SaveCustomerRequest(CustomerDocType.CedulaCiudadania, "1020304050", "José Pérez", null, null, null, true));
+
+        var found = await client.GetCustomersAsync("jose");
+
+        Assert.Equal("1020304050", Assert.Single(found.Items).DocumentNumber);
+    }
+
     private sealed record ApiError(string Code, string Message);
 }

@@ -37,11 +37,11 @@ public sealed partial class CatalogService
                     if (exactKey is not null)
                     {
                         var owners = await BarcodeOwnersAsync(s, ct);
-                        // Code is compared upper-cased, while barcodes and the name prefix use the
-                        // text as typed.
+                        // Code is compared upper-cased, barcodes as typed, the name prefix on its
+                        // folded key.
                         q = q.Where(p => p.Code == upper
                                          || owners.Contains(p.Id)
-                                         || (p.NameKey.StartsWith(exactKey) && p.Name.StartsWith(s)));
+                                         || p.NameKey.StartsWith(exactKey));
                     }
                     else q = q.Where(p => p.Code == upper
                                           || p.Barcodes.Any(b => b.Code == s)

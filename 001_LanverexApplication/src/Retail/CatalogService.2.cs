@@ -239,10 +239,10 @@ public sealed partial class CatalogService
                 || p.Presentations.Any(x => x.Barcode == s));
 
         var owners = await BarcodeOwnersAsync(s, ct);
-        // && binds tighter than ||, so a name match needs both the folded key and the raw text.
-        // The same holds for the code. Barcode owners match regardless.
-        return q.Where(p => p.NameKey.Contains(key) && p.Name.Contains(s)
-            || p.CodeKey.StartsWith(key) && p.Code.StartsWith(s)
+        // Name and code match on their folded keys, without case or accents (the raw columns keep
+        // the database's collation, which tells case apart). Barcode owners match regardless.
+        return q.Where(p => p.NameKey.Contains(key)
+            || p.CodeKey.StartsWith(key)
             || owners.Contains(p.Id));
     }
 

@@ -36,13 +36,13 @@ public sealed class CustomerService
         {
             var s = search.Trim();
             var key = await _data.SearchKeyAsync(s, ct);
-            // With a key, each column needs both the key match and the plain match; without one,
-            // only the plain match is used.
+            // With a key, the folded columns match without case or accents (the plain columns keep
+            // the database's collation, which tells case apart); without one, the plain match is used.
             q = key is null
                 ? q.Where(c => c.Name.Contains(s) || c.DocumentNumber.StartsWith(s) || (c.Email != null && c.Email.Contains(s)))
-                : q.Where(c => (c.NameKey.Contains(key) && c.Name.Contains(s))
-                    || (c.DocumentKey.StartsWith(key) && c.DocumentNumber.StartsWith(s))
-                    || (c.EmailKey != null && c.EmailKey.Contains(key) && c.Email != null && c.Email.Contains(s)));
+                : q.Where(c => c.NameKey.Contains(key)
+                    || c.DocumentKey.StartsWith(key)
+                    || (c.EmailKey != null && c.EmailKey.Contains(key)));
         }
         // The total counts the whole filtered set, before paging.
         var total = await _data.CountAsync(q, ct);
