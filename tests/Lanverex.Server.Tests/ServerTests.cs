@@ -86,7 +86,7 @@ public sealed class TestClock : TimeProvider
     public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
 
-public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
+public sealed partial class ServerTests(ServerFixture server) : IClassFixture<ServerFixture>
 {
     [Fact]
     public async Task Setup_then_pin_sign_in_opens_protected_routes_which_refuse_without_token_and_a_second_setup_is_refused()
@@ -145,7 +145,8 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var checkout = await http.PostAsJsonAsync($"api/v1/pos/draft/{draft.Id}/checkout",
             new CheckoutRequest([new PaymentInput(PayMethod.Cash, 24000, 30000)]));
 
-        Assert.Equal((HttpStatusCode.OK, 24000m), (checkout.StatusCode, (await checkout.Content.ReadFromJsonAsync<SaleDto>())!.Total));
+        var sale = (await checkout.Content.ReadFromJsonAsync<SaleDto>())!;
+        Assert.Equal((HttpStatusCode.OK, 24000m, null), (checkout.StatusCode, sale.Total, sale.OriginalNumber));
     }
 
     [Fact]
@@ -208,6 +209,25 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         await server.Factory.Services.GetRequiredService<IRestaurantEvents>().PublishAsync(RestaurantChange.Kitchen);
 
         Assert.Equal(RestaurantChange.Kitchen, await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task The_support_file_is_a_zip_holding_the_server_state()
+    {
+        var file = await server.Client().GetDiagnosticsAsync();
+
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file));
+        using var state = System.Text.Json.JsonDocument.Parse(zip.GetEntry("estado.json")!.Open());
+        Assert.Equal("Demo", state.RootElement.GetProperty("license").GetProperty("mode").GetString());
+    }
+
+    [Fact]
+    public async Task The_external_api_refuses_a_wrong_key_with_401()
+    {
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("x:nxk_live_wrong"u8.ToArray()));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("v1/productos")).StatusCode);
     }
 
     [Fact]

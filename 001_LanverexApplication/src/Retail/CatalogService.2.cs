@@ -239,8 +239,7 @@ public sealed partial class CatalogService
                 || p.Presentations.Any(x => x.Barcode == s));
 
         var owners = await BarcodeOwnersAsync(s, ct);
-        // Name and code match on their folded keys, without case or accents (the raw columns keep
-        // the database's collation, which tells case apart). Barcode owners match regardless.
+        // Name and code match on the folded key. Barcode owners match regardless.
         return q.Where(p => p.NameKey.Contains(key)
             || p.CodeKey.StartsWith(key)
             || owners.Contains(p.Id));

@@ -36,8 +36,7 @@ public sealed class CustomerService
         {
             var s = search.Trim();
             var key = await _data.SearchKeyAsync(s, ct);
-            // With a key, the folded columns match without case or accents (the plain columns keep
-            // the database's collation, which tells case apart); without one, the plain match is used.
+            // With a key, each column matches on its folded key; without one, only the plain match is used.
             q = key is null
                 ? q.Where(c => c.Name.Contains(s) || c.DocumentNumber.StartsWith(s) || (c.Email != null && c.Email.Contains(s)))
                 : q.Where(c => c.NameKey.Contains(key)
