@@ -38,6 +38,7 @@ public static class UiServices
         services.AddScoped<ServerConnection>();
         services.AddScoped<SupervisorPrompt>();
         services.AddScoped<TrainingNotice>();
+        services.AddScoped<LicenseNotifier>();
         services.AddScoped<BrowserFiles>();
         services.AddScoped<DocumentPrinter>();
         services.AddScoped<TerminalRegister>();

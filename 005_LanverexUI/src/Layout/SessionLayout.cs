@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Lanverex.Contracts;
+using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Layout;
 
@@ -12,9 +13,14 @@ public abstract class SessionLayout : LayoutComponentBase, IDisposable
     [Inject] protected ClientSession Session { get; set; } = null!;
     [Inject] private ILicenseClient LicenseApi { get; set; } = null!;
     [Inject] private NavigationManager Nav { get; set; } = null!;
+    [Inject] private LicenseNotifier License { get; set; } = null!;
     protected bool RestoreDone { get; private set; }
 
-    protected override void OnInitialized() => Session.Changed += OnSessionChanged;
+    protected override void OnInitialized()
+    {
+        Session.Changed += OnSessionChanged;
+        License.Changed += OnLicenseChanged;
+    }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
@@ -40,5 +46,15 @@ public abstract class SessionLayout : LayoutComponentBase, IDisposable
         StateHasChanged();
     });
 
-    public void Dispose() => Session.Changed -= OnSessionChanged;
+    // A new license brings its modules at once; a null status leaves the ones the session has.
+    private void OnLicenseChanged(LicenseStatusDto? status)
+    {
+        if (status is not null) Session.SetModules(status.Modules);
+    }
+
+    public void Dispose()
+    {
+        Session.Changed -= OnSessionChanged;
+        License.Changed -= OnLicenseChanged;
+    }
 }

@@ -16,6 +16,7 @@ public partial class LicensePage
     [Inject] private ILicenseClient Licenses { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private BrowserFiles Files { get; set; } = default!;
+    [Inject] private LicenseNotifier Notifier { get; set; } = default!;
 
     private LicenseStatusDto? _status;
     private bool _busy;
@@ -32,14 +33,14 @@ public partial class LicensePage
         var dialog = await Dialogs.ShowAsync<LicenseActivationDialog>("Activar licencia",
             new DialogParameters<LicenseActivationDialog> { { x => x.Current, _status } },
             new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
-        if ((await dialog.Result) is { Canceled: false, Data: LicenseStatusDto status }) _status = status;
+        if ((await dialog.Result) is { Canceled: false, Data: LicenseStatusDto status }) Notifier.Notify(_status = status);
     }
 
     private async Task SyncAsync()
     {
         _busy = true;
         _error = null;
-        try { _status = await Licenses.SyncLicenseAsync(); }
+        try { Notifier.Notify(_status = await Licenses.SyncLicenseAsync()); }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
