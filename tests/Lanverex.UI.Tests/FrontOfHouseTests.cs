@@ -9,6 +9,7 @@ using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using MudBlazor;
 
 namespace Lanverex.UI.Tests;
 
@@ -140,9 +141,11 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         restaurant.On[nameof(IRestaurantClient.GetOrderAsync)] = _ => Order();
         restaurant.On[nameof(IRestaurantClient.AddItemAsync)] = _ => Order(new OrderItemDto(Guid.NewGuid(), productId, "Bandeja paisa", 1, 30000,
             30000, "", "", CourseKind.None, "", ItemState.Pending, 1, DateTime.UtcNow, null, null, false, "", "", false, KitchenStepKind.Received));
+        var dialogs = Render<MudDialogProvider>();
         var page = Render<OrderTaker>();
 
         page.WaitForElement(".pos-table").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
         page.WaitForElement(".pos-quick-btn").Click();
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Enviar a cocina").Click());
 
