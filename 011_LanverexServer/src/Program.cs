@@ -97,6 +97,9 @@ public partial class Program
             Args = args,
             ContentRootPath = runAsService ? AppContext.BaseDirectory : null,
         });
+        // Outside Development the UI library's assets (_content/..., _framework/...) are only found from a
+        // build's manifest when asked; a published server has none and this does nothing.
+        builder.WebHost.UseStaticWebAssets();
 
         // Each JSON source added later overrides the keys of earlier ones. An explicit settings
         // file is required, so a missing path fails startup instead of falling back silently.
