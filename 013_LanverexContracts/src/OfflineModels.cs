@@ -7,7 +7,7 @@ namespace Lanverex.Contracts;
 /// Parameters after Block are optional. Omitted lists and strings arrive as null, FinalConsumerId
 /// as Guid.Empty, and GroupSameProducts as true.
 /// </summary>
-public sealed record OfflineSnapshotDto(DateTime GeneratedUtc, Guid RegisterId, string RegisterName, string BusinessName, string TaxId, string TicketHeader, string TicketFooter, int PaperWidthMm, IReadOnlyList<OfflineProductDto> Products, IReadOnlyList<OfflinePaymentMethodDto> PaymentMethods, OfflineBlockDto Block, string? RegisterCode = null, IReadOnlyList<PrintLine>? TicketHeaderLines = null, IReadOnlyList<PrintLine>? TicketFooterLines = null, bool ShowTaxBreakdown = false, IReadOnlyList<CategoryDto>? Categories = null, Guid FinalConsumerId = default, string? FinalConsumerName = null, string? FinalConsumerDocument = null, bool GroupSameProducts = true, Guid? WarehouseId = null, string? TicketDesignJson = null, DocumentFrame? Frame = null);
+public sealed record OfflineSnapshotDto(DateTime GeneratedUtc, Guid RegisterId, string RegisterName, string BusinessName, string TaxId, string TicketHeader, string TicketFooter, int PaperWidthMm, IReadOnlyList<OfflineProductDto> Products, IReadOnlyList<OfflinePaymentMethodDto> PaymentMethods, OfflineBlockDto Block, string? RegisterCode, IReadOnlyList<PrintLine>? TicketHeaderLines, IReadOnlyList<PrintLine>? TicketFooterLines, bool ShowTaxBreakdown, IReadOnlyList<CategoryDto>? Categories, Guid FinalConsumerId, string? FinalConsumerName = null, string? FinalConsumerDocument = null, bool GroupSameProducts = true, Guid? WarehouseId = null, string? TicketDesignJson = null, DocumentFrame? Frame = null);
 
 /// <summary>
 /// ListPrice, TaxPercent and LiquorTaxPerUnit stay null when omitted, which is distinct from zero.

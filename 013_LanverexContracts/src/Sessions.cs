@@ -6,7 +6,7 @@ namespace Lanverex.Contracts
         Guid Id,
         string Code,
         string Name,
-        Guid BranchId = default,
+        Guid BranchId,
         string? BranchName = null,
         FiscalChannelKind FiscalChannel = FiscalChannelKind.None)
     {

@@ -16,7 +16,7 @@ public sealed record TransferLineDto(int LineNo, Guid ProductId, string Code, st
 public sealed record TransferDto(Guid Id, string Number, Guid FromWarehouseId, string From, Guid ToWarehouseId, string To,
                                  DateTime SentUtc, string SentBy, DateTime? ReceivedUtc, string? ReceivedBy,
                                  TransferState Status, string Notes, IReadOnlyList<TransferLineDto> Lines,
-                                 Guid SentById = default, string? RejectReason = null, string? RejectedBy = null, DateTime? RejectedUtc = null,
+                                 Guid SentById, string? RejectReason = null, string? RejectedBy = null, DateTime? RejectedUtc = null,
                                  int Resends = 0, Guid? FromBranchId = null, Guid? ToBranchId = null, string? SentSeller = null, string? ReceivedSeller = null,
                                  string? ReturnReason = null);
 /// <summary>

@@ -74,7 +74,7 @@ public sealed class MemoryOfflineStore(OfflineSnapshotDto snapshot) : IOfflineSt
 public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 {
     private readonly Fakes _fakes = new();
-    private static readonly RegisterDto Register = new(Guid.NewGuid(), "C1", "Caja 1");
+    private static readonly RegisterDto Register = new(Guid.NewGuid(), "C1", "Caja 1", Guid.Empty);
 
     public FrontOfHouseTests()
     {
@@ -176,7 +176,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     {
         var product = new OfflineProductDto(Guid.NewGuid(), "7702", [], "ARROZ", 2500, "UND", false, true, "Granos");
         var store = new MemoryOfflineStore(new OfflineSnapshotDto(DateTime.UtcNow, Register.Id, Register.Name, "TIENDA", "900", "", "", 80,
-            [product], [], new OfflineBlockDto("F-", 1, 100)));
+            [product], [], new OfflineBlockDto("F-", 1, 100), null, null, null, false, null, Guid.Empty));
         var upload = _fakes.Of<IOfflineClient>();
         upload.On[nameof(IOfflineClient.UploadOfflineSalesAsync)] = args =>
             new OfflineUploadResult([.. ((OfflineUploadRequest)args[0]!).Sales.Select(s => s.Number)], [], []);
