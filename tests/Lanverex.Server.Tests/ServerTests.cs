@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
 using System.Text;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -289,6 +291,17 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var found = await client.GetCustomersAsync("jose");
 
         Assert.Equal("1020304050", Assert.Single(found.Items).DocumentNumber);
+    }
+
+    [Fact]
+    public async Task A_lan_discovery_probe_is_answered_with_the_business_name()
+    {
+        using var udp = new UdpClient(AddressFamily.InterNetwork);
+        await udp.SendAsync("LANVEREX?"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, LanServerDiscovery.Port));
+
+        var reply = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
     private sealed record ApiError(string Code, string Message);
