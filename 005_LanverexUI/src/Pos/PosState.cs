@@ -300,9 +300,9 @@ public sealed partial class PosState(
                 // Una caja sin turno y sin preferencia guardada debe abrir la pantalla de abrir turno, no
                 // caer a la última caja de la lista y dejar al cajero sin saber por qué no aparece nada.
                 ?? (Context.DeviceNeedsRegister && Context.Session is null ? null : Context.Registers.FirstOrDefault());
-            // The device rule also overrides a saved register that was found. Without a session on
-            // such a device, Register stays null and the open-shift screen shows.
-            if (Context.DeviceNeedsRegister && Context.Session is null) Register = null;
+            // The device rule also overrides a saved register that was found, unless the user may pick
+            // one for the device (opening its shift binds the device to it).
+            if (Context.DeviceNeedsRegister && Context.Session is null && !Context.CanAssignRegister) Register = null;
             // La caja elegida no es la guardada: se vuelve a pedir el contexto para ella.
             if (Register is not null && Context.Session is null && saved != Register.Id)
             {
