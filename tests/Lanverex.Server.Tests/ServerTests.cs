@@ -170,6 +170,7 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var page = await http.GetStringAsync("/");
 
         Assert.Contains("_framework/blazor.web", page);
+        (await http.GetAsync("/openapi/v1.json")).EnsureSuccessStatusCode(); // Development's API document
     }
 
     [Fact]
