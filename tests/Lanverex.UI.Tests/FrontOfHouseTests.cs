@@ -125,6 +125,19 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_manager_on_a_device_without_its_register_picks_one_and_reaches_the_open_shift_screen()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetContextAsync)] = _ => new PosContextDto([Register], null!, Guid.NewGuid(),
+            CanAssignRegister: true, DeviceNeedsRegister: true);
+        var till = Render<PosPage>();
+
+        till.WaitForElement("button.pos-secondary").Click();
+
+        till.WaitForAssertion(() => Assert.Contains("Abrir turno en " + Register.Name, till.Markup));
+    }
+
+    [Fact]
     public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
     {
         SignIn("tables.operate");
