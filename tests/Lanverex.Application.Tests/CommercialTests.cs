@@ -17,21 +17,6 @@ public sealed class CommercialTests
 {
     private readonly Store _store = new();
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
-    }
-
-    private sealed class NoModules : IModuleGate
-    {
-        public IReadOnlyCollection<ModuleKind> Enabled => [];
-        public bool IsEnabled(ModuleKind module) => false;
-    }
-
     private static readonly Actor Clerk = new(Guid.NewGuid(), "ANA", new HashSet<string>
         { "inventory.manage", "products.create", "sales.create", "cash.close", "sales.layaways", "giftcards.manage" }, "T1", 0);
 

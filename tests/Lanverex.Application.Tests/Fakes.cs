@@ -1,6 +1,8 @@
 using Lanverex.Application.Abstractions;
 using Lanverex.Domain.Auditing;
+using Lanverex.Domain.Cash;
 using Lanverex.Domain.Common;
+using Lanverex.Domain.Modules;
 using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Tests;
@@ -77,4 +79,21 @@ internal sealed class Brand : IBrandProvider
 {
     public Lanverex.Contracts.BrandDto Current { get; } = new() { Id = "t", ProductName = "Lanverex", Manufacturer = "Fabricante" };
     public string ResolveAsset(string file) => file;
+}
+
+/// <summary>Document numbers in memory: kind and a running count; an offline block starts at SC-2001.</summary>
+internal sealed class Numbers : INumberAllocator
+{
+    private int _next;
+    public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
+    public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
+    public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
+        Task.FromResult(("SC-", 2001L));
+}
+
+/// <summary>No licensed module enabled.</summary>
+internal sealed class NoModules : IModuleGate
+{
+    public IReadOnlyCollection<ModuleKind> Enabled => [];
+    public bool IsEnabled(ModuleKind module) => false;
 }

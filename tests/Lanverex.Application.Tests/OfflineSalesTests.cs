@@ -23,21 +23,6 @@ public sealed class OfflineSalesTests
 {
     private readonly Store _store = new();
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            Task.FromResult(("SC-", 2001L));
-    }
-
-    private sealed class NoModules : IModuleGate
-    {
-        public IReadOnlyCollection<ModuleKind> Enabled => [];
-        public bool IsEnabled(ModuleKind module) => false;
-    }
-
     private readonly CashRegister _register;
     private readonly Product _product;
     private readonly CashSession _session;

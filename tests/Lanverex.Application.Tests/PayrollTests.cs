@@ -15,15 +15,6 @@ public sealed class PayrollTests
     private readonly Store _store = new();
     private readonly Actor _boss = new(Guid.NewGuid(), "JEFE", new HashSet<string> { "payroll.run", "payroll.employees" }, "T1", 0);
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
-    }
-
     private sealed class PayrollModule : IModuleGate
     {
         public IReadOnlyCollection<ModuleKind> Enabled => [ModuleKind.Payroll];

@@ -116,15 +116,6 @@ public sealed class ReportingRestaurantTests
             new[] { 0, 1, 4, 7, 10, 11, 12 }.Select(i => row[i]));
     }
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
-    }
-
     private sealed class RestaurantModule : IModuleGate, IRestaurantEvents
     {
         public IReadOnlyCollection<ModuleKind> Enabled => [ModuleKind.Restaurant];

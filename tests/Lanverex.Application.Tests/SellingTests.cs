@@ -13,21 +13,6 @@ public sealed class SellingTests
 {
     private readonly Store _store = new();
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
-    }
-
-    private sealed class NoModules : IModuleGate
-    {
-        public IReadOnlyCollection<ModuleKind> Enabled => [];
-        public bool IsEnabled(ModuleKind module) => false;
-    }
-
     private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
 
     private CashService Cash() => new(_store, _store, _store, new Numbers(), _store, _store,

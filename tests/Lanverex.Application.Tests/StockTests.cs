@@ -14,15 +14,6 @@ public sealed partial class StockTests
 {
     private readonly Store _store = new();
 
-    private sealed class Numbers : INumberAllocator
-    {
-        private int _next;
-        public Task<string> NextAsync(SeriesKind kind, CancellationToken ct = default) => Task.FromResult($"{kind}-{++_next}");
-        public Task<string> NextForBranchAsync(SeriesKind kind, Guid branchId, CancellationToken ct = default) => NextAsync(kind, ct);
-        public Task<(string Prefix, long First)> ReserveBlockAsync(SeriesKind kind, int count, CancellationToken ct = default) =>
-            throw new NotSupportedException();
-    }
-
     private InventoryService Inventory() => new(_store, _store, _store, new Numbers(), _store, _store,
         new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
 
@@ -85,12 +76,6 @@ public sealed partial class StockTests
         Assert.Equal("Adjustment-1", dto.Number);
         Assert.Equal(-3m, Assert.Single(dto.Lines).QuantityDelta);
         Assert.Equal("Daño: roto", _store.Query<StockMovement>().Last().Reason);
-    }
-
-    private sealed class NoModules : IModuleGate
-    {
-        public IReadOnlyCollection<ModuleKind> Enabled => [];
-        public bool IsEnabled(ModuleKind module) => false;
     }
 
     [Fact]
