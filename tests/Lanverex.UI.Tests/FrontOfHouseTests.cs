@@ -4,11 +4,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Lanverex.Contracts;
 using Lanverex.UI;
+using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using Lanverex.UI.Shared;
 using MudBlazor;
 
 namespace Lanverex.UI.Tests;
@@ -260,5 +262,30 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains(PosState.Money(4000), till.Find(".pos-modal").TextContent));
         var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
         Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
+    }
+
+    [Fact]
+    public void A_product_picked_into_the_purchase_entry_with_its_lot_reaches_the_purchase_request()
+    {
+        SignIn("purchases.receive");
+        var product = new PosProductDto(Guid.NewGuid(), "LOT01", "LECHE", 4000, "UND", SellBy.Unit, 0, true, "", TracksLots: true);
+        var supplier = new SupplierDto(Guid.NewGuid(), "DISTRIBUIDORA NORTE", "800", null, null, null, null, true);
+        _fakes.Of<ICatalogClient>().On[nameof(ICatalogClient.SearchPosProductsAsync)] = _ => new List<PosProductDto> { product };
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetSuppliersAsync)] = _ => new List<SupplierDto> { supplier };
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseProductInfoAsync)] = _ => new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 3000, 3200, []);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetMyWarehousesAsync)] = _ => new List<WarehouseDto> { new(Guid.NewGuid(), "BODEGA", Guid.Empty, "", true, true) };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<PurchaseSheet>();
+
+        page.Find("input").Input("DIST");
+        popovers.WaitForElement(".mud-list-item").Click();
+        page.FindComponent<ProductPicker>().Find("input").Input("LECHE");
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-list-item").Single(i => i.TextContent.Contains("LOT01")).Click());
+        page.WaitForAssertion(() => page.FindAll(".mud-input-control").Single(c => c.TextContent.Trim() == "Lote").QuerySelector("input")!.Change("L-2612"));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
+
+        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
     }
 }
