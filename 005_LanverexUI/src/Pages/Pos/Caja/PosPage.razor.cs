@@ -205,8 +205,8 @@ public partial class PosPage : IAsyncDisposable
         State.OfflineBlocked -= OnOfflineBlocked;
         try
         {
-            if (_keys is not null) await _keys.DisposeAsync();
-            if (_focus is not null) await _focus.DisposeAsync();
+            if (_keys is not null) { await _keys.InvokeVoidAsync("dispose"); await _keys.DisposeAsync(); }
+            if (_focus is not null) { await _focus.InvokeVoidAsync("dispose"); await _focus.DisposeAsync(); }
         }
         catch (JSDisconnectedException) { }
         _self?.Dispose();
