@@ -265,6 +265,28 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_close_sends_the_counted_notes_and_coins_with_their_sum_as_the_cash()
+    {
+        SignIn("sales.create", "cash.close");
+        var pos = _fakes.Of<IPosClient>();
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+        till.WaitForElement("#pos-counted");
+        Input(till, PosState.Money(50000), "2");
+        Input(till, PosState.Money(500), "3");
+        till.FindAll("button").Single(b => b.TextContent == "Cerrar turno").Click();
+
+        var close = (CloseSessionRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CloseSessionAsync)).Args[1]!;
+        Assert.Equal([(50000m, 2), (500m, 3)], close.Denominations!.Select(d => (d.Value, d.Quantity)));
+        Assert.Equal(101500m, close.CountedCash);
+    }
+
+    private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
+        till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
+
+    [Fact]
     public void A_product_picked_into_the_purchase_entry_with_its_lot_reaches_the_purchase_request()
     {
         SignIn("purchases.receive");
