@@ -40,6 +40,12 @@ public partial class PayRunPage
         try
         {
             _sheet = await Payroll.PreviewPayrollAsync(Period);
+            // Sin quien cobre por quincena no hay primera quincena: se liquida el mes.
+            if (_sheet is { RunId: null, HasBiweekly: false } && _kind == PayrollRunType.Regular && _half == 1)
+            {
+                _half = 2;
+                _sheet = await Payroll.PreviewPayrollAsync(Period);
+            }
             _novelties = await Payroll.GetNoveltiesAsync(_year, _month, _half);
             _runs = await Payroll.GetPayrollRunsAsync(_year);
         }
