@@ -102,14 +102,14 @@ public class DisplayAdDialog : ComponentBase
         _busy = true;
         try
         {
-            // The compressed stream replaces the picked file as the upload body. Its name is
-            // forced to .webp to match the data URL below. For example, "promo.png" becomes
-            // "promo.webp".
+            // The compressed stream replaces the picked file as the upload body. compressImage
+            // returns a JPEG, so its name is forced to .jpg. For example, "promo.png" becomes
+            // "promo.jpg".
             _upload = await Files.CompressImageAsync(file, 1920, 0.85);
-            _uploadName = Path.GetFileNameWithoutExtension(file.Name) + ".webp";
+            _uploadName = Path.GetFileNameWithoutExtension(file.Name) + ".jpg";
             // The preview holds the whole compressed image as base64, which is about 4/3 of its
             // byte length. A 300 KB result gives a string of about 400 KB.
-            _preview = "data:image/webp;base64," + Convert.ToBase64String(_upload.ToArray());
+            _preview = "data:image/jpeg;base64," + Convert.ToBase64String(_upload.ToArray());
         }
         catch (Exception ex) when (ex is IOException or Microsoft.JSInterop.JSException or InvalidOperationException)
         {
@@ -143,10 +143,9 @@ public class DisplayAdDialog : ComponentBase
             }
             else if (_upload is not null)
             {
-                // Rewinds the stream so the upload reads the compressed bytes from the start,
-                // wherever the earlier writes left the position.
-                _upload.Position = 0;
-                await Ads.UploadDisplayAdAsync(_upload, _uploadName!, request);
+                // The upload closes the stream it sends, so it gets a copy and _upload stays
+                // readable for the size label and a retry.
+                await Ads.UploadDisplayAdAsync(new MemoryStream(_upload.ToArray()), _uploadName!, request);
             }
             else if (_file is not null)
             {
