@@ -512,7 +512,9 @@ public partial class Program
                 // Once 500 disconnected circuits are retained, the oldest is dropped before its 30
                 // minutes run out.
                 o.DisconnectedCircuitMaxRetained = 500;
-            });
+            })
+            // Los diseños de informes y documentos viajan enteros en cada tecla (50–60k caracteres).
+            .AddHubOptions(o => o.MaximumReceiveMessageSize = 1024 * 1024);
         builder.Services.AddResponseCompression(o =>
         {
             o.Providers.Add<BrotliCompressionProvider>();
