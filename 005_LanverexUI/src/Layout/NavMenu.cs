@@ -44,12 +44,15 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("inventario.conteos", "Conteos", "inventario/conteos", "inventory.counts"),
             Leaf("inventario.faltantes", "Faltantes", "inventario/faltantes", "inventory.view"),
             Leaf("inventario.traslados", "Traslados", "inventario/traslados", "inventory.transfers"),
+            Leaf("inventario.etiquetas", "Etiquetas y habladores", "inventario/etiquetas", "labels.print"),
             Leaf("inventario.reposicion-sedes", "Sugerido de traslado", "inventario/sugerido-traslado", "inventory.transfers")
         ]),
         new("ventas", "gestion", "Ventas", Icons.Material.Rounded.ReceiptLong, Children:
         [
             Leaf("ventas.documentos", "Documentos", "ventas/documentos", "reports.view"),
             Leaf("ventas.analisis", "Análisis de ventas", "ventas/analisis", "reports.view"),
+            Leaf("ventas.electronicos", "Documentos electrónicos", "ventas/electronicos", "einvoice.manage", "EInvoicing"),
+            Leaf("ventas.tarjetas", "Tarjetas regalo", "ventas/tarjetas", "giftcards.manage"),
             Leaf("ventas.clientes", "Clientes", "clientes", "customers.manage"),
             Leaf("ventas.apartados", "Apartados", "ventas/apartados", "sales.layaways"),
             Leaf("ventas.campanas", "Campañas", "ventas/campanas", "customers.manage"),
@@ -90,7 +93,12 @@ public partial class NavMenu : ComponentBase, IDisposable
 
         new("reportes", "analisis", "Reportes", Icons.Material.Rounded.Assessment, Children:
         [
+            Leaf("reportes.tablero", "Tablero en vivo", "reportes/tablero", "reports.view"),
+            new("reportes.catalogo", "", "Todos los reportes", "", "reportes", "reports.view", ExactMatch: true),
             Leaf("reportes.turnos", "Turnos de caja", "reportes/turnos", "reports.view"),
+            Leaf("reportes.impuestos", "Impuestos", "reportes/impuestos", "reports.view"),
+            Leaf("reportes.meseros", "Rendimiento de meseros", "reportes/meseros", "reports.view", "Restaurant"),
+            Leaf("reportes.propinas", "Propinas", "reportes/propinas", "reports.view", "Restaurant"),
             Leaf("reportes.antifraude", "Antifraude", "reportes/antifraude", "antifraud.view"),
             Leaf("reportes.disenados", "Reportes diseñados", "reportes/disenados", "reports.view"),
             Leaf("reportes.libro", "Libro contable", "reportes/libro-contable", "reports.view"),

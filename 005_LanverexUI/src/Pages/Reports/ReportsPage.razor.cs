@@ -8,13 +8,13 @@ namespace Lanverex.UI.Pages.Reports;
 /// <summary>
 /// Un reporte del catálogo (<see cref="ReportCatalog"/>): sus filtros, los que
 /// el reporte declara, y la tabla que arma el servidor con sus indicadores y
-/// totales.
+/// totales, que se exporta tal cual. Sin reporte, el catálogo por secciones.
 /// </summary>
 [RequirePermission("reports.view")]
-[Route("/reportes/{Key}")]
+[Route("/reportes/{Key?}")]
 public partial class ReportsPage
 {
-    [Parameter] public string Key { get; set; } = "";
+    [Parameter] public string? Key { get; set; }
 
     [Inject] private IBusinessReportsClient Reports { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
@@ -38,7 +38,7 @@ public partial class ReportsPage
     protected override async Task OnParametersSetAsync()
     {
         if (_def?.Key == Key) return;
-        _def = ReportCatalog.Find(Key);
+        _def = ReportCatalog.Find(Key ?? "");
         _table = null;
         _days = _def?.DayOptions?.FirstOrDefault();
         _grouping = _def?.Groupings?.FirstOrDefault()?.Value;
@@ -65,4 +65,8 @@ public partial class ReportsPage
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
+
+    private Task<ExportRequest?> BuildExportAsync(ExportFormat format) => Task.FromResult<ExportRequest?>(_table is { } t
+        ? new ExportRequest(format, t.Title, t.Columns, t.Rows, Has(ReportFilters.Period) ? [Export.Period(_range.Start, _range.End)] : null, t.Totals)
+        : null);
 }
