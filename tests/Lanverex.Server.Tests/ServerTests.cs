@@ -266,6 +266,48 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
+    public async Task A_movement_through_the_key_moves_the_stock_once_for_its_idempotency_key()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "API1");
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        var created = await http.PostAsJsonAsync("api/v1/integrations", new SaveIntegrationRequest("Bodega web", ["inventario.mover"], [], null, 120));
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (await created.Content.ReadFromJsonAsync<IntegrationKeyDto>())!.Key);
+        http.DefaultRequestHeaders.Add("X-Idempotency-Key", "ingreso-1");
+        var movement = new ExternalMovementRequest("ingreso", "donacion", null, null, [new ExternalMovementLine(null, "API1", null, 3, 2000)]);
+
+        var first = await (await http.PostAsJsonAsync("v1/movimientos", movement)).Content.ReadFromJsonAsync<ExternalMovementDto>();
+        var again = await (await http.PostAsJsonAsync("v1/movimientos", movement)).Content.ReadFromJsonAsync<ExternalMovementDto>();
+
+        Assert.Equal(first!.Id, again!.Id);
+        Assert.Equal(3m, Assert.Single(await client.GetStockByWarehouseAsync(product.Id), s => s.WarehouseId == first.BodegaId).Quantity);
+    }
+
+    [Fact]
+    public async Task A_company_made_as_a_copy_holds_the_main_data()
+    {
+        var client = server.Client();
+        var code = "copia-" + Guid.NewGuid().ToString("N")[..8];
+        var main = Environment.GetEnvironmentVariable("ConnectionStrings__Lanverex");
+        // Idle sessions on the main database in this process's pools, as a server in use keeps them.
+        await using (NpgsqlConnection one = new(main), two = new(main))
+        {
+            await one.OpenAsync();
+            await two.OpenAsync();
+        }
+
+        var company = await client.CreateCompanyAsync(new CreateCompanyRequest(code, "Copia", true));
+        await using var copy = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(main) { Database = company.Database }.ConnectionString);
+        await copy.OpenAsync();
+        var name = await new NpgsqlCommand("SELECT name FROM lanverex.business_profiles", copy).ExecuteScalarAsync();
+        await copy.CloseAsync();
+        await client.DeleteCompanyAsync(code, code);
+
+        Assert.Equal("Tienda Prueba", name);
+    }
+
+    [Fact]
     public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
     {
         var client = server.Client();

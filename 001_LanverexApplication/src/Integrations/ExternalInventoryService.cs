@@ -63,8 +63,10 @@ public sealed class ExternalInventoryService(
         if (categoryId is { } cat) query = query.Where(p => p.CategoryId == cat);
         if (!string.IsNullOrWhiteSpace(search))
         {
+            // Names are stored in upper case and the column tells case apart, so the name is matched on the upper-cased text.
             var s = search.Trim();
-            query = query.Where(p => p.Name.Contains(s) || p.Code.Contains(s) || p.Barcodes.Any(b => b.Code == s));
+            var upper = s.ToUpperInvariant();
+            query = query.Where(p => p.Name.Contains(upper) || p.Code.Contains(s) || p.Barcodes.Any(b => b.Code == s));
         }
 
         // Keyset paging fetches one row more than the page size to learn whether another page

@@ -8,7 +8,7 @@ using Lanverex.Infrastructure.Persistence;
 namespace Lanverex.Server.Api;
 
 /// <summary>
-/// Errores no controlados de la API (/api/*): se traducen a un estado HTTP y un
+/// Errores no controlados de la API (/api/* y la externa /v1/*): se traducen a un estado HTTP y un
 /// <c>ApiError</c> legible en vez de un 500 opaco. Los defectos (500) quedan
 /// registrados con una referencia que también se devuelve al llamador. El resto
 /// de las rutas sigue al manejador global habitual.
@@ -21,8 +21,9 @@ public sealed class ApiExceptionHandler(ILogger<ApiExceptionHandler> logger) : I
     /// </summary>
     public async ValueTask<bool> TryHandleAsync(HttpContext context, Exception exception, CancellationToken ct)
     {
-        // StartsWithSegments, ignoring case, matches "/api" and "/api/..." but not "/apiary".
-        if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
+        // StartsWithSegments, ignoring case, matches "/api" and "/api/..." but not "/apiary"; "/v1" is the external API.
+        if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase)
+            && !context.Request.Path.StartsWithSegments("/v1", StringComparison.OrdinalIgnoreCase))
             return false;
 
         // "S-" plus the first 8 hex digits of a new GUID, in upper case, for example "S-3F2A9C1B".

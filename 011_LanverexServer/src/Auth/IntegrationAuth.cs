@@ -3,7 +3,7 @@ using Lanverex.Contracts;
 
 namespace Lanverex.Server.Auth;
 
-/// <summary>Confidentiality, least privilege, replay protection and full auditing for machine-to-machine reads.</summary>
+/// <summary>Confidentiality, least privilege, replay protection and full auditing for machine-to-machine calls.</summary>
 public static class IntegrationAuth
 {
     public static RouteHandlerBuilder RequireIntegration(this RouteHandlerBuilder b)

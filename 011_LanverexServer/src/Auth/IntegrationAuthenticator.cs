@@ -29,12 +29,12 @@ public sealed class ApiIntegrationPrefix
     public string Prefix { get; set; } = "";
 }
 
-/// <summary>An integration key that passed: its id (for the usage count) and who it acts as.</summary>
-public sealed record AuthenticatedIntegration(Guid Id, IntegrationCaller Caller);
+/// <summary>An integration key that passed: its id (for the usage count), who it acts as and the write's idempotency key.</summary>
+public sealed record AuthenticatedIntegration(Guid Id, IntegrationCaller Caller, string? IdempotencyKey = null);
 
 /// <summary>
 /// Checks a machine-to-machine call (<see cref="IntegrationAuth.RequireIntegration"/>): the key in
-/// HTTP Basic (the password, or the whole credential), known and active
+/// HTTP Basic (the password, or the whole credential) or after <c>Bearer</c>, known and active
 /// (<see cref="IntegrationService.AuthenticateAsync"/>); a timestamp within five minutes and a nonce
 /// not seen before, when sent; and the integration's per-minute budget. Any failure is a refusal
 /// without detail.
@@ -48,7 +48,8 @@ public sealed class IntegrationAuthenticator(IntegrationService integrations, Ex
     public async Task<AuthenticatedIntegration?> AuthenticateBasicAsync(string? authorization, bool granted, string? timestamp,
         string? nonce, string? idempotencyKey, HttpRequest request, CancellationToken ct)
     {
-        if (!granted || authorization is null || !authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+        var bearer = authorization?.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) == true;
+        if (!granted || authorization is null || !bearer && !authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
@@ -56,7 +57,7 @@ public sealed class IntegrationAuthenticator(IntegrationService integrations, Ex
         string credential;
         try
         {
-            credential = Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..].Trim()));
+            credential = bearer ? authorization[7..].Trim() : Encoding.UTF8.GetString(Convert.FromBase64String(authorization[6..].Trim()));
         }
         catch (FormatException)
         {
@@ -95,7 +96,7 @@ public sealed class IntegrationAuthenticator(IntegrationService integrations, Ex
             }
         }
 
-        return limiter.TryAcquire(id, caller.Integration.RatePerMinute) ? new AuthenticatedIntegration(id, caller) : null;
+        return limiter.TryAcquire(id, caller.Integration.RatePerMinute) ? new AuthenticatedIntegration(id, caller, idempotencyKey) : null;
     }
 
     /// <summary>Counts the call in the integration's daily usage and logs it with its ids and result.</summary>

@@ -4,6 +4,9 @@ using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Lanverex.Application;
 using Lanverex.Contracts;
+using Lanverex.Application.Abstractions;
+using Lanverex.Infrastructure;
+using Lanverex.Infrastructure.Backup;
 using Lanverex.Infrastructure.Security;
 using Lanverex.Server.Auth;
 using Lanverex.Server.Hosting;
@@ -130,7 +133,8 @@ public sealed class CompanyStopWatcher(IOptions<ServerOptions> server, IHostAppl
 
 /// <summary>Creates, edits, starts and stops the companies of this installation (main process only).</summary>
 public sealed class CompanyService(CompanyCatalog catalog, ICompanyRunner runner, CompanyHostInfo host,
-    IConfiguration configuration, IOptions<ServerOptions> server)
+    IConfiguration configuration, IOptions<ServerOptions> server, IOptions<LanverexOptions> options, IBackupLocation location,
+    IServiceProvider services)
 {
     /// <summary>
     /// Writes the settings a company's process starts with: the main database server with the
@@ -198,6 +202,8 @@ public sealed class CompanyService(CompanyCatalog catalog, ICompanyRunner runner
             throw AppException.Conflict("company.exists", "Ya hay una empresa con ese código.");
 
         var database = "lanverex_" + code.Replace('-', '_');
+        // The template must have no other sessions: this process's idle pooled ones are closed first.
+        if (request.CopyCurrent) NpgsqlConnection.ClearAllPools();
         await using (var connection = new NpgsqlConnection(MainConnection.ConnectionString))
         {
             await connection.OpenAsync(ct);
@@ -267,6 +273,16 @@ public sealed class CompanyService(CompanyCatalog catalog, ICompanyRunner runner
         var record = Find(catalog.Load(), code);
         catalog.Update(d => { Find(d, code).Stopped = true; return 0; });
         await runner.StopAsync(code, ct);
+        // Its last backup (its database, keys and files) goes to «empresas-eliminadas» in the backup folder before the drop.
+        var data = catalog.DataDirectoryOf(code);
+        var own = Options.Create(new LanverexOptions { DataDirectory = data, Backup = options.Value.Backup });
+        var backup = await ActivatorUtilities.CreateInstance<PgDumpBackupService>(services, own, ServerSecrets.LoadOrCreate(data),
+            new DatabaseConnection(new NpgsqlConnectionStringBuilder(MainConnection.ConnectionString) { Database = record.Database }.ConnectionString))
+            .RunAsync("empresa-eliminada", ct);
+        if (!backup.Success)
+            throw AppException.Conflict("company.backup", "No se pudo respaldar la empresa antes de eliminarla: " + backup.Error);
+        var deleted = Directory.CreateDirectory(Path.Combine(location.PrimaryDirectory, "empresas-eliminadas")).FullName;
+        File.Move(backup.FilePath!, Path.Combine(deleted, Path.GetFileName(backup.FilePath!)));
         await using (var connection = new NpgsqlConnection(MainConnection.ConnectionString))
         {
             await connection.OpenAsync(ct);

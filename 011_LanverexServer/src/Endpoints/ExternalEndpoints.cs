@@ -1,4 +1,8 @@
+using System.Security.Cryptography;
+using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http.Json;
+using Microsoft.Extensions.Options;
 using Lanverex.Application.Integrations;
 using Lanverex.Contracts;
 using Lanverex.Server.Auth;
@@ -9,14 +13,14 @@ namespace Lanverex.Server.Endpoints;
 /// Catálogo de API externa (never breaking): productos, categorías y bodegas
 /// para que terceros integren con el comercio. Otra capa, el transaccional del
 /// POS intacto. Toda solicitud pasa por auth + ámbito + rate limit + anti-replay
-/// y queda auditada; solo lectura por ahora.
+/// y queda auditada; las escrituras (movimientos, ajustes, traslados) con «inventory.move» e idempotencia.
 /// </summary>
 public static class ExternalEndpoints
 {
     /// <summary>
-    /// Every route repeats the same chain: integration filter, the inventory.read scope and the
-    /// Basic scheme. A new route that omits the scheme would be judged by the default JWT scheme
-    /// instead.
+    /// Every route repeats the same chain: integration filter, its scope (inventory.read, or
+    /// inventory.move for the writes) and the Basic scheme. A new route that omits the scheme
+    /// would be judged by the default JWT scheme instead.
     /// </summary>
     public static void MapExternalEndpoints(this WebApplication app)
     {
@@ -40,6 +44,48 @@ public static class ExternalEndpoints
             .AllowAnonymous()
             .RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = "Basic" })
             .WithTags("External").WithSummary("Inventario por bodega (cantidad unitaria, cambiadosDesde para deltas)");
+        app.MapPost("/v1/movimientos", Movimiento).RequireIntegration().RequireScope("inventory.move")
+            .AllowAnonymous()
+            .RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = "Basic" })
+            .WithTags("External").WithSummary("Ingreso o egreso de inventario");
+        app.MapPost("/v1/ajustes", Ajuste).RequireIntegration().RequireScope("inventory.move")
+            .AllowAnonymous()
+            .RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = "Basic" })
+            .WithTags("External").WithSummary("Levantamiento de inventario (cantidad final contada)");
+        app.MapPost("/v1/traslados", Traslado).RequireIntegration().RequireScope("inventory.move")
+            .AllowAnonymous()
+            .RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = "Basic" })
+            .WithTags("External").WithSummary("Traslado entre bodegas (queda en tránsito)");
+        app.MapPost("/v1/traslados/{id:guid}/recibir", Recibir).RequireIntegration().RequireScope("inventory.move")
+            .AllowAnonymous()
+            .RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = "Basic" })
+            .WithTags("External").WithSummary("Recibe un traslado tal cual se envió");
+    }
+
+    private static Task<IResult> Movimiento(HttpContext h, ExternalMovementRequest r, ExternalInventoryService s, IdempotencyService once,
+        CancellationToken ct) => Once(h, r, once, () => s.MovementAsync(Caller(h), r, ct), ct);
+
+    private static Task<IResult> Ajuste(HttpContext h, ExternalAdjustmentRequest r, ExternalInventoryService s, IdempotencyService once,
+        CancellationToken ct) => Once(h, r, once, () => s.AdjustAsync(Caller(h), r, ct), ct);
+
+    private static Task<IResult> Traslado(HttpContext h, ExternalTransferRequest r, ExternalInventoryService s, IdempotencyService once,
+        CancellationToken ct) => Once(h, r, once, () => s.SendTransferAsync(Caller(h), r, ct), ct);
+
+    private static Task<IResult> Recibir(HttpContext h, Guid id, ExternalInventoryService s, IdempotencyService once, CancellationToken ct) =>
+        Once(h, h.Request.Path.Value, once, () => s.ReceiveTransferAsync(Caller(h), id, ct), ct);
+
+    /// <summary>
+    /// A write with an X-Idempotency-Key runs once: the same key again gives the first answer back
+    /// and moves nothing.
+    /// </summary>
+    private static async Task<IResult> Once<T>(HttpContext h, object? request, IdempotencyService once, Func<Task<T>> write, CancellationToken ct)
+    {
+        var integration = (AuthenticatedIntegration)h.Items["integration"]!;
+        if (string.IsNullOrEmpty(integration.IdempotencyKey)) return Results.Ok(await write());
+        var json = h.RequestServices.GetRequiredService<IOptions<JsonOptions>>().Value.SerializerOptions;
+        var hash = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(request, json)));
+        var (replayed, result) = await once.RunAsync(integration.Id, integration.IdempotencyKey, hash, write, r => JsonSerializer.Serialize(r, json), ct);
+        return replayed is null ? Results.Ok(result) : Results.Content(replayed.Response, "application/json");
     }
 
     /// <summary>
