@@ -7,6 +7,7 @@ using Lanverex.UI;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
 using MudBlazor;
@@ -249,7 +250,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         var till = Render<PosPage>();
         till.WaitForElement("#pos-total");
 
-        till.Find(".pos-primary").Click();
+        till.Find(".pos-pay").Click();
         till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
         till.WaitForElement("#pay-amount").Input("4000");
         till.Find("#pay-amount").KeyDown("Enter");
@@ -260,5 +261,27 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains(PosState.Money(4000), till.Find(".pos-modal").TextContent));
         var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
         Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
+    }
+
+    [Fact]
+    public void The_receivables_cross_the_advance_of_the_customer_picked_for_the_amount_typed()
+    {
+        SignIn("sales.credit");
+        var customerId = Guid.NewGuid();
+        _fakes.Of<ICommercialClient>().On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto>
+            { new(Guid.NewGuid(), "LUIS", null, null, 80000, 80000, 0, 0, 0, null), new(customerId, "ANA", null, null, 120000, 120000, 0, 0, 0, null) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.GetAdvanceBalancesAsync)] = _ => new List<AdvanceBalanceDto>
+            { new(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 0, 300000, DateTime.UtcNow) };
+        advances.On[nameof(IAdvanceClient.ApplyAdvanceAsync)] = _ => new AdvanceBalanceDto(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 50000, 250000, DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar anticipo").Click());
+        dialogs.WaitForElement("input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar").Click();
+
+        var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
+        Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
     }
 }

@@ -14,7 +14,7 @@ public sealed class TourService(IDialogService dialogs, IUiPreferenceStore prefs
     [
         new(".pos-input", "Buscar o escanear", "Escriba el nombre o el código, o pase el lector: el producto entra a la venta. Con 3* antes del código se venden tres."),
         new(".pos-lines", "La venta", "Las líneas de la venta. Con ↑ y ↓ se elige una; Supr la quita."),
-        new(".pos-primary", "Cobrar", "Abre el cobro: efectivo, tarjeta o varios medios a la vez, con el cambio a la vista."),
+        new(".pos-pay", "Cobrar", "Abre el cobro: efectivo, tarjeta o varios medios a la vez, con el cambio a la vista."),
         new(".pos-secondary", "Más acciones", "Clientes, ventas en espera, devoluciones y el cierre de caja."),
         new("", "Atajos", "Ctrl+F1 repite este recorrido; la ayuda de la caja lista todas las teclas.")
     ]);

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using Lanverex.Contracts;
+using Lanverex.UI.Pages.Reports;
 using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Pages.Admin;
@@ -14,6 +15,9 @@ public partial class SystemPage : ComponentBase
     [Inject] private ClientSession Session { get; set; } = null!;
     [Inject] private IAdminClient Admin { get; set; } = null!;
     [Inject] private ICloudBackupClient Cloud { get; set; } = null!;
+    [Inject] private IRemoteAccessClient RemoteAccess { get; set; } = null!;
+    [Inject] private IRemoteDashboardClient RemoteDashboard { get; set; } = null!;
+    private RemoteAccessDto? _remote;
 
     private bool _busy;
     private bool _cloudBusy;
@@ -134,6 +138,8 @@ public partial class SystemPage : ComponentBase
         {
             try { _health = await Monitoring.GetHealthAsync(); }
             catch (ApiException) { }
+            try { _remote = await RemoteAccess.GetRemoteAccessAsync(); }
+            catch (ApiException) { }
         }
         try
         {
@@ -166,6 +172,36 @@ public partial class SystemPage : ComponentBase
         {
             _cloudBusy = false;
         }
+    }
+
+    /// <summary>El interruptor del acceso desde Internet, sobre lo que el servidor tiene ahora.</summary>
+    private async Task RemoteAccessAsync()
+    {
+        try
+        {
+            _remote = await RemoteAccess.GetRemoteAccessAsync();
+            var r = await (await Dialogs.ShowAsync<RemoteAccessDialog>("Acceso desde Internet",
+                new DialogParameters<RemoteAccessDialog> { { x => x.Current, _remote } },
+                new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true })).Result;
+            // El túnel cambia de estado después de guardar: se vuelve a leer para mostrarlo.
+            if (r is { Canceled: false }) _remote = await RemoteAccess.GetRemoteAccessAsync();
+        }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Warning); }
+    }
+
+    /// <summary>La cuenta con la que el dueño ve el reporte del negocio a distancia.</summary>
+    private async Task RemoteDashboardAsync()
+    {
+        try
+        {
+            var current = await RemoteDashboard.GetRemoteDashboardAsync();
+            var r = await (await Dialogs.ShowAsync<RemoteDashboardDialog>("Reporte remoto del dueño",
+                new DialogParameters<RemoteDashboardDialog> { { x => x.Current, current } },
+                new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true })).Result;
+            if (r is { Canceled: false, Data: RemoteDashboardDto saved })
+                Snackbar.Add(saved.LastError ?? "El dueño ve el reporte en " + saved.OwnerUrl, saved.LastError is null ? Severity.Success : Severity.Warning);
+        }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Warning); }
     }
 
     private async Task ShowKeyAsync()

@@ -1,4 +1,5 @@
 using Lanverex.Contracts;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Shared;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
@@ -17,9 +18,11 @@ public partial class PayablesPage
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private IDesignedDocumentsClient Designs { get; set; } = default!;
+    [Inject] private IAdvanceClient Advances { get; set; } = default!;
 
     private IReadOnlyList<PayableRowDto> _rows = [];
     private IReadOnlyList<SupplierPaymentDto> _payments = [];
+    private IReadOnlyList<AdvanceBalanceDto> _advances = [];
     private bool _loading = true;
     private string? _error;
 
@@ -32,6 +35,7 @@ public partial class PayablesPage
         {
             _rows = await Payables.GetPayablesAsync();
             _payments = await Payables.GetSupplierPaymentsAsync();
+            _advances = await Advances.GetAdvanceBalancesAsync(AdvancePartyKind.Supplier, true);
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _loading = false; }
@@ -48,5 +52,20 @@ public partial class PayablesPage
             await LoadAsync();
             await DocumentPreview.SupplierPaymentAsync(Dialogs, Designs, paid);
         }
+    }
+
+    /// <summary>Lo que el proveedor tiene de anticipo sin cruzar.</summary>
+    private decimal Advance(Guid supplierId) => _advances.FirstOrDefault(a => a.PartyId == supplierId)?.Balance ?? 0;
+
+    private async Task ApplyAdvanceAsync(PayableRowDto row)
+    {
+        var dialog = await Dialogs.ShowAsync<ApplyAdvanceDialog>("Cruzar anticipo de " + row.Name,
+            new DialogParameters<ApplyAdvanceDialog>
+            {
+                { x => x.Party, AdvancePartyKind.Supplier }, { x => x.PartyId, row.SupplierId },
+                { x => x.Available, Advance(row.SupplierId) }, { x => x.Debt, row.Balance },
+            },
+            new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true });
+        if ((await dialog.Result) is { Canceled: false }) await LoadAsync();
     }
 }

@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Lanverex.Contracts;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
 
@@ -245,6 +247,18 @@ public class Documents : ComponentBase
         catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
     }
 
+    /// <summary>Busca la venta que se devuelve y abre sobre ella la devolución.</summary>
+    private async Task ReturnAsync()
+    {
+        var found = await (await Dialogs.ShowAsync<FindSaleDialog>("Devolución: busque la venta",
+            new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true })).Result;
+        if (found is not { Canceled: false, Data: SaleDto sale }) return;
+        var done = await (await Dialogs.ShowAsync<ReturnSaleDialog>("Devolución sobre " + sale.Number,
+            new DialogParameters<ReturnSaleDialog> { { x => x.Sale, sale } },
+            new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true })).Result;
+        if (done is { Canceled: false }) await ReloadAsync();
+    }
+
     /// <summary>
     /// Sequence numbers are fixed literals tied to their source position, so the diff can match
     /// frames. Loops reuse one number per item (41, 154), which is what the builder expects. New
@@ -267,6 +281,15 @@ public class Documents : ComponentBase
             b2.OpenComponent<ExportButton>(6);
             b2.AddComponentParameter(7, "Build", new Func<ExportFormat, Task<ExportRequest?>>(BuildExportAsync));
             b2.CloseComponent();
+            if (Session.Has("sales.create"))
+            {
+                b2.OpenComponent<MudButton>(168);
+                b2.AddComponentParameter(169, "Variant", Variant.Outlined);
+                b2.AddComponentParameter(170, "Color", Color.Primary);
+                b2.AddComponentParameter(171, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ReturnAsync));
+                b2.AddAttribute(172, "ChildContent", (RenderFragment)(b3 => b3.AddContent(173, "Devolución")));
+                b2.CloseComponent();
+            }
         }));
         builder.CloseComponent();
 

@@ -172,6 +172,22 @@ public partial class SaleDetailDialog : ComponentBase
         }
     }
 
+    /// <summary>Envía el comprobante al correo que se escriba, con el del cliente de entrada.</summary>
+    private async Task EmailAsync()
+    {
+        try
+        {
+            var mail = await EInvoice.GetSaleEmailAsync(Sale.Id);
+            var r = await (await Dialogs.ShowAsync<EmailPromptDialog>("Enviar " + (Sale.ElectronicNumber ?? Sale.Number),
+                new DialogParameters<EmailPromptDialog> { { x => x.Email, mail.Email } },
+                new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true })).Result;
+            if (r is not { Canceled: false, Data: string email }) return;
+            var sent = await EInvoice.ResendSaleEmailAsync(Sale.Id, new ResendSaleEmailRequest(email));
+            Snackbar.Add(sent.Message, sent.EmailSent ? Severity.Success : Severity.Warning);
+        }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
+    }
+
     /// <summary>Reimprimir un tiquete pide el PIN del supervisor; su id viaja en la petición.</summary>
     private async Task PrintAsync()
     {

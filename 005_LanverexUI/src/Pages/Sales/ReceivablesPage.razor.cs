@@ -17,8 +17,10 @@ public partial class ReceivablesPage
     [Inject] private ICommercialClient Commercial { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private IAdvanceClient Advances { get; set; } = default!;
 
     private IReadOnlyList<ReceivableRowDto> _rows = [];
+    private IReadOnlyList<AdvanceBalanceDto> _advances = [];
     private bool _loading = true;
     private string? _error;
 
@@ -27,7 +29,11 @@ public partial class ReceivablesPage
     private async Task LoadAsync()
     {
         _loading = true;
-        try { _rows = await Commercial.GetReceivablesAsync(); }
+        try
+        {
+            _rows = await Commercial.GetReceivablesAsync();
+            _advances = await Advances.GetAdvanceBalancesAsync(AdvancePartyKind.Customer, true);
+        }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _loading = false; }
     }
@@ -47,6 +53,21 @@ public partial class ReceivablesPage
             await LoadAsync();
         }
         catch (ApiException ex) { _error = ex.Message; }
+    }
+
+    /// <summary>Lo que el cliente tiene de anticipo sin cruzar.</summary>
+    private decimal Advance(Guid customerId) => _advances.FirstOrDefault(a => a.PartyId == customerId)?.Balance ?? 0;
+
+    private async Task ApplyAdvanceAsync(ReceivableRowDto row)
+    {
+        var dialog = await Dialogs.ShowAsync<ApplyAdvanceDialog>("Cruzar anticipo de " + row.Name,
+            new DialogParameters<ApplyAdvanceDialog>
+            {
+                { x => x.Party, AdvancePartyKind.Customer }, { x => x.PartyId, row.CustomerId },
+                { x => x.Available, Advance(row.CustomerId) }, { x => x.Debt, row.Balance },
+            },
+            new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true });
+        if ((await dialog.Result) is { Canceled: false }) await LoadAsync();
     }
 
     private async Task ManualDebtAsync(ReceivableRowDto? row)

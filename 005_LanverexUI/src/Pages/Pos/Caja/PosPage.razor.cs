@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using MudBlazor;
 using Lanverex.Contracts;
+using Lanverex.UI.Pages.Admin;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
 
@@ -52,6 +54,8 @@ public partial class PosPage : IAsyncDisposable
             yield return ("Apartados", "", () => Open(PosPanel.Layaways));
             yield return ("Tarjeta regalo", "", () => Open(PosPanel.GiftCard));
             yield return ("Abonos", "", () => Open(PosPanel.AccountPayment));
+            yield return ("Ventas sin conexión", "", () => Dialogs.ShowAsync<OfflineHeldDialog>("Ventas sin conexión por revisar",
+                new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true }));
             if (State.Context?.HasScaleTickets == true) yield return ("Balanza", "", () => Open(PosPanel.ScaleTickets));
             yield return ("Cambiar cajero", "", () => Open(PosPanel.SwitchCashier));
             yield return ("Cajón", "F10", () => Open(PosPanel.Drawer));
@@ -160,6 +164,14 @@ public partial class PosPage : IAsyncDisposable
         if (DisplayWindow.IsAvailable) DisplayWindow.Open(register.Id);
         else if (CustomerDisplayAddress.Build(new Uri(Nav.BaseUri), Endpoint.BaseAddress, false, register.Id) is { } url)
             await Js.OpenWindowAsync(url.ToString());
+    }
+
+    /// <summary>Las ventas que este equipo hizo sin conexión contra otro servidor se cargan a una caja de este.</summary>
+    private async Task ImportOfflineAsync()
+    {
+        await Sync.RefreshAsync();
+        await (await Dialogs.ShowAsync<ImportOfflineDialog>("Cargar ventas sin conexión",
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true })).Result;
     }
 
     private void ToggleTables() => State.SetTablesMode(!State.TablesMode);
