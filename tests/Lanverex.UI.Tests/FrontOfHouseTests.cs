@@ -137,18 +137,19 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains("Abrir turno en " + Register.Name, till.Markup));
     }
 
-    [Fact]
-    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    /// <summary>The order taker on a floor of two free tables, Mesa 4 and Mesa 5, with a menu of one dish that hangs the modifier groups
+    /// given; Mesa 4 is opened, and the order the client answers is Mesa 4's.</summary>
+    private (IRenderedComponent<MudDialogProvider> Dialogs, IRenderedComponent<OrderTaker> Page, Fake Restaurant) DiningRoom(params ModifierGroupDto[] groups)
     {
         SignIn("tables.operate");
-        var tableId = Guid.NewGuid();
         var productId = Guid.NewGuid();
         var restaurant = _fakes.Of<IRestaurantClient>();
-        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(tableId, Guid.NewGuid(), "Mesa 4", 4,
-            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        FloorTableDto Table(Guid id, string name) => new(id, Guid.NewGuid(), name, 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null);
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [Table(TableId, "Mesa 4"), Table(OtherTableId, "Mesa 5")], [], [], DateTime.UtcNow);
         restaurant.On[nameof(IRestaurantClient.GetMenuAsync)] = _ => new MenuDto([], [new MenuProductDto(productId, "B1", "Bandeja paisa",
-            null, 30000, 30000, false, CourseKind.None, null, [], false, true)], [], null);
-        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [tableId], "", 1, Guid.Empty, "ANA",
+            null, 30000, 30000, false, CourseKind.None, null, [.. groups.Select(g => g.Id)], false, true)], groups, null);
+        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [TableId], "", 1, Guid.Empty, "ANA",
             OrderState.Open, DateTime.UtcNow, false, "", items, items.Sum(i => i.Total), 0, 10);
         restaurant.On[nameof(IRestaurantClient.OpenOrderAsync)] = _ => Order();
         restaurant.On[nameof(IRestaurantClient.GetOrderAsync)] = _ => Order();
@@ -156,18 +157,55 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
             30000, "", "", CourseKind.None, "", ItemState.Pending, 1, DateTime.UtcNow, null, null, false, "", "", false, KitchenStepKind.Received));
         var dialogs = Render<MudDialogProvider>();
         var page = Render<OrderTaker>();
-
         page.WaitForElement(".pos-table").Click();
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+        return (dialogs, page, restaurant);
+    }
+
+    [Fact]
+    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    {
+        var (_, page, restaurant) = DiningRoom();
+
         page.WaitForElement(".pos-quick-btn").Click();
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Enviar a cocina").Click());
 
         Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SendAsync)).Args[0]);
         var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
-        Assert.Equal(tableId, opened.TableId);
+        Assert.Equal(TableId, opened.TableId);
     }
 
-    private static readonly Guid OrderId = Guid.NewGuid();
+    [Fact]
+    public void The_dining_room_asks_a_dishs_required_modifier_and_adds_the_dish_with_the_option_chosen()
+    {
+        var medium = new ModifierOptionDto(Guid.NewGuid(), "MEDIO", 0, true);
+        var (dialogs, page, restaurant) = DiningRoom(new ModifierGroupDto(Guid.NewGuid(), "TÉRMINO DE LA CARNE", true, 1, 1, 1, true,
+            [new ModifierOptionDto(Guid.NewGuid(), "3/4", 0, true), medium]));
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-opt button").Single(b => b.TextContent.Contains("MEDIO")).Click());
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Agregar").Click();
+
+        var added = (AddOrderItemRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.AddItemAsync)).Args[1]!;
+        Assert.Equal([medium.Id], added.ModifierOptionIds);
+    }
+
+    [Fact]
+    public void The_dining_room_moves_the_order_and_joins_a_table_to_the_one_picked()
+    {
+        var (dialogs, page, restaurant) = DiningRoom();
+
+        foreach (var action in new[] { "Cambiar de mesa", "Unir mesa" })
+        {
+            page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == action).Click());
+            dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-guest-picker button").Single(b => b.TextContent == "Mesa 5").Click());
+        }
+
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MoveOrderAsync)).Args[1]!).TableId);
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.JoinTableAsync)).Args[1]!).TableId);
+    }
+
+    private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
