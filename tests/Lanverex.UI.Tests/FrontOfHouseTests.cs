@@ -1,9 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Lanverex.Contracts;
+using Lanverex.Hardware;
 using Lanverex.UI;
+using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
@@ -260,5 +264,28 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains(PosState.Money(4000), till.Find(".pos-modal").TextContent));
         var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
         Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
+    }
+
+    [Fact]
+    public async Task A_printer_set_on_the_devices_screen_is_the_one_the_till_prints_the_sale_with()
+    {
+        Services.AddLanverexHardware(Directory.CreateTempSubdirectory().FullName);
+        using var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        SignIn("settings.manage", "sales.create");
+        var page = Render<DevicesPage>();
+
+        await page.InvokeAsync(() => page.FindComponent<MudSelect<PrinterConnection>>().Instance.ValueChanged.InvokeAsync(PrinterConnection.Network));
+        page.FindComponent<MudTextField<string>>().Find("input").Change("127.0.0.1");
+        page.FindComponent<MudNumericField<int>>().Find("input").Change(((IPEndPoint)printer.LocalEndpoint).Port.ToString());
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click();
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetSalePrintAsync)] = _ => new PrintDocumentDto("F-1", [new PrintLine(PrintLineKind.Text, "FACTURA F-1")]);
+        var received = printer.AcceptTcpClientAsync();
+        await Services.GetRequiredService<PosState>().PrintSaleAsync(new SaleDto(Guid.NewGuid(), SaleType.Sale, "F-1", DateTime.UtcNow, "Caja 1", "ANA",
+            Guid.NewGuid(), "CONSUMIDOR FINAL", "", 10000, 0, 10000, 0, 10000, 0, null, "", null, false, [], []), firstTime: true);
+
+        using var bytes = new MemoryStream();
+        await (await received.WaitAsync(TimeSpan.FromSeconds(10))).GetStream().CopyToAsync(bytes);
+        Assert.Contains("FACTURA F-1", System.Text.Encoding.Latin1.GetString(bytes.ToArray()));
     }
 }

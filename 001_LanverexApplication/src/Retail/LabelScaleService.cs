@@ -227,7 +227,7 @@ public sealed class LabelScaleService
             : await dzs.ListAsync(dzs.Query<LabelScale>()
                 .Where(s => s.IsActive && s.SendProducts && s.DeletedUtc == null).Select(s => s.Id), ct);
         if (targets.Count == 0)
-            return new LabelScaleActionResult(false, "No hay balanzas etiquetadoras configuradas. Agréguelas en Configuración › Inventario y compras.");
+            return new LabelScaleActionResult(false, "No hay balanzas etiquetadoras configuradas. Agréguelas en Configuración › Impresoras y dispositivos.");
 
         var results = new List<LabelScaleActionResult>();
         foreach (var id in targets)

@@ -112,6 +112,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "settings.manage"),
             Leaf("config.monedas", "Monedas y tasas", "admin/monedas", "settings.manage"),
             Leaf("config.inventario", "Inventario", "admin/inventario", "settings.manage"),
+            Leaf("config.dispositivos", "Impresoras y dispositivos", "admin/dispositivos", "settings.manage"),
             Leaf("config.visor", "Visor del cliente", "admin/visor", "settings.manage"),
             Leaf("config.formas-libres", "Formas libres", "admin/formas-libres", "settings.manage"),
             Leaf("config.imprenta", "Imprenta digital", "admin/imprenta-digital", "settings.manage"),
