@@ -11,6 +11,7 @@ using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
 using MudBlazor;
@@ -291,7 +292,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         var till = Render<PosPage>();
         till.WaitForElement("#pos-total");
 
-        till.Find(".pos-primary").Click();
+        till.Find(".pos-pay").Click();
         till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
         till.WaitForElement("#pay-amount").Input("4000");
         till.Find("#pay-amount").KeyDown("Enter");
@@ -325,5 +326,27 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         using var bytes = new MemoryStream();
         await (await received.WaitAsync(TimeSpan.FromSeconds(10))).GetStream().CopyToAsync(bytes);
         Assert.Contains("FACTURA F-1", System.Text.Encoding.Latin1.GetString(bytes.ToArray()));
+    }
+
+    [Fact]
+    public void The_receivables_cross_the_advance_of_the_customer_picked_for_the_amount_typed()
+    {
+        SignIn("sales.credit");
+        var customerId = Guid.NewGuid();
+        _fakes.Of<ICommercialClient>().On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto>
+            { new(Guid.NewGuid(), "LUIS", null, null, 80000, 80000, 0, 0, 0, null), new(customerId, "ANA", null, null, 120000, 120000, 0, 0, 0, null) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.GetAdvanceBalancesAsync)] = _ => new List<AdvanceBalanceDto>
+            { new(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 0, 300000, DateTime.UtcNow) };
+        advances.On[nameof(IAdvanceClient.ApplyAdvanceAsync)] = _ => new AdvanceBalanceDto(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 50000, 250000, DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar anticipo").Click());
+        dialogs.WaitForElement("input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar").Click();
+
+        var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
+        Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
     }
 }
