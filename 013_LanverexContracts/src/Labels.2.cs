@@ -55,10 +55,10 @@ public enum PrintLineKind
     Pulse = 10,
     /// <summary>The other copy's name for <see cref="Separator"/>.</summary>
     Rule = Separator,
-    /// <summary>A blank line.</summary>
-    Spacer = 11,
-    /// <summary>Centred, emphasised title.</summary>
-    Heading = 12,
-    /// <summary>Text on the left, <see cref="PrintLine.Right"/> on the right.</summary>
-    Pair = 13,
+    /// <summary>The other copy's name for <see cref="Feed"/>.</summary>
+    Spacer = Feed,
+    /// <summary>The other copy's name for <see cref="Text"/>.</summary>
+    Heading = Text,
+    /// <summary>The other copy's name for <see cref="Columns"/>.</summary>
+    Pair = Columns,
 }

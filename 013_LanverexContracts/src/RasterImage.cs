@@ -33,7 +33,7 @@ public sealed record RasterImage(int Width, int Height, byte[] Bits)
     public RasterImage Slice(int top, int rows) =>
         new(Width, rows, Bits.AsSpan(top * RowBytes, rows * RowBytes).ToArray());
 
-    /// <summary>PNG en escala de grises de 1 bit, como data URL (en PNG el 0 es negro).</summary>
+    /// <summary>PNG de 1 bit con paleta negro/blanco, como data URL (el 0 es negro).</summary>
     public string ToPngDataUrl() => "data:image/png;base64," + Convert.ToBase64String(ToPng());
 
     /// <summary>Los bytes del mismo PNG.</summary>
@@ -51,8 +51,10 @@ public sealed record RasterImage(int Width, int Height, byte[] Bits)
         var header = new byte[13];
         System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, Width);
         System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), Height);
-        header[8] = 1; // bits por punto; tipo de color 0 = grises
+        header[8] = 1; // bits por punto
+        header[9] = 3; // tipo de color 3 = paleta (negro, blanco): PDFsharp no lee grises de 1 bit
         Chunk(png, "IHDR", header);
+        Chunk(png, "PLTE", [0, 0, 0, 255, 255, 255]);
         Chunk(png, "IDAT", deflated.ToArray());
         Chunk(png, "IEND", []);
         return png.ToArray();

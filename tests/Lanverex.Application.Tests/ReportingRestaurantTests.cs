@@ -1,3 +1,4 @@
+using System.Text;
 using Lanverex.Application.Abstractions;
 using Lanverex.Application.Reporting.Business;
 using Lanverex.Application.Reporting.Documents;
@@ -14,6 +15,7 @@ using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Modules;
 using Lanverex.Domain.Restaurant;
 using Lanverex.Domain.Sales;
+using Lanverex.Hardware;
 using Lanverex.Reporting;
 
 namespace Lanverex.Application.Tests;
@@ -124,7 +126,7 @@ public sealed class ReportingRestaurantTests
     }
 
     [Fact]
-    public async Task A_table_order_sent_to_the_kitchen_and_billed_at_the_till_closes_into_a_sale()
+    public async Task A_table_order_sent_to_the_kitchen_pre_billed_and_billed_at_the_till_closes_into_a_sale()
     {
         var waiter = new Actor(Guid.NewGuid(), "LUIS", new HashSet<string> { "tables.operate", "sales.create", "products.create", "cash.close" }, "T1", 0);
         var modules = new RestaurantModule();
@@ -168,6 +170,7 @@ public sealed class ReportingRestaurantTests
         var order = await restaurant.OpenAsync(waiter, new OpenOrderRequest(table.Id, "", 2));
         await restaurant.AddItemAsync(waiter, order.Id, new AddOrderItemRequest(product.Id, 2));
         var sent = await restaurant.SendAsync(waiter, order.Id);
+        var preBill = Encoding.Latin1.GetString(EscPos.Render(await restaurant.PreBillAsync(waiter, order.Id), new DeviceSettings(), false));
         var draft = await restaurant.BillAsync(waiter, order.Id, new BillOrderRequest(register.Id));
         var sale = await pos.CheckoutAsync(waiter, draft.Id, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 60000m, 60000m)]));
 
@@ -175,6 +178,9 @@ public sealed class ReportingRestaurantTests
         // The plates went to the kitchen on one ticket; the till charged them and the table waits for cleaning.
         Assert.Equal((ItemState.Sent, 60000m), (Assert.Single(sent.Items).Status, sent.Total));
         Assert.Equal("COCINA · MESA M1", Assert.Single(_store.Query<KitchenTicket>()).Title);
+        // The pre-bill's ESC/POS bytes hold the plates and their amount.
+        Assert.Contains("2 " + product.Name, preBill);
+        Assert.Contains(CountryFormat.Money(60000m), preBill);
         Assert.Equal(60000m, sale.Total);
         Assert.Equal(DiningOrderStatus.Closed, _store.Query<DiningOrder>().Single().Status);
         Assert.True(table.NeedsCleaning);

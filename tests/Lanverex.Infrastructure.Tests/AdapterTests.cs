@@ -52,7 +52,7 @@ public sealed class AdapterTests
     }
 
     [Fact]
-    public void A_payslip_and_a_report_pdf_carry_their_figures()
+    public void A_payslip_a_report_and_a_sale_ticket_pdf_carry_their_figures()
     {
         var payslip = new PayslipPdfWriter().Render(new PayslipData("Tienda Uno", "900123456", "Calle 1", "Desprendible",
             "N-7", "Enero 2026", "Ana Pérez", "1020304050", "Cajera", 1423500m, 30, "Transferencia", "Pagado",
@@ -68,6 +68,10 @@ public sealed class AdapterTests
         var reportText = PdfText(report);
         Assert.Contains("Ventas", reportText);
         Assert.Contains(31337m.ToString("#,##0.##", CountryFormat.Culture), reportText);
+        var ticket = new TicketPdfRenderer().RenderPdf(SaleTicketLayout.Build(new SaleDto(Guid.NewGuid(), SaleType.Sale, "POS-1",
+            DateTime.UtcNow, "Caja 1", "ANA", Guid.Empty, "CONSUMIDOR FINAL", "222222222222", 24000m, 0m, 24000m, 0m, 24000m, 0m,
+            null, null!, null, true, [], []), [], [], "15/01/2026 10:30", false, false, false), 32);
+        Assert.Contains(SaleTicketLayout.Money(24000m), PdfText(ticket));
     }
 
     [Fact]

@@ -153,15 +153,20 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
-    public async Task A_product_the_label_scale_cannot_take_comes_back_rejected_with_its_reason()
+    public async Task A_dibal_scale_receives_its_prices_and_a_product_it_cannot_take_comes_back_rejected_with_its_reason()
     {
         var runtime = server.Factory.Services.GetRequiredService<Lanverex.Server.Api.LabelScaleRuntime>();
         var product = Guid.NewGuid();
+        var scale = new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true);
 
-        var outcome = await runtime.SendAsync(new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true),
-            [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000)], null!, CancellationToken.None);
+        var outcome = await runtime.SendAsync(scale, [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000),
+            new Lanverex.Application.Retail.LabelScaleItem(Guid.NewGuid(), "42", "2", "TOMATE", 20000)], null!, CancellationToken.None);
 
         Assert.Equal(product, Assert.Single(outcome.Rejected).ProductId);
+        // The scale host (with the stub DLLs) writes what the scale received: 20.000 $/kg as 20000.00.
+        var received = Path.Combine(server.Factory.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["Lanverex:DataDirectory"]!,
+            "devices", "balanzas", scale.Id.ToString("N")[..12], "envio", "dibal-127.0.0.1-3000.txt");
+        Assert.Contains("|20000.00|TOMATE|", File.ReadAllText(received));
     }
 
     [Fact]
@@ -281,6 +286,17 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
 
         Assert.Empty(voids);
+    }
+
+    [Fact]
+    public async Task A_customer_import_with_a_row_without_document_comes_back_with_that_row_error()
+    {
+        var sheet = new MemoryStream(Encoding.UTF8.GetBytes("Documento,Nombre\n1098765432,LUISA GOMEZ\n,SIN DOCUMENTO\n"));
+
+        var result = await server.Client().ImportCustomersAsync(sheet, "clientes.csv");
+
+        var error = Assert.Single(result.Errors);
+        Assert.Equal((3, "Documento y nombre son obligatorios."), (error.Row, error.Message));
     }
 
     [Fact]

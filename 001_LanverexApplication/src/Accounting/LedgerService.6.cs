@@ -104,7 +104,7 @@ public sealed partial class LedgerService : ILedgerPoster
             // same lines under the new document, so its net amount is zero.
             Post(LedgerSource.Sale, sale.Id, version, When(clock.UtcNow),
                 $"{sale.Number} a {sale.CustomerDocument}", $"Venta {sale.Number} facturada a {sale.CustomerName}: cambio de tercero",
-                [.. PostingRules.Reverse(old, "Cambio de tercero"), .. old.Select(l => l with { ThirdPartyId = sale.CustomerDocument })],
+                [.. PostingRules.Reverse(old, "Cambio de tercero"), .. old.Select(l => l with { ThirdPartyId = sale.CustomerDocument, ThirdPartyName = sale.CustomerName })],
                 sale.UserId, sale.BranchId);
         }
 

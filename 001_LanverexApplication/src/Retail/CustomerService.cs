@@ -193,7 +193,7 @@ public sealed class CustomerService
             try
             {
                 if (string.IsNullOrWhiteSpace(row.Document) || string.IsNullOrWhiteSpace(row.Name))
-                    throw new AppException(AppErrorKind.Validation, "import.required", "Documento y nombre son obligatorios.");
+                    throw new DomainException("import.required", "Documento y nombre son obligatorios.");
                 var doc = new string(row.Document.Where(c => !char.IsWhiteSpace(c) && c != '.').ToArray()).ToUpperInvariant();
                 // This comparison runs on the cleaned text before type normalization.
                 if (doc == "222222222222") continue;                 // el consumidor final del sistema, no se importa

@@ -148,9 +148,6 @@ internal sealed class TicketPdfRenderer : IDocumentRenderer
                 case PrintLineKind.Spacer:
                     all.Add(("", false));
                     break;
-                case PrintLineKind.Heading:
-                    all.Add((Align($"*{line.Text}*", width, PrintAlign.Center), false));
-                    break;
                 case PrintLineKind.Pair:
                     var right = line.Right ?? "";
                     var text = line.Text ?? "";

@@ -50,7 +50,8 @@ public sealed class LabelScaleRuntime(ScaleHostRunner runner, IServiceScopeFacto
         var rejected = new List<(Guid, string)>();
         foreach (var i in items)
         {
-            var raw = new ScaleProductLine(i.Plu, i.Key, i.Name, i.Price, i.ByUnit);
+            // The Dibal format reads the price in hundredths (4200 is 42.00); SAT takes whole pesos.
+            var raw = new ScaleProductLine(i.Plu, i.Key, i.Name, scale.IsSat ? i.Price : i.Price * DibalPluFormat.PriceDivisor, i.ByUnit);
             string? error;
             var line = scale.IsSat ? SatPluFormat.Normalize(raw, options.PluDigits, out error) : DibalPluFormat.Normalize(raw, out error);
             if (line is null) rejected.Add((i.ProductId, error!));
