@@ -7,6 +7,7 @@ using Lanverex.UI;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
 using MudBlazor;
@@ -137,18 +138,19 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains("Abrir turno en " + Register.Name, till.Markup));
     }
 
-    [Fact]
-    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    /// <summary>The order taker on a floor of two free tables, Mesa 4 and Mesa 5, with a menu of one dish that hangs the modifier groups
+    /// given; Mesa 4 is opened, and the order the client answers is Mesa 4's.</summary>
+    private (IRenderedComponent<MudDialogProvider> Dialogs, IRenderedComponent<OrderTaker> Page, Fake Restaurant) DiningRoom(params ModifierGroupDto[] groups)
     {
         SignIn("tables.operate");
-        var tableId = Guid.NewGuid();
         var productId = Guid.NewGuid();
         var restaurant = _fakes.Of<IRestaurantClient>();
-        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(tableId, Guid.NewGuid(), "Mesa 4", 4,
-            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        FloorTableDto Table(Guid id, string name) => new(id, Guid.NewGuid(), name, 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null);
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [Table(TableId, "Mesa 4"), Table(OtherTableId, "Mesa 5")], [], [], DateTime.UtcNow);
         restaurant.On[nameof(IRestaurantClient.GetMenuAsync)] = _ => new MenuDto([], [new MenuProductDto(productId, "B1", "Bandeja paisa",
-            null, 30000, 30000, false, CourseKind.None, null, [], false, true)], [], null);
-        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [tableId], "", 1, Guid.Empty, "ANA",
+            null, 30000, 30000, false, CourseKind.None, null, [.. groups.Select(g => g.Id)], false, true)], groups, null);
+        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [TableId], "", 1, Guid.Empty, "ANA",
             OrderState.Open, DateTime.UtcNow, false, "", items, items.Sum(i => i.Total), 0, 10);
         restaurant.On[nameof(IRestaurantClient.OpenOrderAsync)] = _ => Order();
         restaurant.On[nameof(IRestaurantClient.GetOrderAsync)] = _ => Order();
@@ -156,18 +158,55 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
             30000, "", "", CourseKind.None, "", ItemState.Pending, 1, DateTime.UtcNow, null, null, false, "", "", false, KitchenStepKind.Received));
         var dialogs = Render<MudDialogProvider>();
         var page = Render<OrderTaker>();
-
         page.WaitForElement(".pos-table").Click();
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+        return (dialogs, page, restaurant);
+    }
+
+    [Fact]
+    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    {
+        var (_, page, restaurant) = DiningRoom();
+
         page.WaitForElement(".pos-quick-btn").Click();
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Enviar a cocina").Click());
 
         Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SendAsync)).Args[0]);
         var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
-        Assert.Equal(tableId, opened.TableId);
+        Assert.Equal(TableId, opened.TableId);
     }
 
-    private static readonly Guid OrderId = Guid.NewGuid();
+    [Fact]
+    public void The_dining_room_asks_a_dishs_required_modifier_and_adds_the_dish_with_the_option_chosen()
+    {
+        var medium = new ModifierOptionDto(Guid.NewGuid(), "MEDIO", 0, true);
+        var (dialogs, page, restaurant) = DiningRoom(new ModifierGroupDto(Guid.NewGuid(), "TÉRMINO DE LA CARNE", true, 1, 1, 1, true,
+            [new ModifierOptionDto(Guid.NewGuid(), "3/4", 0, true), medium]));
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-opt button").Single(b => b.TextContent.Contains("MEDIO")).Click());
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Agregar").Click();
+
+        var added = (AddOrderItemRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.AddItemAsync)).Args[1]!;
+        Assert.Equal([medium.Id], added.ModifierOptionIds);
+    }
+
+    [Fact]
+    public void The_dining_room_moves_the_order_and_joins_a_table_to_the_one_picked()
+    {
+        var (dialogs, page, restaurant) = DiningRoom();
+
+        foreach (var action in new[] { "Cambiar de mesa", "Unir mesa" })
+        {
+            page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == action).Click());
+            dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-guest-picker button").Single(b => b.TextContent == "Mesa 5").Click());
+        }
+
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MoveOrderAsync)).Args[1]!).TableId);
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.JoinTableAsync)).Args[1]!).TableId);
+    }
+
+    private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
@@ -249,7 +288,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         var till = Render<PosPage>();
         till.WaitForElement("#pos-total");
 
-        till.Find(".pos-primary").Click();
+        till.Find(".pos-pay").Click();
         till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
         till.WaitForElement("#pay-amount").Input("4000");
         till.Find("#pay-amount").KeyDown("Enter");
@@ -260,5 +299,27 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains(PosState.Money(4000), till.Find(".pos-modal").TextContent));
         var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
         Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
+    }
+
+    [Fact]
+    public void The_receivables_cross_the_advance_of_the_customer_picked_for_the_amount_typed()
+    {
+        SignIn("sales.credit");
+        var customerId = Guid.NewGuid();
+        _fakes.Of<ICommercialClient>().On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto>
+            { new(Guid.NewGuid(), "LUIS", null, null, 80000, 80000, 0, 0, 0, null), new(customerId, "ANA", null, null, 120000, 120000, 0, 0, 0, null) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.GetAdvanceBalancesAsync)] = _ => new List<AdvanceBalanceDto>
+            { new(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 0, 300000, DateTime.UtcNow) };
+        advances.On[nameof(IAdvanceClient.ApplyAdvanceAsync)] = _ => new AdvanceBalanceDto(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 50000, 250000, DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar anticipo").Click());
+        dialogs.WaitForElement("input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar").Click();
+
+        var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
+        Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
     }
 }
