@@ -153,15 +153,20 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
-    public async Task A_product_the_label_scale_cannot_take_comes_back_rejected_with_its_reason()
+    public async Task A_dibal_scale_receives_its_prices_and_a_product_it_cannot_take_comes_back_rejected_with_its_reason()
     {
         var runtime = server.Factory.Services.GetRequiredService<Lanverex.Server.Api.LabelScaleRuntime>();
         var product = Guid.NewGuid();
+        var scale = new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true);
 
-        var outcome = await runtime.SendAsync(new Lanverex.Domain.Scales.LabelScale("Dibal", "127.0.0.1", 3000, 3001, null, true, false, true),
-            [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000)], null!, CancellationToken.None);
+        var outcome = await runtime.SendAsync(scale, [new Lanverex.Application.Retail.LabelScaleItem(product, "1234567", "1", "MANGO", 5000),
+            new Lanverex.Application.Retail.LabelScaleItem(Guid.NewGuid(), "42", "2", "TOMATE", 20000)], null!, CancellationToken.None);
 
         Assert.Equal(product, Assert.Single(outcome.Rejected).ProductId);
+        // The scale host (with the stub DLLs) writes what the scale received: 20.000 $/kg as 20000.00.
+        var received = Path.Combine(server.Factory.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["Lanverex:DataDirectory"]!,
+            "devices", "balanzas", scale.Id.ToString("N")[..12], "envio", "dibal-127.0.0.1-3000.txt");
+        Assert.Contains("|20000.00|TOMATE|", File.ReadAllText(received));
     }
 
     [Fact]
@@ -266,6 +271,48 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
+    public async Task A_movement_through_the_key_moves_the_stock_once_for_its_idempotency_key()
+    {
+        var client = server.Client();
+        var product = await ProductAsync(client, "API1");
+        using var http = server.Factory.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", server.Token);
+        var created = await http.PostAsJsonAsync("api/v1/integrations", new SaveIntegrationRequest("Bodega web", ["inventario.mover"], [], null, 120));
+        http.DefaultRequestHeaders.Authorization = new("Bearer", (await created.Content.ReadFromJsonAsync<IntegrationKeyDto>())!.Key);
+        http.DefaultRequestHeaders.Add("X-Idempotency-Key", "ingreso-1");
+        var movement = new ExternalMovementRequest("ingreso", "donacion", null, null, [new ExternalMovementLine(null, "API1", null, 3, 2000)]);
+
+        var first = await (await http.PostAsJsonAsync("v1/movimientos", movement)).Content.ReadFromJsonAsync<ExternalMovementDto>();
+        var again = await (await http.PostAsJsonAsync("v1/movimientos", movement)).Content.ReadFromJsonAsync<ExternalMovementDto>();
+
+        Assert.Equal(first!.Id, again!.Id);
+        Assert.Equal(3m, Assert.Single(await client.GetStockByWarehouseAsync(product.Id), s => s.WarehouseId == first.BodegaId).Quantity);
+    }
+
+    [Fact]
+    public async Task A_company_made_as_a_copy_holds_the_main_data()
+    {
+        var client = server.Client();
+        var code = "copia-" + Guid.NewGuid().ToString("N")[..8];
+        var main = Environment.GetEnvironmentVariable("ConnectionStrings__Lanverex");
+        // Idle sessions on the main database in this process's pools, as a server in use keeps them.
+        await using (NpgsqlConnection one = new(main), two = new(main))
+        {
+            await one.OpenAsync();
+            await two.OpenAsync();
+        }
+
+        var company = await client.CreateCompanyAsync(new CreateCompanyRequest(code, "Copia", true));
+        await using var copy = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(main) { Database = company.Database }.ConnectionString);
+        await copy.OpenAsync();
+        var name = await new NpgsqlCommand("SELECT name FROM lanverex.business_profiles", copy).ExecuteScalarAsync();
+        await copy.CloseAsync();
+        await client.DeleteCompanyAsync(code, code);
+
+        Assert.Equal("Tienda Prueba", name);
+    }
+
+    [Fact]
     public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
     {
         var client = server.Client();
@@ -281,6 +328,17 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         var voids = await server.Client().GetVoidsAsync(VoidKind.CashReceipt);
 
         Assert.Empty(voids);
+    }
+
+    [Fact]
+    public async Task A_customer_import_with_a_row_without_document_comes_back_with_that_row_error()
+    {
+        var sheet = new MemoryStream(Encoding.UTF8.GetBytes("Documento,Nombre\n1098765432,LUISA GOMEZ\n,SIN DOCUMENTO\n"));
+
+        var result = await server.Client().ImportCustomersAsync(sheet, "clientes.csv");
+
+        var error = Assert.Single(result.Errors);
+        Assert.Equal((3, "Documento y nombre son obligatorios."), (error.Row, error.Message));
     }
 
     [Fact]

@@ -1,13 +1,18 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Lanverex.Contracts;
+using Lanverex.Hardware;
 using Lanverex.UI;
+using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
@@ -139,18 +144,19 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Contains("Abrir turno en " + Register.Name, till.Markup));
     }
 
-    [Fact]
-    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    /// <summary>The order taker on a floor of two free tables, Mesa 4 and Mesa 5, with a menu of one dish that hangs the modifier groups
+    /// given; Mesa 4 is opened, and the order the client answers is Mesa 4's.</summary>
+    private (IRenderedComponent<MudDialogProvider> Dialogs, IRenderedComponent<OrderTaker> Page, Fake Restaurant) DiningRoom(params ModifierGroupDto[] groups)
     {
         SignIn("tables.operate");
-        var tableId = Guid.NewGuid();
         var productId = Guid.NewGuid();
         var restaurant = _fakes.Of<IRestaurantClient>();
-        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(tableId, Guid.NewGuid(), "Mesa 4", 4,
-            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        FloorTableDto Table(Guid id, string name) => new(id, Guid.NewGuid(), name, 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null);
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [Table(TableId, "Mesa 4"), Table(OtherTableId, "Mesa 5")], [], [], DateTime.UtcNow);
         restaurant.On[nameof(IRestaurantClient.GetMenuAsync)] = _ => new MenuDto([], [new MenuProductDto(productId, "B1", "Bandeja paisa",
-            null, 30000, 30000, false, CourseKind.None, null, [], false, true)], [], null);
-        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [tableId], "", 1, Guid.Empty, "ANA",
+            null, 30000, 30000, false, CourseKind.None, null, [.. groups.Select(g => g.Id)], false, true)], groups, null);
+        DiningOrderDto Order(params OrderItemDto[] items) => new(OrderId, OrderKind.Table, 1, "Mesa 4", [TableId], "", 1, Guid.Empty, "ANA",
             OrderState.Open, DateTime.UtcNow, false, "", items, items.Sum(i => i.Total), 0, 10);
         restaurant.On[nameof(IRestaurantClient.OpenOrderAsync)] = _ => Order();
         restaurant.On[nameof(IRestaurantClient.GetOrderAsync)] = _ => Order();
@@ -158,18 +164,55 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
             30000, "", "", CourseKind.None, "", ItemState.Pending, 1, DateTime.UtcNow, null, null, false, "", "", false, KitchenStepKind.Received));
         var dialogs = Render<MudDialogProvider>();
         var page = Render<OrderTaker>();
-
         page.WaitForElement(".pos-table").Click();
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+        return (dialogs, page, restaurant);
+    }
+
+    [Fact]
+    public void The_order_taker_opens_a_free_table_adds_a_dish_and_sends_it_to_the_kitchen()
+    {
+        var (_, page, restaurant) = DiningRoom();
+
         page.WaitForElement(".pos-quick-btn").Click();
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Enviar a cocina").Click());
 
         Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SendAsync)).Args[0]);
         var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
-        Assert.Equal(tableId, opened.TableId);
+        Assert.Equal(TableId, opened.TableId);
     }
 
-    private static readonly Guid OrderId = Guid.NewGuid();
+    [Fact]
+    public void The_dining_room_asks_a_dishs_required_modifier_and_adds_the_dish_with_the_option_chosen()
+    {
+        var medium = new ModifierOptionDto(Guid.NewGuid(), "MEDIO", 0, true);
+        var (dialogs, page, restaurant) = DiningRoom(new ModifierGroupDto(Guid.NewGuid(), "TÉRMINO DE LA CARNE", true, 1, 1, 1, true,
+            [new ModifierOptionDto(Guid.NewGuid(), "3/4", 0, true), medium]));
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-opt button").Single(b => b.TextContent.Contains("MEDIO")).Click());
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Agregar").Click();
+
+        var added = (AddOrderItemRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.AddItemAsync)).Args[1]!;
+        Assert.Equal([medium.Id], added.ModifierOptionIds);
+    }
+
+    [Fact]
+    public void The_dining_room_moves_the_order_and_joins_a_table_to_the_one_picked()
+    {
+        var (dialogs, page, restaurant) = DiningRoom();
+
+        foreach (var action in new[] { "Cambiar de mesa", "Unir mesa" })
+        {
+            page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == action).Click());
+            dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-guest-picker button").Single(b => b.TextContent == "Mesa 5").Click());
+        }
+
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MoveOrderAsync)).Args[1]!).TableId);
+        Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.JoinTableAsync)).Args[1]!).TableId);
+    }
+
+    private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
@@ -251,7 +294,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         var till = Render<PosPage>();
         till.WaitForElement("#pos-total");
 
-        till.Find(".pos-primary").Click();
+        till.Find(".pos-pay").Click();
         till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
         till.WaitForElement("#pay-amount").Input("4000");
         till.Find("#pay-amount").KeyDown("Enter");
@@ -309,5 +352,50 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
         Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
+    }
+
+    [Fact]
+    public async Task A_printer_set_on_the_devices_screen_is_the_one_the_till_prints_the_sale_with()
+    {
+        Services.AddLanverexHardware(Directory.CreateTempSubdirectory().FullName);
+        using var printer = new TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        SignIn("settings.manage", "sales.create");
+        var page = Render<DevicesPage>();
+
+        await page.InvokeAsync(() => page.FindComponent<MudSelect<PrinterConnection>>().Instance.ValueChanged.InvokeAsync(PrinterConnection.Network));
+        page.FindComponent<MudTextField<string>>().Find("input").Change("127.0.0.1");
+        page.FindComponent<MudNumericField<int>>().Find("input").Change(((IPEndPoint)printer.LocalEndpoint).Port.ToString());
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click();
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetSalePrintAsync)] = _ => new PrintDocumentDto("F-1", [new PrintLine(PrintLineKind.Text, "FACTURA F-1")]);
+        var received = printer.AcceptTcpClientAsync();
+        await Services.GetRequiredService<PosState>().PrintSaleAsync(new SaleDto(Guid.NewGuid(), SaleType.Sale, "F-1", DateTime.UtcNow, "Caja 1", "ANA",
+            Guid.NewGuid(), "CONSUMIDOR FINAL", "", 10000, 0, 10000, 0, 10000, 0, null, "", null, false, [], []), firstTime: true);
+
+        using var bytes = new MemoryStream();
+        await (await received.WaitAsync(TimeSpan.FromSeconds(10))).GetStream().CopyToAsync(bytes);
+        Assert.Contains("FACTURA F-1", System.Text.Encoding.Latin1.GetString(bytes.ToArray()));
+    }
+
+    [Fact]
+    public void The_receivables_cross_the_advance_of_the_customer_picked_for_the_amount_typed()
+    {
+        SignIn("sales.credit");
+        var customerId = Guid.NewGuid();
+        _fakes.Of<ICommercialClient>().On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto>
+            { new(Guid.NewGuid(), "LUIS", null, null, 80000, 80000, 0, 0, 0, null), new(customerId, "ANA", null, null, 120000, 120000, 0, 0, 0, null) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.GetAdvanceBalancesAsync)] = _ => new List<AdvanceBalanceDto>
+            { new(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 0, 300000, DateTime.UtcNow) };
+        advances.On[nameof(IAdvanceClient.ApplyAdvanceAsync)] = _ => new AdvanceBalanceDto(AdvancePartyKind.Customer, customerId, "ANA", null, 300000, 50000, 250000, DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar anticipo").Click());
+        dialogs.WaitForElement("input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cruzar").Click();
+
+        var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
+        Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
     }
 }
