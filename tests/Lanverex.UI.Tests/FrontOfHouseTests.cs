@@ -198,9 +198,11 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void The_dining_room_moves_the_order_and_joins_a_table_to_the_one_picked()
+    public void The_dining_room_moves_the_order_joins_a_table_to_the_one_picked_and_separates_it()
     {
         var (dialogs, page, restaurant) = DiningRoom();
+        restaurant.On[nameof(IRestaurantClient.JoinTableAsync)] = _ => ((DiningOrderDto)restaurant.On[nameof(IRestaurantClient.GetOrderAsync)]([])!)
+            with { TableIds = [TableId, OtherTableId] };
 
         foreach (var action in new[] { "Cambiar de mesa", "Unir mesa" })
         {
@@ -210,6 +212,24 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MoveOrderAsync)).Args[1]!).TableId);
         Assert.Equal(OtherTableId, ((TableRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.JoinTableAsync)).Args[1]!).TableId);
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Separar Mesa 5").Click());
+        Assert.Equal(OtherTableId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SeparateTableAsync)).Args[1]);
+    }
+
+    [Fact]
+    public void The_dining_room_gives_a_line_as_a_courtesy_with_the_reason_typed()
+    {
+        var (dialogs, page, restaurant) = DiningRoom();
+        SignIn("tables.operate", "sales.courtesy");
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForElement(".pos-line").Click();
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent == "Cortesía").Click());
+        dialogs.WaitForElement("textarea").Input("CUMPLEAÑOS");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Dar cortesía").Click();
+
+        var courtesy = restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SetCourtesyAsync));
+        Assert.Equal((OrderId, "CUMPLEAÑOS"), ((Guid)courtesy.Args[0]!, ((CourtesyRequest)courtesy.Args[2]!).Reason));
     }
 
     private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
