@@ -287,6 +287,7 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
 
         Assert.Equal(first!.Id, again!.Id);
         Assert.Equal(3m, Assert.Single(await client.GetStockByWarehouseAsync(product.Id), s => s.WarehouseId == first.BodegaId).Quantity);
+        Assert.Equal(2, Assert.Single(await client.GetIntegrationsAsync(), i => i.Name == "Bodega web").WritesToday);
     }
 
     [Fact]

@@ -54,7 +54,7 @@ public static class IntegrationAuth
             await auth.RecordAsync(integration.Id, ctx.HttpContext.Request.Path, ctx.HttpContext.Response.StatusCode,
                 ctx.HttpContext.Request.Headers["X-Correlation-Id"].FirstOrDefault() ?? ctx.HttpContext.TraceIdentifier,
                 ctx.HttpContext.Request.Headers[SyncHeaders.Trace].FirstOrDefault(),
-                ctx.HttpContext.RequestAborted);
+                !HttpMethods.IsGet(ctx.HttpContext.Request.Method), ctx.HttpContext.RequestAborted);
             return response;
         });
         return b;

@@ -99,12 +99,12 @@ public sealed class IntegrationAuthenticator(IntegrationService integrations, Ex
         return limiter.TryAcquire(id, caller.Integration.RatePerMinute) ? new AuthenticatedIntegration(id, caller, idempotencyKey) : null;
     }
 
-    /// <summary>Counts the call in the integration's daily usage and logs it with its ids and result.</summary>
-    public async Task RecordAsync(Guid integrationId, PathString path, int status, string correlationId, string? trace, CancellationToken ct)
+    /// <summary>Counts the call in the integration's daily usage (a read, or a write) and logs it with its ids and result.</summary>
+    public async Task RecordAsync(Guid integrationId, PathString path, int status, string correlationId, string? trace, bool write, CancellationToken ct)
     {
         logger.LogInformation("API externa {Integration} {Path} {Status} correlación {Correlation} traza {Trace}",
             integrationId, path.Value, status, correlationId, trace);
-        await integrations.CountAsync(integrationId, write: false, ct);
+        await integrations.CountAsync(integrationId, write, ct);
     }
 
     private static bool TryParseTime(string value, out DateTimeOffset time)
