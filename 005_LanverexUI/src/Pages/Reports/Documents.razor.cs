@@ -146,7 +146,7 @@ public class Documents : ComponentBase
     /// <summary>
     /// Every status other than Accepted, Rejected and Sent shows as pending.
     /// </summary>
-    private static string StatusLabel(EDocStatus st) => st switch
+    internal static string StatusLabel(EDocStatus st) => st switch
     {
         EDocStatus.Accepted => "Aceptado",
         EDocStatus.Rejected => "Rechazado",
@@ -157,7 +157,7 @@ public class Documents : ComponentBase
     /// <summary>
     /// Sent has no case of its own, so it shares the warning colour with pending.
     /// </summary>
-    private static Color StatusColor(EDocStatus st) => st switch
+    internal static Color StatusColor(EDocStatus st) => st switch
     {
         EDocStatus.Accepted => Color.Success,
         EDocStatus.Rejected => Color.Error,

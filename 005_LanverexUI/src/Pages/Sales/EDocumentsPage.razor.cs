@@ -25,13 +25,7 @@ public partial class EDocumentsPage
     private bool _busy;
     private string? _error;
 
-    private static string StatusLabel(EDocStatus s) => s switch
-    {
-        EDocStatus.Accepted => "Aceptado",
-        EDocStatus.Rejected => "Rechazado",
-        EDocStatus.Sent => "Enviado",
-        _ => "Pendiente",
-    };
+    private static string StatusLabel(EDocStatus s) => Reports.Documents.StatusLabel(s);
 
     private static string KindLabel(EDocKind k) => k switch
     {
