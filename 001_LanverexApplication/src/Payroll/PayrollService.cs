@@ -376,8 +376,9 @@ public sealed partial class PayrollService
         // Novelties of soft-deleted employees are dropped by the byId filter below.
         List<Employee> employees = await _data.ListAsync(_data.Query<Employee>().Where(e => e.DeletedUtc == null), ct);
         Dictionary<Guid, Employee> byId = employees.ToDictionary(e => e.Id);
+        // The month-end run (half 2) also pays the monthly employees' novelties, kept with half 0.
         List<PayrollNovelty> rows = await _data.ListAsync(_data.Query<PayrollNovelty>().Where(results =>
-            results.Year == year && results.Month == month && results.Half == half), ct);
+            results.Year == year && results.Month == month && (results.Half == half || half == 2 && results.Half == 0)), ct);
         return rows.Where(n => byId.ContainsKey(n.EmployeeId))
             .OrderBy(n => byId[n.EmployeeId].FirstName).ThenBy(n => n.Kind)
             .Select(n => ToDto(n, byId[n.EmployeeId].FullName, locked.Contains(n.EmployeeId))).ToList();
