@@ -32,7 +32,7 @@ public partial class GiftCardsPage
 
     private async Task DeactivateAsync(GiftCardDto card)
     {
-        if (await Dialogs.ConfirmAsync("Anular tarjeta", $"¿Anular la tarjeta {card.Code}? Su saldo de {PosState.Money(card.Balance)} ya no se podrá usar.", "Anular") != true) return;
+        if (await Dialogs.ConfirmAsync("Anular tarjeta", $"¿Anular la tarjeta {card.Code}? Su saldo de {PosState.Money(card.Balance)} ya no se podrá usar.", "Anular", cancelText: "Volver") != true) return;
         try { await Commercial.DeactivateGiftCardAsync(card.Id); }
         catch (ApiException ex) { _error = ex.Message; return; }
         await LoadAsync();
