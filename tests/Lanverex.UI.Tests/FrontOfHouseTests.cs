@@ -386,7 +386,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         await page.InvokeAsync(() => page.FindComponent<MudSelect<PrinterConnection>>().Instance.ValueChanged.InvokeAsync(PrinterConnection.Network));
         page.FindComponent<MudTextField<string>>().Find("input").Change("127.0.0.1");
         page.FindComponent<MudNumericField<int>>().Find("input").Change(((IPEndPoint)printer.LocalEndpoint).Port.ToString());
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click();
+        await page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").ClickAsync(new());
         _fakes.Of<IPosClient>().On[nameof(IPosClient.GetSalePrintAsync)] = _ => new PrintDocumentDto("F-1", [new PrintLine(PrintLineKind.Text, "FACTURA F-1")]);
         var received = printer.AcceptTcpClientAsync();
         await Services.GetRequiredService<PosState>().PrintSaleAsync(new SaleDto(Guid.NewGuid(), SaleType.Sale, "F-1", DateTime.UtcNow, "Caja 1", "ANA",
