@@ -10,6 +10,8 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Lanverex.Client;
+using Lanverex.Infrastructure;
+using Lanverex.Server.Companies;
 using Lanverex.Contracts;
 using Npgsql;
 
@@ -291,7 +293,7 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
-    public async Task A_company_made_as_a_copy_holds_the_main_data()
+    public async Task A_company_made_as_a_copy_holds_the_main_data_and_reads_its_encrypted_columns()
     {
         var client = server.Client();
         var code = "copia-" + Guid.NewGuid().ToString("N")[..8];
@@ -303,14 +305,22 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
             await two.OpenAsync();
         }
 
+        var customer = await client.SaveCustomerAsync(null, new SaveCustomerRequest(CustomerDocType.CedulaCiudadania, "1098000111", "Cliente Copiado", null, "3001234567", null, true));
+
         var company = await client.CreateCompanyAsync(new CreateCompanyRequest(code, "Copia", true));
-        await using var copy = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(main) { Database = company.Database }.ConnectionString);
+        var copied = new NpgsqlConnectionStringBuilder(main) { Database = company.Database }.ConnectionString;
+        await using var copy = new NpgsqlConnection(copied);
         await copy.OpenAsync();
         var name = await new NpgsqlCommand("SELECT name FROM lanverex.business_profiles", copy).ExecuteScalarAsync();
+        var phone = (string)(await new NpgsqlCommand("SELECT phone FROM lanverex.cliente WHERE id = $1", copy) { Parameters = { new() { Value = customer.Id } } }.ExecuteScalarAsync())!;
         await copy.CloseAsync();
+        // The secrets the copy's process starts with: those of its own data folder.
+        var folder = server.Factory.Services.GetRequiredService<CompanyCatalog>().DataDirectoryOf(code);
+        var protector = new ServiceCollection().AddLanverexInfrastructure(copied, new LanverexOptions { DataDirectory = folder }, AppContext.BaseDirectory)
+            .BuildServiceProvider().GetRequiredService<ISecretProtector>();
         await client.DeleteCompanyAsync(code, code);
 
-        Assert.Equal("Tienda Prueba", name);
+        Assert.Equal(("Tienda Prueba", "3001234567"), (name, protector.Unprotect(phone)));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Lanverex.Application;
@@ -229,6 +230,11 @@ public sealed class CompanyService(CompanyCatalog catalog, ICompanyRunner runner
             return created;
         });
         RefreshSettings(record);
+        // A copy holds the main's encrypted columns and PIN lookups, made with the main's PIN lookup key: its new
+        // secrets take that key and a JWT key of their own (its licence state stays its own).
+        if (request.CopyCurrent)
+            ServerSecrets.Import(catalog.DataDirectoryOf(code), new ServerSecrets { JwtSigningKey = RandomNumberGenerator.GetBytes(64),
+                PinLookupKey = services.GetRequiredService<ServerSecrets>().PinLookupKey }.Export());
         runner.Start(record);
         return ToDto(record, catalog.Load());
     }
