@@ -118,6 +118,22 @@ public sealed class ReportingRestaurantTests
             new[] { 0, 1, 4, 7, 10, 11, 12 }.Select(i => row[i]));
     }
 
+    [Fact]
+    public async Task A_factory_list_design_prints_its_totals_row_after_the_rows()
+    {
+        Sale(SaleKind.Sale, new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc), 3);
+        var reports = new BusinessReportService(_store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
+        var def = ReportCatalog.Find("ventas-producto")!;
+        var table = await reports.RunAsync(_owner, def.Key, new ReportQuery(new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 15)));
+
+        // The design went through Normalize, which drops group bands that have no group.
+        var printed = ReportEngine.Build(BusinessReportDesigns.Layout(def), BusinessReportSource.ToDataSet(def, table),
+            new ReportRunInfo("TIENDA", null, def.Title, null, null, _store.UtcNow)).Pages.SelectMany(p => p.Items).Select(i => i.Value).ToList();
+
+        Assert.Contains("Total", printed.SkipWhile(v => v != "ARROZ"));
+    }
+
     private sealed class RestaurantModule : IModuleGate, IRestaurantEvents
     {
         public IReadOnlyCollection<ModuleKind> Enabled => [ModuleKind.Restaurant];

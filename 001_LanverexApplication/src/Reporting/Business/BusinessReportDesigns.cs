@@ -73,7 +73,7 @@ public sealed class BusinessReportDesigns : IFactoryDesignProvider
         var item = new ReportBand { Kind = ReportBandKind.Detail, Height = rowHeight, AlternateBackground = "#f2f5fa" };
         // "TieneTotales" must equal BusinessReportSource.HasTotalsField, so the band hides when
         // the table has no totals row.
-        var totals = new ReportBand { Kind = ReportBandKind.GroupHeader, Height = rowHeight + 2.5, VisibleWhen = "TieneTotales" };
+        var totals = new ReportBand { Kind = ReportBandKind.ReportFooter, Height = rowHeight + 2.5, VisibleWhen = "TieneTotales" };
         totals.Elements.Add(new ReportElement
         {
             Kind = ReportElementKind.Line, X = 0, Y = 0.5, Width = width, Height = 0,
