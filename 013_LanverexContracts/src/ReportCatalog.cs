@@ -29,6 +29,11 @@ public static class ReportCatalog
     /// <summary>The relative address of a report.</summary>
     public static string Href(ReportDefinition r) => "reportes/" + r.Key;
 
+    /// <summary>Whether the business holds the report's module — the fiscal reports need a country with fiscal printers.</summary>
+    public static bool Available(ReportDefinition def) =>
+        def.Module is null
+            || (def.Module == "country:fiscal-printers" && CountryFormat.Current.FiscalPrinters);
+
     // The day thresholds the stale-stock and expiring-lot reports offer.
     private static readonly IReadOnlyList<int> StaleDays = [30, 60, 90, 180, 365];
     /// <summary>

@@ -46,9 +46,7 @@ public sealed partial class BusinessReportSource(ReportDefinition definition, IS
     /// <summary>Whether the report exists in this country — the fiscal reports need fiscal printers.</summary>
     public bool Available => IsAvailable(definition);
 
-    internal static bool IsAvailable(ReportDefinition def) =>
-        def.Module is null
-            || (def.Module == "country:fiscal-printers" && CountryFormat.Current.FiscalPrinters);
+    internal static bool IsAvailable(ReportDefinition def) => ReportCatalog.Available(def);
 
     /// <summary>
     /// The report as PDF fields: one field per column, the variable column titles, a
