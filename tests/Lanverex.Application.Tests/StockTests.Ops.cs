@@ -1,6 +1,8 @@
+using Lanverex.Application.Accounting;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Countries;
+using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Inventory;
 
 namespace Lanverex.Application.Tests;
@@ -47,6 +49,37 @@ public sealed partial class StockTests
         Assert.Equal(7m, Level(product.Id, warehouseId));
         Assert.Equal(CountState.Applied, applied.Status);
         Assert.Equal(-3m, Assert.Single(_store.Query<InventoryAdjustment>()).Lines.Single().QuantityDelta);
+    }
+
+    [Fact]
+    public async Task A_count_posts_its_shortage_and_a_transfer_between_warehouses_posts_no_loss()
+    {
+        var (product, from) = Stocked();
+        var to = new Warehouse("SUCURSAL", Guid.NewGuid(), true);
+        _store.Add(to);
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, from, MovementType.Initial, 10m, 100m, "INICIAL", null, null, Clerk.UserId, default);
+        var ops = Ops(inventory);
+        var ledger = new LedgerService(_store, _store, new ReferenceData(_store, _store, null!, new CountryRegistry([])), _store, _store);
+        // As the commit of each operation does: the movements of the document it staged, posted.
+        async Task Post(Guid key) => await ledger.PostAsync(await ledger.StockBatchAsync([key], default), default);
+
+        var sent = await ops.SendTransferAsync(Keeper, new TransferRequest(from, to.Id, "reponer", [new TransferLineInput(product.Id, 4m)]));
+        await Post(sent.Id);
+        await ops.ReceiveTransferAsync(Keeper, sent.Id);
+        await Post(sent.Id);
+        var count = await ops.OpenCountAsync(Keeper, new OpenCountRequest(from, null, [product.Id], false));
+        await ops.ScanCountAsync(Keeper, count.Id, new CountScanRequest("", product.Id, 5m));
+        await ops.ApplyCountAsync(Keeper, count.Id);
+        var adjustment = Assert.Single(_store.Query<InventoryAdjustment>());
+        await Post(adjustment.Id);
+
+        // One unit short at 100: D Mermas / C Inventario; the transfer left nothing in the books.
+        var entry = Assert.Single(_store.Query<JournalEntry>());
+        var accounts = new AccountingAccountsDto();
+        Assert.Equal((adjustment.Id, $"Conteo físico {adjustment.Number}"), (entry.SourceId, entry.Description));
+        Assert.Equal(100m, entry.Lines.Single(l => l.Account == accounts.InventoryLoss).Debit);
+        Assert.Equal(100m, entry.Lines.Single(l => l.Account == accounts.Inventory).Credit);
     }
 
     [Fact]

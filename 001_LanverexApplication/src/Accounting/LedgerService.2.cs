@@ -16,12 +16,13 @@ namespace Lanverex.Application.Accounting;
 public sealed partial class LedgerService : ILedgerPoster
 {
     // --- stock-movement sources --------------------------------------------
+    // A transfer moves stock between the company's own warehouses and no value: its movements post nothing.
     public static readonly Lanverex.Domain.Inventory.MovementType[] StockTypes =
     [
         Lanverex.Domain.Inventory.MovementType.Purchase, Lanverex.Domain.Inventory.MovementType.PurchaseReturn,
         Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.Sale,
         Lanverex.Domain.Inventory.MovementType.SaleReturn,
         Lanverex.Domain.Inventory.MovementType.AdjustmentIn, Lanverex.Domain.Inventory.MovementType.AdjustmentOut,
-        Lanverex.Domain.Inventory.MovementType.TransferOut, Lanverex.Domain.Inventory.MovementType.TransferIn,
+        Lanverex.Domain.Inventory.MovementType.PhysicalCount,
     ];
 }
