@@ -253,6 +253,19 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_kitchen_display_shows_the_orders_note_and_each_dishs_modifiers_and_note()
+    {
+        SignIn("kitchen.view");
+        _fakes.Of<IRestaurantClient>().On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 1,
+            DateTime.UtcNow, [new KitchenLineDto(Guid.NewGuid(), "Punta de anca", 1, "TRES CUARTOS, PAPA CRIOLLA", "SIN SAL", CourseKind.Main, null, null,
+            ItemState.Sent)], Notes: "ALÉRGICO AL MANÍ")], [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForAssertion(() => Assert.Equal(["ALÉRGICO AL MANÍ", "TRES CUARTOS, PAPA CRIOLLA", "SIN SAL"],
+            page.FindAll(".kds-note, .kds-line small, .kds-line em").Select(e => e.TextContent.Trim())));
+    }
+
+    [Fact]
     public async Task A_sale_made_without_the_server_is_queued_and_goes_up_when_the_till_is_back()
     {
         var product = new OfflineProductDto(Guid.NewGuid(), "7702", [], "ARROZ", 2500, "UND", false, true, "Granos");
