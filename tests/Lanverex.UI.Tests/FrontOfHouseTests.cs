@@ -232,6 +232,23 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((OrderId, "CUMPLEAÑOS"), ((Guid)courtesy.Args[0]!, ((CourtesyRequest)courtesy.Args[2]!).Reason));
     }
 
+    [Fact]
+    public void A_course_held_by_an_order_sent_by_courses_is_marched_from_the_dining_room()
+    {
+        var (_, page, restaurant) = DiningRoom();
+        var add = restaurant.On[nameof(IRestaurantClient.AddItemAsync)];
+        restaurant.On[nameof(IRestaurantClient.AddItemAsync)] = a =>
+        {
+            var order = (DiningOrderDto)add(a)!;
+            return order with { StaggerCourses = true, Items = [order.Items[0] with { Course = CourseKind.Main, Status = ItemState.Held }] };
+        };
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Marchar Fuerte").Click());
+
+        Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MarchAsync)).Args[0]);
+    }
+
     private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
