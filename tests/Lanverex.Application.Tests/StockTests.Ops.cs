@@ -83,6 +83,27 @@ public sealed partial class StockTests
     }
 
     [Fact]
+    public async Task An_inventory_voucher_posts_its_exit_against_its_concept()
+    {
+        var (product, warehouseId) = Stocked();
+        var inventory = Inventory();
+        await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
+        var vouchers = new InventoryVoucherService(_store, _store, _store, new Numbers(), _store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), inventory, new SiteScope(_store));
+        var ledger = new LedgerService(_store, _store, new ReferenceData(_store, _store, null!, new CountryRegistry([])), _store, _store);
+
+        var voucher = await vouchers.RegisterAsync(Clerk with { Permissions = new HashSet<string> { "inventory.manage" } },
+            new VoucherRequest(Lanverex.Contracts.VoucherDirection.Out, Lanverex.Contracts.VoucherConcept.InternalConsumption, warehouseId, null, [new VoucherLineInput(product.Id, 2m)]));
+        await ledger.PostAsync(await ledger.StockBatchAsync([voucher.Id], default), default);
+
+        // Two units at 100 used in the house: D Consumo interno / C Inventario.
+        var entry = Assert.Single(_store.Query<JournalEntry>());
+        var accounts = new AccountingAccountsDto();
+        Assert.Equal(200m, entry.Lines.Single(l => l.Account == accounts.InternalUse).Debit);
+        Assert.Equal(200m, entry.Lines.Single(l => l.Account == accounts.Inventory).Credit);
+    }
+
+    [Fact]
     public async Task A_purchase_order_received_raises_the_stock_and_closes_the_order()
     {
         var (product, warehouseId) = Stocked();

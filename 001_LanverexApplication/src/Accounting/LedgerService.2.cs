@@ -23,6 +23,8 @@ public sealed partial class LedgerService : ILedgerPoster
         Lanverex.Domain.Inventory.MovementType.PurchaseCorrection, Lanverex.Domain.Inventory.MovementType.Sale,
         Lanverex.Domain.Inventory.MovementType.SaleReturn,
         Lanverex.Domain.Inventory.MovementType.AdjustmentIn, Lanverex.Domain.Inventory.MovementType.AdjustmentOut,
-        Lanverex.Domain.Inventory.MovementType.PhysicalCount,
+        Lanverex.Domain.Inventory.MovementType.PhysicalCount, Lanverex.Domain.Inventory.MovementType.Initial,
+        Lanverex.Domain.Inventory.MovementType.VoucherIn, Lanverex.Domain.Inventory.MovementType.VoucherOut,
+        Lanverex.Domain.Inventory.MovementType.ProductionUsed, Lanverex.Domain.Inventory.MovementType.ProductionMade,
     ];
 }

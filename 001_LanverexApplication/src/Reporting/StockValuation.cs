@@ -57,7 +57,7 @@ public static class StockValuation
             var inTransit = (await data.ListAsync(
                 data.Query<StockTransferLine>()
                     .Join(data.Query<StockTransfer>()
-                            .Where(x => x.Status == TransferStatus.InTransit || x.Status == TransferStatus.Received),
+                            .Where(x => x.Status == TransferStatus.InTransit),
                         l => l.TransferId, x => x.Id, (l, x) => new { l.ProductId, l.Quantity }), ct))
                 .Where(x => products.ContainsKey(x.ProductId))
                 .GroupBy(x => x.ProductId)
