@@ -33,7 +33,9 @@ public sealed partial class CatalogService
             return new ImportResultDto(0, 0, errors);
         }
 
-        var (created, updated, stockLines) = await ApplyImportPlansAsync(plan, actor, ct);
+        // One transaction: each stock movement saves the ones before it, so outside one the first
+        // posted the import's "Inventario inicial" alone and the rest of its document never did.
+        var (created, updated, stockLines) = await dsy.RunAsync(() => ApplyImportPlansAsync(plan, actor, ct), ct);
         return new ImportResultDto(created, updated, [], stockLines);
     }
 
