@@ -346,6 +346,24 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal(101500m, close.CountedCash);
     }
 
+    [Fact]
+    public void A_coupon_typed_at_the_till_lowers_the_total_by_its_discount()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 10000));
+        pos.On[nameof(IPosClient.SetCouponAsync)] = _ => Draft(Line(1, 10000)) with { CouponCode = "BIENVENIDO10", CouponDiscount = 1000, Discount = 1000, Total = 9000 };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Cupón")).Click();
+        till.WaitForElement("#pos-coupon").Input("bienvenido10");
+        till.Find("#pos-coupon").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Equal(PosState.Money(9000), till.Find("#pos-total").TextContent));
+        Assert.Equal("bienvenido10", pos.Calls.Single(c => c.Name == nameof(IPosClient.SetCouponAsync)).Args[1]);
+    }
+
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 

@@ -6,8 +6,8 @@ public enum PosPanel
     None, Payment, Cash, Customer, Held, Layaways, Quotes, Receipt, GiftCard, AccountPayment,
     AskPrice, LineDiscount, TotalDiscount, Presentations, Variants, Serials, ScaleTickets,
     Availability, SwitchCashier,
-    // The till's own panels: the line prompts, returns and reprints, the drawer and the help.
-    Quantity, Price, Return, Reprint, Drawer, Help
+    // The till's own panels: the line prompts, returns and reprints, the drawer, the help and the coupon.
+    Quantity, Price, Return, Reprint, Drawer, Help, Coupon
 }
 
 /// <summary>What the line prompt asks for.</summary>

@@ -1372,6 +1372,7 @@ public sealed partial class PosState(
         PosPanel.LineDiscount or PosPanel.TotalDiscount => "Los descuentos",
         PosPanel.Serials => "Las series o IMEI",
         PosPanel.Availability => "Consultar existencias",
+        PosPanel.Coupon => "El cupón",
         PosPanel.Quotes => "Las cotizaciones",
         PosPanel.Layaways => "Los apartados",
         PosPanel.AccountPayment => "Los abonos a cuentas por cobrar",

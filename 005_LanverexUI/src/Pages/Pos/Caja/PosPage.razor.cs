@@ -52,6 +52,8 @@ public partial class PosPage : IAsyncDisposable
             yield return ("Reimprimir", "F8", () => Open(PosPanel.Reprint));
             yield return ("Cotizaciones", "", () => Open(PosPanel.Quotes));
             yield return ("Apartados", "", () => Open(PosPanel.Layaways));
+            yield return ("Cupón", "", () => Open(PosPanel.Coupon));
+            yield return ("Existencias", "", () => Open(PosPanel.Availability));
             yield return ("Tarjeta regalo", "", () => Open(PosPanel.GiftCard));
             yield return ("Abonos", "", () => Open(PosPanel.AccountPayment));
             yield return ("Ventas sin conexión", "", () => Dialogs.ShowAsync<OfflineHeldDialog>("Ventas sin conexión por revisar",
