@@ -364,6 +364,33 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal("bienvenido10", pos.Calls.Single(c => c.Name == nameof(IPosClient.SetCouponAsync)).Args[1]);
     }
 
+    [Fact]
+    public void A_sale_left_pending_by_the_fiscal_printer_is_listed_in_the_cash_panel_and_printed_again()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        var context = pos.On[nameof(IPosClient.GetContextAsync)];
+        pos.On[nameof(IPosClient.GetContextAsync)] = a => (PosContextDto)context(a)! with { Registers = [Register with { FiscalChannel = FiscalChannelKind.FiscalPrinter }] };
+        var pending = new FiscalDevicePendingDto(Guid.NewGuid(), "F-7", FiscalDocumentKind.Invoice, DateTime.UtcNow, 11600, 1, "Sin respuesta");
+        var fiscal = _fakes.Of<IFiscalDeviceClient>();
+        fiscal.On[nameof(IFiscalDeviceClient.GetPendingAsync)] = _ =>
+            fiscal.Calls.Any(c => c.Name == nameof(IFiscalDeviceClient.ConfirmAsync)) ? new List<FiscalDevicePendingDto>() : new List<FiscalDevicePendingDto> { pending };
+        fiscal.On[nameof(IFiscalDeviceClient.GetDocumentAsync)] = _ => new FiscalDocumentDto(pending.SaleId, FiscalDocumentKind.Invoice, null, null, null, [], [], 11600);
+        _fakes.Of<IPeripheralSettingsStore>().On["get_Current"] = _ => new PeripheralSettings();
+        _fakes.Of<IFiscalPrinter>().On["get_IsConfigured"] = _ => true;
+        _fakes.Of<IFiscalPrinter>().On[nameof(IFiscalPrinter.PrintAsync)] = _ => new FiscalPrintResult(true, "", "00000042");
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+        till.WaitForAssertion(() => Assert.Contains("F-7", till.Find(".pos-modal").TextContent));
+        till.FindAll("button").Single(b => b.TextContent == "Imprimir pendientes").Click();
+
+        till.WaitForAssertion(() => Assert.DoesNotContain("F-7", till.Find(".pos-modal").TextContent));
+        var confirm = fiscal.Calls.Single(c => c.Name == nameof(IFiscalDeviceClient.ConfirmAsync)).Args;
+        Assert.Equal((pending.SaleId, "00000042"), ((Guid)confirm[0]!, ((ConfirmFiscalDeviceRequest)confirm[1]!).Number));
+    }
+
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 
