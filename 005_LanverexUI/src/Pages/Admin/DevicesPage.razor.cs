@@ -6,7 +6,7 @@ namespace Lanverex.UI.Pages.Admin;
 
 /// <summary>
 /// Los periféricos del equipo: la impresora de tiquetes con su cajón (<see cref="IPosDevices"/>), la báscula,
-/// el visor, el datáfono y la impresora de etiquetas (<see cref="IPeripheralSettingsStore"/>), y las balanzas
+/// el visor, el datáfono, la impresora de etiquetas y la fiscal (<see cref="IPeripheralSettingsStore"/>), y las balanzas
 /// etiquetadoras de la red (<see cref="LabelScalesCard"/>).
 /// </summary>
 [RequirePermission("settings.manage")]
@@ -17,11 +17,13 @@ public partial class DevicesPage
     [Inject] private IPosDevices Devices { get; set; } = default!;
     [Inject] private IPeripheralSettingsStore Peripherals { get; set; } = default!;
     [Inject] private IScale Scale { get; set; } = default!;
+    [Inject] private IFiscalPrinter FiscalPrinter { get; set; } = default!;
 
     private DeviceSettings _printer = new();
     private PeripheralSettings _peripherals = new();
     private DeviceDiscoveryDto _found = new([], [], false, false);
     private string? _reading;
+    private string? _fiscalStatus;
     private bool _busy;
 
     protected override async Task OnInitializedAsync()
@@ -86,6 +88,20 @@ public partial class DevicesPage
                 : $"{probe.Reading.Message} Enviado: {probe.Sent} · recibido: {probe.Received}";
         }
         catch (IOException ex) { _reading = ex.Message; }
+        finally { _busy = false; }
+    }
+
+    private async Task FiscalStatusAsync()
+    {
+        _busy = true;
+        try
+        {
+            await Peripherals.SaveAsync(_peripherals);
+            var status = await FiscalPrinter.GetStatusAsync();
+            _fiscalStatus = status.MachineSerial is null ? status.Message
+                : $"{status.Message} · serial {status.MachineSerial} · última factura {status.LastInvoice} · último Z {status.LastZ}";
+        }
+        catch (IOException ex) { _fiscalStatus = ex.Message; }
         finally { _busy = false; }
     }
 }
