@@ -376,6 +376,51 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal(101500m, close.CountedCash);
     }
 
+    [Fact]
+    public void A_coupon_typed_at_the_till_lowers_the_total_by_its_discount()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 10000));
+        pos.On[nameof(IPosClient.SetCouponAsync)] = _ => Draft(Line(1, 10000)) with { CouponCode = "BIENVENIDO10", CouponDiscount = 1000, Discount = 1000, Total = 9000 };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Cupón")).Click();
+        till.WaitForElement("#pos-coupon").Input("bienvenido10");
+        till.Find("#pos-coupon").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Equal(PosState.Money(9000), till.Find("#pos-total").TextContent));
+        Assert.Equal("bienvenido10", pos.Calls.Single(c => c.Name == nameof(IPosClient.SetCouponAsync)).Args[1]);
+    }
+
+    [Fact]
+    public void A_sale_left_pending_by_the_fiscal_printer_is_listed_in_the_cash_panel_and_printed_again()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        var context = pos.On[nameof(IPosClient.GetContextAsync)];
+        pos.On[nameof(IPosClient.GetContextAsync)] = a => (PosContextDto)context(a)! with { Registers = [Register with { FiscalChannel = FiscalChannelKind.FiscalPrinter }] };
+        var pending = new FiscalDevicePendingDto(Guid.NewGuid(), "F-7", FiscalDocumentKind.Invoice, DateTime.UtcNow, 11600, 1, "Sin respuesta");
+        var fiscal = _fakes.Of<IFiscalDeviceClient>();
+        fiscal.On[nameof(IFiscalDeviceClient.GetPendingAsync)] = _ =>
+            fiscal.Calls.Any(c => c.Name == nameof(IFiscalDeviceClient.ConfirmAsync)) ? new List<FiscalDevicePendingDto>() : new List<FiscalDevicePendingDto> { pending };
+        fiscal.On[nameof(IFiscalDeviceClient.GetDocumentAsync)] = _ => new FiscalDocumentDto(pending.SaleId, FiscalDocumentKind.Invoice, null, null, null, [], [], 11600);
+        _fakes.Of<IPeripheralSettingsStore>().On["get_Current"] = _ => new PeripheralSettings();
+        _fakes.Of<IFiscalPrinter>().On["get_IsConfigured"] = _ => true;
+        _fakes.Of<IFiscalPrinter>().On[nameof(IFiscalPrinter.PrintAsync)] = _ => new FiscalPrintResult(true, "", "00000042");
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+        till.WaitForAssertion(() => Assert.Contains("F-7", till.Find(".pos-modal").TextContent));
+        till.FindAll("button").Single(b => b.TextContent == "Imprimir pendientes").Click();
+
+        till.WaitForAssertion(() => Assert.DoesNotContain("F-7", till.Find(".pos-modal").TextContent));
+        var confirm = fiscal.Calls.Single(c => c.Name == nameof(IFiscalDeviceClient.ConfirmAsync)).Args;
+        Assert.Equal((pending.SaleId, "00000042"), ((Guid)confirm[0]!, ((ConfirmFiscalDeviceRequest)confirm[1]!).Number));
+    }
+
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 
