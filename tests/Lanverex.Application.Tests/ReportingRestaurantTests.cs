@@ -141,10 +141,8 @@ public sealed class ReportingRestaurantTests
         public Task PublishAsync(RestaurantChange change, CancellationToken ct = default) => Task.CompletedTask;
     }
 
-    [Fact]
-    public async Task A_table_order_sent_to_the_kitchen_pre_billed_and_billed_at_the_till_closes_into_a_sale()
+    private (RestaurantService Restaurant, CatalogService Catalog, CashService Cash, PosService Pos) RestaurantServices()
     {
-        var waiter = new Actor(Guid.NewGuid(), "LUIS", new HashSet<string> { "tables.operate", "sales.create", "products.create", "cash.close" }, "T1", 0);
         var modules = new RestaurantModule();
         var reference = new ReferenceData(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
         var inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, reference, new SiteScope(_store));
@@ -159,6 +157,14 @@ public sealed class ReportingRestaurantTests
             modules, null!, new Brand(), new WaiterService(_store, _store, _store, _store, _store, modules, _store,
                 new Lanverex.Application.Auth.LoginAttemptThrottle(), guard, modules),
             new DesignedDocuments(_store, null!, reference, null!, _store, Microsoft.Extensions.Logging.Abstractions.NullLogger<DesignedDocuments>.Instance));
+        return (restaurant, catalog, cash, pos);
+    }
+
+    [Fact]
+    public async Task A_table_order_sent_to_the_kitchen_pre_billed_and_billed_at_the_till_closes_into_a_sale()
+    {
+        var waiter = new Actor(Guid.NewGuid(), "LUIS", new HashSet<string> { "tables.operate", "sales.create", "products.create", "cash.close" }, "T1", 0);
+        var (restaurant, catalog, cash, pos) = RestaurantServices();
         var tax = new TaxRate("IVA19", "IVA 19%", TaxKind.Iva, 19m);
         var category = new Category("PLATOS");
         _store.Add(tax);
@@ -200,6 +206,41 @@ public sealed class ReportingRestaurantTests
         Assert.Equal(60000m, sale.Total);
         Assert.Equal(DiningOrderStatus.Closed, _store.Query<DiningOrder>().Single().Status);
         Assert.True(table.NeedsCleaning);
+    }
+
+    [Fact]
+    public async Task A_main_added_to_an_order_sent_by_courses_after_its_starters_is_held_and_marched()
+    {
+        var waiter = new Actor(Guid.NewGuid(), "LUIS", new HashSet<string> { "tables.operate" }, "T1", 0);
+        var (restaurant, _, _, _) = RestaurantServices();
+        var station = new KitchenStation("COCINA", 1);
+        var table = new DiningTable(Guid.NewGuid(), "M1", 4, TableShape.Square, 0, 0);
+        var starter = new Product("E1", "EMPANADA", null, "UND", SaleMode.Unit, Guid.NewGuid(), 5000, 2000, false);
+        var main = new Product("F1", "BANDEJA", null, "UND", SaleMode.Unit, Guid.NewGuid(), 30000, 12000, false);
+        foreach (var (product, course) in new[] { (starter, Course.Starter), (main, Course.Main) })
+        {
+            var kitchen = new ProductKitchenInfo(product.Id);
+            kitchen.Update(station.Id, course, []);
+            _store.Add(product);
+            _store.Add(kitchen);
+        }
+        _store.Add(station);
+        _store.Add(table);
+        _store.Add(Customer.CreateFinalConsumer());
+        _store.Add(new BusinessProfile("EL FOGÓN", "900123456", "CO", "America/Bogota"));
+
+        var order = await restaurant.OpenAsync(waiter, new OpenOrderRequest(table.Id, "", 2));
+        await restaurant.UpdateAsync(waiter, order.Id, new UpdateOrderRequest(2, null, true));
+        await restaurant.AddItemAsync(waiter, order.Id, new AddOrderItemRequest(starter.Id, 1));
+        await restaurant.SendAsync(waiter, order.Id);
+        await restaurant.AddItemAsync(waiter, order.Id, new AddOrderItemRequest(main.Id, 1));
+        var held = await restaurant.SendAsync(waiter, order.Id);
+        var marched = await restaurant.MarchAsync(waiter, order.Id);
+
+        // The main waits for its course without a ticket; marching sends it on a ticket of its own.
+        Assert.Equal(ItemState.Held, held.Items.Single(i => i.ProductId == main.Id).Status);
+        Assert.All(marched.Items, i => Assert.Equal(ItemState.Sent, i.Status));
+        Assert.Equal(2, _store.Query<KitchenTicket>().Count());
     }
 
     [Fact]

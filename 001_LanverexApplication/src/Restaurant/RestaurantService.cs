@@ -108,9 +108,9 @@ public sealed partial class RestaurantService(
         {
             var order = await RequireOrderAsync(orderId, ct);
             var sent = order.SendPending(clock.UtcNow);
-            // Throws only when nothing was sent and no New line remains. If held New lines remain,
+            // Throws only when nothing was sent and no Held line remains. If held lines remain,
             // the call succeeds without creating tickets.
-            if (sent.Count == 0 && !order.Items.Any(i => i.Status == OrderItemStatus.Pending))
+            if (sent.Count == 0 && !order.Items.Any(i => i.Status == OrderItemStatus.Held))
                 throw new AppException(AppErrorKind.Validation, "order.nothing_to_send", "No hay productos nuevos para enviar a cocina.");
             tickets.AddRange(await EmitAsync(order, sent, KitchenTicketKind.Order, null, ct));
             await uow.SaveChangesAsync(ct);
