@@ -98,6 +98,24 @@ public sealed class CatalogPosTests
     }
 
     [Fact]
+    public async Task A_checkout_with_a_used_up_coupon_sells_without_it_and_leaves_its_redemptions_unchanged()
+    {
+        var (pos, draftId, _, _) = await DraftAsync();
+        var coupon = new Coupon("UNAVEZ15", "Una vez");
+        coupon.Update("UNAVEZ15", "Una vez", CouponKind.Percent, 15, 0, null, null, 1, null, false, true);
+        coupon.Redeem();
+        _store.Add(coupon);
+        await pos.SetCouponAsync(Admin, draftId, "UNAVEZ15");
+
+        var sale = await pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 5_000m, 5_000m)]));
+
+        Assert.Equal(5_000m, sale.Total);
+        Assert.Null(_store.Query<Sale>().Single().CouponCode);
+        Assert.Empty(_store.Query<CouponRedemption>());
+        Assert.Equal(1, coupon.Uses);
+    }
+
+    [Fact]
     public async Task A_checkout_paid_short_is_refused_and_leaves_stock_and_draft_alone()
     {
         var (pos, draftId, _, _) = await DraftAsync();

@@ -299,7 +299,7 @@ public sealed partial class PosService
                     l.Factor, l.Serials, null, l.Note, l.IsCourtesy, offline?.Lines[i].TaxPercent);
                 sale.SetLinePromotion(i + 1, priced.Promo.Lines[i].Promotion);
             }
-            if (priced.Coupon is { } coupon)
+            if (priced.Coupon is { } coupon && priced.Promo.CouponMessage is null)
             {
                 sale.SetCoupon(coupon.Code, priced.Promo.CouponDiscount);
                 coupon.Redeem();
