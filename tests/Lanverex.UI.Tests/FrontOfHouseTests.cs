@@ -358,6 +358,32 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_payment_keypad_in_a_country_with_decimals_gives_the_amount_pressed()
+    {
+        SignIn("sales.create");
+        CountryFormat.Use(CountryFormat.Fallback with { Code = "VE", Culture = "es-VE", LegalCurrency = new("VES", "Bolívar", "Bs", 2) });
+        try
+        {
+            var pos = _fakes.Of<IPosClient>();
+            pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 100));
+            _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+                { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+            var till = Render<PosPage>();
+            till.WaitForElement("#pos-total");
+
+            till.Find(".pos-pay").Click();
+            till.InvokeAsync(() => till.Instance.OnPosKey("F1"));
+            foreach (var key in new[] { "2", "0", "0", "0", "⌫" })
+                till.WaitForElement(".pos-numpad").QuerySelectorAll("button").Single(b => b.TextContent == key).Click();
+            till.Find("#pay-cash").KeyDown("Enter");
+
+            var request = (CheckoutRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CheckoutAsync)).Args[1]!;
+            Assert.Equal(200m, request.Payments.Single().Tendered);
+        }
+        finally { CountryFormat.Use(CountryFormat.Fallback); }
+    }
+
+    [Fact]
     public void The_close_sends_the_counted_notes_and_coins_with_their_sum_as_the_cash()
     {
         SignIn("sales.create", "cash.close");

@@ -1673,14 +1673,15 @@ public sealed partial class PosState(
 
     public static string Amount(decimal v) => CountryFormat.Amount(v);
     /// <summary>
-    /// Lo que el cajero va teniendo en el recuadro: solo dígitos, formateados como monto.
+    /// Lo que el cajero va teniendo en el recuadro: solo dígitos, formateados como monto entero
+    /// (sin decimales: el teclado los volvería a leer como dígitos).
     /// </summary>
     public static string AmountText(string raw)
     {
         // Every non-digit is dropped, so "1.500" becomes 1500 and an empty result gives an empty
         // string. More digits than decimal can hold make decimal.Parse throw.
         var digits = new string(raw.Where(char.IsAsciiDigit).ToArray());
-        return digits.Length == 0 ? string.Empty : Amount(decimal.Parse(digits, System.Globalization.CultureInfo.InvariantCulture));
+        return digits.Length == 0 ? string.Empty : decimal.Parse(digits, System.Globalization.CultureInfo.InvariantCulture).ToString("N0", CountryFormat.Culture);
     }
 
     /// <summary>Acepta punto o coma como separador, para no depender del campo de locale del teclado.</summary>
