@@ -66,4 +66,34 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
             Assert.Equal([new TipPaymentInput(waiter, 3000)], paid.Payments);
         });
     }
+
+    [Fact]
+    public void A_catalogue_report_without_totals_shows_its_table()
+    {
+        _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("contabilidad-conciliaciones", "Conciliaciones",
+            [new ExportColumn("Concepto"), new ExportColumn("Diferencia", ExportColumnKind.Money)], [["Inventario", "0"]], null!, [], []);
+        var page = Render<ReportsPage>(p => p.Add(x => x.Key, "contabilidad-conciliaciones"));
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Consultar").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Inventario", page.Find("table").TextContent));
+    }
+
+    [Fact]
+    public async Task The_auxiliary_ledger_runs_with_the_account_chosen()
+    {
+        var reports = _fakes.Of<IBusinessReportsClient>();
+        reports.On[nameof(IBusinessReportsClient.GetReportFiltersAsync)] = _ => new ReportFilterOptionsDto([], [], [], [], [], [],
+            [new AccountOption("110505", "Caja general"), new AccountOption("130505", "Clientes nacionales")]);
+        Render<MudPopoverProvider>();
+        var page = Render<ReportsPage>(p => p.Add(x => x.Key, "contabilidad-auxiliar"));
+
+        IRenderedComponent<MudSelect<string>> account = null!;
+        page.WaitForAssertion(() => account = page.FindComponents<MudSelect<string>>().Single(s => s.Instance.Label == "Cuenta"));
+        await page.InvokeAsync(() => account.Instance.ValueChanged.InvokeAsync("130505"));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Consultar").Click();
+
+        page.WaitForAssertion(() => Assert.Equal("130505",
+            ((ReportQuery)reports.Calls.Single(c => c.Name == nameof(IBusinessReportsClient.RunReportAsync)).Args[1]!).Account));
+    }
 }

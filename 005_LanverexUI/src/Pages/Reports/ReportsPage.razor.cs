@@ -1,4 +1,6 @@
+using System.Globalization;
 using Lanverex.Contracts;
+using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
@@ -18,6 +20,7 @@ public partial class ReportsPage
 
     [Inject] private IBusinessReportsClient Reports { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
+    [Inject] private ICustomerClient Customers { get; set; } = default!;
 
     private ReportDefinition? _def;
     private ReportFilterOptionsDto? _options;
@@ -27,12 +30,27 @@ public partial class ReportsPage
     private int? _days;
     private string? _grouping;
     private Guid? _branch, _warehouse, _category, _brand, _supplier, _user, _register, _seller;
+    private string? _account;
+    private CustomerDto? _customer;
+    private bool? _electronic;
     private bool _busy;
     private string? _error;
 
     private bool Has(ReportFilters f) => _def is not null && _def.Filters.HasFlag(f);
 
     private static string Align(ExportColumn c) => c.Kind == ExportColumnKind.Text ? "" : "text-align:right";
+
+    /// <summary>La celda cruda del export (o el valor de un indicador), mostrada según su tipo como en el PDF: plata y cifras en la cultura del país.</summary>
+    private static string Show(ExportColumnKind kind, string? cell) => kind switch
+    {
+        ExportColumnKind.Money when decimal.TryParse(cell, NumberStyles.Number, CultureInfo.InvariantCulture, out var m) => PosState.Money(m),
+        ExportColumnKind.Number when decimal.TryParse(cell, NumberStyles.Number, CultureInfo.InvariantCulture, out var n) => n.ToString("#,0.##", CountryFormat.Culture),
+        ExportColumnKind.Date when DateTime.TryParse(cell, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) => d.ToString("dd/MM/yyyy h:mm tt", CountryFormat.Culture),
+        _ => cell ?? "",
+    };
+
+    private async Task<IEnumerable<CustomerDto>> SearchCustomersAsync(string? text, CancellationToken ct) =>
+        (await Customers.GetCustomersAsync(string.IsNullOrWhiteSpace(text) ? null : text, 0, 15, ct)).Items;
 
     /// <summary>Otro reporte de la misma página empieza sin tabla y con sus propias opciones.</summary>
     protected override async Task OnParametersSetAsync()
@@ -60,7 +78,7 @@ public partial class ReportsPage
                 Cutoff: Has(ReportFilters.Cutoff) && _cutoff is { } c ? DateOnly.FromDateTime(c) : null,
                 BranchId: _branch, WarehouseId: _warehouse, CategoryId: _category, BrandId: _brand,
                 SupplierId: _supplier, UserId: _user, Days: _days, Grouping: _grouping,
-                RegisterId: _register, SellerId: _seller));
+                RegisterId: _register, SellerId: _seller, Account: _account, CustomerId: _customer?.Id, Electronic: _electronic));
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
