@@ -33,6 +33,11 @@ public partial class PayRunPage
 
     private PayrollPeriodRequest Period => new(_kind, _year, _month, _half);
 
+    /// <summary>Alguien cobra por quincena: lo dice el periodo abierto; la nómina ya liquidada no lo
+    /// trae, y ahí lo dice la primera quincena del mes en el historial.</summary>
+    private bool Biweekly => _sheet?.HasBiweekly == true
+                             || _runs.Any(r => r is { Kind: PayrollRunType.Regular, Half: 1 } && r.Month == _month);
+
     /// <summary>Calcula el periodo elegido (o muestra la nómina ya liquidada de ese periodo).</summary>
     private async Task PreviewAsync()
     {
