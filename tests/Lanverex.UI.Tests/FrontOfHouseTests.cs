@@ -249,6 +249,32 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MarchAsync)).Args[0]);
     }
 
+    [Fact]
+    public void The_dining_room_asks_for_the_bill_of_the_order()
+    {
+        var (_, page, restaurant) = DiningRoom();
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Pedir cuenta").Click());
+
+        Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.RequestBillAsync)).Args[0]);
+    }
+
+    [Fact]
+    public void A_table_to_clean_is_marked_clean_from_the_dining_room()
+    {
+        SignIn("tables.operate");
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(TableId, Guid.NewGuid(), "Mesa 4", 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Dirty, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+
+        Render<OrderTaker>().WaitForElement(".pos-table").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Contains("Mesa limpia")).Click());
+
+        Assert.Equal(TableId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SetTableCleanAsync)).Args[0]);
+    }
+
     private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
