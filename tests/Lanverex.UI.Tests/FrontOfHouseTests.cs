@@ -18,6 +18,9 @@ using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
 using MudBlazor;
 
+// One test switches the process-wide CountryFormat to another country; the others read it while they render.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lanverex.UI.Tests;
 
 /// <summary>A stand-in for a client interface: answers what the test sets in <see cref="On"/>, else an empty list, or fails
