@@ -8,6 +8,7 @@ using Lanverex.UI;
 using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
 using Lanverex.UI.Pages.Inventory;
+using Lanverex.UI.Pages.Restaurant;
 
 namespace Lanverex.UI.Tests;
 
@@ -18,6 +19,7 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     private readonly ICatalogMasterClient _master = Substitute.For<ICatalogMasterClient>();
     private readonly IAdminClient _admin = Substitute.For<IAdminClient>();
     private readonly IInventoryAdvancedClient _inventory = Substitute.For<IInventoryAdvancedClient>();
+    private readonly IRestaurantClient _restaurant = Substitute.For<IRestaurantClient>();
 
     public BackOfficeDialogTests()
     {
@@ -28,6 +30,7 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Services.AddSingleton(_master);
         Services.AddSingleton(_admin);
         Services.AddSingleton(_inventory);
+        Services.AddSingleton(_restaurant);
         Services.AddSingleton(Substitute.For<ICatalogAdvancedClient>());
     }
 
@@ -93,5 +96,16 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         var result = await dialog.Result;
         Assert.Equal("Lácteos del Sur", Assert.IsType<SupplierDto>(result!.Data).Name);
+    }
+
+    [Fact]
+    public async Task Modifier_group_dialog_saves_a_new_group_with_a_half_pricing_the_server_takes()
+    {
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ModifierGroupDialog>());
+        provider.FindAll("input")[0].Change("TÉRMINO");
+        Click(provider, "Guardar");
+
+        await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
+            r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
     }
 }

@@ -47,7 +47,8 @@ public class ModifierGroupDialog : ComponentBase
     private int _order;
     private int _min, _max;
     private bool _active, _halves;
-    private HalfPricingKind _halfPricing;
+    // A new group sends the request's own default: the server refuses an unset pricing even with halves off.
+    private HalfPricingKind _halfPricing = HalfPricingKind.Highest;
     private ModifierKindDto _kind;
     private List<Row> _options = [];
 
