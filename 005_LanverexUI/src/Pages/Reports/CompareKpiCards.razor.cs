@@ -27,7 +27,7 @@ public class CompareKpiCards : ComponentBase
     /// country culture, so 1234.5 prints as 1234.5 with that culture's group separator, and 12.50
     /// prints as 12.5.
     /// </summary>
-    private static string Value(ExportColumnKind kind, decimal v) => kind == ExportColumnKind.Money
+    internal static string Value(ExportColumnKind kind, decimal v) => kind == ExportColumnKind.Money
         ? PosState.Money(v)
         : v.ToString("#,0.##", CountryFormat.Culture);
 

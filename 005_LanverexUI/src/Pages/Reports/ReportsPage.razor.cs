@@ -1,6 +1,5 @@
 using System.Globalization;
 using Lanverex.Contracts;
-using Lanverex.UI.Pos;
 using Lanverex.UI.Shared;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
@@ -40,11 +39,10 @@ public partial class ReportsPage
 
     private static string Align(ExportColumn c) => c.Kind == ExportColumnKind.Text ? "" : "text-align:right";
 
-    /// <summary>La celda cruda del export (o el valor de un indicador), mostrada según su tipo como en el PDF: plata y cifras en la cultura del país.</summary>
+    /// <summary>La celda cruda del export (o el valor de un indicador), mostrada según su tipo como en el PDF: plata y cifras como en <see cref="CompareKpiCards"/>.</summary>
     private static string Show(ExportColumnKind kind, string? cell) => kind switch
     {
-        ExportColumnKind.Money when decimal.TryParse(cell, NumberStyles.Number, CultureInfo.InvariantCulture, out var m) => PosState.Money(m),
-        ExportColumnKind.Number when decimal.TryParse(cell, NumberStyles.Number, CultureInfo.InvariantCulture, out var n) => n.ToString("#,0.##", CountryFormat.Culture),
+        ExportColumnKind.Money or ExportColumnKind.Number when decimal.TryParse(cell, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) => CompareKpiCards.Value(kind, v),
         ExportColumnKind.Date when DateTime.TryParse(cell, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) => d.ToString("dd/MM/yyyy h:mm tt", CountryFormat.Culture),
         _ => cell ?? "",
     };
