@@ -9,6 +9,7 @@ using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
 
@@ -107,5 +108,36 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
             r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
+    }
+}
+
+/// <summary>The back office's screens reach the client calls their new actions name.</summary>
+public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
+{
+    private readonly Fakes _fakes = new();
+
+    public BackOfficeScreenTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLanverexUi();
+        _fakes.AddTo(Services);
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin",
+            ["purchases.orders", "purchases.receive", "purchases.manage", "labels.print", "sales.credit", "einvoice.manage", "giftcards.manage"], 0));
+    }
+
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    [Fact]
+    public void The_purchase_orders_list_takes_up_an_order_held_in_its_sheet()
+    {
+        var held = new HeldDocumentDto(Guid.NewGuid(), HeldDocumentKind.PurchaseOrder, "Orden · DISTRIBUIDORA ABC", "1 productos", 42000, 1, "ANA", DateTime.UtcNow);
+        var client = _fakes.Of<IHeldDocumentClient>();
+        client.On[nameof(IHeldDocumentClient.GetHeldDocumentsAsync)] = _ => new[] { held };
+
+        var page = Render<PurchaseOrders>();
+
+        page.WaitForAssertion(() => Assert.Equal($"inventario/ordenes/nueva?espera={held.Id}", page.Find(".nx-held-row a").GetAttribute("href")));
+        Assert.Equal(HeldDocumentKind.PurchaseOrder, client.Calls.Single(c => c.Name == nameof(IHeldDocumentClient.GetHeldDocumentsAsync)).Args[0]);
     }
 }
