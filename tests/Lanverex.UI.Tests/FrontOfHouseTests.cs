@@ -15,7 +15,9 @@ using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using Lanverex.UI.Layout;
 using Lanverex.UI.Shared;
+using Lanverex.UI.Theming;
 using MudBlazor;
 
 // One test switches the process-wide CountryFormat to another country; the others read it while they render.
@@ -547,5 +549,46 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
         Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
+    }
+
+    [Fact]
+    public async Task The_receivables_receive_the_advance_of_the_customer_picked_with_the_payment_dialogs_request()
+    {
+        SignIn("sales.credit");
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "80123", "ANA", null, null, null, false, false, null, true);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { register };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)] = _ => new AdvanceDto(Guid.NewGuid(), "AN-1", AdvancePartyKind.Customer, customer.Id,
+            "ANA", "80123", DateTime.UtcNow, 50000, 0, 50000, PayMethod.Cash, "Efectivo", null, null, "ANA", []);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        var picker = page.FindComponent<MudAutocomplete<CustomerDto>>();
+        await page.InvokeAsync(() => picker.Instance.ValueChanged.InvokeAsync(customer));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir anticipo").Click();
+        dialogs.WaitForElement(".nx-amount input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var received = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)).Args;
+            var request = (ReceivePaymentRequest)received[1]!;
+            Assert.Equal((customer.Id, register.Id, PayMethod.Cash, 50000m), ((Guid)received[0]!, request.RegisterId, request.Method, request.Amount));
+        });
+    }
+
+    [Fact]
+    public void The_mode_button_of_the_back_office_bar_switches_automatic_to_light()
+    {
+        SignIn("sales.create");
+        var layout = Render<MainLayout>(p => p.Add(x => x.Body, _ => { }));
+
+        layout.WaitForElement("button[aria-label='Modo claro u oscuro']").Click();
+
+        Assert.Equal(ThemeMode.Light, Services.GetRequiredService<UiPreferences>().Mode);
     }
 }

@@ -8,7 +8,8 @@ namespace Lanverex.UI.Pages.Purchases;
 
 /// <summary>
 /// Cuentas por pagar: el saldo de cada proveedor por edades de vencimiento, el
-/// pago (abono) a uno de ellos y los últimos pagos registrados.
+/// pago (abono) a uno de ellos, los últimos pagos registrados y los anticipos entregados
+/// (<see cref="GiveAdvanceDialog"/>).
 /// </summary>
 [RequirePermission("purchases.manage")]
 [Route("/compras/cuentas-por-pagar")]
@@ -52,6 +53,15 @@ public partial class PayablesPage
             await LoadAsync();
             await DocumentPreview.SupplierPaymentAsync(Dialogs, Designs, paid);
         }
+    }
+
+    private async Task GiveAdvanceAsync()
+    {
+        var dialog = await Dialogs.ShowAsync<GiveAdvanceDialog>("Anticipo a un proveedor", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        if ((await dialog.Result) is not { Canceled: false, Data: AdvanceDto advance }) return;
+        Snackbar.Add($"Anticipo {advance.Number} entregado.", Severity.Success);
+        await LoadAsync();
+        await TicketPreviewDialog.ShowAsync(Dialogs, "Recibo " + advance.Number, () => Advances.GetAdvancePrintAsync(advance.Id));
     }
 
     /// <summary>Lo que el proveedor tiene de anticipo sin cruzar.</summary>

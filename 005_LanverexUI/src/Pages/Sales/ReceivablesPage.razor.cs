@@ -8,7 +8,7 @@ namespace Lanverex.UI.Pages.Sales;
 /// <summary>
 /// Cartera: el saldo de cada cliente por edades, el abono a su cuenta
 /// (<see cref="CustomerPaymentDialog"/>) y las deudas registradas a mano
-/// (<see cref="ManualDebtDialog"/>).
+/// (<see cref="ManualDebtDialog"/>) y el anticipo que deja un cliente (<see cref="ReceivePaymentDialog"/>).
 /// </summary>
 [RequirePermission("sales.credit")]
 [Route("/ventas/cartera")]
@@ -18,9 +18,11 @@ public partial class ReceivablesPage
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private IAdvanceClient Advances { get; set; } = default!;
+    [Inject] private ICustomerClient Customers { get; set; } = default!;
 
     private IReadOnlyList<ReceivableRowDto> _rows = [];
     private IReadOnlyList<AdvanceBalanceDto> _advances = [];
+    private CustomerDto? _advanceCustomer;
     private bool _loading = true;
     private string? _error;
 
@@ -51,6 +53,32 @@ public partial class ReceivablesPage
             var receipt = await Commercial.PayCustomerAccountAsync(row.CustomerId, request);
             Snackbar.Add($"Abono {receipt.Number} registrado.", Severity.Success);
             await LoadAsync();
+        }
+        catch (ApiException ex) { _error = ex.Message; }
+    }
+
+    private async Task<IEnumerable<CustomerDto>> SearchCustomersAsync(string? text, CancellationToken ct)
+    {
+        var page = await Customers.GetCustomersAsync(string.IsNullOrWhiteSpace(text) ? null : text, 0, 15, ct);
+        // The anonymous consumer leaves no money on account.
+        return page.Items.Where(c => c.IsActive && !c.IsFinalConsumer);
+    }
+
+    /// <summary>The customer picked leaves money on account; its receipt is offered as the layaway's is.</summary>
+    private async Task ReceiveAdvanceAsync()
+    {
+        if (_advanceCustomer is not { } customer) return;
+        _error = null;
+        try
+        {
+            var dialog = await Dialogs.ShowAsync<ReceivePaymentDialog>("Anticipo de " + customer.Name, new DialogParameters<ReceivePaymentDialog>(),
+                new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+            if ((await dialog.Result) is not { Canceled: false, Data: ReceivePaymentRequest request }) return;
+            var advance = await Advances.ReceiveCustomerAdvanceAsync(customer.Id, request);
+            Snackbar.Add($"Anticipo {advance.Number} recibido.", Severity.Success);
+            _advanceCustomer = null;
+            await LoadAsync();
+            await TicketPreviewDialog.ShowAsync(Dialogs, "Recibo " + advance.Number, () => Advances.GetAdvancePrintAsync(advance.Id));
         }
         catch (ApiException ex) { _error = ex.Message; }
     }
