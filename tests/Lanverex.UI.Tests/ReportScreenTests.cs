@@ -96,4 +96,49 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Equal("130505",
             ((ReportQuery)reports.Calls.Single(c => c.Name == nameof(IBusinessReportsClient.RunReportAsync)).Args[1]!).Account));
     }
+
+    [Fact]
+    public void The_accounting_export_shows_the_summary_of_the_period_and_downloads_that_period()
+    {
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin",
+            ["reports.view", "accounting.export"], 0));
+        var accounting = _fakes.Of<IAccountingClient>();
+        accounting.On[nameof(IAccountingClient.PreviewAccountingExportAsync)] = _ => new AccountingExportSummary(12, 3, 2, 80, 1_500_000, 1_500_000);
+        accounting.On[nameof(IAccountingClient.ExportAccountingAsync)] = _ => new byte[] { 1 };
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<JournalPage>();
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Exportar al contador").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("12 ventas, 3 compras, 2 turnos de caja y 80 líneas", dialogs.Markup));
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Descargar Excel").Click();
+
+        var first = new DateOnly(Today.Year, Today.Month, 1);
+        page.WaitForAssertion(() => Assert.Equal([first, Today, null],
+            accounting.Calls.Single(c => c.Name == nameof(IAccountingClient.ExportAccountingAsync)).Args[..3]));
+    }
+
+    [Fact]
+    public async Task The_year_close_shows_the_books_lock_and_reopens_them_from_the_day_picked()
+    {
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin",
+            ["reports.view", "accounting.export"], 0));
+        var ledger = _fakes.Of<ILedgerClient>();
+        ledger.On[nameof(ILedgerClient.GetYearCloseAsync)] = _ => new YearCloseDto(2025, 0, 0, 0, 0, "3605", true, null, null, false, null, false, null);
+        ledger.On[nameof(ILedgerClient.GetAccountingLockAsync)] = _ => new AccountingLockDto(new DateOnly(2025, 12, 31));
+        ledger.On[nameof(ILedgerClient.ReopenAccountingAsync)] = _ => new AccountingLockDto(new DateOnly(2025, 5, 31));
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<JournalPage>();
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Cierre anual").Click();
+        dialogs.WaitForAssertion(() => Assert.Contains("Contabilidad cerrada hasta el 31/12/2025.", dialogs.Markup));
+        var picker = dialogs.FindComponents<MudDatePicker>().Single(p => p.Instance.Label == "Reabrir desde");
+        await dialogs.InvokeAsync(() => picker.Instance.DateChanged.InvokeAsync(new DateTime(2025, 6, 1)));
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Reabrir").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Last(b => b.TextContent.Trim() == "Reabrir").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Contains("Contabilidad cerrada hasta el 31/05/2025.", dialogs.Markup));
+        Assert.Equal(new ReopenAccountingRequest(new DateOnly(2025, 6, 1)),
+            ledger.Calls.Single(c => c.Name == nameof(ILedgerClient.ReopenAccountingAsync)).Args[0]);
+    }
 }

@@ -32,6 +32,9 @@ public class JournalPage : ComponentBase
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ILedgerClient Ledger { get; set; } = default!;
+    [Inject] private IAccountingClient Accounting { get; set; } = default!;
+    [Inject] private BrowserFiles Files { get; set; } = default!;
+    [Inject] private ClientSession Session { get; set; } = default!;
 
     protected override Task OnInitializedAsync() => LoadAsync();
 
@@ -42,6 +45,29 @@ public class JournalPage : ComponentBase
         // appear.
         await (await Dialogs.ShowAsync<YearCloseDialog>("Cierre anual", new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true })).Result;
         await LoadAsync();
+    }
+
+    /// <summary>
+    /// El resumen de la exportación contable del periodo (reports.view) y, con «accounting.export»,
+    /// el Excel para el contador; si el periodo es de meses terminados, el servidor cierra la
+    /// contabilidad hasta su último día.
+    /// </summary>
+    private async Task ExportAsync()
+    {
+        if (_range.Start is not { } start || _range.End is not { } end) return;
+        var (from, to) = (DateOnly.FromDateTime(start), DateOnly.FromDateTime(end));
+        try
+        {
+            var s = await Accounting.PreviewAccountingExportAsync(from, to);
+            var can = Session.Has("accounting.export");
+            if (await Dialogs.ConfirmAsync("Exportación contable",
+                    $"Del {from:dd/MM/yyyy} al {to:dd/MM/yyyy}: {s.Sales} ventas, {s.Purchases} compras, {s.CashSessions} turnos de caja y {s.JournalLines} líneas de asiento; débitos {PosState.Money(s.Debits)}, créditos {PosState.Money(s.Credits)}."
+                    + (s.ClosesPeriod ? $" Al descargarlo, la contabilidad queda cerrada hasta el {to:dd/MM/yyyy}." : ""),
+                    can ? "Descargar Excel" : "Cerrar", cancelText: can ? "Cancelar" : null, tone: ConfirmTone.Info) != true || !can) return;
+            await Files.DownloadAsync(await Accounting.ExportAccountingAsync(from, to), $"contabilidad-{from:yyyyMMdd}-{to:yyyyMMdd}.xlsx",
+                "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+        }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
     }
 
     private async Task LoadAsync()
@@ -169,6 +195,13 @@ public class JournalPage : ComponentBase
         builder.AddComponentParameter(17, "StartIcon", YearCloseIcon);
         builder.AddComponentParameter(18, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, YearCloseAsync));
         builder.AddComponentParameter(19, "ChildContent", (RenderFragment)(content => content.AddContent(20, "Cierre anual")));
+        builder.CloseComponent();
+
+        builder.OpenComponent<MudButton>(130);
+        builder.AddComponentParameter(131, "Variant", Variant.Outlined);
+        builder.AddComponentParameter(132, "StartIcon", Icons.Material.Rounded.FileDownload);
+        builder.AddComponentParameter(133, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportAsync));
+        builder.AddComponentParameter(134, "ChildContent", (RenderFragment)(content => content.AddContent(135, "Exportar al contador")));
         builder.CloseComponent();
     }
 

@@ -32,8 +32,8 @@ public class YearCloseDialog : ComponentBase
     [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
 
     /// <summary>
-    /// This only hides the close and reverse buttons. The figures, the closed chip and the errors
-    /// render for every user.
+    /// This only hides the close, reverse and reopen buttons. The figures, the closed chip, the
+    /// lock date and the errors render for every user.
     /// </summary>
     private bool CanManage => Session.Has("accounting.export");
 
@@ -48,6 +48,9 @@ public class YearCloseDialog : ComponentBase
     /// and the action buttons are hidden.
     /// </summary>
     private YearCloseDto? _status;
+    /// <summary>Hasta qué día está congelada la contabilidad (el cierre del año o una exportación que cerró el periodo).</summary>
+    private AccountingLockDto? _lock;
+    private DateTime? _reopenFrom;
     private string? _error;
     /// <summary>
     /// Disables both action buttons while a close or reversal runs, so a second click can't send
@@ -72,8 +75,22 @@ public class YearCloseDialog : ComponentBase
         // confirmation can't quote another year's result.
         _status = null; _error = null;
         // Only ApiException is caught. Any other exception goes to Blazor's own error handling.
-        try { _status = await Ledger.GetYearCloseAsync(_year); }
+        try { _status = await Ledger.GetYearCloseAsync(_year); _lock = await Ledger.GetAccountingLockAsync(); }
         catch (ApiException ex) { _error = ex.Message; }
+    }
+
+    /// <summary>Reabre los libros desde el día elegido: quedan cerrados hasta el día anterior.</summary>
+    private async Task ReopenAsync()
+    {
+        if (_reopenFrom is not { } picked) return;
+        var from = DateOnly.FromDateTime(picked);
+        if (await ConfirmDialogs.ConfirmAsync(Dialogs, "Reabrir la contabilidad",
+            $"¿Reabrir la contabilidad desde el {from:dd/MM/yyyy}?", "Reabrir") != true) return;
+
+        _busy = true; _error = null;
+        try { _lock = await Ledger.ReopenAccountingAsync(new ReopenAccountingRequest(from)); _reopenFrom = null; }
+        catch (ApiException ex) { _error = ex.Message; }
+        finally { _busy = false; }
     }
 
     private async Task CloseYearAsync()
@@ -107,7 +124,7 @@ public class YearCloseDialog : ComponentBase
         _busy = true; _error = null;
         // If the call fails, _status keeps its previous value and the figures stay on screen next
         // to the error.
-        try { _status = await action(); }
+        try { _status = await action(); _lock = await Ledger.GetAccountingLockAsync(); }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
@@ -184,6 +201,36 @@ public class YearCloseDialog : ComponentBase
                 }));
                 b.CloseComponent();
             }
+        }
+
+        if (_lock?.ClosedThrough is { } through)
+        {
+            b.OpenElement(100, "div");
+            b.AddAttribute(101, "class", "d-flex flex-wrap gap-3 align-center mt-3");
+            b.OpenComponent<MudText>(102);
+            b.AddAttribute(103, "ChildContent", (RenderFragment)(t => t.AddContent(104, $"Contabilidad cerrada hasta el {through:dd/MM/yyyy}.")));
+            b.CloseComponent();
+            if (CanManage)
+            {
+                b.OpenComponent<MudDatePicker>(105);
+                b.AddComponentParameter(106, "Label", "Reabrir desde");
+                b.AddComponentParameter(107, "Variant", Variant.Outlined);
+                b.AddComponentParameter(108, "Margin", Margin.Dense);
+                b.AddComponentParameter(109, "DateFormat", "dd/MM/yyyy");
+                b.AddComponentParameter(110, "MaxDate", (DateTime?)through.ToDateTime(TimeOnly.MinValue));
+                b.AddComponentParameter(111, "Style", "max-width:160px");
+                b.AddComponentParameter(112, "Date", _reopenFrom);
+                b.AddComponentParameter(113, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, v => _reopenFrom = v));
+                b.CloseComponent();
+                b.OpenComponent<MudButton>(114);
+                b.AddComponentParameter(115, "Variant", Variant.Outlined);
+                b.AddComponentParameter(116, "Color", Color.Warning);
+                b.AddComponentParameter(117, "Disabled", _busy || _reopenFrom is null);
+                b.AddComponentParameter(118, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ReopenAsync));
+                b.AddAttribute(119, "ChildContent", (RenderFragment)(c => c.AddContent(120, "Reabrir")));
+                b.CloseComponent();
+            }
+            b.CloseElement();
         }
 
         b.OpenComponent<ErrorNotice>(62);
