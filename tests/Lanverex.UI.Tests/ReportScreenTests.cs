@@ -141,4 +141,26 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
         Assert.Equal(new ReopenAccountingRequest(new DateOnly(2025, 6, 1)),
             ledger.Calls.Single(c => c.Name == nameof(ILedgerClient.ReopenAccountingAsync)).Args[0]);
     }
+
+    [Fact]
+    public async Task The_antifraud_log_narrows_to_the_user_and_the_action_picked()
+    {
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin", ["antifraud.view"], 0));
+        var pedro = new AntifraudOptionDto(Guid.NewGuid(), "PEDRO");
+        var antifraud = _fakes.Of<IAntifraudClient>();
+        antifraud.On[nameof(IAntifraudClient.GetAntifraudOptionsAsync)] = _ => new AntifraudOptionsDto([], [], [new(Guid.NewGuid(), "ANA"), pedro], ["sales.discount", "sales.return"]);
+        antifraud.On[nameof(IAntifraudClient.QueryAntifraudAsync)] = _ => new PagedResult<AntifraudRowDto>([], 0);
+        Render<MudPopoverProvider>();
+        var page = Render<AntifraudPage>();
+
+        IRenderedComponent<MudSelect<Guid?>> user = null!;
+        page.WaitForAssertion(() => user = page.FindComponents<MudSelect<Guid?>>().Single(s => s.Instance.Label == "Usuario"));
+        await page.InvokeAsync(() => user.Instance.ValueChanged.InvokeAsync(pedro.Id));
+        var action = page.FindComponents<MudSelect<string>>().Single(s => s.Instance.Label == "Acción");
+        await page.InvokeAsync(() => action.Instance.SelectedValuesChanged.InvokeAsync(["sales.return"]));
+
+        var query = (AntifraudQuery)antifraud.Calls.Last(c => c.Name == nameof(IAntifraudClient.QueryAntifraudAsync)).Args[0]!;
+        Assert.Equal(pedro.Id, query.UserId);
+        Assert.Equal(["sales.return"], query.Actions);
+    }
 }

@@ -22,14 +22,25 @@ public partial class AntifraudPage
     private IReadOnlyList<FraudAlertDto> _alerts = [];
     private IReadOnlyList<AntifraudRowDto> _rows = [];
     private int _total;
+    private AntifraudOptionsDto? _options;
+    private Guid? _branch, _register, _user;
+    private HashSet<string> _actions = [];
     private string? _error;
 
     private DateOnly From => DateOnly.FromDateTime(_range.Start ?? DateTime.Today);
     private DateOnly To => DateOnly.FromDateTime(_range.End ?? DateTime.Today);
 
-    protected override Task OnInitializedAsync() => LoadAsync();
+    protected override async Task OnInitializedAsync()
+    {
+        try { _options = await Antifraud.GetAntifraudOptionsAsync(); }
+        catch (ApiException ex) { _error = ex.Message; }
+        await LoadAsync();
+    }
 
     private Task RangeChanged(DateRange? range) { _range = range ?? _range; return LoadAsync(); }
+
+    /// <summary>Sucursal, caja, usuario o acción: el registro se vuelve a pedir con el filtro puesto.</summary>
+    private Task FilterAsync(Action set) { set(); return LoadAsync(); }
 
     private async Task LoadAsync()
     {
@@ -37,7 +48,8 @@ public partial class AntifraudPage
         try
         {
             _alerts = await Fraud.GetFraudAlertsAsync(From, To, pendingOnly: false);
-            var page = await Antifraud.QueryAntifraudAsync(new AntifraudQuery(From, To, PageSize: 200));
+            var page = await Antifraud.QueryAntifraudAsync(new AntifraudQuery(From, To, _branch, _register, _user,
+                Actions: _actions.Count > 0 ? [.. _actions] : null, PageSize: 200));
             (_rows, _total) = (page.Items, page.Total);
         }
         catch (ApiException ex) { _error = ex.Message; }
