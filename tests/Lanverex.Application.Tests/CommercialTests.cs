@@ -18,7 +18,7 @@ public sealed class CommercialTests
     private readonly Store _store = new();
 
     private static readonly Actor Clerk = new(Guid.NewGuid(), "ANA", new HashSet<string>
-        { "inventory.manage", "products.create", "sales.create", "cash.close", "sales.layaways", "giftcards.manage" }, "T1", 0);
+        { "inventory.manage", "products.create", "sales.create", "cash.close", "sales.layaways", "giftcards.manage", "sales.quotes" }, "T1", 0);
 
     private ReferenceData Reference() => new(_store, _store, null!, new CountryRegistry([]));
 
@@ -78,6 +78,20 @@ public sealed class CommercialTests
         Assert.Equal(8m, _store.Query<StockLevel>().Single().Quantity);
         Assert.Equal(2, _store.Query<CashReceipt>().Count(r => r.Purpose == ReceiptPurpose.LayawayPayment));
         Assert.Equal(LayawayStatus.Completed, _store.Query<Layaway>().Single().Status);
+    }
+
+    [Fact]
+    public async Task A_quote_is_found_by_its_customers_name_in_lower_case()
+    {
+        var (commercial, pos, _, draftId) = await TillAsync();
+        var customer = new Customer(DocumentType.CedulaCiudadania, "1020304050", "Luisa Perez", null, null, null);
+        _store.Add(customer);
+        await pos.SetCustomerAsync(Clerk, draftId, new SetCustomerRequest(customer.Id));
+        var quote = await commercial.SaveQuoteFromDraftAsync(Clerk, draftId, new SaveQuoteRequest(QuoteType.Quote, null, null));
+
+        var found = await commercial.GetQuotesAsync(false, " luisa ");
+
+        Assert.Equal(quote.Id, Assert.Single(found).Id);
     }
 
     [Fact]

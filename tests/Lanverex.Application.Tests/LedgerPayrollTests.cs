@@ -3,6 +3,7 @@ using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
+using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
@@ -53,6 +54,20 @@ public class LedgerPayrollTests
         var bought = entries.Single(e => e.Source == LedgerSource.Purchase);
         Assert.Equal((50000m, 0m), On(bought, _accounts.Inventory));
         Assert.Equal((0m, 50000m), On(bought, _accounts.Cash));
+    }
+
+    [Fact]
+    public async Task A_cash_out_debits_its_concepts_account_and_credits_cash()
+    {
+        var movement = new CashMovement(Guid.NewGuid(), CashMovementType.Out, 15000, "Aseo", _owner.UserId, "ANA", _store.UtcNow);
+        movement.SetConcept(new CashConcept("Aseo", CashMovementType.Out, "519525", false), null, null);
+
+        await Ledger().PostAsync(new LedgerBatch { CashMovements = [movement] }, default);
+
+        var entry = _store.Query<JournalEntry>().Single();
+        Assert.Equal((15000m, 0m), On(entry, "519525"));
+        Assert.Equal((0m, 15000m), On(entry, _accounts.Cash));
+        Assert.All(entry.Lines, l => Assert.Equal("Salida de efectivo: Aseo", l.Detail));
     }
 
     [Fact]

@@ -30,6 +30,6 @@ public sealed partial class LedgerService : ILedgerPoster
         /// The third-party document is passed only when a name is present.
         /// </summary>
         internal List<LedgerLine> LineasMovimiento(CashMovement m) =>
-            PostingRules.CashMovement(m.Type == CashMovementType.Out, m.Amount, m.Reason, m.UserName, accounts, m.Account, m.ThirdPartyName == null ? null : m.ThirdPartyDocument, m.ThirdPartyName);
+            PostingRules.CashMovement(m.Type == CashMovementType.In, m.Amount, m.Reason, m.UserName, accounts, m.Account, m.ThirdPartyName == null ? null : m.ThirdPartyDocument, m.ThirdPartyName);
     }
 }

@@ -313,7 +313,7 @@ public sealed partial class FiscalService(
         if (query.To is { } to) { var t = clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId); q = q.Where(d => d.IssuedUtc < t); }
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var s = query.Search.Trim();
+            var s = query.Search.Trim().ToUpperInvariant();
             // Number and name match anywhere; the buyer document matches only from its start.
             q = q.Where(d => d.Number.Contains(s) || d.CustomerName.Contains(s) || d.CustomerDocument.StartsWith(s));
         }

@@ -28,7 +28,7 @@ public sealed partial class RestaurantAdminService(IDataStore db, IUnitOfWork uo
         var pool = all;
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var term = query.Search.Trim();
+            var term = query.Search.Trim().ToUpperInvariant();
             var matching = db.ReadOnly<Category>()
                 .Where(c => c.Name.Contains(term))
                 .Select(c => (Guid?)c.Id);

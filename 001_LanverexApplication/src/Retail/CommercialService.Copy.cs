@@ -108,7 +108,7 @@ public sealed partial class CommercialService(
         }
         if (!string.IsNullOrWhiteSpace(search))
         {
-            search = search.Trim();
+            search = search.Trim().ToUpperInvariant();
             q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search));
         }
         var (fu, tu) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
@@ -270,7 +270,7 @@ public sealed partial class CommercialService(
         var q = data.Query<Layaway>();
         if (!string.IsNullOrWhiteSpace(search))
         {
-            search = search.Trim();
+            search = search.Trim().ToUpperInvariant();
             q = q.Where(x => x.Number.Contains(search) || x.CustomerName.Contains(search)
                 || x.CustomerDocument.StartsWith(search));
         }

@@ -26,11 +26,11 @@ public sealed partial class InventoryOpsService
         if (!string.IsNullOrWhiteSpace(search))
         {
             var term = search.Trim();
-            // Count and adjustment numbers are matched against the upper-cased term; warehouse
-            // names are matched against the trimmed term as typed.
+            // Count and adjustment numbers and warehouse names are matched against the upper-cased
+            // term.
             var upper = term.ToUpperInvariant();
             var warehouses = _store.Query<Warehouse>()
-                .Where(w => w.Name.Contains(term)).Select(w => w.Id);
+                .Where(w => w.Name.Contains(upper)).Select(w => w.Id);
             // Número del conteo, número del ajuste o nombre de la bodega.
             q = q.Where(c => c.Number.Contains(upper) || warehouses.Contains(c.WarehouseId)
                 || c.AdjustmentNumber != null && c.AdjustmentNumber.Contains(upper));

@@ -139,9 +139,9 @@ public sealed partial class InventoryOpsService
         {
             var q0 = search.Trim();
             var upper = q0.ToUpperInvariant();
-            var suppliers = _data.Query<Supplier>().Where(s => s.Name.Contains(q0) || (s.TaxId != null && s.TaxId.StartsWith(q0))).Select(s => s.Id);
-            // Order numbers are matched against the upper-cased search, while supplier name and
-            // tax id use the trimmed text as typed. The supplier subquery stays part of the query
+            var suppliers = _data.Query<Supplier>().Where(s => s.Name.Contains(upper) || (s.TaxId != null && s.TaxId.StartsWith(q0))).Select(s => s.Id);
+            // Order numbers and supplier names are matched against the upper-cased search, the tax
+            // id against the trimmed text as typed. The supplier subquery stays part of the query
             // rather than being loaded first.
             q = q.Where(o => o.Number.Contains(upper) || suppliers.Contains(o.SupplierId));
         }
@@ -278,7 +278,7 @@ public sealed partial class InventoryOpsService
         {
             var s = search.Trim();
             var upper = s.ToUpperInvariant();
-            var warehouses = _data.Query<Warehouse>().Where(w => w.Name.Contains(s)).Select(w => w.Id);
+            var warehouses = _data.Query<Warehouse>().Where(w => w.Name.Contains(upper)).Select(w => w.Id);
             q = q.Where(t => t.Number.Contains(upper) || (t.Notes != null && t.Notes.Contains(s)) || warehouses.Contains(t.FromWarehouseId) || warehouses.Contains(t.ToWarehouseId));
         }
 

@@ -97,7 +97,7 @@ public sealed class InventoryVoucherService(
         // Contract and domain enums are distinct types, so they are compared through their int
         // values, which must stay aligned.
         if (query.Concept is { } c) { var want = (int)c; q = q.Where(v => (int)v.Concept == want); }
-        if (!string.IsNullOrWhiteSpace(query.Search)) { var s = query.Search.Trim(); q = q.Where(v => v.Number.Contains(s) || (v.Notes != null && v.Notes.Contains(s)) || v.Lines.Any(l => l.ProductName.Contains(s) || l.ProductCode.Contains(s))); }
+        if (!string.IsNullOrWhiteSpace(query.Search)) { var s = query.Search.Trim(); var upper = s.ToUpperInvariant(); q = q.Where(v => v.Number.Contains(upper) || (v.Notes != null && v.Notes.Contains(s)) || v.Lines.Any(l => l.ProductName.Contains(upper) || l.ProductCode.Contains(upper))); }
         var total = await _data.CountAsync(q, ct);
         // Total is counted before paging; a negative Skip becomes 0, and Take is held between 1
         // and 500.

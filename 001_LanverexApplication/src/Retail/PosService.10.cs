@@ -37,7 +37,7 @@ public sealed partial class PosService
         if (query.To is { } to) { var t = _clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), business.TimeZoneId); sales = sales.Where(s => s.IssuedUtc < t); }
         if (!string.IsNullOrWhiteSpace(query.Search))
         {
-            var s = query.Search.Trim();
+            var s = query.Search.Trim().ToUpperInvariant();
             var digits = new string(s.Where(char.IsAsciiDigit).ToArray());
             // Separators are dropped, not parsed: "1.500" and "1,500" both compare as 1500, and
             // "12.50" as 1250. Any other character makes the amount -1, so the total comparison
@@ -60,7 +60,7 @@ public sealed partial class PosService
         if (query.SellerId is { } sellerId) sales = sales.Where(x => x.SellerId == sellerId);
         if (query.BranchId is { } onlyBranch) sales = sales.Where(x => x.BranchId == onlyBranch);
         // Filtro por cajero/vendedor (texto libre, no FK — el ticket guarda el nombre en Sale.UserName).
-        if (!string.IsNullOrWhiteSpace(query.Cashier)) { var cashier = query.Cashier.Trim(); sales = sales.Where(x => x.UserName.Contains(cashier)); }
+        if (!string.IsNullOrWhiteSpace(query.Cashier)) { var cashier = query.Cashier.Trim().ToUpperInvariant(); sales = sales.Where(x => x.UserName.Contains(cashier)); }
 
         // The total counts every filtered sale before paging, so the screen can show the full
         // number of results.
