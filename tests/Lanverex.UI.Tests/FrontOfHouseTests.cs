@@ -135,6 +135,20 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void F11_at_the_counter_opens_the_price_prompt_for_the_line_chosen()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 4000) with { Name = "FRIJOL" }, Line(1, 2500));
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-line").Click();
+        till.InvokeAsync(() => till.Instance.OnPosKey("F11"));
+
+        till.WaitForAssertion(() => Assert.Contains("Cambiar precio", till.Find(".pos-modal").TextContent));
+        Assert.Contains("FRIJOL", till.Find(".pos-modal").TextContent);
+    }
+
+    [Fact]
     public void A_manager_on_a_device_without_its_register_picks_one_and_reaches_the_open_shift_screen()
     {
         SignIn("sales.create");

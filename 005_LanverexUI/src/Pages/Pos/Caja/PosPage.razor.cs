@@ -29,7 +29,8 @@ public partial class PosPage : IAsyncDisposable
     [
         new("F1", "Ayuda"), new("F2", "Buscar o escanear"), new("F3", "Cliente"), new("F4", "Cantidad de la línea"),
         new("F5", "Ventas en espera"), new("F6", "Descuento de la línea"), new("F7", "Descuento al total"),
-        new("F8", "Reimprimir"), new("F9", "Cobrar"), new("F10", "Abrir el cajón"), new("F12", "Caja: entradas, salidas y cierre"),
+        new("F8", "Reimprimir"), new("F9", "Cobrar"), new("F10", "Abrir el cajón"), new("F11", "Cambiar el precio de la línea"),
+        new("F12", "Caja: entradas, salidas y cierre"),
         new("↑ ↓", "Elegir resultado o línea"), new("Supr", "Quitar la línea elegida"), new("Esc", "Cerrar el panel"),
     ];
 
@@ -208,6 +209,7 @@ public partial class PosPage : IAsyncDisposable
             case "F8": State.Open(PosPanel.Reprint); break;
             case "F9" when State.Draft is { Lines.Count: > 0 }: State.Open(PosPanel.Payment); break;
             case "F10": State.Open(PosPanel.Drawer); break;
+            case "F11" when State.SelectedLine is not null: State.Open(PosPanel.Price); break;
             case "F12": State.Open(PosPanel.Cash); break;
         }
     });
