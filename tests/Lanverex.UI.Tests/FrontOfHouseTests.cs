@@ -68,13 +68,14 @@ public sealed class Fakes
 }
 
 /// <summary>An offline store in memory: the catalogue copy, the numbers and the queue of sales.</summary>
-public sealed class MemoryOfflineStore(OfflineSnapshotDto snapshot) : IOfflineStore
+public sealed class MemoryOfflineStore(OfflineSnapshotDto? snapshot) : IOfflineStore
 {
     public List<OfflineSaleDto> Pending { get; } = [];
+    public OfflineSnapshotDto? Snapshot { get; private set; } = snapshot;
     private long _next = 1;
     public bool Supported => true;
-    public Task<OfflineSnapshotDto?> LoadSnapshotAsync(CancellationToken ct = default) => Task.FromResult<OfflineSnapshotDto?>(snapshot);
-    public Task SaveSnapshotAsync(OfflineSnapshotDto s, CancellationToken ct = default) => Task.CompletedTask;
+    public Task<OfflineSnapshotDto?> LoadSnapshotAsync(CancellationToken ct = default) => Task.FromResult(Snapshot);
+    public Task SaveSnapshotAsync(OfflineSnapshotDto s, CancellationToken ct = default) { Snapshot = s; return Task.CompletedTask; }
     public Task<IReadOnlyList<OfflineSaleDto>> PendingAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<OfflineSaleDto>>([.. Pending]);
     public Task AddPendingAsync(OfflineSaleDto sale, CancellationToken ct = default) { Pending.Add(sale); return Task.CompletedTask; }
     public Task RemovePendingAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct = default) { Pending.RemoveAll(s => ids.Contains(s.Id)); return Task.CompletedTask; }
@@ -336,6 +337,30 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Empty(store.Pending);
         var sent = (OfflineUploadRequest)upload.Calls.Single(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)).Args[0]!;
         Assert.Equal(5000, sent.Sales.Single().Total);
+    }
+
+    [Fact]
+    public void The_till_takes_the_catalogue_copy_for_its_register_and_sends_again_an_offline_sale_the_server_refused()
+    {
+        var store = new MemoryOfflineStore(null);
+        var sale = new OfflineSaleDto(Guid.NewGuid(), Register.Id, "F-1", DateTime.UtcNow, "ANA", [], [], 5000);
+        store.Pending.Add(sale);
+        var offline = _fakes.Of<IOfflineClient>();
+        offline.On[nameof(IOfflineClient.GetOfflineSnapshotAsync)] = args => new OfflineSnapshotDto(DateTime.UtcNow, (Guid)args[0]!, Register.Name,
+            "TIENDA", "900", "", "", 80, [], [], null, null, null, null, false, null, Guid.Empty);
+        offline.On[nameof(IOfflineClient.UploadOfflineSalesAsync)] = _ => offline.Calls.Count(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)) == 1
+            ? new OfflineUploadResult([], [], [new OfflineRejectionDto("F-1", "Caja cerrada", SaleId: sale.Id)])
+            : new OfflineUploadResult(["F-1"], [], []);
+        Services.AddSingleton<IOfflineStore>(store);
+        SignIn("sales.create");
+        var till = Render<PosPage>();
+
+        till.WaitForAssertion(() => Assert.Contains("F-1: Caja cerrada", till.Find(".pos-notice").TextContent));
+        Assert.Equal(Register.Id, store.Snapshot?.RegisterId);
+        till.Find(".pos-notice button").Click();
+
+        Assert.Empty(store.Pending);
+        Assert.Equal(2, offline.Calls.Count(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)));
     }
 
     [Fact]

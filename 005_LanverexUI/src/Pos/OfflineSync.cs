@@ -108,6 +108,19 @@ public sealed class OfflineSync
         }
     }
 
+    /// <summary>
+    /// Takes the copy for the till's register once the last one is <see cref="SnapshotEvery"/> old, and
+    /// <see cref="SnapshotRetry"/> after a try that failed.
+    /// </summary>
+    public async Task RefreshSnapshotWhenDueAsync(Guid? registerId, CancellationToken ct = default)
+    {
+        var now = DateTime.UtcNow;
+        if (!_store.Supported || SellingOffline || now - _lastSnapshotUtc < SnapshotEvery || now < _retrySnapshotUtc) return;
+        if (await SnapshotRegisterAsync(registerId, ct) is { } id) await RefreshSnapshotAsync(id, ct);
+        if (SnapshotError is not null) _retrySnapshotUtc = now + SnapshotRetry;
+        Changed?.Invoke();
+    }
+
     /// <summary>Sends the pending sales. Returns how many were accepted.</summary>
     public async Task<int> UploadAsync(CancellationToken ct = default)
     {

@@ -41,6 +41,7 @@ public partial class PosPage : IAsyncDisposable
     private IReadOnlyList<CategoryDto>? _tabsFrom;
     private DotNetObjectReference<PosPage>? _self;
     private IJSObjectReference? _keys, _focus;
+    private PeriodicTimer? _snapshotTimer;
 
     /// <summary>Las acciones de la barra de abajo, con su tecla.</summary>
     private IEnumerable<(string Label, string Key, Func<Task> Action)> Actions
@@ -77,6 +78,7 @@ public partial class PosPage : IAsyncDisposable
     {
         State.Changed += OnChanged;
         View.Changed += OnChanged;
+        Sync.Changed += OnChanged;
         State.OfflineBlocked += OnOfflineBlocked;
     }
 
@@ -88,6 +90,7 @@ public partial class PosPage : IAsyncDisposable
         State.AlwaysShowReceipt = View.Settings.AlwaysShowReceipt;
         if (Mode == "mesas") State.SetTablesMode(true);
         await State.InitAsync();
+        _ = KeepSnapshotAsync();
         _self = DotNetObjectReference.Create(this);
         _keys = await Js.RegisterKeysAsync(_self, KeyNames);
         _focus = await Js.KeepScanFocusAsync("#pos-search");
@@ -185,6 +188,21 @@ public partial class PosPage : IAsyncDisposable
         else Snackbar.Add("Este equipo no tiene una copia del catálogo para vender sin conexión.", Severity.Warning);
     }
 
+    /// <summary>La copia del catálogo para vender sin conexión: se toma para la caja de esta pantalla y se renueva cuando toca.</summary>
+    private async Task KeepSnapshotAsync()
+    {
+        _snapshotTimer = new PeriodicTimer(TimeSpan.FromMinutes(1));
+        do await Sync.RefreshSnapshotWhenDueAsync(State.Register?.Id);
+        while (await _snapshotTimer.WaitForNextTickAsync());
+    }
+
+    /// <summary>Las ventas sin conexión que el servidor no aceptó se envían otra vez.</summary>
+    private async Task RetryRejectedAsync()
+    {
+        var sent = await Sync.RetryRejectedAsync();
+        Snackbar.Add($"Ventas sin conexión aceptadas: {sent}.", sent > 0 ? Severity.Success : Severity.Warning);
+    }
+
     /// <summary>Las teclas que lanverex.js le pasa a la caja.</summary>
     [JSInvokable]
     public Task OnPosKey(string key) => InvokeAsync(async () =>
@@ -216,7 +234,9 @@ public partial class PosPage : IAsyncDisposable
     {
         State.Changed -= OnChanged;
         View.Changed -= OnChanged;
+        Sync.Changed -= OnChanged;
         State.OfflineBlocked -= OnOfflineBlocked;
+        _snapshotTimer?.Dispose();
         try
         {
             if (_keys is not null) { await _keys.InvokeVoidAsync("dispose"); await _keys.DisposeAsync(); }
