@@ -29,7 +29,8 @@ public partial class PosPage : IAsyncDisposable
     [
         new("F1", "Ayuda"), new("F2", "Buscar o escanear"), new("F3", "Cliente"), new("F4", "Cantidad de la línea"),
         new("F5", "Ventas en espera"), new("F6", "Descuento de la línea"), new("F7", "Descuento al total"),
-        new("F8", "Reimprimir"), new("F9", "Cobrar"), new("F10", "Abrir el cajón"), new("F12", "Caja: entradas, salidas y cierre"),
+        new("F8", "Reimprimir"), new("F9", "Cobrar"), new("F10", "Abrir el cajón"), new("F11", "Cambiar el precio de la línea"),
+        new("F12", "Caja: entradas, salidas y cierre"),
         new("↑ ↓", "Elegir resultado o línea"), new("Supr", "Quitar la línea elegida"), new("Esc", "Cerrar el panel"),
     ];
 
@@ -41,6 +42,7 @@ public partial class PosPage : IAsyncDisposable
     private IReadOnlyList<CategoryDto>? _tabsFrom;
     private DotNetObjectReference<PosPage>? _self;
     private IJSObjectReference? _keys, _focus;
+    private PeriodicTimer? _snapshotTimer;
 
     /// <summary>Las acciones de la barra de abajo, con su tecla.</summary>
     private IEnumerable<(string Label, string Key, Func<Task> Action)> Actions
@@ -77,6 +79,7 @@ public partial class PosPage : IAsyncDisposable
     {
         State.Changed += OnChanged;
         View.Changed += OnChanged;
+        Sync.Changed += OnChanged;
         State.OfflineBlocked += OnOfflineBlocked;
     }
 
@@ -88,6 +91,7 @@ public partial class PosPage : IAsyncDisposable
         State.AlwaysShowReceipt = View.Settings.AlwaysShowReceipt;
         if (Mode == "mesas") State.SetTablesMode(true);
         await State.InitAsync();
+        _ = KeepSnapshotAsync();
         _self = DotNetObjectReference.Create(this);
         _keys = await Js.RegisterKeysAsync(_self, KeyNames);
         _focus = await Js.KeepScanFocusAsync("#pos-search");
@@ -185,6 +189,21 @@ public partial class PosPage : IAsyncDisposable
         else Snackbar.Add("Este equipo no tiene una copia del catálogo para vender sin conexión.", Severity.Warning);
     }
 
+    /// <summary>La copia del catálogo para vender sin conexión: se toma para la caja de esta pantalla y se renueva cuando toca.</summary>
+    private async Task KeepSnapshotAsync()
+    {
+        _snapshotTimer = new PeriodicTimer(TimeSpan.FromMinutes(1));
+        do await Sync.RefreshSnapshotWhenDueAsync(State.Register?.Id);
+        while (await _snapshotTimer.WaitForNextTickAsync());
+    }
+
+    /// <summary>Las ventas sin conexión que el servidor no aceptó se envían otra vez.</summary>
+    private async Task RetryRejectedAsync()
+    {
+        var sent = await Sync.RetryRejectedAsync();
+        Snackbar.Add($"Ventas sin conexión aceptadas: {sent}.", sent > 0 ? Severity.Success : Severity.Warning);
+    }
+
     /// <summary>Las teclas que lanverex.js le pasa a la caja.</summary>
     [JSInvokable]
     public Task OnPosKey(string key) => InvokeAsync(async () =>
@@ -208,6 +227,7 @@ public partial class PosPage : IAsyncDisposable
             case "F8": State.Open(PosPanel.Reprint); break;
             case "F9" when State.Draft is { Lines.Count: > 0 }: State.Open(PosPanel.Payment); break;
             case "F10": State.Open(PosPanel.Drawer); break;
+            case "F11" when State.SelectedLine is not null: State.Open(PosPanel.Price); break;
             case "F12": State.Open(PosPanel.Cash); break;
         }
     });
@@ -216,7 +236,9 @@ public partial class PosPage : IAsyncDisposable
     {
         State.Changed -= OnChanged;
         View.Changed -= OnChanged;
+        Sync.Changed -= OnChanged;
         State.OfflineBlocked -= OnOfflineBlocked;
+        _snapshotTimer?.Dispose();
         try
         {
             if (_keys is not null) { await _keys.InvokeVoidAsync("dispose"); await _keys.DisposeAsync(); }
