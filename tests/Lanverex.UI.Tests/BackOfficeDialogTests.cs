@@ -140,4 +140,24 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Equal($"inventario/ordenes/nueva?espera={held.Id}", page.Find(".nx-held-row a").GetAttribute("href")));
         Assert.Equal(HeldDocumentKind.PurchaseOrder, client.Calls.Single(c => c.Name == nameof(IHeldDocumentClient.GetHeldDocumentsAsync)).Args[0]);
     }
+
+    [Fact]
+    public async Task The_labels_preview_asks_for_the_prices_of_the_list_picked()
+    {
+        var list = new PriceListDto(Guid.NewGuid(), "MAYORISTA", true, 1, 0, 0);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPriceListsAsync)] = _ => new[] { list };
+        var labels = _fakes.Of<ILabelClient>();
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<LabelsPage>();
+
+        await page.InvokeAsync(() => page.FindComponent<ProductPicker>().Instance.OnSelected.InvokeAsync(
+            new PosProductDto(Guid.NewGuid(), "EJ-001", "ARROZ 500 G", 2900, "UND", SellBy.Unit, 10, true, "")));
+        var select = page.FindComponents<MudSelect<Guid?>>().Single(s => s.Instance.Label == "Lista de precios");
+        await page.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(list.Id));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Vista previa").Click();
+
+        dialogs.WaitForAssertion(() => Assert.Equal(list.Id,
+            ((LabelRequest)labels.Calls.Single(c => c.Name == nameof(ILabelClient.PreviewLabelsAsync)).Args[0]!).PriceListId));
+    }
 }

@@ -17,6 +17,7 @@ public partial class LabelsPage
     [Inject] private ILabelPrinter Printer { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private IStoreClient Stores { get; set; } = default!;
 
     private sealed class Item(PosProductDto product)
     {
@@ -29,6 +30,14 @@ public partial class LabelsPage
     private int _height = 25;
     private bool _showPrice = true;
     private bool _busy;
+    private IReadOnlyList<PriceListDto> _lists = [];
+    private Guid? _priceList;
+
+    protected override async Task OnInitializedAsync()
+    {
+        try { _lists = await Stores.GetPriceListsAsync(); }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Warning); }
+    }
 
     /// <summary>The picker clears itself after a pick and then reports null.</summary>
     private void Add(PosProductDto? p)
@@ -37,12 +46,12 @@ public partial class LabelsPage
     }
 
     private LabelRequest Request() => new([.. _items.Select(i => new LabelItemInput(i.Product.Id, i.Copies))],
-        Printer.Language, _width, _height, 203, _showPrice);
+        Printer.Language, _width, _height, 203, _showPrice, _priceList);
 
     private Task PreviewAsync() => PdfPreviewDialog.ShowPdfAsync(Dialogs, "Etiquetas", () => Labels.PreviewLabelsAsync(Request()));
 
     private Task ShelfTagsAsync() => PdfPreviewDialog.ShowPdfAsync(Dialogs, "Habladores",
-        () => Labels.GetShelfTagsPdfAsync([.. _items.Select(i => i.Product.Id)]));
+        () => Labels.GetShelfTagsPdfAsync([.. _items.Select(i => i.Product.Id)], _priceList));
 
     private async Task PrintAsync()
     {
