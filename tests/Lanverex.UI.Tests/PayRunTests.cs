@@ -4,6 +4,8 @@ using NSubstitute;
 using Lanverex.Contracts;
 using Lanverex.UI;
 using Lanverex.UI.Pages.Payroll;
+using Lanverex.UI.Shared;
+using Microsoft.AspNetCore.Components;
 
 namespace Lanverex.UI.Tests;
 
@@ -12,10 +14,10 @@ public class PayRunTests : BunitContext, IAsyncLifetime
     Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
-    private static PayrollSheetDto Sheet(Guid? runId) => new(PayrollRunType.Regular, "Quincena", 2026, 3, 1,
+    private static PayrollSheetDto Sheet(Guid? runId, EmployeePayMethod method = EmployeePayMethod.Cash) => new(PayrollRunType.Regular, "Quincena", 2026, 3, 1,
         new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 15),
         [new PayrollLineDto(runId is null ? null : Guid.NewGuid(), Guid.NewGuid(), "ANA PÉREZ", "1", null, 1_500_000, 15, 750_000, 60_000, 690_000,
-            750_000, 0, 0, [], 0, EmployeePayMethod.Cash, null, null, null)],
+            750_000, 0, 0, [], 0, method, null, null, null)],
         750_000, 60_000, 690_000, 0, [], runId, runId is null ? null : "NOM-1", runId is null ? null : PayrollRunState.Approved, true, true);
 
     [Fact]
@@ -44,5 +46,52 @@ public class PayRunTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Contains("NOM-1", page.Markup));
         payroll.Received(1).ApprovePayrollAsync(Arg.Is<PayrollPeriodRequest>(r => r.Kind == PayrollRunType.Regular && r.Year == DateTime.Today.Year));
         Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() == "Liquidar");
+    }
+
+    /// <summary>Signs in with the permissions given, on a UI whose other clients are <see cref="Fakes"/>, and opens the page
+    /// as the router does, through its <see cref="PermissionGate"/>.</summary>
+    private IRenderedComponent<PermissionGate> Open<TPage>(IPayrollClient payroll, params string[] permissions)
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLanverexUi();
+        var session = new ClientSession([]);
+        session.SignIn(new SessionDto("t", DateTime.UtcNow.AddHours(1), Guid.NewGuid(), "PEDRO", "Nómina", permissions, 0));
+        session.SetModules(["Payroll"]);
+        Services.AddSingleton(session);
+        Services.AddSingleton(payroll);
+        new Fakes().AddTo(Services);
+        Render<MudPopoverProvider>();
+        return Render<PermissionGate>(p => p.Add(g => g.RouteData, new RouteData(typeof(TPage), new Dictionary<string, object?>())));
+    }
+
+    [Fact]
+    public void Who_may_only_pay_opens_the_pay_run_and_pays_the_run_shown()
+    {
+        var payroll = Substitute.For<IPayrollClient>();
+        var run = Sheet(Guid.NewGuid(), EmployeePayMethod.Transfer);
+        payroll.PreviewPayrollAsync(Arg.Any<PayrollPeriodRequest>()).Returns(run);
+        payroll.GetPayrollRunsAsync(Arg.Any<int?>()).Returns([]);
+        payroll.PayPayrollAsync(Arg.Any<Guid>(), Arg.Any<PayPayrollRequest>()).Returns([]);
+        var page = Open<PayRunPage>(payroll, "payroll.pay");
+        var dialogs = Render<MudDialogProvider>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim().StartsWith("Pagar todos")).Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar pago").Click());
+
+        payroll.Received(1).PayPayrollAsync(run.RunId!.Value, Arg.Is<PayPayrollRequest>(r => r.LineIds.Single() == run.Lines[0].LineId));
+    }
+
+    [Fact]
+    public void Who_may_only_change_the_payroll_settings_opens_them_and_saves()
+    {
+        var payroll = Substitute.For<IPayrollClient>();
+        var settings = new PayrollSettingsDto(false, true, null, null, 1, false, "", 1, "", 1, 2, "", "", false, null);
+        payroll.GetPayrollSettingsAsync().Returns(settings);
+        payroll.SavePayrollSettingsAsync(Arg.Any<PayrollSettingsDto>()).Returns(settings);
+        var page = Open<PayrollSettingsPage>(payroll, "payroll.settings");
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        payroll.Received(1).SavePayrollSettingsAsync(settings);
     }
 }

@@ -88,7 +88,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("nomina.empleados", "Empleados", "nomina/empleados", "payroll.employees"),
             Leaf("nomina.seguridad", "Seguridad social", "nomina/seguridad-social", "payroll.run"),
             Leaf("nomina.electronica", "Nómina electrónica", "nomina/electronica", "payroll.run"),
-            Leaf("nomina.ajustes", "Ajustes de nómina", "nomina/ajustes", "payroll.run")
+            Leaf("nomina.ajustes", "Ajustes de nómina", "nomina/ajustes", "payroll.settings")
         ]),
 
         new("reportes", "analisis", "Reportes", Icons.Material.Rounded.Assessment, Children:

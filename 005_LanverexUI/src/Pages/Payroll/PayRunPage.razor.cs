@@ -10,13 +10,14 @@ namespace Lanverex.UI.Pages.Payroll;
 /// aquí mismo), la liquidación que lo guarda con número, y el historial de las
 /// nóminas liquidadas, cada una con sus pagos y desprendibles.
 /// </summary>
-[RequirePermission("payroll.run")]
+[RequirePermission("payroll.run", "payroll.pay")]
 [Route("/nomina/liquidar")]
 public partial class PayRunPage
 {
     [Inject] private IPayrollClient Payroll { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private ClientSession Session { get; set; } = default!;
 
     private PayrollRunType _kind = PayrollRunType.Regular;
     private int _year = DateTime.Today.Year;
@@ -51,7 +52,8 @@ public partial class PayRunPage
                 _half = 2;
                 _sheet = await Payroll.PreviewPayrollAsync(Period);
             }
-            _novelties = await Payroll.GetNoveltiesAsync(_year, _month, _half);
+            // Quien solo paga no lee ni registra novedades.
+            _novelties = Session.Has("payroll.run") ? await Payroll.GetNoveltiesAsync(_year, _month, _half) : [];
             _runs = await Payroll.GetPayrollRunsAsync(_year);
         }
         catch (ApiException ex) { _error = ex.Message; }

@@ -10,7 +10,7 @@ namespace Lanverex.UI.Pages.Payroll;
 /// numeración y el ambiente de la nómina electrónica, las entidades de
 /// seguridad social y el salario mínimo de cada año.
 /// </summary>
-[RequirePermission("payroll.run")]
+[RequirePermission("payroll.settings")]
 [Route("/nomina/ajustes")]
 public partial class PayrollSettingsPage
 {
