@@ -51,6 +51,8 @@ public static class Access
         "einvoice.manage",
         "sales.credit",
         "giftcards.manage",
+        // The payroll payment in cash picks the register it comes out of.
+        "payroll.pay",
         .. BackOffice,
     ];
 
