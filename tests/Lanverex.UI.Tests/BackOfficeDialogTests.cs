@@ -7,6 +7,7 @@ using Lanverex.Contracts;
 using Lanverex.UI;
 using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
+using Lanverex.UI.Pages.Customers;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Restaurant;
 
@@ -107,5 +108,23 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
             r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
+    }
+
+    [Fact]
+    public async Task Customer_dialog_offers_the_document_types_of_the_businesss_country()
+    {
+        Services.AddSingleton(Substitute.For<ICustomerClient>());
+        CountryFormat.Use(CountryFormat.Fallback with { Code = "VE", PartyDocuments =
+            [new(CustomerDocType.CedulaCiudadania, "Cédula venezolana (V)", "V", "12345678"), new(CustomerDocType.Nit, "RIF", "RIF", "J-12345678-9")] });
+        try
+        {
+            var popovers = Render<MudPopoverProvider>();
+            var (provider, _) = await OpenAsync(new DialogParameters<CustomerDialog>());
+            provider.Find(".mud-select .mud-input-control").MouseDown();
+
+            popovers.WaitForAssertion(() => Assert.Equal(["Cédula venezolana (V)", "RIF"],
+                popovers.FindAll(".mud-list-item").Select(i => i.TextContent.Trim())));
+        }
+        finally { CountryFormat.Use(CountryFormat.Fallback); }
     }
 }

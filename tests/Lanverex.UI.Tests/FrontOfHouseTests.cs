@@ -630,4 +630,21 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         Assert.Equal(ThemeMode.Light, Services.GetRequiredService<UiPreferences>().Mode);
     }
+
+    [Fact]
+    public void The_e_invoicing_settings_saved_with_the_password_left_blank_send_no_password()
+    {
+        SignIn("einvoice.manage");
+        var settings = new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "tienda", true, null, "", false);
+        var einvoice = _fakes.Of<IEInvoiceClient>();
+        einvoice.On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.SaveSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, true, 0, 0, []);
+        Render<MudPopoverProvider>();
+        var page = Render<EInvoicePage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        Assert.Null(((SaveEInvoiceSettingsRequest)einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.SaveSettingsAsync)).Args[0]!).Secret);
+    }
 }

@@ -117,7 +117,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.impuestos", "Impuestos", "productos/impuestos", "catalog.manage"),
             Leaf("config.unidades", "Unidades", "productos/unidades", "catalog.manage"),
             Leaf("config.numeracion", "Numeración", "admin/numeracion", "settings.manage"),
-            Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "settings.manage"),
+            Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "einvoice.manage"),
             Leaf("config.monedas", "Monedas y tasas", "admin/monedas", "settings.manage"),
             Leaf("config.inventario", "Inventario", "admin/inventario", "settings.manage"),
             Leaf("config.dispositivos", "Impresoras y dispositivos", "admin/dispositivos", "settings.manage"),

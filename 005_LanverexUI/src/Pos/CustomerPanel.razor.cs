@@ -60,7 +60,7 @@ public class CustomerPanel : ComponentBase, IDisposable
     // =========================================================================
 
     /// <summary>Tipos aceptados por el país del punto.</summary>
-    private static IEnumerable<(CustomerDocType Type, string Label)> DocTypes
+    internal static IEnumerable<(CustomerDocType Type, string Label)> DocTypes
     {
         get
         {

@@ -9,7 +9,7 @@ namespace Lanverex.UI.Pages.Admin;
 /// Facturación electrónica: con qué proveedor y en qué ambiente se emite, y los
 /// rangos de numeración que autorizó la DIAN (a mano o traídos del proveedor).
 /// </summary>
-[RequirePermission("settings.manage")]
+[RequirePermission("einvoice.manage")]
 [Route("/admin/facturacion-electronica")]
 public partial class EInvoicePage
 {
@@ -82,7 +82,7 @@ public partial class EInvoicePage
         try
         {
             var s = await EInvoice.SaveSettingsAsync(new SaveEInvoiceSettingsRequest(
-                _f.Provider, _f.Environment, _f.Username ?? "", _f.Secret ?? "", _f.ProviderKey ?? "", _f.Endpoint ?? "",
+                _f.Provider, _f.Environment, _f.Username ?? "", string.IsNullOrEmpty(_f.Secret) ? null! : _f.Secret, _f.ProviderKey ?? "", _f.Endpoint ?? "",
                 _f.AutoEmail, _f.OnlyElectronic, _f.EmailSender));
             _hasSecret = s.HasSecret;
             _f.Secret = null;

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using MudBlazor;
 using Lanverex.Contracts;
+using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Pages.Catalog;
 
@@ -19,6 +20,8 @@ public partial class ImportDialog
 
     [Inject] private ICatalogClient Catalog { get; set; } = null!;
     [Inject] private ICustomerClient Customers { get; set; } = null!;
+    [Inject] private ICatalogMasterClient Master { get; set; } = null!;
+    [Inject] private BrowserFiles Files { get; set; } = null!;
 
     private ImportResultDto? _result;
     private bool _busy;
@@ -38,6 +41,19 @@ public partial class ImportDialog
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
+    }
+
+    /// <summary>La plantilla en Excel, con una columna de existencias por bodega en la de productos.</summary>
+    private async Task TemplateAsync()
+    {
+        _error = null;
+        try
+        {
+            await Files.DownloadAsync(await Master.GetImportTemplateAsync(ForCustomers),
+                ForCustomers ? "plantilla-clientes.xlsx" : "plantilla-productos.xlsx",
+                "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+        }
+        catch (ApiException ex) { _error = ex.Message; }
     }
 
     private void Close()
