@@ -136,6 +136,39 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_till_warns_that_the_prices_use_an_old_rate()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 2500)) with { PriceRateStale = true };
+
+        var till = Render<PosPage>();
+
+        till.WaitForAssertion(() => Assert.Contains("tasa de un día anterior", till.Find(".pos-totals").TextContent));
+    }
+
+    [Fact]
+    public void The_added_line_is_marked_and_its_quantity_is_changed_by_touch()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        var (first, line) = (Line(2, 1000), Line(1, 2500));
+        pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(first);
+        pos.On[nameof(IPosClient.AddItemAsync)] = _ => Draft(first, line);
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search").Input("7702");
+        till.Find("#pos-search").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Contains("ARROZ", till.Find(".pos-line.added.selected").TextContent));
+        Assert.Contains("ARROZ", till.Find(".pos-list-foot").TextContent);
+        till.FindAll(".pos-line-actions button").Single(b => b.TextContent.StartsWith("Cantidad")).Click();
+        till.WaitForElement("#pos-prompt").Input("3");
+        till.Find("#pos-prompt").KeyDown("Enter");
+
+        var update = pos.Calls.Single(c => c.Name == nameof(IPosClient.UpdateLineAsync)).Args;
+        Assert.Equal((line.Id, 3m), ((Guid)update[1]!, ((UpdateLineRequest)update[2]!).Quantity));
+    }
+
+    [Fact]
     public void A_manager_on_a_device_without_its_register_picks_one_and_reaches_the_open_shift_screen()
     {
         SignIn("sales.create");

@@ -42,6 +42,11 @@ public partial class PosPage : IAsyncDisposable
     private DotNetObjectReference<PosPage>? _self;
     private IJSObjectReference? _keys, _focus;
     private PeriodicTimer? _snapshotTimer;
+    private readonly AddedPulse _pulse = new();
+    private (Guid, decimal)? _revealed;
+
+    /// <summary>La línea que dejó el último producto agregado.</summary>
+    private DraftLineDto? Added => State.Draft?.Lines.FirstOrDefault(l => l.Id == State.LastAddedLineId);
 
     /// <summary>Las acciones de la barra de abajo, con su tecla.</summary>
     private IEnumerable<(string Label, string Key, Func<Task> Action)> Actions
@@ -49,6 +54,7 @@ public partial class PosPage : IAsyncDisposable
         get
         {
             yield return ("En espera", "F5", () => Open(PosPanel.Held));
+            yield return ("Descuento al total", "F7", () => Open(PosPanel.TotalDiscount));
             yield return ("Devolución", "", () => Open(PosPanel.Return));
             yield return ("Reimprimir", "F8", () => Open(PosPanel.Reprint));
             yield return ("Cotizaciones", "", () => Open(PosPanel.Quotes));
@@ -84,7 +90,18 @@ public partial class PosPage : IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (!firstRender) return;
+        if (!firstRender)
+        {
+            // El producto recién agregado se marca y su línea se trae a la vista aunque el carro sea largo.
+            if (Added is { } added && _revealed != (added.Id, added.Quantity))
+            {
+                _revealed = (added.Id, added.Quantity);
+                _pulse.Mark(added.ProductId);
+                StateHasChanged();
+                await Js.RevealLastAsync(".pos-line", ".pos-line.added");
+            }
+            return;
+        }
         await View.LoadAsync();
         State.SearchMode = View.Settings.Search;
         State.AlwaysShowReceipt = View.Settings.AlwaysShowReceipt;
