@@ -504,6 +504,64 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
     }
 
+    /// <summary>The purchase entry with its supplier chosen and the product picked, its product info answering <paramref name="info"/>.</summary>
+    private (IRenderedComponent<PurchaseSheet> Page, Fake Inventory) PurchaseWith(PosProductDto product, PurchaseProductInfoDto info)
+    {
+        SignIn("purchases.receive");
+        var supplier = new SupplierDto(Guid.NewGuid(), "DISTRIBUIDORA NORTE", "800", null, null, null, null, true);
+        _fakes.Of<ICatalogClient>().On[nameof(ICatalogClient.SearchPosProductsAsync)] = _ => new List<PosProductDto> { product };
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetSuppliersAsync)] = _ => new List<SupplierDto> { supplier };
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseProductInfoAsync)] = _ => info;
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetMyWarehousesAsync)] = _ => new List<WarehouseDto> { new(Guid.NewGuid(), "BODEGA", Guid.Empty, "", true, true) };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<PurchaseSheet>();
+        page.Find("input").Input("DIST");
+        popovers.WaitForElement(".mud-list-item").Click();
+        page.FindComponent<ProductPicker>().Find("input").Input(product.Name);
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-list-item").Single(i => i.TextContent.Contains(product.Code)).Click());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("input[aria-label='Precio nuevo']")));
+        return (page, inventory);
+    }
+
+    private static AngleSharp.Dom.IElement Field(IRenderedComponent<PurchaseSheet> page, string label) =>
+        page.FindAll(".mud-input-control").Single(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input")!;
+
+    [Fact]
+    public void A_purchase_with_freight_a_line_discount_and_a_new_list_price_sends_them_in_the_purchase_request()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var list = Guid.NewGuid();
+        var (page, inventory) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000,
+            [new(null, "PRECIO BASE", 60000), new(list, "MAYORISTA", 55000)]));
+
+        Field(page, "Desc. %").Change("5");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recargo (flete, seguro)").Click();
+        Field(page, "Valor").Change("20000");
+        page.FindAll("input[aria-label='Precio nuevo']")[1].Change("56000");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
+
+        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        Assert.Equal(("FLETE", 20000m, true), request.Charges!.Select(c => (c.Description, c.Amount, c.AddToCost)).Single());
+        Assert.Equal(5m, request.Lines.Single().DiscountPercent);
+        Assert.Equal(new PriceUpdateInput(list, 56000), request.Lines.Single().Prices!.Single());
+    }
+
+    [Fact]
+    public void The_purchase_entry_totals_its_lines_as_PurchaseMath_computes_them()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var (page, _) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000, [new(null, "PRECIO BASE", 60000)],
+            AdditionalTaxes: new AdditionalTaxesDto(true, 500, false, 0, false, 0)));
+
+        Field(page, "UND").Change("3");
+        Field(page, "Desc. %").Change("10");
+
+        var total = PurchaseMath.Compute([new PurchaseMathLine(3, 30000, 10, 19, 500)], 0, [], [], vatAsCost: false).Total;
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".nx-purchase-side .d-flex"),
+            r => r.TextContent.StartsWith("Total") && r.TextContent.EndsWith(PosState.Money(total))));
+    }
+
     [Fact]
     public async Task A_printer_set_on_the_devices_screen_is_the_one_the_till_prints_the_sale_with()
     {
