@@ -108,4 +108,21 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
             r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
     }
+
+    [Fact]
+    public async Task Remote_dashboard_dialog_turns_the_remote_report_off()
+    {
+        var remote = Substitute.For<IRemoteDashboardClient>();
+        var off = new RemoteDashboardDto(true, false, "ANA", "ana@example.com", null, null, null);
+        remote.DisableRemoteDashboardAsync().Returns(off);
+        Services.AddSingleton(remote);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<Lanverex.UI.Pages.Reports.RemoteDashboardDialog>
+            { { x => x.Current, off with { Enabled = true } } });
+        Click(provider, "Desactivar");
+        provider.WaitForAssertion(() => provider.FindAll("button").Last(b => b.TextContent.Trim() == "Desactivar").Click());
+
+        Assert.Same(off, (await dialog.Result)!.Data);
+        await remote.Received(1).DisableRemoteDashboardAsync();
+    }
 }

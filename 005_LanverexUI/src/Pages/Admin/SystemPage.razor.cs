@@ -198,7 +198,9 @@ public partial class SystemPage : ComponentBase
             var r = await (await Dialogs.ShowAsync<RemoteDashboardDialog>("Reporte remoto del dueño",
                 new DialogParameters<RemoteDashboardDialog> { { x => x.Current, current } },
                 new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true })).Result;
-            if (r is { Canceled: false, Data: RemoteDashboardDto saved })
+            if (r is { Canceled: false, Data: RemoteDashboardDto { Enabled: false } })
+                Snackbar.Add("Reporte remoto desactivado.", Severity.Success);
+            else if (r is { Canceled: false, Data: RemoteDashboardDto saved })
                 Snackbar.Add(saved.LastError ?? "El dueño ve el reporte en " + saved.OwnerUrl, saved.LastError is null ? Severity.Success : Severity.Warning);
         }
         catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Warning); }

@@ -72,6 +72,22 @@ public class RemoteDashboardDialog : ComponentBase
     }
 
     /// <summary>
+    /// Apaga el reporte remoto (borra la cuenta del dueño en el panel) y cierra el diálogo.
+    /// </summary>
+    private async Task DisableAsync()
+    {
+        if (await Dialogs.ConfirmAsync("Reporte remoto", "¿Desactivar el reporte remoto? El dueño deja de verlo.", "Desactivar") != true) return;
+        _busy = true;
+        _error = null;
+        try { MudDialog.Close(DialogResult.Ok(await Remote.DisableRemoteDashboardAsync())); }
+        catch (ApiException ex) { _error = ex.Message; }
+        finally { _busy = false; }
+    }
+
+    [Inject]
+    private IDialogService Dialogs { get; set; } = default!;
+
+    /// <summary>
     /// Cliente de la API del reporte remoto.
     /// </summary>
     [Inject]
@@ -164,6 +180,17 @@ public class RemoteDashboardDialog : ComponentBase
         }));
         builder.AddAttribute(48, "DialogActions", (RenderFragment)(actions =>
         {
+            if (Current.Enabled)
+            {
+                actions.OpenComponent<MudButton>(62);
+                actions.AddComponentParameter(63, "Color", Color.Error);
+                actions.AddComponentParameter(64, "Disabled", _busy);
+                actions.AddComponentParameter(65, "OnClick",
+                    EventCallback.Factory.Create<MouseEventArgs>(this, DisableAsync));
+                actions.AddAttribute(66, "ChildContent", (RenderFragment)(text => text.AddContent(67, "Desactivar")));
+                actions.CloseComponent();
+            }
+
             actions.OpenComponent<MudButton>(49);
             actions.AddComponentParameter(50, "OnClick",
                 EventCallback.Factory.Create<MouseEventArgs>(this, () => MudDialog.Cancel()));
