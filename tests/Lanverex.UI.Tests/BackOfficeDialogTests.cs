@@ -9,6 +9,7 @@ using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
 
@@ -107,5 +108,53 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
             r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
+    }
+
+    [Fact]
+    public async Task Remote_dashboard_dialog_turns_the_remote_report_off()
+    {
+        var remote = Substitute.For<IRemoteDashboardClient>();
+        var off = new RemoteDashboardDto(true, false, "ANA", "ana@example.com", null, null, null);
+        remote.DisableRemoteDashboardAsync().Returns(off);
+        Services.AddSingleton(remote);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<Lanverex.UI.Pages.Reports.RemoteDashboardDialog>
+            { { x => x.Current, off with { Enabled = true } } });
+        Click(provider, "Desactivar");
+        provider.WaitForAssertion(() => provider.FindAll("button").Last(b => b.TextContent.Trim() == "Desactivar").Click());
+
+        Assert.Same(off, (await dialog.Result)!.Data);
+        await remote.Received(1).DisableRemoteDashboardAsync();
+    }
+}
+
+/// <summary>The back office's screens reach the client calls their new actions name.</summary>
+public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
+{
+    private readonly Fakes _fakes = new();
+
+    public BackOfficeScreenTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddLanverexUi();
+        _fakes.AddTo(Services);
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin",
+            ["purchases.orders", "purchases.receive", "purchases.manage", "labels.print", "sales.credit", "einvoice.manage", "giftcards.manage"], 0));
+    }
+
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
+
+    [Fact]
+    public void The_purchase_orders_list_takes_up_an_order_held_in_its_sheet()
+    {
+        var held = new HeldDocumentDto(Guid.NewGuid(), HeldDocumentKind.PurchaseOrder, "Orden · DISTRIBUIDORA ABC", "1 productos", 42000, 1, "ANA", DateTime.UtcNow);
+        var client = _fakes.Of<IHeldDocumentClient>();
+        client.On[nameof(IHeldDocumentClient.GetHeldDocumentsAsync)] = _ => new[] { held };
+
+        var page = Render<PurchaseOrders>();
+
+        page.WaitForAssertion(() => Assert.Equal($"inventario/ordenes/nueva?espera={held.Id}", page.Find(".nx-held-row a").GetAttribute("href")));
+        Assert.Equal(HeldDocumentKind.PurchaseOrder, client.Calls.Single(c => c.Name == nameof(IHeldDocumentClient.GetHeldDocumentsAsync)).Args[0]);
     }
 }

@@ -15,7 +15,9 @@ using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using Lanverex.UI.Layout;
 using Lanverex.UI.Shared;
+using Lanverex.UI.Theming;
 using MudBlazor;
 
 // One test switches the process-wide CountryFormat to another country; the others read it while they render.
@@ -68,13 +70,14 @@ public sealed class Fakes
 }
 
 /// <summary>An offline store in memory: the catalogue copy, the numbers and the queue of sales.</summary>
-public sealed class MemoryOfflineStore(OfflineSnapshotDto snapshot) : IOfflineStore
+public sealed class MemoryOfflineStore(OfflineSnapshotDto? snapshot) : IOfflineStore
 {
     public List<OfflineSaleDto> Pending { get; } = [];
+    public OfflineSnapshotDto? Snapshot { get; private set; } = snapshot;
     private long _next = 1;
     public bool Supported => true;
-    public Task<OfflineSnapshotDto?> LoadSnapshotAsync(CancellationToken ct = default) => Task.FromResult<OfflineSnapshotDto?>(snapshot);
-    public Task SaveSnapshotAsync(OfflineSnapshotDto s, CancellationToken ct = default) => Task.CompletedTask;
+    public Task<OfflineSnapshotDto?> LoadSnapshotAsync(CancellationToken ct = default) => Task.FromResult(Snapshot);
+    public Task SaveSnapshotAsync(OfflineSnapshotDto s, CancellationToken ct = default) { Snapshot = s; return Task.CompletedTask; }
     public Task<IReadOnlyList<OfflineSaleDto>> PendingAsync(CancellationToken ct = default) => Task.FromResult<IReadOnlyList<OfflineSaleDto>>([.. Pending]);
     public Task AddPendingAsync(OfflineSaleDto sale, CancellationToken ct = default) { Pending.Add(sale); return Task.CompletedTask; }
     public Task RemovePendingAsync(IReadOnlyCollection<Guid> ids, CancellationToken ct = default) { Pending.RemoveAll(s => ids.Contains(s.Id)); return Task.CompletedTask; }
@@ -132,6 +135,20 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Equal(PosState.Money(7500), till.Find("#pos-total").TextContent));
         var added = (AddItemRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.AddItemAsync)).Args[1]!;
         Assert.Equal(("7702", 3m), (added.Code, added.Quantity));
+    }
+
+    [Fact]
+    public void F11_at_the_counter_opens_the_price_prompt_for_the_line_chosen()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 4000) with { Name = "FRIJOL" }, Line(1, 2500));
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-line").Click();
+        till.InvokeAsync(() => till.Instance.OnPosKey("F11"));
+
+        till.WaitForAssertion(() => Assert.Contains("Cambiar precio", till.Find(".pos-modal").TextContent));
+        Assert.Contains("FRIJOL", till.Find(".pos-modal").TextContent);
     }
 
     [Fact]
@@ -336,6 +353,30 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Empty(store.Pending);
         var sent = (OfflineUploadRequest)upload.Calls.Single(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)).Args[0]!;
         Assert.Equal(5000, sent.Sales.Single().Total);
+    }
+
+    [Fact]
+    public void The_till_takes_the_catalogue_copy_for_its_register_and_sends_again_an_offline_sale_the_server_refused()
+    {
+        var store = new MemoryOfflineStore(null);
+        var sale = new OfflineSaleDto(Guid.NewGuid(), Register.Id, "F-1", DateTime.UtcNow, "ANA", [], [], 5000);
+        store.Pending.Add(sale);
+        var offline = _fakes.Of<IOfflineClient>();
+        offline.On[nameof(IOfflineClient.GetOfflineSnapshotAsync)] = args => new OfflineSnapshotDto(DateTime.UtcNow, (Guid)args[0]!, Register.Name,
+            "TIENDA", "900", "", "", 80, [], [], null, null, null, null, false, null, Guid.Empty);
+        offline.On[nameof(IOfflineClient.UploadOfflineSalesAsync)] = _ => offline.Calls.Count(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)) == 1
+            ? new OfflineUploadResult([], [], [new OfflineRejectionDto("F-1", "Caja cerrada", SaleId: sale.Id)])
+            : new OfflineUploadResult(["F-1"], [], []);
+        Services.AddSingleton<IOfflineStore>(store);
+        SignIn("sales.create");
+        var till = Render<PosPage>();
+
+        till.WaitForAssertion(() => Assert.Contains("F-1: Caja cerrada", till.Find(".pos-notice").TextContent));
+        Assert.Equal(Register.Id, store.Snapshot?.RegisterId);
+        till.Find(".pos-notice button").Click();
+
+        Assert.Empty(store.Pending);
+        Assert.Equal(2, offline.Calls.Count(c => c.Name == nameof(IOfflineClient.UploadOfflineSalesAsync)));
     }
 
     [Fact]
@@ -605,5 +646,46 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
         Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
+    }
+
+    [Fact]
+    public async Task The_receivables_receive_the_advance_of_the_customer_picked_with_the_payment_dialogs_request()
+    {
+        SignIn("sales.credit");
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "80123", "ANA", null, null, null, false, false, null, true);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { register };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)] = _ => new AdvanceDto(Guid.NewGuid(), "AN-1", AdvancePartyKind.Customer, customer.Id,
+            "ANA", "80123", DateTime.UtcNow, 50000, 0, 50000, PayMethod.Cash, "Efectivo", null, null, "ANA", []);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        var picker = page.FindComponent<MudAutocomplete<CustomerDto>>();
+        await page.InvokeAsync(() => picker.Instance.ValueChanged.InvokeAsync(customer));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir anticipo").Click();
+        dialogs.WaitForElement(".nx-amount input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var received = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)).Args;
+            var request = (ReceivePaymentRequest)received[1]!;
+            Assert.Equal((customer.Id, register.Id, PayMethod.Cash, 50000m), ((Guid)received[0]!, request.RegisterId, request.Method, request.Amount));
+        });
+    }
+
+    [Fact]
+    public void The_mode_button_of_the_back_office_bar_switches_automatic_to_light()
+    {
+        SignIn("sales.create");
+        var layout = Render<MainLayout>(p => p.Add(x => x.Body, _ => { }));
+
+        layout.WaitForElement("button[aria-label='Modo claro u oscuro']").Click();
+
+        Assert.Equal(ThemeMode.Light, Services.GetRequiredService<UiPreferences>().Mode);
     }
 }
