@@ -15,7 +15,9 @@ using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using Lanverex.UI.Layout;
 using Lanverex.UI.Shared;
+using Lanverex.UI.Theming;
 using MudBlazor;
 
 // One test switches the process-wide CountryFormat to another country; the others read it while they render.
@@ -166,6 +168,20 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var update = pos.Calls.Single(c => c.Name == nameof(IPosClient.UpdateLineAsync)).Args;
         Assert.Equal((line.Id, 3m), ((Guid)update[1]!, ((UpdateLineRequest)update[2]!).Quantity));
+    }
+
+    [Fact]
+    public void F11_at_the_counter_opens_the_price_prompt_for_the_line_chosen()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 4000) with { Name = "FRIJOL" }, Line(1, 2500));
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-line").Click();
+        till.InvokeAsync(() => till.Instance.OnPosKey("F11"));
+
+        till.WaitForAssertion(() => Assert.Contains("Cambiar precio", till.Find(".pos-modal").TextContent));
+        Assert.Contains("FRIJOL", till.Find(".pos-modal").TextContent);
     }
 
     [Fact]
@@ -562,6 +578,64 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
     }
 
+    /// <summary>The purchase entry with its supplier chosen and the product picked, its product info answering <paramref name="info"/>.</summary>
+    private (IRenderedComponent<PurchaseSheet> Page, Fake Inventory) PurchaseWith(PosProductDto product, PurchaseProductInfoDto info)
+    {
+        SignIn("purchases.receive");
+        var supplier = new SupplierDto(Guid.NewGuid(), "DISTRIBUIDORA NORTE", "800", null, null, null, null, true);
+        _fakes.Of<ICatalogClient>().On[nameof(ICatalogClient.SearchPosProductsAsync)] = _ => new List<PosProductDto> { product };
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetSuppliersAsync)] = _ => new List<SupplierDto> { supplier };
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseProductInfoAsync)] = _ => info;
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetMyWarehousesAsync)] = _ => new List<WarehouseDto> { new(Guid.NewGuid(), "BODEGA", Guid.Empty, "", true, true) };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<PurchaseSheet>();
+        page.Find("input").Input("DIST");
+        popovers.WaitForElement(".mud-list-item").Click();
+        page.FindComponent<ProductPicker>().Find("input").Input(product.Name);
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-list-item").Single(i => i.TextContent.Contains(product.Code)).Click());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("input[aria-label='Precio nuevo']")));
+        return (page, inventory);
+    }
+
+    private static AngleSharp.Dom.IElement Field(IRenderedComponent<PurchaseSheet> page, string label) =>
+        page.FindAll(".mud-input-control").Single(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input")!;
+
+    [Fact]
+    public void A_purchase_with_freight_a_line_discount_and_a_new_list_price_sends_them_in_the_purchase_request()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var list = Guid.NewGuid();
+        var (page, inventory) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000,
+            [new(null, "PRECIO BASE", 60000), new(list, "MAYORISTA", 55000)]));
+
+        Field(page, "Desc. %").Change("5");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recargo (flete, seguro)").Click();
+        Field(page, "Valor").Change("20000");
+        page.FindAll("input[aria-label='Precio nuevo']")[1].Change("56000");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
+
+        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        Assert.Equal(("FLETE", 20000m, true), request.Charges!.Select(c => (c.Description, c.Amount, c.AddToCost)).Single());
+        Assert.Equal(5m, request.Lines.Single().DiscountPercent);
+        Assert.Equal(new PriceUpdateInput(list, 56000), request.Lines.Single().Prices!.Single());
+    }
+
+    [Fact]
+    public void The_purchase_entry_totals_its_lines_as_PurchaseMath_computes_them()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var (page, _) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000, [new(null, "PRECIO BASE", 60000)],
+            AdditionalTaxes: new AdditionalTaxesDto(true, 500, false, 0, false, 0)));
+
+        Field(page, "UND").Change("3");
+        Field(page, "Desc. %").Change("10");
+
+        var total = PurchaseMath.Compute([new PurchaseMathLine(3, 30000, 10, 19, 500)], 0, [], [], vatAsCost: false).Total;
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".nx-purchase-side .d-flex"),
+            r => r.TextContent.StartsWith("Total") && r.TextContent.EndsWith(PosState.Money(total))));
+    }
+
     [Fact]
     public async Task A_printer_set_on_the_devices_screen_is_the_one_the_till_prints_the_sale_with()
     {
@@ -605,5 +679,46 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
         Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
+    }
+
+    [Fact]
+    public async Task The_receivables_receive_the_advance_of_the_customer_picked_with_the_payment_dialogs_request()
+    {
+        SignIn("sales.credit");
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "80123", "ANA", null, null, null, false, false, null, true);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { register };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)] = _ => new AdvanceDto(Guid.NewGuid(), "AN-1", AdvancePartyKind.Customer, customer.Id,
+            "ANA", "80123", DateTime.UtcNow, 50000, 0, 50000, PayMethod.Cash, "Efectivo", null, null, "ANA", []);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        var picker = page.FindComponent<MudAutocomplete<CustomerDto>>();
+        await page.InvokeAsync(() => picker.Instance.ValueChanged.InvokeAsync(customer));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir anticipo").Click();
+        dialogs.WaitForElement(".nx-amount input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var received = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)).Args;
+            var request = (ReceivePaymentRequest)received[1]!;
+            Assert.Equal((customer.Id, register.Id, PayMethod.Cash, 50000m), ((Guid)received[0]!, request.RegisterId, request.Method, request.Amount));
+        });
+    }
+
+    [Fact]
+    public void The_mode_button_of_the_back_office_bar_switches_automatic_to_light()
+    {
+        SignIn("sales.create");
+        var layout = Render<MainLayout>(p => p.Add(x => x.Body, _ => { }));
+
+        layout.WaitForElement("button[aria-label='Modo claro u oscuro']").Click();
+
+        Assert.Equal(ThemeMode.Light, Services.GetRequiredService<UiPreferences>().Mode);
     }
 }
