@@ -45,6 +45,7 @@ public partial class PosPage : IAsyncDisposable
     private PeriodicTimer? _snapshotTimer;
     private readonly AddedPulse _pulse = new();
     private (Guid, decimal)? _revealed;
+    private string? _priceCheck;
 
     /// <summary>La línea que dejó el último producto agregado.</summary>
     private DraftLineDto? Added => State.Draft?.Lines.FirstOrDefault(l => l.Id == State.LastAddedLineId);
@@ -62,6 +63,7 @@ public partial class PosPage : IAsyncDisposable
             yield return ("Apartados", "", () => Open(PosPanel.Layaways));
             yield return ("Cupón", "", () => Open(PosPanel.Coupon));
             yield return ("Existencias", "", () => Open(PosPanel.Availability));
+            yield return ("Consultar precio", "", () => { _priceCheck = null; State.SetConsultOnly(true); return Task.CompletedTask; });
             yield return ("Tarjeta regalo", "", () => Open(PosPanel.GiftCard));
             yield return ("Abonos", "", () => Open(PosPanel.AccountPayment));
             yield return ("Ventas sin conexión", "", () => Dialogs.ShowAsync<OfflineHeldDialog>("Ventas sin conexión por revisar",
@@ -142,6 +144,9 @@ public partial class PosPage : IAsyncDisposable
     {
         switch (e.Key)
         {
+            case "Enter" when State.ConsultOnly:
+                if (State.Results.Count > 0) await PriceCheckAsync(State.Results[State.ResultIndex]);
+                break;
             case "Enter":
                 var text = _search;
                 _search = string.Empty;
@@ -161,6 +166,7 @@ public partial class PosPage : IAsyncDisposable
 
     private async Task PickAsync(PosProductDto product)
     {
+        if (State.ConsultOnly) { await PriceCheckAsync(product); return; }
         if (product.Kind == ProductType.VariantTemplate)
         {
             if (await VariantPickDialog.ShowAsync(Dialogs, product.Id, product.Name) is { } cell)
@@ -172,6 +178,17 @@ public partial class PosPage : IAsyncDisposable
         }
         _search = string.Empty;
         await FocusSearchAsync();
+    }
+
+    /// <summary>La consulta de precios: el precio del producto y, si se vende por peso, lo que cuesta lo que marca la balanza; nada pasa a la venta.</summary>
+    private async Task PriceCheckAsync(PosProductDto product)
+    {
+        var (kg, error) = product.SellBy == SellBy.Weight ? await State.WeighForQueryAsync() : (null, null);
+        _priceCheck = product.Name + ": " + (error ?? (kg is { } w
+            ? PosListFoot.Detail(w, product.Price, w * product.Price, product.Unit)
+            : PosState.Money(product.Price) + " / " + product.Unit));
+        _search = string.Empty;
+        State.ClearResults();
     }
 
     private async Task OpenSessionAsync()
