@@ -157,4 +157,19 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Equal($"inventario/ordenes/nueva?espera={held.Id}", page.Find(".nx-held-row a").GetAttribute("href")));
         Assert.Equal(HeldDocumentKind.PurchaseOrder, client.Calls.Single(c => c.Name == nameof(IHeldDocumentClient.GetHeldDocumentsAsync)).Args[0]);
     }
+
+    [Fact]
+    public async Task The_einvoice_page_sets_a_register_to_propose_einvoicing()
+    {
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "", false, null, "", false);
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, false, 0, 0, []);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, false);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { register };
+
+        var page = Render<EInvoicePage>();
+        page.WaitForAssertion(() => Assert.Contains("CAJA 1", page.Markup));
+        await page.InvokeAsync(() => page.FindComponents<MudSwitch<bool>>().Last().Instance.ValueChanged.InvokeAsync(true));
+
+        Assert.Equal([register.Id, true], _fakes.Of<IEInvoiceClient>().Calls.Single(c => c.Name == nameof(IEInvoiceClient.SetRegisterDefaultAsync)).Args[..2]);
+    }
 }

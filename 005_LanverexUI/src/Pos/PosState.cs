@@ -935,7 +935,7 @@ public sealed partial class PosState(
 
     /// <summary>
     /// La elección del cajero para esta venta. <c>null</c> = sigue la regla propuesta; al cobrar se manda
-    /// solo cuando se apartó de ella.
+    /// lo que muestra el switch.
     /// </summary>
     private bool? _dianChoice;
     /// <summary>
@@ -1095,10 +1095,10 @@ public sealed partial class PosState(
         SaleDto? sale = null;
         if (!await RunAsync(async () =>
         {
-            // SendToDian is sent only when it differs from the proposal. Null means the proposal
-            // applies.
+            // SendToDian is sent as the switch shows it: the server knows neither the register's
+            // default nor the payment method's suggestion of the proposal.
             sale = await Pos.CheckoutAsync(Draft!.Id, new CheckoutRequest(payments, Exchange?.Input,
-                SendToDian == ProposedSendToDian ? null : SendToDian,
+                SendToDian,
                 AsInvoice: AsInvoice,
                 Tip: Tip, SellerId: SellerId,
                 // Una llave por intento (<see cref="CheckoutKey"/>): el reintento de la misma venta manda

@@ -49,6 +49,7 @@ public partial class EInvoicePage
     private bool _hasSecret;
     private EInvoiceStatusDto? _status;
     private IReadOnlyList<NumberingRangeDto> _ranges = [];
+    private IReadOnlyList<RegisterAdminDto> _registers = [];
     private bool _busy;
     private string? _error;
 
@@ -72,6 +73,19 @@ public partial class EInvoicePage
     {
         _status = await EInvoice.GetStatusAsync();
         _ranges = await EInvoice.GetRangesAsync();
+        _registers = await Stores.GetRegistersAsync();
+    }
+
+    /// <summary>La caja que, encendida, empieza cada venta con «Facturar electrónicamente» marcado.</summary>
+    private async Task SetRegisterDefaultAsync(RegisterAdminDto register, bool sendToDian)
+    {
+        _error = null;
+        try
+        {
+            await EInvoice.SetRegisterDefaultAsync(register.Id, sendToDian);
+            _registers = await Stores.GetRegistersAsync();
+        }
+        catch (ApiException ex) { _error = ex.Message; }
     }
 
     /// <summary>Una contraseña en blanco deja la que ya estaba guardada.</summary>
