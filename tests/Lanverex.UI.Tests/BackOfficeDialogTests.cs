@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using MudBlazor;
 using MudBlazor.Services;
 using NSubstitute;
@@ -8,7 +10,9 @@ using Lanverex.UI;
 using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
 using Lanverex.UI.Pages.Inventory;
+using Lanverex.UI.Pages.Payroll;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
 
@@ -20,6 +24,9 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     private readonly IAdminClient _admin = Substitute.For<IAdminClient>();
     private readonly IInventoryAdvancedClient _inventory = Substitute.For<IInventoryAdvancedClient>();
     private readonly IRestaurantClient _restaurant = Substitute.For<IRestaurantClient>();
+    private readonly ITaxSettingsClient _taxes = Substitute.For<ITaxSettingsClient>();
+    private readonly IPayrollClient _payroll = Substitute.For<IPayrollClient>();
+    private readonly ICatalogAdvancedClient _advanced = Substitute.For<ICatalogAdvancedClient>();
 
     public BackOfficeDialogTests()
     {
@@ -31,7 +38,10 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Services.AddSingleton(_admin);
         Services.AddSingleton(_inventory);
         Services.AddSingleton(_restaurant);
-        Services.AddSingleton(Substitute.For<ICatalogAdvancedClient>());
+        Services.AddSingleton(_advanced);
+        Services.AddSingleton(_taxes);
+        Services.AddSingleton(_payroll);
+        Services.AddSingleton<BrowserFiles>();
     }
 
     // MudBlazor's services dispose only asynchronously.
@@ -70,6 +80,43 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Assert.IsType<ProductDto>(result!.Data);
     }
 
+    private static void Fill(IRenderedComponent<MudDialogProvider> provider, string label, string value, int nth = 0) =>
+        provider.FindAll(".mud-input-control").Where(c => c.QuerySelector("label")?.TextContent.Trim() == label).ElementAt(nth)
+            .QuerySelector("input")!.Change(value);
+
+    private static void Tick(IRenderedComponent<MudDialogProvider> provider, string label) =>
+        provider.FindAll("label").Single(l => l.TextContent.Trim() == label).QuerySelector("input")!.Change(true);
+
+    [Fact]
+    public async Task Product_dialog_sends_the_lots_and_a_box_presentation()
+    {
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.InitialCode, "P1" }, { x => x.Categories, [] } });
+        Tick(provider, "Lotes y vencimiento");
+        Click(provider, "Agregar presentación");
+        Fill(provider, "Nombre", "CAJA", 1);
+        Fill(provider, "Unidades", "12");
+        Click(provider, "Guardar");
+
+        await _catalog.Received(1).SaveProductAsync(null, Arg.Is<SaveProductRequest>(r =>
+            r.TracksLots && r.Presentations!.Single().Name == "CAJA" && r.Presentations!.Single().Factor == 12));
+    }
+
+    [Fact]
+    public async Task Product_dialog_uploads_the_photo_picked_once_the_product_is_saved()
+    {
+        var product = new ProductDto(Guid.NewGuid(), "P1", "CAFE", null, null, "UND", SellBy.Unit, Guid.Empty, "", 0, 0, 0, true, true, false, [], 0);
+        _catalog.SaveProductAsync(product.Id, Arg.Any<SaveProductRequest>()).Returns(product);
+        var compressed = Substitute.For<IJSStreamReference>();
+        compressed.OpenReadStreamAsync(Arg.Any<long>()).Returns(new MemoryStream([1, 2, 3]));
+        JSInterop.SetupModule("./_content/Lanverex.UI/lanverex.js").Setup<IJSStreamReference>("compressImage", _ => true).SetResult(compressed);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.Product, product }, { x => x.Categories, [] } });
+        provider.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary([9, 9], "foto.jpg"));
+        Click(provider, "Guardar");
+
+        await _advanced.Received(1).UploadImageAsync(product.Id, Arg.Is<Stream>(s => s.Length == 3), "foto.jpg");
+    }
+
     [Fact]
     public async Task Role_dialog_creates_the_role_with_the_permissions_ticked()
     {
@@ -96,6 +143,36 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         var result = await dialog.Result;
         Assert.Equal("Lácteos del Sur", Assert.IsType<SupplierDto>(result!.Data).Name);
+    }
+
+    [Fact]
+    public async Task Supplier_dialog_sends_the_retentions_chosen_for_its_purchases()
+    {
+        var retention = new RetentionDto(Guid.NewGuid(), RetentionType.Source, "RETEFUENTE COMPRAS", 2.5m, 0, true);
+        _taxes.GetRetentionsAsync().Returns([retention]);
+        Render<MudPopoverProvider>();
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<SupplierDialog> { { x => x.InitialText, "ANDINA" } });
+        var select = provider.FindComponents<MudSelect<Guid>>().Single(s => s.Instance.Label == "Retenciones de sus compras");
+        await provider.InvokeAsync(() => select.Instance.SelectedValuesChanged.InvokeAsync([retention.Id]));
+        Click(provider, "Guardar");
+
+        await _inventory.Received(1).SaveSupplierAsync(null, Arg.Is<SaveSupplierRequest>(r => r.RetentionIds!.Single() == retention.Id));
+    }
+
+    [Fact]
+    public async Task Employee_dialog_sends_a_pensioner_with_a_loan()
+    {
+        var (provider, dialog) = await OpenAsync(new DialogParameters<EmployeeDialog>());
+        Tick(provider, "Pensionado (no aporta a pensión)");
+        Click(provider, "Agregar concepto fijo");
+        Fill(provider, "Descripción", "PRÉSTAMO");
+        Fill(provider, "Cuota por periodo", "200000");
+        Fill(provider, "Total del préstamo", "1000000");
+        Click(provider, "Guardar");
+
+        await _payroll.Received(1).SaveEmployeeAsync(null, Arg.Is<SaveEmployeeRequest>(r => r.Pensioner &&
+            r.Recurring.Single() == new RecurringItemRequest(null, RecurringType.Loan, "PRÉSTAMO", 200000, 1000000, true)));
     }
 
     [Fact]

@@ -63,6 +63,19 @@ public sealed partial class PayrollService
 					(employee = await RequireEmployeeAsync(existing, ct)).Update(data, hireYear.MinimumWage);
 				else
 					_data.Add(employee = new Employee(data, hireYear.MinimumWage));
+				// Recurrentes: alta y actualización. A request item with no Id, or an Id not among
+				// this employee's items, is added as new; stored items missing from the request are
+				// left as they are, and an update never changes Kind or LoanTotal.
+				var existingItems = await _data.ListAsync(_data.Query<EmployeeRecurringItem>()
+					.Where(i => i.EmployeeId == employee.Id), ct);
+				foreach (var req in r.Recurring ?? [])
+				{
+					var item = req.Id is { } itemId ? existingItems.FirstOrDefault(i => i.Id == itemId) : null;
+					if (item is null)
+						_data.Add(new EmployeeRecurringItem(employee.Id, (RecurringKind)req.Kind, req.Description, req.AmountPerPeriod, req.LoanTotal));
+					else
+						item.Update(req.Description, req.AmountPerPeriod, req.IsActive);
+				}
 			}
 			catch (Lanverex.Domain.Common.DomainException ex) { throw new AppException(AppErrorKind.Validation, ex.Code, ex.Message); }
 			if (r.DataConsent) employee.RecordDataConsent(_clock.UtcNow);

@@ -5,10 +5,9 @@ using Lanverex.Contracts;
 namespace Lanverex.UI.Pages.Payroll;
 
 /// <summary>
-/// La ficha del empleado: identidad, contrato, salario, seguridad social y forma
-/// de pago. Crea (Employee nulo) o modifica; lo que la ficha no muestra
-/// (conceptos fijos, dependientes, deducciones, usuario) se conserva. Cierra con
-/// el empleado guardado, o con «eliminado».
+/// La ficha del empleado: identidad, contrato, salario, seguridad social, forma
+/// de pago, deducciones de la retención y conceptos fijos. Crea (Employee nulo) o
+/// modifica. Cierra con el empleado guardado, o con «eliminado».
 /// </summary>
 public partial class EmployeeDialog
 {
@@ -17,6 +16,8 @@ public partial class EmployeeDialog
     [Parameter] public EmployeeDto? Employee { get; set; }
 
     [Inject] private IPayrollClient Payroll { get; set; } = null!;
+    [Inject] private IAdminClient Admin { get; set; } = null!;
+    [Inject] private ClientSession Session { get; set; } = null!;
 
     private IReadOnlyList<SocialSecurityEntityDto> _entities = [];
     private CustomerDocType _docType = CustomerDocType.CedulaCiudadania;
@@ -31,6 +32,12 @@ public partial class EmployeeDialog
     private Guid? _eps, _pension, _severance;
     private EmployeePayMethod _payMethod = EmployeePayMethod.Cash;
     private BankAccountKind? _accountType;
+    private string? _town;
+    private bool _highRisk, _pensioner, _dependents;
+    private decimal _prepaidHealth, _housingInterest, _voluntary;
+    private Guid? _userId;
+    private IReadOnlyList<UserDto>? _users;
+    private List<Recurring> _recurring = [];
     private bool _busy;
     private string? _error;
 
@@ -45,8 +52,17 @@ public partial class EmployeeDialog
             _eps = e.EpsId; _pension = e.PensionFundId; _severance = e.SeveranceFundId; _riskClass = e.RiskClass;
             _payMethod = e.PayMethod; _bank = e.Bank; _accountType = e.AccountType; _account = e.AccountNumber;
             _consent = e.DataConsentUtc is not null;
+            _town = e.TownCode; _highRisk = e.HighRiskPension; _pensioner = e.Pensioner; _dependents = e.HasDependents;
+            _prepaidHealth = e.PrepaidHealth; _housingInterest = e.HousingInterest; _voluntary = e.VoluntaryContribution; _userId = e.UserId;
+            _recurring = e.Recurring.Select(r => new Recurring { Id = r.Id, Kind = r.Kind, Description = r.Description,
+                Amount = r.AmountPerPeriod, LoanTotal = r.LoanTotal, Balance = r.Balance, IsActive = r.IsActive }).ToList();
         }
-        try { _entities = await Payroll.GetSocialSecurityEntitiesAsync(); }
+        try
+        {
+            _entities = await Payroll.GetSocialSecurityEntitiesAsync();
+            // Los usuarios solo los ve quien los administra; sin ese permiso el vínculo queda como está.
+            if (Session.Has("users.manage")) _users = await Admin.GetUsersAsync();
+        }
         catch (ApiException ex) { _error = ex.Message; }
     }
 
@@ -64,15 +80,25 @@ public partial class EmployeeDialog
                 DateOnly.FromDateTime(_hire.Value), _contract,
                 _contract == EmployeeContract.Indefinite ? null : PayrollUi.FromDate(_contractEnd),
                 _frequency, _salary, _integral, _email, _phone, _address,
-                e?.TownCode, _eps, _pension, _severance, _riskClass, e?.HighRiskPension ?? false, e?.Pensioner ?? false,
+                _town, _eps, _pension, _severance, _riskClass, _highRisk, _pensioner,
                 _payMethod, transfer ? _bank : null, transfer ? _accountType : null, transfer ? _account : null,
-                e?.HasDependents ?? false, e?.PrepaidHealth ?? 0, e?.HousingInterest ?? 0, e?.VoluntaryContribution ?? 0,
-                e?.UserId,
-                (e?.Recurring ?? []).Select(r => new RecurringItemRequest(r.Id, r.Kind, r.Description, r.AmountPerPeriod, r.LoanTotal, r.IsActive)).ToList(),
+                _dependents, _prepaidHealth, _housingInterest, _voluntary, _userId,
+                _recurring.Select(r => new RecurringItemRequest(r.Id, r.Kind, r.Description ?? "", r.Amount, r.LoanTotal, r.IsActive)).ToList(),
                 _consent));
             MudDialog.Close(DialogResult.Ok(saved));
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
+    }
+
+    /// <summary>Un concepto fijo (préstamo, embargo, descuento o bonificación) mientras se edita.</summary>
+    private sealed class Recurring
+    {
+        public Guid? Id;
+        public RecurringType Kind = RecurringType.Loan;
+        public string? Description;
+        public decimal Amount;
+        public decimal? LoanTotal, Balance;
+        public bool IsActive = true;
     }
 }

@@ -20,6 +20,7 @@ public partial class PosPage : IAsyncDisposable
     [Inject] private OfflineSync Sync { get; set; } = default!;
     [Inject] private ICustomerDisplayWindow DisplayWindow { get; set; } = default!;
     [Inject] private IServerEndpoint Endpoint { get; set; } = default!;
+    [Inject] private ICatalogAdvancedClient Images { get; set; } = default!;
 
     /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
     [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
