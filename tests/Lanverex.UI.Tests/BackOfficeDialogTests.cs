@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using MudBlazor;
 using MudBlazor.Services;
 using NSubstitute;
@@ -7,7 +9,9 @@ using Lanverex.Contracts;
 using Lanverex.UI;
 using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
+using Lanverex.UI.Pages.Customers;
 using Lanverex.UI.Pages.Inventory;
+using Lanverex.UI.Pages.Payroll;
 using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Shared;
 
@@ -21,6 +25,9 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     private readonly IAdminClient _admin = Substitute.For<IAdminClient>();
     private readonly IInventoryAdvancedClient _inventory = Substitute.For<IInventoryAdvancedClient>();
     private readonly IRestaurantClient _restaurant = Substitute.For<IRestaurantClient>();
+    private readonly ITaxSettingsClient _taxes = Substitute.For<ITaxSettingsClient>();
+    private readonly IPayrollClient _payroll = Substitute.For<IPayrollClient>();
+    private readonly ICatalogAdvancedClient _advanced = Substitute.For<ICatalogAdvancedClient>();
 
     public BackOfficeDialogTests()
     {
@@ -32,7 +39,10 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Services.AddSingleton(_admin);
         Services.AddSingleton(_inventory);
         Services.AddSingleton(_restaurant);
-        Services.AddSingleton(Substitute.For<ICatalogAdvancedClient>());
+        Services.AddSingleton(_advanced);
+        Services.AddSingleton(_taxes);
+        Services.AddSingleton(_payroll);
+        Services.AddSingleton<BrowserFiles>();
     }
 
     // MudBlazor's services dispose only asynchronously.
@@ -71,6 +81,43 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Assert.IsType<ProductDto>(result!.Data);
     }
 
+    private static void Fill(IRenderedComponent<MudDialogProvider> provider, string label, string value, int nth = 0) =>
+        provider.FindAll(".mud-input-control").Where(c => c.QuerySelector("label")?.TextContent.Trim() == label).ElementAt(nth)
+            .QuerySelector("input")!.Change(value);
+
+    private static void Tick(IRenderedComponent<MudDialogProvider> provider, string label) =>
+        provider.FindAll("label").Single(l => l.TextContent.Trim() == label).QuerySelector("input")!.Change(true);
+
+    [Fact]
+    public async Task Product_dialog_sends_the_lots_and_a_box_presentation()
+    {
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.InitialCode, "P1" }, { x => x.Categories, [] } });
+        Tick(provider, "Lotes y vencimiento");
+        Click(provider, "Agregar presentación");
+        Fill(provider, "Nombre", "CAJA", 1);
+        Fill(provider, "Unidades", "12");
+        Click(provider, "Guardar");
+
+        await _catalog.Received(1).SaveProductAsync(null, Arg.Is<SaveProductRequest>(r =>
+            r.TracksLots && r.Presentations!.Single().Name == "CAJA" && r.Presentations!.Single().Factor == 12));
+    }
+
+    [Fact]
+    public async Task Product_dialog_uploads_the_photo_picked_once_the_product_is_saved()
+    {
+        var product = new ProductDto(Guid.NewGuid(), "P1", "CAFE", null, null, "UND", SellBy.Unit, Guid.Empty, "", 0, 0, 0, true, true, false, [], 0);
+        _catalog.SaveProductAsync(product.Id, Arg.Any<SaveProductRequest>()).Returns(product);
+        var compressed = Substitute.For<IJSStreamReference>();
+        compressed.OpenReadStreamAsync(Arg.Any<long>()).Returns(new MemoryStream([1, 2, 3]));
+        JSInterop.SetupModule("./_content/Lanverex.UI/lanverex.js").Setup<IJSStreamReference>("compressImage", _ => true).SetResult(compressed);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.Product, product }, { x => x.Categories, [] } });
+        provider.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary([9, 9], "foto.jpg"));
+        Click(provider, "Guardar");
+
+        await _advanced.Received(1).UploadImageAsync(product.Id, Arg.Is<Stream>(s => s.Length == 3), "foto.jpg");
+    }
+
     [Fact]
     public async Task Role_dialog_creates_the_role_with_the_permissions_ticked()
     {
@@ -100,6 +147,36 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Supplier_dialog_sends_the_retentions_chosen_for_its_purchases()
+    {
+        var retention = new RetentionDto(Guid.NewGuid(), RetentionType.Source, "RETEFUENTE COMPRAS", 2.5m, 0, true);
+        _taxes.GetRetentionsAsync().Returns([retention]);
+        Render<MudPopoverProvider>();
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<SupplierDialog> { { x => x.InitialText, "ANDINA" } });
+        var select = provider.FindComponents<MudSelect<Guid>>().Single(s => s.Instance.Label == "Retenciones de sus compras");
+        await provider.InvokeAsync(() => select.Instance.SelectedValuesChanged.InvokeAsync([retention.Id]));
+        Click(provider, "Guardar");
+
+        await _inventory.Received(1).SaveSupplierAsync(null, Arg.Is<SaveSupplierRequest>(r => r.RetentionIds!.Single() == retention.Id));
+    }
+
+    [Fact]
+    public async Task Employee_dialog_sends_a_pensioner_with_a_loan()
+    {
+        var (provider, dialog) = await OpenAsync(new DialogParameters<EmployeeDialog>());
+        Tick(provider, "Pensionado (no aporta a pensión)");
+        Click(provider, "Agregar concepto fijo");
+        Fill(provider, "Descripción", "PRÉSTAMO");
+        Fill(provider, "Cuota por periodo", "200000");
+        Fill(provider, "Total del préstamo", "1000000");
+        Click(provider, "Guardar");
+
+        await _payroll.Received(1).SaveEmployeeAsync(null, Arg.Is<SaveEmployeeRequest>(r => r.Pensioner &&
+            r.Recurring.Single() == new RecurringItemRequest(null, RecurringType.Loan, "PRÉSTAMO", 200000, 1000000, true)));
+    }
+
+    [Fact]
     public async Task Modifier_group_dialog_saves_a_new_group_with_a_half_pricing_the_server_takes()
     {
         var (provider, dialog) = await OpenAsync(new DialogParameters<ModifierGroupDialog>());
@@ -108,6 +185,41 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r =>
             r.Name == "TÉRMINO" && !r.AllowsHalves && Enum.IsDefined(r.HalfPricing)));
+    }
+
+    [Fact]
+    public async Task Customer_dialog_offers_the_document_types_of_the_businesss_country()
+    {
+        Services.AddSingleton(Substitute.For<ICustomerClient>());
+        CountryFormat.Use(CountryFormat.Fallback with { Code = "VE", PartyDocuments =
+            [new(CustomerDocType.CedulaCiudadania, "Cédula venezolana (V)", "V", "12345678"), new(CustomerDocType.Nit, "RIF", "RIF", "J-12345678-9")] });
+        try
+        {
+            var popovers = Render<MudPopoverProvider>();
+            var (provider, _) = await OpenAsync(new DialogParameters<CustomerDialog>());
+            provider.Find(".mud-select .mud-input-control").MouseDown();
+
+            popovers.WaitForAssertion(() => Assert.Equal(["Cédula venezolana (V)", "RIF"],
+                popovers.FindAll(".mud-list-item").Select(i => i.TextContent.Trim())));
+        }
+        finally { CountryFormat.Use(CountryFormat.Fallback); }
+    }
+
+    [Fact]
+    public async Task Remote_dashboard_dialog_turns_the_remote_report_off()
+    {
+        var remote = Substitute.For<IRemoteDashboardClient>();
+        var off = new RemoteDashboardDto(true, false, "ANA", "ana@example.com", null, null, null);
+        remote.DisableRemoteDashboardAsync().Returns(off);
+        Services.AddSingleton(remote);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<Lanverex.UI.Pages.Reports.RemoteDashboardDialog>
+            { { x => x.Current, off with { Enabled = true } } });
+        Click(provider, "Desactivar");
+        provider.WaitForAssertion(() => provider.FindAll("button").Last(b => b.TextContent.Trim() == "Desactivar").Click());
+
+        Assert.Same(off, (await dialog.Result)!.Data);
+        await remote.Received(1).DisableRemoteDashboardAsync();
     }
 }
 
@@ -159,5 +271,36 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
 
         dialogs.WaitForAssertion(() => Assert.Equal(list.Id,
             ((LabelRequest)labels.Calls.Single(c => c.Name == nameof(ILabelClient.PreviewLabelsAsync)).Args[0]!).PriceListId));
+    }
+
+    [Fact]
+    public async Task The_einvoice_page_sets_a_register_to_propose_einvoicing()
+    {
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "", false, null, "", false);
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, false, 0, 0, []);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, false);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { register };
+
+        var page = Render<EInvoicePage>();
+        page.WaitForAssertion(() => Assert.Contains("CAJA 1", page.Markup));
+        await page.InvokeAsync(() => page.FindComponents<MudSwitch<bool>>().Last().Instance.ValueChanged.InvokeAsync(true));
+
+        Assert.Equal([register.Id, true], _fakes.Of<IEInvoiceClient>().Calls.Single(c => c.Name == nameof(IEInvoiceClient.SetRegisterDefaultAsync)).Args[..2]);
+    }
+
+    [Fact]
+    public void The_e_invoicing_settings_saved_with_the_password_left_blank_send_no_password()
+    {
+        var settings = new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "tienda", true, null, "", false);
+        var einvoice = _fakes.Of<IEInvoiceClient>();
+        einvoice.On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.SaveSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, true, 0, 0, []);
+        Render<MudPopoverProvider>();
+        var page = Render<EInvoicePage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        Assert.Null(((SaveEInvoiceSettingsRequest)einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.SaveSettingsAsync)).Args[0]!).Secret);
     }
 }
