@@ -11,6 +11,7 @@ using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Pos;
 using Lanverex.UI.Pages.Pos.Caja;
+using Lanverex.UI.Pages.Purchases;
 using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
@@ -709,6 +710,52 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
             var request = (ReceivePaymentRequest)received[1]!;
             Assert.Equal((customer.Id, register.Id, PayMethod.Cash, 50000m), ((Guid)received[0]!, request.RegisterId, request.Method, request.Amount));
         });
+    }
+
+    [Fact]
+    public void The_receivables_print_the_receipt_of_the_customers_payment()
+    {
+        SignIn("sales.credit");
+        var row = new ReceivableRowDto(Guid.NewGuid(), "ANA", "80123", null, 120000, 120000, 0, 0, 0, null);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto> { row };
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = _ => new CustomerAccountDto(row.CustomerId, "ANA", "80123", 0, 120000, 0, 0, []);
+        var receipt = new ReceiptDto(Guid.NewGuid(), "RC-1", DateTime.UtcNow, "Abono", "ANA", PayMethod.Cash, "Efectivo", 120000, 0, null, "ANA", "ANA");
+        commercial.On[nameof(ICommercialClient.PayCustomerAccountAsync)] = _ => receipt;
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { new(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true) };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Abonar").Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir abono").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Equal(receipt.Id, commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.GetReceiptPrintAsync)).Args[0]));
+    }
+
+    [Fact]
+    public void The_payables_open_a_suppliers_statement_and_print_again_the_receipt_of_a_payment()
+    {
+        SignIn("purchases.manage");
+        var supplierId = Guid.NewGuid();
+        var paid = new SupplierPaymentDto(Guid.NewGuid(), "CE-1", DateTime.UtcNow, supplierId, "DISTRIBUIDORA ABC", 30000, PayMethod.Transfer, "Transferencia", "TRF-777", "", "ANA");
+        var payables = _fakes.Of<IPayablesClient>();
+        payables.On[nameof(IPayablesClient.GetPayablesAsync)] = _ => new List<PayableRowDto>
+            { new(supplierId, "DISTRIBUIDORA ABC", "800111222", "", 49310, 49310, 0, 0, 0, null, null) };
+        payables.On[nameof(IPayablesClient.GetSupplierAccountAsync)] = _ => new SupplierAccountDto(supplierId, "DISTRIBUIDORA ABC", "800111222", 30, 49310, 0,
+            [new SupplierEntryDto(paid.OccurredUtc, SupplierEntryType.Payment, "CE-1", "", 30000, 49310, null, EntrySource.Payment, paid.Id)]);
+        payables.On[nameof(IPayablesClient.GetSupplierPaymentsAsync)] = _ => new List<SupplierPaymentDto> { paid };
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<PayablesPage>();
+
+        page.WaitForAssertion(() => page.Find("td").Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibo").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Equal(["pago-proveedor-hoja", paid.Id],
+            _fakes.Of<IDesignedDocumentsClient>().Calls.Single(c => c.Name == nameof(IDesignedDocumentsClient.GetDesignedDocumentPdfAsync)).Args[..2]));
+        Assert.Equal(supplierId, payables.Calls.Single(c => c.Name == nameof(IPayablesClient.GetSupplierAccountAsync)).Args[0]);
     }
 
     [Fact]

@@ -8,8 +8,9 @@ namespace Lanverex.UI.Pages.Purchases;
 
 /// <summary>
 /// Cuentas por pagar: el saldo de cada proveedor por edades de vencimiento, el
-/// pago (abono) a uno de ellos, los últimos pagos registrados y los anticipos entregados
-/// (<see cref="GiveAdvanceDialog"/>).
+/// pago (abono) a uno de ellos, su estado de cuenta (<see cref="SupplierAccountDialog"/>), las deudas
+/// registradas a mano (<see cref="ManualDebtDialog"/>), los últimos pagos registrados, cada uno con su recibo,
+/// y los anticipos entregados (<see cref="GiveAdvanceDialog"/>).
 /// </summary>
 [RequirePermission("purchases.manage")]
 [Route("/compras/cuentas-por-pagar")]
@@ -76,6 +77,18 @@ public partial class PayablesPage
                 { x => x.Available, Advance(row.SupplierId) }, { x => x.Debt, row.Balance },
             },
             new DialogOptions { MaxWidth = MaxWidth.ExtraSmall, FullWidth = true });
+        if ((await dialog.Result) is { Canceled: false }) await LoadAsync();
+    }
+
+    private Task AccountAsync(PayableRowDto row) => Dialogs.ShowAsync<SupplierAccountDialog>("Estado de cuenta de " + row.Name,
+        new DialogParameters<SupplierAccountDialog> { { x => x.SupplierId, row.SupplierId } },
+        new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true });
+
+    private async Task ManualDebtAsync(PayableRowDto? row)
+    {
+        var dialog = await Dialogs.ShowAsync<ManualDebtDialog>("Deuda con un proveedor",
+            new DialogParameters<ManualDebtDialog> { { x => x.Kind, ManualDebtKind.Payable }, { x => x.PartyId, row?.SupplierId }, { x => x.PartyDocument, row?.TaxId } },
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
         if ((await dialog.Result) is { Canceled: false }) await LoadAsync();
     }
 }

@@ -53,6 +53,7 @@ public partial class ReceivablesPage
             var receipt = await Commercial.PayCustomerAccountAsync(row.CustomerId, request);
             Snackbar.Add($"Abono {receipt.Number} registrado.", Severity.Success);
             await LoadAsync();
+            await TicketPreviewDialog.ShowAsync(Dialogs, "Recibo " + receipt.Number, () => Commercial.GetReceiptPrintAsync(receipt.Id));
         }
         catch (ApiException ex) { _error = ex.Message; }
     }
