@@ -13,6 +13,7 @@ using Lanverex.UI.Pages.Customers;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Payroll;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
@@ -302,5 +303,32 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
 
         Assert.Null(((SaveEInvoiceSettingsRequest)einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.SaveSettingsAsync)).Args[0]!).Secret);
+    }
+
+    [Fact]
+    public void The_electronic_documents_find_a_rejected_one_by_its_number_and_retry_it_with_the_buyer_corrected()
+    {
+        var doc = new ElectronicDocumentDto(Guid.NewGuid(), Guid.NewGuid(), "SETP990000000", EDocKind.Invoice, "SETP990000000", DateTime.UtcNow,
+            EEnvironment.Test, EDocStatus.Rejected, null, null, 1, null, null, "FAD06", false, null, 13, "1111111111", "CLIENTE RECHAZO", null, 2900, null);
+        var einvoice = _fakes.Of<IEInvoiceClient>();
+        einvoice.On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, true, 0, 1, []);
+        einvoice.On[nameof(IEInvoiceClient.GetDocumentsAsync)] = _ => new PagedResult<ElectronicDocumentDto>([doc], 1);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<EDocumentsPage>();
+
+        page.Find(".nx-search input").Input("SETP990000000");
+        page.WaitForAssertion(() => Assert.Equal("SETP990000000",
+            ((ElectronicDocumentsQuery)einvoice.Calls.Last(c => c.Name == nameof(IEInvoiceClient.GetDocumentsAsync)).Args[0]!).Search));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir cliente").Click();
+        dialogs.WaitForElement("input");
+        dialogs.FindAll("input")[1].Input("900555666");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Reenviar").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var retry = einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.RetryAsync)).Args;
+            Assert.Equal((doc.Id, "900555666"), ((Guid)retry[0]!, ((EInvoiceCustomerInput)retry[1]!).Document));
+        });
     }
 }

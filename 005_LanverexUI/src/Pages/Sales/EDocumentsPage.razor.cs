@@ -6,8 +6,10 @@ using MudBlazor;
 namespace Lanverex.UI.Pages.Sales;
 
 /// <summary>
-/// La bandeja electrónica: el estado del envío a la DIAN y cada documento con su reintento, su
-/// cambio de número (<see cref="EInvoiceRenumberDialog"/>), su XML y su reenvío por correo.
+/// La bandeja electrónica: el estado del envío a la DIAN y cada documento, buscado por número, nombre o
+/// documento del comprador y de a 50, con su reintento (con el cliente corregido en
+/// <see cref="EInvoiceCustomerDialog"/>), su cambio de número (<see cref="EInvoiceRenumberDialog"/>), su XML y su
+/// reenvío por correo.
 /// </summary>
 [RequirePermission("einvoice.manage")]
 [Route("/ventas/electronicos")]
@@ -20,6 +22,10 @@ public partial class EDocumentsPage
 
     private DateRange _range = new(DateTime.Today.AddDays(1 - DateTime.Today.Day), DateTime.Today);
     private EDocStatus? _state;
+    private EDocKind? _kind;
+    private string? _search;
+    private int _page;
+    private const int PageSize = 50;
     private EInvoiceStatusDto? _status;
     private PagedResult<ElectronicDocumentDto>? _docs;
     private bool _busy;
@@ -45,11 +51,17 @@ public partial class EDocumentsPage
         {
             _status = await EInvoice.GetStatusAsync();
             _docs = await EInvoice.GetDocumentsAsync(new ElectronicDocumentsQuery(
-                _range.Start is { } f ? DateOnly.FromDateTime(f) : null, _range.End is { } t ? DateOnly.FromDateTime(t) : null, _state));
+                _range.Start is { } f ? DateOnly.FromDateTime(f) : null, _range.End is { } t ? DateOnly.FromDateTime(t) : null, _state,
+                _kind, string.IsNullOrWhiteSpace(_search) ? null : _search.Trim(), _page * PageSize, PageSize));
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
+
+    /// <summary>Otro filtro vuelve a la primera página.</summary>
+    private Task FilterAsync() { _page = 0; return LoadAsync(); }
+
+    private Task PageAsync(int page) { _page = page - 1; return LoadAsync(); }
 
     /// <summary>Una acción sobre un documento; después se vuelve a leer la bandeja.</summary>
     private async Task RunAsync(Func<Task> action)
@@ -68,6 +80,21 @@ public partial class EDocumentsPage
             new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
         if (await dialog.Result is { Canceled: false, Data: long number })
             await EInvoice.RenumberAsync(doc.Id, new(number));
+    });
+
+    /// <summary>El rechazo por los datos del comprador: se corrigen y se reintenta con ellos.</summary>
+    private Task CorrectCustomerAsync(ElectronicDocumentDto doc) => RunAsync(async () =>
+    {
+        var dialog = await Dialogs.ShowAsync<EInvoiceCustomerDialog>($"Corregir y reenviar {doc.Number}",
+            new DialogParameters<EInvoiceCustomerDialog>
+            {
+                { x => x.Initial, new EInvoiceCustomerInput((CustomerDocType)doc.CustomerDocType, doc.CustomerDocument, doc.CustomerName ?? "", doc.CustomerEmail, null, null) },
+                { x => x.Intro, doc.LastError is null ? null : $"Motivo del rechazo: {doc.LastError}" },
+                { x => x.AcceptText, "Reenviar" },
+            },
+            new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true });
+        if (await dialog.Result is { Canceled: false, Data: EInvoiceCustomerInput input })
+            await EInvoice.RetryAsync(doc.Id, input);
     });
 
     private async Task XmlAsync(ElectronicDocumentDto doc)
