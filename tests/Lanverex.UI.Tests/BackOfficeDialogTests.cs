@@ -331,4 +331,28 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
             Assert.Equal((doc.Id, "900555666"), ((Guid)retry[0]!, ((EInvoiceCustomerInput)retry[1]!).Document));
         });
     }
+
+    [Fact]
+    public async Task The_gift_cards_issue_a_bono_with_its_value_and_expiry_received_in_a_register()
+    {
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true) };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new[] { new PaymentMethodDto(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.IssueGiftCardAsync)] = _ => new GiftCardDto(Guid.NewGuid(), "TR1", GiftCardType.Voucher, 30000, 30000, null, null, DateTime.UtcNow, true, false);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<GiftCardsPage>();
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Emitir bono").Click();
+        dialogs.WaitForElement(".nx-amount input").Change("30000");
+        await dialogs.InvokeAsync(() => dialogs.FindComponent<MudDatePicker>().Instance.DateChanged.InvokeAsync(new DateTime(2027, 3, 31)));
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Emitir").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click());
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var issued = (IssueGiftCardRequest)commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.IssueGiftCardAsync)).Args[0]!;
+            Assert.Equal((GiftCardType.Voucher, 30000m, new DateOnly(2027, 3, 31), 30000m), (issued.Type, issued.Amount, issued.ExpiresOn, issued.Payment.Amount));
+        });
+    }
 }
