@@ -163,4 +163,25 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
         Assert.Equal(pedro.Id, query.UserId);
         Assert.Equal(["sales.return"], query.Actions);
     }
+
+    [Fact]
+    public async Task The_cash_sessions_are_found_by_register_with_only_their_differences()
+    {
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { register };
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.QuerySessionsAsync)] = _ => new[] { new CashSessionRowDto(new CashSessionDto(Guid.NewGuid(), register.Id, "CAJA 1", false, "ANA",
+            DateTime.UtcNow, 50000, "ANA", DateTime.UtcNow, "Z-2", []), 0, 0, 50000, 45000, -5000) };
+        Render<MudPopoverProvider>();
+        var page = Render<CashSessionsPage>();
+
+        IRenderedComponent<MudSelect<Guid?>> select = null!;
+        page.WaitForAssertion(() => select = page.FindComponents<MudSelect<Guid?>>().Single(s => s.Instance.Label == "Caja"));
+        await page.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(register.Id));
+        await page.InvokeAsync(() => page.FindComponent<MudSwitch<bool>>().Instance.ValueChanged.InvokeAsync(true));
+
+        var query = (CashSessionsQuery)pos.Calls.Last(c => c.Name == nameof(IPosClient.QuerySessionsAsync)).Args[0]!;
+        Assert.Equal((register.Id, true, Today.AddDays(-29), Today), (query.RegisterId, query.OnlyDifferences, query.From, query.To));
+        page.WaitForAssertion(() => Assert.Contains(PosState.Money(-5000), page.Find("tbody").TextContent));
+    }
 }
