@@ -184,4 +184,29 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
         Assert.Equal((register.Id, true, Today.AddDays(-29), Today), (query.RegisterId, query.OnlyDifferences, query.From, query.To));
         page.WaitForAssertion(() => Assert.Contains(PosState.Money(-5000), page.Find("tbody").TextContent));
     }
+
+    [Fact]
+    public async Task The_report_designer_lists_its_sources_fields_and_previews_the_layout_not_saved()
+    {
+        var source = new ReportSourceDto("reporte:compras-proveedor", "Compras por proveedor", "", true, [new ReportFieldDto("Proveedor", "Proveedor", ReportFieldType.Text)],
+            [new ReportListDto("Lineas", "Productos", [new ReportFieldDto("Codigo", "Código", ReportFieldType.Text)])]);
+        var template = new ReportTemplateDto(Guid.NewGuid(), "Compras por proveedor", "", source.Key, new ReportLayout(), DateTime.UtcNow, DateTime.UtcNow);
+        var reports = _fakes.Of<IReportDesignerClient>();
+        reports.On[nameof(IReportDesignerClient.GetReportTemplateAsync)] = _ => template;
+        var dialogs = Render<MudDialogProvider>();
+        await dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<ReportDesignerDialog>("Diseñador",
+            new DialogParameters<ReportDesignerDialog> { { x => x.TemplateId, template.Id }, { x => x.Sources, [source] } }));
+
+        dialogs.WaitForAssertion(() => Assert.Contains("{Codigo}", dialogs.Markup));
+        Assert.Contains("{Proveedor}", dialogs.Markup);
+        dialogs.Find("textarea").Change("{ \"landscape\": true }");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Vista previa").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var render = (RenderReportRequest)reports.Calls.Single(c => c.Name == nameof(IReportDesignerClient.RenderReportAsync)).Args[0]!;
+            Assert.Equal((template.Id, source.Key, true), (render.TemplateId, render.SourceKey, render.Layout.Landscape));
+        });
+        Assert.DoesNotContain(reports.Calls, c => c.Name == nameof(IReportDesignerClient.SaveReportTemplateAsync));
+    }
 }
