@@ -149,6 +149,20 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_cashier_on_a_device_without_its_register_binds_the_register_tapped()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetContextAsync)] = _ => new PosContextDto([Register], null!, Guid.NewGuid(), DeviceNeedsRegister: true);
+        var devices = _fakes.Of<IDeviceRegisterClient>();
+        devices.On[nameof(IDeviceRegisterClient.ChooseDeviceRegisterAsync)] = _ => Register;
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-start button").Click();
+
+        Assert.Equal(Register.Id, ((ChooseDeviceRegisterRequest)devices.Calls.Single().Args[0]!).RegisterId);
+    }
+
+    [Fact]
     public void The_added_line_is_marked_and_its_quantity_is_changed_by_touch()
     {
         SignIn("sales.create");

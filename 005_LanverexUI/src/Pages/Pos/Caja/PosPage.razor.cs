@@ -21,6 +21,7 @@ public partial class PosPage : IAsyncDisposable
     [Inject] private ICustomerDisplayWindow DisplayWindow { get; set; } = default!;
     [Inject] private IServerEndpoint Endpoint { get; set; } = default!;
     [Inject] private ICatalogAdvancedClient Images { get; set; } = default!;
+    [Inject] private IDeviceRegisterClient DeviceRegister { get; set; } = default!;
 
     /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
     [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
@@ -173,6 +174,20 @@ public partial class PosPage : IAsyncDisposable
         }
         _search = string.Empty;
         await FocusSearchAsync();
+    }
+
+    /// <summary>
+    /// En un equipo de caja fija que aún no tiene la suya, la caja tocada queda fijada al equipo;
+    /// si no, solo se recuerda en este navegador.
+    /// </summary>
+    private async Task ChooseRegisterAsync(Guid registerId)
+    {
+        if (State.NeedsRegister)
+        {
+            try { await DeviceRegister.ChooseDeviceRegisterAsync(new ChooseDeviceRegisterRequest(registerId)); }
+            catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); return; }
+        }
+        await State.SelectRegisterAsync(registerId);
     }
 
     private async Task OpenSessionAsync()
