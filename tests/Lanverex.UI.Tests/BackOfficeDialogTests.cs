@@ -9,6 +9,7 @@ using Lanverex.Contracts;
 using Lanverex.UI;
 using Lanverex.UI.Pages.Admin;
 using Lanverex.UI.Pages.Catalog;
+using Lanverex.UI.Pages.Customers;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Payroll;
 using Lanverex.UI.Pages.Restaurant;
@@ -187,6 +188,24 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Customer_dialog_offers_the_document_types_of_the_businesss_country()
+    {
+        Services.AddSingleton(Substitute.For<ICustomerClient>());
+        CountryFormat.Use(CountryFormat.Fallback with { Code = "VE", PartyDocuments =
+            [new(CustomerDocType.CedulaCiudadania, "Cédula venezolana (V)", "V", "12345678"), new(CustomerDocType.Nit, "RIF", "RIF", "J-12345678-9")] });
+        try
+        {
+            var popovers = Render<MudPopoverProvider>();
+            var (provider, _) = await OpenAsync(new DialogParameters<CustomerDialog>());
+            provider.Find(".mud-select .mud-input-control").MouseDown();
+
+            popovers.WaitForAssertion(() => Assert.Equal(["Cédula venezolana (V)", "RIF"],
+                popovers.FindAll(".mud-list-item").Select(i => i.TextContent.Trim())));
+        }
+        finally { CountryFormat.Use(CountryFormat.Fallback); }
+    }
+
+    [Fact]
     public async Task Remote_dashboard_dialog_turns_the_remote_report_off()
     {
         var remote = Substitute.For<IRemoteDashboardClient>();
@@ -232,5 +251,36 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
 
         page.WaitForAssertion(() => Assert.Equal($"inventario/ordenes/nueva?espera={held.Id}", page.Find(".nx-held-row a").GetAttribute("href")));
         Assert.Equal(HeldDocumentKind.PurchaseOrder, client.Calls.Single(c => c.Name == nameof(IHeldDocumentClient.GetHeldDocumentsAsync)).Args[0]);
+    }
+
+    [Fact]
+    public async Task The_einvoice_page_sets_a_register_to_propose_einvoicing()
+    {
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "", false, null, "", false);
+        _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, false, 0, 0, []);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, false);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { register };
+
+        var page = Render<EInvoicePage>();
+        page.WaitForAssertion(() => Assert.Contains("CAJA 1", page.Markup));
+        await page.InvokeAsync(() => page.FindComponents<MudSwitch<bool>>().Last().Instance.ValueChanged.InvokeAsync(true));
+
+        Assert.Equal([register.Id, true], _fakes.Of<IEInvoiceClient>().Calls.Single(c => c.Name == nameof(IEInvoiceClient.SetRegisterDefaultAsync)).Args[..2]);
+    }
+
+    [Fact]
+    public void The_e_invoicing_settings_saved_with_the_password_left_blank_send_no_password()
+    {
+        var settings = new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "tienda", true, null, "", false);
+        var einvoice = _fakes.Of<IEInvoiceClient>();
+        einvoice.On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.SaveSettingsAsync)] = _ => settings;
+        einvoice.On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, true, 0, 0, []);
+        Render<MudPopoverProvider>();
+        var page = Render<EInvoicePage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        Assert.Null(((SaveEInvoiceSettingsRequest)einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.SaveSettingsAsync)).Args[0]!).Secret);
     }
 }

@@ -9,7 +9,7 @@ namespace Lanverex.UI.Pages.Admin;
 /// Facturación electrónica: con qué proveedor y en qué ambiente se emite, y los
 /// rangos de numeración que autorizó la DIAN (a mano o traídos del proveedor).
 /// </summary>
-[RequirePermission("settings.manage")]
+[RequirePermission("einvoice.manage")]
 [Route("/admin/facturacion-electronica")]
 public partial class EInvoicePage
 {
@@ -49,6 +49,7 @@ public partial class EInvoicePage
     private bool _hasSecret;
     private EInvoiceStatusDto? _status;
     private IReadOnlyList<NumberingRangeDto> _ranges = [];
+    private IReadOnlyList<RegisterAdminDto> _registers = [];
     private bool _busy;
     private string? _error;
 
@@ -72,6 +73,19 @@ public partial class EInvoicePage
     {
         _status = await EInvoice.GetStatusAsync();
         _ranges = await EInvoice.GetRangesAsync();
+        _registers = await Stores.GetRegistersAsync();
+    }
+
+    /// <summary>La caja que, encendida, empieza cada venta con «Facturar electrónicamente» marcado.</summary>
+    private async Task SetRegisterDefaultAsync(RegisterAdminDto register, bool sendToDian)
+    {
+        _error = null;
+        try
+        {
+            await EInvoice.SetRegisterDefaultAsync(register.Id, sendToDian);
+            _registers = await Stores.GetRegistersAsync();
+        }
+        catch (ApiException ex) { _error = ex.Message; }
     }
 
     /// <summary>Una contraseña en blanco deja la que ya estaba guardada.</summary>
@@ -82,7 +96,7 @@ public partial class EInvoicePage
         try
         {
             var s = await EInvoice.SaveSettingsAsync(new SaveEInvoiceSettingsRequest(
-                _f.Provider, _f.Environment, _f.Username ?? "", _f.Secret ?? "", _f.ProviderKey ?? "", _f.Endpoint ?? "",
+                _f.Provider, _f.Environment, _f.Username ?? "", string.IsNullOrEmpty(_f.Secret) ? null! : _f.Secret, _f.ProviderKey ?? "", _f.Endpoint ?? "",
                 _f.AutoEmail, _f.OnlyElectronic, _f.EmailSender));
             _hasSecret = s.HasSecret;
             _f.Secret = null;
