@@ -183,12 +183,12 @@ public partial class PosPage : IAsyncDisposable
     }
 
     /// <summary>
-    /// En un equipo de caja fija que aún no tiene la suya, la caja tocada queda fijada al equipo;
-    /// si no, solo se recuerda en este navegador.
+    /// En un equipo de caja fija que aún no tiene la suya, la caja que toca un cajero queda fijada al
+    /// equipo; si no (o quien la toca puede asignarla, y abrir el turno la fija), solo se recuerda en este navegador.
     /// </summary>
     private async Task ChooseRegisterAsync(Guid registerId)
     {
-        if (State.NeedsRegister)
+        if (State.NeedsRegister && State.Context is { CanAssignRegister: false })
         {
             try { await DeviceRegister.ChooseDeviceRegisterAsync(new ChooseDeviceRegisterRequest(registerId)); }
             catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); return; }
