@@ -327,6 +327,35 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_dish_cancelled_after_it_was_sent_shows_struck_through_on_the_kitchen_display()
+    {
+        SignIn("kitchen.view");
+        _fakes.Of<IRestaurantClient>().On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 2,
+            DateTime.UtcNow, [new KitchenLineDto(Guid.NewGuid(), "Bandeja paisa", 1, null, null, CourseKind.None, null, null, ItemState.Voided, Voided: true)])],
+            [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForAssertion(() => Assert.Contains("Anulado", page.Find(".kds-line.voided").TextContent));
+        Assert.True(page.Find(".kds-card .pos-primary").HasAttribute("disabled"));
+    }
+
+    [Fact]
+    public void Empezar_on_the_kitchen_display_marks_the_dish_en_preparacion()
+    {
+        SignIn("kitchen.view");
+        var itemId = Guid.NewGuid();
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 1,
+            DateTime.UtcNow, [new KitchenLineDto(itemId, "Bandeja paisa", 1, null, null, CourseKind.None, null, null, ItemState.Sent)])], [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForElement(".kds-row .pos-secondary").Click();
+
+        var step = restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SetKitchenStepAsync)).Args;
+        Assert.Equal([itemId, KitchenStepKind.Preparing], step.Take(2));
+    }
+
+    [Fact]
     public async Task A_sale_made_without_the_server_is_queued_and_goes_up_when_the_till_is_back()
     {
         var product = new OfflineProductDto(Guid.NewGuid(), "7702", [], "ARROZ", 2500, "UND", false, true, "Granos");
