@@ -163,4 +163,23 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
         Assert.Equal(pedro.Id, query.UserId);
         Assert.Equal(["sales.return"], query.Actions);
     }
+
+    [Fact]
+    public void A_catalogue_report_with_a_design_assigned_exports_that_designs_pdf()
+    {
+        _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("ventas-producto", "Ventas por producto",
+            [new ExportColumn("Producto")], [["CAFE"]], null!, [], []);
+        var designer = _fakes.Of<IReportDesignerClient>();
+        designer.On[nameof(IReportDesignerClient.RenderAssignedReportAsync)] = _ => new byte[] { 37, 80, 68, 70 };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<ReportsPage>(p => p.Add(x => x.Key, "ventas-producto"));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Consultar").Click();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Exportar").Click());
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-menu-item").Single(i => i.TextContent.Trim() == "PDF").Click());
+
+        page.WaitForAssertion(() => Assert.Equal("ventas-producto",
+            ((RenderAssignedReportRequest)designer.Calls.Single(c => c.Name == nameof(IReportDesignerClient.RenderAssignedReportAsync)).Args[0]!).ReportKey));
+        Assert.DoesNotContain(_fakes.Of<IReportsClient>().Calls, c => c.Name == nameof(IReportsClient.ExportAsync));
+    }
 }

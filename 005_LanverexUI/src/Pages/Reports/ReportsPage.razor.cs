@@ -20,6 +20,7 @@ public partial class ReportsPage
     [Inject] private IBusinessReportsClient Reports { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private ICustomerClient Customers { get; set; } = default!;
+    [Inject] private IReportDesignerClient Designer { get; set; } = default!;
 
     private ReportDefinition? _def;
     private ReportFilterOptionsDto? _options;
@@ -70,16 +71,28 @@ public partial class ReportsPage
         _error = null;
         try
         {
-            _table = await Reports.RunReportAsync(_def.Key, new ReportQuery(
-                From: Has(ReportFilters.Period) && _range.Start is { } f ? DateOnly.FromDateTime(f) : null,
-                To: Has(ReportFilters.Period) && _range.End is { } t ? DateOnly.FromDateTime(t) : null,
-                Cutoff: Has(ReportFilters.Cutoff) && _cutoff is { } c ? DateOnly.FromDateTime(c) : null,
-                BranchId: _branch, WarehouseId: _warehouse, CategoryId: _category, BrandId: _brand,
-                SupplierId: _supplier, UserId: _user, Days: _days, Grouping: _grouping,
-                RegisterId: _register, SellerId: _seller, Account: _account, CustomerId: _customer?.Id, Electronic: _electronic));
+            _table = await Reports.RunReportAsync(_def.Key, Query());
         }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
+    }
+
+    private ReportQuery Query() => new(
+        From: Has(ReportFilters.Period) && _range.Start is { } f ? DateOnly.FromDateTime(f) : null,
+        To: Has(ReportFilters.Period) && _range.End is { } t ? DateOnly.FromDateTime(t) : null,
+        Cutoff: Has(ReportFilters.Cutoff) && _cutoff is { } c ? DateOnly.FromDateTime(c) : null,
+        BranchId: _branch, WarehouseId: _warehouse, CategoryId: _category, BrandId: _brand,
+        SupplierId: _supplier, UserId: _user, Days: _days, Grouping: _grouping,
+        RegisterId: _register, SellerId: _seller, Account: _account, CustomerId: _customer?.Id, Electronic: _electronic);
+
+    /// <summary>
+    /// El PDF con el diseño que el gerente le asignó al reporte, con los filtros en pantalla; sin
+    /// diseño (o uno que no calza con los filtros) el servidor no devuelve nada y sale la tabla.
+    /// </summary>
+    private Task<byte[]> DesignedPdfAsync()
+    {
+        var q = Query();
+        return Designer.RenderAssignedReportAsync(new RenderAssignedReportRequest(_def!.Key, q.From, q.To, ReportQueryFilters.ToFilters(q)));
     }
 
     private Task<ExportRequest?> BuildExportAsync(ExportFormat format) => Task.FromResult<ExportRequest?>(_table is { } t
