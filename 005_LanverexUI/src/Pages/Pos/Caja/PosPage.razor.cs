@@ -20,6 +20,7 @@ public partial class PosPage : IAsyncDisposable
     [Inject] private OfflineSync Sync { get; set; } = default!;
     [Inject] private ICustomerDisplayWindow DisplayWindow { get; set; } = default!;
     [Inject] private IServerEndpoint Endpoint { get; set; } = default!;
+    [Inject] private ICatalogAdvancedClient Images { get; set; } = default!;
 
     /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
     [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
@@ -43,6 +44,12 @@ public partial class PosPage : IAsyncDisposable
     private DotNetObjectReference<PosPage>? _self;
     private IJSObjectReference? _keys, _focus;
     private PeriodicTimer? _snapshotTimer;
+    private readonly AddedPulse _pulse = new();
+    private (Guid, decimal)? _revealed;
+    private string? _priceCheck;
+
+    /// <summary>La línea que dejó el último producto agregado.</summary>
+    private DraftLineDto? Added => State.Draft?.Lines.FirstOrDefault(l => l.Id == State.LastAddedLineId);
 
     /// <summary>Las acciones de la barra de abajo, con su tecla.</summary>
     private IEnumerable<(string Label, string Key, Func<Task> Action)> Actions
@@ -50,12 +57,14 @@ public partial class PosPage : IAsyncDisposable
         get
         {
             yield return ("En espera", "F5", () => Open(PosPanel.Held));
+            yield return ("Descuento al total", "F7", () => Open(PosPanel.TotalDiscount));
             yield return ("Devolución", "", () => Open(PosPanel.Return));
             yield return ("Reimprimir", "F8", () => Open(PosPanel.Reprint));
             yield return ("Cotizaciones", "", () => Open(PosPanel.Quotes));
             yield return ("Apartados", "", () => Open(PosPanel.Layaways));
             yield return ("Cupón", "", () => Open(PosPanel.Coupon));
             yield return ("Existencias", "", () => Open(PosPanel.Availability));
+            yield return ("Consultar precio", "", () => { _priceCheck = null; State.SetConsultOnly(true); return Task.CompletedTask; });
             yield return ("Tarjeta regalo", "", () => Open(PosPanel.GiftCard));
             yield return ("Abonos", "", () => Open(PosPanel.AccountPayment));
             yield return ("Ventas sin conexión", "", () => Dialogs.ShowAsync<OfflineHeldDialog>("Ventas sin conexión por revisar",
@@ -85,7 +94,18 @@ public partial class PosPage : IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (!firstRender) return;
+        if (!firstRender)
+        {
+            // El producto recién agregado se marca y su línea se trae a la vista aunque el carro sea largo.
+            if (Added is { } added && _revealed != (added.Id, added.Quantity))
+            {
+                _revealed = (added.Id, added.Quantity);
+                _pulse.Mark(added.ProductId);
+                StateHasChanged();
+                await Js.RevealLastAsync(".pos-line", ".pos-line.added");
+            }
+            return;
+        }
         await View.LoadAsync();
         State.SearchMode = View.Settings.Search;
         State.AlwaysShowReceipt = View.Settings.AlwaysShowReceipt;
@@ -125,6 +145,9 @@ public partial class PosPage : IAsyncDisposable
     {
         switch (e.Key)
         {
+            case "Enter" when State.ConsultOnly:
+                if (State.Results.Count > 0) await PriceCheckAsync(State.Results[State.ResultIndex]);
+                break;
             case "Enter":
                 var text = _search;
                 _search = string.Empty;
@@ -144,6 +167,7 @@ public partial class PosPage : IAsyncDisposable
 
     private async Task PickAsync(PosProductDto product)
     {
+        if (State.ConsultOnly) { await PriceCheckAsync(product); return; }
         if (product.Kind == ProductType.VariantTemplate)
         {
             if (await VariantPickDialog.ShowAsync(Dialogs, product.Id, product.Name) is { } cell)
@@ -155,6 +179,17 @@ public partial class PosPage : IAsyncDisposable
         }
         _search = string.Empty;
         await FocusSearchAsync();
+    }
+
+    /// <summary>La consulta de precios: el precio del producto y, si se vende por peso, lo que cuesta lo que marca la balanza; nada pasa a la venta.</summary>
+    private async Task PriceCheckAsync(PosProductDto product)
+    {
+        var (kg, error) = product.SellBy == SellBy.Weight ? await State.WeighForQueryAsync() : (null, null);
+        _priceCheck = product.Name + ": " + (error ?? (kg is { } w
+            ? PosListFoot.Detail(w, product.Price, w * product.Price, product.Unit)
+            : PosState.Money(product.Price) + " / " + product.Unit));
+        _search = string.Empty;
+        State.ClearResults();
     }
 
     private async Task OpenSessionAsync()
