@@ -163,6 +163,23 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void An_open_quote_is_cancelled_from_the_quotes_panel()
+    {
+        SignIn("sales.quotes");
+        var quote = new QuoteDto(Guid.NewGuid(), QuoteType.Quote, "COT-7", DateTime.UtcNow, Guid.NewGuid(), "ANA", null, null, null, "ANA",
+            QuoteState.Open, false, null, 5000, []);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetQuotesAsync)] = _ => new List<QuoteDto> { quote };
+        commercial.On[nameof(ICommercialClient.CancelQuoteAsync)] = _ => quote with { Status = QuoteState.Cancelled };
+        var panel = Render<QuotesPanel>();
+
+        panel.WaitForElement(".pos-quote .pos-secondary").Click();
+        panel.FindAll("button").Single(b => b.TextContent == "Anular").Click();
+
+        Assert.Equal(quote.Id, commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.CancelQuoteAsync)).Args[0]);
+    }
+
+    [Fact]
     public void The_added_line_is_marked_and_its_quantity_is_changed_by_touch()
     {
         SignIn("sales.create");
