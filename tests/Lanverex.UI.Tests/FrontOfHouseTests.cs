@@ -296,6 +296,80 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     private static readonly Guid OrderId = Guid.NewGuid(), TableId = Guid.NewGuid(), OtherTableId = Guid.NewGuid();
 
     [Fact]
+    public void The_dining_room_changes_an_unsent_line_follows_a_delivery_charges_another_list_and_cancels_the_account()
+    {
+        var wholesale = new PosPriceListDto(Guid.NewGuid(), "MAYORISTA");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetPosPriceListsAsync)] = _ => new List<PosPriceListDto> { wholesale };
+        var (dialogs, page, restaurant) = DiningRoom();
+        var add = restaurant.On[nameof(IRestaurantClient.AddItemAsync)];
+        restaurant.On[nameof(IRestaurantClient.AddItemAsync)] = a => (DiningOrderDto)add(a)! with
+            { Kind = OrderKind.Delivery, Delivery = new DeliveryDto("3001234567", "CALLE 10", null, null, null, DeliveryState.Pending, null, null) };
+        restaurant.On[nameof(IRestaurantClient.UpdateOrderAsync)] = _ => restaurant.On[nameof(IRestaurantClient.GetOrderAsync)]([]);
+        SignIn("tables.operate", "sales.price-change");
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForAssertion(() => page.FindAll("button.pos-qty").Single(b => b.TextContent == "+").Click());
+        page.Find(".pos-line").Click();
+        foreach (var (button, field, text, confirm) in new[] { ("Nota", "Nota para la cocina", "SIN CEBOLLA", "Guardar"), ("Despachar", "Domiciliario", "LUIS", "Despachar"),
+                     ("Entregado", "", "", ""), ("Datos de la cuenta", "Dirección", "CALLE 11", "Guardar"), ("Precio: normal ▾", "", "", "MAYORISTA"), ("Anular cuenta", "", "", "Anular cuenta") })
+        {
+            page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == button).Click());
+            if (field.Length > 0) dialogs.WaitForAssertion(() =>
+            {
+                var input = dialogs.FindAll(".mud-input-control").Single(c => c.TextContent.Contains(field)).QuerySelector("input")!;
+                if (input.HasAttribute("blazor:onchange")) input.Change(text); else input.Input(text);
+            });
+            if (confirm.Length > 0) dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == confirm).Click());
+        }
+
+        var updates = restaurant.Calls.Where(c => c.Name == nameof(IRestaurantClient.UpdateItemAsync)).Select(c => (UpdateOrderItemRequest)c.Args[2]!);
+        Assert.Equal([(2m, ""), (1m, "SIN CEBOLLA")], updates.Select(u => (u.Quantity, u.Note ?? "")));
+        Assert.Equal("LUIS", ((DispatchRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.DispatchAsync)).Args[1]!).Courier);
+        Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.MarkDeliveredAsync)).Args[0]);
+        Assert.Equal("CALLE 11", ((DeliveryInput)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.UpdateDeliveryAsync)).Args[1]!).Address);
+        Assert.Equal(wholesale.Id, ((SetPriceListRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SetOrderPriceListAsync)).Args[1]!).PriceListId);
+        Assert.Equal(OrderId, restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.CancelOrderAsync)).Args[0]);
+    }
+
+    [Fact]
+    public void A_key_of_the_dining_rooms_help_changes_the_price_of_the_line_chosen()
+    {
+        var (dialogs, page, _) = DiningRoom();
+
+        page.WaitForElement(".pos-quick-btn").Click();
+        page.WaitForElement(".pos-line");
+        page.InvokeAsync(() => Services.GetRequiredService<PosState>().DiningKeyHandler!("F11"));
+
+        dialogs.WaitForAssertion(() => Assert.Equal("Bandeja paisa", dialogs.FindComponent<ItemPriceDialog>().Instance.Item.Name));
+    }
+
+    [Fact]
+    public void The_tills_tables_mode_opens_a_table_for_the_waiter_picked_with_his_pin()
+    {
+        SignIn("sales.create", "tables.operate");
+        var waiter = new WaiterOptionDto(Guid.NewGuid(), "M1", "PEDRO", true);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetPosWaitersAsync)] = _ => new PosWaitersDto(WaiterModeKind.Required, [waiter], null);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.VerifyWaiterPinAsync)] = _ => waiter;
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(TableId, Guid.NewGuid(), "Mesa 4", 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        Services.GetRequiredService<NavigationManager>().NavigateTo("caja?modo=mesas");
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-chip").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-waiter-pick button").Single(b => b.TextContent.Contains("PEDRO")).Click());
+        foreach (var digit in "4321") dialogs.FindAll(".nx-waiter-pin-keys button").Single(b => b.TextContent == digit.ToString()).Click();
+        dialogs.Find(".nx-waiter-pin-keys button.ok").Click();
+        till.WaitForAssertion(() => Assert.Contains("PEDRO", till.Find(".pos-chip").TextContent));
+        till.Find(".pos-table").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+
+        var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
+        Assert.Equal((waiter.Id, "4321"), (opened.WaiterId, opened.WaiterPin));
+    }
+
+    [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
     {
         SignIn("kitchen.view");

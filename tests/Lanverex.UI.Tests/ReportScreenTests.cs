@@ -68,6 +68,19 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_tips_page_lists_the_courtesies_of_the_period_with_their_value()
+    {
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetTipSettlementAsync)] = _ => new TipSettlementDto(Today, Today, TipSplitKind.PerWaiter, 0, 0, 0, 0, 0, [], 0, 0);
+        _fakes.Of<IRestaurantClient>().On[nameof(IRestaurantClient.GetCourtesyReportAsync)] = _ => new List<CourtesyRowDto>
+            { new(DateTime.UtcNow, "F-12", "POSTRE DE NATAS", 1, 8000, "CUMPLEAÑOS", "PEDRO", "ANA") };
+
+        var page = Render<TipsPage>();
+
+        page.WaitForAssertion(() => Assert.Contains("CUMPLEAÑOS", page.FindAll("tr").Single(r => r.TextContent.Contains("POSTRE DE NATAS")).TextContent));
+        Assert.Contains(PosState.Money(8000), page.FindAll("tr").Single(r => r.TextContent.Contains("POSTRE DE NATAS")).TextContent);
+    }
+
+    [Fact]
     public void A_catalogue_report_without_totals_shows_its_table()
     {
         _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("contabilidad-conciliaciones", "Conciliaciones",

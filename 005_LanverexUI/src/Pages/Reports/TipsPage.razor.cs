@@ -17,9 +17,12 @@ public partial class TipsPage
     [Inject] private IWaitersClient Waiters { get; set; } = default!;
     [Inject] private IDialogService Dialogs { get; set; } = default!;
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
+    [Inject] private IRestaurantClient Restaurant { get; set; } = default!;
+    [Inject] private ClientSession Session { get; set; } = default!;
 
     private DateRange _range = new(DateTime.Today.AddDays(1 - DateTime.Today.Day), DateTime.Today);
     private TipSettlementDto? _report;
+    private IReadOnlyList<CourtesyRowDto>? _courtesies;
     private bool _busy;
     private string? _error;
 
@@ -30,7 +33,12 @@ public partial class TipsPage
         if (_range.Start is not { } from || _range.End is not { } to) return;
         _busy = true;
         _error = null;
-        try { _report = await Waiters.GetTipSettlementAsync(DateOnly.FromDateTime(from), DateOnly.FromDateTime(to)); }
+        try
+        {
+            _report = await Waiters.GetTipSettlementAsync(DateOnly.FromDateTime(from), DateOnly.FromDateTime(to));
+            // Las cortesías del periodo («reporte de cortesías») las ve quien ve los reportes.
+            if (Session.Has("reports.view")) _courtesies = await Restaurant.GetCourtesyReportAsync(DateOnly.FromDateTime(from), DateOnly.FromDateTime(to));
+        }
         catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }

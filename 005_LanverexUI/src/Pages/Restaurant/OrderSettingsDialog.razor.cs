@@ -22,6 +22,9 @@ public class OrderSettingsDialog : ComponentBase
     private string? _error;
     private bool _stagger;
     private Guid _waiter;
+    // Los datos de entrega de un pedido para llevar o a domicilio.
+    private string? _phone, _address, _reference;
+    private TimeSpan? _promised;
 
     [Inject] private ClientSession Session { get; set; } = null!;
 
@@ -37,6 +40,8 @@ public class OrderSettingsDialog : ComponentBase
         _notes = Order.Notes;
         _stagger = Order.StaggerCourses;
         _waiter = Order.WaiterId;
+        (_phone, _address, _reference, _promised) = (Order.Delivery?.Phone, Order.Delivery?.Address, Order.Delivery?.Reference,
+            Order.Delivery?.PromisedUtc?.ToLocalTime().TimeOfDay);
         // If the waiter list fails to load or comes back empty, _waiters stays empty and the
         // waiter field renders as read-only text.
         try
@@ -80,6 +85,10 @@ public class OrderSettingsDialog : ComponentBase
             var updated = await Rest.UpdateOrderAsync(
                 Order.Id,
                 new UpdateOrderRequest(_guests, _notes, _stagger, _waiter, ownerId));
+            // La hora prometida conserva el día del pedido.
+            if (Order.Delivery is { } d)
+                updated = await Rest.UpdateDeliveryAsync(Order.Id, new DeliveryInput(_phone!, _address, _reference,
+                    _promised is { } at ? (d.PromisedUtc?.ToLocalTime().Date ?? DateTime.Today).Add(at).ToUniversalTime() : null));
             // The caller receives the server's updated order rather than the local field values.
             MudDialog.Close(DialogResult.Ok(updated));
         }
@@ -208,6 +217,50 @@ public class OrderSettingsDialog : ComponentBase
             item.CloseComponent();
         }));
         grid.CloseComponent();
+
+        // Para llevar o a domicilio: teléfono, dirección, referencia y hora de entrega, como los pide OpenOrderDialog.
+        if (Order.Delivery is null) return;
+        grid.OpenComponent<MudItem>(12);
+        grid.AddComponentParameter(13, "xs", 12);
+        grid.AddAttribute(14, "ChildContent", (RenderFragment)(item =>
+        {
+            item.OpenComponent<PhoneField>(0);
+            item.AddComponentParameter(1, "Variant", Variant.Outlined);
+            item.AddComponentParameter(2, "Margin", Margin.Dense);
+            item.AddComponentParameter(3, "MaxLength", 12);
+            item.AddComponentParameter(4, "Value", _phone);
+            item.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _phone = value));
+            item.CloseComponent();
+            Text(item, 6, "Dirección", _address, value => _address = value);
+            Text(item, 7, "Barrio, apartamento o referencia", _reference, value => _reference = value);
+
+            item.OpenComponent<MudTimePicker>(8);
+            item.AddComponentParameter(9, "Variant", Variant.Outlined);
+            item.AddComponentParameter(10, "Margin", Margin.Dense);
+            item.AddComponentParameter(11, "Label", Order.Kind == OrderKind.Delivery ? "Hora de entrega" : "Hora en que lo recogen");
+            item.AddComponentParameter(12, "AmPm", true);
+            item.AddComponentParameter(13, "Clearable", true);
+            item.AddComponentParameter(14, "Class", "mt-2");
+            item.AddComponentParameter(15, "Time", _promised);
+            item.AddComponentParameter(16, "TimeChanged", EventCallback.Factory.Create<TimeSpan?>(this, value => _promised = value));
+            item.CloseComponent();
+        }));
+        grid.CloseComponent();
+    }
+
+    private void Text(RenderTreeBuilder item, int key, string label, string? value, Action<string> changed)
+    {
+        item.OpenRegion(key);
+        item.OpenComponent<MudTextField<string>>(0);
+        item.AddComponentParameter(1, "Variant", Variant.Outlined);
+        item.AddComponentParameter(2, "Margin", Margin.Dense);
+        item.AddComponentParameter(3, "Label", label);
+        item.AddComponentParameter(4, "MaxLength", 200);
+        item.AddComponentParameter(5, "Class", "mt-2");
+        item.AddComponentParameter(6, "Value", value);
+        item.AddComponentParameter(7, "ValueChanged", EventCallback.Factory.Create(this, changed));
+        item.CloseComponent();
+        item.CloseRegion();
     }
 
     private void RenderActions(RenderTreeBuilder actions)

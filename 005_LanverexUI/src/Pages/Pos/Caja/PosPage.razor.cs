@@ -214,7 +214,8 @@ public partial class PosPage : IAsyncDisposable
             else if (State.PanelKeyHandler is { } panel) await panel(key);
             return;
         }
-        if (State.TablesMode && State.DiningKeyHandler is { } dining) { await dining(key); return; }
+        // En mesas, ayuda, reimprimir, cajón y caja siguen como en el mostrador.
+        if (State.TablesMode && State.DiningKeyHandler is { } dining && key is not ("F1" or "F8" or "F10" or "F12")) { await dining(key); return; }
         switch (key)
         {
             case "F1": State.Open(PosPanel.Help); break;
