@@ -15,7 +15,9 @@ using Lanverex.UI.Pages.Restaurant;
 using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Pages.Staff;
 using Lanverex.UI.Pos;
+using Lanverex.UI.Layout;
 using Lanverex.UI.Shared;
+using Lanverex.UI.Theming;
 using MudBlazor;
 
 // One test switches the process-wide CountryFormat to another country; the others read it while they render.
@@ -133,6 +135,53 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.WaitForAssertion(() => Assert.Equal(PosState.Money(7500), till.Find("#pos-total").TextContent));
         var added = (AddItemRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.AddItemAsync)).Args[1]!;
         Assert.Equal(("7702", 3m), (added.Code, added.Quantity));
+    }
+
+    [Fact]
+    public void The_till_warns_that_the_prices_use_an_old_rate()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 2500)) with { PriceRateStale = true };
+
+        var till = Render<PosPage>();
+
+        till.WaitForAssertion(() => Assert.Contains("tasa de un día anterior", till.Find(".pos-totals").TextContent));
+    }
+
+    [Fact]
+    public void A_cashier_on_a_device_without_its_register_binds_the_register_tapped()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetContextAsync)] = _ => new PosContextDto([Register], null!, Guid.NewGuid(), DeviceNeedsRegister: true);
+        var devices = _fakes.Of<IDeviceRegisterClient>();
+        devices.On[nameof(IDeviceRegisterClient.ChooseDeviceRegisterAsync)] = _ => Register;
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-start button").Click();
+
+        Assert.Equal(Register.Id, ((ChooseDeviceRegisterRequest)devices.Calls.Single().Args[0]!).RegisterId);
+    }
+
+    [Fact]
+    public void The_added_line_is_marked_and_its_quantity_is_changed_by_touch()
+    {
+        SignIn("sales.create");
+        var pos = _fakes.Of<IPosClient>();
+        var (first, line) = (Line(2, 1000), Line(1, 2500));
+        pos.On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(first);
+        pos.On[nameof(IPosClient.AddItemAsync)] = _ => Draft(first, line);
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search").Input("7702");
+        till.Find("#pos-search").KeyDown("Enter");
+
+        till.WaitForAssertion(() => Assert.Contains("ARROZ", till.Find(".pos-line.added.selected").TextContent));
+        Assert.Contains("ARROZ", till.Find(".pos-list-foot").TextContent);
+        till.FindAll(".pos-line-actions button").Single(b => b.TextContent.StartsWith("Cantidad")).Click();
+        till.WaitForElement("#pos-prompt").Input("3");
+        till.Find("#pos-prompt").KeyDown("Enter");
+
+        var update = pos.Calls.Single(c => c.Name == nameof(IPosClient.UpdateLineAsync)).Args;
+        Assert.Equal((line.Id, 3m), ((Guid)update[1]!, ((UpdateLineRequest)update[2]!).Quantity));
     }
 
     [Fact]
@@ -401,6 +450,35 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_dish_cancelled_after_it_was_sent_shows_struck_through_on_the_kitchen_display()
+    {
+        SignIn("kitchen.view");
+        _fakes.Of<IRestaurantClient>().On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 2,
+            DateTime.UtcNow, [new KitchenLineDto(Guid.NewGuid(), "Bandeja paisa", 1, null, null, CourseKind.None, null, null, ItemState.Voided, Voided: true)])],
+            [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForAssertion(() => Assert.Contains("Anulado", page.Find(".kds-line.voided").TextContent));
+        Assert.True(page.Find(".kds-card .pos-primary").HasAttribute("disabled"));
+    }
+
+    [Fact]
+    public void Empezar_on_the_kitchen_display_marks_the_dish_en_preparacion()
+    {
+        SignIn("kitchen.view");
+        var itemId = Guid.NewGuid();
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetKitchenAsync)] = _ => new KitchenBoardDto([new KitchenCardDto(OrderId, "Mesa 4", "ANA", 1,
+            DateTime.UtcNow, [new KitchenLineDto(itemId, "Bandeja paisa", 1, null, null, CourseKind.None, null, null, ItemState.Sent)])], [], DateTime.UtcNow);
+        var page = Render<KitchenDisplay>();
+
+        page.WaitForElement(".kds-row .pos-secondary").Click();
+
+        var step = restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.SetKitchenStepAsync)).Args;
+        Assert.Equal([itemId, KitchenStepKind.Preparing], step.Take(2));
+    }
+
+    [Fact]
     public async Task A_sale_made_without_the_server_is_queued_and_goes_up_when_the_till_is_back()
     {
         var product = new OfflineProductDto(Guid.NewGuid(), "7702", [], "ARROZ", 2500, "UND", false, true, "Granos");
@@ -617,6 +695,64 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
     }
 
+    /// <summary>The purchase entry with its supplier chosen and the product picked, its product info answering <paramref name="info"/>.</summary>
+    private (IRenderedComponent<PurchaseSheet> Page, Fake Inventory) PurchaseWith(PosProductDto product, PurchaseProductInfoDto info)
+    {
+        SignIn("purchases.receive");
+        var supplier = new SupplierDto(Guid.NewGuid(), "DISTRIBUIDORA NORTE", "800", null, null, null, null, true);
+        _fakes.Of<ICatalogClient>().On[nameof(ICatalogClient.SearchPosProductsAsync)] = _ => new List<PosProductDto> { product };
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetSuppliersAsync)] = _ => new List<SupplierDto> { supplier };
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseProductInfoAsync)] = _ => info;
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetMyWarehousesAsync)] = _ => new List<WarehouseDto> { new(Guid.NewGuid(), "BODEGA", Guid.Empty, "", true, true) };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<PurchaseSheet>();
+        page.Find("input").Input("DIST");
+        popovers.WaitForElement(".mud-list-item").Click();
+        page.FindComponent<ProductPicker>().Find("input").Input(product.Name);
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-list-item").Single(i => i.TextContent.Contains(product.Code)).Click());
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("input[aria-label='Precio nuevo']")));
+        return (page, inventory);
+    }
+
+    private static AngleSharp.Dom.IElement Field(IRenderedComponent<PurchaseSheet> page, string label) =>
+        page.FindAll(".mud-input-control").Single(c => c.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input")!;
+
+    [Fact]
+    public void A_purchase_with_freight_a_line_discount_and_a_new_list_price_sends_them_in_the_purchase_request()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var list = Guid.NewGuid();
+        var (page, inventory) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000,
+            [new(null, "PRECIO BASE", 60000), new(list, "MAYORISTA", 55000)]));
+
+        Field(page, "Desc. %").Change("5");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recargo (flete, seguro)").Click();
+        Field(page, "Valor").Change("20000");
+        page.FindAll("input[aria-label='Precio nuevo']")[1].Change("56000");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
+
+        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        Assert.Equal(("FLETE", 20000m, true), request.Charges!.Select(c => (c.Description, c.Amount, c.AddToCost)).Single());
+        Assert.Equal(5m, request.Lines.Single().DiscountPercent);
+        Assert.Equal(new PriceUpdateInput(list, 56000), request.Lines.Single().Prices!.Single());
+    }
+
+    [Fact]
+    public void The_purchase_entry_totals_its_lines_as_PurchaseMath_computes_them()
+    {
+        var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");
+        var (page, _) = PurchaseWith(product, new PurchaseProductInfoDto(product.Id, 19, Guid.Empty, 0, 30000, 30000, [new(null, "PRECIO BASE", 60000)],
+            AdditionalTaxes: new AdditionalTaxesDto(true, 500, false, 0, false, 0)));
+
+        Field(page, "UND").Change("3");
+        Field(page, "Desc. %").Change("10");
+
+        var total = PurchaseMath.Compute([new PurchaseMathLine(3, 30000, 10, 19, 500)], 0, [], [], vatAsCost: false).Total;
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll(".nx-purchase-side .d-flex"),
+            r => r.TextContent.StartsWith("Total") && r.TextContent.EndsWith(PosState.Money(total))));
+    }
+
     [Fact]
     public async Task A_printer_set_on_the_devices_screen_is_the_one_the_till_prints_the_sale_with()
     {
@@ -660,5 +796,46 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var applied = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ApplyAdvanceAsync)).Args;
         Assert.Equal((AdvancePartyKind.Customer, customerId, 50000m), ((AdvancePartyKind)applied[0]!, (Guid)applied[1]!, ((ApplyAdvanceRequest)applied[2]!).Amount));
+    }
+
+    [Fact]
+    public async Task The_receivables_receive_the_advance_of_the_customer_picked_with_the_payment_dialogs_request()
+    {
+        SignIn("sales.credit");
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "80123", "ANA", null, null, null, false, false, null, true);
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { register };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var advances = _fakes.Of<IAdvanceClient>();
+        advances.On[nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)] = _ => new AdvanceDto(Guid.NewGuid(), "AN-1", AdvancePartyKind.Customer, customer.Id,
+            "ANA", "80123", DateTime.UtcNow, 50000, 0, 50000, PayMethod.Cash, "Efectivo", null, null, "ANA", []);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        var picker = page.FindComponent<MudAutocomplete<CustomerDto>>();
+        await page.InvokeAsync(() => picker.Instance.ValueChanged.InvokeAsync(customer));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir anticipo").Click();
+        dialogs.WaitForElement(".nx-amount input").Input("50000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var received = advances.Calls.Single(c => c.Name == nameof(IAdvanceClient.ReceiveCustomerAdvanceAsync)).Args;
+            var request = (ReceivePaymentRequest)received[1]!;
+            Assert.Equal((customer.Id, register.Id, PayMethod.Cash, 50000m), ((Guid)received[0]!, request.RegisterId, request.Method, request.Amount));
+        });
+    }
+
+    [Fact]
+    public void The_mode_button_of_the_back_office_bar_switches_automatic_to_light()
+    {
+        SignIn("sales.create");
+        var layout = Render<MainLayout>(p => p.Add(x => x.Body, _ => { }));
+
+        layout.WaitForElement("button[aria-label='Modo claro u oscuro']").Click();
+
+        Assert.Equal(ThemeMode.Light, Services.GetRequiredService<UiPreferences>().Mode);
     }
 }

@@ -88,7 +88,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("nomina.empleados", "Empleados", "nomina/empleados", "payroll.employees"),
             Leaf("nomina.seguridad", "Seguridad social", "nomina/seguridad-social", "payroll.run"),
             Leaf("nomina.electronica", "Nómina electrónica", "nomina/electronica", "payroll.run"),
-            Leaf("nomina.ajustes", "Ajustes de nómina", "nomina/ajustes", "payroll.run")
+            Leaf("nomina.ajustes", "Ajustes de nómina", "nomina/ajustes", "payroll.settings")
         ]),
 
         new("reportes", "analisis", "Reportes", Icons.Material.Rounded.Assessment, Children:
@@ -117,7 +117,7 @@ public partial class NavMenu : ComponentBase, IDisposable
             Leaf("config.impuestos", "Impuestos", "productos/impuestos", "catalog.manage"),
             Leaf("config.unidades", "Unidades", "productos/unidades", "catalog.manage"),
             Leaf("config.numeracion", "Numeración", "admin/numeracion", "settings.manage"),
-            Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "settings.manage"),
+            Leaf("config.facturacion", "Facturación electrónica", "admin/facturacion-electronica", "einvoice.manage"),
             Leaf("config.monedas", "Monedas y tasas", "admin/monedas", "settings.manage"),
             Leaf("config.inventario", "Inventario", "admin/inventario", "settings.manage"),
             Leaf("config.dispositivos", "Impresoras y dispositivos", "admin/dispositivos", "settings.manage"),
