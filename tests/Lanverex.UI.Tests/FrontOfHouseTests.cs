@@ -688,6 +688,25 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 
     [Fact]
+    public void A_saved_purchase_order_is_marked_sent_from_its_sheet()
+    {
+        SignIn("purchases.orders");
+        var order = new PurchaseOrderDto(Guid.NewGuid(), "OC-1", Guid.NewGuid(), "DISTRIBUIDORA NORTE", null, Guid.NewGuid(), "BODEGA",
+            DateTime.UtcNow, null, null, PurchaseOrderState.Draft, 0, "ANA", []);
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseOrderAsync)] = _ => order;
+        inventory.On[nameof(IInventoryAdvancedClient.SetPurchaseOrderStatusAsync)] = _ => order with { Status = PurchaseOrderState.Sent };
+        Render<MudPopoverProvider>();
+        var sheet = Render<PurchaseOrderSheet>(p => p.Add(x => x.Id, order.Id));
+
+        sheet.WaitForAssertion(() => Assert.Contains("Marcar enviada", sheet.Markup));
+        sheet.FindAll("button").Single(b => b.TextContent.Trim() == "Marcar enviada").Click();
+
+        var call = inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.SetPurchaseOrderStatusAsync)).Args;
+        Assert.Equal((order.Id, PurchaseOrderState.Sent), ((Guid)call[0]!, (PurchaseOrderState)call[1]!));
+    }
+
+    [Fact]
     public void A_product_picked_into_the_purchase_entry_with_its_lot_reaches_the_purchase_request()
     {
         SignIn("purchases.receive");

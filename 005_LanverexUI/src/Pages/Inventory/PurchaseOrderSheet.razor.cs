@@ -282,6 +282,37 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
         finally { _busy = false; }
     }
 
+    /// <summary>Los cambios de estado que admite la orden en el que está.</summary>
+    static (PurchaseOrderState Status, string Text)[] StatusChanges(PurchaseOrderState? status) => status switch
+    {
+        PurchaseOrderState.Draft => [(PurchaseOrderState.Sent, "Marcar enviada"), (PurchaseOrderState.Cancelled, "Anular")],
+        PurchaseOrderState.Sent => [(PurchaseOrderState.Cancelled, "Anular")],
+        PurchaseOrderState.PartiallyReceived => [(PurchaseOrderState.Received, "Cerrar con lo recibido")],
+        _ => [],
+    };
+
+    async Task SetStatusAsync(PurchaseOrderState status)
+    {
+        if (status == PurchaseOrderState.Cancelled && await Dialogs.ConfirmAsync("Anular la orden",
+                $"La orden {_order!.Number} queda anulada y deja de esperarse.", "Anular", cancelText: "Volver", tone: ConfirmTone.Danger) != true)
+            return;
+        _busy = true;
+        _error = null;
+        try
+        {
+            var order = await Inventory.SetPurchaseOrderStatusAsync(_order!.Id, status);
+            Snackbar.Add($"Orden {order.Number} " + (status switch
+            {
+                PurchaseOrderState.Sent => "marcada como enviada.",
+                PurchaseOrderState.Cancelled => "anulada.",
+                _ => "cerrada con lo recibido.",
+            }), Severity.Success);
+            Nav.NavigateTo("inventario/ordenes");
+        }
+        catch (ApiException ex) { _error = ex.Message; }
+        finally { _busy = false; }
+    }
+
     protected override void BuildRenderTree(RenderTreeBuilder b)
     {
         b.OpenComponent<BrandHead>(0);
@@ -331,6 +362,19 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
                     h.AddAttribute(30, "ChildContent", (RenderFragment)(c => c.AddContent(31, "Descartar")));
                     h.CloseComponent();
                 }
+            }
+
+            // A saved order's state: sent to the supplier, cancelled while nothing has arrived, or
+            // closed with what did.
+            foreach (var (status, text) in StatusChanges(_order?.Status))
+            {
+                h.OpenComponent<MudButton>(41);
+                h.AddComponentParameter(42, "Variant", Variant.Outlined);
+                h.AddComponentParameter(43, "Color", status == PurchaseOrderState.Cancelled ? Color.Error : Color.Primary);
+                h.AddComponentParameter(44, "Disabled", _busy);
+                h.AddComponentParameter(45, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetStatusAsync(status)));
+                h.AddAttribute(46, "ChildContent", (RenderFragment)(c => c.AddContent(47, text)));
+                h.CloseComponent();
             }
 
             h.OpenComponent<MudButton>(32);
