@@ -20,6 +20,10 @@ public partial class Employees : ComponentBase
     private string? _search;
     private bool _retired;
     private bool _loading = true;
+    /// <summary>Días de vacaciones causados, gozados y pendientes de los activos (aprendices y practicantes no causan).</summary>
+    private Dictionary<Guid, VacationBalanceDto> _vacations = [];
+
+    private static string Days(decimal days) => days.ToString("0.##", CountryFormat.Culture);
 
     /// <summary>
     /// First load shows active employees only, with no search text.
@@ -39,7 +43,11 @@ public partial class Employees : ComponentBase
         _loading = true;
         // On ApiException the previous list stays on screen, and finally clears the loading state
         // either way.
-        try { _items = await Payroll.GetEmployeesAsync(_retired, _search); }
+        try
+        {
+            _items = await Payroll.GetEmployeesAsync(_retired, _search);
+            _vacations = (await Payroll.GetVacationBalancesAsync()).ToDictionary(v => v.EmployeeId);
+        }
         catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
         finally { _loading = false; }
     }
