@@ -74,9 +74,14 @@ public partial class PosPage : IAsyncDisposable
             yield return ("Cajón", "F10", () => Open(PosPanel.Drawer));
             yield return ("Caja", "F12", () => Open(PosPanel.Cash));
             yield return ("Vaciar", "", State.CancelSaleAsync);
+            yield return ("Vista", "", () => Dialogs.ShowAsync<PosViewDialog>("Vista de esta caja", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true }));
             yield return ("Ayuda", "F1", () => Open(PosPanel.Help));
         }
     }
+
+    /// <summary>La imagen del producto en su tarjeta y en su línea, si la vista de la caja las muestra.</summary>
+    private string? Image(Guid productId, bool hasImage, string? version) =>
+        View.Settings.ShowImages && hasImage ? Images.ImageUrl(productId, version) : null;
 
     private Task Open(PosPanel panel)
     {
