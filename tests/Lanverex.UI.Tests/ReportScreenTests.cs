@@ -68,6 +68,19 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_tips_page_lists_the_courtesies_of_the_period_with_their_value()
+    {
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetTipSettlementAsync)] = _ => new TipSettlementDto(Today, Today, TipSplitKind.PerWaiter, 0, 0, 0, 0, 0, [], 0, 0);
+        _fakes.Of<IRestaurantClient>().On[nameof(IRestaurantClient.GetCourtesyReportAsync)] = _ => new List<CourtesyRowDto>
+            { new(DateTime.UtcNow, "F-12", "POSTRE DE NATAS", 1, 8000, "CUMPLEAÑOS", "PEDRO", "ANA") };
+
+        var page = Render<TipsPage>();
+
+        page.WaitForAssertion(() => Assert.Contains("CUMPLEAÑOS", page.FindAll("tr").Single(r => r.TextContent.Contains("POSTRE DE NATAS")).TextContent));
+        Assert.Contains(PosState.Money(8000), page.FindAll("tr").Single(r => r.TextContent.Contains("POSTRE DE NATAS")).TextContent);
+    }
+
+    [Fact]
     public void A_catalogue_report_without_totals_shows_its_table()
     {
         _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("contabilidad-conciliaciones", "Conciliaciones",
@@ -208,5 +221,24 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
             Assert.Equal((template.Id, source.Key, true), (render.TemplateId, render.SourceKey, render.Layout.Landscape));
         });
         Assert.DoesNotContain(reports.Calls, c => c.Name == nameof(IReportDesignerClient.SaveReportTemplateAsync));
+    }
+
+    [Fact]
+    public void A_catalogue_report_with_a_design_assigned_exports_that_designs_pdf()
+    {
+        _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("ventas-producto", "Ventas por producto",
+            [new ExportColumn("Producto")], [["CAFE"]], null!, [], []);
+        var designer = _fakes.Of<IReportDesignerClient>();
+        designer.On[nameof(IReportDesignerClient.RenderAssignedReportAsync)] = _ => new byte[] { 37, 80, 68, 70 };
+        var popovers = Render<MudPopoverProvider>();
+        var page = Render<ReportsPage>(p => p.Add(x => x.Key, "ventas-producto"));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Consultar").Click();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Exportar").Click());
+        popovers.WaitForAssertion(() => popovers.FindAll(".mud-menu-item").Single(i => i.TextContent.Trim() == "PDF").Click());
+
+        page.WaitForAssertion(() => Assert.Equal("ventas-producto",
+            ((RenderAssignedReportRequest)designer.Calls.Single(c => c.Name == nameof(IReportDesignerClient.RenderAssignedReportAsync)).Args[0]!).ReportKey));
+        Assert.DoesNotContain(_fakes.Of<IReportsClient>().Calls, c => c.Name == nameof(IReportsClient.ExportAsync));
     }
 }

@@ -21,6 +21,7 @@ public partial class PosPage : IAsyncDisposable
     [Inject] private ICustomerDisplayWindow DisplayWindow { get; set; } = default!;
     [Inject] private IServerEndpoint Endpoint { get; set; } = default!;
     [Inject] private ICatalogAdvancedClient Images { get; set; } = default!;
+    [Inject] private IDeviceRegisterClient DeviceRegister { get; set; } = default!;
 
     /// <summary><c>caja?modo=mesas</c> abre el salón en vez del mostrador.</summary>
     [SupplyParameterFromQuery(Name = "modo")] public string? Mode { get; set; }
@@ -74,9 +75,14 @@ public partial class PosPage : IAsyncDisposable
             yield return ("Cajón", "F10", () => Open(PosPanel.Drawer));
             yield return ("Caja", "F12", () => Open(PosPanel.Cash));
             yield return ("Vaciar", "", State.CancelSaleAsync);
+            yield return ("Vista", "", () => Dialogs.ShowAsync<PosViewDialog>("Vista de esta caja", new DialogOptions { MaxWidth = MaxWidth.Small, FullWidth = true }));
             yield return ("Ayuda", "F1", () => Open(PosPanel.Help));
         }
     }
+
+    /// <summary>La imagen del producto en su tarjeta y en su línea, si la vista de la caja las muestra.</summary>
+    private string? Image(Guid productId, bool hasImage, string? version) =>
+        View.Settings.ShowImages && hasImage ? Images.ImageUrl(productId, version) : null;
 
     private Task Open(PosPanel panel)
     {
@@ -181,6 +187,20 @@ public partial class PosPage : IAsyncDisposable
         await FocusSearchAsync();
     }
 
+    /// <summary>
+    /// En un equipo de caja fija que aún no tiene la suya, la caja que toca un cajero queda fijada al
+    /// equipo; si no (o quien la toca puede asignarla, y abrir el turno la fija), solo se recuerda en este navegador.
+    /// </summary>
+    private async Task ChooseRegisterAsync(Guid registerId)
+    {
+        if (State.NeedsRegister && State.Context is { CanAssignRegister: false })
+        {
+            try { await DeviceRegister.ChooseDeviceRegisterAsync(new ChooseDeviceRegisterRequest(registerId)); }
+            catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); return; }
+        }
+        await State.SelectRegisterAsync(registerId);
+    }
+
     /// <summary>La consulta de precios: el precio del producto y, si se vende por peso, lo que cuesta lo que marca la balanza; nada pasa a la venta.</summary>
     private async Task PriceCheckAsync(PosProductDto product)
     {
@@ -249,7 +269,8 @@ public partial class PosPage : IAsyncDisposable
             else if (State.PanelKeyHandler is { } panel) await panel(key);
             return;
         }
-        if (State.TablesMode && State.DiningKeyHandler is { } dining) { await dining(key); return; }
+        // En mesas, ayuda, reimprimir, cajón y caja siguen como en el mostrador.
+        if (State.TablesMode && State.DiningKeyHandler is { } dining && key is not ("F1" or "F8" or "F10" or "F12")) { await dining(key); return; }
         switch (key)
         {
             case "F1": State.Open(PosPanel.Help); break;
