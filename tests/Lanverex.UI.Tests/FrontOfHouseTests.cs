@@ -667,6 +667,48 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((pending.SaleId, "00000042"), ((Guid)confirm[0]!, ((ConfirmFiscalDeviceRequest)confirm[1]!).Number));
     }
 
+    [Fact]
+    public void A_cash_out_of_a_concept_that_asks_for_a_third_party_is_registered_in_his_name()
+    {
+        SignIn("sales.create", "cash.movements");
+        var concept = new CashConceptDto(Guid.NewGuid(), "Pago a proveedor", CashFlow.Out, "220505", "Proveedores", true, true, 1);
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.GetCashMovementsAsync)] = _ => new CashMovementsDto(100000, 0, 0, []);
+        pos.On[nameof(IPosClient.GetCashConceptsAsync)] = _ => new List<CashConceptDto> { concept };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+        till.WaitForElement("#pos-cash-amount");
+        till.FindAll("select")[0].Change(CashFlow.Out.ToString());
+        till.FindAll("select")[1].Change(concept.Id.ToString());
+        till.Find("input[placeholder='A nombre de']").Input("DISTRIBUIDORA NORTE");
+        till.Find("#pos-cash-amount").Input("20000");
+        till.FindAll("button").Single(b => b.TextContent == "Registrar").Click();
+
+        var sent = (CashMovementRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.AddCashMovementAsync)).Args[1]!;
+        Assert.Equal((concept.Id, "DISTRIBUIDORA NORTE", 20000m), (sent.ConceptId, sent.ThirdPartyName, sent.Amount));
+    }
+
+    [Fact]
+    public void The_close_of_a_register_with_a_fiscal_printer_sends_the_z_number_the_printer_gave()
+    {
+        SignIn("sales.create", "cash.close");
+        var pos = _fakes.Of<IPosClient>();
+        var context = pos.On[nameof(IPosClient.GetContextAsync)];
+        pos.On[nameof(IPosClient.GetContextAsync)] = a => (PosContextDto)context(a)! with { Registers = [Register with { FiscalChannel = FiscalChannelKind.FiscalPrinter }] };
+        _fakes.Of<IFiscalPrinter>().On[nameof(IFiscalPrinter.ReportZAsync)] = _ => new FiscalPrintResult(true, "Reporte Z impreso.", null, "Z1A0001234", 57);
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+        till.WaitForElement("#pos-counted");
+        till.FindAll("button").Single(b => b.TextContent == "Cerrar turno").Click();
+
+        var close = (CloseSessionRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CloseSessionAsync)).Args[1]!;
+        Assert.Equal((57, "Z1A0001234"), (close.FiscalZNumber, close.FiscalMachineSerial));
+    }
+
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 
