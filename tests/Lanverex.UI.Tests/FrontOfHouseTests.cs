@@ -163,6 +163,23 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void An_open_quote_is_cancelled_from_the_quotes_panel()
+    {
+        SignIn("sales.quotes");
+        var quote = new QuoteDto(Guid.NewGuid(), QuoteType.Quote, "COT-7", DateTime.UtcNow, Guid.NewGuid(), "ANA", null, null, null, "ANA",
+            QuoteState.Open, false, null, 5000, []);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetQuotesAsync)] = _ => new List<QuoteDto> { quote };
+        commercial.On[nameof(ICommercialClient.CancelQuoteAsync)] = _ => quote with { Status = QuoteState.Cancelled };
+        var panel = Render<QuotesPanel>();
+
+        panel.WaitForElement(".pos-quote .pos-secondary").Click();
+        panel.FindAll("button").Single(b => b.TextContent == "Anular").Click();
+
+        Assert.Equal(quote.Id, commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.CancelQuoteAsync)).Args[0]);
+    }
+
+    [Fact]
     public void The_added_line_is_marked_and_its_quantity_is_changed_by_touch()
     {
         SignIn("sales.create");
@@ -711,6 +728,25 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
+
+    [Fact]
+    public void A_saved_purchase_order_is_marked_sent_from_its_sheet()
+    {
+        SignIn("purchases.orders");
+        var order = new PurchaseOrderDto(Guid.NewGuid(), "OC-1", Guid.NewGuid(), "DISTRIBUIDORA NORTE", null, Guid.NewGuid(), "BODEGA",
+            DateTime.UtcNow, null, null, PurchaseOrderState.Draft, 0, "ANA", []);
+        var inventory = _fakes.Of<IInventoryAdvancedClient>();
+        inventory.On[nameof(IInventoryAdvancedClient.GetPurchaseOrderAsync)] = _ => order;
+        inventory.On[nameof(IInventoryAdvancedClient.SetPurchaseOrderStatusAsync)] = _ => order with { Status = PurchaseOrderState.Sent };
+        Render<MudPopoverProvider>();
+        var sheet = Render<PurchaseOrderSheet>(p => p.Add(x => x.Id, order.Id));
+
+        sheet.WaitForAssertion(() => Assert.Contains("Marcar enviada", sheet.Markup));
+        sheet.FindAll("button").Single(b => b.TextContent.Trim() == "Marcar enviada").Click();
+
+        var call = inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.SetPurchaseOrderStatusAsync)).Args;
+        Assert.Equal((order.Id, PurchaseOrderState.Sent), ((Guid)call[0]!, (PurchaseOrderState)call[1]!));
+    }
 
     [Fact]
     public void A_product_picked_into_the_purchase_entry_with_its_lot_reaches_the_purchase_request()
