@@ -28,6 +28,7 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     private readonly ITaxSettingsClient _taxes = Substitute.For<ITaxSettingsClient>();
     private readonly IPayrollClient _payroll = Substitute.For<IPayrollClient>();
     private readonly ICatalogAdvancedClient _advanced = Substitute.For<ICatalogAdvancedClient>();
+    private readonly ICustomerClient _customers = Substitute.For<ICustomerClient>();
 
     public BackOfficeDialogTests()
     {
@@ -43,6 +44,8 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Services.AddSingleton(_taxes);
         Services.AddSingleton(_payroll);
         Services.AddSingleton<BrowserFiles>();
+        Services.AddSingleton(_customers);
+        Services.AddSingleton(Substitute.For<IPrivacyClient>());
     }
 
     // MudBlazor's services dispose only asynchronously.
@@ -174,6 +177,20 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
 
         await _payroll.Received(1).SaveEmployeeAsync(null, Arg.Is<SaveEmployeeRequest>(r => r.Pensioner &&
             r.Recurring.Single() == new RecurringItemRequest(null, RecurringType.Loan, "PRÉSTAMO", 200000, 1000000, true)));
+    }
+
+    [Fact]
+    public async Task Data_request_dialog_suppresses_the_customer_whose_document_asks_for_it()
+    {
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "1090807060", "PEDRO RUIZ", "p@x.co", null, null, false, true, null, true);
+        _customers.GetCustomersAsync("1090807060").Returns(new PagedResult<CustomerDto>([customer], 1));
+        var request = new DataRequestDto(Guid.NewGuid(), DataRequestType.Deletion, "PEDRO RUIZ", "1090807060", null, "Borrar mis datos",
+            DateOnly.FromDateTime(DateTime.Today), DateOnly.FromDateTime(DateTime.Today.AddDays(15)), null, null, false);
+
+        var (provider, dialog) = await OpenAsync(new DialogParameters<DataRequestDialog> { { x => x.Request, request } });
+        Click(provider, "Borrar los datos personales del cliente con ese documento");
+
+        await _customers.Received(1).SuppressCustomerAsync(customer.Id);
     }
 
     [Fact]

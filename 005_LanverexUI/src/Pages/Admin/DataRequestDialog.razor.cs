@@ -15,6 +15,7 @@ public partial class DataRequestDialog
     [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
     [Parameter] public DataRequestDto? Request { get; set; }
     [Inject] private IPrivacyClient Privacy { get; set; } = null!;
+    [Inject] private ICustomerClient Customers { get; set; } = null!;
 
     protected override void OnInitialized()
     {
@@ -26,6 +27,27 @@ public partial class DataRequestDialog
         _document = Request.HolderDocument;
         _contact = Request.Contact;
         _details = Request.Details;
+    }
+
+    /// <summary>
+    /// Atiende la supresión: borra los datos de contacto del cliente con el documento del titular
+    /// (SuppressCustomerAsync) y deja escrita la respuesta si aún no la hay.
+    /// </summary>
+    private async Task SuppressAsync()
+    {
+        _error = null;
+        _busy = true;
+        try
+        {
+            var document = _document?.Trim();
+            var customer = (await Customers.GetCustomersAsync(document)).Items.FirstOrDefault(c => c.DocumentNumber == document);
+            if (customer is null) { _error = $"No hay un cliente con el documento {document}."; return; }
+            await Customers.SuppressCustomerAsync(customer.Id);
+            if (string.IsNullOrWhiteSpace(_answer))
+                _answer = $"Se suprimieron el correo, el teléfono y la dirección de {customer.Name}; su nombre y documento se conservan en las ventas y facturas.";
+        }
+        catch (ApiException exception) { _error = exception.Message; }
+        finally { _busy = false; }
     }
 
     private async Task SaveAsync()

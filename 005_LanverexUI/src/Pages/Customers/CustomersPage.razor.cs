@@ -76,6 +76,26 @@ public partial class CustomersPage
         new DialogParameters<CustomerHistoryDialog> { { x => x.CustomerId, c.Id } },
         new DialogOptions { MaxWidth = MaxWidth.Medium, FullWidth = true });
 
+    /// <summary>
+    /// Habeas data: suprime los datos de contacto del cliente a su pedido y lo deja inactivo. El
+    /// nombre y el documento se conservan porque sus ventas y facturas los llevan.
+    /// </summary>
+    private async Task SuppressAsync(CustomerDto c)
+    {
+        var ok = await ConfirmDialogs.ConfirmAsync(Dialogs, "Borrar datos personales",
+            "Se borran el correo, el teléfono, la dirección y la autorización de tratamiento de datos de " + c.Name +
+            ", que queda inactivo. Su nombre y documento se conservan en sus ventas y facturas. No se puede deshacer. ¿Continuar?",
+            "Borrar datos");
+        if (ok != true) return;
+        try
+        {
+            await CustomerApi.SuppressCustomerAsync(c.Id);
+            Snackbar.Add("Datos personales suprimidos.", Severity.Success);
+            await ReloadAsync();
+        }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Error); }
+    }
+
     private async Task EditAsync(CustomerDto? c)
     {
         // Row clicks also land here, not just the hidden edit button, so this guard is what keeps
