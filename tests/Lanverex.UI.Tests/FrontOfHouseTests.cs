@@ -818,6 +818,35 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_registered_purchase_is_corrected_from_its_source_with_the_quantity_and_cost_typed_and_its_reason()
+    {
+        SignIn("purchases.receive", "purchases.returns");
+        var product = Guid.NewGuid();
+        var source = new PurchaseCorrectionSourceDto(Guid.NewGuid(), "EC-1", new PurchaseRequest3(Guid.NewGuid(), "DISTRIBUIDORA ABC", "800", "FAC-100", null,
+                Guid.NewGuid(), null, [new PurchaseLineInput3(product, 10, 2100, TaxPercent: 0)], OnCredit: true),
+            [new PurchaseSourceLineDto(product, "EJ-001", "ARROZ 500 G", "UND", false, false)], null, false);
+        var corrections = _fakes.Of<IPurchaseCorrectionClient>();
+        corrections.On[nameof(IPurchaseCorrectionClient.GetPurchaseCorrectionSourceAsync)] = _ => source;
+        Services.GetRequiredService<NavigationManager>().NavigateTo($"compras/entradas/nueva?corregir={source.PurchaseId}");
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<PurchaseSheet>();
+
+        page.WaitForAssertion(() => Field(page, "UND").Change("12"));
+        Field(page, "Costo").Change("2000");
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir").Click();
+        dialogs.WaitForElement("textarea").Input("FACTURÓ 12 A 2.000");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var call = corrections.Calls.Single(c => c.Name == nameof(IPurchaseCorrectionClient.CorrectPurchaseAsync)).Args;
+            var request = (CorrectPurchaseRequest)call[1]!;
+            Assert.Equal((source.PurchaseId, "FACTURÓ 12 A 2.000", (product, 12m, 2000m)),
+                ((Guid)call[0]!, request.Reason, request.Purchase.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost)).Single()));
+        });
+    }
+
+    [Fact]
     public void The_purchase_entry_totals_its_lines_as_PurchaseMath_computes_them()
     {
         var product = new PosProductDto(Guid.NewGuid(), "AG01", "AGUARDIENTE", 60000, "UND", SellBy.Unit, 0, true, "");

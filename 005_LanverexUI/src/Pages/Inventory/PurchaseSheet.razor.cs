@@ -12,7 +12,8 @@ namespace Lanverex.UI.Pages.Inventory;
 /// líneas con su cantidad (en su presentación), costo, descuento, IVA e impuestos adicionales (y el
 /// lote, su vencimiento o las series de lo que los controla) y los precios de venta nuevos; los
 /// recargos, descuentos y retenciones de la factura y cómo se pagó. Se guarda en espera como las
-/// demás hojas. Registrarla entra la mercancía y deja la compra numerada.
+/// demás hojas. Registrarla entra la mercancía y deja la compra numerada. Con <c>?corregir=</c> es la
+/// corrección de una compra registrada: la hoja llena con ella, que la reemplaza con su motivo.
 /// </summary>
 [RequirePermission("purchases.receive")]
 [Route("/compras/entradas/nueva")]
@@ -27,10 +28,16 @@ public partial class PurchaseSheet : IDisposable
     [Inject] private ICatalogClient Catalog { get; set; } = default!;
     [Inject] private IHeldDocumentClient Held { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
+    [Inject] private IPurchaseCorrectionClient Corrections { get; set; } = default!;
+    [Inject] private SupervisorPrompt Supervisor { get; set; } = default!;
 
     /// <summary>La compra en espera de la que se levanta esta hoja.</summary>
     [SupplyParameterFromQuery(Name = "espera")]
     public Guid? HeldFromQuery { get; set; }
+
+    /// <summary>La compra registrada que esta hoja corrige.</summary>
+    [SupplyParameterFromQuery(Name = "corregir")]
+    public Guid? CorrectFromQuery { get; set; }
 
     private const string ListUrl = "compras/entradas";
     /// <summary>The same web options write and read the held payload.</summary>
@@ -42,6 +49,7 @@ public partial class PurchaseSheet : IDisposable
     private IReadOnlyList<PurchaseOrderDto> _orders = [];
     private SupplierDto? _supplier;
     private Guid? _heldId;
+    private PurchaseCorrectionSourceDto? _correcting;
     private SheetDraft _draft = null!;
     private SheetDraftGuard _guard = null!;
     /// <summary>Made once per sheet, so a retry after an error carries the same key.</summary>
@@ -50,7 +58,7 @@ public partial class PurchaseSheet : IDisposable
     private string? _error;
 
     private bool CanSave => _m.SupplierId is not null && _m.WarehouseId is not null && _m.Lines.Count > 0
-                            && _m.Lines.All(l => l.Quantity > 0);
+                            && _m.Lines.All(l => l.Quantity > 0) && _correcting?.Blocker is null;
 
     /// <summary>
     /// The totals as the server counts them (<see cref="PurchaseMath.Compute"/>): line and invoice
@@ -75,9 +83,12 @@ public partial class PurchaseSheet : IDisposable
             _warehouses = await Stores.GetMyWarehousesAsync();
             _m.WarehouseId = _warehouses.FirstOrDefault(w => w.IsDefault)?.Id ?? _warehouses.FirstOrDefault()?.Id;
             _retentions = (await Taxes.GetRetentionsAsync()).Where(r => r.IsActive).ToList();
-            if (HeldFromQuery is { } held) await ResumeAsync(held);
+            if (CorrectFromQuery is { } purchaseId) await LoadCorrectionAsync(purchaseId);
+            else if (HeldFromQuery is { } held) await ResumeAsync(held);
         }
         catch (ApiException ex) { _error = ex.Message; }
+        // A correction is never held.
+        if (CorrectFromQuery is not null) return;
 
         // Built after ResumeAsync, so the draft goes on updating the held purchase it came from.
         _draft = new SheetDraft(Held, HeldDocumentKind.Purchase, Snapshot);
@@ -103,6 +114,51 @@ public partial class PurchaseSheet : IDisposable
         if (_m.SupplierId is not { } supplierId) return;
         _supplier = (await Inventory.GetSuppliersAsync(_m.SupplierName)).FirstOrDefault(s => s.Id == supplierId);
         await LoadOrdersAsync(supplierId);
+    }
+
+    /// <summary>
+    /// La compra registrada tal como quedó: proveedor, factura, cada línea en su presentación (cantidad,
+    /// costo, descuento, IVA, impuestos por unidad, lote o series), recargos, retenciones y pagos; lo
+    /// que la bloquea (anulada, con devoluciones) queda a la vista.
+    /// </summary>
+    private async Task LoadCorrectionAsync(Guid purchaseId)
+    {
+        var source = _correcting = await Corrections.GetPurchaseCorrectionSourceAsync(purchaseId);
+        var r = source.Request;
+        _error = source.Blocker;
+        _m = new PurchaseSheetModel
+        {
+            SupplierId = r.SupplierId, SupplierName = r.SupplierName, SupplierTaxId = r.SupplierTaxId, Invoice = r.InvoiceReference,
+            Notes = r.Notes, WarehouseId = r.WarehouseId, OrderId = r.PurchaseOrderId, ControlNumber = r.ControlNumber,
+            InvoiceDate = r.InvoiceDate?.ToDateTime(TimeOnly.MinValue), DueOn = r.DueOn?.ToDateTime(TimeOnly.MinValue),
+            OnCredit = r.OnCredit, PaidWith = r.PaidWith ?? PayMethod.Cash, VatAsCost = r.VatAsCost, PosTicket = r.PosTicket,
+            CostsIncludeVat = r.CostsIncludeVat, RetentionIds = [.. r.RetentionIds ?? []],
+            ManualRetentions = [.. (r.ManualRetentions ?? []).Select(x => new PurchaseSheetRetention { Kind = x.Kind, Name = x.Name, RatePercent = x.RatePercent, Base = x.Base })],
+            Charges = [.. (r.Charges ?? []).Select(c => new PurchaseSheetCharge { Description = c.Description, Amount = c.Amount, TaxPercent = c.TaxPercent, AddToCost = c.AddToCost })],
+            Discounts = r.TotalDiscount > 0 ? [new() { Value = r.TotalDiscount, IsPercent = false }] : [],
+            Payments = [.. (r.Payments ?? []).Select(x => new PurchaseSheetPayment { Kind = PurchaseSheetPayment.KindOf(x.Method), Amount = x.Amount })],
+        };
+        // What the correction changes in the total goes to the credit or, paid in full, to the last payment.
+        if (r.OnCredit) _m.Payments.Add(new() { Kind = PurchasePayKind.Credit, Rest = true });
+        else if (_m.Payments.Count > 0) _m.Payments[^1].Rest = true;
+        for (var i = 0; i < r.Lines.Count; i++)
+        {
+            var (l, p) = (r.Lines[i], source.Lines[i]);
+            var line = new PurchaseSheetLine { ProductId = p.ProductId, Code = p.Code, Name = p.Name, Unit = p.Unit, TracksLots = p.TracksLots,
+                                               TracksSerials = p.TracksSerials, Presentations = p.TracksSerials ? [] : PurchaseSheetPresentation.From(p.Presentations) };
+            await LoadInfoAsync(line, takeCost: false);
+            // The source line is already in its presentation: its quantity, cost and per-unit taxes as registered.
+            var shown = line.Presentations.FirstOrDefault(x => x.Id == l.PresentationId);
+            (line.PresentationId, line.PresentationName, line.Factor) = (shown?.Id, shown?.Name, shown?.Factor ?? 1m);
+            (line.Quantity, line.UnitCost, line.DiscountPercent, line.TaxPercent) = (l.Quantity, l.UnitCost, l.DiscountPercent, l.TaxPercent ?? line.TaxPercent);
+            (line.Lot, line.Expires, line.Serials) = (l.LotNumber, l.ExpiresOn?.ToDateTime(TimeOnly.MinValue), l.Serials is null ? null : string.Join('\n', l.Serials));
+            (line.HasLiquorTax, line.LiquorTaxPerUnit) = (line.HasLiquorTax || l.LiquorTaxPerUnit > 0, l.LiquorTaxPerUnit);
+            (line.HasSugaryDrinkTax, line.SugaryDrinkTaxPerUnit) = (line.HasSugaryDrinkTax || l.SugaryDrinkTaxPerUnit > 0, l.SugaryDrinkTaxPerUnit);
+            (line.HasUltraProcessedTax, line.UltraProcessedTaxPercent) = (line.HasUltraProcessedTax || l.UltraProcessedTaxPercent > 0, l.UltraProcessedTaxPercent);
+            _m.Lines.Add(line);
+        }
+        if (r.SupplierId is { } supplierId)
+            _supplier = (await Inventory.GetSuppliersAsync(r.SupplierName)).FirstOrDefault(x => x.Id == supplierId);
     }
 
     private async Task<IEnumerable<SupplierDto>> SearchSuppliersAsync(string? text, CancellationToken ct) =>
@@ -287,6 +343,7 @@ public partial class PurchaseSheet : IDisposable
     {
         var payable = Totals.Payable;
         if (Validate(payable) is { } problem) { _error = problem; return; }
+        if (_correcting is not null) { await CorrectAsync(payable); return; }
         _busy = true;
         _error = null;
         // No held copy is written while the purchase is registered; it is discarded on success and resumed on failure.
@@ -300,6 +357,28 @@ public partial class PurchaseSheet : IDisposable
             Nav.NavigateTo(ListUrl);
         }
         catch (ApiException ex) { _error = ex.Message; _draft.Resume(); }
+        finally { _busy = false; }
+    }
+
+    /// <summary>La compra corregida reemplaza la registrada, con su motivo y, si hace falta, la autorización de un supervisor.</summary>
+    private async Task CorrectAsync(decimal payable)
+    {
+        var number = _correcting!.Number;
+        var asked = await (await Dialogs.ShowAsync<ReasonDialog>("Corregir la compra " + number,
+            new DialogParameters<ReasonDialog> { { x => x.ActionText, "Corregir" } })).Result;
+        if (asked is not { Canceled: false, Data: string reason }) return;
+        var (allowed, authorizationId) = await Supervisor.EnsureAsync("purchases.returns", "Corregir la compra " + number, reason);
+        if (!allowed) return;
+        _busy = true;
+        _error = null;
+        try
+        {
+            var purchase = await Corrections.CorrectPurchaseAsync(_correcting.PurchaseId, new CorrectPurchaseRequest(Request(payable), reason, authorizationId));
+            Snackbar.Add($"Compra {purchase.Number} corregida.", Severity.Success);
+            await DocumentPreview.PurchaseAsync(Dialogs, Designs, purchase);
+            Nav.NavigateTo(ListUrl);
+        }
+        catch (ApiException ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
 }
