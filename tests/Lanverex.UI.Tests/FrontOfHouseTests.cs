@@ -565,6 +565,23 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_attendance_page_punches_a_fingerprint_user_with_the_finger_read()
+    {
+        _fakes.Of<IAuthClient>().On[nameof(IAuthClient.GetLoginUsersAsync)] = _ => new List<LoginUserDto> { new(Guid.NewGuid(), "LUIS", "Cajero", UserLoginMethod.Fingerprint) };
+        var attendance = _fakes.Of<IAttendanceClient>();
+        attendance.On[nameof(IAttendanceClient.PunchWithFingerprintAsync)] = _ => new PunchResultDto("LUIS", true, DateTime.UtcNow, 0);
+        var finger = new FingerImageDto(2, 2, "AAAAAA==");
+        var reader = _fakes.Of<IFingerprintReader>();
+        var captures = 0;
+        reader.On["get_IsSupported"] = _ => true;
+        reader.On[nameof(IFingerprintReader.CaptureAsync)] = _ => captures++ == 0 ? finger : throw new OperationCanceledException();
+        var page = Render<AttendancePage>();
+
+        page.WaitForAssertion(() => Assert.Contains("Entrada de LUIS", page.Markup));
+        Assert.Equal(finger, ((FingerprintPunchRequest)attendance.Calls.Single(c => c.Name == nameof(IAttendanceClient.PunchWithFingerprintAsync)).Args[0]!).Image);
+    }
+
+    [Fact]
     public void The_till_takes_part_by_card_and_the_rest_in_cash_and_shows_the_change()
     {
         SignIn("sales.create");
