@@ -13,6 +13,7 @@ using Lanverex.UI.Pages.Customers;
 using Lanverex.UI.Pages.Inventory;
 using Lanverex.UI.Pages.Payroll;
 using Lanverex.UI.Pages.Restaurant;
+using Lanverex.UI.Pages.Sales;
 using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
@@ -319,5 +320,56 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
 
         Assert.Null(((SaveEInvoiceSettingsRequest)einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.SaveSettingsAsync)).Args[0]!).Secret);
+    }
+
+    [Fact]
+    public void The_electronic_documents_find_a_rejected_one_by_its_number_and_retry_it_with_the_buyer_corrected()
+    {
+        var doc = new ElectronicDocumentDto(Guid.NewGuid(), Guid.NewGuid(), "SETP990000000", EDocKind.Invoice, "SETP990000000", DateTime.UtcNow,
+            EEnvironment.Test, EDocStatus.Rejected, null, null, 1, null, null, "FAD06", false, null, 13, "1111111111", "CLIENTE RECHAZO", null, 2900, null);
+        var einvoice = _fakes.Of<IEInvoiceClient>();
+        einvoice.On[nameof(IEInvoiceClient.GetStatusAsync)] = _ => new EInvoiceStatusDto(true, true, EProvider.Simulator, EEnvironment.Test, null, true, true, 0, 1, []);
+        einvoice.On[nameof(IEInvoiceClient.GetDocumentsAsync)] = _ => new PagedResult<ElectronicDocumentDto>([doc], 1);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<EDocumentsPage>();
+
+        page.Find(".nx-search input").Input("SETP990000000");
+        page.WaitForAssertion(() => Assert.Equal("SETP990000000",
+            ((ElectronicDocumentsQuery)einvoice.Calls.Last(c => c.Name == nameof(IEInvoiceClient.GetDocumentsAsync)).Args[0]!).Search));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir cliente").Click();
+        dialogs.WaitForElement("input");
+        dialogs.FindAll("input")[1].Input("900555666");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Reenviar").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var retry = einvoice.Calls.Single(c => c.Name == nameof(IEInvoiceClient.RetryAsync)).Args;
+            Assert.Equal((doc.Id, "900555666"), ((Guid)retry[0]!, ((EInvoiceCustomerInput)retry[1]!).Document));
+        });
+    }
+
+    [Fact]
+    public async Task The_gift_cards_issue_a_bono_with_its_value_and_expiry_received_in_a_register()
+    {
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true) };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new[] { new PaymentMethodDto(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.IssueGiftCardAsync)] = _ => new GiftCardDto(Guid.NewGuid(), "TR1", GiftCardType.Voucher, 30000, 30000, null, null, DateTime.UtcNow, true, false);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<GiftCardsPage>();
+
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Emitir bono").Click();
+        dialogs.WaitForElement(".nx-amount input").Change("30000");
+        await dialogs.InvokeAsync(() => dialogs.FindComponent<MudDatePicker>().Instance.DateChanged.InvokeAsync(new DateTime(2027, 3, 31)));
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Emitir").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir").Click());
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var issued = (IssueGiftCardRequest)commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.IssueGiftCardAsync)).Args[0]!;
+            Assert.Equal((GiftCardType.Voucher, 30000m, new DateOnly(2027, 3, 31), 30000m), (issued.Type, issued.Amount, issued.ExpiresOn, issued.Payment.Amount));
+        });
     }
 }

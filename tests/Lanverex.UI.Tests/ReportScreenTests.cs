@@ -178,6 +178,52 @@ public class ReportScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_cash_sessions_are_found_by_register_with_only_their_differences()
+    {
+        var register = new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true);
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { register };
+        var pos = _fakes.Of<IPosClient>();
+        pos.On[nameof(IPosClient.QuerySessionsAsync)] = _ => new[] { new CashSessionRowDto(new CashSessionDto(Guid.NewGuid(), register.Id, "CAJA 1", false, "ANA",
+            DateTime.UtcNow, 50000, "ANA", DateTime.UtcNow, "Z-2", []), 0, 0, 50000, 45000, -5000) };
+        Render<MudPopoverProvider>();
+        var page = Render<CashSessionsPage>();
+
+        IRenderedComponent<MudSelect<Guid?>> select = null!;
+        page.WaitForAssertion(() => select = page.FindComponents<MudSelect<Guid?>>().Single(s => s.Instance.Label == "Caja"));
+        await page.InvokeAsync(() => select.Instance.ValueChanged.InvokeAsync(register.Id));
+        await page.InvokeAsync(() => page.FindComponent<MudSwitch<bool>>().Instance.ValueChanged.InvokeAsync(true));
+
+        var query = (CashSessionsQuery)pos.Calls.Last(c => c.Name == nameof(IPosClient.QuerySessionsAsync)).Args[0]!;
+        Assert.Equal((register.Id, true, Today.AddDays(-29), Today), (query.RegisterId, query.OnlyDifferences, query.From, query.To));
+        page.WaitForAssertion(() => Assert.Contains(PosState.Money(-5000), page.Find("tbody").TextContent));
+    }
+
+    [Fact]
+    public async Task The_report_designer_lists_its_sources_fields_and_previews_the_layout_not_saved()
+    {
+        var source = new ReportSourceDto("reporte:compras-proveedor", "Compras por proveedor", "", true, [new ReportFieldDto("Proveedor", "Proveedor", ReportFieldType.Text)],
+            [new ReportListDto("Lineas", "Productos", [new ReportFieldDto("Codigo", "Código", ReportFieldType.Text)])]);
+        var template = new ReportTemplateDto(Guid.NewGuid(), "Compras por proveedor", "", source.Key, new ReportLayout(), DateTime.UtcNow, DateTime.UtcNow);
+        var reports = _fakes.Of<IReportDesignerClient>();
+        reports.On[nameof(IReportDesignerClient.GetReportTemplateAsync)] = _ => template;
+        var dialogs = Render<MudDialogProvider>();
+        await dialogs.InvokeAsync(() => Services.GetRequiredService<IDialogService>().ShowAsync<ReportDesignerDialog>("Diseñador",
+            new DialogParameters<ReportDesignerDialog> { { x => x.TemplateId, template.Id }, { x => x.Sources, [source] } }));
+
+        dialogs.WaitForAssertion(() => Assert.Contains("{Codigo}", dialogs.Markup));
+        Assert.Contains("{Proveedor}", dialogs.Markup);
+        dialogs.Find("textarea").Change("{ \"landscape\": true }");
+        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Vista previa").Click();
+
+        dialogs.WaitForAssertion(() =>
+        {
+            var render = (RenderReportRequest)reports.Calls.Single(c => c.Name == nameof(IReportDesignerClient.RenderReportAsync)).Args[0]!;
+            Assert.Equal((template.Id, source.Key, true), (render.TemplateId, render.SourceKey, render.Layout.Landscape));
+        });
+        Assert.DoesNotContain(reports.Calls, c => c.Name == nameof(IReportDesignerClient.SaveReportTemplateAsync));
+    }
+
+    [Fact]
     public void A_catalogue_report_with_a_design_assigned_exports_that_designs_pdf()
     {
         _fakes.Of<IBusinessReportsClient>().On[nameof(IBusinessReportsClient.RunReportAsync)] = _ => new ReportTableDto("ventas-producto", "Ventas por producto",
