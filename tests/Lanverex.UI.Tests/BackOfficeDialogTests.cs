@@ -323,7 +323,7 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
-    public void The_electronic_documents_find_a_rejected_one_by_its_number_and_retry_it_with_the_buyer_corrected()
+    public async Task The_electronic_documents_find_a_rejected_one_by_its_number_and_retry_it_with_the_buyer_corrected()
     {
         var doc = new ElectronicDocumentDto(Guid.NewGuid(), Guid.NewGuid(), "SETP990000000", EDocKind.Invoice, "SETP990000000", DateTime.UtcNow,
             EEnvironment.Test, EDocStatus.Rejected, null, null, 1, null, null, "FAD06", false, null, 13, "1111111111", "CLIENTE RECHAZO", null, 2900, null);
@@ -337,10 +337,11 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
         page.Find(".nx-search input").Input("SETP990000000");
         page.WaitForAssertion(() => Assert.Equal("SETP990000000",
             ((ElectronicDocumentsQuery)einvoice.Calls.Last(c => c.Name == nameof(IEInvoiceClient.GetDocumentsAsync)).Args[0]!).Search));
-        page.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir cliente").Click();
+        // The search's answer re-renders the list: find and click in one turn of the renderer.
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Corregir cliente").Click());
         dialogs.WaitForElement("input");
         dialogs.FindAll("input")[1].Input("900555666");
-        dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Reenviar").Click();
+        await dialogs.InvokeAsync(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Reenviar").Click());
 
         dialogs.WaitForAssertion(() =>
         {
