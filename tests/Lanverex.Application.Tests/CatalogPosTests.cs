@@ -4,6 +4,7 @@ using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
+using Lanverex.Domain.Currencies;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
@@ -113,6 +114,24 @@ public sealed class CatalogPosTests
         Assert.Null(_store.Query<Sale>().Single().CouponCode);
         Assert.Empty(_store.Query<CouponRedemption>());
         Assert.Equal(1, coupon.Uses);
+    }
+
+    [Fact]
+    public async Task With_no_selling_without_the_day_rate_a_checkout_at_yesterdays_rate_is_refused_with_the_notice()
+    {
+        var business = new BusinessProfile("MI TIENDA", "900123456", "CO", "America/Bogota");
+        var dollar = new ExchangeRateType("BCV", "Oficial", "USD", ExchangeRateSource.Manual, true);
+        business.SetCurrencies("COP", "USD", dollar.Id, true, 0);
+        _store.Add(business);
+        _store.Add(dollar);
+        _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow.AddDays(-2), 4_000m, ExchangeRateSource.Manual, null, null));
+        var (pos, draftId, _, _) = await DraftAsync();
+
+        var refused = await Assert.ThrowsAsync<AppException>(() =>
+            pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 20_000_000m, 20_000_000m)])));
+
+        Assert.Equal("Los precios usan la tasa de un día anterior: cargue la de hoy en Configuración › Monedas y tasas.", refused.Message);
+        Assert.Empty(_store.Query<Sale>());
     }
 
     [Fact]

@@ -744,6 +744,33 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal((57, "Z1A0001234"), (close.FiscalZNumber, close.FiscalMachineSerial));
     }
 
+    [Fact]
+    public void A_close_refused_after_its_z_and_tried_again_from_the_panel_reopened_sends_the_z_the_printer_gave_once()
+    {
+        SignIn("sales.create", "cash.close");
+        var pos = _fakes.Of<IPosClient>();
+        var context = pos.On[nameof(IPosClient.GetContextAsync)];
+        pos.On[nameof(IPosClient.GetContextAsync)] = a => (PosContextDto)context(a)! with { Registers = [Register with { FiscalChannel = FiscalChannelKind.FiscalPrinter }] };
+        pos.On[nameof(IPosClient.CloseSessionAsync)] = _ => pos.Calls.Count(c => c.Name == nameof(IPosClient.CloseSessionAsync)) == 1
+            ? throw new ApiException(409, "cash.open_draft", "Hay una venta en curso.") : null;
+        var printer = _fakes.Of<IFiscalPrinter>();
+        printer.On[nameof(IFiscalPrinter.ReportZAsync)] = _ => new FiscalPrintResult(true, "Reporte Z impreso.", null, "Z1A0001234", 6 + printer.Calls.Count(c => c.Name == nameof(IFiscalPrinter.ReportZAsync)));
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        for (var i = 0; i < 2; i++)
+        {
+            till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+            till.WaitForElement("#pos-counted");
+            till.FindAll("button").Single(b => b.TextContent == "Cerrar turno").Click();
+            till.Find(".pos-modal-head .pos-icon-btn").Click();
+        }
+
+        Assert.Single(printer.Calls, c => c.Name == nameof(IFiscalPrinter.ReportZAsync));
+        var closes = pos.Calls.Where(c => c.Name == nameof(IPosClient.CloseSessionAsync)).Select(c => ((CloseSessionRequest)c.Args[1]!).FiscalZNumber);
+        Assert.Equal([7, 7], closes);
+    }
+
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
         till.FindAll("label.pos-field").Single(l => l.QuerySelector("span")!.TextContent == label).QuerySelector("input")!.Input(value);
 

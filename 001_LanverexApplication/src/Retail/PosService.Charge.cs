@@ -263,6 +263,10 @@ public sealed partial class PosService
                 : await _data.FindAsync<Domain.Cash.CashSession>(offline.CashSessionId, ct)
                   ?? throw AppException.NotFound("cash.session_not_found", "Turno no encontrado.");
             var business = await _reference.BusinessAsync(ct);
+            // «No vender sin la tasa del día»: con la tasa de un día anterior no se cobra (lo vendido sin conexión ya se emitió).
+            if (offline is null && business.RequireCurrentRate && (await _reference.PriceConversionAsync(draft.PriceListId, ct)).IsStale)
+                throw new AppException(AppErrorKind.Validation, "rate.stale",
+                    "Los precios usan la tasa de un día anterior: cargue la de hoy en Configuración › Monedas y tasas.");
             var rounding = (await _reference.CountryAsync(ct)).Profile.Rounding;
             var customer = await _data.FindAsync<Domain.Customers.Customer>(draft.CustomerId, ct)
                 ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");

@@ -93,6 +93,7 @@ public sealed class SetupService
         // One save commits profile, roles, administrator and audit entry together. Country data is
         // seeded afterwards, so if that step fails, the guard above refuses a retry.
         await uow.SaveChangesAsync(ct);
+        BusinessTime.Use(profile.TimeZoneId);
 
         // Siembra los datos propios del país elegido.
         await reference.EnsureCountryDataAsync(pack, ct);

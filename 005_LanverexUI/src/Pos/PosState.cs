@@ -1218,6 +1218,9 @@ public sealed partial class PosState(
     /// <summary>El puente, para que la barra pruebe y reimprima sin pasar por el servidor.</summary>
     public IFiscalPrinter FiscalPrinter => _fiscalPrinter;
 
+    /// <summary>El reporte Z que ya dio la impresora fiscal, por turno: si el cierre falla, el siguiente intento no saca otro.</summary>
+    public Dictionary<Guid, FiscalPrintResult> ShiftZ { get; } = [];
+
     /// <summary>
     /// Imprime la venta en la impresora fiscal y le informa al servidor el resultado.
     /// Devuelve <c>null</c> cuando el servidor no tiene el documento fiscal de la venta, y el que
