@@ -1,7 +1,9 @@
 using Lanverex.Application.Abstractions;
+using Lanverex.Application.Accounting;
 using Lanverex.Application.Retail;
 using Lanverex.Contracts;
 using Lanverex.Countries;
+using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
@@ -107,6 +109,21 @@ public sealed class CommercialTests
         Assert.Equal("giftcard.balance", refused.Code);
         Assert.Equal(4_000m, _store.Query<GiftCard>().Single().Balance);
         Assert.Empty(_store.Query<Sale>());
+    }
+
+    [Fact]
+    public async Task A_gift_card_paid_in_cash_is_posted_once_by_its_receipt_with_no_promotion_expense()
+    {
+        var (commercial, _, registerId, _) = await TillAsync();
+        await commercial.IssueGiftCardAsync(Clerk, new IssueGiftCardRequest(GiftCardType.GiftCard, 30_000m, null, null, "REGALO1",
+            new ReceivePaymentRequest(registerId, PayMethod.Cash, 30_000m)));
+
+        await new LedgerService(_store, _store, Reference(), _store, _store).PostAsync(_store.UtcNow.AddDays(-1), _store.UtcNow.AddDays(1), default);
+
+        var lines = _store.Query<JournalEntry>().SelectMany(e => e.Lines).ToList();
+        Assert.Equal(30_000m, lines.Where(l => l.Account == "270595").Sum(l => l.Credit - l.Debit));
+        Assert.Equal(30_000m, lines.Where(l => l.Account == "110505" && l.Detail.Contains("REGALO1")).Sum(l => l.Debit));
+        Assert.DoesNotContain(lines, l => l.Account == "523560");
     }
 
     [Fact]

@@ -71,6 +71,25 @@ public class LedgerPayrollTests
     }
 
     [Fact]
+    public async Task Advances_given_post_the_suppliers_to_133005_and_the_employees_to_133015_and_a_customers_only_by_its_receipt()
+    {
+        Advance Given(string number, AdvanceParty party, PaymentMethod method, decimal amount) => new(number, party, Guid.NewGuid(),
+            "TERCERO", "900123", _store.UtcNow, amount, method, "Efectivo", null, null, null, null, _owner.UserId, "ANA");
+        _store.Add(Given("AN-1", AdvanceParty.Customer, PaymentMethod.Cash, 50000));
+        _store.Add(Given("AN-2", AdvanceParty.Supplier, PaymentMethod.Transfer, 60000));
+        _store.Add(Given("AN-3", AdvanceParty.Employee, PaymentMethod.Cash, 10000));
+
+        await Ledger().PostAsync(_store.UtcNow.AddDays(-1), _store.UtcNow.AddDays(1), default);
+
+        var entries = _store.Query<JournalEntry>().Where(e => e.Source == LedgerSource.Advance).ToList();
+        Assert.Equal(["AN-2", "AN-3"], entries.Select(e => e.Voucher).Order());
+        Assert.Equal((60000m, 0m), On(entries.Single(e => e.Voucher == "AN-2"), _accounts.SupplierAdvances));
+        Assert.Equal((0m, 60000m), On(entries.Single(e => e.Voucher == "AN-2"), _accounts.Banks));
+        Assert.Equal((10000m, 0m), On(entries.Single(e => e.Voucher == "AN-3"), _accounts.PayrollAdvances));
+        Assert.Equal((0m, 10000m), On(entries.Single(e => e.Voucher == "AN-3"), _accounts.Cash));
+    }
+
+    [Fact]
     public async Task A_document_dated_inside_the_closed_period_posts_on_the_first_open_day()
     {
         var ledger = Ledger();

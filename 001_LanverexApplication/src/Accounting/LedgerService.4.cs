@@ -72,9 +72,6 @@ public sealed partial class LedgerService : ILedgerPoster
                 .Where(l => l.Status == LayawayStatus.Cancelled && l.ClosedUtc >= startUtc
                     && l.ClosedUtc < endUtc
                     && !posted.Contains(l.Id)), ct),
-            GiftCards = await data.ListAsync<GiftCard>(data.Query<GiftCard>()
-                .Where(c => c.Kind == GiftCardKind.GiftCard && c.IssuedUtc >= startUtc
-                    && c.IssuedUtc < endUtc && !posted.Contains(c.Id)), ct),
             DeactivatedCards = await data.ListAsync<GiftCard>(data.Query<GiftCard>()
                 .Where(c => c.DeactivatedUtc >= startUtc && c.DeactivatedUtc < endUtc
                     && c.ForfeitedAmount > 0 && !voided.Contains(c.Id)), ct),
@@ -89,9 +86,9 @@ public sealed partial class LedgerService : ILedgerPoster
             VoidedPayrollPayments = await data.ListAsync<PayrollPayment>(data.Query<PayrollPayment>()
                 .Where(p => p.VoidedUtc >= startUtc && p.VoidedUtc < endUtc
                     && !voided.Contains(p.Id)), ct),
-            // Advances of every party but the suppliers, and the applications of them that were not used up.
+            // Advances given to suppliers and employees (a customer's is posted by its receipt), and the applications not made on a sale.
             Advances = await data.ListAsync<Advance>(data.Query<Advance>()
-                .Where(x => x.Party != AdvanceParty.Supplier && x.OccurredUtc >= startUtc && x.OccurredUtc < endUtc
+                .Where(x => x.Party != AdvanceParty.Customer && x.OccurredUtc >= startUtc && x.OccurredUtc < endUtc
                     && !posted.Contains(x.Id)), ct),
             AdvanceApplications = await data.ListAsync<AdvanceApplication>(data.Query<AdvanceApplication>()
                 .Where(x => x.Use != AdvanceUse.Sale && x.OccurredUtc >= startUtc

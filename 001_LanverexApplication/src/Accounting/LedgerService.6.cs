@@ -246,7 +246,8 @@ public sealed partial class LedgerService : ILedgerPoster
                 layaway.UserId, layawayBranches.TryGetValue(layaway.WarehouseId, out var layawayBranch) ? (Guid?)layawayBranch : null);
         }
 
-        // Cards whose Code is empty are not posted.
+        // Cards whose Code is empty are not posted. Neither the save nor the sweep passes the cards it
+        // issues: each is paid by its receipt or comes from a layaway, posted by LayawayCancel.
         foreach (var card in batch.GiftCards.Where(g => g.Code != ""))
         {
             // The user is the one on the card's first movement in the batch, or Guid.Empty when
@@ -289,12 +290,12 @@ public sealed partial class LedgerService : ILedgerPoster
                 debt.UserId);
         }
 
-        // Employee advances are not posted here.
-        foreach (var advance in batch.Advances.Where(a => a.Party != AdvanceParty.Employee))
+        // Customer advances are posted by their cash receipt.
+        foreach (var advance in batch.Advances.Where(a => a.Party != AdvanceParty.Customer))
         {
             Post(LedgerSource.Advance, advance.Id, 0, When(advance.OccurredUtc),
                 advance.Number, $"Anticipo {advance.Number} a {advance.PartyName}",
-                PostingRules.AdvanceGiven(advance.Party == AdvanceParty.Customer, advance.Method, advance.Amount,
+                PostingRules.AdvanceGiven(advance.Party == AdvanceParty.Supplier, advance.Method, advance.Amount,
                     advance.PartyDocument, advance.PartyName, advance.Number, accounts),
                 advance.UserId, Branch(advance.CashSessionId));
         }

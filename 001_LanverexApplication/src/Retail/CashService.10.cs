@@ -48,7 +48,7 @@ public async Task<IReadOnlyList<CashSessionRowDto>> ListSessionsAsync(Actor acto
 
     if (!string.IsNullOrWhiteSpace(query.User))
     {
-        string user = query.User.Trim();
+        string user = query.User.Trim().ToUpperInvariant();
         sessions = sessions.Where(s =>
             s.OpenedByName.Contains(user) || (s.ClosedByName != null && s.ClosedByName.Contains(user)));
     }

@@ -98,7 +98,6 @@ internal sealed class LedgerSaveInterceptor : SaveChangesInterceptor
                 (before, now) => before is LayawayStatus s
                                  && s == LayawayStatus.Open
                                  && now.Status == LayawayStatus.Cancelled),
-            GiftCards = Added<GiftCard>(entries),
             GiftCardMovements = Added<GiftCardMovement>(entries),
             // Cards that went from active to inactive.
             DeactivatedCards = Modified<GiftCard>(entries, "IsActive",
