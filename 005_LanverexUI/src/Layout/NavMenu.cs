@@ -84,7 +84,7 @@ public partial class NavMenu : ComponentBase, IDisposable
         ]),
         new("nomina", "gestion", "Nómina", Icons.Material.Rounded.Badge, Module: "Payroll", Children:
         [
-            Leaf("nomina.liquidar", "Liquidar nómina", "nomina/liquidar", "payroll.run"),
+            Leaf("nomina.liquidar", "Liquidar nómina", "nomina/liquidar", "payroll.run|payroll.pay"),
             Leaf("nomina.empleados", "Empleados", "nomina/empleados", "payroll.employees"),
             Leaf("nomina.seguridad", "Seguridad social", "nomina/seguridad-social", "payroll.run"),
             Leaf("nomina.electronica", "Nómina electrónica", "nomina/electronica", "payroll.run"),
@@ -141,7 +141,7 @@ public partial class NavMenu : ComponentBase, IDisposable
 
     /// <summary>The entry is the user's: permission held and module licensed; a group, while a child is.</summary>
     public static bool Visible(NavNode node, ClientSession session)
-        => (node.Permission is null || session.Has(node.Permission))
+        => (node.Permission is null || node.Permission.Split('|').Any(session.Has))
            && (node.Module is null || session.HasModule(node.Module))
            && (!node.IsGroup || node.Children!.Any(c => Visible(c, session)));
 

@@ -2,7 +2,7 @@ namespace Lanverex.UI.Layout;
 
 /// <param name="Key">Estable e independiente del texto: lo usan la búsqueda y
 /// la configuración, y un sinónimo se le cuelga por este nombre.</param>
-/// <param name="Permission">Null = visible para todos los que entran al panel.</param>
+/// <param name="Permission">Null = visible para todos los que entran al panel; varios separados por «|»: basta uno.</param>
 /// <param name="ExactMatch">La app principal coincide solo en su propia ruta;
 /// de lo contrario /cocina/estaciones dejaría encendida a la entrada de cocina.</param>
 /// <param name="Module">El módulo de la licencia al que pertenece la entrada:

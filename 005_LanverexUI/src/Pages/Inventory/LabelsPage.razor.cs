@@ -32,6 +32,7 @@ public partial class LabelsPage
     private bool _busy;
     private IReadOnlyList<PriceListDto> _lists = [];
     private Guid? _priceList;
+    private Dictionary<Guid, decimal> _prices = [];
 
     protected override async Task OnInitializedAsync()
     {
@@ -40,9 +41,17 @@ public partial class LabelsPage
     }
 
     /// <summary>The picker clears itself after a pick and then reports null.</summary>
-    private void Add(PosProductDto? p)
+    private async Task Add(PosProductDto? p)
     {
         if (p is not null && _items.All(i => i.Product.Id != p.Id)) _items.Add(new Item(p));
+        await PricesAsync();
+    }
+
+    /// <summary>The chosen list's prices, as the labels and the shelf tags print them; without a list, the normal price.</summary>
+    private async Task PricesAsync()
+    {
+        try { _prices = _priceList is null || _items.Count == 0 ? [] : (await Labels.GetShelfTagsAsync([.. _items.Select(i => i.Product.Id)], _priceList)).ToDictionary(t => t.ProductId, t => t.Price); }
+        catch (ApiException ex) { Snackbar.Add(ex.Message, Severity.Warning); }
     }
 
     private LabelRequest Request() => new([.. _items.Select(i => new LabelItemInput(i.Product.Id, i.Copies))],

@@ -218,7 +218,6 @@ public class YearCloseDialog : ComponentBase
                 b.AddComponentParameter(108, "Margin", Margin.Dense);
                 b.AddComponentParameter(109, "DateFormat", "dd/MM/yyyy");
                 b.AddComponentParameter(110, "MaxDate", (DateTime?)through.ToDateTime(TimeOnly.MinValue));
-                b.AddComponentParameter(111, "Style", "max-width:160px");
                 b.AddComponentParameter(112, "Date", _reopenFrom);
                 b.AddComponentParameter(113, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, v => _reopenFrom = v));
                 b.CloseComponent();
