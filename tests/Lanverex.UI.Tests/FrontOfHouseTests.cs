@@ -437,6 +437,29 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_free_table_tapped_with_the_waiter_required_and_none_chosen_asks_for_him_and_opens_for_him()
+    {
+        SignIn("sales.create", "tables.operate");
+        var waiter = new WaiterOptionDto(Guid.NewGuid(), "M1", "PEDRO", true);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetPosWaitersAsync)] = _ => new PosWaitersDto(WaiterModeKind.Required, [waiter], null);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.VerifyWaiterPinAsync)] = _ => waiter;
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(TableId, Guid.NewGuid(), "Mesa 4", 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        Services.GetRequiredService<NavigationManager>().NavigateTo("caja?modo=mesas");
+
+        Render<PosPage>().WaitForElement(".pos-table").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-waiter-pick button").Single(b => b.TextContent.Contains("PEDRO")).Click());
+        foreach (var digit in "4321") dialogs.FindAll(".nx-waiter-pin-keys button").Single(b => b.TextContent == digit.ToString()).Click();
+        dialogs.Find(".nx-waiter-pin-keys button.ok").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+
+        var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
+        Assert.Equal((waiter.Id, "4321"), (opened.WaiterId, opened.WaiterPin));
+    }
+
+    [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
     {
         SignIn("kitchen.view");
