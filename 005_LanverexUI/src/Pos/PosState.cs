@@ -1218,8 +1218,11 @@ public sealed partial class PosState(
     /// <summary>El puente, para que la barra pruebe y reimprima sin pasar por el servidor.</summary>
     public IFiscalPrinter FiscalPrinter => _fiscalPrinter;
 
-    /// <summary>El reporte Z que ya dio la impresora fiscal, por turno: si el cierre falla, el siguiente intento no saca otro.</summary>
-    public Dictionary<Guid, FiscalPrintResult> ShiftZ { get; } = [];
+    /// <summary>El reporte Z que ya dio la impresora fiscal para el turno, guardado en el equipo: si el cierre falla, el siguiente intento (aun tras recargar) no saca otro.</summary>
+    public async Task<FiscalPrintResult?> TakenZAsync(Guid sessionId) =>
+        await _prefs.GetAsync("pos.z." + sessionId) is { Length: > 0 } raw ? System.Text.Json.JsonSerializer.Deserialize<FiscalPrintResult>(raw) : null;
+
+    public Task KeepZAsync(Guid sessionId, FiscalPrintResult z) => _prefs.SetAsync("pos.z." + sessionId, System.Text.Json.JsonSerializer.Serialize(z));
 
     /// <summary>
     /// Imprime la venta en la impresora fiscal y le informa al servidor el resultado.
