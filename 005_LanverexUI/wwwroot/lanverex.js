@@ -186,13 +186,17 @@ export function enableFloorEditor(canvas, dotnet) {
 export function productScan(root, dotnet) {
     const onKey = e => {
         if (e.key !== 'Enter' || !e.target.matches('input')) return;
+        // The scan takes the Enter alone: the autocomplete, which picks on its key up, sees neither key.
+        if (e.type === 'keyup') { e.stopPropagation(); return; }
         const text = e.target.value;
         if (!text) return;
         e.preventDefault();
+        e.stopPropagation();
         dotnet.invokeMethodAsync('OnScanEnter', text);
     };
     root.addEventListener('keydown', onKey, true);
-    return { dispose: () => root.removeEventListener('keydown', onKey, true) };
+    root.addEventListener('keyup', onKey, true);
+    return { dispose: () => { root.removeEventListener('keydown', onKey, true); root.removeEventListener('keyup', onKey, true); } };
 }
 
 // Prints a document through the browser's print dialog, in a hidden frame at the paper width.
