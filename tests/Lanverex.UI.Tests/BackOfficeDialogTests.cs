@@ -292,6 +292,20 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_restaurant_settings_save_the_kitchen_output_picked()
+    {
+        var extras = _fakes.Of<IPosExtrasClient>();
+        extras.On[nameof(IPosExtrasClient.GetRetailSettingsAsync)] = _ => new RetailSettingsDto(ValuationKind.Average, 20, 29, 5, false, "", 30);
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin", ["settings.manage"], 0));
+        var page = Render<RestaurantSettingsPage>();
+
+        await page.InvokeAsync(() => page.FindAll("button[role=radio]").Single(b => b.TextContent.Contains("Solo impresos")).Click());
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        Assert.Equal(KitchenOutputKind.Printed, ((RetailSettingsDto)extras.Calls.Single(c => c.Name == nameof(IPosExtrasClient.SaveRetailSettingsAsync)).Args[0]!).KitchenOutput);
+    }
+
+    [Fact]
     public async Task The_einvoice_page_sets_a_register_to_propose_einvoicing()
     {
         _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "", false, null, "", false);
