@@ -437,6 +437,29 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_free_table_tapped_with_the_waiter_required_and_none_chosen_asks_for_him_and_opens_for_him()
+    {
+        SignIn("sales.create", "tables.operate");
+        var waiter = new WaiterOptionDto(Guid.NewGuid(), "M1", "PEDRO", true);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetPosWaitersAsync)] = _ => new PosWaitersDto(WaiterModeKind.Required, [waiter], null);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.VerifyWaiterPinAsync)] = _ => waiter;
+        var restaurant = _fakes.Of<IRestaurantClient>();
+        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(TableId, Guid.NewGuid(), "Mesa 4", 4,
+            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
+        var dialogs = Render<MudDialogProvider>();
+        Services.GetRequiredService<NavigationManager>().NavigateTo("caja?modo=mesas");
+
+        Render<PosPage>().WaitForElement(".pos-table").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-waiter-pick button").Single(b => b.TextContent.Contains("PEDRO")).Click());
+        foreach (var digit in "4321") dialogs.FindAll(".nx-waiter-pin-keys button").Single(b => b.TextContent == digit.ToString()).Click();
+        dialogs.Find(".nx-waiter-pin-keys button.ok").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
+
+        var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
+        Assert.Equal((waiter.Id, "4321"), (opened.WaiterId, opened.WaiterPin));
+    }
+
+    [Fact]
     public void The_kitchen_display_lists_the_tickets_sent_and_a_touch_marks_a_dish_ready()
     {
         SignIn("kitchen.view");
@@ -742,6 +765,33 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
 
         var close = (CloseSessionRequest)pos.Calls.Single(c => c.Name == nameof(IPosClient.CloseSessionAsync)).Args[1]!;
         Assert.Equal((57, "Z1A0001234"), (close.FiscalZNumber, close.FiscalMachineSerial));
+    }
+
+    [Fact]
+    public void A_close_refused_after_its_z_and_tried_again_from_the_panel_reopened_sends_the_z_the_printer_gave_once()
+    {
+        SignIn("sales.create", "cash.close");
+        var pos = _fakes.Of<IPosClient>();
+        var context = pos.On[nameof(IPosClient.GetContextAsync)];
+        pos.On[nameof(IPosClient.GetContextAsync)] = a => (PosContextDto)context(a)! with { Registers = [Register with { FiscalChannel = FiscalChannelKind.FiscalPrinter }] };
+        pos.On[nameof(IPosClient.CloseSessionAsync)] = _ => pos.Calls.Count(c => c.Name == nameof(IPosClient.CloseSessionAsync)) == 1
+            ? throw new ApiException(409, "cash.open_draft", "Hay una venta en curso.") : null;
+        var printer = _fakes.Of<IFiscalPrinter>();
+        printer.On[nameof(IFiscalPrinter.ReportZAsync)] = _ => new FiscalPrintResult(true, "Reporte Z impreso.", null, "Z1A0001234", 6 + printer.Calls.Count(c => c.Name == nameof(IFiscalPrinter.ReportZAsync)));
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-search");
+
+        for (var i = 0; i < 2; i++)
+        {
+            till.FindAll("button.pos-secondary").Single(b => b.TextContent.StartsWith("Caja ")).Click();
+            till.WaitForElement("#pos-counted");
+            till.FindAll("button").Single(b => b.TextContent == "Cerrar turno").Click();
+            till.Find(".pos-modal-head .pos-icon-btn").Click();
+        }
+
+        Assert.Single(printer.Calls, c => c.Name == nameof(IFiscalPrinter.ReportZAsync));
+        var closes = pos.Calls.Where(c => c.Name == nameof(IPosClient.CloseSessionAsync)).Select(c => ((CloseSessionRequest)c.Args[1]!).FiscalZNumber);
+        Assert.Equal([7, 7], closes);
     }
 
     private static void Input(IRenderedComponent<PosPage> till, string label, string value) =>
