@@ -112,6 +112,7 @@ public class VariantMatrixTable : ComponentBase
                         builder.AddComponentParameter(18, "ValueChanged",
                             EventCallback.Factory.Create<decimal>(this, v => SetAsync(cell, v)));
                         builder.AddComponentParameter(19, "Min", 0m);
+                        builder.AddComponentParameter(55, "Format", "0.####");
                         builder.AddComponentParameter(20, "HideSpinButtons", true);
                         builder.AddComponentParameter(21, "Variant", Variant.Outlined);
                         builder.AddComponentParameter(22, "Margin", Margin.Dense);

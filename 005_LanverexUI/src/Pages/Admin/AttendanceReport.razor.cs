@@ -123,7 +123,6 @@ public class AttendanceReport : ComponentBase
         builder.AddComponentParameter(10, "Variant", Variant.Outlined);
         builder.AddComponentParameter(11, "Margin", Margin.Dense);
         builder.AddComponentParameter(12, "DateFormat", "dd/MM/yyyy");
-        builder.AddComponentParameter(13, "Style", "max-width:300px");
         builder.AddComponentParameter(14, "DateRange", _range);
         // Picking a range only stores it; nothing reloads until "Consultar" is clicked.
         builder.AddComponentParameter(15, "DateRangeChanged",

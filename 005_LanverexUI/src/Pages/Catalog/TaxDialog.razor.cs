@@ -121,6 +121,7 @@ public class TaxDialog : ComponentBase
             // held.
             content.AddComponentParameter(40, "Min", 0m);
             content.AddComponentParameter(41, "Max", 99m);
+            content.AddComponentParameter(68, "Format", "0.##");
             // This is re-evaluated on every render from _type, so changing the type toggles the
             // field once the ValueChanged callback re-renders this component.
             content.AddComponentParameter(42, "Disabled", _type is TaxType.Exempt or TaxType.Excluded);

@@ -144,7 +144,6 @@ public class ProductionPage : ComponentBase
         builder.AddComponentParameter(24, "Variant", Variant.Outlined);
         builder.AddComponentParameter(25, "Margin", Margin.Dense);
         builder.AddComponentParameter(26, "DateFormat", "dd/MM/yyyy");
-        builder.AddComponentParameter(27, "Style", "max-width:300px");
         builder.AddComponentParameter(28, "DateRange", _range);
         builder.AddComponentParameter(29, "DateRangeChanged",
             EventCallback.Factory.Create<DateRange>(this, value => _range = value));

@@ -613,6 +613,7 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
                     s.AddComponentParameter(194, "HideSpinButtons", true);
                     s.AddComponentParameter(195, "Variant", Variant.Outlined);
                     s.AddComponentParameter(196, "Min", 0m);
+                    s.AddComponentParameter(275, "Format", "0.####");
                     s.AddComponentParameter(197, "Immediate", true);
                     s.AddComponentParameter(198, "DebounceInterval", 300d);
                     s.AddComponentParameter(199, "Value", l.Quantity);

@@ -749,6 +749,7 @@ public partial class PurchaseReturnSheet : ComponentBase, IDisposable
             b.AddComponentParameter(17, "HideSpinButtons", true);
             b.AddComponentParameter(18, "Disabled", l.Available <= 0);
             b.AddComponentParameter(19, "aria-label", "Cantidad a devolver de " + l.Name);
+            b.AddComponentParameter(20, "Format", "0.####");
             b.CloseComponent();
         }
     }
