@@ -410,8 +410,8 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         dialogs.WaitForAssertion(() => Assert.Equal("Bandeja paisa", dialogs.FindComponent<ItemPriceDialog>().Instance.Item.Name));
     }
 
-    [Fact]
-    public void The_tills_tables_mode_opens_a_table_for_the_waiter_picked_with_his_pin()
+    /// <summary>The till's tables mode with the waiter required: PEDRO (PIN 4321) and one free table.</summary>
+    private (IRenderedComponent<MudDialogProvider> Dialogs, Fake Restaurant, WaiterOptionDto Waiter) WaiterRequiredFloor()
     {
         SignIn("sales.create", "tables.operate");
         var waiter = new WaiterOptionDto(Guid.NewGuid(), "M1", "PEDRO", true);
@@ -422,12 +422,24 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
             TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
         var dialogs = Render<MudDialogProvider>();
         Services.GetRequiredService<NavigationManager>().NavigateTo("caja?modo=mesas");
-        var till = Render<PosPage>();
+        return (dialogs, restaurant, waiter);
+    }
 
-        till.WaitForElement(".pos-chip").Click();
+    private static void PickPedro(IRenderedComponent<MudDialogProvider> dialogs)
+    {
         dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-waiter-pick button").Single(b => b.TextContent.Contains("PEDRO")).Click());
         foreach (var digit in "4321") dialogs.FindAll(".nx-waiter-pin-keys button").Single(b => b.TextContent == digit.ToString()).Click();
         dialogs.Find(".nx-waiter-pin-keys button.ok").Click();
+    }
+
+    [Fact]
+    public void The_tills_tables_mode_opens_a_table_for_the_waiter_picked_with_his_pin()
+    {
+        var (dialogs, restaurant, waiter) = WaiterRequiredFloor();
+        var till = Render<PosPage>();
+
+        till.WaitForElement(".pos-chip").Click();
+        PickPedro(dialogs);
         till.WaitForAssertion(() => Assert.Contains("PEDRO", till.Find(".pos-chip").TextContent));
         till.Find(".pos-table").Click();
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
@@ -439,20 +451,10 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     [Fact]
     public void A_free_table_tapped_with_the_waiter_required_and_none_chosen_asks_for_him_and_opens_for_him()
     {
-        SignIn("sales.create", "tables.operate");
-        var waiter = new WaiterOptionDto(Guid.NewGuid(), "M1", "PEDRO", true);
-        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetPosWaitersAsync)] = _ => new PosWaitersDto(WaiterModeKind.Required, [waiter], null);
-        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.VerifyWaiterPinAsync)] = _ => waiter;
-        var restaurant = _fakes.Of<IRestaurantClient>();
-        restaurant.On[nameof(IRestaurantClient.GetFloorAsync)] = _ => new FloorDto([], [new FloorTableDto(TableId, Guid.NewGuid(), "Mesa 4", 4,
-            TableShapeKind.Square, 0, 0, 1, 1, TableStatus.Free, null, null, null, null, null, 0, 0, 0, null, null, null)], [], [], DateTime.UtcNow);
-        var dialogs = Render<MudDialogProvider>();
-        Services.GetRequiredService<NavigationManager>().NavigateTo("caja?modo=mesas");
+        var (dialogs, restaurant, waiter) = WaiterRequiredFloor();
 
         Render<PosPage>().WaitForElement(".pos-table").Click();
-        dialogs.WaitForAssertion(() => dialogs.FindAll(".nx-waiter-pick button").Single(b => b.TextContent.Contains("PEDRO")).Click());
-        foreach (var digit in "4321") dialogs.FindAll(".nx-waiter-pin-keys button").Single(b => b.TextContent == digit.ToString()).Click();
-        dialogs.Find(".nx-waiter-pin-keys button.ok").Click();
+        PickPedro(dialogs);
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Abrir cuenta").Click());
 
         var opened = (OpenOrderRequest)restaurant.Calls.Single(c => c.Name == nameof(IRestaurantClient.OpenOrderAsync)).Args[0]!;
