@@ -140,9 +140,8 @@ public partial class PosPage : IAsyncDisposable
 
     private Task FocusSearchAsync() => Js.FocusAsync("#pos-search");
 
-    private async Task OnSearchInput(ChangeEventArgs e)
+    private async Task OnSearchInput()
     {
-        _search = e.Value?.ToString() ?? string.Empty;
         if (_search.Trim().Length >= 2) await State.SearchAsync(_search);
         else if (State.Results.Count > 0) State.ClearResults();
     }
