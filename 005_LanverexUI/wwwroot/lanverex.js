@@ -192,7 +192,9 @@ export function productScan(root, dotnet) {
         if (!text) return;
         e.preventDefault();
         e.stopPropagation();
-        dotnet.invokeMethodAsync('OnScanEnter', text);
+        // The item the arrows highlight in the open list: the input's aria-activedescendant ends in _item<index>.
+        const active = /_item(\d+)$/.exec(e.target.getAttribute('aria-activedescendant') ?? '');
+        dotnet.invokeMethodAsync('OnScanEnter', text, active ? +active[1] : 0);
     };
     root.addEventListener('keydown', onKey, true);
     root.addEventListener('keyup', onKey, true);

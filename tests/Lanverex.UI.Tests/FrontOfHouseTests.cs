@@ -819,6 +819,25 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_product_picker_adds_on_enter_the_product_the_arrow_highlights()
+    {
+        var aceite = new PosProductDto(Guid.NewGuid(), "ACE01", "ACEITE", 12000, "UND", SellBy.Unit, 0, true, "");
+        var arroz = new PosProductDto(Guid.NewGuid(), "ARR01", "ARROZ", 3500, "UND", SellBy.Unit, 0, true, "");
+        _fakes.Of<ICatalogClient>().On[nameof(ICatalogClient.SearchPosProductsAsync)] = _ => new List<PosProductDto> { aceite, arroz };
+        PosProductDto? added = null;
+        var picker = Render<ProductPicker>(p => p.Add(x => x.ClearAfterSelect, true).Add(x => x.OnSelected, (PosProductDto x) => added = x));
+
+        picker.Find("input").Input("A");
+        picker.WaitForAssertion(() => Assert.EndsWith("_item0", picker.Find("input").GetAttribute("aria-activedescendant")));
+        await picker.InvokeAsync(() => picker.Find("input").KeyDown("ArrowDown"));
+        // As the scanner hook does: the Enter goes to .NET with the index that ends the input's aria-activedescendant.
+        var highlighted = int.Parse(picker.Find("input").GetAttribute("aria-activedescendant")!.Split("_item")[^1]);
+        await picker.InvokeAsync(() => picker.Instance.OnScanEnter("A", highlighted));
+
+        Assert.Equal(arroz, added);
+    }
+
+    [Fact]
     public void A_product_picked_into_the_purchase_entry_with_its_lot_reaches_the_purchase_request()
     {
         SignIn("purchases.receive");

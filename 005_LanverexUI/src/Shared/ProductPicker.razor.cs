@@ -13,7 +13,7 @@ namespace Lanverex.UI.Shared;
 /// </summary>
 /// <remarks>
 /// Con <see cref="ClearAfterSelect"/> se registra el lector en JS: cada Enter llega a
-/// <see cref="OnScanEnter"/>, que busca primero el código exacto, luego toma la
+/// <see cref="OnScanEnter"/>, que busca primero el código exacto, luego toma el resaltado de la
 /// búsqueda ya hecha para ese mismo texto y, si no, busca de nuevo y abre el menú.
 /// Un código que no existe se puede dar de alta desde aquí.
 /// </remarks>
@@ -157,11 +157,11 @@ public partial class ProductPicker : IAsyncDisposable
     }
 
     [JSInvokable]
-    public Task OnScanEnter(string text) => InvokeAsync(() => ScanAsync(text));
+    public Task OnScanEnter(string text, int highlighted) => InvokeAsync(() => ScanAsync(text, highlighted));
 
     private bool _busy;
 
-    private async Task ScanAsync(string text)
+    private async Task ScanAsync(string text, int highlighted)
     {
         var code = (text ?? "").Trim();
         if (code.Length == 0 || _busy || _box is null) { return; }
@@ -185,10 +185,10 @@ public partial class ProductPicker : IAsyncDisposable
                 return;
             }
 
-            // 2) La búsqueda ya trajo resultados para este mismo texto: se toma el primero.
-            if (_resultsFor == code && _results.Count > 0)
+            // 2) La búsqueda ya trajo resultados para este mismo texto: se toma el resaltado.
+            if (_resultsFor == code && highlighted < _results.Count)
             {
-                await OnValueChanged(_results[0]);
+                await OnValueChanged(_results[highlighted]);
                 return;
             }
 
