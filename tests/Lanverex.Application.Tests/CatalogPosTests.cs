@@ -18,11 +18,14 @@ public sealed class CatalogPosTests
 {
     private readonly Store _store = new();
 
-    private readonly ReferenceData _reference;
-    private readonly InventoryService _inventory;
-    private readonly CatalogService _catalog;
+    private ReferenceData _reference = null!;
+    private InventoryService _inventory = null!;
+    private CatalogService _catalog = null!;
 
-    public CatalogPosTests()
+    public CatalogPosTests() => NextRequest();
+
+    /// <summary>The services of one request, as the server scopes them: the rate read in an earlier one is not kept.</summary>
+    private void NextRequest()
     {
         _reference = new ReferenceData(_store, _store, null!, new CountryRegistry([new Lanverex.Countries.Colombia.ColombiaPack()]));
         _inventory = new InventoryService(_store, _store, _store, new Numbers(), _store, _store, _reference, new SiteScope(_store));
@@ -70,16 +73,23 @@ public sealed class CatalogPosTests
         _store.Add(warehouse);
         _store.Add(Customer.CreateFinalConsumer());
         await _inventory.RecordAsync(_store.Query<Product>().Single(), warehouse.Id, MovementType.Purchase, 10m, 1000m, "C-1", null, null, Admin.UserId, default);
+        var (pos, cash) = Till();
+        await cash.OpenAsync(Admin, new OpenSessionRequest(register.Id, 50_000));
+        var draft = await pos.GetOrCreateDraftAsync(Admin, register.Id);
+        await pos.AddItemAsync(Admin, draft.Id, new AddItemRequest("7701234", null, 2));
+        return (pos, draft.Id, product.Id, warehouse.Id);
+    }
+
+    /// <summary>The till's and the cash's services over the store with this request's reference data.</summary>
+    private (PosService Pos, CashService Cash) Till()
+    {
         var numbers = new Numbers();
         var guard = new AuthorizationGuard(_store, _store);
         var cash = new CashService(_store, _store, _store, numbers, _store, _store, guard, _reference, new NoModules());
         var pos = new PosService(_store, _store, _store, numbers, _store, _store, guard, _reference, _catalog, _inventory, cash,
             new Lanverex.Application.Fiscal.FiscalIssuer(_store, _store, new NoModules(), _reference),
             new OperationKeys(_store, _store, _store, _store), new FiscalDeviceService(_store, _store, _store));
-        await cash.OpenAsync(Admin, new OpenSessionRequest(register.Id, 50_000));
-        var draft = await pos.GetOrCreateDraftAsync(Admin, register.Id);
-        await pos.AddItemAsync(Admin, draft.Id, new AddItemRequest("7701234", null, 2));
-        return (pos, draft.Id, product.Id, warehouse.Id);
+        return (pos, cash);
     }
 
     [Fact]
@@ -116,14 +126,21 @@ public sealed class CatalogPosTests
         Assert.Equal(1, coupon.Uses);
     }
 
-    [Fact]
-    public async Task With_no_selling_without_the_day_rate_a_checkout_at_yesterdays_rate_is_refused_with_the_notice()
+    /// <summary>Prices in dollars, converted with the BCV rate, and «No vender sin la tasa del día» on.</summary>
+    private ExchangeRateType DollarPricesAtTheDayRate()
     {
         var business = new BusinessProfile("MI TIENDA", "900123456", "CO", "America/Bogota");
         var dollar = new ExchangeRateType("BCV", "Oficial", "USD", ExchangeRateSource.Manual, true);
         business.SetCurrencies("COP", "USD", dollar.Id, true, 0);
         _store.Add(business);
         _store.Add(dollar);
+        return dollar;
+    }
+
+    [Fact]
+    public async Task With_no_selling_without_the_day_rate_a_checkout_at_yesterdays_rate_is_refused_with_the_notice()
+    {
+        var dollar = DollarPricesAtTheDayRate();
         _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow.AddDays(-2), 4_000m, ExchangeRateSource.Manual, null, null));
         var (pos, draftId, _, _) = await DraftAsync();
 
@@ -132,6 +149,22 @@ public sealed class CatalogPosTests
 
         Assert.Equal("Los precios usan la tasa de un día anterior: cargue la de hoy en Configuración › Monedas y tasas.", refused.Message);
         Assert.Empty(_store.Query<Sale>());
+    }
+
+    [Fact]
+    public async Task With_no_selling_without_the_day_rate_a_cart_begun_at_yesterdays_rate_is_charged_at_todays_once_entered()
+    {
+        var dollar = DollarPricesAtTheDayRate();
+        _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow.AddDays(-1), 48.50m, ExchangeRateSource.Manual, null, null));
+        var (_, draftId, _, _) = await DraftAsync();
+        _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow, 52.10m, ExchangeRateSource.Manual, null, null));
+        NextRequest();
+
+        var sale = await Till().Pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 260_500m, 260_500m)]));
+
+        var stored = _store.Query<Sale>().Single();
+        Assert.Equal((260_500m, 130_250m), (sale.Total, sale.Lines.Single().UnitPrice));
+        Assert.Equal((52.10m, 5_000m), (stored.PriceRate, stored.ReferenceTotal));
     }
 
     [Fact]

@@ -267,6 +267,7 @@ public sealed partial class PosService
             if (offline is null && business.RequireCurrentRate && (await _reference.PriceConversionAsync(draft.PriceListId, ct)).IsStale)
                 throw new AppException(AppErrorKind.Validation, "rate.stale",
                     "Los precios usan la tasa de un día anterior: cargue la de hoy en Configuración › Monedas y tasas.");
+            if (offline is null) await RepriceAtTodaysRateAsync(draft, ct);
             var rounding = (await _reference.CountryAsync(ct)).Profile.Rounding;
             var customer = await _data.FindAsync<Domain.Customers.Customer>(draft.CustomerId, ct)
                 ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
@@ -374,6 +375,20 @@ public sealed partial class PosService
             return sale.Id;
         }, ct);
         return await GetSaleAsync(id, ct);
+    }
+
+    /// <summary>
+    /// «No vender sin la tasa del día»: las líneas puestas con la tasa de un día anterior pasan a la de hoy, como al
+    /// cambiar de lista (<see cref="RepriceAsync"/>); un precio cambiado a mano se queda.
+    /// </summary>
+    private async Task RepriceAtTodaysRateAsync(SaleDraft draft, CancellationToken ct)
+    {
+        // A dining-order draft keeps the order's prices, as when the customer changes.
+        if (!(await _reference.BusinessAsync(ct)).RequireCurrentRate || draft.DiningOrderId is not null) return;
+        // A hand price leaves the list price it replaced behind, with or without an authorization.
+        var byHand = draft.Lines.Where(l => l.UnitPrice != l.ListPrice).Select(l => (l.Id, l.UnitPrice, l.PriceAuthorizationId)).ToList();
+        await RepriceAsync(draft, draft.PriceListId, ct);
+        foreach (var (lineId, price, by) in byHand) draft.SetPrice(lineId, price, by, _clock.UtcNow);
     }
 
     /// <summary>

@@ -101,8 +101,13 @@ public sealed partial class PosService
                 draft.SetPriceList(list, _ => 0m, _clock.UtcNow);
             }
             _data.Add(draft);
-            await _uow.SaveChangesAsync(ct);
         }
+        else
+        {
+            // The till shows, and so pays, the cart at today's rate.
+            await RepriceAtTodaysRateAsync(draft, ct);
+        }
+        await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(draft, ct);
     }
 
