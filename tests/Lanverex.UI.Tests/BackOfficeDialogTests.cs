@@ -85,6 +85,19 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
         Assert.IsType<ProductDto>(result!.Data);
     }
 
+    [Fact]
+    public async Task Product_dialog_proposes_the_default_tax_for_a_new_product()
+    {
+        var first = new TaxRateDto(Guid.NewGuid(), "01", "IVA 19", TaxType.Iva, 19, true);
+        var exempt = new TaxRateDto(Guid.NewGuid(), "04", "Exento", TaxType.Iva, 0, true);
+        _catalog.GetTaxesAsync().Returns([first, exempt]);
+        _taxes.GetTaxDefaultsAsync().Returns(new TaxDefaultsDto(exempt.Id, false, false, false, first.Id, exempt.Id));
+
+        var (provider, _) = await OpenAsync(new DialogParameters<ProductDialog> { { x => x.Categories, [] } });
+
+        Assert.Equal(exempt.Id, provider.FindComponent<MudSelect<Guid>>().Instance.Value);
+    }
+
     private static void Fill(IRenderedComponent<MudDialogProvider> provider, string label, string value, int nth = 0) =>
         provider.FindAll(".mud-input-control").Where(c => c.QuerySelector("label")?.TextContent.Trim() == label).ElementAt(nth)
             .QuerySelector("input")!.Change(value);

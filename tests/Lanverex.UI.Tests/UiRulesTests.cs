@@ -4,6 +4,7 @@ using MudBlazor.Services;
 using Lanverex.Contracts;
 using Lanverex.UI;
 using Lanverex.UI.Layout;
+using Lanverex.UI.Pages;
 using Lanverex.UI.Shared;
 
 namespace Lanverex.UI.Tests;
@@ -53,5 +54,19 @@ public class UiRulesTests : BunitContext
         Assert.Contains("Inventario", menu.Markup);
         // Payroll permission without the licensed module: the group stays hidden.
         Assert.DoesNotContain("Nómina", menu.Markup);
+    }
+
+    [Fact]
+    public void Home_shows_the_menus_entries_once_the_licences_modules_arrive()
+    {
+        Services.AddLanverexUi();
+        Services.AddSingleton(_session);
+        new Fakes().AddTo(Services);
+        SignIn("payroll.pay");
+
+        var home = Render<Home>();
+        home.InvokeAsync(() => _session.SetModules(["Payroll"]));
+
+        home.WaitForAssertion(() => Assert.Contains("Liquidar nómina", home.Markup));
     }
 }

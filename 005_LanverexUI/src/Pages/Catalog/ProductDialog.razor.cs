@@ -102,10 +102,10 @@ public partial class ProductDialog
         }
         catch (ApiException ex) { _error = ex.Message; }
 
-        // Un alta propone el primer impuesto y la primera unidad activos.
+        // Un alta propone el impuesto por defecto (si no, el primero activo) y la primera unidad activa.
         if (Product is null)
         {
-            _tax = _taxes.FirstOrDefault(t => t.IsActive)?.Id ?? Guid.Empty;
+            _tax = _taxDefaults?.EffectiveTaxRateId ?? _taxes.FirstOrDefault(t => t.IsActive)?.Id ?? Guid.Empty;
             _unit = _units.FirstOrDefault(u => u.IsActive)?.Code ?? string.Empty;
         }
     }

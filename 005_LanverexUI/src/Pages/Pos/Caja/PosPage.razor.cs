@@ -216,6 +216,7 @@ public partial class PosPage : IAsyncDisposable
     {
         var amount = PosState.TryParseNumber(_opening.Replace(".", ""), out var v) ? v : 0m;
         await State.OpenSessionAsync(amount);
+        if (State.HasSession) _opening = string.Empty;
     }
 
     /// <summary>El visor del cliente de esta caja: en su ventana donde el equipo la tiene, si no en otra pestaña.</summary>
