@@ -112,6 +112,21 @@ public sealed class CommercialTests
     }
 
     [Fact]
+    public async Task The_bono_tile_redeems_the_bono_typed_as_its_reference_and_refuses_an_unknown_code()
+    {
+        var (commercial, pos, registerId, draftId) = await TillAsync();
+        await commercial.IssueGiftCardAsync(Clerk, new IssueGiftCardRequest(GiftCardType.Voucher, 30_000m, null, null, "BONO30",
+            new ReceivePaymentRequest(registerId, PayMethod.Cash, 30_000m)));
+
+        var unknown = await Assert.ThrowsAsync<AppException>(() => pos.CheckoutAsync(Clerk, draftId,
+            new CheckoutRequest([new PaymentInput(PayMethod.Voucher, 5_000m, Reference: "BONO99")])));
+        await pos.CheckoutAsync(Clerk, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Voucher, 5_000m, Reference: " bono30 ")]));
+
+        Assert.Equal("giftcard.not_found", unknown.Code);
+        Assert.Equal(25_000m, _store.Query<GiftCard>().Single().Balance);
+    }
+
+    [Fact]
     public async Task A_gift_card_paid_in_cash_is_posted_once_by_its_receipt_with_no_promotion_expense()
     {
         var (commercial, _, registerId, _) = await TillAsync();

@@ -4,6 +4,7 @@ using Lanverex.Contracts;
 using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Inventory;
+using Lanverex.Domain.Sales;
 
 namespace Lanverex.Application.Tests;
 
@@ -121,5 +122,29 @@ public sealed partial class StockTests
         Assert.Equal(5m, Level(product.Id, warehouseId));
         var received = await ops.GetPurchaseOrderAsync(Keeper, order.Id);
         Assert.Equal((PurchaseOrderState.Received, 5m), (received.Status, received.Lines.Single().Received));
+    }
+
+    [Fact]
+    public async Task A_purchase_paid_by_transfer_credits_the_bank_and_one_paid_with_an_advance_leaves_nothing_owed_after_its_cross()
+    {
+        var (product, warehouseId) = Stocked();
+        var supplier = new Supplier("DISTRIBUIDORA", "900");
+        _store.Add(supplier);
+        _store.Add(new Advance("AN-1", AdvanceParty.Supplier, supplier.Id, supplier.Name, "900", _store.UtcNow, 600m,
+            PaymentMethod.Transfer, "Transferencia", null, null, null, null, Clerk.UserId, "ANA"));
+        var inventory = Inventory();
+        Task Buy(params PurchasePaymentDto[] paid) => inventory.RegisterPurchaseAsync(Keeper, new PurchaseRequest3(supplier.Id, null, null,
+            null, null, warehouseId, null, [new PurchaseLineInput3(product.Id, 10m, 100m)], Payments: paid));
+        await Buy(new(PayMethod.Transfer, 500m), new(PayMethod.Cash, 500m));
+        await Buy(new(PayMethod.Advance, 600m), new(PayMethod.Cash, 400m));
+
+        await new LedgerService(_store, _store, new ReferenceData(_store, _store, null!, new CountryRegistry([])), _store, _store)
+            .PostAsync(_store.UtcNow.AddDays(-1), _store.UtcNow.AddDays(1), default);
+
+        var accounts = new AccountingAccountsDto();
+        var lines = _store.Query<JournalEntry>().SelectMany(e => e.Lines).ToList();
+        decimal Credit(string account) => lines.Where(l => l.Account == account).Sum(l => l.Credit - l.Debit);
+        Assert.Equal((1100m, 900m, 0m, 0m), (Credit(accounts.Banks), Credit(accounts.Cash), Credit(accounts.Suppliers), Credit(accounts.SupplierAdvances)));
+        Assert.Contains(lines, l => l.Account == accounts.Banks && l.Credit == 500m && l.Detail.EndsWith("pago de contado por transferencia"));
     }
 }

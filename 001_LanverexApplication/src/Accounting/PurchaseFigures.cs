@@ -23,7 +23,7 @@ public sealed record PurchaseFigures(
     public decimal Retentions => SourceRetention + VatRetention + IcaRetention;
 
     /// <summary>
-    /// Cada pago reportado, sin ceros y sin el banco: es lo que entra a caja.
+    /// Cada pago reportado, sin ceros y sin el anticipo: es lo que sale de caja o del banco.
     /// Si el documento es a crédito, lo de contado es 0.
     /// </summary>
     public IReadOnlyList<PurchasePayment> Paid => (Payments is { Count: > 0 } paid
@@ -31,11 +31,11 @@ public sealed record PurchaseFigures(
         : !OnCredit && Payable > 0m
             ? new[] { new PurchasePayment(PaidWith, Payable) }
             : Array.Empty<PurchasePayment>())
-        .Where(p => p.Method != PaymentMethod.Transfer && p.Amount != 0m).ToList();
+        .Where(p => p.Method != PaymentMethod.Advance && p.Amount != 0m).ToList();
 
     /// <summary>
-    /// Bank transfers and zero amounts are left out of Paid, so they remain owed. A payable of 1000
-    /// paid with 300 cash and 700 by transfer leaves 700 on account.
+    /// Advances and zero amounts are left out of Paid, so they remain owed until the advance's cross,
+    /// as PurchaseEntry.OnAccount. A payable of 1000 paid with 300 cash and 700 by advance leaves 700 on account.
     /// </summary>
     public decimal OnAccount => Payable - Paid.Sum(p => p.Amount);
 

@@ -103,7 +103,6 @@ public sealed partial class PosService
                     sale.AddCardPayment(p.Amount, p.CardBrand, p.CardLast4, p.ApprovalCode, p.TerminalTransactionId);
                     break;
                 case PayMethod.Transfer:
-                case PayMethod.Voucher:
                 case PayMethod.Other:
                     if (cfg?.RequiresReference == true && !asCharged && string.IsNullOrWhiteSpace(p.Reference))
                         throw new AppException(AppErrorKind.Validation, "payment.reference_required",
@@ -111,9 +110,10 @@ public sealed partial class PosService
                     sale.AddOtherPayment((PaymentMethod)p.Method, p.Amount, label, p.Reference);
                     break;
                 case PayMethod.GiftCard:
+                case PayMethod.Voucher:
                 case PayMethod.StoreCredit:
                     // The code is trimmed and upper-cased, so lookup ignores case and surrounding
-                    // spaces.
+                    // spaces. The «Bono» tile types the bono's code as its reference.
                     var code = (p.GiftCardCode ?? p.Reference ?? string.Empty).Trim().ToUpperInvariant();
                     var card = await _data.FirstOrDefaultAsync(_data.Query<GiftCard>().Where(g => g.Code == code), ct)
                                ?? throw AppException.NotFound("giftcard.not_found", $"No existe la tarjeta o bono «{code}».");
