@@ -98,23 +98,14 @@ public class PayRunTests : BunitContext, IAsyncLifetime
     [Fact]
     public void The_employees_show_their_pending_vacation_days()
     {
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddLanverexUi();
-        var session = new ClientSession([]);
-        session.SignIn(new SessionDto("t", DateTime.UtcNow.AddHours(1), Guid.NewGuid(), "ANA", "Admin", ["payroll.employees"], 0));
-        session.SetModules(["Payroll"]);
-        Services.AddSingleton(session);
         var payroll = Substitute.For<IPayrollClient>();
         var ana = new EmployeeDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "1", "ANA", "PÉREZ", "ANA PÉREZ", "CAJERA", new DateOnly(2025, 1, 1),
             EmployeeContract.Indefinite, null, PayPeriodicity.Monthly, 1_500_000, false, null, null, null, null, null, null, null, 1, false, false,
             EmployeePayMethod.Cash, null, null, null, false, 0, 0, 0, null, true, null, true, []);
         payroll.GetEmployeesAsync(false, null).Returns([ana]);
         payroll.GetVacationBalancesAsync().Returns([new VacationBalanceDto(ana.Id, ana.FullName, ana.HireDate, 24.38m, 6, 18.38m, 919_000)]);
-        Services.AddSingleton(payroll);
-        foreach (var t in new[] { typeof(ISystemClient), typeof(IServerEndpoint), typeof(IPosDevices) })
-            Services.AddSingleton(t, Substitute.For([t], []));
 
-        var page = Render<Employees>();
+        var page = Open<Employees>(payroll, "payroll.employees");
 
         page.WaitForAssertion(() => Assert.Contains("18,38 días", page.Find("tbody tr").TextContent));
         Assert.Contains("causados 24,38 · gozados 6", page.Find("tbody tr").TextContent);
