@@ -33,7 +33,7 @@ public sealed class CatalogPosTests
             new NullLabelScaleGateway(), _store, new SiteScope(_store));
     }
 
-    private static readonly Actor Admin = new(Guid.NewGuid(), "ANA", new HashSet<string> { "products.create", "catalog.manage", "sales.create", "cash.close" }, "T1", 0);
+    private static readonly Actor Admin = new(Guid.NewGuid(), "ANA", new HashSet<string> { "products.create", "catalog.manage", "sales.create", "sales.hold", "cash.close" }, "T1", 0);
 
     private async Task<ProductDto> RiceAsync()
     {
@@ -165,6 +165,21 @@ public sealed class CatalogPosTests
         var stored = _store.Query<Sale>().Single();
         Assert.Equal((260_500m, 130_250m), (sale.Total, sale.Lines.Single().UnitPrice));
         Assert.Equal((52.10m, 5_000m), (stored.PriceRate, stored.ReferenceTotal));
+    }
+
+    [Fact]
+    public async Task With_no_selling_without_the_day_rate_a_cart_held_at_yesterdays_rate_is_resumed_at_todays_once_entered()
+    {
+        var dollar = DollarPricesAtTheDayRate();
+        _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow.AddDays(-1), 48.50m, ExchangeRateSource.Manual, null, null));
+        var (pos, draftId, _, _) = await DraftAsync();
+        await pos.HoldAsync(Admin, draftId, new HoldRequest("Cliente"));
+        _store.Add(new ExchangeRate(dollar.Id, DateTime.UtcNow, 52.10m, ExchangeRateSource.Manual, null, null));
+        NextRequest();
+
+        var resumed = await Till().Pos.ResumeAsync(Admin, draftId, _store.Query<CashRegister>().Single().Id);
+
+        Assert.Equal((260_500m, 130_250m), (resumed.Total, resumed.Lines.Single().UnitPrice));
     }
 
     [Fact]

@@ -174,6 +174,8 @@ public sealed partial class PosService
         // set to this one.
         held.Resume(registerId, sessionId, actor.UserId, _clock.UtcNow);
         held.UseOnDevice(actor.TerminalId);
+        // Held at an earlier rate, it comes back at today's, as the till's draft does.
+        await RepriceAtTodaysRateAsync(held, ct);
         await _uow.SaveChangesAsync(ct);
         return await ToDtoAsync(held, ct);
     }
