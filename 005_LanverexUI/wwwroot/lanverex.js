@@ -29,11 +29,11 @@ export function keepScanFocus(selector) {
     return { dispose: () => document.removeEventListener('click', back) };
 }
 
-// Hands the listed keys (e.g. "F2", "Escape") to the till instead of the browser.
+// Hands the listed keys (e.g. "F2", "Escape") to the till instead of the browser; an Escape in an open dialog closes only the dialog.
 export function registerPosKeys(target, keys) {
     const wanted = new Set(keys);
     const onKey = e => {
-        if (!wanted.has(e.key)) return;
+        if (!wanted.has(e.key) || (e.key === 'Escape' && document.querySelector('.mud-dialog'))) return;
         e.preventDefault();
         target.invokeMethodAsync('OnPosKey', e.key);
     };
