@@ -48,6 +48,7 @@ public partial class PosPage : IAsyncDisposable
     private readonly AddedPulse _pulse = new();
     private (Guid, decimal)? _revealed;
     private string? _priceCheck;
+    private PosPanel _panel;
 
     /// <summary>La línea que dejó el último producto agregado.</summary>
     private DraftLineDto? Added => State.Draft?.Lines.FirstOrDefault(l => l.Id == State.LastAddedLineId);
@@ -102,6 +103,8 @@ public partial class PosPage : IAsyncDisposable
     {
         if (!firstRender)
         {
+            // Al cerrarse un panel el foco vuelve al campo de búsqueda, para que el siguiente escaneo no se pierda.
+            if (State.Panel != _panel && (_panel = State.Panel) == PosPanel.None) await FocusSearchAsync();
             // El producto recién agregado se marca y su línea se trae a la vista aunque el carro sea largo.
             if (Added is { } added && _revealed != (added.Id, added.Quantity))
             {
