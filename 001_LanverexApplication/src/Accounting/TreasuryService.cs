@@ -260,7 +260,7 @@ public sealed class TreasuryService
 
             Data.Add(doc);
             // The retention cuts the amount owed — never the money paid.
-            Data.Add(new AccountEntry(customer.Id, Clock.UtcNow, AccountEntryKind.Charge, doc.Total, number, doc.Id, null, actor.UserId));
+            Data.Add(new AccountEntry(customer.Id, Clock.UtcNow, AccountEntryKind.Payment, doc.Total, number, doc.Id, null, actor.UserId));
 
             Audit.Add(new AuditEntry(Clock.UtcNow, RetentionRegistered, actor.UserId, null, actor.Terminal,
                 $"{number} {customer.Name}: {doc.Total:N0}"));
@@ -344,7 +344,11 @@ public sealed class TreasuryService
             // for the customer. Payments and card settlements carry no customer.
             if (doc.Kind == TreasuryKind.RetentionSuffered && doc.PartyId is { } customerId)
             {
-                Data.Add(new AccountEntry(customerId, Clock.UtcNow, AccountEntryKind.ChargeReversal, doc.Total,
+                // A retention recorded before it was a payment was kept as a charge; each is
+                // reversed as it was recorded.
+                var entry = await Data.FirstOrDefaultAsync(Data.Query<AccountEntry>().Where(e => e.DocumentId == doc.Id), ct);
+                Data.Add(new AccountEntry(customerId, Clock.UtcNow,
+                    entry?.Kind == AccountEntryKind.Charge ? AccountEntryKind.ChargeReversal : AccountEntryKind.PaymentReversal, doc.Total,
                     $"{doc.Number} anulado", doc.Id, null, actor.UserId));
             }
 
