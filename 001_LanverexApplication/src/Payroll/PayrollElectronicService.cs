@@ -255,6 +255,11 @@ public sealed partial class PayrollElectronicService
                 throw AppException.Conflict("payroll_e.superseded", "Este documento ya fue ajustado.");
             }
 
+            if (await _data.FirstOrDefaultAsync(_data.Query<Lanverex.Domain.Payroll.PayrollElectronicDocument>().Where(d => d.ReferenceId == id && d.Kind == Lanverex.Domain.Payroll.PayrollDocumentKind.Adjustment && (d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Pending || d.Status == Lanverex.Domain.Fiscal.ElectronicStatus.Sent)), ct) != null)
+            {
+                throw AppException.Conflict("payroll_e.adjust_pending", "Este documento ya tiene un ajuste en trámite; espere la respuesta de la DIAN.");
+            }
+
             System.Collections.Generic.List<Lanverex.Domain.Payroll.PayrollRunLine> lines = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.SelectMany(await MonthRunsAsync(original.Year, original.Month, ct), x => x.Lines), l => l.EmployeeId == original.EmployeeId));
             bool delete = r.Type == Lanverex.Contracts.PayrollAdjustment.Delete;
             (string prefix, long consecutive) = settings.TakeNumber(true);
