@@ -48,6 +48,11 @@ public sealed partial class PayrollService
             {
                 novelty = await _data.FirstOrDefaultAsync(_data.Query<PayrollNovelty>().Where(n => n.Id == existing), ct)
                     ?? throw AppException.NotFound("novelty.not_found", "Novedad no encontrada.");
+                if (novelty.EmployeeId != employee.Id || novelty.Year != r.Year || novelty.Month != r.Month || RunHalfOf(novelty.Half) != RunHalfOf(period.Half))
+                {
+                    throw new AppException(AppErrorKind.Validation, "novelty.mismatch",
+                        "La novedad no corresponde a ese empleado o periodo.");
+                }
                 novelty.Update(r.Quantity, r.Amount, r.From, r.To, r.PriorDays, r.Notes);
             }
             else
