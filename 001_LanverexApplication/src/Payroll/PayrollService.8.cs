@@ -44,12 +44,12 @@ public sealed partial class PayrollService
         // under the fallback "EPS" with no NIT.
         var eps = current.GroupBy(l => l.Employee.EpsId ?? Guid.Empty);
         foreach (var g in eps)
-            Add(SocialEntityKind.Eps, g.Key == Guid.Empty ? null : g.Key, "EPS", [MonthContribution.From(g.ToList())],
+            Add(SocialEntityKind.Eps, g.Key == Guid.Empty ? null : g.Key, "EPS", g.Select(MonthContribution.From),
                 c => c.Health, c => c.EmployerHealth);
 
         var pension = current.GroupBy(l => l.Employee.PensionFundId ?? Guid.Empty);
         foreach (var g in pension)
-            Add(SocialEntityKind.PensionFund, g.Key == Guid.Empty ? null : g.Key, "Fondo de pensiones", [MonthContribution.From(g.ToList())],
+            Add(SocialEntityKind.PensionFund, g.Key == Guid.Empty ? null : g.Key, "Fondo de pensiones", g.Select(MonthContribution.From),
                 c => c.Pension, c => c.EmployerPension);
 
         // These four are employer-only, so the employee share is zero. Each gets one row under its
@@ -66,8 +66,8 @@ public sealed partial class PayrollService
             employees.Add(Employee(MonthContribution.From(line)));
 
         var warnings = new List<string>();
-        if (!totals.Any(t => t.Kind == SocialEntityKind.Eps)) warnings.Add("Falta definir la EPS de un empleado; el archivo no se puede presentar completo.");
-        if (!totals.Any(t => t.Kind == SocialEntityKind.PensionFund)) warnings.Add("Falta definir el fondo de pensiones de un empleado.");
+        if (current.Select(MonthContribution.From).Any(c => c.Employee.EpsId is null && c.Health + c.EmployerHealth > 0) || !totals.Any(t => t.Kind == SocialEntityKind.Eps)) warnings.Add("Falta definir la EPS de un empleado; el archivo no se puede presentar completo.");
+        if (current.Select(MonthContribution.From).Any(c => c.Employee.PensionFundId is null && c.Pension + c.EmployerPension > 0) || !totals.Any(t => t.Kind == SocialEntityKind.PensionFund)) warnings.Add("Falta definir el fondo de pensiones de un empleado.");
         // Reads the company ARL rate, not the ARL total. A missing employer counts as unset.
         if ((employer?.ArlRate ?? 0m) <= 0m) warnings.Add("Falta definir la ARL de la empresa en Configuracion.");
         // Counts extraordinary lines, not distinct employees.
