@@ -41,7 +41,7 @@ public sealed partial class BusinessReportService
             var p = products.GetValueOrDefault(o.ProductId);
             // Orders without tax use a rate of 0. When the product is not found, the store-wide
             // rate is used.
-            int rate = o.ApplyTax ? p?.TaxPermil ?? tax : 0;
+            int rate = o.ApplyTax ? p?.TaxPermil ?? (int)tax : 0;
             table.Row([o.CreatedAt, o.Number, Name(customers, o.CustomerId), p?.Name ?? "", Name(warehouses, o.WarehouseId),
                 o.Quantity, o.Delivered, Remaining(o),
                 RetailRules.NetWithoutTax(Remaining(o) * o.UnitPrice * (1 - o.Discount / 100), tax, rate)]);
