@@ -53,6 +53,6 @@ public sealed partial class BusinessReportService
         // rows.
         var names = owners.DistinctBy(x => x.Document).ToDictionary(x => x.Document, x => x.Name);
 
-        return r with { Items = r.Items.Select(d => d with { Party = names.GetValueOrDefault(d.Document) }).ToList() };
+        return r with { Items = r.Items.Select(d => d with { Party = d.Party ?? names.GetValueOrDefault(d.Document) }).ToList() };
     }
 }
