@@ -90,11 +90,11 @@ public sealed class QuoteDocumentSource(CommercialService commercial, DocumentFr
         {
             // Trimmed so surrounding spaces still match the stored number exactly.
             var n = number.Trim();
-            return await _data.FirstOrDefaultAsync(q.Where(x => x.Number == n).Select(x => x.Id), ct);
+            return await _data.FirstOrDefaultAsync(q.Where(x => x.Number == n).Select(x => (Guid?)x.Id), ct);
         }
         // A blank or null number falls back to the most recent quote by creation time, or null
         // when there are none.
-        return await _data.FirstOrDefaultAsync(q.OrderByDescending(x => x.CreatedUtc).Select(x => x.Id), ct);
+        return await _data.FirstOrDefaultAsync(q.OrderByDescending(x => x.CreatedUtc).Select(x => (Guid?)x.Id), ct);
     }
 
     /// <summary>
