@@ -94,7 +94,7 @@ public sealed partial class CatalogService
                         dso.Add(row);
                         // A new product gets initial entries only for warehouses with a positive
                         // quantity; zero and negative quantities are dropped.
-                        foreach (var (warehouseId, qty) in plan.Stock.Where(s => s.Value > 0))
+                        foreach (var (warehouseId, qty) in plan.Stock.Where(s => row.TrackStock && s.Value > 0))
                             entries.Add((row, warehouseId, qty));
                         created++;
                     }
