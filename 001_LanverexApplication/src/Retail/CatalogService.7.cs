@@ -36,11 +36,10 @@ public sealed partial class CatalogService
             // A falta de id o código, el texto se busca en el nombre de los productos
             // activos y, si hay clave de búsqueda, también en ella.
             var text = Names.Upper(codeOrId.Trim());
-            var q = dso.Query<Product>().Where(p => p.Name.Contains(text) && p.IsActive);
-
             var key = await dso.SearchKeyAsync(text, ct);
-            // The search key narrows the name match; a product must satisfy both.
-            if (key != null) q = q.Where(p => p.NameKey.Contains(key));
+            // The search key broadens the name match; a product may satisfy either.
+            var q = dso.Query<Product>().Where(p => p.IsActive
+                && (p.Name.Contains(text) || (key != null && p.NameKey.Contains(key))));
 
             // Primero los nombres que empiezan por el texto; después, en orden alfabético.
             product = await dso.FirstOrDefaultAsync(q
