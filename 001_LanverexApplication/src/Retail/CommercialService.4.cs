@@ -122,8 +122,9 @@ public sealed partial class CommercialService
 
         // Remaining balance → credit note on the ledger. Refund returns cash to the till.
         var saldo = apartado.Balance;
-        // A ledger credit entry is written only when the balance is positive.
-        if (saldo > 0)
+        // A ledger credit entry is written only when the balance is positive and no refund is
+        // requested.
+        if (saldo > 0 && !r.Refund)
             context.AccountEntries.Add(new AccountEntry(clock.UtcNow, AccountEntryKind.Credit, $"{CanceladoPrefijo}Apartado {apartado.Number}", saldo, apartado.CustomerId, apartado.CustomerName, apartado.CustomerDocument, apartado.RegisterId, documentId: apartado.Id, userId: actor.UserId));
         // A till withdrawal also requires a positive balance and is made only when a refund is
         // requested.
