@@ -28,6 +28,8 @@ public sealed class DigitalPrinterService
     /// <summary>Tiempo máximo que el cobro espera a que el proveedor responda.</summary>
     public static readonly TimeSpan CheckoutWait = TimeSpan.FromSeconds(8);
 
+    private static readonly SemaphoreSlim transmitGate = new(1, 1);
+
     private readonly IDataStore data; private readonly IUnitOfWork uow; private readonly IClock clock; private readonly IAuditLog audit;
     private readonly ISecretProtector secrets; private readonly IEnumerable<IDigitalPrinterProvider> providers;
     private readonly FiscalDeviceService documents; private readonly ReferenceData reference; private readonly ITrainingMode training;
@@ -158,6 +160,13 @@ public sealed class DigitalPrinterService
     /// <summary>Transmite un documento pendiente y registra el resultado: emitido, rechazado o aplazado.</summary>
     public async Task<DigitalDocumentStatus> TransmitAsync(Guid documentId, CancellationToken ct)
     {
+        await transmitGate.WaitAsync(ct);
+        try { return await TransmitOneAsync(documentId, ct); }
+        finally { transmitGate.Release(); }
+    }
+
+    private async Task<DigitalDocumentStatus> TransmitOneAsync(Guid documentId, CancellationToken ct)
+    {
         var doc = await data.FirstOrDefaultAsync(data.Query<DigitalPrinterDocument>().Where(d => d.Id == documentId), ct);
         // Only a Pending document is sent. A repeated call on an issued or rejected one returns
         // its status unchanged, and an unknown id reports Rejected.
@@ -208,9 +217,9 @@ public sealed class DigitalPrinterService
         var localIssued = clock.ToLocal(sale.IssuedUtc, business.TimeZoneId);
         var bsRate = sale.OfficialRate;
         var igtfBs = sale.IgtfAmount;
-        // The payload carries one more than the count of issued documents across all sales and
-        // environments: with 41 issued, this send carries 42.
-        var issuedInPrinter = await data.CountAsync(data.Query<DigitalPrinterDocument>().Where(d => d.Status == DigitalDocumentStatus.Issued), ct);
+        // The payload carries one more than the count of issued documents across all sales in the
+        // configured environment: with 41 issued, this send carries 42.
+        var issuedInPrinter = await data.CountAsync(data.Query<DigitalPrinterDocument>().Where(d => d.Status == DigitalDocumentStatus.Issued && d.Environment == settings.Environment), ct);
         var payload = new DigitalDocumentData(view, issuer, localIssued, sale.Number, business.LegalCurrency, sale.ReferenceCurrency,
             bsRate, igtfBs, issuedInPrinter + 1);
 
