@@ -132,6 +132,10 @@ public sealed class ExchangeRateService
             if (!r.IsActive && business.PriceRateTypeId == type.Id)
                 throw AppException.Conflict("rate_type.in_use", "Con esta tasa se convierten los precios del negocio: elija otra en las monedas del negocio antes de desactivarla.");
 
+            // Its currency cannot change either, since it must stay the reference currency.
+            if (currencyCode != type.CurrencyCode && business.PriceRateTypeId == type.Id)
+                throw AppException.Conflict("rate_type.in_use", "Con esta tasa se convierten los precios del negocio: no se le cambia la moneda.");
+
             type.Update(code, r.Name, currencyCode, (ExchangeRateSource)r.Source, r.IsOfficial, r.IsActive);
         }
 
