@@ -25,9 +25,8 @@ public sealed partial class InventoryOpsService
         // The window is inclusive. With ExpiryWarningDays of 30, a lot expiring 30 days from today
         // is kept and one expiring in 31 days is not.
         if (onlyExpiring) { DateOnly limit = today.AddDays(b.ExpiryWarningDays); q = q.Where(l => l.ExpiresOn != null && l.ExpiresOn <= limit); }
-        // The 1000 cap is applied before the expired filter below, so fewer than 1000 lots can
-        // come back.
-        List<Lot> lots = await db.ListAsync(q.OrderBy(l => l.ExpiresOn).Take(1000), ct);
+        // Expired and undated lots are excluded in the query, before the 1000 cap is applied.
+        List<Lot> lots = await db.ListAsync(q.Where(l => l.ExpiresOn != null && l.ExpiresOn >= today).OrderBy(l => l.ExpiresOn).Take(1000), ct);
         List<Guid> lotIds = lots.Select(l => l.Id).ToList();
         // Only stock inside the actor's site filter is summed. A lot with no stock there still
         // appears, with a quantity of zero.
