@@ -109,7 +109,9 @@ public sealed partial class MasterDeletionService
         // Sale lines keep their category for as long as the sale lives, so a
         // category a sale was ever made under survives as a tombstone.
         var keeps = await eal.AnyAsync(
-            eal.Query<SaleLine>().Where(l => l.CategoryId == id), ct);
+            eal.Query<SaleLine>().Where(l => l.CategoryId == id), ct) ||
+                    await eal.AnyAsync(
+            eal.Query<Product>().Where(p => p.CategoryId == id && p.DeletedUtc != null), ct);
         // The action runs later on the products and the keeps flag captured here. The last
         // argument is how many products move.
         return new Plan(category.Name, blockers, keeps, async () =>
@@ -125,8 +127,8 @@ public sealed partial class MasterDeletionService
                          eal.Query<PriceRule>().Where(
                              r => r.Scope == PriceRuleScope.Category && r.TargetId == id), ct))
                 eal.Remove(rule);
-            // A category some sale line names becomes a tombstone; one that no sale line names is
-            // removed outright.
+            // A category some sale line or tombstoned product names becomes a tombstone; one that
+            // neither names is removed outright.
             if (keeps) category.MarkDeleted(actor.UserId, eap.UtcNow);
             else eal.Remove(category);
         }, products.Count);
