@@ -136,6 +136,7 @@ public sealed partial class PosService
             var tax = await _data.FirstOrDefaultAsync(_data.Query<TaxRate>().Where(t => t.Code == line.TaxCode), ct)
                 ?? new TaxRate(line.TaxCode, line.TaxCode, line.TaxKind, line.TaxPercent);
             ret.AddLine(product, tax, input.Quantity, line.UnitPrice, calc, line.LineNo, line.Unit, line.Factor, providedSerials.Count > 0 ? string.Join(',', providedSerials) : null, line.UnitCost);
+            returned[line.LineNo] = (already.Quantity + input.Quantity, already.Total + total, already.Base + calc.Base, already.Gross + gross, already.Liquor + liquorTax, (already.Serials ?? new HashSet<string>()).Concat(providedSerials).ToHashSet());
             // La unidad vuelve al almacén al costo unitario neto del consumo, y
             // el consumo de la línea también se devuelve.
             var consumptionCost = ConsumptionCost(line.Consumption);
