@@ -218,7 +218,7 @@ public sealed class StoreService(IDataStore data, IUnitOfWork uow, IAuditLog aud
         }
         // This runs after the add or update, so the branch keeps exactly the warehouse just saved
         // as its default. For a new warehouse, only already stored ones are found and unset.
-        if (r.IsDefault)
+        if (warehouse.IsDefault)
         {
             foreach (var other in await _data.ListAsync(_data.Query<Warehouse>().Where(w => w.BranchId == r.BranchId && w.IsDefault && w.Id != warehouse.Id), ct))
                 other.UnsetDefault();
