@@ -23,7 +23,7 @@ public static class TaxProfiles
         {
             // Checked before Update, so an unknown town throws while the profile is still
             // unchanged.
-            if (source.CityCode is { } town && DaneCatalog.Find(town) is null)
+            if (CountryFormat.Current.Division2Catalog && source.CityCode is { } town && DaneCatalog.Find(town) is null)
                 throw new AppException(AppErrorKind.Validation, "tax.city_unknown",
                     "El municipio no está en la lista del DANE.");
 
