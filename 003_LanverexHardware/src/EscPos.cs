@@ -190,7 +190,9 @@ public static class EscPos
             }
             if (line.Length > 0) line.Append(' ');
             // A word longer than the whole line gets hard-broken.
-            line.Append(word.Length > width ? word[..width] : word);
+            var rest = word;
+            for (; width > 0 && rest.Length > width; rest = rest[width..]) yield return rest[..width];
+            line.Append(rest);
         }
         if (line.Length > 0) yield return line.ToString();
     }
