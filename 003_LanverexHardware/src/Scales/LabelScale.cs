@@ -64,6 +64,8 @@ public sealed class ScaleHostRunner
         }
 
         using var process = Start([mode, "--dir", WorkDir(scale.Id, role)]);
+        // stderr hay que vaciarlo o el proceso se bloquea cuando llena el buffer.
+        _ = Task.Run(async () => { while (await process.StandardError.ReadLineAsync() is not null) { } });
 
         await process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(request, ScaleHostJson.Default.ScaleSendRequest).AsMemory(), ct);
         // Closing stdin marks the end of the request for the host.
