@@ -133,8 +133,6 @@ public partial class SalesSettingsPage
             var b = await Settings.GetBusinessAsync();
             await Settings.SaveBusinessAsync(b with
             {
-                City = null,
-                TaxRegime = null,
                 TicketHeader = _f.TicketHeader, TicketFooter = _f.TicketFooter,
                 PaperWidthMm = _f.PaperWidthMm, ShowTaxBreakdown = _f.ShowTaxBreakdown,
                 MaxHeldSales = _f.MaxHeldSales
