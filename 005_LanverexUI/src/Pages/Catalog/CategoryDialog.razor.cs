@@ -20,6 +20,7 @@ public partial class CategoryDialog
     private CategoryOutput _output;
     private bool _both;
     private (Guid? Station, CategoryOutput Output) _loaded;
+    private Guid? _savedId;
 
     [CascadingParameter]
     private MudBlazor.IMudDialogInstance MudDialog { get; set; } = null!;
@@ -96,12 +97,13 @@ public partial class CategoryDialog
         {
             // A null id creates the category. The returned id is used below because a new category
             // has none before this call.
-            var dto = await Catalog.SaveCategoryAsync(Category?.Id,
+            var dto = await Catalog.SaveCategoryAsync(_savedId ?? Category?.Id,
                 new SaveCategoryRequest(_name, _order, _active));
 
             // Set before the kitchen call so a failure there reports that the category itself was
             // already stored.
             saved = true;
+            _savedId = dto.Id;
             // El enlace con la cocina solo se guarda si cambió.
             if (Restaurant && _stations is not null
                 && (_station != _loaded.Station || _output != _loaded.Output))
