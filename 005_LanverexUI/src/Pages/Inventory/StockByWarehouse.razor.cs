@@ -94,6 +94,7 @@ public class StockByWarehouse : ComponentBase
 
     private async Task SetBranchAsync(Guid? branch)
     {
+        var previous = _branch;
         _branch = branch;
 
         try
@@ -102,6 +103,7 @@ public class StockByWarehouse : ComponentBase
         }
         catch (ApiException ex)
         {
+            _branch = previous;
             Snackbar.Add(ex.Message, Severity.Error);
         }
     }
