@@ -347,16 +347,16 @@ public partial class PurchaseSheet : IDisposable
         _busy = true;
         _error = null;
         // No held copy is written while the purchase is registered; it is discarded on success and resumed on failure.
-        await _draft.PauseAsync();
+        if (_draft is not null) await _draft.PauseAsync();
         try
         {
             var purchase = await Inventory.RegisterPurchase3Async(Request(payable));
-            await _draft.DiscardAsync();
+            if (_draft is not null) await _draft.DiscardAsync();
             Snackbar.Add($"Compra {purchase.Number} registrada.", Severity.Success);
             await DocumentPreview.PurchaseAsync(Dialogs, Designs, purchase);
             Nav.NavigateTo(ListUrl);
         }
-        catch (ApiException ex) { _error = ex.Message; _draft.Resume(); }
+        catch (ApiException ex) { _error = ex.Message; _draft?.Resume(); }
         finally { _busy = false; }
     }
 

@@ -262,11 +262,11 @@ public partial class TransferSheet : IDisposable
         _error = null;
         // Autosave is paused while the send is in flight. The parked draft is discarded only after
         // the server accepts the transfer. On failure it is resumed so the work stays parked.
-        await _draft.PauseAsync();
+        if (_draft is not null) await _draft.PauseAsync();
         try
         {
             var transfer = await Inventory!.SendTransferAsync(new TransferRequest(_m.From!.Value, _m.To!.Value, _m.Notes, _m.Lines.Select(l => new TransferLineInput(l.ProductId, l.Quantity, !l.TracksSerials ? null : l.SerialList())).ToList(), _m.SellerId));
-            await _draft.DiscardAsync();
+            if (_draft is not null) await _draft.DiscardAsync();
             Snackbar.Add($"Traslado {transfer.Number} enviado. Queda en tránsito hasta que el destino lo reciba.", Severity.Success);
             await DocumentPreview.TransferAsync(Dialogs!, Designs!, transfer);
             Nav!.NavigateTo(ListUrl);
@@ -274,7 +274,7 @@ public partial class TransferSheet : IDisposable
         catch (ApiException ex)
         {
             _error = ex.Message;
-            _draft.Resume();
+            _draft?.Resume();
         }
         finally
         {
