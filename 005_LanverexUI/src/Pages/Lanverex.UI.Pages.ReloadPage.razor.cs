@@ -16,7 +16,7 @@ public class ReloadPage : Microsoft.AspNetCore.Components.ComponentBase
         // barra final: a "a" se le antepone la subruta (/tienda/a).
         // Destino inválido => vuelve a la app desde la raíz, sin importar
         // desde qué subruta se recargó: base + "home" = /tienda/home.
-        var t = Target is { Length: > 0 } s && s.StartsWith('/') && !s.StartsWith("//") ? s.TrimStart('/') : "home";
+        var t = Target is { Length: > 0 } s && s.StartsWith('/') && !s.StartsWith("//") && !s.StartsWith("/\\") ? s.TrimStart('/') : "home";
         // replace swaps out the "/recargar" history entry, so pressing Back does not land here
         // again and bounce forward.
         Nav.NavigateTo(t, forceLoad: false, replace: true);
