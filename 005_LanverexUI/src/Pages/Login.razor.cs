@@ -79,10 +79,20 @@ public partial class Login : ComponentBase
 
     private async Task FingerprintLoginAsync(FingerImageDto image)
     {
-        _error = null;
-        var session = await Auth.LoginWithFingerprintAsync(new FingerprintLoginRequest(
-            image, Terminal.TerminalName, Terminal.Platform, await Exit.DeviceIdAsync(), Terminal.OrderTaker));
-        Enter(session);
+        _error = null; _pending = false;
+        try
+        {
+            var session = await Auth.LoginWithFingerprintAsync(new FingerprintLoginRequest(
+                image, Terminal.TerminalName, Terminal.Platform, await Exit.DeviceIdAsync(), Terminal.OrderTaker));
+            Enter(session);
+        }
+        catch (ApiException ex)
+        {
+            _error = ex.Message;
+            _pending = ex.Code == "terminal.pending";
+            _unreachable = ex.Code is "client.unreachable" or "client.timeout";
+            await InvokeAsync(StateHasChanged);
+        }
     }
 
     private async Task LoginAsync(string pin)
