@@ -141,10 +141,10 @@ public class ModifierGroupDialog : ComponentBase
 
     protected override void OnInitialized()
     {
-        // A new group starts from zero limits. Choice becomes 1/1. Add and Remove keep a maximum
-        // of 0, because only a maximum of exactly 1 is rewritten. _active stays false, so a new
+        // A new group starts with a maximum of 1, which KindChanged then adjusts for the kind.
+        // Choice becomes 1/1, Add 0/3 and Remove 0/1. _active stays false, so a new
         // group is inactive until switched on.
-        if (Group is null) { KindChanged(NewKind); return; }
+        if (Group is null) { _max = 1; KindChanged(NewKind); return; }
         _name = Group.Name;
         _order = Group.SortOrder;
         _kind = Group.Kind;
