@@ -159,6 +159,7 @@ public partial class ProductKitchenPanel
         }
         catch (ApiException ex)
         {
+            _stations = null;
             _error = ex.Message;
         }
 
