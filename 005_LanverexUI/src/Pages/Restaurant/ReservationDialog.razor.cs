@@ -48,8 +48,8 @@ public partial class ReservationDialog : ComponentBase
                : _table is null ? "Elija la mesa de la reserva." : null;
         if (_error is not null) return;
         // A missing day falls back to today and a missing time to midnight.
-        var local = DateTime.SpecifyKind((_day ?? DateTime.Today).Date + (_time ?? TimeSpan.Zero), DateTimeKind.Local);
-        var startUtc = local.ToUniversalTime();
+        var local = (_day ?? DateTime.Today).Date + (_time ?? TimeSpan.Zero);
+        var startUtc = BusinessToUtc(local);
         // An ApiException keeps the dialog open and shows its message.
         try
         {
@@ -58,5 +58,16 @@ public partial class ReservationDialog : ComponentBase
             MudDialog.Close(DialogResult.Ok(saved));
         }
         catch (ApiException ex) { _error = ex.Message; }
+    }
+
+    private static DateTime BusinessToUtc(DateTime wall)
+    {
+        var utc = DateTime.SpecifyKind(wall, DateTimeKind.Utc);
+        for (var i = 0; i < 2; i++)
+        {
+            var shown = BusinessTime.ToBusinessTime(utc);
+            utc += wall - (shown.Date + shown.TimeOfDay);
+        }
+        return utc;
     }
 }
