@@ -309,6 +309,7 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
     {
         var extras = _fakes.Of<IPosExtrasClient>();
         extras.On[nameof(IPosExtrasClient.GetRetailSettingsAsync)] = _ => new RetailSettingsDto(ValuationKind.Average, 20, 29, 5, false, "", 30);
+        _fakes.Of<IWaitersClient>().On[nameof(IWaitersClient.GetWaiterSettingsAsync)] = _ => new WaiterSettingsDto(default, default, 0);
         Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin", ["settings.manage"], 0));
         var page = Render<RestaurantSettingsPage>();
 

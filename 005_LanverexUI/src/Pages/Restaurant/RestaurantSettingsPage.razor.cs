@@ -61,7 +61,7 @@ public partial class RestaurantSettingsPage : ComponentBase
             // If this call throws, `_f` stays null. The page keeps the skeleton and Save stays
             // disabled.
             var r = await Extras.GetRetailSettingsAsync();
-            _f = new Form
+            var f = new Form
             {
                 CounterSales = r.CounterSalesEnabled,
                 AskGuests = r.AskGuests,
@@ -71,12 +71,12 @@ public partial class RestaurantSettingsPage : ComponentBase
                 Output = r.KitchenOutput,
                 SendOnBill = r.KitchenSendOnBill
             };
-            // If this call throws, `_f` is already set. The form then shows with the enum defaults
-            // and 0% for the waiter fields.
+            // If this call throws, `_f` also stays null, so default waiter values are never saved.
             var w = await Waiters.GetWaiterSettingsAsync();
-            _f.WaiterMode = w.Mode;
-            _f.TipSplit = w.TipSplit;
-            _f.KitchenTipPercent = w.KitchenTipPercent;
+            f.WaiterMode = w.Mode;
+            f.TipSplit = w.TipSplit;
+            f.KitchenTipPercent = w.KitchenTipPercent;
+            _f = f;
         }
         catch (ApiException ex)
         {
