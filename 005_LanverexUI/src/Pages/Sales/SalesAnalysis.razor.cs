@@ -28,6 +28,9 @@ public partial class SalesAnalysis
 
     private SalesAnalysisDto? _d;
 
+    /// <summary>Identifica la consulta más reciente; solo su respuesta se muestra.</summary>
+    private int _loadVersion;
+
     /// <summary>Subtítulo con el periodo analizado.</summary>
     private string Subtitle => _d is null
         ? "Comportamiento de las ventas frente al periodo anterior."
@@ -92,6 +95,7 @@ public partial class SalesAnalysis
     {
         // Clearing the result first puts every card back on its skeleton while the query runs. If
         // the call fails, the skeletons stay and only the snackbar reports the error.
+        var version = ++_loadVersion;
         _d = null;
 
         try
@@ -100,12 +104,16 @@ public partial class SalesAnalysis
             // A missing end falls back to the start, so a range with only a start is queried as
             // that single day. With neither, both ends are today.
             var to = DateOnly.FromDateTime(_range.End ?? _range.Start ?? DateTime.Today);
-            _d = await ReportsApi.GetSalesAnalysisAsync(
+            var result = await ReportsApi.GetSalesAnalysisAsync(
                 from, to, _scope.BranchId,
                 Session.HasModule("EInvoicing") ? _electronic : null,
                 default,
                 _scope.RegisterId,
                 _scope.SellerId);
+            if (version == _loadVersion)
+            {
+                _d = result;
+            }
         }
         catch (ApiException ex)
         {
