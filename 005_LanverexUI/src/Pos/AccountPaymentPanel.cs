@@ -73,10 +73,14 @@ public class AccountPaymentPanel : ComponentBase
         try
         {
             var receipt = await Commercial.PayCustomerAccountAsync(_account!.CustomerId, request);
-            // The receipt of a credit payment is printed like any other document.
-            await State.PrintDocumentAsync(await Commercial.GetReceiptPrintAsync(receipt.Id));
             _message = $"Recibo {receipt.Number} por {PosState.Money(receipt.Amount)}"
                      + (receipt.Change > 0m ? $". Cambio {PosState.Money(receipt.Change)}." : ".");
+            // The receipt of a credit payment is printed like any other document.
+            try
+            {
+                await State.PrintDocumentAsync(await Commercial.GetReceiptPrintAsync(receipt.Id));
+            }
+            catch (Exception ex) { State.Error = ex.Message; }
 
             // The screen stays open in the balance that is left.
             _account = await Commercial.GetCustomerAccountAsync(_account.CustomerId);

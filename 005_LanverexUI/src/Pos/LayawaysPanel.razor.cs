@@ -200,9 +200,9 @@ public partial class LayawaysPanel
             var receipt = _selected.Payments.OrderByDescending(p => p.IssuedUtc).FirstOrDefault();
             if (receipt is not null)
             {
-                await State.PrintDocumentAsync(await Commercial.GetReceiptPrintAsync(receipt.Id));
                 _message = $"Abono {receipt.Number} por {PosState.Money(receipt.Amount)}"
                     + (receipt.Change > 0 ? $". Cambio {PosState.Money(receipt.Change)}." : ".");
+                await State.PrintDocumentAsync(await Commercial.GetReceiptPrintAsync(receipt.Id));
             }
         }
         catch (ApiException ex)
