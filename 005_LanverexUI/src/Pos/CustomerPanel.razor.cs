@@ -148,6 +148,7 @@ public class CustomerPanel : ComponentBase, IDisposable
 
         await Js.FocusAsync("#pos-customer");
         await SearchAsync();
+        StateHasChanged();
     }
 
     /// <summary>
