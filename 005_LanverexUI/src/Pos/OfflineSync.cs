@@ -137,6 +137,7 @@ public sealed class OfflineSync
         foreach (var id in _held.Keys.Where(id => !ids.Contains(id)).ToList()) _held.Remove(id);
 
         var uploaded = 0;
+        HeldOnServer = 0;
         // Sales already standing as rejected are not sent again: they fail the same
         // and are kept back until a retry or an edit clears them out of the queue.
         foreach (var chunk in pending.Where(sale => !_held.ContainsKey(sale.Id)).OrderBy(s => s.IssuedUtc).Chunk(UploadBatch))
