@@ -858,7 +858,7 @@ public partial class PaymentPanel : ComponentBase, IDisposable
     /// <summary>Agrega el pago del medio elegido a la lista.</summary>
     private async Task AddTenderAsync()
     {
-        if (_selected is not { } m || !CanAdd) return;
+        if (_selected is not { } m || !CanAdd || _charging) return;
         var amount = AmountValue;
         PaymentInput input;
         string label;
@@ -872,8 +872,10 @@ public partial class PaymentPanel : ComponentBase, IDisposable
                 StateHasChanged();
                 // The terminal receives the first 12 characters of the draft id in "N" format,
                 // which has no dashes.
-                var result = await Terminal.ChargeAsync(amount, State.Draft!.Id.ToString("N")[..12]);
-                _charging = false;
+                CardChargeResult result;
+                try { result = await Terminal.ChargeAsync(amount, State.Draft!.Id.ToString("N")[..12]); }
+                catch (Exception ex) { result = new CardChargeResult(false, null, null, null, null, ex.Message); }
+                finally { _charging = false; }
                 // A declined charge adds nothing and keeps the method and its value, so the
                 // cashier can retry.
                 if (!result.Approved)
