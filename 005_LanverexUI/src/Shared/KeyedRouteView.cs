@@ -37,18 +37,22 @@ public sealed class KeyedRouteView : RouteView
         {
             builder.AddComponentParameter(1, name, value);
         }
-        // Only a key change forces a remount; equal paths keep the existing instance.
+        // Only a key change forces a remount; equal path + query keep the existing instance.
         builder.SetKey(Path());
         builder.CloseComponent();
     }
 
     private string Path()
     {
-        // The query and fragment are dropped, a trailing slash is removed and case is ignored. So
-        // "Ventas/Recibo/?id=1" and "ventas/recibo" share one key, and only a different path
-        // remounts the page.
+        // The fragment is dropped, and the path loses a trailing slash and its case. So
+        // "Ventas/Recibo/?id=1" and "ventas/recibo?id=1" share one key, and only a different
+        // path or query remounts the page.
         var relative = Nav.ToBaseRelativePath(Nav.Uri);
-        var cut = relative.IndexOfAny(['?', '#']);
-        return (cut >= 0 ? relative[..cut] : relative).TrimEnd('/').ToLowerInvariant();
+        var hash = relative.IndexOf('#');
+        if (hash >= 0) relative = relative[..hash];
+        var cut = relative.IndexOf('?');
+        return cut >= 0
+            ? relative[..cut].TrimEnd('/').ToLowerInvariant() + relative[cut..]
+            : relative.TrimEnd('/').ToLowerInvariant();
     }
 }
