@@ -106,10 +106,21 @@ public sealed class TrainingDatabase(
                 // Pooled idle connections would keep the database open. Refusing new connections
                 // before terminating the current ones lets the rename go through.
                 NpgsqlConnection.ClearAllPools();
-                await AdminAsync(ct,
-                    "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS false",
-                    Terminate(Database),
-                    "ALTER DATABASE " + Q(Database) + " RENAME TO " + Q(RealDatabase));
+                try
+                {
+                    await AdminAsync(ct,
+                        "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS false",
+                        Terminate(Database),
+                        "ALTER DATABASE " + Q(Database) + " RENAME TO " + Q(RealDatabase));
+                }
+                catch
+                {
+                    // The rename is the last statement, so on failure the database still has its
+                    // name and only needs to accept connections again.
+                    await AdminAsync(CancellationToken.None,
+                        "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS true");
+                    throw;
+                }
 
                 try
                 {
@@ -167,11 +178,17 @@ public sealed class TrainingDatabase(
             // is free. The training copy gets out of the name before the real database takes it
             // back. Connections reopen last because the real database has refused them since the
             // start.
+            // If the start stopped before the training copy existed, there is no copy to move.
+            if (await ExistsAsync(Database, ct))
+            {
+                await AdminAsync(ct,
+                    "DROP DATABASE IF EXISTS " + Q(FinishedDatabase) + " WITH (FORCE)",
+                    "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS false",
+                    Terminate(Database),
+                    "ALTER DATABASE " + Q(Database) + " RENAME TO " + Q(FinishedDatabase));
+            }
+
             await AdminAsync(ct,
-                "DROP DATABASE IF EXISTS " + Q(FinishedDatabase) + " WITH (FORCE)",
-                "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS false",
-                Terminate(Database),
-                "ALTER DATABASE " + Q(Database) + " RENAME TO " + Q(FinishedDatabase),
                 "ALTER DATABASE " + Q(RealDatabase) + " RENAME TO " + Q(Database),
                 "ALTER DATABASE " + Q(Database) + " ALLOW_CONNECTIONS true");
 
