@@ -710,7 +710,8 @@ public sealed class TaxxaFiscalProvider : IFiscalProvider
         var line = qr.Split('\n').FirstOrDefault(l => l.StartsWith("ValTolFac:", StringComparison.Ordinal));
         return line == null
                || !decimal.TryParse(line["ValTolFac:".Length..].Trim(), NumberStyles.Number, Inv, out var validated)
-               || Math.Abs(validated - Math.Abs(d.Totals.Total)) < 1;
+               || Math.Abs(validated - (Math.Abs(d.Totals.Total)
+                   + (d.Kind is ElectronicDocumentKind.CreditNote or ElectronicDocumentKind.PosAdjustmentNote ? 0m : Math.Abs(d.Totals.Tip)))) < 1;
     }
 
     /// <summary>
