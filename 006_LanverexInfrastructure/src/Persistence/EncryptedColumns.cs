@@ -118,6 +118,7 @@ public static class EncryptedColumns
                 }
 
                 var schema = owner.GetSchema();
+                var qualifiedTable = schema is null ? $"\"{table}\"" : $"\"{schema}\".\"{table}\"";
                 // Names are resolved against this table, since a property can map to different
                 // column names per store object.
                 var storeObject = StoreObjectIdentifier.Table(table, schema);
@@ -135,7 +136,7 @@ public static class EncryptedColumns
                 {
                     // Solo se leen los valores cortos o que no son base64: el dato cifrado es largo y en base64, así que queda
                     // fuera ya en el motor.
-                    read.CommandText = $"SELECT \"{keyColumn}\", \"{column}\" FROM \"{schema}\".\"{table}\" WHERE \"{column}\" IS NOT NULL "
+                    read.CommandText = $"SELECT \"{keyColumn}\", \"{column}\" FROM {qualifiedTable} WHERE \"{column}\" IS NOT NULL "
                         + $"AND (length(\"{column}\") < {MinCipherLength} OR \"{column}\" !~ '^[A-Za-z0-9+/]+={{0,2}}$')";
                     await using var reader = await read.ExecuteReaderAsync(ct);
                     while (await reader.ReadAsync(ct))
@@ -155,7 +156,7 @@ public static class EncryptedColumns
                 foreach (var row in pending)
                 {
                     await using var update = connection.CreateCommand();
-                    update.CommandText = $"UPDATE \"{schema}\".\"{table}\" SET \"{column}\" = @v WHERE \"{keyColumn}\" = @id";
+                    update.CommandText = $"UPDATE {qualifiedTable} SET \"{column}\" = @v WHERE \"{keyColumn}\" = @id";
                     // El valor cifrado y la clave de la fila van como parámetros.
                     var valueParameter = update.CreateParameter();
                     valueParameter.ParameterName = "v";
