@@ -62,6 +62,14 @@ internal sealed class LedgerCommitInterceptor : DbTransactionInterceptor
             result, cancellationToken);
     }
 
+    public override InterceptionResult TransactionCommitting(DbTransaction transaction,
+        TransactionEventData eventData, InterceptionResult result)
+    {
+        // The synchronous commit posts staged keys the same way before the transaction commits.
+        return TransactionCommittingAsync(transaction, eventData, result)
+            .AsTask().GetAwaiter().GetResult();
+    }
+
     public override Task TransactionRolledBackAsync(DbTransaction transaction,
         TransactionEndEventData eventData, CancellationToken cancellationToken = default)
     {
