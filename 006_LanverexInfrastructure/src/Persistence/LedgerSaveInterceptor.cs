@@ -30,6 +30,11 @@ internal sealed class LedgerSaveInterceptor : SaveChangesInterceptor
         _pending = pending;
     }
 
+    // The synchronous save posts through the same path as the asynchronous one.
+    public override InterceptionResult<int> SavingChanges(
+        DbContextEventData eventData, InterceptionResult<int> result) =>
+        SavingChangesAsync(eventData, result).AsTask().GetAwaiter().GetResult();
+
     public override async ValueTask<InterceptionResult<int>> SavingChangesAsync(
         DbContextEventData eventData, InterceptionResult<int> result,
         CancellationToken cancellationToken = default)
