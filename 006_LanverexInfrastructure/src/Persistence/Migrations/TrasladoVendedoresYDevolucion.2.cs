@@ -7,8 +7,6 @@ using Lanverex.Infrastructure.Persistence;
 
 namespace Lanverex.Infrastructure.Persistence.Migrations
 {
-    [DbContext(typeof(LanverexDbContext))]
-    [Migration("20261207223652_TrasladoVendedoresYDevolucion")]
     public partial class TrasladoVendedoresYDevolucion : Migration
     {
     }
