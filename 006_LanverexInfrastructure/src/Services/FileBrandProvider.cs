@@ -54,7 +54,8 @@ public sealed class FileBrandProvider : IBrandProvider
         var root = _current.Root!;
         var full = Path.GetFullPath(Path.Combine(root, file));
         // nunca permitir salir de la carpeta del paquete
-        if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return null;
         return File.Exists(full) ? full : null;
     }
 
