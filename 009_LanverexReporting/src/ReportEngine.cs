@@ -108,7 +108,7 @@ public static partial class ReportEngine
                 var cx = layout.MarginLeft + column * (layout.ColumnWidth + layout.ColumnGap);
                 page.Bands.Add(new(band, cx, columnTop, height, ctx, scope, alternate, grown));
                 page.HasBody = true;
-                page.Rows.Add(ctx.Row);
+                if (page.Rows.Count == 0 || page.Rows[^1] != ctx.Row) page.Rows.Add(ctx.Row);
                 columnRowHeight = Math.Max(columnRowHeight, height);
                 // The row's height is its tallest cell. For example, cells of 12 and 18 mm from
                 // columnTop 40 leave y at 58.
@@ -122,7 +122,7 @@ public static partial class ReportEngine
             if (allowBreak && !roll && y + height > bottom + 1e-3 && page.HasBody) NewPage();
             page.Bands.Add(new(band, layout.MarginLeft, y, height, ctx, scope, alternate, grown));
             page.HasBody = true;
-            if (detail) page.Rows.Add(ctx.Row);
+            if (detail && (page.Rows.Count == 0 || page.Rows[^1] != ctx.Row)) page.Rows.Add(ctx.Row);
             y += height;
         }
 
@@ -438,8 +438,8 @@ public static partial class ReportEngine
             var i = data.IndexOf(group.Field);
             if (i < 0) continue;
             ordered = ordered is null
-                ? source.OrderBy(r => r[i], ValueComparer.Instance)
-                : ordered.ThenBy(r => r[i], ValueComparer.Instance);
+                ? source.OrderBy(r => Key(r, i), ValueComparer.Instance)
+                : ordered.ThenBy(r => Key(r, i), ValueComparer.Instance);
         }
         // The sort field orders rows within groups. OrderBy is stable, so ties keep the data
         // order.
