@@ -36,8 +36,8 @@ public sealed class RestaurantLiveClient : IRestaurantLive, IAsyncDisposable
 
     public async Task StartAsync(CancellationToken ct = default)
     {
-        // Only the first call builds the connection. A later call returns early, even if the first
-        // start failed.
+        // Only the first call builds the connection. A later call returns early, unless the
+        // previous start failed.
         if (_connection is not null || _endpoint.BaseAddress is null)
         {
             // El segundo caso es el modo sin servidor: la página se abre sin
@@ -110,6 +110,9 @@ public sealed class RestaurantLiveClient : IRestaurantLive, IAsyncDisposable
         catch (Exception) when (!ct.IsCancellationRequested)
         {
             // Abrir el hub no debe botar la pantalla.
+            var failed = _connection;
+            _connection = null;
+            await failed.DisposeAsync();
         }
     }
 
