@@ -67,17 +67,19 @@ public static class RestaurantApi
         });
 
         // Re-request last bill from host
-        app.MapPost("/api/ops/restaurant/orders/{id:guid}/re-request", async (Guid id, System.Security.Claims.ClaimsPrincipal user, ActorResolver actors, RestaurantService svc) =>
+        app.MapPost("/api/ops/restaurant/orders/{id:guid}/re-request", async (Guid id, System.Security.Claims.ClaimsPrincipal user, ActorResolver actors, RestaurantService svc, CancellationToken ct) =>
         {
             var actor = actors.From(user);
-            var result = await svc.ReRequestBillAsync(id, actor, default);
+            var result = await svc.ReRequestBillAsync(id, actor, ct);
+            return result;
         });
 
         // Table seat management
-        app.MapPost("/api/ops/restaurant/seats", async (SetTableSeatsRequest req, System.Security.Claims.ClaimsPrincipal user, ActorResolver actors, RestaurantService svc) =>
+        app.MapPost("/api/ops/restaurant/seats", async (SetTableSeatsRequest req, System.Security.Claims.ClaimsPrincipal user, ActorResolver actors, RestaurantService svc, CancellationToken ct) =>
         {
             var actor = actors.From(user);
-            var seat = await svc.SetTableSeatsAsync(req, actor, default);
+            var seat = await svc.SetTableSeatsAsync(req, actor, ct);
+            return seat;
         });
 
         // Returning the builder lets startup chain further mappings.
