@@ -113,9 +113,9 @@ public static partial class RetailEndpoints
         g.MapGet("/pos/products/search", async (string? q, int? take, Guid? categoryId, string? sku, Guid? warehouseId, CatalogService s, CancellationToken ct) =>
             await s.PosSearchAsync(q, take, categoryId, sku, warehouseId, ct)).RequireAuthorization(AppPolicies.AnySession)
             .Produces<IReadOnlyList<PosProductDto>>().WithTags("Catalog");
-        // The route constraint admits only GUID-shaped segments. The value still reaches the
-        // service as the raw string, not as a parsed Guid.
-        g.MapGet("/pos/products/{id:guid}/stock", async (string id, Guid? warehouseId, CatalogService s, CancellationToken ct) =>
+        // No route constraint applies, so any non-empty segment, such as a barcode, is admitted.
+        // The value reaches the service as the raw string, not as a parsed Guid.
+        g.MapGet("/pos/products/{id}/stock", async (string id, Guid? warehouseId, CatalogService s, CancellationToken ct) =>
             await s.PosStockByBarcodeAsync(id, warehouseId, ct)).RequireAuthorization(AppPolicies.AnySession)
             .Produces<IReadOnlyList<PosProductDto>>().WithTags("Catalog");
         // The bestseller list is fixed at 18 items over the last 30 days, and the client cannot
