@@ -57,7 +57,9 @@ public sealed partial class CompanyCatalog(string mainDataDirectory)
     public T Update<T>(Func<CompanyCatalogData, T> change)
     {
         using var _ = _gate.EnterScope();
-        var data = Read(File) ?? new CompanyCatalogData();
+        var data = Read(File) ?? (System.IO.File.Exists(File)
+            ? throw new IOException("The company catalog could not be read.")
+            : new CompanyCatalogData());
         // If the change throws, nothing is written.
         var result = change(data);
         // The directory may not exist yet on the first save.
@@ -79,8 +81,8 @@ public sealed partial class CompanyCatalog(string mainDataDirectory)
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // A missing, unreadable or malformed file gives null, and Load and Update then start
-            // from an empty catalog.
+            // A missing, unreadable or malformed file gives null; Load then starts from an empty
+            // catalog, and Update does not overwrite a file that exists.
             return null;
         }
     }
