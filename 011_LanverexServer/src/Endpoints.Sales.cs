@@ -134,9 +134,9 @@ internal static class Endpoints_Sales
 
         sales.MapPost("/from-layaway/{id}/ring", async Task<IResult> (string id, RingSaleFromLayawayRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
         {
-            // Only the 32-digit form without dashes is accepted here. A dashed GUID gets 400,
-            // unlike /global-view.
-            if (!Guid.TryParseExact(id, "N", out var layawayId))
+            // Any format Guid.TryParse accepts is allowed here, the dashed form included, as on
+            // /global-view.
+            if (!Guid.TryParse(id, out var layawayId))
                 return Results.BadRequest("Invalid ID format.");
 
             try
@@ -156,9 +156,9 @@ internal static class Endpoints_Sales
 
         sales.MapPost("/from-rental/{id}/ring", async Task<IResult> (string id, RingSaleFromRentalReturnRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
         {
-            // Applies the same rule as the layaway route: only the 32-digit form without dashes is
-            // accepted.
-            if (!Guid.TryParseExact(id, "N", out var rentalId))
+            // Applies the same rule as the layaway route: any format Guid.TryParse accepts is
+            // allowed.
+            if (!Guid.TryParse(id, out var rentalId))
                 return Results.BadRequest("Invalid ID format.");
 
             try

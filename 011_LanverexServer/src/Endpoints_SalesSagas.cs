@@ -138,9 +138,9 @@ internal static class Endpoints_SalesSagas
 
         sales.MapPost("/from-layaway/{id}/ring", async Task<IResult> (string id, RingSaleFromLayawayRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
         {
-            // Only the 32-digit form without dashes is accepted. A dashed GUID gets 400, unlike
+            // Any format Guid.TryParse accepts is allowed, the dashed form included, as on
             // /global-view.
-            if (!Guid.TryParseExact(id, "N", out var layawayId))
+            if (!Guid.TryParse(id, out var layawayId))
                 return Results.BadRequest("Invalid ID format.");
 
             try
@@ -160,9 +160,9 @@ internal static class Endpoints_SalesSagas
 
         sales.MapPost("/from-rental/{id}/ring", async Task<IResult> (string id, RingSaleFromRentalReturnRequest request, ClaimsPrincipal user, ActorResolver actorResolver, CommercialService service, CancellationToken ct) =>
         {
-            // Applies the same format rule as the layaway route: only the 32-digit form without
-            // dashes.
-            if (!Guid.TryParseExact(id, "N", out var rentalId))
+            // Applies the same format rule as the layaway route: any format Guid.TryParse
+            // accepts.
+            if (!Guid.TryParse(id, out var rentalId))
                 return Results.BadRequest("Invalid ID format.");
 
             // As with the other ring routes, every exception becomes a 400 problem whose detail is
