@@ -15,7 +15,7 @@ public static class BackupEndpoints
 {
     public static IEndpointRouteBuilder MapBackupEndpoints(this IEndpointRouteBuilder routes)
     {
-        var group = routes.MapGroup("/api/backup").WithTags("Backup");
+        var group = routes.MapGroup("/api/backup").WithTags("Backup").RequireAuthorization();
 
         group.MapPost("/local", async (ClaimsPrincipal user, ActorResolver actors, AdminService admin, IOptions<ServerOptions> server, CancellationToken ct) =>
         {
