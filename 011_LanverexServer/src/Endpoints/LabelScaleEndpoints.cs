@@ -38,7 +38,7 @@ public static class LabelScaleEndpoints
 
         // This is mapped on routes rather than on a group, so only the Cashier-or-Admin policy set
         // here applies. Saving the tax stays admin-only.
-        routes.MapGet("/free-price-tax", static async (
+        routes.MapGet("/api/label-scale/free-price-tax", static async (
             LabelScaleService service,
             CancellationToken ct) => await service.GetFreePriceTaxDtoAsync(ct))
             .RequireAuthorization(policy => policy.RequireRole(AppRoles.Cashier, AppRoles.Admin));
