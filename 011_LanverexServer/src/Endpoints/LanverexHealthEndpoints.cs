@@ -26,8 +26,8 @@ public static class LanverexHealthEndpoints
     private static async Task<IResult> ListIncidentsAsync(
         LanverexHealthIncidentService incidents,
         int? take,
-        bool include_resolved,
-        CancellationToken cancellationToken)
+        bool include_resolved = false,
+        CancellationToken cancellationToken = default)
     {
         var results = await incidents.ListAsync(take, include_resolved, cancellationToken);
         return TypedResults.Ok(results);
