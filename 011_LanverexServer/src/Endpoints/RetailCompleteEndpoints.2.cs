@@ -11,7 +11,7 @@ namespace Lanverex.Server.Endpoints;
 /// Maps held-document, stock adjustment and supplier routes; each write resolves the signed-in
 /// actor first so the service records who made the change.
 /// </summary>
-public static class RetailCompleteEndpoints
+public static partial class RetailCompleteEndpoints
 {
     public static IEndpointRouteBuilder MapRetailCompleteEndpoints(this IEndpointRouteBuilder endpoints)
     {
