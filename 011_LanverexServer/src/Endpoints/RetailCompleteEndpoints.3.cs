@@ -13,7 +13,7 @@ namespace Lanverex.Server.Endpoints;
 /// impresión y quote profesional con utilidad/impuesto. Estos endpoints
 /// expanden <c>MapRetailEndpoints</c> sin tocar los pre-existentes.
 /// </summary>
-public static class RetailCompleteEndpoints
+public static partial class RetailCompleteEndpoints
 {
     public static RouteGroupBuilder MapRetailCompleteEndpoints(this RouteGroupBuilder group)
     {
