@@ -11,7 +11,7 @@ namespace Lanverex.Server.Endpoints;
 /// Endpoints finales del Retail Complete UI: cuenta de crédito,
 /// cancelación de apartado e historial del cliente.
 /// </summary>
-public static class RetailCompleteEndpoints
+public static partial class RetailCompleteEndpoints
 {
     /// <summary>Resumen de la cuenta de crédito por cuenta contable.</summary>
     public static async Task<CustomerAccountDto> GetCustomerAccount(
