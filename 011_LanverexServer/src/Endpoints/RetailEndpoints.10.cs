@@ -27,6 +27,25 @@ public static class RetailEndpoints
             Data: new SaleInvalidationData(kind, id)));
 
     /// <summary>
+    /// Awaits a write and, only if it completes, sends a kind-wide invalidation event.
+    /// </summary>
+    private static async Task<T> PublishAfterAsync<T>(Task<T> write, ISaleBroadcaster bus, string kind)
+    {
+        var result = await write;
+        PublishInvalidation(bus, kind);
+        return result;
+    }
+
+    /// <summary>
+    /// Awaits a write and, only if it completes, sends a kind-wide invalidation event.
+    /// </summary>
+    private static async Task PublishAfterAsync(Task write, ISaleBroadcaster bus, string kind)
+    {
+        await write;
+        PublishInvalidation(bus, kind);
+    }
+
+    /// <summary>
     /// Returns the same builder so the call can be chained with other route mappings.
     /// </summary>
     public static IEndpointRouteBuilder MapRetailEndpoints(this IEndpointRouteBuilder app)
@@ -164,14 +183,14 @@ public static class RetailEndpoints
         app.MapGet("/api/taxes/defaults", async (TaxSettingsService s, CancellationToken ct)
             => await s.GetDefaultsAsync(ct));
 
-        app.MapPut("/api/taxes/defaults", async (TaxDefaultsDto r, ClaimsPrincipal u, ActorResolver a, TaxSettingsService s, CancellationToken ct)
-            => await s.SaveDefaultsAsync(r, a.Resolve(u), ct));
+        app.MapPut("/api/taxes/defaults", async (TaxDefaultsDto r, ClaimsPrincipal u, ActorResolver a, TaxSettingsService s, ISaleBroadcaster bus, CancellationToken ct)
+            => await PublishAfterAsync(s.SaveDefaultsAsync(r, a.Resolve(u), ct), bus, "taxes"));
 
         app.MapGet("/api/taxes/retentions", async (TaxSettingsService s, CancellationToken ct)
             => await s.ListRetentionsAsync(ct));
 
-        app.MapPost("/api/taxes/retentions", async (SaveRetentionRequest r, ClaimsPrincipal u, ActorResolver a, TaxSettingsService s, CancellationToken ct)
-            => await s.SaveRetentionAsync(r, a.Resolve(u), ct));
+        app.MapPost("/api/taxes/retentions", async (SaveRetentionRequest r, ClaimsPrincipal u, ActorResolver a, TaxSettingsService s, ISaleBroadcaster bus, CancellationToken ct)
+            => await PublishAfterAsync(s.SaveRetentionAsync(r, a.Resolve(u), ct), bus, "retentions"));
 
         // ── versionado POR VIGENCIAS (PG-REFORM-3, nuevas rutas bajo /api/tax) ─
 
