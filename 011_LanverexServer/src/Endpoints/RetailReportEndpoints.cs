@@ -8,7 +8,8 @@ namespace Lanverex.Server.Endpoints;
 public static class RetailReportEndpoints {
    public static IEndpointRouteBuilder MapRetailReportEndpoints(this IEndpointRouteBuilder app) {
       RouteGroupBuilder group = app.MapGroup("/api/retail/reports")
-         .WithTags("RetailReports");
+         .WithTags("RetailReports")
+         .RequireAuthorization();
 
       _ = group.MapGet("/chain-dashboard", GetChainDashboardAsync);
 
