@@ -51,7 +51,7 @@ internal static class ExternalApiEndpoints
         .ProducesProblem(StatusCodes.Status400BadRequest);
 
         // 5. Transferencia por ID
-        endpoints.MapPost($"{RoutePattern}/transfers/{{id}}", async (HttpContext h, Guid id, ExternalInventoryService s, CancellationToken ct) =>
+        endpoints.MapGet($"{RoutePattern}/transfers/{{id}}", async (HttpContext h, Guid id, ExternalInventoryService s, CancellationToken ct) =>
         {
             var transfer = await s.GetTransferAsync(id, ct);
             return transfer;
