@@ -44,7 +44,7 @@ public sealed class PublicDemoGuard(RequestDelegate next)
         var value = path.Value ?? "";
         // Any path ending in /email is refused whatever its prefix, for example a POST to
         // /api/v1/sales/5/email.
-        if (value.EndsWith("/email", StringComparison.OrdinalIgnoreCase)) return true;
+        if (value.TrimEnd('/').EndsWith("/email", StringComparison.OrdinalIgnoreCase)) return true;
         // Matches whole segments: "api/v1/users" covers /api/v1/users/5 but not /api/v1/usersx.
         return Blocked.Any(prefix => path.StartsWithSegments("/" + prefix.TrimStart('/'), StringComparison.OrdinalIgnoreCase));
     }
