@@ -32,7 +32,7 @@ public sealed class CloudBackupScheduler(CloudBackupService cloud, ILogger<Cloud
                 // logged as information only.
                 logger.LogInformation("Respaldo en la nube pendiente: {Message}", ex.Message);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 // Shutdown cancellation is not caught and ends ExecuteAsync. Any other failure
                 // never stops the loop.
