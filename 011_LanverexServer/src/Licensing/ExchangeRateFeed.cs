@@ -48,12 +48,12 @@ public sealed class ExchangeRateFeed(
         try { await Task.Delay(TimeSpan.FromMinutes(1), time, stoppingToken); }
         catch (OperationCanceledException) { return; }
 
-        // Any failure other than cancellation is only logged, so one bad response or outage never
-        // stops later refreshes.
+        // Any failure other than a requested shutdown is only logged, so one bad response or outage
+        // never stops later refreshes.
         while (!stoppingToken.IsCancellationRequested)
         {
             try { await RefreshAsync(stoppingToken); }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogWarning(ex, "No se pudieron traer las tasas de cambio de la nube.");
             }
