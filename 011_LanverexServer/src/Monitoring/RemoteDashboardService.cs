@@ -168,22 +168,25 @@ public sealed class RemoteDashboardService : BackgroundService
                     branches = chain.Branches.Count > 1 ? chain.Branches : null,
                 }),
             };
-            // State is read again after the reports are built, so the result is recorded on the
+            // State is read again after the panel call, so the result is recorded on the
             // latest file contents.
-            var estado = Load();
+            DateTime? subida = null;
+            string? fallo = null;
             try
             {
                 await SendAsync(call, ct);
-                estado.LastPushUtc = time.GetUtcNow().UtcDateTime;
-                estado.LastError = null;
+                subida = time.GetUtcNow().UtcDateTime;
             }
             catch (AppException error)
             {
                 // On failure only the error is replaced. LastPushUtc keeps the time of the last
                 // success.
-                estado.LastError = error.Message;
+                fallo = error.Message;
                 log.LogInformation("No se pudo subir el tablero del dueño: {Message}", error.Message);
             }
+            var estado = Load();
+            if (subida is not null) estado.LastPushUtc = subida;
+            estado.LastError = fallo;
             Save(estado);
         }
         finally
