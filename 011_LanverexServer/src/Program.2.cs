@@ -1,4 +1,5 @@
 using System.Threading;
+using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -177,12 +178,15 @@ public class Program
             builder.Services.AddRateLimiter(options =>
             {
                 // Login: 10 requests per minute per IP
-                options.AddFixedWindowLimiter("login", opt =>
-                {
-                    opt.PermitLimit = 10;
-                    opt.Window = TimeSpan.FromMinutes(1);
-                    opt.QueueLimit = 0;
-                });
+                options.AddPolicy("login", httpContext =>
+                    RateLimitPartition.GetFixedWindowLimiter(
+                        httpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown",
+                        _ => new FixedWindowRateLimiterOptions
+                        {
+                            PermitLimit = 10,
+                            Window = TimeSpan.FromMinutes(1),
+                            QueueLimit = 0
+                        }));
                 // Venta: 60 requests per minute per IP
                 options.AddFixedWindowLimiter("venta", opt =>
                 {
@@ -227,6 +231,8 @@ public class Program
                 opts.KnownIPNetworks.Add(new System.Net.IPNetwork(System.Net.IPAddress.Parse("10.0.0.0"), 8));
                 opts.KnownIPNetworks.Add(new System.Net.IPNetwork(System.Net.IPAddress.Parse("172.16.0.0"), 12));
                 opts.KnownIPNetworks.Add(new System.Net.IPNetwork(System.Net.IPAddress.Parse("192.168.0.0"), 16));
+                opts.ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor
+                    | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto;
             });
 
             // ===== HOSTED SERVICE — LanverexServerBackgroundService respeta Server:EnableTunnel y los puertos del appsettings =====
@@ -266,11 +272,7 @@ public class Program
             }
 
             // 1) SECURITY / TLS
-            app.UseForwardedHeaders(new Microsoft.AspNetCore.Builder.ForwardedHeadersOptions
-            {
-                ForwardedHeaders = Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedFor
-                    | Microsoft.AspNetCore.HttpOverrides.ForwardedHeaders.XForwardedProto
-            });
+            app.UseForwardedHeaders();
             app.UseHttpsRedirection();
             app.UseCookiePolicy();
 
