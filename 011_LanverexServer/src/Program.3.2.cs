@@ -138,7 +138,7 @@ builder.Services.AddSingleton<TerminalAdmission>();
 
 builder.Services.AddHostedService<AutomatedBackupService>();
 builder.Services.AddSingleton<BackupCoordinator>();
-builder.Services.AddHostedService<TunnelService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<TunnelService>());
 builder.Services.AddHostedService<VerifactuQueueWorker>();
 builder.Services.AddHostedService<UpdateWindowService>();
 builder.Services.AddHostedService<JobsHeartbeatService>();
@@ -265,11 +265,11 @@ app.Use(async (context, next) =>
     await next();
 });
 
-if (app.Environment.IsProduction())
-    app.UseHttpsRedirection();
 // Forwarded headers run before the rate limiter, so the per-IP partition uses the forwarded client
 // address, not the proxy's.
 app.UseForwardedHeaders();
+if (app.Environment.IsProduction())
+    app.UseHttpsRedirection();
 app.UseResponseCompression();
 
 app.Use(async (context, next) =>
