@@ -333,25 +333,25 @@ public partial class Program
                 var cols = await svc.GetColumnsAsync(programId, schema, table, ct);
                 return Results.Ok(new { columns = cols });
             })
-            .AllowAnonymous();
+            .RequireAuthorization();
         app.MapPost("/api/program/{programId:int}/{schema?}/{table}/raw", async (int programId, string? schema, string table, ProgramDataRawRequest? req, ProgramDataAccessService svc, CancellationToken ct) =>
             {
                 var result = await svc.RecordsetWithoutColumnMetaAsync(programId, schema, table, req, ct);
                 return Results.Ok(result);
             })
-            .AllowAnonymous();
+            .RequireAuthorization();
         app.MapPost("/api/program/{programId:int}/{schema?}/{table}", async (int programId, string? schema, string table, ProgramDataQueryRequest? req, ProgramDataAccessService svc, CancellationToken ct) =>
             {
                 var result = await svc.QueryAsync(programId, schema, table, req, ct);
                 return Results.Ok(result);
             })
-            .AllowAnonymous();
+            .RequireAuthorization();
         app.MapGet("/api/program/{programId:int}/{schema?}/{table}", async (int programId, string? schema, string table, ProgramDataAccessService svc, CancellationToken ct) =>
             {
                 var result = await svc.QueryAsync(programId, schema, table, null, ct);
                 return Results.Ok(result);
             })
-            .AllowAnonymous();
+            .RequireAuthorization();
 
         app.MapControllers();
 
