@@ -165,6 +165,7 @@ app.UseAuthorization();
 // Placed after authentication and authorization so these middlewares see the signed-in user.
 app.UseMiddleware<TerminalAccessMiddleware>();
 app.UseMiddleware<FixedSessionGuardMiddleware>();
+app.UseRateLimiter();
 
 var clientRoot = Path.Combine(builder.Environment.ContentRootPath, ClientDistribution.ClientDirName);
 app.UseClientPackages(clientRoot);
