@@ -209,8 +209,10 @@ cliGroup.MapPost("/purge-traffic", async (InfrastructureDataPurgeService purge, 
     return TypedResults.Ok(r);
 });
 
-cliGroup.MapGet("/logs/server", async (ServerLogService logService, int tail = 500, CancellationToken ct = default) =>
+cliGroup.MapGet("/logs/server", async (ServerLogService logService, Lanverex.Server.Auth.ActorResolver actors, System.Security.Claims.ClaimsPrincipal user, int tail = 500, CancellationToken ct = default) =>
 {
+    await actors.ResolveAsync(user, ct);
+    actors.RequireAdmin();
     var result = await logService.TailAsync(tail, ct);
     return TypedResults.Ok(result);
 });
