@@ -61,7 +61,7 @@ public static class CashEndpoints
             Results.Ok(await s.GetConceptsForRegisterAsync(id, ct)))
             .RequireAuthorization();
 
-        g.MapPost("/concepts", async (
+        req.MapPost("/concepts", async (
             [FromBody] SaveCashConceptRequest dto,
             [Realm(ActorRealm.Any)] ClaimsPrincipal user,
             ActorResolver actors,
