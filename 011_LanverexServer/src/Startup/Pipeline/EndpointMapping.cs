@@ -78,7 +78,7 @@ public static class EndpointMapping
         terminalApi.MapTerminalPriceLookup();
         terminalApi.MapTerminalStockLookup();
         terminalApi.MapTerminalHeartbeat();
-        terminalApi.RequireAuthorization(Auth.AdminAuthorizationPolicies.Admin).MapTerminalDiagnostics();
+        terminalApi.MapGroup("").RequireAuthorization(Auth.AdminAuthorizationPolicies.Admin).MapTerminalDiagnostics();
     }
 
     private static void MapErpApi(WebApplication app)
