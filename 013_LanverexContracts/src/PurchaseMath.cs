@@ -37,10 +37,10 @@ public static class PurchaseMath
             RoundMoney(gross[i] * Math.Clamp(l.DiscountPercent, 0m, 100m) / 100m)).ToList();
         var b = gross.Select((g, i) => g - lineDisc[i]).ToList();
 
-        // Math.Clamp throws when max is below min, so the discounted lines must not sum below
-        // zero. Example: lines at 300.00 cap a 500 discount to 300.00.
+        // Math.Clamp throws when max is below min, so a negative sum of the discounted lines
+        // counts as zero. Example: lines at 300.00 cap a 500 discount to 300.00.
         var descuento = b.Sum();
-        totalDiscount = Math.Clamp(RoundMoney(totalDiscount), 0m, descuento);
+        totalDiscount = Math.Clamp(RoundMoney(totalDiscount), 0m, Math.Max(descuento, 0m));
         // The last line absorbs the rounding remainder, so shares add up exactly to the discount.
         var globalShare = Prorate(totalDiscount, b);
         var bases = b.Select((v, i) => v - globalShare[i]).ToList();
