@@ -88,6 +88,7 @@ public class CashSession : Entity
 
         // The union covers methods that have only an expected or only a counted amount, and the
         // missing side counts as 0. The ordering adds the counts in a fixed method order.
+        var pending = new List<CashSessionCount>();
         foreach (var method in expected.Keys.Union(counted.Keys).Order())
         {
             var expectedAmount = expected.GetValueOrDefault(method);
@@ -98,7 +99,7 @@ public class CashSession : Entity
             if (countedAmount < 0)
                 throw new DomainException("cash.count_negative", "Lo contado no puede ser negativo.");
 
-            _counts.Add(new CashSessionCount(Id, method, expectedAmount, countedAmount));
+            pending.Add(new CashSessionCount(Id, method, expectedAmount, countedAmount));
         }
 
         foreach (var f in foreign ?? Array.Empty<ForeignCashCount>())
@@ -111,9 +112,11 @@ public class CashSession : Entity
 
             // A foreign count is always recorded as cash, with its currency uppercased so the same
             // currency compares equal.
-            _counts.Add(new CashSessionCount(Id, PaymentMethod.Cash, f.Expected, f.Counted,
+            pending.Add(new CashSessionCount(Id, PaymentMethod.Cash, f.Expected, f.Counted,
                 f.Currency.Trim().ToUpperInvariant(), f.Rate));
         }
+
+        _counts.AddRange(pending);
 
         // The status changes only after every count has passed validation.
         Status = CashSessionStatus.Closed;
