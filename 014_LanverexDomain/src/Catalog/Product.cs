@@ -424,18 +424,21 @@ public class Product : Entity, IDeletable
             throw new DomainException("variant.attribute_required",
                 "Indique el atributo y sus valores (por ejemplo Talla: S, M, L).");
 
+        var name2 = string.IsNullOrWhiteSpace(attribute2Name) ? null : attribute2Name.Trim();
+        // The second attribute is optional. A blank name drops its values, and a name without
+        // values is rejected.
+        var joined2 = name2 is null ? null : JoinValues(values2!);
+        if (name2 is not null && string.IsNullOrEmpty(joined2))
+            throw new DomainException("variant.attribute_required", $"Indique los valores de {name2}.");
+
         Kind = ProductKind.VariantTemplate;
         TrackStock = false;          // el stock lo llevan las variantes
         TracksLots = TracksSerials = false;
         _presentations.Clear();
         Attribute1Name = attribute1Name.Trim();
         Attribute1Values = JoinValues(values1);
-        Attribute2Name = string.IsNullOrWhiteSpace(attribute2Name) ? null : attribute2Name.Trim();
-        // The second attribute is optional. A blank name drops its values, and a name without
-        // values is rejected.
-        Attribute2Values = Attribute2Name is null ? null : JoinValues(values2!);
-        if (Attribute2Name is not null && string.IsNullOrEmpty(Attribute2Values))
-            throw new DomainException("variant.attribute_required", $"Indique los valores de {Attribute2Name}.");
+        Attribute2Name = name2;
+        Attribute2Values = joined2;
     }
 
     /// <summary>Los valores posibles del atributo 1/2 (array vacío si falta).</summary>
