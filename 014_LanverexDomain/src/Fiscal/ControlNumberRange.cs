@@ -70,6 +70,8 @@ public class ControlNumberRange : Entity, IDeletable
         if (Prefix.Length > 10)
             throw new DomainException("free_form.prefix", "El prefijo admite hasta 10 caracteres.");
 
+        if (!IsUsed)
+            NextNumber = from;
         FromNumber = from;
         ToNumber = to;
         PrinterName = printerName.Trim();
