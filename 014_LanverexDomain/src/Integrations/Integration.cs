@@ -90,7 +90,7 @@ public partial class Integration : Entity
     public IReadOnlyList<string> ScopeList =>
         Scopes.Split(',', StringSplitOptions.RemoveEmptyEntries);
 
-    /// <summary>Bodegas permitidas. Vacía = todas.</summary>
+    /// <summary>Bodegas permitidas. Vacía con WarehouseIds nulo = todas; con WarehouseIds vacío = ninguna.</summary>
     public IReadOnlyList<Guid> WarehouseList =>
         (WarehouseIds ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(Guid.Parse)
@@ -105,9 +105,9 @@ public partial class Integration : Entity
     public void RemoveWarehouse(Guid warehouseId)
     {
         var rest = WarehouseList.Where(w => w != warehouseId).ToList();
-        // Removing the only listed warehouse sets the field to null, which AllowsWarehouse reads
-        // as every warehouse.
-        WarehouseIds = rest.Count == 0 ? null : string.Join(',', rest);
+        // Removing the only listed warehouse leaves an empty string, which AllowsWarehouse reads
+        // as no warehouse; a null field (every warehouse) stays null.
+        WarehouseIds = WarehouseIds is null ? null : string.Join(',', rest);
     }
 
     /// <summary>Sin lista de bodegas, ve y opera en todas.</summary>
