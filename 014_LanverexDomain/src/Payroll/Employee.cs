@@ -108,14 +108,14 @@ public class Employee : Entity, IDeletable
             throw new DomainException("employee.contract_end",
                 "La terminación del contrato no puede ser antes del ingreso.");
 
-        // The integral floor is 13 minimum wages plus 30 %, that is 16.9 times the minimum. With a
-        // minimum of 1,000,000 the salary must reach 16,900,000.
+        // The integral floor is 10 minimum wages plus 30 %, that is 13 times the minimum. With a
+        // minimum of 1,000,000 the salary must reach 13,000,000.
         if (d.IntegralSalary &&
-            d.Salary < smmlv * 13m * 1.3m)
+            d.Salary < smmlv * 10m * 1.3m)
             throw new DomainException("employee.integral",
-                "El salario integral es de mínimo 13 salarios mínimos " +
+                "El salario integral es de mínimo 10 salarios mínimos " +
                 "más 30 % de prestaciones " +
-                $"({PayrollLaw.Peso(smmlv * 13m * 1.3m):N0}).");
+                $"({PayrollLaw.Peso(smmlv * 10m * 1.3m):N0}).");
 
         // Apprentices and interns are exempt from the minimum. An integral salary is also exempt
         // because it already cleared the higher floor above.
