@@ -69,8 +69,8 @@ public static class PayrollConcepts
     /// <summary>Which line sits under "Concepto salarial" in a payroll slip — that one drives
     /// EPS/ARL/pension.</summary>
     public static bool IsSalary(PayrollConcept c) =>
-        c is PayrollConcept.Basic
-           or >= PayrollConcept.SickLeave and <= PayrollConcept.Vacation
+        c is PayrollConcept.Basic or PayrollConcept.SalaryBonus
+           or >= PayrollConcept.SickLeave and <= PayrollConcept.Vacation and not PayrollConcept.SundayExtraDay
            or PayrollConcept.VacationCompensated or PayrollConcept.Indemnity;
 
     /// <summary>
