@@ -324,6 +324,18 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
     }
 
     [Fact]
+    public void A_change_to_a_company_catalog_that_cannot_be_read_keeps_the_file()
+    {
+        var catalog = new CompanyCatalog(Directory.CreateTempSubdirectory("lanverex-catalog-").FullName);
+        catalog.Update(d => { d.Companies.Add(new CompanyRecord { Code = "sede", Name = "Sede", Database = "lanverex_sede", Port = 5001 }); return 0; });
+        var cut = File.ReadAllText(catalog.File)[..40];
+        File.WriteAllText(catalog.File, cut);
+
+        Assert.Throws<IOException>(() => catalog.Update(d => d.MainPort = 5000));
+        Assert.Equal(cut, File.ReadAllText(catalog.File));
+    }
+
+    [Fact]
     public async Task Every_business_report_without_a_required_filter_runs_through_the_client()
     {
         var client = server.Client();
