@@ -386,5 +386,44 @@ public sealed partial class ServerTests(ServerFixture server) : IClassFixture<Se
         Assert.Equal("Tienda Prueba", JsonDocument.Parse(reply.Buffer).RootElement.GetProperty("name").GetString());
     }
 
+    [Fact]
+    public async Task The_rate_feed_asks_the_cloud_again_after_a_request_timed_out()
+    {
+        var client = server.Client();
+        if (!(await client.GetCurrenciesAsync()).Currencies.Any(c => c.Code == "USD"))
+            await client.SaveCurrencyAsync(null, new SaveCurrencyRequest("USD", "Dólar", "$", 2, true));
+        await client.SaveRateTypeAsync(null, new SaveExchangeRateTypeRequest("BCVUSD", "BCV dólar", "USD", ExchangeRateSourceKind.Bcv, false, true));
+        var panel = new TimingOutPanel();
+        using var feed = new Lanverex.Server.Licensing.ExchangeRateFeed(
+            Microsoft.Extensions.Options.Options.Create(new Lanverex.Server.Licensing.LicensingOptions { PanelUrl = "http://panel.test/" }),
+            panel, server.Factory.Services.GetRequiredService<IServiceScopeFactory>(), new InstantClock(),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<Lanverex.Server.Licensing.ExchangeRateFeed>.Instance);
+
+        await feed.StartAsync(default);
+        for (var i = 0; i < 100 && panel.Calls < 2 && !feed.ExecuteTask!.IsCompleted; i++) await Task.Delay(100);
+        await feed.StopAsync(default);
+
+        Assert.True(panel.Calls >= 2, $"the feed asked {panel.Calls} time(s)");
+    }
+
+    /// <summary>A panel whose every request times out, as HttpClient reports it.</summary>
+    private sealed class TimingOutPanel : HttpMessageHandler, IHttpClientFactory
+    {
+        public int Calls;
+        public HttpClient CreateClient(string name) => new(this, false) { BaseAddress = new Uri("http://panel.test/") };
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Interlocked.Increment(ref Calls);
+            throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout.", new TimeoutException());
+        }
+    }
+
+    /// <summary>A clock whose waits end at once.</summary>
+    private sealed class InstantClock : TimeProvider
+    {
+        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
+            base.CreateTimer(callback, state, dueTime == Timeout.InfiniteTimeSpan ? dueTime : TimeSpan.FromMilliseconds(10), period);
+    }
+
     private sealed record ApiError(string Code, string Message);
 }
