@@ -25,6 +25,19 @@ public sealed partial class ServerTests
     }
 
     [Fact]
+    public async Task The_till_finds_a_product_by_its_name_typed_without_accents()
+    {
+        var client = server.Client();
+        var saved = await client.SaveProductAsync(null, new SaveProductRequest("AZU1", "Azúcar morena",
+            (await client.SaveCategoryAsync(null, new SaveCategoryRequest("Dulces", 1, true))).Id, "UND", SellBy.Unit,
+            (await client.GetTaxesAsync())[0].Id, 5000, 2000, true, true, false, []));
+
+        var found = await client.GetAvailabilityAsync("azucar morena", null);
+
+        Assert.Equal(saved.Id, found.ProductId);
+    }
+
+    [Fact]
     public async Task A_purchase_of_a_lot_product_raises_the_lot_and_an_adjustment_and_a_voucher_are_listed()
     {
         var client = server.Client();
