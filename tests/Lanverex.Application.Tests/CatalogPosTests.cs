@@ -126,6 +126,20 @@ public sealed class CatalogPosTests
         Assert.Equal(1, coupon.Uses);
     }
 
+    [Fact]
+    public async Task A_return_listing_the_same_line_twice_cannot_return_more_than_was_sold()
+    {
+        var (pos, draftId, _, _) = await DraftAsync();
+        var sale = await pos.CheckoutAsync(Admin, draftId, new CheckoutRequest([new PaymentInput(PayMethod.Cash, 5_000m, 5_000m)]));
+        var clerk = new Actor(Admin.UserId, "ANA", new HashSet<string> { "sales.void" }, "T1", 0);
+
+        var refused = await Assert.ThrowsAsync<AppException>(() => pos.ReturnAsync(clerk, new ReturnRequest(sale.Id, "AVERIADO",
+            [new ReturnLineInput(1, 2m), new ReturnLineInput(1, 2m)], PayMethod.Cash, RegisterId: _store.Query<CashRegister>().Single().Id)));
+
+        Assert.Equal("return.too_much", refused.Code);
+        Assert.DoesNotContain(_store.Query<Sale>(), s => s.Kind == SaleKind.Return);
+    }
+
     /// <summary>Prices in dollars, converted with the BCV rate, and «No vender sin la tasa del día» on.</summary>
     private ExchangeRateType DollarPricesAtTheDayRate()
     {
