@@ -1,3 +1,4 @@
+using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Currencies;
@@ -106,4 +107,18 @@ public class DomainRulesTests
         Assert.Equal(25.34m, CurrencyMath.FromLegal(100_100m, 3_950m, 2));
         Assert.Equal("rate.value", Assert.Throws<DomainException>(() => CurrencyMath.DueIn(0m, 0m, 2)).Code);
     }
+
+    [Fact]
+    public void A_close_refused_for_a_missing_rate_keeps_no_counts_so_the_retry_records_them_once()
+    {
+        var session = new CashSession(Guid.NewGuid(), Guid.NewGuid(), null, Guid.NewGuid(), "ANA", 0m, DateTime.UtcNow);
+        var cash = new Dictionary<PaymentMethod, decimal> { [PaymentMethod.Cash] = 100m };
+
+        Assert.Throws<DomainException>(() => session.Close(Guid.NewGuid(), "ANA", DateTime.UtcNow, cash, cash, null, null,
+            [new ForeignCashCount("USD", 10m, 10m, 0m)]));
+        session.Close(Guid.NewGuid(), "ANA", DateTime.UtcNow, cash, cash, null, null);
+
+        Assert.Single(session.Counts);
+    }
+
 }
