@@ -3,6 +3,7 @@ using Lanverex.Domain.Catalog;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Currencies;
 using Lanverex.Domain.Customers;
+using Lanverex.Domain.Fiscal;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Domain.Tests;
@@ -121,4 +122,13 @@ public class DomainRulesTests
         Assert.Single(session.Counts);
     }
 
+    [Fact]
+    public void An_unused_control_number_lot_moved_to_a_new_start_hands_out_that_start()
+    {
+        var lot = new ControlNumberRange("A", 1, 500, "IMPRENTA", "", "PROV-1", new DateOnly(2026, 1, 1), null);
+
+        lot.Update("A", 100, 500, "IMPRENTA", "", "PROV-1", new DateOnly(2026, 1, 1), null, true);
+
+        Assert.Equal("A00000100", lot.Take());
+    }
 }
