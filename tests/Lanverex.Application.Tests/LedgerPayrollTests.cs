@@ -5,6 +5,7 @@ using Lanverex.Countries;
 using Lanverex.Domain.Accounting;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Catalog;
+using Lanverex.Domain.Customers;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Sales;
 
@@ -116,5 +117,22 @@ public class LedgerPayrollTests
         Assert.Equal((0m, 40000m), On(close, YearCloseService.ProfitAccount));
         Assert.Equal(40000m, dto.Result);
         Assert.Equal(new DateOnly(2025, 12, 31), await ledger.ClosedThroughAsync());
+    }
+
+    [Fact]
+    public async Task A_retention_suffered_lowers_the_customers_debt_and_its_void_restores_it()
+    {
+        var customer = new Customer(DocumentType.CedulaCiudadania, "1020304050", "LUISA PEREZ", null, null, null);
+        _store.Add(customer);
+        _store.Add(new AccountEntry(customer.Id, _store.UtcNow, AccountEntryKind.Charge, 1_000_000, "F-1", null, null, _owner.UserId));
+        var treasury = new TreasuryService(_store, _store, _store, new Numbers(), _store, _store, Reference(), null!);
+        var clerk = _owner with { Permissions = new HashSet<string> { "treasury.manage" } };
+        decimal Debt() => _store.Query<AccountEntry>().Where(e => e.CustomerId == customer.Id).Sum(e => e.Signed);
+
+        var doc = await treasury.RegisterRetentionSufferedAsync(clerk, new RetentionSufferedRequest(customer.Id, 25_000, 0, 0, null, null));
+        Assert.Equal(975_000m, Debt());
+
+        await treasury.VoidAsync(clerk, doc.Id, new VoidTreasuryRequest("Error"));
+        Assert.Equal(1_000_000m, Debt());
     }
 }
