@@ -106,4 +106,19 @@ public sealed class PayrollTests
         Assert.Equal(0m, _store.Query<CashMovement>().Sum(m => m.Signed));
         Assert.Null(_store.Query<PayrollRun>().Single().Lines.Single().PaymentId);
     }
+
+    [Fact]
+    public async Task A_novelty_of_an_approved_payroll_is_not_changed_through_a_request_naming_an_open_month()
+    {
+        var payroll = Payroll();
+        var e = Hire(new DateOnly(2025, 1, 1));
+        var novelty = await payroll.SaveNoveltyAsync(_boss, null,
+            new SaveNoveltyRequest(e.Id, 2026, 3, 2, NoveltyType.ExtraDay, 10, 0, null, null, 0, null));
+        await payroll.ApproveAsync(_boss, new PayrollPeriodRequest(PayrollRunType.Regular, 2026, 3, 2));
+
+        await Assert.ThrowsAsync<AppException>(() => payroll.SaveNoveltyAsync(_boss, novelty.Id,
+            new SaveNoveltyRequest(e.Id, 2026, 4, 2, NoveltyType.ExtraDay, 40, 0, null, null, 0, null)));
+
+        Assert.Equal(10m, _store.Query<PayrollNovelty>().Single().Quantity);
+    }
 }
