@@ -4,6 +4,7 @@ using Lanverex.Domain.Common;
 using Lanverex.Domain.Currencies;
 using Lanverex.Domain.Customers;
 using Lanverex.Domain.Fiscal;
+using Lanverex.Domain.Payroll;
 using Lanverex.Domain.Sales;
 
 namespace Lanverex.Domain.Tests;
@@ -130,5 +131,16 @@ public class DomainRulesTests
         lot.Update("A", 100, 500, "IMPRENTA", "", "PROV-1", new DateOnly(2026, 1, 1), null, true);
 
         Assert.Equal("A00000100", lot.Take());
+    }
+
+    [Fact]
+    public void An_integral_salary_of_thirteen_minimum_wages_is_lawful()
+    {
+        var data = new EmployeeData(13, "1020", "LUIS", "PÉREZ", "GERENCIA", new DateOnly(2025, 1, 1), ContractType.Indefinite, null,
+            PayFrequency.Monthly, 13_000_000, true, null, null, null, null, null, null, null, 1, false, false,
+            EmployeePayMethod.Cash, null, null, null, false, 0, 0, 0, null, null);
+
+        Assert.True(new Employee(data, 1_000_000).IntegralSalary);
+        Assert.Equal("employee.integral", Assert.Throws<DomainException>(() => new Employee(data with { Salary = 12_999_999 }, 1_000_000)).Code);
     }
 }
