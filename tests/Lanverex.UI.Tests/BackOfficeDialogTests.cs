@@ -219,6 +219,16 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Modifier_group_dialog_saves_a_new_add_group_that_allows_picks()
+    {
+        var (provider, _) = await OpenAsync(new DialogParameters<ModifierGroupDialog> { { x => x.NewKind, ModifierKindDto.Add } });
+        provider.FindAll("input")[0].Change("ADICIONES");
+        Click(provider, "Guardar");
+
+        await _restaurant.Received(1).SaveModifierGroupAsync(null, Arg.Is<SaveModifierGroupRequest>(r => r.MinSelect == 0 && r.MaxSelect == 3));
+    }
+
+    [Fact]
     public async Task Customer_dialog_offers_the_document_types_of_the_businesss_country()
     {
         Services.AddSingleton(Substitute.For<ICustomerClient>());
