@@ -229,6 +229,21 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Kitchen_panel_whose_load_fails_after_the_stations_shows_it_and_saves_nothing_over_the_dish()
+    {
+        _restaurant.GetStationsAsync().Returns([new StationDto(Guid.NewGuid(), "COCINA", null, null, 80, true, 1)]);
+        _restaurant.GetModifierGroupsAsync().Returns(Task.FromException<IReadOnlyList<ModifierGroupDto>>(new ApiException(0, "client.unreachable", "Sin conexión")));
+        var dialogs = Render<MudDialogProvider>();
+        var dish = Guid.NewGuid();
+        var panel = Render<ProductKitchenPanel>(p => p.Add(x => x.ProductId, dish));
+
+        await panel.InvokeAsync(() => panel.Instance.SaveAsync(dish));
+
+        await _restaurant.DidNotReceiveWithAnyArgs().SaveProductKitchenAsync(default, default!);
+        dialogs.WaitForAssertion(() => Assert.Contains("Sin conexión", dialogs.Markup));
+    }
+
+    [Fact]
     public async Task Customer_dialog_offers_the_document_types_of_the_businesss_country()
     {
         Services.AddSingleton(Substitute.For<ICustomerClient>());
