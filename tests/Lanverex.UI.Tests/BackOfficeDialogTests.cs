@@ -345,6 +345,25 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task The_sales_settings_keep_the_business_city_and_regime_they_do_not_edit()
+    {
+        var settings = _fakes.Of<ISettingsClient>();
+        settings.On[nameof(ISettingsClient.GetBusinessAsync)] = _ =>
+            new BusinessSettingsDto("TIENDA", "J123456789", "VE", "America/Caracas", null, "VALENCIA", null, "t@x.co", "ORDINARIO", null, null, true, 80);
+        _fakes.Of<ITaxSettingsClient>().On[nameof(ITaxSettingsClient.GetPartySettingsAsync)] = _ => new PartySettingsDto(false, false, false);
+        _fakes.Of<IPosExtrasClient>().On[nameof(IPosExtrasClient.GetRetailSettingsAsync)] = _ => new RetailSettingsDto(ValuationKind.Average, 20, 29, 5, false, "", 30);
+        _fakes.Of<ILicenseClient>().On[nameof(ILicenseClient.GetLicenseAsync)] = _ =>
+            new LicenseStatusDto("Full", true, "", null, null, false, null, null, [], null, 1, null, Guid.NewGuid(), null, null, null, false);
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin", ["settings.manage"], 0));
+        var page = Render<SalesSettingsPage>();
+
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Guardar").Click());
+
+        var saved = (BusinessSettingsDto)settings.Calls.Single(c => c.Name == nameof(ISettingsClient.SaveBusinessAsync)).Args[0]!;
+        Assert.Equal(("VALENCIA", "ORDINARIO"), (saved.City, saved.TaxRegime));
+    }
+
+    [Fact]
     public async Task The_einvoice_page_sets_a_register_to_propose_einvoicing()
     {
         _fakes.Of<IEInvoiceClient>().On[nameof(IEInvoiceClient.GetSettingsAsync)] = _ => new EInvoiceSettingsDto(EProvider.Simulator, EEnvironment.Test, "", false, null, "", false);
