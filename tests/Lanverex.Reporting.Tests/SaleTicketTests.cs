@@ -68,6 +68,24 @@ public class SaleTicketTests
         Assert.Matches(@"TOTAL +\$ 31.000\) Tj", content);
     }
 
+    [Fact]
+    public void Page_footer_total_counts_each_row_once_with_two_detail_bands()
+    {
+        var layout = LayoutBuilder.Page()
+            .Band(ReportBandKind.Detail).Field("name")
+            .Band(ReportBandKind.Detail).Field("amount")
+            .Band(ReportBandKind.PageFooter).Total("Total", "amount")
+            .Build();
+        var data = new ReportDataSet(
+            [new ReportFieldDto("name", "Nombre", ReportFieldType.Text), new ReportFieldDto("amount", "Valor", ReportFieldType.Number)],
+            [["Café", 10m], ["Pan", 20m]]);
+
+        var page = Assert.Single(ReportEngine.Build(layout, data, new ReportRunInfo(null, null, "Prueba", null, null, DateTime.Now)).Pages);
+
+        var total = page.Items.Last(i => i.Element.Kind == ReportElementKind.Total).Value;
+        Assert.Equal("30", total);
+    }
+
     /// <summary>Black dots inside a box given in millimetres (8 dots per millimetre).</summary>
     private static int Ink(RasterImage image, double x, double y, double width, double height)
     {
