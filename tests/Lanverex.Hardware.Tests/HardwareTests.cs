@@ -30,6 +30,14 @@ public class HardwareTests
     }
 
     [Fact]
+    public void EscPos_wrap_continues_a_word_longer_than_the_line_on_the_next_lines()
+    {
+        var lines = EscPos.Wrap("CUFE 0123456789abcdef0123456789", 12).ToList();
+
+        Assert.Equal(["CUFE", "0123456789ab", "cdef01234567", "89"], lines);
+    }
+
+    [Fact]
     public async Task Print_queue_keeps_a_job_the_printer_refused_and_prints_it_on_retry()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
