@@ -92,6 +92,33 @@ public sealed class AdapterTests
     }
 
     [Fact]
+    public async Task A_taxxa_duplicate_of_an_accepted_invoice_with_a_tip_stays_accepted()
+    {
+        var provider = new TaxxaFiscalProvider(new TaxxaStub(), NullLogger<TaxxaFiscalProvider>.Instance);
+        var credentials = new FiscalCredentials(FiscalEnvironment.Test, "caja@example.com", "clave", null, "http://taxxa.test/api2.djson");
+        var invoice = Invoice("SETP990000001", "1020304050") with { Totals = new FiscalTotals(10000m, 0m, 10000m, 1900m, 11900m, Tip: 1000m) };
+
+        var result = await provider.SubmitAsync(invoice, credentials, default);
+
+        Assert.Equal(FiscalOutcome.Accepted, result.Outcome);
+    }
+
+    /// <summary>Taxxa answering a resubmitted invoice: already registered, accepted, with the tip in its total.</summary>
+    private sealed class TaxxaStub : HttpMessageHandler, IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(this, false);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = await request.Content!.ReadAsStringAsync(ct);
+            var json = body.Contains("fjTokenGenerate") ? """{"rerror":0,"jret":{"stoken":"t"}}"""
+                : body.Contains("fjDocumentAdd") ? """{"rerror":6487}"""
+                : """{"rerror":0,"jret":{"shash":"abc","wdocumentstatus":"O","sqr":"NumFac:SETP990000001\nValTolFac:12900.00"}}""";
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) };
+        }
+    }
+
+    [Fact]
     public async Task An_email_reaches_the_smtp_server_with_its_attachment()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
