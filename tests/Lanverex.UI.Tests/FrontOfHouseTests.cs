@@ -637,6 +637,41 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         Assert.Equal([(PayMethod.Card, 4000m), (PayMethod.Cash, 6000m)], request.Payments.Select(p => (p.Method, p.Amount)));
     }
 
+    private sealed class PendingTerminal : IPaymentTerminal
+    {
+        public int Charges;
+        public bool IsIntegrated => true;
+        public string Name => "Datáfono";
+        public Task<CardChargeResult> ChargeAsync(decimal amount, string reference, CancellationToken ct = default)
+        { Charges++; return new TaskCompletionSource<CardChargeResult>().Task; }
+        public Task<CardChargeResult> VoidAsync(string transactionId, decimal amount, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<DeviceResult> CloseBatchAsync(CancellationToken ct = default) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void Enter_again_on_the_card_amount_while_the_terminal_charges_starts_no_second_charge()
+    {
+        var terminal = new PendingTerminal();
+        Services.AddSingleton<IPaymentTerminal>(terminal);
+        SignIn("sales.create");
+        _fakes.Of<IPosClient>().On[nameof(IPosClient.GetDraftAsync)] = _ => Draft(Line(1, 10000));
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+        {
+            new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true),
+            new(Guid.NewGuid(), "Tarjeta", PayMethod.Card, false, 2, true, true),
+        };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.Find(".pos-pay").Click();
+        till.InvokeAsync(() => till.Instance.OnPosKey("F2"));
+        till.WaitForElement("#pay-amount").Input("4000");
+        till.Find("#pay-amount").KeyDown("Enter");
+        till.Find("#pay-amount").KeyDown("Enter");
+
+        Assert.Equal(1, terminal.Charges);
+    }
+
     [Fact]
     public void The_payment_keypad_in_a_country_with_decimals_gives_the_amount_pressed()
     {
