@@ -673,6 +673,31 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_payment_on_account_whose_receipt_does_not_print_shows_the_receipt_and_the_balance_left()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        var balance = 50000m;
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = a => new CustomerAccountDto((Guid)a[0]!, "LUIS", null, 0, balance, 0, 0, [], null, true);
+        commercial.On[nameof(ICommercialClient.PayCustomerAccountAsync)] = _ =>
+        {
+            balance = 20000m;
+            return new ReceiptDto(Guid.NewGuid(), "RC-1", DateTime.UtcNow, "", "", PayMethod.Cash, "Efectivo", 30000, 0, null, null, null);
+        };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.FindAll(".pos-secondary-bar button").Single(b => b.TextContent.StartsWith("Abonos")).Click();
+        till.WaitForElement("#recv-amount").Input("30000");
+        till.Find(".pos-modal .pos-primary").Click();
+
+        till.WaitForAssertion(() => Assert.Contains("Recibo RC-1", till.Find(".pos-modal").TextContent));
+        Assert.Contains(PosState.Money(20000), till.Find(".pay-total").TextContent);
+    }
+
+    [Fact]
     public void The_payment_keypad_in_a_country_with_decimals_gives_the_amount_pressed()
     {
         SignIn("sales.create");
