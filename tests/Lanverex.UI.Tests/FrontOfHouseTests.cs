@@ -698,6 +698,17 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void The_customer_panel_opened_plainly_lists_the_customers_found()
+    {
+        SignIn("sales.create");
+        _fakes.Of<ICustomerClient>().On[nameof(ICustomerClient.GetCustomersAsync)] = _ => new PagedResult<CustomerDto>(
+            [new(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "1020", "LUIS PEREZ", null, null, null, false, false, null, true)], 1);
+        var panel = Render<CustomerPanel>();
+
+        panel.WaitForAssertion(() => Assert.Contains("LUIS PEREZ", panel.Markup));
+    }
+
+    [Fact]
     public void The_payment_keypad_in_a_country_with_decimals_gives_the_amount_pressed()
     {
         SignIn("sales.create");
