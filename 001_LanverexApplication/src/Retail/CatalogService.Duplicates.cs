@@ -236,7 +236,7 @@ public sealed partial class CatalogService
 
     // The list prices of CatalogService.cs, on per-list items, margins and borrowed prices
     // (PriceListItem, ListMarginService, PriceList.ProductPriceId/ResolveUnit), found nowhere;
-    // built: PriceGridAsync in .9, on Domain's ProductPrice/PresentationPrice, the shape ListPriceDto carries.
+    // built: PriceGridAsync in .PriceGrid, on Domain's ProductPrice/PresentationPrice, the shape ListPriceDto carries.
     /// <summary>
     /// Un precio por lista: primero el de la empresa y después el de cada lista
     /// que aplica en la sucursal.
@@ -331,7 +331,7 @@ public sealed partial class CatalogService
     }
 
     // Its price chain (ListResolutionPolicy, PriceListService.ChainAsync), found nowhere; built:
-    // PriceForAsync hands on to EffectivePriceAsync in .11 (presentation, list row, happy hour).
+    // PriceForAsync hands on to EffectivePriceAsync in .EffectivePrice (presentation, list row, happy hour).
     public async Task<decimal> PriceForAsync(Product product, ProductPresentation? presentation, Guid? priceListId, CancellationToken ct, Guid? branchId = null)
     {
         var margins = await ListMarginService.LoadAsync(unitOfWork, ct);
@@ -347,7 +347,7 @@ public sealed partial class CatalogService
         return resolved!.Value;
     }
 
-    // Its quantity discounts (QuantityDiscount, found nowhere); built: QuantityTieredPriceAsync in .11,
+    // Its quantity discounts (QuantityDiscount, found nowhere); built: QuantityTieredPriceAsync in .EffectivePrice,
     // on the list rows' minimum quantities.
     public async Task<decimal> QuantityPriceAsync(Guid productId, decimal quantity, decimal price, CancellationToken ct, Guid? branchId = null)
     {
