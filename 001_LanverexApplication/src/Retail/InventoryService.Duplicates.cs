@@ -5,14 +5,14 @@ namespace Lanverex.Application.Retail;
 // Out of the build: members that stand twice in InventoryService; the copy built is named beside each.
 public sealed partial class InventoryService
 {
-    // Built: InventoryService.15.cs (Domain's Users.User carries DisplayName).
+    // Built: InventoryService.Search.cs (Domain's Users.User carries DisplayName).
     internal async Task<Dictionary<Guid, string>> UserNamesAsync(CancellationToken ct)
     {
         var users = await dxu.ListAsync(dxu.Query<Domain.Identity.User>(), ct);
         return users.ToDictionary(u => u.Id, u => u.Name);
     }
 
-    // Built: MoveAsync in InventoryService.13.cs (the one on Domain's StockLevel, StockMovement.Record and
+    // Built: MoveAsync in InventoryService.Moves.cs (the one on Domain's StockLevel, StockMovement.Record and
     // CostLayer); RecordAsync keeps this signature, the one its callers use, and hands on to it.
     public async Task<StockResult> RecordAsync(
         Product product, Guid warehouseId, MovementType type, decimal signedQuantity,
@@ -143,8 +143,8 @@ public sealed partial class InventoryService
         return new StockResult(product.Id, warehouseId, before, level.Quantity);
     }
 
-    // Built instead: ListStockAsync (InventoryService.10.cs) over SearchAsync (.15), GetStockSummaryAsync (.12),
-    // StockMatrixAsync (.11): the shapes of Contracts' StockDto, StockSummaryDto and StockMatrixDto.
+    // Built instead: ListStockAsync (InventoryService.ListStock.cs) over SearchAsync (.Search), GetStockSummaryAsync (.StockSummary),
+    // StockMatrixAsync (.StockMatrix): the shapes of Contracts' StockDto, StockSummaryDto and StockMatrixDto.
     // ---- Consulta ----
 
     public async Task<PagedResult<StockDto>> GetStockAsync(
@@ -267,7 +267,7 @@ public sealed partial class InventoryService
             total, take);
     }
 
-    // Built: ApplyAdjustmentAsync (InventoryService.4.cs), on Domain's InventoryAdjustment and RecordAsync; RegisterAdjustmentAsync hands on to it.
+    // Built: ApplyAdjustmentAsync (InventoryService.ApplyAdjustment.cs), on Domain's InventoryAdjustment and RecordAsync; RegisterAdjustmentAsync hands on to it.
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
         Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
     {
@@ -399,7 +399,7 @@ public sealed partial class InventoryService
         return ToDto(adjustment, users);
     }
 
-    // Built: KardexAsync (InventoryService.7.cs), on Domain's StockMovement.
+    // Built: KardexAsync (InventoryService.LotAllocation.cs), on Domain's StockMovement.
     /// <para>Kárdex de un producto, cada movimiento con el saldo después.</para>
     public async Task<IReadOnlyList<KardexEntryDto>> GetKardexAsync(
         Actor actor, Guid productId, int take, CancellationToken ct = default)
@@ -441,7 +441,7 @@ public sealed partial class InventoryService
         return entries;
     }
 
-    // Built: RegisterAdjustmentAsync / ApplyAdjustmentAsync (InventoryService.3.cs, .4.cs).
+    // Built: RegisterAdjustmentAsync / ApplyAdjustmentAsync (InventoryService.Adjustments.cs, .ApplyAdjustment.cs).
     // Ajuste multi-línea de existencia; guarda el documento y lo regresa.
     public async Task<AdjustmentDto> PostAdjustmentAsync(AdjustmentRequest3 request, Actor actor, CancellationToken ct = default)
     {
