@@ -9,7 +9,7 @@ namespace Lanverex.Application.Retail;
 public sealed partial class InventoryOpsService
 {
 
-    // Built: ApplyCountAsync in InventoryOpsService.5.cs (on Domain's PhysicalCountLine.Reconcile, PhysicalCount.MarkApplied and InventoryAdjustment); it returns the CountDto its callers read.
+    // Built: ApplyCountAsync in InventoryOpsService.CountApply.cs (on Domain's PhysicalCountLine.Reconcile, PhysicalCount.MarkApplied and InventoryAdjustment); it returns the CountDto its callers read.
     /// <summary>
     /// Cierra el conteo aplicando las diferencias contadas como ajuste de
     /// inventario. <paramref name="authorizationId"/> es la autorización con
@@ -68,7 +68,7 @@ public sealed partial class InventoryOpsService
         return await GetCountAsync(id, ct);
     }
 
-    // Built: ExpectedAtCountAsync in InventoryOpsService.5.cs (Domain's PhysicalCountLine has no ExpectedAt).
+    // Built: ExpectedAtCountAsync in InventoryOpsService.CountApply.cs (Domain's PhysicalCountLine has no ExpectedAt).
     /// <summary>
     /// La cantidad que debía haber de cada producto contado en el momento en
     /// que se contó, según los movimientos ocurridos desde que se abrió el
@@ -109,7 +109,7 @@ public sealed partial class InventoryOpsService
             .Select(m => (m.ProductId, m.OccurredUtc, m.Quantity))];
     }
 
-    // Built: ToSerialDtosAsync in InventoryOpsService.4.cs (internal: TraceabilityService calls it).
+    // Built: ToSerialDtosAsync in InventoryOpsService.SerialsLookups.cs (internal: TraceabilityService calls it).
     // Helpers de dto para serial (proyección eficiente)
     private async Task<List<SerialDto>> ToSerialDtosAsync(IReadOnlyList<SerialItem> items, CancellationToken ct)
     {
@@ -145,7 +145,7 @@ public sealed partial class InventoryOpsService
         }).ToList();
     }
 
-    // Built: OpenCountAsync in InventoryOpsService.7.cs (scope from OpenCountRequest's products, category or whole stock; the count made by StartCountAsync in .5 on Domain's PhysicalCount). This one names a PhysicalCount constructor, OpenCountRequest.Notes and EF calls found nowhere.
+    // Built: OpenCountAsync in InventoryOpsService.CountOpen.cs (scope from OpenCountRequest's products, category or whole stock; the count made by StartCountAsync in .CountApply on Domain's PhysicalCount). This one names a PhysicalCount constructor, OpenCountRequest.Notes and EF calls found nowhere.
     public async Task<CountDto> OpenCountAsync(Actor actor, OpenCountRequest r, CancellationToken ct = default)
     {
         actor.Require("inventory.counts");
@@ -177,7 +177,7 @@ public sealed partial class InventoryOpsService
         return await GetCountAsync(id, ct);
     }
 
-    // Built: ToShortageDtosAsync in InventoryOpsService.8.cs, with ToShortageDto in .5 (Contracts' ShortageDto; Domain's StockShortage has no ProductCode, UnitCost, Source or Note).
+    // Built: ToShortageDtosAsync in InventoryOpsService.TransferLines.cs, with ToShortageDto in .CountApply (Contracts' ShortageDto; Domain's StockShortage has no ProductCode, UnitCost, Source or Note).
     private async Task<List<ShortageDto>> ShortageDtosAsync(IReadOnlyList<StockShortage> shortages, CancellationToken ct)
     {
         // An empty list returns before any warehouse or product query runs.
@@ -193,7 +193,7 @@ public sealed partial class InventoryOpsService
             s.ResolvedByName, s.ResolvedUtc, s.Resolution))];
     }
 
-    // Built: GetLotsAsync in InventoryOpsService.6.cs, which the endpoint calls; this one names Lot.Quantity, Lot.OfBundle and StockLevel.LotId, found nowhere.
+    // Built: GetLotsAsync in InventoryOpsService.LotsDtos.cs, which the endpoint calls; this one names Lot.Quantity, Lot.OfBundle and StockLevel.LotId, found nowhere.
     public async Task<IReadOnlyList<LotDto>> LotsAsync(Guid? productId, bool includeFinished, bool? bundlesOnly,
         int take, CancellationToken ct)
     {
@@ -225,7 +225,7 @@ public sealed partial class InventoryOpsService
             .ToList();
     }
 
-    // Built: GetLotsAsync in InventoryOpsService.6.cs (lots scoped through LotStock, Contracts' LotDto); this one names Lot.AlertsExpiry, InventoryPolicy.IsNearExpiry, Actor.Can and a nine-field LotDto, found nowhere.
+    // Built: GetLotsAsync in InventoryOpsService.LotsDtos.cs (lots scoped through LotStock, Contracts' LotDto); this one names Lot.AlertsExpiry, InventoryPolicy.IsNearExpiry, Actor.Can and a nine-field LotDto, found nowhere.
     public async Task<IReadOnlyList<LotDto>> GetLotsAsync(
         Actor actor, Guid? productId, bool onlyExpiring, CancellationToken ct = default)
     {
@@ -272,7 +272,7 @@ public sealed partial class InventoryOpsService
         }).ToList();
     }
 
-    // Built: ToDtosAsync in InventoryOpsService.6.cs (Contracts' PurchaseOrderDto, with status, email and notes); this one names PurchaseOrder.TotalCost and a Display helper found nowhere.
+    // Built: ToDtosAsync in InventoryOpsService.LotsDtos.cs (Contracts' PurchaseOrderDto, with status, email and notes); this one names PurchaseOrder.TotalCost and a Display helper found nowhere.
     private async Task<List<PurchaseOrderDto>> ToDtosAsync(
         IReadOnlyList<PurchaseOrder> orders, CancellationToken ct)
     {
@@ -295,7 +295,7 @@ public sealed partial class InventoryOpsService
                 l.PresentationId, l.PresentationName, l.Factor)).ToList())).ToList();
     }
 
-    // Built: ToDtosAsync and TransfersAsync in InventoryOpsService.6.cs (Contracts' TransferDto); this one names carrier, driver and transport fields StockTransfer lacks.
+    // Built: ToDtosAsync and TransfersAsync in InventoryOpsService.LotsDtos.cs (Contracts' TransferDto); this one names carrier, driver and transport fields StockTransfer lacks.
     private async Task<List<TransferDto>> ToDtosAsync(
         IReadOnlyList<StockTransfer> transfers, CancellationToken ct)
     {
@@ -330,7 +330,7 @@ public sealed partial class InventoryOpsService
             t.Resends, t.ChangeReason)).ToList();
     }
 
-    // Built: ToCountDtosAsync in InventoryOpsService.9.cs (Contracts' CountDto, lines by CountLines in .6); this one names authorization and reopening fields PhysicalCount lacks.
+    // Built: ToCountDtosAsync in InventoryOpsService.CountDtos.cs (Contracts' CountDto, lines by CountLines in .LotsDtos); this one names authorization and reopening fields PhysicalCount lacks.
     private async Task<List<CountDto>> ToDtosAsync(
         IReadOnlyList<PhysicalCount> counts, CancellationToken ct, bool withLines)
     {
@@ -361,7 +361,7 @@ public sealed partial class InventoryOpsService
                 : new List<CountLineDto>())).ToList();
     }
 
-    // Built: TransfersAsync in InventoryOpsService.6.cs; this one names dispatch, unit and amount fields StockTransfer and its lines lack.
+    // Built: TransfersAsync in InventoryOpsService.LotsDtos.cs; this one names dispatch, unit and amount fields StockTransfer and its lines lack.
     public async Task<List<TransferDto>> ToTransferDtosAsync(IReadOnlyList<StockTransfer> transfers, CancellationToken ct)
     {
         var all = (await store.ListAsync(store.Query<Warehouse>(), ct)).ToDictionary(w => w.Id);
@@ -399,7 +399,7 @@ public sealed partial class InventoryOpsService
             .ToList();
     }
 
-    // Nothing calls it; it reads IDataStore.GetBySerialOrDefaultAsync, IDomainLookupService and EmptyDictionaries, found nowhere. Its SerialDto shape is built in ToSerialDtosAsync (InventoryOpsService.4.cs).
+    // Nothing calls it; it reads IDataStore.GetBySerialOrDefaultAsync, IDomainLookupService and EmptyDictionaries, found nowhere. Its SerialDto shape is built in ToSerialDtosAsync (InventoryOpsService.SerialsLookups.cs).
     public async Task<SerialDto?> GetSerialAsync(string serial, CancellationToken ct)
     {
         Lanverex.Domain.Inventory.SerialItem? s = await db.GetBySerialOrDefaultAsync<Lanverex.Domain.Inventory.SerialItem>(serial, "Serial", ct);
