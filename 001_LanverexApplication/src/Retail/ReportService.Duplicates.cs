@@ -9,7 +9,7 @@ namespace Lanverex.Application.Retail;
 public sealed partial class ReportService
 {
 
-    // Built: DashboardAsync in ReportService.4.cs, on Contracts' DashboardDto (today's total, documents, average ticket, returns, open sessions, top products, hours, last week); this one builds a (today, week, month, trend) shape DashboardDto lacks.
+    // Built: DashboardAsync in ReportService.Dashboard.cs, on Contracts' DashboardDto (today's total, documents, average ticket, returns, open sessions, top products, hours, last week); this one builds a (today, week, month, trend) shape DashboardDto lacks.
     public async Task<DashboardDto> DashboardAsync(Actor actor, CancellationToken ct = default)
     {
         actor.Require("reports.view");
@@ -32,7 +32,7 @@ public sealed partial class ReportService
         return new DashboardDto(today, week, month, trend);
     }
 
-    // Built: TaxesAsync in ReportService.8.cs (Contracts' TaxReportDto: rows by tax code, internal and electronic totals, purchases, retentions); this one names BusinessProfile.VatCondition, ComputeTax and purchase-document rows found nowhere.
+    // Built: TaxesAsync in ReportService.Taxes.cs (Contracts' TaxReportDto: rows by tax code, internal and electronic totals, purchases, retentions); this one names BusinessProfile.VatCondition, ComputeTax and purchase-document rows found nowhere.
     /// <summary>IVA de ventas y de compras por tarifa, con el detalle de los
     /// documentos de compra y de las devoluciones del período.</summary>
     public async Task<TaxReportDto> TaxesAsync(Actor actor, DateOnly from, DateOnly to, bool? electronic = null, CancellationToken ct = default)
@@ -56,7 +56,7 @@ public sealed partial class ReportService
                     supplierName: x.P.Supplier == null ? x.P.Counterparty.Name : x.P.Supplier.Name))]);
     }
 
-    // Built: PurchasesAsync in ReportService.6.cs (Domain's PurchaseEntry and PurchaseReturn: OccurredUtc, SupplierId, the site filter); this one names reception status, CUFE, document types and IClock.ToUtc found nowhere.
+    // Built: PurchasesAsync in ReportService.Purchases.cs (Domain's PurchaseEntry and PurchaseReturn: OccurredUtc, SupplierId, the site filter); this one names reception status, CUFE, document types and IClock.ToUtc found nowhere.
     /// <summary>Compras no anuladas del rango (las electrónicas, solo si fueron
     /// aceptadas) y las devoluciones de ese mismo período.</summary>
     internal async Task<(List<PurchaseEntry> Purchases, List<(PurchaseReturn Ret, PurchaseEntry P)> Returns)> PurchaseDocumentsAsync(DateOnly from, DateOnly to, string tz, bool? electronic, CancellationToken ct, Guid? supplierId = null, SiteFilter? site = null)
@@ -91,7 +91,7 @@ public sealed partial class ReportService
         return (purchases, [.. returns.Select(r => (r, r.Entry))]);
     }
 
-    // Built: LiveAsync in ReportService.5.cs (Contracts' LiveDashboardDto); this one names WasteEntry, WasteLive and FeedItem, found nowhere.
+    // Built: LiveAsync in ReportService.Live.cs (Contracts' LiveDashboardDto); this one names WasteEntry, WasteLive and FeedItem, found nowhere.
     /// <summary>Tablero en vivo: total del día, ventas por cajero, mermas y las
     /// últimas ventas del día.</summary>
     public async Task<LiveDashboardDto> LiveAsync(Actor actor, CancellationToken ct = default, SalesScope? scope = null)
