@@ -8,7 +8,7 @@ using Lanverex.Domain.Sales;
 namespace Lanverex.Application.Retail;
 
 /// <summary>
-/// Negociación comercial (V0.9·3): cotizaciones y pedidos (quotes and
+/// Negociación comercial: cotizaciones y pedidos (quotes and
 /// orders), la separación/apartado (layaway) y la retención por
 /// suspensión.
 /// </summary>

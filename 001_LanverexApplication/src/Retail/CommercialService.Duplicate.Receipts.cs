@@ -8,7 +8,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class CommercialService
 {
-    // ═════ §9.10 — Recibos ════════════════════════════════════════════════
+    // ═════ Recibos ════════════════════════════════════════════════
 
     public async Task<CashReceipt> ReceiveAsync(
         Actor actor, ReceivePaymentRequest r, ReceiptPurpose purpose,
@@ -69,7 +69,7 @@ public sealed partial class CommercialService
     }
 
 
-    // ═════ §9.10 — Tarjetas regalo ════════════════════════════════════════
+    // ═════ Tarjetas regalo ════════════════════════════════════════
 
     public async Task<Guid> IssueGiftCardAsync(
         Actor actor, IssueGiftCardRequest r, CancellationToken ct)
@@ -139,7 +139,7 @@ public sealed partial class CommercialService
     }
 
 
-    // ═════ §9.10 — Cotizaciones ═══════════════════════════════════════════
+    // ═════ Cotizaciones ═══════════════════════════════════════════
 
     public async Task<QuoteDto> VoidQuoteAsync(Actor actor, Guid id, CancellationToken ct)
     {

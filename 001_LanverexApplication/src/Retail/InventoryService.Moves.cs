@@ -7,16 +7,16 @@ using Lanverex.Domain.Inventory;
 namespace Lanverex.Application.Retail;
 
 /// <summary>
-/// Inventario perpetuo, esqueleto v2 (CONTRACT.md §2, en v2-draft/): existencias por
+/// Inventario perpetuo: existencias por
 /// bodega mantenidas en línea con cada kardex, valuación a costo promedio ponderado
-/// (§2.3) y la regla de aceptación §2.6. El costo unitario del movimiento y el costo
+/// y la regla de aceptación. El costo unitario del movimiento y el costo
 /// promedio del producto se devuelven en <see cref="StockResult"/> para que la factura
 /// valore el consumo de forma consistente (promedio igual que hoy; PEPS pondrá aquí sus
-/// capas además del promedio de referencia — CONTRACT §2.1). No persiste: quien orquesta
+/// capas además del promedio de referencia). No persiste: quien orquesta
 /// llama a <c>SaveChangesAsync</c> — aquí se descarga un borrador de documento, una sola
-/// transacción atómica (CONTRACT §3.1, invariante T3). Cada producto se bloquea antes de
+/// transacción atómica (invariante T3). Cada producto se bloquea antes de
 /// leer su existencia (invariante T1); productos sin inventario solo validan y no
-/// generan movimiento (§2.1).
+/// generan movimiento.
 /// </summary>
 public sealed partial class InventoryService
 {
@@ -30,15 +30,15 @@ public sealed partial class InventoryService
     /// en <see cref="IDataStore"/> (invariante T2): quien orquesta un flujo acumula varios
     /// movimientos y el documento los descarga con un único <c>SaveChangesAsync</c>
     /// (atomicidad, invariante T3); absorberlos también protege las notas de DIAN ya
-    /// firmadas de un rollback — CONTRACT.md §7/§10.
+    /// firmadas de un rollback.
     /// <para>
     /// Entradas con <paramref name="entryCost"/>: el costo unitario es también el de
     /// referencia para el promedio, así no hay que repetirlo en ambos. La quiebra sale a
-    /// costo promedio (§2.1). En salidas, un
+    /// costo promedio. En salidas, un
     /// <see cref="ReturnToSupplier"/> arrastra su propio costo unitario en vez del
     /// promedio (una devolución de compra del mes pasado no vale el promedio de
     /// ahora). Productos sin control de inventario no generan movimiento y el
-    /// resultado refleja el promedio actual (CONTRACT.md §2.1).
+    /// resultado refleja el promedio actual.
     /// </para>
     /// </summary>
     public async Task<StockResult> MoveAsync(
@@ -55,11 +55,11 @@ public sealed partial class InventoryService
         // Antes del lock: los borradores ya presentes al bodeguero corren primero.
         await unitOfWork.SaveChangesAsync(ct);
 
-        // Entran al lock solo los productos de inventario (§2.1): los que no tocan
+        // Entran al lock solo los productos de inventario: los que no tocan
         // stock nunca llegan aquí, no pagan el RMW ni hay hueco que colisione.
         await store.LockAsync(product, ct);
 
-        // Reloj único del instante (CONTRACT §5): cada efecto de la llamada comparte
+        // Reloj único del instante: cada efecto de la llamada comparte
         // exactamente la marca mientras el llamador siga mandando OccurredUtc.
         var when = options.OccurredUtc ?? clock.UtcNow;
 
@@ -160,14 +160,14 @@ public sealed partial class InventoryService
         {
             store.Add(CostLayer.Shortage(product.Id, warehouseId, when, total,
                 product.Cost, documentNumber));
-            // Las unidades de quiebra se valoran a costo promedio (CONTRACT.md §2.1).
+            // Las unidades de quiebra se valoran a costo promedio.
             lineCost = Math.Round((lineCost * inPools + product.Cost * total)
                 / signed, 4);
         }
 
         // Un ReturnToSupplier devuelve unidades compradas: valen lo que pagó
         // entonces (Return.UnitCost), no el costo promedio de hoy — ni lo que
-        // falte para acabar de reconstituir la pila (CONTRACT.md §2.1).
+        // falte para acabar de reconstituir la pila.
         var valuation = (await profiles.BusinessAsync(ct)).ValuationMethod == 2
             ? lineCost
             : product.Cost;

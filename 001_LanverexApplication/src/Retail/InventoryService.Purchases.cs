@@ -60,7 +60,7 @@ public sealed partial class InventoryService
             var number = await dxx.NextAsync(SeriesKind.PurchaseEntry, ct);
 
             // The whole purchase is composed BEFORE any composition is written: discounts are declared % or
-            // amount (findings 06.001-06.006), charges split equally or proportionally.
+            // amount, charges split equally or proportionally.
             var composed = await ComposePurchaseAsync(actor, request, number, ct);
             var purchase = composed.Entry;
 
@@ -96,7 +96,7 @@ public sealed partial class InventoryService
                 var line = request.Lines[i];
                 var product = composed.Products[i];
                 // Purchase taxes are charged per PURCHASED unit; the product keeps them per bin unit,
-                // since stock totals are expressed in bins (findings 04.015, 06.010).
+                // since stock totals are expressed in bins.
                 RecordPurchaseTaxes(product, line, lines[i].Factor);
                 // The composed entry is expected to have a warehouse here. Stock goes in at the
                 // line's net unit cost and in the line's quantity.
@@ -109,7 +109,7 @@ public sealed partial class InventoryService
                 composed.Order?.Receive(product.Id, lines[i].Quantity);
 
                 // The entry can carry the new sale prices: they are settled here instead of in a second
-                // trip through the catalog (finding 06.007).
+                // trip through the catalog.
                 foreach (var p in line.Prices ?? [])
                 {
                     await SetSalePriceAsync(product, p, ct);
@@ -153,7 +153,7 @@ public sealed partial class InventoryService
             // written by the single save that follows.
             dxu.Add(purchase);
             // The supplier wrote the withholding numbers: each kind registers its own voucher numbering and
-            // the movement points at its voucher (findings 10.036, 10.037, 10.045 / 10.046).
+            // the movement points at its voucher.
             await SyncWithholdingVouchersAsync(purchase, actor.UserId, ct);
             await dxv.SaveChangesAsync(ct);
             return purchase.Id;
@@ -164,7 +164,7 @@ public sealed partial class InventoryService
     }
 
     /// <summary>The purchase-entry tax lines per BIN unit: a supplier prices per purchased unit, the product
-    /// keeps the bin (findings 04.015, 06.010).</summary>
+    /// keeps the bin.</summary>
     internal static void RecordPurchaseTaxes(Product product, PurchaseLineInput3 line, decimal factor) =>
         product.RecordPurchaseTaxes(
             liquorPerUnit: line.LiquorTaxPerUnit / factor,
@@ -204,7 +204,7 @@ public sealed partial class InventoryService
         }).ToList();
     }
 
-    /// <summary>Spends the supplier's advances on a purchase entry (finding 06.012): one application record per
+    /// <summary>Spends the supplier's advances on a purchase entry: one application record per
     /// advance taken, capped at the balance.</summary>
     private async Task PayWithAdvancesAsync(Actor actor, PurchaseEntry purchase, decimal amount, string number,
         CancellationToken ct)
@@ -241,7 +241,7 @@ public sealed partial class InventoryService
         factor == 1m ? cost : Math.Round(cost / factor, 4, MidpointRounding.AwayFromZero);
 
     /// <summary>Sets one product's sale price — the product's own price, or the named list's row
-    /// (findings 06.005, 06.006). A null id targets the product price; a list row is created on
+    /// A null id targets the product price; a list row is created on
     /// first sight.</summary>
     private async Task SetSalePriceAsync(Product product, PriceUpdateInput p, CancellationToken ct)
     {
@@ -276,8 +276,8 @@ public sealed partial class InventoryService
         return series is null ? "" : series.Format(series.NextNumber);
     }
 
-    /// <summary>The purchase entries in a period (card REQ-M-014; finding 03.005), limited to the actor's
-    /// sites (D-046).</summary>
+    /// <summary>The purchase entries in a period, limited to the actor's
+    /// sites.</summary>
     public async Task<IReadOnlyList<PurchaseDto>> GetPurchasesAsync(Actor actor, int take,
         CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, string? search = null)
     {
@@ -297,7 +297,7 @@ public sealed partial class InventoryService
             entries = entries.Where(p => p.OccurredUtc < t);
         }
 
-        // Find the bought invoice by its printed number, the supplier NAME or its NIT (finding 03.101).
+        // Find the bought invoice by its printed number, the supplier NAME or its NIT.
         if (!string.IsNullOrWhiteSpace(search))
         {
             var text = search.Trim();
@@ -307,8 +307,8 @@ public sealed partial class InventoryService
 
         var list = await dxu.ListAsync(entries.OrderByDescending(p => p.OccurredUtc)
             .Take(DocumentPeriod.Take(take, 300)), ct);
-        // The list carries who entered each purchase and which invoices were annulled since (card REQ-M-014,
-        // §04 audit; findings 03.009/03.010) — whole lookups, never one per entry.
+        // The list carries who entered each purchase and which invoices were annulled since
+        // — whole lookups, never one per entry.
         var users = await UserNamesAsync(ct);
         var ids = list.Select(e => e.Id).ToList();
         // The lookup is limited to the ids on this page. A purchase counts as annulled once it has
@@ -322,7 +322,7 @@ public sealed partial class InventoryService
         return list.Select(e => ToDto(e, users, warehouses) with { Annulled = annulled.Contains(e.Id) }).ToList();
     }
 
-    /// <summary>Purchase-finder search (finding 06.002): number, invoice or supplier name by contains,
+    /// <summary>Purchase-finder search: number, invoice or supplier name by contains,
     /// supplier tax id by prefix, or the purchase date.</summary>
     public async Task<IReadOnlyList<PurchaseDto>> SearchPurchasesAsync(Actor actor, string? text, Guid? supplierId,
         int take, CancellationToken ct = default)
@@ -371,7 +371,7 @@ public sealed partial class InventoryService
     }
 
     /// <summary>
-    /// Purchase text search (finding 06.002): the purchase number, the supplier NAME or the invoice
+    /// Purchase text search: the purchase number, the supplier NAME or the invoice
     /// reference by contains, the supplier's tax id by prefix. When the text has a search key that does not
     /// hang on letter case, the entry's search key holds the match instead.
     /// </summary>
@@ -395,8 +395,7 @@ public sealed partial class InventoryService
             || (p.SupplierTaxId != null && p.SupplierTaxId.StartsWith(t)));
     }
 
-    /// <summary>One purchase entry, with who entered it and its warehouse, once the actor's sites allow it
-    /// (findings 08.026, 08.027, 08.028).</summary>
+    /// <summary>One purchase entry, with who entered it and its warehouse, once the actor's sites allow it.</summary>
     public async Task<PurchaseDto> GetPurchaseAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         var dto = await GetPurchaseAsync(id, ct);

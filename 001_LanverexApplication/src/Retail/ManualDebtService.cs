@@ -10,7 +10,7 @@ using Lanverex.Domain.Users;
 namespace Lanverex.Application.Retail;
 
 /// <summary>
-/// Deudas que nacen del negocio, no de la venta (§18.2 para clientes, §19.2 para
+/// Deudas que nacen del negocio, no de la venta (para clientes y para
 /// proveedores). Entran al mismo mayor del cliente o del proveedor que crecen con
 /// las ventas: el cupo es de todas las mercancías, no de una factura, y lo que no
 /// se cobra al contado ni cabe en el cupo no se puede anotar.
