@@ -27,7 +27,7 @@ public sealed partial class CatalogService
         // A string that parses as a Guid is tried only as an id, never as a code; if no product
         // has that id, the name search below still runs.
         if (Guid.TryParse(codeOrId, out var id))
-            product = await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == id), ct);
+            product = await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Id == id), ct);
         else
             product = (await ResolveCodeAsync(codeOrId, ct))?.Product;
 
@@ -36,14 +36,14 @@ public sealed partial class CatalogService
             // A falta de id o código, el texto se busca en el nombre de los productos
             // activos y, si hay clave de búsqueda, también en ella.
             var text = Names.Upper(codeOrId.Trim());
-            var q = dso.Query<Product>().Where(p => p.Name.Contains(text) && p.IsActive);
+            var q = store.Query<Product>().Where(p => p.Name.Contains(text) && p.IsActive);
 
-            var key = await dso.SearchKeyAsync(text, ct);
+            var key = await store.SearchKeyAsync(text, ct);
             // The search key narrows the name match; a product must satisfy both.
             if (key != null) q = q.Where(p => p.NameKey.Contains(key));
 
             // Primero los nombres que empiezan por el texto; después, en orden alfabético.
-            product = await dso.FirstOrDefaultAsync(q
+            product = await store.FirstOrDefaultAsync(q
                 .OrderBy(p => p.Name.StartsWith(text) ? 0 : 1)
                 .ThenBy(p => p.Name), ct);
         }
@@ -52,31 +52,31 @@ public sealed partial class CatalogService
             throw AppException.NotFound("product.not_found", $"No se encontró «{codeOrId}».");
 
         var current = registerId is { } rid
-            ? (await dsu.RegisterAsync(rid, ct)).BranchId
-            : (await dsu.DefaultBranchAsync(ct)).Id;
+            ? (await referenceData.RegisterAsync(rid, ct)).BranchId
+            : (await referenceData.DefaultBranchAsync(ct)).Id;
         var all = actor.Has("inventory.view") || actor.Has("inventory.other-warehouses");
         // With permission this stays null and is unused, because the `all ||` in the warehouse
         // filter admits every active warehouse.
-        Guid? ownWarehouse = all ? null : await dsu.SalesWarehouseIdAsync(current, ct);
+        Guid? ownWarehouse = all ? null : await referenceData.SalesWarehouseIdAsync(current, ct);
 
         // Without permission only the current branch is listed, and only while it is active;
         // otherwise the result has no branches.
-        var branches = await dso.ListAsync(dso.Query<Branch>()
+        var branches = await store.ListAsync(store.Query<Branch>()
             .Where(b => b.IsActive && (all || b.Id == current))
             .OrderBy(b => b.Name), ct);
 
-        var warehouses = await dso.ListAsync(dso.Query<Warehouse>()
+        var warehouses = await store.ListAsync(store.Query<Warehouse>()
             .Where(w => w.IsActive && (all || w.Id == ownWarehouse))
             .OrderBy(w => w.Name), ct);
 
         // Levels come for every warehouse; those of hidden warehouses are never matched, and a
         // warehouse with no level shows 0.
-        var levels = await dso.ListAsync(dso.Query<StockLevel>()
+        var levels = await store.ListAsync(store.Query<StockLevel>()
             .Where(s => s.ProductId == product.Id), ct);
 
         var listIds = branches
             .Where(b => b.PriceListId != null).Select(b => b.PriceListId!.Value).ToList();
-        var prices = await dso.ListAsync(dso.Query<ProductPrice>()
+        var prices = await store.ListAsync(store.Query<ProductPrice>()
             .Where(p => p.ProductId == product.Id && listIds.Contains(p.PriceListId)), ct);
         // A branch with no price list, or with no price on its list, falls back to the product's
         // own price.
@@ -95,7 +95,7 @@ public sealed partial class CatalogService
             // El precio que pagaría quien comprara ahí, en la moneda del comprobante.
             var raw = branch.PriceListId is { } listId && byList.TryGetValue(listId, out var price)
                 ? price : product.Price;
-            var conv = await dsu.PriceConversionAsync(branch.PriceListId, ct);
+            var conv = await referenceData.PriceConversionAsync(branch.PriceListId, ct);
 
             result.Add(new BranchAvailabilityDto(
                 branch.Id, branch.Name, conv.ToLegal(raw),

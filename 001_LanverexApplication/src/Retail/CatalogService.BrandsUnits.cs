@@ -17,19 +17,19 @@ public sealed partial class CatalogService
     /// <summary>Comprueba que existan el impuesto, la familia, la marca y la unidad indicados.</summary>
     async Task EnsureReferencesAsync(SaveProductRequest r, CancellationToken ct)
     {
-        if (!await dso.AnyAsync(dso.Query<TaxRate>().Where(t => t.Id == r.TaxRateId), ct))
+        if (!await store.AnyAsync(store.Query<TaxRate>().Where(t => t.Id == r.TaxRateId), ct))
         {
             throw new AppException(AppErrorKind.Validation, "product.tax_invalid", "Seleccione un impuesto válido.");
         }
 
         // Category and brand are optional and only checked when given; the tax rate is always
         // required.
-        if (r.CategoryId is { } cat && !await dso.AnyAsync(dso.Query<Category>().Where(x => x.Id == cat), ct))
+        if (r.CategoryId is { } cat && !await store.AnyAsync(store.Query<Category>().Where(x => x.Id == cat), ct))
         {
             throw new AppException(AppErrorKind.Validation, "product.category_invalid", "La categoría no existe.");
         }
 
-        if (r.BrandId is { } brand && !await dso.AnyAsync(dso.Query<Brand>().Where(x => x.Id == brand), ct))
+        if (r.BrandId is { } brand && !await store.AnyAsync(store.Query<Brand>().Where(x => x.Id == brand), ct))
         {
             throw new AppException(AppErrorKind.Validation, "product.brand_invalid", "La marca no existe.");
         }
@@ -37,7 +37,7 @@ public sealed partial class CatalogService
         // A blank unit skips the check; a given one must match an existing code after trimming and
         // upper-casing.
         string unit = (r.Unit ?? string.Empty).Trim().ToUpperInvariant();
-        if (unit.Length > 0 && !await dso.AnyAsync(dso.Query<UnitOfMeasure>().Where(u => u.Code == unit), ct))
+        if (unit.Length > 0 && !await store.AnyAsync(store.Query<UnitOfMeasure>().Where(u => u.Code == unit), ct))
         {
             throw new AppException(AppErrorKind.Validation, "product.unit_invalid", $"La unidad «{unit}» no existe. Créela en Productos › Unidades de medida.");
         }
@@ -56,8 +56,8 @@ public sealed partial class CatalogService
 
         // Excludes the product's own barcodes so re-saving it keeps them; on creation productId is
         // null and a match on any product counts.
-        ProductBarcode? byProduct = await dso.FirstOrDefaultAsync(
-            dso.Query<ProductBarcode>().Where(b => codes.Contains(b.Code) && b.ProductId != productId), ct);
+        ProductBarcode? byProduct = await store.FirstOrDefaultAsync(
+            store.Query<ProductBarcode>().Where(b => codes.Contains(b.Code) && b.ProductId != productId), ct);
         if (byProduct is not null)
         {
             throw AppException.Conflict("product.barcode_taken", $"El código de barras {byProduct.Code} ya pertenece a otro producto.");
@@ -65,8 +65,8 @@ public sealed partial class CatalogService
 
         // Presentation barcodes share the same space as product barcodes, so both tables must be
         // checked before a code counts as free.
-        ProductPresentation? byPresentation = await dso.FirstOrDefaultAsync(
-            dso.Query<ProductPresentation>().Where(p => p.Barcode != null && codes.Contains(p.Barcode) && p.ProductId != productId), ct);
+        ProductPresentation? byPresentation = await store.FirstOrDefaultAsync(
+            store.Query<ProductPresentation>().Where(p => p.Barcode != null && codes.Contains(p.Barcode) && p.ProductId != productId), ct);
         if (byPresentation is not null)
         {
             throw AppException.Conflict("product.barcode_taken", $"El código de barras {byPresentation.Barcode} ya pertenece a una presentación de otro producto.");
@@ -81,10 +81,10 @@ public sealed partial class CatalogService
     /// <summary>La conversión de precios vigente; sin ella, ninguna conversión con el redondeo del país.</summary>
     async Task<PriceConversion> DisplayConversionAsync(CancellationToken ct)
     {
-        try { return await dsu.PriceConversionAsync(null, ct); }
+        try { return await referenceData.PriceConversionAsync(null, ct); }
         catch (AppException)
         {
-            return PriceConversion.None((await dsu.CountryAsync(ct)).Profile.Rounding);
+            return PriceConversion.None((await referenceData.CountryAsync(ct)).Profile.Rounding);
         }
     }
 
@@ -93,7 +93,7 @@ public sealed partial class CatalogService
     /// Products without rows are missing from the result, so callers need a default.
     /// </summary>
     async Task<Dictionary<Guid, decimal>> StockByProductAsync(List<Guid> ids, CancellationToken ct, Guid? warehouseId = null, IReadOnlyList<Guid>? allowed = null) =>
-        (await dso.ListAsync(StockLevels(warehouseId, allowed).Where(s => ids.Contains(s.ProductId)), ct))
+        (await store.ListAsync(StockLevels(warehouseId, allowed).Where(s => ids.Contains(s.ProductId)), ct))
         .GroupBy(s => s.ProductId)
         .ToDictionary(g => g.Key, g => g.Sum(s => s.Quantity));
 
@@ -105,9 +105,9 @@ public sealed partial class CatalogService
     /// </summary>
     public async Task<IReadOnlyList<ProductBrandDto>> GetBrandsAsync(CancellationToken ct = default)
     {
-        List<Brand> brands = await dso.ListAsync(dso.Query<Brand>().OrderBy(b => b.Name), ct);
+        List<Brand> brands = await store.ListAsync(store.Query<Brand>().OrderBy(b => b.Name), ct);
         // Only non-deleted products count. Brands without any get 0 from GetValueOrDefault.
-        List<Guid> assigned = await dso.ListAsync(dso.Query<Product>()
+        List<Guid> assigned = await store.ListAsync(store.Query<Product>()
             .Where(p => p.BrandId != null && p.DeletedUtc == null)
             .Select(p => p.BrandId!.Value), ct);
         Dictionary<Guid, int> counts = assigned.GroupBy(x => x).ToDictionary(g => g.Key, g => g.Count());
@@ -128,7 +128,7 @@ public sealed partial class CatalogService
         // Normalised before the duplicate check so the comparison matches the stored form. On
         // creation id is null and every brand counts.
         string name = Names.Upper(request.Name);
-        if (await dso.AnyAsync(dso.Query<Brand>().Where(b => b.Name == name && b.Id != id), ct))
+        if (await store.AnyAsync(store.Query<Brand>().Where(b => b.Name == name && b.Id != id), ct))
         {
             throw AppException.Conflict("brand.name_taken", $"Ya existe la marca {name}.");
         }
@@ -139,25 +139,25 @@ public sealed partial class CatalogService
             brand = new Brand(name);
             // The constructor takes only the name, so Update sets IsActive.
             brand.Update(name, request.IsActive);
-            dso.Add(brand);
+            store.Add(brand);
         }
         else
         {
-            brand = await dso.FirstOrDefaultAsync(dso.Query<Brand>().Where(b => b.Id == id), ct)
+            brand = await store.FirstOrDefaultAsync(store.Query<Brand>().Where(b => b.Id == id), ct)
                 ?? throw AppException.NotFound("brand.not_found", "Marca no encontrada.");
             brand.Update(name, request.IsActive);
         }
 
-        await dsp.SaveChangesAsync(ct);
+        await unitOfWork.SaveChangesAsync(ct);
         return new ProductBrandDto(brand.Id, brand.Name, brand.IsActive, 0);
     }
 
     /// <summary>Las unidades de medida con la cantidad de productos que usan cada una.</summary>
     public async Task<IReadOnlyList<UnitDto>> GetUnitsAsync(CancellationToken ct = default)
     {
-        List<UnitOfMeasure> units = await dso.ListAsync(dso.Query<UnitOfMeasure>().OrderBy(u => u.SortOrder).ThenBy(u => u.Name), ct);
+        List<UnitOfMeasure> units = await store.ListAsync(store.Query<UnitOfMeasure>().OrderBy(u => u.SortOrder).ThenBy(u => u.Name), ct);
         // Counts are keyed by the product's unit code; units no live product uses report 0.
-        List<string> used = await dso.ListAsync(dso.Query<Product>().Where(p => p.DeletedUtc == null).Select(p => p.Unit), ct);
+        List<string> used = await store.ListAsync(store.Query<Product>().Where(p => p.DeletedUtc == null).Select(p => p.Unit), ct);
         Dictionary<string, int> counts = used.GroupBy(x => x).ToDictionary(g => g.Key, g => g.Count());
         return [.. units.Select(u => new UnitDto(u.Id, u.Code, u.Name, u.AllowsFraction, u.SortOrder, u.IsActive, counts.GetValueOrDefault(u.Code)))];
     }
@@ -172,7 +172,7 @@ public sealed partial class CatalogService
         // Same trim and upper-casing as the unit check in EnsureReferencesAsync, so stored codes
         // and product units compare equal.
         string code = (request.Code ?? string.Empty).Trim().ToUpperInvariant();
-        if (await dso.AnyAsync(dso.Query<UnitOfMeasure>().Where(u => u.Code == code && u.Id != id), ct))
+        if (await store.AnyAsync(store.Query<UnitOfMeasure>().Where(u => u.Code == code && u.Id != id), ct))
         {
             throw AppException.Conflict("unit.code_taken", $"Ya existe la unidad {code}.");
         }
@@ -181,16 +181,16 @@ public sealed partial class CatalogService
         if (id is null)
         {
             unit = new UnitOfMeasure(code, request.Name, request.AllowsFraction, request.SortOrder);
-            dso.Add(unit);
+            store.Add(unit);
         }
         else
         {
-            unit = await dso.FirstOrDefaultAsync(dso.Query<UnitOfMeasure>().Where(u => u.Id == id), ct)
+            unit = await store.FirstOrDefaultAsync(store.Query<UnitOfMeasure>().Where(u => u.Id == id), ct)
                 ?? throw AppException.NotFound("unit.not_found", "Unidad no encontrada.");
             // Products refer to a unit by its code, not its Id, so changing the code would orphan
             // them. The check runs before Update and therefore sees the old code. Deleted products
             // do not block it.
-            if (unit.Code != code && await dso.AnyAsync(dso.Query<Product>().Where(p => p.Unit == unit.Code && p.DeletedUtc == null), ct))
+            if (unit.Code != code && await store.AnyAsync(store.Query<Product>().Where(p => p.Unit == unit.Code && p.DeletedUtc == null), ct))
             {
                 throw AppException.Conflict("unit.in_use", $"Hay productos con la unidad {unit.Code}; no se puede cambiar su abreviatura.");
             }
@@ -198,14 +198,14 @@ public sealed partial class CatalogService
             unit.Update(code, request.Name, request.AllowsFraction, request.SortOrder, request.IsActive);
         }
 
-        await dsp.SaveChangesAsync(ct);
+        await unitOfWork.SaveChangesAsync(ct);
         return new UnitDto(unit.Id, unit.Code, unit.Name, unit.AllowsFraction, unit.SortOrder, unit.IsActive, 0);
     }
 
     /// <summary>
     /// La plantilla de importación de clientes o de productos.
     /// </summary>
-    public byte[] ImportTemplate(bool customers) => customers ? dsw.Template() : dss.Template(null);
+    public byte[] ImportTemplate(bool customers) => customers ? customerSpreadsheet.Template() : productSpreadsheet.Template(null);
 
     /// <summary>
     /// Entries keep the leading dot, and matching ignores case, so ".PNG" is accepted.

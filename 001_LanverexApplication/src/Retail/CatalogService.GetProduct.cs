@@ -22,7 +22,7 @@ public sealed partial class CatalogService
         var stocks = await StockByProductAsync(new List<Guid> { id }, ct, allowed: warehouses);
         if (result.Kind == ProductType.VariantTemplate)
         {
-            var childIds = await _dso.ListAsync(_dso.Query<Product>()
+            var childIds = await store.ListAsync(store.Query<Product>()
                 .Where(v => v.ParentId == id)
                 .Select(v => v.Id), ct);
 
@@ -38,12 +38,12 @@ public sealed partial class CatalogService
 
     public async Task<ProductDto> GetProductAsync(Guid id, CancellationToken ct)
     {
-        var product = await _dso.FirstOrDefaultAsync(_dso.Query<Product>().Where(x => x.Id == id), ct)
+        var product = await store.FirstOrDefaultAsync(store.Query<Product>().Where(x => x.Id == id), ct)
             ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
         // Takes the oldest lot with remaining stock, using Id to break ties on equal receipt
         // times; with no open lot, FifoCost is null.
-        var layer = (await _dso.ListAsync(_dso.Query<CostLayer>()
+        var layer = (await store.ListAsync(store.Query<CostLayer>()
             .Where(l => l.ProductId == id && l.Remaining > 0)
             .OrderBy(l => l.ReceivedUtc).ThenBy(l => l.Id).Take(1), ct)).FirstOrDefault();
 

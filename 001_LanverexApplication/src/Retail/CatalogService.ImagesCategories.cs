@@ -28,11 +28,11 @@ public sealed partial class CatalogService
 
         // The new file is stored before the old one is deleted, so a failed upload leaves the
         // current photo in place.
-        var saved = await dsv.SaveAsync(ImagesFolder, extension, content, ct);
-        if (product.ImageFile is { } old) dsv.Delete(ImagesFolder, old);
+        var saved = await fileVault.SaveAsync(ImagesFolder, extension, content, ct);
+        if (product.ImageFile is { } old) fileVault.Delete(ImagesFolder, old);
 
         product.SetImage(saved);
-        await dsp.SaveChangesAsync(ct);
+        await unitOfWork.SaveChangesAsync(ct);
         return await GetProductAsync(productId, ct);
     }
 
@@ -40,23 +40,23 @@ public sealed partial class CatalogService
     {
         RequireProductEdit(actor);
         var product = await RequireAsync(productId, ct);
-        if (product.ImageFile is { } old) dsv.Delete(ImagesFolder, old);
+        if (product.ImageFile is { } old) fileVault.Delete(ImagesFolder, old);
         product.SetImage(null);
-        await dsp.SaveChangesAsync(ct);
+        await unitOfWork.SaveChangesAsync(ct);
         return await GetProductAsync(productId, ct);
     }
 
     /// <summary>Para que el controlador sepa dónde está la foto sin saber nada de rutas.</summary>
     public async Task<string?> ImagePathAsync(Guid productId, CancellationToken ct)
     {
-        var file = await dso.FirstOrDefaultAsync(
-            dso.Query<Product>().Where(p => p.Id == productId).Select(p => p.ImageFile), ct);
+        var file = await store.FirstOrDefaultAsync(
+            store.Query<Product>().Where(p => p.Id == productId).Select(p => p.ImageFile), ct);
         // Null when the product does not exist or has no photo.
-        return file is null ? null : dsv.Resolve(ImagesFolder, file);
+        return file is null ? null : fileVault.Resolve(ImagesFolder, file);
     }
 
     private async Task<Product> RequireAsync(Guid id, CancellationToken ct) =>
-        await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == id), ct)
+        await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Id == id), ct)
         ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
     /// <summary>
@@ -84,20 +84,20 @@ public sealed partial class CatalogService
         if (c.Length == 0 || c.Length > 64) return [];
         var upper = c.ToUpperInvariant();
 
-        var live = dso.ReadOnly<Product>().Where(p => p.IsActive && p.DeletedUtc == null);
+        var live = store.ReadOnly<Product>().Where(p => p.IsActive && p.DeletedUtc == null);
         // An exact code match wins. Barcodes and the PLU are only tried when no product has this
         // code. Code is compared upper-cased, while barcode and PLU use the trimmed text as typed.
-        var product = await dso.FirstOrDefaultAsync(live.Where(p => p.Code == upper), ct);
+        var product = await store.FirstOrDefaultAsync(live.Where(p => p.Code == upper), ct);
         if (product is null)
         {
             // ...o el código de barras (principal, secundario o de presentación)
             var owners = await BarcodeOwnersAsync(c, ct);
             // When several live products share the barcode, the first one by name is returned.
             product = owners.Count > 0
-                ? await dso.FirstOrDefaultAsync(live.Where(p => owners.Contains(p.Id)).OrderBy(p => p.Name), ct)
+                ? await store.FirstOrDefaultAsync(live.Where(p => owners.Contains(p.Id)).OrderBy(p => p.Name), ct)
                 : null;
             // ...o el PLU escrito a mano de uno de peso
-            product ??= await dso.FirstOrDefaultAsync(live.Where(p => p.Plu == c).OrderBy(p => p.Name), ct);
+            product ??= await store.FirstOrDefaultAsync(live.Where(p => p.Plu == c).OrderBy(p => p.Name), ct);
         }
 
         return product is null ? [] : await ToPosDtosAsync([product], ct, registerId);
@@ -124,7 +124,7 @@ public sealed partial class CatalogService
 
     /// <summary>Impuestos por tipo, de mayor a menor porcentaje.</summary>
     public async Task<IReadOnlyList<TaxRateDto>> GetTaxesAsync(CancellationToken ct = default) =>
-        (await dso.ListAsync(dso.Query<TaxRate>().OrderBy(t => t.Kind).ThenByDescending(t => t.Percent), ct))
+        (await store.ListAsync(store.Query<TaxRate>().OrderBy(t => t.Kind).ThenByDescending(t => t.Percent), ct))
         .Select(ToDto).ToList();
 
     /// <summary>Categorías con la cantidad de productos de cada una, para el maestro —
@@ -132,9 +132,9 @@ public sealed partial class CatalogService
     /// son pocos) en lugar de una por fila.</summary>
     public async Task<IReadOnlyList<CategoryDto>> GetCategoriesAsync(CancellationToken ct = default)
     {
-        var categories = await dso.ListAsync(dso.Query<Category>().Where(c => c.DeletedUtc == null)
+        var categories = await store.ListAsync(store.Query<Category>().Where(c => c.DeletedUtc == null)
             .OrderBy(c => c.SortOrder).ThenBy(c => c.Name), ct);
-        var used = await dso.ListAsync(dso.Query<Product>().Where(p => p.CategoryId != null && p.DeletedUtc == null)
+        var used = await store.ListAsync(store.Query<Product>().Where(p => p.CategoryId != null && p.DeletedUtc == null)
             .Select(p => p.CategoryId!.Value), ct);
         // Categories no product uses are missing from counts, and GetValueOrDefault reports them
         // as 0.
@@ -150,7 +150,7 @@ public sealed partial class CatalogService
         var name = Names.Upper(request.Name);
         // Uniqueness is checked on the upper-cased name and ignores deleted categories. On create
         // id is null, so no row is excluded.
-        if (await dso.AnyAsync(dso.Query<Category>().Where(c => c.Name == name && c.Id != id && c.DeletedUtc == null), ct))
+        if (await store.AnyAsync(store.Query<Category>().Where(c => c.Name == name && c.Id != id && c.DeletedUtc == null), ct))
             throw AppException.Conflict("category.name_taken", "Ya existe una categoría con ese nombre.");
 
         Category category;
@@ -160,16 +160,16 @@ public sealed partial class CatalogService
             // The constructor takes no active flag, so Update applies IsActive to a new category
             // as well.
             category.Update(request.Name, request.SortOrder, request.IsActive);
-            dso.Add(category);
+            store.Add(category);
         }
         else
         {
-            category = await dso.FirstOrDefaultAsync(dso.Query<Category>().Where(c => c.Id == id), ct)
+            category = await store.FirstOrDefaultAsync(store.Query<Category>().Where(c => c.Id == id), ct)
                        ?? throw AppException.NotFound("category.not_found", "Categoría no encontrada.");
             category.Update(request.Name, request.SortOrder, request.IsActive);
         }
 
-        await dsp.SaveChangesAsync(ct);
+        await unitOfWork.SaveChangesAsync(ct);
         // The product count is returned as 0 here and is not calculated.
         return new CategoryDto(category.Id, category.Name, category.SortOrder, category.IsActive, 0);
     }
@@ -179,8 +179,8 @@ public sealed partial class CatalogService
         IReadOnlyList<Guid>? allowed = null)
     {
         var q = warehouseId is { } wh
-            ? dso.Query<StockLevel>().Where(l => l.WarehouseId == wh)
-            : dso.Query<StockLevel>();
+            ? store.Query<StockLevel>().Where(l => l.WarehouseId == wh)
+            : store.Query<StockLevel>();
         // A null allowed list means no restriction. An empty list matches no stock rows.
         return allowed is null ? q : q.Where(l => allowed.Contains(l.WarehouseId));
     }
@@ -194,7 +194,7 @@ public sealed partial class CatalogService
         {
             // This product's own PLU is left out so that saving it again can keep its number. PLUs
             // that are not numbers map to 0 and are dropped, so they never block a suggestion.
-            var taken = (await dso.ListAsync(dso.Query<Product>()
+            var taken = (await store.ListAsync(store.Query<Product>()
                 .Where(p => p.Plu != null && p.Id != productId).Select(p => p.Plu!), ct))
                 .Select(p => long.TryParse(p, out var n) ? n : 0).Where(n => n > 0).ToHashSet();
             // sugerido: el código del producto si la balanza puede con él y está libre,
@@ -229,7 +229,7 @@ public sealed partial class CatalogService
     /// </summary>
     private async Task<IQueryable<Product>> NameOrCodeAsync(IQueryable<Product> q, string s, CancellationToken ct)
     {
-        var key = await dso.SearchKeyAsync(s, ct);
+        var key = await store.SearchKeyAsync(s, ct);
         // When no folded key is available, the search falls back to plain matching on name, code
         // and barcodes.
         if (key is null)
@@ -251,9 +251,9 @@ public sealed partial class CatalogService
     /// </summary>
     private async Task<List<Guid>> BarcodeOwnersAsync(string code, CancellationToken ct)
     {
-        var fromTable = await dso.ListAsync(dso.ReadOnly<ProductBarcode>()
+        var fromTable = await store.ListAsync(store.ReadOnly<ProductBarcode>()
             .Where(b => b.Code == code).Select(b => b.ProductId), ct);
-        var fromPresentations = await dso.ListAsync(dso.ReadOnly<ProductPresentation>()
+        var fromPresentations = await store.ListAsync(store.ReadOnly<ProductPresentation>()
             .Where(x => x.Barcode == code).Select(x => x.ProductId), ct);
         // A product may appear twice if it owns the code in both tables. Callers only test
         // membership, so duplicates are harmless.
@@ -269,11 +269,11 @@ public sealed partial class CatalogService
     /// </summary>
     public async Task<IReadOnlyList<PosProductDto>> QuickAccessAsync(CancellationToken ct = default, Guid? registerId = null)
     {
-        var q = dso.ReadOnly<Product>()
+        var q = store.ReadOnly<Product>()
             .Where(p => p.IsActive && p.IsQuickAccess && !p.IsIngredient)
             .OrderBy(p => p.Name);
         // The limit is applied after ordering, so these are the first 60 by name.
-        var t = await dso.ListAsync(q.Take(60), ct);
+        var t = await store.ListAsync(q.Take(60), ct);
         return await ToPosDtosAsync(t, ct, registerId);
     }
 
@@ -287,7 +287,7 @@ public sealed partial class CatalogService
         if (c.Length == 0) return null;
         // The barcode table is tried first. The internal code is compared upper-cased and only
         // among products not deleted.
-        return await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Barcodes.Any(b => b.Code == c)), ct)
-            ?? await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Code == c.ToUpper() && p.DeletedUtc == null), ct);
+        return await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Barcodes.Any(b => b.Code == c)), ct)
+            ?? await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Code == c.ToUpper() && p.DeletedUtc == null), ct);
     }
 }

@@ -16,17 +16,17 @@ public sealed partial class CatalogService
         var entryBatchId = Guid.NewGuid();
         var correctionBatchId = Guid.NewGuid();
 
-        var categories = await dso.ListAsync(dso.Query<Category>()
+        var categories = await store.ListAsync(store.Query<Category>()
             .Where(c => c.DeletedUtc == null)
             .Select(c => new { c.Id, c.Name }), ct);
         // Duplicate names keep the first id, so ToDictionary never sees a repeated key.
         var categoryByName = categories.GroupBy(c => c.Name).ToDictionary(g => g.Key, g => g.First().Id);
 
-        var brands = await dso.ListAsync(dso.Query<Brand>()
+        var brands = await store.ListAsync(store.Query<Brand>()
             .Select(b => new { b.Id, b.Name }), ct);
         var brandByName = brands.GroupBy(b => b.Name).ToDictionary(g => g.Key, g => g.First().Id);
 
-        var units = await dso.ListAsync(dso.Query<UnitOfMeasure>()
+        var units = await store.ListAsync(store.Query<UnitOfMeasure>()
             .Select(u => u.Code), ct);
         var knownUnits = units.ToHashSet();
 
@@ -39,11 +39,11 @@ public sealed partial class CatalogService
             // Only plans flagged as existing are looked up; the rest always go down the create
             // path.
             var codes = chunk.Where(p => p.Exists).Select(p => p.Code).ToList();
-            var productsByCode = (await dso.ListAsync(dso.Query<Product>()
+            var productsByCode = (await store.ListAsync(store.Query<Product>()
                 .Where(p => p.DeletedUtc == null && codes.Contains(p.Code)), ct))
                 .ToDictionary(p => p.Code, CodeComparer);
             var productIds = productsByCode.Values.Select(p => p.Id).ToList();
-            var existingStock = await dso.ListAsync(dso.Query<StockLevel>()
+            var existingStock = await store.ListAsync(store.Query<StockLevel>()
                 .Where(l => productIds.Contains(l.ProductId)), ct);
 
             var entries = new List<(Product Product, Guid WarehouseId, decimal Qty)>();
@@ -60,7 +60,7 @@ public sealed partial class CatalogService
                         if (!categoryByName.TryGetValue(key, out var cid))
                         {
                             var cat = new Category(plan.Category, 0);
-                            dso.Add(cat);
+                            store.Add(cat);
                             categoryByName[cat.Name] = cid = cat.Id;
                         }
                         categoryId = cid;
@@ -69,7 +69,7 @@ public sealed partial class CatalogService
                     // HashSet.Add returns true only the first time a code is seen, so each new
                     // unit is added once per import, not once per row.
                     if (knownUnits.Add(plan.Unit))
-                        dso.Add(new UnitOfMeasure(plan.Unit, plan.Unit, plan.Mode != SaleMode.Unit, 100));
+                        store.Add(new UnitOfMeasure(plan.Unit, plan.Unit, plan.Mode != SaleMode.Unit, 100));
 
                     Guid? brand = null;
                     if (!string.IsNullOrWhiteSpace(plan.Brand))
@@ -78,7 +78,7 @@ public sealed partial class CatalogService
                         if (!brandByName.TryGetValue(key, out var bid))
                         {
                             var b = new Brand(key);
-                            dso.Add(b);
+                            store.Add(b);
                             brandByName[key] = bid = b.Id;
                         }
                         brand = bid;
@@ -91,7 +91,7 @@ public sealed partial class CatalogService
                             plan.Price, plan.Cost.GetValueOrDefault(), plan.TrackStock ?? true);
                         row.SetBarcodes(plan.Barcodes);
                         row.SetBrand(brand);
-                        dso.Add(row);
+                        store.Add(row);
                         // A new product gets initial entries only for warehouses with a positive
                         // quantity; zero and negative quantities are dropped.
                         foreach (var (warehouseId, qty) in plan.Stock.Where(s => s.Value > 0))
@@ -137,18 +137,18 @@ public sealed partial class CatalogService
                 }
             }
 
-            await dst.RecordEntriesAsync(entries, MovementType.Initial, "IMPORTACION", entryBatchId,
+            await inventory.RecordEntriesAsync(entries, MovementType.Initial, "IMPORTACION", entryBatchId,
                 "Inventario inicial", actor.UserId, ct);
 
             foreach (var (product, warehouseId, qty) in corrections)
-                await dst.RecordAsync(product, warehouseId, qty >= 0 ? MovementType.AdjustmentIn : MovementType.AdjustmentOut, qty, product.Cost, "IMPORTACION",
+                await inventory.RecordAsync(product, warehouseId, qty >= 0 ? MovementType.AdjustmentIn : MovementType.AdjustmentOut, qty, product.Cost, "IMPORTACION",
                     correctionBatchId, "Importación: existencia corregida", actor.UserId, ct);
 
             stockLines += entries.Count + corrections.Count;
             // Saving per chunk and then forgetting tracked entities keeps the change tracker
             // limited to about 250 plans' worth of rows.
-            await dsp.SaveChangesAsync(ct);
-            dsp.ForgetTracked();
+            await unitOfWork.SaveChangesAsync(ct);
+            unitOfWork.ForgetTracked();
         }
 
         return (created, updated, stockLines);

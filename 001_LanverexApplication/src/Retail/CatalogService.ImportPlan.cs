@@ -22,7 +22,7 @@ public sealed partial class CatalogService
     {
         bool canAdjustStock = actor.Has("inventory.manage");
 
-        List<TaxRate> taxes = await dso.ListAsync(dso.Query<TaxRate>(), ct);
+        List<TaxRate> taxes = await store.ListAsync(store.Query<TaxRate>(), ct);
         // First throws when no tax rates exist, so at least one must be present.
         TaxRate defaultTax = taxes.FirstOrDefault(t => t.Code == "IVA19") ?? taxes.First();
 
@@ -34,7 +34,7 @@ public sealed partial class CatalogService
             .ToList();
         // Deleted products are left out, so a row reusing a deleted product's code counts as a new
         // product.
-        var known = (await dso.ListAsync(dso.Query<DomainProduct>()
+        var known = (await store.ListAsync(store.Query<DomainProduct>()
             .Where(p => p.DeletedUtc == null && codes.Contains(p.Code))
             .Select(p => new KnownProduct(p.Id, p.Code, p.Cost, p.Price,
                 p.IsIngredient, p.HasLiquorTax, p.LiquorTaxPerUnit,
@@ -54,17 +54,17 @@ public sealed partial class CatalogService
         var allBarcodes = barcodesByRow.Values.SelectMany(b => b).Distinct().ToList();
         // A barcode may belong to a product directly or to one of its presentations. Both sources
         // are merged, so one code can map to several products.
-        var barcodeOwners = (await dso.ListAsync(dso.Query<Lanverex.Domain.Catalog.ProductBarcode>()
+        var barcodeOwners = (await store.ListAsync(store.Query<Lanverex.Domain.Catalog.ProductBarcode>()
             .Where(b => allBarcodes.Contains(b.Code))
             .Select(b => new { b.Code, b.ProductId }), ct))
             .Select(b => (b.Code, b.ProductId))
-            .Concat((await dso.ListAsync(dso.Query<Lanverex.Domain.Catalog.ProductPresentation>()
+            .Concat((await store.ListAsync(store.Query<Lanverex.Domain.Catalog.ProductPresentation>()
                 .Where(p => p.Barcode != null && allBarcodes.Contains(p.Barcode))
                 .Select(p => new { Code = p.Barcode!, p.ProductId }), ct))
                 .Select(p => (p.Code, p.ProductId)))
             .ToLookup(b => b.Code, b => b.ProductId, CodeComparer);
         var ownerIds = barcodeOwners.SelectMany(g => g).Distinct().ToList();
-        var names = (await dso.ListAsync(dso.Query<DomainProduct>().Where(p => ownerIds.Contains(p.Id))
+        var names = (await store.ListAsync(store.Query<DomainProduct>().Where(p => ownerIds.Contains(p.Id))
             .Select(p => new { p.Id, p.Code, p.Name }), ct))
             .ToDictionary(p => p.Id, p => $"{p.Code} {p.Name}");
 

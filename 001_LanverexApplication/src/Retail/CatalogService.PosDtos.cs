@@ -22,14 +22,14 @@ public sealed partial class CatalogService {
         Guid? warehouse = null;
         // The warehouse is set only when the register exists. An unknown or absent register passes
         // null to StockByProductAsync.
-        if (registerId is Guid rid && await dso.AnyAsync(
-                dso.Query<CashRegister>().Where(r => r.Id == rid), ct))
-            warehouse = await dsu.WarehouseForRegisterAsync(rid, ct);
+        if (registerId is Guid rid && await store.AnyAsync(
+                store.Query<CashRegister>().Where(r => r.Id == rid), ct))
+            warehouse = await referenceData.WarehouseForRegisterAsync(rid, ct);
         IReadOnlyDictionary<Guid, decimal> stock =
             await StockByProductAsync(products.Select(p => p.Id).ToList(), ct, warehouse, null);
 
         // Categories are loaded once and keyed by Id for per-product lookup.
-        var categories = (await dso.ListAsync(dso.Query<Category>(), ct))
+        var categories = (await store.ListAsync(store.Query<Category>(), ct))
                          .ToDictionary(c => c.Id, c => c.Name);
         PriceConversion conversion = await DisplayConversionAsync(ct);
 
@@ -65,10 +65,10 @@ public sealed partial class CatalogService {
     public async Task<PagedResult<ProductDto>> VariantRowsAsync(Guid parentId, ProductStatusFilter status,
         CancellationToken ct, Guid? warehouseId = null,
         IReadOnlyList<Guid>? allowed = null) {
-        Product parent = await dso.FirstOrDefaultAsync(dso.Query<Product>().Where(p => p.Id == parentId), ct)
+        Product parent = await store.FirstOrDefaultAsync(store.Query<Product>().Where(p => p.Id == parentId), ct)
                          ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
-        IQueryable<Product> query = dso.Query<Product>()
+        IQueryable<Product> query = store.Query<Product>()
                                        .Where(p => p.ParentId == parentId && p.DeletedUtc == null);
 
         // Any other filter value applies no status condition.
@@ -81,7 +81,7 @@ public sealed partial class CatalogService {
         // Sorting runs in memory after loading. IndexOf gives -1 for a value missing from the
         // parent's list, and a null value is looked up as an empty string, so unlisted subproducts
         // sort before listed ones. Code breaks ties.
-        List<Product> items = (await dso.ListAsync(query, ct))
+        List<Product> items = (await store.ListAsync(query, ct))
                               .OrderBy(p => values1.IndexOf(p.Attribute1Value ?? string.Empty))
                               .ThenBy(p => values2.IndexOf(p.Attribute2Value ?? string.Empty))
                               .ThenBy(p => p.Code)

@@ -10,7 +10,7 @@ public sealed partial class CatalogService
     public async Task<IReadOnlyList<PosProductDto>> SearchAsync(string? text, string? mode = null,
         int take = 20, Guid? categoryId = null, Guid? registerId = null, CancellationToken ct = default)
     {
-        var q = dso.ReadOnly<Product>().Where(p => p.IsActive);
+        var q = store.ReadOnly<Product>().Where(p => p.IsActive);
         if (categoryId is { } catId)
             q = q.Where(p => p.CategoryId == catId && p.ParentId == null); // top-level parent rows only; variants live under them
         // Null or blank text applies no search filter.
@@ -33,7 +33,7 @@ public sealed partial class CatalogService
                     // Full code, barcode owners, or name prefix when a search key exists; otherwise code,
                     // any barcode, any presentation barcode, or name prefix.
                     var upper = s.ToUpperInvariant();
-                    var exactKey = await dso.SearchKeyAsync(s, ct);
+                    var exactKey = await store.SearchKeyAsync(s, ct);
                     if (exactKey is not null)
                     {
                         var owners = await BarcodeOwnersAsync(s, ct);
@@ -58,7 +58,7 @@ public sealed partial class CatalogService
 
         // Take is clamped to 1..100, so 0 yields one row and 500 yields 100. Ordering by name
         // comes before Take, so the cut is alphabetical.
-        var rows = await dso.ListAsync(q.OrderBy(p => p.Name).Take(Math.Clamp(take, 1, 100)), ct);
+        var rows = await store.ListAsync(q.OrderBy(p => p.Name).Take(Math.Clamp(take, 1, 100)), ct);
         var list = rows.ToList();
 
         // A non-empty term that hit variant rows: bring in the active parents of the matched variants.
@@ -72,7 +72,7 @@ public sealed partial class CatalogService
                 .Where(p => p.ParentId != null && (owners.Contains(p.Id) || p.Code == s))
                 .Select(p => p.ParentId!.Value)
                 .Distinct().ToList();
-            var parents = await dso.ListAsync(dso.ReadOnly<Product>()
+            var parents = await store.ListAsync(store.ReadOnly<Product>()
                     .Where(p => parentIds.Contains(p.Id) && p.IsActive),
                 ct);
             // Variants whose parent was collected are swapped for that parent. DistinctBy keeps

@@ -20,13 +20,13 @@ public sealed partial class CatalogService
         // the user actually picked. `minQuantity` is surfaced as per-row metadata (a
         // volume-break marker) for product-level rows only, never as an extra grid row.
         var listIds = presentation is not null
-            ? await dso.ListAsync(dso.Query<PresentationPrice>().Where(p => p.PresentationId==presentation.Id).Select(p=>p.PriceListId), ct)
-            : await dso.ListAsync(dso.Query<ProductPrice>().Where(p => p.ProductId==product.Id).Select(p=>p.PriceListId), ct);
+            ? await store.ListAsync(store.Query<PresentationPrice>().Where(p => p.PresentationId==presentation.Id).Select(p=>p.PriceListId), ct)
+            : await store.ListAsync(store.Query<ProductPrice>().Where(p => p.ProductId==product.Id).Select(p=>p.PriceListId), ct);
         // Presentations get no minimum quantities. ToDictionary throws if the product has two rows
         // with a minimum in the same list.
         var minQtyByList = presentation is not null
             ? new Dictionary<Guid, decimal?>()
-            : (await dso.ListAsync(dso.Query<ProductPrice>().Where(p => p.ProductId==product.Id && p.MinQuantity!=null), ct)).ToDictionary(p=>p.PriceListId,p=>p.MinQuantity);
+            : (await store.ListAsync(store.Query<ProductPrice>().Where(p => p.ProductId==product.Id && p.MinQuantity!=null), ct)).ToDictionary(p=>p.PriceListId,p=>p.MinQuantity);
         // The normal price always comes first, with no list id, and counts as assigned.
         var rows = new List<(Guid?, string, decimal, bool, decimal?)>
         {

@@ -16,16 +16,16 @@ public sealed partial class CatalogService
         // Guid.Empty and unknown registers both leave no branch, so only the customer list can
         // apply.
         Guid? branchId = registerId is { } rid && rid != Guid.Empty
-            ? (await dsu.RegisterAsync(rid, ct))?.BranchId
+            ? (await referenceData.RegisterAsync(rid, ct))?.BranchId
             : null;
 
         if (customerId is { } cid)
         {
-            Guid? fromCustomer = await dso.FirstOrDefaultAsync(dso.Query<Customer>()
+            Guid? fromCustomer = await store.FirstOrDefaultAsync(store.Query<Customer>()
                 .Where(c => c.Id == cid).Select(c => c.PriceListId), ct);
             if (fromCustomer is { } lid)
             {
-                PriceList? list = await dso.FirstOrDefaultAsync(dso.Query<PriceList>().Where(l => l.Id == lid), ct);
+                PriceList? list = await store.FirstOrDefaultAsync(store.Query<PriceList>().Where(l => l.Id == lid), ct);
                 // A deleted or non-applicable customer list falls through to the branch list
                 // instead of failing the sale.
                 if (list is not null && list.AppliesIn(branchId))
@@ -36,7 +36,7 @@ public sealed partial class CatalogService
         if (branchId is { } bid)
         {
             // Null when the branch has no list.
-            return await dso.FirstOrDefaultAsync(dso.Query<Branch>()
+            return await store.FirstOrDefaultAsync(store.Query<Branch>()
                 .Where(b => b.Id == bid).Select(b => b.PriceListId), ct);
         }
         return null;

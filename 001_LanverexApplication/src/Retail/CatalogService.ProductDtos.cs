@@ -15,7 +15,7 @@ public sealed partial class CatalogService
         // With no templates, the variant query is skipped.
         if (templateIds.Count > 0)
         {
-            var variants = await dso.ListAsync(dso.Query<Product>()
+            var variants = await store.ListAsync(store.Query<Product>()
                 .Where(v => v.ParentId != null && templateIds.Contains(v.ParentId!.Value))
                 .Select(v => new { v.Id, Parent = v.ParentId!.Value, v.Cost, v.IsActive, Deleted = v.DeletedUtc != null }), ct);
             // Variant stock uses the same warehouse and allowed-list filters as the products
@@ -33,12 +33,12 @@ public sealed partial class CatalogService
                 variantCount[grp.Key] = grp.Count(v => v.IsActive && !v.Deleted);
             }
         }
-        var categories = (await dso.ListAsync(dso.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
-        var brands = (await dso.ListAsync(dso.Query<Brand>(), ct)).ToDictionary(b => b.Id, b => b.Name);
-        var taxes = (await dso.ListAsync(dso.Query<TaxRate>(), ct)).ToDictionary(t => t.Id);
+        var categories = (await store.ListAsync(store.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
+        var brands = (await store.ListAsync(store.Query<Brand>(), ct)).ToDictionary(b => b.Id, b => b.Name);
+        var taxes = (await store.ListAsync(store.Query<TaxRate>(), ct)).ToDictionary(t => t.Id);
         var componentIds = products.SelectMany(p => p.Components.Select(k => k.ComponentId)).Distinct().ToList();
         // Components missing from this lookup show an empty code and name.
-        var names = (await dso.ListAsync(dso.Query<Product>().Where(p => componentIds.Contains(p.Id))
+        var names = (await store.ListAsync(store.Query<Product>().Where(p => componentIds.Contains(p.Id))
             .Select(p => new { p.Id, p.Code, p.Name }), ct)).ToDictionary(x => x.Id, x => (x.Code, x.Name));
         return products.Select(p =>
         {

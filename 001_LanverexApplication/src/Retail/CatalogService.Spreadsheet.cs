@@ -15,7 +15,7 @@ public sealed partial class CatalogService
     public async Task<ImportResultDto> ImportAsync(Actor actor, Stream content, string fileName, CancellationToken ct = default)
     {
         actor.Require("catalog.manage");
-        var rows = await dss.ReadAsync(content, fileName, ct);
+        var rows = await productSpreadsheet.ReadAsync(content, fileName, ct);
         var (columns, main) = await StockColumnsAsync(actor, ct);
 
         // A stock column that names no warehouse of this user cannot be placed anywhere.
@@ -35,7 +35,7 @@ public sealed partial class CatalogService
 
         // One transaction: each stock movement saves the ones before it, so outside one the first
         // posted the import's "Inventario inicial" alone and the rest of its document never did.
-        var (created, updated, stockLines) = await dsy.RunAsync(() => ApplyImportPlansAsync(plan, actor, ct), ct);
+        var (created, updated, stockLines) = await transactions.RunAsync(() => ApplyImportPlansAsync(plan, actor, ct), ct);
         return new ImportResultDto(created, updated, [], stockLines);
     }
 
@@ -43,7 +43,7 @@ public sealed partial class CatalogService
     public async Task<byte[]> ProductTemplateAsync(Actor actor, CancellationToken ct = default)
     {
         var (columns, _) = await StockColumnsAsync(actor, ct);
-        return dss.Template([.. columns.Select(c => c.Column)]);
+        return productSpreadsheet.Template([.. columns.Select(c => c.Column)]);
     }
 
     /// <summary>
@@ -54,12 +54,12 @@ public sealed partial class CatalogService
     {
         actor.Require("catalog.manage");
         var (columns, main) = await StockColumnsAsync(actor, ct);
-        var products = await dso.ListAsync(dso.Query<Product>().Where(p => p.DeletedUtc == null).OrderBy(p => p.Code), ct);
-        var categories = (await dso.ListAsync(dso.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
-        var brands = (await dso.ListAsync(dso.Query<Brand>(), ct)).ToDictionary(b => b.Id, b => b.Name);
-        var taxes = (await dso.ListAsync(dso.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Code);
+        var products = await store.ListAsync(store.Query<Product>().Where(p => p.DeletedUtc == null).OrderBy(p => p.Code), ct);
+        var categories = (await store.ListAsync(store.Query<Category>(), ct)).ToDictionary(c => c.Id, c => c.Name);
+        var brands = (await store.ListAsync(store.Query<Brand>(), ct)).ToDictionary(b => b.Id, b => b.Name);
+        var taxes = (await store.ListAsync(store.Query<TaxRate>(), ct)).ToDictionary(t => t.Id, t => t.Code);
         var warehouseIds = columns.Select(c => c.WarehouseId).ToList();
-        var levels = (await dso.ListAsync(dso.Query<StockLevel>().Where(l => warehouseIds.Contains(l.WarehouseId)), ct))
+        var levels = (await store.ListAsync(store.Query<StockLevel>().Where(l => warehouseIds.Contains(l.WarehouseId)), ct))
             .ToLookup(l => l.ProductId);
 
         var rows = products.Select((p, i) => new ProductSheetRow(i + 2, p.Code, p.Name,
@@ -73,7 +73,7 @@ public sealed partial class CatalogService
                 ? [.. columns.Select(col => new WarehouseStock(col.Column,
                     levels[p.Id].Where(l => l.WarehouseId == col.WarehouseId).Sum(l => l.Quantity)))]
                 : null));
-        return dss.Write(rows, excel, columns.Count > 1 ? [.. columns.Select(c => c.Column)] : null);
+        return productSpreadsheet.Write(rows, excel, columns.Count > 1 ? [.. columns.Select(c => c.Column)] : null);
     }
 
     /// <summary>
@@ -83,8 +83,8 @@ public sealed partial class CatalogService
     private async Task<(List<StockColumn> Columns, Guid Main)> StockColumnsAsync(Actor actor, CancellationToken ct)
     {
         var site = await siteScope.ForAsync(actor, ct);
-        var branches = (await dso.ListAsync(dso.Query<Branch>(), ct)).ToDictionary(b => b.Id, b => b.Name);
-        var warehouses = await dso.ListAsync(site.Of(dso.Query<Warehouse>()).Where(w => w.IsActive && w.DeletedUtc == null), ct);
+        var branches = (await store.ListAsync(store.Query<Branch>(), ct)).ToDictionary(b => b.Id, b => b.Name);
+        var warehouses = await store.ListAsync(site.Of(store.Query<Warehouse>()).Where(w => w.IsActive && w.DeletedUtc == null), ct);
         var columns = warehouses.OrderBy(w => branches.GetValueOrDefault(w.BranchId)).ThenByDescending(w => w.IsDefault)
             .Select(w => new StockColumn(w.Id, w.Name, w.Name, branches.GetValueOrDefault(w.BranchId, ""))).ToList();
         var main = warehouses.OrderBy(w => branches.GetValueOrDefault(w.BranchId)).ThenByDescending(w => w.IsDefault)

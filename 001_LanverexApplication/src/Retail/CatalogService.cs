@@ -27,15 +27,13 @@ public sealed partial class CatalogService
     private SiteScope siteScope;
 
     // The fragments of this class name the services above each their own way: one field each.
-    private IDataStore dso => store; private IDataStore _dso => store; private IDataStore Db => store;
+    private IDataStore Db => store;
     private IDataStore _dataStore => store; private IDataStore data => store; private IDataStore db => store;
-    private IUnitOfWork dsp => unitOfWork; private IUnitOfWork uow => unitOfWork; private IUnitOfWork _unitOfWork => unitOfWork;
-    private IUnitOfWork UnitOfWork => unitOfWork; private IAuditLog dsq => auditLog; private IAuditLog Audit => auditLog;
-    private IClock dsr => clock; private IClock Clock => clock; private IProductSpreadsheet dss => productSpreadsheet;
-    private InventoryService dst => inventory; private ReferenceData dsu => referenceData; private ReferenceData Biz => referenceData;
-    private IFileVault dsv => fileVault; private ICustomerSpreadsheet dsw => customerSpreadsheet;
-    private ILabelScaleGateway dsx => labelScales; private ITransactionRunner dsy => transactions;
-    private SiteScope dsz => siteScope; private SiteScope _access => siteScope; private SiteScope warehouses => siteScope;
+    private IUnitOfWork uow => unitOfWork; private IUnitOfWork _unitOfWork => unitOfWork;
+    private IUnitOfWork UnitOfWork => unitOfWork; private IAuditLog Audit => auditLog;
+    private IClock Clock => clock;
+    private ReferenceData Biz => referenceData;
+    private SiteScope _access => siteScope; private SiteScope warehouses => siteScope;
 
     private const int MaxAutoPlu = 999;
 

@@ -21,13 +21,13 @@ public sealed partial class InventoryOpsService
         // A seller given explicitly is validated even when seller mode is off.
         if (sellerId is Guid id)
         {
-            var seller = await dwn.FirstOrDefaultAsync(dwn.Query<Seller>().Where(s => s.Id == id && s.DeletedUtc == null), ct);
+            var seller = await _data.FirstOrDefaultAsync(_data.Query<Seller>().Where(s => s.Id == id && s.DeletedUtc == null), ct);
             if (seller is null || !seller.IsActive)
                 throw new AppException(AppErrorKind.Validation, "transfer.seller_inactive", "Ese vendedor ya no está activo. Elija otro.");
             // The warehouse branch is only looked up when the seller has a branch list. With no
             // list, or a warehouse without a branch, any active seller passes.
             var branchId = seller.BranchIds is not null
-                ? await dwn.FirstOrDefaultAsync(dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => (Guid?)w.BranchId), ct)
+                ? await _data.FirstOrDefaultAsync(_data.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => (Guid?)w.BranchId), ct)
                 : null;
             if (branchId is Guid b && !seller.WorksAt(b))
                 throw new AppException(AppErrorKind.Validation, "transfer.seller_branch",
@@ -47,8 +47,8 @@ public sealed partial class InventoryOpsService
         // Either transfer or receive permission is enough to list sellers.
         if (!actor.Has("inventory.transfers")) actor.Require("inventory.receive");
         var business = await dwt.BusinessAsync(ct);
-        var sellers = await dwn.ListAsync(dwn.Query<Seller>().Where(s => s.DeletedUtc == null && s.IsActive).OrderBy(s => s.Name), ct);
-        var branchId = await dwn.FirstOrDefaultAsync(dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => w.BranchId), ct);
+        var sellers = await _data.ListAsync(_data.Query<Seller>().Where(s => s.DeletedUtc == null && s.IsActive).OrderBy(s => s.Name), ct);
+        var branchId = await _data.FirstOrDefaultAsync(_data.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => w.BranchId), ct);
         // When the warehouse has no branch, every active seller is offered.
         if (branchId is Guid b)
             sellers = sellers.Where(s => s.WorksAt(b)).ToList();
@@ -134,8 +134,8 @@ public sealed partial class InventoryOpsService
             // El traslado de vuelta se crea en un commit aparte del cierre del original: sin este candado, dos
             // devoluciones seguidas pasan el chequeo y crean dos traslados, y la bodega pierde stock como si
             // hubieran salido dos veces. El candado cierra el chequeo y el envío juntos, igual que el traslado.
-            var existing = await dwn.FirstOrDefaultAsync(
-                dwn.Query<StockTransfer>().Where(t => t.Notes == note && t.Status != TransferStatus.Cancelled).Select(t => t.Number), ct);
+            var existing = await _data.FirstOrDefaultAsync(
+                _data.Query<StockTransfer>().Where(t => t.Notes == note && t.Status != TransferStatus.Cancelled).Select(t => t.Number), ct);
             if (existing is not null)
                 throw AppException.Conflict("transfer.already_returned", $"El traslado {original.Number} ya se devolvió con el traslado {existing}. Si falta devolver algo más, haga un traslado nuevo.");
             // El mismo producto repetido en dos líneas del original se suma en una sola al revertir.
@@ -212,12 +212,12 @@ public sealed partial class InventoryOpsService
             return;
         }
         actor.Require("inventory.receive");
-        var branch = await dwn.FirstOrDefaultAsync(dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == transfer.ToWarehouseId).Select(w => w.BranchId), ct);
+        var branch = await _data.FirstOrDefaultAsync(_data.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == transfer.ToWarehouseId).Select(w => w.BranchId), ct);
         // Desde una terminal cuenta la sede de su caja; si no, las sedes que el usuario puede usar.
         var device = await DeviceBranchAsync(actor, ct);
         // A terminal's register branch overrides the user's branches. If the destination warehouse
         // has no branch, or the user row is missing, the receiver is refused.
-        bool atHome = device.HasValue ? device == branch : (await dwn.FirstOrDefaultAsync(dwn.Query<User>().Where(u => u.Id == actor.UserId), ct)) is { } user && branch is { } mine && user.CanUseBranch(mine);
+        bool atHome = device.HasValue ? device == branch : (await _data.FirstOrDefaultAsync(_data.Query<User>().Where(u => u.Id == actor.UserId), ct)) is { } user && branch is { } mine && user.CanUseBranch(mine);
         if (!atHome)
             throw AppException.Forbidden("transfer.other_branch", "Este traslado va para otra sede: lo acepta o lo rechaza alguien de esa sede.");
     }
@@ -228,11 +228,11 @@ public sealed partial class InventoryOpsService
         // Returns null without a terminal, without an assigned register, or when the register is
         // deleted.
         if (!actor.TerminalId.HasValue) return null;
-        var register = await dwn.FirstOrDefaultAsync(
-            dwn.Query<RegisteredTerminal>().Where(t => t.Id == actor.TerminalId).Select(t => t.RegisterId), ct);
+        var register = await _data.FirstOrDefaultAsync(
+            _data.Query<RegisteredTerminal>().Where(t => t.Id == actor.TerminalId).Select(t => t.RegisterId), ct);
         if (register is not Guid rid) return null;
-        return await dwn.FirstOrDefaultAsync(
-            dwn.Query<CashRegister>().Where(r => r.Id == rid && r.DeletedUtc == null).Select(r => r.BranchId), ct);
+        return await _data.FirstOrDefaultAsync(
+            _data.Query<CashRegister>().Where(r => r.Id == rid && r.DeletedUtc == null).Select(r => r.BranchId), ct);
     }
 
     /// <summary>
@@ -250,19 +250,19 @@ public sealed partial class InventoryOpsService
             // permission.
             if (device is Guid homeBranch)
             {
-                var targets = await dwn.ListAsync(
-                    dwn.Query<Domain.Inventory.Warehouse>().Where(w => w.BranchId == homeBranch).Select(w => w.Id), ct);
+                var targets = await _data.ListAsync(
+                    _data.Query<Domain.Inventory.Warehouse>().Where(w => w.BranchId == homeBranch).Select(w => w.Id), ct);
                 // At most 20 incoming transfers, oldest first.
-                list.AddRange(await dwn.ListAsync(
-                    dwn.Query<StockTransfer>().Where(t => t.Status == TransferStatus.InTransit && targets.Contains(t.ToWarehouseId))
+                list.AddRange(await _data.ListAsync(
+                    _data.Query<StockTransfer>().Where(t => t.Status == TransferStatus.InTransit && targets.Contains(t.ToWarehouseId))
                         .OrderBy(t => t.SentUtc)
                         .Take(20), ct));
             }
         }
         // Rejected notices need no permission and cover only transfers the actor sent. They are
         // capped at 20, oldest rejection first.
-        list.AddRange(await dwn.ListAsync(
-            dwn.Query<StockTransfer>().Where(t => t.Status == TransferStatus.Rejected && t.SentById == actor.UserId)
+        list.AddRange(await _data.ListAsync(
+            _data.Query<StockTransfer>().Where(t => t.Status == TransferStatus.Rejected && t.SentById == actor.UserId)
                 .OrderBy(t => t.RejectedUtc)
                 .Take(20), ct));
         if (list.Count == 0)

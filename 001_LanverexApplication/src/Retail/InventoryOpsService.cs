@@ -29,7 +29,7 @@ public sealed partial class InventoryOpsService
     { _data = data; _uow = uow; _tx = tx; _numbers = numbers; _audit = audit; _clock = clock; _reference = reference; _inventory = inventory; _catalog = catalog; _guard = guard; _sites = sites; }
 
     // The fragments of this class name the injected services each their own way: one field each.
-    private IDataStore dwn => _data; private IDataStore _store => _data; private IDataStore data => _data;
+    private IDataStore _store => _data; private IDataStore data => _data;
     private IDataStore db => _data; private IDataStore _db => _data;
     private IUnitOfWork dwo => _uow; private IUnitOfWork unitOfWork => _uow; private ITransactionRunner dwp => _tx;
     private IClock dws => _clock; private IClock clock => _clock; private IAuditLog dwr => _audit; private IAuditLog audit => _audit;

@@ -19,8 +19,8 @@ public sealed partial class InventoryService
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
         Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
     {
-        var id = await dxw.RunAsync(() => ApplyAdjustmentAsync(actor, request, ct), ct);
-        var adjustment = await dxu.FirstOrDefaultAsync(dxu.Query<Domain.Inventory.InventoryAdjustment>().Where(a => a.Id == id), ct);
+        var id = await tx.RunAsync(() => ApplyAdjustmentAsync(actor, request, ct), ct);
+        var adjustment = await data.FirstOrDefaultAsync(data.Query<Domain.Inventory.InventoryAdjustment>().Where(a => a.Id == id), ct);
         return ToDto(adjustment!, await UserNamesAsync(ct));
     }
 
@@ -28,17 +28,17 @@ public sealed partial class InventoryService
     /// de la primera de sus sedes con algún almacén activo.</para>
     internal async Task<Guid> DefaultWarehouseForAsync(Actor actor, CancellationToken ct)
     {
-        var main = await dya.DefaultWarehouseIdAsync(ct);
-        var scope = await dyb.ForAsync(actor, ct);
+        var main = await reference.DefaultWarehouseIdAsync(ct);
+        var scope = await sites.ForAsync(actor, ct);
         // The main warehouse wins when the scope allows it or when the scope lists no branches.
         if (scope.AllowsWarehouse(main) || scope.Branches is null)
             return main;
         // Branches are tried in scope order. The first one with an active warehouse supplies its
         // sales warehouse.
         foreach (var branch in scope.Branches)
-            if (await dxu.AnyAsync(dxu.Query<Warehouse>()
+            if (await data.AnyAsync(data.Query<Warehouse>()
                     .Where(w => w.BranchId == branch && w.IsActive), ct))
-                return await dya.SalesWarehouseIdAsync(branch, ct);
+                return await reference.SalesWarehouseIdAsync(branch, ct);
         // If no branch in scope has an active warehouse, this falls back to the main warehouse
         // even though the scope did not allow it.
         return main;
@@ -46,15 +46,15 @@ public sealed partial class InventoryService
 
     /// <para>Sedes cuyo inventario puede consultar el usuario: todas si tiene permiso sobre otros almacenes.</para>
     async Task<SiteFilter> StockSitesAsync(Actor actor, CancellationToken ct) =>
-        actor.Has("inventory.other-warehouses") ? SiteFilter.All(dxu) : await dyb.ForAsync(actor, ct);
+        actor.Has("inventory.other-warehouses") ? SiteFilter.All(data) : await sites.ForAsync(actor, ct);
 
     /// <para>Listado de ajustes recientes.</para>
     public async Task<IReadOnlyList<AdjustmentDto>> GetAdjustmentsAsync(
         Actor actor, int take, CancellationToken ct = default)
     {
-        var scope = await dyb.ForAsync(actor, ct);
+        var scope = await sites.ForAsync(actor, ct);
         // The requested count is clamped to 1..500, so 0 yields one row and 1000 yields 500.
-        var rows = await dxu.ListAsync(scope.Of(dxu.Query<Domain.Inventory.InventoryAdjustment>())
+        var rows = await data.ListAsync(scope.Of(data.Query<Domain.Inventory.InventoryAdjustment>())
             .OrderByDescending(a => a.OccurredUtc)
             .Take(Math.Clamp(take, 1, 500)), ct);
         var users = await UserNamesAsync(ct);
@@ -76,8 +76,8 @@ public sealed partial class InventoryService
     /// en una sola el nombre del almacén basta y no se repite.</para>
     async Task<Dictionary<Guid, string>> WarehouseLabelsAsync(List<Guid> ids, CancellationToken ct)
     {
-        var warehouses = await dxu.ListAsync(dxu.Query<Warehouse>().Where(w => ids.Contains(w.Id)), ct);
-        var branches = (await dxu.ListAsync(dxu.Query<Lanverex.Domain.Inventory.Branch>(), ct))
+        var warehouses = await data.ListAsync(data.Query<Warehouse>().Where(w => ids.Contains(w.Id)), ct);
+        var branches = (await data.ListAsync(data.Query<Lanverex.Domain.Inventory.Branch>(), ct))
             .ToDictionary(b => b.Id, b => b.Name);
         // The branch is appended only when the business has more than one branch and its name
         // differs from the warehouse name ignoring case. "Bodega" in "Centro" gives "Bodega ·
@@ -104,7 +104,7 @@ public sealed partial class InventoryService
     /// written.
     /// </summary>
     internal async Task<Product> RequireProductAsync(Guid id, CancellationToken ct) =>
-        await dxu.FirstOrDefaultAsync(dxu.Query<Product>().Where(p => p.Id == id), ct)
+        await data.FirstOrDefaultAsync(data.Query<Product>().Where(p => p.Id == id), ct)
         ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
     /// <summary>Valida los impuestos adicionales de una línea de compra y que el producto los tenga activos.</summary>
@@ -130,9 +130,9 @@ public sealed partial class InventoryService
     /// <summary>Nombres de los almacenes, cada uno con su sede cuando hay más de una.</summary>
     async Task<Dictionary<Guid, string>> WarehouseNamesAsync(CancellationToken ct)
     {
-        var branches = (await dxu.ListAsync(dxu.Query<Domain.Inventory.Branch>(), ct))
+        var branches = (await data.ListAsync(data.Query<Domain.Inventory.Branch>(), ct))
             .ToDictionary(b => b.Id, b => b.Name);
-        var warehouses = await dxu.ListAsync(dxu.Query<Warehouse>(), ct);
+        var warehouses = await data.ListAsync(data.Query<Warehouse>(), ct);
         // Unlike WarehouseLabelsAsync, this appends the branch even when it equals the warehouse
         // name.
         return warehouses.ToDictionary(w => w.Id, w =>
@@ -144,12 +144,12 @@ public sealed partial class InventoryService
     {
         // Returns without touching any voucher when withholding does not apply.
         if (!WithholdingVouchers.Applies) return;
-        var tz = (await dya.BusinessAsync(ct)).TimeZoneId;
-        var now = dxz.UtcNow;
+        var tz = (await reference.BusinessAsync(ct)).TimeZoneId;
+        var now = clock.UtcNow;
         // The voucher date is the business's local date. At 02:00 UTC, a zone five hours behind
         // gives the previous calendar day.
-        await WithholdingVouchers.SyncAsync(dxu, entry,
-            DateOnly.FromDateTime(dxz.ToLocal(now, tz)), now, userId, ct);
+        await WithholdingVouchers.SyncAsync(data, entry,
+            DateOnly.FromDateTime(clock.ToLocal(now, tz)), now, userId, ct);
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ public sealed partial class InventoryService
     // Built: InventoryService.Search.cs (Domain's Users.User carries DisplayName).
     internal async Task<Dictionary<Guid, string>> UserNamesAsync(CancellationToken ct)
     {
-        var users = await dxu.ListAsync(dxu.Query<Domain.Identity.User>(), ct);
+        var users = await data.ListAsync(data.Query<Domain.Identity.User>(), ct);
         return users.ToDictionary(u => u.Id, u => u.Name);
     }
 
@@ -289,17 +289,17 @@ public sealed partial class InventoryService
                 var allow = product.NegativeSaleMode == NegativeSaleMode.Allow
                     ? ProductNegativeAction.Allow
                     : ProductNegativeAction.Block;
-                await actor.EnforceProductActionAsync(allow, product.Id, dxu.Query<ProductAccess>(), ct);
+                await actor.EnforceProductActionAsync(allow, product.Id, data.Query<ProductAccess>(), ct);
             }
             actor.EnforceCategory(product.CategoryId);
             products[product.Id] = product;
         }
 
         // The number is requested only after every product has been found and authorized.
-        var number = await dxu.NextNumberAsync(await dya.CompanyIdAsync(ct), "ADJ", ct);
+        var number = await data.NextNumberAsync(await reference.CompanyIdAsync(ct), "ADJ", ct);
         var lines = new List<InventoryAdjustmentLine>();
         var counter = 0;
-        var now = dxz.UtcNow;
+        var now = clock.UtcNow;
 
         // Agrupa por producto y almacén para procesar cada uno una sola vez.
         var groups = request.Lines
@@ -361,7 +361,7 @@ public sealed partial class InventoryService
             // already changed line by line.
             await stock.AppendMovementAsync(new InventoryMovement
             {
-                CompanyId = await dya.CompanyIdAsync(ct),
+                CompanyId = await reference.CompanyIdAsync(ct),
                 BranchId = context.Warehouse.BranchId,
                 WarehouseId = context.Warehouse.Id,
                 ProductId = product.Product.Id,
@@ -377,12 +377,12 @@ public sealed partial class InventoryService
             // The alert check reads on-hand after this group's movement, at the same timestamp
             // used for the adjustment.
             if (stock.NeedsStockAlert(product.Product, await stock.OnHandAsync(context.Warehouse.Id, product.Product.Id, now, ct)))
-                await dxu.EnqueueAsync(actor.AccountId, "stock-alert", new StockAlertPayload(context.Warehouse.Id, product.Product.Id), null, ct);
+                await data.EnqueueAsync(actor.AccountId, "stock-alert", new StockAlertPayload(context.Warehouse.Id, product.Product.Id), null, ct);
         }
 
         var adjustment = new Domain.Inventory.InventoryAdjustment
         {
-            CompanyId = await dya.CompanyIdAsync(ct),
+            CompanyId = await reference.CompanyIdAsync(ct),
             Number = number,
             OccurredUtc = now,
             Reason = request.Cause.ToAdjustmentReason(),
@@ -390,10 +390,10 @@ public sealed partial class InventoryService
             UserId = userId,
             Lines = lines
         };
-        dxu.Add(adjustment);
+        data.Add(adjustment);
         // Header and lines are persisted in one save. Nothing before this call writes the
         // adjustment itself.
-        await dxu.SaveAsync(ct);
+        await data.SaveAsync(ct);
 
         var users = await UserNamesAsync(ct);
         return ToDto(adjustment, users);
@@ -405,9 +405,9 @@ public sealed partial class InventoryService
         Actor actor, Guid productId, int take, CancellationToken ct = default)
     {
         await RequireProductAsync(productId, ct);
-        var scope = await dyb.ForAsync(actor, ct);
+        var scope = await sites.ForAsync(actor, ct);
         // The count is clamped to 10..2000, so asking for 5 still returns up to 10 movements.
-        var rows = await dxu.ListAsync(scope.Of(dxu.Query<InventoryMovement>())
+        var rows = await data.ListAsync(scope.Of(data.Query<InventoryMovement>())
             .Where(m => m.ProductId == productId)
             .OrderByDescending(m => m.OccurredUtc)
             .Take(Math.Clamp(take, 10, 2000)), ct);

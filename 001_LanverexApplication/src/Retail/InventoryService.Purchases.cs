@@ -53,11 +53,11 @@ public sealed partial class InventoryService
             throw new AppException(AppErrorKind.Validation, "purchase.empty", "Agregue al menos un producto.");
         }
 
-        var id = await dxw.RunAsync(async () =>
+        var id = await tx.RunAsync(async () =>
         {
             // The number is drawn inside the run, so the movements, account entries and advance
             // applications all carry it.
-            var number = await dxx.NextAsync(SeriesKind.PurchaseEntry, ct);
+            var number = await numbers.NextAsync(SeriesKind.PurchaseEntry, ct);
 
             // The whole purchase is composed BEFORE any composition is written: discounts are declared % or
             // amount, charges split equally or proportionally.
@@ -73,9 +73,9 @@ public sealed partial class InventoryService
                 // one invoice for the same supplier run one after the other and the second one
                 // finds the first. The check is skipped when there is no supplier or the invoice
                 // reference is blank.
-                await dxu.LockIdAsync<Supplier>(supplierId, ct);
+                await data.LockIdAsync<Supplier>(supplierId, ct);
                 var invoice = purchase.InvoiceReference;
-                var duplicate = await dxu.FirstOrDefaultAsync(dxu.Query<PurchaseEntry>()
+                var duplicate = await data.FirstOrDefaultAsync(data.Query<PurchaseEntry>()
                     .Where(p => p.SupplierId == supplierId && p.InvoiceReference == invoice)
                     .Select(p => p.Number), ct);
                 if (duplicate is not null)
@@ -120,7 +120,7 @@ public sealed partial class InventoryService
             // to have a supplier.
             if (purchase.OnAccount > 0m)
             {
-                dxu.Add(new SupplierAccountEntry(purchase.SupplierId!.Value, dxz.UtcNow,
+                data.Add(new SupplierAccountEntry(purchase.SupplierId!.Value, clock.UtcNow,
                     SupplierEntryKind.Invoice, purchase.OnAccount, number, purchase.Id,
                     purchase.InvoiceReference, purchase.DueOn, actor.UserId));
             }
@@ -134,28 +134,28 @@ public sealed partial class InventoryService
 
             // Finding 03.025: recording the purchase clears the held one it came from.
             if (request.HeldId is { } heldId
-                && await dxu.FirstOrDefaultAsync(dxu.Query<HeldDocument>()
+                && await data.FirstOrDefaultAsync(data.Query<HeldDocument>()
                     .Where(h => h.Id == heldId), ct) is { } held)
             {
                 // A held id that no longer matches a row is ignored. The removal is part of the
                 // same save.
-                dxu.Remove(held);
+                data.Remove(held);
             }
 
             // The audit line is written only when some line carries at least one price.
             if (request.Lines.Any(l => l.Prices is { Count: > 0 }))
             {
-                dxy.Add(new AuditEntry(dxz.UtcNow, "inventory.adjusted", actor.UserId,
+                audit.Add(new AuditEntry(clock.UtcNow, "inventory.adjusted", actor.UserId,
                     terminal: actor.Terminal ?? "", details: $"{number}: precios de venta actualizados desde la compra"));
             }
 
             // The entry is added before the withholding vouchers are synced, and everything is
             // written by the single save that follows.
-            dxu.Add(purchase);
+            data.Add(purchase);
             // The supplier wrote the withholding numbers: each kind registers its own voucher numbering and
             // the movement points at its voucher.
             await SyncWithholdingVouchersAsync(purchase, actor.UserId, ct);
-            await dxv.SaveChangesAsync(ct);
+            await uow.SaveChangesAsync(ct);
             return purchase.Id;
         }, ct);
 
@@ -181,7 +181,7 @@ public sealed partial class InventoryService
         // all.
         var ids = presentationIds.OfType<Guid>().Distinct().ToList();
         var found = ids.Count == 0 ? new Dictionary<Guid, ProductPresentation>()
-            : (await dxu.ListAsync(dxu.Query<ProductPresentation>().Where(p => ids.Contains(p.Id)), ct))
+            : (await data.ListAsync(data.Query<ProductPresentation>().Where(p => ids.Contains(p.Id)), ct))
                 .ToDictionary(p => p.Id);
         // The result has one slot per requested presentation id, in the same order, and a null id
         // gives a null slot. productIds must line up with presentationIds by index.
@@ -212,26 +212,26 @@ public sealed partial class InventoryService
         var supplierId = purchase.SupplierId!.Value;
         // The lock comes before the balance is read, so two purchases cannot both spend the same
         // advance balance.
-        await AdvanceService.LockPartyAsync(dxu, AdvanceParty.Supplier, supplierId, ct);
-        var balance = await AdvanceService.BalanceAsync(dxu, AdvanceParty.Supplier, supplierId, ct);
+        await AdvanceService.LockPartyAsync(data, AdvanceParty.Supplier, supplierId, ct);
+        var balance = await AdvanceService.BalanceAsync(data, AdvanceParty.Supplier, supplierId, ct);
         if (balance <= 0m)
         {
             throw AppException.Conflict("purchase.no_advance",
                 "Este proveedor no tiene anticipos pendientes. Elija otro medio de pago o regístrela a crédito.");
         }
 
-        var now = dxz.UtcNow;
+        var now = clock.UtcNow;
         // Only what the balance covers is taken. For example, a purchase asking 500 against a
         // balance of 300 takes 300.
-        var taken = await AdvanceService.TakeAsync(dxu, AdvanceParty.Supplier, supplierId, Math.Min(balance, amount), ct);
+        var taken = await AdvanceService.TakeAsync(data, AdvanceParty.Supplier, supplierId, Math.Min(balance, amount), ct);
         foreach (var (advance, applied) in taken)
         {
             // Each application is built before its account entry, because that entry points at
             // application.Id.
             var application = new AdvanceApplication(advance, now, applied, AdvanceUse.SupplierAccount, purchase.Id, number,
                 actor.UserId);
-            dxu.Add(application);
-            dxu.Add(new SupplierAccountEntry(supplierId, now, SupplierEntryKind.Payment, applied, advance.Number,
+            data.Add(application);
+            data.Add(new SupplierAccountEntry(supplierId, now, SupplierEntryKind.Payment, applied, advance.Number,
                 application.Id, null, null, actor.UserId));
         }
     }
@@ -252,12 +252,12 @@ public sealed partial class InventoryService
             return;
         }
 
-        var row = await dxu.FirstOrDefaultAsync(dxu.Query<ProductPrice>()
+        var row = await data.FirstOrDefaultAsync(data.Query<ProductPrice>()
             .Where(x => x.PriceListId == listId && x.ProductId == product.Id), ct);
         // The first price for this list and product adds the row, and later prices overwrite it.
         if (row is null)
         {
-            dxu.Add(new ProductPrice(listId, product.Id, p.Price));
+            data.Add(new ProductPrice(listId, product.Id, p.Price));
         }
         else
         {
@@ -269,7 +269,7 @@ public sealed partial class InventoryService
     /// save allocates next — so held rows and advance applications carry it before the commit.</summary>
     public async Task<string> PeekPurchaseNumberAsync(CancellationToken ct = default)
     {
-        var series = await dxu.FirstOrDefaultAsync(dxu.Query<DocumentSeries>()
+        var series = await data.FirstOrDefaultAsync(data.Query<DocumentSeries>()
             .Where(s => s.Kind == SeriesKind.PurchaseEntry), ct);
         // This only reads the series and reserves nothing. With no purchase series it returns an
         // empty string.
@@ -281,11 +281,11 @@ public sealed partial class InventoryService
     public async Task<IReadOnlyList<PurchaseDto>> GetPurchasesAsync(Actor actor, int take,
         CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, string? search = null)
     {
-        var site = await dyb.ForAsync(actor, ct);
+        var site = await sites.ForAsync(actor, ct);
         // The site filter comes first, so the period and text filters only narrow it further.
-        var entries = site.Of(dxu.Query<PurchaseEntry>());
+        var entries = site.Of(data.Query<PurchaseEntry>());
         // Finding 03.105: the invoice period screen, on the document's business day.
-        var (fromUtc, toUtc) = await DocumentPeriod.UtcAsync(dxz, dya, from, to, ct);
+        var (fromUtc, toUtc) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
         // The start of the period is inclusive and the end is exclusive.
         if (fromUtc is { } f)
         {
@@ -305,7 +305,7 @@ public sealed partial class InventoryService
             entries = await PurchaseTextAsync(entries, text, upper, ct);
         }
 
-        var list = await dxu.ListAsync(entries.OrderByDescending(p => p.OccurredUtc)
+        var list = await data.ListAsync(entries.OrderByDescending(p => p.OccurredUtc)
             .Take(DocumentPeriod.Take(take, 300)), ct);
         // The list carries who entered each purchase and which invoices were annulled since
         // — whole lookups, never one per entry.
@@ -313,8 +313,8 @@ public sealed partial class InventoryService
         var ids = list.Select(e => e.Id).ToList();
         // The lookup is limited to the ids on this page. A purchase counts as annulled once it has
         // a total return.
-        var annulled = new HashSet<Guid>(await dxu.ListAsync(
-            dxu.Query<PurchaseReturn>()
+        var annulled = new HashSet<Guid>(await data.ListAsync(
+            data.Query<PurchaseReturn>()
                 .Where(r => r.Kind == PurchaseReturnKind.Annulment && r.PurchaseEntryId != null
                     && ids.Contains(r.PurchaseEntryId!.Value))
                 .Select(r => r.PurchaseEntryId!.Value), ct));
@@ -328,12 +328,12 @@ public sealed partial class InventoryService
         int take, CancellationToken ct = default)
     {
         // The annulled purchases answer nowhere in this finder.
-        var annulled = dxu.Query<PurchaseReturn>()
+        var annulled = data.Query<PurchaseReturn>()
             .Where(r => r.Kind == PurchaseReturnKind.Annulment && r.PurchaseEntryId != null)
             .Select(r => r.PurchaseEntryId!.Value);
-        var site = await dyb.ForAsync(actor, ct);
+        var site = await sites.ForAsync(actor, ct);
         // Annulled purchases are left out through a subquery in the same database query.
-        var query = site.Of(dxu.Query<PurchaseEntry>())
+        var query = site.Of(data.Query<PurchaseEntry>())
             .Where(p => !annulled.Contains(p.Id));
         if (supplierId is { } sid)
         {
@@ -363,7 +363,7 @@ public sealed partial class InventoryService
             }
         }
 
-        var entries = await dxu.ListAsync(query.OrderByDescending(p => p.OccurredUtc)
+        var entries = await data.ListAsync(query.OrderByDescending(p => p.OccurredUtc)
             .Take(Math.Clamp(take, 1, 50)), ct);
         var users = await UserNamesAsync(ct);
         var warehouses = await WarehouseNamesAsync(ct);
@@ -378,11 +378,11 @@ public sealed partial class InventoryService
     private async Task<IQueryable<PurchaseEntry>> PurchaseTextAsync(IQueryable<PurchaseEntry> q, string t,
         string upper, CancellationToken ct)
     {
-        var key = await dxu.SearchKeyAsync(t, ct);
+        var key = await data.SearchKeyAsync(t, ct);
         // The search key is used only when the text has a key and its uppercase form gives the
         // same key, so the key does not depend on letter case. It covers the four fields below (the
         // raw columns keep the database's case- and accent-sensitive collation).
-        if (key is not null && (upper == t || await dxu.SearchKeyAsync(upper, ct) == key))
+        if (key is not null && (upper == t || await data.SearchKeyAsync(upper, ct) == key))
         {
             return q.Where(p => p.SearchKey.Contains(key));
         }
@@ -406,27 +406,27 @@ public sealed partial class InventoryService
     internal async Task RequirePurchaseSiteAsync(Actor actor, Guid purchaseId, CancellationToken ct)
     {
         // An actor who sees every site skips the purchase lookup.
-        if ((await dyb.ForAsync(actor, ct)).IsAll)
+        if ((await sites.ForAsync(actor, ct)).IsAll)
         {
             return;
         }
 
-        var warehouse = await dxu.FirstOrDefaultAsync(dxu.Query<PurchaseEntry>()
+        var warehouse = await data.FirstOrDefaultAsync(data.Query<PurchaseEntry>()
             .Where(p => p.Id == purchaseId).Select(p => p.WarehouseId), ct);
         // A purchase with a warehouse needs access to that warehouse, and one without needs the
         // whole business.
         if (warehouse is { } whole)
         {
-            await dyb.RequireWarehouseAsync(actor, whole, ct);
+            await sites.RequireWarehouseAsync(actor, whole, ct);
         }
         else
         {
-            await dyb.RequireWholeBusinessAsync(actor, "Una compra sin bodega", ct);
+            await sites.RequireWholeBusinessAsync(actor, "Una compra sin bodega", ct);
         }
     }
     public async Task<PurchaseDto> GetPurchaseAsync(Guid id, CancellationToken ct = default)
     {
-        var purchase = await dxu.FirstOrDefaultAsync(dxu.Query<PurchaseEntry>()
+        var purchase = await data.FirstOrDefaultAsync(data.Query<PurchaseEntry>()
             .Where(p => p.Id == id), ct)
             ?? throw AppException.NotFound("purchase.not_found", "Entrada no encontrada.");
         var users = await UserNamesAsync(ct);

@@ -15,16 +15,15 @@ public sealed partial class InventoryService(
     private const int KardexMaxEntries = 2000;
 
     // The fragments of this class name the injected services each their own way: one field each.
-    private IDataStore dxu => data; private IDataStore dataStore => data; private IDataStore _store => data;
+    private IDataStore dataStore => data; private IDataStore _store => data;
     private IDataStore store => data; private IDataStore _db => data; private IDataStore db => data;
     private IDataStore _data => data; private IDataStore dbContext => data; private IDataStore _userDirectory => data;
     private IUnitOfWork unitOfWork => uow; private IUnitOfWork _unitOfWork => uow;
-    private ITransactionRunner dxw => tx; private INumberAllocator _series => numbers; private IAuditLog _audit => audit;
-    private INumberAllocator dxx => numbers; private IAuditLog dxy => audit; private IUnitOfWork dxv => uow;
-    private IClock dxz => clock; private IClock _clock => clock;
-    private ReferenceData dya => reference; private ReferenceData profiles => reference;
+    private INumberAllocator _series => numbers; private IAuditLog _audit => audit;
+    private IClock _clock => clock;
+    private ReferenceData profiles => reference;
     private ReferenceData settings => reference; private ReferenceData _business => reference;
-    private SiteScope dyb => sites; private SiteScope _scope => sites; private SiteScope _siteFilter => sites;
+    private SiteScope _scope => sites; private SiteScope _siteFilter => sites;
     private SiteScope sedeFiltro => sites; private SiteScope siteAuthorizer => sites; private SiteScope _access => sites;
     private SiteScope access => sites; private SiteScope branchGuard => sites; private SiteScope _tenancy => sites;
 

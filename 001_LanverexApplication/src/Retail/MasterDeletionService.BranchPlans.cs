@@ -22,8 +22,8 @@ public sealed partial class MasterDeletionService
     private async Task<Plan> BranchPlanAsync(
         Actor actor, Guid id, CancellationToken ct)
     {
-        var branch = (await eal.FirstOrDefaultAsync(
-            eal.Query<Branch>().Where(b => b.Id == id && b.DeletedUtc == null), ct))
+        var branch = (await _data.FirstOrDefaultAsync(
+            _data.Query<Branch>().Where(b => b.Id == id && b.DeletedUtc == null), ct))
             ?? throw AppException.NotFound("branch.not_found", "La sucursal no existe.");
         var blockers = new List<string>();
 
@@ -32,9 +32,9 @@ public sealed partial class MasterDeletionService
 
         // Active rows below a removed branch would simply stop resolving on
         // screens and receipts, which is what this check exists to prevent.
-        var registers = await eal.CountAsync(eal.Query<CashRegister>()
+        var registers = await _data.CountAsync(_data.Query<CashRegister>()
             .Where(r => r.BranchId == id && r.DeletedUtc == null), ct);
-        var storage = await eal.CountAsync(eal.Query<Warehouse>()
+        var storage = await _data.CountAsync(_data.Query<Warehouse>()
             .Where(w => w.BranchId == id && w.DeletedUtc == null), ct);
         // Only active tills and warehouses block; stamped ones are handled by the reference check
         // below.
@@ -43,15 +43,15 @@ public sealed partial class MasterDeletionService
 
         // Only quotes still in Active status block; quotes in any other status only decide
         // stamping.
-        if (await eal.AnyAsync(eal.Query<Quote>()
+        if (await _data.AnyAsync(_data.Query<Quote>()
             .Where(q => q.BranchId == id && q.Status == QuoteStatus.Open), ct))
             blockers.Add("tiene cotizaciones o pedidos abiertos");
 
-        if (await eal.AnyAsync(eal.Query<NumberingRange>()
+        if (await _data.AnyAsync(_data.Query<NumberingRange>()
             .Where(r => r.BranchId == id && r.DeletedUtc == null), ct))
             blockers.Add("tiene numeración de facturación electrónica asignada; cámbiela de sucursal o elimínela");
 
-        var users = await eal.ListAsync(eal.Query<User>()
+        var users = await _data.ListAsync(_data.Query<User>()
             .Where(u => u.BranchIds != null && u.DeletedUtc == null), ct);
         // A user whose allowed list holds only this branch would be left with none once it is
         // stripped below, so that user blocks instead. Take(3) only caps how many names the
@@ -61,7 +61,7 @@ public sealed partial class MasterDeletionService
         if (stranded.Count > 0)
             blockers.Add($"es la única sucursal de {string.Join(", ", stranded)}; asígneles otra");
 
-        var sellers = await eal.ListAsync(eal.Query<Seller>()
+        var sellers = await _data.ListAsync(_data.Query<Seller>()
             .Where(s => s.BranchIds != null && s.DeletedUtc == null), ct);
         var soleSeller = sellers.Where(s => s.AllowedBranches.Count == 1 && s.AllowedBranches[0] == id)
             .Select(s => s.Name).Take(3).ToList();
@@ -71,28 +71,28 @@ public sealed partial class MasterDeletionService
         // Promotions and coupons carry their own sede list; dropping this sede
         // out of a list that named only it would leave the promotion running
         // everywhere, so it is said to an administrator instead.
-        var rules = (await eal.ListAsync(eal.Query<PriceRule>()
+        var rules = (await _data.ListAsync(_data.Query<PriceRule>()
             .Where(r => r.BranchIds != null), ct)).Where(r => r.Branches.Contains(id)).ToList();
         var soleRule = rules.Where(r => r.Branches.Count == 1).Select(r => r.Name).Take(3).ToList();
         if (soleRule.Count > 0)
             blockers.Add($"es la única sede de la promoción {string.Join(", ", soleRule)}; asígnele otra o elimínela en Ventas › Promociones y cupones");
 
-        var coupons = (await eal.ListAsync(eal.Query<Coupon>()
+        var coupons = (await _data.ListAsync(_data.Query<Coupon>()
             .Where(c => c.BranchIds != null && c.DeletedUtc == null), ct)).Where(c => c.Branches.Contains(id)).ToList();
         var soleCoupon = coupons.Where(c => c.Branches.Count == 1).Select(c => c.Code).Take(3).ToList();
         if (soleCoupon.Count > 0)
             blockers.Add($"es la única sede del cupón {string.Join(", ", soleCoupon)}; asígnele otra o elimínelo en Ventas › Promociones y cupones");
 
-        var lists = await eal.ListAsync(eal.Query<PriceList>().Where(l => l.BranchId == id)
+        var lists = await _data.ListAsync(_data.Query<PriceList>().Where(l => l.BranchId == id)
             .Select(l => l.Name).Take(3), ct);
         if (lists.Count > 0)
             blockers.Add($"la lista de precios {string.Join(", ", lists)} es de esta sede; cámbiela de sede o elimínela");
 
         // Conserved rows refer to the branch id forever, which is harmless;
         // while any do, the row is stamped rather than removed.
-        var referenced = await eal.AnyAsync(eal.Query<Quote>().Where(q => q.BranchId == id), ct)
-            || await eal.AnyAsync(eal.Query<CashRegister>().Where(r => r.BranchId == id), ct)
-            || await eal.AnyAsync(eal.Query<Warehouse>().Where(w => w.BranchId == id), ct);
+        var referenced = await _data.AnyAsync(_data.Query<Quote>().Where(q => q.BranchId == id), ct)
+            || await _data.AnyAsync(_data.Query<CashRegister>().Where(r => r.BranchId == id), ct)
+            || await _data.AnyAsync(_data.Query<Warehouse>().Where(w => w.BranchId == id), ct);
 
         return new Plan(branch.Name, blockers, referenced, () =>
         {
@@ -110,7 +110,7 @@ public sealed partial class MasterDeletionService
             if (referenced)
                 branch.MarkDeleted(actor.UserId, eap.UtcNow);
             else
-                eal.Remove(branch);
+                _data.Remove(branch);
             return Task.CompletedTask;
         }, 0, null);
     }
@@ -118,34 +118,34 @@ public sealed partial class MasterDeletionService
     private async Task<Plan> RegisterPlanAsync(
         Actor actor, Guid id, CancellationToken ct)
     {
-        var register = (await eal.FirstOrDefaultAsync(
-            eal.Query<CashRegister>().Where(r => r.Id == id && r.DeletedUtc == null), ct))
+        var register = (await _data.FirstOrDefaultAsync(
+            _data.Query<CashRegister>().Where(r => r.Id == id && r.DeletedUtc == null), ct))
             ?? throw AppException.NotFound("register.not_found", "La caja no existe.");
         var blockers = new List<string>();
 
         // Every sale needs a register, so the last one cannot go and the point
         // of sale could never be opened.
-        if (!await eal.AnyAsync(eal.Query<CashRegister>()
+        if (!await _data.AnyAsync(_data.Query<CashRegister>()
             .Where(r => r.Id != id && r.DeletedUtc == null), ct))
             blockers.Add("es la única caja; el negocio necesita al menos una");
 
-        var open = await eal.AnyAsync(eal.Query<CashSession>()
+        var open = await _data.AnyAsync(_data.Query<CashSession>()
             .Where(s => s.RegisterId == id && s.Status == CashSessionStatus.Open), ct);
         if (open) blockers.Add("tiene un turno abierto; ciérrelo primero");
 
-        var held = await eal.AnyAsync(eal.Query<SaleDraft>()
+        var held = await _data.AnyAsync(_data.Query<SaleDraft>()
             .Where(d => d.RegisterId == id), ct);
         if (held) blockers.Add("tiene una venta en curso o en espera");
 
-        if (await eal.AnyAsync(eal.Query<NumberingRange>()
+        if (await _data.AnyAsync(_data.Query<NumberingRange>()
             .Where(r => r.RegisterId == id && r.DeletedUtc == null), ct))
             blockers.Add("tiene numeración de facturación electrónica asignada; cámbiela de caja o elimínela");
 
         // Sessions and sales point at the till that worked them, so the row is
         // stamped rather than removed.
-        var keeps = await eal.AnyAsync(eal.Query<CashSession>()
+        var keeps = await _data.AnyAsync(_data.Query<CashSession>()
             .Where(s => s.RegisterId == id), ct)
-            || await eal.AnyAsync(eal.Query<Sale>()
+            || await _data.AnyAsync(_data.Query<Sale>()
             .Where(s => s.RegisterId == id), ct);
 
         // Terminals are queried when the action runs, not when the plan is built, so a device
@@ -153,14 +153,14 @@ public sealed partial class MasterDeletionService
         return new Plan(register.Code + " " + register.Name, blockers, keeps, async () =>
         {
             // A device registered to the till is released rather than dangling.
-            foreach (var terminal in await eal.ListAsync(eal.Query<RegisteredTerminal>()
+            foreach (var terminal in await _data.ListAsync(_data.Query<RegisteredTerminal>()
                 .Where(t => t.RegisterId == id), ct))
                 terminal.AssignRegister(null);
 
             if (keeps)
                 register.MarkDeleted(actor.UserId, eap.UtcNow);
             else
-                eal.Remove(register);
+                _data.Remove(register);
         }, 0, null);
     }
 
@@ -169,16 +169,16 @@ public sealed partial class MasterDeletionService
     {
         // Looked up without a DeletedUtc filter, so the row is found even if it was stamped
         // earlier.
-        var list = (await eal.FirstOrDefaultAsync(eal.Query<PriceList>().Where(l => l.Id == id), ct))
+        var list = (await _data.FirstOrDefaultAsync(_data.Query<PriceList>().Where(l => l.Id == id), ct))
             ?? throw AppException.NotFound("price_list.not_found", "La lista de precios no existe.");
         var blockers = new List<string>();
 
-        if (await eal.AnyAsync(eal.Query<SaleDraft>().Where(d => d.PriceListId == id), ct))
+        if (await _data.AnyAsync(_data.Query<SaleDraft>().Where(d => d.PriceListId == id), ct))
             blockers.Add("hay una venta en curso o en espera con esta lista");
 
         // Customers only carry the pointer, so detaching it is enough; the
         // prices in the list itself go too.
-        var customers = await eal.ListAsync(eal.Query<Customer>()
+        var customers = await _data.ListAsync(_data.Query<Customer>()
             .Where(c => c.PriceListId == id), ct);
 
         // Never stamped, so every pointer to the list is cleared or removed inside the action
@@ -186,50 +186,50 @@ public sealed partial class MasterDeletionService
         // customers on the list with two deleted gives 3, though all five lose the pointer.
         return new Plan(list.Name, blockers, false, async () =>
         {
-            foreach (var price in await eal.ListAsync(eal.Query<ProductPrice>()
+            foreach (var price in await _data.ListAsync(_data.Query<ProductPrice>()
                 .Where(p => p.PriceListId == id), ct))
-                eal.Remove(price);
+                _data.Remove(price);
 
             foreach (var customer in customers)
                 customer.ClearPriceList();
 
-            foreach (var branch in await eal.ListAsync(eal.Query<Branch>()
+            foreach (var branch in await _data.ListAsync(_data.Query<Branch>()
                 .Where(b => b.PriceListId == id), ct))
                 branch.ClearPriceList();
 
-            foreach (var integration in await eal.ListAsync(eal.Query<Integration>()
+            foreach (var integration in await _data.ListAsync(_data.Query<Integration>()
                 .Where(i => i.PriceListId == id), ct))
                 integration.ClearPriceList();
 
             // A presentation can carry a price of its own per list; a price
             // that leads nowhere would linger on the product forever, so it
             // goes with the list.
-            foreach (var price in await eal.ListAsync(eal.Query<PresentationPrice>()
+            foreach (var price in await _data.ListAsync(_data.Query<PresentationPrice>()
                 .Where(p => p.PriceListId == id), ct))
-                eal.Remove(price);
+                _data.Remove(price);
 
-            eal.Remove(list);
+            _data.Remove(list);
         }, customers.Count(c => !c.DeletedUtc.HasValue), null);
     }
 
     private async Task<Plan> StockPolicyPlanAsync(
         Guid id, CancellationToken ct)
     {
-        var policy = (await eal.FirstOrDefaultAsync(
-            eal.Query<StockPolicy>().Where(p => p.Id == id), ct))
+        var policy = (await _data.FirstOrDefaultAsync(
+            _data.Query<StockPolicy>().Where(p => p.Id == id), ct))
             ?? throw AppException.NotFound("stock_policy.not_found", "Ese mínimo y máximo ya no existe.");
         // A missing product or warehouse row falls back to a generic phrase, so the description
         // still reads as a sentence.
-        var product = await eal.FirstOrDefaultAsync(
-            eal.Query<Lanverex.Domain.Catalog.Product>().Where(p => p.Id == policy.ProductId).Select(p => p.Name), ct) ?? "el producto";
-        var warehouse = await eal.FirstOrDefaultAsync(
-            eal.Query<Warehouse>().Where(w => w.Id == policy.WarehouseId).Select(w => w.Name), ct) ?? "la bodega";
+        var product = await _data.FirstOrDefaultAsync(
+            _data.Query<Lanverex.Domain.Catalog.Product>().Where(p => p.Id == policy.ProductId).Select(p => p.Name), ct) ?? "el producto";
+        var warehouse = await _data.FirstOrDefaultAsync(
+            _data.Query<Warehouse>().Where(w => w.Id == policy.WarehouseId).Select(w => w.Name), ct) ?? "la bodega";
 
         return new Plan($"el mínimo y máximo de {product} en {warehouse}", new List<string>(), false,
             () =>
             {
                 // Nothing conserved points at a policy, so it simply goes.
-                eal.Remove(policy);
+                _data.Remove(policy);
                 return Task.CompletedTask;
             }, 0, null);
     }
@@ -237,7 +237,7 @@ public sealed partial class MasterDeletionService
     private async Task<Plan> TaxRatePlanAsync(
         Guid id, CancellationToken ct)
     {
-        var rate = (await eal.FirstOrDefaultAsync(eal.Query<TaxRate>().Where(t => t.Id == id), ct))
+        var rate = (await _data.FirstOrDefaultAsync(_data.Query<TaxRate>().Where(t => t.Id == id), ct))
             ?? throw AppException.NotFound("tax.not_found", "El impuesto no existe.");
         var blockers = new List<string>();
 
@@ -248,7 +248,7 @@ public sealed partial class MasterDeletionService
 
         // A product that still names the row would show a blank tax on its
         // screen, including the ones in the trash.
-        var products = await eal.CountAsync(eal.Query<Lanverex.Domain.Catalog.Product>()
+        var products = await _data.CountAsync(_data.Query<Lanverex.Domain.Catalog.Product>()
             .Where(p => p.TaxRateId == id), ct);
         if (products > 0)
             blockers.Add($"la tienen {products} producto(s), incluidos los eliminados; cámbieles el impuesto primero");
@@ -257,10 +257,10 @@ public sealed partial class MasterDeletionService
             async () =>
             {
                 // The settings pointer would otherwise dangle.
-                foreach (var profile in await eal.ListAsync(eal.Query<BusinessProfile>(), ct))
+                foreach (var profile in await _data.ListAsync(_data.Query<BusinessProfile>(), ct))
                     profile.ForgetTaxRate(id);
 
-                eal.Remove(rate);
+                _data.Remove(rate);
             }, 0, null);
     }
 }

@@ -19,64 +19,64 @@ public sealed partial class MasterDeletionService
 {
     // True when any record refers to one of these products.
     private async Task<bool> ProductHasHistoryAsync(List<Guid> ids, CancellationToken ct)
-        => await eal.AnyAsync(
-               eal.Query<StockMovement>().Where(m => ids.Contains(m.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<SaleLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<PurchaseEntryLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<InventoryAdjustmentLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<InventoryVoucherLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<StockTransferLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<PhysicalCountLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<PurchaseOrderLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<Quote>().Where(q => q.Lines.Any(l => ids.Contains(l.ProductId))), ct) ||
-           await eal.AnyAsync(
-               eal.Query<Layaway>().Where(q => q.Lines.Any(l => ids.Contains(l.ProductId))), ct) ||
-           await eal.AnyAsync(
-               eal.Query<DiningOrderItem>().Where(i => ids.Contains(i.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<ProductionBatch>().Where(b => ids.Contains(b.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<ProductionLine>().Where(l => ids.Contains(l.ComponentId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<SerialItem>().Where(s => ids.Contains(s.ProductId)), ct) ||
-           await eal.AnyAsync(
-               eal.Query<Lot>().Where(l => ids.Contains(l.ProductId)), ct);
+        => await _data.AnyAsync(
+               _data.Query<StockMovement>().Where(m => ids.Contains(m.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<SaleLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<PurchaseEntryLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<InventoryAdjustmentLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<InventoryVoucherLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<StockTransferLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<PhysicalCountLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<PurchaseOrderLine>().Where(l => ids.Contains(l.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<Quote>().Where(q => q.Lines.Any(l => ids.Contains(l.ProductId))), ct) ||
+           await _data.AnyAsync(
+               _data.Query<Layaway>().Where(q => q.Lines.Any(l => ids.Contains(l.ProductId))), ct) ||
+           await _data.AnyAsync(
+               _data.Query<DiningOrderItem>().Where(i => ids.Contains(i.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<ProductionBatch>().Where(b => ids.Contains(b.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<ProductionLine>().Where(l => ids.Contains(l.ComponentId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<SerialItem>().Where(s => ids.Contains(s.ProductId)), ct) ||
+           await _data.AnyAsync(
+               _data.Query<Lot>().Where(l => ids.Contains(l.ProductId)), ct);
 
     // Drops the product's stock levels, cost layers, prices, stock policies,
     // kitchen info and product price rules, then removes the product itself.
     private async Task RemoveProductAsync(Product product, CancellationToken ct)
     {
         // Rows that refer to the product by id are removed before the product itself.
-        foreach (var level in await eal.ListAsync(
-                     eal.Query<StockLevel>().Where(s => s.ProductId == product.Id), ct))
-            eal.Remove(level);
-        foreach (var layer in await eal.ListAsync(
-                     eal.Query<CostLayer>().Where(l => l.ProductId == product.Id), ct))
-            eal.Remove(layer);
-        foreach (var price in await eal.ListAsync(
-                     eal.Query<ProductPrice>().Where(p => p.ProductId == product.Id), ct))
-            eal.Remove(price);
-        foreach (var policy in await eal.ListAsync(
-                     eal.Query<StockPolicy>().Where(s => s.ProductId == product.Id), ct))
-            eal.Remove(policy);
-        foreach (var kitchen in await eal.ListAsync(
-                     eal.Query<ProductKitchenInfo>().Where(k => k.ProductId == product.Id), ct))
-            eal.Remove(kitchen);
+        foreach (var level in await _data.ListAsync(
+                     _data.Query<StockLevel>().Where(s => s.ProductId == product.Id), ct))
+            _data.Remove(level);
+        foreach (var layer in await _data.ListAsync(
+                     _data.Query<CostLayer>().Where(l => l.ProductId == product.Id), ct))
+            _data.Remove(layer);
+        foreach (var price in await _data.ListAsync(
+                     _data.Query<ProductPrice>().Where(p => p.ProductId == product.Id), ct))
+            _data.Remove(price);
+        foreach (var policy in await _data.ListAsync(
+                     _data.Query<StockPolicy>().Where(s => s.ProductId == product.Id), ct))
+            _data.Remove(policy);
+        foreach (var kitchen in await _data.ListAsync(
+                     _data.Query<ProductKitchenInfo>().Where(k => k.ProductId == product.Id), ct))
+            _data.Remove(kitchen);
         // Only product-scoped rules aimed at this product are removed; category and brand rules
         // are left alone.
-        foreach (var rule in await eal.ListAsync(
-                     eal.Query<PriceRule>().Where(
+        foreach (var rule in await _data.ListAsync(
+                     _data.Query<PriceRule>().Where(
                          r => r.Scope == PriceRuleScope.Product && r.TargetId == product.Id), ct))
-            eal.Remove(rule);
-        eal.Remove(product);
+            _data.Remove(rule);
+        _data.Remove(product);
     }
 
     // ---- categories -------------------------------------------------
@@ -85,19 +85,19 @@ public sealed partial class MasterDeletionService
         Actor actor, Guid id, Guid? moveTo, CancellationToken ct)
     {
         // Tombstoned categories are excluded, so asking to delete one again gives not found.
-        var category = await eal.FirstOrDefaultAsync(
-                           eal.Query<Category>().Where(c => c.Id == id && c.DeletedUtc == null), ct)
+        var category = await _data.FirstOrDefaultAsync(
+                           _data.Query<Category>().Where(c => c.Id == id && c.DeletedUtc == null), ct)
                        ?? throw AppException.NotFound("category.not_found", "Categoría no encontrada.");
-        var products = await eal.ListAsync(
-            eal.Query<Product>().Where(p => p.CategoryId == id && p.DeletedUtc == null), ct);
+        var products = await _data.ListAsync(
+            _data.Query<Product>().Where(p => p.CategoryId == id && p.DeletedUtc == null), ct);
         var blockers = new List<string>();
         Category? target = null;
         if (moveTo is { } to)
         {
             // The target must be live and must differ from the category being deleted. An invalid
             // target throws before any blocker is gathered.
-            target = await eal.FirstOrDefaultAsync(
-                         eal.Query<Category>().Where(
+            target = await _data.FirstOrDefaultAsync(
+                         _data.Query<Category>().Where(
                              c => c.Id == to && c.Id != id && c.DeletedUtc == null), ct)
                      ?? throw new AppException(
                          AppErrorKind.Validation, "category.move_target",
@@ -108,8 +108,8 @@ public sealed partial class MasterDeletionService
 
         // Sale lines keep their category for as long as the sale lives, so a
         // category a sale was ever made under survives as a tombstone.
-        var keeps = await eal.AnyAsync(
-            eal.Query<SaleLine>().Where(l => l.CategoryId == id), ct);
+        var keeps = await _data.AnyAsync(
+            _data.Query<SaleLine>().Where(l => l.CategoryId == id), ct);
         // The action runs later on the products and the keeps flag captured here. The last
         // argument is how many products move.
         return new Plan(category.Name, blockers, keeps, async () =>
@@ -118,17 +118,17 @@ public sealed partial class MasterDeletionService
             // blocker. With no products the loop never dereferences it.
             foreach (var product in products)
                 product.MoveToCategory(target!.Id);
-            foreach (var kitchen in await eal.ListAsync(
-                         eal.Query<CategoryKitchenInfo>().Where(k => k.CategoryId == id), ct))
-                eal.Remove(kitchen);
-            foreach (var rule in await eal.ListAsync(
-                         eal.Query<PriceRule>().Where(
+            foreach (var kitchen in await _data.ListAsync(
+                         _data.Query<CategoryKitchenInfo>().Where(k => k.CategoryId == id), ct))
+                _data.Remove(kitchen);
+            foreach (var rule in await _data.ListAsync(
+                         _data.Query<PriceRule>().Where(
                              r => r.Scope == PriceRuleScope.Category && r.TargetId == id), ct))
-                eal.Remove(rule);
+                _data.Remove(rule);
             // A category some sale line names becomes a tombstone; one that no sale line names is
             // removed outright.
             if (keeps) category.MarkDeleted(actor.UserId, eap.UtcNow);
-            else eal.Remove(category);
+            else _data.Remove(category);
         }, products.Count);
     }
 
@@ -139,21 +139,21 @@ public sealed partial class MasterDeletionService
     {
         // Brands are never tombstoned; keeps is always false below, so the brand row is always
         // removed.
-        var brand = await eal.FirstOrDefaultAsync(
-                        eal.Query<Brand>().Where(b => b.Id == id), ct)
+        var brand = await _data.FirstOrDefaultAsync(
+                        _data.Query<Brand>().Where(b => b.Id == id), ct)
                     ?? throw AppException.NotFound("brand.not_found", "Marca no encontrada.");
         // Tombstoned products are loaded too, so none is left pointing at the removed brand. Only
         // live ones count as blockers or as moved.
-        var products = await eal.ListAsync(
-            eal.Query<Product>().Where(p => p.BrandId == id), ct);
+        var products = await _data.ListAsync(
+            _data.Query<Product>().Where(p => p.BrandId == id), ct);
         var live = products.Where(p => p.DeletedUtc is null).ToList();
         var blockers = new List<string>();
         if (moveTo is { } to)
         {
             // A target equal to the brand itself, or one that does not exist, is a validation
             // error.
-            if (to == id || !await eal.AnyAsync(
-                    eal.Query<Brand>().Where(b => b.Id == to), ct))
+            if (to == id || !await _data.AnyAsync(
+                    _data.Query<Brand>().Where(b => b.Id == to), ct))
                 throw new AppException(
                     AppErrorKind.Validation, "brand.move_target",
                     "Elija otra marca para pasar los productos.");
@@ -168,11 +168,11 @@ public sealed partial class MasterDeletionService
                 product.SetBrand(product.DeletedUtc is null ? moveTo : null);
             // Brand-scoped rules are filtered in memory by their brand list. RemoveBrand runs only
             // for rules listing this brand, and the rule is removed when it returns true.
-            foreach (var rule in await eal.ListAsync(
-                         eal.Query<PriceRule>().Where(r => r.Scope == PriceRuleScope.Brand), ct))
+            foreach (var rule in await _data.ListAsync(
+                         _data.Query<PriceRule>().Where(r => r.Scope == PriceRuleScope.Brand), ct))
                 if (rule.Brands.Contains(id) && rule.RemoveBrand(id))
-                    eal.Remove(rule);
-            eal.Remove(brand);
+                    _data.Remove(rule);
+            _data.Remove(brand);
         }, live.Count);
     }
 
@@ -180,8 +180,8 @@ public sealed partial class MasterDeletionService
 
     private async Task<Plan> UnitPlanAsync(Guid id, CancellationToken ct)
     {
-        var unit = await eal.FirstOrDefaultAsync(
-                       eal.Query<UnitOfMeasure>().Where(u => u.Id == id), ct)
+        var unit = await _data.FirstOrDefaultAsync(
+                       _data.Query<UnitOfMeasure>().Where(u => u.Id == id), ct)
                    ?? throw AppException.NotFound("unit.not_found", "Unidad no encontrada.");
         var blockers = new List<string>();
         // UND is the unit a product takes when none is given; such a product
@@ -190,15 +190,15 @@ public sealed partial class MasterDeletionService
             blockers.Add("UND es la unidad que toma un producto cuando no se indica otra");
         // Products refer to a unit by code, not by id. Only live products count, so tombstoned
         // ones may still carry this code after removal.
-        var inUse = await eal.CountAsync(
-            eal.Query<Product>().Where(p => p.Unit == unit.Code && p.DeletedUtc == null), ct);
+        var inUse = await _data.CountAsync(
+            _data.Query<Product>().Where(p => p.Unit == unit.Code && p.DeletedUtc == null), ct);
         if (inUse > 0)
             blockers.Add($"la usan {inUse} producto(s); cámbieles la unidad primero");
         return new Plan($"{unit.Code} {unit.Name}", blockers, false,
             () =>
             {
                 // Units are never tombstoned and no products move, hence the count of 0.
-                eal.Remove(unit);
+                _data.Remove(unit);
                 return Task.CompletedTask;
             }, 0);
     }
@@ -217,13 +217,13 @@ public sealed partial class MasterDeletionService
     // outright.
     private async Task<Plan> SupplierPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var supplier = await eal.FirstOrDefaultAsync(
-                           eal.Query<Supplier>().Where(s => s.Id == id && s.DeletedUtc == null), ct)
+        var supplier = await _data.FirstOrDefaultAsync(
+                           _data.Query<Supplier>().Where(s => s.Id == id && s.DeletedUtc == null), ct)
                        ?? throw AppException.NotFound("supplier.not_found", "Proveedor no encontrado.");
         var blockers = new List<string>();
         // The balance is computed from the supplier's account entries.
-        var entries = await eal.ListAsync(
-            eal.Query<SupplierAccountEntry>().Where(e => e.SupplierId == id), ct);
+        var entries = await _data.ListAsync(
+            _data.Query<SupplierAccountEntry>().Where(e => e.SupplierId == id), ct);
         // Signed entries add up to the balance. For example, +500 and -200 give 300, shown as "se
         // le deben 300". Exactly zero adds no blocker. N0 drops decimals, so 0.4 still blocks but
         // shows as 0.
@@ -234,8 +234,8 @@ public sealed partial class MasterDeletionService
             blockers.Add($"tiene un saldo a favor del negocio de {-balance:N0}");
         // Historical partially received orders count as open, alongside open and partially
         // received ones.
-        var hasOpenOrders = await eal.AnyAsync(
-            eal.Query<PurchaseOrder>().Where(
+        var hasOpenOrders = await _data.AnyAsync(
+            _data.Query<PurchaseOrder>().Where(
                 o => o.SupplierId == id &&
                      (o.Status == PurchaseOrderStatus.Draft || o.Status == PurchaseOrderStatus.Sent ||
                       o.Status == PurchaseOrderStatus.PartiallyReceived)), ct);
@@ -244,19 +244,19 @@ public sealed partial class MasterDeletionService
         // Any account entry forces a tombstone, even when the entries sum to zero. The checks
         // short-circuit, so later queries run only if earlier ones find nothing.
         var keeps =
-            await eal.AnyAsync(
-                eal.Query<PurchaseEntry>().Where(p => p.SupplierId == id), ct) ||
-            await eal.AnyAsync(
-                eal.Query<SupplierAccountEntry>().Where(e => e.SupplierId == id), ct) ||
-            await eal.AnyAsync(
-                eal.Query<SupplierPayment>().Where(p => p.SupplierId == id), ct) ||
-            await eal.AnyAsync(
-                eal.Query<PurchaseOrder>().Where(o => o.SupplierId == id), ct);
+            await _data.AnyAsync(
+                _data.Query<PurchaseEntry>().Where(p => p.SupplierId == id), ct) ||
+            await _data.AnyAsync(
+                _data.Query<SupplierAccountEntry>().Where(e => e.SupplierId == id), ct) ||
+            await _data.AnyAsync(
+                _data.Query<SupplierPayment>().Where(p => p.SupplierId == id), ct) ||
+            await _data.AnyAsync(
+                _data.Query<PurchaseOrder>().Where(o => o.SupplierId == id), ct);
 
         return new Plan(supplier.Name, blockers, keeps, () =>
         {
             if (keeps) supplier.MarkDeleted(actor.UserId, eap.UtcNow);
-            else eal.Remove(supplier);
+            else _data.Remove(supplier);
             return Task.CompletedTask;
         }, 0);
     }

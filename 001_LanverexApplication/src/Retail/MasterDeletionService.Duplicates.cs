@@ -17,8 +17,8 @@ public sealed partial class MasterDeletionService
     // IsFinalConsumer and AccountEntry.
     private async Task<Plan> CustomerPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var customer = await eal.FirstOrDefaultAsync(
-                           eal.Query<Customer>().Where(c => c.Id == id && c.DeletedUtc == null), ct)
+        var customer = await _data.FirstOrDefaultAsync(
+                           _data.Query<Customer>().Where(c => c.Id == id && c.DeletedUtc == null), ct)
                        ?? throw AppException.NotFound("customer.not_found", "Cliente no encontrado.");
         var blockers = new List<string>();
         if (customer.IsDefaultConsumer)
@@ -27,8 +27,8 @@ public sealed partial class MasterDeletionService
         // The default consumer starts as kept, so even its action only tombstones it.
         var keeps = customer.IsDefaultConsumer;
         // Any sale for this customer both blocks and forces a tombstone.
-        var hasSales = await eal.AnyAsync(
-            eal.Query<Sale>().Where(s => s.CustomerId == id), ct);
+        var hasSales = await _data.AnyAsync(
+            _data.Query<Sale>().Where(s => s.CustomerId == id), ct);
         if (hasSales)
         {
             keeps = true;
@@ -36,8 +36,8 @@ public sealed partial class MasterDeletionService
         }
         // This counts tax document lines for the customer, not an amount. One line is enough to
         // block.
-        var balance = await eal.CountAsync(
-                          eal.Query<TaxDocumentLine>()
+        var balance = await _data.CountAsync(
+                          _data.Query<TaxDocumentLine>()
                               .Where(l => l.EntityKind == TaxDocumentEntityKind.Customer && l.EntityId == id), ct);
         if (balance > 0)
             blockers.Add($"tiene saldo en {balance} documento(s)");
@@ -48,10 +48,10 @@ public sealed partial class MasterDeletionService
             else
             {
                 // Contacts are removed only on a hard delete; a tombstoned customer keeps them.
-                foreach (var contact in await eal.ListAsync(
-                             eal.Query<CustomerContact>().Where(c => c.CustomerId == id), ct))
-                    eal.Remove(contact);
-                eal.Remove(customer);
+                foreach (var contact in await _data.ListAsync(
+                             _data.Query<CustomerContact>().Where(c => c.CustomerId == id), ct))
+                    _data.Remove(contact);
+                _data.Remove(customer);
             }
         }, 0);
     }

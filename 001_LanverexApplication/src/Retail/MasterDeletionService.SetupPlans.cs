@@ -31,24 +31,24 @@ public sealed partial class MasterDeletionService
 
     private async Task<Plan> RetentionPlanAsync(Guid id, CancellationToken ct)
     {
-        var concept = await eal.FirstOrDefaultAsync(eal.Query<RetentionConcept>()
+        var concept = await _data.FirstOrDefaultAsync(_data.Query<RetentionConcept>()
             .Where(r => r.Id == id), ct) ?? throw AppException.NotFound("retention.not_found", "La retención no existe.");
         var blockers = new List<string>();
         // The last remaining retention concept is always blocked, whatever depends on it.
-        if (!await eal.AnyAsync(eal.Query<RetentionConcept>().Where(r => r.Id != id), ct))
+        if (!await _data.AnyAsync(_data.Query<RetentionConcept>().Where(r => r.Id != id), ct))
             blockers.Add("es la única retención; desactívela si no la usa");
         // Suppliers keep retention ids as text, so the id is compared as a string. Each matching
         // supplier loses this id from its list before the concept is removed, and the supplier
         // count becomes AlsoRemoved.
         var key = id.ToString();
-        var suppliers = await eal.ListAsync(eal.Query<Supplier>()
+        var suppliers = await _data.ListAsync(_data.Query<Supplier>()
             .Where(s => s.RetentionIds != null && s.RetentionIds.Contains(key)), ct);
         // Retentions are always removed outright; there is no soft path.
         return new Plan(concept.Name, blockers, false, () =>
         {
             foreach (var supplier in suppliers)
                 supplier.SetRetentions(supplier.Retentions.Where(r => r != id));
-            eal.Remove(concept);
+            _data.Remove(concept);
             return Task.CompletedTask;
         }, suppliers.Count);
     }
@@ -58,7 +58,7 @@ public sealed partial class MasterDeletionService
     {
         // Records already marked deleted are reported as not found, so a second delete fails here
         // rather than deleting twice.
-        var method = await eal.FirstOrDefaultAsync(eal.Query<PaymentMethodConfig>()
+        var method = await _data.FirstOrDefaultAsync(_data.Query<PaymentMethodConfig>()
             .Where(m => m.Id == id && m.DeletedUtc == null), ct) ?? throw AppException.NotFound("payment_method.not_found", "El medio de pago no existe.");
         var blockers = new List<string>();
         if (method.IsSystem)
@@ -70,7 +70,7 @@ public sealed partial class MasterDeletionService
         return new Plan(method.Name, blockers, keeps, () =>
         {
             if (keeps) method.MarkDeleted(actor.UserId, eap.UtcNow);
-            else eal.Remove(method);
+            else _data.Remove(method);
             return Task.CompletedTask;
         });
     }
@@ -78,17 +78,17 @@ public sealed partial class MasterDeletionService
     /// <summary>La numeración con documentos en la DIAN solo se desactiva.</summary>
     private async Task<Plan> RangePlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var range = await eal.FirstOrDefaultAsync(eal.Query<NumberingRange>()
+        var range = await _data.FirstOrDefaultAsync(_data.Query<NumberingRange>()
             .Where(r => r.Id == id && r.DeletedUtc == null), ct) ?? throw AppException.NotFound("range.not_found", "La numeración no existe.");
         var blockers = new List<string>();
-        if (await eal.AnyAsync(eal.Query<ElectronicDocument>()
+        if (await _data.AnyAsync(_data.Query<ElectronicDocument>()
             .Where(d => d.RangeId == id && (d.Status == ElectronicStatus.Pending || d.Status == ElectronicStatus.Sent || d.Status == ElectronicStatus.Rejected)), ct))
             blockers.Add("tiene documentos sin validar por la DIAN; envíelos o corríjalos primero");
-        var keeps = await eal.AnyAsync(eal.Query<ElectronicDocument>().Where(d => d.RangeId == id), ct);
+        var keeps = await _data.AnyAsync(_data.Query<ElectronicDocument>().Where(d => d.RangeId == id), ct);
         return new Plan($"la numeración {range.Prefix} {range.FromNumber}-{range.ToNumber}", blockers, keeps, () =>
         {
             if (keeps) range.MarkDeleted(actor.UserId, eap.UtcNow);
-            else eal.Remove(range);
+            else _data.Remove(range);
             return Task.CompletedTask;
         });
     }
@@ -96,7 +96,7 @@ public sealed partial class MasterDeletionService
     /// <summary>Una cuenta del PUC no se borra; una cuenta propia se bloquea si algo depende de ella.</summary>
     private async Task<Plan> LedgerAccountPlanAsync(Guid id, CancellationToken ct)
     {
-        var account = await eal.FirstOrDefaultAsync(eal.Query<LedgerAccount>()
+        var account = await _data.FirstOrDefaultAsync(_data.Query<LedgerAccount>()
             .Where(a => a.Id == id), ct) ?? throw AppException.NotFound("account.not_found", "La cuenta no existe.");
         var code = account.Code;
         var blockers = new List<string>();
@@ -104,11 +104,11 @@ public sealed partial class MasterDeletionService
             blockers.Add("es una cuenta del PUC; desactívela si no la usa");
         // Subaccounts are found by code prefix, so "1105" blocks on "110505" or "11050501". The
         // account itself is excluded by id.
-        if (await eal.AnyAsync(eal.Query<LedgerAccount>().Where(a => a.Id != id && a.Code.StartsWith(code)), ct))
+        if (await _data.AnyAsync(_data.Query<LedgerAccount>().Where(a => a.Id != id && a.Code.StartsWith(code)), ct))
             blockers.Add("tiene subcuentas; elimínelas primero");
-        if (await eal.AnyAsync(eal.Query<JournalLine>().Where(l => l.Account == code), ct))
+        if (await _data.AnyAsync(_data.Query<JournalLine>().Where(l => l.Account == code), ct))
             blockers.Add("tiene movimientos contables; desactívela en su lugar");
-        var profile = await eal.FirstOrDefaultAsync(eal.Query<BusinessProfile>(), ct);
+        var profile = await _data.FirstOrDefaultAsync(_data.Query<BusinessProfile>(), ct);
         var rules = PostingRules.Accounts(profile?.AccountingAccounts);
         var json = JsonSerializer.Serialize(rules);
         // Serializing the posting rules and searching for the code wrapped in quotes matches only
@@ -116,13 +116,13 @@ public sealed partial class MasterDeletionService
         if (json.Contains("\"" + code + "\""))
             blockers.Add("la usa una regla de contabilización (Ajustes de contabilidad); cámbiela primero");
         // Cash concepts already marked deleted do not hold the account.
-        if (await eal.AnyAsync(eal.Query<CashConcept>().Where(c => c.Account == code && c.DeletedUtc == null), ct))
+        if (await _data.AnyAsync(_data.Query<CashConcept>().Where(c => c.Account == code && c.DeletedUtc == null), ct))
             blockers.Add("la usa un concepto de entradas o salidas de caja; cámbiele la cuenta primero");
         // Ledger accounts have no soft path. Anything that depends on the account must be cleared
         // through the blockers first.
         return new Plan($"{code} {account.Name}", blockers, false, () =>
         {
-            eal.Remove(account);
+            _data.Remove(account);
             return Task.CompletedTask;
         });
     }
@@ -130,19 +130,19 @@ public sealed partial class MasterDeletionService
     /// <summary>La EPS y los fondos de pensión, cesantías, ARL y caja de compensación.</summary>
     private async Task<Plan> SocialEntityPlanAsync(Guid id, CancellationToken ct)
     {
-        var entity = await eal.FirstOrDefaultAsync(eal.Query<SocialSecurityEntity>()
+        var entity = await _data.FirstOrDefaultAsync(_data.Query<SocialSecurityEntity>()
             .Where(e => e.Id == id), ct) ?? throw AppException.NotFound("social_entity.not_found", "La entidad no existe.");
         var blockers = new List<string>();
-        var employees = await eal.CountAsync(eal.Query<Employee>()
+        var employees = await _data.CountAsync(_data.Query<Employee>()
             .Where(e => e.EpsId == id || e.PensionFundId == id || e.SeveranceFundId == id), ct);
         if (employees > 0)
             blockers.Add($"la tienen {employees} empleado(s), activos o retirados; cámbiesela primero");
-        if (await eal.AnyAsync(eal.Query<PayrollSettings>()
+        if (await _data.AnyAsync(_data.Query<PayrollSettings>()
             .Where(s => s.ArlId == id || s.FamilyFundId == id), ct))
             blockers.Add("es la ARL o la caja de compensación de los ajustes de nómina");
         return new Plan(entity.Name, blockers, false, () =>
         {
-            eal.Remove(entity);
+            _data.Remove(entity);
             return Task.CompletedTask;
         });
     }
@@ -150,19 +150,19 @@ public sealed partial class MasterDeletionService
     /// <summary>Un préstamo no se borra si ya se le descontó a un trabajador.</summary>
     private async Task<Plan> RecurringItemPlanAsync(Guid id, CancellationToken ct)
     {
-        var item = await eal.FirstOrDefaultAsync(eal.Query<EmployeeRecurringItem>()
+        var item = await _data.FirstOrDefaultAsync(_data.Query<EmployeeRecurringItem>()
             .Where(i => i.Id == id), ct) ?? throw AppException.NotFound("recurring.not_found", "El concepto no existe.");
         var blockers = new List<string>();
         // Only an active item with a positive balance blocks. An inactive loan with an outstanding
         // balance can still be removed.
         if (item.IsActive && item.Balance > 0)
             blockers.Add("es un préstamo con saldo");
-        if (await eal.AnyAsync(eal.Query<PayrollConceptLine>()
+        if (await _data.AnyAsync(_data.Query<PayrollConceptLine>()
             .Where(l => l.SourceId == id), ct))
             blockers.Add("ya se descontó en una nómina; desactívelo en su lugar");
         return new Plan(item.Description, blockers, false, () =>
         {
-            eal.Remove(item);
+            _data.Remove(item);
             return Task.CompletedTask;
         });
     }
@@ -170,11 +170,11 @@ public sealed partial class MasterDeletionService
     /// <summary>Una integración se borra siempre.</summary>
     private async Task<Plan> IntegrationPlanAsync(Guid id, CancellationToken ct)
     {
-        var integration = await eal.FirstOrDefaultAsync(eal.Query<Integration>()
+        var integration = await _data.FirstOrDefaultAsync(_data.Query<Integration>()
             .Where(i => i.Id == id), ct) ?? throw AppException.NotFound("integration.not_found", "La integración no existe.");
         return new Plan(integration.Name, new List<string>(), false, () =>
         {
-            eal.Remove(integration);
+            _data.Remove(integration);
             return Task.CompletedTask;
         });
     }
@@ -185,7 +185,7 @@ public sealed partial class MasterDeletionService
     /// </summary>
     private async Task<Plan> TerminalPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var terminal = await eal.FirstOrDefaultAsync(eal.Query<RegisteredTerminal>()
+        var terminal = await _data.FirstOrDefaultAsync(_data.Query<RegisteredTerminal>()
             .Where(t => t.Id == id), ct) ?? throw AppException.NotFound("terminal.not_found", "El equipo no existe.");
         var blockers = new List<string>();
         // The terminal the actor is using cannot be removed from under them.
@@ -197,7 +197,7 @@ public sealed partial class MasterDeletionService
             blockers.Add("está bloqueado; si se elimina podría volver a pedir acceso");
         return new Plan(terminal.Name, blockers, false, () =>
         {
-            eal.Remove(terminal);
+            _data.Remove(terminal);
             return Task.CompletedTask;
         });
     }
@@ -205,9 +205,9 @@ public sealed partial class MasterDeletionService
     /// <summary>Un vendedor con ventas a su cargo solo se desactiva.</summary>
     private async Task<Plan> SellerPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var seller = await eal.FirstOrDefaultAsync(eal.Query<Seller>()
+        var seller = await _data.FirstOrDefaultAsync(_data.Query<Seller>()
             .Where(s => s.Id == id && s.DeletedUtc == null), ct) ?? throw AppException.NotFound("seller.not_found", "El vendedor no existe.");
-        var keeps = await eal.AnyAsync(eal.Query<Sale>().Where(s => s.SellerId == id), ct);
+        var keeps = await _data.AnyAsync(_data.Query<Sale>().Where(s => s.SellerId == id), ct);
         return new Plan($"el vendedor {seller.Name}", new List<string>(), keeps, async () =>
         {
             if (keeps)
@@ -217,9 +217,9 @@ public sealed partial class MasterDeletionService
             }
             // Goals are loaded when the action runs and removed only on a hard delete. A
             // soft-deleted seller keeps its goals.
-            foreach (var goal in await eal.ListAsync(eal.Query<SellerGoal>()
-                .Where(g => g.SellerId == id), ct)) eal.Remove(goal);
-            eal.Remove(seller);
+            foreach (var goal in await _data.ListAsync(_data.Query<SellerGoal>()
+                .Where(g => g.SellerId == id), ct)) _data.Remove(goal);
+            _data.Remove(seller);
         });
     }
 
@@ -229,42 +229,42 @@ public sealed partial class MasterDeletionService
     /// </summary>
     private async Task<Plan> WaiterPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var waiter = await eal.FirstOrDefaultAsync(eal.Query<Waiter>()
+        var waiter = await _data.FirstOrDefaultAsync(_data.Query<Waiter>()
             .Where(w => w.Id == id && w.DeletedUtc == null), ct) ?? throw AppException.NotFound("waiter.not_found", "El mesero no existe.");
         var blockers = new List<string>();
         // Billed orders count as open until they are closed. With 1 the text reads "cuenta
         // abierta", with 2 "cuentas abiertas".
-        var open = await eal.CountAsync(eal.Query<DiningOrder>()
+        var open = await _data.CountAsync(_data.Query<DiningOrder>()
             .Where(o => o.WaiterId == id && (o.Status == DiningOrderStatus.Open || o.Status == DiningOrderStatus.BillRequested)), ct);
         if (open > 0)
             blockers.Add($"tiene {open} cuenta{(open == 1 ? "" : "s")} abierta{(open == 1 ? "" : "s")}: traspáselas a otro mesero desde el plano de mesas");
         // Orders, sales and tip payouts are checked in that order, and the checks stop at the
         // first one that finds history.
-        var keeps = await eal.AnyAsync(eal.Query<DiningOrder>().Where(o => o.WaiterId == id), ct)
-                    || await eal.AnyAsync(eal.Query<Sale>().Where(s => s.WaiterId == id), ct)
-                    || await eal.AnyAsync(eal.Query<TipPayout>().Where(p => p.WaiterId == id), ct);
+        var keeps = await _data.AnyAsync(_data.Query<DiningOrder>().Where(o => o.WaiterId == id), ct)
+                    || await _data.AnyAsync(_data.Query<Sale>().Where(s => s.WaiterId == id), ct)
+                    || await _data.AnyAsync(_data.Query<TipPayout>().Where(p => p.WaiterId == id), ct);
         return new Plan($"el mesero {waiter.Name}", blockers, keeps, async () =>
         {
             // Tables are unassigned on both the soft and the hard path, so no table keeps pointing
             // at a deactivated waiter.
-            foreach (var table in await eal.ListAsync(eal.Query<DiningTable>()
+            foreach (var table in await _data.ListAsync(_data.Query<DiningTable>()
                 .Where(t => t.WaiterId == id), ct)) table.AssignWaiter(null);
             if (keeps)
             {
                 waiter.MarkDeleted(actor.UserId, eap.UtcNow);
                 return;
             }
-            eal.Remove(waiter);
+            _data.Remove(waiter);
         });
     }
 
     /// <summary>Un concepto usado en la caja no se borra: solo se desactiva.</summary>
     private async Task<Plan> CashConceptPlanAsync(Actor actor, Guid id, CancellationToken ct)
     {
-        var concept = await eal.FirstOrDefaultAsync(eal.Query<CashConcept>()
+        var concept = await _data.FirstOrDefaultAsync(_data.Query<CashConcept>()
             .Where(c => c.Id == id && c.DeletedUtc == null), ct) ?? throw AppException.NotFound("cash_concept.not_found", "El concepto no existe.");
         // Any movement under the concept, open or closed, makes this a soft delete.
-        var keeps = await eal.AnyAsync(eal.Query<CashMovement>().Where(m => m.ConceptId == id), ct);
+        var keeps = await _data.AnyAsync(_data.Query<CashMovement>().Where(m => m.ConceptId == id), ct);
         return new Plan($"el concepto {concept.Name}", new List<string>(), keeps, () =>
         {
             if (keeps)
@@ -272,29 +272,29 @@ public sealed partial class MasterDeletionService
                 concept.MarkDeleted(actor.UserId, eap.UtcNow);
                 return Task.CompletedTask;
             }
-            eal.Remove(concept);
+            _data.Remove(concept);
             return Task.CompletedTask;
         });
     }
 
     private async Task<Plan> CampaignPlanAsync(Guid id, CancellationToken ct)
     {
-        var campaign = await eal.FirstOrDefaultAsync(eal.Query<Campaign>()
+        var campaign = await _data.FirstOrDefaultAsync(_data.Query<Campaign>()
             .Where(c => c.Id == id), ct) ?? throw AppException.NotFound("campaign.not_found", "La campaña no existe.");
         return new Plan(campaign.Name, new List<string>(), false, () =>
         {
-            eal.Remove(campaign);
+            _data.Remove(campaign);
             return Task.CompletedTask;
         });
     }
 
     private async Task<Plan> DisplayAdPlanAsync(Guid id, CancellationToken ct)
     {
-        var ad = await eal.FirstOrDefaultAsync(eal.Query<DisplayAd>()
+        var ad = await _data.FirstOrDefaultAsync(_data.Query<DisplayAd>()
             .Where(a => a.Id == id), ct) ?? throw AppException.NotFound("displayad.not_found", "La publicidad no existe.");
         return new Plan($"la publicidad {ad.Title}", new List<string>(), false, () =>
         {
-            eal.Remove(ad);
+            _data.Remove(ad);
             return Task.CompletedTask;
         }, AfterSave: () => eas.Delete("displayads", ad.FileName));
     }

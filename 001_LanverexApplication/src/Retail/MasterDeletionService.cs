@@ -27,7 +27,7 @@ public sealed partial class MasterDeletionService
     private readonly ReferenceData _reference;
 
     // The fragments of this class name the services above each their own way: one field each.
-    private IDataStore eal => _data; private IDataStore data => _data; private IDataStore store => _data;
+    private IDataStore data => _data; private IDataStore store => _data;
     private IDataStore _db => _data; private IDataStore dataStore => _data; private IDataStore _store => _data;
     private IClock eap => _clock; private IClock clock => _clock; private IRoleRepository roles => _roles;
     private IModuleGate modules => _modules; private ILabelScaleGateway labelScales => _scaleGateway;
