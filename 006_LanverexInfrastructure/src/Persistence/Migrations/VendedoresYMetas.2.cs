@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-#nullable disable
-namespace Lanverex.Infrastructure.Persistence.Migrations;
-
-public partial class VendedoresYMetas : Migration
-{
-}
