@@ -26,8 +26,7 @@ public sealed record OfflineHeldSaleDto(
 public sealed record ResolveOfflineHeldRequest(string? Note);
 
 /// <summary>
-/// Almacén local del modo sin conexión en el propio dispositivo (download-on-demand,
-/// decisión #63).
+/// Almacén local del modo sin conexión en el propio dispositivo (download-on-demand).
 ///
 /// <para>Contrato con <b>implementaciones distintas por plataforma</b>: la tablet o
 /// el escritorio usan SQLite (que aquí no se enlaza: Lanverex.Contracts es puro y solo

@@ -10,7 +10,7 @@ namespace Lanverex.Contracts;
 // lugar de bitmask de 32 bits (ver `OfflinePermissionMask`), e `InactivityMinutes` viaja
 // ya resuelto porque el servidor lo aplica al armar la copia según la jerarquía
 // `User > Role > TenantFeature` y la caja lo aplica tal cual
-// (Issue #36, ver `InactivityPolicy` y `UserReadModel.GetInactivityOverrideAsync`).
+// (ver `InactivityPolicy` y `UserReadModel.GetInactivityOverrideAsync`).
 public sealed record OfflineCashierDto(
     Guid              UserId,
     string            Name,

@@ -1,7 +1,7 @@
 namespace Lanverex.Contracts;
 
 /// <summary>
-/// Lote de ventas offline a integrar en el servidor (Issue #16, paso 18.9, D5).
+/// Lote de ventas offline a integrar en el servidor.
 /// </summary>
 public sealed record OfflineImportRequest(
     Guid                            RegisterId,
@@ -25,7 +25,7 @@ public sealed record OfflineRejectionDto(
 /// <summary>
 /// Una venta offline que el servidor aceptó, pero con número remapeado (conflicto o
 /// numeración ausente). Se usa también para las ventas accionadas desde la tanda de
-/// revisión (`ApproveOfflineSaleAsync`/`RejectOfflineSaleAsync`, Issue #19):
+/// revisión (`ApproveOfflineSaleAsync`/`RejectOfflineSaleAsync`):
 /// el número final en la caja lo pisa tal cual, igual que en el sync
 /// general — mismo mecanismo, distinto origen.
 /// </summary>
@@ -35,9 +35,9 @@ public sealed record OfflineRenumberedDto(
     string Number);
 
 /// <summary>
-/// Resultado de subida de auditoría separada (18.9.*h): ids de `offline_audit`
+/// Resultado de subida de auditoría separada: ids de `offline_audit`
 /// recibidos por el servidor para marcar `Uploaded` en la caja. La auditoría es
-/// local de la caja origen: no vuelve en el sync normal; se sube aparte, con cap (D10).
+/// local de la caja origen: no vuelve en el sync normal; se sube aparte, con cap.
 /// </summary>
 public sealed record OfflineAuditUploadResult(
     IReadOnlyList<Guid> Stored);
