@@ -77,7 +77,7 @@ internal static class Endpoints_Sales
 {
     public static IEndpointRouteBuilder MapSalesEndpoints(this IEndpointRouteBuilder app)
     {
-        // --- Sales Saga Diagnostics (Phase 0) ---
+        // --- Sales Saga Diagnostics ---
         var sales = app.MapGroup("/api/sales");
 
         sales.MapGet("/{id}/global-view", async (string id, ClaimsPrincipal user, ActorResolver actorResolver, ISalesSagaAuditService auditService, CancellationToken ct) =>

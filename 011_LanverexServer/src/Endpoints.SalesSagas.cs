@@ -80,7 +80,7 @@ internal static class Endpoints_SalesSagas
         // The empty pattern used below maps this prefix itself, /api/sales.
         var sales = app.MapGroup("/api/sales");
 
-        // --- Sales Saga Diagnostics (Phase 0) ---
+        // --- Sales Saga Diagnostics ---
 
         sales.MapGet("/{id}/global-view", async (string id, ClaimsPrincipal user, ActorResolver actorResolver, ISalesSagaAuditService auditService, CancellationToken ct) =>
         {

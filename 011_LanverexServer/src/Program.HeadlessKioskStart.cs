@@ -63,7 +63,7 @@ public partial class Program
         builder.Services.AddEndpointFilter<AuthClaimsEndpointFilter>();
         builder.Services.AddEndpointFilter<GzipRequestEndpointFilter>();
 
-        // Rate limiting (retail#75): 120 req/min por IP de borde y un budget aparte
+        // Rate limiting: 120 req/min por IP de borde y un budget aparte
         // de 1.000/min para el generador de carga interno.
         builder.Services.AddRateLimiter(opts =>
         {
@@ -98,7 +98,7 @@ public partial class Program
             options.ExcludedMimeTypes = ["text/event-stream", NdjsonHttp.MediaType];
         });
 
-        // Auth estructurado (JWT + API key) — retail#133.
+        // Auth estructurado (JWT + API key).
         builder.Services.Configure<JwtOptions>(builder.Configuration.GetSection("Jwt"));
         builder.Services.Configure<ApiKeyOptions>(options => options.ApiKey = bootstrap.ApiKey);
         builder.Services.AddSingleton(bootstrap);
@@ -110,7 +110,7 @@ public partial class Program
             // y degrada por puntos.
             var storeProvider = sp.GetRequiredService<IProgramStoreProviderAsync>();
             var snapshot = new GuardedPermissionsService(storeProvider, sp.GetRequiredService<ILogger<GuardedPermissionsService>>());
-            _ = Task.Run(() => snapshot.DataAccessStartedAsync()); // fire-and-forget (retail#151)
+            _ = Task.Run(() => snapshot.DataAccessStartedAsync()); // fire-and-forget
             return snapshot;
         });
         builder.Services.AddSingleton<IHardwareLeaseManager, HardwareLeaseManager>();
@@ -202,7 +202,7 @@ public partial class Program
 
         app.UseRateLimiter();
 
-        app.UseResponseCompression(); // retail#181 — gzip de respuestas grandes
+        app.UseResponseCompression(); // gzip de respuestas grandes
 
         app.UseStaticFiles();
 
@@ -218,13 +218,13 @@ public partial class Program
 
         app.MapErpEndpoints();
         app.MapAuthEndpoints();
-        // retail#206 — recipe/estado/nexusPrinter para los admin modals.
+        // recipe/estado/nexusPrinter para los admin modals.
         app.MapGet("/api/admin/recipe-customization", static (AdminService admin, CancellationToken ct) => admin.GetRecipeCustomizationAsync(ct));
-        // retail#208 — flags "es admin" + sección actual (QuickPath) para el shell de menús.
+        // flags "es admin" + sección actual (QuickPath) para el shell de menús.
         app.MapGet("/api/admin/menu-customization", static (AdminService admin, CancellationToken ct) => admin.GetMenuCustomizationAsync(ct));
-        // retail#212 — company name del tenant para construir el header del grid sin round-trip extra.
+        // company name del tenant para construir el header del grid sin round-trip extra.
         app.MapGet("/api/admin/company-name", static (AdminService admin, CancellationToken ct) => admin.GetCompanyNameAsync(ct));
-        // retail#219 — permissions agrupados por kind.
+        // permissions agrupados por kind.
         app.MapGet("/api/admin/permissions/by-kind", static (AdminService admin, CancellationToken ct) => admin.GetPermissionsByKindAsync(ct));
         app.MapGet("/api/admin/erp-services/status", static (AdminService admin, CancellationToken ct) => admin.GetErpServiceStatusAsync(ct));
         app.MapGet("/api/admin/erp-capabilities", static (AdminService admin, CancellationToken ct) => admin.GetErpAppCapabilitiesAsync(ct));
@@ -279,7 +279,7 @@ public partial class Program
             return TypedResults.Ok(result);
         });
 
-        // retail#158: obtiene un access token fresco del ERP y resuelve la cabina de la
+        // obtiene un access token fresco del ERP y resuelve la cabina de la
         // estación. Mismo flujo que el heartbeat — login + by-cabina-num.
         app.MapGet("/api/admin/config/fresh", static async (ErpAuthService erpAuth, ErpLanverexCredentialProvider tokenProvider, CancellationToken ct) =>
         {
@@ -319,7 +319,7 @@ public partial class Program
             });
         });
 
-        // retail#164 — recordset/query stateless sobre las BD de programa.
+        // recordset/query stateless sobre las BD de programa.
         // Login: lee program/user → password_hash, devuelve row. Resto (recordset_*, query_*): POST/GET
         // body genéricos {program_id, schema?, table?, columns?, where?, order?, limit?, offset?}.
         app.MapPost("/api/program/user/login", async (ProgramDataLoginRequest req, ProgramDataAccessService svc, CancellationToken ct) =>

@@ -11,7 +11,7 @@ using Serilog.Events;
 
 var builder = WebApplication.CreateBuilder(args);
 
-// Windows Service host — run under the VM's SYSTEM account (RS-380
+// Windows Service host — run under the VM's SYSTEM account (the
 // installer does `sc.exe create` with binPath=…\Lanverex.Server.exe). No-op
 // when launched from a shell, so local dev is unaffected. Must run BEFORE
 // UseSerilog/CreateBootstrapLogger so the logger captures the service's
@@ -52,7 +52,7 @@ using var bootstrapLogger = new LoggerConfiguration()
 // sink; UseSerilog below reconfigures this logger once host configuration is read.
 Log.Logger = bootstrapLogger;
 
-// 2026-06-10 (RS-428): CredentialStore picks the secrets driver at startup
+// CredentialStore picks the secrets driver at startup
 // — DPAPI when running elevated, YAML otherwise. Command-line config (the
 // installer's `--Database:Password=...` line) always wins so it keeps
 // working unchanged.
@@ -99,7 +99,7 @@ builder.Services.AddLanverexHardware();
 builder.Services.AddSingleton<PartnerNodeMap>(_ => PartnerNodeMap.Load(builder.Configuration));
 builder.Services.AddSingleton<PartnerProxy>();
 
-// FEL SPTV tunnel client switch (RS-380). When Fel:Mode = SptvTunnel the
+// FEL SPTV tunnel client switch. When Fel:Mode = SptvTunnel the
 // server registers the outbound WSS client as a hosted background service
 // and the FEL endpoints dispatch emissions through the tunnel instead of
 // the local IFelAccessor. Default (Fel:Mode absent or Local) is a no-op so

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace Lanverex.Server;
 
 /// <summary>
-/// Retail "completar" endpoints (B5): held-document persistence, next inventory
+/// Retail "completar" endpoints: held-document persistence, next inventory
 /// voucher number, voucher retrieval (reprint) and cancellation.
 /// </summary>
 public static class RetailCompleteEndpoints

@@ -9,8 +9,8 @@ using Lanverex.Server.Auth;
 
 namespace Lanverex.Server.Api;
 
-/// <summary>Endpoints de restaurante (T2.01). Autz: bearer (operador @mesa/@pos) o device-JWT de
-/// sesión activa (Paso 4 endurecido: sin doble credencial) + X-License (§4.2). Actor vía ActorResolver.</summary>
+/// <summary>Endpoints de restaurante. Autz: bearer (operador @mesa/@pos) o device-JWT de
+/// sesión activa (endurecido: sin doble credencial) + X-License (§4.2). Actor vía ActorResolver.</summary>
 public static class RestaurantEndpoints
 {
     /// <summary>
@@ -97,7 +97,7 @@ public static class RestaurantEndpoints
             await s.SplitItemAsync(await A(u, a, ct), id, itemId, r, ct));
         g.MapPost("orders/{id:guid}/move-items", async (Guid id, MoveItemsRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.MoveItemsAsync(await A(u, a, ct), id, r, ct));
-        // Mover la comanda SOLA a otra mesa libre (T3.08)
+        // Mover la comanda SOLA a otra mesa libre
         g.MapPost("orders/{id:guid}/move", async (Guid id, TableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.MoveOrderAsync(await A(u, a, ct), id, r.TableId, ct));
         // Abrir la MISMA comanda en otra mesa (T3.09, unión de sesión)

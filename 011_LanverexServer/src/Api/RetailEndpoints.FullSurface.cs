@@ -14,7 +14,7 @@ namespace Lanverex.Server.Api;
 
 /// <summary>
 /// Retail REST surface (catalog, POS, inventory, sales). Siempre corre sobre el DB de la party
-/// autenticada en la ola 1 (JWT multi-tenant) — sin cabecera ni single-owner. El actor del cliente
+/// autenticada (JWT multi-tenant) — sin cabecera ni single-owner. El actor del cliente
 /// autenticado se resuelve a FK de users (auto-provision user+membership por email).
 /// </summary>
 public static partial class RetailEndpoints

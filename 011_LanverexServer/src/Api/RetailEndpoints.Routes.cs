@@ -107,7 +107,7 @@ public static partial class RetailEndpoints
         group.MapPost("/cash/sessions", async (OpenSessionRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
             => await svc.OpenAsync(await actorResolver.ResolveAsync(user, ct), dto, ct)).RequireSellingLicense();
-        // Histórico de turnos (Fase 4).
+        // Histórico de turnos.
         group.MapGet("/cash/sessions", async (int? take, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
             => await svc.GetSessionsAsync(await actorResolver.ResolveAsync(user, ct), take ?? 50, ct));
@@ -295,12 +295,12 @@ public static partial class RetailEndpoints
             return await svc.GetSaleAsync(sale.Id, ct);
         }).RequireSellingLicense();
 
-        // Apertura manual del cajón de dinero (Fase 5 §16.1); auditada por el servicio.
+        // Apertura manual del cajón de dinero (§16.1); auditada por el servicio.
         group.MapPost("/pos/drawer", async (OpenDrawerRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
             => await svc.OpenDrawerAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
 
-        // Historial/reimpresión de ventas (Fase 4 §16.1): lista liviana y detalle bajo demanda.
+        // Historial/reimpresión de ventas (§16.1): lista liviana y detalle bajo demanda.
         group.MapGet("/sales", async ([AsParameters] SalesQuery query, ClaimsPrincipal user, ActorResolver actorResolver,
             PosService svc, CancellationToken ct)
             => await svc.ListSalesAsync(await actorResolver.ResolveAsync(user, ct), query, ct)).RequirePermission(Access.SalesRead);

@@ -7,7 +7,7 @@ namespace Lanverex.Server.Endpoints;
 
 /// <summary>
 /// Endpoints del backoffice admin — trasladados de los resolvers de GraphQL
-/// (retail#162, migración de lectura GraphQL→REST: retail#163). Mismo contrato de resultado
+/// (migración de lectura GraphQL→REST). Mismo contrato de resultado
 /// que cablea la UI del kiosco vía HTTP/BFF.
 /// </summary>
 public static class AdminEndpoints
@@ -58,7 +58,7 @@ public static class AdminEndpoints
 
         // GET /api/admin/permissions/by-kind — agrupa Permission.All2026 por
         // PermissionKind + resuelve will_create_company_id por permiso (mismo
-        // nombre en 2+ companies → marca para el admin). En retail#219 se
+        // nombre en 2+ companies → marca para el admin). Se
         // desacopló de /api/admin/roles: ahora sirve también a /admin/permissions
         // standalone (sección del sidebar).
         routes.MapGet("/api/admin/permissions/by-kind", static async (

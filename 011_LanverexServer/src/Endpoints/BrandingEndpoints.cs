@@ -8,11 +8,11 @@ namespace Lanverex.Server.Endpoints;
 
 /// <summary>
 /// Endpoints de branding — trasladado del <c>BrandingResolver</c> de GraphQL
-/// (retail#170; parte de la migración de lectura GraphQL→REST de retail#162).
+/// (parte de la migración de lectura GraphQL→REST).
 /// Read-only y resiliente como el resto (<see cref="DatabaseUnavailableException"/>
 /// → 503). Separado de <see cref="AdminEndpoints"/> por convención: el branding es
 /// identificación del tenant ("este cliente"), no administración. La consume la
-/// barra de título (retail#172) y el cierre de sesión restringido (lanverex#92).
+/// barra de título y el cierre de sesión restringido.
 /// </summary>
 public static class BrandingEndpoints
 {
@@ -22,13 +22,13 @@ public static class BrandingEndpoints
         // en tiempo de ejecución, resueltos del site resource (hex validado + fallback,
         // regla compartida en Lanverex.Application.Admin.BrandingResolution).
         // Sin BD → warmup 503. La
-        // forma que esperan lanverex#92 (pantalla de pre-login: logo + colores) y
-        // retail#173 (barra: tema + nombre/texto ventana + logo).
+        // forma que esperan la pantalla de pre-login (logo + colores) y
+        // la barra (tema + nombre/texto ventana + logo).
         routes.MapGet("/api/branding", static (AdminService admin, CancellationToken ct) =>
             admin.GetBrandingAsync(ct));
 
         // GET /api/tenant-info — snapshot de identidad del tenant para el consumidor
-        // remoto (lanverex#175): name + code (de db), kiosk_station_code (de kiosk)
+        // remoto: name + code (de db), kiosk_station_code (de kiosk)
         // + role y last_login_at del usuario (JWT). Sin branding. Sesión requerida.
         routes.MapGet("/api/tenant-info", static (
             AdminService admin, ClaimsPrincipal user, ActorResolver actor, CancellationToken ct) =>

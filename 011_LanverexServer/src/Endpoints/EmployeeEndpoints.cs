@@ -4,7 +4,7 @@ using Lanverex.Server.Auth;
 
 namespace Lanverex.Server.Endpoints;
 
-/// <summary>Endpoints de empleados y conceptos configurables (Región 5 · Nivel 0).</summary>
+/// <summary>Endpoints de empleados y conceptos configurables.</summary>
 public static class EmployeeEndpoints
 {
     public static void MapEmployeeEndpoints(this WebApplication app)

@@ -5,7 +5,7 @@ using Lanverex.Server.Auth;
 
 namespace Lanverex.Server.Endpoints;
 
-/// <summary>Endpoints de nómina (Región 5 · Nivel 0).</summary>
+/// <summary>Endpoints de nómina.</summary>
 public static class PayrollEndpoints
 {
     /// <summary>

@@ -7,7 +7,7 @@ using Lanverex.Server.Auth;
 namespace Lanverex.Server.Endpoints;
 
 /// <summary>
-/// Item 2.7 — endpoints del canal retail (comercios, tiendas de mostrador, food trucks,
+/// Endpoints del canal retail (comercios, tiendas de mostrador, food trucks,
 /// restaurantes). Sólo se exponen cuando el plan Retail está activo.
 /// </summary>
 public static class RetailEndpoints

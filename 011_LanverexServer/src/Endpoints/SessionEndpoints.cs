@@ -10,7 +10,7 @@ using Lanverex.Server.Auth;
 namespace Lanverex.Server.Endpoints;
 
 /// <summary>
-/// Session Bundle (ADR-0007, flujos afectados: retail-backend#202). El resolver de
+/// Session Bundle (ADR-0007). El resolver de
 /// GraphQL recibía el body como JSON con <c>ReadFromJsonAsync</c>; acá cada endpoint
 /// declara el body como tipo y va por un filtro de endpoint real (excepción
 /// documentada a ADR-0006: los artículos se resuelven por context y no necesitan

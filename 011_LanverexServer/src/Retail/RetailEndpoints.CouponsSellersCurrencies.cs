@@ -7,7 +7,7 @@ using Lanverex.Server.Auth;
 namespace Lanverex.Server.Retail;
 
 /// <summary>
-/// Retail REST editability: coupons (#93), sellers (#94), currency rates (#96).
+/// Retail REST editability: coupons, sellers, currency rates.
 /// Same auth pattern as the POS REST surface — the user session plus the acting
 /// node's license certificate — with administrator (Manage Users) rights enforced
 /// by the services. GET endpoints are reads; saves return the saved record.

@@ -37,7 +37,7 @@ public static class AdminTunnelEndpoints
 
         // POST /api/admin/receipt-printer/config/test — valida SIN persistir y sin
         // tocar el runtime. On-demand; replica las claves listener/timeoutMs del
-        // tester de reportes (lanverex#65).
+        // tester de reportes.
         routes.MapPost("/api/admin/receipt-printer/config/test", static async (
             ReceiptPrinterConfigRequest request, AdminService admin, CancellationToken ct) =>
             TypedResults.Ok(await admin.TestReceiptPrinterConfigAsync(request, ct)));
@@ -46,7 +46,7 @@ public static class AdminTunnelEndpoints
         // siempre disponible, con BD o sin ella. Read-only → GET, como el resto de /api/admin/*.
         routes.MapGet("/api/admin/permissions", static (AdminService admin) => admin.ListPermissions());
 
-        // ---- Tema / branding (retail#169) — misma familia /api/admin/* ----
+        // ---- Tema / branding — misma familia /api/admin/* ----
 
         // GET /api/admin/tenant-info — constantes del tenant (name + code de db,
         // kiosk_station_code de kiosk). Sin BD el name degrada a un placeholder.
