@@ -29,7 +29,7 @@ public static class PurchaseReturnEndpoints
             ClaimsPrincipal u, ActorResolver a, InventoryService svc, CancellationToken ct) =>
             await svc.SearchPurchasesAsync(await a.ResolveAsync(u, ct), text, supplierId, take ?? 20, ct)).RequirePermission("purchases.returns");
 
-        group.MapGet("returnable/{purchaseId:guid}", SalterReturnablePurchaseAsync).RequirePermission("purchases.returns");
+        group.MapGet("returnable/{purchaseId:guid}", GetReturnablePurchaseAsync).RequirePermission("purchases.returns");
 
         group.MapGet("{id:guid}", async (Guid id,
             ClaimsPrincipal u, ActorResolver a, PurchaseReturnService svc, CancellationToken ct) =>
@@ -51,7 +51,7 @@ public static class PurchaseReturnEndpoints
     }
 
     /// <summary>Busca una compra por purchaseId exacto y devuelve sus detalles devolvibles.</summary>
-    private static async Task<ReturnablePurchaseDto> SalterReturnablePurchaseAsync(
+    private static async Task<ReturnablePurchaseDto> GetReturnablePurchaseAsync(
         Guid purchaseId,
         ClaimsPrincipal u, ActorResolver a, PurchaseReturnService svc,
         CancellationToken ct)
