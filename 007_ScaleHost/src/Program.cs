@@ -16,12 +16,12 @@ internal static class Program
     /// </summary>
     private static int Main(string[] args)
     {
-        // O reads this static array, so it must be set before the first option is looked up.
+        // Option reads this static array, so it must be set before the first option is looked up.
         Args = args;
         var command = args.FirstOrDefault() ?? "";
         // The folder is created and made current before any command, because the vendor files
         // below are written and read by relative name.
-        var dir = O("--dir") ?? Path.Combine(Path.GetTempPath(), "lanverex-balanza");
+        var dir = Option("--dir") ?? Path.Combine(Path.GetTempPath(), "lanverex-balanza");
         Directory.CreateDirectory(dir);
         Directory.SetCurrentDirectory(dir);
 
@@ -72,10 +72,10 @@ internal static class Program
     /// </summary>
     private static int Receive(string[] args, string workDir)
     {
-        var ip = O("--ip") ?? "";
-        var port = int.TryParse(O("--port"), out var p) ? p : 3001;
-        var timeout = int.TryParse(O("--timeout"), out var t) ? t : 15;
-        var framesFile = O("--frames");
+        var ip = Option("--ip") ?? "";
+        var port = int.TryParse(Option("--port"), out var p) ? p : 3001;
+        var timeout = int.TryParse(Option("--timeout"), out var t) ? t : 15;
+        var framesFile = Option("--frames");
 
         var journal = new ScaleTicketJournal(Path.Combine(workDir, "tickets-pendientes.jsonl"),
                                              TimeSpan.FromMinutes(10));
@@ -150,7 +150,7 @@ internal static class Program
 
         // Si el proceso que lo lanzó muere (cierre seco de la app), este también se cierra; con
         // el puerto ocupado la balanza se queda sin con quién hablar y todo aparece sin respuesta.
-        if (int.TryParse(O("--parent"), out var parentPid))
+        if (int.TryParse(Option("--parent"), out var parentPid))
         {
             try
             {
@@ -178,7 +178,7 @@ internal static class Program
         }
         else
         {
-            var localIp = O("--pc-ip");
+            var localIp = Option("--pc-ip");
             if (string.IsNullOrEmpty(localIp)) localIp = DibalReceiver.LocalAddressFor(ip);
             // The SDK is loaded before the IP check, so a missing DLL is reported first.
             var loadError = DibalNative.Load();
@@ -253,7 +253,7 @@ internal static class Program
     /// Case-insensitive; returns the argument after the flag, or null if the flag is missing or
     /// last. Example: ["receive","--PORT","3002"] gives "3002" for "--port".
     /// </summary>
-    private static string? O(string name)
+    private static string? Option(string name)
     {
         var i = Array.FindIndex(Args, a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
         return i >= 0 && i + 1 < Args.Length ? Args[i + 1] : null;
