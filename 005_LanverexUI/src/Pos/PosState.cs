@@ -382,9 +382,9 @@ public sealed partial class PosState(
         if (Rates is not { } r || r.ReferenceCurrency == r.LegalCurrency || r.PriceRateTypeId is not { } typeId) return null;
         if (r.Rates.FirstOrDefault(t => t.Id == typeId)?.Current is not { } rate || rate <= 0) return null;
         // An unlisted reference currency uses its code for every text field and 2 decimals.
-        var ref_ = r.Currencies.FirstOrDefault(c => c.Code == r.ReferenceCurrency)
+        var reference = r.Currencies.FirstOrDefault(c => c.Code == r.ReferenceCurrency)
                    ?? new CurrencyInfoDto(r.ReferenceCurrency, r.ReferenceCurrency, r.ReferenceCurrency, 2);
-        return "≈ " + CountryFormat.Money(Math.Round(legal / rate, ref_.Decimals, MidpointRounding.AwayFromZero), ref_);
+        return "≈ " + CountryFormat.Money(Math.Round(legal / rate, reference.Decimals, MidpointRounding.AwayFromZero), reference);
     }
 
     /// <summary>
