@@ -7,7 +7,7 @@ namespace Lanverex.Application.Accounting;
 /// <inheritdoc cref="ILedgerPoster"/>
 public sealed partial class LedgerService : ILedgerPoster
 {
-    private sealed partial class cvs(Dictionary<Guid, JournalEntry> added, List<JournalEntry> existing, AccountingAccountsDto accounts)
+    private sealed partial class OriginalEntries(Dictionary<Guid, JournalEntry> added, List<JournalEntry> existing, AccountingAccountsDto accounts)
     {
         /// <summary>
         /// Entries added here take precedence; among stored entries only sequence 0 is the

@@ -55,7 +55,7 @@ public sealed partial class LedgerService : ILedgerPoster
         // Keyed by source and version, so an original (0) and its reversal (1) are tracked apart.
         var posted = existing.Select(e => (e.SourceId, e.Sequence)).ToHashSet();
         var added = new Dictionary<Guid, JournalEntry>();
-        var book = new cvs(added, existing, accounts);
+        var book = new OriginalEntries(added, existing, accounts);
 
         // Only sessions that are set are kept. Their branches are read in one query, and none is
         // read when the list is empty.
