@@ -1,5 +1,5 @@
-// Second MonthContribution, moved out of PayrollServiceComparison.cs and left out of the build:
-// the one built stands in PayrollService.5.cs.
+// Second MonthContribution, moved out of PayslipData.cs and left out of the build:
+// the one built stands in PayrollService.SocialSecurity.cs.
 using Lanverex.Domain.Payroll;
 
 namespace Lanverex.Application.Payroll;

@@ -1,5 +1,5 @@
 // Second SaveEntityAsync, moved out of PayrollService.cs and left out of the build: the one built
-// stands in PayrollService.10.cs (the SocialSecurityEntity constructor and Update it calls are Domain's).
+// stands in PayrollService.Employees.cs (the SocialSecurityEntity constructor and Update it calls are Domain's).
 using Lanverex.Contracts;
 using Lanverex.Domain.Common;
 using Lanverex.Domain.Payroll;
@@ -48,7 +48,7 @@ public sealed partial class PayrollService
     }
 }
 
-// Second SaveEmployeeAsync, moved out of PayrollService.cs (built: PayrollService.10.cs).
+// Second SaveEmployeeAsync, moved out of PayrollService.cs (built: PayrollService.Employees.cs).
 public sealed partial class PayrollService
 {
     public async Task<EmployeeDto> SaveEmployeeAsync(Actor actor, Guid? id, SaveEmployeeRequest r,

@@ -1,7 +1,7 @@
-// Hoisted copies of local functions, moved out of PayrollService.6.cs and left out of the build:
+// Hoisted copies of local functions, moved out of PayrollService.Termination.cs and left out of the build:
 // their closure types (Inline, PayrollSheetBuild) and concepts (Overtime25, EpsEmployer...) are
-// found nowhere, and nothing calls them; Code stands in PayrollService.2.cs. MinNoveltyDate and
-// MaxNoveltyDate stand in PayrollService.3.cs as RealPeriod and RealPeriodEnd, the names it calls.
+// found nowhere, and nothing calls them; Code stands in PayrollService.PayslipsAndPila.cs. MinNoveltyDate and
+// MaxNoveltyDate stand in PayrollService.PilaLinesAndApproval.cs as RealPeriod and RealPeriodEnd, the names it calls.
 using Lanverex.Domain.Payroll;
 
 namespace Lanverex.Application.Payroll;
