@@ -94,7 +94,7 @@ public sealed partial class RestaurantAdminService
     public async Task<IReadOnlyList<PriceRuleDto>> GetPriceRulesAsync(CancellationToken ct = default)
     {
         var rules = await db.ListAsync(db.Query<PriceRule>().OrderBy(r => r.Name), ct);
-        var names = await WaiterNamesAsync(ct);
+        var names = await PriceRuleTargetNamesAsync(ct);
         var business = await reference.BusinessAsync(ct);
         var now = clock.ToLocal(clock.UtcNow, business.TimeZoneId);
         return rules.Select(r => ToDto(r, names, now)).ToList();
@@ -135,7 +135,7 @@ public sealed partial class RestaurantAdminService
         await uow.SaveChangesAsync(ct);
         await events.PublishAsync(RestaurantChange.Menu, ct);
         var business = await reference.BusinessAsync(ct);
-        return ToDto(rule, await WaiterNamesAsync(ct), clock.ToLocal(clock.UtcNow, business.TimeZoneId));
+        return ToDto(rule, await PriceRuleTargetNamesAsync(ct), clock.ToLocal(clock.UtcNow, business.TimeZoneId));
     }
 
     /// <summary>Reservaciones de un día, ya ordenadas por hora, con la mesa

@@ -6,7 +6,7 @@ public sealed partial class RestaurantService
 {
     // OpenAsync's own order opening, on a DiningOrder(tableId, kind, userId, ...) constructor, an
     // OpenOrderRequest.Notes/AuthorizationId and DiningTable.IsOccupied found nowhere; built:
-    // OpenOrderAsync in RestaurantService.5.cs, which OpenAsync runs in its transaction.
+    // OpenOrderAsync in RestaurantService.OpenOrder.cs, which OpenAsync runs in its transaction.
     private async Task OpenAsyncCopy(Actor actor, OpenOrderRequest r, CancellationToken ct)
     {
         var orderId = await tx.RunAsync(async () =>
@@ -35,7 +35,7 @@ public sealed partial class RestaurantService
 
     // AddItemAsync on CatalogService.ResolveSaleLinesAsync, SaleLineRequest, PriceSnapshot,
     // DiningOrder.AddPending and DiningOrderItemModifier, found nowhere; built: the private
-    // AddItemAsync in RestaurantService.6.cs (Domain's DiningOrder.AddItem), to which it hands on.
+    // AddItemAsync in RestaurantService.AddItem.cs (Domain's DiningOrder.AddItem), to which it hands on.
     public Task<DiningOrderDto> AddItemAsync(Actor actor, Guid orderId, AddOrderItemRequest r, CancellationToken ct = default) =>
         MutateAsync(actor, orderId, async order =>
         {

@@ -16,7 +16,7 @@ public sealed partial class RestaurantAdminService
     /// Returns category, product and brand names keyed by id; on a shared id, brand overwrites
     /// product, which overwrites category.
     /// </summary>
-    public async Task<Dictionary<Guid, string>> WaiterNamesAsync(CancellationToken ct)
+    public async Task<Dictionary<Guid, string>> PriceRuleTargetNamesAsync(CancellationToken ct)
     {
         var categories = await db.ListAsync(db.Query<Category>(), ct);
         var names = categories.ToDictionary(c => c.Id, c => c.Name);
