@@ -113,19 +113,19 @@ public sealed partial class LedgerService : ILedgerPoster
             // A corrected purchase is posted from the snapshot taken before its first correction
             // (Sequence 1). Each correction then posts only its own before/after difference, so
             // the current figures would count those differences twice.
-            var business2 = PurchaseFigures.Of(purchase);
+            var figures = PurchaseFigures.Of(purchase);
             if (purchase.CorrectionCount > 0)
             {
-                var corrections = await data.FirstOrDefaultAsync(data.Query<PurchaseCorrection>()
+                var firstCorrection = await data.FirstOrDefaultAsync(data.Query<PurchaseCorrection>()
                     .Where(c => c.PurchaseEntryId == purchase.Id && c.Sequence == 1), ct);
                 // If no Sequence 1 correction is found, the purchase is posted at its current
                 // figures.
-                if (corrections != null) business2 = PurchaseFigures.FromSnapshot(corrections.Before, purchase);
+                if (firstCorrection != null) figures = PurchaseFigures.FromSnapshot(firstCorrection.Before, purchase);
             }
             // The invoice date goes through Open when it is present. Otherwise the purchase is
             // dated at its occurrence through When.
             Post(LedgerSource.Purchase, purchase.Id, 0, purchase.InvoiceDate is { } invoiceDate ? Open(invoiceDate) : When(purchase.OccurredUtc),
-                purchase.Number, $"Compra a {purchase.SupplierName}", PostingRules.Purchase(business2, accounts), purchase.UserId, purchase.BranchId);
+                purchase.Number, $"Compra a {purchase.SupplierName}", PostingRules.Purchase(figures, accounts), purchase.UserId, purchase.BranchId);
         }
 
         var returnedIds = batch.Returns.Where(r => r.PurchaseEntryId != null).Select(r => r.PurchaseEntryId!.Value).Distinct().ToList();

@@ -12,15 +12,15 @@ namespace Lanverex.Application.Auth;
 /// </summary>
 public sealed class FingerprintService
 {
-    private readonly IDataStore fce;
-    private readonly IFingerprintMatcher fcf;
-    private readonly IClock fcg;
+    private readonly IDataStore data;
+    private readonly IFingerprintMatcher matcher;
+    private readonly IClock clock;
 
     public FingerprintService(IDataStore data, IFingerprintMatcher matcher, IClock clock)
     {
-        fce = data;
-        fcf = matcher;
-        fcg = clock;
+        this.data = data;
+        this.matcher = matcher;
+        this.clock = clock;
     }
 
     /// <summary>Cuántas tomas del mismo dedo se piden para registrarlo.</summary>
@@ -37,7 +37,7 @@ public sealed class FingerprintService
     };
 
     public async Task<IReadOnlyList<int>> FingersAsync(Guid userId, CancellationToken ct) =>
-        (await fce.ListAsync(fce.Query<UserFingerprint>()
+        (await data.ListAsync(data.Query<UserFingerprint>()
             .Where(f => f.UserId == userId)
             .Select(f => f.Finger), ct))
             .OrderBy(x => x).ToList();
@@ -49,7 +49,7 @@ public sealed class FingerprintService
     public async Task<IReadOnlyList<int>> ApplyAsync(
         Guid userId, IReadOnlyList<FingerEnrollmentDto>? enroll, IReadOnlyList<int>? remove, CancellationToken ct)
     {
-        var have = await fce.ListAsync(fce.Query<UserFingerprint>().Where(f => f.UserId == userId), ct);
+        var have = await data.ListAsync(data.Query<UserFingerprint>().Where(f => f.UserId == userId), ct);
         var fingers = have.Select(f => f.Finger).ToHashSet();
 
         foreach (var finger in remove ?? [])
@@ -57,7 +57,7 @@ public sealed class FingerprintService
             var row = have.FirstOrDefault(f => f.Finger == finger);
             if (row is not null)
             {
-                fce.Remove(row);
+                data.Remove(row);
                 fingers.Remove(finger);
             }
         }
@@ -72,7 +72,7 @@ public sealed class FingerprintService
             // Loaded once before the loop and excluding this user, so the user's own fingers never
             // count as taken.
             var others = await OthersAsync(userId, ct);
-            var now = fcg.UtcNow;
+            var now = clock.UtcNow;
             foreach (var request in enrolls)
             {
                 var name = FingerName(request.Finger);
@@ -82,26 +82,26 @@ public sealed class FingerprintService
                 var samples = request.Samples.Select(s => Extract(s, name)).ToList();
                 for (var i = 0; i < samples.Count; i++)
                 {
-                    var probe = fcf.Probe(samples[i]);
+                    var probe = matcher.Probe(samples[i]);
                     // Each capture only needs to match at least one other capture, not all of
                     // them. With A~B and B~C, a set where A and C disagree still passes.
-                    if (!samples.Where((_, j) => j != i).Any(t => probe.Score(t) >= fcf.Threshold))
+                    if (!samples.Where((_, j) => j != i).Any(t => probe.Score(t) >= matcher.Threshold))
                         throw new AppException(AppErrorKind.Validation, "fingerprint.inconsistent",
                             $"Las tomas del {name} no coinciden entre sí. Repita el registro poniendo el mismo dedo, firme y centrado.");
                 }
-                var mine = fcf.Probe(samples[0]);
+                var mine = matcher.Probe(samples[0]);
                 // Only the first capture is compared against other people's stored templates. Here
                 // others include inactive and password-only users, unlike in IdentifyAsync.
-                var holder = others.Where(o => o.Templates.Any(t => mine.Score(t) >= fcf.Threshold)).Select(o => o.DisplayName).FirstOrDefault();
+                var holder = others.Where(o => o.Templates.Any(t => mine.Score(t) >= matcher.Threshold)).Select(o => o.DisplayName).FirstOrDefault();
                 if (holder is not null) throw AppException.Conflict("fingerprint.taken", $"Esa huella ya está registrada a {holder}.");
 
                 var previous = have.FirstOrDefault(f => f.Finger == request.Finger);
                 // A finger named in both lists was already removed in the loop above and dropped
                 // from the set, so it is not removed a second time here.
-                if (previous is not null && fingers.Contains(request.Finger)) fce.Remove(previous);
+                if (previous is not null && fingers.Contains(request.Finger)) data.Remove(previous);
                 // The Base64 alphabet has no ';', so Templates can split this string back into the
                 // three captures.
-                fce.Add(new UserFingerprint(userId, request.Finger, string.Join(Separator, samples.Select(Convert.ToBase64String)), now));
+                data.Add(new UserFingerprint(userId, request.Finger, string.Join(Separator, samples.Select(Convert.ToBase64String)), now));
                 fingers.Add(request.Finger);
             }
 
@@ -117,10 +117,10 @@ public sealed class FingerprintService
     /// <summary>Reconoce al usuario dueño del dedo puesto en el sensor; null si nadie lo tiene registrado.</summary>
     public async Task<User?> IdentifyAsync(FingerImageDto image, CancellationToken ct)
     {
-        var probe = fcf.Probe(Extract(image, "dedo"));
-        var rows = await fce.ListAsync(
-            from f in fce.Query<UserFingerprint>()
-            join u in fce.Query<User>() on f.UserId equals u.Id
+        var probe = matcher.Probe(Extract(image, "dedo"));
+        var rows = await data.ListAsync(
+            from f in data.Query<UserFingerprint>()
+            join u in data.Query<User>() on f.UserId equals u.Id
             where u.IsActive && u.LoginMethod != LoginMethod.Pin
             select new { f.UserId, f.Templates }, ct);
         Guid? best = null;
@@ -132,14 +132,14 @@ public sealed class FingerprintService
             var s = Templates(row.Templates).Max(probe.Score);
             if (s > score) { best = row.UserId; score = s; }
         }
-        return best is null || score < fcf.Threshold ? null : await fce.FirstOrDefaultAsync(fce.Query<User>().Where(u => u.Id == best.Value), ct);
+        return best is null || score < matcher.Threshold ? null : await data.FirstOrDefaultAsync(data.Query<User>().Where(u => u.Id == best.Value), ct);
     }
 
     private async Task<List<(string DisplayName, List<byte[]> Templates)>> OthersAsync(Guid userId, CancellationToken ct)
     {
-        var rows = await fce.ListAsync(
-            from f in fce.Query<UserFingerprint>()
-            join u in fce.Query<User>() on f.UserId equals u.Id
+        var rows = await data.ListAsync(
+            from f in data.Query<UserFingerprint>()
+            join u in data.Query<User>() on f.UserId equals u.Id
             where f.UserId != userId
             select new { u.DisplayName, f.Templates }, ct);
         return rows.Select(r => (r.DisplayName, Templates(r.Templates))).ToList();
@@ -169,6 +169,6 @@ public sealed class FingerprintService
         // Max(0) keeps rounding error from taking the square root of a small negative variance.
         if (Math.Sqrt(Math.Max(0d, sumSq / n - mean * mean)) < 12d)
             throw new AppException(AppErrorKind.Validation, "fingerprint.blank", $"No se vio bien el {name}. Póngalo firme y centrado en el lector.");
-        return fcf.Extract(image.Width, image.Height, pixels, image.Dpi);
+        return matcher.Extract(image.Width, image.Height, pixels, image.Dpi);
     }
 }

@@ -20,16 +20,16 @@ public sealed partial class BusinessReportService
         // Producto → mínimo y máximo efectivos (pólizas por encima del producto).
         var limits = products.Where(p => p.IsActive)
             .ToDictionary(p => p.Id, p => (p, limit: (min: EffMin(p), max: EffMax(p))));
-        var products2 = limits.Values.Where(x => x.limit.min is > 0).ToDictionary(x => x.p.Id, x => x.p);
+        var withMinimum = limits.Values.Where(x => x.limit.min is > 0).ToDictionary(x => x.p.Id, x => x.p);
 
         var levels = await LevelsAsync(c, ct);
-        var stock = levels.Where(l => products2.ContainsKey(l.ProductId))
+        var stock = levels.Where(l => withMinimum.ContainsKey(l.ProductId))
             .GroupBy(l => l.ProductId)
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
 
         // Reaching exactly the minimum already counts as low. A product with no stock level rows
         // counts as 0.
-        var low = products2.Values.Where(p =>
+        var low = withMinimum.Values.Where(p =>
             stock.GetValueOrDefault(p.Id) <= (limits[p.Id].limit.min ?? 0)).ToList();
         // Último proveedor y último costo: primera aparición en las 1000 compras más recientes.
         var lowIds = low.Select(p => p.Id).ToList();

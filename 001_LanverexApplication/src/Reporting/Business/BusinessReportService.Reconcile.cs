@@ -22,24 +22,24 @@ public sealed partial class BusinessReportService
     {
         // ToDictionary throws ArgumentException if a document key repeats, so each side must carry
         // at most one entry per document.
-        var earliest = operation.ToDictionary(o => o.Key, o => o);
-        var verified = ledger.ToDictionary(l => l.Key, l => l);
+        var byOperation = operation.ToDictionary(o => o.Key, o => o);
+        var byLedger = ledger.ToDictionary(l => l.Key, l => l);
         var differences = new List<Difference>();
-        var fine = 0; var redondeo = 0m;
+        var rounded = 0; var redondeo = 0m;
 
         // The union reaches documents that exist on only one side, in either direction.
-        foreach (var key in earliest.Keys.Union(verified.Keys))
+        foreach (var key in byOperation.Keys.Union(byLedger.Keys))
         {
-            var o = earliest.GetValueOrDefault(key); var l = verified.GetValueOrDefault(key);
+            var o = byOperation.GetValueOrDefault(key); var l = byLedger.GetValueOrDefault(key);
             // Lo que se contabilizó a ese corte y lo que debía estar: sin asiento (o en 0), la diferencia es el valor entero.
-            var contab = l?.ToCutoff ?? 0m; var opval = o?.ToCutoff ?? 0m;
+            var ledgerValue = l?.ToCutoff ?? 0m; var operationValue = o?.ToCutoff ?? 0m;
             // Positive means the ledger holds more than the operation at the cutoff; negative
             // means less.
-            var diff = contab - opval;
+            var diff = ledgerValue - operationValue;
             if (diff == 0) continue;
             // The bound is strict. A gap of 0.40 is absorbed here, while exactly 1.00 is reported.
             // Absorbed gaps are counted and summed with their sign.
-            if (Math.Abs(diff) < 1m) { fine++; redondeo += diff; continue; }   // redondeo, no error
+            if (Math.Abs(diff) < 1m) { rounded++; redondeo += diff; continue; }   // redondeo, no error
             // The first matching rule wins. A missing or zero operation is tested before a missing
             // ledger entry. The two cutoff cases apply when one side's full value equals the other
             // side's value at the cutoff while its own cutoff value falls short. For example,
@@ -54,13 +54,13 @@ public sealed partial class BusinessReportService
             // The number comes from the operation first, while kind and party come from the ledger
             // first.
             differences.Add(new Difference(reason, (o ?? l)!.Number, l?.Kind ?? o!.Kind,
-                o?.Date ?? l?.Date ?? any.Date, l?.Party ?? o?.Party, Math.Round(opval, 2), Math.Round(contab, 2)));
+                o?.Date ?? l?.Date ?? any.Date, l?.Party ?? o?.Party, Math.Round(operationValue, 2), Math.Round(ledgerValue, 2)));
         }
         // The totals cover every entry, not only the differing ones, and are rounded after
         // summing.
         return new Reconciled(concept, account,
             Math.Round(operation.Sum(o => o.ToCutoff), 2), Math.Round(ledger.Sum(l => l.ToCutoff), 2),
-            differences, fine, Math.Round(redondeo, 2));
+            differences, rounded, Math.Round(redondeo, 2));
     }
 
     /// <summary>
