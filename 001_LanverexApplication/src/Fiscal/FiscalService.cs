@@ -833,7 +833,7 @@ public sealed partial class FiscalService(
         var party = new FiscalParty(doc.CustomerDocType, partyDocument,
             isNit ? Domain.Common.TaxIds.CheckDigit(partyDocument) : (int?)null,
             doc.CustomerName, doc.CustomerEmail, customer?.Phone, customer?.Address,
-            doc.CustomerDocument == "222222222222");
+            doc.CustomerDocument == FiscalIssuer.FinalConsumerDocument);
 
         return new FiscalDocumentData(doc.Kind, doc.Prefix, doc.Consecutive, doc.Number,
             clock.ToLocal(doc.IssuedUtc, business.TimeZoneId), doc.Environment, seller, party, lines, taxes, means,

@@ -254,7 +254,7 @@ public sealed partial class RestaurantService
         info.SetSoldOut(soldOut);
         // The audit entry is added before the save, so it is stored in the same save as the
         // sold-out flag.
-        audit.Add(new AuditEntry(clock.UtcNow, "restaurant.sold_out", actor.UserId, null, actor.Terminal,
+        audit.Add(new AuditEntry(clock.UtcNow, RestaurantAudit.SoldOut, actor.UserId, null, actor.Terminal,
             product.Name + ": " + (soldOut ? "agotado" : "disponible de nuevo")));
         await uow.SaveChangesAsync(ct);
         await events.PublishAsync(RestaurantChange.Menu, ct);
