@@ -725,7 +725,7 @@ public sealed partial class FiscalService(
         var customer = await data.FirstOrDefaultAsync(data.Query<Customer>().Where(c => c.Id == sale.CustomerId), ct);
         // When several documents are accepted, the latest issued is used.
         var doc = await data.FirstOrDefaultAsync(data.Query<ElectronicDocument>()
-            .Where(d => d.SaleId == saleId && (int)d.Status == (int)ElectronicStatus.Accepted)
+            .Where(d => d.SaleId == saleId && d.Status == ElectronicStatus.Accepted)
             .OrderByDescending(d => d.IssuedUtc), ct);
         return (sale, customer, doc);
     }

@@ -77,7 +77,7 @@ public sealed partial class PayrollService
             // Anticipos del empleado: si queda saldo sin descontar en esta nómina, se avisa.
             var withAdvances = await _data.ListAsync(
                 _data.Query<Lanverex.Domain.Sales.Advance>()
-                  .Where(a => (int)a.Party == (int)Lanverex.Domain.Sales.AdvanceParty.Employee
+                  .Where(a => a.Party == Lanverex.Domain.Sales.AdvanceParty.Employee
                               && ids.Contains(a.PartyId))
                   .Select(a => a.PartyId), ct);
             // An employee with several advances appears only once.

@@ -33,7 +33,7 @@ public sealed partial class BusinessAnalysisService
             var pos = tickets.ToHashSet();
             allPurchases = allPurchases.Where(x => x.PosTicket != electronic.Value).ToList();
             allReturns = allReturns.Where(x => (x.PurchaseEntryId is { } id && pos.Contains(id)) != electronic.Value).ToList();
-            sales = sales.Where(s => (int)s.FiscalStatus == 1 == electronic.Value);
+            sales = sales.Where(s => (s.FiscalStatus == FiscalStatus.Electronic) == electronic.Value);
         }
         var sold = await data.ListAsync(sales, ct);
         var purchase = allPurchases.Where(x => x.OccurredUtc >= period.StartUtc).ToList();

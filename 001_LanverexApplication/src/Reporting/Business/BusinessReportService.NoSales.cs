@@ -21,7 +21,7 @@ public sealed partial class BusinessReportService
             .ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
         var ids = stock.Keys.ToList();
         var moves = c.Site.Of(data.Query<StockMovement>().Where(m => ids.Contains(m.ProductId)
-             && ((int)m.Type == (int)MovementType.Sale || (int)m.Type == (int)MovementType.Purchase)));
+             && (m.Type == MovementType.Sale || m.Type == MovementType.Purchase)));
         if (c.Q.WarehouseId is { } w) moves = moves.Where(m => m.WarehouseId == w);
         // <summary>Última venta/compra por producto en una sola consulta, en vez de una por activo.</summary>
         var last = (await data.ListAsync(moves.GroupBy(m => new { m.ProductId, m.Type })
@@ -35,8 +35,8 @@ public sealed partial class BusinessReportService
         // after since, so one with no such movements at all also counts. Rows are sorted by
         // tied-up value, largest first.
         var idle = ids.Select(id => (P: products[id], Qty: stock[id],
-                S: last[id].FirstOrDefault(x => (int)x.Type == (int)MovementType.Sale)?.Last,
-                B: last[id].FirstOrDefault(x => (int)x.Type == (int)MovementType.Purchase)?.Last))
+                S: last[id].FirstOrDefault(x => x.Type == MovementType.Sale)?.Last,
+                B: last[id].FirstOrDefault(x => x.Type == MovementType.Purchase)?.Last))
             .Where(r => (r.S is null || r.S < since) && (r.B is null || r.B < since))
             .OrderByDescending(r => r.Qty * r.P.Cost).ToList();
         foreach (var (p, q, s, b) in idle)

@@ -8,8 +8,8 @@ public sealed partial class BusinessReportService
     private async Task<Reconciled> ByPartyAsync(Ctx c, string prefix, bool debit, CancellationToken ct)
     {
         var end = c.CutoffEndUtc;
-        // Entries without a DocumentId form their own group by Id. Kinds 1 and 5 add, all others
-        // subtract. ToCutoff counts only entries strictly before the cutoff end.
+        // Entries without a DocumentId form their own group by Id. Invoices and payment reversals add,
+        // all others subtract. ToCutoff counts only entries strictly before the cutoff end.
         var sums = await data.ListAsync(
             data.Query<SupplierAccountEntry>()
                 .GroupBy(e => e.DocumentId ?? e.Id)
@@ -20,17 +20,17 @@ public sealed partial class BusinessReportService
                     When = g.Min(e => e.OccurredUtc),
                     Kind = g.Min(e => (int)e.Kind),
                     ToCutoff = g.Sum(e => e.OccurredUtc < end
-                        ? ((int)e.Kind == 1 || (int)e.Kind == 5 ? e.Amount : -e.Amount)
+                        ? (e.Kind == SupplierEntryKind.Invoice || e.Kind == SupplierEntryKind.PaymentReversal ? e.Amount : -e.Amount)
                         : 0m),
-                    All = g.Sum(e => (int)e.Kind == 1 || (int)e.Kind == 5 ? e.Amount : -e.Amount),
+                    All = g.Sum(e => e.Kind == SupplierEntryKind.Invoice || e.Kind == SupplierEntryKind.PaymentReversal ? e.Amount : -e.Amount),
                 }), ct);
 
         var t = sums.Select(o => new DocValue(o.Key, o.Number ?? "", o.Kind switch
         {
-            1 => "Compra a crédito o deuda",
-            2 => "Pago",
-            3 => "Devolución o nota crédito",
-            4 => "Corrección o anulación",
+            (int)SupplierEntryKind.Invoice => "Compra a crédito o deuda",
+            (int)SupplierEntryKind.Payment => "Pago",
+            (int)SupplierEntryKind.Return => "Devolución o nota crédito",
+            (int)SupplierEntryKind.Correction => "Corrección o anulación",
             _ => "Pago anulado"
         }, LocalDay(o.When, c), null!, o.ToCutoff, o.All)).ToList();
         var subs = await DocsWithValueAsync(c.Cutoff, true, prefix, ct);
