@@ -142,8 +142,7 @@ public sealed class ReportSources(IDataStore data, IClock clock, ReferenceData r
             async (p, tz, ct) =>
             {
                 var (start, end) = Utc(p, tz);
-                var r = await RegistersAsync(ct);
-                var registers = r;
+                var registers = await RegistersAsync(ct);
                 var branches = (await data.ListAsync(data.Query<Branch>(), ct)).ToDictionary(b => b.Id, b => b.Name);
 
                 var sales = await data.ListAsync(Mine(data.Query<Sale>())

@@ -111,11 +111,10 @@ public sealed class PurchaseOrderDocumentSource : DocumentSource<PurchaseOrderPr
     /// </summary>
     public static async Task<Guid?> BranchAsync(IDataStore data, Guid id, CancellationToken ct)
     {
-        var ds = data;
         var warehouse = await data.FirstOrDefaultAsync(
             data.Query<PurchaseOrder>()
                 .Where(o => o.Id == id).Select(o => (Guid?)o.WarehouseId), ct);
-        return await SheetLayout.BranchOfWarehouseAsync(ds, warehouse, ct);
+        return await SheetLayout.BranchOfWarehouseAsync(data, warehouse, ct);
     }
 
 
