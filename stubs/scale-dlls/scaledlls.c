@@ -1,7 +1,7 @@
 /*
  * Stand-in for the label scales' vendor libraries: Dibal's commL.dll and Dibalscop.dll, and SAT's
  * rtslabelscale.dll. Those drive a real scale and cannot be had here. This one library is built by
- * 007_ScaleHost's csproj with the machine's C compiler and copied beside Lanverex.ScaleHost under
+ * Lanverex.ScaleHost's csproj with the machine's C compiler and copied beside Lanverex.ScaleHost under
  * all three names; it exports only the functions ScaleHost calls, with the signatures of its
  * P/Invoke declarations (DibalNative.cs, SatNative.cs).
  *
