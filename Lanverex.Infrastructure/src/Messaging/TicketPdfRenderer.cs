@@ -199,21 +199,7 @@ internal sealed class TicketPdfRenderer : IDocumentRenderer
     /// as "8".
     /// </summary>
     private static string Num(float f) => f.ToString("0.##", CultureInfo.InvariantCulture);
-    // WinAnsiEncoding code points 0x80-0x9F, in byte order.
-    private const string WinAnsiHigh =
-        "\u20AC\u0081\u201A\u0192\u201E\u2026\u2020\u2021\u02C6\u2030\u0160\u2039\u0152\u008D\u017D\u008F" +
-        "\u0090\u2018\u2019\u201C\u201D\u2022\u2013\u2014\u02DC\u2122\u0161\u203A\u0153\u009D\u017E\u0178";
-
-    private static byte[] Latin1(string s)
-    {
-        var chars = s.ToCharArray();
-        for (var i = 0; i < chars.Length; i++)
-        {
-            var k = WinAnsiHigh.IndexOf(chars[i]);
-            if (k >= 0) chars[i] = (char)(0x80 + k);
-        }
-        return Encoding.Latin1.GetBytes(chars);
-    }
+    private static byte[] Latin1(string s) => Lanverex.Reporting.TicketPdf.Latin1(s);
 }
 
 // A logo at rest on the paper: its size in points + the pixels it was drawn with.
