@@ -17,7 +17,7 @@ public sealed partial class PayrollService
     /// Each A or N call appends one field, so the line's layout depends only on the order and
     /// widths of these calls.
     /// </summary>
-    private (string line, decimal fsp) PilaLine(int sequence, MonthContribution c, int year, int month,
+    private (string line, decimal cajaBase) PilaLine(int sequence, MonthContribution c, int year, int month,
         PayrollSettings settings, string eps, string afp, string ccf, string arl,
         string businessTown)
     {

@@ -243,7 +243,7 @@ public class SaleDraft : Entity
 
     /// <summary>Precarga la venta con los platos de una orden de comedor — la cuenta vive por qué se pida, se cobra en caja.</summary>
     public void LoadDiningOrder(Guid orderId, IReadOnlyList<(Guid ItemId, Product Product, decimal Quantity, decimal UnitPrice,
-        string? Note, bool Courtesy, Guid? PresentationId, string Consumption)> items, Guid waiterId, string waiterName, DateTime nowUtc)
+        string? Note, bool Courtesy, Guid? CourtesyReasonId, string Consumption)> items, Guid waiterId, string waiterName, DateTime nowUtc)
     {
         EnsureActive();
         // This check runs before the lines are cleared, so an empty order leaves the current cart
@@ -256,7 +256,7 @@ public class SaleDraft : Entity
             // Count plus one is safe here because the lines were just cleared, so positions run 1
             // to n.
             var line = new SaleDraftLine(Id, _lines.Count + 1, i.Product.Id, i.Quantity, i.UnitPrice) { Note = i.Note, IsCourtesy = i.Courtesy, Consumption = i.Consumption };
-            if (i.Courtesy) line.SetDiscount(new Discount(DiscountKind.Percent, 100m), i.PresentationId ?? Guid.Empty);
+            if (i.Courtesy) line.SetDiscount(new Discount(DiscountKind.Percent, 100m), i.CourtesyReasonId ?? Guid.Empty);
             _lines.Add(line);
         }
         DiningOrderId = orderId;
