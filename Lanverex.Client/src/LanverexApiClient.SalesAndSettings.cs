@@ -316,10 +316,10 @@ public sealed partial class LanverexApiClient
         => SendAsync<PurchaseOrderDto>(HttpMethod.Post, $"{ApiBasePath}/purchase-orders/{id}/status/{status}", null, ct);
 
     // The receipt is posted to the receipts path under inventory.
-    public Task<PurchaseDto> RegisterPurchase3Async(PurchaseRequest3 r, CancellationToken ct = default)
+    public Task<PurchaseDto> RegisterFullPurchaseAsync(FullPurchaseRequest r, CancellationToken ct = default)
         => SendAsync<PurchaseDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/receipts", r, ct);
 
     // Adjustments post to the adjust path under inventory and return the recorded adjustment.
-    public Task<AdjustmentDto> RegisterAdjustment3Async(AdjustmentRequest3 r, CancellationToken ct = default)
+    public Task<AdjustmentDto> RegisterFullAdjustmentAsync(FullAdjustmentRequest r, CancellationToken ct = default)
         => SendAsync<AdjustmentDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/adjust", r, ct);
 }

@@ -48,13 +48,13 @@ public interface IInventoryAdvancedClient
     Task<PurchaseOrderDto> SetPurchaseOrderStatusAsync(Guid id, PurchaseOrderState status, CancellationToken ct = default);
 
     // Compras.
-    Task<PurchaseDto> RegisterPurchase3Async(PurchaseRequest3 request, CancellationToken ct = default);
+    Task<PurchaseDto> RegisterFullPurchaseAsync(FullPurchaseRequest request, CancellationToken ct = default);
     Task<PurchaseProductInfoDto> GetPurchaseProductInfoAsync(Guid productId, Guid? warehouseId, CancellationToken ct = default);
     Task<PurchaseDto> GetPurchaseAsync(Guid id, CancellationToken ct = default);
     Task<NextNumberDto> PeekPurchaseNumberAsync(CancellationToken ct = default);
 
     // Ajustes.
-    Task<AdjustmentDto> RegisterAdjustment3Async(AdjustmentRequest3 request, CancellationToken ct = default);
+    Task<AdjustmentDto> RegisterFullAdjustmentAsync(FullAdjustmentRequest request, CancellationToken ct = default);
 
     // Traslados.
     Task<IReadOnlyList<TransferDto>> GetTransfersAsync(int take = 100, CancellationToken ct = default,

@@ -14,13 +14,13 @@ public sealed record PurchaseSourceLineDto(
 public sealed record PurchaseCorrectionSourceDto(
     Guid PurchaseId,
     string Number,
-    PurchaseRequest3 Request,
+    FullPurchaseRequest Request,
     IReadOnlyList<PurchaseSourceLineDto> Lines,
     string? Blocker,
     bool FromOrder);
 
 /// <summary>Corrected Purchase plus traceability reason and resolved authorization.</summary>
 public sealed record CorrectPurchaseRequest(
-    PurchaseRequest3 Purchase,
+    FullPurchaseRequest Purchase,
     string Reason,
     Guid? AuthorizationId = null);

@@ -6,13 +6,13 @@ namespace Lanverex.Contracts;
 /// <summary>
 /// Null defaults let callers and JSON payloads omit serials, lot and expiry.
 /// </summary>
-public sealed record AdjustmentLineInput3(Guid ProductId, decimal QuantityDelta,
+public sealed record FullAdjustmentLineInput(Guid ProductId, decimal QuantityDelta,
     IReadOnlyList<string>? Serials = null, string? LotNumber = null, DateOnly? ExpiresOn = null);
 /// <summary>
 /// Equality compares the Lines list by reference, so two requests holding equal lines still differ.
 /// </summary>
-public sealed record AdjustmentRequest3(AdjustmentCause Cause, string Notes, Guid? WarehouseId,
-    IReadOnlyList<AdjustmentLineInput3> Lines, Guid? OperationKey = null);
+public sealed record FullAdjustmentRequest(AdjustmentCause Cause, string Notes, Guid? WarehouseId,
+    IReadOnlyList<FullAdjustmentLineInput> Lines, Guid? OperationKey = null);
 
 public sealed record TransferLineInput(Guid ProductId, decimal Quantity, IReadOnlyList<string>? Serials = null);
 public sealed record TransferRequest(Guid FromWarehouseId, Guid ToWarehouseId, string Notes,

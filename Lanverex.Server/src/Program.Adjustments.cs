@@ -30,7 +30,7 @@ public static partial class AdjustmentEndpoints
         // optimistic badge. Idempotent: the same client key replays the
         // outcome without double-applying.
         g.MapPost("/", async (
-            AdjustmentRequest3 r,
+            FullAdjustmentRequest r,
             ClaimsPrincipal user,
             ActorResolver a,
             InventoryService s,

@@ -151,8 +151,8 @@ public sealed class CommercialTests
         var inventory = Inventory();
         var voids = new DocumentVoidService(_store, _store, _store, _store, _store, new AuthorizationGuard(_store, _store), inventory);
         await inventory.RecordAsync(product, warehouse.Id, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
-        var adjustment = await inventory.RegisterAdjustmentAsync(Clerk, new AdjustmentRequest3(AdjustmentCause.Damage, "roto", warehouse.Id,
-            [new AdjustmentLineInput3(product.Id, -3m)]));
+        var adjustment = await inventory.RegisterAdjustmentAsync(Clerk, new FullAdjustmentRequest(AdjustmentCause.Damage, "roto", warehouse.Id,
+            [new FullAdjustmentLineInput(product.Id, -3m)]));
 
         var request = new VoidDocumentRequest(VoidKind.Adjustment, adjustment.Id, " error ");
         var voided = await voids.VoidAsync(Clerk, request);

@@ -116,8 +116,8 @@ public sealed partial class StockTests
             [new PurchaseOrderLineInput(product.Id, 5m, 80m)]));
         await ops.SetPurchaseOrderStatusAsync(Keeper, order.Id, PurchaseOrderState.Sent);
 
-        await inventory.RegisterPurchaseAsync(Keeper, new PurchaseRequest3(null, null, null, null, null, null, order.Id,
-            [new PurchaseLineInput3(product.Id, 5m, 80m)]));
+        await inventory.RegisterPurchaseAsync(Keeper, new FullPurchaseRequest(null, null, null, null, null, null, order.Id,
+            [new FullPurchaseLineInput(product.Id, 5m, 80m)]));
 
         Assert.Equal(5m, Level(product.Id, warehouseId));
         var received = await ops.GetPurchaseOrderAsync(Keeper, order.Id);
@@ -133,8 +133,8 @@ public sealed partial class StockTests
         _store.Add(new Advance("AN-1", AdvanceParty.Supplier, supplier.Id, supplier.Name, "900", _store.UtcNow, 600m,
             PaymentMethod.Transfer, "Transferencia", null, null, null, null, Clerk.UserId, "ANA"));
         var inventory = Inventory();
-        Task Buy(params PurchasePaymentDto[] paid) => inventory.RegisterPurchaseAsync(Keeper, new PurchaseRequest3(supplier.Id, null, null,
-            null, null, warehouseId, null, [new PurchaseLineInput3(product.Id, 10m, 100m)], Payments: paid));
+        Task Buy(params PurchasePaymentDto[] paid) => inventory.RegisterPurchaseAsync(Keeper, new FullPurchaseRequest(supplier.Id, null, null,
+            null, null, warehouseId, null, [new FullPurchaseLineInput(product.Id, 10m, 100m)], Payments: paid));
         await Buy(new(PayMethod.Transfer, 500m), new(PayMethod.Cash, 500m));
         await Buy(new(PayMethod.Advance, 600m), new(PayMethod.Cash, 400m));
 

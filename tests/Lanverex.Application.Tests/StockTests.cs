@@ -39,8 +39,8 @@ public sealed partial class StockTests
         var buyer = Clerk with { Permissions = new HashSet<string> { "purchases.receive" } };
 
         foreach (var cost in new[] { 100m, 200m })
-            await inventory.RegisterPurchaseAsync(buyer, new PurchaseRequest3(null, "DISTRIBUIDORA", null, null, null,
-                warehouseId, null, [new PurchaseLineInput3(product.Id, 10m, cost)]));
+            await inventory.RegisterPurchaseAsync(buyer, new FullPurchaseRequest(null, "DISTRIBUIDORA", null, null, null,
+                warehouseId, null, [new FullPurchaseLineInput(product.Id, 10m, cost)]));
 
         Assert.Equal(20m, Level(product.Id, warehouseId));
         Assert.Equal(150m, product.Cost);
@@ -69,8 +69,8 @@ public sealed partial class StockTests
         var inventory = Inventory();
         await inventory.RecordAsync(product, warehouseId, MovementType.Purchase, 10m, 100m, "C-1", null, null, Clerk.UserId, default);
 
-        var dto = await inventory.RegisterAdjustmentAsync(Clerk, new AdjustmentRequest3(AdjustmentCause.Damage, "roto", warehouseId,
-            [new AdjustmentLineInput3(product.Id, -3m)]));
+        var dto = await inventory.RegisterAdjustmentAsync(Clerk, new FullAdjustmentRequest(AdjustmentCause.Damage, "roto", warehouseId,
+            [new FullAdjustmentLineInput(product.Id, -3m)]));
 
         Assert.Equal(7m, Level(product.Id, warehouseId));
         Assert.Equal("Adjustment-1", dto.Number);

@@ -43,11 +43,11 @@ public sealed partial class ServerTests
         var client = server.Client();
         var product = await ProductAsync(client, "LOT1", lots: true);
         var warehouse = (await client.GetWarehousesAsync())[0].Id;
-        await client.RegisterPurchase3Async(new PurchaseRequest3(null, "Lácteos SA", "900555", "F-1", null, warehouse, null,
-            [new PurchaseLineInput3(product.Id, 6, 2000, "L-7", DateOnly.FromDateTime(DateTime.Today.AddDays(20)))]));
+        await client.RegisterFullPurchaseAsync(new FullPurchaseRequest(null, "Lácteos SA", "900555", "F-1", null, warehouse, null,
+            [new FullPurchaseLineInput(product.Id, 6, 2000, "L-7", DateOnly.FromDateTime(DateTime.Today.AddDays(20)))]));
 
-        var adjustment = await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Damage, "roto", warehouse,
-            [new AdjustmentLineInput3(product.Id, -1)]));
+        var adjustment = await client.RegisterFullAdjustmentAsync(new FullAdjustmentRequest(AdjustmentCause.Damage, "roto", warehouse,
+            [new FullAdjustmentLineInput(product.Id, -1)]));
         await client.RegisterVoucherAsync(new VoucherRequest(VoucherDirection.In, VoucherConcept.Donation, warehouse, null,
             [new VoucherLineInput(product.Id, 1, 2000, "L-7")]));
         var lot = Assert.Single(await client.GetLotsAsync(product.Id, false));
@@ -64,8 +64,8 @@ public sealed partial class ServerTests
         var client = server.Client();
         var product = await ProductAsync(client, "BIN1");
         var warehouse = (await client.GetWarehousesAsync())[0].Id;
-        await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Other, "alta", warehouse, [new AdjustmentLineInput3(product.Id, 2)]));
-        await client.RegisterAdjustment3Async(new AdjustmentRequest3(AdjustmentCause.Other, "baja", warehouse, [new AdjustmentLineInput3(product.Id, -2)]));
+        await client.RegisterFullAdjustmentAsync(new FullAdjustmentRequest(AdjustmentCause.Other, "alta", warehouse, [new FullAdjustmentLineInput(product.Id, 2)]));
+        await client.RegisterFullAdjustmentAsync(new FullAdjustmentRequest(AdjustmentCause.Other, "baja", warehouse, [new FullAdjustmentLineInput(product.Id, -2)]));
 
         var deleted = await client.DeleteMasterAsync(MasterKind.Product, product.Id);
         var bin = await client.GetDeletedAsync(MasterKind.Product);
@@ -97,8 +97,8 @@ public sealed partial class ServerTests
         var client = server.Client();
         var product = await ProductAsync(client, "SUP1");
         var supplier = await client.SaveSupplierAsync(null, new SaveSupplierRequest("Granja del Valle", "900777", null, "3001234567", null, null, true));
-        await client.RegisterPurchase3Async(new PurchaseRequest3(supplier.Id, null, null, "FV-9", null, null, null,
-            [new PurchaseLineInput3(product.Id, 3, 2000)]));
+        await client.RegisterFullPurchaseAsync(new FullPurchaseRequest(supplier.Id, null, null, "FV-9", null, null, null,
+            [new FullPurchaseLineInput(product.Id, 3, 2000)]));
 
         var suppliers = await client.GetSuppliersPageAsync("granja del", 0, 10);
         var purchases = await client.GetPurchasesAsync(50, search: "granja del");

@@ -929,7 +929,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => page.FindAll(".mud-input-control").Single(c => c.TextContent.Trim() == "Lote").QuerySelector("input")!.Change("L-2612"));
         page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
 
-        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        var request = (FullPurchaseRequest)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterFullPurchaseAsync)).Args[0]!;
         Assert.Equal((product.Id, 1m, 3200m, "L-2612"), request.Lines.Select(l => (l.ProductId, l.Quantity, l.UnitCost, l.LotNumber)).Single());
     }
 
@@ -970,7 +970,7 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         page.FindAll("input[aria-label='Precio nuevo']")[1].Change("56000");
         page.FindAll("button").Single(b => b.TextContent.Trim() == "Registrar").Click();
 
-        var request = (PurchaseRequest3)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterPurchase3Async)).Args[0]!;
+        var request = (FullPurchaseRequest)inventory.Calls.Single(c => c.Name == nameof(IInventoryAdvancedClient.RegisterFullPurchaseAsync)).Args[0]!;
         Assert.Equal(("FLETE", 20000m, true), request.Charges!.Select(c => (c.Description, c.Amount, c.AddToCost)).Single());
         Assert.Equal(5m, request.Lines.Single().DiscountPercent);
         Assert.Equal(new PriceUpdateInput(list, 56000), request.Lines.Single().Prices!.Single());
@@ -981,8 +981,8 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     {
         SignIn("purchases.receive", "purchases.returns");
         var product = Guid.NewGuid();
-        var source = new PurchaseCorrectionSourceDto(Guid.NewGuid(), "EC-1", new PurchaseRequest3(Guid.NewGuid(), "DISTRIBUIDORA ABC", "800", "FAC-100", null,
-                Guid.NewGuid(), null, [new PurchaseLineInput3(product, 10, 2100, TaxPercent: 0)], OnCredit: true),
+        var source = new PurchaseCorrectionSourceDto(Guid.NewGuid(), "EC-1", new FullPurchaseRequest(Guid.NewGuid(), "DISTRIBUIDORA ABC", "800", "FAC-100", null,
+                Guid.NewGuid(), null, [new FullPurchaseLineInput(product, 10, 2100, TaxPercent: 0)], OnCredit: true),
             [new PurchaseSourceLineDto(product, "EJ-001", "ARROZ 500 G", "UND", false, false)], null, false);
         var corrections = _fakes.Of<IPurchaseCorrectionClient>();
         corrections.On[nameof(IPurchaseCorrectionClient.GetPurchaseCorrectionSourceAsync)] = _ => source;

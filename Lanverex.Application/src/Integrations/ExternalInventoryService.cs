@@ -276,9 +276,9 @@ public sealed class ExternalInventoryService(
             return new ExternalAdjustmentDto(null, null, warehouse, DateTime.UtcNow, lines);
 
         var result = await inventory.RegisterAdjustmentAsync(caller.Actor,
-            new AdjustmentRequest3(AdjustmentCause.PhysicalCount,
+            new FullAdjustmentRequest(AdjustmentCause.PhysicalCount,
                 Notes(r.Notas, caller), warehouse,
-                changed.Select(c => new AdjustmentLineInput3(c.ProductoId, c.Diferencia)).ToList()), ct);
+                changed.Select(c => new FullAdjustmentLineInput(c.ProductoId, c.Diferencia)).ToList()), ct);
 
         return new ExternalAdjustmentDto(result.Id, result.Number, warehouse, result.OccurredUtc, lines);
     }

@@ -11,13 +11,13 @@ public sealed partial class InventoryService
 {
     /// <summary>Registro de ajuste.</summary>
     public Task<AdjustmentDto> RegisterAdjustmentAsync(Actor actor, AdjustmentRequest request, CancellationToken ct = default) =>
-        RegisterAdjustmentAsync(actor, new AdjustmentRequest3(
+        RegisterAdjustmentAsync(actor, new FullAdjustmentRequest(
             request.Cause, request.Notes, null,
-            request.Lines.Select(l => new AdjustmentLineInput3(l.ProductId, l.QuantityDelta)).ToList()), ct);
+            request.Lines.Select(l => new FullAdjustmentLineInput(l.ProductId, l.QuantityDelta)).ToList()), ct);
 
     /// <para>Registro de ajuste. Los movimientos de inventario (Ledger) nacen aquí en este módulo.</para>
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
-        Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
+        Actor actor, FullAdjustmentRequest request, CancellationToken ct = default)
     {
         var id = await tx.RunAsync(() => ApplyAdjustmentAsync(actor, request, ct), ct);
         var adjustment = await data.FirstOrDefaultAsync(data.Query<Domain.Inventory.InventoryAdjustment>().Where(a => a.Id == id), ct);
@@ -108,7 +108,7 @@ public sealed partial class InventoryService
         ?? throw AppException.NotFound("product.not_found", "Producto no encontrado.");
 
     /// <summary>Valida los impuestos adicionales de una línea de compra y que el producto los tenga activos.</summary>
-    static void ValidateAdditionalTaxes(PurchaseLineInput3 line, Product product)
+    static void ValidateAdditionalTaxes(FullPurchaseLineInput line, Product product)
     {
         // Per-unit taxes must be zero or more, and the percent must be in [0, 100), so 100 is
         // rejected.

@@ -12,7 +12,7 @@ namespace Lanverex.Application.Retail;
 
 public sealed partial class InventoryService
 {
-    public async Task<Guid> ApplyAdjustmentAsync(Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
+    public async Task<Guid> ApplyAdjustmentAsync(Actor actor, FullAdjustmentRequest request, CancellationToken ct = default)
     {
         var warehouseId = request.WarehouseId ?? await DefaultWarehouseForAsync(actor, ct);
         // Access is checked before a document number is drawn from the series.

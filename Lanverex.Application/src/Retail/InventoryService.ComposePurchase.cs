@@ -16,7 +16,7 @@ namespace Lanverex.Application.Retail;
 public sealed partial class InventoryService
 {
     /// <summary>Arma una compra sin persistirla ni abrir una transacción propia.</summary>
-    public async Task<ComposedPurchase> ComposePurchaseAsync(Actor actor, PurchaseRequest3 request, string number, CancellationToken ct = default)
+    public async Task<ComposedPurchase> ComposePurchaseAsync(Actor actor, FullPurchaseRequest request, string number, CancellationToken ct = default)
     {
         if (request.Lines.Count == 0) throw new AppException(AppErrorKind.Validation, "purchase.empty", "Agregue al menos un producto.");
         Supplier? supplier = null;

@@ -269,7 +269,7 @@ public sealed partial class InventoryService
 
     // Built: ApplyAdjustmentAsync (InventoryService.ApplyAdjustment.cs), on Domain's InventoryAdjustment and RecordAsync; RegisterAdjustmentAsync hands on to it.
     public async Task<AdjustmentDto> RegisterAdjustmentAsync(
-        Actor actor, AdjustmentRequest3 request, CancellationToken ct = default)
+        Actor actor, FullAdjustmentRequest request, CancellationToken ct = default)
     {
         // An empty adjustment is rejected before any product lookup or number request.
         if (request.Lines.Count == 0)
@@ -443,7 +443,7 @@ public sealed partial class InventoryService
 
     // Built: RegisterAdjustmentAsync / ApplyAdjustmentAsync (InventoryService.Adjustments.cs, .ApplyAdjustment.cs).
     // Ajuste multi-línea de existencia; guarda el documento y lo regresa.
-    public async Task<AdjustmentDto> PostAdjustmentAsync(AdjustmentRequest3 request, Actor actor, CancellationToken ct = default)
+    public async Task<AdjustmentDto> PostAdjustmentAsync(FullAdjustmentRequest request, Actor actor, CancellationToken ct = default)
     {
         actor.Require("inventory.manage");
         if (request.Lines.Count == 0)

@@ -17,7 +17,7 @@ public sealed partial class InventoryService
 
     /// <summary>Compra simple: se traduce a la compra completa con los valores por defecto.</summary>
     public Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, PurchaseRequest request, CancellationToken ct = default) =>
-        RegisterPurchaseAsync(actor, new PurchaseRequest3(
+        RegisterPurchaseAsync(actor, new FullPurchaseRequest(
             null,
             request.SupplierName,
             request.SupplierTaxId,
@@ -25,7 +25,7 @@ public sealed partial class InventoryService
             request.Notes,
             null,
             null,
-            request.Lines.Select(l => new PurchaseLineInput3(
+            request.Lines.Select(l => new FullPurchaseLineInput(
                 l.ProductId, l.Quantity, l.UnitCost,
                 null, null, null,
                 0m, null, null,
@@ -44,7 +44,7 @@ public sealed partial class InventoryService
 
     /// <summary>Registers a purchase entry: composes it, stocks each line at its net cost, books what goes on
     /// account and what the supplier's advances pay, and returns the saved entry.</summary>
-    public async Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, PurchaseRequest3 request, CancellationToken ct = default)
+    public async Task<PurchaseDto> RegisterPurchaseAsync(Actor actor, FullPurchaseRequest request, CancellationToken ct = default)
     {
         actor.Require("purchases.receive");
         // An empty purchase is refused before any number is drawn or any lock is taken.
@@ -165,7 +165,7 @@ public sealed partial class InventoryService
 
     /// <summary>The purchase-entry tax lines per BIN unit: a supplier prices per purchased unit, the product
     /// keeps the bin.</summary>
-    internal static void RecordPurchaseTaxes(Product product, PurchaseLineInput3 line, decimal factor) =>
+    internal static void RecordPurchaseTaxes(Product product, FullPurchaseLineInput line, decimal factor) =>
         product.RecordPurchaseTaxes(
             liquorPerUnit: line.LiquorTaxPerUnit / factor,
             sugaryDrinkPerUnit: line.SugaryDrinkTaxPerUnit / factor,

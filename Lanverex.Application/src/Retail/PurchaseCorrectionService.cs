@@ -48,13 +48,13 @@ public sealed class PurchaseCorrectionService(
         // The per-unit additional taxes are divided by the same quantity the line shows, base or
         // presentation.
         return new PurchaseCorrectionSourceDto(p.Id, p.Number,
-            new PurchaseRequest3(
+            new FullPurchaseRequest(
                 p.SupplierId, p.SupplierName, p.SupplierTaxId,
                 WarehouseId: p.WarehouseId, InvoiceReference: p.InvoiceReference, InvoiceDate: p.InvoiceDate, OnCredit: p.OnCredit, DueOn: p.DueOn,
                 PaidWith: (PayMethod)p.PaidWith, Payments: p.EffectivePayments.Select(x => new PurchasePaymentDto((PayMethod)x.Method, x.Amount)).ToList(),
                 VatAsCost: p.VatAsCost, PosTicket: p.PosTicket, Notes: p.Notes, PurchaseOrderId: p.PurchaseOrderId,
                 Charges: p.Charges.Select(c => new PurchaseChargeInput(c.Description, c.Amount, c.TaxPercent, c.AddToCost)).ToList(),
-                Lines: p.Lines.OrderBy(l => l.LineNo).Select(l => new PurchaseLineInput3(
+                Lines: p.Lines.OrderBy(l => l.LineNo).Select(l => new FullPurchaseLineInput(
                     l.ProductId, (Presentation(l) is null ? l.Quantity : l.PresentationQuantity),
                     (Presentation(l) is null ? l.UnitCost : l.PresentationUnitCost),
                     l.LotNumber, l.ExpiresOn, l.Serials?.Length > 0

@@ -46,7 +46,7 @@ public static class InventoryApi
             return await inv.GetPurchaseAsync(tenant, id, ct);
         });
 
-        purchases.MapPost("/", async (PurchaseRequest3 request, ClaimsPrincipal user, ActorResolver actors, InventoryService inv, OperationKeys operationKeys, CancellationToken ct) =>
+        purchases.MapPost("/", async (FullPurchaseRequest request, ClaimsPrincipal user, ActorResolver actors, InventoryService inv, OperationKeys operationKeys, CancellationToken ct) =>
         {
             var (tenant, self) = await actors.ResolveAsync(user, ct);
             // Writes need both a resolved actor and a tenant. Without them the request is rejected

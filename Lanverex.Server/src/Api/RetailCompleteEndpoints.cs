@@ -290,7 +290,7 @@ public static class RetailCompleteEndpoints
             System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, CancellationToken ct) =>
             await s.StockMatrixAsync(await a.ResolveAsync(u, ct), branchId, categoryId, search, onlyWithStock == true, skip ?? 0, take ?? 50, ct))
             .RequirePermission([.. Access.Stock, "inventory.other-warehouses"]);
-        api.MapPost("inventory/receipts", async (PurchaseRequest3 r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, OperationKeys k, CancellationToken ct) =>
+        api.MapPost("inventory/receipts", async (FullPurchaseRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, OperationKeys k, CancellationToken ct) =>
         {
             var actor = await a.ResolveAsync(u, ct);
             // The actor is resolved once so the key check and the operation use the same one. p =>
@@ -342,7 +342,7 @@ public static class RetailCompleteEndpoints
         });
 
         // ============ Ajustes ============
-        api.MapPost("inventory/adjust", async (AdjustmentRequest3 r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, OperationKeys k, CancellationToken ct) =>
+        api.MapPost("inventory/adjust", async (FullAdjustmentRequest r, System.Security.Claims.ClaimsPrincipal u, ActorResolver a, InventoryService s, OperationKeys k, CancellationToken ct) =>
         {
             var actor = await a.ResolveAsync(u, ct);
             // Unlike purchases and layaway payments, no reload function is passed for adjustments.

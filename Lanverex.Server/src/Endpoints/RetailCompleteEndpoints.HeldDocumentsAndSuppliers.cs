@@ -36,7 +36,7 @@ public static partial class RetailCompleteEndpoints
         // Mapped on the root builder, not the held-documents group, so it carries neither that
         // prefix nor its tag.
         endpoints.MapPost("inventory/adjustments", async (
-            AdjustmentRequest3 request,
+            FullAdjustmentRequest request,
             ClaimsPrincipal user,
             ActorResolver actorResolver,
             InventoryService service,

@@ -320,9 +320,9 @@ public partial class PurchaseSheet : IDisposable
     };
 
     /// <summary>La compra como la registra el servidor; los precios que cambiaron van con su línea.</summary>
-    private PurchaseRequest3 Request(decimal payable) => new(
+    private FullPurchaseRequest Request(decimal payable) => new(
         _m.SupplierId, _m.SupplierName, _m.SupplierTaxId, _m.Invoice, _m.Notes, _m.WarehouseId, _m.OrderId,
-        _m.Lines.Select(l => new PurchaseLineInput3(l.ProductId, l.Quantity, l.UnitCost, l.Lot,
+        _m.Lines.Select(l => new FullPurchaseLineInput(l.ProductId, l.Quantity, l.UnitCost, l.Lot,
             l.Expires is { } e ? DateOnly.FromDateTime(e) : null, l.TracksSerials ? l.SerialList() : null,
             l.DiscountPercent, l.TaxPercent,
             [.. l.Prices.Where(p => p.NewPrice is { } n && n != p.Current).Select(p => new PriceUpdateInput(p.ListId, p.NewPrice!.Value))],
@@ -350,7 +350,7 @@ public partial class PurchaseSheet : IDisposable
         if (_draft is not null) await _draft.PauseAsync();
         try
         {
-            var purchase = await Inventory.RegisterPurchase3Async(Request(payable));
+            var purchase = await Inventory.RegisterFullPurchaseAsync(Request(payable));
             if (_draft is not null) await _draft.DiscardAsync();
             Snackbar.Add($"Compra {purchase.Number} registrada.", Severity.Success);
             await DocumentPreview.PurchaseAsync(Dialogs, Designs, purchase);

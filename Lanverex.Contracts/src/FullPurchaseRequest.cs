@@ -6,10 +6,10 @@ public sealed record PurchasePaymentDto(PayMethod Method, decimal Amount);
 /// Positional arguments bind by order, so new optional members belong after Payments. Inserting one
 /// earlier would shift existing callers, and matching types such as bool could silently rebind.
 /// </summary>
-public sealed record PurchaseRequest3(
+public sealed record FullPurchaseRequest(
     Guid? SupplierId, string? SupplierName, string? SupplierTaxId,
     string? InvoiceReference, string? Notes, Guid? WarehouseId, Guid? PurchaseOrderId,
-    IReadOnlyList<PurchaseLineInput3> Lines, bool OnCredit = false, DateOnly? DueOn = null,
+    IReadOnlyList<FullPurchaseLineInput> Lines, bool OnCredit = false, DateOnly? DueOn = null,
     decimal TotalDiscount = 0, IReadOnlyList<PurchaseChargeInput>? Charges = null, IReadOnlyList<Guid>? RetentionIds = null,
     bool VatAsCost = false, DateOnly? InvoiceDate = null,
     Guid? HeldId = null, IReadOnlyList<ManualRetentionInput>? ManualRetentions = null,
