@@ -45,14 +45,14 @@ namespace Lanverex.Domain.Payroll
                                        .OrderBy(n => n.From))
             {
                 var f = n.From!.Value < from ? from : n.From!.Value;
-                var t2 = n.To!.Value > to ? to : n.To!.Value;
+                var until = n.To!.Value > to ? to : n.To!.Value;
                 // The cap keeps the total of absence days within the period's days, so workedDays
                 // is never negative. Absences are sorted by start, so the earliest ones get their
                 // days first.
-                int d = Math.Min(PayrollLaw.Days360(f, t2), days - absenceDays);
+                int d = Math.Min(PayrollLaw.Days360(f, until), days - absenceDays);
                 if (d <= 0) continue;
                 absenceDays += d;
-                string range = $"{f:dd/MM} al {t2:dd/MM}";
+                string range = $"{f:dd/MM} al {until:dd/MM}";
 
                 switch (n.Kind)
                 {
@@ -109,10 +109,10 @@ namespace Lanverex.Domain.Payroll
                         {
                             // Vacation pays business days, not calendar days, so its quantity can
                             // differ from d. absenceDays still counts the calendar days.
-                            int biz = ColombianHolidays.BusinessDays(f, t2, rules.SaturdayIsWorkday);
-                            decimal pay = PayrollLaw.Peso(daily * biz);
+                            int businessDays = ColombianHolidays.BusinessDays(f, until, rules.SaturdayIsWorkday);
+                            decimal pay = PayrollLaw.Peso(daily * businessDays);
                             lines.Add(new ConceptAmount(PayrollConcept.Vacation,
-                                $"{biz} días hábiles, {range}, × {M(daily)}", biz, pay));
+                                $"{businessDays} días hábiles, {range}, × {M(daily)}", businessDays, pay));
                             remunerated += pay;
                             break;
                         }
@@ -245,11 +245,11 @@ namespace Lanverex.Domain.Payroll
             ibc = PayrollLaw.Peso(ibc);
 
             bool trainee = IsTrainee(e);
-            decimal heal = 0, pension = 0, soli = 0;
+            decimal health = 0, pension = 0, solidarity = 0;
             if (!trainee && ibc > 0)
             {
-                heal = PayrollLaw.Peso(ibc * 0.04m);
-                lines.Add(new ConceptAmount(PayrollConcept.Health, $"{P(0.04m)} de {M(ibc)}", 0, heal));
+                health = PayrollLaw.Peso(ibc * 0.04m);
+                lines.Add(new ConceptAmount(PayrollConcept.Health, $"{P(0.04m)} de {M(ibc)}", 0, health));
 
                 if (!e.Pensioner)
                 {
@@ -272,14 +272,14 @@ namespace Lanverex.Domain.Payroll
                         // The second half charges the month's total less what the first half
                         // already took. Max keeps the result from going negative when the first
                         // half took more.
-                        soli = period.Half == 2
+                        solidarity = period.Half == 2
                             ? PayrollLaw.Peso(monthIbc * rate) - prior.Solidarity
                             : PayrollLaw.Peso(ibc * rate);
-                        soli = Math.Max(0, soli);
-                        if (soli > 0)
+                        solidarity = Math.Max(0, solidarity);
+                        if (solidarity > 0)
                             lines.Add(new ConceptAmount(PayrollConcept.Solidarity,
-                                $"{P(rate)} de {M(period.Half == 2 ? monthIbc : ibc)}", 0, soli));
-                        else soli = 0;
+                                $"{P(rate)} de {M(period.Half == 2 ? monthIbc : ibc)}", 0, solidarity));
+                        else solidarity = 0;
                     }
                 }
             }
@@ -300,8 +300,8 @@ namespace Lanverex.Domain.Payroll
             {
                 var (total, detail) = Withholding(e,
                     income + prior.LaborIncome,
-                    heal + pension + prior.Mandatory,
-                    soli + prior.Solidarity,
+                    health + pension + prior.Mandatory,
+                    solidarity + prior.Solidarity,
                     voluntary,
                     rules.Uvt);
                 decimal due = Math.Max(0, total - prior.Withholding);

@@ -52,7 +52,7 @@ internal sealed class CustomerSpreadsheet : ICustomerSpreadsheet
             var row = table[r];
             // Blank rows are skipped without renumbering, so row numbers still point at the file.
             if (row.All(string.IsNullOrWhiteSpace)) continue;
-            string? At(string col) => At2(row, col, idx);
+            string? At(string col) => CellAt(row, col, idx);
 
             // r + 1 is the spreadsheet row: table index 1 is row 2, under the header.
             rows.Add(new CustomerSheetRow(
@@ -95,7 +95,7 @@ internal sealed class CustomerSpreadsheet : ICustomerSpreadsheet
     /// A missing column, a row too short to reach it, or a whitespace-only cell all give null;
     /// anything else comes back trimmed.
     /// </summary>
-    private static string? At2(string[] row, string col,
+    private static string? CellAt(string[] row, string col,
         Dictionary<string, int> idx)
     {
         var i = idx[col];
