@@ -199,7 +199,7 @@ internal sealed class ProductSpreadsheet : IProductSpreadsheet
             r.TrackStock == true ? "SI" : "NO", r.Barcodes
         }.Concat<object?>(perWarehouse
             ? warehouses!.Select(w => (object?)r.StockByWarehouse?.FirstOrDefault(s => s.Warehouse == w)?.Quantity)
-            : [(object?)r.Stock]).ToArray()).ToList();
+            : [r.Stock]).ToArray()).ToList();
 
         if (!excel)
         {
