@@ -22,7 +22,7 @@ public sealed record PeripheralSettings {
     public string ScaleCommand { get; init; } = "W";
     public ScaleLineEnding ScaleLineEnding { get; init; } = ScaleLineEnding.AutoCrLfCr;
     public int ScaleDecimals { get; init; } = 3;
-    public int ScaleTimeoutMs { get; init; } = 700;
+    public int ScaleTimeoutMs { get; init; } = ScaleProfiles.DefaultTimeoutMs;
     /// <summary>
     /// Decimal keeps the three places of 1.250, matching the ScaleDecimals default of 3.
     /// </summary>

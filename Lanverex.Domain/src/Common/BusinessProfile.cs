@@ -516,8 +516,7 @@ public class BusinessProfile : Entity
         UltraProcessedTaxEnabled = ultraProcessedTax;
     }
     /// <summary>
-    /// Same value as the literal that initializes BrowserInactivityMinutes below; the two are
-    /// written separately.
+    /// The value that initializes BrowserInactivityMinutes below.
     /// </summary>
     public const int DefaultBrowserInactivityMinutes = 30;
 
@@ -530,7 +529,7 @@ public class BusinessProfile : Entity
     /// hours of its message.
     /// </summary>
     public int AppInactivityMinutes { get; private set; }
-    public int BrowserInactivityMinutes { get; private set; } = 30;
+    public int BrowserInactivityMinutes { get; private set; } = DefaultBrowserInactivityMinutes;
 
     public void SetInactivityLimits(int appMinutes, int browserMinutes)
     {

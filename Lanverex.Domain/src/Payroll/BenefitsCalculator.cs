@@ -86,7 +86,7 @@ public static class BenefitsCalculator
     {
         if (severance is null || severance.Amount <= 0) return null;
         // Severance × days × 0.12 / 360. Example: 650,000 for 180 days gives 39,000.
-        var value = PayrollLaw.Peso(severance.Amount * severance.Quantity * 0.12m / 360);
+        var value = PayrollLaw.Peso(severance.Amount * severance.Quantity * PayrollLaw.SeveranceInterestYearly / 360);
         return new ConceptAmount(PayrollConcept.SeveranceInterest, $"12 % anual sobre {M(severance.Amount)} por {severance.Quantity:0} días", severance.Quantity, value);
     }
 

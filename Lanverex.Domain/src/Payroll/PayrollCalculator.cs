@@ -152,11 +152,11 @@ namespace Lanverex.Domain.Payroll
                 {
                     NoveltyKind.ExtraDay => (PayrollConcept.ExtraDay, 1.25m),
                     NoveltyKind.ExtraNight => (PayrollConcept.ExtraNight, 1.75m),
-                    NoveltyKind.NightSurcharge => (PayrollConcept.NightSurcharge, 0.35m),
+                    NoveltyKind.NightSurcharge => (PayrollConcept.NightSurcharge, PayrollLaw.NightSurcharge),
                     NoveltyKind.SundaySurcharge => (PayrollConcept.SundaySurcharge, sundaySur),
                     NoveltyKind.SundayExtraDay => (PayrollConcept.SundayExtraDay, 1.25m + sundaySur),
                     NoveltyKind.SundayExtraNight => (PayrollConcept.SundayExtraNight, 1.75m + sundaySur),
-                    _ => (PayrollConcept.SundayNightSurcharge, 0.35m + sundaySur),
+                    _ => (PayrollConcept.SundayNightSurcharge, PayrollLaw.NightSurcharge + sundaySur),
                 };
                 decimal qty = grupo.Sum(n => n.Quantity);
                 decimal amt = PayrollLaw.Peso(hourly * qty * factor);
@@ -231,15 +231,15 @@ namespace Lanverex.Domain.Payroll
             // Non-salary bonuses count toward the IBC only for the part above 40 % of total pay.
             // Example: pay 1,000,000 plus bonus 1,000,000 gives a base of 2,000,000; 40 % is
             // 800,000, so 200,000 enters and the IBC is 1,200,000.
-            decimal bonifMax = Math.Max(0, bonifNS - 0.40m * ibcBase);
+            decimal bonifMax = Math.Max(0, bonifNS - PayrollLaw.NonSalaryCap * ibcBase);
             decimal ibc = pago + remunerated + bonifMax;
-            if (e.IntegralSalary) ibc *= 0.70m;
+            if (e.IntegralSalary) ibc *= PayrollLaw.IntegralContributionShare;
 
             int forPension = days - loggedDays;
             // The floor is applied before the cap. Both are prorated to days that are not unpaid
             // absences. When there are no such days, the line below forces the IBC to zero.
             ibc = Math.Max(ibc, rules.MinimumWage * forPension / 30m);               // piso: SMMLV
-            ibc = Math.Min(ibc, rules.MinimumWage * 25 * forPension / 30m);          // techo: 25 SMMLV
+            ibc = Math.Min(ibc, rules.MinimumWage * PayrollLaw.MaxIbcSmmlv * forPension / 30m);          // techo: 25 SMMLV
             if (forPension <= 0) ibc = 0;
 
             ibc = PayrollLaw.Peso(ibc);
@@ -248,13 +248,13 @@ namespace Lanverex.Domain.Payroll
             decimal health = 0, pension = 0, solidarity = 0;
             if (!trainee && ibc > 0)
             {
-                health = PayrollLaw.Peso(ibc * 0.04m);
-                lines.Add(new ConceptAmount(PayrollConcept.Health, $"{P(0.04m)} de {M(ibc)}", 0, health));
+                health = PayrollLaw.Peso(ibc * PayrollLaw.EmployeeHealth);
+                lines.Add(new ConceptAmount(PayrollConcept.Health, $"{P(PayrollLaw.EmployeeHealth)} de {M(ibc)}", 0, health));
 
                 if (!e.Pensioner)
                 {
-                    pension = PayrollLaw.Peso(ibc * 0.04m);
-                    lines.Add(new ConceptAmount(PayrollConcept.Pension, $"{P(0.04m)} de {M(ibc)}", 0, pension));
+                    pension = PayrollLaw.Peso(ibc * PayrollLaw.EmployeePension);
+                    lines.Add(new ConceptAmount(PayrollConcept.Pension, $"{P(PayrollLaw.EmployeePension)} de {M(ibc)}", 0, pension));
 
                     // Fondo de solidaridad sobre el ingreso base del MES.
                     decimal monthIbc = period.Half switch
@@ -313,14 +313,14 @@ namespace Lanverex.Domain.Payroll
             bool noParafiscals = rules.ExemptFromParafiscals && e.Salary < rules.MinimumWage * 10;
             // The parafiscal base leaves out absences paid by the EPS or ARL, scaled to 70 % for
             // integral salary.
-            decimal ibcParafiscal = PayrollLaw.Peso(Math.Max(0, ibc - eps * (e.IntegralSalary ? 0.70m : 1)));
+            decimal ibcParafiscal = PayrollLaw.Peso(Math.Max(0, ibc - eps * (e.IntegralSalary ? PayrollLaw.IntegralContributionShare : 1)));
 
             decimal arlBase = 0;
             if (workedDays > 0)
             {
                 // The ARL base leaves out all paid absences but never falls below the minimum wage
                 // prorated to worked days.
-                arlBase = PayrollLaw.Peso(Math.Max(Math.Max(0, ibc - remunerated * (e.IntegralSalary ? 0.70m : 1)),
+                arlBase = PayrollLaw.Peso(Math.Max(Math.Max(0, ibc - remunerated * (e.IntegralSalary ? PayrollLaw.IntegralContributionShare : 1)),
                                            rules.MinimumWage * workedDays / 30m));
             }
 
@@ -329,7 +329,7 @@ namespace Lanverex.Domain.Payroll
             // Apprentices get only employer health at 12.5 %. Interns get ARL only.
             if (e.Contract == ContractType.Apprenticeship)
             {
-                healthEmployer = PayrollLaw.Peso(ibc * 0.125m);
+                healthEmployer = PayrollLaw.Peso(ibc * PayrollLaw.ApprenticeHealth);
             }
             else if (!trainee)
             {
@@ -337,17 +337,17 @@ namespace Lanverex.Domain.Payroll
                 // fund.
                 if (!noParafiscals)
                 {
-                    healthEmployer = PayrollLaw.Peso(ibc * 0.085m);
+                    healthEmployer = PayrollLaw.Peso(ibc * PayrollLaw.EmployerHealth);
                 }
                 if (!e.Pensioner)
                 {
-                    pensionEmployer = PayrollLaw.Peso(ibc * (0.12m + (e.HighRiskPension ? 0.10m : 0)));
+                    pensionEmployer = PayrollLaw.Peso(ibc * (PayrollLaw.EmployerPension + (e.HighRiskPension ? 0.10m : 0)));
                 }
-                compensation = PayrollLaw.Peso(ibcParafiscal * 0.04m);
+                compensation = PayrollLaw.Peso(ibcParafiscal * PayrollLaw.FamilyFund);
                 if (!noParafiscals)
                 {
-                    icbf = PayrollLaw.Peso(ibcParafiscal * 0.03m);
-                    sena = PayrollLaw.Peso(ibcParafiscal * 0.02m);
+                    icbf = PayrollLaw.Peso(ibcParafiscal * PayrollLaw.Icbf);
+                    sena = PayrollLaw.Peso(ibcParafiscal * PayrollLaw.Sena);
                 }
             }
 
@@ -360,13 +360,13 @@ namespace Lanverex.Domain.Payroll
                 decimal totalIncome = pago + remunerated + transport;
                 if (!e.IntegralSalary)
                 {
-                    prov = PayrollLaw.Peso(totalIncome * 0.0833m);       // 8,33 % de prima
-                    cesantias = PayrollLaw.Peso(totalIncome * 0.0833m);  // 8,33 % de cesantías
-                    interesesCes = PayrollLaw.Peso(cesantias * 0.12m);   // 1 %/mes
+                    prov = PayrollLaw.Peso(totalIncome * PayrollLaw.PremiumRate);       // 8,33 % de prima
+                    cesantias = PayrollLaw.Peso(totalIncome * PayrollLaw.SeveranceRate);  // 8,33 % de cesantías
+                    interesesCes = PayrollLaw.Peso(cesantias * PayrollLaw.SeveranceInterestYearly);   // 1 %/mes
                 }
                 // The vacation provision depends on days, not income. Example: 100,000 daily × 15
                 // × 0.0417 = 62,550.
-                vacaciones = PayrollLaw.Peso(daily * forPension * 0.0417m);
+                vacaciones = PayrollLaw.Peso(daily * forPension * PayrollLaw.VacationRate);
             }
 
             return new PayrollResult(days, lines, ibc, healthEmployer, pensionEmployer, arl, compensation, icbf, sena,
@@ -380,17 +380,17 @@ namespace Lanverex.Domain.Payroll
             decimal otherIncome = Math.Max(0, income - mandatory - solidarity);
             // Dependents give 10 % of income, capped at 32 UVT. Housing interest is capped at 100
             // UVT, prepaid health at 16 UVT.
-            decimal exempt = (e.HasDependents ? Math.Min(income * 0.10m, 32 * uvt) : 0)
-                + Math.Min(e.HousingInterest, 100 * uvt)
-                + Math.Min(e.PrepaidHealth, 16 * uvt);
+            decimal exempt = (e.HasDependents ? Math.Min(income * PayrollLaw.DependentsShare, PayrollLaw.DependentsCapUvt * uvt) : 0)
+                + Math.Min(e.HousingInterest, PayrollLaw.HousingInterestCapUvt * uvt)
+                + Math.Min(e.PrepaidHealth, PayrollLaw.PrepaidHealthCapUvt * uvt);
             // Voluntary contributions are limited to 30 % of income and 3800/12 UVT, about 316.67
             // UVT per month.
-            decimal voluntaryUsed = Math.Min(voluntary, Math.Min(income * 0.30m, 3800m / 12m * uvt));
+            decimal voluntaryUsed = Math.Min(voluntary, Math.Min(income * PayrollLaw.VoluntaryShare, PayrollLaw.VoluntaryCapUvtMonthly * uvt));
             // The 25 % reduction applies after the other deductions and is capped at 790/12 UVT.
-            decimal reduction = Math.Min(Math.Max(0, otherIncome - exempt - voluntaryUsed) * 0.25m, 790m / 12m * uvt);
+            decimal reduction = Math.Min(Math.Max(0, otherIncome - exempt - voluntaryUsed) * PayrollLaw.ExemptShare, PayrollLaw.ExemptCapUvtMonthly * uvt);
             // All deductions together are capped at 40 % of net income and at 1340/12 UVT, about
             // 111.67 UVT.
-            decimal deductions = Math.Min(exempt + voluntaryUsed + reduction, Math.Min(otherIncome * 0.40m, 1340m / 12m * uvt));
+            decimal deductions = Math.Min(exempt + voluntaryUsed + reduction, Math.Min(otherIncome * PayrollLaw.BenefitsShare, PayrollLaw.BenefitsCapUvtMonthly * uvt));
             decimal net = Math.Max(0, otherIncome - deductions);
             // The table works in UVT. The result is converted back to pesos and rounded through
             // Thousand.
