@@ -29,11 +29,11 @@ public static class RestaurantEndpoints
         var g = app.MapGroup("api/v1/restaurant").RequireAuthorization();
         // This is a static local function, so the handler lambdas capture nothing from here. Each
         // handler resolves the actor once before calling the service and passes it on.
-        static Task<Actor> A(ClaimsPrincipal u, ActorResolver a, CancellationToken ct) => a.ResolveAsync(u, ct);
+        static Task<Actor> ResolveActorAsync(ClaimsPrincipal u, ActorResolver a, CancellationToken ct) => a.ResolveAsync(u, ct);
 
         // ——— Salón Admin (FASE 2): layout + catálogo desde Reference/Floor, estaciones Admin ———
         g.MapGet("floor", async (ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.GetFloorAsync(await A(u, a, ct), ct));
+            await s.GetFloorAsync(await ResolveActorAsync(u, a, ct), ct));
         // These read-only admin lists check a permission and call the service without resolving an
         // actor.
         g.MapGet("tables", (RestaurantAdminService s, CancellationToken ct) => s.ListTablesAsync(ct)).RequirePermission(Access.Floor);
@@ -42,99 +42,99 @@ public static class RestaurantEndpoints
         // route id to update it. Zones, tables, stations, modifier groups, price rules and
         // reservations all follow this pair.
         g.MapPost("zones", async (SaveZoneRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveZoneAsync(await A(u, a, ct), null, r, ct));
+            await s.SaveZoneAsync(await ResolveActorAsync(u, a, ct), null, r, ct));
         g.MapPut("zones/{id:guid}", async (Guid id, SaveZoneRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveZoneAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveZoneAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         g.MapPost("tables", async (SaveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveTableAsync(r, null, await A(u, a, ct), ct));
+            await s.SaveTableAsync(r, null, await ResolveActorAsync(u, a, ct), ct));
         g.MapPost("tables/bulk", async (BulkTablesRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.AddTablesInBulkAsync(r, await A(u, a, ct), ct));
+            await s.AddTablesInBulkAsync(r, await ResolveActorAsync(u, a, ct), ct));
         g.MapPut("tables/{id:guid}", async (Guid id, SaveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveTableAsync(r, id, await A(u, a, ct), ct));
+            await s.SaveTableAsync(r, id, await ResolveActorAsync(u, a, ct), ct));
         g.MapPut("tables/{id:guid}/position", async (Guid id, MoveTableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.MoveTableAsync(await A(u, a, ct), id, r, ct));
+            await s.MoveTableAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         // Routes that return Results.NoContent answer 204 with no body. The others serialize
         // whatever the service returns.
         g.MapPost("tables/{id:guid}/clean", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.SetTableCleanAsync(await A(u, a, ct), id, ct);
+            await s.SetTableCleanAsync(await ResolveActorAsync(u, a, ct), id, ct);
             return Results.NoContent();
         });
 
         // ——— Comandas ———
         g.MapPost("orders", async (OpenOrderRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.OpenAsync(await A(u, a, ct), r, ct)).RequireSellingLicense();
+            await s.OpenAsync(await ResolveActorAsync(u, a, ct), r, ct)).RequireSellingLicense();
         g.MapGet("orders/{id:guid}", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.GetAsync(await A(u, a, ct), id, ct));
+            await s.GetAsync(await ResolveActorAsync(u, a, ct), id, ct));
         g.MapPut("orders/{id:guid}", async (Guid id, UpdateOrderRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.UpdateAsync(await A(u, a, ct), id, r, ct));
+            await s.UpdateAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         // Opening an order, adding or updating items, sending, and billing require the selling
         // license. Removing, voiding, courtesy, price changes and the other order actions here do
         // not. NoEchoToCaller is attached only to the item add, update and remove routes.
         g.MapPost("orders/{id:guid}/items", async (Guid id, AddOrderItemRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.AddItemAsync(await A(u, a, ct), id, r, ct)).RequireSellingLicense().WithMetadata(NoEchoToCaller.Instance);
+            await s.AddItemAsync(await ResolveActorAsync(u, a, ct), id, r, ct)).RequireSellingLicense().WithMetadata(NoEchoToCaller.Instance);
         g.MapPut("orders/{id:guid}/items/{itemId:guid}", async (Guid id, Guid itemId, UpdateOrderItemRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.UpdateItemAsync(await A(u, a, ct), id, itemId, r, ct)).RequireSellingLicense().WithMetadata(NoEchoToCaller.Instance);
+            await s.UpdateItemAsync(await ResolveActorAsync(u, a, ct), id, itemId, r, ct)).RequireSellingLicense().WithMetadata(NoEchoToCaller.Instance);
         g.MapDelete("orders/{id:guid}/items/{itemId:guid}", async (Guid id, Guid itemId, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.RemoveItemAsync(await A(u, a, ct), id, itemId, ct)).WithMetadata(NoEchoToCaller.Instance);
+            await s.RemoveItemAsync(await ResolveActorAsync(u, a, ct), id, itemId, ct)).WithMetadata(NoEchoToCaller.Instance);
         g.MapPost("orders/{id:guid}/send", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SendAsync(await A(u, a, ct), id, ct)).RequireSellingLicense();
+            await s.SendAsync(await ResolveActorAsync(u, a, ct), id, ct)).RequireSellingLicense();
         g.MapPost("orders/{id:guid}/march", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.MarchAsync(await A(u, a, ct), id, ct));
+            await s.MarchAsync(await ResolveActorAsync(u, a, ct), id, ct));
         g.MapPost("orders/{id:guid}/items/{itemId:guid}/void", async (Guid id, Guid itemId, VoidItemRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.VoidItemAsync(await A(u, a, ct), id, itemId, r, ct));
+            await s.VoidItemAsync(await ResolveActorAsync(u, a, ct), id, itemId, r, ct));
         g.MapPost("orders/{id:guid}/items/{itemId:guid}/courtesy", async (Guid id, Guid itemId, CourtesyRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SetCourtesyAsync(await A(u, a, ct), id, itemId, r, ct));
+            await s.SetCourtesyAsync(await ResolveActorAsync(u, a, ct), id, itemId, r, ct));
         g.MapPost("orders/{id:guid}/items/{itemId:guid}/price", async (Guid id, Guid itemId, ItemPriceRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SetItemPriceAsync(await A(u, a, ct), id, itemId, r, ct));
+            await s.SetItemPriceAsync(await ResolveActorAsync(u, a, ct), id, itemId, r, ct));
         g.MapPut("orders/{id:guid}/customer", async (Guid id, SetOrderCustomerRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SetCustomerAsync(await A(u, a, ct), id, r, ct));
+            await s.SetCustomerAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         g.MapPut("orders/{id:guid}/price-list", async (Guid id, SetPriceListRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SetPriceListAsync(await A(u, a, ct), id, r, ct));
+            await s.SetPriceListAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         g.MapGet("orders/{id:guid}/items/{itemId:guid}/list-prices", async (Guid id, Guid itemId, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.ItemListPricesAsync(await A(u, a, ct), id, itemId, ct));
+            await s.ItemListPricesAsync(await ResolveActorAsync(u, a, ct), id, itemId, ct));
         g.MapPost("orders/{id:guid}/items/{itemId:guid}/split", async (Guid id, Guid itemId, SplitItemRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SplitItemAsync(await A(u, a, ct), id, itemId, r, ct));
+            await s.SplitItemAsync(await ResolveActorAsync(u, a, ct), id, itemId, r, ct));
         g.MapPost("orders/{id:guid}/move-items", async (Guid id, MoveItemsRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.MoveItemsAsync(await A(u, a, ct), id, r, ct));
+            await s.MoveItemsAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         // Mover la comanda SOLA a otra mesa libre
         g.MapPost("orders/{id:guid}/move", async (Guid id, TableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.MoveOrderAsync(await A(u, a, ct), id, r.TableId, ct));
+            await s.MoveOrderAsync(await ResolveActorAsync(u, a, ct), id, r.TableId, ct));
         // Abrir la MISMA comanda en otra mesa (T3.09, unión de sesión)
         g.MapPost("orders/{id:guid}/join", async (Guid id, TableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.JoinTableAsync(await A(u, a, ct), id, r.TableId, ct));
+            await s.JoinTableAsync(await ResolveActorAsync(u, a, ct), id, r.TableId, ct));
         // Separar una mesa de una sesión unida (T3.13, casos emparejados 13.2–13.4)
         g.MapDelete("orders/{id:guid}/tables/{tableId:guid}", async (Guid id, Guid tableId, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.SeparateTableAsync(await A(u, a, ct), id, tableId, ct));
+            await s.SeparateTableAsync(await ResolveActorAsync(u, a, ct), id, tableId, ct));
         g.MapPost("orders/{id:guid}/request-bill", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.RequestBillAsync(await A(u, a, ct), id, ct));
+            await s.RequestBillAsync(await ResolveActorAsync(u, a, ct), id, ct));
         // Dom.2: editar los datos de entrega de un pedido a domicilio.
         g.MapPut("orders/{id:guid}/delivery", async (Guid id, DeliveryInput r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.UpdateDeliveryAsync(await A(u, a, ct), id, r, ct));
+            await s.UpdateDeliveryAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         g.MapPost("orders/{id:guid}/dispatch", async (Guid id, DispatchRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.DispatchAsync(await A(u, a, ct), id, r, ct));
+            await s.DispatchAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         g.MapPost("orders/{id:guid}/delivered", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.MarkDeliveredAsync(await A(u, a, ct), id, ct));
+            await s.MarkDeliveredAsync(await ResolveActorAsync(u, a, ct), id, ct));
         g.MapDelete("orders/{id:guid}", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.CancelAsync(await A(u, a, ct), id, ct);
+            await s.CancelAsync(await ResolveActorAsync(u, a, ct), id, ct);
             return Results.NoContent();
         });
         // The pre-bill is read without the selling license. Only the final bill on the next route
         // requires it.
         g.MapGet("orders/{id:guid}/prebill", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.PreBillAsync(await A(u, a, ct), id, ct));
+            await s.PreBillAsync(await ResolveActorAsync(u, a, ct), id, ct));
         g.MapPost("orders/{id:guid}/bill", async (Guid id, BillOrderRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.BillAsync(await A(u, a, ct), id, r, ct)).RequireSellingLicense();
+            await s.BillAsync(await ResolveActorAsync(u, a, ct), id, r, ct)).RequireSellingLicense();
 
         // ——— Menú + 86 ———
         g.MapGet("menu", async (ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.GetMenuAsync(await A(u, a, ct), ct));
+            await s.GetMenuAsync(await ResolveActorAsync(u, a, ct), ct));
         // soldOut is a non-nullable query value, so a request without it is rejected with 400
         // before the handler runs.
         g.MapPut("products/{id:guid}/sold-out", async (Guid id, bool soldOut, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.SetSoldOutAsync(await A(u, a, ct), id, soldOut, ct);
+            await s.SetSoldOutAsync(await ResolveActorAsync(u, a, ct), id, soldOut, ct);
             return Results.NoContent();
         });
 
@@ -142,58 +142,58 @@ public static class RestaurantEndpoints
         // El tablero es de toda la cocina: no filtra por el login. ?stationId (opcional) selecciona
         // una estación.
         g.MapGet("kitchen", async (Guid? stationId, bool? expo, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
-            await s.KitchenBoardAsync(await A(u, a, ct), stationId, expo ?? false, ct));
+            await s.KitchenBoardAsync(await ResolveActorAsync(u, a, ct), stationId, expo ?? false, ct));
         g.MapPut("kitchen/bump", async (KitchenItemsRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.BumpKitchenItemsAsync(await A(u, a, ct), r, ct);
+            await s.BumpKitchenItemsAsync(await ResolveActorAsync(u, a, ct), r, ct);
             return Results.NoContent();
         });
         g.MapPut("kitchen/serve", async (KitchenItemsRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.ServeKitchenItemsAsync(await A(u, a, ct), r, ct);
+            await s.ServeKitchenItemsAsync(await ResolveActorAsync(u, a, ct), r, ct);
             return Results.NoContent();
         });
         g.MapPost("kitchen/orders/{id:guid}/march", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.MarchFromKitchenAsync(await A(u, a, ct), id, ct);
+            await s.MarchFromKitchenAsync(await ResolveActorAsync(u, a, ct), id, ct);
             return Results.NoContent();
         });
         // ready is a required query value, not part of the route or body. Omitting it gives 400.
         g.MapPut("kitchen/items/{itemId:guid}", async (Guid itemId, bool ready, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.SetItemReadyAsync(await A(u, a, ct), itemId, ready, ct);
+            await s.SetItemReadyAsync(await ResolveActorAsync(u, a, ct), itemId, ready, ct);
             return Results.NoContent();
         });
         // The step kind is bound from the query string, not from the body.
         g.MapPut("kitchen/items/{itemId:guid}/step", async (Guid itemId, KitchenStepKind step, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.SetKitchenStepAsync(itemId, step, await A(u, a, ct), ct);
+            await s.SetKitchenStepAsync(itemId, step, await ResolveActorAsync(u, a, ct), ct);
             return Results.NoContent();
         });
         g.MapPost("kitchen/tickets/{id:guid}/reprint", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
         {
-            await s.ReprintAsync(await A(u, a, ct), id, ct);
+            await s.ReprintAsync(await ResolveActorAsync(u, a, ct), id, ct);
             return Results.NoContent();
         });
 
         g.MapGet("stations", (RestaurantAdminService s, CancellationToken ct) => s.ListStationsAsync(ct)).RequirePermission(Access.Stations);
         g.MapGet("stations/printers", () => Hardware.KitchenPrinter.InstalledPrinters()).RequirePermission(Access.Stations);
         g.MapPost("stations", async (SaveStationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveStationAsync(await A(u, a, ct), null, r, ct));
+            await s.SaveStationAsync(await ResolveActorAsync(u, a, ct), null, r, ct));
         g.MapPut("stations/{id:guid}", async (Guid id, SaveStationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveStationAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveStationAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         // The service's text is wrapped as { message } so the client receives a JSON object
         // instead of a bare string.
         g.MapPost("stations/{id:guid}/test", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            Results.Ok(new { message = await s.TestStationAsync(await A(u, a, ct), id, ct) }));
+            Results.Ok(new { message = await s.TestStationAsync(await ResolveActorAsync(u, a, ct), id, ct) }));
 
         // ——— Modificadores / recetas / precios por canal ———
         g.MapGet("modifiers", (RestaurantAdminService s, CancellationToken ct) => s.GetModifierGroupsAsync(ct))
             .RequirePermission(Access.Reference);
         g.MapPost("modifiers", async (SaveModifierGroupRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveModifierGroupAsync(null, r, await A(u, a, ct), ct));
+            await s.SaveModifierGroupAsync(null, r, await ResolveActorAsync(u, a, ct), ct));
         g.MapPut("modifiers/{id:guid}", async (Guid id, SaveModifierGroupRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveModifierGroupAsync(id, r, await A(u, a, ct), ct));
+            await s.SaveModifierGroupAsync(id, r, await ResolveActorAsync(u, a, ct), ct));
         g.MapGet("products", (RestaurantAdminService s, CancellationToken ct) => s.GetProductKitchenAsync(ct))
             .RequirePermission(Access.Reference);
         // Missing paging values default to skip 0 and take 50, and onlyWithoutKitchen defaults to
@@ -208,41 +208,41 @@ public static class RestaurantEndpoints
         g.MapGet("modifiers/uses", (RestaurantAdminService s, CancellationToken ct) => s.GetModifierUsesAsync(ct))
             .RequirePermission(Access.Reference);
         g.MapPut("products/{id:guid}", async (Guid id, SaveProductKitchenRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveProductKitchenAsync(id, r, await A(u, a, ct), ct));
+            await s.SaveProductKitchenAsync(id, r, await ResolveActorAsync(u, a, ct), ct));
         g.MapGet("category-stations", (RestaurantAdminService s, CancellationToken ct) => s.GetCategoryStationsAsync(ct))
             .RequirePermission(Access.Reference);
         // The body is the whole list of category-station inputs, sent as a bare JSON array.
         g.MapPut("category-stations", async (IReadOnlyList<CategoryStationInput> r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveCategoryStationsAsync(await A(u, a, ct), r, ct));
+            await s.SaveCategoryStationsAsync(await ResolveActorAsync(u, a, ct), r, ct));
         g.MapGet("price-rules", (RestaurantAdminService s, CancellationToken ct) => s.GetPriceRulesAsync(ct))
             .RequirePermission(Access.Reference);
         g.MapPost("price-rules", async (SavePriceRuleRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SavePriceRuleAsync(await A(u, a, ct), null, r, ct));
+            await s.SavePriceRuleAsync(await ResolveActorAsync(u, a, ct), null, r, ct));
         g.MapPut("price-rules/{id:guid}", async (Guid id, SavePriceRuleRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SavePriceRuleAsync(await A(u, a, ct), id, r, ct));
+            await s.SavePriceRuleAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
 
         // ——— Reservas (T3.14-A) ———
         g.MapGet("reservations", async (DateOnly date, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.GetReservationsAsync(await A(u, a, ct), date, ct));
+            await s.GetReservationsAsync(await ResolveActorAsync(u, a, ct), date, ct));
         g.MapPost("reservations", async (SaveReservationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveReservationAsync(await A(u, a, ct), null, r, ct));
+            await s.SaveReservationAsync(await ResolveActorAsync(u, a, ct), null, r, ct));
         g.MapPut("reservations/{id:guid}", async (Guid id, SaveReservationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SaveReservationAsync(await A(u, a, ct), id, r, ct));
+            await s.SaveReservationAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
         // Status arrives as a raw integer query value and is cast to ReservationStatus. The enum's
         // numeric values are therefore the wire contract, and renumbering its members changes what
         // existing clients mean.
         g.MapPut("reservations/{id:guid}/status", async (Guid id, int status, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.SetReservationStatusAsync(await A(u, a, ct), id, status, ct));
+            await s.SetReservationStatusAsync(await ResolveActorAsync(u, a, ct), id, status, ct));
 
         // ——— Reportes de salón (Plan T3.15) ———
         g.MapGet("reports/tips", async (DateOnly from, DateOnly to, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.GetTipReportAsync(await A(u, a, ct), from, to, ct));
+            await s.GetTipReportAsync(await ResolveActorAsync(u, a, ct), from, to, ct));
         g.MapGet("reports/courtesies", async (DateOnly from, DateOnly to, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            await s.GetCourtesyReportAsync(await A(u, a, ct), from, to, ct));
+            await s.GetCourtesyReportAsync(await ResolveActorAsync(u, a, ct), from, to, ct));
 
         // ——— Emparejamiento del POS: datos de conexión ———
         g.MapGet("pairing", async (ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
-            s.GetPairing(await A(u, a, ct)));
+            s.GetPairing(await ResolveActorAsync(u, a, ct)));
 
         // The hub is mapped on the root builder, not on the group. It gets neither the
         // api/v1/restaurant prefix nor the group's RequireAuthorization, so clients connect at
