@@ -6,7 +6,7 @@ using System.Security.Claims;
 namespace Lanverex.Server.Api;
 
 /// <summary>
-/// Endpoints de devoluciones a proveedores (G3.3).
+/// Endpoints de devoluciones a proveedores.
 /// </summary>
 public static class PurchaseReturnEndpoints
 {

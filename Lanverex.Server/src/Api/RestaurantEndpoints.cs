@@ -10,7 +10,7 @@ using Lanverex.Server.Auth;
 namespace Lanverex.Server.Api;
 
 /// <summary>Endpoints de restaurante. Autz: bearer (operador @mesa/@pos) o device-JWT de
-/// sesión activa (endurecido: sin doble credencial) + X-License (§4.2). Actor vía ActorResolver.</summary>
+/// sesión activa (endurecido: sin doble credencial) + X-License. Actor vía ActorResolver.</summary>
 public static class RestaurantEndpoints
 {
     /// <summary>
@@ -31,7 +31,7 @@ public static class RestaurantEndpoints
         // handler resolves the actor once before calling the service and passes it on.
         static Task<Actor> ResolveActorAsync(ClaimsPrincipal u, ActorResolver a, CancellationToken ct) => a.ResolveAsync(u, ct);
 
-        // ——— Salón Admin (FASE 2): layout + catálogo desde Reference/Floor, estaciones Admin ———
+        // ——— Salón Admin: layout + catálogo desde Reference/Floor, estaciones Admin ———
         g.MapGet("floor", async (ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.GetFloorAsync(await ResolveActorAsync(u, a, ct), ct));
         // These read-only admin lists check a permission and call the service without resolving an
@@ -100,10 +100,10 @@ public static class RestaurantEndpoints
         // Mover la comanda SOLA a otra mesa libre
         g.MapPost("orders/{id:guid}/move", async (Guid id, TableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.MoveOrderAsync(await ResolveActorAsync(u, a, ct), id, r.TableId, ct));
-        // Abrir la MISMA comanda en otra mesa (T3.09, unión de sesión)
+        // Abrir la MISMA comanda en otra mesa (unión de sesión)
         g.MapPost("orders/{id:guid}/join", async (Guid id, TableRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.JoinTableAsync(await ResolveActorAsync(u, a, ct), id, r.TableId, ct));
-        // Separar una mesa de una sesión unida (T3.13, casos emparejados 13.2–13.4)
+        // Separar una mesa de una sesión unida
         g.MapDelete("orders/{id:guid}/tables/{tableId:guid}", async (Guid id, Guid tableId, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
             await s.SeparateTableAsync(await ResolveActorAsync(u, a, ct), id, tableId, ct));
         g.MapPost("orders/{id:guid}/request-bill", async (Guid id, ClaimsPrincipal u, ActorResolver a, RestaurantService s, CancellationToken ct) =>
@@ -221,7 +221,7 @@ public static class RestaurantEndpoints
         g.MapPut("price-rules/{id:guid}", async (Guid id, SavePriceRuleRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.SavePriceRuleAsync(await ResolveActorAsync(u, a, ct), id, r, ct));
 
-        // ——— Reservas (T3.14-A) ———
+        // ——— Reservas ———
         g.MapGet("reservations", async (DateOnly date, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.GetReservationsAsync(await ResolveActorAsync(u, a, ct), date, ct));
         g.MapPost("reservations", async (SaveReservationRequest r, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
@@ -234,7 +234,7 @@ public static class RestaurantEndpoints
         g.MapPut("reservations/{id:guid}/status", async (Guid id, int status, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.SetReservationStatusAsync(await ResolveActorAsync(u, a, ct), id, status, ct));
 
-        // ——— Reportes de salón (Plan T3.15) ———
+        // ——— Reportes de salón ———
         g.MapGet("reports/tips", async (DateOnly from, DateOnly to, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>
             await s.GetTipReportAsync(await ResolveActorAsync(u, a, ct), from, to, ct));
         g.MapGet("reports/courtesies", async (DateOnly from, DateOnly to, ClaimsPrincipal u, ActorResolver a, RestaurantAdminService s, CancellationToken ct) =>

@@ -18,7 +18,7 @@ public static partial class RetailEndpoints
         // o inválido se rechaza con 401 antes de ejecutar el lambda de cada endpoint.
         var group = app.MapGroup("api/v1").RequireAuthorization();
 
-        // Configuración de impuestos (§5.1–5.2; el modelo retail se queda local).
+        // Configuración de impuestos (el modelo retail se queda local).
         group.MapGet("/taxes", GetTaxes).RequirePermission(Access.Reference);
         group.MapGet("/settings/parties", GetPartySettings).RequirePermission(Access.Reference);
         group.MapPut("/settings/parties", SavePartySettings);
@@ -31,7 +31,7 @@ public static partial class RetailEndpoints
         group.MapPost("/taxes", CreateTax);
         group.MapPut("/taxes/{id:guid}", UpdateTax);
 
-        // Catálogo local multi-empresa (§4).
+        // Catálogo local multi-empresa.
         group.MapGet("/categories", GetCategories).RequirePermission(Access.Reference);
         group.MapPost("/categories", CreateCategory);
         group.MapPut("/categories/{id:guid}", UpdateCategory);
@@ -47,7 +47,7 @@ public static partial class RetailEndpoints
         group.MapGet("/pos/products/by-code", FindPosProductByCode).RequirePermission(Access.Reference);
         group.MapGet("/pos/products/quick", GetQuickAccess).RequirePermission(Access.Reference);
 
-        // §40.4: cadenas brutas del catálogo/inventario, paginadas en servidor.
+        // Cadenas brutas del catálogo/inventario, paginadas en servidor.
         group.MapGet("/inventory/stock", GetStock);
         group.MapGet("/inventory/stock/summary", GetStockSummary);
 
@@ -59,7 +59,7 @@ public static partial class RetailEndpoints
         group.MapGet("/inventory/kardex/{productId:guid}", GetKardexEntries);
         group.MapGet("/inventory/kardex", GetKardex);
 
-        // Clientes (§4.3/§19), paginación de servidor.
+        // Clientes, paginación de servidor.
         group.MapGet("/customers", QueryCustomers)
             .RequirePermission(Access.Customers);
         group.MapGet("/customers/lookup", LookupCustomer)
@@ -67,7 +67,7 @@ public static partial class RetailEndpoints
         group.MapPost("/customers", CreateCustomer);
         group.MapPut("/customers/{id:guid}", UpdateCustomer);
         // Olvidar cliente (Ley Orgánica de Protección de Datos Personales): por petición del propio
-        // cliente se anonimiza; las ventas conservan el vínculo por Id (SERVICE_CONTRACT_01 §4.3).
+        // cliente se anonimiza; las ventas conservan el vínculo por Id.
         group.MapPost("/customers/{id:guid}/suppress", SuppressCustomer);
         group.MapPost("/customers/import", ImportCustomers).DisableAntiforgery();
 
@@ -97,7 +97,7 @@ public static partial class RetailEndpoints
             FiscalDeviceService svc, CancellationToken ct) => svc.FailAsync(saleId, dto, ct))
             .RequirePermission(Access.Sell);
 
-        // Ciclo de venta POS / cajeros / cierre de día (SERVICE_CONTRACT_RETAIL_01 §16, §36).
+        // Ciclo de venta POS / cajeros / cierre de día.
         group.MapGet("/pos/context", async (Guid? registerId, ClaimsPrincipal user, ActorResolver actorResolver,
             CashService svc, CancellationToken ct)
             => await svc.GetPosContextAsync(await actorResolver.ResolveAsync(user, ct), registerId, ct)).RequirePermission(Access.Sell);
@@ -141,7 +141,7 @@ public static partial class RetailEndpoints
             CashService svc, CancellationToken ct)
             => await svc.GetRegisterStatusAsync(await actorResolver.ResolveAsync(user, ct), ct));
 
-        // Búsqueda/reapertura de cierres (Fase F): filtro por fecha, empresa/sucursal y estado.
+        // Búsqueda/reapertura de cierres: filtro por fecha, empresa/sucursal y estado.
         group.MapGet("/cash/sessions/search", async ([AsParameters] CashSessionsQuery query, ClaimsPrincipal user,
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
             => await svc.ListSessionsAsync(await actorResolver.ResolveAsync(user, ct), query, ct));
@@ -151,11 +151,11 @@ public static partial class RetailEndpoints
             ActorResolver actorResolver, CashService svc, CancellationToken ct)
             => await svc.CloseAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
         group.MapGet("/cash/sessions/{id:guid}/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
-            PrintService svc, CancellationToken ct) => await svc.CashReportAsync(await actorResolver.ResolveAsync(user, ct), id, ct)); // doc impresión §22.8
+            PrintService svc, CancellationToken ct) => await svc.CashReportAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
         group.MapGet("/cash/sessions/{id:guid}/count/print", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
             PrintService svc, CancellationToken ct) => await svc.CashCountAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
 
-        // Punto de venta: número en vivo, borradores/cobro, ventas (§7.1/§7.2/§36 orden OPCIONES FINALES).
+        // Punto de venta: número en vivo, borradores/cobro, ventas.
         group.MapGet("/pos/next-number", async (Guid registerId, bool? electronic, bool? asInvoice,
             ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
             => await svc.PeekSaleNumberAsync(await actorResolver.ResolveAsync(user, ct), registerId, electronic == true, asInvoice == true, ct));
@@ -187,7 +187,7 @@ public static partial class RetailEndpoints
             ActorResolver actorResolver, RestaurantAdminService svc, CancellationToken ct)
             => await svc.SavePriceRuleAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
 
-        // Descuentos / cupones (Fase B).
+        // Descuentos / cupones.
         group.MapGet("/promotions/coupons", async (ClaimsPrincipal user, ActorResolver actorResolver,
             CouponService svc, CancellationToken ct)
             => await svc.GetAsync(await actorResolver.ResolveAsync(user, ct), ct));
@@ -198,7 +198,7 @@ public static partial class RetailEndpoints
             ActorResolver actorResolver, CouponService svc, CancellationToken ct)
             => await svc.SaveAsync(await actorResolver.ResolveAsync(user, ct), id, dto, ct));
 
-        // Vendedores y venta en moneda extranjera (SERVICE_CONTRACT_RETAIL_01 §16.5/§16.6).
+        // Vendedores y venta en moneda extranjera.
         group.MapGet("/sellers", async (ClaimsPrincipal user, ActorResolver actorResolver,
             SellerService svc, CancellationToken ct)
             => await svc.GetAsync(await actorResolver.ResolveAsync(user, ct), ct));
@@ -278,7 +278,7 @@ public static partial class RetailEndpoints
             => await svc.ListDraftsAsync(id, await actorResolver.ResolveAsync(user, ct), ct));
         group.MapGet("/pos/held", async (ClaimsPrincipal user, ActorResolver actorResolver, PosService svc, CancellationToken ct)
             => await svc.ListHeldDraftsAsync(await actorResolver.ResolveAsync(user, ct), ct));
-        // Resume requiere cupo (levanta una retenida para cobrarla, §16.1).
+        // Resume requiere cupo (levanta una retenida para cobrarla).
         group.MapPost("/pos/held/{id:guid}/resume", async (Guid id, Guid registerId, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
             => await svc.ResumeAsync(await actorResolver.ResolveAsync(user, ct), id, registerId, ct)).RequireSellingLicense();
@@ -295,12 +295,12 @@ public static partial class RetailEndpoints
             return await svc.GetSaleAsync(sale.Id, ct);
         }).RequireSellingLicense();
 
-        // Apertura manual del cajón de dinero (§16.1); auditada por el servicio.
+        // Apertura manual del cajón de dinero; auditada por el servicio.
         group.MapPost("/pos/drawer", async (OpenDrawerRequest dto, ClaimsPrincipal user,
             ActorResolver actorResolver, PosService svc, CancellationToken ct)
             => await svc.OpenDrawerAsync(await actorResolver.ResolveAsync(user, ct), dto, ct));
 
-        // Historial/reimpresión de ventas (§16.1): lista liviana y detalle bajo demanda.
+        // Historial/reimpresión de ventas: lista liviana y detalle bajo demanda.
         group.MapGet("/sales", async ([AsParameters] SalesQuery query, ClaimsPrincipal user, ActorResolver actorResolver,
             PosService svc, CancellationToken ct)
             => await svc.ListSalesAsync(await actorResolver.ResolveAsync(user, ct), query, ct)).RequirePermission(Access.SalesRead);
@@ -325,7 +325,7 @@ public static partial class RetailEndpoints
         })
             .RequirePermission(Access.SalesRead);
 
-        // Reportes: series diarias y comparativos (§8.2). El scoping vive en el servicio.
+        // Reportes: series diarias y comparativos. El scoping vive en el servicio.
         group.MapGet("/reports/sales", async (DateOnly from, DateOnly to, SalesGrouping? grouping,
             [AsParameters] SalesScope scope, ClaimsPrincipal user, ActorResolver actorResolver,
             ReportService svc, CancellationToken ct)
@@ -336,7 +336,7 @@ public static partial class RetailEndpoints
         group.MapGet("/reports/dashboard", async (ClaimsPrincipal user, ActorResolver actorResolver,
             ReportService svc, CancellationToken ct)
             => await svc.DashboardAsync(await actorResolver.ResolveAsync(user, ct), ct));
-        // Reportes de productos/inventario (§4/§39.9).
+        // Reportes de productos/inventario.
         group.MapGet("/reports/best-sellers", async (DateOnly from, DateOnly to, int top, [AsParameters] SalesScope scope,
             ClaimsPrincipal user, ActorResolver actorResolver,
             ProductReportService svc, CancellationToken ct) => await svc.BestSellersAsync(await actorResolver.ResolveAsync(user, ct), from, to, top, ct, scope));
@@ -354,7 +354,7 @@ public static partial class RetailEndpoints
         group.MapGet("/products/{id:guid}/recipe-cost", async (Guid id, ClaimsPrincipal user, ActorResolver actorResolver,
             ProductReportService svc, CancellationToken ct) => await svc.RecipeCostAsync(await actorResolver.ResolveAsync(user, ct), id, ct));
 
-        // Exportación descargable (PDF en A4 / XLSX) de los reportes y su vista previa (§8.4).
+        // Exportación descargable (PDF en A4 / XLSX) de los reportes y su vista previa.
         group.MapPost("/reports/export", async (ExportRequest dto, ClaimsPrincipal user, ActorResolver actorResolver,
             ReportService svc, CancellationToken ct) =>
         {
@@ -362,7 +362,7 @@ public static partial class RetailEndpoints
             return Results.File(content, contentType, fileName);
         }).RequirePermission(Access.Export);
 
-        // Configuración empresarial (§5.1).
+        // Configuración empresarial.
         group.MapGet("/settings/business", (SettingsService svc, CancellationToken ct)
             => svc.GetAsync(ct)).RequirePermission(Access.Reference);
         group.MapPut("/settings/business", async (BusinessSettingsDto dto, ClaimsPrincipal user, ActorResolver actorResolver,

@@ -5,7 +5,7 @@ using Lanverex.Contracts;
 namespace Lanverex.UI.Pages.Customers;
 
 /// <summary>
-/// Difusión (G105). Primero se elige QUIÉN recibe y eso dispara el conteo de
+/// Difusión. Primero se elige QUIÉN recibe y eso dispara el conteo de
 /// personas, que no son lo mismo en los dos canales: el correo reclama alguien
 /// que autorizó recibir mensajes y
 /// WhatsApp, además, pide que la plantilla ya esté aprobada — así que se pide
