@@ -15,7 +15,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     /// must already be URL-safe. Example: ("search", "a b"), ("take", 30), ("from", null) gives
     /// "?search=a%20b&amp;take=30".
     /// </summary>
-    private static string Q(params (string Key, object? Val)[] args)
+    private static string QueryString(params (string Key, object? Val)[] args)
     {
         // The DateOnly arm must stay ahead of the IFormattable arm. DateOnly is itself
         // IFormattable, and with a null format and invariant culture it would render as MM/dd/yyyy
@@ -48,12 +48,12 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         id is null ? SendAsync<CategoryDto>(HttpMethod.Post, $"{ApiBasePath}/categories", request, ct) : SendAsync<CategoryDto>(HttpMethod.Put, $"{ApiBasePath}/categories/{id}", request, ct);
 
     /// <summary>
-    /// Q leaves out null or empty filters. sortDesc maps to null when false, so it goes out only as
+    /// QueryString leaves out null or empty filters. sortDesc maps to null when false, so it goes out only as
     /// "sortDesc=true" and is otherwise omitted rather than sent as false.
     /// </summary>
     public Task<PagedResult<ProductDto>> GetProductsAsync(ProductQuery q, CancellationToken ct = default) =>
         GetAsync<PagedResult<ProductDto>>(
-            $"{ApiBasePath}/products" + Q(("search", q.Search), ("categoryId", q.CategoryId), ("includeInactive", q.IncludeInactive),
+            $"{ApiBasePath}/products" + QueryString(("search", q.Search), ("categoryId", q.CategoryId), ("includeInactive", q.IncludeInactive),
                 ("skip", q.Skip), ("take", q.Take), ("status", q.Status), ("brandId", q.BrandId), ("kind", q.Kind),
                 ("tracksLots", q.TracksLots), ("tracksSerials", q.TracksSerials), ("quickAccess", q.QuickAccess),
                 ("trackStock", q.TrackStock), ("stock", q.Stock), ("hasImage", q.HasImage), ("sellBy", q.SellBy),
@@ -71,7 +71,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     {
         // The export format is xlsx when excel is true, otherwise csv. The whole body is read into
         // memory before the response is disposed.
-        using var response = await SendCoreAsync(HttpMethod.Get, $"{ApiBasePath}/products/export" + Q(("format", excel ? "xlsx" : "csv")), null, ct, false);
+        using var response = await SendCoreAsync(HttpMethod.Get, $"{ApiBasePath}/products/export" + QueryString(("format", excel ? "xlsx" : "csv")), null, ct, false);
         return await response.Content.ReadAsByteArrayAsync(ct);
     }
 
@@ -104,22 +104,22 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     /// positionally.
     /// </summary>
     public Task<IReadOnlyList<PosProductDto>> SearchPosProductsAsync(string text, int take = 30, CancellationToken ct = default, Guid? categoryId = null, string? mode = null, Guid? registerId = null) =>
-        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products" + Q(("search", text), ("take", take), ("categoryId", categoryId), ("mode", mode), ("registerId", registerId)), ct);
+        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products" + QueryString(("search", text), ("take", take), ("categoryId", categoryId), ("mode", mode), ("registerId", registerId)), ct);
 
     public Task<IReadOnlyList<PosProductDto>> FindPosProductByCodeAsync(string code, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products/by-code" + Q(("code", code)), ct);
+        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products/by-code" + QueryString(("code", code)), ct);
 
     public Task<IReadOnlyList<PosProductDto>> GetQuickProductsAsync(CancellationToken ct = default, Guid? registerId = null) =>
-        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products/quick" + Q(("registerId", registerId)), ct);
+        GetAsync<IReadOnlyList<PosProductDto>>($"{ApiBasePath}/pos/products/quick" + QueryString(("registerId", registerId)), ct);
 
     /// <summary>
     /// Unlike sortDesc, onlyWithStock is always sent, as "true" or "false".
     /// </summary>
     public Task<PagedResult<StockDto>> GetStockAsync(string? search, bool onlyWithStock, int skip, int take, CancellationToken ct = default) =>
-        GetAsync<PagedResult<StockDto>>($"{ApiBasePath}/inventory/stock" + Q(("search", search), ("onlyWithStock", onlyWithStock), ("skip", skip), ("take", take)), ct);
+        GetAsync<PagedResult<StockDto>>($"{ApiBasePath}/inventory/stock" + QueryString(("search", search), ("onlyWithStock", onlyWithStock), ("skip", skip), ("take", take)), ct);
 
     public Task<StockSummaryDto> GetStockSummaryAsync(Guid? warehouseId = null, CancellationToken ct = default) =>
-        GetAsync<StockSummaryDto>($"{ApiBasePath}/inventory/stock/summary" + Q(("warehouseId", warehouseId)), ct);
+        GetAsync<StockSummaryDto>($"{ApiBasePath}/inventory/stock/summary" + QueryString(("warehouseId", warehouseId)), ct);
 
     public Task<PurchaseDto> RegisterPurchaseAsync(PurchaseRequest request, CancellationToken ct = default) =>
         SendAsync<PurchaseDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/purchases", request, ct);
@@ -128,36 +128,36 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     /// from and to go out as yyyy-MM-dd and are omitted when null. take is always sent.
     /// </summary>
     public Task<IReadOnlyList<PurchaseDto>> GetPurchasesAsync(int take = 100, CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, string? search = null) =>
-        GetAsync<IReadOnlyList<PurchaseDto>>($"{ApiBasePath}/inventory/purchases" + Q(("take", take), ("from", from), ("to", to), ("search", search)), ct);
+        GetAsync<IReadOnlyList<PurchaseDto>>($"{ApiBasePath}/inventory/purchases" + QueryString(("take", take), ("from", from), ("to", to), ("search", search)), ct);
 
     public Task<AdjustmentDto> RegisterAdjustmentAsync(AdjustmentRequest request, CancellationToken ct = default) =>
         SendAsync<AdjustmentDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/adjustments", request, ct);
 
     public Task<IReadOnlyList<AdjustmentDto>> GetAdjustmentsAsync(int take = 100, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<AdjustmentDto>>($"{ApiBasePath}/inventory/adjustments" + Q(("take", take)), ct);
+        GetAsync<IReadOnlyList<AdjustmentDto>>($"{ApiBasePath}/inventory/adjustments" + QueryString(("take", take)), ct);
 
     public Task<IReadOnlyList<KardexEntryDto>> GetKardexAsync(Guid productId, int take = 500, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<KardexEntryDto>>($"{ApiBasePath}/inventory/kardex/{productId}{Q(("take", take))}", ct);
+        GetAsync<IReadOnlyList<KardexEntryDto>>($"{ApiBasePath}/inventory/kardex/{productId}{QueryString(("take", take))}", ct);
 
     /// <summary>
     /// Unlike GetKardexAsync, the product id goes in the query string, and a null warehouse or date
     /// is omitted.
     /// </summary>
     public Task<KardexDto> GetKardexPeriodAsync(Guid productId, Guid? warehouseId, DateOnly? from, DateOnly? to, CancellationToken ct = default) =>
-        GetAsync<KardexDto>($"{ApiBasePath}/inventory/kardex" + Q(("productId", productId), ("warehouseId", warehouseId), ("from", from), ("to", to)), ct);
+        GetAsync<KardexDto>($"{ApiBasePath}/inventory/kardex" + QueryString(("productId", productId), ("warehouseId", warehouseId), ("from", from), ("to", to)), ct);
 
     public Task<PagedResult<CustomerDto>> GetCustomersAsync(string? search, int skip = 0, int take = 50, CancellationToken ct = default) =>
-        GetAsync<PagedResult<CustomerDto>>($"{ApiBasePath}/customers" + Q(("search", search), ("skip", skip), ("take", take)), ct);
+        GetAsync<PagedResult<CustomerDto>>($"{ApiBasePath}/customers" + QueryString(("search", search), ("skip", skip), ("take", take)), ct);
 
     public Task<CustomerDto> SaveCustomerAsync(Guid? id, SaveCustomerRequest request, CancellationToken ct = default) =>
         id is null ? SendAsync<CustomerDto>(HttpMethod.Post, $"{ApiBasePath}/customers", request, ct) : SendAsync<CustomerDto>(HttpMethod.Put, $"{ApiBasePath}/customers/{id}", request, ct);
 
     /// <summary>
-    /// docType is cast to int so the enum travels as its number. Passed as the enum itself, Q would
+    /// docType is cast to int so the enum travels as its number. Passed as the enum itself, QueryString would
     /// format it as the member name.
     /// </summary>
     public Task<CustomerLookupDto> LookupCustomerAsync(CustomerDocType docType, string number, CancellationToken ct = default) =>
-        GetAsync<CustomerLookupDto>($"{ApiBasePath}/customers/lookup" + Q(("docType", (int)docType), ("number", number)), ct);
+        GetAsync<CustomerLookupDto>($"{ApiBasePath}/customers/lookup" + QueryString(("docType", (int)docType), ("number", number)), ct);
 
     public Task SuppressCustomerAsync(Guid id, CancellationToken ct = default) =>
         SendAsync(HttpMethod.Post, $"{ApiBasePath}/customers/{id}/suppress", null, ct);
@@ -169,10 +169,10 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         SendAsync<RegisterDto>(HttpMethod.Post, $"{ApiBasePath}/pos/device-register", request, ct);
 
     public Task<PosContextDto> GetContextAsync(Guid? registerId, CancellationToken ct = default) =>
-        GetAsync<PosContextDto>($"{ApiBasePath}/pos/context" + Q(("registerId", registerId)), ct);
+        GetAsync<PosContextDto>($"{ApiBasePath}/pos/context" + QueryString(("registerId", registerId)), ct);
 
     public Task<NextNumberDto> PeekSaleNumberAsync(Guid registerId, bool electronic, bool asInvoice, CancellationToken ct = default) =>
-        GetAsync<NextNumberDto>($"{ApiBasePath}/pos/next-number" + Q(("registerId", registerId), ("electronic", electronic), ("asInvoice", asInvoice)), ct);
+        GetAsync<NextNumberDto>($"{ApiBasePath}/pos/next-number" + QueryString(("registerId", registerId), ("electronic", electronic), ("asInvoice", asInvoice)), ct);
 
     public Task<CashSessionDto> OpenSessionAsync(OpenSessionRequest request, CancellationToken ct = default) =>
         SendAsync<CashSessionDto>(HttpMethod.Post, $"{ApiBasePath}/cash/sessions", request, ct);
@@ -196,7 +196,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         SendAsync<CashReportDto>(HttpMethod.Post, $"{ApiBasePath}/cash/sessions/{sessionId}/close", request, ct);
 
     public Task<IReadOnlyList<CashSessionDto>> GetSessionsAsync(int take = 100, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<CashSessionDto>>($"{ApiBasePath}/cash/sessions" + Q(("take", take)), ct);
+        GetAsync<IReadOnlyList<CashSessionDto>>($"{ApiBasePath}/cash/sessions" + QueryString(("take", take)), ct);
 
     public Task<IReadOnlyList<RegisterStatusDto>> GetRegisterStatusAsync(CancellationToken ct = default) =>
         GetAsync<IReadOnlyList<RegisterStatusDto>>($"{ApiBasePath}/cash/registers/status", ct);
@@ -206,7 +206,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     /// is omitted.
     /// </summary>
     public Task<IReadOnlyList<CashSessionRowDto>> QuerySessionsAsync(CashSessionsQuery q, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<CashSessionRowDto>>($"{ApiBasePath}/cash/sessions/search" + Q(("from", q.From), ("to", q.To), ("registerId", q.RegisterId), ("open", q.Open),
+        GetAsync<IReadOnlyList<CashSessionRowDto>>($"{ApiBasePath}/cash/sessions/search" + QueryString(("from", q.From), ("to", q.To), ("registerId", q.RegisterId), ("open", q.Open),
             ("onlyDifferences", q.OnlyDifferences ? true : null), ("user", q.User), ("take", q.Take), ("branchId", q.BranchId)), ct);
 
     public Task<PrintDocumentDto> GetCashReportPrintAsync(Guid sessionId, CancellationToken ct = default) =>
@@ -219,7 +219,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     /// This is sent as POST with no body, and the register id travels only in the query string.
     /// </summary>
     public Task<DraftDto> GetDraftAsync(Guid registerId, CancellationToken ct = default) =>
-        SendAsync<DraftDto>(HttpMethod.Post, $"{ApiBasePath}/pos/draft" + Q(("registerId", registerId)), null, ct);
+        SendAsync<DraftDto>(HttpMethod.Post, $"{ApiBasePath}/pos/draft" + QueryString(("registerId", registerId)), null, ct);
 
     public Task<DraftDto> AddItemAsync(Guid draftId, AddItemRequest request, CancellationToken ct = default) =>
         SendAsync<DraftDto>(HttpMethod.Post, $"{ApiBasePath}/pos/draft/{draftId}/items", request, ct);

@@ -72,7 +72,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     // Here the register id travels under the query key "caja", not "registerId" as in the
     // e-invoice status call.
     public Task<DisplayPlaylistDto> GetDisplayPlaylistAsync(Guid? registerId, CancellationToken ct = default) =>
-        GetAsync<DisplayPlaylistDto>($"{ApiBasePath}/pos/display-playlist" + Q(("caja", registerId)), ct);
+        GetAsync<DisplayPlaylistDto>($"{ApiBasePath}/pos/display-playlist" + QueryString(("caja", registerId)), ct);
 
     /// <summary>Browser URL for an ad's file bytes, tagged with its version.</summary>
     public string DisplayAdFileUrl(Guid id, string version) =>
@@ -94,9 +94,9 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     #endregion
     #region Electronic invoicing
 
-    // registerId is optional. A null value stays null when it is passed to Q.
+    // registerId is optional. A null value stays null when it is passed to QueryString.
     public Task<EInvoiceStatusDto> GetStatusAsync(Guid? registerId = null, CancellationToken ct = default) =>
-        GetAsync<EInvoiceStatusDto>($"{EInvoicePath}/status" + Q(("registerId", registerId)), ct);
+        GetAsync<EInvoiceStatusDto>($"{EInvoicePath}/status" + QueryString(("registerId", registerId)), ct);
 
     public Task<EInvoiceSettingsDto> GetSettingsAsync(CancellationToken ct = default) =>
         GetAsync<EInvoiceSettingsDto>($"{EInvoicePath}/settings", ct);
@@ -122,7 +122,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     // Only the calendar day of each bound is sent, as yyyy-MM-dd. Any time of day on From or To is
     // not part of the query.
     public Task<PagedResult<ElectronicDocumentDto>> GetDocumentsAsync(ElectronicDocumentsQuery q, CancellationToken ct = default) =>
-        GetAsync<PagedResult<ElectronicDocumentDto>>($"{EInvoicePath}/documents" + Q(
+        GetAsync<PagedResult<ElectronicDocumentDto>>($"{EInvoicePath}/documents" + QueryString(
             ("from", q.From?.ToString("yyyy-MM-dd")), ("to", q.To?.ToString("yyyy-MM-dd")),
             ("status", q.Status), ("kind", q.Kind), ("search", q.Search), ("skip", q.Skip), ("take", q.Take)), ct);
 
@@ -149,7 +149,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
 
     // The address goes in the query string and the request has no body.
     public Task<SendResultDto> EmailAsync(Guid documentId, string? email, CancellationToken ct = default) =>
-        SendAsync<SendResultDto>(HttpMethod.Post, $"{EInvoicePath}/documents/{documentId}/email" + Q(("email", email)), null, ct);
+        SendAsync<SendResultDto>(HttpMethod.Post, $"{EInvoicePath}/documents/{documentId}/email" + QueryString(("email", email)), null, ct);
 
     public Task<SaleEmailDto> GetSaleEmailAsync(Guid saleId, CancellationToken ct = default) =>
         GetAsync<SaleEmailDto>($"{EInvoicePath}/sales/{saleId}/email", ct);
@@ -169,7 +169,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
 
     // sendToDian is sent in the query string, and the PUT has no body.
     public Task SetRegisterDefaultAsync(Guid registerId, bool sendToDian, CancellationToken ct = default) =>
-        SendAsync(HttpMethod.Put, $"{EInvoicePath}/registers/{registerId}/default" + Q(("sendToDian", sendToDian)), null, ct);
+        SendAsync(HttpMethod.Put, $"{EInvoicePath}/registers/{registerId}/default" + QueryString(("sendToDian", sendToDian)), null, ct);
     #endregion
 
     // The register id is part of the query and is required, unlike the optional one on the
@@ -196,7 +196,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
                    : SendAsync<ControlNumberRangeDto>(HttpMethod.Put, $"{ApiBasePath}/free-forms/{id.Value}", request, ct);
     // Held documents sit directly under the API base
     public Task<IReadOnlyList<HeldDocumentDto>> GetHeldDocumentsAsync(HeldDocumentKind? kind, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<HeldDocumentDto>>($"{ApiBasePath}/held-documents" + Q(("kind", kind)), ct);
+        GetAsync<IReadOnlyList<HeldDocumentDto>>($"{ApiBasePath}/held-documents" + QueryString(("kind", kind)), ct);
 
     public Task<HeldDocumentDto> GetHeldDocumentAsync(Guid id, CancellationToken ct = default) =>
         GetAsync<HeldDocumentDto>($"{ApiBasePath}/held-documents/{id}", ct);
@@ -211,7 +211,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         SendAsync(HttpMethod.Delete, $"{ApiBasePath}/held-documents/{id}", null, ct);
     /// <summary>Purchase intake info for one product.</summary>
     public Task<PurchaseProductInfoDto> GetPurchaseProductInfoAsync(Guid productId, Guid? warehouseId, CancellationToken ct = default) =>
-        GetAsync<PurchaseProductInfoDto>($"{ApiBasePath}/inventory/purchase-info/{productId}" + Q(("warehouseId", warehouseId)), ct);
+        GetAsync<PurchaseProductInfoDto>($"{ApiBasePath}/inventory/purchase-info/{productId}" + QueryString(("warehouseId", warehouseId)), ct);
 
     /// <summary>A purchase receipt by its id.</summary>
     public Task<PurchaseDto?> GetPurchaseAsync(Guid id, CancellationToken ct = default) =>
@@ -221,9 +221,9 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         GetAsync<NextNumberDto>($"{ApiBasePath}/inventory/receipts/next-number", ct);
     public Task<QuoteDto> CreateQuoteAsync(SaveQuoteSheetRequest r, CancellationToken ct = default) =>
         SendAsync<QuoteDto>(HttpMethod.Post, $"{ApiBasePath}/quotes", r, ct);
-    // customerId is optional and is passed to Q even when null.
+    // customerId is optional and is passed to QueryString even when null.
     public Task<CustomerPriceDto> GetCustomerPriceAsync(Guid productId, Guid? customerId, CancellationToken ct = default) =>
-        GetAsync<CustomerPriceDto>($"{ApiBasePath}/quotes/price/{productId}" + Q(("customerId", customerId)), ct);
+        GetAsync<CustomerPriceDto>($"{ApiBasePath}/quotes/price/{productId}" + QueryString(("customerId", customerId)), ct);
     public Task<IReadOnlyList<IntegrationDto>> GetIntegrationsAsync(CancellationToken ct = default) =>
         GetAsync<IReadOnlyList<IntegrationDto>>($"{ApiBasePath}/integrations", ct);
     public Task<IntegrationKeyDto> CreateIntegrationAsync(SaveIntegrationRequest r, CancellationToken ct = default) =>

@@ -10,7 +10,7 @@ public sealed partial class LanverexApiClient
     /// search must name them. The default take of 100 differs from the counts list.
     /// </summary>
     public Task<IReadOnlyList<TransferDto>> GetTransfersAsync(int take = 100, CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, string? search = null)
-        => GetAsync<IReadOnlyList<TransferDto>>($"{ApiBasePath}/transfers{Q(("take", take), ("from", from), ("to", to), ("search", search))}", ct);
+        => GetAsync<IReadOnlyList<TransferDto>>($"{ApiBasePath}/transfers{QueryString(("take", take), ("from", from), ("to", to), ("search", search))}", ct);
 
     public Task<TransferDto> SendTransferAsync(TransferRequest r, CancellationToken ct = default)
         => SendAsync<TransferDto>(HttpMethod.Post, $"{ApiBasePath}/transfers", r, ct);
@@ -23,7 +23,7 @@ public sealed partial class LanverexApiClient
         => SendAsync<TransferDto>(HttpMethod.Post, $"{ApiBasePath}/transfers/{id}/receive", r ?? new ReceiveTransferRequest(null), ct);
 
     /// <summary>
-    /// The Guid goes straight into the query string without Q. Its default format is only hex
+    /// The Guid goes straight into the query string without QueryString. Its default format is only hex
     /// digits and hyphens, so it needs no escaping.
     /// </summary>
     public Task<PosSellersDto> GetTransferSellersAsync(Guid warehouseId, CancellationToken ct = default)
@@ -56,7 +56,7 @@ public sealed partial class LanverexApiClient
     /// positional calls are not interchangeable.
     /// </summary>
     public Task<IReadOnlyList<CountDto>> GetCountsAsync(CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, string? search = null, int take = 200)
-        => GetAsync<IReadOnlyList<CountDto>>($"{ApiBasePath}/counts{Q(("from", from), ("to", to), ("search", search), ("take", take))}", ct);
+        => GetAsync<IReadOnlyList<CountDto>>($"{ApiBasePath}/counts{QueryString(("from", from), ("to", to), ("search", search), ("take", take))}", ct);
 
     public Task<CountDto> GetCountAsync(Guid id, CancellationToken ct = default)
         => GetAsync<CountDto>($"{ApiBasePath}/counts/{id}", ct);
@@ -77,19 +77,19 @@ public sealed partial class LanverexApiClient
         => SendAsync<CountDto>(HttpMethod.Post, $"{ApiBasePath}/counts/{id}/cancel", null, ct);
 
     /// <summary>
-    /// pendingOnly has no default, so callers must always choose it and it is always passed to Q.
+    /// pendingOnly has no default, so callers must always choose it and it is always passed to QueryString.
     /// </summary>
     public Task<IReadOnlyList<ShortageDto>> GetShortagesAsync(bool pendingOnly, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<ShortageDto>>($"{ApiBasePath}/inventory/shortages{Q(("pendingOnly", pendingOnly))}", ct);
+        => GetAsync<IReadOnlyList<ShortageDto>>($"{ApiBasePath}/inventory/shortages{QueryString(("pendingOnly", pendingOnly))}", ct);
 
     public Task<ShortageDto> ResolveShortageAsync(Guid id, ResolveShortageRequest r, CancellationToken ct = default)
         => SendAsync<ShortageDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/shortages/{id}/resolve", r, ct);
 
     public Task<IReadOnlyList<ReorderSuggestionDto>> GetReorderSuggestionsAsync(Guid? warehouseId, bool onlyBelowMin, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<ReorderSuggestionDto>>($"{ApiBasePath}/inventory/reorder{Q(("warehouseId", warehouseId), ("onlyBelowMin", onlyBelowMin))}", ct);
+        => GetAsync<IReadOnlyList<ReorderSuggestionDto>>($"{ApiBasePath}/inventory/reorder{QueryString(("warehouseId", warehouseId), ("onlyBelowMin", onlyBelowMin))}", ct);
 
     public Task<IReadOnlyList<StockPolicyDto>> GetStockPoliciesAsync(Guid? warehouseId, string? search, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<StockPolicyDto>>($"{ApiBasePath}/inventory/stock-policies{Q(("warehouseId", warehouseId), ("search", search))}", ct);
+        => GetAsync<IReadOnlyList<StockPolicyDto>>($"{ApiBasePath}/inventory/stock-policies{QueryString(("warehouseId", warehouseId), ("search", search))}", ct);
 
     /// <summary>
     /// The path is given without ApiBasePath, unlike the other calls here, because Save takes the
@@ -102,16 +102,16 @@ public sealed partial class LanverexApiClient
     /// The destination warehouse is required and the source is optional.
     /// </summary>
     public Task<TransferSuggestionsDto> GetTransferSuggestionsAsync(Guid toWarehouseId, Guid? fromWarehouseId, bool onlyBelowMin, CancellationToken ct = default)
-        => GetAsync<TransferSuggestionsDto>($"{ApiBasePath}/inventory/transfer-suggestions{Q(("toWarehouseId", toWarehouseId), ("fromWarehouseId", fromWarehouseId), ("onlyBelowMin", onlyBelowMin))}", ct);
+        => GetAsync<TransferSuggestionsDto>($"{ApiBasePath}/inventory/transfer-suggestions{QueryString(("toWarehouseId", toWarehouseId), ("fromWarehouseId", fromWarehouseId), ("onlyBelowMin", onlyBelowMin))}", ct);
 
     public Task<IReadOnlyList<LotDto>> GetLotsAsync(Guid? productId, bool onlyExpiring, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<LotDto>>($"{ApiBasePath}/inventory/lots{Q(("productId", productId), ("onlyExpiring", onlyExpiring))}", ct);
+        => GetAsync<IReadOnlyList<LotDto>>($"{ApiBasePath}/inventory/lots{QueryString(("productId", productId), ("onlyExpiring", onlyExpiring))}", ct);
 
     /// <summary>
-    /// The serial is sent as a query value through Q, not as a path segment.
+    /// The serial is sent as a query value through QueryString, not as a path segment.
     /// </summary>
     public Task<IReadOnlyList<SerialDto>> FindSerialsAsync(string serial, Guid? productId, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<SerialDto>>($"{ApiBasePath}/inventory/serials{Q(("serial", serial), ("productId", productId))}", ct);
+        => GetAsync<IReadOnlyList<SerialDto>>($"{ApiBasePath}/inventory/serials{QueryString(("serial", serial), ("productId", productId))}", ct);
 
     // Trazabilidad por evento (serie / lote).
     public Task<SerialHistoryDto> GetSerialHistoryAsync(Guid serialId, CancellationToken ct = default)

@@ -99,7 +99,7 @@ public sealed partial class LanverexApiClient
         SendAsync<LicenseStatusDto>(HttpMethod.Post, "api/v1/license/activate", new ActivateLicenseRequest(licenseKey), ct);
 
     public Task<LicenseRequestCodeDto> GetLicenseRequestCodeAsync(string? licenseKey, CancellationToken ct = default) =>
-        GetAsync<LicenseRequestCodeDto>("api/v1/license/request-code" + Q(("key", licenseKey)), ct);
+        GetAsync<LicenseRequestCodeDto>("api/v1/license/request-code" + QueryString(("key", licenseKey)), ct);
 
     /// <summary>
     /// The token is wrapped the same way, in a request record sent as the body.
@@ -194,7 +194,7 @@ public sealed partial class LanverexApiClient
             : SendAsync<SocialSecurityEntityDto>(HttpMethod.Put, $"{Pay}/entities/{id}", r, ct);
 
     public Task<IReadOnlyList<EmployeeDto>> GetEmployeesAsync(bool includeRetired = false, string? search = null, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<EmployeeDto>>(ApiBasePath + "/payroll/employees" + Q(
+        GetAsync<IReadOnlyList<EmployeeDto>>(ApiBasePath + "/payroll/employees" + QueryString(
             ("retired", includeRetired ? true : null),
             ("search", search)), ct);
 
@@ -218,7 +218,7 @@ public sealed partial class LanverexApiClient
     /// server.
     /// </summary>
     public Task<IReadOnlyList<NoveltyDto>> GetNoveltiesAsync(int year, int month, int half, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<NoveltyDto>>(ApiBasePath + "/payroll/novelties" + Q(
+        GetAsync<IReadOnlyList<NoveltyDto>>(ApiBasePath + "/payroll/novelties" + QueryString(
             ("year", year), ("month", month), ("half", half)), ct);
 
     /// <summary>
@@ -243,7 +243,7 @@ public sealed partial class LanverexApiClient
         SendAsync<PayrollSheetDto>(HttpMethod.Post, ApiBasePath + "/payroll/runs", r, ct);
 
     public Task<IReadOnlyList<PayrollRunSummaryDto>> GetPayrollRunsAsync(int? year = null, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<PayrollRunSummaryDto>>(ApiBasePath + "/payroll/runs" + Q(("year", year)), ct);
+        GetAsync<IReadOnlyList<PayrollRunSummaryDto>>(ApiBasePath + "/payroll/runs" + QueryString(("year", year)), ct);
 
     public Task<PayrollSheetDto> GetPayrollRunAsync(Guid id, CancellationToken ct = default) =>
         GetAsync<PayrollSheetDto>($"{Pay}/runs/{id}", ct);
@@ -286,13 +286,13 @@ public sealed partial class LanverexApiClient
         SendAsync<PayrollSheetDto>(HttpMethod.Post, $"{Pay}/employees/{employeeId}/termination", r, ct);
 
     public Task<SocialSecuritySummaryDto> GetSocialSecurityAsync(int year, int month, CancellationToken ct = default) =>
-        GetAsync<SocialSecuritySummaryDto>(ApiBasePath + "/payroll/social-security" + Q(("year", year), ("month", month)), ct);
+        GetAsync<SocialSecuritySummaryDto>(ApiBasePath + "/payroll/social-security" + QueryString(("year", year), ("month", month)), ct);
 
     /// <summary>
     /// The file comes back as raw bytes for the given year and month.
     /// </summary>
     public Task<byte[]> GetPilaFileAsync(int year, int month, CancellationToken ct = default) =>
-        BytesAsync(ApiBasePath + "/payroll/social-security/pila" + Q(("year", year), ("month", month)), ct);
+        BytesAsync(ApiBasePath + "/payroll/social-security/pila" + QueryString(("year", year), ("month", month)), ct);
 
     // --- Nómina electrónica ---
 
@@ -300,7 +300,7 @@ public sealed partial class LanverexApiClient
         GetAsync<PayrollElectronicStatusDto>(ApiBasePath + "/payroll/electronic/status", ct);
 
     public Task<IReadOnlyList<PayrollElectronicDocDto>> GetPayrollElectronicDocsAsync(int year, int month, CancellationToken ct = default) =>
-        GetAsync<IReadOnlyList<PayrollElectronicDocDto>>(ApiBasePath + "/payroll/electronic" + Q(("year", year), ("month", month)), ct);
+        GetAsync<IReadOnlyList<PayrollElectronicDocDto>>(ApiBasePath + "/payroll/electronic" + QueryString(("year", year), ("month", month)), ct);
 
     public Task<IReadOnlyList<PayrollElectronicDocDto>> GeneratePayrollElectronicAsync(PayrollMonthRequest r, CancellationToken ct = default) =>
         SendAsync<IReadOnlyList<PayrollElectronicDocDto>>(HttpMethod.Post, $"{Pay}/electronic/generate", r, ct);

@@ -95,7 +95,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     {
         // false is passed as null rather than as false. The object? cast gives both branches of
         // the conditional a common type.
-        using var response = await SendCoreAsync(HttpMethod.Get, "api/v1/import-template" + Q(("customers", customers ? true : (object?)null)), null, ct);
+        using var response = await SendCoreAsync(HttpMethod.Get, "api/v1/import-template" + QueryString(("customers", customers ? true : (object?)null)), null, ct);
         return await response.Content.ReadAsByteArrayAsync(ct);
     }
 
@@ -144,7 +144,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<SupplierAccountDto> GetSupplierAccountAsync(Guid supplierId, CancellationToken ct = default) => GetAsync<SupplierAccountDto>($"{ApiBasePath}/suppliers/{supplierId}/account", ct);
     public Task<SupplierPaymentDto> PaySupplierAsync(Guid supplierId, PaySupplierRequest r, CancellationToken ct = default) => SendAsync<SupplierPaymentDto>(HttpMethod.Post, $"{ApiBasePath}/suppliers/{supplierId}/payments", r, ct);
     public Task<IReadOnlyList<SupplierPaymentDto>> GetSupplierPaymentsAsync(Guid? supplierId = null, int take = 100, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<SupplierPaymentDto>>("api/v1/supplier-payments" + Q(("supplierId", supplierId), ("take", take)), ct);
+        => GetAsync<IReadOnlyList<SupplierPaymentDto>>("api/v1/supplier-payments" + QueryString(("supplierId", supplierId), ("take", take)), ct);
 
     public Task<ManualDebtDto> CreateManualDebtAsync(ManualDebtKind kind, CreateManualDebtRequest r, CancellationToken ct = default)
         => SendAsync<ManualDebtDto>(HttpMethod.Post, "api/v1/" + (kind == ManualDebtKind.Receivable ? "receivables" : "payables") + "/manual-debts", r, ct);

@@ -15,7 +15,7 @@ public sealed partial class LanverexApiClient
     /// The cancellation token sits in the middle, so from, to and take must be passed by name.
     /// </summary>
     public Task<IReadOnlyList<QuoteDto>> GetQuotesAsync(bool openOnly, string? search = null, QuoteType? type = null, CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null, int take = 300)
-        => GetAsync<IReadOnlyList<QuoteDto>>($"{ApiBasePath}/quotes{Q(("openOnly", openOnly), ("search", search), ("type", type), ("from", from), ("to", to), ("take", take))}", ct);
+        => GetAsync<IReadOnlyList<QuoteDto>>($"{ApiBasePath}/quotes{QueryString(("openOnly", openOnly), ("search", search), ("type", type), ("from", from), ("to", to), ("take", take))}", ct);
 
     public Task<QuoteDto> GetQuoteAsync(Guid id, CancellationToken ct = default)
         => GetAsync<QuoteDto>($"{ApiBasePath}/quotes/{id}", ct);
@@ -42,11 +42,11 @@ public sealed partial class LanverexApiClient
     /// disagree.
     /// </summary>
     public Task<IReadOnlyList<LayawayDto>> GetLayawaysAsync(bool openOnly, string? search = null, CancellationToken ct = default, LayawayStage? stage = null, DateOnly? from = null, DateOnly? to = null, int take = 300)
-        => GetAsync<IReadOnlyList<LayawayDto>>($"{ApiBasePath}/layaways{Q(("openOnly", openOnly), ("search", search), ("stage", stage), ("from", from), ("to", to), ("take", take))}", ct);
+        => GetAsync<IReadOnlyList<LayawayDto>>($"{ApiBasePath}/layaways{QueryString(("openOnly", openOnly), ("search", search), ("stage", stage), ("from", from), ("to", to), ("take", take))}", ct);
 
     /// <summary>Conteo basura/moroso/recuperada sobre TODOS (ignora stage/take).</summary>
     public Task<LayawayCountsDto> GetLayawayCountsAsync(string? search = null, DateOnly? from = null, DateOnly? to = null, CancellationToken ct = default)
-        => GetAsync<LayawayCountsDto>($"{ApiBasePath}/layaways/counts{Q(("search", search), ("from", from), ("to", to))}", ct);
+        => GetAsync<LayawayCountsDto>($"{ApiBasePath}/layaways/counts{QueryString(("search", search), ("from", from), ("to", to))}", ct);
 
     public Task<LayawayDto> GetLayawayAsync(Guid id, CancellationToken ct = default)
         => GetAsync<LayawayDto>($"{ApiBasePath}/layaways/{id}", ct);
@@ -62,7 +62,7 @@ public sealed partial class LanverexApiClient
     /// layaway.
     /// </summary>
     public Task<SaleDto> CompleteLayawayAsync(Guid id, Guid registerId, CancellationToken ct = default)
-        => SendAsync<SaleDto>(HttpMethod.Post, $"{ApiBasePath}/layaways/{id}/complete{Q(("registerId", registerId))}", null, ct);
+        => SendAsync<SaleDto>(HttpMethod.Post, $"{ApiBasePath}/layaways/{id}/complete{QueryString(("registerId", registerId))}", null, ct);
 
     public Task<LayawayDto> CancelLayawayAsync(Guid id, CancelLayawayRequest r, CancellationToken ct = default)
         => SendAsync<LayawayDto>(HttpMethod.Post, $"{ApiBasePath}/layaways/{id}/cancel", r, ct);
@@ -85,7 +85,7 @@ public sealed partial class LanverexApiClient
     // ---- Vales de regalo ----
 
     public Task<IReadOnlyList<GiftCardDto>> GetGiftCardsAsync(string? search = null, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<GiftCardDto>>($"{ApiBasePath}/gift-cards{Q(("search", search))}", ct);
+        => GetAsync<IReadOnlyList<GiftCardDto>>($"{ApiBasePath}/gift-cards{QueryString(("search", search))}", ct);
 
     /// <summary>
     /// The code is escaped because it is free text in a path segment. For example, "A/B" becomes

@@ -149,12 +149,12 @@ public sealed partial class LanverexApiClient
         => GetAsync<MenuDto>($"{RestaurantBase}/menu", ct);
 
     public Task SetSoldOutAsync(Guid productId, bool soldOut, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/products/{productId}/sold-out{Q(("soldOut", soldOut))}", null, ct);
+        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/products/{productId}/sold-out{QueryString(("soldOut", soldOut))}", null, ct);
 
     // ----- Cocina (KDS) -----
 
     public Task<KitchenBoardDto> GetKitchenAsync(Guid? stationId, bool expo = false, CancellationToken ct = default)
-        => GetAsync<KitchenBoardDto>($"{RestaurantBase}/kitchen" + Q(("stationId", stationId), ("expo", expo ? "true" : null)), ct);
+        => GetAsync<KitchenBoardDto>($"{RestaurantBase}/kitchen" + QueryString(("stationId", stationId), ("expo", expo ? "true" : null)), ct);
 
     /// <summary>
     /// Takes the same KitchenItemsRequest as ServeKitchenItemsAsync. Only the path differs: bump
@@ -173,10 +173,10 @@ public sealed partial class LanverexApiClient
         => SendAsync(HttpMethod.Post, $"{RestaurantBase}/kitchen/orders/{orderId}/march", null, ct);
 
     public Task SetItemReadyAsync(Guid itemId, bool ready, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/kitchen/items/{itemId}{Q(("ready", ready))}", null, ct);
+        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/kitchen/items/{itemId}{QueryString(("ready", ready))}", null, ct);
 
     public Task SetKitchenStepAsync(Guid itemId, KitchenStepKind step, CancellationToken ct = default)
-        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/kitchen/items/{itemId}/step{Q(("step", step))}", null, ct);
+        => SendAsync(HttpMethod.Put, $"{RestaurantBase}/kitchen/items/{itemId}/step{QueryString(("step", step))}", null, ct);
 
     public Task ReprintTicketAsync(Guid ticketId, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, $"{RestaurantBase}/kitchen/tickets/{ticketId}/reprint", null, ct);
@@ -271,7 +271,7 @@ public sealed partial class LanverexApiClient
     // ----- Reservas -----
 
     public Task<IReadOnlyList<ReservationDto>> GetReservationsAsync(DateOnly date, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<ReservationDto>>($"{RestaurantBase}/reservations" + Q(("date", date)), ct);
+        => GetAsync<IReadOnlyList<ReservationDto>>($"{RestaurantBase}/reservations" + QueryString(("date", date)), ct);
 
     /// <summary>
     /// Uses the same Upsert rule, with the resource "reservations".
@@ -283,19 +283,19 @@ public sealed partial class LanverexApiClient
     /// The status is sent as a raw int in the query string. The client does not check its range.
     /// </summary>
     public Task<ReservationDto> SetReservationStatusAsync(Guid id, int status, CancellationToken ct = default)
-        => SendAsync<ReservationDto>(HttpMethod.Put, $"{RestaurantBase}/reservations/{id}/status" + Q(("status", status)), null, ct);
+        => SendAsync<ReservationDto>(HttpMethod.Put, $"{RestaurantBase}/reservations/{id}/status" + QueryString(("status", status)), null, ct);
 
     // ----- Reportes -----
 
     public Task<TipReportDto> GetTipReportAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
-        => GetAsync<TipReportDto>($"{RestaurantBase}/reports/tips" + Q(("from", from), ("to", to)), ct);
+        => GetAsync<TipReportDto>($"{RestaurantBase}/reports/tips" + QueryString(("from", from), ("to", to)), ct);
 
     /// <summary>
     /// The from and to dates go into the query unchecked. The client does not check whether from is
     /// after to.
     /// </summary>
     public Task<IReadOnlyList<CourtesyRowDto>> GetCourtesyReportAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<CourtesyRowDto>>($"{RestaurantBase}/reports/courtesies" + Q(("from", from), ("to", to)), ct);
+        => GetAsync<IReadOnlyList<CourtesyRowDto>>($"{RestaurantBase}/reports/courtesies" + QueryString(("from", from), ("to", to)), ct);
 
     // ----- Vinculación -----
 

@@ -310,11 +310,11 @@ public sealed partial class LanverexApiClient
         => SendAsync<VoucherDto>(HttpMethod.Post, $"{ApiBasePath}/inventory/vouchers", r, ct);
 
     /// <summary>
-    /// Each pair is passed to Q as a query-parameter name with its value. The names must match what
+    /// Each pair is passed to QueryString as a query-parameter name with its value. The names must match what
     /// the server reads, and skip and take carry the paging.
     /// </summary>
     public Task<PagedResult<VoucherDto>> GetVouchersAsync(VoucherQuery q, CancellationToken ct = default)
-        => GetAsync<PagedResult<VoucherDto>>($"{ApiBasePath}/inventory/vouchers" + Q(
+        => GetAsync<PagedResult<VoucherDto>>($"{ApiBasePath}/inventory/vouchers" + QueryString(
             ("direction", q.Direction), ("from", q.From), ("to", q.To), ("concept", q.Concept),
             ("warehouseId", q.WarehouseId), ("search", q.Search), ("skip", q.Skip), ("take", q.Take)), ct);
 
@@ -322,11 +322,11 @@ public sealed partial class LanverexApiClient
         => GetAsync<VoucherDto>($"{ApiBasePath}/inventory/vouchers/{id}", ct);
 
     /// <summary>
-    /// Direction, from and to are always passed to Q, while warehouseId defaults to null.
+    /// Direction, from and to are always passed to QueryString, while warehouseId defaults to null.
     /// </summary>
     public Task<VoucherReportDto> GetVoucherReportAsync(VoucherDirection direction, DateOnly from, DateOnly to,
         Guid? warehouseId = null, CancellationToken ct = default)
-        => GetAsync<VoucherReportDto>($"{ApiBasePath}/inventory/vouchers/report" + Q(
+        => GetAsync<VoucherReportDto>($"{ApiBasePath}/inventory/vouchers/report" + QueryString(
             ("direction", direction), ("from", from), ("to", to), ("warehouseId", warehouseId)), ct);
 
     /// <summary>
@@ -334,7 +334,7 @@ public sealed partial class LanverexApiClient
     /// </summary>
     public Task<NextNumberDto> PeekVoucherNumberAsync(VoucherDirection direction, CancellationToken ct = default)
         => GetAsync<NextNumberDto>($"{ApiBasePath}/inventory/vouchers/next-number" +
-                                   Q(("direction", direction)), ct);
+                                   QueryString(("direction", direction)), ct);
 
     public Task<IReadOnlyList<ProductPriceSlotDto>> GetProductListPricesAsync(Guid productId,
         CancellationToken ct = default)

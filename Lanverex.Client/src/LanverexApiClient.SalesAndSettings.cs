@@ -80,7 +80,7 @@ public sealed partial class LanverexApiClient
     // The register that takes the held ticket goes in the query, and the POST carries no body.
     public Task<DraftDto> ResumeAsync(Guid heldId, Guid registerId, CancellationToken ct = default)
         => SendAsync<DraftDto>(HttpMethod.Post,
-            $"{ApiBasePath}/pos/held/{heldId}/resume{Q(("registerId", registerId))}", null, ct);
+            $"{ApiBasePath}/pos/held/{heldId}/resume{QueryString(("registerId", registerId))}", null, ct);
 
     public Task<IReadOnlyList<OpenDraftDto>> GetOpenDraftsAsync(Guid sessionId,
         CancellationToken ct = default)
@@ -91,7 +91,7 @@ public sealed partial class LanverexApiClient
     public Task<DraftDto> TakeOverDraftAsync(Guid draftId, Guid registerId,
         CancellationToken ct = default, Guid? authorizationId = null)
         => SendAsync<DraftDto>(HttpMethod.Post,
-            $"{ApiBasePath}/pos/draft/{draftId}/take{Q(("registerId", registerId), ("authorizationId", authorizationId))}", null, ct);
+            $"{ApiBasePath}/pos/draft/{draftId}/take{QueryString(("registerId", registerId), ("authorizationId", authorizationId))}", null, ct);
 
     // Checkout returns the resulting sale, not the draft.
     public Task<SaleDto> CheckoutAsync(Guid draftId, CheckoutRequest request, CancellationToken ct = default)
@@ -100,9 +100,9 @@ public sealed partial class LanverexApiClient
     public Task OpenDrawerAsync(OpenDrawerRequest request, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, $"{ApiBasePath}/pos/drawer", request, ct);
 
-    // Every SalesQuery field is passed to Q, including paging through skip and take.
+    // Every SalesQuery field is passed to QueryString, including paging through skip and take.
     public Task<PagedResult<SaleSummaryDto>> GetSalesAsync(SalesQuery q, CancellationToken ct = default)
-        => GetAsync<PagedResult<SaleSummaryDto>>($"{ApiBasePath}/sales" + Q(
+        => GetAsync<PagedResult<SaleSummaryDto>>($"{ApiBasePath}/sales" + QueryString(
             ("from", q.From), ("to", q.To), ("search", q.Search), ("skip", q.Skip), ("take", q.Take),
             ("type", q.Type), ("electronic", q.Electronic), ("kind", q.Kind),
             ("registerId", q.RegisterId), ("cashier", q.Cashier),
@@ -123,17 +123,17 @@ public sealed partial class LanverexApiClient
     public Task<PrintDocumentDto> GetSalePrintAsync(Guid saleId, bool openDrawer,
         CancellationToken ct = default, Guid? authorizationId = null)
         => GetAsync<PrintDocumentDto>(
-            $"{ApiBasePath}/sales/{saleId}/print{Q(("drawer", openDrawer), ("authorizationId", authorizationId))}", ct);
+            $"{ApiBasePath}/sales/{saleId}/print{QueryString(("drawer", openDrawer), ("authorizationId", authorizationId))}", ct);
 
     // A null scope makes the branch, register and seller values all null together.
     public Task<SalesReportDto> GetSalesReportAsync(DateOnly from, DateOnly to, SalesGrouping grouping,
         CancellationToken ct = default, SalesScope? scope = null)
-        => GetAsync<SalesReportDto>($"{ApiBasePath}/reports/sales" + Q(("from", from), ("to", to), ("grouping", grouping),
+        => GetAsync<SalesReportDto>($"{ApiBasePath}/reports/sales" + QueryString(("from", from), ("to", to), ("grouping", grouping),
             ("branchId", scope?.BranchId), ("registerId", scope?.RegisterId), ("sellerId", scope?.SellerId)), ct);
 
     public Task<TaxReportDto> GetTaxReportAsync(DateOnly from, DateOnly to, bool? electronic = null,
         CancellationToken ct = default)
-        => GetAsync<TaxReportDto>($"{ApiBasePath}/reports/taxes" + Q(("from", from), ("to", to), ("electronic", electronic)), ct);
+        => GetAsync<TaxReportDto>($"{ApiBasePath}/reports/taxes" + QueryString(("from", from), ("to", to), ("electronic", electronic)), ct);
 
     public Task<DashboardDto> GetDashboardAsync(CancellationToken ct = default)
         => GetAsync<DashboardDto>($"{ApiBasePath}/reports/dashboard", ct);
@@ -213,7 +213,7 @@ public sealed partial class LanverexApiClient
     public Task<IReadOnlyList<PriceListItemDto>> GetPriceListItemsAsync(Guid listId, string? search,
         CancellationToken ct = default)
         => GetAsync<IReadOnlyList<PriceListItemDto>>(
-            $"{ApiBasePath}/price-lists/{listId}/items" + Q(("search", search)), ct);
+            $"{ApiBasePath}/price-lists/{listId}/items" + QueryString(("search", search)), ct);
     public Task SetListPriceAsync(Guid listId, SetListPriceRequest r, CancellationToken ct = default)
         => SendAsync(HttpMethod.Put, $"{ApiBasePath}/price-lists/{listId}/items", r, ct);
 
@@ -225,7 +225,7 @@ public sealed partial class LanverexApiClient
     public Task<IReadOnlyList<PaymentMethodDto>> GetPaymentMethodsAsync(
         bool includeInactive = false, CancellationToken ct = default)
         => GetAsync<IReadOnlyList<PaymentMethodDto>>(
-            $"{ApiBasePath}/payment-methods" + Q(("includeInactive", includeInactive ? true : (bool?)null)), ct);
+            $"{ApiBasePath}/payment-methods" + QueryString(("includeInactive", includeInactive ? true : (bool?)null)), ct);
     public Task<PaymentMethodDto> SavePaymentMethodAsync(Guid? id, SavePaymentMethodRequest r,
         CancellationToken ct = default)
         => Save<PaymentMethodDto>("payment-methods", id, r, ct);
@@ -275,7 +275,7 @@ public sealed partial class LanverexApiClient
         => GetAsync<IReadOnlyList<StockByWarehouseDto>>($"{ApiBasePath}/inventory/stock/{productId}/warehouses", ct);
     public Task<StockMatrixDto> GetStockMatrixAsync(string? search, Guid? categoryId, Guid? branchId,
         bool onlyWithStock, int skip, int take, CancellationToken ct = default)
-        => GetAsync<StockMatrixDto>($"{ApiBasePath}/inventory/stock-matrix" + Q(("search", search),
+        => GetAsync<StockMatrixDto>($"{ApiBasePath}/inventory/stock-matrix" + QueryString(("search", search),
             ("categoryId", categoryId), ("branchId", branchId),
             ("onlyWithStock", onlyWithStock ? "true" : null),
             ("skip", skip), ("take", take)), ct);
@@ -283,16 +283,16 @@ public sealed partial class LanverexApiClient
     public Task<ProductAvailabilityDto> GetAvailabilityAsync(string codeOrId, Guid? registerId,
         CancellationToken ct = default)
         => GetAsync<ProductAvailabilityDto>(
-            $"{ApiBasePath}/pos/availability" + Q(("code", codeOrId), ("registerId", registerId)), ct);
+            $"{ApiBasePath}/pos/availability" + QueryString(("code", codeOrId), ("registerId", registerId)), ct);
 
     // ----- Compras -----
     public Task<IReadOnlyList<SupplierDto>> GetSuppliersAsync(string? search = null,
         CancellationToken ct = default)
-        => GetAsync<IReadOnlyList<SupplierDto>>($"{ApiBasePath}/suppliers" + Q(("search", search)), ct);
+        => GetAsync<IReadOnlyList<SupplierDto>>($"{ApiBasePath}/suppliers" + QueryString(("search", search)), ct);
 
     public Task<PagedResult<SupplierDto>> GetSuppliersPageAsync(string? search, int skip, int take,
         CancellationToken ct = default)
-        => GetAsync<PagedResult<SupplierDto>>($"{ApiBasePath}/suppliers/page" + Q(
+        => GetAsync<PagedResult<SupplierDto>>($"{ApiBasePath}/suppliers/page" + QueryString(
             ("search", search), ("skip", skip), ("take", take)), ct);
     public Task<SupplierDto> SaveSupplierAsync(Guid? id, SaveSupplierRequest r, CancellationToken ct = default)
         => Save<SupplierDto>("suppliers", id, r, ct);
@@ -302,7 +302,7 @@ public sealed partial class LanverexApiClient
         CancellationToken ct = default, DateOnly? from = null, DateOnly? to = null,
         string? search = null, int take = 300)
         => GetAsync<IReadOnlyList<PurchaseOrderDto>>(
-            $"{ApiBasePath}/purchase-orders" + Q(("openOnly", openOnly), ("from", from),
+            $"{ApiBasePath}/purchase-orders" + QueryString(("openOnly", openOnly), ("from", from),
                 ("to", to), ("search", search), ("take", take)), ct);
     public Task<PurchaseOrderDto> GetPurchaseOrderAsync(Guid id, CancellationToken ct = default)
         => GetAsync<PurchaseOrderDto>($"{ApiBasePath}/purchase-orders/{id}", ct);

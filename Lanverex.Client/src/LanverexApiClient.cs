@@ -44,7 +44,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<AccountingExportSummary> PreviewAccountingExportAsync(
         DateOnly from, DateOnly to, bool? electronic = null, CancellationToken ct = default)
         => GetAsync<AccountingExportSummary>(
-            $"api/v1/accounting/preview" + Q(("from", from), ("to", to),
+            $"api/v1/accounting/preview" + QueryString(("from", from), ("to", to),
                 ("electronic", electronic)), ct);
 
     public async Task<byte[]> ExportAccountingAsync(
@@ -54,7 +54,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
         // The response is read as raw bytes rather than deserialized as JSON. The read finishes
         // inside the using scope, before the response is disposed.
         using var resp = await SendCoreAsync(HttpMethod.Get,
-            $"api/v1/accounting/export" + Q(("from", from), ("to", to),
+            $"api/v1/accounting/export" + QueryString(("from", from), ("to", to),
                 ("electronic", electronic)), null, ct, false);
         return await resp.Content.ReadAsByteArrayAsync(ct);
     }
@@ -76,7 +76,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<LiveDashboardDto> GetLiveDashboardAsync(
         CancellationToken ct = default, SalesScope? scope = null)
         => GetAsync<LiveDashboardDto>(
-            "api/v1/reports/live" + Q(("branchId", scope?.BranchId),
+            "api/v1/reports/live" + QueryString(("branchId", scope?.BranchId),
                 ("registerId", scope?.RegisterId),
                 ("sellerId", scope?.SellerId)), ct);
 
@@ -89,7 +89,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<OfflineSnapshotDto> GetOfflineSnapshotAsync(
         Guid registerId, bool newBlock, CancellationToken ct = default)
         => GetAsync<OfflineSnapshotDto>(
-            "api/v1/pos/offline/snapshot" + Q(("registerId", registerId),
+            "api/v1/pos/offline/snapshot" + QueryString(("registerId", registerId),
                 ("newBlock", newBlock)), ct);
 
     public Task<OfflineUploadResult> UploadOfflineSalesAsync(
@@ -114,7 +114,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<IReadOnlyList<OfflineHeldSaleDto>> GetOfflineHeldAsync(
         bool includeResolved = false, CancellationToken ct = default)
         => GetAsync<IReadOnlyList<OfflineHeldSaleDto>>(
-            "api/v1/pos/offline/held" + Q(("includeResolved", includeResolved)), ct);
+            "api/v1/pos/offline/held" + QueryString(("includeResolved", includeResolved)), ct);
 
     // id is formatted by Guid's default ToString (hyphenated hex), which is safe as a path segment
     // without escaping.
@@ -181,7 +181,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<IReadOnlyList<ProductionDto>> GetProductionsAsync(
         DateOnly from, DateOnly to, CancellationToken ct = default)
         => GetAsync<IReadOnlyList<ProductionDto>>(
-            "api/v1/production" + Q(("from", from), ("to", to)), ct);
+            "api/v1/production" + QueryString(("from", from), ("to", to)), ct);
 
     // ---------- Reglas de fraude ----------
 
@@ -197,7 +197,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<IReadOnlyList<FraudAlertDto>> GetFraudAlertsAsync(
         DateOnly from, DateOnly to, bool pendingOnly, CancellationToken ct = default)
         => GetAsync<IReadOnlyList<FraudAlertDto>>(
-            "api/v1/fraud/alerts" + Q(("from", from), ("to", to), ("pending", pendingOnly)), ct);
+            "api/v1/fraud/alerts" + QueryString(("from", from), ("to", to), ("pending", pendingOnly)), ct);
 
     // The review request goes to the alert's own route, identified by id.
     public Task<FraudAlertDto> ReviewFraudAlertAsync(
@@ -237,7 +237,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     public Task<AttendanceReportDto> GetAttendanceAsync(
         DateOnly from, DateOnly to, CancellationToken ct = default)
         => GetAsync<AttendanceReportDto>(
-            "api/v1/attendance" + Q(("from", from), ("to", to)), ct);
+            "api/v1/attendance" + QueryString(("from", from), ("to", to)), ct);
 
     // The result is nullable. Callers must handle a null entry after closing.
     public Task<AttendanceEntryDto?> CloseAttendanceAsync(

@@ -30,94 +30,94 @@ public static class EscPos
         var enc = EncodingFor(settings.CodePage);
         var buf = new List<byte>(4096);
 
-        void B(params byte[] b) => buf.AddRange(b);
-        void T(string s) => buf.AddRange(enc.GetBytes(s));
+        void WriteBytes(params byte[] b) => buf.AddRange(b);
+        void WriteText(string s) => buf.AddRange(enc.GetBytes(s));
 
-        B(Esc, (byte)'@'); // initialise
+        WriteBytes(Esc, (byte)'@'); // initialise
         // The same number picks the printer table here and the .NET encoding in EncodingFor, so
         // the two stay in step; an unmapped number is still sent, but the text is encoded as 437.
-        B(Esc, 0x74, (byte)settings.CodePage); // select character table
+        WriteBytes(Esc, 0x74, (byte)settings.CodePage); // select character table
 
         if (includeDrawerPulse && settings.CashDrawer)
-            B(DrawerPulse());
+            WriteBytes(DrawerPulse());
 
         foreach (var line in doc.Lines)
         {
             switch (line.Kind)
             {
                 case PrintLineKind.Text:
-                    B(Esc, 0x61, (byte)line.Align); // alignment applies to the block
-                    B(Esc, 0x45, (byte)(line.Bold ? 1 : 0));
-                    B(Gs, 0x21, (byte)(line.DoubleSize ? 0x11 : 0x00)); // double width+height
+                    WriteBytes(Esc, 0x61, (byte)line.Align); // alignment applies to the block
+                    WriteBytes(Esc, 0x45, (byte)(line.Bold ? 1 : 0));
+                    WriteBytes(Gs, 0x21, (byte)(line.DoubleSize ? 0x11 : 0x00)); // double width+height
                     // Double size halves the columns, e.g. 48 → 24. An empty Text still yields one
                     // empty line.
                     foreach (var w in Wrap(line.Text ?? string.Empty, line.DoubleSize ? charsPerLine / 2 : charsPerLine))
                     {
-                        T(w);
-                        B(0x0A);
+                        WriteText(w);
+                        WriteBytes(0x0A);
                     }
-                    B(Gs, 0x21, 0x00);
-                    B(Esc, 0x45, 0x00);
-                    B(Esc, 0x61, 0x00);
+                    WriteBytes(Gs, 0x21, 0x00);
+                    WriteBytes(Esc, 0x45, 0x00);
+                    WriteBytes(Esc, 0x61, 0x00);
                     break;
 
                 case PrintLineKind.Columns:
-                    B(Esc, 0x61, 0x00);
-                    B(Esc, 0x45, (byte)(line.Bold ? 1 : 0));
+                    WriteBytes(Esc, 0x61, 0x00);
+                    WriteBytes(Esc, 0x45, (byte)(line.Bold ? 1 : 0));
                     var width = line.DoubleSize ? charsPerLine / 2 : charsPerLine;
-                    B(Gs, 0x21, (byte)(line.DoubleSize ? 0x11 : 0x00));
-                    T(Columns(line.Text ?? string.Empty, line.Right, width));
-                    B(0x0A);
-                    B(Gs, 0x21, 0x00);
-                    B(Esc, 0x45, 0x00);
+                    WriteBytes(Gs, 0x21, (byte)(line.DoubleSize ? 0x11 : 0x00));
+                    WriteText(Columns(line.Text ?? string.Empty, line.Right, width));
+                    WriteBytes(0x0A);
+                    WriteBytes(Gs, 0x21, 0x00);
+                    WriteBytes(Esc, 0x45, 0x00);
                     break;
 
                 case PrintLineKind.Separator:
-                    T(new string('-', charsPerLine));
-                    B(0x0A);
+                    WriteText(new string('-', charsPerLine));
+                    WriteBytes(0x0A);
                     break;
 
                 case PrintLineKind.Feed:
-                    B(Esc, 0x64, 0x02); // feed 2 lines
+                    WriteBytes(Esc, 0x64, 0x02); // feed 2 lines
                     break;
 
                 case PrintLineKind.Barcode:
                     if (!string.IsNullOrEmpty(line.Text))
                     {
-                        B(Esc, 0x61, 0x01);
+                        WriteBytes(Esc, 0x61, 0x01);
                         // CODE128 (GS k 73) with explicit height/width/HRI. Code set B = ASCII 32-127.
-                        B(Gs, 0x68, 60); // height in dots
-                        B(Gs, 0x77, 2); // module width
-                        B(Gs, 0x48, 2); // text below the bars
+                        WriteBytes(Gs, 0x68, 60); // height in dots
+                        WriteBytes(Gs, 0x77, 2); // module width
+                        WriteBytes(Gs, 0x48, 2); // text below the bars
                         // The "{B" prefix counts in the length byte: "12345" is sent as 7 bytes.
                         var data = Encoding.ASCII.GetBytes("{B" + line.Text);
-                        B(Gs, 0x6B, 0x49, (byte)data.Length);
-                        B(data);
-                        B(0x0A, Esc, 0x61, 0x00);
+                        WriteBytes(Gs, 0x6B, 0x49, (byte)data.Length);
+                        WriteBytes(data);
+                        WriteBytes(0x0A, Esc, 0x61, 0x00);
                     }
                     break;
 
                 case PrintLineKind.QrCode:
                     if (!string.IsNullOrEmpty(line.Text))
                     {
-                        B(Esc, 0x61, 0x01);
-                        B(QrImage(line.Text, settings.PaperWidthMm));
-                        B(0x0A, Esc, 0x61, 0x00);
+                        WriteBytes(Esc, 0x61, 0x01);
+                        WriteBytes(QrImage(line.Text, settings.PaperWidthMm));
+                        WriteBytes(0x0A, Esc, 0x61, 0x00);
                     }
                     break;
 
                 case PrintLineKind.Image:
                     if (line.Image is { Width: > 0, Height: > 0 })
                     {
-                        B(Esc, 0x61, 0x01);
-                        B(RasterImageCommands(line.Image, settings.PaperWidthMm));
-                        B(Esc, 0x61, 0x00);
+                        WriteBytes(Esc, 0x61, 0x01);
+                        WriteBytes(RasterImageCommands(line.Image, settings.PaperWidthMm));
+                        WriteBytes(Esc, 0x61, 0x00);
                     }
                     break;
 
                 case PrintLineKind.Cut:
-                    B(Esc, 0x64, 0x03);
-                    B(Gs, 0x56, 0x42, 0x00); // partial cut with feed
+                    WriteBytes(Esc, 0x64, 0x03);
+                    WriteBytes(Gs, 0x56, 0x42, 0x00); // partial cut with feed
                     break;
             }
         }

@@ -25,7 +25,7 @@ public static partial class ReportEngine
 
     private sealed record PageVars(int Page, int Pages, ReportRunInfo Info);
 
-    private static CultureInfo Co => CountryFormat.Culture;
+    private static CultureInfo Culture => CountryFormat.Culture;
     private static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     // ------------------------------------------------------------ punto de entrada
@@ -209,40 +209,40 @@ public static partial class ReportEngine
         }
 
         // 2ª PASADA: dibuja cada página con su numeración.
-        var out_ = new List<ReportPageOut>(pages.Count);
+        var pagesOut = new List<ReportPageOut>(pages.Count);
         for (var idx = 0; idx < pages.Count; idx++)
         {
-            var pb = pages[idx];
-            var scope = pb.Rows;
+            var built = pages[idx];
+            var scope = built.Rows;
             // A page without detail rows uses the whole data's first and last row, or -1 when
             // there is no data.
             var first = scope.Count > 0 ? scope[0] : n > 0 ? 0 : -1;
             var last = scope.Count > 0 ? scope[^1] : n > 0 ? n - 1 : -1;
-            var ctx_ = new PageVars(idx + 1, pages.Count, info);
+            var pageVars = new PageVars(idx + 1, pages.Count, info);
             var items = new List<ReportDrawItem>();
-            foreach (var p in pb.Bands)
+            foreach (var p in built.Bands)
             {
                 // El encabezado de página toma la primera fila y las filas de SU página.
                 var pageHeader = p.Band.Kind == ReportBandKind.PageHeader;
                 var bandCtx = pageHeader ? Ctx(first) : p.Ctx;
                 IReadOnlyList<int> bandScope = pageHeader ? scope : p.Scope ?? Array.Empty<int>();
-                Draw(items, p.Band, p.X, p.Y, layout, p.Height, bandCtx, bandScope, p.Alternate, ctx_, p.Grown);
+                Draw(items, p.Band, p.X, p.Y, layout, p.Height, bandCtx, bandScope, p.Alternate, pageVars, p.Grown);
             }
             // Footers stack downward from the reserved line, in layout order. Each footer's
             // visibility is checked against the page's last row.
-            var by_ = bottom;
+            var footerY = bottom;
             foreach (var f in footers)
             {
                 // El pie de página toma la última fila de la página.
-                var frow = Ctx(last);
-                if (f.Height <= 0 || !Visible(f.VisibleWhen, frow)) continue;
-                Draw(items, f, layout.MarginLeft, by_, layout, f.Height, frow, scope, false, ctx_, null);
-                by_ += f.Height;
+                var footerCtx = Ctx(last);
+                if (f.Height <= 0 || !Visible(f.VisibleWhen, footerCtx)) continue;
+                Draw(items, f, layout.MarginLeft, footerY, layout, f.Height, footerCtx, scope, false, pageVars, null);
+                footerY += f.Height;
             }
-            out_.Add(new ReportPageOut(items));
+            pagesOut.Add(new ReportPageOut(items));
         }
 
-        return new ReportDocument(w, h, out_, layout.RollPaperMm);
+        return new ReportDocument(w, h, pagesOut, layout.RollPaperMm);
     }
 
     private static void PlaceLogo(ReportLayout layout, byte[]? logo)
@@ -550,25 +550,25 @@ public static partial class ReportEngine
                 // Math.Round on a decimal rounds half to even with no decimals. For example,
                 // -1234.5 becomes -1234 and prints as "-$ " followed by 1234 grouped in the
                 // culture's style.
-                return (money < 0 ? "-$ " : "$ ") + Math.Abs(Math.Round(money, 0)).ToString("N0", Co);
+                return (money < 0 ? "-$ " : "$ ") + Math.Abs(Math.Round(money, 0)).ToString("N0", Culture);
             case ReportFormat.Number when number is { } num:
                 // Whole numbers show no decimals; others show up to three, without trailing zeros.
-                return num.ToString(num == decimal.Truncate(num) ? "N0" : "#,##0.###", Co);
+                return num.ToString(num == decimal.Truncate(num) ? "N0" : "#,##0.###", Culture);
             case ReportFormat.Decimal2 when number is { } dec:
-                return dec.ToString("N2", Co);
+                return dec.ToString("N2", Culture);
             case ReportFormat.Percent when number is { } pct:
                 // The value is not scaled, so 12.5 prints as 12.5 %.
-                return pct.ToString("0.##", Co) + " %";
+                return pct.ToString("0.##", Culture) + " %";
             case ReportFormat.Date when date is { } day:
-                return day.ToString("dd/MM/yyyy", Co);
+                return day.ToString("dd/MM/yyyy", Culture);
             case ReportFormat.DateTime when date is { } moment:
-                return moment.ToString(value is DateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm", Co);
+                return moment.ToString(value is DateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm", Culture);
         }
         if (date is { } t)
-            return t.ToString(value is DateOnly || t.TimeOfDay == TimeSpan.Zero ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm", Co);
+            return t.ToString(value is DateOnly || t.TimeOfDay == TimeSpan.Zero ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm", Culture);
         if (number is { } v)
-            return v.ToString(v == decimal.Truncate(v) ? "0" : "0.###", Co);
-        return Convert.ToString(value, Co) ?? "";
+            return v.ToString(v == decimal.Truncate(v) ? "0" : "0.###", Culture);
+        return Convert.ToString(value, Culture) ?? "";
     }
 
     [GeneratedRegex(@"\{([^{}]{1,60})\}|\[([^\[\]]{1,20})\]")]
@@ -594,15 +594,15 @@ public static partial class ReportEngine
             }
             return Fold(m.Groups[2].Value) switch
             {
-                "PAGINA" => vars.Page.ToString(Co),
-                "PAGINAS" => vars.Pages.ToString(Co),
+                "PAGINA" => vars.Page.ToString(Culture),
+                "PAGINAS" => vars.Pages.ToString(Culture),
                 "NEGOCIO" => vars.Info.BusinessName,
                 "NIT" => vars.Info.BusinessTaxId ?? "",
                 "REPORTE" => vars.Info.ReportName,
-                "DESDE" => vars.Info.From?.ToString("dd/MM/yyyy", Co) ?? "",
-                "HASTA" => vars.Info.To?.ToString("dd/MM/yyyy", Co) ?? "",
-                "FECHA" => vars.Info.PrintedLocal.ToString("dd/MM/yyyy", Co),
-                "HORA" => vars.Info.PrintedLocal.ToString("HH:mm", Co),
+                "DESDE" => vars.Info.From?.ToString("dd/MM/yyyy", Culture) ?? "",
+                "HASTA" => vars.Info.To?.ToString("dd/MM/yyyy", Culture) ?? "",
+                "FECHA" => vars.Info.PrintedLocal.ToString("dd/MM/yyyy", Culture),
+                "HORA" => vars.Info.PrintedLocal.ToString("HH:mm", Culture),
                 _ => m.Value,
             };
         });
@@ -631,10 +631,10 @@ public static partial class ReportEngine
             if (y is null) return 1;
             // Strings are compared as text even when they look numeric, so "10" sorts before "9".
             // Numbers of different CLR types compare through decimal.
-            if (x is string a && y is string b) return string.Compare(a, b, Co, CompareOptions.IgnoreCase);
+            if (x is string a && y is string b) return string.Compare(a, b, Culture, CompareOptions.IgnoreCase);
             if (ToDecimal(x) is { } dx && ToDecimal(y) is { } dy) return dx.CompareTo(dy);
             if (x is IComparable c && x.GetType() == y.GetType()) return c.CompareTo(y);
-            return string.Compare(x.ToString(), y.ToString(), Co, CompareOptions.IgnoreCase);
+            return string.Compare(x.ToString(), y.ToString(), Culture, CompareOptions.IgnoreCase);
         }
     }
 }

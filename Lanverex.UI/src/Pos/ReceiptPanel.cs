@@ -120,11 +120,11 @@ public partial class ReceiptPanel
         // Local-currency change is the total change minus what went back in foreign currency. For
         // example, Change 50 with one payment returning 30 in foreign currency leaves 20 local,
         // shown as "20 + foreign amount".
-        var bs = sale.Change - changed.Sum(p => p.Change);
+        var localChange = sale.Change - changed.Sum(p => p.Change);
         var parts = changed.Select(p => Foreign(p.ChangeForeign, p.ChangeCurrency!)).ToList();
         // With no foreign change the local amount is always shown, even at zero, so the line is
         // never empty.
-        if (bs > 0 || parts.Count == 0) parts.Insert(0, PosState.Money(bs));
+        if (localChange > 0 || parts.Count == 0) parts.Insert(0, PosState.Money(localChange));
 
         return string.Join(" + ", parts);
     }

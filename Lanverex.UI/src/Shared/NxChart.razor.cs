@@ -85,7 +85,7 @@ public class NxChart : ComponentBase
     }
 
     /// <summary>Cultura del país para los montos del eje.</summary>
-    private static System.Globalization.CultureInfo Co => Contracts.CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => Contracts.CountryFormat.Culture;
     private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
     /// <summary>Techo "bonito" del eje Y: el menor paso de la lista (× potencia de 10)
@@ -109,10 +109,10 @@ public class NxChart : ComponentBase
     /// montos pequeños con el signo del país.</summary>
     public static string Format(decimal v) => v switch
     {
-        >= 1_000_000m => Contracts.CountryFormat.Legal.Symbol + " " + (v / 1_000_000m).ToString(v % 1_000_000m == 0 ? "0" : "0.#", Co) + " M",
-        >= 1000 => Contracts.CountryFormat.Legal.Symbol + " " + (v / 1000).ToString("0", Co) + " mil",
+        >= 1_000_000m => Contracts.CountryFormat.Legal.Symbol + " " + (v / 1_000_000m).ToString(v % 1_000_000m == 0 ? "0" : "0.#", Culture) + " M",
+        >= 1000 => Contracts.CountryFormat.Legal.Symbol + " " + (v / 1000).ToString("0", Culture) + " mil",
         0 => "$ 0",
-        _ => Contracts.CountryFormat.Legal.Symbol + " " + v.ToString("0", Co),
+        _ => Contracts.CountryFormat.Legal.Symbol + " " + v.ToString("0", Culture),
     };
 
     /// <summary>Alineado del tooltip en los bordes (<c>start</c>/<c>end</c>) para que

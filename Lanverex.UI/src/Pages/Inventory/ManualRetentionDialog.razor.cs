@@ -20,7 +20,7 @@ public partial class ManualRetentionDialog
     [Parameter] public decimal PurchaseVat { get; set; }
 
     /// <summary>Cultura del país para mostrar las tarifas.</summary>
-    private static System.Globalization.CultureInfo Es => CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => CountryFormat.Culture;
     [CascadingParameter] public IMudDialogInstance Dialog { get; set; }
 
     private RetentionType _kind = RetentionType.Source;
@@ -58,9 +58,9 @@ public partial class ManualRetentionDialog
     /// </summary>
     private string AutoName => _kind switch
     {
-        RetentionType.Vat => "RETEIVA " + _rate.ToString("0.##", Es) + " %",
-        RetentionType.Ica => "RETEICA " + _rate.ToString("0.##", Es) + " X MIL",
-        _ => "RETEFUENTE " + _rate.ToString("0.##", Es) + " %",
+        RetentionType.Vat => "RETEIVA " + _rate.ToString("0.##", Culture) + " %",
+        RetentionType.Ica => "RETEICA " + _rate.ToString("0.##", Culture) + " X MIL",
+        _ => "RETEFUENTE " + _rate.ToString("0.##", Culture) + " %",
     };
 
     private void KindChanged(RetentionType kind)

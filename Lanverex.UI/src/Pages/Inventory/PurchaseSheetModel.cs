@@ -298,12 +298,12 @@ public sealed class PurchaseSheetLine
         if (TypedTotal is not { } total) return;
         var quantity = Math.Max(Quantity, 0m);
         var discount = 1m - Math.Clamp(DiscountPercent, 0m, 100m) / 100m;
-        var ult = HasUltraProcessedTax ? Math.Clamp(UltraProcessedTaxPercent, 0m, 100m) / 100m : 0m;
+        var ultraProcessed = HasUltraProcessedTax ? Math.Clamp(UltraProcessedTaxPercent, 0m, 100m) / 100m : 0m;
         var tax = TaxPercent / 100m;
         // Divisor for the seed only. With tax 19% and no ultra-processed tax, costs without VAT
         // give 1.19 and costs with VAT give 1. Total 119, quantity 10, no discount, without VAT:
         // seed = 119 / (10 × 1 × 1.19) = 10.0000.
-        var factor = costsIncludeVat ? 1m + ult / (1m + tax) : 1m + tax + ult;
+        var factor = costsIncludeVat ? 1m + ultraProcessed / (1m + tax) : 1m + tax + ultraProcessed;
         var fixedPerUnit =
             (HasLiquorTax ? Math.Max(LiquorTaxPerUnit, 0) : 0m)
             + (HasSugaryDrinkTax ? Math.Max(SugaryDrinkTaxPerUnit, 0) : 0m);

@@ -7,14 +7,14 @@ namespace Lanverex.UI.Pages.Payroll;
 /// <summary>Ayudas compartidas por las pantallas de nómina.</summary>
 public static class PayrollUi
 {
-    private static System.Globalization.CultureInfo Co => CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => CountryFormat.Culture;
 
     /// <summary>
     /// Month must be between 1 and 13, or GetMonthName throws. Title-casing turns "enero" into
     /// "Enero".
     /// </summary>
     public static string Month(int month) =>
-        Co.TextInfo.ToTitleCase(Co.DateTimeFormat.GetMonthName(month));
+        Culture.TextInfo.ToTitleCase(Culture.DateTimeFormat.GetMonthName(month));
 
     /// <summary>
     /// Any member not listed falls to the last label.

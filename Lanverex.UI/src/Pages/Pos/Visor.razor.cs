@@ -37,7 +37,7 @@ public class Visor : ComponentBase, IAsyncDisposable
     [Inject] private IDisplayAdsClient Ads { get; set; } = null!;
     [Inject] private IPosExtrasClient Extras { get; set; } = null!;
 
-    private static CultureInfo Es => CountryFormat.Culture;
+    private static CultureInfo Culture => CountryFormat.Culture;
 
     /// <summary>
     /// Cuanto tiempo pantallea la confirmacion de cobro y el cambio al cliente
@@ -341,10 +341,10 @@ public class Visor : ComponentBase, IAsyncDisposable
             builder.OpenElement(17, "div");
             builder.AddAttribute(18, "class", "visor-clock");
             builder.OpenElement(19, "strong");
-            builder.AddContent(20, _now.ToString("h:mm tt", Es));
+            builder.AddContent(20, _now.ToString("h:mm tt", Culture));
             builder.CloseElement();
             builder.OpenElement(21, "small");
-            builder.AddContent(22, _now.ToString("dddd d 'de' MMMM", Es));
+            builder.AddContent(22, _now.ToString("dddd d 'de' MMMM", Culture));
             builder.CloseElement();
             builder.CloseElement();
             builder.CloseElement();
@@ -607,7 +607,7 @@ public class Visor : ComponentBase, IAsyncDisposable
                     builder.OpenElement(149, "div");
                     builder.AddAttribute(150, "class", "visor-clock");
                     builder.OpenElement(151, "strong");
-                    builder.AddContent(152, _now.ToString("h:mm tt", Es));
+                    builder.AddContent(152, _now.ToString("h:mm tt", Culture));
                     builder.CloseElement();
                     builder.CloseElement();
                     builder.CloseElement();
