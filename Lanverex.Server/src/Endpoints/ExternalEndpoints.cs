@@ -95,8 +95,7 @@ public static class ExternalEndpoints
     private static async Task<ExternalPage<ExternalProductDto>> Productos(HttpContext h, string? desde, int? limite, string? buscar,
         Guid? categoria, ExternalInventoryService s, CancellationToken ct)
     {
-        var page = await s.ProductsAsync(Caller(h), desde, limite ?? 200, buscar, categoria, ct);
-        return page;
+        return await s.ProductsAsync(Caller(h), desde, limite ?? 200, buscar, categoria, ct);
     }
 
     /// <summary>
@@ -104,14 +103,12 @@ public static class ExternalEndpoints
     /// </summary>
     private static async Task<IReadOnlyList<ExternalCategoryDto>> Categorias(HttpContext h, ExternalInventoryService s, CancellationToken ct)
     {
-        var items = await s.CategoriesAsync(Caller(h), ct);
-        return items;
+        return await s.CategoriesAsync(Caller(h), ct);
     }
 
     private static async Task<IReadOnlyList<ExternalWarehouseDto>> Bodegas(HttpContext h, ExternalInventoryService s, CancellationToken ct)
     {
-        var items = await s.WarehousesAsync(Caller(h), ct);
-        return items;
+        return await s.WarehousesAsync(Caller(h), ct);
     }
 
     /// <summary>The integration <see cref="IntegrationAuth.RequireIntegration"/> let in.</summary>
@@ -124,7 +121,6 @@ public static class ExternalEndpoints
     private static async Task<ExternalPage<ExternalStockDto>> Stock(HttpContext h, Guid? bodega, string? codigo, DateTimeOffset? cambiadosDesde,
         string? desde, int? limite, ExternalInventoryService s, CancellationToken ct)
     {
-        var page = await s.StockAsync(Caller(h), bodega, codigo, cambiadosDesde?.UtcDateTime, desde, limite ?? 200, ct);
-        return page;
+        return await s.StockAsync(Caller(h), bodega, codigo, cambiadosDesde?.UtcDateTime, desde, limite ?? 200, ct);
     }
 }
