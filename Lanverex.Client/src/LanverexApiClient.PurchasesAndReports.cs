@@ -95,7 +95,7 @@ public sealed partial class LanverexApiClient : IAccountingClient, IDemoDataClie
     {
         // false is passed as null rather than as false. The object? cast gives both branches of
         // the conditional a common type.
-        using var response = await SendCoreAsync(HttpMethod.Get, "api/v1/import-template" + QueryString(("customers", customers ? true : (object?)null)), null, ct);
+        using var response = await SendCoreAsync(HttpMethod.Get, "api/v1/import-template" + QueryString(("customers", customers ? true : null)), null, ct);
         return await response.Content.ReadAsByteArrayAsync(ct);
     }
 

@@ -466,7 +466,7 @@ public static partial class ReportEngine
         double db => (decimal)db,
         float f => (decimal)f,
         short sh => sh,
-        _ => (decimal?)null,
+        _ => null,
     };
 
     private static string FieldText(Context ctx, string? field, ReportFormat format)
@@ -512,9 +512,9 @@ public static partial class ReportEngine
         // Sum of nothing is 0. Average, Min and Max of nothing print "".
         decimal? result = el.Aggregate switch
         {
-            ReportAggregate.Average => values.Count != 0 ? values.Average() : (decimal?)null,
-            ReportAggregate.Min => values.Count != 0 ? values.Min() : (decimal?)null,
-            ReportAggregate.Max => values.Count != 0 ? values.Max() : (decimal?)null,
+            ReportAggregate.Average => values.Count != 0 ? values.Average() : null,
+            ReportAggregate.Min => values.Count != 0 ? values.Min() : null,
+            ReportAggregate.Max => values.Count != 0 ? values.Max() : null,
             _ => values.Sum(),
         };
         // The total takes the field's type, so money fields total as money.
@@ -541,7 +541,7 @@ public static partial class ReportEngine
         {
             DateTime dt => dt,
             DateOnly d => d.ToDateTime(TimeOnly.MinValue),
-            _ => (DateTime?)null,
+            _ => null,
         };
         // A value that doesn't fit the chosen format falls through to the generic rendering below.
         switch (format)

@@ -255,7 +255,7 @@ public static class RetailCompleteEndpoints
                 form["title"].ToString(),
                 int.TryParse((string?)form["durationSeconds"], out var seconds) ? seconds : 8,
                 !bool.TryParse((string?)form["isActive"], out var active) || active,
-                Guid.TryParse((string?)form["branchId"], out var branchId) ? branchId : (Guid?)null);
+                Guid.TryParse((string?)form["branchId"], out var branchId) ? branchId : null);
             await using var stream = file.OpenReadStream();
             return await s.UploadAsync(await a.ResolveAsync(u, ct), stream, file.FileName, file.Length, request, ct);
         }).DisableAntiforgery();

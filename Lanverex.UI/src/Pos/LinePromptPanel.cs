@@ -205,9 +205,9 @@ public class LinePromptPanel : ComponentBase
         // Blazor diffs by these sequence numbers, so each must stay fixed to its place in the
         // tree.
         __builder.OpenComponent<PosModal>(0);
-        __builder.AddComponentParameter(1, "Title", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
-        __builder.AddComponentParameter(2, "Subtitle", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Subtitle));
-        __builder.AddComponentParameter(3, "OnClose", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, State.Close)));
+        __builder.AddComponentParameter(1, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Title));
+        __builder.AddComponentParameter(2, "Subtitle", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Subtitle));
+        __builder.AddComponentParameter(3, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, State.Close)));
         __builder.AddAttribute(4, "ChildContent", (RenderFragment)((__builder2) =>
         {
             if (Mode is LinePromptMode.LineDiscount or LinePromptMode.TotalDiscount)
@@ -261,7 +261,7 @@ public class LinePromptPanel : ComponentBase
             if (Mode == LinePromptMode.Price && Line is { AsksPrice: false })
             {
                 __builder2.OpenComponent<PosListPrices>(33);
-                __builder2.AddComponentParameter(34, "Load", (object)new Func<Task<IReadOnlyList<ListPriceDto>>>(State.SelectedLineListPricesAsync));
+                __builder2.AddComponentParameter(34, "Load", new Func<Task<IReadOnlyList<ListPriceDto>>>(State.SelectedLineListPricesAsync));
                 // Selected highlights the list price that equals the typed value, and it is null
                 // while the text doesn't parse.
                 __builder2.AddComponentParameter(35, "Selected", PosState.TryParseNumber(_value.Replace(".", ""), out var _sel) ? _sel : (decimal?)null);
@@ -291,12 +291,12 @@ public class LinePromptPanel : ComponentBase
             __builder2.OpenElement(45, "div");
             __builder2.AddAttribute(46, "class", "prompt-pad");
             __builder2.OpenComponent<NumPad>(47);
-            __builder2.AddComponentParameter(48, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_value));
+            __builder2.AddComponentParameter(48, "Value", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(_value));
             // For amounts, NumPad text goes through AmountText and decimals are disabled, so
             // amounts are entered as whole numbers.
-            __builder2.AddComponentParameter(49, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, v => _value = IsAmount ? PosState.AmountText(v) : v)));
-            __builder2.AddComponentParameter(50, "AllowDecimal", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(!IsAmount));
-            __builder2.AddComponentParameter(51, "Target", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("#pos-prompt"));
+            __builder2.AddComponentParameter(49, "ValueChanged", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<string>>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, v => _value = IsAmount ? PosState.AmountText(v) : v)));
+            __builder2.AddComponentParameter(50, "AllowDecimal", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(!IsAmount));
+            __builder2.AddComponentParameter(51, "Target", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("#pos-prompt"));
             __builder2.CloseComponent();
             __builder2.CloseElement();
         }));

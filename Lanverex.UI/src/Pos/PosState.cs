@@ -682,7 +682,7 @@ public sealed partial class PosState(
     /// <summary>La línea que llegó sin todos sus IMEI: la API la rechaza en el cobro, así que el
     /// panel se abre solo a capturarlos.</summary>
     public DraftLineDto? LineMissingSerials => Draft?.Lines.FirstOrDefault(l =>
-        l.RequiresSerials && (decimal)(l.Serials?.Count ?? 0) < l.Quantity);
+        l.RequiresSerials && (l.Serials?.Count ?? 0) < l.Quantity);
 
     /// <summary>
     /// Fija las series de una línea. Si llegan menos series que la cantidad, la línea se baja a lo
@@ -1536,7 +1536,7 @@ public sealed partial class PosState(
             // The serials panel opens only when no other panel is open, and only for the selected
             // line.
             if (Panel is PosPanel.None && SelectedLine is { RequiresSerials: true } line
-                && (decimal)(line.Serials?.Count ?? 0) < line.Quantity)
+                && (line.Serials?.Count ?? 0) < line.Quantity)
                 Open(PosPanel.Serials);
             // The display is published only after a successful change.
             await PublishDraftAsync();

@@ -47,7 +47,7 @@ public class PresentationsPanel : ComponentBase
         builder.OpenComponent<PosModal>(0);
         builder.AddComponentParameter(1, "Title", p.Name);
         builder.AddComponentParameter(2, "Subtitle", "¿Cómo lo vende?");
-        builder.AddComponentParameter(3, "OnClose", EventCallback.Factory.Create(this, (Action)State.Close));
+        builder.AddComponentParameter(3, "OnClose", EventCallback.Factory.Create(this, State.Close));
         builder.AddComponentParameter(4, "ChildContent", (RenderFragment)(b => RenderOptions(b, p)));
         builder.CloseComponent();
     }

@@ -654,7 +654,7 @@ public partial class ReturnPanel : IDisposable
             // On lines with serials the chosen serials must match the quantity exactly. For
             // example, quantity 2 with one serial is refused. Lines without serials are not
             // checked.
-            if ((decimal)(input.Serials?.Count ?? 0) != input.Quantity)
+            if ((input.Serials?.Count ?? 0) != input.Quantity)
             {
                 State.Error = "Elija las series que devuelve el cliente de " + sold.Name + ".";
                 return false;

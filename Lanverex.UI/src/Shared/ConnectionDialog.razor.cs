@@ -40,7 +40,7 @@ public class ConnectionDialog : ComponentBase
             content.AddComponentParameter(3, "OnConnected", EventCallback.Factory.Create<bool>(this, ConnectedAsync));
             // Re-rendering on busy changes updates the Connect button's Disabled state from the
             // editor's Busy value.
-            content.AddComponentParameter(4, "OnBusyChanged", EventCallback.Factory.Create(this, (Action)StateHasChanged));
+            content.AddComponentParameter(4, "OnBusyChanged", EventCallback.Factory.Create(this, StateHasChanged));
             content.AddComponentReferenceCapture(5, value => _editor = (ConnectionEditor)value);
             content.CloseComponent();
         }));

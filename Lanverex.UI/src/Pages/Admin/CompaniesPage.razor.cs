@@ -195,7 +195,7 @@ public class CompaniesPage : ComponentBase, IDisposable
         builder.OpenComponent<MudTable<CompanyAdminDto>>(20);
         // A null overview yields an empty list, so the table shows its loading or empty state
         // instead of failing.
-        builder.AddComponentParameter(21, "Items", (IEnumerable<CompanyAdminDto>)(_overview?.Companies ?? Array.Empty<CompanyAdminDto>()));
+        builder.AddComponentParameter(21, "Items", _overview?.Companies ?? Array.Empty<CompanyAdminDto>());
         builder.AddComponentParameter(22, "Loading", _loading);
         builder.AddComponentParameter(23, "Dense", true);
         builder.AddComponentParameter(24, "Hover", true);

@@ -263,7 +263,7 @@ public class ControlRangeDialog : ComponentBase
                         // A null register is the "all registers" choice, and it matches the null
                         // default of _register. It must stay the first item so an unassigned block
                         // shows a selected entry.
-                        select.AddComponentParameter(131, "Value", (Guid?)null);
+                        select.AddComponentParameter(131, "Value", null);
                         select.AddAttribute(132, "ChildContent", (RenderFragment)(option => option.AddContent(133, "Todas las cajas con formas libres")));
                         select.CloseComponent();
                         // Every iteration reuses sequence numbers 134–137. A loop needs this so

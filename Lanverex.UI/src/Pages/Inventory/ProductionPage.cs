@@ -157,7 +157,7 @@ public class ProductionPage : ComponentBase
         builder.CloseElement();
 
         builder.OpenComponent<MudDataGrid<ProductionDto>>(40);
-        builder.AddComponentParameter(41, "Items", (IEnumerable<ProductionDto>)_list);
+        builder.AddComponentParameter(41, "Items", _list);
         builder.AddComponentParameter(42, "Loading", _busy);
         builder.AddComponentParameter(43, "Dense", true);
         builder.AddComponentParameter(44, "Hover", true);

@@ -635,7 +635,7 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
                         s.AddAttribute(209, "ChildContent", (RenderFragment)(o =>
                         {
                             o.OpenComponent<MudSelectItem<Guid?>>(210);
-                            o.AddComponentParameter(211, "Value", (Guid?)null);
+                            o.AddComponentParameter(211, "Value", null);
                             o.AddAttribute(212, "ChildContent", (RenderFragment)(c => c.AddContent(213, l.Unit)));
                             o.CloseComponent();
                             foreach (var pp in l.Presentations)

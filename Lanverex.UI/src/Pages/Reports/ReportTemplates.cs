@@ -760,7 +760,7 @@ public class ReportTemplates : ComponentBase
             items.OpenComponent<MudSelectItem<Guid?>>(275);
             // The null item means "classic" on the overall row and "same as all branches" on a
             // branch row (see AssignAsync).
-            items.AddComponentParameter(276, "Value", (Guid?)null);
+            items.AddComponentParameter(276, "Value", null);
             items.AddComponentParameter(277, "ChildContent", (RenderFragment)(text =>
                 text.AddContent(278, row.SiteId is null ? "Clásico (el de siempre)" : "Igual que en todas las sedes")));
             items.CloseComponent();

@@ -153,7 +153,7 @@ public class CategoryStationsDialog : ComponentBase
                     {
                         options.OpenComponent<MudSelectItem<Guid?>>(31);
                         // A null value leaves the category without a station.
-                        options.AddComponentParameter(32, "Value", (Guid?)null);
+                        options.AddComponentParameter(32, "Value", null);
                         options.AddAttribute(33, "ChildContent", (RenderFragment)(item => item.AddContent(34, "Ninguna")));
                         options.CloseComponent();
 

@@ -86,7 +86,7 @@ public class ModifiersPage : ComponentBase
         builder.AddMarkupContent(15, "\r\n\r\n");
 
         builder.OpenComponent<MudTable<ModifierGroupDto>>(16);
-        builder.AddComponentParameter(17, "Items", (IEnumerable<ModifierGroupDto>)_groups);
+        builder.AddComponentParameter(17, "Items", _groups);
         builder.AddComponentParameter(18, "Dense", true);
         builder.AddComponentParameter(19, "Hover", true);
         builder.AddComponentParameter(20, "Elevation", 0);

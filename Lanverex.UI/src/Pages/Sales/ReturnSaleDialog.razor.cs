@@ -112,7 +112,7 @@ public class ReturnSaleDialog : ComponentBase
             {
                 { x => x.ProductName, l.Name },
                 { x => x.Choices, l.ReturnableSerials },
-                { x => x.Initial, (IReadOnlyList<string>)SerialsOf(l.LineNo) },
+                { x => x.Initial, SerialsOf(l.LineNo) },
                 { x => x.Max, (int)(l.Quantity - l.Returned) },
                 // El tono del cuadro: aquí se eligen qué aparatos vuelven.
                 { x => x.ChosenTitle, "Se devuelven" },
