@@ -196,7 +196,7 @@ public class StockByWarehouse : ComponentBase
                 subtitle.Add($"Categoría: {_categories.FirstOrDefault(x => x.Id == category)?.Name}");
             if (_onlyWithStock) subtitle.Add("Solo con existencia");
 
-            return new ExportRequest(format, "Existencias por bodega", columns, data, subtitle);
+            return new ExportRequest(format, Title, columns, data, subtitle);
         }
         catch (ApiException ex)
         {
