@@ -67,11 +67,11 @@ public sealed partial class PayrollService
 
     // ─── Comprobantes ────────────────────────────────────────────
 
-    private static System.Globalization.CultureInfo Co => CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => CountryFormat.Culture;
     /// <summary>
     /// Amounts are rounded to whole units, with grouping taken from the country culture.
     /// </summary>
-    private static string Money(decimal v) => "$" + v.ToString("N0", Co);
+    private static string Money(decimal v) => "$" + v.ToString("N0", Culture);
 
     private async Task<(PayslipData Data, string? Email)> PayslipAsync(Guid runId, Guid lineId, CancellationToken ct)
     {

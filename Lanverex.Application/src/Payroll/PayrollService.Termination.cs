@@ -105,7 +105,7 @@ public sealed partial class PayrollService
         var pending = Math.Max(0m, earned - taken);
         if (pending > 0m)
             items.Add(new ConceptAmount(PayrollConcept.VacationCompensated,
-                $"{pending.ToString("0.##", Co)} días pendientes × {Money(employee.Salary / 30m)}", pending,
+                $"{pending.ToString("0.##", Culture)} días pendientes × {Money(employee.Salary / 30m)}", pending,
                 PayrollLaw.Peso(employee.Salary / 30m * pending)));
 
         if (r.Cause == TerminationReason.WithoutJustCause)

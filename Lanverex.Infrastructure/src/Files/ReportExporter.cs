@@ -16,7 +16,7 @@ namespace Lanverex.Infrastructure.Files;
 /// </summary>
 internal sealed class ReportExporter : IReportExporter
 {
-    private static CultureInfo Co => CountryFormat.Culture; // dates and decimals follow the country
+    private static CultureInfo Culture => CountryFormat.Culture; // dates and decimals follow the country
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture; // the grid's numeric strings
 
     static ReportExporter()
@@ -66,7 +66,7 @@ internal sealed class ReportExporter : IReportExporter
             sheet.Cell(row, 1).Value = f;
             sheet.Cell(row++, 1).Style.Font.SetFontColor(XLColor.Gray);
         }
-        sheet.Cell(row, 1).Value = "Generado el " + generatedLocal.ToString("dd/MM/yyyy h:mm tt", Co);
+        sheet.Cell(row, 1).Value = "Generado el " + generatedLocal.ToString("dd/MM/yyyy h:mm tt", Culture);
         sheet.Cell(row++, 1).Style.Font.SetFontColor(XLColor.Gray);
         row++;
         var headerRow = row;
@@ -163,7 +163,7 @@ internal sealed class ReportExporter : IReportExporter
         heading.Format.SpaceAfter = Unit.FromPoint(2);
         foreach (var f in r.Filters ?? [])
             section.AddParagraph(f).Format.Font.Color = Colors.DimGray;
-        var stamp = section.AddParagraph("Generado el " + generatedLocal.ToString("dd/MM/yyyy h:mm tt", Co));
+        var stamp = section.AddParagraph("Generado el " + generatedLocal.ToString("dd/MM/yyyy h:mm tt", Culture));
         stamp.Format.Font.Color = Colors.Gray;
         stamp.Format.SpaceAfter = Unit.FromPoint(8);
 
@@ -275,15 +275,15 @@ internal sealed class ReportExporter : IReportExporter
                 // Money is shown without decimals, with the sign before the symbol, grouped by the
                 // country culture. This matches the Excel money format.
                 if (decimal.TryParse(value, NumberStyles.Number, Inv, out var m))
-                    return (m < 0 ? "-$ " : "$ ") + Math.Abs(m).ToString("N0", Co);
+                    return (m < 0 ? "-$ " : "$ ") + Math.Abs(m).ToString("N0", Culture);
                 break;
             case ExportColumnKind.Number:
                 if (decimal.TryParse(value, NumberStyles.Number, Inv, out var n))
-                    return n.ToString("#,##0.##", Co); // trailing zeros trimmed
+                    return n.ToString("#,##0.##", Culture); // trailing zeros trimmed
                 break;
             case ExportColumnKind.Date:
                 if (DateTime.TryParse(value, Inv, DateTimeStyles.None, out var d))
-                    return d.ToString("dd/MM/yyyy h:mm tt", Co);
+                    return d.ToString("dd/MM/yyyy h:mm tt", Culture);
                 break;
         }
         return value;

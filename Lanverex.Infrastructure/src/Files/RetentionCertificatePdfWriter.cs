@@ -32,7 +32,7 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
     }
 
     /// <summary>Amounts are in the agent's currency, as the certificates are.</summary>
-    private static CultureInfo Co => CountryFormat.Culture;
+    private static CultureInfo Culture => CountryFormat.Culture;
 
     /// <summary>
     /// Draws the logo vertically centred in a band `height` tall and at most four times as wide.
@@ -62,7 +62,7 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
     /// typographic minus sign before the dollar sign rather than a hyphen after it.
     /// </summary>
     private static string Money(decimal v) =>
-        (v < 0 ? "−$" : "$") + Math.Abs(v).ToString("N0", Co);
+        (v < 0 ? "−$" : "$") + Math.Abs(v).ToString("N0", Culture);
 
     /// <summary>
     /// Everything is drawn on one page, and the bytes of the saved PDF are returned.
@@ -171,8 +171,8 @@ internal sealed class RetentionCertificatePdfWriter : IRetentionCertificateRende
                 // ICA is reported as a rate per thousand, so it is shown that
                 // way instead of as a percentage.
                 kind == RetentionType.Ica
-                    ? (line.RatePercent * 10).ToString("0.##", Co) + " ‰"
-                    : line.RatePercent.ToString("0.##", Co) + " %",
+                    ? (line.RatePercent * 10).ToString("0.##", Culture) + " ‰"
+                    : line.RatePercent.ToString("0.##", Culture) + " %",
                 Money(line.Amount),
             }, regular);
             top += 16;

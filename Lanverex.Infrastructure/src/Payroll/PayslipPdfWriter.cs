@@ -10,7 +10,7 @@ namespace Lanverex.Infrastructure.Payroll;
 internal sealed class PayslipPdfWriter : IPayslipRenderer
 {
     private const string Family = "Arial";
-    private static System.Globalization.CultureInfo Co => CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => CountryFormat.Culture;
 
     private static readonly XColor Ink = XColor.FromArgb(30, 41, 59);
     private static readonly XColor Muted = XColor.FromArgb(100, 116, 139);
@@ -28,7 +28,7 @@ internal sealed class PayslipPdfWriter : IPayslipRenderer
     /// N0 rounds to whole units and drops cents; grouping follows CountryFormat.Culture, e.g.
     /// 1234567.6 prints with its separators as 1,234,568 in the chosen culture's style.
     /// </summary>
-    private static string Money(decimal v) => "$" + v.ToString("N0", Co);
+    private static string Money(decimal v) => "$" + v.ToString("N0", Culture);
 
     public byte[] Render(PayslipData d)
     {

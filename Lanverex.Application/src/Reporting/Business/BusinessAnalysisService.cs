@@ -49,14 +49,14 @@ public sealed partial class BusinessAnalysisService(
         }
 
         public string Label(int i) => ByMonth
-            ? From.AddMonths(i).ToString("MMM yy", Co)
-            : From.AddDays(i).ToString(Buckets <= 7 ? "ddd d" : "d MMM", Co);
+            ? From.AddMonths(i).ToString("MMM yy", Culture)
+            : From.AddDays(i).ToString(Buckets <= 7 ? "ddd d" : "d MMM", Culture);
 
         public string Detail(int i) => ByMonth
-            ? From.AddMonths(i).ToString("MMMM yyyy", Co) + " frente a "
-                + PrevFrom.AddMonths(i).ToString("MMMM yyyy", Co)
-            : From.AddDays(i).ToString("dddd d MMM", Co) + " frente a "
-                + PrevFrom.AddDays(i).ToString("dddd d MMM", Co);
+            ? From.AddMonths(i).ToString("MMMM yyyy", Culture) + " frente a "
+                + PrevFrom.AddMonths(i).ToString("MMMM yyyy", Culture)
+            : From.AddDays(i).ToString("dddd d MMM", Culture) + " frente a "
+                + PrevFrom.AddDays(i).ToString("dddd d MMM", Culture);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public sealed partial class BusinessAnalysisService(
     private ReferenceData reference = reference;
     private SiteScope scope = sites;
 
-    private static System.Globalization.CultureInfo Co => CountryFormat.Culture;
+    private static System.Globalization.CultureInfo Culture => CountryFormat.Culture;
 
     /// <summary>
     /// El periodo y su periodo anterior, ya resueltos en la zona del negocio y acotados a días
@@ -193,7 +193,7 @@ public sealed partial class BusinessAnalysisService(
     /// Up to two decimals with trailing zeros dropped and culture separators, so 1234.50 becomes
     /// "1,234.5" in invariant-style formatting.
     /// </summary>
-    private static string Qty(decimal q) => q.ToString("#,0.##", Co);
+    private static string Qty(decimal q) => q.ToString("#,0.##", Culture);
     /// <summary>
     /// The singular is used only for exactly 1, so 0 and 1.5 take the plural.
     /// </summary>

@@ -114,8 +114,8 @@ public sealed partial class BusinessReportService
             var group = byPeriod[key].ToList();
             var returned = returnsByPeriod[key].ToList();
             var date = DateTime.ParseExact(byMonth ? key + "-01" : key, "yyyy-MM-dd", null);
-            table.Row(byMonth ? Capital(date.ToString("MMMM yyyy", Co))
-                      : date.ToString("ddd d MMM yyyy", Co),
+            table.Row(byMonth ? Capital(date.ToString("MMMM yyyy", Culture))
+                      : date.ToString("ddd d MMM yyyy", Culture),
                 group.Count, group.Sum(x => x.Subtotal), group.Sum(x => x.DiscountTotal),
                 group.Sum(x => x.TaxTotal + x.AdditionalTaxTotal), group.Sum(x => x.Total),
                 group.Sum(x => x.RetentionTotal) - returned.Sum(x => x.RetentionTotal),

@@ -132,11 +132,11 @@ public sealed partial class BusinessReportService
     }
 
     /// <summary>
-    /// Uppercases only the first character, using culture `Co`. An empty string is returned
+    /// Uppercases only the first character, using `Culture`. An empty string is returned
     /// unchanged.
     /// </summary>
     private static string Capital(string s) =>
-        s.Length == 0 ? s : char.ToUpper(s[0], Co) + s[1..];
+        s.Length == 0 ? s : char.ToUpper(s[0], Culture) + s[1..];
 
     // ============================================================ Libro de ventas (con tributo)
     private async Task<ReportTable> SalesBookAsync(ReportDefinition def, Ctx c, CancellationToken ct)

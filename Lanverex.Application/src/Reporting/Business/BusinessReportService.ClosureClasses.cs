@@ -247,21 +247,21 @@ public sealed partial class BusinessReportService
             switch (grouping)
             {
                 case "month":
-                    return (local.ToString("yyyy-MM"), Capital(local.ToString("MMMM yyyy", Co)));
+                    return (local.ToString("yyyy-MM"), Capital(local.ToString("MMMM yyyy", Culture)));
                 case "hour":
                     // The two-digit key keeps the string order chronological: hour 9 becomes "09".
                     return (local.Hour.ToString("00"), $"{local.Hour:00}:00 – {local.Hour:00}:59");
                 case "weekday":
                     // The key is the weekday index with Monday first: Monday (1) becomes 0 and
                     // Sunday (0) becomes 6, so the keys sort Monday to Sunday.
-                    return ((((int)local.DayOfWeek + 6) % 7).ToString(), Capital(Co.DateTimeFormat.GetDayName(local.DayOfWeek)));
+                    return ((((int)local.DayOfWeek + 6) % 7).ToString(), Capital(Culture.DateTimeFormat.GetDayName(local.DayOfWeek)));
                 case "branch":
                     // Branch name serves as both key and label. Branches sharing a name merge into
                     // one row, and sales with an unknown branch fall under "Sin sede".
                     return (branches.GetValueOrDefault(s.BranchId, "Sin sede"), branches.GetValueOrDefault(s.BranchId, "Sin sede"));
                 default:
                     // Covers day grouping and any unrecognised grouping value.
-                    return (local.ToString("yyyy-MM-dd"), local.ToString("ddd d MMM yyyy", Co));
+                    return (local.ToString("yyyy-MM-dd"), local.ToString("ddd d MMM yyyy", Culture));
             }
         }
     }

@@ -29,18 +29,18 @@ public sealed partial class BusinessReportService
             switch (grouping)
             {
                 case "month":
-                    return (local.ToString("yyyy-MM"), Capital(local.ToString("MMMM yyyy", Co)));
+                    return (local.ToString("yyyy-MM"), Capital(local.ToString("MMMM yyyy", Culture)));
                 case "hour":
                     // The two-digit key keeps the string order chronological: hour 9 becomes "09".
                     return (local.Hour.ToString("00"), $"{local.Hour:00}:00 – {local.Hour:00}:59");
                 case "weekday":
                     // Monday first: Monday (1) becomes 0 and Sunday (0) becomes 6.
-                    return ((((int)local.DayOfWeek + 6) % 7).ToString(), Capital(Co.DateTimeFormat.GetDayName(local.DayOfWeek)));
+                    return ((((int)local.DayOfWeek + 6) % 7).ToString(), Capital(Culture.DateTimeFormat.GetDayName(local.DayOfWeek)));
                 case "branch":
                     // Sales with an unknown branch fall under "Sin sede".
                     return (branches.GetValueOrDefault(s.BranchId, "Sin sede"), branches.GetValueOrDefault(s.BranchId, "Sin sede"));
                 default:
-                    return (local.ToString("yyyy-MM-dd"), local.ToString("ddd d MMM yyyy", Co));
+                    return (local.ToString("yyyy-MM-dd"), local.ToString("ddd d MMM yyyy", Culture));
             }
         }
 
@@ -58,7 +58,7 @@ public sealed partial class BusinessReportService
                 // second, empty row.
                 if (!groups.ContainsKey(key))
                     groups[key] = (grouping == "month"
-                        ? Capital(dt.ToString("MMMM yyyy", Co)) : dt.ToString("ddd d MMM yyyy", Co), []);
+                        ? Capital(dt.ToString("MMMM yyyy", Culture)) : dt.ToString("ddd d MMM yyyy", Culture), []);
                 // Month steps restart from the first of the month, so a From of Jan 31 steps to
                 // Feb 1 and no month is skipped.
                 d = grouping == "month" ? new DateOnly(d.Year, d.Month, 1).AddMonths(1) : d.AddDays(1);

@@ -250,7 +250,7 @@ public sealed partial class BusinessReportService
         this.sites = sites;
     }
 
-    private static CultureInfo Co => CountryFormat.Culture;
+    private static CultureInfo Culture => CountryFormat.Culture;
 
     public async Task<ReportTableDto> RunAsync(Actor actor, string key, ReportQuery q, CancellationToken ct = default)
     {
