@@ -34,17 +34,17 @@ public sealed partial class PayrollService
         // Padding to five characters keeps both slices in range, even when no town code is set.
         var town = (e.TownCode ?? businessTown ?? "").PadRight(5);
         // 16%, or 26% with high-risk pension.
-        var pensionRate = e.Pensioner || exento ? 0m : 0.16m + (e.HighRiskPension ? 0.10m : 0m);
+        var pensionRate = e.Pensioner || exento ? 0m : PayrollLaw.EmployeePension + PayrollLaw.EmployerPension + (e.HighRiskPension ? 0.10m : 0m);
         // No employer health share on a non-exempt employee sets health to 4% only, zeroes the
         // solidarity and sub rates, and writes "S" below.
         var otherThanPrincipal = c.EmployerHealth == 0 && !exento;
-        var healthRate = exento ? (e.Contract == ContractType.Apprenticeship ? 0.125m : 0m)
-            : 0.04m + (otherThanPrincipal ? 0m : 0.085m);
+        var healthRate = exento ? (e.Contract == ContractType.Apprenticeship ? PayrollLaw.ApprenticeHealth : 0m)
+            : PayrollLaw.EmployeeHealth + (otherThanPrincipal ? 0m : PayrollLaw.EmployerHealth);
         var arlRate = PayrollLaw.ArlRate(e.RiskClass);
         // Both bases are derived back from the contributions: ARL 5,220 at rate 0.00522 gives
         // 1,000,000, and a family fund of 40,000 at 4% also gives 1,000,000.
         var arlBase = Math.Round(c.Arl / arlRate, 0);
-        var cajaBase = exento ? 0m : Math.Round(c.FamilyFund / 0.04m, 0);
+        var cajaBase = exento ? 0m : Math.Round(c.FamilyFund / PayrollLaw.FamilyFund, 0);
         var arlQ = Up100(c.Ibc * pensionRate);
         var baseContrib = Up100(c.Ibc * 0.005m);
         var baseSol = c.Solidarity > 0 ? Up100(c.Solidarity) : 0;
@@ -52,8 +52,8 @@ public sealed partial class PayrollService
         // solidarity of 80,000, fsp is 50,000 and fspExt is 30,000.
         var fsp = baseSol > 0 ? Math.Min(baseContrib, baseSol) : 0m;
         var fspExt = baseSol > 0 ? Math.Max(0, baseSol - baseContrib) : 0m;
-        var solRate = otherThanPrincipal || exento ? 0m : 0.02m;
-        var subRate = otherThanPrincipal || exento ? 0m : 0.03m;
+        var solRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Sena;
+        var subRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Icbf;
         var (ape1, ape2) = SplitName(e.LastName);
         var (nom1, nom2) = SplitName(e.FirstName);
 
@@ -103,7 +103,7 @@ public sealed partial class PayrollService
         Rate(s, healthRate, 7); N(s, Up100(c.Ibc * healthRate), 9);
         N(s, 0, 9); A(s, "", 15); N(s, 0, 9); A(s, "", 15); N(s, 0, 9);
         Rate(s, arlRate, 9); N(s, 1, 9); N(s, Up100(arlBase * arlRate), 9);
-        Rate(s, exento ? 0m : 0.04m, 7); N(s, Up100(cajaBase * (exento ? 0m : 0.04m)), 9);
+        Rate(s, exento ? 0m : PayrollLaw.FamilyFund, 7); N(s, Up100(cajaBase * (exento ? 0m : PayrollLaw.FamilyFund)), 9);
         Rate(s, solRate, 7); N(s, Up100(cajaBase * solRate), 9);
         Rate(s, subRate, 7); N(s, Up100(cajaBase * subRate), 9);
         Rate(s, 0, 7); N(s, 0, 9); Rate(s, 0, 7); N(s, 0, 9);
