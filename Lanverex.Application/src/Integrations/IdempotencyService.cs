@@ -129,7 +129,7 @@ public sealed class IdempotencyService
                 // discards the reservation with the business write.
                 record.Complete(200, respond(result));
                 await _uow.SaveChangesAsync(ct);
-                return (Replayed: (IdempotencyRecord?)null, Result: result);
+                return (Replayed: null, Result: result);
             }, ct);
         }
         catch (Exception ex) when (_tx.UniqueViolation(ex) is not null)

@@ -22,8 +22,8 @@ public sealed partial class RestaurantAdminService(IDataStore db, IUnitOfWork uo
                 Name = p.Name,
                 Code = p.Code,
                 CategoryId = p.CategoryId,
-                Own = infos.Where(k => k.ProductId == p.Id).Select(k => (Guid?)k.StationId).FirstOrDefault(),
-                FromCategory = categoryStations.Where(c => c.CategoryId == p.CategoryId).Select(c => (Guid?)c.StationId).FirstOrDefault()
+                Own = infos.Where(k => k.ProductId == p.Id).Select(k => k.StationId).FirstOrDefault(),
+                FromCategory = categoryStations.Where(c => c.CategoryId == p.CategoryId).Select(c => c.StationId).FirstOrDefault()
             });
         var pool = all;
         if (!string.IsNullOrWhiteSpace(query.Search))

@@ -51,7 +51,7 @@ public sealed partial class InventoryOpsService
         // day. A missing product shows its Id text as the name.
         DateOnly today = DateOnly.FromDateTime(clock.ToLocal(clock.UtcNow, (await business.BusinessAsync(ct)).TimeZoneId));
         return items.Select(i => new SerialDto(
-            ((Entity)i).Id, i.ProductId,
+            i.Id, i.ProductId,
             products.TryGetValue(i.ProductId, out Product? p) ? p.Code : "",
             p?.Name ?? i.ProductId.ToString(),
             i.Serial, (SerialState)i.Status,
@@ -110,7 +110,7 @@ public sealed partial class InventoryOpsService
         ?? throw AppException.NotFound("count.not_found", "Conteo no encontrado.");
 
     private static SupplierDto ToDto(Supplier s) => new(
-        ((Entity)s).Id,
+        s.Id,
         s.Name,
         s.TaxId,
         s.ContactName,

@@ -251,7 +251,7 @@ public sealed partial class PosService
         // Points are prorated by refund over the original total and rounded up. Earning 10 points
         // and refunding 25 of 100 gives ceil(2.5) = 3. The result is capped at what earlier
         // returns of the same ticket have not already taken back.
-        var toSay = Math.Min(earnedTotal - alreadySaid, (int)Math.Ceiling((decimal)earnedTotal * refund / original.Total));
+        var toSay = Math.Min(earnedTotal - alreadySaid, (int)Math.Ceiling(earnedTotal * refund / original.Total));
         if (toSay <= 0) { return; }
 
         var customer = await _data.FirstOrDefaultAsync(_data.Query<Customer>().Where(c => c.Id == original.CustomerId), ct);

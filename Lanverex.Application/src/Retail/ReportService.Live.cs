@@ -51,7 +51,7 @@ public sealed partial class ReportService
                 0m,
                 0m,
                 0m,
-                g.Sum(x => (decimal)x.Sale.Sign * x.Payment.Amount)))
+                g.Sum(x => x.Sale.Sign * x.Payment.Amount)))
             .OrderByDescending(r => r.Total)
             .ToList();
         var recent = sales.OrderByDescending(s => s.IssuedUtc).Take(8)
@@ -69,13 +69,13 @@ public sealed partial class ReportService
         // rounds halves to even: 155/2 = 77.5 gives 78, and 165/2 = 82.5 gives 82.
         return new LiveDashboardDto(
             nowUtc,
-            sales.Sum(s => (decimal)s.Sign * s.Total),
+            sales.Sum(s => s.Sign * s.Total),
             saleCount,
             saleCount == 0 ? 0 : decimal.Round(sales.Where(s => s.Kind == SaleKind.Sale).Sum(s => s.Total) / saleCount, 0),
             sales.Where(s => s.Kind == SaleKind.Return).Sum(s => s.Total),
             yesterdayByKind.Sum(s => (s.Kind == SaleKind.Sale ? 1 : -1) * s.Total),
             yesterdayByKind.Count(s => s.Kind == SaleKind.Sale),
-            sales.Sum(s => (decimal)s.Sign * s.Tip),
+            sales.Sum(s => s.Sign * s.Tip),
             await data.CountAsync(openSessionQuery, ct),
             sitesForMap,
             recentPayments,

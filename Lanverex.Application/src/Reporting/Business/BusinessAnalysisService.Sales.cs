@@ -158,14 +158,14 @@ public sealed partial class BusinessAnalysisService
         // Blank method names fall back to MethodName. Returns subtract their amount, only sale
         // payments are counted, and the list is capped at 6.
         var methods = Rank(byPay.GroupBy(x => string.IsNullOrWhiteSpace(x.MethodName) ? MethodName(x.Method) : x.MethodName),
-            x => (decimal)(x.Kind == SaleKind.Sale ? 1 : -1) * x.Amount,
+            x => (x.Kind == SaleKind.Sale ? 1 : -1) * x.Amount,
             g => Count(g.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.Count), "pago", "pagos"), 6);
 
         // The trend gets slots from both periods, each signed by kind.
         return new SalesAnalysisDto(
             p.From, p.To, p.PrevFrom, p.PrevTo, p.ByMonth,
             kpis,
-            Trend(p, slots, s => s.When, s => (decimal)s.Sign * s.Total, ""),
+            Trend(p, slots, s => s.When, s => s.Sign * s.Total, ""),
             best, sections, cashiers, methods);
     }
 }

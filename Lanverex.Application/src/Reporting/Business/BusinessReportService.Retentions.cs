@@ -55,7 +55,7 @@ public sealed partial class BusinessReportService
             t.Totals(null, "Total", "", "", "", "", "", null, net.Sum(r => r.Base), net.Sum(r => r.Amount));
         }
         foreach (var kind in RetentionTerms.Kinds)
-            t.Kpi(RetentionTerms.Name(kind), RetentionTotal((RetentionType)kind, items), ExportColumnKind.Money);
+            t.Kpi(RetentionTerms.Name(kind), RetentionTotal(kind, items), ExportColumnKind.Money);
         // This equals the Valor total in both layouts. For example, 1,000 withheld minus 150
         // reversed by returns gives 850.
         t.Kpi("Neto a declarar", items.Sum(x => x.r.Amount) - returnsRet.Sum(r => r.RetentionTotal), ExportColumnKind.Money, "accent");

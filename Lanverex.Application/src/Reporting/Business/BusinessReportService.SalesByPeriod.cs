@@ -70,7 +70,7 @@ public sealed partial class BusinessReportService
             table.Row([period, .. PeriodCells(list)]);
         table.Totals(["Total", .. PeriodCells(sales)]);
 
-        var net = sales.Sum(s => (decimal)s.Sign * s.Total);
+        var net = sales.Sum(s => s.Sign * s.Total);
         var documents = sales.Count(s => s.Kind == SaleKind.Sale);
         table.Kpi("Venta neta", net, ExportColumnKind.Money, "success");
         table.Kpi("Ventas", documents, ExportColumnKind.Number);

@@ -164,7 +164,7 @@ public sealed partial class BusinessReportService
         {
             // Each quantity is multiplied by its sale's Sign, so sales with a negative Sign reduce
             // the total.
-            var qty = g.Sum(x => (decimal)x.Sale.Sign * x.Line.Quantity);
+            var qty = g.Sum(x => x.Sale.Sign * x.Line.Quantity);
             var revenue = g.Sum(x => Net(x.Sale, x.Line));
             var cost = g.Sum(x => Cost(x.Sale, x.Line));
             // Code, name and category come from the first sale line, not from the product master.

@@ -153,7 +153,7 @@ public sealed class PurchaseDocumentSource(InventoryService inventory, DocumentF
 
     /// <summary>Sucursal de una compra, para que el marco del documento use la suya.</summary>
     public static Task<Guid?> BranchAsync(IDataStore data, Guid id, CancellationToken ct)
-        => data.FirstOrDefaultAsync(data.Query<PurchaseEntry>().Where(p => p.Id == id).Select(p => (Guid?)p.BranchId), ct);
+        => data.FirstOrDefaultAsync(data.Query<PurchaseEntry>().Where(p => p.Id == id).Select(p => p.BranchId), ct);
 
     public override IEnumerable<FactoryDesign> FactoryDesigns()
     {

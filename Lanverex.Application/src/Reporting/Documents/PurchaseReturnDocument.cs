@@ -106,7 +106,7 @@ internal static class PurchaseReturnSchema
     /// Returns null when no return has this id.
     /// </summary>
     public static Task<Guid?> BranchAsync(IDataStore data, Guid id, CancellationToken ct)
-        => data.FirstOrDefaultAsync(data.Query<PurchaseReturn>().Where(r => r.Id == id).Select(r => (Guid?)r.BranchId), ct);
+        => data.FirstOrDefaultAsync(data.Query<PurchaseReturn>().Where(r => r.Id == id).Select(r => r.BranchId), ct);
 
     // ── diseño de fábrica: hoja carta ───────────────────────────────────────
 
