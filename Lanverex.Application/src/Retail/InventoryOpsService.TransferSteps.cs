@@ -17,7 +17,7 @@ public sealed partial class InventoryOpsService
     /// <summary>Vendedor que envía o recibe el traslado, validado contra la sede de la bodega.</summary>
     private async Task<Seller?> TransferSellerAsync(Guid? sellerId, Guid warehouseId, bool sending, bool fromIntegration, CancellationToken ct)
     {
-        var business = await dwt.BusinessAsync(ct);
+        var business = await _reference.BusinessAsync(ct);
         // A seller given explicitly is validated even when seller mode is off.
         if (sellerId is Guid id)
         {
@@ -46,7 +46,7 @@ public sealed partial class InventoryOpsService
     {
         // Either transfer or receive permission is enough to list sellers.
         if (!actor.Has("inventory.transfers")) actor.Require("inventory.receive");
-        var business = await dwt.BusinessAsync(ct);
+        var business = await _reference.BusinessAsync(ct);
         var sellers = await _data.ListAsync(_data.Query<Seller>().Where(s => s.DeletedUtc == null && s.IsActive).OrderBy(s => s.Name), ct);
         var branchId = await _data.FirstOrDefaultAsync(_data.Query<Domain.Inventory.Warehouse>().Where(w => w.Id == warehouseId).Select(w => w.BranchId), ct);
         // When the warehouse has no branch, every active seller is offered.
@@ -62,16 +62,16 @@ public sealed partial class InventoryOpsService
 
     public async Task<TransferDto> RejectTransferAsync(Actor actor, Guid id, RejectTransferRequest r, CancellationToken ct = default)
     {
-        await dwp.RunAsync<int>(async () =>
+        await _tx.RunAsync<int>(async () =>
         {
             var transfer = await LockTransferAsync(id, ct);
             // Rejecting needs no permission beyond being a valid receiver. Stock is not moved
             // here.
             await RequireReceiverAsync(actor, transfer, ct);
             // El rechazo es solo una alerta hasta que el origen lo acepta: la mercancía sigue en tránsito.
-            transfer.Reject(actor.UserId, r.Reason, dws.UtcNow);
-            dwr.Add(new AuditEntry(dws.UtcNow, "inventory.transfer_rejected", actor.UserId, null, actor.Terminal, $"{transfer.Number}: {transfer.RejectReason}"));
-            await dwo.SaveChangesAsync(ct);
+            transfer.Reject(actor.UserId, r.Reason, _clock.UtcNow);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "inventory.transfer_rejected", actor.UserId, null, actor.Terminal, $"{transfer.Number}: {transfer.RejectReason}"));
+            await _uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
         // Read after the transaction commits, so the result reflects the saved state.
@@ -85,25 +85,25 @@ public sealed partial class InventoryOpsService
         actor.Require("inventory.transfers");
         // The request is validated before the transaction opens, so bad input takes no lock.
         ValidateSend(r);
-        await dwp.RunAsync<int>(async () =>
+        await _tx.RunAsync<int>(async () =>
         {
             var transfer = await LockTransferAsync(id, ct);
             if (transfer.Status != TransferStatus.Rejected)
                 throw AppException.Conflict("transfer.not_rejected", "Solo se corrige un traslado rechazado.");
             // Both the current and the requested origin must be within the actor's warehouses, so
             // a resend cannot move stock out of an unreachable warehouse.
-            await dwx.RequireWarehouseAsync(actor, transfer.FromWarehouseId, ct);
-            await dwx.RequireWarehouseAsync(actor, r.FromWarehouseId, ct);
+            await _sites.RequireWarehouseAsync(actor, transfer.FromWarehouseId, ct);
+            await _sites.RequireWarehouseAsync(actor, r.FromWarehouseId, ct);
             var transferSeller = await TransferSellerAsync(r.SellerId, r.FromWarehouseId, sending: true, fromIntegration: false, ct);
             // La mercancía se reparte con las cantidades nuevas: se devuelve lo ya descontado antes de tocar la bodega.
             await ReceiveTransferLinesAsync(transfer, transfer.FromWarehouseId, "Traslado corregido", actor, ct);
-            transfer.Revise(r.FromWarehouseId, r.ToWarehouseId, r.Notes, dws.UtcNow);
+            transfer.Revise(r.FromWarehouseId, r.ToWarehouseId, r.Notes, _clock.UtcNow);
             transfer.SetSentSeller(transferSeller?.Id, transferSeller?.Name);
             // The revised header is saved before the lines are sent again.
-            await dwo.SaveChangesAsync(ct);
+            await _uow.SaveChangesAsync(ct);
             await DispatchTransferLinesAsync(r, transfer, actor, ct);
-            dwr.Add(new AuditEntry(dws.UtcNow, "inventory.transfer_resent", actor.UserId, null, actor.Terminal, $"{transfer.Number}"));
-            await dwo.SaveChangesAsync(ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "inventory.transfer_resent", actor.UserId, null, actor.Terminal, $"{transfer.Number}"));
+            await _uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
         var dto = await RequireTransferAsync(id, ct);
@@ -119,7 +119,7 @@ public sealed partial class InventoryOpsService
         actor.Require("inventory.transfers");
         if (string.IsNullOrWhiteSpace(r.Reason))
             throw new AppException(AppErrorKind.Validation, "transfer.return_reason_required", "Escriba por qué devuelve el traslado.");
-        var newId = await dwp.RunAsync(async () =>
+        var newId = await _tx.RunAsync(async () =>
         {
             var original = await LockTransferAsync(id, ct);
             // A null confirmation counts as empty. It is trimmed and compared without regard to
@@ -157,8 +157,8 @@ public sealed partial class InventoryOpsService
             // Set after SendCoreAsync creates the transfer. It is persisted by the save below, in
             // the same transaction.
             back.SetReturnReason(r.Reason);
-            dwr.Add(new AuditEntry(dws.UtcNow, "inventory.transfer_returned", actor.UserId, null, actor.Terminal, $"{original.Number} devuelto con {back.Number}: {back.ReturnReason}"));
-            await dwo.SaveChangesAsync(ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, "inventory.transfer_returned", actor.UserId, null, actor.Terminal, $"{original.Number} devuelto con {back.Number}: {back.ReturnReason}"));
+            await _uow.SaveChangesAsync(ct);
             return back.Id;
         }, ct);
         var dto = await RequireTransferAsync(newId, ct);
@@ -169,31 +169,31 @@ public sealed partial class InventoryOpsService
 
     private async Task<TransferDto> CloseTransferAsync(Actor actor, Guid id, bool cancel, CancellationToken ct, Guid? sellerId = null, bool fromIntegration = false)
     {
-        await dwp.RunAsync<int>(async () =>
+        await _tx.RunAsync<int>(async () =>
         {
             var transfer = await LockTransferAsync(id, ct);
             if (cancel)
             {
                 actor.Require("inventory.transfers");
-                await dwx.RequireWarehouseAsync(actor, transfer.FromWarehouseId, ct);
+                await _sites.RequireWarehouseAsync(actor, transfer.FromWarehouseId, ct);
             }
             else await RequireReceiverAsync(actor, transfer, ct);
 
             // Anular desde el aviso de rechazado acepta el rechazo: vuelve igual a la bodega, pero queda
             // registrado como rechazo aceptado y no como anulación voluntaria.
             var wasRejected = transfer.Status == TransferStatus.Rejected;
-            if (cancel) transfer.MarkCancelled(actor.UserId, dws.UtcNow);
+            if (cancel) transfer.MarkCancelled(actor.UserId, _clock.UtcNow);
             else
             {
                 // Si el modo vendedor está activo, quien recibe la mercancía se registra.
                 var seller = await TransferSellerAsync(sellerId, transfer.ToWarehouseId, false, fromIntegration, ct);
-                transfer.MarkReceived(actor.UserId, dws.UtcNow, seller?.Id, seller?.Name);
+                transfer.MarkReceived(actor.UserId, _clock.UtcNow, seller?.Id, seller?.Name);
             }
             // Cancelling or accepting a rejection puts the goods back in the origin. Receiving
             // puts them into the destination.
             await ReceiveTransferLinesAsync(transfer, cancel ? transfer.FromWarehouseId : transfer.ToWarehouseId, cancel ? (wasRejected ? "Rechazo de traslado aceptado" : "Traslado anulado") : "Traslado recibido", actor, ct);
-            dwr.Add(new AuditEntry(dws.UtcNow, cancel ? (wasRejected ? "inventory.transfer_rejection_accepted" : "inventory.transfer_cancelled") : "inventory.transfer_received", actor.UserId, null, actor.Terminal, transfer.Number + (transfer.ReceivedSellerName is { } receiver ? " · recibe " + receiver : "")));
-            await dwo.SaveChangesAsync(ct);
+            _audit.Add(new AuditEntry(_clock.UtcNow, cancel ? (wasRejected ? "inventory.transfer_rejection_accepted" : "inventory.transfer_cancelled") : "inventory.transfer_received", actor.UserId, null, actor.Terminal, transfer.Number + (transfer.ReceivedSellerName is { } receiver ? " · recibe " + receiver : "")));
+            await _uow.SaveChangesAsync(ct);
             return 0;
         }, ct);
         var dto = await RequireTransferAsync(id, ct);
@@ -207,7 +207,7 @@ public sealed partial class InventoryOpsService
         // only receive permission are checked by branch below.
         if (actor.Has("inventory.transfers"))
         {
-            if (!(await dwx.ForAsync(actor, ct)).AllowsWarehouse(transfer.ToWarehouseId))
+            if (!(await _sites.ForAsync(actor, ct)).AllowsWarehouse(transfer.ToWarehouseId))
                 throw AppException.Forbidden("transfer.other_branch", "Este traslado va para otra sede: lo acepta o lo rechaza alguien de esa sede.");
             return;
         }

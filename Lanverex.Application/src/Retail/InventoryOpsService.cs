@@ -31,10 +31,10 @@ public sealed partial class InventoryOpsService
     // The fragments of this class name the injected services each their own way: one field each.
     private IDataStore _store => _data; private IDataStore data => _data;
     private IDataStore db => _data; private IDataStore _db => _data;
-    private IUnitOfWork dwo => _uow; private IUnitOfWork unitOfWork => _uow; private ITransactionRunner dwp => _tx;
-    private IClock dws => _clock; private IClock clock => _clock; private IAuditLog dwr => _audit; private IAuditLog audit => _audit;
-    private INumberAllocator numbers => _numbers; private ReferenceData dwt => _reference; private ReferenceData business => _reference;
-    private SiteScope dwx => _sites; private SiteScope _scope => _sites; private SiteScope scope => _sites;
+    private IUnitOfWork unitOfWork => _uow;
+    private IClock clock => _clock; private IAuditLog audit => _audit;
+    private INumberAllocator numbers => _numbers; private ReferenceData business => _reference;
+    private SiteScope _scope => _sites; private SiteScope scope => _sites;
     private SiteScope warehouseAccess => _sites; private SiteScope _ownerships => _sites; private ITransactionRunner _unitOfWork => _tx;
     private InventoryService inventory => _inventory; private InventoryService stock => _inventory; private AuthorizationGuard authz => _guard;
 

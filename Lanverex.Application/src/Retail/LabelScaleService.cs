@@ -16,13 +16,13 @@ namespace Lanverex.Application.Retail;
 /// </summary>
 public sealed class LabelScaleService
 {
-    private readonly IDataStore dzs;
-    private readonly IUnitOfWork dzt;
-    private readonly IClock dzu;
-    private readonly IAuditLog dzv;
-    private readonly ReferenceData dzw;
-    private readonly CatalogService dzx;
-    private readonly ILabelScaleGateway dzy;
+    private readonly IDataStore _data;
+    private readonly IUnitOfWork _uow;
+    private readonly IClock _clock;
+    private readonly IAuditLog _audit;
+    private readonly ReferenceData _reference;
+    private readonly CatalogService _catalog;
+    private readonly ILabelScaleGateway _gateway;
 
     /// <summary>Productos por bloque de envío (y tope de tiquetes por consulta).</summary>
     private const int BatchSize = 200;
@@ -30,14 +30,14 @@ public sealed class LabelScaleService
     public LabelScaleService(IDataStore data, IUnitOfWork uow, IClock clock, IAuditLog audit,
         ReferenceData reference, CatalogService catalog, ILabelScaleGateway gateway)
     {
-        dzs = data; dzt = uow; dzu = clock; dzv = audit; dzw = reference; dzx = catalog; dzy = gateway;
+        _data = data; _uow = uow; _clock = clock; _audit = audit; _reference = reference; _catalog = catalog; _gateway = gateway;
     }
 
     // ---------- configuración ----------
 
     public async Task<IReadOnlyList<LabelScaleDto>> GetScalesAsync(CancellationToken ct = default)
     {
-        var scales = await dzs.ListAsync(dzs.Query<LabelScale>().Where(s => s.DeletedUtc == null)
+        var scales = await _data.ListAsync(_data.Query<LabelScale>().Where(s => s.DeletedUtc == null)
             .OrderBy(s => s.Name), ct);
         var result = new List<LabelScaleDto>();
         foreach (var s in scales)
@@ -62,20 +62,20 @@ public sealed class LabelScaleService
         else
         {
             scale = new LabelScale(r.Name, r.Ip, r.SendPort, r.ReceivePort, r.PcIp, r.SendProducts, r.ReceiveTickets, r.IsActive, r.Brand);
-            dzs.Add(scale);
+            _data.Add(scale);
         }
         // This runs before the save, so a conflict throws and leaves both the new scale and the
         // edits unsaved. Deleted scales do not hold their IP.
-        if (await dzs.AnyAsync(dzs.Query<LabelScale>()
+        if (await _data.AnyAsync(_data.Query<LabelScale>()
             .Where(s => s.Id != scale.Id && s.Ip == scale.Ip && s.DeletedUtc == null), ct))
             throw AppException.Conflict("scale.ip_taken", $"Ya hay otra balanza con la IP {scale.Ip}.");
 
-        dzv.Add(new AuditEntry(dzu.UtcNow, "settings.label_scale", actor.UserId, null, actor.Terminal,
+        _audit.Add(new AuditEntry(_clock.UtcNow, "settings.label_scale", actor.UserId, null, actor.Terminal,
             $"{scale.Name} ({scale.Ip})"));
-        await dzt.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         // The gateway is notified only after the save succeeds, never after a conflict or a failed
         // save.
-        dzy.ConfigurationChanged();
+        _gateway.ConfigurationChanged();
         var (pending, rejected) = scale.SendProducts ? await CountPendingAsync(scale, ct) : (0, 0);
         return ToDto(scale, pending, rejected);
     }
@@ -91,12 +91,12 @@ public sealed class LabelScaleService
         // the gateway tests everything. A blank name falls back to "Prueba".
         var probe = new LabelScale(string.IsNullOrWhiteSpace(r.Name) ? "Prueba" : r.Name,
             r.Ip, r.SendPort, r.ReceivePort, r.PcIp, true, true, true, r.Brand);
-        var (ok, message) = await dzy.ProbeAsync(probe, ct);
+        var (ok, message) = await _gateway.ProbeAsync(probe, ct);
         var details = new List<string> { message };
         if (probe.IsSat)
         {
-            var business = await dzw.BusinessAsync(ct);
-            var (sent, labels) = dzy.DescribeLabels(business.ScalePrefixFrom, business.ScalePluDigits, business.ScaleValueIsPrice);
+            var business = await _reference.BusinessAsync(ct);
+            var (sent, labels) = _gateway.DescribeLabels(business.ScalePrefixFrom, business.ScalePluDigits, business.ScaleValueIsPrice);
             details.Add(sent
                 ? $"Código de las etiquetas: {labels} En la caja se escanea la etiqueta de cada producto."
                 : labels);
@@ -106,10 +106,10 @@ public sealed class LabelScaleService
         else
         {
             // Se busca la balanza ya guardada con esa IP para mostrar cómo va su recepción.
-            var saved = await dzs.FirstOrDefaultAsync(dzs.Query<LabelScale>()
+            var saved = await _data.FirstOrDefaultAsync(_data.Query<LabelScale>()
                 .Where(s => s.Ip == probe.Ip && s.DeletedUtc == null), ct);
             // The IP is unique among non-deleted scales, so at most one match is found.
-            var status = saved is null ? null : dzy.StatusOf(saved.Id);
+            var status = saved is null ? null : _gateway.StatusOf(saved.Id);
             if (status is not null)
             {
                 details.Add(status.Reception switch
@@ -120,8 +120,8 @@ public sealed class LabelScaleService
                 });
                 if (status.LastTicketUtc is { } last)
                 {
-                    var business = await dzw.BusinessAsync(ct);
-                    details.Add($"Último tiquete recibido: {dzu.ToLocal(last, business.TimeZoneId):dd/MM/yyyy HH:mm}.");
+                    var business = await _reference.BusinessAsync(ct);
+                    details.Add($"Último tiquete recibido: {_clock.ToLocal(last, business.TimeZoneId):dd/MM/yyyy HH:mm}.");
                 }
             }
             else if (ok)
@@ -132,9 +132,9 @@ public sealed class LabelScaleService
 
     public async Task<FreePriceTaxDto> GetFreePriceTaxAsync(CancellationToken ct = default)
     {
-        var p = await ScaleFreePrice.EnsureProductAsync(dzs, ct);
+        var p = await ScaleFreePrice.EnsureProductAsync(_data, ct);
         // EnsureProductAsync may have just created the product, so it is saved even on a read.
-        await dzt.SaveChangesAsync(ct); // por si recién se creó
+        await _uow.SaveChangesAsync(ct); // por si recién se creó
         return new FreePriceTaxDto(p.TaxRateId, p.Name);
     }
 
@@ -145,14 +145,14 @@ public sealed class LabelScaleService
     public async Task<FreePriceTaxDto> SetFreePriceTaxAsync(Actor actor, FreePriceTaxDto r, CancellationToken ct = default)
     {
         actor.Require("settings.manage");
-        if (!await dzs.AnyAsync(dzs.Query<TaxRate>().Where(t => t.Id == r.TaxRateId), ct))
+        if (!await _data.AnyAsync(_data.Query<TaxRate>().Where(t => t.Id == r.TaxRateId), ct))
             throw AppException.NotFound("tax.not_found", "Ese impuesto no existe.");
-        var p = await ScaleFreePrice.EnsureProductAsync(dzs, ct);
+        var p = await ScaleFreePrice.EnsureProductAsync(_data, ct);
         p.Update(p.Code, string.IsNullOrWhiteSpace(r.Name) ? p.Name : r.Name, p.CategoryId, p.Unit, p.SaleMode,
             r.TaxRateId, p.Price, p.TrackStock, true, p.IsQuickAccess);
-        dzv.Add(new AuditEntry(dzu.UtcNow, "settings.label_scale", actor.UserId, null, actor.Terminal,
+        _audit.Add(new AuditEntry(_clock.UtcNow, "settings.label_scale", actor.UserId, null, actor.Terminal,
             $"Ventas de precio libre de la balanza: {p.Name}"));
-        await dzt.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return new FreePriceTaxDto(p.TaxRateId, p.Name);
     }
 
@@ -178,7 +178,7 @@ public sealed class LabelScaleService
         // Se manda en bloques; si un bloque falla se deja de enviar, y lo que sí llegó queda marcado.
         foreach (var batch in pending.Chunk(BatchSize))
         {
-            var outcome = await dzy.SendAsync(scale, batch.Select(b => b.Item1).ToList(), options, ct);
+            var outcome = await _gateway.SendAsync(scale, batch.Select(b => b.Item1).ToList(), options, ct);
             // Rejections are recorded before Ok is checked, so a batch that fails still keeps its
             // rejections. Its sent products are not marked, and later batches are not attempted.
             foreach (var (productId, reason) in outcome.Rejected)
@@ -196,13 +196,13 @@ public sealed class LabelScaleService
             foreach (var productId in outcome.Sent)
             {
                 var item = batch.First(b => b.Item1.ProductId == productId);
-                SyncFor(scale.Id, productId, syncs).MarkSent(item.Item2, dzu.UtcNow);
+                SyncFor(scale.Id, productId, syncs).MarkSent(item.Item2, _clock.UtcNow);
                 sent++;
             }
         }
         // There is only one save, after the loop. If the gateway throws partway through, no marks
         // from earlier batches are persisted.
-        await dzt.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
 
         string[]? details = rejected > 0
             ? new[] { $"{rejected} producto(s) no se pudieron enviar: revise su PLU, su tecla o su precio." }
@@ -224,7 +224,7 @@ public sealed class LabelScaleService
         // that it does not receive products, or throws if the scale is deleted.
         var targets = scaleId is { } one
             ? [one]
-            : await dzs.ListAsync(dzs.Query<LabelScale>()
+            : await _data.ListAsync(_data.Query<LabelScale>()
                 .Where(s => s.IsActive && s.SendProducts && s.DeletedUtc == null).Select(s => s.Id), ct);
         if (targets.Count == 0)
             return new LabelScaleActionResult(false, "No hay balanzas etiquetadoras configuradas. Agréguelas en Configuración › Impresoras y dispositivos.");
@@ -249,7 +249,7 @@ public sealed class LabelScaleService
         var rejectedIds = syncs.Values
             .Where(s => s.Error is not null && fingerprints.GetValueOrDefault(s.ProductId) == s.ErrorFingerprint)
             .Select(s => s.ProductId).ToList();
-        var products = await dzs.ListAsync(dzs.Query<Product>().Where(p => rejectedIds.Contains(p.Id)).OrderBy(p => p.Name), ct);
+        var products = await _data.ListAsync(_data.Query<Product>().Where(p => rejectedIds.Contains(p.Id)).OrderBy(p => p.Name), ct);
         // The indexer cannot miss, because every id in rejectedIds came from syncs.
         return products.Select(p => new LabelScaleRejectedDto(p.Id, p.Code, p.Name, p.Plu, syncs[p.Id].Error!)).ToList();
     }
@@ -278,15 +278,15 @@ public sealed class LabelScaleService
     /// <summary>Productos activos con PLU y su resumen de envío, junto con su sincronización con esta balanza.</summary>
     private async Task<(List<(LabelScaleItem, string fingerprint)> items, Dictionary<Guid, ScaleProductSync> syncs, LabelScaleSendOptions? options)> CandidatesAsync(LabelScale scale, CancellationToken ct)
     {
-        var products = await dzs.ListAsync(dzs.Query<Product>().Where(p => p.Plu != null && p.IsActive).OrderBy(p => p.Plu), ct);
+        var products = await _data.ListAsync(_data.Query<Product>().Where(p => p.Plu != null && p.IsActive).OrderBy(p => p.Plu), ct);
         // The business format is read only for SAT scales. For the others the labels suffix is
         // empty and the options are null.
-        var business = scale.IsSat ? await dzw.BusinessAsync(ct) : null;
+        var business = scale.IsSat ? await _reference.BusinessAsync(ct) : null;
         var labels = business is null ? "" : $"|{business.ScalePrefixFrom}|{business.ScalePluDigits}|{(business.ScaleValueIsPrice ? "$" : "g")}";
         var items = new List<(LabelScaleItem, string)>();
         foreach (var p in products)
         {
-            var price = await dzx.PriceForAsync(p, null, null, ct);
+            var price = await _catalog.PriceForAsync(p, null, null, ct);
             // La llave que la balanza y el tiquete dan como código interno de producto: el Código de la
             // balanza si está escrito, o el propio PLU cuando es de 1 a 999 (la llave es de 3 dígitos).
             var key = p.ScaleKey
@@ -294,7 +294,7 @@ public sealed class LabelScaleService
             var item = new LabelScaleItem(p.Id, p.Plu, key, p.Name, price, !p.AllowsFraction);
             items.Add((item, Fingerprint(item, labels)));
         }
-        var syncs = (await dzs.ListAsync(dzs.Query<ScaleProductSync>().Where(s => s.ScaleId == scale.Id), ct))
+        var syncs = (await _data.ListAsync(_data.Query<ScaleProductSync>().Where(s => s.ScaleId == scale.Id), ct))
             .ToDictionary(s => s.ProductId);
         // Solo con el formato de etiqueta del negocio: va con las llaves de los productos y sus PLU.
         var options = business is null ? null
@@ -309,7 +309,7 @@ public sealed class LabelScaleService
         // product in this run reuses it instead of adding a duplicate.
         if (syncs.TryGetValue(productId, out var sync)) return sync;
         sync = new ScaleProductSync(scaleId, productId);
-        dzs.Add(sync);
+        _data.Add(sync);
         syncs[productId] = sync;
         return sync;
     }
@@ -323,13 +323,13 @@ public sealed class LabelScaleService
     /// <summary>Guarda un tiquete que mandó la balanza. Devuelve false si ya estaba guardado (la balanza a veces reenvía).</summary>
     public async Task<bool> RegisterTicketAsync(Guid scaleId, IncomingScaleTicket t, CancellationToken ct = default)
     {
-        var business = await dzw.BusinessAsync(ct);
+        var business = await _reference.BusinessAsync(ct);
         // The kind is cleared so the scale's time is read as wall-clock time in the business time
         // zone.
-        var saleUtc = dzu.LocalToUtc(DateTime.SpecifyKind(t.SaleTimeLocal, DateTimeKind.Unspecified), business.TimeZoneId);
+        var saleUtc = _clock.LocalToUtc(DateTime.SpecifyKind(t.SaleTimeLocal, DateTimeKind.Unspecified), business.TimeZoneId);
         // Duplicates are detected by scale, number and sale time. The same number at a different
         // sale time is stored as a new ticket.
-        if (await dzs.AnyAsync(dzs.Query<ScaleTicket>().Where(x =>
+        if (await _data.AnyAsync(_data.Query<ScaleTicket>().Where(x =>
             x.ScaleId == scaleId && x.Number == t.Number && x.SaleUtc == saleUtc), ct))
             return false;
         // Raw text is cut to 4000 characters. Warnings are joined with spaces, or stored as null
@@ -337,13 +337,13 @@ public sealed class LabelScaleService
         var ticket = new ScaleTicket(scaleId, t.Number, saleUtc, t.Total,
             t.Raw.Length > 4000 ? t.Raw[..4000] : t.Raw,
             t.Warnings.Count == 0 ? null : string.Join(" ", t.Warnings),
-            t.Complete, dzu.UtcNow);
+            t.Complete, _clock.UtcNow);
         // Positions start at 1 and follow the order in which the scale sent the lines.
         int line = 1;
         foreach (var i in t.Items)
             ticket.AddLine(line++, i.Plu, i.Weight, i.Amount, i.UnitPrice);
-        dzs.Add(ticket);
-        await dzt.SaveChangesAsync(ct);
+        _data.Add(ticket);
+        await _uow.SaveChangesAsync(ct);
         return true;
     }
 
@@ -355,14 +355,14 @@ public sealed class LabelScaleService
     {
         // The window is measured on ReceivedUtc, not on sale time. At most 200 tickets are
         // returned, newest sale first.
-        var since = dzu.UtcNow.AddDays(-3);
-        var query = dzs.Query<ScaleTicket>()
+        var since = _clock.UtcNow.AddDays(-3);
+        var query = _data.Query<ScaleTicket>()
             .Where(t => (t.Status == ScaleTicketStatus.Pending || t.Status == ScaleTicketStatus.InCart) && t.ReceivedUtc >= since);
         var n = NormalizeNumber(number);
         // Input that does not normalize to a ticket number applies no filter, so the whole pending
         // list is returned.
         if (n is not null) query = query.Where(t => t.Number == n);
-        var tickets = await dzs.ListAsync(query.OrderByDescending(t => t.SaleUtc).Take(BatchSize), ct);
+        var tickets = await _data.ListAsync(query.OrderByDescending(t => t.SaleUtc).Take(BatchSize), ct);
         return await ToDtosAsync(tickets, ct);
     }
 
@@ -372,17 +372,17 @@ public sealed class LabelScaleService
     public async Task<ScaleTicketDto> VoidTicketAsync(Actor actor, Guid id, CancellationToken ct = default)
     {
         actor.Require("sales.create");
-        var ticket = await dzs.FirstOrDefaultAsync(dzs.Query<ScaleTicket>().Where(t => t.Id == id), ct)
+        var ticket = await _data.FirstOrDefaultAsync(_data.Query<ScaleTicket>().Where(t => t.Id == id), ct)
             ?? throw AppException.NotFound("scale_ticket.not_found", "El tiquete de la balanza no existe.");
         // A draft that no longer exists is released first, so Void starts from a ticket that is no
         // longer tied to a draft.
         if (ticket.Status == ScaleTicketStatus.InCart && ticket.DraftId is { } draftId
-            && !await dzs.AnyAsync(dzs.Query<SaleDraft>().Where(d => d.Id == draftId), ct))
+            && !await _data.AnyAsync(_data.Query<SaleDraft>().Where(d => d.Id == draftId), ct))
             ticket.Release();
-        ticket.Void(dzu.UtcNow);
-        dzv.Add(new AuditEntry(dzu.UtcNow, "sales.scale_ticket_voided", actor.UserId, null, actor.Terminal,
+        ticket.Void(_clock.UtcNow);
+        _audit.Add(new AuditEntry(_clock.UtcNow, "sales.scale_ticket_voided", actor.UserId, null, actor.Terminal,
             $"Tiquete {ticket.Number} por {ticket.Total:N0}"));
-        await dzt.SaveChangesAsync(ct);
+        await _uow.SaveChangesAsync(ct);
         return (await ToDtosAsync([ticket], ct))[0];
     }
 
@@ -421,12 +421,12 @@ public sealed class LabelScaleService
     internal async Task<IReadOnlyList<ScaleTicketDto>> ToDtosAsync(IReadOnlyList<ScaleTicket> tickets, CancellationToken ct)
     {
         var scaleIds = tickets.Select(t => t.ScaleId).Distinct().ToList();
-        var names = (await dzs.ListAsync(dzs.Query<LabelScale>().Where(s => scaleIds.Contains(s.Id)), ct))
+        var names = (await _data.ListAsync(_data.Query<LabelScale>().Where(s => scaleIds.Contains(s.Id)), ct))
             .ToDictionary(s => s.Id, s => s.Name);
         var byPlu = await ProductsByPluAsync(ct);
         var draftIds = tickets.Where(t => t.DraftId is not null).Select(t => t.DraftId!.Value).Distinct().ToList();
         var liveDrafts = draftIds.Count == 0 ? []
-            : (await dzs.ListAsync(dzs.Query<SaleDraft>().Where(d => draftIds.Contains(d.Id)).Select(d => d.Id), ct)).ToHashSet();
+            : (await _data.ListAsync(_data.Query<SaleDraft>().Where(d => draftIds.Contains(d.Id)).Select(d => d.Id), ct)).ToHashSet();
         return tickets.Select(t => new ScaleTicketDto(t.Id, t.ScaleId, names.GetValueOrDefault(t.ScaleId) ?? "Balanza",
             t.Number, t.SaleUtc, t.Total,
             t.Status == ScaleTicketStatus.InCart && t.DraftId is { } d && !liveDrafts.Contains(d)
@@ -446,7 +446,7 @@ public sealed class LabelScaleService
     internal async Task<Dictionary<long, Product>> ProductsByPluAsync(CancellationToken ct)
     {
         // El PLU de texto ("001") se compara como número para que empate con el que manda la balanza.
-        var products = await dzs.ListAsync(dzs.Query<Product>().Where(p => p.Plu != null && p.IsActive), ct);
+        var products = await _data.ListAsync(_data.Query<Product>().Where(p => p.Plu != null && p.IsActive), ct);
         var by = new Dictionary<long, Product>();
         foreach (var p in products)
             if (long.TryParse(p.Plu, out var plu)) by.TryAdd(plu, p);
@@ -459,7 +459,7 @@ public sealed class LabelScaleService
 
     private LabelScaleDto ToDto(LabelScale s, int pending, int rejected)
     {
-        var s2 = dzy.StatusOf(s.Id);
+        var s2 = _gateway.StatusOf(s.Id);
         bool connected = s2?.Reachable ?? false;
         // An inactive scale takes precedence over one with reception off, and reception off takes
         // precedence over live status. With no status, reception shows "detenida".
@@ -471,6 +471,6 @@ public sealed class LabelScaleService
     }
 
     private async Task<LabelScale> RequireAsync(Guid id, CancellationToken ct) =>
-        await dzs.FirstOrDefaultAsync(dzs.Query<LabelScale>().Where(s => s.Id == id && s.DeletedUtc == null), ct)
+        await _data.FirstOrDefaultAsync(_data.Query<LabelScale>().Where(s => s.Id == id && s.DeletedUtc == null), ct)
         ?? throw AppException.NotFound("scale.not_found", "La balanza no existe.");
 }

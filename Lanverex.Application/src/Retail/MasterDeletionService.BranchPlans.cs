@@ -108,7 +108,7 @@ public sealed partial class MasterDeletionService
                 coupon.SetBranches(coupon.Branches.Where(b => b != id));
 
             if (referenced)
-                branch.MarkDeleted(actor.UserId, eap.UtcNow);
+                branch.MarkDeleted(actor.UserId, _clock.UtcNow);
             else
                 _data.Remove(branch);
             return Task.CompletedTask;
@@ -158,7 +158,7 @@ public sealed partial class MasterDeletionService
                 terminal.AssignRegister(null);
 
             if (keeps)
-                register.MarkDeleted(actor.UserId, eap.UtcNow);
+                register.MarkDeleted(actor.UserId, _clock.UtcNow);
             else
                 _data.Remove(register);
         }, 0, null);

@@ -129,7 +129,7 @@ public sealed partial class MasterDeletionService
                 _data.Remove(rule);
             // A category some sale line or tombstoned product names becomes a tombstone; one that
             // neither names is removed outright.
-            if (keeps) category.MarkDeleted(actor.UserId, eap.UtcNow);
+            if (keeps) category.MarkDeleted(actor.UserId, _clock.UtcNow);
             else _data.Remove(category);
         }, products.Count);
     }
@@ -257,7 +257,7 @@ public sealed partial class MasterDeletionService
 
         return new Plan(supplier.Name, blockers, keeps, () =>
         {
-            if (keeps) supplier.MarkDeleted(actor.UserId, eap.UtcNow);
+            if (keeps) supplier.MarkDeleted(actor.UserId, _clock.UtcNow);
             else _data.Remove(supplier);
             return Task.CompletedTask;
         }, 0);

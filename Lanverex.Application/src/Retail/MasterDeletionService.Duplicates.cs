@@ -44,7 +44,7 @@ public sealed partial class MasterDeletionService
 
         return new Plan(customer.Name, blockers, keeps, async () =>
         {
-            if (keeps) customer.MarkDeleted(actor.UserId, eap.UtcNow);
+            if (keeps) customer.MarkDeleted(actor.UserId, _clock.UtcNow);
             else
             {
                 // Contacts are removed only on a hard delete; a tombstoned customer keeps them.

@@ -66,10 +66,10 @@ public sealed partial class MasterDeletionService
         // The blocker comes from IsSystem, but soft versus hard depends only on whether the name
         // is a factory method. A business-created method with a factory name is therefore marked
         // deleted, not removed.
-        var keeps = await eau.IsFactoryPaymentMethodAsync(method.Name, ct);
+        var keeps = await _reference.IsFactoryPaymentMethodAsync(method.Name, ct);
         return new Plan(method.Name, blockers, keeps, () =>
         {
-            if (keeps) method.MarkDeleted(actor.UserId, eap.UtcNow);
+            if (keeps) method.MarkDeleted(actor.UserId, _clock.UtcNow);
             else _data.Remove(method);
             return Task.CompletedTask;
         });
@@ -87,7 +87,7 @@ public sealed partial class MasterDeletionService
         var keeps = await _data.AnyAsync(_data.Query<ElectronicDocument>().Where(d => d.RangeId == id), ct);
         return new Plan($"la numeración {range.Prefix} {range.FromNumber}-{range.ToNumber}", blockers, keeps, () =>
         {
-            if (keeps) range.MarkDeleted(actor.UserId, eap.UtcNow);
+            if (keeps) range.MarkDeleted(actor.UserId, _clock.UtcNow);
             else _data.Remove(range);
             return Task.CompletedTask;
         });
@@ -212,7 +212,7 @@ public sealed partial class MasterDeletionService
         {
             if (keeps)
             {
-                seller.MarkDeleted(actor.UserId, eap.UtcNow);
+                seller.MarkDeleted(actor.UserId, _clock.UtcNow);
                 return;
             }
             // Goals are loaded when the action runs and removed only on a hard delete. A
@@ -251,7 +251,7 @@ public sealed partial class MasterDeletionService
                 .Where(t => t.WaiterId == id), ct)) table.AssignWaiter(null);
             if (keeps)
             {
-                waiter.MarkDeleted(actor.UserId, eap.UtcNow);
+                waiter.MarkDeleted(actor.UserId, _clock.UtcNow);
                 return;
             }
             _data.Remove(waiter);
@@ -269,7 +269,7 @@ public sealed partial class MasterDeletionService
         {
             if (keeps)
             {
-                concept.MarkDeleted(actor.UserId, eap.UtcNow);
+                concept.MarkDeleted(actor.UserId, _clock.UtcNow);
                 return Task.CompletedTask;
             }
             _data.Remove(concept);
@@ -296,6 +296,6 @@ public sealed partial class MasterDeletionService
         {
             _data.Remove(ad);
             return Task.CompletedTask;
-        }, AfterSave: () => eas.Delete("displayads", ad.FileName));
+        }, AfterSave: () => _files.Delete("displayads", ad.FileName));
     }
 }

@@ -29,10 +29,9 @@ public sealed partial class MasterDeletionService
     // The fragments of this class name the services above each their own way: one field each.
     private IDataStore data => _data; private IDataStore store => _data;
     private IDataStore _db => _data; private IDataStore dataStore => _data; private IDataStore _store => _data;
-    private IClock eap => _clock; private IClock clock => _clock; private IRoleRepository roles => _roles;
+    private IClock clock => _clock; private IRoleRepository roles => _roles;
     private IModuleGate modules => _modules; private ILabelScaleGateway labelScales => _scaleGateway;
-    private ReferenceData reference => _reference; private ReferenceData business => _reference; private ReferenceData eau => _reference;
-    private IFileVault eas => _files;
+    private ReferenceData reference => _reference; private ReferenceData business => _reference;
 
     public MasterDeletionService(IDataStore data, IUnitOfWork uow, ITransactionRunner tx,
         IAuditLog audit, IClock clock, IRoleRepository roles, IModuleGate modules,
