@@ -36,7 +36,7 @@ public sealed partial class PayrollService
         // 16%, or 26% with high-risk pension.
         var pensionRate = e.Pensioner || exento ? 0m : PayrollLaw.EmployeePension + PayrollLaw.EmployerPension + (e.HighRiskPension ? 0.10m : 0m);
         // No employer health share on a non-exempt employee sets health to 4% only, zeroes the
-        // solidarity and sub rates, and writes "S" below.
+        // SENA and ICBF rates, and writes "S" below.
         var otherThanPrincipal = c.EmployerHealth == 0 && !exento;
         var healthRate = exento ? (e.Contract == ContractType.Apprenticeship ? PayrollLaw.ApprenticeHealth : 0m)
             : PayrollLaw.EmployeeHealth + (otherThanPrincipal ? 0m : PayrollLaw.EmployerHealth);
@@ -52,8 +52,8 @@ public sealed partial class PayrollService
         // solidarity of 80,000, fsp is 50,000 and fspExt is 30,000.
         var fsp = baseSol > 0 ? Math.Min(baseContrib, baseSol) : 0m;
         var fspExt = baseSol > 0 ? Math.Max(0, baseSol - baseContrib) : 0m;
-        var solRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Sena;
-        var subRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Icbf;
+        var senaRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Sena;
+        var icbfRate = otherThanPrincipal || exento ? 0m : PayrollLaw.Icbf;
         var (ape1, ape2) = SplitName(e.LastName);
         var (nom1, nom2) = SplitName(e.FirstName);
 
@@ -104,8 +104,8 @@ public sealed partial class PayrollService
         N(s, 0, 9); A(s, "", 15); N(s, 0, 9); A(s, "", 15); N(s, 0, 9);
         Rate(s, arlRate, 9); N(s, 1, 9); N(s, Up100(arlBase * arlRate), 9);
         Rate(s, exento ? 0m : PayrollLaw.FamilyFund, 7); N(s, Up100(cajaBase * (exento ? 0m : PayrollLaw.FamilyFund)), 9);
-        Rate(s, solRate, 7); N(s, Up100(cajaBase * solRate), 9);
-        Rate(s, subRate, 7); N(s, Up100(cajaBase * subRate), 9);
+        Rate(s, senaRate, 7); N(s, Up100(cajaBase * senaRate), 9);
+        Rate(s, icbfRate, 7); N(s, Up100(cajaBase * icbfRate), 9);
         Rate(s, 0, 7); N(s, 0, 9); Rate(s, 0, 7); N(s, 0, 9);
         A(s, "", 2); A(s, "", 16); A(s, otherThanPrincipal ? "S" : "N", 1);
         A(s, arl, 6); A(s, e.RiskClass.ToString(CultureInfo.InvariantCulture), 1);

@@ -51,8 +51,8 @@ public sealed partial class MasterDeletionService
         // memory, and at most three names go into the message.
         var integrations = await _data.ListAsync(_data.Query<Integration>()
             .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
-        var buffer = integrations.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
-        if (buffer.Count > 0) blockers.Add($"es la única bodega de la integración {string.Join(", ", buffer)}; asígnele otra");
+        var integrationNames = integrations.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
+        if (integrationNames.Count > 0) blockers.Add($"es la única bodega de la integración {string.Join(", ", integrationNames)}; asígnele otra");
         // Stops at the first history source it finds. This only decides retire versus delete and
         // never blocks.
         bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id), ct)
@@ -71,32 +71,32 @@ public sealed partial class MasterDeletionService
             var target = await _data.FirstOrDefaultAsync(_data.Query<Warehouse>()
                 .Where(w => w.Id == id && w.DeletedUtc == null), ct)
                 ?? throw AppException.NotFound("warehouse.not_found", "La bodega no existe.");
-            var re = new List<string>();
-            if (target.IsDefault) re.Add("es la bodega de donde vende su sucursal; marque otra como bodega de venta primero");
-            var re1 = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
-            if (re1 > 0) re.Add($"tiene existencias de {re1} producto(s); trasládelas o déjelas en 0");
-            bool re2 = await _data.AnyAsync(_data.Query<SerialItem>()
+            var reasons = new List<string>();
+            if (target.IsDefault) reasons.Add("es la bodega de donde vende su sucursal; marque otra como bodega de venta primero");
+            var stockedProducts = await _data.CountAsync(_data.Query<StockLevel>().Where(s => s.WarehouseId == id && s.Quantity != 0), ct);
+            if (stockedProducts > 0) reasons.Add($"tiene existencias de {stockedProducts} producto(s); trasládelas o déjelas en 0");
+            bool hasSerials = await _data.AnyAsync(_data.Query<SerialItem>()
                 .Where(s => s.WarehouseId == id && (s.Status == SerialStatus.InStock || s.Status == SerialStatus.Returned)), ct);
-            if (re2) re.Add("tiene seriales disponibles");
-            bool re3 = await _data.AnyAsync(_data.Query<StockTransfer>()
+            if (hasSerials) reasons.Add("tiene seriales disponibles");
+            bool hasTransferInTransit = await _data.AnyAsync(_data.Query<StockTransfer>()
                 .Where(t => (int)t.Status == 1 && (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct);
-            if (re3) re.Add("tiene un traslado en tránsito");
-            bool re4 = await _data.AnyAsync(_data.Query<PhysicalCount>()
+            if (hasTransferInTransit) reasons.Add("tiene un traslado en tránsito");
+            bool hasOpenCount = await _data.AnyAsync(_data.Query<PhysicalCount>()
                 .Where(c => c.WarehouseId == id && (int)c.Status == 1), ct);
-            if (re4) re.Add("tiene un conteo físico abierto");
-            bool re5 = await _data.AnyAsync(_data.Query<PurchaseOrder>()
+            if (hasOpenCount) reasons.Add("tiene un conteo físico abierto");
+            bool hasOpenOrder = await _data.AnyAsync(_data.Query<PurchaseOrder>()
                 .Where(o => o.WarehouseId == id && ((int)o.Status == 1 || (int)o.Status == 2 || (int)o.Status == 3)), ct);
-            if (re5) re.Add("tiene una orden de compra abierta");
-            bool re6 = await _data.AnyAsync(_data.Query<Layaway>()
+            if (hasOpenOrder) reasons.Add("tiene una orden de compra abierta");
+            bool hasOpenLayaway = await _data.AnyAsync(_data.Query<Layaway>()
                 .Where(l => l.WarehouseId == id && (int)l.Status == 1), ct);
-            if (re6) re.Add("tiene un apartado vigente");
-            var re7 = await _data.ListAsync(_data.Query<Integration>()
+            if (hasOpenLayaway) reasons.Add("tiene un apartado vigente");
+            var integrations = await _data.ListAsync(_data.Query<Integration>()
                 .Where(i => i.WarehouseIds != null && i.RevokedUtc == null), ct);
-            var buffer1 = re7.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
-            if (buffer1.Count > 0) re.Add($"es la única bodega de la integración {string.Join(", ", buffer1)}; asígnele otra");
+            var integrationNames = integrations.Where(i => i.WarehouseIds!.Contains(id.ToString())).Select(i => i.Name).Take(3).ToList();
+            if (integrationNames.Count > 0) reasons.Add($"es la única bodega de la integración {string.Join(", ", integrationNames)}; asígnele otra");
             // All blockers are joined into one message, so two blockers A and B give "No se puede
             // eliminar la bodega · A · B".
-            if (re.Count > 0) throw AppException.Conflict("warehouse.has_open_business", "No se puede eliminar la bodega · " + string.Join(" · ", re));
+            if (reasons.Count > 0) throw AppException.Conflict("warehouse.has_open_business", "No se puede eliminar la bodega · " + string.Join(" · ", reasons));
             bool keeps = await _data.AnyAsync(_data.Query<StockMovement>().Where(m => m.WarehouseId == id), ct)
                 || await _data.AnyAsync(_data.Query<StockTransfer>().Where(t => (t.FromWarehouseId == id || t.ToWarehouseId == id)), ct)
                 || await _data.AnyAsync(_data.Query<PurchaseOrder>().Where(o => o.WarehouseId == id), ct)
