@@ -43,9 +43,9 @@ public sealed partial class CatalogService
         return products.Select(p =>
         {
             var st = stock.TryGetValue(p.Id, out var sv) ? sv : 0m;
-            var vc = variantCount.TryGetValue(p.Id, out var c) ? c : 0;
+            var productVariantCount = variantCount.TryGetValue(p.Id, out var c) ? c : 0;
             // A template with no variants gets value 0, not its own stock times cost.
-            var sval = stockValue.TryGetValue(p.Id, out var v) ? v : (p.Kind == ProductKind.VariantTemplate ? 0m : st * p.Cost);
+            var productStockValue = stockValue.TryGetValue(p.Id, out var v) ? v : (p.Kind == ProductKind.VariantTemplate ? 0m : st * p.Cost);
             var tax = taxes.GetValueOrDefault(p.TaxRateId);
             return new ProductDto(
                 p.Id, p.Code, p.Name,
@@ -60,10 +60,10 @@ public sealed partial class CatalogService
                 p.Kind == ProductKind.Kit
                     ? p.Components.Select(k => new KitComponentDto(k.ComponentId, names.TryGetValue(k.ComponentId, out var n) ? n.Code : "", names.TryGetValue(k.ComponentId, out n) ? n.Name : "", k.Quantity)).ToList()
                     : null,
-                ImageVersion(p), p.BrandId, brands.TryGetValue(p.BrandId ?? default, out var bnd) ? bnd : null,
+                ImageVersion(p), p.BrandId, brands.TryGetValue(p.BrandId ?? default, out var brandName) ? brandName : null,
                 p.HasLiquorTax || p.HasSugaryDrinkTax || p.HasUltraProcessedTax ? AdditionalTaxesOf(p) : null,
                 p.IsIngredient, p.RecipeYield, null, p.ProducedInBatches, p.ScaleKey, p.AsksPrice,
-                vc, sval);
+                productVariantCount, productStockValue);
         }).ToList();
     }
 }

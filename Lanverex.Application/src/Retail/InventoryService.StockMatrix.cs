@@ -35,11 +35,11 @@ public sealed partial class InventoryService
             .ThenByDescending(w => w.IsDefault).ThenBy(w => w.Name).ToList();
         var warehouseIds = warehouses.Select(w => w.Id).ToList();
 
-        var pq = dataStore.Query<Product>().Where(p => p.TrackStock && p.IsActive && p.Kind != ProductKind.Service);
+        var productQuery = dataStore.Query<Product>().Where(p => p.TrackStock && p.IsActive && p.Kind != ProductKind.Service);
         if (categoryId.HasValue)
         {
             var cat = categoryId.Value;
-            pq = pq.Where(p => p.CategoryId == cat);
+            productQuery = productQuery.Where(p => p.CategoryId == cat);
         }
 
         if (!string.IsNullOrWhiteSpace(search))
@@ -53,11 +53,11 @@ public sealed partial class InventoryService
                 var owners = await dataStore.ListAsync(dataStore.ReadOnly<ProductBarcode>().Where(b => b.Code == s).Select(b => b.ProductId), ct);
                 // The key match narrows the rows; the plain Contains still has to match the
                 // trimmed text.
-                pq = pq.Where(p => (p.NameKey!.Contains(nameKey) && p.Name.Contains(s)) || (p.CodeKey!.Contains(nameKey) && p.Code.Contains(s)) || owners.Contains(p.Id));
+                productQuery = productQuery.Where(p => (p.NameKey!.Contains(nameKey) && p.Name.Contains(s)) || (p.CodeKey!.Contains(nameKey) && p.Code.Contains(s)) || owners.Contains(p.Id));
             }
             else
             {
-                pq = pq.Where(p => p.Name.Contains(s) || p.Code.Contains(s) || p.Barcodes.Any(b => b.Code == s));
+                productQuery = productQuery.Where(p => p.Name.Contains(s) || p.Code.Contains(s) || p.Barcodes.Any(b => b.Code == s));
             }
         }
 
@@ -66,14 +66,14 @@ public sealed partial class InventoryService
             var levels = dataStore.Query<StockLevel>();
             // Any nonzero quantity counts, negative included, and only in the warehouses shown.
             // With no warehouses, no product matches.
-            pq = pq.Where(p => levels.Any(l => l.ProductId == p.Id && warehouseIds.Contains(l.WarehouseId) && l.Quantity != 0));
+            productQuery = productQuery.Where(p => levels.Any(l => l.ProductId == p.Id && warehouseIds.Contains(l.WarehouseId) && l.Quantity != 0));
         }
 
         // The total is counted before paging, so it covers every matching product.
-        var total = await dataStore.CountAsync(pq, ct);
+        var total = await dataStore.CountAsync(productQuery, ct);
         // Id breaks ties between equal names so pages stay stable. For example, take 0 becomes 1
         // and take 1000 becomes 500.
-        var products = await dataStore.ListAsync(pq.OrderBy(p => p.Name).ThenBy(p => p.Id)
+        var products = await dataStore.ListAsync(productQuery.OrderBy(p => p.Name).ThenBy(p => p.Id)
             .Skip(Math.Max(0, skip)).Take(Math.Clamp(take, 1, 500)), ct);
         var ids = products.Select(p => p.Id).ToList();
 
@@ -86,8 +86,8 @@ public sealed partial class InventoryService
             .Select(x => new StockMatrixRowDto(x.p.Id, x.p.Code, x.p.Name, x.p.Unit,
                 x.p.CategoryId is { } cid && categories.TryGetValue(cid, out var catName) ? catName : null, x.p.Cost,
                 x.p.MinStock, x.q, x.q.Sum(), x.q.Sum() * x.p.Cost)).ToList();
-        var whs = warehouses.Select(w => new StockByWarehouseDto(w.Id, w.Name, w.BranchId,
+        var warehouseColumns = warehouses.Select(w => new StockByWarehouseDto(w.Id, w.Name, w.BranchId,
             branches.TryGetValue(w.BranchId, out var bn) ? bn : w.Name, 0m)).ToList();
-        return new StockMatrixDto(whs, rows, total);
+        return new StockMatrixDto(warehouseColumns, rows, total);
     }
 }

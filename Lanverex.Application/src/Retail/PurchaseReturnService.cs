@@ -341,8 +341,8 @@ public sealed class PurchaseReturnService(
                 // rates. For example, base 300 × 0.025 = 7.50 and tax 57 × 0.15 = 8.55, which
                 // rounds to 16.05.
                 var charge0 = doc.Lines.Sum(l => l.Base) * chargeRate2;
-                var tax0 = doc.Lines.Sum(l => l.Tax) * taxRate2;
-                retention = Math.Round(charge0 + tax0, 2, MidpointRounding.AwayFromZero);
+                var taxRetention = doc.Lines.Sum(l => l.Tax) * taxRate2;
+                retention = Math.Round(charge0 + taxRetention, 2, MidpointRounding.AwayFromZero);
             }
 
             // The cash session is resolved before Settle, because Compensate reads CashSessionId

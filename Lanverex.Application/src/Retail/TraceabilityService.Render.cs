@@ -49,24 +49,24 @@ public sealed partial class TraceabilityService
         switch (first.Type)
         {
             case MovementType.Purchase or MovementType.PurchaseCorrection:
-                if (doc is { } du && c.Purchases.TryGetValue(du, out var pu))
-                    detail = Join($"Proveedor {pu.Supplier}", pu.Invoice is null ? null : $"factura {pu.Invoice}");
+                if (doc is { } purchaseId && c.Purchases.TryGetValue(purchaseId, out var purchase))
+                    detail = Join($"Proveedor {purchase.Supplier}", purchase.Invoice is null ? null : $"factura {purchase.Invoice}");
                 break;
 
             case MovementType.Sale:
                 // The warranty date shows only on the sale the serial is recorded against.
-                if (doc is { } ds && c.Sales.TryGetValue(ds, out var sale))
+                if (doc is { } saleId && c.Sales.TryGetValue(saleId, out var sale))
                     detail = Join($"Cliente {sale.CustomerName}",
-                        serial?.WarrantyUntil is { } w && serial.SaleId == ds
+                        serial?.WarrantyUntil is { } w && serial.SaleId == saleId
                             ? $"garantía hasta {w:dd/MM/yyyy}" : null);
                 break;
 
             case MovementType.SaleReturn:
-                if (doc is { } dr && c.Sales.TryGetValue(dr, out var re))
-                    detail = Join($"Cliente {re.CustomerName}",
-                        re.OriginalSaleId is { } o && c.OriginalSales.TryGetValue(o, out var on)
+                if (doc is { } saleReturnId && c.Sales.TryGetValue(saleReturnId, out var saleReturn))
+                    detail = Join($"Cliente {saleReturn.CustomerName}",
+                        saleReturn.OriginalSaleId is { } o && c.OriginalSales.TryGetValue(o, out var on)
                             ? $"sobre la venta {on}" : null,
-                        re.Reason);
+                        saleReturn.Reason);
                 break;
 
             case MovementType.TransferOut or MovementType.TransferIn:
@@ -76,15 +76,15 @@ public sealed partial class TraceabilityService
                 break;
 
             case MovementType.PurchaseReturn:
-                if (doc is { } der && c.PurchaseReturns.TryGetValue(der, out var rr))
-                    detail = Join($"Proveedor {rr.Supplier}", rr.Purchase is null ? null : $"compra {rr.Purchase}");
+                if (doc is { } purchaseReturnId && c.PurchaseReturns.TryGetValue(purchaseReturnId, out var purchaseReturn))
+                    detail = Join($"Proveedor {purchaseReturn.Supplier}", purchaseReturn.Purchase is null ? null : $"compra {purchaseReturn.Purchase}");
                 break;
 
             case MovementType.LayawayReserve or MovementType.LayawayRelease:
                 // A cancellation keeps its reason after the customer, while a reserve shows the
                 // customer alone.
-                if (doc is { } dl && c.Layaways.TryGetValue(dl, out var la))
-                    detail = Join($"Cliente {la.CustomerName}",
+                if (doc is { } layawayId && c.Layaways.TryGetValue(layawayId, out var layaway))
+                    detail = Join($"Cliente {layaway.CustomerName}",
                         first.Type == MovementType.LayawayRelease ? detail : null);
                 break;
         }
