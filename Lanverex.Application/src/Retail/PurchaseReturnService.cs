@@ -340,9 +340,9 @@ public sealed class PurchaseReturnService(
                 // The retention is prorated on the returned base and tax at the purchase's own
                 // rates. For example, base 300 × 0.025 = 7.50 and tax 57 × 0.15 = 8.55, which
                 // rounds to 16.05.
-                var charge0 = doc.Lines.Sum(l => l.Base) * chargeRate2;
+                var baseRetention = doc.Lines.Sum(l => l.Base) * chargeRate2;
                 var taxRetention = doc.Lines.Sum(l => l.Tax) * taxRate2;
-                retention = Math.Round(charge0 + taxRetention, 2, MidpointRounding.AwayFromZero);
+                retention = Math.Round(baseRetention + taxRetention, 2, MidpointRounding.AwayFromZero);
             }
 
             // The cash session is resolved before Settle, because Compensate reads CashSessionId
