@@ -23,7 +23,7 @@ using PdfSharp.Pdf.IO;
 
 namespace Lanverex.Infrastructure.Tests;
 
-/// <summary>The adapters of 006: sheets, PDFs, e-invoice simulator, SMTP, backup and PIN hashing.</summary>
+/// <summary>The adapters of Lanverex.Infrastructure: sheets, PDFs, e-invoice simulator, SMTP, backup and PIN hashing.</summary>
 public sealed class AdapterTests
 {
     [Fact]
