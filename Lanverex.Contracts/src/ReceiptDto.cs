@@ -1,7 +1,7 @@
 namespace Lanverex.Contracts;
 
 /// <summary>
-/// DTO del comprobante no fiscal imprimible (CU6 Flujo A/B).
+/// DTO del comprobante no fiscal imprimible.
 /// </summary>
 public sealed record ReceiptDto(
     Guid Id,

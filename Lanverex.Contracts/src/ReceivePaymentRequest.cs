@@ -1,6 +1,6 @@
 namespace Lanverex.Contracts;
 
-/// <summary>Entrada de pago sobre una caja abierta (CU6 Flujo A).</summary>
+/// <summary>Entrada de pago sobre una caja abierta.</summary>
 public sealed record ReceivePaymentRequest(
     Guid RegisterId,
     PayMethod Method,

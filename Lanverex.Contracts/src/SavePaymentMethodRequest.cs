@@ -1,7 +1,7 @@
 namespace Lanverex.Contracts;
 
 /// <summary>
-/// Crear o actualizar un método de cobro (BKL-049). Si <paramref name="RequiresReference"/> es true, la
+/// Crear o actualizar un método de cobro. Si <paramref name="RequiresReference"/> es true, la
 /// venta exigirá <c>Reference</c> con una distribución válida.
 /// </summary>
 public sealed record SavePaymentMethodRequest(
@@ -12,7 +12,7 @@ public sealed record SavePaymentMethodRequest(
     bool IsActive,
     bool SuggestsElectronic = false,
     decimal? ElectronicFromAmount = null,
-    // ── BKL-080 ── conexión con el maestro de medios de pago (migración 062) ────────────
+    // ── conexión con el maestro de medios de pago ────────────
     /// <summary>ISO de la moneda, o null si el medio es multi-divisa.</summary>
     string? Currency = null,
     Guid? RateTypeId = null,

@@ -1,4 +1,4 @@
 namespace Lanverex.Contracts;
 
-/// <summary>Activa o desactiva el modo restaurante de la caja (BKL-104).</summary>
+/// <summary>Activa o desactiva el modo restaurante de la caja.</summary>
 public sealed record SetRestaurantModeRequest(bool Enabled);

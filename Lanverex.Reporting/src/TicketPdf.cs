@@ -15,7 +15,7 @@ namespace Lanverex.Reporting;
 /// PDF (Courier, misma cuadricula) y cada imagen en un XObject. El
 /// resultado se imprime nitido a cualquier tamanio y escala sin perder
 /// fidelidad -- algo que el PDF a partir de PNG no puede ofrecer mas
-/// alla de la resolucion a la que se creo el bitmap. -021-
+/// alla de la resolucion a la que se creo el bitmap.
 /// </summary>
 public static class TicketPdf
 {
@@ -184,17 +184,17 @@ public static class TicketPdf
 
     /// <summary>
     /// BitImage manda 1 bit por pixel con bit 0 = negro; el esquema /DeviceGray
-    /// con /Decode [1 0] expresa exactamente eso. -021-
+    /// con /Decode [1 0] expresa exactamente eso.
     /// </summary>
     private static byte[] MaskImage(RasterImage image) =>
         Stream($"/Type /XObject /Subtype /Image /Width {image.Width} /Height {image.Height} /ColorSpace /DeviceGray /BitsPerComponent 1 /Decode [1 0] ", Deflate(image.Bits), "/Filter /FlateDecode");
 
     /// <summary>
-    /// Los logos llegan embebidos como data URL base64 (ARCH-010.16),
+    /// Los logos llegan embebidos como data URL base64,
     /// no referenciados por ruta ni URL: el ticket no tiene que poder
     /// volver a pedirle nada a nadie para verse igual. Se decodifica a
     /// RGB plano, con el alfa aplanado sobre blanco y un ancho maximo
-    /// de 600 pixeles. -021-
+    /// de 600 pixeles.
     /// </summary>
     private static LogoImage? Logo(string dataUrl)
     {

@@ -8,7 +8,7 @@ using Lanverex.Domain.Users;
 namespace Lanverex.Application.Auth;
 
 /// <summary>
-/// Terminal registration and approval (notes 02/07 §08).
+/// Terminal registration and approval.
 /// </summary>
 public sealed class TerminalService : ITerminalGate
 {
@@ -191,7 +191,7 @@ public sealed class TerminalService : ITerminalGate
 
     /// <summary>
     /// Edits how long an inactive session survives — one timer per client
-    /// kind, which the business profile enforces as a range (§49).
+    /// kind, which the business profile enforces as a range.
     /// </summary>
     public async Task<TerminalsDto> SetSessionTimeoutAsync(
         Actor actor, SessionTimeoutRequest request, CancellationToken ct = default)

@@ -29,12 +29,12 @@ public sealed partial class AccountingExportService
         // 00:00 to 2 March 00:00 local, converted to UTC.
         var end = clock.LocalToUtc(to.AddDays(1).ToDateTime(TimeOnly.MinValue), tz);
 
-        // El cierre de mes debe estar cargado antes de leer el asiento (US17f).
+        // El cierre de mes debe estar cargado antes de leer el asiento.
         await ledger.PostAsync(start, end, ct);
 
         // «Asiento» ya cruza el rango por sus dos fechas; aquí se añaden las anulaciones
         // contabilizadas durante el rango aunque su venta y su cierre sean de otro proceso,
-        // para poder desagregarlas en las filas (US17d).
+        // para poder desagregarlas en las filas.
 
         var postedIn = data.Query<JournalEntry>()
             .Where(e => e.Sequence == 0 && e.Date >= @from && e.Date <= @to);

@@ -64,7 +64,7 @@ public sealed partial class InventoryService
             var composed = await ComposePurchaseAsync(actor, request, number, ct);
             var purchase = composed.Entry;
 
-            // Finding 06.008: an invoice number repeated for the same supplier warns BEFORE anything is
+            // An invoice number repeated for the same supplier warns BEFORE anything is
             // written. The detailed message names the earlier purchase. The supplier lock closes the
             // concurrency.
             if (purchase.SupplierId is { } supplierId && !string.IsNullOrWhiteSpace(purchase.InvoiceReference))
@@ -105,7 +105,7 @@ public sealed partial class InventoryService
                     new StockOptions(LotNumber: line.LotNumber, ExpiresOn: line.ExpiresOn,
                         Serials: line.Serials));
 
-                // Finding 06.010: the purchase receives TO THE ORDER it settles.
+                // The purchase receives TO THE ORDER it settles.
                 composed.Order?.Receive(product.Id, lines[i].Quantity);
 
                 // The entry can carry the new sale prices: they are settled here instead of in a second
@@ -125,14 +125,14 @@ public sealed partial class InventoryService
                     purchase.InvoiceReference, purchase.DueOn, actor.UserId));
             }
 
-            // Finding 06.012: the purchase pays from what the supplier owes it. Inside the same transaction:
+            // The purchase pays from what the supplier owes it. Inside the same transaction:
             // the advance discount and the purchase are one act, or neither is.
             if (purchase.PaidWithAdvances > 0m)
             {
                 await PayWithAdvancesAsync(actor, purchase, purchase.PaidWithAdvances, number, ct);
             }
 
-            // Finding 03.025: recording the purchase clears the held one it came from.
+            // Recording the purchase clears the held one it came from.
             if (request.HeldId is { } heldId
                 && await data.FirstOrDefaultAsync(data.Query<HeldDocument>()
                     .Where(h => h.Id == heldId), ct) is { } held)
@@ -171,7 +171,7 @@ public sealed partial class InventoryService
             sugaryDrinkPerUnit: line.SugaryDrinkTaxPerUnit / factor,
             ultraProcessedPercent: line.UltraProcessedTaxPercent);
 
-    /// <summary>Finding 06.005: the presentations of a purchase, looked up by EXACT id and checked
+    /// <summary>The presentations of a purchase, looked up by EXACT id and checked
     /// against the line's product — a name match across every product would bind a line to
     /// another product's presentation.</summary>
     internal async Task<IReadOnlyList<ProductPresentation?>> PurchasePresentationsAsync(
@@ -265,7 +265,7 @@ public sealed partial class InventoryService
         }
     }
 
-    /// <summary>Finding 06.012: the entry's number as it WILL be on save — the same series the
+    /// <summary>The entry's number as it WILL be on save — the same series the
     /// save allocates next — so held rows and advance applications carry it before the commit.</summary>
     public async Task<string> PeekPurchaseNumberAsync(CancellationToken ct = default)
     {
@@ -284,7 +284,7 @@ public sealed partial class InventoryService
         var site = await sites.ForAsync(actor, ct);
         // The site filter comes first, so the period and text filters only narrow it further.
         var entries = site.Of(data.Query<PurchaseEntry>());
-        // Finding 03.105: the invoice period screen, on the document's business day.
+        // The invoice period screen, on the document's business day.
         var (fromUtc, toUtc) = await DocumentPeriod.UtcAsync(clock, reference, from, to, ct);
         // The start of the period is inclusive and the end is exclusive.
         if (fromUtc is { } f)

@@ -57,7 +57,7 @@ public sealed partial class PosService
         await _uow.SaveChangesAsync(ct);
     }
 
-    /// <summary>Descuento total sobre el subtotal de líneas (tope por usuario, HU-028).</summary>
+    /// <summary>Descuento total sobre el subtotal de líneas (tope por usuario).</summary>
     public async Task<DraftDto> ApplyTotalDiscountAsync(Actor actor, Guid draftId,
                                                         TotalDiscountRequest r, CancellationToken ct)
     {

@@ -4,7 +4,7 @@ namespace Lanverex.Domain.Inventory;
 
 /// <summary>
 /// Conteo físico de una bodega. Se congela el stock esperado al abrirlo y se
-/// reconcilia al cerrar, generando el ajuste de inventario (US04.3).
+/// reconcilia al cerrar, generando el ajuste de inventario.
 /// </summary>
 public class PhysicalCount : Common.Entity
 {

@@ -2,7 +2,7 @@ using Lanverex.Domain.Catalog;
 
 namespace Lanverex.Domain.Inventory;
 
-/// <summary>Orden de compra al proveedor: el pedido se recibe por etapas hasta quedar completo (US03.6).</summary>
+/// <summary>Orden de compra al proveedor: el pedido se recibe por etapas hasta quedar completo.</summary>
 public class PurchaseOrder : Common.Entity
 {
     private readonly List<PurchaseOrderLine> _lines = [];

@@ -6,7 +6,7 @@ namespace Lanverex.Domain.Sales;
 
 /// <summary>
 /// Documento de venta. Una vez <see cref="Seal"/>ado no admite cambios: si hay
-/// un error se emite una devolución, nunca se edita (RF-04). Un mismo
+/// un error se emite una devolución, nunca se edita. Un mismo
 /// documento representa una venta y también una devolución asociada a ella.
 /// </summary>
 public class Sale : Entity, IImmutableDocument
@@ -449,7 +449,7 @@ public class Sale : Entity, IImmutableDocument
 
 /// <summary>
 /// Línea de venta. Guarda un snapshot del producto y de sus impuestos: el
-/// documento no cambia aunque el catálogo se edite después (RF-04). Las líneas
+/// documento no cambia aunque el catálogo se edite después. Las líneas
 /// se crean por el agregado, ligadas al folio de la venta.
 /// </summary>
 public class SaleLine

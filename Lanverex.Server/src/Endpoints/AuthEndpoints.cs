@@ -62,7 +62,7 @@ public static class AuthEndpoints
             return Results.NoContent();
         });
 
-        // RF08 – el backend resuelve actor + rol + sucursal y valida el rol del authorizer.
+        // El backend resuelve actor + rol + sucursal y valida el rol del authorizer.
         app.MapPost("/api/auth/authorize", async (
             SupervisorAuthorizationRequest request, ClaimsPrincipal user, ActorResolver actors,
             SupervisorAuthorizationService service, CancellationToken ct) =>

@@ -26,7 +26,7 @@ public static class InvoiceEndpoints
             await s.ConvertToInvoiceAsync(saleId, r.CcfReceptorId, a.UserId, ct))
             .RequireAuthorization();
 
-        // Factura especial por set pendiente (DTE-14).
+        // Factura especial por set pendiente.
         api.MapPost("/dte-sets/{id:guid}/special-invoice", async (
                     Guid id, ActorResolver a, FiscalService s, CancellationToken ct) =>
                 await s.CreateSpecialInvoiceFromSetAsync(id, a.UserId, ct))

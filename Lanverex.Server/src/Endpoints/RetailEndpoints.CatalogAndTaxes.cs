@@ -192,7 +192,7 @@ public static class RetailEndpoints
         app.MapPost("/api/taxes/retentions", async (SaveRetentionRequest r, ClaimsPrincipal u, ActorResolver a, TaxSettingsService s, ISaleBroadcaster bus, CancellationToken ct)
             => await PublishAfterAsync(s.SaveRetentionAsync(r, a.Resolve(u), ct), bus, "retentions"));
 
-        // ── versionado POR VIGENCIAS (PG-REFORM-3, nuevas rutas bajo /api/tax) ─
+        // ── versionado POR VIGENCIAS (nuevas rutas bajo /api/tax) ─
 
         app.MapPost("/api/tax/item-tax/replace", async (ReplaceItemTaxRequest r, Actor actor, CatalogService catalog, ISaleBroadcaster bus, CancellationToken ct) =>
         {

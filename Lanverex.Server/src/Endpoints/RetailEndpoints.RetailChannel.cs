@@ -68,7 +68,7 @@ public static class RetailEndpoints
             return Results.Ok(await svc.CreateSequenceAsync(id, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-05/06: configuración de cajeros POS (descuento/cancelación/IMEI) por punto de venta.
+        // Configuración de cajeros POS (descuento/cancelación/IMEI) por punto de venta.
         api.MapGet("/retail/point-of-sales/{id:guid}/cashiers", async (Guid id, ActorResolver resolver, RetailConfigService svc, CancellationToken ct) =>
         {
             var actor = await resolver.ResolveAsync(ct);
@@ -83,7 +83,7 @@ public static class RetailEndpoints
             return Results.Ok(await svc.UpsertCashierProfileAsync(id, userId, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-07: logo y plantilla de recibo por punto de venta / sucursal.
+        // Logo y plantilla de recibo por punto de venta / sucursal.
         api.MapGet("/retail/point-of-sales/{id:guid}/receipt-branding", async (Guid id, ActorResolver resolver, RetailConfigService svc, PosReceiptService receipts, CancellationToken ct) =>
         {
             var actor = await resolver.ResolveAsync(ct);
@@ -108,7 +108,7 @@ public static class RetailEndpoints
             return Results.Ok(await svc.UploadReceiptLogoAsync(id, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-13: clases tributarias (plataforma) + tasas nacionales / Det. IBPNR por cuenta.
+        // Clases tributarias (plataforma) + tasas nacionales / Det. IBPNR por cuenta.
         api.MapGet("/retail/tax-classes", async (ActorResolver resolver, RetailConfigService svc, CancellationToken ct) =>
         {
             var actor = await resolver.ResolveAsync(ct);
@@ -147,7 +147,7 @@ public static class RetailEndpoints
             return Results.Ok(await svc.SaveTaxRateAsync(id, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-15: firmware montado del transpondedor (lector) por cuenta.
+        // Firmware montado del transpondedor (lector) por cuenta.
         api.MapGet("/retail/tag-reader-firmware", async (ActorResolver resolver, RetailConfigService svc, CancellationToken ct) =>
         {
             var actor = await resolver.ResolveAsync(ct);
@@ -167,7 +167,7 @@ public static class RetailEndpoints
             return Results.Ok(await svc.SaveTagReaderFirmwareAsync(id, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-12: plataforma de gastronomía (Made To Order) — ajustes por sucursal y cola
+        // Plataforma de gastronomía (Made To Order) — ajustes por sucursal y cola
         // de cocina.
         api.MapGet("/retail/catering/settings", async (ActorResolver resolver, RetailConfigService svc, CancellationToken ct) =>
         {
@@ -248,7 +248,7 @@ public static class RetailEndpoints
             return Results.Ok(await pos.ReturnSaleAsync(id, request, actor!, ct));
         }).WithEnterpriseFeed();
 
-        // GAP-06: devolución por línea (devuelve parte del ticket: cantidad parcial por producto).
+        // Devolución por línea (devuelve parte del ticket: cantidad parcial por producto).
         api.MapPost("/retail/pos/sales/{id:guid}/return-lines", async (Guid id, RetailPosLineReturnRequest request, ActorResolver resolver, PosService pos, CancellationToken ct) =>
         {
             var actor = await resolver.ResolveAsync(ct);

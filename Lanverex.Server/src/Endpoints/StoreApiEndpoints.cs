@@ -7,8 +7,8 @@ using Lanverex.Server.Auth;
 namespace Lanverex.Server.Endpoints;
 
 /// <summary>
-/// Administración de la estructura del tenant: bodegas (MTN-1), cajas (MTN-4) y listas de
-/// precios globales (MTN-5). Bodega/caja/lista obligatorias al crear — el servicio de
+/// Administración de la estructura del tenant: bodegas, cajas y listas de
+/// precios globales. Bodega/caja/lista obligatorias al crear — el servicio de
 /// aplicación valida y falla con mensaje; la exposición queda aquí.
 /// </summary>
 public static class StoreApiEndpoints

@@ -1,7 +1,7 @@
 namespace Lanverex.UI.Shared;
 
 /// <summary>
-/// A context's own access rule (ADMIN-CONTEXT-RULE-001), checked by the client
+/// A context's own access rule, checked by the client
 /// shell after sign-in: the user holds at least one of the listed permissions
 /// or the context is shown as forbidden instead of being offered in the menu.
 /// The same permission keys the server enforces, so the UI and the API cannot

@@ -50,10 +50,10 @@ public sealed class ServerConnection(
     /// selected one — nothing here tests or guesses.
     ///
     /// The first address is always kept as the alternate, so the laptop has a
-    /// way back to its own network when the network it roamed to disappears
-    /// (FALLBACK-NETWORK-RECOVERY-001). Returns whether the laptop changed
+    /// way back to its own network when the network it roamed to disappears.
+    /// Returns whether the laptop changed
     /// businesses, which is why the caller shows the "this belongs to another
-    /// business" panel instead of a plain success line (FALLBACK-SWITCH-001).</summary>
+    /// business" panel instead of a plain success line.</summary>
     public async Task<bool> ApplyAsync(ProbeResult result, Uri alternate)
     {
         var info = result.Info ?? throw new InvalidOperationException("La prueba no trae los datos del servidor.");
@@ -90,7 +90,7 @@ public sealed class ServerConnection(
 
     /// <summary>Records the identity learned after a data request served the
     /// same business. A confirmed data call proved the address without ever
-    /// sharing the "identity" field with /me (FALLBACK-IDENTITY-001).
+    /// sharing the "identity" field with /me.
     /// When the business id differs, pending offline sales are first tagged
     /// with the previous business's name; the new identity is then recorded.
     /// </summary>
@@ -122,10 +122,10 @@ public sealed class ServerConnection(
     }
 
     /// <summary>
-    /// Recovers the last known business when its network returns
-    /// (FALLBACK-NETWORK-RECOVERY-001). Runs at most every 30s: tries the stored alternate,
+    /// Recovers the last known business when its network returns.
+    /// Runs at most every 30s: tries the stored alternate,
     /// then re-discovers the SAME business by its id — a different business is
-    /// never restored, that is a switch the operator must choose (FALLBACK-SWITCH-001).
+    /// never restored, that is a switch the operator must choose.
     /// </summary>
     public async Task<bool> TryRecoverAsync(CancellationToken ct = default)
     {
@@ -184,7 +184,7 @@ public sealed class ServerConnection(
     }
 
     /// <summary>The same business answering — name changes are adopted silently,
-    /// a different business id recovers nothing (FALLBACK-SWITCH-001).</summary>
+    /// a different business id recovers nothing.</summary>
     private bool Matches(ServerInfoDto info)
         => endpoint.ServerId is null
            || info.ServerId is null

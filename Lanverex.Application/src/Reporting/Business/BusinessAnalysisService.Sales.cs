@@ -97,7 +97,7 @@ public sealed partial class BusinessAnalysisService
         };
 
         // ── Rankings del periodo ──
-        // Por producto (importe en dinero + cantidad vendida con unidad, §2.35)
+        // Por producto (importe en dinero + cantidad vendida con unidad)
         var byProduct = await data.ListAsync(period
             .SelectMany(s => s.Lines.Select(l => new
             {
@@ -133,7 +133,7 @@ public sealed partial class BusinessAnalysisService
         // count is of distinct product ids.
         var sections = Rank(bySec, x => x.Value, g => Count(g.Select(x => x.ProductId).Distinct().Count(), "producto", "productos"), Top);
 
-        // Por cajero (importe + ventas, §2.35)
+        // Por cajero (importe + ventas)
         var bySeller = await data.ListAsync(period.GroupBy(s => new { s.UserId, s.UserName }).Select(g => new
         {
             g.Key.UserName,

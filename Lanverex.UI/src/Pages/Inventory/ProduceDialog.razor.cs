@@ -7,7 +7,7 @@ using Lanverex.UI.Pos;
 namespace Lanverex.UI.Pages.Inventory;
 
 /// <summary>
-/// Producción (RF 7.4) — congela los insumos de la receta EN EL MOMENTO, con el costo de aquí y ahora (lo
+/// Producción — congela los insumos de la receta EN EL MOMENTO, con el costo de aquí y ahora (lo
 /// que cuesta preparar será el de entonces, puede que mañana sea otro). El resumen sale del mismo motor
 /// que la guarda; si algo no alcanza, se avisa y se deja producir igual.
 /// </summary>

@@ -10,7 +10,7 @@ using Lanverex.UI.Shared;
 namespace Lanverex.UI.Pages.Inventory;
 
 /// <summary>
-/// Orden de compra (FR-015): un borrador formal que se emite a un proveedor y
+/// Orden de compra: un borrador formal que se emite a un proveedor y
 /// no descuenta stock. No se cuenta, se imprime. Reusa la misma parrilla y el
 /// mismo autocompletado de productos que la recepción de mercancía; sólo
 /// cambia el endpoint de guardado.
@@ -270,7 +270,7 @@ public class PurchaseOrderSheet : ComponentBase, IDisposable
                 _m.Lines.Select(l => new PurchaseOrderLineInput(l.ProductId, l.Quantity, l.UnitCost, l.PresentationId)).ToList()));
             await _draft.DiscardAsync();
             Snackbar.Add($"Orden {saved.Number} guardada. Márquela como enviada cuando la pase al proveedor.", Severity.Success);
-            // Se imprime al guardar (FR-015): queda en papel sin una vuelta más.
+            // Se imprime al guardar: queda en papel sin una vuelta más.
             await DocumentPreview.PurchaseOrderAsync(Dialogs, Designs, saved);
             Nav.NavigateTo("inventario/ordenes");
         }
