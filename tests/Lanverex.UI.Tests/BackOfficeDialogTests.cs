@@ -445,4 +445,27 @@ public class BackOfficeScreenTests : BunitContext, IAsyncLifetime
             Assert.Equal((GiftCardType.Voucher, 30000m, new DateOnly(2027, 3, 31), 30000m), (issued.Type, issued.Amount, issued.ExpiresOn, issued.Payment.Amount));
         });
     }
+
+    [Fact]
+    public void The_payment_on_account_is_taken_by_an_active_method_not_one_the_store_turned_off()
+    {
+        var store = _fakes.Of<IStoreClient>();
+        store.On[nameof(IStoreClient.GetRegistersAsync)] = _ => new[] { new RegisterAdminDto(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true) };
+        var (off, on) = (new PaymentMethodDto(Guid.NewGuid(), "Efectivo viejo", PayMethod.Cash, false, 1, false, false),
+            new PaymentMethodDto(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 2, true, true));
+        store.On[nameof(IStoreClient.GetPaymentMethodsAsync)] = a => (bool)a[0]! ? new[] { off, on } : new[] { on };
+        var row = new ReceivableRowDto(Guid.NewGuid(), "LUIS", "1020", null, 30000, 30000, 0, 0, 0, null);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new[] { row };
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = _ => new CustomerAccountDto(row.CustomerId, "LUIS", "1020", 0, 30000, 0, 0, []);
+        Render<MudPopoverProvider>();
+        var dialogs = Render<MudDialogProvider>();
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Abonar").Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir abono").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Equal(on.Id,
+            ((ReceivePaymentRequest)commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.PayCustomerAccountAsync)).Args[1]!).MethodId));
+    }
 }

@@ -112,9 +112,9 @@ public class CustomerPaymentDialog : ComponentBase
             var registers = await Stores.GetRegistersAsync();
             // Only registers with an open session can receive the payment.
             _registers = registers.Where(r => r.HasOpenSession).ToList();
-            // Inactive methods are fetched too and then narrowed to cash, card and transfer in
-            // sort order.
-            var methods = await Stores.GetPaymentMethodsAsync(includeInactive: true);
+            // Only active methods are fetched, then narrowed to cash, card and transfer in sort
+            // order.
+            var methods = await Stores.GetPaymentMethodsAsync();
             _methods = methods.Where(m => m.Kind is PayMethod.Cash or PayMethod.Card or PayMethod.Transfer)
                               .OrderBy(m => m.SortOrder).ToList();
 
