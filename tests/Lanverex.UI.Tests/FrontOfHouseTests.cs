@@ -698,6 +698,35 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_card_payment_on_account_retried_after_the_server_failed_sends_the_first_approval_and_charges_the_card_once()
+    {
+        var terminal = _fakes.Of<IPaymentTerminal>();
+        terminal.On["get_IsIntegrated"] = _ => true;
+        terminal.On["get_Name"] = _ => "Datáfono";
+        terminal.On[nameof(IPaymentTerminal.ChargeAsync)] = _ => new CardChargeResult(true, "A1", "VISA", "4242", "T1", "Aprobada");
+        Services.AddSingleton((IPaymentTerminal)(object)terminal);
+        SignIn("sales.create");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Tarjeta", PayMethod.Card, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = a => new CustomerAccountDto((Guid)a[0]!, "LUIS", null, 0, 50000, 0, 0, [], null, true);
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.FindAll(".pos-secondary-bar button").Single(b => b.TextContent.StartsWith("Abonos")).Click();
+        till.WaitForElement("#recv-amount").Input("30000");
+        till.Find(".pos-modal .pos-primary").Click();
+        till.WaitForAssertion(() => Assert.Single(commercial.Calls, c => c.Name == nameof(ICommercialClient.PayCustomerAccountAsync)));
+        commercial.On[nameof(ICommercialClient.PayCustomerAccountAsync)] = _ =>
+            new ReceiptDto(Guid.NewGuid(), "RC-1", DateTime.UtcNow, "", "", PayMethod.Card, "Tarjeta", 30000, 0, null, null, null);
+        till.Find(".pos-modal .pos-primary").Click();
+
+        till.WaitForAssertion(() => Assert.Contains("Recibo RC-1", till.Find(".pos-modal").TextContent));
+        Assert.Single(terminal.Calls, c => c.Name == nameof(IPaymentTerminal.ChargeAsync));
+        Assert.Equal("A1", ((ReceivePaymentRequest)commercial.Calls.Last(c => c.Name == nameof(ICommercialClient.PayCustomerAccountAsync)).Args[1]!).ApprovalCode);
+    }
+
+    [Fact]
     public void The_customer_panel_opened_plainly_lists_the_customers_found()
     {
         SignIn("sales.create");

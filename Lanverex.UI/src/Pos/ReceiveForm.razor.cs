@@ -42,6 +42,11 @@ public class ReceiveForm : ComponentBase
     /// submit.
     /// </summary>
     private readonly Guid _operationKey = Guid.NewGuid();
+    /// <summary>
+    /// The terminal's approval and the amount it was for, kept like the key, so a retry of that
+    /// amount after a failed callback submits it again instead of charging the card twice.
+    /// </summary>
+    private (decimal Amount, CardChargeResult Result)? _charged;
 
     protected override async Task OnInitializedAsync()
     {
@@ -115,14 +120,16 @@ public class ReceiveForm : ComponentBase
             {
                 if (Terminal.IsIntegrated)
                 {
-                    // The terminal is charged before OnSubmit runs. On a decline the error is
-                    // shown and nothing is submitted.
-                    var result = await Terminal.ChargeAsync(Amount, "ABONO");
+                    // The terminal is charged before OnSubmit runs, unless it already approved this
+                    // amount. On a decline the error is shown and nothing is submitted.
+                    var result = _charged is { } kept && kept.Amount == Amount
+                        ? kept.Result : await Terminal.ChargeAsync(Amount, "ABONO");
                     if (!result.Approved)
                     {
                         _error = "Datáfono: " + result.Message;
                         return;
                     }
+                    _charged = (Amount, result);
 
                     brand = result.CardBrand;
                     last4 = result.CardLast4;
