@@ -78,6 +78,24 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task A_device_approved_on_the_local_network_is_asked_again_from_the_internet()
+    {
+        var manager = _store.AddUser("LUIS", "5678", "users.manage");
+        var role = _store.Query<Role>().Single(r => r.Id == manager.RoleId);
+        await Terminals().AdmitAsync(manager, role, new PinLoginRequest(manager.Id, "5678", "CAJA 1", DeviceId: "dev-1"));
+
+        var remote = await Assert.ThrowsAsync<AppException>(() => Terminals(new InternetOrigin()).AdmitAsync(manager, role,
+            new PinLoginRequest(manager.Id, "5678", "CAJA 1", DeviceId: "dev-1")));
+        Assert.Equal("terminal.pending", remote.Code);
+    }
+
+    private sealed class InternetOrigin : IRequestOrigin
+    {
+        public bool IsRemote => true;
+        public string ClientAddress => "203.0.113.5";
+    }
+
+    [Fact]
     public async Task Managing_terminals_needs_the_users_permission()
     {
         var actor = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);

@@ -66,7 +66,7 @@ public sealed class TerminalService : ITerminalGate
         bool required = remote || ApprovalRequired;
 
         // Trimmed the same way as in IsApprovedDeviceAsync, so both lookups match the stored
-        // DeviceId.
+        // DeviceId of a local login.
         string? deviceId = request.DeviceId?.Trim();
         if (string.IsNullOrEmpty(deviceId))
         {
@@ -78,6 +78,11 @@ public sealed class TerminalService : ITerminalGate
 
             return null;
         }
+
+        // An internet login is kept as a terminal of its own, so the device's approval on the
+        // local network does not carry over to it.
+        if (remote)
+            deviceId = "internet:" + deviceId;
 
         // One timestamp is shared by registration, approval and last-seen for this login.
         var now = clock.UtcNow;
