@@ -15,10 +15,10 @@ public static class AttendanceEndpoints
             ClaimsPrincipal user, ActorResolver a,
             AttendanceService svc, CancellationToken ct) =>
         {
-            var actor = a.From(user);
-            // The manager flag comes from the same principal's JWT claims as the actor.
-            var reader = StaffReader.FromJwt(user);
-            return await svc.GetReportAsync(actor, reader.IsManager, from, to, ct);
+            // The actor is loaded from the stored user, so the manager flag follows a role change
+            // on this very request rather than the token's claims.
+            var actor = await a.ResolveAsync(user, ct);
+            return await svc.GetReportAsync(actor, actor.Has("users.manage"), from, to, ct);
         });
 
         // The guid constraint keeps non-GUID ids from matching this route.
