@@ -20,7 +20,8 @@ public static class QuoteSheetEndpoints
 
         group.MapPost("/{id:guid}/estado", SetQuoteSheetStatusAsync);
 
-        group.MapPost("/{id:guid}/estado/force", ForceOverrideStatusAsync);
+        group.MapPost("/{id:guid}/estado/force", ForceOverrideStatusAsync)
+            .RequirePermission("sales.quotes", "sales.orders");
 
         group.MapGet("/retail/customer-price", FetchCustomerPriceAsync);
     }
