@@ -112,6 +112,35 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task A_role_change_refused_as_the_last_admin_does_not_warn_the_owner_later()
+    {
+        var owner = new Owner();
+        var admin = new Lanverex.Application.Admin.AdminService(_store, _store, _store, _store, null!, null!, _store, _store, _store,
+            new FingerprintService(_store, null!, _store), owner, new NoHostPrivacy(), new NoModules());
+        var luis = _store.AddUser("LUIS", "5678", "users.manage", "antifraud.view");
+        var caja = new Role("CAJA", false, ["sales.create"]);
+        _store.Add(caja);
+        var actor = new Actor(luis.Id, "LUIS", new HashSet<string> { "users.manage", "antifraud.view", "sales.create" }, "CAJA 1", 0);
+
+        var refused = await Assert.ThrowsAsync<AppException>(() =>
+            admin.UpdateUserAsync(actor, luis.Id, new UpdateUserRequest("LUIS", caja.Id, true, null)));
+        Assert.Equal("admin.last_admin", refused.Code);
+        await admin.CreateUserAsync(actor, new CreateUserRequest("ANA", caja.Id, "2222"));
+
+        Assert.Empty(owner.Sent);
+    }
+
+    private sealed class Owner : IOwnerNotifier
+    {
+        public List<string> Sent { get; } = [];
+        public Task<(bool Email, bool WhatsApp, List<string> Failed)> NotifyAsync(string subject, string text, CancellationToken ct)
+        {
+            Sent.Add(text);
+            return Task.FromResult((true, false, new List<string>()));
+        }
+    }
+
+    [Fact]
     public async Task Setup_refuses_a_second_run()
     {
         _store.AddUser("ADMIN", "1234", "users.manage");

@@ -25,7 +25,8 @@ public sealed class AdminService
     private readonly IModuleGate _modules;
     /// <summary>
     /// Messages queued by AntifraudChanged during one operation. WarnOwnerAsync sends them all in
-    /// one notification and empties the list.
+    /// one notification and empties the list. Each operation that sends them starts with an empty
+    /// list, so what an operation that failed had queued is never sent.
     /// </summary>
     private readonly List<string> _antifraudChanges = [];
 
@@ -93,6 +94,7 @@ public sealed class AdminService
     public async Task<UserDto> CreateUserAsync(Actor actor, CreateUserRequest request, CancellationToken ct = default)
     {
         actor.Require("users.manage");
+        _antifraudChanges.Clear();
 
         var role = await RequireRoleAsync(request.RoleId, ct);
         EnsureCanGrant(actor, role, "asignar ese rol");
@@ -161,6 +163,7 @@ public sealed class AdminService
     public async Task<UserDto> UpdateUserAsync(Actor actor, Guid id, UpdateUserRequest request, CancellationToken ct = default)
     {
         actor.Require("users.manage");
+        _antifraudChanges.Clear();
 
         var user = await _users.GetAsync(id, ct) ?? throw AppException.NotFound("user.not_found", "Usuario no encontrado.");
         var newRole = await RequireRoleAsync(request.RoleId, ct);
@@ -290,6 +293,7 @@ public sealed class AdminService
     public async Task<RoleDto> CreateRoleAsync(Actor actor, SaveRoleRequest request, CancellationToken ct = default)
     {
         actor.Require("roles.manage");
+        _antifraudChanges.Clear();
         await EnsureRoleNameFreeAsync(request.Name, null, ct);
         EnsureCanGrant(actor, request.Permissions, request.MaxDiscountPercent, "crear un rol con esos permisos");
 
@@ -314,6 +318,7 @@ public sealed class AdminService
     public async Task<RoleDto> UpdateRoleAsync(Actor actor, Guid id, SaveRoleRequest request, CancellationToken ct = default)
     {
         actor.Require("roles.manage");
+        _antifraudChanges.Clear();
         var role = await RequireRoleAsync(id, ct);
         await EnsureRoleNameFreeAsync(request.Name, id, ct);
         // The comparison is ordinal on the trimmed name, so a change of letter case alone also
