@@ -5,6 +5,7 @@ using Lanverex.Countries;
 using Lanverex.Domain.Cash;
 using Lanverex.Domain.Inventory;
 using Lanverex.Domain.Modules;
+using Lanverex.Domain.Users;
 
 namespace Lanverex.Application.Tests;
 
@@ -49,5 +50,21 @@ public sealed class SellingTests
         Assert.Equal(120_000, count.Expected);
         Assert.Equal(-5_000, count.Difference);
         await Assert.ThrowsAsync<AppException>(() => cash.CloseAsync(actor, session.Id, new CloseSessionRequest(0, 0, null)));
+    }
+
+    [Fact]
+    public async Task A_cashier_kept_to_a_branch_takes_a_register_of_that_branch_for_the_device()
+    {
+        var register = Register();
+        var user = _store.AddUser("ANA", "1234", "sales.create");
+        user.SetBranches([register.BranchId]);
+        var terminal = new RegisteredTerminal("D1", "Equipo 1", null, _store.UtcNow);
+        _store.Add(terminal);
+        var actor = Cashier("sales.create") with { UserId = user.Id, TerminalId = terminal.Id };
+
+        var chosen = await new DeviceRegisterService(_store, _store, _store, _store, new AuthorizationGuard(_store, _store), Reference())
+            .ChooseAsync(actor, new ChooseDeviceRegisterRequest(register.Id));
+
+        Assert.Equal((register.Id, register.Id), (chosen.Id, terminal.RegisterId));
     }
 }

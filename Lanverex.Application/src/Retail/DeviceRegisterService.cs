@@ -54,7 +54,7 @@ public sealed class DeviceRegisterService(IDataStore data, IUnitOfWork uow, IAud
 
             // On this path branch access is checked here; on the creation path ResolveBranchAsync
             // limits the branch instead.
-            await reference.RequireBranchAccessAsync(actor, register.BranchId, ct);
+            await reference.RequireBranchAccessAsync(actor, register.Id, ct);
         }
         else
         {
