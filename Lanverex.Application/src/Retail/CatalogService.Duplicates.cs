@@ -146,7 +146,7 @@ public sealed partial class CatalogService
                 new ProductBarcode(code, true),
                 new ProductBarcode(suffixCode, false)
             });
-            if (template.ActivityMode == ManufacturingActivityMode.Inactive)
+            if (template.ActivityMode == ManufacturingActivityMode.Active)
             {
                 variant.ConfigureManufacture(ManufacturingActivityMode.Active,
                     template.ManufacturingBatchQuantity, template.ManufacturingRecipeSelection,
