@@ -1,5 +1,6 @@
 using System.Text;
 using Lanverex.Contracts;
+using Lanverex.Hardware.Fiscal;
 using Lanverex.Hardware.Scales;
 
 namespace Lanverex.Hardware.Tests;
@@ -75,6 +76,41 @@ public class HardwareTests
         var reading = await scale.ReadAsync();
 
         Assert.Equal((true, (decimal)kg, stable), (reading.Success, reading.WeightKg, reading.Stable));
+    }
+
+    [Fact]
+    public async Task Hka_debit_note_that_moves_the_debit_counter_is_issued_even_when_it_reaches_the_last_invoice_number()
+    {
+        var link = new HkaLink(S1("00000006", "00000005"), S1("00000006", "00000006"));
+        var printer = new HkaFiscalPrinter(() => link);
+        var note = new FiscalDocumentDto(Guid.NewGuid(), FiscalDocumentKind.DebitNote, "J123456784", "Cliente", null,
+            [new FiscalLineDto("Recargo", 1m, 10m, FiscalTaxSlot.Rate1)], [new FiscalPaymentDto("Efectivo", 1, 10m)], 10m);
+
+        var result = await printer.PrintAsync(note);
+
+        Assert.Equal((true, "6"), (result.Success, result.Number));
+    }
+
+    /// <summary>An S1 reply of 114 characters with the last invoice and the last debit note.</summary>
+    private static string S1(string invoice, string debit) => ("S1" + new string('0', 19) + invoice + "00000" + debit).PadRight(114, '0');
+
+    /// <summary>An HKA printer on the wire: ready, acknowledges every command and answers S1 with each reply in turn.</summary>
+    private sealed class HkaLink(params string[] s1) : IFiscalLink
+    {
+        private readonly Queue<string> _s1 = new(s1);
+        private readonly Queue<byte> _out = new();
+        public void Write(byte[] data)
+        {
+            if (data is [HkaProtocol.Enq]) Reply([0x00, 0x40]);
+            else if (data.AsSpan().SequenceEqual(HkaProtocol.Frame("S1"))) Reply(Encoding.ASCII.GetBytes(_s1.Dequeue()));
+            else _out.Enqueue(HkaProtocol.Ack);
+        }
+        private void Reply(byte[] body)
+        {
+            foreach (var b in new[] { HkaProtocol.Stx }.Concat(body).Append(HkaProtocol.Etx).Append(HkaProtocol.Lrc(body))) _out.Enqueue(b);
+        }
+        public int ReadByte(int timeoutMs) => _out.TryDequeue(out var b) ? b : -1;
+        public void Dispose() { }
     }
 
     /// <summary>A scale on the wire: answers <paramref name="command"/> with <paramref name="reply"/>.</summary>

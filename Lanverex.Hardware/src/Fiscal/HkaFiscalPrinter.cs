@@ -65,8 +65,12 @@ public sealed class HkaFiscalPrinter : IFiscalPrinter
             // If the counters could not be read, numberRaw is null. This check is then skipped and
             // the document is reported as issued without a number.
             if (numberRaw is not null &&
-                numberRaw == (document.Kind == FiscalDocumentKind.CreditNote
-                    ? before?.LastCreditNote : before?.LastInvoice))
+                numberRaw == document.Kind switch
+                {
+                    FiscalDocumentKind.CreditNote => before?.LastCreditNote,
+                    FiscalDocumentKind.DebitNote => before?.LastDebitNote,
+                    _ => before?.LastInvoice,
+                })
                 return new FiscalPrintResult(false, "La impresora fiscal no avanzó su numeración: revise si el documento salió impreso.");
 
             // "00001234" becomes "1234"; an all-zero number would trim to empty, so the raw value
