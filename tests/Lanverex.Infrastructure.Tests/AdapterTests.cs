@@ -119,6 +119,39 @@ public sealed class AdapterTests
     }
 
     [Fact]
+    public async Task A_taxxa_demo_invoice_taken_on_a_retry_reads_its_status_under_the_number_it_got()
+    {
+        var invoice = Invoice("SETP990000001", "1020304050");
+        var taken = TaxxaDemoFiscalProvider.TestSetNumber(invoice.Number, invoice.IssuedLocal, 0).ToString();
+        var provider = new TaxxaDemoFiscalProvider(new TaxxaFiscalProvider(new TaxxaDemoStub(taken), NullLogger<TaxxaFiscalProvider>.Instance),
+            new TaxxaDemoOptions { Username = "demo@example.com", Password = "clave" });
+        var credentials = new FiscalCredentials(FiscalEnvironment.Test, "", "", null, null);
+
+        var sent = await provider.SubmitAsync(invoice, credentials, default);
+        var status = await provider.GetStatusAsync(invoice, credentials, default);
+
+        Assert.Equal((FiscalOutcome.Received, "propio"), (sent.Outcome, sent.Cufe));
+        Assert.Equal((FiscalOutcome.Accepted, "propio"), (status.Outcome, status.Cufe));
+    }
+
+    /// <summary>The shared demo account: the <paramref name="taken"/> test-set number belongs to another document.</summary>
+    private sealed class TaxxaDemoStub(string taken) : HttpMessageHandler, IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(this, false);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = await request.Content!.ReadAsStringAsync(ct);
+            var json = body.Contains("fjTokenGenerate") ? """{"rerror":0,"jret":{"stoken":"t"}}"""
+                : body.Contains("fjDocumentAdd") ? body.Contains(taken) ? """{"rerror":1,"smessage":"Regla: 90, Rechazo: documento procesado anteriormente"}"""
+                    : """{"rerror":0,"jret":{"scufe":"propio","yapprovedbytaxoffice":"N"}}"""
+                : body.Contains(taken) ? """{"rerror":0,"jret":{"shash":"ajeno","wdocumentstatus":"O"}}"""
+                : """{"rerror":0,"jret":{"shash":"propio","wdocumentstatus":"O"}}""";
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) };
+        }
+    }
+
+    [Fact]
     public async Task An_email_reaches_the_smtp_server_with_its_attachment()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -42,6 +43,9 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
     private const string AlreadyProcessed = "Regla: 90,";
 
     private const int MaxNumberTries = 3;
+
+    /// <summary>The attempt that got a renumbered invoice through, by its number and issue date, while the server runs.</summary>
+    private static readonly ConcurrentDictionary<(string Number, DateTime IssuedLocal), int> Attempts = new();
 
     public TaxxaDemoFiscalProvider(TaxxaFiscalProvider taxxa, TaxxaDemoOptions demo)
     {
@@ -88,13 +92,13 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
         // A reference to an invoice points to its number in the test set too.
         if (d.Reference is { Kind: ElectronicDocumentKind.Invoice } r)
         {
-            // A referenced invoice always maps with attempt 0, the number its first submission
-            // received.
+            // A referenced invoice maps with the attempt that got it through: 0, the number its
+            // first submission received, unless a retry took another.
             t = t with
             {
                 Reference = r with
                 {
-                    Number = TestSetPrefix + TestSetNumber(r.Number, r.IssuedLocal, 0).ToString(CultureInfo.InvariantCulture),
+                    Number = TestSetPrefix + TestSetNumber(r.Number, r.IssuedLocal, Attempts.GetValueOrDefault((r.Number, r.IssuedLocal))).ToString(CultureInfo.InvariantCulture),
                 },
             };
         }
@@ -123,6 +127,8 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
         for (var attempt = 0; ; attempt++)
         {
             var result = await _taxxa.SubmitAsync(Test(document, attempt), Demo(), ct);
+            if (attempt > 0 && result.Outcome is FiscalOutcome.Accepted or FiscalOutcome.Received)
+                Attempts[(document.Number, document.IssuedLocal)] = attempt;
 
             // A retry happens only for a rejected invoice whose errors are all Regla 90. No
             // errors, any other error or a mix returns at once.
@@ -136,13 +142,13 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
     }
 
     /// <summary>
-    /// Status and XML use attempt 0, so they look up the first test-set number.
+    /// Status and XML look up the test-set number the invoice was registered under.
     /// </summary>
     public Task<FiscalResult> GetStatusAsync(FiscalDocumentData document, FiscalCredentials credentials, CancellationToken ct)
-        => _taxxa.GetStatusAsync(Test(document), Demo(), ct);
+        => _taxxa.GetStatusAsync(Test(document, Attempts.GetValueOrDefault((document.Number, document.IssuedLocal))), Demo(), ct);
 
     public Task<byte[]> DownloadXmlAsync(FiscalDocumentData document, FiscalCredentials credentials, CancellationToken ct)
-        => _taxxa.DownloadXmlAsync(Test(document), Demo(), ct);
+        => _taxxa.DownloadXmlAsync(Test(document, Attempts.GetValueOrDefault((document.Number, document.IssuedLocal))), Demo(), ct);
 
     public Task<FiscalResult> TestConnectionAsync(FiscalCredentials credentials, CancellationToken ct)
         => _taxxa.TestConnectionAsync(Demo(), ct);
