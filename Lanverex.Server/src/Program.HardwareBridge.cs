@@ -11,15 +11,19 @@ public static partial class Program
             global::Lanverex.Hardware.ServerHardwareBridge bridge,
             global::Lanverex.Infrastructure.Persistence.LanverexDbContext db,
             Microsoft.Extensions.Logging.ILogger<global::Lanverex.Hardware.ServerHardwareBridge> logger,
+            System.Security.Claims.ClaimsPrincipal user,
+            global::Lanverex.Server.Auth.ActorResolver actors,
             CancellationToken ct) =>
         {
+            // The organization comes from the authenticated actor, never from the request body.
+            var actor = await actors.ResolveAsync(user, ct);
             var terminal = await db.Terminals.FirstOrDefaultAsync(x => x.UniqueId == r.TerminalId, ct);
             if (terminal is null || !terminal.IsActive)
                 return Results.NotFound(new { message = "Terminal no encontrado." });
             if (!string.Equals(terminal.Status, "Online", StringComparison.OrdinalIgnoreCase))
                 return Results.Conflict(new { message = $"Terminal {terminal.Code} OFFLINE." });
-            if (!string.Equals(terminal.OrganizationId, r.OrganizationId, StringComparison.OrdinalIgnoreCase))
-                return Results.BadRequest(new { message = "Terminal no pertenece a la organización dada." });
+            if (!string.Equals(terminal.OrganizationId, actor.OrganizationId.ToString(), StringComparison.OrdinalIgnoreCase))
+                return Results.BadRequest(new { message = "Terminal no pertenece a su organización." });
             if (!string.IsNullOrWhiteSpace(r.BranchId)
                 && !string.Equals(terminal.BranchId, r.BranchId, StringComparison.OrdinalIgnoreCase))
                 return Results.BadRequest(new { message = "Terminal no pertenece a la sucursal dada." });
