@@ -14,14 +14,15 @@ public static class PrivacyEndpoints
 
         group.MapGet("/data-requests", async (PrivacyService svc, CancellationToken ct,
             [AsParameters] PaginationParams page) =>
-            Results.Ok(await svc.ListDataRequestsAsync(page.Page, page.PageSize, ct)));
+            Results.Ok(await svc.ListDataRequestsAsync(page.Page, page.PageSize, ct)))
+            .RequirePermission("settings.manage");
 
         group.MapPost("/data-requests/{id:guid}/answer",
             async (Guid id, AnswerDataRequestRequest dto, ClaimsPrincipal user,
                    ActorResolver actors, PrivacyService svc, CancellationToken ct) =>
             {
                 var actor = await actors.ResolveAsync(user, ct);
-                return await svc.AnswerDataRequestAsync(id, dto, ct);
+                return await svc.AnswerAsync(actor, id, dto, ct);
             });
 
         return app;
