@@ -47,6 +47,6 @@ public static partial class RestaurantEndpoints
             ClaimsPrincipal u,
             ActorResolver a,
             RestaurantAdminService s,
-            CancellationToken ct) => await s.GetTipReportAsync(to == default ? from : from, to == default ? from : to, ct));
+            CancellationToken ct) => await s.GetTipReportAsync(Key(a.GetOperatorId(u)), to == default ? from : from, to == default ? from : to, a.GetActor(u), ct));
     }
 }
