@@ -47,8 +47,10 @@ public static class WarehouseEndpoints
                 SiteScope sites,
                 CancellationToken ct) =>
             {
-                await ResourceScope.RequireWarehouseAsync(sites, user, ct);
-                return await store.SaveWarehouseAsync(request with { Id = id }, new Actor(actor.ResolveName(user)), actor.Provenance(user), actor.IsRoot(user), ct);
+                var scope = await ResourceScope.RequireWarehouseAsync(sites, user, ct);
+                if (await store.GetWarehouseAsync(id, scope, ct) is null)
+                    return Results.NotFound();
+                return Results.Ok(await store.SaveWarehouseAsync(request with { Id = id }, new Actor(actor.ResolveName(user)), actor.Provenance(user), actor.IsRoot(user), ct));
             });
 
         warehouses.MapPost(
@@ -67,7 +69,7 @@ public static class WarehouseEndpoints
 
         warehouses.MapDelete(
             "/{id:guid}",
-            async Task<Results<NoContent, Conflict<string>>> (
+            async Task<Results<NoContent, NotFound, Conflict<string>>> (
                 Guid id,
                 ClaimsPrincipal user,
                 ActorResolver actor,
@@ -75,7 +77,9 @@ public static class WarehouseEndpoints
                 SiteScope sites,
                 CancellationToken ct) =>
             {
-                await ResourceScope.RequireWarehouseAsync(sites, user, ct);
+                var scope = await ResourceScope.RequireWarehouseAsync(sites, user, ct);
+                if (await store.GetWarehouseAsync(id, scope, ct) is null)
+                    return TypedResults.NotFound();
                 try
                 {
                     await store.DeleteWarehouseAsync(id, new Actor(actor.ResolveName(user)), actor.IsRoot(user), ct);
