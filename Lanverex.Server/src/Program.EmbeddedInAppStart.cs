@@ -287,6 +287,6 @@ cobranzaGroup.MapPost("/payments", async (PaymentCommitRequest request, IPayment
 {
     var result = await payments.CommitAsync(request, ct);
     return TypedResults.Ok(result);
-});
+}).RequireAuthorization().RequirePermission("sales.credit");
 
 app.Run();
