@@ -78,6 +78,24 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task A_device_approved_on_the_local_network_is_asked_again_from_the_internet()
+    {
+        var manager = _store.AddUser("LUIS", "5678", "users.manage");
+        var role = _store.Query<Role>().Single(r => r.Id == manager.RoleId);
+        await Terminals().AdmitAsync(manager, role, new PinLoginRequest(manager.Id, "5678", "CAJA 1", DeviceId: "dev-1"));
+
+        var remote = await Assert.ThrowsAsync<AppException>(() => Terminals(new InternetOrigin()).AdmitAsync(manager, role,
+            new PinLoginRequest(manager.Id, "5678", "CAJA 1", DeviceId: "dev-1")));
+        Assert.Equal("terminal.pending", remote.Code);
+    }
+
+    private sealed class InternetOrigin : IRequestOrigin
+    {
+        public bool IsRemote => true;
+        public string ClientAddress => "203.0.113.5";
+    }
+
+    [Fact]
     public async Task Managing_terminals_needs_the_users_permission()
     {
         var actor = new Actor(Guid.NewGuid(), "ANA", new HashSet<string> { "sales.create" }, "CAJA 1", 0);
@@ -109,6 +127,35 @@ public class AuthTests
         Assert.Equal(["reports.view"], RemoteAccessRules.Effective(role, remote: true, allowPos: false));
         Assert.Equal(role, RemoteAccessRules.Effective(role, remote: true, allowPos: true));
         Assert.Equal(["tables.operate"], OrderTakerRules.Effective(role, orderTaker: true));
+    }
+
+    [Fact]
+    public async Task A_role_change_refused_as_the_last_admin_does_not_warn_the_owner_later()
+    {
+        var owner = new Owner();
+        var admin = new Lanverex.Application.Admin.AdminService(_store, _store, _store, _store, null!, null!, _store, _store, _store,
+            new FingerprintService(_store, null!, _store), owner, new NoHostPrivacy(), new NoModules());
+        var luis = _store.AddUser("LUIS", "5678", "users.manage", "antifraud.view");
+        var caja = new Role("CAJA", false, ["sales.create"]);
+        _store.Add(caja);
+        var actor = new Actor(luis.Id, "LUIS", new HashSet<string> { "users.manage", "antifraud.view", "sales.create" }, "CAJA 1", 0);
+
+        var refused = await Assert.ThrowsAsync<AppException>(() =>
+            admin.UpdateUserAsync(actor, luis.Id, new UpdateUserRequest("LUIS", caja.Id, true, null)));
+        Assert.Equal("admin.last_admin", refused.Code);
+        await admin.CreateUserAsync(actor, new CreateUserRequest("ANA", caja.Id, "2222"));
+
+        Assert.Empty(owner.Sent);
+    }
+
+    private sealed class Owner : IOwnerNotifier
+    {
+        public List<string> Sent { get; } = [];
+        public Task<(bool Email, bool WhatsApp, List<string> Failed)> NotifyAsync(string subject, string text, CancellationToken ct)
+        {
+            Sent.Add(text);
+            return Task.FromResult((true, false, new List<string>()));
+        }
     }
 
     [Fact]
