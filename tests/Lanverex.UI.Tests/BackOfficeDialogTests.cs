@@ -208,6 +208,23 @@ public class BackOfficeDialogTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_offline_sale_marked_reviewed_keeps_the_sale_it_entered_as()
+    {
+        var held = Substitute.For<IOfflineHeldClient>();
+        Services.AddSingleton(held);
+        Services.GetRequiredService<ClientSession>().SignIn(new SessionDto("token", DateTime.UtcNow.AddHours(8), Guid.NewGuid(), "ANA", "Admin", ["cash.close"], 0));
+        var sale = new OfflineHeldSaleDto(Guid.NewGuid(), Guid.NewGuid(), "CAJA 1", "OFF-1", DateTime.UtcNow, "ANA", 12000m,
+            "La caja cobró 12.000,00 y el servidor calcula 11.900,00.", 1, DateTime.UtcNow, DateTime.UtcNow, OfflineHeldState.Review,
+            null, null, "Entró como V-7", [], []);
+        held.GetOfflineHeldAsync(false).Returns([sale]);
+
+        var (provider, _) = await OpenAsync(new DialogParameters<OfflineHeldDialog>());
+        Click(provider, "Marcar revisada");
+
+        await held.Received(1).ResolveOfflineHeldAsync(sale.Id, Arg.Is<ResolveOfflineHeldRequest>(r => r.Note == "Entró como V-7"));
+    }
+
+    [Fact]
     public async Task Modifier_group_dialog_saves_a_new_group_with_a_half_pricing_the_server_takes()
     {
         var (provider, dialog) = await OpenAsync(new DialogParameters<ModifierGroupDialog>());

@@ -89,7 +89,8 @@ public partial class OfflineHeldDialog
         _error = null; _busy = true;
         try
         {
-            await Held.ResolveOfflineHeldAsync(h.Id, new ResolveOfflineHeldRequest(""));
+            // The note is the row's own "Entró como …", so the resolved row still names the sale it became.
+            await Held.ResolveOfflineHeldAsync(h.Id, new ResolveOfflineHeldRequest(h.Resolution));
             _changed = true;
             await LoadAsync();
         }
