@@ -25,7 +25,7 @@ public sealed partial class PosService
     /// suelta, o una preparación o combo que se descompone en su estructura, cada parte en su unidad.
     /// Con números en <paramref name="serials"/> se declaran las unidades seriadas que salen. En una
     /// devolución, <paramref name="returnUnitCost"/> fija el costo con que vuelve la unidad. Se razona
-    /// en base: baja si <paramref name="signedBaseQuantity"/> es positiva, sube si es negativa.
+    /// en base: baja si <paramref name="signedBaseQuantity"/> es negativa, sube si es positiva.
     /// Devuelve el costo unitario registrado.
     /// </summary>
     internal async Task<decimal> RecordSaleStockAsync(
