@@ -119,6 +119,28 @@ public sealed class ReportingRestaurantTests
     }
 
     [Fact]
+    public async Task Stale_stock_of_one_warehouse_unwinds_only_that_warehouse_s_later_movements()
+    {
+        var main = new StockLevel(_product.Id, Guid.NewGuid());
+        var other = new StockLevel(_product.Id, Guid.NewGuid());
+        foreach (var (level, quantity, day) in new[] { (main, 10m, 5), (other, 5m, 5), (other, 4m, 20) })
+            _store.Add(StockMovement.Record(_product, level, MovementType.AdjustmentIn, quantity, null,
+                new DateTime(2026, 12, day, 10, 0, 0, DateTimeKind.Utc), "AJ-1", null, null, _owner.UserId));
+        _store.Add(_product);
+        _store.Add(main);
+        _store.Add(other);
+        var reports = new BusinessReportService(_store, _store,
+            new ReferenceData(_store, _store, null!, new CountryRegistry([])), new SiteScope(_store));
+
+        var table = await reports.RunAsync(_owner, "inventario-sin-movimiento",
+            new ReportQuery(new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 15), WarehouseId: main.WarehouseId));
+
+        // The other warehouse's entry after the period is not taken off this one's ten units.
+        var row = Assert.Single(table.Rows);
+        Assert.Equal(["P1", "10", "600000"], new[] { 0, 3, 4 }.Select(i => row[i]));
+    }
+
+    [Fact]
     public async Task A_factory_list_design_prints_its_totals_row_after_the_rows()
     {
         Sale(SaleKind.Sale, new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc), 3);

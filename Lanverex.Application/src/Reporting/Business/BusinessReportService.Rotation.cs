@@ -81,6 +81,7 @@ public sealed partial class BusinessReportService
         var soldProductIds = (await SoldAsync(c, ct)).Keys.ToHashSet();
         var now = level.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
         var movs = c.Site.Of(data.Query<StockMovement>().Where(m => m.OccurredUtc >= c.EndUtc));
+        if (c.Q.WarehouseId is { } whId) movs = movs.Where(m => m.WarehouseId == whId);
         var after = (await data.ListAsync(movs, ct)).GroupBy(m => m.ProductId).ToDictionary(g => g.Key, g => g.Sum(m => m.Quantity));
         var category = await CategoryNamesAsync(ct);
         var t = new ReportTable(def.Key, def.Title)
@@ -95,7 +96,7 @@ public sealed partial class BusinessReportService
         t.Kpi("Productos sin movimiento", rows.Count(), ExportColumnKind.Number, "warning");
         t.Kpi("Valor inmovilizado", rows.Sum(r => r.qty * r.p.Cost), ExportColumnKind.Money, "danger");
         t.Note($"Productos con existencia que no registraron ninguna venta ni salida durante el periodo del " +
-               $"{c.StartUtc.ToLocalTime():dd/MM/yyyy} al {c.EndUtc.AddTicks(-1).ToLocalTime():dd/MM/yyyy}.");
+               $"{c.From:dd/MM/yyyy} al {c.To:dd/MM/yyyy}.");
         return t;
     }
 

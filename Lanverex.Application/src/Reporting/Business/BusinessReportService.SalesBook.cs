@@ -74,7 +74,7 @@ public sealed partial class BusinessReportService {
         bool summarised = c.Q.Grouping == "summary";
         // One list of dated rows; they are numbered only once sorted by date.
         List<(DateTime When, object?[] Row)> lines = (summarised ? rows.Where(r => r.Sale.Kind != SaleKind.Sale || IsTaxpayer(r.Sale.CustomerDocument)).ToList() : rows)
-            .Select(r => (r.Sale.IssuedUtc, (object?[])[
+            .Select(r => (Local(r.Sale.IssuedUtc, c), (object?[])[
                 r.Sale.CustomerDocument, r.Sale.CustomerName,
                 Document.Label(r.Sale.Kind), r.Document, r.Control, r.Note,
                 r.Original, r.Z,
@@ -84,10 +84,10 @@ public sealed partial class BusinessReportService {
         // A plain customer is anonymous: one line per day speaks for every invoice the machine printed,
         // with the range they cover.
         if (summarised) {
-            // The day comes from the UTC issue time, and each register gets its own summary line,
+            // The day comes from the local issue time, and each register gets its own summary line,
             // so two registers on the same day give two lines.
             foreach (IGrouping<(DateOnly Day, Guid Register), BookSale> group in rows.Where(r => r.Sale.Kind == SaleKind.Sale && !IsTaxpayer(r.Sale.CustomerDocument))
-                                                                .GroupBy(r => (DateOnly.FromDateTime(r.Sale.IssuedUtc), r.Sale.RegisterId))) {
+                                                                .GroupBy(r => (LocalDay(r.Sale.IssuedUtc, c), r.Sale.RegisterId))) {
                 List<BookSale> day = group.OrderBy(r => r.Sale.IssuedUtc).ToList();
                 // The range runs from the earliest to the latest invoice by issue time, e.g. three
                 // invoices give "first al last"; a single one gives just its number.
