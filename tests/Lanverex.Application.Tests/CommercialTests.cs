@@ -97,6 +97,27 @@ public sealed class CommercialTests
     }
 
     [Fact]
+    public async Task Importing_a_customer_whose_number_another_holds_under_another_document_type_adds_them()
+    {
+        var maria = new Customer(DocumentType.CedulaCiudadania, "52345678", "MARIA PEREZ", null, null, null);
+        _store.Add(maria);
+        var customers = new CustomerService(_store, _store, _store, _store,
+            new Sheet(new CustomerSheetRow(2, "CE", "52345678", "JOHN SMITH", null!, null!, null!, null)), null!, _store);
+
+        var result = await customers.ImportAsync(Clerk with { Permissions = new HashSet<string> { "customers.manage" } }, Stream.Null, "clientes.csv");
+
+        Assert.Equal((1, 0), (result.Created, result.Updated));
+        Assert.Equal((DocumentType.CedulaCiudadania, "MARIA PEREZ"), (maria.DocumentType, maria.Name));
+    }
+
+    private sealed class Sheet(params CustomerSheetRow[] rows) : ICustomerSpreadsheet
+    {
+        public Task<IReadOnlyList<CustomerSheetRow>> ReadAsync(Stream content, string fileName, CancellationToken ct = default) =>
+            Task.FromResult<IReadOnlyList<CustomerSheetRow>>(rows);
+        public byte[] Template() => [];
+    }
+
+    [Fact]
     public async Task A_gift_card_cannot_pay_past_its_balance()
     {
         var (commercial, pos, registerId, draftId) = await TillAsync();

@@ -199,9 +199,9 @@ public sealed class CustomerService
                 if (doc == "222222222222") continue;                 // el consumidor final del sistema, no se importa
                 var type = ParseDocType(row.DocType, doc);
                 doc = CustomerDocuments.Normalize(type, doc);        // valida y normaliza según el tipo
-                // The lookup matches on number alone, whatever the type and including deleted
-                // customers, so an existing record's type is overwritten.
-                var c = await _data.FirstOrDefaultAsync(_data.Query<Customer>().Where(c => c.DocumentNumber == doc), ct);
+                // The lookup matches on type and number, as SaveAsync does, including deleted
+                // customers.
+                var c = await _data.FirstOrDefaultAsync(_data.Query<Customer>().Where(c => c.DocumentType == type && c.DocumentNumber == doc), ct);
                 if (c is null)
                 {
                     c = new Customer(type, doc, row.Name, row.Email, row.Phone, row.Address);

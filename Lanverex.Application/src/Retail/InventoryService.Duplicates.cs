@@ -82,7 +82,7 @@ public sealed partial class InventoryService
         {
             var quantity = -signedQuantity;
             var picks = await AllocateLotsAsync(product, warehouseId, quantity,
-                type == MovementType.Entry ? options0.LotId : null, ct);
+                options0.LotId, ct);
             foreach (var (lotId, q) in picks)
             {
                 // A pick with no lot id falls back to the SIN-LOTE lot.
@@ -125,10 +125,10 @@ public sealed partial class InventoryService
         // El saldo total del producto es la raíz única de la concurrencia: dos ventas al
         // mismo tiempo compiten por su fila y la segunda reintenta.
         product.BumpVersion();
-        await uow.SaveChangesAsync(ct);
         await data.AddAsync(new StockMovement(
             product.Id, warehouseId, type, before, signedQuantity, level.Quantity,
             documentNumber, documentId, reason, entryCost, userId, now, options0.RegisterId), ct);
+        await uow.SaveChangesAsync(ct);
 
         // El kardex se limita a 2.000 movimientos por producto: si queda con más,
         // se borran los más antiguos.
