@@ -113,7 +113,7 @@ internal static class Endpoints_Retail
         // Otherwise the call goes through OperationKeys.ExecuteAsync, scoped by tenant, user
         // email, the key from the header, and an endpoint key made of the method and this
         // layaway's path, with the serialized request passed alongside.
-        layawayGroup.MapPost("/{id:guid}/receive-payment", async Task<ReceiptDto> (Guid id, ReceivePaymentRequest req, ClaimsPrincipal user, ActorResolver a, CommercialService s, OperationKeys k, CancellationToken ct) =>
+        layawayGroup.MapPost("/{id:guid}/receive-payment", async Task<ReceiptDto> (Guid id, ReceivePaymentRequest req, HttpRequest http, ClaimsPrincipal user, ActorResolver a, CommercialService s, OperationKeys k, CancellationToken ct) =>
         {
             if (!k.Enabled)
             {
@@ -122,7 +122,7 @@ internal static class Endpoints_Retail
 
             // The key is read from the request header. When the header is absent, Guid.Empty is
             // passed on as the key.
-            var key = OperationKeyHeaders.ReadOrDefault(System.Guid.Empty);
+            var key = OperationKeyHeaders.ReadOrDefault(http.Headers, System.Guid.Empty);
             var stored = await k.ExecuteAsync<ReceiptDto>(
                 s.TenantContext.TenantId,
                 s.TenantContext.EmailOrAnonymous,

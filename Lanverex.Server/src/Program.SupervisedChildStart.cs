@@ -180,6 +180,11 @@ builder.Services.AddRateLimiter(options =>
         limiter.Window = TimeSpan.FromMinutes(1);
         limiter.QueueLimit = 0;
     });
+    // The /api groups' policy, per remote IP with the same window as the global limiter.
+    options.AddPolicy(RateLimitPolicies.Api, context =>
+        RateLimitPartition.GetFixedWindowLimiter(
+            context.Connection.RemoteIpAddress?.ToString() ?? "anonymous",
+            _ => new FixedWindowRateLimiterOptions { PermitLimit = 100, Window = TimeSpan.FromMinutes(1) }));
 });
 // X-Forwarded-For and X-Forwarded-Proto are honoured only from loopback and the 10/8, 172.16/12
 // and 192.168/16 private ranges. From any other sender they are ignored.

@@ -727,6 +727,64 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_second_payment_on_account_goes_with_a_new_operation_key()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        var balance = 50000m;
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = a => new CustomerAccountDto((Guid)a[0]!, "LUIS", null, 0, balance, 0, 0, [], null, true);
+        commercial.On[nameof(ICommercialClient.PayCustomerAccountAsync)] = a =>
+        {
+            balance -= ((ReceivePaymentRequest)a[1]!).Amount;
+            return new ReceiptDto(Guid.NewGuid(), "RC-1", DateTime.UtcNow, "", "", PayMethod.Cash, "Efectivo", 10000, 0, null, null, null);
+        };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.FindAll(".pos-secondary-bar button").Single(b => b.TextContent.StartsWith("Abonos")).Click();
+        foreach (var amount in new[] { "10000", "5000" })
+        {
+            till.WaitForElement("#recv-amount").Input(amount);
+            till.Find(".pos-modal .pos-primary").Click();
+        }
+
+        var keys = commercial.Calls.Where(c => c.Name == nameof(ICommercialClient.PayCustomerAccountAsync))
+            .Select(c => ((ReceivePaymentRequest)c.Args[1]!).OperationKey).ToList();
+        Assert.NotEqual(keys[0], keys[1]);
+    }
+
+    [Fact]
+    public void A_second_deposit_on_the_same_layaway_goes_with_a_new_operation_key()
+    {
+        SignIn("sales.create");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Efectivo", PayMethod.Cash, false, 1, true, true) };
+        var layaway = new LayawayDto(Guid.NewGuid(), "AP-1", DateTime.UtcNow, Guid.NewGuid(), "LUIS", null, null, LayawayState.Open,
+            100000, 20000, 80000, null, [], []);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetLayawaysAsync)] = _ => new List<LayawayDto> { layaway };
+        commercial.On[nameof(ICommercialClient.GetLayawayCountsAsync)] = _ => new LayawayCountsDto(1, 0, 0, 0);
+        commercial.On[nameof(ICommercialClient.PayLayawayAsync)] = a => layaway = layaway with
+            { Paid = layaway.Paid + ((ReceivePaymentRequest)a[1]!).Amount, Balance = layaway.Balance - ((ReceivePaymentRequest)a[1]!).Amount };
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.FindAll(".pos-secondary-bar button").Single(b => b.TextContent.StartsWith("Apartados")).Click();
+        till.WaitForElement(".doc-row").Click();
+        foreach (var amount in new[] { "3000", "4000" })
+        {
+            till.WaitForElement("#recv-amount").Input(amount);
+            till.Find(".pos-modal .pos-primary").Click();
+        }
+
+        var keys = commercial.Calls.Where(c => c.Name == nameof(ICommercialClient.PayLayawayAsync))
+            .Select(c => ((ReceivePaymentRequest)c.Args[1]!).OperationKey).ToList();
+        Assert.NotEqual(keys[0], keys[1]);
+    }
+
+    [Fact]
     public void The_customer_panel_opened_plainly_lists_the_customers_found()
     {
         SignIn("sales.create");

@@ -133,8 +133,8 @@ public static class RetailEndpoints
 
         // The actor is resolved here from the ClaimsPrincipal through ActorResolver, rather than
         // bound as an Actor parameter as in the other handlers.
-        app.MapPost("/api/tax-rates", async (SaveTaxRateRequest r, ClaimsPrincipal u, ActorResolver a, CatalogService s, CancellationToken ct)
-            => await s.SaveTaxRateAsync(r, a.Resolve(u), ct));
+        app.MapPost("/api/tax-rates", async (SaveTaxRateRequest r, ClaimsPrincipal u, ActorResolver a, CatalogService s, ISaleBroadcaster bus, CancellationToken ct)
+            => await PublishAfterAsync(s.SaveTaxRateAsync(r, a.Resolve(u), ct), bus, "taxes"));
 
         // ── impuestos configurables (isc | impBebidas | iva) + vigencias ──────
 

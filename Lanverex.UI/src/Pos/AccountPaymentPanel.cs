@@ -129,6 +129,9 @@ public class AccountPaymentPanel : ComponentBase
                 content.AddComponentParameter(22, "Max", (decimal?)account.Balance);
                 content.AddComponentParameter(23, "SubmitLabel", "Recibir abono");
                 content.AddComponentParameter(24, "OnSubmit", EventCallback.Factory.Create<ReceivePaymentRequest>(this, PayAsync));
+                // Keying on the balance gives a recorded payment's successor a fresh form and
+                // operation key; a failed submit leaves the balance, so its retry keeps the key.
+                content.SetKey(account.Balance);
                 content.CloseComponent();
             }
             else
