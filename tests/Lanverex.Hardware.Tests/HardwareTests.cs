@@ -79,6 +79,19 @@ public class HardwareTests
     }
 
     [Fact]
+    public void Scale_journal_joins_an_undated_sale_whose_parts_arrive_across_a_minute_boundary()
+    {
+        var journal = new ScaleTicketJournal(Path.Combine(Directory.CreateTempSubdirectory().FullName, "tickets.jsonl"), TimeSpan.FromMinutes(10));
+        var at = new DateTime(2026, 12, 15, 10, 41, 58);
+        journal.Add(new ScaleSalePart("000123", 0, false, null, 2500m, [new(1, "000042", 420m, 1500, 3571, false)], "p0", at));
+        journal.Add(new ScaleSalePart("000123", 1, true, null, 2500m, [new(1, "000043", 500m, 1000, 2000, false)], "p1", at.AddSeconds(5)));
+
+        var ticket = Assert.Single(journal.Ready(at.AddSeconds(7)));
+
+        Assert.Equal((true, 2, new DateTime(2026, 12, 15, 10, 42, 0)), (ticket.Complete, ticket.Items.Count, ticket.SaleTime));
+    }
+
+    [Fact]
     public async Task Hka_debit_note_that_moves_the_debit_counter_is_issued_even_when_it_reaches_the_last_invoice_number()
     {
         var link = new HkaLink(S1("00000006", "00000005"), S1("00000006", "00000006"));

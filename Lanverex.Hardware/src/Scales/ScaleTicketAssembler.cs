@@ -22,11 +22,12 @@ public static class ScaleTicketAssembler
     /// Clave que distingue un tiquete de otro: número de tiquete y minuto de la venta.
     /// </summary>
     /// <remarks>
-    /// El minuto sale de las partes que llegaron, no de <c>DateTime.Now</c>, para que cada llamada
-    /// sobre el mismo tiquete dé la misma clave.
+    /// El minuto sale de la fecha que trae la balanza, no de <c>DateTime.Now</c>, para que cada
+    /// llamada sobre el mismo tiquete dé la misma clave. Sin fecha basta el número: la hora de
+    /// llegada puede cambiar de minuto entre las partes de una misma venta.
     /// </remarks>
     public static string KeyOf(ScaleSalePart p)
-        => p.TicketNumber + "|" + EffectiveTime(p).ToString("yyyyMMddHHmm");
+        => p.TicketNumber + "|" + p.SaleTime?.ToString("yyyyMMddHHmm");
 
     /// <summary>
     /// Fecha de la venta, a minutos y sin segundos.
@@ -36,8 +37,8 @@ public static class ScaleTicketAssembler
     /// </remarks>
     public static DateTime EffectiveTime(ScaleSalePart p)
     {
-        // Without a scale date the arrival time counts, and seconds are dropped so every part of
-        // one sale gives the same minute: 10:41:37 and 10:41:58 both become 10:41.
+        // Without a scale date the arrival time counts. Seconds are dropped: 10:41:37 and
+        // 10:41:58 both become 10:41.
         var t = p.SaleTime ?? p.ReceivedAt;
         return new DateTime(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);
     }
