@@ -727,6 +727,30 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
     }
 
     [Fact]
+    public void A_card_payment_on_account_whose_terminal_cannot_be_reached_shows_the_terminals_error_and_submits_nothing()
+    {
+        var terminal = _fakes.Of<IPaymentTerminal>();
+        terminal.On["get_IsIntegrated"] = _ => true;
+        terminal.On["get_Name"] = _ => "Datáfono";
+        Services.AddSingleton((IPaymentTerminal)(object)terminal);
+        SignIn("sales.create");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Tarjeta", PayMethod.Card, false, 1, true, true) };
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = a => new CustomerAccountDto((Guid)a[0]!, "LUIS", null, 0, 50000, 0, 0, [], null, true);
+        var dialogs = Render<MudDialogProvider>();
+        var till = Render<PosPage>();
+        till.WaitForElement("#pos-total");
+
+        till.FindAll(".pos-secondary-bar button").Single(b => b.TextContent.StartsWith("Abonos")).Click();
+        till.WaitForElement("#recv-amount").Input("30000");
+        till.Find(".pos-modal .pos-primary").Click();
+
+        dialogs.WaitForAssertion(() => Assert.Contains("Datáfono: " + nameof(IPaymentTerminal.ChargeAsync), dialogs.Markup));
+        Assert.DoesNotContain(commercial.Calls, c => c.Name == nameof(ICommercialClient.PayCustomerAccountAsync));
+    }
+
+    [Fact]
     public void The_customer_panel_opened_plainly_lists_the_customers_found()
     {
         SignIn("sales.create");
@@ -1145,6 +1169,53 @@ public class FrontOfHouseTests : BunitContext, IAsyncLifetime
         dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir abono").Click());
 
         dialogs.WaitForAssertion(() => Assert.Equal(receipt.Id, commercial.Calls.Single(c => c.Name == nameof(ICommercialClient.GetReceiptPrintAsync)).Args[0]));
+    }
+
+    [Fact]
+    public void The_receivables_payment_charged_on_a_terminal_that_cannot_be_reached_shows_the_terminals_error()
+    {
+        var dialogs = UnreachableTerminalReceivables();
+        var row = new ReceivableRowDto(Guid.NewGuid(), "ANA", "80123", null, 120000, 120000, 0, 0, 0, null);
+        var commercial = _fakes.Of<ICommercialClient>();
+        commercial.On[nameof(ICommercialClient.GetReceivablesAsync)] = _ => new List<ReceivableRowDto> { row };
+        commercial.On[nameof(ICommercialClient.GetCustomerAccountAsync)] = _ => new CustomerAccountDto(row.CustomerId, "ANA", "80123", 0, 120000, 0, 0, []);
+        var page = Render<ReceivablesPage>();
+
+        page.WaitForAssertion(() => page.FindAll("button").Single(b => b.TextContent.Trim() == "Abonar").Click());
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cobrar en Datáfono").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Contains(nameof(IPaymentTerminal.ChargeAsync), dialogs.Markup));
+    }
+
+    [Fact]
+    public async Task The_receivables_advance_charged_on_a_terminal_that_cannot_be_reached_shows_the_terminals_error()
+    {
+        var dialogs = UnreachableTerminalReceivables();
+        var customer = new CustomerDto(Guid.NewGuid(), CustomerDocType.CedulaCiudadania, "80123", "ANA", null, null, null, false, false, null, true);
+        var page = Render<ReceivablesPage>();
+
+        var picker = page.FindComponent<MudAutocomplete<CustomerDto>>();
+        await page.InvokeAsync(() => picker.Instance.ValueChanged.InvokeAsync(customer));
+        page.FindAll("button").Single(b => b.TextContent.Trim() == "Recibir anticipo").Click();
+        dialogs.WaitForAssertion(() => dialogs.FindAll("button").Single(b => b.TextContent.Trim() == "Cobrar en el datáfono").Click());
+
+        dialogs.WaitForAssertion(() => Assert.Contains(nameof(IPaymentTerminal.ChargeAsync), dialogs.Markup));
+    }
+
+    /// <summary>Signed in with an integrated terminal whose charge fails as an unreachable one does, an open register and only a
+    /// card method.</summary>
+    private IRenderedComponent<MudDialogProvider> UnreachableTerminalReceivables()
+    {
+        var terminal = _fakes.Of<IPaymentTerminal>();
+        terminal.On["get_IsIntegrated"] = _ => true;
+        terminal.On["get_Name"] = _ => "Datáfono";
+        Services.AddSingleton((IPaymentTerminal)(object)terminal);
+        SignIn("sales.credit");
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetRegistersAsync)] = _ => new List<RegisterAdminDto> { new(Guid.NewGuid(), "C1", "CAJA 1", Guid.NewGuid(), "PRINCIPAL", true, true) };
+        _fakes.Of<IStoreClient>().On[nameof(IStoreClient.GetPaymentMethodsAsync)] = _ => new List<PaymentMethodDto>
+            { new(Guid.NewGuid(), "Tarjeta", PayMethod.Card, false, 1, true, true) };
+        Render<MudPopoverProvider>();
+        return Render<MudDialogProvider>();
     }
 
     [Fact]

@@ -121,9 +121,15 @@ public class ReceiveForm : ComponentBase
                 if (Terminal.IsIntegrated)
                 {
                     // The terminal is charged before OnSubmit runs, unless it already approved this
-                    // amount. On a decline the error is shown and nothing is submitted.
-                    var result = _charged is { } kept && kept.Amount == Amount
-                        ? kept.Result : await Terminal.ChargeAsync(Amount, "ABONO");
+                    // amount. On a decline the error is shown and nothing is submitted; any
+                    // exception from the terminal counts as a decline carrying its message.
+                    CardChargeResult result;
+                    try
+                    {
+                        result = _charged is { } kept && kept.Amount == Amount
+                            ? kept.Result : await Terminal.ChargeAsync(Amount, "ABONO");
+                    }
+                    catch (Exception ex) { result = new CardChargeResult(false, null, null, null, null, ex.Message); }
                     if (!result.Approved)
                     {
                         _error = "Datáfono: " + result.Message;
@@ -154,8 +160,8 @@ public class ReceiveForm : ComponentBase
         }
         finally
         {
-            // Also runs on the early decline return and when the terminal or the callback throws,
-            // so the form never stays locked.
+            // Also runs on the early decline return and when the callback throws, so the form
+            // never stays locked.
             _busy = false;
         }
     }

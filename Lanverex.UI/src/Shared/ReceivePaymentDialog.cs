@@ -75,6 +75,8 @@ if (!result.Approved) { _error = result.Message; return; }
 // el abono exige datos confirmados.
 _approval = result.ApprovalCode; _brand = result.CardBrand; _last4 = result.CardLast4;
 }
+// A terminal that cannot be reached is shown like a decline.
+catch (Exception ex) { _error = ex.Message; }
 finally { _busy = false; }
 }
 

@@ -141,6 +141,8 @@ public class CustomerPaymentDialog : ComponentBase
             if (!charge.Approved) { _error = charge.Message; return; }
             _approval = charge.ApprovalCode; _brand = charge.CardBrand; _last4 = charge.CardLast4;
         }
+        // A terminal that cannot be reached is shown like a decline.
+        catch (Exception ex) { _error = ex.Message; }
         finally { _busy = false; }
     }
 
