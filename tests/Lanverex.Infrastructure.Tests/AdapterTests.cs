@@ -128,10 +128,31 @@ public sealed class AdapterTests
         var credentials = new FiscalCredentials(FiscalEnvironment.Test, "", "", null, null);
 
         var sent = await provider.SubmitAsync(invoice, credentials, default);
-        var status = await provider.GetStatusAsync(invoice, credentials, default);
+        var status = await provider.GetStatusAsync(invoice with { ProviderReference = sent.ProviderReference }, credentials, default);
 
         Assert.Equal((FiscalOutcome.Received, "propio"), (sent.Outcome, sent.Cufe));
         Assert.Equal((FiscalOutcome.Accepted, "propio"), (status.Outcome, status.Cufe));
+    }
+
+    [Fact]
+    public async Task A_taxxa_demo_invoice_read_back_with_the_number_a_retry_took_gets_its_own_xml_and_its_note_points_to_it()
+    {
+        var invoice = Invoice("SETP990000002", "1020304050");
+        var taken = TaxxaDemoFiscalProvider.TestSetNumber(invoice.Number, invoice.IssuedLocal, 0).ToString();
+        var registered = "SETP" + TaxxaDemoFiscalProvider.TestSetNumber(invoice.Number, invoice.IssuedLocal, 1);
+        var provider = new TaxxaDemoFiscalProvider(new TaxxaFiscalProvider(new TaxxaDemoStub(taken), NullLogger<TaxxaFiscalProvider>.Instance),
+            new TaxxaDemoOptions { Username = "demo@example.com", Password = "clave" });
+        var credentials = new FiscalCredentials(FiscalEnvironment.Test, "", "", null, null);
+
+        // As stored on an earlier run of the server: no submission in this one.
+        var xml = await provider.DownloadXmlAsync(invoice with { ProviderReference = registered }, credentials, default);
+        var note = await provider.SubmitAsync(invoice with
+        {
+            Kind = ElectronicDocumentKind.CreditNote, Prefix = "NC", Consecutive = 1, Number = "NC1",
+            Reference = new FiscalReference(ElectronicDocumentKind.Invoice, invoice.Number, "propio", invoice.IssuedLocal, "Devolución", 2, registered),
+        }, credentials, default);
+
+        Assert.Equal(("propio", FiscalOutcome.Received), (Encoding.UTF8.GetString(xml), note.Outcome));
     }
 
     /// <summary>The shared demo account: the <paramref name="taken"/> test-set number belongs to another document.</summary>
@@ -145,8 +166,8 @@ public sealed class AdapterTests
             var json = body.Contains("fjTokenGenerate") ? """{"rerror":0,"jret":{"stoken":"t"}}"""
                 : body.Contains("fjDocumentAdd") ? body.Contains(taken) ? """{"rerror":1,"smessage":"Regla: 90, Rechazo: documento procesado anteriormente"}"""
                     : """{"rerror":0,"jret":{"scufe":"propio","yapprovedbytaxoffice":"N"}}"""
-                : body.Contains(taken) ? """{"rerror":0,"jret":{"shash":"ajeno","wdocumentstatus":"O"}}"""
-                : """{"rerror":0,"jret":{"shash":"propio","wdocumentstatus":"O"}}""";
+                : body.Contains(taken) ? """{"rerror":0,"jret":{"shash":"ajeno","wdocumentstatus":"O","sreceiptxml":"YWplbm8="}}"""
+                : """{"rerror":0,"jret":{"shash":"propio","wdocumentstatus":"O","sreceiptxml":"cHJvcGlv"}}""";
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) };
         }
     }

@@ -4,7 +4,8 @@ namespace Lanverex.Application.Abstractions;
 
 /// <summary>
 /// Everything needed to build one fiscal document; Number is carried alongside Prefix and
-/// Consecutive, not derived from them here.
+/// Consecutive, not derived from them here. ProviderReference is the one the provider gave it
+/// when it took the document, if any.
 /// </summary>
 public sealed record FiscalDocumentData(
     ElectronicDocumentKind Kind,
@@ -25,7 +26,8 @@ public sealed record FiscalDocumentData(
     bool IsContingency,
     string CashRegister,
     string Cashier,
-    bool SendEmail = false);
+    bool SendEmail = false,
+    string? ProviderReference = null);
 
 /// <summary>
 /// Defaults describe a non-company issuer; location codes, trade name and header note stay null

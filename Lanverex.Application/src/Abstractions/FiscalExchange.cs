@@ -16,11 +16,12 @@ public sealed record FiscalRange(string ResolutionNumber, DateOnly ResolutionDat
     string Prefix, long From, long To, DateOnly ValidFrom, DateOnly ValidTo, string TechnicalKey);
 
 /// <summary>
-/// Identifies the already issued document that an adjustment corrects.
+/// Identifies the already issued document that an adjustment corrects, with the reference its
+/// provider gave it.
 /// </summary>
 public sealed record FiscalReference(
     ElectronicDocumentKind Kind, string Number, string Cufe,
-    DateTime IssuedLocal, string Reason, int CorrectionCode);
+    DateTime IssuedLocal, string Reason, int CorrectionCode, string? ProviderReference = null);
 
 // Una transacción al proveedor, tal como viajó: qué se le pidió, cómo pidió
 // ser atendido, y qué respondió. En un buzón es el SOAP resuelto; en un

@@ -799,7 +799,7 @@ public sealed partial class FiscalService(
             bool credit = originalTotal is { } total && Math.Abs(sale.Total) >= total;
             noteReference = new FiscalReference(original.Kind, original.Number, original.Cufe,
                 clock.ToLocal(original.IssuedUtc, business.TimeZoneId), sale.Reason ?? "Devolución",
-                credit ? 2 : 1);
+                credit ? 2 : 1, original.ProviderReference);
         }
 
         var lines = sale.Lines.OrderBy(l => l.LineNo).Select(l => new FiscalLine(
@@ -840,7 +840,7 @@ public sealed partial class FiscalService(
             new FiscalTotals(sale.Gross, sale.DiscountTotal, sale.BaseTotal, sale.TaxTotal, sale.Total, sale.Tip, sale.LiquorTaxTotal),
             new FiscalRange(range.ResolutionNumber, range.ResolutionDate, range.Prefix, range.FromNumber, range.ToNumber,
                 range.ValidFrom, range.ValidTo, range.TechnicalKey), noteReference, sale.Reason, doc.IsContingency, register?.Name, sale.UserName,
-            false);
+            false, doc.ProviderReference);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,7 +22,8 @@ namespace Lanverex.Infrastructure.Fiscal;
 /// The demo account is shared, so a test-set number may already be taken (Taxxa Regla 90).
 /// When an invoice is rejected only for that reason, it is resent with another consecutive
 /// derived deterministically from its number, issue date and attempt, up to
-/// <see cref="MaxNumberTries"/> attempts. Other kinds of document are not renumbered.
+/// <see cref="MaxNumberTries"/> attempts, and the test-set number that got it through comes
+/// back as its provider reference. Other kinds of document are not renumbered.
 /// </remarks>
 public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
 {
@@ -44,8 +44,13 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
 
     private const int MaxNumberTries = 3;
 
-    /// <summary>The attempt that got a renumbered invoice through, by its number and issue date, while the server runs.</summary>
-    private static readonly ConcurrentDictionary<(string Number, DateTime IssuedLocal), int> Attempts = new();
+    /// <summary>
+    /// The attempt whose test-set number the provider reference holds: the retry that got a
+    /// renumbered invoice through, or 0 when it holds none of them.
+    /// </summary>
+    private static int Attempt(string number, DateTime issuedLocal, string? providerReference)
+        => Enumerable.Range(0, MaxNumberTries).FirstOrDefault(a =>
+            providerReference == TestSetPrefix + TestSetNumber(number, issuedLocal, a).ToString(CultureInfo.InvariantCulture));
 
     public TaxxaDemoFiscalProvider(TaxxaFiscalProvider taxxa, TaxxaDemoOptions demo)
     {
@@ -98,7 +103,7 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
             {
                 Reference = r with
                 {
-                    Number = TestSetPrefix + TestSetNumber(r.Number, r.IssuedLocal, Attempts.GetValueOrDefault((r.Number, r.IssuedLocal))).ToString(CultureInfo.InvariantCulture),
+                    Number = TestSetPrefix + TestSetNumber(r.Number, r.IssuedLocal, Attempt(r.Number, r.IssuedLocal, r.ProviderReference)).ToString(CultureInfo.InvariantCulture),
                 },
             };
         }
@@ -128,7 +133,7 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
         {
             var result = await _taxxa.SubmitAsync(Test(document, attempt), Demo(), ct);
             if (attempt > 0 && result.Outcome is FiscalOutcome.Accepted or FiscalOutcome.Received)
-                Attempts[(document.Number, document.IssuedLocal)] = attempt;
+                result = result with { ProviderReference = Test(document, attempt).Number };
 
             // A retry happens only for a rejected invoice whose errors are all Regla 90. No
             // errors, any other error or a mix returns at once.
@@ -142,13 +147,17 @@ public sealed class TaxxaDemoFiscalProvider : IFiscalProvider
     }
 
     /// <summary>
-    /// Status and XML look up the test-set number the invoice was registered under.
+    /// Status and XML look up the test-set number the invoice was registered under. The status
+    /// keeps the provider reference that holds it.
     /// </summary>
-    public Task<FiscalResult> GetStatusAsync(FiscalDocumentData document, FiscalCredentials credentials, CancellationToken ct)
-        => _taxxa.GetStatusAsync(Test(document, Attempts.GetValueOrDefault((document.Number, document.IssuedLocal))), Demo(), ct);
+    public async Task<FiscalResult> GetStatusAsync(FiscalDocumentData document, FiscalCredentials credentials, CancellationToken ct)
+    {
+        var result = await _taxxa.GetStatusAsync(Test(document, Attempt(document.Number, document.IssuedLocal, document.ProviderReference)), Demo(), ct);
+        return result with { ProviderReference = document.ProviderReference ?? result.ProviderReference };
+    }
 
     public Task<byte[]> DownloadXmlAsync(FiscalDocumentData document, FiscalCredentials credentials, CancellationToken ct)
-        => _taxxa.DownloadXmlAsync(Test(document, Attempts.GetValueOrDefault((document.Number, document.IssuedLocal))), Demo(), ct);
+        => _taxxa.DownloadXmlAsync(Test(document, Attempt(document.Number, document.IssuedLocal, document.ProviderReference)), Demo(), ct);
 
     public Task<FiscalResult> TestConnectionAsync(FiscalCredentials credentials, CancellationToken ct)
         => _taxxa.TestConnectionAsync(Demo(), ct);
