@@ -148,6 +148,23 @@ public class AuthTests
         Assert.Empty(owner.Sent);
     }
 
+    [Fact]
+    public async Task A_deactivated_user_stays_in_the_user_list_to_be_reactivated()
+    {
+        var admin = new Lanverex.Application.Admin.AdminService(_store, _store, _store, _store, null!, null!, _store, _store, _store,
+            new FingerprintService(_store, null!, _store), new Owner(), new NoHostPrivacy(), new NoModules());
+        var luis = _store.AddUser("LUIS", "5678", "users.manage");
+        var caja = new Role("CAJA", false, ["sales.create"]);
+        _store.Add(caja);
+        var actor = new Actor(luis.Id, "LUIS", new HashSet<string> { "users.manage", "sales.create" }, "CAJA 1", 0);
+        var ana = await admin.CreateUserAsync(actor, new CreateUserRequest("ANA", caja.Id, "2222"));
+
+        await admin.UpdateUserAsync(actor, ana.Id, new UpdateUserRequest("ANA", caja.Id, false, null));
+
+        var listed = Assert.Single(await admin.GetUsersAsync(actor), u => u.Id == ana.Id);
+        Assert.False(listed.IsActive);
+    }
+
     private sealed class Owner : IOwnerNotifier
     {
         public List<string> Sent { get; } = [];

@@ -71,7 +71,7 @@ public sealed class AdminService
             _data.Query<UserFingerprint>().Select(f => new { f.UserId, f.Finger }), ct))
             .ToLookup(f => f.UserId, f => f.Finger);
 
-        var users = await _users.ListAsync(activeOnly: true, ct);
+        var users = await _users.ListAsync(activeOnly: false, ct);
         // Deleted and integration users never appear in this list.
         return users.Where(u => u.DeletedUtc is null && !u.IsIntegration).OrderBy(u => u.DisplayName)
             .Select(u => ToDto(u, now,

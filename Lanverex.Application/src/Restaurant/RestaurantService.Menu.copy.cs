@@ -38,11 +38,12 @@ public sealed partial class RestaurantService
                         && o.IsActive),
             ct)).ToDictionary(o => o.ProductId, o => o);
 
-        // Inactive links are also read here. A product linked to two categories makes ToDictionary
+        // Only active links are read. A product with two active category links makes ToDictionary
         // throw, so each product belongs to at most one category.
         var productIdToCategoryId = (await data.ListAsync(data.Query<CategoryProduct>()
             .Where(o => o.TenantId == actor.TenantId
-                        && o.CompanyId == actor.CompanyId),
+                        && o.CompanyId == actor.CompanyId
+                        && o.IsActive),
             ct)).ToDictionary(o => o.ProductId, o => o.CategoryId);
 
         List<ModifierGroup> modifierGroups = await data.ListAsync(data.Query<ModifierGroup>()

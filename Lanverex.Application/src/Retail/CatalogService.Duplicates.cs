@@ -49,9 +49,6 @@ public sealed partial class CatalogService
         template.BecomeTemplate(request.Attribute1Name.Trim(), axis1,
             hasAttr2 ? request.Attribute2Name!.Trim() : null, axis2);
 
-        // Igual que con los kits: se ingresa al clásico, se persiste en legal.
-        var conversion = await referenceData.PriceConversionAsync(null, ct);
-
         // Reemplaza la matriz: lo anterior se retira antes de generar lo nuevo.
         var obsolete = await store.ListAsync(store.Query<Product>().Where(p => p.ParentId == productId), ct);
         foreach (var old in obsolete)
@@ -125,10 +122,9 @@ public sealed partial class CatalogService
                 continue;
             }
 
-            // The price is entered in the classic currency and stored in legal currency, like kit
-            // surcharges.
+            // The template price is already stored, so the variant takes it as it is.
             var variant = Product.Create(code, template.Name, template.CategoryId, template.Unit,
-                template.SaleMode, template.TaxRateId, conversion.ToLegal(template.Price),
+                template.SaleMode, template.TaxRateId, template.Price,
                 template.Cost, template.Stock, template.MinStock, template.IsActive, template.IsQuickAccess);
             // Cada hija parte con la misma regla de precio que la plantilla, y el
             // mismo piso de rentabilidad.

@@ -56,12 +56,12 @@ public sealed partial class CommercialService
         int CountByStatus(Func<LayawayStatus, bool, bool> match) =>
             rows.Where(r => match(r.Status, r.Settled)).Sum(r => r.Count);
 
-        // Only Active is split by settlement. Canceled and Completed are counted whatever was
+        // Only Open is split by settlement. Cancelled and Completed are counted whatever was
         // paid, and any other status lands in no count.
         return new LayawayCountsDto(
             CountByStatus((s, paid) => s == LayawayStatus.Open && !paid),
             CountByStatus((s, paid) => s == LayawayStatus.Open && paid),
-            CountByStatus((s, _) => s == LayawayStatus.Canceled),
+            CountByStatus((s, _) => s == LayawayStatus.Cancelled),
             CountByStatus((s, _) => s == LayawayStatus.Completed));
     }
 }
