@@ -9,8 +9,7 @@ namespace Lanverex.Infrastructure.Persistence.Migrations
     /// <summary>
     /// Separa permisos: descuentos en vivo por <c>sales.discount</c> en lugar de
     /// <c>max_discount_percent &gt; 0</c>, tope de ventas aparcadas específico y
-    /// códigos propios para lo que iba dentro de otro permiso (<c>sales.hold</c> dentro de
-    /// <c>sales.create</c>, <c>products.create</c> dentro de <c>catalog.manage</c>, etc.).
+    /// permisos propios para convertir/devolver, crear productos y editar ventas.
     /// A los roles existentes se les otorga el equivalente del permiso que ejercían
     /// de facto, para no modificar la operación. Los roles de sistema Administrador
     /// y Supervisor reciben los permisos nuevos; los descuentos solo se otorgan a
@@ -23,23 +22,10 @@ namespace Lanverex.Infrastructure.Persistence.Migrations
         /// <summary>Permiso nuevo ← permiso base del que hereda de facto.</summary>
         private static readonly (string New, string Base)[] Equivalents =
         {
-            ("sales.hold", "sales.create"),
-            ("sales.reduce-quantity", "sales.remove-line"),
-            ("sales.price-raise", "sales.price-change"),
-            ("sales.reprint", "sales.void"),
-            ("sales.quotes", "sales.create"),
-            ("sales.orders", "sales.create"),
-            ("sales.layaways", "sales.create"),
-            ("purchases.receive", "inventory.manage"),
-            ("purchases.orders", "inventory.manage"),
-            ("purchases.suppliers", "purchases.manage"),
-            ("inventory.transfers", "inventory.manage"),
-            ("inventory.counts", "inventory.manage"),
-            ("inventory.production", "inventory.manage"),
-            ("inventory.view", "inventory.manage"),
-            ("products.create", "catalog.manage"),
-            ("promotions.manage", "catalog.manage"),
-            ("labels.print", "catalog.manage"),
+            ("pos.convert_to_sale", "sales.create"),
+            ("pos.return", "sales.create"),
+            ("inventory.product.create", "inventory.product.edit"),
+            ("sales.edit", "sales.create"),
         };
 
         /// <inheritdoc />
