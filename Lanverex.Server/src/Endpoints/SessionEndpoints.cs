@@ -76,7 +76,7 @@ public static class SessionEndpoints
             ClaimsPrincipal user,
             ActorResolver actor,
             CancellationToken ct) =>
-            await stories.GetSessionByBadgeAsync(User: user, Actor: actor(user), Value: value, ct));
+            await stories.GetSessionByBadgeAsync(User: user, Actor: await actor.ResolveAsync(user, ct), Value: value, ct));
 
         routes.MapGet("/api/sessions/{id:long}/repatriation-evidence", static async Task<IResult> (
             long id,

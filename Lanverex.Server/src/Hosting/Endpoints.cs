@@ -54,7 +54,7 @@ public static class Endpoints
             var presentedCode = GetPresentedSetupCode(http);
             // This check runs before licensing and initialization, so a missing or wrong code
             // reaches neither.
-            if (!setupCode.Verify(presentedCode))
+            if (!setupCode.Matches(presentedCode ?? ""))
             {
                 // The remote address is logged as an empty string when the connection has none.
                 logger.LogWarning(
