@@ -18,7 +18,7 @@ public interface IRetentionCertificatesClient
         DateOnly from, DateOnly to, CancellationToken ct = default);
 
     /// <summary>
-    /// The outcome comes back in RetentionCertificateSentDto.Sent together with its Message.
+    /// The address it was sent to comes back in RetentionCertificateSentDto.Email.
     /// </summary>
     Task<RetentionCertificateSentDto> EmailRetentionCertificateAsync(Guid supplierId, RetentionType kind,
         DateOnly from, DateOnly to, CancellationToken ct = default);
